@@ -1,0 +1,102 @@
+using System.Diagnostics;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Security.Cryptography;
+using ZaldaRen.CloudSemanticProtocol.Extraction;
+using ZaldaRen.DocumentEngine.PdfText;
+using ZaldaRen.SemanticReader;
+using Microsoft.Data.Sqlite;
+using SkiaSharp;
+
+namespace ZaldaRen.DocumentEngine;
+
+internal sealed partial class DocumentPipeline : IDisposable
+{
+    private async Task<SemanticDiscoveryResult> ReadBootstrapTableWhenAvailableAsync(
+        SemanticDiscoveryResult discovery,
+        DocumentPipeline.PreparedDiscoveryClassificationState classification,
+        CancellationToken cancellationToken)
+    {
+        var pages = classification.Pages;
+        // Results from this provider skip the table read and are returned unchanged, without a new
+        // elapsed time.
+        if (discovery.Engine?.Provider == "ZaldaRen faster extraction") return discovery;
+        // A document type with no line items is still marked complete, with an empty row list
+        // rather than null.
+        if (!discovery.HasLineItems)
+            return _semantic.MarkPreparedDiscoveryComplete(discovery with
+            {
+                ElapsedMilliseconds = Stopwatch.GetElapsedTime(classification.Classification.StartedTimestamp).TotalMilliseconds,
+                LineItems = Array.Empty<SemanticLineItem>()
+            }, classification.ImagePaths, classification.OcrText);
+
+        try
+        {
+            // A single page is sent as its bare spatial text; several pages each get a labelled
+            // evidence header and are separated by blank lines.
+            var tableText = pages.Count == 1
+                ? BuildSpatialText(pages[0])
+                : string.Join("\n\n", pages.Select((page, index) =>
+                    $"Page {ExtractionContentBuilder.PageLabel(index, pages.Count)} evidence\n{BuildSpatialText(page)}"));
+            var tableContext = classification.Context.ForDocument(pages);
+            var evidenceIsComplete = WholeTableTextEvidenceIsComplete(pages);
+            // Nothing in this method assigns tableReadIssue, so the issue already on the discovery
+            // is kept.
+            string? tableReadIssue = null;
+            var rows = await ReadBootstrapTableWithBoundedRegionsAsync(
+                Environment.GetEnvironmentVariable(BoundedBootstrapTablesLabVariable),
+                isLaboratory: true,
+                discovery.HasLineItems,
+                _helpers?.Count ?? 0,
+                pages,
+                async token =>
+                {
+                    ZaldaRen.DocumentEngine.SemanticDiscovery.SemanticDiscoveryService.LogSemanticRequest("bootstrap-whole-table", "start", "prepared");
+                    return await _semantic.ReadLineItemsFromPreparedAsync(
+                        classification.ImagePaths,
+                        tableText,
+                        classification.OcrText,
+                        discovery.DocumentType,
+                        discovery.Confidence,
+                        discovery.Evidence,
+                        discovery.JsonQuality?.Issues ?? [],
+                        discovery.JsonQuality?.QualityGate,
+                        tableContext,
+                        0,
+                        1,
+                        token);
+                },
+                token => ReadSemanticBootstrapEvidenceAsync(classification.ImagePaths, pages, classification.OcrText, discovery.DocumentType, classification.Capacity, token),
+                (evidence, token) => _semantic.ReadLineItemsFromBootstrapEvidenceAsync(evidence, tableContext, discovery.DocumentType, discovery.Confidence, evidenceIsComplete, token),
+                cancellationToken);
+            // Elapsed time is measured from when classification started, so it covers
+            // classification as well as the table read.
+            return (_semantic.MarkPreparedDiscoveryComplete(discovery with
+            {
+                ElapsedMilliseconds = Stopwatch.GetElapsedTime(classification.Classification.StartedTimestamp).TotalMilliseconds,
+                LineItems = rows,
+                LineItemsReadIssue = tableReadIssue ?? discovery.LineItemsReadIssue
+            }, classification.ImagePaths, classification.OcrText));
+        }
+        catch (Exception error) when (!(error is OperationCanceledException && cancellationToken.IsCancellationRequested))
+        {
+            var whyUnreachable = ModelReachability.WhyUnreachable(error);
+            // Only failures that are not a reachability problem go to the failure log; an
+            // unreachable model is reported through LineItemsNotReadReason instead, and
+            // LineItemsReadIssue stays null.
+            if (whyUnreachable is null)
+                EngineFailureLog.Handled(EngineFailureSite.BootstrapTableRead, error);
+            // The failure result is returned without MarkPreparedDiscoveryComplete, unlike both
+            // success paths.
+            return discovery with
+            {
+                ElapsedMilliseconds = Stopwatch.GetElapsedTime(classification.Classification.StartedTimestamp).TotalMilliseconds,
+                LineItems = Array.Empty<SemanticLineItem>(),
+                LineItemsNotReadReason = whyUnreachable,
+                LineItemsReadIssue = whyUnreachable is null
+                    ? "The table reader could not finish this document."
+                    : null
+            };
+        }
+    }
+}

@@ -1,0 +1,396 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+
+namespace ZaldaRen.DocumentEngine;
+
+internal sealed partial class DocumentStore : IDisposable
+{
+    private static IReadOnlyDictionary<string, IReadOnlyList<string>> FreezeTableFinalPages(
+        IEnumerable<string> documents,
+        IReadOnlyDictionary<string, IReadOnlyList<string>> pages)
+    {
+        // Each page list is copied into an array so later changes to the caller's lists cannot
+        // alter the frozen map. A null list throws at once instead of passing the later checks.
+        var frozen = pages.ToDictionary(static pair => pair.Key,
+            static pair => (IReadOnlyList<string>)(pair.Value?.ToArray()
+                ?? throw new InvalidDataException("Final table pages cannot be missing.")),
+            StringComparer.Ordinal);
+        var expected = documents.ToHashSet(StringComparer.Ordinal);
+        var all = frozen.Values.SelectMany(static list => list).ToArray();
+        // Every reserved document must have a non-empty list, every page must be a 64-character
+        // hex fingerprint, and no fingerprint may repeat across documents. Repeats are compared
+        // ignoring case, so "AB…" and "ab…" count as the same page.
+        if (!expected.SetEquals(frozen.Keys) ||
+            frozen.Values.Any(static list => list.Count == 0) ||
+            all.Any(static page => page == null || page.Length != 64 || !page.All(Uri.IsHexDigit)) ||
+            all.Distinct(StringComparer.OrdinalIgnoreCase).Count() != all.Length)
+            throw new InvalidDataException(
+                "Final table pages must identify every reserved document exactly once without overlap.");
+        return frozen;
+    }
+
+    private bool TableFinalPagesAvailable(
+        string jobId,
+        IReadOnlyDictionary<string, IReadOnlyList<string>> pages,
+        SqliteTransaction transaction)
+    {
+        // Any single page already reserved for this job makes the whole set unavailable; the check
+        // stops at the first hit.
+        foreach (var page in pages.Values.SelectMany(static list => list))
+        {
+            using var command = _connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = "SELECT 1 FROM learning_table_final_pages WHERE job_id=$job AND page_fingerprint=$page;";
+            command.Parameters.AddWithValue("$job", jobId);
+            command.Parameters.AddWithValue("$page", page);
+            if (command.ExecuteScalar() != null) return false;
+        }
+        return true;
+    }
+
+    private void InsertTableFinalPages(
+        string jobId, string ownerId, bool repair,
+        IReadOnlyDictionary<string, IReadOnlyList<string>> pages,
+        SqliteTransaction transaction, CancellationToken token)
+    {
+        foreach (var (documentId, fingerprints) in pages)
+        {
+            foreach (var page in fingerprints)
+            {
+                // Cancellation is checked before each insert, so a cancelled token stops part-way
+                // and relies on the caller's transaction to drop earlier rows.
+                token.ThrowIfCancellationRequested();
+                using var command = _connection.CreateCommand();
+                command.Transaction = transaction;
+                command.CommandText =
+                    "INSERT INTO learning_table_final_pages(job_id,page_fingerprint,document_id,repair_reservation_id,column_experiment_id)\nVALUES($job,$page,$document,$repair,$column);";
+                command.Parameters.AddWithValue("$job", jobId);
+                command.Parameters.AddWithValue("$page", page);
+                command.Parameters.AddWithValue("$document", documentId);
+                // Exactly one owner column is filled: the repair reservation when repair is true,
+                // the column experiment otherwise.
+                command.Parameters.AddWithValue("$repair", repair ? ownerId : DBNull.Value);
+                command.Parameters.AddWithValue("$column", repair ? DBNull.Value : ownerId);
+                command.ExecuteNonQuery();
+            }
+        }
+    }
+
+    internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome>>
+        TableInstructionLearningWork(
+        string sessionId, string jobId, Func<bool> busy,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema,
+            CancellationToken, Task<ProductionLearningReading>> read,
+        Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>> reason,
+        Func<string>? readerIdentity = null)
+    {
+        var failures = LearnerFailures(sessionId);
+        var attempted = new HashSet<string>(StringComparer.Ordinal);
+        var memo = new LearningRuleMemo();
+        return async (report, token) =>
+        {
+            var bank = await LearningExample.BuildAsync(
+                ReadJobInputs(jobId),
+                TableLearner.Aggregate,
+                (inputs, _) => KnownTableType(jobId, inputs.Select(static row => row.DocumentType))
+                    ? LearningExample.Ready
+                    : Task.FromResult(new LearningExample(null,
+                        repair: LearningExample.ScalarAnswer)),
+                token, memo);
+            foreach (var (target, action, vote, entries, inputs) in bank.Entries)
+            {
+                if (!KnownTableType(jobId, inputs.Select(static row => row.DocumentType)))
+                    continue;
+                // Each action is tried at most once for the lifetime of the returned delegate,
+                // because the set is captured outside it and survives between runs.
+                if (!attempted.Add(action)) continue;
+                var typeId = inputs.Single().DocumentType;
+                bool busyNow;
+                // The busy callback is read under the gate lock, and a busy model skips this entry
+                // rather than waiting.
+                lock (_gate) busyNow = busy();
+                if (busyNow) continue;
+                await AbandonStaleInstructionValidationAsync(typeId);
+                var evidence = ReadTableRepairEvidence(jobId, typeId);
+                var result = await RunTableInstructionLearningAsync(
+                    sessionId, jobId, evidence, busy, read, reason, report, memo,
+                    readerIdentity, token);
+                // The first validated candidate finishes the rule and ends the run. Derivation
+                // only starts when the model is not busy, and the outcome counts one learned rule.
+                if (result.Candidate != null)
+                {
+                    report($"{target} rule validated");
+                    FinishTableRule(typeId, jobId);
+                    if (!await ModelIsBusyAsync())
+                    {
+                        await DerivationStarter();
+                        await LearningDerivationStarter();
+                    }
+                    return new ReadingLearningOutcome(1, target, action);
+                }
+                // A validation that was already recorded is not treated as a learner failure and
+                // is not abandoned.
+                if (result.Outcome != "validation-already-recorded")
+                {
+                    RecordLearnerFailure(failures, vote);
+                    await abandonInstructionValidation(typeId);
+                }
+                if (result.Reasoning != null)
+                    ProductionLearningPipeline.RecordClueAttempt(
+                        this, sessionId, jobId, vote, result.Reasoning);
+            }
+            return new ReadingLearningOutcome();
+        };
+    }
+
+    /// Runs one coherent trial family from its original pages. Training may
+    /// revise its proposals. Every survivor is then measured across the table
+    /// and its current scalar fields; row quality and non-regression share one pass.
+    internal async Task<ProductionInstructionResult> RunTableInstructionLearningAsync(
+        string sessionId, string jobId,
+        TableRepairEvidence evidence,
+        Func<bool> busy,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<ProductionLearningReading>> read,
+        Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>> reason,
+        Action<string> report,
+        LearningRuleMemo memo,
+        Func<string>? readerIdentity,
+        CancellationToken token)
+    {
+        var openingEvidence = JsonSerializer.Serialize(evidence, _json);
+        var reader = readerIdentity?.Invoke();
+        string openingJob; string context;
+        using (Enter("RunTableInstructionLearningAsync"))
+        {
+            using var transaction = _connection.BeginTransaction();
+            RequireLearningExperimentOwner(sessionId, jobId, transaction);
+            openingJob = JsonSerializer.Serialize(ReadJob(transaction, jobId), _json);
+            context = ProductionLearningContextKey(jobId, transaction);
+        }
+        // Taking and releasing the gate lock together with Enter, with nothing in between, waits
+        // out any holder already inside before the work goes on; the same pattern recurs after
+        // each await that follows.
+        lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
+        var table = evidence.Type.Fields.Single(static field => field.Kind == "line-items");
+        if (!CanAutomaticallyReplaceGuidance(
+                null, jobId, evidence.Type.Id, table))
+            return new("operator-guidance", null,
+                [], null, 0);
+
+        // Fingerprints are collected ignoring case, matching the case-insensitive uniqueness rule
+        // applied when final pages are frozen.
+        var heldOut = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        using (Enter("RunTableInstructionLearningAsync"))
+        {
+            using var command = _connection.CreateCommand();
+            command.CommandText = "SELECT page_fingerprint FROM learning_table_final_pages WHERE job_id=$job;";
+            command.Parameters.AddWithValue("$job", jobId);
+            using var rows = command.ExecuteReader();
+            while (rows.Read()) heldOut.Add(rows.GetString(0));
+        }
+        var source = await TableRepairSourcePlanner.BuildAsync(
+            evidence,
+            token,
+            heldOut);
+        if (source.Held.Count > 0)
+            EngineLog.Write(
+                $"Table instruction learning for {EngineLogTerm.Word(evidence.Type.Id)}: {source.Held.Count} confirmed table(s) left out, their imports disagree or share pages.");
+        var plan = source.Plan;
+        if (plan == null) return new(source.Outcome, null, [], null, 0);
+        // Only the most recent training documents, up to DerivationHistory, are kept. The search
+        // and final sets are used in full.
+        var training = plan.Training.TakeLast(DerivationHistory).ToArray();
+        var documents = training.Concat(plan.Search).Concat(plan.Final)
+            .ToDictionary(static document => document.DocumentId);
+        // Fingerprints are limited to the documents actually in use, so trimmed training documents
+        // do not enter the cache key or the experiment.
+        var fingerprints = new ReadOnlyDictionary<string, string>(
+            plan.Fingerprints.Where(pair => documents.ContainsKey(pair.Key))
+                .ToDictionary(static pair => pair.Key, static pair => pair.Value,
+                    StringComparer.Ordinal));
+        TableOriginalLease originals = await TableOriginalLease.OpenAsync(
+            documents.Values.Concat(evidence.ScalarCollateral)
+            .Select(static document => new KeyValuePair<string,
+                IReadOnlyList<PageResult>>(document.DocumentId, document.Originals)),
+            token, evidence.ScalarCollateral.Select(static document => document.DocumentId)
+            .ToHashSet(StringComparer.Ordinal));
+        try
+        {
+            // The leased originals must still match the page fingerprints recorded at planning, in
+            // order, for every planned document; otherwise scores would be measured against
+            // different pages than the plan chose.
+            if (plan.PageFingerprints.Where(pair => documents.ContainsKey(pair.Key))
+                .Any(pair => !originals.Pages.TryGetValue(pair.Key, out var pages)
+                    || !DocumentPageFingerprint.MatchesInOrder(pair.Value, pages)))
+                throw new InvalidDataException("Table instruction originals changed after planning.");
+            using (Enter("RunTableInstructionLearningAsync"))
+            {
+                using var transaction = _connection.BeginTransaction();
+                // Reservation is checked inside its own transaction. Any unreconciled final, or
+                // any planned page already reserved for this job, ends the attempt before anything
+                // is read.
+                if (HasUnreconciledTableFinals(jobId, transaction)
+                    || !TableFinalPagesAvailable(
+                        jobId,
+                        documents.Keys.ToDictionary(static id => id,
+                            id => originals.Pages[id]),
+                        transaction))
+                    return new("validation-already-reserved", null, [], null, 0);
+            }
+            var schema = ToDocumentTypeSchema(evidence.Type);
+            // The key joins the context, reader identity, opening evidence, a fixed reasoning tag
+            // and the fingerprints, so a change to any of them yields a different validation key.
+            // An absent reader adds nothing to the string.
+            var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+                Encoding.UTF8.GetBytes(context + reader + openingEvidence +
+                                       "training-rule-reasoning-v12-review-feedback" +
+                                       JsonSerializer.Serialize(fingerprints))));
+            var examples = new List<LearningRuleExample>();
+            foreach (var document in training)
+            {
+                report("Checking the current table reading for " + evidence.Type.Name +
+                       " on teaching examples");
+                var current = await read(document.Originals, schema, token);
+                examples.Add(new(document.DocumentId,
+                    string.Join("\n", document.Originals.Select(DocumentPipeline.BuildSpatialText)),
+                    LearningRuleReasoning.TableValue(current.Document.LineItems),
+                    LearningRuleReasoning.TableValue(document.Truth.Rows))
+                {
+                    SourcePages = document.Originals
+                });
+            }
+            var receiptPlan = new DedicatedFieldPlan(key, table.Name, "line-items",
+                evidence.Type.Name, table.ReadingInstruction, [], [], [],
+                DedicatedSchemaKey(evidence.Type));
+            // When the current guidance already reads every training table correctly, no reasoning
+            // runs and the result only records how many baseline reads were made.
+            if (examples.All(example => LearningRuleReasoning.Matches(
+                    example.PredictedValue, example.ConfirmedValue, "line-items")))
+            {
+                return Completed(new ProductionInstructionResult("current-training-correct", null, [], null, 0) with
+                {
+                    TrainingBaselineReads = examples.Count
+                });
+            }
+            var reasoning = await LearningRuleReasoning.DevelopAsync(
+                new(evidence.Type.Name, table.Name, "line-items",
+                    table.ReadingInstruction, examples)
+                {
+                    CurrentTableReadingPlan = table.TableReadingPlan
+                },
+                reason,
+                (_, _, _) => throw new InvalidOperationException("Table training requires a typed proposal."),
+                token,
+                (document, proposal, cancel) =>
+                    TableGuidanceProposal.EvaluateProductionFeedbackAsync(
+                        receiptPlan, proposal, documents[document], cancel));
+            var result = await ProductionInstructionExperiment.RunAsync(
+                schema, table.Id,
+                training.Select(static y => y.DocumentId).ToArray(),
+                plan.Search.Select(static @as => @as.DocumentId).ToArray(),
+                plan.Final.Select(static at => at.DocumentId).ToArray(),
+                fingerprints,
+                documents.ToDictionary(static pair => pair.Key,
+                    static pair => (IReadOnlyDictionary<string,string>)pair.Value.Truth.Fields),
+                reasoning.Candidates.Select(static candidate => candidate.Instruction).ToArray(),
+                (document, experiment, cancel) => read(
+                    documents[document].Originals, experiment, cancel),
+                (document, pages, cancel) => TableAssetStore.RequireResolvableAsync(
+                    sessionId, document, pages, cancel),
+                token,
+                documents.ToDictionary(static pair => pair.Key,
+                    static pair => (IReadOnlyList<LineItemRow>)pair.Value.Truth.Rows), null,
+                reasoning.Candidates.ToArray());
+            result = result with { Reasoning = reasoning, TrainingBaselineReads = examples.Count };
+            await originals.RequireUnchangedAsync(token);
+            lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
+            if (result.Validation == null) return Completed(result);
+            var collateral = new List<TableRepairReplay.ScalarCollateralScore>();
+            // The challenger differs from the current schema only in marking the line-item field
+            // required. Collateral reads compare the two on the same pages.
+            var challenger = schema with
+            {
+                Fields = [.. schema.Fields.Select(static @field => @field with
+                {
+                    IsRequired = @field.Kind == "line-items" ||
+                        @field.IsRequired
+                })]
+            };
+            foreach (var document in evidence.ScalarCollateral)
+            {
+                lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
+                report("Checking other taught values before keeping table guidance for " +
+                       evidence.Type.Name);
+                var before = await read(document.Originals, schema, token);
+                var after = await read(document.Originals, challenger, token);
+                lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
+                var originalDescription = await BarcodeSourceIdentity.DescribeAsync(
+                    document.Originals, token);
+                // Both reads must share the opening context and the original source fingerprint,
+                // and the page descriptions must equal the leased pages. Otherwise the comparison
+                // could mix sources, so it throws.
+                if (before.ContextKey != context || after.ContextKey != context ||
+                    before.SourceFingerprint != originalDescription.Document ||
+                    after.SourceFingerprint != originalDescription.Document ||
+                    !originalDescription.Pages.SequenceEqual(originals.Pages[document.DocumentId]))
+                    throw new InvalidDataException("The table collateral reading lost its original or context.");
+                // Scalar scoring leaves out the line-item field, so only the other taught values
+                // count toward regressions.
+                var measured = ProductionScalarReplay.Measure(
+                    schema with { Fields = [.. schema.Fields.Where(static field => field.Kind != "line-items")] },
+                    [new(document.DocumentId, before, after, document.Truth.Fields)],
+                    token);
+                // A finding counts as new only when its code, severity and message triple did not
+                // appear in the before reading.
+                var oldFindings = before.Document.ValidationFindings
+                    .Select(finding => (finding.Code, finding.Severity, finding.Message)).ToHashSet();
+                collateral.Add(new TableRepairReplay.ScalarCollateralScore(
+                    document.DocumentId,
+                    measured.Answers.Count,
+                    measured.BeforeRight,
+                    measured.AfterRight,
+                    measured.Regressions,
+                    measured.UnconfirmedFields,
+                    after.Document.ValidationFindings.Count(finding =>
+                        !oldFindings.Contains((finding.Code, finding.Severity, finding.Message)))));
+            }
+            result = result with { ScalarCollateral = collateral };
+            // Any regressed field or new finding on any collateral document holds the result,
+            // though it is still sent on for recording.
+            if (collateral.Any(static score => score.RegressedFields > 0 || score.NewFindings > 0))
+                result = result with { Outcome = "collateral-held" };
+            await originals.RequireUnchangedAsync(token);
+            lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
+            // A false return means another validation with this key was recorded first, so the
+            // outcome is rewritten rather than reported as this run's.
+            if (!CompleteInstructionValidationCore(sessionId, jobId, table.Id, key,
+                    result, _ => { }, token, evidence.Type.Id))
+                return result with { Outcome = "validation-already-recorded" };
+            return result;
+        }
+        finally { originals?.Dispose(); }
+    }
+
+    internal TableRepairEvidence ReadTableRepairEvidence(string jobId, string typeId)
+    {
+        // A caller already holding the gate reads inside its own transaction here, because the
+        // snapshot path is used only when the gate is not held.
+        if (Monitor.IsEntered(_gate))
+        {
+            using var guard = Enter(nameof(ReadTableRepairEvidence));
+            using var transaction = _connection.BeginTransaction();
+            return ReadTableRepairEvidence(transaction, jobId, typeId);
+        }
+        return ReadSnapshot((_, transaction) => ReadTableRepairEvidence(transaction, jobId, typeId));
+    }
+}

@@ -1,0 +1,312 @@
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading.Channels;
+using ZaldaRen.CloudSemanticProtocol;
+using Microsoft.Data.Sqlite;
+using ZaldaRen.SetupReasoning;
+
+namespace ZaldaRen.DocumentEngine;
+
+internal sealed partial class DocumentStore : IDisposable
+{
+    /// <summary>
+    /// Collects, per reviewed field reading of a job, whether the automatic reading matched the
+    /// person's verified value. Only rows with a non-blank prediction, a verified value and a
+    /// verified document type are read; rows whose features JSON cannot be parsed are dropped.
+    /// </summary>
+    private List<(string DocumentId, string Type, string Field, bool Agreed)> ReaderFieldReadings(string jobId)
+    {
+        var rows = new List<(string, string, string, bool)>();
+        var current = ReadJob(jobId);
+        using var longLived = EnterRead();
+        using var command = _readConnection.CreateCommand();
+        command.CommandText = $"""
+            SELECT t.verified_type, o.field_name, o.predicted_value, o.verified_value, o.features_json, o.document_id,
+                   CASE WHEN json_valid(o.features_json) AND json_type(o.features_json, '$.source') = 'text'
+                         AND (json_extract(o.features_json, '$.source') IN ($fastProvisional, $fastLayout, $fastLayoutBefore31)
+                              OR json_extract(o.features_json, '$.source') LIKE 'lookup%'
+                              OR json_extract(o.features_json, '$.source') LIKE '%barcode%'
+                              OR json_extract(o.features_json, '$.source') LIKE 'layout map%'
+                              OR json_extract(o.features_json, '$.source') LIKE '%learned recipe%'
+                              OR substr(json_extract(o.features_json, '$.source'), 1, length($rulePrefix)) = $rulePrefix
+                              OR substr(json_extract(o.features_json, '$.source'), 1, length($checkbox)) = $checkbox)
+                        THEN 1 ELSE {PersonAnsweredField("o", "$j")} END AS by_person
+            FROM field_value_observations o
+            {TypeByDocumentJoin}
+            WHERE o.job_id = $j AND o.verified_value IS NOT NULL AND t.verified_type IS NOT NULL
+              AND TRIM(COALESCE(o.predicted_value, '')) <> '';
+            """;
+        command.Parameters.AddWithValue("$j", jobId);
+        command.Parameters.AddWithValue("$fastProvisional", "GLiNER 2.5 Multi · confirm this initial reading");
+        command.Parameters.AddWithValue("$fastLayout", "Selmetec Extract 3.1 · confirm this initial reading");
+        command.Parameters.AddWithValue("$fastLayoutBefore31", "LayoutLM document reader · confirm this initial reading");
+        command.Parameters.AddWithValue("$rulePrefix", "learned rule");
+        command.Parameters.AddWithValue("$checkbox", "Checked box");
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            // Column 6 is by_person; a reading that no route marks as person-answered is not
+            // counted for or against the reader.
+            if (!reader.GetBoolean(6)) continue;
+            var type = reader.GetString(0);
+            var field = reader.GetString(1);
+            var predicted = reader.GetString(2);
+            var verified = reader.GetString(3);
+            string? source = null;
+            string? observedType = null;
+            try
+            {
+                // A null features column is read as an empty object, so the row still passes with
+                // no source and no observed type.
+                using var features = JsonDocument.Parse(reader.IsDBNull(4) ? "{}" : reader.GetString(4));
+                if (features.RootElement.ValueKind == JsonValueKind.Object)
+                {
+                    if (features.RootElement.TryGetProperty("source", out var src) && src.ValueKind == JsonValueKind.String)
+                        source = src.GetString();
+                    if (features.RootElement.TryGetProperty("documentType", out var ty) && ty.ValueKind == JsonValueKind.String)
+                        observedType = ty.GetString();
+                }
+            }
+            catch (JsonException) { continue; }
+            // Only the document type that owns this field can hold a correction for it: a
+            // correction written while a page was being re-read elsewhere still carries the
+            // type it was written for, and must not train the section it was never about.
+            if (observedType is not null && !observedType.Equals(type, StringComparison.OrdinalIgnoreCase)) continue;
+            // A path without the reader's voice has no direction to give another model.
+            if (AnswerComparison.FieldRoute(source, false, false, false) != "reader")
+                continue;
+            if (FastReaderTrackRecord.IsFastReaderSource(source)) continue;
+            // Fields absent from the job definition, or a job that cannot be read, compare as
+            // "text".
+            var kind = current?.DocumentTypes
+                .FirstOrDefault(item => item.Name.Equals(type, StringComparison.OrdinalIgnoreCase))
+                ?.Fields.FirstOrDefault(item => item.Name.Equals(field, StringComparison.OrdinalIgnoreCase))
+                ?.Kind ?? "text";
+            // Type and field are trimmed and upper-cased so that "Invoice " and "invoice" group
+            // into one record below.
+            rows.Add((reader.GetString(5), type.Trim().ToUpperInvariant(), field.Trim().ToUpperInvariant(),
+                AnswerComparison.SameAnswer(predicted, verified, kind)));
+        }
+
+        return rows;
+    }
+
+    private List<PeerCorpusEntry> ReadPeerCorpus(string jobId)
+    {
+        using var longLived = EnterRead();
+        // The validity string changes whenever one of the three switches changes, so a corpus
+        // derived under other settings is not reused. With all three on it reads
+        // "anchors+unlabelled+joined"; with all off it is empty.
+        return DeriveByDocument<List<(long, long, PeerCorpusEntry)>>(_readConnection, null, jobId, "read:peer-corpus",
+                validity: (WeighOtherBox ? "anchors" : "")
+                          + (OtherBoxUnlabelled ? "+unlabelled" : "") + (GroundAcrossLines ? "+joined" : ""),
+                documentIds => PeerCorpusRows(jobId, documentIds), null, true)
+            .Parts.Values
+            .SelectMany(rows => rows)
+            .OrderBy(row => row.Item1)
+            .ThenBy(row => row.Item2)
+            .ThenBy(row => row.Item3.DocumentId, StringComparer.Ordinal)
+            .Select(row => row.Item3)
+            .ToList();
+    }
+
+    // A single-field document answered with the whole page (the common mis-painting) spells
+    // values that map back to several peer fields, plus every label around them; only a
+    // spelling that appears on no page as one unbroken line says the answer reached too far.
+    private IReadOnlySet<string>? JoinedPrintedOf(IReadOnlyList<FieldResult> fields, string collapsedText,
+        Func<string> documentJson)
+    {
+        // Only values of at least 8 characters after collapsing, and not already printed in the
+        // document text, are tested; shorter values join by chance too easily. Returns null rather
+        // than an empty set when nothing qualifies.
+        var values = fields.Where(IsPeerWeighable).Select(field => field.Value)
+            .Where(value => DocumentPipeline.CollapseForAgreement(value).Length >= 8
+                            && !PrintedIn(collapsedText, value)).Distinct(StringComparer.Ordinal).ToList();
+        if (values.Count == 0) return null;
+        // A document view that deserializes to null, or has no pages, gives an empty page list.
+        var pages = (JsonSerializer.Deserialize<AnchorDocumentView>(documentJson(), _json)?.Pages ?? [])
+            .Select(page => (IReadOnlyList<OcrLine>)page.Lines).ToList();
+        var joined = values.Where(value => PrintedAcrossLines(pages, value)).ToHashSet(StringComparer.Ordinal);
+        return joined.Count == 0 ? null : joined;
+    }
+
+    // Deterministic serialization of the derived peer corpus, so a test can compare the
+    // parallel derivation's output to the sequential form without reaching private types.
+    internal string DescribePeerCorpusForTests(string jobId) => JsonSerializer.Serialize(ReadPeerCorpus(jobId)
+        .Select(entry => new
+        {
+            entry.DocumentId, entry.BatchId, entry.Type, entry.Text, entry.Answers,
+            entry.ConfirmedAsWhole, entry.NeedsReview,
+            Anchors = entry.Anchors is null ? null : new
+            {
+                entry.Anchors.Stamp,
+                entry.Anchors.Anchor,
+            },
+            Joined = entry.JoinedPrinted?.Order(StringComparer.Ordinal).ToList(),
+        }), _json);
+
+    /// <summary>
+    /// Weighs each confirmed, unreviewed document of the job against its peers of the same type and
+    /// returns what PersistPeerWeights reports, or 0 when the corpus is empty or nothing was
+    /// measured.
+    /// </summary>
+    public int RefreshFieldPeerEvidence(string jobId, IReadOnlySet<string>? scope = null)
+    {
+        // Phase timing runs only when ZALDAREN_TRACE_CALLS is exactly "1"; otherwise phaseClock
+        // stays null and PhaseMark does nothing.
+        var phaseClock = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1"
+            ? Stopwatch.StartNew() : null;
+        // Each mark reports the time since the previous mark, not since the start, because the
+        // clock restarts after every trace.
+        void PhaseMark(string name, int count = -1)
+        {
+            phaseClock?.Stop();
+            if (phaseClock is not null) Trace("peer-evidence:phase", jobId, $"{name}:{count}:{phaseClock.Elapsed}");
+            phaseClock?.Restart();
+        }
+        var corpus = ReadPeerCorpus(jobId);
+        PhaseMark("corpus", corpus.Count);
+        // An empty corpus returns before anything is marked weighed or saved.
+        if (corpus.Count == 0) return 0;
+        var weighedBefore = PeerWeighedOf(jobId);
+        List<(string DocumentId, string Type, string Field, bool Agreed)> readings;
+        HashSet<string>? removedFields;
+        using (EnterRead())
+        {
+            // Fields the designer removed must not charge anything toward removing others:
+            // a record on a position or shape says nothing about a different page that has
+            // no field there at all.
+            removedFields = RemovedFieldIds(jobId, _readConnection);
+        }
+
+        readings = ReaderFieldReadings(jobId);
+        // Per (type, field): how many reader readings agreed out of all of them, e.g. 7 agreed of
+        // 10 gives (7, 10).
+        var fieldRecord = readings.GroupBy(reading => (reading.Type, reading.Field))
+            .ToDictionary(group => group.Key, group => (Agreed: group.Count(reading => reading.Agreed), Total: group.Count()));
+        Dictionary<(string Type, string Group), (int Agreed, int Total)>? shapeOf = null;
+        Dictionary<(string Type, string Field, int Bucket), (int Agreed, int Total)>? shapeRecord = null;
+        if (readings.Any(reading => !reading.Agreed) && corpus.Any(entry => !entry.NeedsReview && !entry.ConfirmedAsWhole))
+        {
+            // Only a reader disagreement (or a person's review) needs them; an all-agreeing
+            // corpus has no disagreers to excuse, so this whole-store rescan is skipped.
+            PhaseMark("readings", -1);
+            shapeOf = ShapeGroupsOf(jobId);
+            // Readings are kept only when some peer of the same type has a spelling for the field
+            // that is neither joined across lines nor found at a position, and then are bucketed
+            // by the reading document's shape group.
+            shapeRecord = readings.Where(reading =>
+                    corpus.Any(entry => entry.Type == reading.Type && entry.JoinedPrinted?.Contains(reading.Field) is not true && Passage.FieldSpellingsAmong(
+                            entry.Answers.GetValueOrDefault(reading.Field), entry.Type != reading.Type ? new[]
+                            {
+                                (reading.Field,
+                                    entry.Answers.GetValueOrDefault(reading.Field) is { Length: > 0 } spelled ? spelled
+                                        : entry.Type is DocumentImportNormalizer.OtherDocumentName
+                                          && entry.ConfirmedAsWhole && entry.NeedsReview
+                                          && OtherBoxUnlabelled
+                                        ? DocumentImportNormalizer.UnlabelledBoxOf(entry.Text) : null)
+                            } : []).Any(hit => hit.Index < 0)
+                        && SpellingAt(entry, reading.Field, shapeOf).Spelled is not null))
+                .GroupBy(reading => (reading.Type, reading.Field,
+                    Bucket: ShapeGroupOf(reading.DocumentId, shapeOf).Bucket))
+                .ToDictionary(group => group.Key, group => (Agreed: group.Count(reading => reading.Agreed),
+                    Total: group.Count()));
+        }
+        PhaseMark("records", -1);
+
+        // Each unreviewed document is compared against the same confirmed peer corpus. Keep
+        // the record and result immutable so the possibly expensive candidate scans share one
+        // plan; persistence remains on this thread.
+        var byType = corpus.GroupBy(entry => entry.Type)
+            .ToDictionary(group => group.Key, group => group.ToList());
+        // The index a document has within its own type's list, taken from the first occurrence
+        // should an id appear twice.
+        var positionOf = byType.Values.SelectMany(list => list.Select((entry, index) => (entry, index)))
+            .GroupBy(item => item.entry.DocumentId).ToDictionary(group => group.Key, group => group.First().index);
+        var replacements = new Dictionary<(string Document, string Field), FieldPlacement.LabelAnswer>();
+        var job = ReadJob(jobId);
+        var schemas = new Dictionary<string, IReadOnlyList<FieldSchema>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var type in job?.DocumentTypes ?? [])
+            if (type.Status != "removed") schemas.TryAdd(type.Name.Trim(), ToDocumentTypeSchema(type).Fields);
+        var measured = new Dictionary<string, Dictionary<string, FieldPeerEvidence>>(StringComparer.Ordinal);
+        var deferredOpen = new List<string>();
+        foreach (var self in corpus.Where(entry => !entry.NeedsReview))
+        {
+            // A document whose surface is not supposed to change (already weighed, and its
+            // examination still current) is not worth reading again on every field result:
+            // these peer reads are not free.
+            var weighed = !self.NeedsReview && weighedBefore.Contains(self.DocumentId);
+            // A document already weighed but now open for review is skipped here and recorded as
+            // deferred instead of being measured.
+            if (weighed && IsOpenForReview(jobId, self.DocumentId))
+            {
+                deferredOpen.Add(self.DocumentId);
+                continue;
+            }
+            // A document already weighed reads no peers and gets anchor-only evidence for each
+            // field.
+            var peers = weighed ? [] : PeersOf(self, byType[self.Type]);
+            var byField = new Dictionary<string, FieldPeerEvidence>(StringComparer.OrdinalIgnoreCase);
+            foreach (var field in self.Fields.Where(CanCarryPeerEvidence))
+            {
+                // TryAdd keeps the first field when two names differ only in case.
+                byField.TryAdd(field.Name, weighed
+                    ? AnchorOnlyEvidence(self, field) : PeerEvidenceFor(self, peers, field));
+            }
+            // A document with no field able to carry evidence gets no entry and so falls into the
+            // weighed set below.
+            if (self.Fields.Any(CanCarryPeerEvidence)) measured[self.DocumentId] = byField;
+        }
+        AfterPeerPlanForTests?.Invoke(jobId);
+        // Documents measured in this pass are not marked here; only those left unmeasured are
+        // marked weighed.
+        MarkPeerWeighed(jobId, corpus.Select(entry => entry.DocumentId).Where(id => !measured.ContainsKey(id)));
+        SavePeerWeighed(jobId);
+        PhaseMark("measure", measured.Count);
+        if (measured.Count == 0)
+        {
+            NoteDeferredOpen(jobId, DeferredByPeerEvidence, deferredOpen);
+            return 0;
+        }
+
+        // The weighed set is saved again and deferred documents noted even when persisting throws.
+        try
+        {
+            return PersistPeerWeights(jobId, measured, replacements);
+        }
+        finally { SavePeerWeighed(jobId); NoteDeferredOpen(jobId, DeferredByPeerEvidence, deferredOpen); }
+    }
+
+    private static bool SameFieldName(string left, string right) =>
+        left.Trim().Equals(right.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    // A field that is new or renamed may not take a name another field of its type already has.
+    private static void RefuseSecondFieldOfOneName(JobDefinition? current, IReadOnlyList<JobDocumentTypeDefinition> types)
+    {
+        // Types are matched to their current versions by Id, with ordinal comparison; a type with
+        // no current version treats every field as new.
+        foreach (var type in types)
+        {
+            var before = current?.DocumentTypes.FirstOrDefault(item => item.Id.Equals(type.Id, StringComparison.Ordinal));
+            foreach (var field in type.Fields)
+            {
+                var existing = before?.Fields.FirstOrDefault(item => item.Id.Equals(field.Id, StringComparison.Ordinal));
+                // A field that keeps its existing Id and its name, ignoring case and outer spaces,
+                // is not checked, so clashes already stored do not block an unrelated edit.
+                if (existing is not null && SameFieldName(existing.Name, field.Name)) continue;
+                // Names are compared after trimming and without case, so "Total" and " total "
+                // clash.
+                if (type.Fields.Any(other => !other.Id.Equals(field.Id, StringComparison.Ordinal)
+                                             && SameFieldName(other.Name, field.Name)))
+                    throw new InvalidDataException(
+                        $"\"{type.Name}\" already has a field named \"{field.Name.Trim()}\". Choose another name.");
+            }
+        }
+    }
+}

@@ -1,0 +1,505 @@
+namespace ZaldaRen.DocumentEngine;
+
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text.Json;
+
+internal sealed partial class DocumentStore
+{
+    // The whole-set counterpart to ApplyDocumentCorrectionBatch: one write transaction, refusals
+    // reported entry by entry.
+    public GroundTruthSetResult ApplyGroundTruthSet(
+        string jobId, string batchId, GroundTruthSet set, bool forOperator = false)
+    {
+        var boundaries = set.Boundaries ?? [];
+        var answers = set.Answers ?? [];
+        var allCorrections = boundaries
+            .SelectMany(static change => (change.Superseded ?? []).Prepend(change.Correction))
+            .Concat(answers.SelectMany(static entry => entry.Corrections))
+            .ToList();
+
+        foreach (var entry in answers.SelectMany(static entry => entry.Corrections))
+        {
+            RejectEngineOwnedCorrection(entry, boundaryWorkflow: false);
+        }
+
+        foreach (var change in boundaries)
+        {
+            if (!IsStructuralBoundaryCorrection(change.Correction))
+            {
+                throw new InvalidDataException("A boundary mutation must carry a split, merge, or undo correction.");
+            }
+
+            if (change.RemovedDocumentIds.Count == 0 || change.Documents.Count == 0)
+            {
+                throw new InvalidDataException("A boundary change must replace at least one document.");
+            }
+        }
+
+        var layoutEvidenceDebt = allCorrections
+            .Select(static correction => LayoutEvidenceDebtFor(correction.Kind)).ToList();
+        var pageBarrierChanged = layoutEvidenceDebt.Any(static debt => debt.PageBarriers);
+        var layoutLabelsChanged = layoutEvidenceDebt.Any(static debt => debt.LayoutLabels);
+        var reads = Stopwatch.StartNew();
+        var involved = new HashSet<string>(
+            boundaries.SelectMany(static change => change.RemovedDocumentIds),
+            StringComparer.Ordinal);
+
+        // A boundary change names the documents it removes; an answer names one by id.
+        involved.UnionWith(answers.Select(static entry => entry.Document.Id));
+        WarmSaveReadings(jobId, [batchId], forOperator);
+
+        JobDefinition job;
+        List<string> batchOrder;
+        Dictionary<string, string> rows;
+
+        var guard = Enter("ApplyGroundTruthSet");
+        try
+        {
+            using var transaction = _connection.BeginTransaction();
+            job = ReadJob(transaction, jobId) ?? throw new InvalidDataException("That job no longer exists.");
+            batchOrder = ReadActiveDocumentOrder(transaction, batchId);
+
+            // Every document between the first and the last one a boundary change removes is read
+            // as well, so a concurrent write anywhere in that range is seen by the checks below.
+            var removed = boundaries.SelectMany(static change => change.RemovedDocumentIds)
+                .ToHashSet(StringComparer.Ordinal);
+            // The first and last positions of any removed document mark out a contiguous range.
+            // With removed ids at positions 3 and 7 of a ten-document batch, documents 3 through 7
+            // are all read, so a concurrent write to 4, 5 or 6 is also detected.
+            var first = batchOrder.FindIndex(removed.Contains);
+            var last = batchOrder.FindLastIndex(removed.Contains);
+            if (first >= 0)
+            {
+                involved.UnionWith(batchOrder.GetRange(first, last - first + 1));
+            }
+
+            rows = ReadActiveDocumentRows(transaction, jobId, batchId, involved);
+            // This transaction only reads, so it is rolled back. Every write happens later, in the
+            // second transaction, once the checks have run and the new state has been built in
+            // memory.
+            transaction.Rollback();
+        }
+        finally
+        {
+            guard.Dispose();
+        }
+
+        if (set.ExpectedJobSchemaVersion is int expectedSchemaVersion &&
+            job.SchemaVersion != expectedSchemaVersion)
+        {
+            throw new InvalidOperationException(StoredRevisionChangedMessage);
+        }
+
+        var readsMilliseconds = reads.ElapsedMilliseconds;
+
+        var parsed = rows.ToArray();
+        var storedDocuments = new DocumentResult[parsed.Length];
+        // Each row is parsed and proved on its own into a slot fixed by its index, so the parallel
+        // loop needs no lock and the output order matches the input rows.
+        Parallel.For(0, parsed.Length, ProofParallelism, index =>
+        {
+            storedDocuments[index] = AttachLocalConfirmation(parsed[index].Key, parsed[index].Value);
+        });
+        var stored = storedDocuments.ToDictionary(
+            static document => document.Id,
+            StringComparer.Ordinal);
+
+        if (set.Revisions is not { } revisionInputs)
+        {
+            revisionInputs = new Dictionary<string, string>();
+        }
+
+        var moved = new ConcurrentBag<string>();
+        Parallel.ForEach(revisionInputs, ProofParallelism, pair =>
+        {
+            var (id, revision) = pair;
+            if (!stored.TryGetValue(id, out var english))
+            {
+                return;
+            }
+
+            // The record is copied so that filtering pages touches only the copy, never the stored
+            // document other workers are reading. Ignored pages and pages resolved by a merge are
+            // left out before the revision is compared.
+            var plan = english with { };
+            plan.Pages = plan.Pages is null
+                ? null
+                : [.. plan.Pages.Where(static page => !(page.Ignored || page.ResolvedByMerge))];
+
+            if (plan.PageIdsJson is null && plan.Pages is null)
+            {
+                return;
+            }
+
+            // A difference means the row changed after the reviewer read it. The entire set is
+            // refused, not just that entry, because the answers were built against the older
+            // state.
+            if (ReviewRevision(plan) != revision)
+            {
+                moved.Add(id);
+            }
+        });
+
+        if (!moved.IsEmpty)
+        {
+            EngineLog.Write(
+                $"A truth set chunk was built from {moved.Count} rows since changed; it is built again from the rows as they are.");
+            throw new InvalidOperationException(StoredRevisionChangedMessage);
+        }
+
+        // What this set changes about what stands, then one save for all of it. A row that has
+        // gone is a skipped answer, not a fatal error - the set as a whole still applies.
+        var working = new Dictionary<string, DocumentResult>(stored, StringComparer.Ordinal);
+        var order = batchOrder.ToList();
+        var boundaryResults = new List<IReadOnlyList<DocumentResult>>(boundaries.Count);
+        var changedByBoundary = new List<DocumentResult>();
+        foreach (var change in boundaries)
+        {
+            // The removed ids must still sit next to each other, in the same order, at the
+            // position of the first one. An earlier boundary change in this set may already have
+            // reshaped the order, so this check also catches two changes that overlap.
+            var index = order.IndexOf(change.RemovedDocumentIds[0]);
+            if (index < 0 ||
+                index + change.RemovedDocumentIds.Count > order.Count ||
+                !order.GetRange(index, change.RemovedDocumentIds.Count).SequenceEqual(change.RemovedDocumentIds, StringComparer.Ordinal))
+            {
+                throw new InvalidDataException("The documents around this boundary changed. Reload them before trying again.");
+            }
+
+            var replaced = change.RemovedDocumentIds.Select(id => stored[id]).ToList();
+            var replacements = NormalizedBoundaryReplacements(replaced, change.Documents, change.Correction);
+            var waited = replaced.Any(WaitsForPerson);
+            var shaped = replacements.Select(document =>
+            {
+                var cleared = ClearDocumentTypeTrustForBoundary(
+                    document,
+                    replaced.FirstOrDefault(item => item.Id == document.Id));
+                return waited && cleared.ChangedInReview != true
+                    ? cleared with { ChangedInReview = true }
+                    : cleared;
+            }).ToList();
+            foreach (var id in change.RemovedDocumentIds)
+            {
+                working.Remove(id);
+            }
+
+            foreach (var document in shaped)
+            {
+                // A replacement may keep the id of a document it replaces. It may never take the
+                // id of a document that is still live, or of one an earlier change already
+                // produced, because that would silently overwrite it.
+                if (working.ContainsKey(document.Id) ||
+                    order.Contains(document.Id) && !change.RemovedDocumentIds.Contains(document.Id))
+                {
+                    throw new InvalidDataException("A boundary change reused an unrelated document identity.");
+                }
+
+                working[document.Id] = document;
+            }
+
+            order.RemoveRange(index, change.RemovedDocumentIds.Count);
+            // The replacement ids go into the slot the removed run occupied, so later changes and
+            // the final save see the new order.
+            order.InsertRange(index, shaped.Select(static document => document.Id));
+            changedByBoundary.AddRange(shaped);
+            boundaryResults.Add(replaced);
+        }
+
+        LearnedTypeNames? names = null;
+        var applied = new List<DocumentCorrectionBatchEntry>(answers.Count);
+        List<string> chunkSkipped = [];
+        foreach (var entry in answers)
+        {
+            var id = entry.Document.Id;
+            // The id may be missing because a boundary change in this same set removed it, or
+            // because the row no longer exists. Either way the answer is skipped and the rest of
+            // the set still applies.
+            if (!working.TryGetValue(id, out var document))
+            {
+                chunkSkipped.Add(id);
+                continue;
+            }
+
+            var confirmed = OnStoredPages(
+                document,
+                entry.Document,
+                entry.Corrections.Any(IsBoundaryReviewCorrection));
+            confirmed = ReconcileSubmittedDocumentTypeAuthority(
+                document, confirmed, entry.Corrections, allowTypeRejection: false, () => names ??= ReadLearnedTypeNames());
+            var wholeKinds = entry.Corrections
+                .Where(static correction => correction.Kind.Equals("document-confirmed", StringComparison.Ordinal))
+                .ToList();
+            // A whole-document confirmation must name the answer's own document. Naming any other
+            // id makes the whole set fail, instead of confirming the wrong row.
+            if (wholeKinds.Any(correction => !correction.TargetId.Equals(id, StringComparison.Ordinal)))
+            {
+                throw new InvalidDataException("A whole-document confirmation must name its saved document.");
+            }
+
+            // When there is no whole confirmation, ConfirmedAsWhole is cleared explicitly, so an
+            // earlier whole confirmation does not carry over into an edited document.
+            var candidate = wholeKinds.Count == 0
+                ? confirmed with { ConfirmedAsWhole = false }
+                : ReadTypedDatesAsSaved(PrepareConfirmedDocument(confirmed), TypeOf(job, confirmed));
+            working[id] = candidate;
+            applied.Add(new DocumentCorrectionBatchEntry(candidate, entry.Corrections));
+        }
+
+        var positions = new Dictionary<string, int>(order.Count, StringComparer.Ordinal);
+        for (var index = 0; index < order.Count; index++)
+        {
+            positions[order[index]] = index;
+        }
+
+        var proofs = new DocumentConfirmationProof?[applied.Count];
+        var refusals = new string?[applied.Count];
+        var band = Enumerable.Range(0, applied.Count)
+            .Where(index => applied[index].Corrections.Any(IsWholeConfirmation))
+            .ToList();
+        // Only entries that carry a whole confirmation are proved. A failed proof is recorded
+        // against its own entry and does not stop the others.
+        Parallel.ForEach(band, ProofParallelism, index =>
+        {
+            var batch = applied[index];
+            var id = batch.Document.Id;
+            try
+            {
+                proofs[index] = PrepareConfirmationProof(job, working[id], batch.Corrections);
+            }
+            catch (InvalidDataException ex)
+            {
+                refusals[index] = ex.Message;
+            }
+        });
+
+        var refusedWithWork = new List<GroundTruthSetRefusal>();
+        foreach (var index in band)
+        {
+            if (refusals[index] is not { } refusedMessage)
+            {
+                continue;
+            }
+
+            var entry = applied[index];
+            // A refused confirmation turns into a plain answer. The document stays unconfirmed,
+            // and its other corrections are still saved without the confirmation.
+            var cleared = entry.Document with { ConfirmedAsWhole = false };
+            working[cleared.Id] = cleared;
+            applied[index] = new DocumentCorrectionBatchEntry(
+                cleared,
+                [.. entry.Corrections.Where(static correction => !IsWholeConfirmation(correction))]);
+            refusedWithWork.Add(new(cleared.Id, refusedMessage));
+        }
+
+        using var confirmationProofs = new DocumentConfirmationProofSet(
+            [.. proofs.Where(static proof => proof is not null).Select(static proof => proof!)]);
+
+        AfterConfirmationSaveProofsCapturedForTests?.Invoke(jobId);
+        var skeletonMilliseconds = reads.ElapsedMilliseconds - readsMilliseconds;
+
+        // Room for the chunk's own target positions when it ends up with more documents than it
+        // started with.
+        if (order.Count > batchOrder.Count)
+        {
+            MakeRoomForChunk(
+                jobId,
+                batchId,
+                batchOrder,
+                order,
+                boundaries.SelectMany(static change => change.RemovedDocumentIds).ToHashSet(StringComparer.Ordinal));
+        }
+
+        bool wholeSaveRowTargeted;
+        long serializationMilliseconds;
+        long saveMilliseconds;
+
+        guard = EnterWarmed(jobId, [batchId], () => Enter("ApplyGroundTruthSet"), forOperator, true);
+        try
+        {
+            var serializationStarted = Stopwatch.StartNew();
+            // This transaction is not deferred, so it takes the write lock from the start. The
+            // checks below and the save then see exactly the same state.
+            using var serializationTransaction = _connection.BeginTransaction(deferred: false);
+
+            var currentJob = ReadJob(serializationTransaction, jobId) ?? throw new InvalidDataException("That job no longer exists.");
+            var currentBatch = ReadBatchForCorrections(
+                serializationTransaction,
+                jobId,
+                batchId,
+                new HashSet<string>(StringComparer.Ordinal),
+                out var targeted,
+                out _) ?? throw new InvalidDataException("That batch no longer exists.");
+            var durableRows = ReadActiveDocumentRows(serializationTransaction, jobId, batchId, involved);
+            // The job, the batch order and every row read earlier are compared again under the
+            // write lock. Any change between the two transactions makes the set fail as a whole,
+            // so nothing is saved against stale proofs.
+            var movedReason =
+                JsonSerializer.Serialize(currentJob, _json) != JsonSerializer.Serialize(job, _json) ? "job" :
+                !currentBatch.Documents.Select(static document => document.Id).SequenceEqual(batchOrder, StringComparer.Ordinal) ? "order" :
+                durableRows.Count != rows.Count || rows.Any(row => !durableRows.TryGetValue(row.Key, out var current) || current != row.Value) ? "rows" : null;
+            if (movedReason is not null)
+            {
+                EngineLog.Write(
+                    $"A truth set chunk met a newer write ({EngineLogTerm.Word(movedReason)}); it is built again from the rows as they are.");
+                throw new InvalidOperationException(
+                    "The job or batch changed while its document confirmations were being proved. Try again.");
+            }
+
+            ClearReturnedExportHolds(serializationTransaction, batchId, working.Keys);
+
+            var confirmedHere = applied.Where(static entry => entry.Corrections.Any(IsWholeConfirmation))
+                .Select(static entry => entry.Document.Id).ToHashSet(StringComparer.Ordinal);
+
+            foreach (var entry in applied)
+            {
+                var id = entry.Document.Id;
+                // This applies only to documents that were waiting for a person and are not
+                // confirmed here. Marking them ChangedInReview keeps them held until someone
+                // confirms them.
+                if (confirmedHere.Contains(id) ||
+                    !stored.TryGetValue(id, out var before) || !WaitsForPerson(before))
+                {
+                    continue;
+                }
+
+                if (entry.Corrections.Any(correction => HoldsUntilConfirmed(correction.Kind, correction.MetadataJson)))
+                {
+                    var held = working[id];
+                    if (held.ChangedInReview is not true)
+                    {
+                        working[id] = held with { ChangedInReview = true };
+                    }
+                }
+            }
+
+            // Documents this set does not reach are saved from the batch as it is stored now.
+            var skeletons = currentBatch.Documents.ToDictionary(static document => document.Id, StringComparer.Ordinal);
+
+            // Documents this set did not touch come from the batch as stored now, not from the
+            // earlier read, so no concurrent change to them is lost.
+            var currentDocuments = order.Select(id => working.GetValueOrDefault(id) ?? skeletons[id]).ToList();
+            IReadOnlyCollection<string>? rowTargets = targeted
+                ? [.. order.Where(working.ContainsKey)]
+                : null;
+            var result = SaveBatch(
+                serializationTransaction,
+                jobId,
+                currentBatch with { Documents = currentDocuments },
+                [.. working.Keys],
+                null,
+                rowTargets,
+                false,
+                confirmedHere,
+                true);
+            wholeSaveRowTargeted = _lastSaveWasRowTargeted;
+            saveMilliseconds = serializationStarted.ElapsedMilliseconds;
+
+            // Persist each boundary's correction row and operator state in the SAME
+            // transaction as the document rows it proves.
+            var createdAt = DateTimeOffset.UtcNow;
+
+            foreach (var change in boundaries)
+            {
+                InsertCorrectionEvent(
+                    serializationTransaction, jobId, batchId, createdAt, change.Correction);
+                ApplyBoundaryVerification(
+                    serializationTransaction,
+                    jobId,
+                    batchId,
+                    change.Correction,
+                    verifiedAt: createdAt,
+                    layoutRepair: null,
+                    pageBarrierChanged: false);
+                foreach (var superseded in change.Superseded ?? [])
+                {
+                    InsertCorrectionEvent(serializationTransaction, jobId, batchId, createdAt, superseded);
+                }
+            }
+
+            // For each document confirmed here, this records whether it still needed review before
+            // this set was applied. It is taken from the stored state, not from the working copy.
+            var ownedState = stored.Values
+                .Where(document => confirmedHere.Contains(document.Id))
+                .ToDictionary(
+                    static document => document.Id,
+                    static document => document.NeedsReview && !document.ConfirmedAsWhole,
+                    StringComparer.Ordinal);
+            WriteAnswerLedger(
+                serializationTransaction, currentJob, jobId, batchId, applied, confirmationProofs.Proofs, ownedState, createdAt,
+                saved: result.Documents
+                    .Where(document => applied.Any(entry => entry.Document.Id == document.Id))
+                    .ToDictionary(static document => document.Id, StringComparer.Ordinal));
+
+            if (layoutEvidenceDebt.Any(static debt => debt.PageBarriers || debt.LayoutLabels))
+            {
+                MarkLayoutEvidenceDirty(
+                    serializationTransaction,
+                    jobId,
+                    batchId,
+                    pageBarrierChanged,
+                    layoutLabelsChanged);
+            }
+
+            serializationTransaction.Commit();
+            // Recorded only after this correction has committed.
+            if (changedByBoundary.Count > 0)
+            {
+                // This runs only after commit, so a rolled-back set leaves nothing recorded.
+                RecordVisiblePagesBefore(jobId, batchId, changedByBoundary);
+            }
+
+            serializationMilliseconds = serializationStarted.ElapsedMilliseconds;
+            // Pruning happens after commit and still inside the guard, so it never rolls back with
+            // a failed save.
+            PruneLedgerJournalIfGrown();
+        }
+        finally
+        {
+            guard.Dispose();
+        }
+
+        // Documents whose whole confirmation was refused are reported as not sealed, even though
+        // their other answers were saved.
+        var unsealed = refusedWithWork.Select(static item => item.DocumentId)
+            .ToHashSet(StringComparer.Ordinal);
+
+        return new GroundTruthSetResult(
+            [.. applied.Select(entry => new GroundTruthSetDocument(entry.Document, !unsealed.Contains(entry.Document.Id)))],
+            chunkSkipped,
+            refusedWithWork,
+            [.. changedByBoundary.Select(static document => document.Id)],
+            wholeSaveRowTargeted,
+            readsMilliseconds,
+            skeletonMilliseconds,
+            serializationMilliseconds,
+            saveMilliseconds);
+    }
+
+    private static bool IsWholeConfirmation(CorrectionInput correction) => correction.Kind.Equals("document-confirmed", StringComparison.Ordinal);
+
+    // Runs only after the complete set has saved: boundary teaching for every batch the set
+    // touched is refreshed in one write transaction, then the follow-up learning is requested.
+    public void FinishGroundTruthSet(string jobId, IReadOnlyList<string> batchIds, bool forOperator = false)
+    {
+        // One immediate transaction covers every batch, so learned boundary teaching is refreshed
+        // all together or not at all.
+        using (var _ = EnterWarmed(jobId, batchIds, () => Enter("FinishGroundTruthSet"), forOperator: forOperator))
+        using (var transaction = _connection.BeginTransaction(deferred: false))
+        {
+            foreach (var batchId in batchIds)
+            {
+                RefreshBoundaryTeaching(transaction, jobId, batchId);
+            }
+
+            transaction.Commit();
+        }
+
+        // The follow-up requests run only after the teaching commit, so they always read the
+        // refreshed evidence.
+        QueueLayoutCatchUpForConfirmation(jobId);
+        FieldEvidenceChanged?.Invoke(jobId);
+        RefreshScalarRecipeReadingsAfterCommit(jobId);
+        RequestBoundaryLearning(jobId);
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace ZaldaRen.DocumentEngine;
+
+/// <summary>The teaching plan: the opportunities that have been identified and the concrete requests derived from them.</summary>
+internal sealed partial class DocumentStore
+{
+    /// <summary>
+    /// Record equality compares the two lists by reference, so equal contents in separate lists
+    /// compare unequal.
+    /// </summary>
+    internal sealed record TeachingPlan(IReadOnlyList<TeachingOpportunity> Opportunities, IReadOnlyList<TeachingPlanRequest> Requests);
+}

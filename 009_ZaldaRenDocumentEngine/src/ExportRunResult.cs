@@ -1,0 +1,13 @@
+namespace ZaldaRen.DocumentEngine;
+
+/// <summary>
+/// Result for one resumable export invocation.
+/// </summary>
+public sealed record ExportRunResult(
+    int Considered,
+    int Frozen,
+    int Exported,
+    int Held,
+    int Failed,
+    IReadOnlyList<string> Blockers,
+    IReadOnlyList<ExportDocumentSummary> Documents);
