@@ -144,7 +144,7 @@ public static class CloudPageEvidenceValidation
                 || !ProtocolValidation.IsLowerHexSha256(region.ImageSha256)
                 || !ProtocolValidation.IsLowerHexSha256(region.OcrSha256)
                 || !ProtocolValidation.IsLowerHexSha256(region.GeometrySha256)
-                || (region.RegionKind == CloudPageRegionKind.FullPage
+                || (region.RegionKind == CloudPageRegionKind.PreparedPage
                     ? region.Crop is not null
                     : region.Crop is null
                         || !ValidRectangle(region.Crop)))
@@ -310,7 +310,7 @@ public static class CloudPageEvidenceValidation
 
         // Line-item proposals must carry a table and no spans; every other operation must carry
         // spans and no table.
-        if (operation == CloudPageEvidenceOperation.ExtractLineItems)
+        if (operation == CloudPageEvidenceOperation.AnalyzeTableStructure)
         {
             if (proposal.Table is null
                 || proposal.InvoiceNumberSpans.Count is not 0
@@ -413,7 +413,7 @@ public static class CloudPageEvidenceValidation
         var type = request.DocumentTypes[0];
         // Line-item extraction needs one line-items field with 1 to 32 columns and words on every
         // region, since cells cite word ordinals.
-        if (request.Operation == CloudPageEvidenceOperation.ExtractLineItems)
+        if (request.Operation == CloudPageEvidenceOperation.AnalyzeTableStructure)
         {
             if (type.Fields.Count != 1
                 || type.Fields[0].Kind != "line-items"

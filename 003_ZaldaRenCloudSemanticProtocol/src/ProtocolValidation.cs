@@ -256,9 +256,9 @@ public static partial class ProtocolValidation
             : focus.ExpectedRowIds is null);
         // These example-question variants skip the switch on Operation below.
         // ValidateExampleQuestion checks the operation itself.
-        if (focus.ReaderVariant is CloudSemanticReaderVariant.CertifiedClassification
+        if (focus.ReaderVariant is CloudSemanticReaderVariant.DocumentTypeSurvey
             or CloudSemanticReaderVariant.UsefulFieldSchema
-            or CloudSemanticReaderVariant.ConfiguredProfile)
+            or CloudSemanticReaderVariant.RepeatingRecordCheck)
         {
             ValidateExampleQuestion(request);
             return;
@@ -371,7 +371,7 @@ public static partial class ProtocolValidation
             case CloudSemanticOperation.ExtractConfiguredScalars:
                 // The `is ... or ...` pattern binds tighter than `&&`, so all the conditions after
                 // it apply to each of the three variants.
-                Require(focus.ReaderVariant is CloudSemanticReaderVariant.ConfiguredScalars
+                Require(focus.ReaderVariant is CloudSemanticReaderVariant.ScalarTemplate
                         or CloudSemanticReaderVariant.CompactScalars
                         or CloudSemanticReaderVariant.GraniteScalarTemplate &&
                         request.Input.EvidenceRendering == CloudEvidenceRendering.OcrText &&
@@ -499,9 +499,9 @@ public static partial class ProtocolValidation
                 !focus.ForceConfiguredDocumentType && !focus.SuppressFields &&
                 !focus.SuppressLineItems && focus.MaximumLineItemRows is null &&
                 focus.RequestedTableName is null);
-        if (focus.ReaderVariant == CloudSemanticReaderVariant.CertifiedClassification)
+        if (focus.ReaderVariant == CloudSemanticReaderVariant.DocumentTypeSurvey)
         {
-            // Certified classification limits each page to 500 characters and allows no schema at
+            // The document type survey limits each page to 500 characters and allows no schema at
             // all.
             Require(request.Operation == CloudSemanticOperation.ClassifyOpen &&
                     input.Pages.All(page => page.OcrText.Length <= 500) &&
@@ -523,7 +523,7 @@ public static partial class ProtocolValidation
         }
         else
         {
-            // The configured-profile path needs at least two requested fields, and these must be
+            // The repeating-record check needs at least two requested fields, and these must be
             // the type's only fields, all plain optional text with no hints.
             Require(focus.RetryReasonCode is null && focus.RequestedFieldNames.Count >= 2 &&
                     RequestedFieldsAreTheOnlyScalarSchema(request) &&

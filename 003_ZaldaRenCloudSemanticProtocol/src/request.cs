@@ -3,48 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace ZaldaRen.CloudSemanticProtocol;
 
-public sealed class CloudSemanticReaderVariantJsonConverter : JsonConverter<CloudSemanticReaderVariant>
-{
-    public override CloudSemanticReaderVariant Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        // Numbers and nulls are rejected, so the enum never round-trips through its integer value.
-        if (reader.TokenType != JsonTokenType.String)
-            throw new JsonException("cloud_semantic_reader_variant_is_invalid");
-
-        // A JSON string token can still be null only if the token is a JSON null, which the type
-        // check above already rejects, so the value here is always a string and is matched by
-        // exact, case-sensitive comparison.
-        var value = reader.GetString();
-        // Every wire name here must match what CloudSemanticReaderVariantNames.WireName writes, or
-        // a value this converter writes could not be read back; unknown names fail rather than
-        // falling back to a default.
-        return value switch
-        {
-            "document-type-survey" => CloudSemanticReaderVariant.DocumentTypeSurvey,
-            "consolidate-type-vocabulary" => CloudSemanticReaderVariant.ConsolidateTypeVocabulary,
-            "useful-field-schema" => CloudSemanticReaderVariant.UsefulFieldSchema,
-            "repeating-record-check" => CloudSemanticReaderVariant.RepeatingRecordCheck,
-            "classification" => CloudSemanticReaderVariant.Classification,
-            "classification-known-or-new" => CloudSemanticReaderVariant.ClassificationKnownOrNew,
-            "granite-configured-classification" => CloudSemanticReaderVariant.GraniteConfiguredClassification,
-            "granite-scalar-template" => CloudSemanticReaderVariant.GraniteScalarTemplate,
-            "granite-line-items" => CloudSemanticReaderVariant.GraniteLineItems,
-            "granite-indexed-line-item-descriptions" => CloudSemanticReaderVariant.GraniteIndexedLineItemDescriptions,
-            "discovery" => CloudSemanticReaderVariant.Discovery,
-            "configured-document" => CloudSemanticReaderVariant.ConfiguredDocument,
-            "scalar-template" => CloudSemanticReaderVariant.ScalarTemplate,
-            "compact-scalars" => CloudSemanticReaderVariant.CompactScalars,
-            "line-items" => CloudSemanticReaderVariant.LineItems,
-            "focused-line-items" => CloudSemanticReaderVariant.FocusedLineItems,
-            "line-item-descriptions" => CloudSemanticReaderVariant.LineItemDescriptions,
-            _ => throw new JsonException("cloud_semantic_reader_variant_is_invalid")
-        };
-    }
-
-    public override void Write(Utf8JsonWriter writer, CloudSemanticReaderVariant value, JsonSerializerOptions options)
-        => writer.WriteStringValue(CloudSemanticReaderVariantNames.WireName(value));
-}
-
 public sealed class CloudEvidenceRenderingJsonConverter : JsonConverter<CloudEvidenceRendering>
 {
     public override CloudEvidenceRendering Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)

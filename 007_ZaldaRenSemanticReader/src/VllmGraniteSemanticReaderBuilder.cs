@@ -99,7 +99,7 @@ public sealed class VllmGraniteSemanticReaderBuilder : ICloudVisionSemanticProto
 		}, grammarIdentity);
 		// Only single-page survey requests get the naming prompt; multi-page surveys keep the
 		// inner builder's prompt.
-		if (request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.Survey
+		if (request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.DocumentTypeSurvey
 			&& request.Input.Pages.Count == 1)
 		{
 			var surveyPrompt = SurveyNamingInstruction

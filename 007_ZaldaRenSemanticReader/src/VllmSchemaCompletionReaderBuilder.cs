@@ -105,7 +105,7 @@ public sealed class VllmSchemaCompletionReaderBuilder : ICloudVisionSemanticProt
         var plan = _baseline.Build(baselineRequest, baselineIdentity);
         // Examples are captured only for schema suggestion; for every other variant they stay
         // null, which later makes BuildCompletion and BuildDuplicateSchemaRetry return null.
-        var examples = request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.SchemaSuggestion
+        var examples = request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.UsefulFieldSchema
             ? request.Input.Pages.Select(page => page.OcrText).ToArray()
             : null;
         return plan with { ReaderIdentity = identity, ReaderIdentityDigest = digest, SchemaDiscoveryExamples = examples };

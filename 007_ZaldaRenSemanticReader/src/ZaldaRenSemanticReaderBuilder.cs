@@ -73,10 +73,10 @@ public sealed class ZaldaRenSemanticReaderBuilder :
         // These variants are turned away before identity or request validation runs, so an
         // unsupported variant is reported as such even when the identity is also wrong.
         if (request.Input.Focus.ReaderVariant is CloudSemanticReaderVariant
-            .ConditionallyEmptyBarcodeOnly or
-            CloudSemanticReaderVariant.SignalSelectedVendorField or
-            CloudSemanticReaderVariant.SignalSelectedCurrencyField or
-            CloudSemanticReaderVariant.SignalSelectedDateField)
+            .GraniteConfiguredClassification or
+            CloudSemanticReaderVariant.GraniteScalarTemplate or
+            CloudSemanticReaderVariant.GraniteLineItems or
+            CloudSemanticReaderVariant.GraniteIndexedLineItemDescriptions)
         {
             throw new CloudProtocolException("reader_variant_not_supported");
         }
@@ -94,18 +94,18 @@ public sealed class ZaldaRenSemanticReaderBuilder :
         // bypassed.
         var prompt = exampleQuestion?.Text ?? request.Operation switch
         {
-            CloudSemanticOperation.OpenClassification =>
-                request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.ClassifyAgainstKnownOrNewTypes
+            CloudSemanticOperation.ClassifyOpen =>
+                request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.ClassificationKnownOrNew
                     ? BuildKnownOrNewClassification(request.Input)
                     : BuildOpenClassification(request.Input),
-            CloudSemanticOperation.ClosedClassification => BuildClosedClassification(request.Input),
-            CloudSemanticOperation.Discovery => BuildDiscoveryPrompt(request.Input),
-            CloudSemanticOperation.ConfiguredDocument => BuildConfigured(request.Input),
-            CloudSemanticOperation.ScalarTemplate => BuildScalarTemplate(request.Input),
-            CloudSemanticOperation.LineItems => BuildLineItems(request.Input),
-            CloudSemanticOperation.FocusedLineItems =>
+            CloudSemanticOperation.ClassifyAmong => BuildClosedClassification(request.Input),
+            CloudSemanticOperation.DiscoverFields => BuildDiscoveryPrompt(request.Input),
+            CloudSemanticOperation.UnderstandConfiguredDocument => BuildConfigured(request.Input),
+            CloudSemanticOperation.ExtractConfiguredScalars => BuildScalarTemplate(request.Input),
+            CloudSemanticOperation.ExtractLineItems => BuildLineItems(request.Input),
+            CloudSemanticOperation.RetryFocusedLineItems =>
                 BuildFocusedLineItems(request.Input),
-            CloudSemanticOperation.LineItemDescriptions =>
+            CloudSemanticOperation.ExtractLineItemDescriptions =>
                 BuildLineItemDescriptions(request.Input),
             _ => throw new CloudProtocolException("operation_not_allowed")
         };
@@ -116,19 +116,19 @@ public sealed class ZaldaRenSemanticReaderBuilder :
         // higher, is sent with the plain prompt.
         if (request.Input.Focus.Attempt == 2) normalizedPrompt += MalformedRetrySuffix;
         // This switch must pair each operation with the schema that matches the prompt chosen
-        // above. OpenClassification uses the same open schema whether it took the known-or-new
+        // above. ClassifyOpen uses the same open schema whether it took the known-or-new
         // prompt or the plain open prompt.
         var responseFormat = exampleQuestion?.ResponseFormat ?? request.Operation switch
         {
-            CloudSemanticOperation.OpenClassification => OpenClassificationResponseFormat(),
-            CloudSemanticOperation.ClosedClassification => ClosedClassificationResponseFormat(
+            CloudSemanticOperation.ClassifyOpen => OpenClassificationResponseFormat(),
+            CloudSemanticOperation.ClassifyAmong => ClosedClassificationResponseFormat(
                 request.Input.Focus.AllowedDocumentTypeNames),
-            CloudSemanticOperation.Discovery => DiscoveryResponseFormat(),
-            CloudSemanticOperation.ConfiguredDocument => ConfiguredResponseFormat(request.Input),
-            CloudSemanticOperation.ScalarTemplate => ScalarTemplateResponseFormat(request.Input),
-            CloudSemanticOperation.LineItems or CloudSemanticOperation.FocusedLineItems =>
+            CloudSemanticOperation.DiscoverFields => DiscoveryResponseFormat(),
+            CloudSemanticOperation.UnderstandConfiguredDocument => ConfiguredResponseFormat(request.Input),
+            CloudSemanticOperation.ExtractConfiguredScalars => ScalarTemplateResponseFormat(request.Input),
+            CloudSemanticOperation.ExtractLineItems or CloudSemanticOperation.RetryFocusedLineItems =>
                 LineItemResponseFormat(request.Input.Focus.MaximumLineItemRows!.Value),
-            CloudSemanticOperation.LineItemDescriptions =>
+            CloudSemanticOperation.ExtractLineItemDescriptions =>
                 LineItemDescriptionResponseFormat(request.Input.Focus.MaximumLineItemRows!.Value),
             _ => throw new CloudProtocolException("operation_not_allowed")
         };
@@ -339,7 +339,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
 
         Preserve identifiers exactly. Normalize dates to YYYY-MM-DD only when unambiguous. Return monetary values without currency symbols or thousands separators. A line item is one billable product or service charge. Create a row only when the row has its own printed extended amount, or when an explicit quantity and unit price identify the charge. An indented zero-price option beneath a priced package is a modifier belonging to the priced parent row, not another billable row. Repeated schedule dates, broadcast times, service occurrences, serial numbers, legal clauses, and other subordinate detail belong to their parent charge and are not separate line items. Do not return subtotal, tax, total, amount due, or payment rows as line items. Keep wrapped descriptions and billable rows together and include every line item in document order. For line items, description contains only the product or service description; do not append SKU/ID, service period, quantity phrases, or neighboring numeric columns. Quantity may come from phrases such as "Quantity: 1 User". Amount is the extended line subtotal printed for that row; do not substitute the invoice total. UnitPrice is null when the document does not print enough information to identify it without calculation. Use null rather than guessing.
 
-        {{(input.EvidenceRendering == CloudEvidenceRendering.SharedRowPerLine
+        {{(input.EvidenceRendering == CloudEvidenceRendering.SpatialRows
             ? "Cells printed on the same physical row appear together on one line, separated by runs of spaces roughly proportional to the printed horizontal distance between them: a small gap means adjacent cells and a wide gap means separate columns. Every line starts at the left margin. The space runs are layout aids, not printed characters; do not copy them into values."
             : "Leading spaces preserve visual indentation and | separates OCR segments aligned in the same printed row. They are layout aids, not printed characters; do not copy them into values.")}}
 
@@ -772,7 +772,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
         // Per-line text is used only for the shared-row rendering and only when at least one page
         // has lines; otherwise each page's OCR text is concatenated with no separator, so page
         // text is expected to end with its own line break.
-        if (input.EvidenceRendering != CloudEvidenceRendering.SharedRowPerLine ||
+        if (input.EvidenceRendering != CloudEvidenceRendering.SpatialRows ||
             !input.Pages.Any(page => page.Lines.Count > 0))
             return string.Concat(input.Pages.Select(page => page.OcrText));
         return string.Join("\n",
@@ -846,7 +846,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
     {
         switch (input.Focus.ReaderVariant)
         {
-            case CloudSemanticReaderVariant.ExampleConfiguredFields:
+            case CloudSemanticReaderVariant.CompactScalars:
                 var type = SelectedType(input);
                 var fieldLines = string.Join("\n",
                     input.Focus.RequestedFieldNames.Select(name =>
@@ -887,7 +887,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
                         }
                     }));
 
-            case CloudSemanticReaderVariant.ClassifyDocumentFromFilename:
+            case CloudSemanticReaderVariant.ConsolidateTypeVocabulary:
                 var candidates = input.TypeCandidates;
                 var candidateLines = string.Join("\n",
                     candidates.Select((candidate, index) =>
@@ -913,7 +913,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
                                 additionalProperties = false
                             }
                         }));
-            case CloudSemanticReaderVariant.ClassifyRegionsFromSlidingExamples:
+            case CloudSemanticReaderVariant.DocumentTypeSurvey:
                 // Each page is presented as a separate numbered document, so here a "page" entry
                 // stands for a whole example document.
                 var typeExamples = string.Join("\n\n", input.Pages.Select((page, index) => $"--- DOCUMENT {index + 1} ---\n{page.OcrText}\n--- END DOCUMENT {index + 1} ---"));
@@ -948,7 +948,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
                                 additionalProperties = false
                             }
                         }));
-            case CloudSemanticReaderVariant.ProposeFieldsForSelectedType:
+            case CloudSemanticReaderVariant.UsefulFieldSchema:
                 var examples = string.Join("\n\n", input.Pages.Select((page, index) =>
                     $"--- DOCUMENT {index + 1} ---\n{page.OcrText}\n--- END DOCUMENT {index + 1} ---"));
                 // The retry reason "sparse-schema-v1" switches to the stronger follow-up wording;
@@ -987,7 +987,7 @@ public sealed class ZaldaRenSemanticReaderBuilder :
                                 additionalProperties = false
                             }
                         }));
-            case CloudSemanticReaderVariant.AssertWhetherTypeCanHaveLineItems:
+            case CloudSemanticReaderVariant.RepeatingRecordCheck:
                 // This reuses the examples variable declared in the previous case, which C# allows
                 // because switch sections share one scope; no value carries over between cases.
                 examples = string.Join("\n\n", input.Pages.Select((page, index) =>
