@@ -474,15 +474,17 @@ internal sealed class BarcodeSandbox : IDisposable
         private static string? FindEngineExecutable()
         {
             var processPath = Environment.ProcessPath;
+            // The apphost has no .exe outside Windows.
+            var engineFile = OperatingSystem.IsWindows() ? "ZaldaRen.DocumentEngine.exe" : "ZaldaRen.DocumentEngine";
             // Checked by file name because the current process is only reusable when it is the
             // engine itself, not a host running the engine's assemblies.
             if (processPath is not null
-                && Path.GetFileName(processPath).Equals("ZaldaRen.DocumentEngine.exe", StringComparison.OrdinalIgnoreCase))
+                && Path.GetFileName(processPath).Equals(engineFile, StringComparison.OrdinalIgnoreCase))
             {
                 return processPath;
             }
 
-            var besideAssemblies = Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.exe");
+            var besideAssemblies = Path.Combine(AppContext.BaseDirectory, engineFile);
             return File.Exists(besideAssemblies) ? besideAssemblies : null;
         }
 
