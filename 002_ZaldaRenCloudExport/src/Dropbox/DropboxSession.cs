@@ -153,7 +153,7 @@ public sealed class DropboxSession : IStorageSession
         return new StorageFolder(
             new DropboxPlace(place.Namespace, folderPath).Id,
             Text(answer.Body, "name") ?? string.Empty,
-            SpaceId: StableIdOf(place.Namespace, answer.Body));
+            StableId: StableIdOf(place.Namespace, answer.Body));
     }
 
     private async Task<JsonNode?> MeAsync(CancellationToken cancellationToken)
@@ -313,7 +313,7 @@ public sealed class DropboxSession : IStorageSession
             return new StorageFolder(
                 new DropboxPlace(place.Namespace, Text(created.Body?["metadata"], "path_display") ?? place.Path).Id,
                 path,
-                SpaceId: StableIdOf(place.Namespace, created.Body?["metadata"]));
+                StableId: StableIdOf(place.Namespace, created.Body?["metadata"]));
         }
 
         // Only a name conflict gets a second look. Other 409 reasons, such as a bad path, are

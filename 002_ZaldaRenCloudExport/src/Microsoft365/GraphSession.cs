@@ -294,7 +294,7 @@ public sealed class GraphSession : IStorageSession
         ArgumentNullException.ThrowIfNull(item);
         GraphPlace place = DriveItemOf(item.Id);
         // Deleting something that is already gone is not an error.
-        await graph.SendAsync(new GraphCall(HttpMethod.Delete, graph.Url(place.ItemPath), accessToken, acceptedStatuses: [404]), cancellationToken);
+        await graph.SendAsync(new GraphCall(HttpMethod.Delete, graph.Url(place.ItemPath), accessToken, Accept: [404]), cancellationToken);
     }
 
     private async Task<IReadOnlyList<StorageEntry>> TopAsync(string? query, CancellationToken cancellationToken)
@@ -344,7 +344,7 @@ public sealed class GraphSession : IStorageSession
     }
 
     private Task<GraphAnswer> GetAsync(string relative, IReadOnlyList<int>? accept, CancellationToken cancellationToken) =>
-        graph.SendAsync(new GraphCall(HttpMethod.Get, graph.Url(relative), accessToken, acceptedStatuses: accept), cancellationToken);
+        graph.SendAsync(new GraphCall(HttpMethod.Get, graph.Url(relative), accessToken, Accept: accept), cancellationToken);
 
     /// <summary>
     /// Every entry a query returns that is wanted, read page after page.
@@ -510,7 +510,7 @@ public sealed class GraphSession : IStorageSession
             {
                 // The conflict ends this upload without a result, so the session is deleted rather
                 // than left open; a 404 here means it is already gone.
-                await graph.SendAsync(new GraphCall(HttpMethod.Delete, uploadUrl, null, acceptedStatuses: [404]), cancellationToken);
+                await graph.SendAsync(new GraphCall(HttpMethod.Delete, uploadUrl, null, Accept: [404]), cancellationToken);
                 return null;
             }
             // Only the last piece's reply carries the finished item; earlier replies only

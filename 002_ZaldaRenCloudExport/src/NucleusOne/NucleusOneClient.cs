@@ -244,6 +244,32 @@ public sealed class NucleusOneClient(
         GetAsync(key, Uploads(place), (JsonObject reply) => reply, cancellationToken);
 
     /// <summary>
+    /// Tells the upload queue to take in the document put at a reservation: the reservation goes back
+    /// with the record's fields added, and the <paramref name="tags"/> where there are any.
+    /// </summary>
+    /// <exception cref="EgressException">
+    /// The key or URL was refused, the service is busy, or the answer makes no sense.
+    /// </exception>
+    public async Task FinalizeAsync(
+        string key,
+        NucleusOneLocation place,
+        JsonObject reservation,
+        IReadOnlyList<string> tags,
+        CancellationToken cancellationToken)
+    {
+        var record = (JsonObject)reservation.DeepClone();
+        if (tags.Count > 0)
+        {
+            record["Tags"] = new JsonArray(tags.Select(t => (JsonNode?)JsonValue.Create(t)).ToArray());
+        }
+        using var request = new HttpRequestMessage(HttpMethod.Post, Url(Uploads(place)))
+        {
+            Content = EgressHttp.JsonContent(new JsonArray(record)),
+        };
+        using var response = await SendAsync(request, key, cancellationToken);
+    }
+
+    /// <summary>
     /// Sends the document to the signed upload address in pieces, resuming with the
     /// storage's resumable protocol until everything has arrived.
     /// </summary>

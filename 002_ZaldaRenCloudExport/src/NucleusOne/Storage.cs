@@ -24,15 +24,13 @@ public sealed class NucleusOneStorage : IStorageProvider
         _client = client;
         _folders = new NucleusOneFolders(clock);
         Info = new StorageProviderInfo(
-            id:          "nucleus-one",
-            name:        "Nucleus One",
-            origin:      new Uri(endpoints.NucleusOne),
-            apiBase:     new Uri(endpoints.NucleusOne),
-            scopes:      Array.Empty<string>(),
-            names:       NameRules,
-            supportsKind: null,
-            loopback:    null,
-            emailFromToken: true);
+            StorageKinds.NucleusOne,
+            "Nucleus One",
+            new Uri(endpoints.NucleusOne),
+            new Uri(endpoints.NucleusOne),
+            Array.Empty<string>(),
+            NameRules,
+            ApiKey: true);
     }
 
     public StorageProviderInfo Info { get; }

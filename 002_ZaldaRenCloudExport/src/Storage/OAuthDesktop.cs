@@ -34,4 +34,4 @@ public sealed record LoopbackRedirect(string Host, IReadOnlyList<int> Ports)
 
 public sealed record StorageFolder(string Id, string Path, string? StableId = null) { public int? PathLength { get; init; } }
 public sealed record StorageItem(string Id, string Name, long Size, string? ContentHash, string WebUrl);
-public sealed record StorageAccount(string Name, string Id);
+public sealed record StorageAccount(string Name, string? Id = null);
