@@ -5,7 +5,8 @@ namespace ZaldaRen.CloudSemanticProtocol;
 /// <summary>
 /// JSON names are the wire contract; renaming a property here breaks readers of existing payloads.
 /// MaximumLineItemRows is nullable and always written, so null is sent explicitly rather than
-/// dropped.
+/// dropped. The trailing parameters default to null or false, so a focus may name only its first
+/// five.
 /// </summary>
 public sealed record CloudSemanticFocus(
     [property: JsonPropertyName("reader_variant")]
@@ -19,19 +20,19 @@ public sealed record CloudSemanticFocus(
     [property: JsonPropertyName("requested_field_names")]
     IReadOnlyList<string> RequestedFieldNames,
     [property: JsonPropertyName("requested_table_name")]
-    string? RequestedTableName,
+    string? RequestedTableName = null,
     [property: JsonPropertyName("retry_reason_code")]
-    string? RetryReasonCode,
+    string? RetryReasonCode = null,
     [property: JsonPropertyName("document_type_is_known")]
-    bool DocumentTypeIsKnown,
+    bool DocumentTypeIsKnown = false,
     [property: JsonPropertyName("force_configured_document_type")]
-    bool ForceConfiguredDocumentType,
+    bool ForceConfiguredDocumentType = false,
     [property: JsonPropertyName("suppress_fields")]
-    bool SuppressFields,
+    bool SuppressFields = false,
     [property: JsonPropertyName("suppress_line_items")]
-    bool SuppressLineItems,
+    bool SuppressLineItems = false,
     [property: JsonPropertyName("maximum_line_item_rows")]
-    int? MaximumLineItemRows)
+    int? MaximumLineItemRows = null)
 {
     /// <summary>
     /// Omitted from the JSON when null, so a focus without expected rows serializes exactly as one
