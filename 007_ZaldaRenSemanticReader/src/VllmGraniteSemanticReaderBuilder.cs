@@ -156,7 +156,7 @@ public sealed class VllmGraniteSemanticReaderBuilder : ICloudVisionSemanticProto
 
 	public byte[] SerializeModelRequest(
 		CloudSemanticExecutionPlan plan,
-		IEnumerable<(string DataUrl, string MediaType)> images)
+		IEnumerable<(string MediaType, string Base64)> images)
 		=> new GraniteSemanticReaderBuilder().SerializeModelRequest(plan, images);
 
 	/// <summary>

@@ -220,7 +220,7 @@ public sealed class VllmSchemaCompletionReaderBuilder : ICloudVisionSemanticProt
         return merged;
     }
 
-    public byte[] SerializeModelRequest(CloudSemanticExecutionPlan plan, IEnumerable<(string Name, string ContentType)> images)
+    public byte[] SerializeModelRequest(CloudSemanticExecutionPlan plan, IEnumerable<(string MediaType, string Base64)> images)
     {
         // A plan is recognised as a completion only by its response format text matching
         // CompletionFormat exactly; any other plan, including a duplicate retry, is serialized by
