@@ -22,10 +22,10 @@ internal static class CapContainer
     /// </summary>
     public static int ItemSize(ushort itemType) => itemType switch
     {
-        Code.TWTY_INT8 or Code.TWTY_UINT8 => sizeof(byte),
-        Code.TWTY_INT16 or Code.TWTY_UINT16 or Code.TWTY_BOOL => sizeof(ushort),
-        Code.TWTY_INT32 or Code.TWTY_UINT32 => sizeof(int),
-        Code.TWTY_FIX32 => Fix32Size,
+        Twty.Int8 or Twty.UInt8 => sizeof(byte),
+        Twty.Int16 or Twty.UInt16 or Twty.Bool => sizeof(ushort),
+        Twty.Int32 or Twty.UInt32 => sizeof(int),
+        Twty.Fix32 => Fix32Size,
         _ => 0,
     };
 
@@ -39,13 +39,13 @@ internal static class CapContainer
         ushort itemType = unchecked((ushort)Marshal.ReadInt16(container));
         return conType switch
         {
-            Code.TWON_ONEVALUE => ReadOneValue(container, itemType),
+            Twon.OneValue => ReadOneValue(container, itemType),
             // The enumeration's current index sits after its count word; the list follows the default index.
-            Code.TWON_ENUMERATION => ReadList(container, itemType, listOffset: sizeof(ushort)
+            Twon.Enumeration => ReadList(container, itemType, listOffset: sizeof(ushort)
                 + sizeof(int) + sizeof(int) + sizeof(int), currentIndex: Marshal.ReadInt32(container, sizeof(ushort) + sizeof(int))),
-            Code.TWON_ARRAY => ReadList(container, itemType, listOffset: sizeof(ushort)
+            Twon.Array => ReadList(container, itemType, listOffset: sizeof(ushort)
                 + sizeof(int), currentIndex: -1),
-            Code.TWON_RANGE => ReadRange(container, itemType),
+            Twon.Range => ReadRange(container, itemType),
             _ => null,
         };
     }
@@ -61,13 +61,13 @@ internal static class CapContainer
 
     public static double ReadValue(nint at, ushort itemType) => itemType switch
     {
-        Code.TWTY_INT8 => (sbyte)Marshal.ReadByte(at),
-        Code.TWTY_UINT8 => Marshal.ReadByte(at),
-        Code.TWTY_INT16 => Marshal.ReadInt16(at),
-        Code.TWTY_UINT16 or Code.TWTY_BOOL => unchecked((ushort)Marshal.ReadInt16(at)),
-        Code.TWTY_INT32 => Marshal.ReadInt32(at),
-        Code.TWTY_UINT32 => unchecked((uint)Marshal.ReadInt32(at)),
-        Code.TWTY_FIX32 => Marshal.ReadInt16(at) + unchecked((ushort)Marshal.ReadInt16(at, sizeof(short))) / 65536.0,
+        Twty.Int8 => (sbyte)Marshal.ReadByte(at),
+        Twty.UInt8 => Marshal.ReadByte(at),
+        Twty.Int16 => Marshal.ReadInt16(at),
+        Twty.UInt16 or Twty.Bool => unchecked((ushort)Marshal.ReadInt16(at)),
+        Twty.Int32 => Marshal.ReadInt32(at),
+        Twty.UInt32 => unchecked((uint)Marshal.ReadInt32(at)),
+        Twty.Fix32 => Marshal.ReadInt16(at) + unchecked((ushort)Marshal.ReadInt16(at, sizeof(short))) / 65536.0,
         _ => double.NaN,
     };
 
@@ -75,15 +75,15 @@ internal static class CapContainer
     {
         switch (itemType)
         {
-            case Code.TWTY_INT8 or Code.TWTY_UINT8:
+            case Twty.Int8 or Twty.UInt8:
                 // Doubles are cut toward zero first, so 2.7 writes 2; values out of range wrap
                 // rather than throw.
                 Marshal.WriteByte(at, unchecked((byte)(int)value));
                 return;
-            case Code.TWTY_INT32 or Code.TWTY_UINT32:
+            case Twty.Int32 or Twty.UInt32:
                 Marshal.WriteInt32(at, unchecked((int)(long)value));
                 return;
-            case Code.TWTY_FIX32:
+            case Twty.Fix32:
                 // Whole part, then the fraction scaled over the 16-bit width.
                 double whole = Math.Floor(value);
                 Marshal.WriteInt16(at, unchecked((short)whole));

@@ -67,7 +67,7 @@ internal sealed class DsmCalls : IDisposable
 	{
 		// Only Failure fetches a status; Success, Cancel, DsEvent and other codes return with a
 		// condition code of 0.
-		if (rc != TwRc.Failure) return new TwainReply(rc, 0);
+		if (rc != Rc.Failure) return new TwainReply(rc, 0);
 
 		var status = default(TwStatus);
 		var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<TwStatus>());
@@ -76,7 +76,7 @@ internal sealed class DsmCalls : IDisposable
 			Marshal.StructureToPtr(status, ptr, fDeleteOld: false);
 			// The return code of the status query is ignored, so a failed query yields the
 			// condition code of a zeroed status.
-			Raw(destination, TwDg.Control, TwDat.Status, TwMsg.Get, ptr);
+			Raw(destination, Dg.Control, Dat.Status, Msg.Get, ptr);
 			status = Marshal.PtrToStructure<TwStatus>(ptr);
 			return new TwainReply(rc, status.ConditionCode);
 		}
@@ -128,7 +128,7 @@ internal sealed class DsmCalls : IDisposable
 			},
 			ProtocolMajor   = 2,
 			ProtocolMinor   = 4,
-			SupportedGroups = 0x20000000u | TwDg.Control | TwDg.Image,
+			SupportedGroups = 0x20000000u | Dg.Control | Dg.Image,
 			Manufacturer    = "Dravobex",
 			ProductFamily   = "ZaldaRen",
 			ProductName     = "ZaldaRen",

@@ -205,4 +205,15 @@ internal static class Msg
     /// <summary>Stop feeding pages.</summary>
     public const ushort StopFeeder = 0x0702;
 }
+/// <summary>The language an identity is written in (TWLG_).</summary>
+internal static class TwLanguage
+{
+    public const ushort EnglishUsa = 13;
+}
+
+/// <summary>The country an identity is written for (TWCY_).</summary>
+internal static class TwCountry
+{
+    public const ushort UnitedStates = 1;
+}
 #pragma warning restore CA1515

@@ -35,7 +35,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 
 	public TwainReply OpenManager()
 	{
-		var rc = Parent(TwMsg.OpenDsm);
+		var rc = Parent(Msg.OpenDsm);
 		ManagerOpen = rc.IsSuccess;
 
 		// Before anything can hand out a buffer, so the containers this manager allocates
@@ -43,7 +43,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		if (rc.IsSuccess && (calls.ReadIdentity(calls.App).SupportedGroups & 0x10000000u) != 0)
 		{
 			var entry = new TwEntryPoint { Size = (uint)Marshal.SizeOf<TwEntryPoint>() };
-			var memory = calls.Call(IntPtr.Zero, TwDg.Control, TwDat.EntryPoint, TwMsg.Get, ref entry);
+			var memory = calls.Call(IntPtr.Zero, Dg.Control, Dat.EntryPoint, Msg.Get, ref entry);
 			if (memory.IsSuccess) calls.Memory = DsmMemory.From(entry);
 		}
 
@@ -53,7 +53,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 
 	public void CloseManager()
 	{
-		var rc = Parent(TwMsg.CloseDsm);
+		var rc = Parent(Msg.CloseDsm);
 		if (rc.IsSuccess) { ManagerOpen = false; return; }
 		note($"manager did not close ({rc})");
 	}
@@ -63,14 +63,14 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		var found = new List<TwainSourceInfo>();
 		var identity = default(TwIdentity);
 
-		var rc = calls.Call(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.GetFirst, ref identity);
+		var rc = calls.Call(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.GetFirst, ref identity);
 		// Capped at 256 entries, so a manager that keeps answering Success cannot loop forever.
-		while (rc.Rc == TwRc.Success && found.Count < 256)
+		while (rc.Rc == Rc.Success && found.Count < 256)
 		{
 			found.Add(DsmCalls.Describe(identity));
 
 			identity = default(TwIdentity);
-			rc = calls.Call(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.GetNext, ref identity);
+			rc = calls.Call(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.GetNext, ref identity);
 		}
 
 		return found;
@@ -79,9 +79,9 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	public TwainReply OpenSource(string? name)
 	{
 		// An unmatched or null name fails as NoDataSource without calling the manager.
-		if (!Find(name)) return new TwainReply(TwRc.Failure, TwCc.NoDataSource);
+		if (!Find(name)) return new TwainReply(Rc.Failure, Cc.NoDs);
 
-		var rc = calls.Raw(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.OpenDs, calls.Source);
+		var rc = calls.Raw(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.OpenDs, calls.Source);
 		var reply = calls.Reply(rc, IntPtr.Zero);
 		calls.SourceOpen = reply.IsSuccess;
 
@@ -97,7 +97,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	public void CloseSource()
 	{
 		if (!calls.SourceOpen) return;
-		calls.Raw(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.CloseDs, calls.Source);
+		calls.Raw(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.CloseDs, calls.Source);
 		calls.SourceOpen = false;
 	}
 
@@ -105,13 +105,13 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	{
 		reading = null;
 
-		var cap0 = new TwCapability { Cap = cap, ConType = TwOn.DontCare };
-		var rc = calls.Call(calls.Source, TwDg.Control, TwDat.Capability, TwMsg.Get, ref cap0);
+		var cap0 = new TwCapability { Cap = cap, ConType = Twon.DontCare16 };
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.Capability, Msg.Get, ref cap0);
 		if (!rc.IsSuccess || cap0.Container == IntPtr.Zero)
 		{
 			// A success with no container, and later a container that cannot be read, both report
 			// failure with condition code 6.
-			return rc.IsSuccess ? new TwainReply(TwRc.Failure, 6) : rc;
+			return rc.IsSuccess ? new TwainReply(Rc.Failure, 6) : rc;
 		}
 
 		var locked = calls.Memory.Lock(cap0.Container);
@@ -127,7 +127,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 			calls.Memory.Free(cap0.Container);
 		}
 
-		return reading != null ? rc : new TwainReply(TwRc.Failure, 6);
+		return reading != null ? rc : new TwainReply(Rc.Failure, 6);
 	}
 
 	/// <summary>
@@ -144,8 +144,8 @@ internal sealed class NativeDsm : IDsm, IDisposable
 			// Unlock before the call, so the source can lock the handle itself.
 			calls.Memory.Unlock(container);
 
-			var capability = new TwCapability { Cap = cap, ConType = TwOn.OneValue, Container = container };
-			return calls.Call(calls.Source, TwDg.Control, TwDat.Capability, TwMsg.Set, ref capability);
+			var capability = new TwCapability { Cap = cap, ConType = Twon.OneValue, Container = container };
+			return calls.Call(calls.Source, Dg.Control, Dat.Capability, Msg.Set, ref capability);
 		}
 		finally
 		{
@@ -158,7 +158,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		var ui = new TwUserInterface { ShowUi = (ushort)(showUi ? 1 : 0), ModalUi = 0, Parent = window.Handle };
 		// 0x0502 is the enable message. ModalUi is always 0, so events come back through the
 		// message pump rather than a blocking dialog.
-		var rc = calls.Call(calls.Source, TwDg.Control, TwDat.UserInterface, 0x0502, ref ui);
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.UserInterface, 0x0502, ref ui);
 
 		enabled = rc.IsSuccess;
 		return rc;
@@ -169,7 +169,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		var ui = new TwUserInterface { Parent = window.Handle };
 		// 0x0501 is the disable message. enabled is cleared even if the call fails, so the pump
 		// stops offering messages to the source.
-		var rc = calls.Call(calls.Source, TwDg.Control, TwDat.UserInterface, 0x0501, ref ui);
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.UserInterface, 0x0501, ref ui);
 
 		enabled = false;
 		return rc;
@@ -196,10 +196,10 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	{
 		// 0x1245 is the extended image info id asked for; only a 16-bit item is decoded.
 		var info = new TwExtImageInfoOne { NumInfos = 1, InfoId = 0x1245 };
-		var rc = calls.Call(calls.Source, TwDg.Image, TwDat.ExtImageInfo, TwMsg.Get, ref info);
+		var rc = calls.Call(calls.Source, Dg.Image, Dat.ExtImageInfo, Msg.Get, ref info);
 
-		if (!rc.IsSuccess || info.ReturnCode != TwRc.Success || info.NumItems < 1
-		    || info.ItemType is not (TwType.Int16 or TwType.Uint16))
+		if (!rc.IsSuccess || info.ReturnCode != Rc.Success || info.NumItems < 1
+		    || info.ItemType is not (Twty.Int16 or Twty.UInt16))
 		{
 			return PageSide.Unknown;
 		}
@@ -214,20 +214,20 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		};
 	}
 
-	public TwainReply EndTransfer(out int pending) => Pending(TwMsg.EndXfer, out pending);
+	public TwainReply EndTransfer(out int pending) => Pending(Msg.EndXfer, out pending);
 
-	public TwainReply StopFeeder(out int pending) => Pending(TwMsg.StopFeeder, out pending);
+	public TwainReply StopFeeder(out int pending) => Pending(Msg.StopFeeder, out pending);
 
-	public TwainReply ResetTransfers() => Pending(TwMsg.Reset, out _);
+	public TwainReply ResetTransfers() => Pending(Msg.Reset, out _);
 
 	private TwainReply Pending(ushort msg, out int pending)
 	{
 		var result = default(TwPendingXfers);
-		var rc = calls.Call(calls.Source, TwDg.Control, TwDat.PendingXfers, msg, ref result);
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.PendingXfers, msg, ref result);
 
 		// A DontCare count means the source does not know how many transfers remain, and it is
 		// reported as -1.
-		pending = result.Count == TwOn.DontCare ? -1 : result.Count;
+		pending = result.Count == Twon.DontCare16 ? -1 : result.Count;
 		return rc;
 	}
 
@@ -248,7 +248,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		try
 		{
 			Marshal.WriteIntPtr(handle, window.Handle);
-			return calls.Reply(calls.Raw(IntPtr.Zero, TwDg.Control, TwDat.ParentWnd, msg, handle), IntPtr.Zero);
+			return calls.Reply(calls.Raw(IntPtr.Zero, Dg.Control, Dat.Parent, msg, handle), IntPtr.Zero);
 		}
 		finally
 		{
@@ -259,9 +259,9 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	private bool Find(string? name)
 	{
 		var identity = default(TwIdentity);
-		var rc = calls.Call(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.GetFirst, ref identity);
+		var rc = calls.Call(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.GetFirst, ref identity);
 
-		while (rc.Rc == TwRc.Success)
+		while (rc.Rc == Rc.Success)
 		{
 			if (string.Equals(identity.ProductName, name, StringComparison.Ordinal))
 			{
@@ -271,7 +271,7 @@ internal sealed class NativeDsm : IDsm, IDisposable
 			}
 
 			identity = default(TwIdentity);
-			rc = calls.Call(IntPtr.Zero, TwDg.Control, TwDat.Identity, TwMsg.GetNext, ref identity);
+			rc = calls.Call(IntPtr.Zero, Dg.Control, Dat.Identity, Msg.GetNext, ref identity);
 		}
 
 		return false;
@@ -287,16 +287,16 @@ internal sealed class NativeDsm : IDsm, IDisposable
 		Marshal.StructureToPtr(msg, message, false);
 
 		var ev = new TwEvent { Event = message };
-		var rc = calls.Call(calls.Source, TwDg.Control, TwDat.Event, TwMsg.ProcessEvent, ref ev);
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.Event, Msg.ProcessEvent, ref ev);
 
-		if (rc.Rc != TwRc.DsEvent) return false;
+		if (rc.Rc != Rc.DsEvent) return false;
 
 		var translated = ev.Message switch
 		{
-			TwMsg.XferReady       => DsEvent.XferReady,
-			TwMsg.CloseDsRequest  => DsEvent.CloseDsRequest,
-			TwMsg.CloseDsOk       => DsEvent.CloseDsOk,
-			TwMsg.DeviceEvent     => DsEvent.DeviceEvent,
+			Msg.XferReady       => DsEvent.XferReady,
+			Msg.CloseDsReq  => DsEvent.CloseDsRequest,
+			Msg.CloseDsOk       => DsEvent.CloseDsOk,
+			Msg.DeviceEvent     => DsEvent.DeviceEvent,
 			_                     => DsEvent.None,
 		};
 

@@ -67,6 +67,8 @@ public static class NativeManager
 
 		public Session.TwainReply ResetTransfers() => dsm.ResetTransfers();
 
+		public Session.PageSide ReadPageSide() => dsm.ReadPageSide();
+
 		public void Dispose()
 		{
 			// The DSM goes first so no further calls can reach the window or the library once they

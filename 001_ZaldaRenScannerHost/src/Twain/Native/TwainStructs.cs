@@ -122,6 +122,20 @@ internal struct TwMemory
     public nint TheMem;
 }
 
+// One band of a buffered transfer (TW_IMAGEMEMXFER).
+[StructLayout(LayoutKind.Sequential, Pack = 2)]
+internal struct TwImageMemXfer
+{
+    public ushort Compression;
+    public uint BytesPerRow;
+    public uint Columns;
+    public uint Rows;
+    public uint XOffset;
+    public uint YOffset;
+    public uint BytesWritten;
+    public TwMemory Memory;
+}
+
 [StructLayout(LayoutKind.Sequential, Pack = 2)]
 internal struct TwCapability
 {

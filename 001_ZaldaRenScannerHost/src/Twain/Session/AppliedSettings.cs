@@ -1,5 +1,3 @@
-using ZaldaRen.ScannerHost.Preset;
-
 namespace ZaldaRen.ScannerHost.Twain.Session;
 
 /// <summary>

@@ -28,6 +28,9 @@ public sealed partial record CapReading(
         return value >= Min!.Value && value <= Max!.Value;
     }
 
+    /// <summary>Whether the source reported a range (TW_RANGE) rather than items.</summary>
+    public bool IsRange => Min is not null && Max is not null;
+
     /// <summary>A reading holding a single value.</summary>
     public static CapReading One(ushort itemType, double value)
         => new(itemType, [value], value);

@@ -1,3 +1,5 @@
+using ZaldaRen.ScannerHost.Twain.Native;
+
 namespace ZaldaRen.ScannerHost.Twain.Session;
 
 /// Classifies failures per TWAIN 2.4 Appendix B.
@@ -15,14 +17,14 @@ public static class Conditions
         }
         return reply.Cc switch
         {
-            ConditionCode.PaperJam => ScanOutcome.PaperJam,
-            ConditionCode.DoubleFeed => ScanOutcome.DoubleFeed,
-            ConditionCode.Interlock => ScanOutcome.CoverOpen,
-            ConditionCode.CheckDeviceOnline or ConditionCode.OperationError => ScanOutcome.Offline,
-            ConditionCode.MaxConnections => ScanOutcome.Busy,
-            ConditionCode.NoDs => ScanOutcome.NotFound,
+            Cc.PaperJam => ScanOutcome.PaperJam,
+            Cc.PaperDoubleFeed => ScanOutcome.DoubleFeed,
+            Cc.Interlock => ScanOutcome.CoverOpen,
+            Cc.CheckDeviceOnline or Cc.OperationError => ScanOutcome.Offline,
+            Cc.MaxConnections => ScanOutcome.Busy,
+            Cc.NoDs => ScanOutcome.NotFound,
             // Before the first page an empty feeder means no paper was loaded; after it, the feeder simply ran out.
-            ConditionCode.NoMedia => pagesSoFar == 0 ? ScanOutcome.NoPaper : ScanOutcome.Completed,
+            Cc.NoMedia => pagesSoFar == 0 ? ScanOutcome.NoPaper : ScanOutcome.Completed,
             _ => ScanOutcome.Failed,
         };
     }
@@ -36,7 +38,7 @@ public static class Conditions
         var outcome = Classify(reply, pagesSoFar: 0);
         // A general failure at open is reported as offline rather than a generic problem; every
         // other outcome passes through.
-        return outcome == ScanOutcome.Failed && reply.Cc == ConditionCode.Bummer
+        return outcome == ScanOutcome.Failed && reply.Cc == Cc.Bummer
             ? ScanOutcome.Offline
             : outcome;
     }
@@ -44,25 +46,25 @@ public static class Conditions
     /// Condition code names for log messages.
     public static string Name(ushort cc) => cc switch
     {
-        ConditionCode.Success => "success",
-        ConditionCode.Bummer => "bummer",
-        ConditionCode.LowMemory => "low_memory",
-        ConditionCode.NoDs => "no_ds",
-        ConditionCode.MaxConnections => "max_connections",
-        ConditionCode.OperationError => "operation_error",
-        ConditionCode.BadCap => "bad_cap",
-        ConditionCode.SeqError => "seq_error",
-        ConditionCode.CapUnsupported => "cap_unsupported",
-        ConditionCode.Denied => "denied",
-        ConditionCode.PaperJam => "paper_jam",
-        ConditionCode.DoubleFeed => "double_feed",
-        ConditionCode.CheckDeviceOnline => "check_device_online",
-        ConditionCode.Interlock => "interlock",
-        ConditionCode.DamagedCorner => "damaged_corner",
-        ConditionCode.FocusError => "focus_error",
-        ConditionCode.DocTooLight => "doc_too_light",
-        ConditionCode.DocTooDark => "doc_too_dark",
-        ConditionCode.NoMedia => "no_media",
+        Cc.Success => "success",
+        Cc.Bummer => "bummer",
+        Cc.LowMemory => "low_memory",
+        Cc.NoDs => "no_ds",
+        Cc.MaxConnections => "max_connections",
+        Cc.OperationError => "operation_error",
+        Cc.BadCap => "bad_cap",
+        Cc.SeqError => "seq_error",
+        Cc.CapUnsupported => "cap_unsupported",
+        Cc.Denied => "denied",
+        Cc.PaperJam => "paper_jam",
+        Cc.PaperDoubleFeed => "double_feed",
+        Cc.CheckDeviceOnline => "check_device_online",
+        Cc.Interlock => "interlock",
+        Cc.DamagedCorner => "damaged_corner",
+        Cc.FocusError => "focus_error",
+        Cc.DocTooLight => "doc_too_light",
+        Cc.DocTooDark => "doc_too_dark",
+        Cc.NoMedia => "no_media",
         _ => $"cc_{cc}"
     };
 }

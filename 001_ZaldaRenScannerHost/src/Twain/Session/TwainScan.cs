@@ -1,8 +1,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
-using ZaldaRen.ScannerHost.Preset;
 using ZaldaRen.ScannerHost.Twain.Images;
-using ZaldaRen.ScannerHost.Twain.Support;
+using ZaldaRen.ScannerHost.Twain.Native;
 
 namespace ZaldaRen.ScannerHost.Twain.Session;
 
@@ -211,8 +210,8 @@ public sealed class TwainScan
             {
                 case DsEvent.XferReady:
                     return Transfers(applied);
-                case DsEvent.Closing:
-                case DsEvent.Closed:
+                case DsEvent.CloseDsRequest:
+                case DsEvent.CloseDsOk:
                     return End(ScanOutcome.StoppedByScanner, TwainReply.Success, "the source asked to close before any page");
                 default:
                     break;
@@ -270,7 +269,7 @@ public sealed class TwainScan
                 return PageNotSaved($"page {Pages + 1} not received: {ex.GetType().Name}: {ex.Message}");
             }
 
-            if (image.Rc == Code.TWRC_XFERDONE)
+            if (image.Rc == Rc.XferDone)
             {
                 if (file is null)
                 {
@@ -312,7 +311,7 @@ public sealed class TwainScan
                     return PageNotSaved($"page {Pages + 1} not saved: {ex.GetType().Name}: {ex.Message}");
                 }
             }
-            else if (image.Rc == Code.TWRC_CANCEL)
+            else if (image.Rc == Rc.Cancel)
             {
                 // The transfer was cancelled; the pages so far count.
                 cancelled = true;
@@ -336,8 +335,8 @@ public sealed class TwainScan
                 var outcome = Conditions.Classify(ended, Pages);
                 // Offline counts as recoverable only for the device-online condition code; other
                 // offline replies fall through to failed or stopped.
-                bool recoverable = outcome is ScanOutcome.Jammed or ScanOutcome.DoubleFeed or ScanOutcome.NoPaper or ScanOutcome.Busy
-                    || outcome == ScanOutcome.Offline && ended.Cc == Code.TWCC_CHECKDEVICEONLINE;
+                bool recoverable = outcome is ScanOutcome.PaperJam or ScanOutcome.DoubleFeed or ScanOutcome.NoPaper or ScanOutcome.Busy
+                    || outcome == ScanOutcome.Offline && ended.Cc == Cc.CheckDeviceOnline;
                 // With pages in hand, an unrecognised refusal is reported as the scanner stopping,
                 // so the captured pages stand.
                 return End(recoverable ? outcome : Pages > 0 ? ScanOutcome.StoppedByScanner : ScanOutcome.Failed, ended,
