@@ -79,9 +79,9 @@ internal static class UpdaterProgram
         try
         {
             var options = CommandOptions.Parse(args.Skip(1), switches: ["--rollback", "--accept-setting-loss"], values: ["--package", "--sha256", "--version"]);
-            // IfUnsafe is always false from the command line. Only the rollback and setting-loss
+            // FromPipe is always false from the command line. Only the rollback and setting-loss
             // switches come from the user.
-            request = new UpdateRequest(options.Required("--package"), options.Required("--sha256"), options.Required("--version"), options.Has("--rollback"), IfUnsafe: false, options.Has("--accept-setting-loss"));
+            request = new UpdateRequest(options.Required("--package"), options.Required("--sha256"), options.Required("--version"), options.Has("--rollback"), FromPipe: false, options.Has("--accept-setting-loss"));
         }
         catch (ArgumentException ex)
         {
@@ -107,7 +107,7 @@ internal static class UpdaterProgram
     {
         try
         {
-            var resources = CommandOptions.Parse(arguments, ["--resources"]).Required("--resources");
+            var resources = CommandOptions.Parse(arguments, [], ["--resources"]).Required("--resources");
             var list = ReleaseFileList.FromResources(resources);
             // The list is written inside the service-payload folder under the resources root. That
             // folder must already exist, or the write fails with an IOException and the exit code
@@ -294,6 +294,8 @@ internal sealed record UpdateApplierOptions
 /// </summary>
 internal sealed class WindowsServiceController : IServiceController
 {
+    public bool IsInstalled => WindowsServices.State("ZaldaRen") is not null;
+
     public bool IsRunning => WindowsServices.State("ZaldaRen") == ServiceControllerStatus.Running;
 
     public void Stop(TimeSpan timeout)

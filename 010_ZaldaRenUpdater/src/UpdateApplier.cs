@@ -32,13 +32,13 @@ internal sealed class UpdateApplier(
     internal static SupportServiceInstall.RefreshResult RefreshSupportService(string folder, string dataRoot) =>
         SupportServiceInstall.RefreshAlone(() => SupportServiceInstall.Refresh(
             program: SupportServiceInstall.Program(folder),
-            installed: SupportServiceInstall.InstalledProgram,
+            installedProgram: SupportServiceInstall.InstalledProgram,
             supportStateDirectory: SupportSwitch.DefaultSupportStateDirectory,
             dataRoot: dataRoot,
-            control: new WindowsSupportService(),
+            service: new WindowsSupportService(),
             installer: new ProcessSupportServiceInstaller(),
-            overwriteProduct: true,
-            operators: () => WindowsInstallActions.GroupMembers("ZaldaRen Users")));
+            applyAcl: true,
+            members: () => WindowsInstallActions.GroupMembers("ZaldaRen Users")));
 
     /// <summary>
     /// Returns Refused when nothing was changed, Applied once the new version answered healthy, and

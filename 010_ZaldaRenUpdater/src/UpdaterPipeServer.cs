@@ -63,6 +63,52 @@ internal sealed class UpdaterPipeServer(
             false, FromPipe: true, false)));
     }
 
+    /// <summary>Serves one request: waits at most <paramref name="idle"/> for a caller, reads its
+    /// line within the request timeout, and answers it.</summary>
+    /// <exception cref="InvalidOperationException">Another process holds the pipe's name.</exception>
+    internal async Task RunAsync(CancellationToken stop, TimeSpan idle)
+    {
+        NamedPipeServerStream pipe;
+        try
+        {
+            pipe = Open();
+        }
+        catch (IOException fault)
+        {
+            throw new InvalidOperationException($"The pipe {pipeName} is held by another process{Holder(pipeName)}: {fault.Message}", fault);
+        }
+
+        await using (pipe)
+        {
+            using var waiting = CancellationTokenSource.CreateLinkedTokenSource(stop);
+            waiting.CancelAfter(idle);
+            string? line;
+            try
+            {
+                await pipe.WaitForConnectionAsync(waiting.Token);
+                using var reading = CancellationTokenSource.CreateLinkedTokenSource(stop);
+                reading.CancelAfter(RequestTimeout);
+                line = await ReadLineAsync(pipe, reading.Token);
+            }
+            catch (Exception fault) when (fault is OperationCanceledException or InvalidDataException or IOException)
+            {
+                return;
+            }
+
+            if (line is null)
+                return;
+            try
+            {
+                await pipe.WriteAsync(Encoding.UTF8.GetBytes(Answer(line) + "\n"), stop);
+                await pipe.FlushAsync(stop);
+            }
+            catch (Exception fault) when (fault is OperationCanceledException or IOException)
+            {
+                // The caller went away before its answer; the result stays in the event log.
+            }
+        }
+    }
+
     internal static string Line(UpdateResult result)
     {
         var outcome = result.Outcome switch

@@ -75,25 +75,25 @@ static partial class DataRootAccess
         return
         [
             // Making things visible.
-            new(dataRoot, writable: false, [.. owners, .. AccessFor("")]),
+            new(dataRoot, InheritFromParent: false, [.. owners, .. AccessFor("")]),
 
             new(Path.Combine(dataRoot, Coordinator),
-                writable: true, AccessFor(Coordinator)),
+                InheritFromParent: true, AccessFor(Coordinator)),
 
-            new(Path.Combine(dataRoot, State), writable: false, owners),
-            new(Path.Combine(dataRoot, Updates), writable: false, owners),
+            new(Path.Combine(dataRoot, State), InheritFromParent: false, owners),
+            new(Path.Combine(dataRoot, Updates), InheritFromParent: false, owners),
             .. from relative in ReadableIn(dataRoot)
                select new SetDirectoryAccess(
-                   Path.Combine(dataRoot, relative), writable: true, AccessFor(relative)),
+                   Path.Combine(dataRoot, relative), InheritFromParent: true, AccessFor(relative)),
 
             // Whatever a computer creates in the inbox stays under its
             // control as the creator.
-            new(Path.Combine(dataRoot, ClientInbox), writable: false,
+            new(Path.Combine(dataRoot, ClientInbox), InheritFromParent: false,
                 [.. owners, .. AccessFor(ClientInbox),
                  new("S-1-3-0", FileSystemRights.FullControl, AppliesTo.SubfoldersAndFilesOnly)]),
 
             // The credentials are for the owners alone.
-            new(Path.Combine(dataRoot, Credentials), writable: false, owners)
+            new(Path.Combine(dataRoot, Credentials), InheritFromParent: false, owners)
         ];
     }
 }

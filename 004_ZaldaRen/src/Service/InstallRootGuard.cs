@@ -98,7 +98,7 @@ internal static class InstallRootGuard
         GuardForReading(actions, installRoot, earlierLocations);
         // Standard users must not be granted rights on the parent, because whoever can rename or
         // replace a parent folder can swap the install root beneath it.
-        actions.EnsureAdministratorsParent(installRoot, "install root", allowStandardUserGrant: false);
+        actions.EnsureAdministratorsParent(installRoot, "install root", usersMayCreate: false);
     }
 
     /// <summary>

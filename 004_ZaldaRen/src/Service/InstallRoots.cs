@@ -132,7 +132,7 @@ internal static class InstallRoots
         }
         catch (Exception exception)
             when (exception is System.Security.SecurityException or
-                UnauthorizedAccessException or IOException)
+                UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
             // A registration that cannot be read counts as none.
         }

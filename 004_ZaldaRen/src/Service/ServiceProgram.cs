@@ -215,12 +215,12 @@ internal static partial class ServiceProgram
                     () => WindowsServices.State("ZaldaRenUpdater"),
                     () => WindowsServices.Start("ZaldaRenUpdater"),
                     () => UpdaterIdleEnd.SendAsync("ZaldaRen.Updater", TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(10)),
-                    Report: line => new WindowsEventReporter().Information(line),
-                    ReportProblem: line => new WindowsEventReporter().Warning(line),
-                    CatchUpWait: SupportServiceCatchUp.UpdaterWait,
-                    CatchUpPoll: SupportServiceCatchUp.Poll,
+                    Information: line => new WindowsEventReporter().Information(line),
+                    Warning: line => new WindowsEventReporter().Warning(line),
+                    UpdaterWait: SupportServiceCatchUp.UpdaterWait,
+                    Poll: SupportServiceCatchUp.Poll,
                     ReplaceWait: PartsCheck.ReplaceWait,
-                    Missing: () => SupportServiceInstall.MissingWhileOn(
+                    SupportMissing: () => SupportServiceInstall.MissingWhileOn(
                         settings.DataRoot, SupportServiceInstall.InstalledProgram, new WindowsSupportService(), DateTimeOffset.UtcNow)),
                     CancellationToken.None));
         }
@@ -528,7 +528,7 @@ internal static partial class ServiceProgram
                 var roots = ChooseRoots(options, "install");
                 // An earlier ZaldaRen found at the data root refuses the hand-in, exit code 6,
                 // before any folder is guarded or created.
-                var earlierZaldaRen = InstallPlan.EarlierZaldaRenRefusal(roots.DataRoot, verifyingScope: false);
+                var earlierZaldaRen = InstallPlan.EarlierZaldaRenRefusal(roots.DataRoot, removing: false);
                 if (earlierZaldaRen is not null)
                 {
                     return Answer(

@@ -629,7 +629,7 @@ internal static class SupportServiceInstall
     }
 
     /// <summary>The program the handoff names, preferring the copy inside the installation being switched on.</summary>
-    internal static string Program(string besideThis, string installRoot)
+    internal static string Program(string besideThis, string installRoot = null)
     {
         // The copy beside this program comes first, then the installation's "current" copy. The
         // first that exists wins.

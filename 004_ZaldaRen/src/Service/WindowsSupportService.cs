@@ -3,7 +3,7 @@
 using System.Security.Principal;
 using System.ServiceProcess;
 
-using static ZaldaRen.SupportSwitch;
+using static ZaldaRen.Service.SupportSwitch;
 
 namespace ZaldaRen.Service;
 
