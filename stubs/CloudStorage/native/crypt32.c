@@ -19,24 +19,29 @@ typedef struct { uint32_t cbData; uint8_t *pbData; } DATA_BLOB;
 static const uint8_t MAGIC[4] = { 'Z', 'R', 'D', 'P' };
 enum { NONCE = 16, TAG = 8, KEY = 32 };
 
-static int user_key(uint8_t key[KEY]) {
-    const char *home = getenv("HOME");
-    char path[4096];
-    snprintf(path, sizeof path, "%s/.zaldaren-dpapi-stand-in.key", home ? home : "/tmp");
+static int read_key(const char *path, uint8_t key[KEY]) {
     int fd = open(path, O_RDONLY);
-    if (fd >= 0) {
-        int ok = read(fd, key, KEY) == KEY;
-        close(fd);
-        return ok;
-    }
-    int rnd = open("/dev/urandom", O_RDONLY);
-    if (rnd < 0 || read(rnd, key, KEY) != KEY) { if (rnd >= 0) close(rnd); return 0; }
-    close(rnd);
-    fd = open(path, O_WRONLY | O_CREAT | O_EXCL, 0600);
     if (fd < 0) return 0;
-    int ok = write(fd, key, KEY) == KEY;
+    int ok = read(fd, key, KEY) == KEY;
     close(fd);
     return ok;
+}
+
+/* The first use makes the key: written aside, then linked into place, so two first uses agree on one. */
+static int user_key(uint8_t key[KEY]) {
+    const char *home = getenv("HOME");
+    char path[4096], aside[4200];
+    snprintf(path, sizeof path, "%s/.zaldaren-dpapi-stand-in.key", home ? home : "/tmp");
+    if (read_key(path, key)) return 1;
+    snprintf(aside, sizeof aside, "%s.%ld.%p", path, (long)getpid(), (void *)&home); /* one name a thread */
+    int rnd = open("/dev/urandom", O_RDONLY);
+    int fd = open(aside, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+    int ok = rnd >= 0 && fd >= 0 && read(rnd, key, KEY) == KEY && write(fd, key, KEY) == KEY;
+    if (rnd >= 0) close(rnd);
+    if (fd >= 0) close(fd);
+    if (ok) link(aside, path);
+    unlink(aside);
+    return read_key(path, key);
 }
 
 static uint64_t fnv(uint64_t h, const uint8_t *p, size_t n) {
