@@ -1,4 +1,3 @@
-using DocumentProcessing;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning.ChampionPromotion;
 
 namespace ZaldaRen.DocumentEngine;
 

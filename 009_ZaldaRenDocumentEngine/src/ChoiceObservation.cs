@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

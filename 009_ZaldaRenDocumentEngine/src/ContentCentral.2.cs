@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

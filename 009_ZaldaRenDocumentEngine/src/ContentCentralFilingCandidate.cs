@@ -1,5 +1,4 @@
 #region Using Directives
-using ZaldaRen.CloudSemanticProtocol.Contracts;
 using System.Collections.Generic;
 #endregion
 

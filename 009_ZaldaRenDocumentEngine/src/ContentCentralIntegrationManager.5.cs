@@ -7,7 +7,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.ContentCentralFolderPaths;
 using ZaldaRen.DocumentEngine.Core;
 using static ZaldaRen.DocumentEngine.ContentCentralRemoteText;
 

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text.Json;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

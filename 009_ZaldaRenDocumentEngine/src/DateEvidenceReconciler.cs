@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using ZaldaRen.SemanticReader.Evidence;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,4 +1,3 @@
-using ZaldaRen.DomainKnowledge;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

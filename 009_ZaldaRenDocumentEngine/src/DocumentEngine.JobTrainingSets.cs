@@ -6,8 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using ZaldaRen.DocumentEngine.Services;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Runtime.InteropServices;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 using SkiaSharp;
 

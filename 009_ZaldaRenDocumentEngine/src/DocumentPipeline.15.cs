@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net.Http.Json;

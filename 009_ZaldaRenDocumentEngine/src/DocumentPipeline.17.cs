@@ -1,13 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ZaldaRen.DataReading.Ocr;
-using ZaldaRen.DataReading.Pdf;
-using ZaldaRen.DocumentEngine.Ingestion;
-using ZaldaRen.DocumentEngine.Validation;
-using ZaldaRen.TableEngine;
-using ZaldaRen.TableEngine.Inference;
-using ZaldaRen.TableEngine.LineItems;
 
 namespace ZaldaRen.DocumentEngine;
 

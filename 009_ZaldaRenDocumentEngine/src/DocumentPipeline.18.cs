@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
 

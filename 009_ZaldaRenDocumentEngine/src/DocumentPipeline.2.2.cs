@@ -7,18 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Encodings.Web;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.Semantic;
-using ZaldaRen.Semantic.Runtime;
-using ZaldaRen.Semantic.Profiles;
-using ScoringCalibrationSnapshot = ZaldaRen.Semantic.Runtime.ScoringCalibrationSnapshot;
-using ZaldaRen.Semantic.FileSource;
-using SetupReasoningPlanner = ZaldaRen.SetupReasoning.Planner;
-using SetupReasoningObservation = ZaldaRen.SetupReasoning.Observation;
-using SetupReasoningResult = ZaldaRen.SetupReasoning.PlannerResult;
-using SetupReasoningOutcome = ZaldaRen.SetupReasoning.PlannerOutcome;
-using SetupReasoningEquation = ZaldaRen.SetupReasoning.EnrollmentEquation;
-using SetupReasoningFactKind = ZaldaRen.SetupReasoning.ReadingFactKind;
-using ZaldaRen.DocumentEngine.Comparison;
 using ZaldaRen.DocumentEngine.Core;
 #nullable restore
 namespace ZaldaRen.DocumentEngine;

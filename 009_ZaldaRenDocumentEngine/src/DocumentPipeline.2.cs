@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

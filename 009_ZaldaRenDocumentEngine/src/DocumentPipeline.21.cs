@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Runtime.InteropServices;
-using ZaldaRen.DocumentEngine.SemanticIntegration;
-using ZaldaRen.DocumentEngine.Cloud;
 
 namespace ZaldaRen.DocumentEngine;
 

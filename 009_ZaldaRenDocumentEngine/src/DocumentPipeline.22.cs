@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using ZaldaRen.DocumentEngine.Capture;
-using ZaldaRen.DocumentEngine.CloudClaim;
-using ZaldaRen.DocumentEngine.CloudSync;
 
 namespace ZaldaRen.DocumentEngine;
 

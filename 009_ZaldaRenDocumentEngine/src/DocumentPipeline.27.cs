@@ -1,7 +1,4 @@
 using System.IO;
-using ZaldaRen.Configuration;
-using ZaldaRen.Semantics;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

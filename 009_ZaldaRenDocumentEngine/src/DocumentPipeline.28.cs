@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.CloudSemanticProtocol;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ZaldaRen.DocumentEngine.Contracts;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

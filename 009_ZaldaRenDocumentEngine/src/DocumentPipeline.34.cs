@@ -7,12 +7,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using ZaldaRen.DocumentEngine.LocalReader.Windows;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.CloudSemanticProtocol;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using StorageDocument = ZaldaRen.CloudSemanticProtocol.Document;
 
 namespace ZaldaRen.DocumentEngine;
 

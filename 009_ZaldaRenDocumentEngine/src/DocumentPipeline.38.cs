@@ -5,10 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using SkiaSharp;
-using ZaldaRen.DocumentEngine.Cloud;
-using ZaldaRen.DocumentEngine.Diagnostics;
-using ZaldaRen.DocumentEngine.Knowledge;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine
 {

@@ -1,5 +1,4 @@
 using System.Buffers;
-using ZaldaRen.DocumentEngine.LocalApp;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

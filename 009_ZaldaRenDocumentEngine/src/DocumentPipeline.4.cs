@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

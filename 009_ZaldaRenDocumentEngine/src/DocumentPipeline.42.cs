@@ -1,11 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZaldaRen.ContextSystem;
-using ZaldaRen.DynamicActions;
-using ZaldaRen.EngineLog;
-using ZaldaRen.ReplayHarness;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ZaldaRen.SemanticReader;
 using SkiaSharp;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

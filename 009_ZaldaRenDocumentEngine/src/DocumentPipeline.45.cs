@@ -6,7 +6,6 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

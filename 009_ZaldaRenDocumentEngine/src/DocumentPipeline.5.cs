@@ -5,22 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
-using SemanticReasonerReasoningProfile = ZaldaRen.SetupReasoning.SemanticReasonerReasoningProfile;
-using ZaldaRen.DocumentEngine.Analysis;
-using ZaldaRen.DocumentEngine.Analysis.SourceContracts;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SemanticReader.Cognition;
-using ZaldaRen.SemanticReader.Evidence;
-using ZaldaRen.SemanticReader.Memory;
-using ZaldaRen.SemanticReader.Runtime;
-using ZaldaRen.SemanticReader.Semantics;
-using ZaldaRen.SemanticReader.Tables;
-using OcrNormalizedCroppedRead = OcrNormalization.OcrNormalizedCroppedRead;
-using SetupMeanings = ZaldaRen.SetupReasoning.StructureMeanings;
-using SetupJobStore = ZaldaRen.SetupReasoning.SetupJobStore;
-using SetupJobSchema = ZaldaRen.SetupReasoning.SetupJobSchema;
-using SetupJobOutput = ZaldaRen.SetupReasoning.SetupJobOutput;
-using StructureSpan = ZaldaRen.SetupReasoning.StructureSpan;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
-using ZaldaRen.CloudSemanticProtocol.Extraction;
-using ZaldaRen.DocumentEngine.PdfText;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;

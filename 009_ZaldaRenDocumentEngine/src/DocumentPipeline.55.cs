@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,7 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.DataContracts;
-using ZaldaRen.SemanticMemory;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,5 +1,3 @@
-using ZaldaRen.DocumentEngine.App;
-using ZaldaRen.DocumentEngine.Core.Transform;
 using System.Security.Cryptography;
 
 namespace ZaldaRen.DocumentEngine;

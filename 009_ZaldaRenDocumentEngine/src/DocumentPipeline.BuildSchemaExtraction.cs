@@ -1,10 +1,7 @@
 #nullable enable
-using ZaldaRen.Note;
-using ZaldaRen.SemanticProtocol;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using SemanticValidationFinding = ZaldaRen.SemanticProtocol.ValidationFinding;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using ZaldaRen.DocumentEngine.Evaluation;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

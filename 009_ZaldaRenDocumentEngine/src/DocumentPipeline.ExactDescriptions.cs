@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;

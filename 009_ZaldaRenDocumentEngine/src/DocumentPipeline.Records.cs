@@ -5,7 +5,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine;
 internal sealed partial class DocumentPipeline : IDisposable
 {

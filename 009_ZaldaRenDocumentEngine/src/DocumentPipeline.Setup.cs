@@ -5,9 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldaRen.SetupReasoning;
-using OcrService;
-using SemanticReaderClient;
 namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentPipeline : IDisposable

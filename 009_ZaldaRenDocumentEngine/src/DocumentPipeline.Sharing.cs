@@ -1,5 +1,3 @@
-using ZaldaRen.SetupReasoning.Schemas;
-using ZaldaRen.DiskAndIo;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Buffers;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine;
 /// <summary>
 /// Recognizes one prepared packet: rasterizes every page, reads each page with the local

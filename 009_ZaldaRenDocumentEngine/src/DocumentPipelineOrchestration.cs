@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

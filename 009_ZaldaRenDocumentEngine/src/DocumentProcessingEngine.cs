@@ -1,6 +1,5 @@
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 

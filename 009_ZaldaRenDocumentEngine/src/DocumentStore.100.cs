@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Interfaces;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

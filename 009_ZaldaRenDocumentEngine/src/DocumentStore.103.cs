@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Core.Layout;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
 

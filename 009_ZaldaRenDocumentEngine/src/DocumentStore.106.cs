@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.DocumentEngine;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
 

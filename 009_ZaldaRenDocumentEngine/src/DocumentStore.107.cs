@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

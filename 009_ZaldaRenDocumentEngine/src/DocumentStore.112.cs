@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Threading;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

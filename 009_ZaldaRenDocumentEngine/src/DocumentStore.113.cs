@@ -6,7 +6,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
 using Microsoft.Data.Sqlite;
-using static ZaldaRen.DocumentEngine.JobAssistantRules;
 
 namespace ZaldaRen.DocumentEngine;
 

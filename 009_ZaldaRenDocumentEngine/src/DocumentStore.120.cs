@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using ZaldaRen.SetupReasoning;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;

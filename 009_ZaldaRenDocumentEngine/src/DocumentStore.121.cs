@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZaldaRen.DocumentEngine;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
 

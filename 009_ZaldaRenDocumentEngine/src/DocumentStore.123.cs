@@ -4,7 +4,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Channels;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -3,8 +3,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using System.Text;
-using ZaldaRen.SetupReasoning;
-using ZaldaRen.SetupReasoning.Imposed;
 
 namespace ZaldaRen.DocumentEngine;
 

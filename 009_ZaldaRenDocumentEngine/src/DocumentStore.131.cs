@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.DocumentEngine.LearningProduct;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

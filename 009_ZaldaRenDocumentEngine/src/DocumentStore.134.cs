@@ -6,7 +6,6 @@ using System.Threading;
 using Microsoft.Data.Sqlite;
 using ZaldaRen.SemanticReader;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

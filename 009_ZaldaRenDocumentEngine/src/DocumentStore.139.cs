@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.IO.Compression;
 using Microsoft.Data.Sqlite;
-using SemanticReader;
-using SemanticReader.Learning;
 using ZaldaRen.CloudSemanticProtocol;
 
 namespace ZaldaRen.DocumentEngine;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable

@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;

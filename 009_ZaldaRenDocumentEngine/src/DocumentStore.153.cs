@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SemanticReader.Core;
-using ZaldaRen.SemanticUnifiedLayout;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,16 +1,5 @@
 namespace ZaldaRen.DocumentEngine;
 
-using ZaldaRen.DocumentEngine.SetupReasoning;
-using ZaldaRen.DocumentEngine.Classification;
-using ZaldaRen.DocumentEngine.Decoding;
-using ZaldaRen.DocumentEngine.Extraction;
-using ZaldaRen.DocumentEngine.Nexus;
-using ZaldaRen.DocumentEngine.Nexus.Capabilities;
-using ZaldaRen.DocumentEngine.Persistence;
-using ZaldaRen.DocumentEngine.Profiles;
-using ZaldaRen.DocumentEngine.Rendering;
-using ZaldaRen.DocumentEngine.Services;
-using ZaldaRen.DocumentEngine.Validation;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 

@@ -1,4 +1,4 @@
-using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.Data.Common; using System.Diagnostics; using System.Globalization; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using Microsoft.Data.Sqlite; using ZaldaRen.CloudSemanticProtocol; using ZaldaRen.DocumentEngine; using ZaldaRen.SetupReasoning;
+using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.Data.Common; using System.Diagnostics; using System.Globalization; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using Microsoft.Data.Sqlite; using ZaldaRen.CloudSemanticProtocol; using ZaldaRen.DocumentEngine;
 
 namespace ZaldaRen.DocumentEngine;
 

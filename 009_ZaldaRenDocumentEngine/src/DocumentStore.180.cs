@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.CloudSemanticProtocol;
 using System.Text.Json;
 using ZaldaRen.SemanticReader;

@@ -6,15 +6,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldaRen.CloudClient;
-using ZaldaRen.CloudSemanticPackageCache;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.EditableProductCapabilityPackage;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SemanticReader.SemanticLabels;
-using ZaldaRen.SemanticReader.SemanticLabels.Internal;
-using ZaldaRen.SemanticReader.TableCells;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 using Microsoft.Data.Sqlite;
 

@@ -9,7 +9,6 @@ using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using ImageInput = ZaldaRen.SemanticReader.ImageInput;
 
 namespace ZaldaRen.DocumentEngine;
 

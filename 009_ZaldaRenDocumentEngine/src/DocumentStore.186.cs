@@ -1,8 +1,5 @@
-using ZaldaRen.BarcodeReader;
-using ZaldaRen.BarcodeReader.Classification;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using System.Diagnostics;
 using System.Security.Cryptography;

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

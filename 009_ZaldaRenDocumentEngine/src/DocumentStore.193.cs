@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using ZaldaRen.Learning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

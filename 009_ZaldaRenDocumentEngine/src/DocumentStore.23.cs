@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 using System.Text.Json;

@@ -11,12 +11,6 @@ using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using static ZaldaRen.DocumentEngine.AiClaimCrm;
-using static ZaldaRen.DocumentEngine.ExportDestination;
-using static ZaldaRen.DocumentEngine.SuggestionRefresh;
-using static ZaldaRen.DocumentEngine.SuggestionRepeats;
-using static ZaldaRen.DocumentEngine.SuggestionTriggers;
-using static ZaldaRen.DocumentEngine.TypedSuggestions;
 
 namespace ZaldaRen.DocumentEngine;
 

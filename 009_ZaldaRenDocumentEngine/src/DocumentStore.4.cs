@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

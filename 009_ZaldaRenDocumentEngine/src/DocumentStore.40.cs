@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Extraction;
-using ZaldaRen.SemanticReader.Shared;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
-using static ZaldaRen.DocumentEngine.ProductConstants;
 
 namespace ZaldaRen.DocumentEngine;
 

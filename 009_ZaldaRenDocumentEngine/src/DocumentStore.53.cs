@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZaldaRen.SemanticReader;
 using SkiaSharp;
-using static ZaldaRen.DocumentEngine.SqliteDate;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

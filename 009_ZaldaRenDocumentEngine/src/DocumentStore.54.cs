@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using ZaldaRen.CloudSemanticProtocol;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using ZaldaRen.CloudSemanticProtocol;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

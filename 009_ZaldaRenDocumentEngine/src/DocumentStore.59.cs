@@ -1,7 +1,5 @@
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Interop;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,5 +1,4 @@
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 
 using Microsoft.Data.Sqlite;
 

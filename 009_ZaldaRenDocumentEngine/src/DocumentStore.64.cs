@@ -1,6 +1,5 @@
 using ZaldaRen.CloudSemanticProtocol;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 using SkiaSharp;
 using System.Buffers.Binary;

@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,6 +1,5 @@
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 

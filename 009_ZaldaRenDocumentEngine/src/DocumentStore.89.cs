@@ -2,7 +2,6 @@ using System.Data;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Installation;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

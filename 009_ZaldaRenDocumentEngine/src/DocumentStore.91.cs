@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 using System.Linq;
 using System.Text.Json;
 using System.Security.Cryptography;

@@ -12,7 +12,6 @@ using Microsoft.Data.Sqlite;
 using SQLitePCL;
 using SkiaSharp;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -4,10 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.DocumentEngine.FieldExtraction;
-using ZaldaRen.DocumentEngine.FieldExtraction.Features;
-using ZaldaRen.SetupReasoning;
-using static ZaldaRen.SetupReasoning.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

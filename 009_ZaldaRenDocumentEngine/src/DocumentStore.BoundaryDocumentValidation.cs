@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using ZaldaRen.SemanticReader.Boundary;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

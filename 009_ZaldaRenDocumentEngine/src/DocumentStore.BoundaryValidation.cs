@@ -1,8 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Jobs.BoundaryExperiments;
-using ZaldaRen.DocumentEngine.Jobs.Teaching;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,5 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.DocumentEngine.Contracts;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 using System.Security.Cryptography;

@@ -2,11 +2,9 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using SkiaSharp;
-using ZaldaRen.AccessProfile;
 using ZaldaRen.CloudSemanticProtocol;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -6,16 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Serialization;
-using ZaldaRen.DocumentEngine.BarcodeRecovery;
-using ZaldaRen.DocumentEngine.BarcodeRecovery.Validation;
-using ZaldaRen.SemanticReader.Bootstrap.v2;
-using ZaldaRen.SemanticReader.Contracts;
-using ZaldaRen.SemanticReader.Runtime;
-using ZaldaRen.SemanticReader.Tests;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using CapturedContent = ZaldaRen.SemanticReader.Contracts.CapturedContent;
-using Layout = ZaldaRen.SemanticReader.Contracts.Layout;
 
 namespace ZaldaRen.DocumentEngine;
 

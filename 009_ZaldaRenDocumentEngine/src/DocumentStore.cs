@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
-using ZaldaRen.OCREngine;
 
 namespace ZaldaRen.DocumentEngine;
 

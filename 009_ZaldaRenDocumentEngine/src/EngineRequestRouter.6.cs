@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using System.Diagnostics;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using ZaldaRen.SemanticReader.Services;
-using ZaldaRen.SemanticReader.Models;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,5 +1,4 @@
 using ZaldaRen.DocumentEngine;
-using ZaldaRen.SetupReasoning.VisionReading;
 
 namespace ZaldaRen.DocumentEngine;
 

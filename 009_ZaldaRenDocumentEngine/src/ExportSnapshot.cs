@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,4 +1,3 @@
-using ZaldaRen.Contracts;
 
 namespace ZaldaRen.DocumentEngine;
 

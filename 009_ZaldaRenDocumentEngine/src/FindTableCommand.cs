@@ -1,4 +1,3 @@
-using ZaldaRen.Core;
 
 using System.Text.Json;
 

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Filing;
-using ZaldaRen.DocumentEngine.JobRunner.Resources;
-using ZaldaRen.DocumentEngine.JobRunner.Tabular;
-using ZaldaRen.DocumentEngine.Lifecycle;
 
 namespace ZaldaRen.DocumentEngine;
 

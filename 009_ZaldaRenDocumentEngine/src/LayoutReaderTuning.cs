@@ -1,5 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using Pages = System.Collections.Generic.IReadOnlyList<ZaldaRen.DocumentEngine.PageResult>;
 using Spans = System.Collections.Generic.IReadOnlyList<ZaldaRen.DocumentEngine.ReaderConfirmedAnswer>;
 

@@ -1,6 +1,5 @@
 namespace ZaldaRen.DocumentEngine;
 
-using ZaldaRen.SetupReasoning;
 
 /// <summary>
 /// The graded result sweep the command centre's brain reads (Stage 3). The three

@@ -1,5 +1,4 @@
 using ZaldaRen.DocumentEngine;
-using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine;
 /// <summary>
 /// Reads the setup of one job out of the text dump of a ZaldaRen 5 setup

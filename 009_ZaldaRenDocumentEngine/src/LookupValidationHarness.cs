@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using ZaldaRen.DataTable;
 using SR = ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.Core.SemanticReader;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,4 +1,3 @@
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

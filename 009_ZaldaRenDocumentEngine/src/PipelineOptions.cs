@@ -1,5 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.DocumentEngine.Semantics;
 
 namespace ZaldaRen.DocumentEngine;
 

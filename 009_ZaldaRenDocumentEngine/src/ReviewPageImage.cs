@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZaldaRen.EvidenceReading;
 using SkiaSharp;
 namespace ZaldaRen.DocumentEngine;
 /// <summary>

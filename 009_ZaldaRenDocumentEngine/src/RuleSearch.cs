@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using ZaldaRen.SetupReasoning;
 
 /// <summary>
 /// Searches for the answer-finding steps over the collected ground truth.

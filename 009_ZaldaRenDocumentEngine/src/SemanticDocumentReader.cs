@@ -3,9 +3,6 @@ namespace ZaldaRen.DocumentEngine;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZaldaRen.DocumentSchema.Artifacts;
-using ZaldaRen.Protocol.Semantic;
-using ZaldaRen.SetupReasoning;
 
 /// <summary>
 /// Line-item recovery evidence and read issue are never serialized, so consumers of the JSON see

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using ZaldaRen.SemanticReader;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using ZaldaRen.SetupReasoning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.DocumentEngine.Extraction;
-using ZaldaRen.DocumentEngine.Rendering;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SetupSchemaLibrary;
 namespace ZaldaRen.DocumentEngine;
 
 internal static class SetupDesignAnswers

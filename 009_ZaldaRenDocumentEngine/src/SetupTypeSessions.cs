@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using FilingAdvisorClient;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.CloudSemanticProtocol.Contracts;
-using ZaldaRen.CloudSemanticProtocol.Json;
 using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldaRen.SetupReasoning;
 using ZaldaRen.SemanticReader;
 using SkiaSharp;
 

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Business;
-using ZaldaRen.DocumentEngine.Database;
-using ZaldaRen.DocumentEngine.Imaging;
-using ZaldaRen.DocumentEngine.Logging;
 using Microsoft.Win32.SafeHandles;
 
 namespace ZaldaRen.DocumentEngine;

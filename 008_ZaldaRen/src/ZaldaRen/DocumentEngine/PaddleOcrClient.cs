@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Text.Json;
-using ZaldaRen.Diagnostics;
 using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;
