@@ -40,31 +40,6 @@ public sealed class ProcessDocumentResult
     public required IReadOnlyList<DocumentResult> Documents { get; set; }
 }
 
-public sealed class DocumentResult
-{
-    public required string FileName { get; set; }
-    public required string DocumentType { get; set; }
-    public bool Recognized { get; set; }
-    public string Summary { get; set; } = "";
-    public int PageCount { get; set; }
-    public IReadOnlyList<PageResult> Pages { get; set; } = [];
-    /// <summary>
-    /// Defaults to an empty type rather than null so callers can read the classification without a
-    /// null check.
-    /// </summary>
-    public DocumentClassification Classification { get; set; } = new() { Type = "" };
-    public IReadOnlyList<FieldResult> Fields { get; set; } = [];
-    public IReadOnlyList<string> BodyLines { get; set; } = [];
-    public IReadOnlyList<IReadOnlyList<string>> HighlightLines { get; set; } = [];
-    public IReadOnlyList<DocumentHighlightLine> HighlightBlocks { get; set; } = [];
-    public IReadOnlyList<string> CurrencyAmounts { get; set; } = [];
-    public IReadOnlyList<string> CheckNumbers { get; set; } = [];
-    public IReadOnlyList<string> Dates { get; set; } = [];
-    public IReadOnlyList<LineItemRow> LineItems { get; set; } = [];
-    public IReadOnlyList<LineItemRow> SupplementalLineItems { get; set; } = [];
-    public IReadOnlyList<ValidationFinding> ValidationFindings { get; set; } = [];
-}
-
 public sealed class DocumentClassification
 {
     public required string Type { get; set; }
@@ -83,38 +58,73 @@ public sealed class DocumentTypeCount
 /// <summary>
 /// A record so callers can copy a reading with one flag changed through a with expression.
 /// </summary>
-public sealed record FieldResult
+public sealed record FieldResult(
+    string Name,
+    string? Value,
+    double Confidence,
+    string Source,
+    bool NeedsReview,
+    int? EvidencePageNumber = null,
+    // Indexes refer to lines on the page given by EvidencePageNumber; null or empty means no cited
+    // evidence.
+    IReadOnlyList<int>? EvidenceLineIndexes = null,
+    string? CanonicalValue = null,
+    string? ValidationStatus = null,
+    string? ValidationMessage = null,
+    bool Verified = false,
+    BarcodeResult? BarcodeEvidence = null,
+    string? FieldId = null,
+    string? FieldKind = null,
+    LookupEvidence? LookupEvidence = null,
+    IReadOnlyList<int>? EvidenceWordIndexes = null,
+    FieldInstructionRead? InstructionRead = null,
+    FieldReaderEvidence? ReaderEvidence = null,
+    FieldPeerEvidence? PeerEvidence = null,
+    FieldConfidenceBasis? ConfidenceBasis = null,
+    OcrBox? MarkEvidence = null,
+    FieldOtherReading? OtherReading = null,
+    LearnedScalarRouteUseReceipt? LearnedScalarRouteUse = null)
 {
-    public required string Name { get; set; }
-    public string? Value { get; set; }
-    public bool NeedsReview { get; set; }
-    public string Source { get; set; } = "";
-    public int? EvidencePageNumber { get; set; }
-    /// <summary>
-    /// Indexes refer to lines on the page given by EvidencePageNumber; null or empty means no cited
-    /// evidence.
-    /// </summary>
-    public IReadOnlyList<int>? EvidenceLineIndexes { get; set; }
+    /// <summary>The value the form reader itself wrote, when a reader verified the field.</summary>
+    public string? FormRead { get; init; }
+
+    /// <summary>The value a second reader wrote when it checked this one.</summary>
+    public string? ReaderCheck { get; init; }
+
+    /// <summary>The route that answered the value, when a learned route did.</summary>
+    public string? ValueAnsweredBy { get; init; }
+
+    /// <summary>What the route read and answered, beside the value it replaced.</summary>
+    public FieldRouteAnswer? RouteAnswer { get; init; }
+
+    /// <summary>The evidence page was cited by the reader itself, even with no line cited.</summary>
+    public bool EvidencePageCited { get; init; }
 }
 
-public sealed class LineItemRow
-{
-    public required string Tokens { get; set; }
-    public required string RawCells { get; set; }
-    public decimal? Quantity { get; set; }
-    public decimal? UnitPrice { get; set; }
-    public decimal? Amount { get; set; }
-    public bool NeedsReview { get; set; }
-}
+/// <summary>The reading a later answer replaced: who read it and what it read.</summary>
+public sealed record FieldOtherReading(string Source, string? Value);
+
+/// <summary>A learned route's answer: the value it gave, what the field read before, and from where.</summary>
+public sealed record FieldRouteAnswer(string Value, string? ValueRead, string SourceRead, bool BySenderMarks = false);
 
 /// <summary>
-/// EvidenceLineIndexes is optional and stays null when a finding cites no specific lines.
+/// How a reading stands among its peers: how many peer documents there are, how many print the
+/// value and give the same answer, the reader's own confidence, and the ceilings that apply.
 /// </summary>
-public sealed record ValidationFinding(
-    string Code,
-    string Severity,
-    string Detail,
-    IReadOnlyList<int>? EvidenceLineIndexes = null);
+public sealed record FieldPeerEvidence(
+    int Peers,
+    int PrintedOn,
+    int SameAnswer,
+    double ReaderConfidence,
+    bool PrintedHere,
+    int RecordRight,
+    int RecordAnswers,
+    bool OtherBox,
+    string? ReplacedValue,
+    string? OtherBoxLabel,
+    string? LeadingWordsOf,
+    string? ShapeUnlike,
+    bool OwnBoxCompleted);
 
 public sealed class DocumentHighlightLine
 {
@@ -128,22 +138,6 @@ public sealed class DocumentSettings
     public decimal ConversionThreshold { get; set; }
     public string DefaultCurrency { get; set; } = "USD";
     public decimal? BundledSchemaMinimumConfidence { get; set; }
-}
-
-public sealed class DocumentTypeSchema
-{
-    public required string Name { get; set; }
-    public bool Recognized { get; set; }
-    public IReadOnlyList<FieldSchema> Fields { get; set; } = [];
-    public IReadOnlyList<SignalSchema> Signals { get; set; } = [];
-}
-
-public sealed class FieldSchema
-{
-    public required string Name { get; set; }
-    public required string TargetPackage { get; set; }
-    public required string TargetParam { get; set; }
-    public required string Kind { get; set; }
 }
 
 public sealed class SignalSchema

@@ -50,9 +50,6 @@ public static class ComponentNeeds
     }
 }
 
-/// <summary>A fallback taken for a component's cause, with when it was first and last taken and how often.</summary>
-public sealed record FallbackTaken(string Fallback, string Component, string Cause, DateTimeOffset First, DateTimeOffset Last, long Times);
-
 /// <summary>Remembers which components have failed, so a working component is looked at once and a broken one is said about once.</summary>
 public static class ComponentHealth
 {
