@@ -96,11 +96,6 @@ internal sealed partial class DocumentStore : IDisposable
         { TableReadingPlan = field.TableReadingPlan?.ToPlan() };
     }
 
-    private sealed record CarriedLearning(int LayoutCount, int FieldMapCount, int TableMapCount, int NumericMapCount)
-    {
-        public bool Any => LayoutCount > 0 || FieldMapCount > 0 || TableMapCount > 0 || NumericMapCount > 0;
-    }
-
     private CarriedLearning WriteInheritedLearning(
         string jobId,
         string? originJobName,

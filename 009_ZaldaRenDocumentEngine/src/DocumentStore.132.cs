@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     private HashSet<string> OwnCopiesOf(string jobId, IReadOnlyList<JobTrainingSetDocument> incoming)
     {

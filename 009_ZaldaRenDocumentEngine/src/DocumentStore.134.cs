@@ -11,7 +11,7 @@ using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed internal partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     internal static LearningCapabilityReport MeasureLearningCapability(
         IReadOnlyList<LearningCapabilityArea> areas, string state = "settled")

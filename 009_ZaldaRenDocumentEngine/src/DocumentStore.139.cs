@@ -11,18 +11,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private SqliteConnection _connection { get; }
-    private readonly StoreWriterConnection _writerConnection;
-    internal Action<string, string>? WholeReadUnderWriterGateForTests { get; set; }
-    private readonly JsonSerializerOptions _json;
-    private readonly object _gate;
-    internal static bool IncrementalDerivations { get; set; }
-    private const int DerivationHistory = 32;
-    private readonly Dictionary<(string, string), DocumentDerivation> _documentDerivations;
-    private readonly Dictionary<(string, string), DocumentDerivation> _otherDerivations;
-    private readonly Dictionary<(string, string), object> _documentDerivationGates;
-    private readonly Dictionary<(string, string), object> _otherDerivationGates;
-    private static long _derivationRevisions;
     /// <summary>
     /// Returns a copy of the cached per-document map for (jobId, name), patched from the change
     /// ledger when a kept derivation exists; otherwise loads it whole and keeps it if the ledger

@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore
+internal sealed partial class DocumentStore
 {
     internal static bool TableEvidenceEligible([NotNullWhen(true)] JobDefinition? job, [NotNullWhen(true)] JobDocumentTypeDefinition? type)
     {

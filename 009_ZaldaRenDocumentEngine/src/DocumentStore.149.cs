@@ -124,9 +124,6 @@ internal sealed partial class DocumentStore : IDisposable
             found.Add(new PathReplacement(find, replace, whole));
     }
 
-    internal static int FirstPageNumber(DocumentResult document) =>
-        document.Pages.Count != 0 ? document.Pages.Min(page => page.Number) : int.MaxValue;
-
     internal static object TrimmedOrDbNull(string value, int maximumLength)
     {
         // Blank text is stored as SQL NULL; longer text is cut to maximumLength characters.
@@ -222,7 +219,7 @@ internal sealed partial class DocumentStore : IDisposable
         (row.Example.Source ?? row.Example.Original).Split('#')[0];
 
     /// <summary>The job's date order and time zone, read on a private read-only connection.</summary>
-    private (DateOrder? dateOrder, string? timeZoneId) ReadJobDateOrder(string jobId)
+    private (DateOrder? dateOrder, string? timeZoneId) ReadStoredJobDateOrder(string jobId)
     {
         // A separate unpooled read-only connection with a private cache keeps this lookup off the
         // shared read connection and its guard.

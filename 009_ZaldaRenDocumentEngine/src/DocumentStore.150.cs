@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>SQLite memory for captured values and user corrections.</summary>
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>The source document key: the example's source, else one made from its original text.</summary>
     internal static string SourceKey(SearchExample example) => example.Source ?? "document:" + example.Original;

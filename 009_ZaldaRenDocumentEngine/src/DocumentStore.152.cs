@@ -9,8 +9,6 @@ namespace ZaldaRen.DocumentEngine;
 /// document.</summary>
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed partial record RegroupedWindow(int Start, int StoredEnd, int SavedEnd, IReadOnlyList<string> StoredIds);
-
     // The wave held while the dedication questions are answered. The first answer's
     // commit and the question that opens the pause; present only until every dedication
     // is answered.

@@ -260,6 +260,4 @@ internal sealed partial class DocumentStore : IDisposable
         string LayoutId,
         LayoutLineItemDescriptionMapper.DescriptionMap Map,
         int From);
-
-    internal sealed partial record CaptureRow(string On, string Source);
 }

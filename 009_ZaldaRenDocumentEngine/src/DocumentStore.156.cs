@@ -9,7 +9,7 @@ using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>The durable memory of one document.</summary>
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>One prepared document in a freeze's movement plan.</summary>
     private sealed partial record PreparedFreezeDocument;

@@ -76,9 +76,4 @@ internal sealed partial class DocumentStore : IDisposable
     private sealed record LayoutEvidenceDocumentRead(
         string DocumentTypeId,
         IReadOnlyList<LayoutEvidenceFieldRead> Fields);
-
-    private sealed partial record LayoutFieldEvidence(
-        string FieldName,
-        string Value,
-        IReadOnlyList<(PageResult Page, string Source, IReadOnlyList<int> LineIndexes)> Sources);
 }

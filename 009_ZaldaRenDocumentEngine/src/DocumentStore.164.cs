@@ -88,7 +88,7 @@ private sealed record GroupedAgreement(string Bucket, int Verified, int Agreed, 
 
 private sealed record ListAgreementRow(string State, string Mode, double Confidence, string PlaceJson);
 
-    private sealed record ListOnPageRow(
+    private sealed partial record ListOnPageRow(
         string State,
         int Reach,
         bool Fuzzy,

@@ -72,10 +72,4 @@ internal sealed partial class DocumentStore : IDisposable
     /// a changed member tally forgets the answer for its members.</summary>
     private sealed record LayoutTypeAnswerRow(
         string LayoutKey, string AnsweredName, IReadOnlyList<string> MemberDocumentIds);
-
-    /// <summary>A human correction to a line-item table: the column roles and
-    /// the right rows, applying to the matching table shape in the job.</summary>
-    private sealed partial record LineItemCorrectionRow(
-        string TableShapeKey, string CorrectionRole, string Label,
-        decimal? Qty, decimal? UnitPrice, decimal? Net, decimal? VatRate, decimal? Vat, decimal? Gross);
 }

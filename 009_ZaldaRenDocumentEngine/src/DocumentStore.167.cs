@@ -9,7 +9,6 @@ internal sealed partial class DocumentStore : IDisposable
     /// Private row shapes for this store; each record carries a payload and its evidence as JSON
     /// text, and a null TargetFieldId marks a suggestion aimed at the whole type.
     /// </summary>
-    private sealed record SuggestionCandidate(JobSuggestion Suggestion, string JobId, string TargetTypeId, string? TargetFieldId, string PayloadJson, string EvidenceJson);
     private sealed record SuggestionCandidateDraft(string Key, string Kind, string Title, string Detail, int SupportCount, double EstimatedPrecision, string TargetTypeId, string? TargetFieldId, string PayloadJson, string EvidenceJson);
     /// <summary>
     /// Read and Fixed values pair up per line item, and any of them may be null.

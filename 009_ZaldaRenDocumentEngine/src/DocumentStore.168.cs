@@ -89,7 +89,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>
     /// Continuation profile proposal: the terms that mark a page as continuing the previous
     /// document, with how many examples supported them. Pair and SharedIdentifier are optional
-    /// evidence and may both be null.
+    /// evidence and may both be null; when null they are left out of the JSON.
     /// </summary>
     private sealed record BoundaryContinuationSuggestionPayload(
         string ProfileId,
@@ -103,7 +103,9 @@ internal sealed partial class DocumentStore : IDisposable
         /// argument, so a payload built without a pair keeps Pair and SharedIdentifier null.
         /// </summary>
         public int SupportCount { get; init; } = SupportCount;
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public BoundaryContinuationPair? Pair { get; init; } = Pair;
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public BoundaryContinuationPair? SharedIdentifier { get; init; } = SharedIdentifier;
     }
 }

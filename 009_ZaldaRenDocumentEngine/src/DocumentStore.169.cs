@@ -7,19 +7,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    /// <summary>
-    /// Optional Pair and SharedIdentifier are left out of the JSON when null, so a suggestion
-    /// without them serializes to only profile, terms and support count.
-    /// </summary>
-    private sealed record BoundaryContinuationSuggestionPayload(
-        string ProfileId,
-        IReadOnlyList<string> ContinuationTerms,
-        int SupportCount,
-        [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
-        BoundaryContinuationPair? Pair = null,
-        [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
-        BoundaryContinuationPair? SharedIdentifier = null);
-
     private sealed record FieldInstructionSuggestionPayload(
         string FieldName,
         string Instruction,
@@ -56,7 +43,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>
     /// Terms are the opening words seen on that right-hand page.
     /// </summary>
-    private sealed record VerifiedBoundaryOpeningObservation(
+    private sealed partial record VerifiedBoundaryOpeningObservation(
         string BatchId,
         int RightPageNumber,
         bool IsStart,

@@ -6,9 +6,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    /// <summary>A stamp's event id, job, batch, document, and the two fractions it links.</summary>
-    private sealed record ConfirmationOnRecord(
-        string EventId, string JobId, string BatchId, string DocumentId, string Original, string Effective);
     /// <summary>
     /// Holds one shared layout-learning run for a key. Its waiters share a single Done latch and a
     /// single outcome, so a waiter that leaves must not dispose what the others still read.

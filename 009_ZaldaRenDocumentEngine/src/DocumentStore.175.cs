@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     internal sealed record TeachingProjection(
         bool Active,

@@ -444,10 +444,10 @@ private sealed class OwnNameScope {
   return ReadCaseLists(connection, transaction, jobId);
  }
 }
-private sealed class TypeFieldScope {
+private sealed class TypeFieldNameScope {
  public string type;
  public string field;
- public TypeFieldScope() { }
+ public TypeFieldNameScope() { }
  internal bool IsLiveType(JobDocumentTypeDefinition item) {
   // Removed types are skipped. Unlike the other name checks here, type and field names are
   // compared case-sensitively.

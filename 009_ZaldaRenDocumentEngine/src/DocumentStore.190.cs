@@ -679,7 +679,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private sealed class TableTruthScope
+    private sealed class TableTruthBatchScope
     {
         public IReadOnlySet<string>? inBatch;
         public Func<string, TeachingCandidate?>? original;
@@ -688,7 +688,7 @@ internal sealed partial class DocumentStore : IDisposable
         public SqliteTransaction? transaction;
         public Func<FieldValueExample, bool>? inBatchFilter;
 
-        public TableTruthScope()
+        public TableTruthBatchScope()
         {
         }
 
@@ -701,7 +701,7 @@ internal sealed partial class DocumentStore : IDisposable
     private sealed class TableKeyScope
     {
         public ValueTuple<string, string> key;
-        public TableTruthScope? tableScope;
+        public TableTruthBatchScope? tableScope;
 
         public TableKeyScope()
         {

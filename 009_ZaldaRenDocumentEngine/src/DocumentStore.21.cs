@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     private static DocumentResult WithSources(
         DocumentResult document,

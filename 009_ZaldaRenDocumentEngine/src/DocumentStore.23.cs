@@ -155,9 +155,7 @@ internal sealed partial class DocumentStore : IDisposable {
 
     internal Action<string>? BeforeCaseRouteKeptForTests { get; set; }
     internal Action<CaseRouteTimes>? CaseRouteTimedForTests { get; set; }
-    internal Action<CaseTrainingInputs>? CaseTrainingInputsForTests { get; set; }
     internal Action<IReadOnlyList<CaseFieldEvidence>>? CaseFieldEvidenceForTests { get; set; }
-    internal int CaseTrainingLimit { get; set; } = 3000;
 
     // The route keys one store keeps in memory for this data folder, for tests.
     internal IReadOnlyList<string> CaseRoutesInMemoryForTests {

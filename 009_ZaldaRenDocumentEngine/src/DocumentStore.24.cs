@@ -13,7 +13,7 @@ internal sealed partial class DocumentStore : IDisposable
     // and the reason each says, and the senders it matched
     internal Action<CaseTrainingInputs>? CaseTrainingInputsForTests { get; set; }
     // The reach of what a case is taught
-    internal int CaseTrainingLimit { get; set; }
+    internal int CaseTrainingLimit { get; set; } = 3000;
     private (CaseRoute Route, List<CaseDocument> Documents, List<string> Labels, CaseGapLearner? GapLearner, List<string> Reads, List<string> Senders, JobPicture Picture) TrainCaseRoute(
         string jobId, CaseRouteTimes times)
     {

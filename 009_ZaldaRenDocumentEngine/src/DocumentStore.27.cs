@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>
     /// Replays one job's confirmed-table events, or every job's when jobId is null, in the order

@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>SQLite persistence for job versions, document definitions, and document results.</summary>
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>Decides which confirmation seals survive a field rename.</summary>
     /// <remarks>A seal is kept only when the renamed type means the same as the saved type and the seal still verifies, path-free, against its document and page assets.</remarks>

@@ -137,7 +137,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // Each successful read is cached so a later failed read can reuse the last known order
             // instead of the process culture.
-            return _lastJobDateOrders[jobId] = Engine.ReadJobDateOrder(this, jobId);
+            return _lastJobDateOrders[jobId] = ReadStoredJobDateOrder(jobId);
         }
         catch (Exception ex) when (ex is SqliteException or JsonException or IOException)
         {

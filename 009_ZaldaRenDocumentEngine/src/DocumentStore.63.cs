@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     private bool TryCompleteJobWorkCleanup(string batchId)
     {

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>
     /// Syncs one job's layout rows to the prepared set while touching as few rows as it can. When

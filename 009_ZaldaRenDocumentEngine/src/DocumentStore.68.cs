@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>
     /// Rebuilds the stored column maps for a job. With onlyLayouts null every map of the job is

@@ -28,7 +28,7 @@ namespace ZaldaRen.DocumentEngine;
 /// claim; composing an already-stored file only adds the document to a confirmed set, and an observed
 /// duplicate additionally becomes a location record.
 /// </summary>
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>
     /// Read in the exception filter of RebuildLayoutIndexNow while shutdown may set it from another
@@ -45,7 +45,6 @@ sealed partial class DocumentStore : IDisposable
     /// cancellable by the item's own deadline and by shutdown instead of being an open ended queue.
     /// </summary>
     readonly LayoutRebuildSlots _layoutRebuilds;
-    internal StoreDiagnostics Diagnostics { get; }
 
     /// <summary>
     /// Run the rebuild inline. A slot holder does this instead of asking for its own slot: waiting for the same

@@ -11,7 +11,7 @@ using ZaldaRen.SemanticReader;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>
     /// Decides, per document type and field, whether cutting predicted values to their expected

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
 
-partial class DocumentStore
+internal sealed partial class DocumentStore
 {
     /// <summary>
     /// A copy of the exact proved document result with the optional local read

@@ -20,5 +20,5 @@ internal sealed partial class DocumentStore
         IReadOnlyList<DocumentConfirmationPageAsset> PageAssets);
 
     /// <summary>The Job plus its stored document results, read as a confirmation candidate.</summary>
-    private sealed record ConfirmationCandidateRead(JobDefinition Job, IReadOnlyList<DocumentResult> Documents);
+    private sealed partial record ConfirmationCandidateRead(JobDefinition Job, IReadOnlyList<DocumentResult> Documents);
 }

@@ -171,7 +171,4 @@ internal sealed partial class DocumentStore
     }
 
     private sealed record TableUsePart(IReadOnlyList<(string, string, int)> Rows);
-
-    private sealed partial record LayoutEvidenceRow(long RowId, string DocumentId,
-        string DocumentType, string DocumentTypeId, bool Verified, int FirstPageNumber);
 }

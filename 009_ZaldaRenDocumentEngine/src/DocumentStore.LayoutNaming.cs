@@ -298,9 +298,6 @@ ORDER BY p.batch_id, p.document_id, p.page_position;";
         return examples;
     }
 
-    internal sealed record LayoutNameRow(
-        string NameId, string Name, IReadOnlyList<string> Anchors, string NamedAt, string Source);
-
     public LayoutNameResult RenameLayout(string jobId, LayoutNameRequest request)
     {
         var name = NormalizeLayoutName(request.Name);

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace ZaldaRen.DocumentEngine;
 
-sealed partial class DocumentStore {
+internal sealed partial class DocumentStore {
     /// <summary>
     ///     Measures learning capability per area from the layout snapshot scopes, person-confirmed answers and
     ///     boundary observations. Page breaks that a case route already earned count as seen both ways.

@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
-sealed partial class DocumentStore
+internal sealed partial class DocumentStore
 {
     /// The document identities already used anywhere — a batch document OR a recorded document type reading — so the merged restore can keep them apart.
     private HashSet<string> DocumentIdentitiesInUse(IEnumerable<string> ids) => ReadSnapshot((connection, transaction) =>

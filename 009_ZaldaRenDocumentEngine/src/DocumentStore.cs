@@ -162,10 +162,6 @@ internal sealed partial class DocumentStore : IDisposable
     private string _writerGateOwner;
     private static readonly ConcurrentDictionary<string, bool> GateOrderReported;
     private static readonly TimeSpan DisposeWaitBudget;
-    /// <summary>
-    /// volatile makes a write from one thread visible to reads on other threads without a lock.
-    /// </summary>
-    private volatile bool _closing;
     private readonly CancellationTokenSource _closeStop;
     private int _disposeStarted;
     private int _connectionsDisposed;
@@ -377,7 +373,6 @@ internal sealed partial class DocumentStore : IDisposable
     private const int LayoutNameAnchorLimit = 2000;
     private const int ExamplePageCandidates = 6;
     private const int LayoutNameSamples = 2;
-    private readonly LayoutRebuildSlots _layoutRebuilds;
     private readonly ConcurrentDictionary<string, LayoutPublicationSignal> _layoutPublicationSignals;
     internal const int LayoutReplayCap = 200;
     private readonly ConcurrentDictionary<string, byte> _layoutReplaysInFlight;
@@ -419,7 +414,6 @@ internal sealed partial class DocumentStore : IDisposable
     internal const int TypeExamplesNeeded = 3;
     internal const int TypeHeldOutNeeded = 8;
     internal const int MinimumConfirmedDocumentKinds = 2;
-    internal const int TypeReplayCap = 120;
     internal const int FieldInstructionTrialLimit = 16;
     internal const int FieldFormatValuesNeeded = 4;
     internal const int FieldFormatDistinctNeeded = 3;
@@ -674,7 +668,6 @@ internal sealed partial class DocumentStore : IDisposable
     /// target keeps any surrounding spaces.
     /// </summary>
     internal const string CorrectionDocumentKey = "CASE WHEN TRIM(target_id)='' THEN NULL WHEN instr(target_id,':')>0 THEN substr(target_id,1,instr(target_id,':')-1) ELSE target_id END";
-    private const string ProcessingModeJournalKind = "processing-mode-v1";
     private readonly Dictionary<string, (string, DateTimeOffset, Task<ReviewedAccuracyEstimate>)> _reviewedAccuracy;
     private readonly ConcurrentDictionary<string, string> _sourceSeparationStamps;
     private static readonly IReadOnlyList<string> TableReadingChangeKinds;

@@ -6,6 +6,7 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    /// <summary>A stamp's event id, job, batch, document, and the two fractions it links.</summary>
     internal sealed record ConfirmationOnRecord(
         string EventId,
         string JobId,
