@@ -83,6 +83,8 @@ internal sealed partial class DocumentStore : IDisposable
             // A null key becomes empty, and since blank keys are never indexed, such a row is
             // always refused as unmatched.
             var key = (row.SourceKey ?? "").Trim();
+            void Fail(string reason, IEnumerable<string>? names = null) =>
+                refused.Add(new TruthRowRefusal(index, key, reason, (names ?? Array.Empty<string>()).ToList()));
             if (row.Source is not null && !TruthRowSources.Contains(row.Source))
                 Fail("unknown-source", [row.Source]);
             else if (!byKey.TryGetValue(key, out var matching) || matching.Count == 0)
@@ -335,6 +337,8 @@ internal sealed partial class DocumentStore : IDisposable
         bool forOperator
     ) {
         var moved = 0;
+        void RefuseMove((int Index, string Key, TruthRowDocument Document, bool ToTraining) move, string reason, string sentence) =>
+            refused.Add(new TruthRowRefusal(move.Index, move.Key, "cannot-move", [reason]) { Sentence = sentence });
         // Moves are grouped by batch because training is marked one batch at a time.
         foreach (var chunk in moves.GroupBy(item => item.Document.Batch, StringComparer.Ordinal))
         {
@@ -402,6 +406,8 @@ ORDER BY batch_id, position;
 """;
                 read.Parameters.AddWithValue("$j", jobId);
                 using var reader = read.ExecuteReader();
+                // A column as a string; null where it is null or not text.
+                string? ReadString(int index) => reader.IsDBNull(index) ? null : reader.GetValue(index) as string;
                 var result = new Dictionary<string, TruthRowDocument>(StringComparer.Ordinal);
                 while (reader.Read())
                 {

@@ -110,9 +110,9 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>Whether a stored decision still holds this key back: never, dismissed until the saved support has been exceeded, or snoozed until its date has passed.</summary>
-    private static bool IsHeldBack(string key, int support, ref aqf locals)
+    private static bool Obsolete(string key, int support, IReadOnlyDictionary<string, (string, int, string)> decisions, DateTimeOffset now)
         =>
-            locals.decisions.TryGetValue(
+            decisions.TryGetValue(
                        key,
                        out (string state, int support, string until) record
                    ) && record.state switch {
@@ -120,7 +120,7 @@ internal sealed partial class DocumentStore : IDisposable
                            true, "dismissed" =>
                            support <= record.support,
                            "snoozed" =>
-                           record.until is null || !DateTimeOffset.TryParse(record.until, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset date) || date > locals.now, _ =>
+                           record.until is null || !DateTimeOffset.TryParse(record.until, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset date) || date > now, _ =>
                                false
                        };
 
@@ -176,13 +176,13 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal static List<T> ListFor<T>(Dictionary<string, List<T>> by, string document) => by.TryGetValue(document, out var found) ? found : by[document] = [];
 
-    private void NoteDifference(string name, object kept, object original, ref arq locals)
+    private void NoteDifference(string name, object kept, object original, List<string> differences)
     {
         // Values are compared through their serialized JSON with the store's options, so reference
         // equality and member types do not matter, only the output text.
         if (JsonSerializer.Serialize(kept, _json) != JsonSerializer.Serialize(original, _json))
         {
-            locals.differences.Add(name);
+            differences.Add(name);
         }
     }
 
@@ -227,39 +227,6 @@ internal sealed partial class DocumentStore : IDisposable
         => document.Pages.Count == 0
             ? int.MaxValue
             : document.Pages.Min(@page => @page.Number);
-
-    /// <summary>Registers the document under a trimmed key, skipping blank keys.</summary>
-    private static void RegisterKey(string key, string document, ref atn locals)
-    {
-        if (string.IsNullOrWhiteSpace(key))
-        {
-            return;
-        }
-
-        // Trimmed keys share one set, so " A" and "A" register together.
-        if (!locals.byKey.TryGetValue(key.Trim(), out HashSet<string>? documents))
-        {
-            // Document sets compare ordinally, so ids differing only in case stay separate.
-            locals.byKey[key.Trim()] = documents = new HashSet<string>(StringComparer.Ordinal);
-        }
-
-        documents.Add(document);
-    }
-
-    private static void RefuseCannotMove(
-        (int Index, string Word, TruthRowDocument? Truth, bool Solid) item, string word, string sentence, ref atu locals
-    )
-    {
-        locals.refused.Add(new TruthRowRefusal(item.Index, item.Word, "cannot-move", [word])
-        {
-            Sentence = sentence
-        });
-    }
-
-    /// <summary>A column as a string; null where it is null or not text.</summary>
-    private static string? ReadText(int index, ref atx locals)
-        =>
-            locals.reader.IsDBNull(index) ? null : locals.reader.GetValue(index) as string;
 
     /// <summary>Records a type-removal learning reset for the type or one of its fields and returns its id.</summary>
     private string InsertTypeRemovalReset(string scope, JobFieldDefinition? field, ref aun locals)
@@ -461,17 +428,6 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
     internal static string TermsKey(IEnumerable<string> terms)
         =>
             string.Join("\u001F", terms.Order(StringComparer.OrdinalIgnoreCase));
-
-    /// <summary>Records one probe: when it ran, its target and its kinds.</summary>
-    private static void StampProbe(string when, string target, string[] kinds, ref azy locals)
-    {
-        locals.stampAt.Value = when;
-        locals.stampTarget.Value = target;
-        locals.stampKinds.Value = JsonSerializer.Serialize(kinds);
-        // The parameters are set on a prepared command before each run, so the command is reused
-        // for every probe.
-        locals.stamp.ExecuteNonQuery();
-    }
 
     private void AddJunkAnswer(
         string batchId, string documentId, bool junk, string kind, DateTimeOffset at, string pagesJson,

@@ -325,7 +325,6 @@ public List<JobFieldDefinition>? scalar;
 public IReadOnlyList<string>? empty;
 public IReadOnlyDictionary<string, string>? fields;
 public TruthRowDocument? document;
-internal void advh(string reason, [Optional, DefaultParameterValue(null)] IEnumerable<string>? names, ref atn refusals, ref ato row) { refusals.refused.Add(new TruthRowRefusal(row.index,key!,reason,(names??Array.Empty<string>()).ToList())); }
 internal bool advi(JobDocumentTypeDefinition item) { return item.Status!="removed" && item.Name.Equals(typeName,StringComparison.OrdinalIgnoreCase); }
 internal bool advj(string name) { return !scalar!.Any(field=>field.Name.Equals(name.Trim(),StringComparison.OrdinalIgnoreCase)); }
 internal bool advk(string name) { return empty!.Any(blank=>blank.Trim().Equals(name.Trim(),StringComparison.OrdinalIgnoreCase)); }
