@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using ZaldaRen.DocumentEngine.Persistence.Export;
-using ZaldaRen.DocumentEngine.Workflow;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -34,7 +34,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             if (cold == ColdLoad.Refused)
                 return null!;
-            if (cold == ColdLoad.OnWriter)
+            if (cold == ColdLoad.Here)
                 return new DocumentParts<T>(load(connection, transaction, null), Interlocked.Increment(ref _derivationRevisions), null);
             using var snapshot = OpenReadSnapshotConnection(name);
             using var snapshotTransaction = snapshot.BeginTransaction(deferred: true);
@@ -101,8 +101,8 @@ internal sealed partial class DocumentStore : IDisposable
                 }
             }
             // On the writer-only path a large patch set is still loaded on the writer, because
-            // OnWriter never opens a snapshot.
-            if (patched && changedDocuments.Count > 400 && cold != ColdLoad.OnWriter)
+            // Here never opens a snapshot.
+            if (patched && changedDocuments.Count > 400 && cold != ColdLoad.Here)
             {
                 if (cold == ColdLoad.Refused)
                     return null!;

@@ -1,4 +1,3 @@
-using ZaldaRen.Semantic.Core.Protocol;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 

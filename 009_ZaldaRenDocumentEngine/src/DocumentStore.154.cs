@@ -6,10 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZaldaRen.DocumentEngine.Documents;
-using ZaldaRen.DocumentEngine.Batches;
-using ZaldaRen.DocumentEngine.Delivery;
-using ZaldaRen.DocumentEngine.Destinations;
 using ZaldaRen.SemanticReader;
 using Microsoft.Data.Sqlite;
 

@@ -1,18 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZalreDex.Persistence;
-using ZaldaRen.Analysis.Filing;
-using ZaldaRen.Analysis.Interpretation;
-using ZaldaRen.Analysis.Persistence;
-using ZaldaRen.Analysis.Recognition;
-using ZaldaRen.Analysis.WholeDocument;
-using ZaldaRen.DocumentEngine.Approval;
-using ZaldaRen.DocumentEngine.Daemon;
-using ZaldaRen.DocumentEngine.Export;
-using ZaldaRen.DocumentEngine.Interchange;
-using ZaldaRen.DocumentEngine.Vault;
-using ZaldaRen.SetupReasoning;
-using ZaldaRen.SemanticProtocol;
 
 namespace ZaldaRen.DocumentEngine;
 

@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using ZaldaRen.SemanticReader;
-using ZaldaRen.SemanticReader.DocumentWorkbench;
-using ZaldaRen.WorkforceConstruction.RuleBuilder;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

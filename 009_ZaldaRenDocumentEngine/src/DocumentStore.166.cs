@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using ZaldaRen.Semantics;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZaldaRen.SetupReasoning.Reasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

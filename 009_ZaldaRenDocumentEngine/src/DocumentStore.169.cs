@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZaldaRen.SemanticReader.Core;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,5 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,5 +1,4 @@
 using ZaldaRen.CloudSemanticProtocol;
-using ZaldaRen.SetupReasoning;
 using System.Text.Json;
 
 namespace ZaldaRen.DocumentEngine;

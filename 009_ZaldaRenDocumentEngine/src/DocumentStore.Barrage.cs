@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using ZaldaRen.SetupReasoning;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ZaldaRen.DocumentEngine.Protocol;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
