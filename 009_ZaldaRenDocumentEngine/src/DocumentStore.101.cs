@@ -293,14 +293,14 @@ LIMIT 1
                 ? null
                 : found;
             var terms = pair is { } pairElement
-                ? ReadTerms(pairElement, "pageTerms")
-                : ReadTerms(root, opening ? "openingTerms" : "continuationTerms");
+                ? OptionalStrings(pairElement, "pageTerms")
+                : OptionalStrings(root, opening ? "openingTerms" : "continuationTerms");
             // Without readable terms the boundary suggestion is not described at all, rather than
             // shown with an empty pattern row.
             if (terms is null) return null;
             details.Add(new SuggestionDecisionDetail("Applies to", "Document grouping across this job; not restricted to a document type"));
             details.Add(new SuggestionDecisionDetail("Words in the learned pattern", string.Join(" · ", terms)));
-            if (pair is { } precededPair && ReadTerms(precededPair, "precededByTerms") is { } precededBy)
+            if (pair is { } precededPair && OptionalStrings(precededPair, "precededByTerms") is { } precededBy)
                 details.Add(new SuggestionDecisionDetail("Only after a page with", string.Join(" · ", precededBy)));
             if (sharedIdentifier)
                 details.Add(new SuggestionDecisionDetail("Only when", "The page prints a number the page before it prints, such as the same PO number"));

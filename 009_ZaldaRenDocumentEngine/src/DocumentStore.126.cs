@@ -255,5 +255,8 @@ internal sealed partial class DocumentStore : IDisposable
             }
         }
         return described;
+
+        // Each part is described as the store's JSON of it, so two descriptions compare as text.
+        string AsJson(object? value) => JsonSerializer.Serialize(value, _json);
     }
 }

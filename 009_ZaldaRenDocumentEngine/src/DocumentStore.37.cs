@@ -457,13 +457,13 @@ internal sealed partial class DocumentStore : IDisposable
     {
         command.Parameters.AddWithValue(
             "$failureCategory",
-            Truncate(category, DerivationHistory));
+            TrimmedOrDbNull(category!, DerivationHistory));
         command.Parameters.AddWithValue(
             "$failureMessage",
-            Truncate(message, MaximumAutomaticHoldMessageLength));
+            TrimmedOrDbNull(message!, MaximumAutomaticHoldMessageLength));
         command.Parameters.AddWithValue(
             "$failureDetail",
-            Truncate(detail, 400));
+            TrimmedOrDbNull(detail!, 400));
     }
 
     /// <summary>

@@ -152,6 +152,7 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly JsonSerializerOptions _json;
     private readonly string _dataRoot;
     private readonly object _gate;
+    private readonly object _readGate = new();
     private readonly HashSet<string> _activeJobImports;
     private readonly ConcurrentDictionary<string, string> _ownedJobWorkClaims;
     private static readonly ConcurrentDictionary<string, CompletedJobWorkClaim> CompletedJobWorkClaims;
@@ -647,6 +648,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal const string RestoredAutomaticDeletesQuery = "SELECT x.shape_id, x.batch_id, x.document_id FROM document_deletions AS x\nWHERE x.job_id = $job AND x.deleted_by = $byLearned AND x.shape_id IS NOT NULL AND x.restored_at IS NOT NULL\n  AND x.restored_at > (SELECT MAX(t.adopted_at) FROM job_junk_shape_tuning AS t\n      WHERE t.job_id = x.job_id AND t.shape_id = x.shape_id AND t.state = $adopted);";
     private JsonSerializerOptions _keptJson;
+    /// <summary>The options kept rows are read back with: a copy of the store's own, made once.</summary>
+    private JsonSerializerOptions KeptJson => _keptJson ??= new JsonSerializerOptions(_json);
     private readonly ConcurrentDictionary<string, LearnerFailureLedger> _learnerFailures;
     private readonly Dictionary<string, string> _learningSessionsBegun;
     internal const string UpdateStopReason = "ZaldaRen is installing an update.";

@@ -405,4 +405,12 @@ WHERE data_table_id=$id ORDER BY row_number LIMIT $limit;
         // switches are not stored.
         NormalizeSpellingSwitches(rule.MatchLadder.Normalisation,valueKind,findColumn);
     }
+
+    // A rung's name as the lookup reports say it.
+    private static string RungName(string rung) => rung switch
+    {
+        "exact" => "Exact matching",
+        "character-confusion" => "Character-confusion matching",
+        _ => "Fuzzy matching",
+    };
 }
