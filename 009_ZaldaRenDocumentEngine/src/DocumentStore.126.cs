@@ -47,7 +47,7 @@ internal sealed partial class DocumentStore : IDisposable
         AddJobReading(readings, jobId, "save readings read ahead", _saveReadingNames, null);
         AddJobReading(readings, jobId, "published layout members", _publishedLayoutMembers, null);
         readings.Add(("doubted layouts", () => CountDoubtedLayouts(jobId), () => ForgetDoubtedLayouts(jobId)));
-        readings.Add(("shared layout learns", () => CountSharedLayoutLearns(jobId), () => ForgetSharedLayoutLearns(jobId)));
+        readings.Add(("shared layout learns", () => SharedLayoutLearnHeld(jobId), () => ForgetSharedLayoutLearn(jobId)));
         AddJobReading(readings, jobId, "filing use", _filingUse, null);
         AddJobReading(readings, jobId, "nothing ready", _nothingReady, null);
         readings.Add(("held work settings moved", () => CountHeldWorkSettingsMoved(jobId), () => ForgetHeldWorkSettingsMoved(jobId)));
@@ -56,6 +56,82 @@ internal sealed partial class DocumentStore : IDisposable
         readings.Add(("table rule use", () => CountTableRuleUse(ofJob), () => ForgetTableRuleUse(ofJob)));
         readings.Add(("runtime layout memos", () => CountRuntimeLayoutMemos(jobId), () => ForgetRuntimeLayoutMemos(jobId)));
         return readings;
+    }
+
+    /// <summary>
+    /// One per-job cache as a reading: it counts 1 while it holds the job's entry. The gate is the
+    /// lock the cache is kept under where that is not the cache itself.
+    /// </summary>
+    private static void AddJobReading<T>(List<(string Name, Func<int> Count, Action Forget)> readings, string jobId,
+        string name, Dictionary<string, T> cache, object? gate)
+    {
+        var held = gate ?? cache;
+        readings.Add((name, () => { lock (held) return cache.ContainsKey(jobId) ? 1 : 0; },
+            () => { lock (held) cache.Remove(jobId); }));
+    }
+
+    private static int CountDerivations(Dictionary<(string, string), DocumentDerivation> derivations, string jobId)
+    {
+        lock (derivations) return derivations.Keys.Count(key => key.Item1 == jobId);
+    }
+
+    private void ForgetDerivations(Dictionary<(string, string), DocumentDerivation> derivations, string jobId)
+        => ForgetDerivations(derivations, key => key.Item1 == jobId);
+
+    private int CountDoubtedLayouts(string jobId)
+    {
+        lock (_doubtedLayouts) return _doubtedLayouts.ContainsKey(jobId) ? 1 : 0;
+    }
+
+    private void ForgetDoubtedLayouts(string jobId)
+    {
+        lock (_doubtedLayouts) ForgetDoubtedLayoutsOf(jobId);
+    }
+
+    private int CountHeldWorkSettingsMoved(string jobId)
+    {
+        lock (_heldWorkJudged) return _heldWorkReviewSettingsMoved.Contains(jobId) ? 1 : 0;
+    }
+
+    private void ForgetHeldWorkSettingsMoved(string jobId)
+    {
+        lock (_heldWorkJudged) _heldWorkReviewSettingsMoved.Remove(jobId);
+    }
+
+    /// <summary>A key of the job: the job id itself, or one that starts with the job id and the unit separator.</summary>
+    private static bool OfJob(string key, string ofJob) => (key + "\u001F").StartsWith(ofJob, StringComparison.Ordinal);
+
+    private int CountTableRuleCache(string ofJob)
+    {
+        lock (_tableRuleCache) return _tableRuleCache.Keys.Count(key => OfJob(key, ofJob));
+    }
+
+    private void ForgetTableRuleCache(string ofJob)
+    {
+        lock (_tableRuleCache)
+            foreach (var key in _tableRuleCache.Keys.Where(key => OfJob(key, ofJob)).ToList())
+                _tableRuleCache.Remove(key);
+    }
+
+    private int CountTableRuleUse(string ofJob) => _tableRuleUse.Keys.Count(key => OfJob(key, ofJob));
+
+    private void ForgetTableRuleUse(string ofJob)
+    {
+        foreach (var key in _tableRuleUse.Keys.Where(key => OfJob(key, ofJob)).ToList())
+            _tableRuleUse.TryRemove(key, out _);
+    }
+
+    // The memos are kept under the writer gate, as every other use of them is.
+    private int CountRuntimeLayoutMemos(string jobId)
+    {
+        using var guard = Enter(nameof(CountRuntimeLayoutMemos));
+        return _runtimeLayoutMemos.ContainsKey(jobId) ? 1 : 0;
+    }
+
+    private void ForgetRuntimeLayoutMemos(string jobId)
+    {
+        using var guard = Enter(nameof(ForgetRuntimeLayoutMemos));
+        _runtimeLayoutMemos.Remove(jobId);
     }
 
     /// <summary>
