@@ -99,7 +99,7 @@ public sealed class VllmGraniteSemanticReaderBuilder : ICloudVisionSemanticProto
 		}, grammarIdentity);
 		// Only single-page survey requests get the naming prompt; multi-page surveys keep the
 		// inner builder's prompt.
-		if (request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.Survey
+		if (request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.DocumentTypeSurvey
 			&& request.Input.Pages.Count == 1)
 		{
 			var surveyPrompt = SurveyNamingInstruction
@@ -156,7 +156,7 @@ public sealed class VllmGraniteSemanticReaderBuilder : ICloudVisionSemanticProto
 
 	public byte[] SerializeModelRequest(
 		CloudSemanticExecutionPlan plan,
-		IEnumerable<(string DataUrl, string MediaType)> images)
+		IEnumerable<(string MediaType, string Base64)> images)
 		=> new GraniteSemanticReaderBuilder().SerializeModelRequest(plan, images);
 
 	/// <summary>
