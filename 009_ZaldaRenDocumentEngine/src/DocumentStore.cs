@@ -151,6 +151,7 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly JsonSerializerOptions _json;
     private readonly string _dataRoot;
     private readonly object _gate;
+    private readonly object _readGate = new();
     private readonly HashSet<string> _activeJobImports;
     private readonly ConcurrentDictionary<string, string> _ownedJobWorkClaims;
     private static readonly ConcurrentDictionary<string, CompletedJobWorkClaim> CompletedJobWorkClaims;
@@ -161,10 +162,6 @@ internal sealed partial class DocumentStore : IDisposable
     private string _writerGateOwner;
     private static readonly ConcurrentDictionary<string, bool> GateOrderReported;
     private static readonly TimeSpan DisposeWaitBudget;
-    /// <summary>
-    /// volatile makes a write from one thread visible to reads on other threads without a lock.
-    /// </summary>
-    private volatile bool _closing;
     private readonly CancellationTokenSource _closeStop;
     private int _disposeStarted;
     private int _connectionsDisposed;
@@ -376,7 +373,6 @@ internal sealed partial class DocumentStore : IDisposable
     private const int LayoutNameAnchorLimit = 2000;
     private const int ExamplePageCandidates = 6;
     private const int LayoutNameSamples = 2;
-    private readonly LayoutRebuildSlots _layoutRebuilds;
     private readonly ConcurrentDictionary<string, LayoutPublicationSignal> _layoutPublicationSignals;
     internal const int LayoutReplayCap = 200;
     private readonly ConcurrentDictionary<string, byte> _layoutReplaysInFlight;
@@ -418,7 +414,6 @@ internal sealed partial class DocumentStore : IDisposable
     internal const int TypeExamplesNeeded = 3;
     internal const int TypeHeldOutNeeded = 8;
     internal const int MinimumConfirmedDocumentKinds = 2;
-    internal const int TypeReplayCap = 120;
     internal const int FieldInstructionTrialLimit = 16;
     internal const int FieldFormatValuesNeeded = 4;
     internal const int FieldFormatDistinctNeeded = 3;
@@ -652,6 +647,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal const string RestoredAutomaticDeletesQuery = "SELECT x.shape_id, x.batch_id, x.document_id FROM document_deletions AS x\nWHERE x.job_id = $job AND x.deleted_by = $byLearned AND x.shape_id IS NOT NULL AND x.restored_at IS NOT NULL\n  AND x.restored_at > (SELECT MAX(t.adopted_at) FROM job_junk_shape_tuning AS t\n      WHERE t.job_id = x.job_id AND t.shape_id = x.shape_id AND t.state = $adopted);";
     private JsonSerializerOptions _keptJson;
+    /// <summary>The options kept rows are read back with: a copy of the store's own, made once.</summary>
+    private JsonSerializerOptions KeptJson => _keptJson ??= new JsonSerializerOptions(_json);
     private readonly ConcurrentDictionary<string, LearnerFailureLedger> _learnerFailures;
     private readonly Dictionary<string, string> _learningSessionsBegun;
     internal const string UpdateStopReason = "ZaldaRen is installing an update.";
@@ -673,7 +670,6 @@ internal sealed partial class DocumentStore : IDisposable
     /// target keeps any surrounding spaces.
     /// </summary>
     internal const string CorrectionDocumentKey = "CASE WHEN TRIM(target_id)='' THEN NULL WHEN instr(target_id,':')>0 THEN substr(target_id,1,instr(target_id,':')-1) ELSE target_id END";
-    private const string ProcessingModeJournalKind = "processing-mode-v1";
     private readonly Dictionary<string, (string, DateTimeOffset, Task<ReviewedAccuracyEstimate>)> _reviewedAccuracy;
     private readonly ConcurrentDictionary<string, string> _sourceSeparationStamps;
     private static readonly IReadOnlyList<string> TableReadingChangeKinds;
