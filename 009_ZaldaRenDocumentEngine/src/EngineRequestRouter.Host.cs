@@ -108,6 +108,35 @@ internal sealed partial class EngineRequestRouter : IDisposable
     internal Task HandleRequestAsync(string line) =>
         ExecuteLineAsync(line, parts.Output, CancellationToken.None, null);
 
+    SemanticWorkContext SemanticContextFor(EngineRequest request) => SemanticWorkContext.ForEngineRequest(request);
+
+    /// <summary>The commands of the machine the operator works at, handed to the host's implementation.</summary>
+    Task<object> OperatorMachineAsync(EngineRequest request, Action<PipelineProgress> report, CancellationToken cancellation) =>
+        (parts.OperatorMachineCommands ?? throw Missing("the operator machine's commands")).HandleAsync(request,
+            new EngineOperatorMachineContext(store, pipeline, report, cancellation, ProcessAndStoreAsync, SemanticContextFor));
+
+    JobDefinition SaveJobForProcessing(JobDefinition job) => store.SaveJob(job);
+
+    /// <summary>Deletes the job inside what is left of the request's time limit.</summary>
+    async Task<bool> DeleteJobAsync(string jobId, string confirmationName, TimeSpan remaining)
+    {
+        if (remaining <= TimeSpan.Zero)
+            throw new TimeoutException("The job was not deleted in time. Try again after its work settles.");
+        await Task.Run(() => store.DeleteJob(jobId, confirmationName)).WaitAsync(remaining);
+        return true;
+    }
+
+    static long UpdateSequence(string? query) =>
+        long.TryParse(query, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var sequence) && sequence > 0
+            ? sequence
+            : throw new InvalidDataException("An update is named by a positive sequence number.");
+
+    object CancelPreparedUpdate(string? query)
+    {
+        exportScheduler.CancelPreparedUpdate(UpdateSequence(query));
+        return new { cancelled = true };
+    }
+
     static InvalidOperationException Missing(string part) => EngineHostDefaults.Missing(part);
 
     static ISupportDatabaseSnapshot SupportSnapshot() =>
