@@ -267,7 +267,7 @@ internal sealed class ParallelismController : IDisposable
             // Register may add gates during a tick.
             lock (_sync) gates = [.. _gates.Values];
             if (gates.Length == 0) return;
-            loads = gates.Select(g => { var (waiting, active) = g.Load; return new StageLoad(g.Stage, g.Min, g.Start, g.Max, g.Allowed, waiting, active); }).ToList();
+            loads = gates.Select(g => { var (waiting, active) = g.Load; return new StageLoad(g.Stage, g.Min, g.Start, g.Max, g.Allowed, active, waiting); }).ToList();
             double? cpu = ReadCpuPercent();
             if (!loads.Any(l => l.Active > 0 || l.Waiting > 0))
             {

@@ -55,7 +55,7 @@ internal static class ParallelismProfileStore
                 if (_current is not null) return _current;
 
                 var machine = MachineFingerprint.Detect();
-                var memory = SystemMemory.Read().TotalBytes;
+                var memory = SystemMemory.Read().Total;
                 var loaded = Load();
                 // The persisted profile is kept only when its schema is 1 and its fingerprint key
                 // equals this machine's key; anything else, including a file from another machine,
