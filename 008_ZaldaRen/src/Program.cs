@@ -201,7 +201,7 @@ internal class Program
                     () => jobOperations.HasForegroundOperations
                         || Volatile.Read(in activity.ForegroundRuntimeOperations) > 0 || startupReclassifierPause.Held,
                     60,
-                    getLearningProgramIds: () => store.ListJobs().Select(job => job.Id)))
+                    jobs: () => store.ListJobs().Select(job => job.Id)))
             {
                 var startupLayoutReader = LayoutReaderLearningCoordinator.YieldsWhen(
                     () => jobOperations.HasForegroundOperations
@@ -209,12 +209,12 @@ internal class Program
                     () => store.AnyLearningSessionWorking);
                 var layoutReaderTuner = new LayoutReaderTuner(
                     store, pipeline.ReadLayoutFieldsAsync, startupLayoutReader, pipeline.LayoutFieldReaderWidth,
-                    isJobPaused: jobOperations.IsPaused);
+                    paused: jobOperations.IsPaused);
                 using (var layoutLearningWorker = isHealthDiagnostic ? null
                     : new LayoutReaderLearningCoordinator(
                         layoutReaderTuner, startupLayoutReader,
-                        getLearningProgramIds: () => store.ListJobs().Select(job => job.Id),
-                        runtimeHeld: startupReclassifierPause))
+                        jobs: () => store.ListJobs().Select(job => job.Id),
+                        hold: startupReclassifierPause))
                 using (var tableRuleLearner = isHealthDiagnostic ? null : new TableRuleLearner(store,
                     () => jobOperations.HasForegroundOperations
                         || Volatile.Read(in activity.ForegroundRuntimeOperations) > 0 || startupReclassifierPause.Held))
@@ -233,7 +233,7 @@ internal class Program
                     store, pipeline.IdentifyDocumentPartiesAsync,
                     () => jobOperations.HasForegroundOperations
                         || Volatile.Read(in activity.ForegroundRuntimeOperations) > 0,
-                    isJobPaused: jobOperations.IsPaused))
+                    paused: jobOperations.IsPaused))
                 {
                     // The retry coordinator has to exist before the router, but its callback needs
                     // the router. This holder is filled in once the router is built, and a
@@ -280,7 +280,7 @@ internal class Program
                         jobOperations: jobOperations);
                     using var exportScheduler = new ExportScheduler(store, exporter,
                         jobOperations: jobOperations,
-                        cleanupStaging: token =>
+                        drainCleanup: token =>
                             ExportMaintenanceProcess.DrainCleanupQueue(store, ZaldaRenPaths.DataRoot, token),
                         purgeRetention: token => ExportMaintenanceProcess.PurgeRetainedPackages(
                             store, ZaldaRenPaths.DataRoot, DateTimeOffset.UtcNow, token));
