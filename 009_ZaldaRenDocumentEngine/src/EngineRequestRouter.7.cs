@@ -149,7 +149,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         }
         using var lookups = store.OpenLookupPlan(request.JobId);
         var runtimeRoutes = store.ReadLayoutRuntimeRoutes(request.JobId);
-        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.LineItemDescriptionMaps;
+        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.Descriptions;
         var adoptedRoutes = PreparedDocumentCommands.AdoptedRoutesFor(store, request.JobId);
         var passStarted = Stopwatch.StartNew();
         SchemaRefreshReread.Outcome refresh = await SchemaRefreshReread.RunAsync(
@@ -233,7 +233,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             throw new InvalidDataException("The stored batch no longer contains its source-file provenance, so it cannot be re-read safely.");
         using var lookups = store.OpenLookupPlan(request.JobId);
         var runtimeRoutes = store.ReadLayoutRuntimeRoutes(request.JobId);
-        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.LineItemDescriptionMaps;
+        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.Descriptions;
         IntakeRules intakeRules = store.ReadIntakeRules(request.JobId);
         ProcessResult result = await pipeline.ProcessAsync(
             files,
@@ -245,7 +245,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             request.BoundaryOpeningProfiles,
             request.BoundaryContinuationProfiles,
             lookups: lookups,
-            layouts: runtimeRoutes.LayoutIndex,
+            layouts: runtimeRoutes.Index,
             workLayouts: runtimeRoutes.WorkLayouts,
             tables: runtimeRoutes.Tables,
             numericTables: runtimeRoutes.NumericTables,

@@ -327,7 +327,7 @@ internal sealed partial class EngineRequestRouter
     private async Task<ProcessResult> ApplyConfirmedTypeExamplesToStoredBatchOnceAsync(EngineRequest request, System.Threading.CancellationToken cancellationToken)
     {
         var loadedIds = WorkspaceResponseProjection.ValidateLoadedDocumentIds(request.DocumentIds);
-        var descriptionMaps = store.ReadLayoutRuntimeRoutes(request.JobId!).DescriptionMaps;
+        var descriptionMaps = store.ReadLayoutRuntimeRoutes(request.JobId!).Descriptions;
         var folded = await StoredBatchCommands.ApplyConfirmedTypeExamplesAsync(
             store, request.JobId!, request.BatchId!,
             async (batch, lookups) =>
