@@ -48,11 +48,10 @@ sealed partial class EngineRequestRouter : IDisposable
                 // The run waits up to thirty minutes for the job to stay quiet for thirty seconds,
                 // and gives up silently if it never does.
                 if (!await jobOperations.YieldUntilQuietAsync(jobId, TimeSpan.FromSeconds(30),
-                        TimeSpan.FromMinutes(30), TimeSpan.FromMilliseconds(250), acceptForegroundOperation: false))
+                        TimeSpan.FromMinutes(30), TimeSpan.FromMilliseconds(250), startAtLimit: false))
                     return;
                 using var background = await jobOperations.EnterAsync(
-                    jobId, foregroundRequest: false, operatorCancellationToken: default,
-                    applicationShutdown: false, operationName: nameof(StartSuggestedTypeFieldDesigns));
+                    jobId, foreground: false, caller: nameof(StartSuggestedTypeFieldDesigns));
                 stop = background.StopToken;
                 // Be polite to operations that only raced the quiet check while work begins.
                 await jobOperations.YieldWhileOtherOperationsRunAsync(

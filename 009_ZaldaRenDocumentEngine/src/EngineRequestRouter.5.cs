@@ -39,11 +39,11 @@ internal sealed partial class EngineRequestRouter
         SetupAttemptCancellation.Lease? setupAttempt = null;
         PageTurnOwnership.Owner? ownedPageTurn = null;
         IDisposable? maintenance = null;
-        DeletionAdmission.Deletion? deletion = null;
+        JobOperationAdmission.DeletionLease? deletion = null;
         bool deletionCompleted = false;
         bool pauseRequested = false;
         bool pageTurnScopeStale = false;
-        PauseAdmission.PauseRequest? pause = null;
+        JobOperationAdmission.PendingPause? pause = null;
         RereadCancellation? reread = null;
         bool stoppedRereadCompletedEarlier = false;
         bool? resumed = null;
@@ -363,8 +363,7 @@ internal sealed partial class EngineRequestRouter
                         operationJobId,
                         EngineRequestAdmission.CountsAsForegroundWork(request.Command),
                         workToken,
-                        resumeDuringRelease: false,
-                        operation: request.Command);
+                        caller: request.Command);
                     // This is captured before awaiting: an operator write that had to wait behind
                     // another holder yields its lane once more after it gets in.
                     bool waitingForHolder = !admission.IsCompleted;
@@ -1899,7 +1898,7 @@ internal sealed partial class EngineRequestRouter
                             request.DocumentTypes is not { Count: > 0 })
                             throw new InvalidDataException("Reading queue has no selected document or type.");
                         result = await ReclassifyBoundaryDocumentsAsync(
-                            request, requestCancellation, confirmManualReview: true);
+                            request, requestCancellation, forOperator: true);
                         break;
                     case "refresh-batch-schema":
                         if (string.IsNullOrWhiteSpace(request.JobId) ||
@@ -1917,10 +1916,10 @@ internal sealed partial class EngineRequestRouter
                             SemanticContextFor(request), exhaustive: false);
                         break;
                     case "begin-finite-ocr":
-                        result = await ChangeFiniteOcrCapacityAsync(request, activate: true);
+                        result = await ChangeFiniteOcrCapacityAsync(request, begin: true);
                         break;
                     case "end-finite-ocr":
-                        result = await ChangeFiniteOcrCapacityAsync(request, activate: false);
+                        result = await ChangeFiniteOcrCapacityAsync(request, begin: false);
                         break;
                     case "cancel-finite-ocr":
                         if (!Guid.TryParse(request.PreparationGroupId, out _) ||

@@ -125,7 +125,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             throw new InvalidDataException("A live job and its durable acquisition are required for folder preparation.");
         }
 
-        await ChangeFiniteOcrCapacityAsync(request, entering: true);
+        await ChangeFiniteOcrCapacityAsync(request, begin: true);
 
         // Give this exact acquisition one durable preparation and represent
         // it as the existing first-run journal. Recovery never starts another

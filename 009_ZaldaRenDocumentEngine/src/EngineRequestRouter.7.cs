@@ -273,7 +273,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             result = result with { Documents = result.Documents.Where(document => !RereadStop.IsStopped(document)).ToList() };
         }
 
-        result = await ApplyConfirmedTypeExamplesAsync(request.JobId, result, request.DocumentTypes ?? Array.Empty<DocumentTypeSchema>(), cancellationToken, lookups, semantic: semanticContext);
+        result = await ApplyConfirmedTypeExamplesAsync(request.JobId, result, request.DocumentTypes ?? Array.Empty<DocumentTypeSchema>(), cancellationToken, lookups, semanticContext: semanticContext);
         result = FinalLineItemDescriptionProjection.Apply(result, descriptionMaps);
         result = await WithChoiceFieldsAsync(request.JobId, result, cancellationToken);
         // The stop is checked after the extra passes, so the documents read before the stop still

@@ -12,7 +12,7 @@ internal sealed partial class EngineRequestRouter
         jobOperations.ReleaseForegroundHold();
         tableRuleLearner?.Notify(jobId);
         heldWorkRejudger?.Notify(jobId);
-        saveBookkeeping.Notify(jobId, runRouterEpilogue: true);
+        saveBookkeeping.Notify(jobId, confirmation: true);
         junkShapeLearner.Notify(jobId);
         return true;
     }
@@ -347,7 +347,7 @@ internal sealed partial class EngineRequestRouter
 
     internal async Task<ProcessResult> ReclassifyBoundaryDocumentsAsync(EngineRequest request,
                                                                         System.Threading.CancellationToken cancellationToken,
-                                                                        bool forOperator)
+                                                                        bool forOperator = false)
     {
         // The counter stays raised for the whole reread, including a failed one, so other code can
         // tell that a boundary reread is running.
