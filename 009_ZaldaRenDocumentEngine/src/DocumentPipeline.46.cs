@@ -403,12 +403,12 @@ internal sealed partial class DocumentPipeline : IDisposable
                 && !SeparationMode.DecidesBoundaries(RunScope.RunContext.separationMode, RunScope.RunContext.separationBarcodeText)
                 && SourceSeparationPolicy.KeepsWhole(page.SourceSeparation, page.SourceKind, separationPolicies)
                 && !Path.GetExtension(item.SourcePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-                return page with { StartsNewDocument = true, BoundaryConfidence = 1d, BoundaryReasons = new SingleItemList<string>("Source file begins here") };
+                return page with { StartsNewDocument = true, BoundaryConfidence = 1d, BoundaryReasons = ["Source file begins here"] };
             // Any PDF's first page always starts a new document with full boundary confidence,
             // whatever the separation mode. Later pages keep the boundary data they arrived with.
             if (item.SourcePageNumber != 1 || !Path.GetExtension(item.SourcePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                 return page;
-            return page with { StartsNewDocument = true, BoundaryConfidence = 1d, BoundaryReasons = new SingleItemList<string>("Source PDF begins here") };
+            return page with { StartsNewDocument = true, BoundaryConfidence = 1d, BoundaryReasons = ["Source PDF begins here"] };
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 apou.Owner.engine._helpers?.Count ?? 0, pages,
                 ReadWholeTableAsync,
                 readToken => BuildTableEvidenceAsync(pages,
-                    new SingleItemList<DocumentTypeSchema>(SemanticExtractionClient.DiscoveredLineItemSchema(documentType)),
+                    [SemanticExtractionClient.DiscoveredLineItemSchema(documentType)],
                     apou.Owner.engine._semantic, readToken),
                 (evidence, readToken) => !evidence.IsComplete
                     ? ReadWholeTableAsync(readToken)
@@ -68,7 +68,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     apou.Owner.engine._semantic.ExtractDiscoveredLineItemsAsync(
                         documentType,
                         BuildSpatialText(page),
-                        new SingleItemList<string>(page.PreviewPath),
+                        [page.PreviewPath],
                         token,
                         false,
                         context,
@@ -139,7 +139,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 null);
             var recovery = await State.Owner.engine.RecoverGrosslyOffTaskLineItemsAsync(
                 document,
-                new SingleItemList<DocumentTypeSchema>(SemanticExtractionClient.DiscoveredLineItemSchema(type)),
+                [SemanticExtractionClient.DiscoveredLineItemSchema(type)],
                 payload,
                 token,
                 context);

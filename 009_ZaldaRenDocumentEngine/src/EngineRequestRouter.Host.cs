@@ -115,6 +115,13 @@ internal sealed partial class EngineRequestRouter : IDisposable
         (parts.OperatorMachineCommands ?? throw Missing("the operator machine's commands")).HandleAsync(request,
             new EngineOperatorMachineContext(store, pipeline, report, cancellation, ProcessAndStoreAsync, SemanticContextFor));
 
+    /// <summary>A job's page work is claimed under its job, so the job's cleanup knows the root is in use.</summary>
+    Action<string>? WorkRootClaimFor(string? jobId) =>
+        string.IsNullOrWhiteSpace(jobId) ? null : root => store.ClaimJobWorkRoot(jobId, root);
+
+    Action<string>? WorkRootReleaseFor(string? jobId) =>
+        string.IsNullOrWhiteSpace(jobId) ? null : root => store.ReleaseJobWorkRoot(jobId, root);
+
     JobDefinition SaveJobForProcessing(JobDefinition job) => store.SaveJob(job);
 
     /// <summary>Deletes the job inside what is left of the request's time limit.</summary>
