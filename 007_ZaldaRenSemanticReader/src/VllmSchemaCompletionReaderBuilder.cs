@@ -105,7 +105,7 @@ public sealed class VllmSchemaCompletionReaderBuilder : ICloudVisionSemanticProt
         var plan = _baseline.Build(baselineRequest, baselineIdentity);
         // Examples are captured only for schema suggestion; for every other variant they stay
         // null, which later makes BuildCompletion and BuildDuplicateSchemaRetry return null.
-        var examples = request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.SchemaSuggestion
+        var examples = request.Input.Focus.ReaderVariant == CloudSemanticReaderVariant.UsefulFieldSchema
             ? request.Input.Pages.Select(page => page.OcrText).ToArray()
             : null;
         return plan with { ReaderIdentity = identity, ReaderIdentityDigest = digest, SchemaDiscoveryExamples = examples };
@@ -220,7 +220,7 @@ public sealed class VllmSchemaCompletionReaderBuilder : ICloudVisionSemanticProt
         return merged;
     }
 
-    public byte[] SerializeModelRequest(CloudSemanticExecutionPlan plan, IEnumerable<(string Name, string ContentType)> images)
+    public byte[] SerializeModelRequest(CloudSemanticExecutionPlan plan, IEnumerable<(string MediaType, string Base64)> images)
     {
         // A plan is recognised as a completion only by its response format text matching
         // CompletionFormat exactly; any other plan, including a duplicate retry, is serialized by
