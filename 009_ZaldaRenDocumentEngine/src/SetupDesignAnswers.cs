@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static ZaldaRen.DocumentEngine.SetupSchemaLibrary;
 namespace ZaldaRen.DocumentEngine;
 
 internal static class SetupDesignAnswers

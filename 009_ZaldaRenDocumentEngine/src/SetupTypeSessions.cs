@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using static ZaldaRen.DocumentEngine.FilingAdvisorClient;
 
 namespace ZaldaRen.DocumentEngine;
 
