@@ -126,7 +126,7 @@ internal sealed record EnhancedOcrEvidence(
             Engine.RuntimeVersion,
             Engine.OcrVersion,
             Engine.Device,
-            TrustedCloudCapability: true);
+            Initialized: true);
         return new OcrPageResult(
             api,
             0,

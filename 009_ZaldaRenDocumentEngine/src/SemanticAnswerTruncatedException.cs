@@ -1,4 +1,5 @@
 namespace ZaldaRen.DocumentEngine;
+using DocumentSemanticTask = ZaldaRen.CloudSemanticProtocol.CloudSemanticOperation;
 
 /// <summary>
 /// The reader ran out of room to write its answer before it finished.
