@@ -35,10 +35,14 @@ public sealed record ContentCentralCatalogPage(
 /// </summary>
 public sealed record ContentCentralFilingItem(
     string Kind,
-    string? FieldId,
-    string? Literal,
-    string? DatePart,
-    int? MaximumCharacters);
+    string? FieldId = null,
+    string? Literal = null,
+    string? DatePart = null,
+    int? MaximumCharacters = null)
+{
+    /// <summary>The line-item group a "group" item names; null for every other kind.</summary>
+    public string? GroupId { get; init; }
+}
 
 /// <summary>
 /// EmptyFieldText stands in for empty field values, and InvalidCharacterReplacement replaces

@@ -17,10 +17,10 @@ public sealed record CorrectionRule(
     string DocumentType,
     string Field,
     string Family,
-    string When,
-    string Then,
-    string FromField,
-    int Support)
+    string When = "",
+    string Then = "",
+    string FromField = "",
+    int Support = 0)
 {
     /// <summary>
     /// A one-line reading of the rule, chosen by its <see cref="Family"/>.

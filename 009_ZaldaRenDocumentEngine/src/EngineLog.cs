@@ -200,6 +200,8 @@ internal struct EngineLogLine
     private readonly System.Text.StringBuilder _text;
     public EngineLogLine(int literalLength, int formattedCount) =>
         _text = new System.Text.StringBuilder(literalLength + formattedCount * 8);
+    /// <summary>A line built from another line, as <c>new($"...")</c> writes it.</summary>
+    public EngineLogLine(EngineLogLine line) => _text = line._text;
     public readonly void AppendLiteral(string value) => _text.Append(value);
     public readonly void AppendFormatted(int value) =>
         _text.Append(value.ToString(System.Globalization.CultureInfo.InvariantCulture));

@@ -111,7 +111,7 @@ internal sealed class EnhancedTableEscalation : IDisposable
                 EngineLog.Write(
                     $"Enhanced table region acquired {candidates.Count} source views with " +
                     $"{candidates.Sum(static candidate => candidate.Page.Lines.Count)}" +
-                    " detected lines; pending ordinary printed-cell acceptance.");
+                    $" detected lines; pending ordinary printed-cell acceptance.");
                 return candidates.Count == 0 ? ordinary :
                     [.. ordinary.Concat(candidates)];
             }

@@ -81,7 +81,7 @@ sealed partial class FilingAdvisorClient : IDisposable
             documentFields = documentFields.Except(
                 conflicts, StringComparer.OrdinalIgnoreCase).ToArray();
             EngineLog.Write($"Setup schema: {conflicts.Length} name(s) given as both " +
-                "a document value and a row column were kept as row columns.");
+                $"a document value and a row column were kept as row columns.");
         }
         // A repeating table is only reported when at least two row columns survive; a single
         // column is still returned but does not count as a table.
