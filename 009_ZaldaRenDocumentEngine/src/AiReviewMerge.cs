@@ -7,7 +7,7 @@ internal static class AiReviewMerge
 
     internal const string ReviewerWinsSwitch = "Review__ReviewerWins";
 
-    internal static bool Corroborate => ReviewSwitches.On(Switch, defaultValue: true);
+    internal static bool Corroborate => ReviewSwitches.On(Switch, fallback: true);
     /// <summary>
     /// Reviewer-wins defaults on only when the processor reviewer is chosen, while corroboration
     /// defaults on everywhere.

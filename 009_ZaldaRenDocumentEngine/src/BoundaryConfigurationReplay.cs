@@ -32,7 +32,7 @@ internal static class BoundaryConfigurationReplay
             BoundaryCascade.CascadeResult decoded = BoundaryCascade.Decode(
                 renumbered,
                 fingerprints,
-                continuations: setting.Continuations);
+                taughtContinuations: setting.Continuations);
             // Requested positions are mapped back to stream page numbers, which are the keys image
             // evidence uses.
             foreach (int gap in BoundaryCascadeEvidence.RequestedPositions(renumbered.Length, decoded.UncertainGaps))
@@ -301,7 +301,7 @@ internal static class BoundaryConfigurationReplay
                         BoundaryCascade.CascadeResult decoded = BoundaryCascade.Decode(
                             candidate,
                             fingerprints,
-                            continuations: setting.Continuations);
+                            taughtContinuations: setting.Continuations);
                         IReadOnlyList<int> gaps = decoded.UncertainGaps;
                         IReadOnlySet<int> requested = BoundaryCascadeEvidence.RequestedPositions(candidate.Length, gaps);
                         foreach (int gap in requested)
@@ -324,7 +324,7 @@ internal static class BoundaryConfigurationReplay
                         // requested, because only then can a fingerprint have been merged.
                         if (images is not null && requested.Count > 0)
                             decoded = BoundaryCascade.Decode(
-                                candidate, fingerprints, continuations: setting.Continuations);
+                                candidate, fingerprints, taughtContinuations: setting.Continuations);
                         HashSet<int> markedStarts = decoded.Starts.Select(position => acquisition[position - 1].Number).ToHashSet();
                         recordStarts = MarkedStarts(markedStarts);
                         // Rejected gaps define competing candidates: all split, all merged,

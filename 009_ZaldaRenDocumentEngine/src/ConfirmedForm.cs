@@ -13,12 +13,12 @@ internal static class ConfirmedForm
     internal const string GuardSwitch = "Review__ConformGuard";
 
     // Both switches are off by default.
-    internal static bool AgreementOn => ReviewSwitches.On(AgreementSwitch, defaultOn: false);
+    internal static bool AgreementOn => ReviewSwitches.On(AgreementSwitch, fallback: false);
 
     /// <summary>
     /// Read on each access, so a change to the switch takes effect without restarting.
     /// </summary>
-    internal static bool GuardOn => ReviewSwitches.On(GuardSwitch, defaultOn: false);
+    internal static bool GuardOn => ReviewSwitches.On(GuardSwitch, fallback: false);
 
     /// <summary>The remembered corrections agree when at least three of them, and more than half, share one shape, and all read on the same number of lines and alike in holding a digit or not.</summary>
     internal static bool Agrees(IReadOnlyList<string> examples)

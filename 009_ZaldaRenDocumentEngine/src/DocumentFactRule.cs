@@ -81,7 +81,7 @@ internal static partial class DocumentFactRule
             // The same live override is applied when scoring. Otherwise Execute would refuse every
             // imported document and the count would only reflect live ones.
             var value = Execute(history, (example.Facts ?? new DocumentFacts(null, null, null, false)) with { Live = true }, kind);
-            return value is not null && RuleSearch.Same(value, example.Answer, kind, generous: false);
+            return value is not null && RuleSearch.Same(value, example.Answer, kind, held: false);
         });
         // adoptWould is out of all answered documents, including those without a source name.
         return $"a file-name rule was not tried: {Describe(history)} gives the answer on {adoptWould} of {answered.Count} train documents, " +
@@ -183,7 +183,7 @@ internal static partial class DocumentFactRule
         if (!IsDate(kind))
         {
             foreach (var index in Indexes(tokens.Count))
-                if (TokenAt(tokens, index) is { } token && RuleSearch.Same(token, answer, kind, generous: false))
+                if (TokenAt(tokens, index) is { } token && RuleSearch.Same(token, answer, kind, held: false))
                     yield return new DocumentFactSpec(FileName, null, [index], null);
             yield break;
         }

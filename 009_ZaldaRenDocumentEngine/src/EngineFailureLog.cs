@@ -26,7 +26,7 @@ internal static class EngineFailureLog
     /// record of that key.
     /// </summary>
     private static readonly EngineFailureLimiter Limiter = new(
-        perKeyDetailLimit: 5, windowMilliseconds: 600000);
+        perWindow: 5, windowMilliseconds: 600000);
 
     /// <summary>How many times the final learning report is tried before giving up.</summary>
     private const int FinalReportTries = 3;

@@ -10,4 +10,8 @@ public sealed record ExportRunResult(
     int Held,
     int Failed,
     IReadOnlyList<string> Blockers,
-    IReadOnlyList<ExportDocumentSummary> Documents);
+    IReadOnlyList<ExportDocumentSummary>? Documents = null)
+{
+    /// <summary>The documents the run reports on; empty when it reached none.</summary>
+    public IReadOnlyList<ExportDocumentSummary> Documents { get; init; } = Documents ?? [];
+}

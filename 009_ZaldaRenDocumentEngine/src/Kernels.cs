@@ -230,7 +230,7 @@ internal sealed class BoostedTrees
 
     /// <param name="weights">Per-row (already normalised) class weights.</param>
     public static BoostedTrees Train(double[][] rows, int[] labels, int k, double[] weights,
-                                     int rounds, int depth, double rate, int seed)
+                                     int rounds, int depth = 3, double rate = 0.1, int seed = 0)
     {
         var count = rows.Length;
         var features = count == 0 ? 0 : rows[0].Length;
