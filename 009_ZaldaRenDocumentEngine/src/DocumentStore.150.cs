@@ -56,9 +56,9 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>
     /// Whether the value exports the same as the confirmed answer for the field's kind.
     /// </summary>
-    private static bool SameAsConfirmed(string value, ref aob fieldLocals, ref aoc answerLocals)
+    private static bool SameAsConfirmed(string value, JobFieldDefinition field, string confirmed)
         =>
-            AnswerComparison.SameExport(value, answerLocals.confirmed, fieldLocals.field.Kind);
+            AnswerComparison.SameExport(value, confirmed, field.Kind);
 
     /// <summary>
     /// Estimates a string as a fixed 22 bytes of overhead plus two bytes per UTF-16 char; "abc"
@@ -188,9 +188,9 @@ internal sealed partial class DocumentStore : IDisposable
 
     private Guard EnterUndoJobSuggestion() => Enter("UndoJobSuggestion");
 
-    private static JsonElement? FindMember(string name, ref asa locals)
+    private static JsonElement? FindMember(string name, JsonElement row)
     {
-        foreach (JsonProperty member in locals.row.EnumerateObject())
+        foreach (JsonProperty member in row.EnumerateObject())
         {
             // The first member whose name matches ignoring case wins.
             if (member.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -203,9 +203,9 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>A row member's number as invariant text; its raw text where it does not fit a decimal.</summary>
-    private static string? MemberDecimalText(string name, ref asa locals)
+    private static string? MemberDecimalText(string name, JsonElement row)
     {
-        if (!(FindMember(name, ref locals) is { ValueKind: JsonValueKind.Number } value))
+        if (!(FindMember(name, row) is { ValueKind: JsonValueKind.Number } value))
         {
             return null;
         }
@@ -229,7 +229,8 @@ internal sealed partial class DocumentStore : IDisposable
             : document.Pages.Min(@page => @page.Number);
 
     /// <summary>Records a type-removal learning reset for the type or one of its fields and returns its id.</summary>
-    private string InsertTypeRemovalReset(string scope, JobFieldDefinition? field, ref aun locals)
+    private string InsertTypeRemovalReset(string scope, JobFieldDefinition? field, SqliteTransaction transaction,
+        JobDefinition job, JobDocumentTypeDefinition type, string now)
     {
         // The id is a 32-digit hex GUID with no hyphens.
         string id = Guid.NewGuid().ToString("N");
@@ -237,19 +238,19 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // The insert joins the caller's transaction so the reset is rolled back with the rest
             // of the removal.
-            command.Transaction = locals.transaction;
+            command.Transaction = transaction;
             command.CommandText = @"INSERT INTO learning_resets(reset_id,job_id,type_id,scope,field_id,created_at,scope_name,origin)
 VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
             command.Parameters.AddWithValue("$reset", id);
-            command.Parameters.AddWithValue("$job", locals.job.Id);
-            command.Parameters.AddWithValue("$type", locals.type.Id);
+            command.Parameters.AddWithValue("$job", job.Id);
+            command.Parameters.AddWithValue("$type", type.Id);
             command.Parameters.AddWithValue("$scope", scope);
             // A whole-type reset stores a null field id.
             command.Parameters.AddWithValue("$field", @field?.Id ?? (object)DBNull.Value);
-            command.Parameters.AddWithValue("$at", locals.now);
+            command.Parameters.AddWithValue("$at", now);
             // Field resets are named "type: field" so they can be told apart from the type-wide
             // reset.
-            command.Parameters.AddWithValue("$name", @field is null ? locals.type.Name : locals.type.Name + ": " + @field.Name);
+            command.Parameters.AddWithValue("$name", @field is null ? type.Name : type.Name + ": " + @field.Name);
             command.ExecuteNonQuery();
         }
 
@@ -345,9 +346,9 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
             measurement.Answers.Count;
 
     /// <summary>The saved type and field names matching the given names, ignoring case, if both are stored.</summary>
-    private static (string type, string field)? FindSavedTypeField(string typeName, string fieldName, ref axl locals)
+    private static (string type, string field)? FindSavedTypeField(string typeName, string fieldName, JobDefinition saved)
     {
-        JobDocumentTypeDefinition? type = locals.saved.DocumentTypes.FirstOrDefault(
+        JobDocumentTypeDefinition? type = saved.DocumentTypes.FirstOrDefault(
             item => item.Name.Equals(
                         typeName, StringComparison.OrdinalIgnoreCase
                     )
@@ -361,7 +362,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
         return type is not null && field is not null ? (type.Name, field.Name) : null;
     }
 
-    private static void RewriteLayouts(JsonNode? node, ref axz locals)
+    private static void VisitRuleLayouts(JsonNode? node, Func<string, string, IReadOnlyList<string>> rewrite)
     {
         if (node is JsonObject obj)
         {
@@ -373,7 +374,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
                 {
                     // A single layout takes only the first replacement; an empty rewrite keeps the
                     // original name.
-                    obj[name] = locals.rewrite(name, layout!) is { Count: >= 1 } replacements ? replacements[0] : layout;
+                    obj[name] = rewrite(name, layout!) is { Count: >= 1 } replacements ? replacements[0] : layout;
                     continue;
                 }
 
@@ -392,7 +393,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
                             continue;
                         }
 
-                        foreach (string replacement in locals.rewrite(name, layoutName))
+                        foreach (string replacement in rewrite(name, layoutName))
                         {
                             if (seen.Add(replacement))
                             {
@@ -407,7 +408,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
                 // Members other than layout references are searched recursively, so nested layouts
                 // are rewritten too.
-                RewriteLayouts(value, ref locals);
+                VisitRuleLayouts(value, rewrite);
             }
         }
         else
@@ -419,7 +420,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
             foreach (JsonNode? item in array)
             {
-                RewriteLayouts(item, ref locals);
+                VisitRuleLayouts(item, rewrite);
             }
         }
     }
@@ -431,10 +432,10 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
     private void AddJunkAnswer(
         string batchId, string documentId, bool junk, string kind, DateTimeOffset at, string pagesJson,
-        [Optional, DefaultParameterValue(false)] bool fromAi, ref baf locals)
+        HashSet<string> seen, List<JunkAnswer> answers, ref int sparse, bool fromAi = false)
     {
         // A document already seen in this batch is one sample, not two.
-        if (!locals.seen.Add(batchId + "/" + documentId) || string.IsNullOrWhiteSpace(pagesJson))
+        if (!seen.Add(batchId + "/" + documentId) || string.IsNullOrWhiteSpace(pagesJson))
         {
             // A blank page payload also adds nothing.
             return;
@@ -449,7 +450,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
         var fingerprints = saved.Select(LayoutFingerprint.Marks).ToList();
         // Pages with fewer than eight layout marks are counted as sparse.
-        locals.sparse += fingerprints.Count(page => page.Count < 8);
-        locals.answers.Add(new JunkAnswer(batchId, documentId, junk, kind, at, saved, fingerprints, fromAi));
+        sparse += fingerprints.Count(page => page.Count < 8);
+        answers.Add(new JunkAnswer(batchId, documentId, junk, kind, at, saved, fingerprints, fromAi));
     }
 }

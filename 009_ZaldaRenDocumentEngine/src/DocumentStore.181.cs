@@ -21,16 +21,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-private sealed partial class aru { // closure
-/// <summary>
-/// Only the field of the payload's type whose id matches gets the old value pattern and format
-/// example back; all other types and fields pass through unchanged.
-/// </summary>
-internal JobDocumentTypeDefinition adrh(JobDocumentTypeDefinition type) { return type.Id != payload!.TypeId ? type : type with { Fields = type.Fields.Select(adrc ?? (adrc = new Func<JobFieldDefinition, JobFieldDefinition>(adri))).ToList() }; }
-internal JobFieldDefinition adri(JobFieldDefinition field) { return field.Id != payload!.FieldId ? field : (field with { ValuePattern = oldField!.ValuePattern, FormatExample = oldField.FormatExample }); }
-}
-
-
 private sealed class arv { // closure
 public bool trace;
 public Stopwatch? clock;
