@@ -82,7 +82,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 if (!string.IsNullOrWhiteSpace(field.SemanticId))
                 {
-                    held.Add(Normalize(field.SemanticId));
+                    held.Add(CompactName(field.SemanticId));
                 }
             }
 
@@ -94,12 +94,12 @@ internal sealed partial class DocumentStore : IDisposable
             foreach (var field in job.DocumentTypes
                          .Where(item => !string.Equals(item.Id, group.Key, StringComparison.Ordinal))
                          .SelectMany(static item => item.Fields)
-                         .Where(field => !string.IsNullOrWhiteSpace(field.SemanticId) && !held.Contains(Normalize(field.SemanticId)))
-                         .GroupBy(static field => Normalize(field.SemanticId), StringComparer.Ordinal)
+                         .Where(field => !string.IsNullOrWhiteSpace(field.SemanticId) && !held.Contains(CompactName(field.SemanticId)))
+                         .GroupBy(static field => CompactName(field.SemanticId), StringComparer.Ordinal)
                          .Select(static group => group.First())
                          .ToList())
             {
-                var canonical = Normalize(field.Name);
+                var canonical = CompactName(field.Name);
                 var examples = new List<(DocumentResult Document, string Source, string Identity, string Value)>();
 
                 foreach (var document in printings)
@@ -114,7 +114,7 @@ internal sealed partial class DocumentStore : IDisposable
                     // only one candidate per printing is ever taken.
                     for (var index = 0; index < lines.Count && source is null; index++)
                     {
-                        var text = Cleanse(lines[index].Text);
+                        var text = CollapseWhitespace(lines[index].Text);
                         if (text.Length is 0)
                         {
                             continue;
@@ -125,7 +125,7 @@ internal sealed partial class DocumentStore : IDisposable
                         // A separator at position 0 is ignored, so the label before it is never
                         // empty. The text after the separator must also be non-blank to count as a
                         // value.
-                        if (separator > 0 && Normalize(text[..separator]).Equals(canonical, StringComparison.Ordinal) && text[(separator + 1)..].Trim().Length > 0)
+                        if (separator > 0 && CompactName(text[..separator]).Equals(canonical, StringComparison.Ordinal) && text[(separator + 1)..].Trim().Length > 0)
                         {
                             source = "prefix";
                             // The identity keeps the separator. "SKU:" and "SKU#" therefore become
@@ -137,13 +137,13 @@ internal sealed partial class DocumentStore : IDisposable
                         }
 
                         // the name alone, with its value on the line under it
-                        if (Normalize(text).Equals(canonical, StringComparison.Ordinal)
+                        if (CompactName(text).Equals(canonical, StringComparison.Ordinal)
                             && index + 1 < lines.Count
-                            && Cleanse(lines[index + 1].Text).Length > 0)
+                            && CollapseWhitespace(lines[index + 1].Text).Length > 0)
                         {
                             source = "label-above";
                             identity = text;
-                            value = Cleanse(lines[index + 1].Text);
+                            value = CollapseWhitespace(lines[index + 1].Text);
                         }
                     }
 
@@ -210,7 +210,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // explanation therefore never exceeds 3.
                 var mirrors = agreed.Select(static item => item.Value).Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToList();
 
-                var key = "new-field:" + group.Key + ":" + Normalize(field.Name);
+                var key = "new-field:" + group.Key + ":" + CompactName(field.Name);
                 var proposed = "new-field";
                 var produced = new StringBuilder()
                     .Append("Add \"").Append(field.Name).Append("\" to ").Append(group.First().Type.Name)
@@ -236,10 +236,10 @@ internal sealed partial class DocumentStore : IDisposable
 
                 var candidate = new SuggestionCandidateDraft(
                     key, proposed, produced, why, agreed.Count, precision,
-                    typeId: group.First().Type.Id,
-                    fieldId: null,
-                    profileJson: profile,
-                    evidenceJson: JsonSerializer.Serialize(new { Documents = evidence }, _json));
+                    TargetTypeId: group.First().Type.Id,
+                    TargetFieldId: null,
+                    PayloadJson: profile,
+                    EvidenceJson: JsonSerializer.Serialize(new { Documents = evidence }, _json));
 
                 // A key that Obsolete rejects against earlier decisions is dropped before it can
                 // compete. A weaker field may then become the type's single suggestion.

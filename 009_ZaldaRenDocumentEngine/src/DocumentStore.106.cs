@@ -71,10 +71,10 @@ internal sealed partial class DocumentStore : IDisposable
                 $"{support} confirmed document starts carried this barcode pattern, with no confirmed continuation-page conflicts.",
                 support,
                 precision,
-                FieldDefinitionId: null,
-                FieldName: null,
-                InstructionJson: JsonSerializer.Serialize(new BoundaryBarcodeSuggestionPayload(symbology, prefixKey), _json),
-                DocumentProfileJson: JsonSerializer.Serialize(
+                TargetTypeId: null!,
+                TargetFieldId: null,
+                PayloadJson: JsonSerializer.Serialize(new BoundaryBarcodeSuggestionPayload(symbology, prefixKey), _json),
+                EvidenceJson: JsonSerializer.Serialize(
                     group.Take(ProfileTermsNeeded).Select(item => new { BatchId = item.Page.BatchId, PageNumber = item.Page.RightPageNumber, Value = item.Barcode.Value }), _json)));
         }
         return suggestions;
@@ -132,9 +132,9 @@ internal sealed partial class DocumentStore : IDisposable
                 key, key, title,
                 $"{support} scanned page{(support == 1 ? "" : "s")} carried a {EngineText.SeparatorSheet}, but this job does not separate on them yet. Turning it on makes each sheet begin a new document.",
                 support, 1.0,
-                FieldDefinitionId: null, FieldName: null,
-                InstructionJson: JsonSerializer.Serialize(new SeparatorSheetSuggestionPayload(support), _json),
-                DocumentProfileJson: JsonSerializer.Serialize(
+                TargetTypeId: null!, TargetFieldId: null,
+                PayloadJson: JsonSerializer.Serialize(new SeparatorSheetSuggestionPayload(support), _json),
+                EvidenceJson: JsonSerializer.Serialize(
                     hits.Take(ProfileTermsNeeded)
                         .Select(hit => new { BatchId = hit.BatchId, PageNumber = hit.PageNumber }), _json)),
         };
@@ -176,15 +176,15 @@ internal sealed partial class DocumentStore : IDisposable
                     : $"{lesson.Support} pages with this layout were corrected back into the document above them after the same kind of page, with no corrected document start after that kind of page.",
                 lesson.Support,
                 precision,
-                FieldDefinitionId: null,
-                FieldName: null,
-                InstructionJson: JsonSerializer.Serialize(new BoundaryContinuationSuggestionPayload(
+                TargetTypeId: null!,
+                TargetFieldId: null,
+                PayloadJson: JsonSerializer.Serialize(new BoundaryContinuationSuggestionPayload(
                     profile.Id,
                     profile.ContinuationTerms,
                     profile.SupportCount,
                     profile.Pair,
                     profile.SharedIdentifier), _json),
-                DocumentProfileJson: JsonSerializer.Serialize(
+                EvidenceJson: JsonSerializer.Serialize(
                     lesson.Cluster.Take(ProfileTermsNeeded).Select(item => new { BatchId = item.BatchId, PageNumber = item.Page }), _json)));
         }
         return suggestions;

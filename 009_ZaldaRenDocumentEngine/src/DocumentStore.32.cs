@@ -429,6 +429,9 @@ internal sealed partial class DocumentStore : IDisposable
         return new DocumentDeletionResult(deleted, refusals);
     }
 
+    // A type name that answers nothing: blank, or the unclassified document the pipeline hands back.
+    private static bool IsNonAnswerTypeName(string? name) => DocumentPipeline.IsUnclassifiedBootstrapType(name);
+
     // What a person's delete teaches, and the kind it names.
     internal static (string Teaches, string? Kind) DeleteTeaching(JobDefinition job, DocumentResult document, bool aiSaidNotADocument)
     {
