@@ -324,6 +324,23 @@ internal sealed partial class DocumentStore : IDisposable
         _ownedJobWorkClaims[localKey] = claimToken;
     }
 
+    /// <summary>
+    /// Gives up this process's claim on a page-work root. The claim is recorded as completed
+    /// first, so a release the database refuses now is finished by a later pass.
+    /// </summary>
+    public void ReleaseJobWorkRoot(string jobId, string rootName)
+    {
+        ValidateJobWorkRootName(rootName);
+        var localKey = JobWorkClaimKey(jobId, rootName);
+        if (!_ownedJobWorkClaims.TryGetValue(localKey, out var claimToken))
+            return;
+        CompletedJobWorkClaims[localKey] = new CompletedJobWorkClaim(_dataRoot, jobId, rootName, claimToken);
+        using var guard = Enter(nameof(ReleaseJobWorkRoot));
+        using var transaction = _connection.BeginTransaction(deferred: false);
+        ReleaseCompletedJobWorkRootClaims(transaction);
+        transaction.Commit();
+    }
+
     public void DiscardReleasedJobWorkRoot(string jobId, string rootName)
     {
         ValidateJobWorkRootName(rootName);

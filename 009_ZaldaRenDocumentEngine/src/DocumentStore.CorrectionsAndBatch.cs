@@ -284,6 +284,13 @@ internal sealed partial class DocumentStore
         MarkPhase("store-complete");
         return target;
     }
+    /// <summary>One active document of a batch as stored; null when it is not there.</summary>
+    internal DocumentResult? GetBatchDocument(string jobId, string batchId, string documentId)
+    {
+        using var guard = Enter(nameof(GetBatchDocument));
+        return ReadSingleStoredDocument(jobId, batchId, documentId);
+    }
+
     private DocumentResult? ReadSingleStoredDocument(string jobId, string batchId, string documentId, SqliteTransaction? transaction = null)
     {
         using var command = _connection.CreateCommand();
