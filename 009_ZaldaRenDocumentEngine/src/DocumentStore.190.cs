@@ -128,34 +128,6 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private sealed class CorrectionPhaseScope
-    {
-        public Stopwatch? correctionClock;
-        public DocumentResult document;
-
-        public CorrectionPhaseScope()
-        {
-        }
-
-        internal void Phase(string phase)
-        {
-            // Tracing is on only when the variable is exactly "1". The clock must be set whenever
-            // tracing is on.
-            if (Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1")
-                Console.Error.WriteLine($"@@CORRECTION-PHASE@@ phase={phase} elapsed_ms={correctionClock!.ElapsedMilliseconds}");
-        }
-
-        internal bool IsSameDocument(DocumentResult candidate)
-        {
-            return candidate.Id == document.Id;
-        }
-
-        internal bool IsOtherDocument(DocumentResult d)
-        {
-            return d.Id != document.Id;
-        }
-    }
-
     private sealed class DedicatedDocumentRead
     {
         public DocumentStore? store;

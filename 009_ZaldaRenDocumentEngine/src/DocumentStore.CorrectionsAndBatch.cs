@@ -242,6 +242,12 @@ internal sealed partial class DocumentStore
     private DocumentResult SaveDocumentCorrectionCore(string jobId, string batchId, DocumentResult document, CorrectionInput correction, DocumentResult? expectedDocument = null, int? expectedJobSchemaVersion = null)
     {
         var correctionClock = Stopwatch.StartNew();
+        void MarkPhase(string phase)
+        {
+            // Tracing is on only when the variable is exactly "1".
+            if (Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1")
+                Console.Error.WriteLine($"@@CORRECTION-PHASE@@ phase={phase} elapsed_ms={correctionClock.ElapsedMilliseconds}");
+        }
         MarkPhase("core-enter");
         // Row add and delete renumber rows after the target, so one stored
         // row cannot replace its whole reviewed table. Rows and table changes
