@@ -400,6 +400,36 @@ internal sealed partial class DocumentStore
         {
             proofs.Dispose();
         }
+
+        // Restarting after each log makes every phase report only the time since the previous
+        // phase. Without a clock, phases are skipped silently.
+        void Trace(string phase)
+        {
+            if (confirmationClock is null)
+                return;
+            EngineLog.Write($"@@CONFIRMATION-PHASE@@ phase={EngineLogTerm.Word(phase)} duration_ms={confirmationClock.ElapsedMilliseconds}");
+            confirmationClock.Restart();
+        }
+
+        bool IsRequestedDocument(DocumentResult document) => requestedIds.Contains(document.Id);
+
+        bool WasProved(DocumentResult document) => requestedIds.Contains(document.Id);
+
+        bool IsReadDocument(DocumentResult document) => requestedIds.Contains(document.Id);
+
+        // The token is the SHA-256 of the document serialized with the store's _json options, so
+        // any change to the serialized shape or to those options changes every token.
+        byte[] ConfirmationTokenOf(DocumentResult document) =>
+            SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(document, _json));
+
+        // A document with no expected token counts as changed. The hash uses the same options as
+        // ConfirmationTokenOf, or every comparison would differ.
+        bool ChangedSinceProof(DocumentResult document) =>
+            !expectedDocumentTokens.TryGetValue(document.Id, out var expected)
+            || !CryptographicOperations.FixedTimeEquals(expected, ConfirmationTokenOf(document));
+
+        // Computed once and kept; a null result is not kept, so it is looked up again.
+        LearnedTypeNames LearnedTypeNamesForProof() => proofTypeNames ??= LearnedTypeNamesOf(proofJob);
     }
 
     private void WriteAnswerLedger(
