@@ -332,7 +332,7 @@ internal sealed partial class DocumentStore : IDisposable
         return drafts;
     }
 
-    private (IReadOnlyList<DoubtedLayoutCandidate>, IReadOnlyDictionary<string, (string, string)>) DoubtedLayoutsUnlocked(string jobId)
+    private (IReadOnlyList<DoubtedLayoutCandidate> Candidates, IReadOnlyDictionary<string, (string, string)> Members) DoubtedLayoutsUnlocked(string jobId)
     {
         // One gate per job lets builds for different jobs run in parallel while two builds for the
         // same job wait on each other. Gates are never removed, so the map grows by one entry per

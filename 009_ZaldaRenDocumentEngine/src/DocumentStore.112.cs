@@ -73,7 +73,7 @@ internal sealed partial class DocumentStore : IDisposable
         return result;
     }
 
-    private (IReadOnlyList<DocumentTypeExample>, TypeProfileTuning) ReadTypeHintSnapshot(string jobId, int limit)
+    private (IReadOnlyList<DocumentTypeExample> Examples, TypeProfileTuning Tuning) ReadTypeHintSnapshot(string jobId, int limit)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _connectionsDisposed) != 0, this);
         using var reader = new SqliteConnection(new SqliteConnectionStringBuilder(_snapshotReadConnectionString)

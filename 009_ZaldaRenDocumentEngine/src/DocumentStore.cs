@@ -55,7 +55,7 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, long>> _boundaryLearningTried;
     private long _boundaryLearningTurn;
     private readonly object _boundaryLearningRunGate;
-    private (Task, CancellationTokenSource)? _boundaryLearningRun;
+    private (Task Task, CancellationTokenSource Cancel)? _boundaryLearningRun;
     /// <summary>
     /// volatile so that threads reading the session id without a lock see the latest write.
     /// </summary>
@@ -107,7 +107,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal const int CaseRouteMemoryPerFileByte = 5;
     private readonly Dictionary<string, HeldCaseRoute> _caseRoutes;
-    private readonly Dictionary<string, (long, Lazy<HeldCaseRoute>)> _caseRouteLoads;
+    private readonly Dictionary<string, (long Forgets, Lazy<HeldCaseRoute> Load)> _caseRouteLoads;
     private readonly HashSet<string> _caseRoutesTraining;
     private readonly HashSet<string> _caseRoutesWaiting;
     private long _caseRouteClock;
@@ -122,14 +122,14 @@ internal sealed partial class DocumentStore : IDisposable
     private bool _choiceSchemaReady;
     private readonly ConcurrentDictionary<string, long> _choiceRewinds;
     private const int HistoricalTableReviewRebaseVersion = 1;
-    private readonly Dictionary<string, (string, IReadOnlyList<CorrectionRule>)> _correctionRules;
+    private readonly Dictionary<string, (string Revision, IReadOnlyList<CorrectionRule> Rules)> _correctionRules;
     /// <summary>
     /// Needs the outer table aliased o. INDEXED BY makes SQLite fail to prepare the statement if
     /// that index doesn't exist, instead of falling back to a scan.
     /// </summary>
     internal const string TypeByDocumentJoin = "JOIN document_type_observations t INDEXED BY ix_document_type_observations_job_document ON t.job_id = o.job_id AND t.document_id = o.document_id";
-    private readonly Dictionary<string, Dictionary<(string, string), (List<CorrectionRules.Pair>, List<CorrectionRule>)>> _fieldRuleGroups;
-    private readonly Dictionary<string, (string, FastReaderTrackRecord)> _fastReaderRecords;
+    private readonly Dictionary<string, Dictionary<(string, string), (List<CorrectionRules.Pair> Pairs, List<CorrectionRule> Rules)>> _fieldRuleGroups;
+    private readonly Dictionary<string, (string Revision, FastReaderTrackRecord Record)> _fastReaderRecords;
     private static readonly string[] LedgerSources;
     internal const string StoredRevisionChangedMessage = "The document or job changed after it was read. The newer work was preserved.";
     private static readonly JsonSerializerOptions ReviewedValueJson;
@@ -196,7 +196,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal const string ExceptionsExportRoute = "exceptions";
     private const int MaximumAutomaticHoldMessageLength = 600;
     internal const string FullDiskHoldMessage = "The disk is full, so documents aren't being exported. Free some space, and export carries on by itself.";
-    private readonly ConcurrentDictionary<string, (long, ExportAutomaticHold)> _automaticExportHolds;
+    private readonly ConcurrentDictionary<string, (long Revision, ExportAutomaticHold Hold)> _automaticExportHolds;
     internal const string DocumentConfirmationRefusal = "This document's pages couldn't be checked, so it wasn't confirmed. Nothing was lost; try again.";
     private const int MeaningSealVersion = 2;
     private const string DeliveredArtifactsProperty = "deliveredArtifacts";
@@ -232,7 +232,7 @@ internal sealed partial class DocumentStore : IDisposable
     private static readonly string[] ExportSnapshotTables;
     internal const string CloudStagingDirectoryName = "cloud-staging";
     internal const string CloudRouteWaitingSentence = "Waiting to be sent to its cloud folder from this computer.";
-    private readonly ConcurrentDictionary<string, (long, IReadOnlyList<ExportRouteHold>)> _routeHolds;
+    private readonly ConcurrentDictionary<string, (long Revision, IReadOnlyList<ExportRouteHold> Holds)> _routeHolds;
     internal const int ShapeMinimumPeers = 4;
     internal const int OtherBoxMinimumPeers = 3;
     internal const int FormTextMinimumPeers = 3;
@@ -267,7 +267,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const string RemovedFieldNamingRepairKey = "filing-plan-removed-fields-v1";
     private const string RemovedFieldTable = "removed_field_learning";
-    private readonly ConcurrentDictionary<string, (long, long, HashSet<(string, string)>)> _removedFieldIds;
+    private readonly ConcurrentDictionary<string, (long Version, long FieldRows, HashSet<(string, string)> Removed)> _removedFieldIds;
     internal const int SharedGainNeeded = 1;
     internal const int NoConflictRightNeeded = 1;
     internal static readonly TimeSpan RuleTrainingTurnBudget;
@@ -309,7 +309,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const int RowsMovedTogether = 300;
     internal const string ReleasedByConfirmations = "confirmations";
     internal const string PulledBack = "pulled-back";
-    private readonly ConcurrentDictionary<string, (string, DateTimeOffset)> _openForReview;
+    private readonly ConcurrentDictionary<string, (string DocumentId, DateTimeOffset SinceUtc)> _openForReview;
     internal static readonly TimeSpan OpenForReviewLease;
     internal const string ReleasedByLearnedTypes = "learned-types";
     internal const string ReleasedByReviewSettings = "review-settings";
@@ -388,7 +388,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const string LayoutAlgorithmVersion = "layout-algo-v5-field-span-v7-confirmed-diacritics-accounting-composite-date-tax-order-fused-table-separator-v1-partial-row-refusal-v1-column-overlap-v1-numeric-spatial-v1003-exact-headers-v1-numeric-empty-lanes-v2-scalar-role-ambiguity-v1-one-vote-per-source-v1-inherited-takeover-v1\n";
     private static readonly string ConfirmedTypesSql;
     private const int RuntimeLayoutMemoLimit = 4;
-    private readonly RuntimeLayoutMemos<RuntimeLayoutMemoKey, (LayoutIndex, LayoutTuning)> _runtimeLayoutMemos;
+    private readonly RuntimeLayoutMemos<RuntimeLayoutMemoKey, (LayoutIndex Index, LayoutTuning Tuning)> _runtimeLayoutMemos;
     private readonly ConcurrentDictionary<string, byte> _layoutRebuildsStoppedByDeletion;
     private readonly SharedReadings<(LayoutIndex, IReadOnlyDictionary<string, IReadOnlyList<LayoutFieldMap>>, IReadOnlyDictionary<string, LayoutTableMapper.TableMap>, IReadOnlyDictionary<string, LayoutNumericTableMapper.NumericMap>, IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap>)> _routesReadings;
     private readonly ConcurrentDictionary<string, (long, long, IReadOnlyList<(string, string)>)> _typeNameHistory;
@@ -472,7 +472,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const int MaxRuleReturns = 24;
     private readonly object _notReadListingSync;
     private SqliteConnection _changeWatch;
-    private readonly Dictionary<string, (long, object)> _keptListings;
+    private readonly Dictionary<string, (long Version, object Result)> _keptListings;
     internal int NotReadScans;
     private const string OwnNameAdopted = "adopted";
     private const string OwnNameRetired = "retired";
@@ -485,7 +485,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal const string WaitingForPagesReason = "Waiting for pages. This plan's pages are used up; this document is read automatically after you buy pages or the allowance resets.";
     internal const string WaitingForCheckinReason = "Waiting for pages. ZaldaRen must check in with Dravobex before it reads more pages; this document is read automatically after the check-in.";
     private const string PrintedStartProfileId = "printed-start";
-    private readonly Dictionary<string, (string, ReaderComparison)> _readerComparisons;
+    private readonly Dictionary<string, (string Revision, ReaderComparison Comparison)> _readerComparisons;
     private readonly ReadLane[] _readLanes;
     internal const int RescoreHoldMilliseconds = 250;
     /// <summary>
@@ -503,7 +503,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const string RescoreComponent = "type-rescoring";
     internal static readonly TimeSpan[] RescoreRetryWaits;
     private readonly ConcurrentDictionary<string, DateTimeOffset> _rescoreUnmeasured;
-    private readonly ConcurrentDictionary<string, (int, DateTimeOffset)> _rescoreRetries;
+    private readonly ConcurrentDictionary<string, (int Attempts, DateTimeOffset At)> _rescoreRetries;
     private const string ResettleUnderWay = "resettle under way";
     private CancellationToken _deferredRepairsStopping;
     internal const int ReviewOutcomeRecentDocuments = 100;
@@ -521,7 +521,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const string ChangedDocuments = "boundary_records AS (\n    SELECT rowid AS event,\n           CASE WHEN json_valid(after_json) THEN after_json ELSE '{}' END AS after,\n           CASE WHEN json_valid(before_json) THEN before_json ELSE '{}' END AS before\n    FROM correction_events\n    WHERE job_id=$job AND kind IN ('boundary-split','boundary-merge')\n), changed AS (\n    -- Targets are the document, or the document then ':' and a field, row, page or boundary.\n    SELECT CASE WHEN instr(target_id, ':') > 0\n        THEN substr(target_id, 1, instr(target_id, ':') - 1) ELSE target_id END AS document_id\n    FROM correction_events\n    WHERE job_id=$job AND kind IN ('field-value-correction','document-type-correction',\n        'line-item-correction','line-item-added','line-item-deleted',\n        'boundary-split','boundary-merge','page-removed','page-turned')\n      AND (CASE WHEN json_valid(metadata_json) THEN json_extract(metadata_json, '$.confirmedBy') END) IS NOT 'ai-reviewer'\n    UNION\n    -- Each record's documents after it, less those it held before with the same pages: a set difference\n    -- per record (EXCEPT), not every document after checked against every document before. That pairwise\n    -- check made the documents list's tips take a minute on a job with hundreds of joins of a 300-document\n    -- batch, and the window asks for them every half minute (Rivermark, 2026-11-02: 53 s a call).\n    SELECT id FROM (\n        SELECT boundary.event, json_extract(a.value, '$.id') AS id, json_extract(a.value, '$.pages') AS pages\n        FROM boundary_records boundary, json_each(boundary.after, '$.documents') a\n        WHERE a.type = 'object' AND json_type(boundary.before, '$.documents') = 'array'\n        EXCEPT\n        SELECT boundary.event, json_extract(b.value, '$.id'), json_extract(b.value, '$.pages')\n        FROM boundary_records boundary, json_each(boundary.before, '$.documents') b\n        WHERE b.type = 'object' AND json_type(boundary.before, '$.documents') = 'array'\n    )\n    WHERE id IS NOT NULL\n)";
     internal const string SearchedSourcePrefix = "learned rule · searched";
-    private readonly Dictionary<string, (string, IReadOnlyDictionary<(string, string), AdoptedFieldRules>)> _searchedRules;
+    private readonly Dictionary<string, (string Version, IReadOnlyDictionary<(string, string), AdoptedFieldRules> Rules)> _searchedRules;
     private readonly Dictionary<string, object> _barrageGates;
     private readonly Dictionary<(string, string, string), long> _barrageStuck;
     private long _barrageStuckCount;
@@ -533,7 +533,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// A map the reader disputes gets 0.45 confidence, well under the 0.95 given to lesson starts.
     /// </summary>
     internal const double DisputedMapConfidence = 0.45;
-    private readonly Dictionary<string, (string, IReadOnlyList<LayoutSnapshotEntry>)> _scalarFieldLayouts;
+    private readonly Dictionary<string, (string Version, IReadOnlyList<LayoutSnapshotEntry> Entries)> _scalarFieldLayouts;
     private long _scalarFieldLayoutParses;
     private static readonly List<string> NoMarks;
     private readonly HashSet<string> _sealsInMeaningFormOrUnverifiable;
@@ -560,7 +560,7 @@ internal sealed partial class DocumentStore : IDisposable
     private static readonly string[] LearningOutcomeTables;
     private const string BatchMarkScope = "batch:";
     private const string RejudgeMarkScope = "rejudge:";
-    private List<(long, long)> _ownStartupWrites;
+    private List<(long Start, long End)> _ownStartupWrites;
     private const string RetiredEventsSource = "learning_retired_events";
     internal const string NewTypeFieldsCause = "new-type-fields";
     internal const string TypeSuggestionSource = "type-suggestion";
@@ -581,7 +581,7 @@ internal sealed partial class DocumentStore : IDisposable
     private static readonly Comparison<MiningFieldRow> ByVerificationOrder;
     private readonly Dictionary<string, object> _miningTurns;
     private readonly ConcurrentDictionary<string, object> _suggestionRefreshGates;
-    private readonly Dictionary<string, (int, int, long, TypeProfileTuning)> _appliedLearning;
+    private readonly Dictionary<string, (int Applied, int Corrections, long Signature, TypeProfileTuning Tuning)> _appliedLearning;
     private static readonly JsonSerializerOptions LineJson;
     private readonly Dictionary<string, TableTruthRead> _readTableTruths;
     private long _tablePartDocumentsLoaded;
@@ -589,7 +589,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const string TableObservationVersion = "table-observation-v1";
     private bool _tableRuleSchemaReady;
     private readonly ConcurrentDictionary<string, IReadOnlyList<TablePage>> _preparedTablePages;
-    private readonly Dictionary<string, (string, TableRuleSet)> _tableRuleCache;
+    private readonly Dictionary<string, (string Evidence, TableRuleSet Rules)> _tableRuleCache;
     private readonly ConcurrentDictionary<string, TableRuleUseCounter> _tableRuleUse;
     internal const int PreparedTablePagesLimit = 2048;
     internal const string CarriedTableRulesKey = "imported";
@@ -625,15 +625,15 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly Dictionary<string, (string, string)> _ledgerContexts;
     private Exception _writerUnusable;
     private string _synchronousToRestore;
-    private readonly Dictionary<string, (long, ConfirmedTableTruthReplay)> _tableTruths;
+    private readonly Dictionary<string, (long Revision, ConfirmedTableTruthReplay Value)> _tableTruths;
     private readonly Dictionary<string, AnswerIndex> _answerIndexes;
     private static long _answerKeyVersions;
     private static readonly IComparer<DedicatedAnswer> DedicatedOrder;
-    private readonly Dictionary<string, (string, IReadOnlyList<LayoutSnapshotEntry>)> _teachingLayouts;
-    private readonly Dictionary<string, (IReadOnlyList<LayoutSnapshotEntry>, IReadOnlyDictionary<string, string>)> _teachingMemberships;
+    private readonly Dictionary<string, (string Key, IReadOnlyList<LayoutSnapshotEntry> Layouts)> _teachingLayouts;
+    private readonly Dictionary<string, (IReadOnlyList<LayoutSnapshotEntry> Layouts, IReadOnlyDictionary<string, string> Membership)> _teachingMemberships;
     private readonly Dictionary<string, DedicatedTeachingState> _dedicatedTeaching;
-    private readonly Dictionary<string, (IReadOnlyList<LayoutSnapshotEntry>, IReadOnlyList<(LayoutSnapshotEntry, HashSet<string>)>)> _layoutMemberSets;
-    private readonly Dictionary<string, (long, IReadOnlyList<TableSourceRow>)> _tableSources;
+    private readonly Dictionary<string, (IReadOnlyList<LayoutSnapshotEntry> Layouts, IReadOnlyList<(LayoutSnapshotEntry, HashSet<string>)> Rows)> _layoutMemberSets;
+    private readonly Dictionary<string, (long Revision, IReadOnlyList<TableSourceRow> Rows)> _tableSources;
     private readonly Dictionary<string, TableReadinessState> _tableReadiness;
     internal static readonly IReadOnlySet<string> DoneMarks;
     private const string NoDocumentsCopied = "No documents were copied.";
@@ -671,13 +671,13 @@ internal sealed partial class DocumentStore : IDisposable
     /// target keeps any surrounding spaces.
     /// </summary>
     internal const string CorrectionDocumentKey = "CASE WHEN TRIM(target_id)='' THEN NULL WHEN instr(target_id,':')>0 THEN substr(target_id,1,instr(target_id,':')-1) ELSE target_id END";
-    private readonly Dictionary<string, (string, DateTimeOffset, Task<ReviewedAccuracyEstimate>)> _reviewedAccuracy;
+    private readonly Dictionary<string, (string Key, DateTimeOffset Queued, Task<ReviewedAccuracyEstimate> Estimate)> _reviewedAccuracy;
     private readonly ConcurrentDictionary<string, string> _sourceSeparationStamps;
     private static readonly IReadOnlyList<string> TableReadingChangeKinds;
     internal const string ConfirmedCopySource = "copy of a confirmed document";
-    private readonly Dictionary<string, (string, TeachingProof)> _ledgerProofs;
-    private readonly Dictionary<string, (string, Dictionary<(string, string), (long, List<DedicatedAnswer>, TeachingProof)>)> _fieldProofs;
-    private readonly Dictionary<string, (string, TeachingProof)> _tableProofs;
+    private readonly Dictionary<string, (string Signature, TeachingProof Proof)> _ledgerProofs;
+    private readonly Dictionary<string, (string Signature, Dictionary<(string, string), (long, List<DedicatedAnswer>, TeachingProof)> Proofs)> _fieldProofs;
+    private readonly Dictionary<string, (string Signature, TeachingProof Proof)> _tableProofs;
     /// <summary>
     /// This starts at FROM, so the caller supplies the SELECT. Only the job's latest adoption time
     /// is considered, and every row sharing that time matches. The adoption must come after the
