@@ -27,8 +27,8 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var snapshot in snapshots)
             lock (snapshot._documentDerivations)
                 derivations.AddRange(snapshot._documentDerivations
-                    .Where(pair => pair.Key.JobId == job.Id)
-                    .Select(pair => (pair.Key.DocumentId, pair.Value.Context)));
+                    .Where(pair => pair.Key.Job == job.Id)
+                    .Select(pair => (pair.Key.Name, pair.Value.Context)));
         lock (_saveReadingNames)
         {
             if (!_saveReadingNames.TryGetValue(job.Id, out var entry))

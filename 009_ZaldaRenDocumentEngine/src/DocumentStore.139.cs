@@ -277,7 +277,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// Removes the gates together with the derivations. Callers waiting on a removed gate notice
     /// the swap and retry, and their later KeepWhileGateIs calls are refused.
     /// </summary>
-    private void ForgetDerivations(Dictionary<(string, string), DocumentDerivation> derivations, Func<(string, string), bool> forget)
+    private void ForgetDerivations(Dictionary<(string Job, string Name), DocumentDerivation> derivations, Func<(string Job, string Name), bool> forget)
     {
         var gates = ReferenceEquals(derivations, _documentDerivations) ? _documentDerivationGates : _otherDerivationGates;
         lock (gates)

@@ -204,7 +204,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         public long Growths { get; set; }
 
-        public HashSet<(string, string)> Ids { get; set; } = [];
+        public HashSet<(string BatchId, string DocumentId)> Ids { get; set; } = [];
     }
 
     internal sealed record HostHoldEntry(string JobId, string BatchId, string DocumentId, string Cause, string HeldAt);

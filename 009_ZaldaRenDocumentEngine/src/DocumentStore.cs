@@ -660,8 +660,8 @@ internal sealed partial class DocumentStore : IDisposable
     internal const string RowMovedSourceForTests = "row-moved";
     private const int DerivationHistory = 32;
     private const int ChangedReadUnderGate = 400;
-    private readonly Dictionary<(string, string), DocumentDerivation> _documentDerivations;
-    private readonly Dictionary<(string, string), DocumentDerivation> _otherDerivations;
+    private readonly Dictionary<(string Job, string Name), DocumentDerivation> _documentDerivations;
+    private readonly Dictionary<(string Job, string Name), DocumentDerivation> _otherDerivations;
     private readonly Dictionary<(string, string), object> _documentDerivationGates;
     private readonly Dictionary<(string, string), object> _otherDerivationGates;
     private static long _derivationRevisions;
