@@ -361,6 +361,8 @@ internal sealed partial class DocumentStore : IDisposable
 
     internal static bool IncrementalDerivations { get; set; }
 
+    internal static bool RefreshOutsideWriterGate { get; set; }
+
     internal static long LedgerJournalRetained { get; set; }
 
     internal static long LedgerJournalPruneStep { get; set; }

@@ -89,6 +89,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// reading that batch's suggestions and snapshots.</summary>
     internal Action? AfterLatestBatchHeaderReadForTests { get; set; }
     internal StoreDiagnostics Diagnostics { get; }
+    /// <summary>How long a writer-gate hold runs before it is reported, as the diagnostics set it; 0 when unset.</summary>
+    private int WriterGateReportMilliseconds => Diagnostics.WriterGateReportMilliseconds ?? 0;
     public DocumentStore(JsonSerializerOptions json, string? databasePath = null,
         IReleaseLedger? releaseLedger = null, IFilingUse? filingUse = null,
         StoreDiagnostics? diagnostics = null, string? timeZoneId = null)
