@@ -59,7 +59,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         var (profile, applied) = split.Value;
 
-        var profileMatches = profile.Count(IsColumnShift);
+        var profileMatches = profile.Count(IsShiftedOneColumn);
         // At least four collapsed rows in the profile side must show the shift before anything is
         // proposed. Rows, not documents, are counted here.
         if (profileMatches < 4)
@@ -67,7 +67,7 @@ internal sealed partial class DocumentStore : IDisposable
             return [];
         }
 
-        var heldOutMatches = applied.Count(IsColumnShift);
+        var heldOutMatches = applied.Count(IsShiftedOneColumn);
         // An empty held-back set also ends here, so the division below never runs on a zero count
         // and never yields NaN.
         if (heldOutMatches == 0)
@@ -85,23 +85,23 @@ internal sealed partial class DocumentStore : IDisposable
 
         // Counts distinct documents behind the matching rows. One document with several shifted
         // rows counts once, so this is never more than profileMatches.
-        var documents = profile.Where(IsColumnShift).Select(row => row.First.DocumentId).Distinct().Count();
+        var documents = profile.Where(IsShiftedOneColumn).Select(row => row.First.DocumentId).Distinct().Count();
 
         return
         [
             new SuggestionCandidateDraft(
-                Id: $"line-item-shift:{type.Id}:{field.Id}",
+                Key: $"line-item-shift:{type.Id}:{field.Id}",
                 Kind: "line-item-shift",
                 Title: "Read the table columns one across",
                 Detail: $"{profileMatches} rows you corrected across {Counted(documents, "document")} moved the unit price into the quantity and the amount into the unit price. " +
                         "The reader is taking each column from the one to its left.",
-                EvidenceCount: profileMatches,
-                HoldoutPrecision: precision,
-                DocumentTypeId: type.Id,
-                FieldId: field.Id,
-                Payload: JsonSerializer.Serialize(new LineItemShiftSuggestionPayload(type.Id, field.Id), _json),
-                ProfileJson: JsonSerializer.Serialize(
-                    profile.Where(IsColumnShift).Take(ProfileTermsNeeded).Select(row => new
+                SupportCount: profileMatches,
+                EstimatedPrecision: precision,
+                TargetTypeId: type.Id,
+                TargetFieldId: field.Id,
+                PayloadJson: JsonSerializer.Serialize(new LineItemShiftSuggestionPayload(type.Id, field.Id), _json),
+                EvidenceJson: JsonSerializer.Serialize(
+                    profile.Where(IsShiftedOneColumn).Take(ProfileTermsNeeded).Select(row => new
                     {
                         row.First.DocumentId,
                         Read = new { row.First.ReadQuantity, row.First.ReadUnitPrice, row.First.ReadAmount },
@@ -152,7 +152,7 @@ internal sealed partial class DocumentStore : IDisposable
 
             var (profile, heldOut) = split.Value;
 
-            var profileMatches = profile.Count(IsQuantityRebalance);
+            var profileMatches = profile.Count(IsQuantityInAmount);
             if (profileMatches < 4)
             {
                 continue;
@@ -160,7 +160,7 @@ internal sealed partial class DocumentStore : IDisposable
 
             // As in the shift miner, an empty or non-matching held-back side stops the proposal
             // before the division.
-            var heldOutMatches = heldOut.Count(IsQuantityRebalance);
+            var heldOutMatches = heldOut.Count(IsQuantityInAmount);
             if (heldOutMatches == 0)
             {
                 continue;
@@ -173,21 +173,21 @@ internal sealed partial class DocumentStore : IDisposable
             }
 
             // Counts distinct documents among the matching profile rows, for the wording only.
-            var documents = profile.Where(IsQuantityRebalance).Select(row => row.First.DocumentId).Distinct().Count();
+            var documents = profile.Where(IsQuantityInAmount).Select(row => row.First.DocumentId).Distinct().Count();
 
             suggestions.Add(new SuggestionCandidateDraft(
-                Id: $"line-item-quantity-balance:{type.Id}:{field.Id}",
+                Key: $"line-item-quantity-balance:{type.Id}:{field.Id}",
                 Kind: "line-item-quantity-balance",
                 Title: "Repair quantities the arithmetic disowns",
                 Detail: $"{profileMatches} rows you corrected across {Counted(documents, "document")} replaced a misread quantity with exactly " +
                         "the amount divided by the unit price - a whole number every time. Where a row does not balance and that division is a clean whole number, take it as the quantity.",
-                EvidenceCount: profileMatches,
-                HoldoutPrecision: precision,
-                DocumentTypeId: type.Id,
-                FieldId: field.Id,
-                Payload: JsonSerializer.Serialize(new LineItemQuantityBalancePayload(type.Id, field.Id), _json),
-                ProfileJson: JsonSerializer.Serialize(
-                    profile.Where(IsQuantityRebalance).Take(ProfileTermsNeeded).Select(row => new
+                SupportCount: profileMatches,
+                EstimatedPrecision: precision,
+                TargetTypeId: type.Id,
+                TargetFieldId: field.Id,
+                PayloadJson: JsonSerializer.Serialize(new LineItemQuantityBalancePayload(type.Id, field.Id), _json),
+                EvidenceJson: JsonSerializer.Serialize(
+                    profile.Where(IsQuantityInAmount).Take(ProfileTermsNeeded).Select(row => new
                     {
                         row.First.DocumentId,
                         Read = new { row.First.ReadQuantity, row.First.ReadUnitPrice, row.First.ReadAmount },

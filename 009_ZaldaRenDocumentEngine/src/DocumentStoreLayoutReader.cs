@@ -295,12 +295,12 @@ internal sealed partial class DocumentStore
             // neither matches, the type reports "base" even when adopted rows exist.
             var tuned = served is null ? null : rows.FirstOrDefault(r => r.ModelSha256 == served.Sha256 && r.ModelDirectory == served.Directory);
             var source = tuned is null ? "base" : "fine-tuned";
-            var current = tuned is null ? null : ToModelVersion(tuned);
+            var current = tuned is null ? null : ModelVersionOf(tuned);
             // Every other version adopted before the one in force (all of them when none is in force).
             var previous = new List<LayoutReaderModelVersion>();
             // AdoptedAt is compared ordinally, relying on sortable timestamp strings; versions
             // adopted after the one in force are left out.
-            previous.AddRange(rows.Where(r => r != tuned && (tuned is null || string.CompareOrdinal(r.AdoptedAt, tuned.AdoptedAt) < 0)).Select(ToModelVersion));
+            previous.AddRange(rows.Where(r => r != tuned && (tuned is null || string.CompareOrdinal(r.AdoptedAt, tuned.AdoptedAt) < 0)).Select(ModelVersionOf));
             return new LayoutReaderTypeState(schema.Name, source, current, previous, lastVerdicts.GetValueOrDefault(schema.Name));
         }).ToList();
         // Called for its out reason; a trainer that reports no reason defers to an 'unavailable'
