@@ -152,7 +152,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private sealed class TeachingSelection
+    private sealed class TeachingSelectionPhases
     {
         public Stopwatch phaseClock;
         public HashSet <string> selected;

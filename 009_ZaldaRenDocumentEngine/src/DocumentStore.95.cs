@@ -152,7 +152,7 @@ internal sealed partial class DocumentStore : IDisposable
             if (!SameJsonIgnoring(storedRules, newRules,
                 new[] { "searchedAt" })) return SavedRuleChangeKind.Full;
             return SameJsonIgnoring(storedReport, newReport, new[] { "seconds", "candidatesTried" })
-                ? SavedRuleChangeKind.Caches : SavedRuleChangeKind.Report;
+                ? SavedRuleChangeKind.None : SavedRuleChangeKind.ReportOnly;
         }
         catch (JsonException) { return SavedRuleChangeKind.Full; }
     }
