@@ -46,11 +46,11 @@ internal sealed partial class DocumentStore : IDisposable
         documents.Add(document);
     }
 
-    private IDisposable? SaturationTenureIfSharedConnection<T>(ref SaturationRead<T> state)
+    private IDisposable? SaturationTenureIfSharedConnection(SqliteConnection connection)
     {
         // Only the shared read connection needs a read tenure. Other connections get null, which a
         // using statement accepts.
-        if (!ReferenceEquals(state.connection, _readConnection))
+        if (!ReferenceEquals(connection, _readConnection))
         {
             return null;
         }
@@ -58,12 +58,12 @@ internal sealed partial class DocumentStore : IDisposable
         return tenure;
     }
 
-    private bool SaturationAvert<T>(LedgerCursor cursor, ref SaturationRead<T> state)
+    private static bool SaturationAvert(LedgerCursor cursor, bool writerSide, DocumentDerivation? kept, string context)
     {
         // The read is skipped only on the reader side, when a kept result for the same context
         // already reflects a later ledger sequence than this cursor.
-        return !state.writerSide && state.kept != null && state.kept.Context == state.context &&
-            cursor.Sequence < state.kept.Cursor.Sequence;
+        return !writerSide && kept != null && kept.Context == context &&
+            cursor.Sequence < kept.Cursor.Sequence;
     }
 
     internal static string ForbiddenHold(DedicatedFieldPlan candidate) => candidate.EvidenceKey + ":" + candidate.SchemaKey;
