@@ -350,12 +350,12 @@ internal sealed partial class DocumentStore : IDisposable
             // Every column is compared with IS NOT under binary collation, so changes involving
             // NULL or differing only in case still count as changes.
             var changed = string.Join(" OR ", columns.Select(column =>
-                $"OLD.{QuoteSqliteIdentifier(column)} COLLATE BINARY IS NOT NEW.{QuoteSqliteIdentifier(column)} COLLATE BINARY"));
+                $"OLD.{Quoted(column)} COLLATE BINARY IS NOT NEW.{Quoted(column)} COLLATE BINARY"));
             var unique = new List<string>();
             using (var indexes = _connection.CreateCommand())
             {
                 indexes.Transaction = transaction;
-                indexes.CommandText = $"PRAGMA index_list({QuoteSqliteIdentifier(table)});";
+                indexes.CommandText = $"PRAGMA index_list({Quoted(table)});";
                 using var indexReader = indexes.ExecuteReader();
                 while (indexReader.Read())
                     if (indexReader.GetInt32(2) == 1) unique.Add(indexReader.GetString(1));
@@ -371,7 +371,7 @@ internal sealed partial class DocumentStore : IDisposable
                 var keys = new List<string>();
                 using var keyCommand = _connection.CreateCommand();
                 keyCommand.Transaction = transaction;
-                keyCommand.CommandText = $"PRAGMA index_info({QuoteSqliteIdentifier(index)});";
+                keyCommand.CommandText = $"PRAGMA index_info({Quoted(index)});";
                 using var keyReader = keyCommand.ExecuteReader();
                 while (keyReader.Read())
                 {
@@ -386,7 +386,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // the insert trigger already bumps.
                 if (!keys.Contains("batch_id", StringComparer.Ordinal))
                     existingOwners.Add("(" + string.Join(" AND ", keys.Select(key =>
-                        $"existing.{QuoteSqliteIdentifier(key)}=NEW.{QuoteSqliteIdentifier(key)}")) + ")");
+                        $"existing.{Quoted(key)}=NEW.{Quoted(key)}")) + ")");
             }
             using var drop = _connection.CreateCommand();
             drop.Transaction = transaction;

@@ -156,18 +156,18 @@ internal sealed partial class DocumentStore : IDisposable
         {
             long bytes = 100;
             foreach (KeyValuePair<string, double> weight in table)
-                bytes += 32 + TextBytes(weight.Key);
+                bytes += 32 + StringBytes(weight.Key);
             return bytes;
         }
 
         long total = 100 + Weights(result.LinkWeights) + Weights(result.TestWeights);
         foreach (LayoutFingerprint.LearnedLayout layout in result.Layouts)
         {
-            total += 100 + TextBytes(layout.Id) + TextBytes(layout.DocumentType)
-                + ItemBytes(layout.Shared) + ItemBytes(layout.Copies)
-                + ItemBytes(layout.Split?.Marks) + ItemBytes(layout.Naming?.Marks);
+            total += 100 + StringBytes(layout.Id) + StringBytes(layout.DocumentType)
+                + StringListBytes(layout.Shared) + StringListBytes(layout.Copies)
+                + StringListBytes(layout.Split?.Marks) + StringListBytes(layout.Naming?.Marks);
             foreach ((string key, HashSet<string> groups) in layout.Members)
-                total += 100 + TextBytes(key) + ItemBytes(groups);
+                total += 100 + StringBytes(key) + StringListBytes(groups);
         }
 
         return total;
