@@ -45,7 +45,7 @@ internal sealed partial class DocumentStore : IDisposable
                 {
                     // Column 4, verified_at, is the only nullable column read here. It goes first
                     // because the row constructor takes it first.
-                    Bucket(fields, reader.GetString(1)).Add(new MiningFieldRow(
+                    ListFor(fields, reader.GetString(1)).Add(new MiningFieldRow(
                         reader.IsDBNull(4) ? null : reader.GetString(4),
                         reader.GetString(0),
                         reader.GetString(1),
@@ -76,13 +76,13 @@ internal sealed partial class DocumentStore : IDisposable
                         // A parse failure is recorded against its document and batch instead of
                         // thrown, so one bad row does not fail the whole load. It only fails a
                         // later batch read that actually needs this document.
-                        Bucket(unreadable, reader.GetString(1)).Add((reader.GetString(0), cause));
+                        ListFor(unreadable, reader.GetString(1)).Add((reader.GetString(0), cause));
                         continue;
                     }
                     // JSON that parses to null yields no document and no unreadable entry, so such
                     // a row leaves no trace in the parts.
                     if (document != null)
-                        Bucket(batches, reader.GetString(1)).Add((reader.GetString(0), SlimForMining(document)));
+                        ListFor(batches, reader.GetString(1)).Add((reader.GetString(0), SlimForMining(document)));
                 }
             }
         }
@@ -111,7 +111,7 @@ internal sealed partial class DocumentStore : IDisposable
             using (var reader = command.ExecuteReader())
             {
                 while (reader.Read())
-                    Bucket(strangers, reader.GetString(1))
+                    ListFor(strangers, reader.GetString(1))
                         .Add((reader.GetInt64(0), new NamedStrangerRow(
                             reader.GetString(1), reader.GetString(2), HeadTextOf(reader.GetString(3)),
                             reader.GetString(4) == DeletedState)));

@@ -120,7 +120,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // case. Teaching some other type adds nothing.
                 if (byDocument.TryGetValue(document, out var entry) && scopeTypes[entry.Id].Equals(type, StringComparison.OrdinalIgnoreCase))
                 {
-                    AddToSet(typeSupport, entry.Id, document);
+                    Associate(typeSupport, entry.Id, document);
                 }
             }
         }
@@ -131,7 +131,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 if (byDocument.TryGetValue(document, out var entry) && typeSupport.TryGetValue(entry.Id, out var sources) && sources.Contains(document))
                 {
-                    AddToSet(fieldSupport, (entry.Id, name.ToUpperInvariant()), document);
+                    Associate(fieldSupport, (entry.Id, name.ToUpperInvariant()), document);
                 }
             }
 
@@ -173,7 +173,7 @@ internal sealed partial class DocumentStore : IDisposable
 
                 if (answer.TaughtRows && typeSupport.TryGetValue(entry.Id, out var sources) && sources.Contains(answer.Target))
                 {
-                    AddToSet(tableSupport, entry.Id, answer.Target);
+                    Associate(tableSupport, entry.Id, answer.Target);
                 }
 
                 if (answer.ChecksTable)

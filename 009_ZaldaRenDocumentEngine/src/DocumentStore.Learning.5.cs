@@ -67,7 +67,7 @@ internal sealed partial class DocumentStore {
                     while (typeReader.Read())
                         if (byId.TryGetValue(typeReader.GetString(0), out var layoutEntry)
                             && scopeTypes[layoutEntry.Id].Equals(typeReader.GetString(1), StringComparison.OrdinalIgnoreCase))
-                            Fan(typeSupport, layoutEntry.Id, typeReader.GetString(0));
+                            Associate(typeSupport, layoutEntry.Id, typeReader.GetString(0));
                 }
                 support.CommandText = "SELECT document_id,field_name FROM field_value_observations\n" +
                                       "WHERE job_id=$j AND verified_value IS NOT NULL AND " +
@@ -81,7 +81,7 @@ internal sealed partial class DocumentStore {
                     if (byId.TryGetValue(fieldReader.GetString(0), out var layoutEntry)
                         && typeSupport.TryGetValue(layoutEntry.Id, out var documents)
                         && documents.Contains(fieldReader.GetString(0)))
-                        Fan(fieldSupport, (layoutEntry.Id, fieldReader.GetString(1).ToUpperInvariant()),
+                        Associate(fieldSupport, (layoutEntry.Id, fieldReader.GetString(1).ToUpperInvariant()),
                             fieldReader.GetString(0));
             }
             using var preparations = _readConnection.CreateCommand();
@@ -165,7 +165,7 @@ internal sealed partial class DocumentStore {
                     if (document.RootElement.TryGetProperty("rows", out var tableRows) && tableRows.GetArrayLength() > 0
                         && typeSupport.TryGetValue(layoutEntry.Id, out var documents)
                         && documents.Contains(tableSightings.GetString(0)))
-                        Fan(tableSupport, layoutEntry.Id, tableSightings.GetString(0));
+                        Associate(tableSupport, layoutEntry.Id, tableSightings.GetString(0));
                     // Table accuracy credit needs the answer to stand as a person's confirmation,
                     // when by_person is not 0, on top of every row carrying a layout-table source.
                     // A table with no rows earns no credit.
@@ -192,7 +192,7 @@ internal sealed partial class DocumentStore {
                     "boundary-split" or "boundary-merge" or "boundary-undo" or "document-confirmed" or
                     "field-value-verified" or "field-value-correction" or "document-type-verified" or
                     "document-type-correction")
-                    Fan(boundarySupport, verifiedStart,
+                    Associate(boundarySupport, verifiedStart,
                         $"{boundaryReader.GetString(4)}:{boundaryReader.GetInt32(5)}");
                 // features_json must hold valid JSON, because Parse throws on anything else, and
                 // an unreadable row stops the whole measure.
