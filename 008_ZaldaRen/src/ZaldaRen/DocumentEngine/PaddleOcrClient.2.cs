@@ -441,24 +441,6 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         };
     }
 
-    private void EnsureWorkerRetired(ref IsolatedRetryState state)
-    {
-        FocusedOcrResourceHandoffException failure;
-        // A retire that confirms the child stopped ends here. Otherwise the whole client is
-        // poisoned before the exception leaves.
-        if (state.worker.RetireAfterFocusedUse(out _))
-        {
-            return;
-        }
-
-        failure = new FocusedOcrResourceHandoffException(
-            "The isolated CPU retry worker could not be confirmed stopped.",
-            state.worker.ProcessId,
-            null);
-        PublishResourceHandoffPoison(failure);
-        throw failure;
-    }
-
     private sealed class HandoffHold : IDisposable
     {
         private PaddleOcrClient owner;

@@ -129,7 +129,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         await _warmupTask.WaitAsync(cancellationToken);
         ThrowIfResourceHandoffPoisoned();
         var borrowedWorkers = new List<PaddleOcrWorker>(laneCount);
-        IsolatedRetryState retry = default;
+        PaddleOcrWorker retryWorker = null!;
         try
         {
             try
@@ -150,20 +150,20 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                 // free for it.
                 if (borrowedWorkers.Count == laneCount)
                 {
-                    retry.worker = borrowedWorkers[0];
-                    EnsureWorkerRetired(ref retry);
-                    retry.worker.IsolatedCpuThreads = laneCount;
+                    retryWorker = borrowedWorkers[0];
+                    EnsureWorkerRetired();
+                    retryWorker.IsolatedCpuThreads = laneCount;
                     try
                     {
                         EngineLog.Write($"Isolated CPU OCR retry borrowed {laneCount} idle single-thread lanes for one worker.");
-                        return await RecognizeOnLeasedWorkerAsync(retry.worker, imagePath, detectionSideLength, null, null, null, cancellationToken, false);
+                        return await RecognizeOnLeasedWorkerAsync(retryWorker, imagePath, detectionSideLength, null, null, null, cancellationToken, false);
                     }
                     finally
                     {
                         // The thread override is cleared before the worker is retired and
                         // returned, so a later read does not inherit it.
-                        retry.worker.IsolatedCpuThreads = null;
-                        EnsureWorkerRetired(ref retry);
+                        retryWorker.IsolatedCpuThreads = null;
+                        EnsureWorkerRetired();
                     }
                 }
             }
@@ -181,6 +181,24 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         }
         // Reached only when fewer than laneCount lanes were idle.
         return await RecognizeAsync(imagePath, cancellationToken, detectionSideLength);
+
+        void EnsureWorkerRetired()
+        {
+            FocusedOcrResourceHandoffException failure;
+            // A retire that confirms the child stopped ends here. Otherwise the whole client is
+            // poisoned before the exception leaves.
+            if (retryWorker.RetireAfterFocusedUse(out _))
+            {
+                return;
+            }
+
+            failure = new FocusedOcrResourceHandoffException(
+                "The isolated CPU retry worker could not be confirmed stopped.",
+                retryWorker.ProcessId,
+                null);
+            PublishResourceHandoffPoison(failure);
+            throw failure;
+        }
     }
 
     // Retests one idle lane whose card is due, when no page needs the lane; one retest runs at a time.
