@@ -13,11 +13,6 @@ using ZaldaRen.SetupReasoning;
 namespace ZaldaRen.DocumentEngine
 {
     internal sealed partial class DocumentPipeline: IDisposable {
-    private sealed record ExactDescriptionBandMatch(
-            int FirstBandIndex,
-            int LastBandIndex,
-            IReadOnlyList<int> DescriptionLineIndexes);
-
         /// <summary>
         /// One step of the exact description search across bands. It carries the band where
         /// matching began, the current band, how many bands have been consumed, and the offset
@@ -62,14 +57,5 @@ namespace ZaldaRen.DocumentEngine
             IReadOnlyList<IReadOnlyList<PositionedOcrLine>> BodyRows,
             IReadOnlyList<bool>? StructuralAnchorOnlyRows = null,
             bool RequiresFocusedSubtotalProof = false);
-
-        private sealed record NumericMapFocusedPlan(
-            FocusedLineItemWindow Window,
-            PrintedLineItemHeader PrintedHeader,
-            IReadOnlyList<LayoutNumericTableMapper.AlignedPrintedRow> AlignedRows,
-            IReadOnlyList<PositionedOcrLine> OriginalHeaderRow,
-            TableColumn QuantityColumn,
-            TableColumn UnitPriceColumn,
-            TableColumn AmountColumn);
     }
 }

@@ -187,41 +187,6 @@ internal sealed partial class DocumentPipeline : IDisposable
 
     private static string Plural(int count, string noun) => $"{count} {noun}{(count == 1 ? "" : "s")}";
 
-    internal async Task<FoundTable> FindTableAsync(
-        DocumentResult document,
-        DocumentTypeSchema schema,
-        TableRegion region,
-        CancellationToken cancellationToken)
-    {
-        // A region without a page searches the whole document; otherwise only that page is mapped.
-        var pages = region.Page == null ? document.Pages : [region.Page];
-        var mapping = FastTableMapper.Map(pages, schema);
-        if (mapping.Rows.Count > 0)
-        {
-            // The printed-column mapping is tried first, and the semantic client is called only
-            // when it finds no rows.
-            return Found(pages, schema, mapping, "fast");
-        }
-
-        // Health is read before the thorough pass; its preparation details are reported only when
-        // that pass also finds nothing.
-        var health = await _semanticClient.GetHealthAsync(cancellationToken);
-        var result = await _semanticClient.ReadAsync(
-            document,
-            schema,
-            cancellationToken,
-            documentBytes: document.OriginalFileBytes,
-            focusProfile: region.Profile,
-            focusedPage: region.Page?.PageNumber,
-            servicesAlreadyStarted: true);
-        // The thorough extraction does not replace the mapper; it is passed back in as a hint for
-        // another mapping over the same pages.
-        mapping = FastTableMapper.Map(pages, schema, result.Extraction);
-        return mapping.Rows.Count > 0
-            ? Found(pages, schema, mapping, "thorough")
-            : new FoundTable([], [], "thorough", health.Preparation, result.Info, result.ElapsedSeconds, result.Warnings);
-    }
-
     internal static FoundTable Found(IReadOnlyList<PageResult> pages, DocumentTypeSchema schema, FastTableMapper.Mapping mapping, string route)
     {
         if (mapping.Rows.Count == 0)

@@ -3,24 +3,6 @@ using System.Collections.Generic;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// One type's verified-count scorecard line.
-/// </summary>
-public sealed record LearningTypeScore(
-    string TypeLabel,
-    int VerifiedCount,
-    int Need,
-    bool Enough);
-
-/// <summary>
-/// One field's agreement-rate line.
-/// </summary>
-public sealed record LearningFieldScore(
-    string TypeLabel,
-    string FieldLabel,
-    double AgreementRate,
-    int Verified);
-
-/// <summary>
 /// The agent's running scorecard against a provider.
 /// </summary>
 public sealed record LearningScorecard(

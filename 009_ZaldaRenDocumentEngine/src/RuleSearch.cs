@@ -21,7 +21,6 @@ internal static partial class RuleSearch
     internal const int MinimumRight = 2;
     internal const int WrongCost = 4;
     internal const int MinimumHeldBackAnswered = 3;
-    internal const string LastPage = "last";
     const int SeedsPerRound = 6;
     internal const int CandidatesPerSeed = 2500;
     internal const double AssuranceQuantile = 0.95;

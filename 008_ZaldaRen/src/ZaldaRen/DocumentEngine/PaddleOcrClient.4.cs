@@ -226,7 +226,5 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
         }
     }
 
-    private sealed partial record WorkerRuntime(OcrWorkerHealth StartupHealth, OcrEngineInfo CurrentEngineInfo);
-
     internal sealed record LaneCompaction(bool Compacted);
 }
