@@ -88,7 +88,7 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyAmong, new CloudSemanticInput(
             Math.Max(1, pages),
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             new[] { new CloudEvidencePage(1, ocrText, Array.Empty<CloudEvidenceLine>()) },
             types.Select(type => new CloudDocumentType(type.Name, type.Description, Array.Empty<CloudField>())).ToArray(),
             new CloudSemanticFocus(
@@ -188,7 +188,7 @@ internal static class SharedSemanticReader
         var input = new CloudSemanticInput(
             pageCount,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, 1, false),
             names.Select(name => new CloudDocumentType(name, null, Array.Empty<CloudField>())).ToList(),
             new CloudSemanticFocus(
@@ -209,7 +209,7 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyOpen, new CloudSemanticInput(
             pageCount,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, 1, false),
             knownTypes.Select(name => new CloudDocumentType(name, null, Array.Empty<CloudField>())).ToArray(),
             new CloudSemanticFocus(
@@ -235,7 +235,7 @@ internal static class SharedSemanticReader
         var input = new CloudSemanticInput(
             examples.Count,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             examples.Select((text, index) => new CloudEvidencePage(
                 index + 1,
                 variant == CloudSemanticReaderVariant.CompactExamples && text.Length > 500 ? text[..500] : text,
@@ -265,7 +265,7 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyOpen, new CloudSemanticInput(
             0,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Array.Empty<CloudEvidencePage>(),
             Array.Empty<CloudDocumentType>(),
             new CloudSemanticFocus(
@@ -291,7 +291,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             Array.Empty<CloudDocumentType>(),
             new CloudSemanticFocus(CloudSemanticReaderVariant.Sophisticated, attempt, null, Array.Empty<string>(), Array.Empty<string>()));
@@ -344,7 +344,7 @@ internal static class SharedSemanticReader
         return new CloudSemanticInput(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             [ToCloudType(packageType)],
             new CloudSemanticFocus(
@@ -381,7 +381,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            SemanticExtractionClient.GapAlignedLineItemText ? CloudEvidenceRendering.SpatialText : CloudEvidenceRendering.Ocr,
+            SemanticExtractionClient.GapAlignedLineItemText ? CloudEvidenceRendering.SpatialRows : CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             documentTypes.Select(ToCloudType).ToList(),
             new CloudSemanticFocus(
@@ -415,7 +415,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             true,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, true),
             [ToCloudType(type)],
             new CloudSemanticFocus(
@@ -445,7 +445,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             [new CloudEvidencePage(1, text, Array.Empty<CloudEvidenceLine>())],
             [new(
                 documentType,
@@ -497,7 +497,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.SpatialText,
+            CloudEvidenceRendering.SpatialRows,
             Pages(text, declaredPageCount, evidenceComplete),
             [ToCloudLineItemType(documentType)],
             new CloudSemanticFocus(
@@ -536,7 +536,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             true,
-            CloudEvidenceRendering.SpatialText,
+            CloudEvidenceRendering.SpatialRows,
             Pages(text, declaredPageCount, true),
             [ToCloudLineItemDescriptionType(documentType)],
             new CloudSemanticFocus(
