@@ -12,7 +12,7 @@ namespace ZaldaRen.DocumentEngine;
 public static class LayoutTableMapper
 {
     /// <summary>The rendering of a plain map; a map with a description separator renders at <see cref="SeparatorRenderer"/>.</summary>
-    internal const int PlainRenderer = 3;
+    internal const int PlainRenderer = DocumentPipeline.SpatialRenderVersion;
     internal const int SeparatorRenderer = 4;
     /// <summary>Added to the renderer version when the map names header variants.</summary>
     internal const int HeaderVariantsRenderer = 4000;
