@@ -14,7 +14,7 @@ internal interface IGraphicsProbe
 
 internal enum ReasonerUse
 {
-    FilingPlan,
+    FilingSelection,
     SetupDesign,
     AiReview,
     LearningRules
