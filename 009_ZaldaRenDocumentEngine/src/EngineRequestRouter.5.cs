@@ -2231,5 +2231,13 @@ internal sealed partial class EngineRequestRouter
             // This request answered; the engine may now be idle enough to be replaced.
             backgroundReplacement?.ReplaceWhenIdle();
         }
+
+        // A selected request's stages go to the diagnostic line with the time since it was read,
+        // while call tracing is on.
+        void Trace(string id, string stage)
+        {
+            if (traceSelected && TraceCalls)
+                parts.DiagnosticLine?.Invoke($"[request] {id} {stage} {Stopwatch.GetElapsedTime(traceStarted).TotalMilliseconds:0}ms");
+        }
     }
 }

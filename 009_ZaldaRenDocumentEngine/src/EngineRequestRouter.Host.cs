@@ -160,9 +160,8 @@ internal sealed partial class EngineRequestRouter : IDisposable
         return null;
     }
 
-    /// <summary>Tells the diagnostic sink where a traced request has got to.</summary>
-    void Trace(string id, string stage) =>
-        parts.DiagnosticLine?.Invoke($"request {id} {stage}");
+    /// <summary>Call tracing is on only for the exact value "1", as for the store.</summary>
+    static bool TraceCalls => Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1";
 
     Task WriteAcceptedAsync(string id, TextWriter requestLines) =>
         WriteLineAsync(JsonSerializer.Serialize(new { id, accepted = true }, json), requestLines, responseGate);
