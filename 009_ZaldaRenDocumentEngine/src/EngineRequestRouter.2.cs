@@ -37,7 +37,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
 		// Every return, including an early yield, carries the counts gathered so far, so a yielded
 		// trial reports partial totals over the answers judged before it stopped.
 		FieldInstructionTrial Outcome(bool yielded) =>
-			new(yielded, judged, before, after, beforeContent, afterContent, contentRegressions, samples, conventions);
+			new(fieldName, instruction, judged, before, after, beforeContent, afterContent, contentRegressions, conventions, samples, yielded);
 
 		foreach (var answer in answers)
 		{

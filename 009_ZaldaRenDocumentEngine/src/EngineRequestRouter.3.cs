@@ -13,7 +13,7 @@ sealed partial class EngineRequestRouter : IDisposable
     static readonly JsonSerializerOptions PeekJson = new(JsonSerializerDefaults.Web);
     static readonly TimeSpan TruthSetHold = TimeSpan.FromSeconds(60);
     static readonly object RequestTimingSync = new();
-    static readonly Dictionary<string, List<(long Branch, long Derive, long Persist, long History)>> RequestTimings =
+    static readonly Dictionary<string, List<(long Total, long Wait, long Work, long After)>> RequestTimings =
         new(StringComparer.Ordinal);
     static long _requestTimingsSince = System.Diagnostics.Stopwatch.GetTimestamp();
 

@@ -122,6 +122,32 @@ internal sealed partial class EngineRequestRouter : IDisposable
     Action<string>? WorkRootReleaseFor(string? jobId) =>
         string.IsNullOrWhiteSpace(jobId) ? null : root => store.ReleaseJobWorkRoot(jobId, root);
 
+    /// <summary>How an answer is written: its digits, letters and marks as a shape.</summary>
+    static string ConventionForm(string value) => FieldShape.Skeleton(value);
+
+    /// <summary>The type's schema cut to one field, read with the given instruction or none.</summary>
+    static DocumentTypeSchema BuildFieldSchema(JobDocumentTypeDefinition type, string fieldName, string? instruction)
+    {
+        var schema = DocumentStore.ToDocumentTypeSchema(type);
+        return schema with
+        {
+            Fields = [.. schema.Fields
+                .Where(field => field.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase))
+                .Select(field => field with { ReadingInstruction = instruction })]
+        };
+    }
+
+    /// <summary>One field of a stored document as the production reader reads it now.</summary>
+    async Task<string?> ReadLearningFieldAsync(string jobId, DocumentResult document, DocumentTypeSchema schema,
+        string fieldName, CancellationToken token)
+    {
+        var prepared = await pipeline.ReextractPreparedDocumentAsync(
+            document with { Fields = [], LineItems = [] }, schema, token,
+            marksPartialEvidence: false,
+            context: pipeline.ResolveProcessingMode(store.LearningExecutionFor(jobId), null));
+        return prepared.Fields.FirstOrDefault(field => field.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase))?.Value;
+    }
+
     JobDefinition SaveJobForProcessing(JobDefinition job) => store.SaveJob(job);
 
     /// <summary>Deletes the job inside what is left of the request's time limit.</summary>
