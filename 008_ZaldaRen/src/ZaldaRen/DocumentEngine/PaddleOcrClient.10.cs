@@ -145,9 +145,9 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         {
             await admission.WaitAsync(stopAdmission).ConfigureAwait(false);
             admitted = true;
-            await worker.WarmUpAsync().ConfigureAwait(false);
+            await worker.WarmupAsync(default).ConfigureAwait(false);
             EngineLog.Write($"Local page recognition is ready on lane {worker.Index}"
-                + $" (started, checked against the real model and turned its first page in {waited.Elapsed.TotalSeconds:0.0}s).");
+                + $" (started, checked against the real model and turned its first page in {waited.Elapsed}).");
             return (worker, null, false);
         }
         catch (Exception fault)

@@ -126,7 +126,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                 if (!response.Ok)
                 {
                     var message = response.Error?.Message ?? "PP-OCRv6 processing failed.";
-                    // An input-refused code gets a distinct exception; CompactLaneCoreAsync relies
+                    // An input-refused code gets a distinct exception; CompactAsync relies
                     // on it to leave an answering child running.
                     if (string.Equals(response.Error?.Code, InputRefusedCode, StringComparison.Ordinal))
                     {
@@ -156,7 +156,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         }
 
         /// <summary>Asks a running child to hand back its card memory; a child that is already down needs nothing.</summary>
-        internal async Task<LaneCompaction?> CompactLaneCoreAsync(CancellationToken cancellationToken)
+        internal async Task<LaneCompaction?> CompactAsync(CancellationToken cancellationToken)
         {
             if (ChildIsGone)
             {
@@ -341,7 +341,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                     var compactionCard = pinnedCard is not null
                         ? GraphicsPlacement.PinnedPlacement?.On(pinnedCard)?.Card
                         : ResourceBudget.UnpinnedOcrCard(
-                            GraphicsCards.Read(false, ref cardReadFlag),
+                            GraphicsCards.Read(false, out cardReadFlag),
                             Environment.GetEnvironmentVariable("CUDA_VISIBLE_DEVICES"),
                             Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"));
                     foreach (var (name, value) in ResourceBudget.OcrLaneCompactionOptions(compactionCard, _readerProfile == "enhanced"))

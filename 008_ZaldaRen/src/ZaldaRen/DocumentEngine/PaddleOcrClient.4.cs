@@ -30,7 +30,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
         /// attempt count and last error; cancellation and resource-handoff or child-tracking
         /// failures pass through unchanged.
         /// </summary>
-        private async Task<T> ExchangeWithRetryAsync<T>(object command, TimeSpan timeout, CancellationToken cancellationToken,
+        private async Task<T> ExecuteWithRestartAsync<T>(object command, TimeSpan timeout, CancellationToken cancellationToken,
             int? maximumAttempts = null, bool refusalKeepsWorker = false, bool retryOnlyOffTheCard = false)
         {
             // Callers may ask for fewer attempts but never more than two; null means two, and zero
@@ -165,7 +165,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
         /// Clears the processor pin and the pending re-test time, then restarts the worker so the
         /// warmup can try the card again.
         /// </summary>
-        private async Task RetestCardAsync(long nowTicks)
+        internal async Task RetestCardAsync(long nowTicks)
         {
             // Captured before the flags are cleared so a failed re-test can restore the processor
             // pin.
@@ -225,8 +225,6 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
             }
         }
     }
-
-    private sealed partial record WorkerRuntime(OcrWorkerHealth StartupHealth, OcrEngineInfo CurrentEngineInfo);
 
     internal sealed record LaneCompaction(bool Compacted);
 }

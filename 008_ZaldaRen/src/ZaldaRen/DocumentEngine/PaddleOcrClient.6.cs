@@ -71,7 +71,7 @@ internal sealed partial class PaddleOcrClient
                         return;
                     }
                     _oneCardAskAfter = now + OneCardAskEvery;
-                    var devices = GraphicsCards.Read(false, ref readFlag);
+                    var devices = GraphicsCards.Read(false, out readFlag);
                     if (devices is null)
                     {
                         return;
@@ -87,7 +87,7 @@ internal sealed partial class PaddleOcrClient
                 }
                 card = _oneCard;
             }
-            if (GraphicsCards.FreeByCard(false, ref readFlag) is not { } freeByCard
+            if (GraphicsCards.FreeByCard(false, out readFlag) is not { } freeByCard
                 || !freeByCard.TryGetValue(card.Uuid, out int free))
             {
                 return;
@@ -154,7 +154,7 @@ internal sealed partial class PaddleOcrClient
             bool readFlag = false;
             // With no pin there is no placement to measure against, so this check does nothing.
             if (placement is null || !_workers.Any(worker => worker.HasChild)
-                || GraphicsCards.FreeByCard(false, ref readFlag) is not { } freeByCard)
+                || GraphicsCards.FreeByCard(false, out readFlag) is not { } freeByCard)
             {
                 return;
             }

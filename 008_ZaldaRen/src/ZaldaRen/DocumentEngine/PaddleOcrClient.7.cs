@@ -57,7 +57,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                 }
 
                 bool settling = false;
-                var freeByCard = GraphicsCards.FreeByCard(false, ref settling);
+                var freeByCard = GraphicsCards.FreeByCard(false, out settling);
                 if (freeByCard is null) return;
                 GraphicsPlacement.TryMoveReasonerToFreedCard(freeByCard, InServiceOn);
 
@@ -96,7 +96,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                     if (free < floorMegabytes && await CompactIdleLanesOnAsync(card) > 0)
                     {
                         compacted = true;
-                        var resampled = GraphicsCards.FreeByCard(false, ref settling);
+                        var resampled = GraphicsCards.FreeByCard(false, out settling);
                         if (resampled is not null && resampled.TryGetValue(card, out int resampledFree))
                             free = resampledFree;
                     }
@@ -130,7 +130,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                     switch (CardLaneGuard.Decide(free, floorMegabytes, laneMegabytes, InServiceOn(card), HeldOn(card),
                         aboveSince, belowSince, checkedAt, PoolInService(), withoutChild))
                     {
-                        case CardLaneGuard.Step.Hold:
+                        case CardLaneGuard.Step.RetireOne:
                             // No lane is held while warmup is still running.
                             if (!_warmupTask.IsCompleted) break;
                             var (held, childPresent, compactedFloor) =
@@ -153,7 +153,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                             // sustained stretch.
                             if (!held || childPresent) _belowSince[card] = null;
                             break;
-                        case CardLaneGuard.Step.Release:
+                        case CardLaneGuard.Step.RestoreOne:
                             // A pass that just compacted does not give a lane back, because the
                             // reading after compaction can show room that is only briefly there.
                             if (compacted) break;
@@ -257,7 +257,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                 if (lane is not null)
                 {
                     bool settling = false;
-                    var metered = GraphicsCards.FreeByCard(false, ref settling);
+                    var metered = GraphicsCards.FreeByCard(false, out settling);
                     if (metered is null || !metered.TryGetValue(card, out int meteredFree))
                         // No free sample stops the hold without moving anything.
                         compactionFailed = true;

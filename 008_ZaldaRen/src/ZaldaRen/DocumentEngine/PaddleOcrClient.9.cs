@@ -322,7 +322,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
                 {
                     var finished = await Task.WhenAny(wakes).ConfigureAwait(false);
                     wakes.Remove(finished);
-                    var outcome = await finished.ConfigureAwait(false);
+                    (bool Woken, Exception? Failure) outcome = await finished.ConfigureAwait(false);
                     outcomes.Add(outcome);
                     if (outcome.Failure is FocusedOcrResourceHandoffException handoffFailure)
                     {
