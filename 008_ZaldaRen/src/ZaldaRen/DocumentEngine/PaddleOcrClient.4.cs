@@ -16,7 +16,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader
     {
         internal OcrPageResult ToPageResult() =>
             new(Engine.ToEngineInfo(), OrientationDegrees, Text, Confidence, Lines, Words, ElapsedMilliseconds, OrientationConfidence, Blank,
-                ResultKind: "standard", RegionReadings: null, OrientationUnchecked: OrientationUncheckedCode(OrientationUnchecked));
+                OcrProfile: "standard", OcrRecovery: null, OrientationUnchecked: OrientationUncheckedCode(OrientationUnchecked));
     }
 
     /// <summary>
