@@ -25,10 +25,10 @@ internal sealed class WordVoice
     internal void Save(BinaryWriter writer)
     {
         CaseFile.Strings(writer, _names);
-        writer.Doubles(_rarity);
+        CaseFile.Doubles(writer, _rarity);
         writer.Write(_weights.Length);
-        foreach (var row in _weights) writer.Doubles(row);
-        writer.Doubles(_bias);
+        foreach (var row in _weights) CaseFile.Doubles(writer, row);
+        CaseFile.Doubles(writer, _bias);
     }
 
     internal static WordVoice Load(BinaryReader reader)
@@ -37,10 +37,10 @@ internal sealed class WordVoice
         var index = new Dictionary<string, int>(StringComparer.Ordinal);
         // Ids are rebuilt from the saved name order, which Save writes as _names, indexed by id.
         for (var i = 0; i < names.Count; i++) index[names[i]] = i;
-        var rarity = reader.Doubles();
+        var rarity = CaseFile.Doubles(reader);
         var weights = new double[reader.ReadInt32()][];
-        for (var i = 0; i < weights.Length; i++) weights[i] = reader.Doubles();
-        return new WordVoice(index, rarity, weights, reader.Doubles());
+        for (var i = 0; i < weights.Length; i++) weights[i] = CaseFile.Doubles(reader);
+        return new WordVoice(index, rarity, weights, CaseFile.Doubles(reader));
     }
 
     /// <summary>k classes, documents given as word sequences.</summary>
@@ -187,7 +187,7 @@ internal sealed class BoostedTrees
     internal void Save(BinaryWriter writer)
     {
         writer.Write(_rate);
-        writer.Doubles(_base);
+        CaseFile.Doubles(writer, _base);
         writer.Write(_trees.Length);
         foreach (var perType in _trees)
         {
@@ -210,7 +210,7 @@ internal sealed class BoostedTrees
     internal static BoostedTrees Load(BinaryReader reader)
     {
         var rate = reader.ReadDouble();
-        var start = reader.Doubles();
+        var start = CaseFile.Doubles(reader);
         var trees = new List<Node[]>[reader.ReadInt32()];
         for (var t = 0; t < trees.Length; t++)
         {

@@ -278,6 +278,96 @@ internal static partial class SupportDatabaseSnapshot
         }
     }
 
+    /// <summary>
+    /// Copies one SQLite file page by page through SQLite's online backup, PagesPerStep pages a
+    /// step with a pause between steps, from a read snapshot of the source, into a new file that
+    /// never replaces one already there. Returns the bytes written, the pages and the page size.
+    /// </summary>
+    private static (long Bytes, long Pages, int PageSize) Copy(
+        string source,
+        string destination,
+        Stopwatch timer,
+        TimeSpan timeLimit,
+        CancellationToken cancellation,
+        Action<long>? afterStepForTests = null)
+    {
+        if (File.Exists(destination) || Directory.Exists(destination))
+        {
+            throw new SupportDatabaseCopyRefusedException(
+                "Something with that name is already in that folder; choose a new file name for the copy.");
+        }
+
+        using var from = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = source,
+            Mode = SqliteOpenMode.ReadOnly,
+            Pooling = false,
+        }.ToString());
+        from.Open();
+        using var snapshot = from.BeginTransaction(deferred: true);
+        var pageSize = (int)Scalar(from, snapshot, "PRAGMA page_size");
+        var pages = Scalar(from, snapshot, "PRAGMA page_count");
+        RequireFreeSpace(destination, pages * pageSize);
+
+        var written = false;
+        try
+        {
+            using (var to = new SqliteConnection(new SqliteConnectionStringBuilder
+            {
+                DataSource = destination,
+                Mode = SqliteOpenMode.ReadWriteCreate,
+                Pooling = false,
+            }.ToString()))
+            {
+                to.Open();
+                var backup = SQLitePCL.raw.sqlite3_backup_init(to.Handle, "main", from.Handle, "main");
+                try
+                {
+                    while (true)
+                    {
+                        cancellation.ThrowIfCancellationRequested();
+                        if (timer.Elapsed > timeLimit)
+                        {
+                            throw new TimeoutException();
+                        }
+
+                        var step = SQLitePCL.raw.sqlite3_backup_step(backup, PagesPerStep);
+                        afterStepForTests?.Invoke(
+                            SQLitePCL.raw.sqlite3_backup_pagecount(backup) - SQLitePCL.raw.sqlite3_backup_remaining(backup));
+                        if (step == SQLitePCL.raw.SQLITE_DONE)
+                        {
+                            break;
+                        }
+
+                        if (step is not (SQLitePCL.raw.SQLITE_OK or SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED))
+                        {
+                            SqliteException.ThrowExceptionForRC(step, to.Handle);
+                        }
+
+                        // The pause lets the engine's own queue run between steps.
+                        cancellation.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(50));
+                    }
+                }
+                finally
+                {
+                    SQLitePCL.raw.sqlite3_backup_finish(backup);
+                }
+            }
+
+            written = true;
+            return (new FileInfo(destination).Length, pages, pageSize);
+        }
+        finally
+        {
+            // A copy cut short leaves no half-written file behind.
+            if (!written)
+            {
+                try { File.Delete(destination); }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+            }
+        }
+    }
+
     private static void Execute(SqliteConnection connection, SqliteTransaction transaction, string sql)
     {
         using var command = connection.CreateCommand();
