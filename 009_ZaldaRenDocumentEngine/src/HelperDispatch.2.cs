@@ -595,6 +595,75 @@ internal sealed partial class HelperDispatch : IDisposable, IBoundaryWindowDispa
         catch (Exception exception) { _ = exception; }
     }
 
+    /// <summary>
+    /// Runs the unit here; while it runs, an accelerated helper slot that comes free races it (the
+    /// tail hedge). The first answer is used: a helper answer that loses is discarded when it
+    /// lands, and a local run that loses is stopped.
+    /// </summary>
+    private async Task<T> RunLocallyWithTailHedgeAsync<T>(
+        Func<HelperEndpoint, string, CancellationToken, Task<T>> send,
+        Func<CancellationToken, Task<T>> runLocally,
+        int pages,
+        CancellationToken cancellationToken,
+        string? questionIdentity)
+    {
+        var localLifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        Task<T> local = RunLocallyAsync(runLocally, localLifetime.Token);
+        Lease? hedge;
+        try
+        {
+            hedge = await WaitForTailHedgeLeaseAsync(local, cancellationToken);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            localLifetime.Cancel();
+            await LocalStoppedAsync(local);
+            localLifetime.Dispose();
+            throw;
+        }
+        if (hedge is null)
+        {
+            try { return CountLocalAnswer(await local); }
+            finally { localLifetime.Dispose(); }
+        }
+
+        HelperEndpoint endpoint = hedge.Lane.Endpoint;
+        string unitId = WorkUnitId(Guid.NewGuid().ToString("N"), questionIdentity);
+        Task<T> call = Task.Run(() => send(endpoint, unitId, _lifetime.Token), CancellationToken.None);
+        Task<T> hedged = call.WaitAsync(_unitTimeout, cancellationToken);
+        if (await Task.WhenAny(local, hedged) == local && local.IsCompletedSuccessfully)
+        {
+            _ = hedged.ContinueWith(finished => finished.Exception, CancellationToken.None,
+                TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            DiscardHedgedAnswer(hedge, call);
+            localLifetime.Dispose();
+            return CountLocalAnswer(local.Result);
+        }
+        try
+        {
+            T answer = await hedged;
+            hedge.Release();
+            CountHelperAnswer(endpoint, pages);
+            localLifetime.Cancel();
+            ObserveLocalLoser(local, localLifetime);
+            return answer;
+        }
+        catch (Exception exception)
+        {
+            // The helper failed or timed out: the local run, still going, decides the unit.
+            Requeue(hedge, call, exception, counted: !cancellationToken.IsCancellationRequested);
+            if (cancellationToken.IsCancellationRequested)
+            {
+                localLifetime.Cancel();
+                await LocalStoppedAsync(local);
+                localLifetime.Dispose();
+                throw;
+            }
+            try { return CountLocalAnswer(await local); }
+            finally { localLifetime.Dispose(); }
+        }
+    }
+
     internal static string WorkUnitId(string nonce, string? questionIdentity)
         => nonce + (questionIdentity is null ? string.Empty : "-" + questionIdentity);
 
