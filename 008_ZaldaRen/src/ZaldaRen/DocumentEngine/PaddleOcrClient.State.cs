@@ -162,10 +162,8 @@ internal sealed partial class PaddleOcrClient
         {
             _idleWatch = new Timer(_ => RestIfIdle(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
         }
-        if (plan.UsesGpu)
-        {
-            _cardGuardTimer = new Timer(_ => _ = RunCardCheckAsync(), null, CardLaneGuard.BusySample, CardLaneGuard.BusySample);
-        }
+        // The card check, the lanes back from the reasoner and the due card retests share one tick.
+        _cardGuardTimer = new Timer(_ => _ = RunCardCheckAsync(), null, CardLaneGuard.BusySample, CardLaneGuard.BusySample);
     }
 
     /// <summary>
@@ -184,6 +182,7 @@ internal sealed partial class PaddleOcrClient
         try
         {
             if (_disposed) return;
+            AdmitLanesOffProbation();
             switch (CardCheckFor(_budget.PlanOcrLanes().UsesGpu, _cardPool, GraphicsPlacement.PinnedReaderCard() is not null))
             {
                 case CardCheck.Guard: await RunCardGuardPassAsync(false).ConfigureAwait(false); break;
@@ -197,9 +196,27 @@ internal sealed partial class PaddleOcrClient
         }
     }
 
-    /// <summary>Lanes that can still take a page: not quarantined, not lent, not held by the guard.</summary>
+    /// <summary>Lanes that can still take a page: not quarantined, not lent, not held by the guard, not on probation.</summary>
     private int UsableWorkerCapacity =>
-        Math.Max(0, _workers.Length - Volatile.Read(ref _quarantinedWorkers) - Volatile.Read(ref _lentWorkers));
+        Math.Max(0, _workers.Length - Volatile.Read(ref _quarantinedWorkers) - Volatile.Read(ref _lentWorkers)
+            - _workers.Count(worker => worker.OnProbation));
+
+    /// <summary>
+    /// A lane given back by the reasoner rejoins the pool once its card has room for a lane again
+    /// (a lane with no card at once).
+    /// </summary>
+    private void AdmitLanesOffProbation()
+    {
+        foreach (var worker in _workers)
+        {
+            if (worker.OnProbation
+                && (worker.Card is null || ResourceBudget.CardRoomReadForLane(worker.Card))
+                && worker.TryEndProbation())
+            {
+                ReturnWorkerToPoolOrQuarantine(worker);
+            }
+        }
+    }
 
     private int QuarantinedWorkers => Volatile.Read(ref _quarantinedWorkers);
 
@@ -518,15 +535,24 @@ internal sealed partial class PaddleOcrClient
             HasWarmed = true;
         }
 
+        private int _onProbation;
+
+        /// <summary>True from the lane's return by the reasoner until the pool takes it back.</summary>
+        internal bool OnProbation => Volatile.Read(ref _onProbation) != 0;
+
         /// <summary>
-        /// A lane given back after it was lent starts on trial: its next page starts a new child,
-        /// which must warm again before the lane counts as started.
+        /// A lane given back after it was lent waits off the pool until its card has room, and its
+        /// next page starts a new child, which must warm again before the lane counts as started.
         /// </summary>
         internal void EnterProbation()
         {
             HasWarmed = false;
             _resting = false;
+            Volatile.Write(ref _onProbation, 1);
         }
+
+        /// <summary>Ends the probation once; false when it was already ended.</summary>
+        internal bool TryEndProbation() => Interlocked.Exchange(ref _onProbation, 0) != 0;
 
         /// <summary>
         /// Reads the page on a child that runs on the processor with the given threads, then stops
