@@ -12,7 +12,7 @@ internal sealed partial class PaddleOcrClient
 {
     /// <summary>Lanes with no page to read are handed back after this long.</summary>
     internal static readonly TimeSpan IdleRestAfter = TimeSpan.FromMinutes(10);
-    private static readonly TimeSpan PageTimeout = TimeSpan.FromSeconds(120);
+    private static TimeSpan PageTimeout => OcrContract.PageTimeout;
     private static readonly TimeSpan AbandonedChildExitLimit = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan OneCardAskEvery = TimeSpan.FromMinutes(1);
     private const int RecentPageSample = 50;
