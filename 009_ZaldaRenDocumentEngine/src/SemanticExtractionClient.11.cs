@@ -9,8 +9,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class SemanticExtractionClient : IDisposable
 {
-    private sealed partial record RawShortLineItem(string? D, decimal? Q, decimal? P, decimal? A);
-
     /// <summary>
     /// Rows use the single-letter fields of RawShortLineItem.
     /// </summary>

@@ -17,8 +17,6 @@ namespace ZaldaRen.DocumentEngine
     /// </summary>
     internal sealed partial class SemanticExtractionClient : IDisposable
     {
-        internal sealed record SpeedBoostRetry(int FreeGraphicsMemoryMegabytes, bool Measured, bool ReaderFits, string Outcome);
-
         /// <summary>
         /// Derives from TimeoutException, so any handler that catches timeouts also catches an
         /// unreachable service.

@@ -228,7 +228,7 @@ sealed partial class SemanticExtractionClient : IDisposable
             : SharedSemanticReader.WithAttempt(question, 2);
         var enhanced = workContext?.OcrProfile == "enhanced" &&
             attempt is not null &&
-            attempt.Focus.ReaderVariant == CloudSemanticReaderVariant.Enhanced;
+            attempt.Focus.ReaderVariant == CloudSemanticReaderVariant.GraniteLineItems;
         var executionPlan = attempt is null
             ? null
             : SharedSemanticReader.Build(operation, attempt, true, enhanced);

@@ -185,8 +185,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         // table question carries OCR text. Sending such a question with no image would leave it
         // nothing to read, so it fails here instead.
         if (images.Count == 0 &&
-            (reader is CloudSemanticReaderVariant.PaddleIndexedV3 or CloudSemanticReaderVariant.Indexed200 ||
-                (reader == CloudSemanticReaderVariant.DynamicReadingBudgetV1 && !tableQuestionCarriesOcr)))
+            (reader is CloudSemanticReaderVariant.GraniteConfiguredClassification or CloudSemanticReaderVariant.GraniteScalarTemplate ||
+                (reader == CloudSemanticReaderVariant.GraniteLineItems && !tableQuestionCarriesOcr)))
             throw new SemanticPromptExceedsContextException(
                 "No page image fits the reader's slot beside this question, and the question reads only page images.");
         // With no images the vision input has nothing to show, so whichever shared input exists is

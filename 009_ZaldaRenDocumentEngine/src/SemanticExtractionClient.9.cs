@@ -6,15 +6,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class SemanticExtractionClient : IDisposable
 {
-    private sealed partial record RawDetailedVocabulary
-    {
-        public IReadOnlyList<RawDetailedClassification> DocumentTypes
-        {
-            get => bdzn;
-            init => bdzn = value;
-        }
-    }
-
     private sealed record RawUsefulFieldVocabulary(
         bool HasRepeatingRows,
         IReadOnlyList<string> DocumentFields,

@@ -44,7 +44,7 @@ internal static class SharedSemanticReader
         {
             // Enhanced OCR assistance is only valid together with the Granite builder and the
             // TableEnhanced variant, and any other combination throws.
-            if (!granite || input.Focus.ReaderVariant != CloudSemanticReaderVariant.TableEnhanced)
+            if (!granite || input.Focus.ReaderVariant != CloudSemanticReaderVariant.GraniteLineItems)
                 throw new InvalidOperationException("Enhanced OCR assistance requires the image table reader.");
             CloudReaderIdentity identity = GraniteSemanticReaderBuilder.CreateOcrAssistedTableIdentity(
                 GranitePlanIdentity.ContainerSha256,
@@ -56,7 +56,7 @@ internal static class SharedSemanticReader
 
         // Only the SemanticImageDescription variant gets the indexed description identity. Other
         // Granite variants fall through to the default Granite plan identity.
-        if (granite && input.Focus.ReaderVariant == CloudSemanticReaderVariant.SemanticImageDescription)
+        if (granite && input.Focus.ReaderVariant == CloudSemanticReaderVariant.GraniteIndexedLineItemDescriptions)
         {
             CloudReaderIdentity identity = GraniteSemanticReaderBuilder.CreateIndexedDescriptionIdentity(
                 GranitePlanIdentity.ContainerSha256,
@@ -88,11 +88,11 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyAmong, new CloudSemanticInput(
             Math.Max(1, pages),
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             new[] { new CloudEvidencePage(1, ocrText, Array.Empty<CloudEvidenceLine>()) },
             types.Select(type => new CloudDocumentType(type.Name, type.Description, Array.Empty<CloudField>())).ToArray(),
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.GraniteClassification,
+                CloudSemanticReaderVariant.GraniteConfiguredClassification,
                 1,
                 null,
                 types.Select(type => type.Name).ToArray(),
@@ -140,7 +140,7 @@ internal static class SharedSemanticReader
             DocumentTypes = new[] { configured },
             Focus = template.Focus with
             {
-                ReaderVariant = CloudSemanticReaderVariant.GraniteScalar,
+                ReaderVariant = CloudSemanticReaderVariant.GraniteScalarTemplate,
                 RequestedFieldNames = configured.Fields.Select(field => field.Name).ToArray()
             }
         });
@@ -157,7 +157,7 @@ internal static class SharedSemanticReader
             ? null
             : CloudSafe(
                 HeavySemanticOperation.ExtractLineItems,
-                input with { Focus = input.Focus with { ReaderVariant = CloudSemanticReaderVariant.TableEnhanced } });
+                input with { Focus = input.Focus with { ReaderVariant = CloudSemanticReaderVariant.GraniteLineItems } });
     }
 
     internal static CloudSemanticOperation ToCloudOperation(HeavySemanticOperation operation) =>
@@ -188,11 +188,11 @@ internal static class SharedSemanticReader
         var input = new CloudSemanticInput(
             pageCount,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, 1, false),
             names.Select(name => new CloudDocumentType(name, null, Array.Empty<CloudField>())).ToList(),
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.Compact,
+                CloudSemanticReaderVariant.Classification,
                 attempt,
                 null,
                 names,
@@ -209,11 +209,11 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyOpen, new CloudSemanticInput(
             pageCount,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, 1, false),
             knownTypes.Select(name => new CloudDocumentType(name, null, Array.Empty<CloudField>())).ToArray(),
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.Vocabulary,
+                CloudSemanticReaderVariant.ClassificationKnownOrNew,
                 1,
                 null,
                 knownTypes,
@@ -235,10 +235,10 @@ internal static class SharedSemanticReader
         var input = new CloudSemanticInput(
             examples.Count,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             examples.Select((text, index) => new CloudEvidencePage(
                 index + 1,
-                variant == CloudSemanticReaderVariant.CompactExamples && text.Length > 500 ? text[..500] : text,
+                variant == CloudSemanticReaderVariant.DocumentTypeSurvey && text.Length > 500 ? text[..500] : text,
                 Array.Empty<CloudEvidenceLine>())).ToArray(),
             documentType is null
                 ? Array.Empty<CloudDocumentType>()
@@ -252,7 +252,7 @@ internal static class SharedSemanticReader
                 null,
                 sparseRetry ? "sparse-schema-v1" : null,
                 documentType is not null));
-        return CloudSafe(variant == CloudSemanticReaderVariant.CompactExamples
+        return CloudSafe(variant == CloudSemanticReaderVariant.DocumentTypeSurvey
             ? HeavySemanticOperation.ClassifyOpen
             : HeavySemanticOperation.DiscoverFields, input);
     }
@@ -265,11 +265,11 @@ internal static class SharedSemanticReader
         CloudSafe(HeavySemanticOperation.ClassifyOpen, new CloudSemanticInput(
             0,
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Array.Empty<CloudEvidencePage>(),
             Array.Empty<CloudDocumentType>(),
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.CandidateVocabulary,
+                CloudSemanticReaderVariant.ConsolidateTypeVocabulary,
                 1,
                 null,
                 Array.Empty<string>(),
@@ -291,10 +291,10 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             Array.Empty<CloudDocumentType>(),
-            new CloudSemanticFocus(CloudSemanticReaderVariant.Sophisticated, attempt, null, Array.Empty<string>(), Array.Empty<string>()));
+            new CloudSemanticFocus(CloudSemanticReaderVariant.Discovery, attempt, null, Array.Empty<string>(), Array.Empty<string>()));
         return CloudSafe(HeavySemanticOperation.DiscoverFields, input);
     }
 
@@ -344,11 +344,11 @@ internal static class SharedSemanticReader
         return new CloudSemanticInput(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             [ToCloudType(packageType)],
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.Sophisticated,
+                CloudSemanticReaderVariant.Discovery,
                 attempt,
                 focus.DocumentType,
                 [focus.DocumentType],
@@ -381,11 +381,11 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            SemanticExtractionClient.GapAlignedLineItemText ? CloudEvidenceRendering.SpatialText : CloudEvidenceRendering.Ocr,
+            SemanticExtractionClient.GapAlignedLineItemText ? CloudEvidenceRendering.SpatialRows : CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, evidenceComplete),
             documentTypes.Select(ToCloudType).ToList(),
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.Configured,
+                CloudSemanticReaderVariant.ConfiguredDocument,
                 attempt,
                 documentTypeIsKnown ? documentTypes.Single().Name : null,
                 documentTypes.Select(type => type.Name).ToList(),
@@ -415,11 +415,11 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             true,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             Pages(text, declaredPageCount, true),
             [ToCloudType(type)],
             new CloudSemanticFocus(
-                CloudSemanticReaderVariant.Scalar,
+                CloudSemanticReaderVariant.ScalarTemplate,
                 attempt,
                 type.Name,
                 [type.Name],
@@ -445,7 +445,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             false,
-            CloudEvidenceRendering.Ocr,
+            CloudEvidenceRendering.OcrText,
             [new CloudEvidencePage(1, text, Array.Empty<CloudEvidenceLine>())],
             [new(
                 documentType,
@@ -497,13 +497,13 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             evidenceComplete,
-            CloudEvidenceRendering.SpatialText,
+            CloudEvidenceRendering.SpatialRows,
             Pages(text, declaredPageCount, evidenceComplete),
             [ToCloudLineItemType(documentType)],
             new CloudSemanticFocus(
                 focusedRetry
-                    ? CloudSemanticReaderVariant.FocusedLineItemsRetry
-                    : CloudSemanticReaderVariant.TableCompact,
+                    ? CloudSemanticReaderVariant.FocusedLineItems
+                    : CloudSemanticReaderVariant.LineItems,
                 attempt,
                 documentType.Name,
                 [documentType.Name],
@@ -536,7 +536,7 @@ internal static class SharedSemanticReader
         CloudSemanticInput input = new(
             Math.Max(1, declaredPageCount),
             true,
-            CloudEvidenceRendering.SpatialText,
+            CloudEvidenceRendering.SpatialRows,
             Pages(text, declaredPageCount, true),
             [ToCloudLineItemDescriptionType(documentType)],
             new CloudSemanticFocus(
@@ -571,7 +571,7 @@ internal static class SharedSemanticReader
                 {
                     Focus = input.Focus with
                     {
-                        ReaderVariant = CloudSemanticReaderVariant.SemanticImageDescription,
+                        ReaderVariant = CloudSemanticReaderVariant.GraniteIndexedLineItemDescriptions,
                         ExpectedRowIds = expectedRowIds.ToArray()
                     }
                 })

@@ -55,7 +55,7 @@ internal sealed record HeavySemanticRequest(
         {
             // The alternate execution mode applies only when the Granite reader is on, the OCR
             // profile is exactly "enhanced" and the focus asks for the estimated primary source.
-            var executionMode = UseGraniteReader && Context.OcrProfile == "enhanced" && executionInput.Focus.ReaderVariant == CloudSemanticReaderVariant.EstimatedPrimarySource;
+            var executionMode = UseGraniteReader && Context.OcrProfile == "enhanced" && executionInput.Focus.ReaderVariant == CloudSemanticReaderVariant.GraniteLineItems;
             CloudSemanticExecutionPlan plan = SharedSemanticReader.Build(Operation, executionInput, UseGraniteReader, executionMode);
             // Every setting must equal the plan rebuilt from the same input, compared as exact
             // ordinal text for prompt and raw JSON; a whitespace difference in the response format
