@@ -127,7 +127,7 @@ sealed partial class SemanticExtractionClient : IDisposable
                 EngineLog.Write(
                     $"The learned table plan could not read this document " +
                     $"({EngineLogTerm.Kind(ex)}); the ordinary table reading " +
-                    "was kept.");
+                    $"was kept.");
                 return generic;
             }
             if (generic is null)

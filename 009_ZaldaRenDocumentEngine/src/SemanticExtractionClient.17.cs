@@ -50,14 +50,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 if (released)
                 {
                     GraphicsPlacement.NoteReplicaLent(card, true);
-                    EngineLog.Write(new EngineLogLine(document: 100, fieldCount: 3)
-                        .AppendLiteral("The reader replica on ")
-                        .AppendFormatted(EngineLogTerm.Word(card))
-                        .AppendLiteral(" stops for the reasoner after ")
-                        .AppendFormatted((long)clock.Elapsed.TotalMilliseconds)
-                        .AppendLiteral(" ms (resident=")
-                        .AppendFormatted(resident)
-                        .AppendLiteral("); the other readers keep reading."));
+                    EngineLog.Write($"The reader replica on {EngineLogTerm.Word(card)} stops for the reasoner after {(long)clock.Elapsed.TotalMilliseconds} ms (resident={resident}); the other readers keep reading.");
                     // The lane counts give the reasoner no processor lanes and one card lane only
                     // when the runtime was resident at the start of this pass. Resume disposes the
                     // exclusive hold taken above, which is why that hold must not be disposed on
@@ -80,12 +73,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 // catch that clears the flag.
                 await Task.Delay(100, cancellationToken);
             }
-            EngineLog.Write(new EngineLogLine(82, 2)
-                .AppendLiteral("The reader replica on ")
-                .AppendFormatted(EngineLogTerm.Word(card))
-                .AppendLiteral(" did not come free for the reasoner in ")
-                .AppendFormatted((long)ReplicaLendWait.TotalSeconds)
-                .AppendLiteral(" s; it keeps reading."));
+            EngineLog.Write($"The reader replica on {EngineLogTerm.Word(card)} did not come free for the reasoner in {(long)ReplicaLendWait.TotalSeconds} s; it keeps reading.");
         }
         catch (OperationCanceledException)
         {
@@ -98,12 +86,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         {
             // Any other failure is logged and falls through to the shared reset, so the caller
             // sees null just as it would after a timeout.
-            EngineLog.Write(new EngineLogLine(64, 2)
-                .AppendLiteral("The reader replica on ")
-                .AppendFormatted(EngineLogTerm.Word(card))
-                .AppendLiteral(" could not be stopped for the reasoner (")
-                .AppendFormatted(EngineLogTerm.Kind(error))
-                .AppendLiteral(")."));
+            EngineLog.Write($"The reader replica on {EngineLogTerm.Word(card)} could not be stopped for the reasoner ({EngineLogTerm.Kind(error)}).");
         }
         // Every path that does not return a lend reaches here, so the flag claimed by the exchange
         // is cleared exactly once; leaving it set would bar this replica from every later lend and
@@ -286,10 +269,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                     {
                         // A busy reader or a renewed demand owns the card: the reservation stands (renewed at the same
                         // bound) and the replica keeps reading on a system resource — no VRAM is held, none was dropped.
-                        EngineLog.Write(new EngineLogLine(83, 1)
-                            .AppendLiteral("The processor reader's return to the card was put off: it was still busy after ")
-                            .AppendFormatted((long)trimming.Elapsed.TotalMilliseconds)
-                            .AppendLiteral(" ms."));
+                        EngineLog.Write($"The processor reader's return to the card was put off: it was still busy after {(long)trimming.Elapsed.TotalMilliseconds} ms.");
                         return;
                     }
                 }
@@ -353,10 +333,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                         // idle-unload clock from the move, so the freshly loaded model is not
                         // unloaded on the next pass.
                         Volatile.Write(ref _lastAskedTicks, DateTime.UtcNow.Ticks);
-                        EngineLog.Write(new EngineLogLine(document: 159, fieldCount: 1)
-                            .AppendLiteral("The card fitted the reader on ")
-                            .AppendFormatted(2)
-                            .AppendLiteral(" consecutive idle probes; local document understanding verified its model on the graphics card and moved back from the processor."));
+                        EngineLog.Write($"The card fitted the reader on {GpuRecoveryFitProbesRequired} consecutive idle probes; local document understanding verified its model on the graphics card and moved back from the processor.");
                     }
                     return;
                 }
@@ -380,17 +357,11 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 StopRuntime(releaseReservationResidency: false, releaseResidentCache: true);
                 if (releasedGpuResidency)
                 {
-                    EngineLog.Write(new EngineLogLine(document: 119, fieldCount: 1)
-                        .AppendLiteral("Local document understanding released the graphics card after ")
-                        .AppendFormatted(IdleUnloadAfter)
-                        .AppendLiteral(" with nothing to read; the next document starts it again."));
+                    EngineLog.Write($"Local document understanding released the graphics card after {IdleUnloadAfter} with nothing to read; the next document starts it again.");
                 }
                 else
                 {
-                    EngineLog.Write(new EngineLogLine(document: 123, fieldCount: 1)
-                        .AppendLiteral("Local document understanding released its processor runtime after ")
-                        .AppendFormatted(IdleUnloadAfter)
-                        .AppendLiteral(" with nothing to read; the next document starts it again."));
+                    EngineLog.Write($"Local document understanding released its processor runtime after {IdleUnloadAfter} with nothing to read; the next document starts it again.");
                 }
             }
             finally
@@ -411,10 +382,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         }
         catch (Exception error)
         {
-            EngineLog.Write(new EngineLogLine(document: 67, fieldCount: 1)
-                .AppendLiteral("Idle local document understanding maintenance could not complete: ")
-                .AppendFormatted(EngineLogTerm.Kind(error))
-                .AppendLiteral("."));
+            EngineLog.Write($"Idle local document understanding maintenance could not complete: {EngineLogTerm.Kind(error)}.");
         }
     }
 
@@ -447,8 +415,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                     : null;
                 if (head is null)
                 {
-                    EngineLog.Write(new EngineLogLine(79, 0)
-                        .AppendLiteral("The reader's chat format could not be read; page images are read with each ask."));
+                    EngineLog.Write($"The reader's chat format could not be read; page images are read with each ask.");
                     return;
                 }
 

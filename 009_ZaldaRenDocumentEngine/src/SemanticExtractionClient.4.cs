@@ -106,13 +106,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                     // Lanes are adjusted in the loop so later cards in the same pass see this
                     // start or give-back.
                     servingLanes++;
-                    EngineLog.Write(new EngineLogLine(142, 5).AppendLiteral("A document reader starts on ")
-                        .AppendFormatted(EngineLogTerm.Word(card)).AppendLiteral(": the card has held ")
-                        .AppendFormatted(claim).AppendLiteral(" MiB free for ")
-                        .AppendFormatted((long)ReaderCardReclaim.SustainedRoom.TotalSeconds)
-                        .AppendLiteral(" s (").AppendFormatted(free).AppendLiteral(" MiB now), ")
-                        .AppendFormatted(replica._plannedInferenceConcurrency)
-                        .AppendLiteral(" slot(s); it may start once the asks outgrow the serving readers."));
+                    EngineLog.Write($"A document reader starts on {EngineLogTerm.Word(card)}: the card has held {claim} MiB free for {(long)ReaderCardReclaim.SustainedRoom.TotalSeconds} s ({free} MiB now), {replica._plannedInferenceConcurrency} slot(s); it may start once the asks outgrow the serving readers.");
                     break;
                 case ReaderCardReclaim.Step.GiveBack:
                     // Held is set before the stop runs, so ServesNow turns false at once and
@@ -120,10 +114,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                     Volatile.Write(ref replica._heldForRoom, 1);
                     replica._roomSince = null;
                     servingLanes--;
-                    EngineLog.Write(new EngineLogLine(131, 3).AppendLiteral("The document reader on ")
-                        .AppendFormatted(EngineLogTerm.Word(card)).AppendLiteral(" is given back: ")
-                        .AppendFormatted(free).AppendLiteral(" MiB free under its ")
-                        .AppendFormatted(floor).AppendLiteral(" MiB floor. It takes no new ask; its asks in hand finish, then it stops."));
+                    EngineLog.Write($"The document reader on {EngineLogTerm.Word(card)} is given back: {free} MiB free under its {floor} MiB floor. It takes no new ask; its asks in hand finish, then it stops.");
                     // The stop runs off this thread; asks already in hand finish first.
                     _ = Task.Run(() => replica.StopForRoomAsync());
                     break;
@@ -334,11 +325,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         // The warming flag blocks a second start of the same replica.
         if (Interlocked.Exchange(ref replica._replicaWarming, 1) != 0) return;
 
-        EngineLog.Write(new EngineLogLine(94, 4).AppendLiteral("A document reader replica starts on ")
-            .AppendFormatted(EngineLogTerm.Word(replica._replicaCard)).AppendLiteral(": ")
-            .AppendFormatted(asks).AppendLiteral(" ask(s) in hand against ")
-            .AppendFormatted(servingSlots).AppendLiteral(" serving slot(s) for ")
-            .AppendFormatted((long)ReplicaDemandSustained.TotalSeconds).AppendLiteral(" s or more."));
+        EngineLog.Write($"A document reader replica starts on {EngineLogTerm.Word(replica._replicaCard)}: {asks} ask(s) in hand against {servingSlots} serving slot(s) for {(long)ReplicaDemandSustained.TotalSeconds} s or more.");
         _ = Task.Run(async () =>
         {
             // A reader already widening is left alone and warming is cleared so it may be picked
@@ -354,21 +341,11 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 var started = await replica.TryCreateHeavyExecutorAsync(new(["vision"], false, null, null), CancellationToken.None);
                 if (started is not null) await started.DisposeAsync();
                 replica.NoteLastUse();
-                EngineLog.Write(new EngineLogLine(101, 3)
-                    .AppendLiteral("A document reader replica is serving on ")
-                    .AppendFormatted(EngineLogTerm.Word(replica._replicaCard)).AppendLiteral(": ")
-                    .AppendFormatted(replica._sharedContextTokens).AppendLiteral(" context tokens, ")
-                    .AppendFormatted(replica.MaxConcurrencyHere).AppendLiteral(" slots in ")
-                    .AppendFormatted(replica._plannedInferenceConcurrency).AppendLiteral(" groups."));
+                EngineLog.Write($"A document reader replica is serving on {EngineLogTerm.Word(replica._replicaCard)}: {replica._sharedContextTokens} context tokens, {replica.MaxConcurrencyHere} slots in {replica._plannedInferenceConcurrency} groups.");
             }
             catch (Exception exception)
             {
-                EngineLog.Write(new EngineLogLine(118, 2)
-                    .AppendLiteral("The document reader replica on ")
-                    .AppendFormatted(EngineLogTerm.Word(replica._replicaCard))
-                    .AppendLiteral(" could not start (")
-                    .AppendFormatted(EngineLogTerm.Kind(exception))
-                    .AppendLiteral(")."));
+                EngineLog.Write($"The document reader replica on {EngineLogTerm.Word(replica._replicaCard)} could not start ({EngineLogTerm.Kind(exception)}).");
             }
             finally
             {
@@ -390,9 +367,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         if (_replicas.Length == 0) return 0;
         if (FiniteOcrExclusive)
         {
-            EngineLog.Write(new EngineLogLine(102, 1)
-                .AppendLiteral("Document reader replicas: none started for a known run of ")
-                .AppendFormatted(documents).AppendLiteral(" document(s); the OCR phase holds the cards."));
+            EngineLog.Write($"Document reader replicas: none started for a known run of {documents} document(s); the OCR phase holds the cards.");
             return 0;
         }
 
@@ -417,27 +392,18 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         }
         if (started.Count == 0)
         {
-            EngineLog.Write(new EngineLogLine(145, 2)
-                .AppendLiteral("Document reader replicas: none of ")
-                .AppendFormatted(_replicas.Length).AppendLiteral(" may start now for a known run of ")
-                .AppendFormatted(documents).AppendLiteral(" document(s) (serving, lent, held for room, passed over or already starting)."));
+            EngineLog.Write($"Document reader replicas: none of {_replicas.Length} may start now for a known run of {documents} document(s) (serving, lent, held for room, passed over or already starting).");
             return 0;
         }
 
         var clock = Stopwatch.StartNew();
-        EngineLog.Write(new EngineLogLine(114, 4).AppendLiteral("Document reader replicas: ")
-            .AppendFormatted(started.Count).AppendLiteral(" start together for a known run of ")
-            .AppendFormatted(documents).AppendLiteral(" document(s) (more than ")
-            .AppendFormatted(2).AppendLiteral(" per slot of the primary's ")
-            .AppendFormatted(slots).AppendLiteral(")."));
+        EngineLog.Write($"Document reader replicas: {started.Count} start together for a known run of {documents} document(s) (more than {KnownRunDocumentsPerPrimarySlot} per slot of the primary's {slots}).");
         // Waits for all starts or the timeout, whichever is first; starts still running continue
         // after the return.
         await Task.WhenAny(Task.WhenAll(started.Select(item => item.Start)),
             Task.Delay(KnownRunReplicaWait, cancellationToken));
         var serving = started.Count(item => item.Replica._runtimeReady);
-        EngineLog.Write(new EngineLogLine(67, 3).AppendLiteral("Document reader replicas for the known run: ")
-            .AppendFormatted(serving).AppendLiteral(" of ").AppendFormatted(started.Count)
-            .AppendLiteral(" serving after ").AppendFormatted(clock.ElapsedMilliseconds).AppendLiteral(" ms."));
+        EngineLog.Write($"Document reader replicas for the known run: {serving} of {started.Count} serving after {clock.ElapsedMilliseconds} ms.");
         // Returns how many were started, not how many serve.
         return started.Count;
     }
