@@ -27,8 +27,8 @@ internal sealed class SemanticAnswerTruncatedException(string message) : System.
             // question.
             return Ask switch
             {
-                nameof(DocumentSemanticTask.ClassifyOpen) or nameof(DocumentSemanticTask.ClassifyAmong) => "classify",
-                nameof(DocumentSemanticTask.ExtractLineItems) or nameof(DocumentSemanticTask.RetryFocusedLineItems) or nameof(DocumentSemanticTask.ExtractLineItemDescriptions) => "table",
+                nameof(HeavySemanticOperation.ClassifyOpen) or nameof(HeavySemanticOperation.ClassifyAmong) => "classify",
+                nameof(HeavySemanticOperation.ExtractLineItems) or nameof(HeavySemanticOperation.RetryFocusedLineItems) or nameof(HeavySemanticOperation.ExtractLineItemDescriptions) => "table",
                 null => "unknown",
                 _ => "field"
             };

@@ -14,7 +14,7 @@ public sealed record SemanticExtractionResult(
     double ElapsedMilliseconds,
     IReadOnlyList<string>? Warnings = null,
     string? ModelUnreachable = null,
-    [property: JsonIgnore] Semantic.LineItemRecoveryEvidence? LineItemRecovery = null,
+    [property: JsonIgnore] LineItemRecoveryEvidence? LineItemRecovery = null,
     [property: JsonIgnore] string? LineItemReadIssue = null) {
     /// <summary>
     /// Omitted from JSON when null, so a serialized result carries this key only after a reader has
@@ -39,7 +39,7 @@ public sealed record SemanticDiscoveryResult(
     IReadOnlyList<SemanticDiscoveryField> Fields,
     bool HasLineItems,
     double ElapsedMilliseconds,
-    ZaldaRen.Protocol.Semantic.SemanticEngineInfo? Engine = null,
+    SemanticEngineInfo? Engine = null,
     IReadOnlyList<SemanticLineItem>? LineItems = null,
     string? LineItemsNotReadReason = null,
     string? LineItemsReadIssue = null) {
@@ -50,7 +50,7 @@ public sealed record SemanticDiscoveryResult(
     [JsonIgnore]
     internal IChampionDiscoveryCompletion? ChampionCompletion { get; init; }
     [JsonIgnore]
-    internal Semantic.LineItemRecoveryEvidence? LineItemRecovery { get; init; }
+    internal LineItemRecoveryEvidence? LineItemRecovery { get; init; }
     [JsonIgnore]
     internal string? LineItemRecoveryIssue { get; init; }
     [JsonIgnore]

@@ -9,8 +9,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
 {
     internal IPageRaster PageRaster
     {
-        get => rne ?? EngineHostDefaults.PageRaster;
-        init => rne = value;
+        get => _pageRaster ?? EngineHostDefaults.PageRaster;
+        init => _pageRaster = value;
     }
 
     internal IReadOnlyList<SemanticExtractionClient> ReaderReplicas => _replicas;

@@ -202,7 +202,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         var classification = string.IsNullOrWhiteSpace(knownDocumentType)
             ? LabUseDiscoveryTypeAuthority
                 ? new ClassificationCompletion(null, false)
-                : await ClassifyWithCompletionAsync(ocrText, cancellationToken, workContext, imagePaths, includeTableProfiles: true)
+                : await ClassifyWithCompletionAsync(ocrText, cancellationToken, workContext, imagePaths)
             : new ClassificationCompletion(knownDocumentType.Trim(), true);
         return new DiscoveryClassificationState(
             ocrText,

@@ -474,7 +474,7 @@ internal sealed partial class SemanticExtractionClient
             SharedSemanticReader.LineItemDescriptions(mechanicallyIsolatedRows, documentType, exactRowCount, workContext?.PageCount ?? 1) ??
             throw new InvalidDataException("The fixed line-item-description question could not be represented safely.");
         ZaldaRen.CloudSemanticProtocol.CloudSemanticExecutionPlan plan = SharedSemanticReader.Build(
-            HeavySemanticOperation.ExtractLineItemDescriptions, input, estimateStructuredTableVariants: false);
+            HeavySemanticOperation.ExtractLineItemDescriptions, input, enhancedOcrTable: false);
         return (await this.CompleteExtractionResponseAsync<LineItemDescriptionAnswer>(
             HeavySemanticOperation.ExtractLineItemDescriptions,
             Array.Empty<HeavySemanticImageInput>(),
@@ -500,7 +500,7 @@ internal sealed partial class SemanticExtractionClient
             SharedSemanticReader.IndexedLineItemDescriptions(mechanicallyIsolatedRows, documentType, expectedRowIds, workContext?.PageCount ?? 1) ??
             throw new InvalidDataException("The indexed description question could not be represented safely.");
         ZaldaRen.CloudSemanticProtocol.CloudSemanticExecutionPlan plan = SharedSemanticReader.Build(
-            HeavySemanticOperation.ExtractLineItemDescriptions, input, includeImages: true, estimateStructuredTableVariants: false);
+            HeavySemanticOperation.ExtractLineItemDescriptions, input, granite: true, enhancedOcrTable: false);
         return await this.CompleteExtractionResponseAsync<Dictionary<string, string>>(
             HeavySemanticOperation.ExtractLineItemDescriptions,
             Array.Empty<HeavySemanticImageInput>(),
