@@ -42,9 +42,7 @@ namespace ZaldaRen.DocumentEngine
                 // widest interval has passed.
                 if (slots >= plannedSlots)
                 {
-                    var state = _widthReview;
-                    state.NextProbeTicks = nowTicks + ReaderWidthReview.WidestProbeInterval.Ticks;
-                    _widthReview = state;
+                    _widthReview = _widthReview with { NextProbeTicks = nowTicks + ReaderWidthReview.WidestProbeInterval.Ticks };
                     return;
                 }
 

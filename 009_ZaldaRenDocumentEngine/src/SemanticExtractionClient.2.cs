@@ -188,7 +188,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             (reader is CloudSemanticReaderVariant.GraniteConfiguredClassification or CloudSemanticReaderVariant.GraniteScalarTemplate ||
                 (reader == CloudSemanticReaderVariant.GraniteLineItems && !tableQuestionCarriesOcr)))
             throw new SemanticPromptExceedsContextException(
-                "No page image fits the reader's slot beside this question, and the question reads only page images.");
+                "No page image fits the reader's slot beside this question, and the question reads only page images.", null, null);
         // With no images the vision input has nothing to show, so whichever shared input exists is
         // passed on as the text input and the vision slot is cleared.
         if (images.Count == 0)

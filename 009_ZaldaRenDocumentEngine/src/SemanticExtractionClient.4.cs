@@ -355,7 +355,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 Interlocked.Exchange(ref replica._widening, 0);
                 Interlocked.Exchange(ref replica._replicaWarming, 0);
                 // Waiting asks re-route, since slots may have opened or a start failed.
-                _slotWait.RoomChanged();
+                _slotWait.SlotFreed();
             }
         });
     }

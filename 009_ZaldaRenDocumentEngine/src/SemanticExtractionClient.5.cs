@@ -372,18 +372,18 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             ? SharedSemanticReader.GraniteScalars(
                 document.Fields.Select(field => new FieldSchema(field, "text",
                     ReadingInstruction: document.FieldInstructions?.GetValueOrDefault(field))).ToArray(),
-                pageCount: Math.Max(images.Count, Math.Max(1, workContext?.PageCount ?? 1)),
+                wireNames: null, pages: Math.Max(images.Count, Math.Max(1, workContext?.PageCount ?? 1)),
                 ocrText: document.OcrText)!
             : SharedSemanticReader.CompactScalars(document.OcrText, document.DocumentType,
                 document.Fields, document.FieldInstructions,
-                pageCount: Math.Max(images.Count, Math.Max(1, workContext?.PageCount ?? 1)));
+                declaredPageCount: Math.Max(images.Count, Math.Max(1, workContext?.PageCount ?? 1)));
         // This helper is the redundant one-document bridge to the same batched
         // OCR-only contract. It must not preserve/revive a lazy document-image
         // callback or introduce separate provider prompt, schema, retry, or
         // response parsing.
         return await CompleteExtractionResponseAsync<Dictionary<string, string?>>(
             HeavySemanticOperation.ExtractConfiguredScalars, images, prompt, format,
-            cancellationToken, workContext, unattemptedCompactPayload: images.Count == 0 ? payload : null,
-            unattemptedFullPayload: null, tokenRetryPayload: images.Count > 0 ? payload : null);
+            cancellationToken, workContext, sharedInput: images.Count == 0 ? payload : null,
+            sharedVisionInput: images.Count > 0 ? payload : null);
     }
 }

@@ -235,7 +235,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 DiscoveryResponseFormat(),
                 cancellationToken,
                 classification.WorkContext,
-                required: SharedSemanticReader.Discovery(
+                sharedInput: SharedSemanticReader.Discovery(
                     classification.OcrText,
                     classification.EvidenceIsComplete,
                     classification.WorkContext?.PageCount ?? 1));
@@ -463,7 +463,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             DiscoveryResponseFormat(),
             cancellationToken,
             workContext,
-            required: SharedSemanticReader.ResidualDiscovery(ocrText, evidenceIsComplete, pageCount, focus));
+            sharedInput: SharedSemanticReader.ResidualDiscovery(ocrText, evidenceIsComplete, pageCount, focus));
         var answer = await answerTask;
         // Unlike DiscoverFieldsAsync, field names are not trimmed here.
         var rawFields = answer.Fields

@@ -19,7 +19,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private readonly string _apiKey = Convert.ToHexString(Guid.NewGuid().ToByteArray());
     private readonly SemanticExtractionClient[] _replicas = [];
     private readonly ReaderSlotWait _slotWait = new();
-    private readonly ConcurrentDictionary<string, (SemanticExtractionClient Reader, long Ticks)> _imageReaders =
+    private readonly ConcurrentDictionary<string, (SemanticExtractionClient Client, long Since)> _imageReaders =
         new(StringComparer.Ordinal);
     private readonly object _roomStopSync = new();
     private readonly ConcurrentQueue<long> _recentAsks = new();

@@ -172,7 +172,7 @@ internal sealed partial class SemanticExtractionClient
                 ? protectedText.DocumentType
                 : !string.IsNullOrWhiteSpace(imageOther.DocumentType.Value)
                     ? imageOther.DocumentType
-                    : new RawValue(completeType.Name),
+                    : new RawValue(completeType.Name, null),
             fields,
             []);
     }
@@ -361,22 +361,19 @@ internal sealed partial class SemanticExtractionClient
         return merged;
 
         // Row identity joins the compared cells with a unit separator so that adjacent cell values
-        // cannot run together into a false match. Reference and VAT cells take part only when the
-        // row labels them, and the prefixes keep an empty reference distinct from an empty VAT.
+        // cannot run together into a false match. The item code takes part only when the row has
+        // one, and its prefix keeps an empty code distinct from an empty description.
         static string RowIdentity(RawLineItem row) => string.Join(
             "\u001f",
-            Normalize.Compare(row.Cells.Description.Value),
-            Normalize.Compare(row.Cells.Quantity.Value),
-            Normalize.Compare(row.Cells.UnitPrice.Value),
-            Normalize.Compare(row.Cells.Amount.Value),
-            row.Cells.HasLabel(LineItemCell.Reference)
-                ? Normalize.Compare("reference:"
-                    + row.Cells.Value(LineItemCell.Reference).Value)
-                : string.Empty,
-            row.Cells.HasLabel(LineItemCell.Vat)
-                ? Normalize.Compare("vat:"
-                    + row.Cells.Value(LineItemCell.Vat).Value)
-                : string.Empty);
+            Compare(row.Description),
+            Compare(row.Quantity?.ToString("G29", System.Globalization.CultureInfo.InvariantCulture)),
+            Compare(row.UnitPrice?.ToString("G29", System.Globalization.CultureInfo.InvariantCulture)),
+            Compare(row.Amount?.ToString("G29", System.Globalization.CultureInfo.InvariantCulture)),
+            row.ItemCode is { } code ? Compare("reference:" + code) : string.Empty);
+
+        // Case and runs of white space do not tell two readings of a cell apart.
+        static string Compare(string? value) =>
+            string.Join(' ', (value ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToUpperInvariant();
     }
 
     internal static async Task<LineItemAnswer> PreferImageTableAnswerAsync(

@@ -87,7 +87,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private double _serviceSeconds;
     private int _answeredSinceLoad;
     internal static readonly TimeSpan RecentAsksWindow;
-    private static readonly ConcurrentDictionary<string, SemanticExtractionClient> Readers;
+    private static readonly ConcurrentDictionary<string, SemanticExtractionClient> Readers = new();
     internal static readonly TimeSpan ReplicaDemandSustained;
     private long _replicaDemandSinceTicks;
     internal const int KnownRunDocumentsPerPrimarySlot = 2;
@@ -145,7 +145,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     internal const string LineItemsUnavailable = "Line-item extraction was unavailable.";
     private readonly IUnderstandingReader _understanding;
     internal const int VendorTimeoutReasks = 4;
-    private static readonly Dictionary<string, SameImageTurn> SameImageTurns;
+    private static readonly Dictionary<string, SameImageTurn> SameImageTurns = new();
     internal const string SameImageHandOffVariable = "ZALDAREN_LAB_SAME_IMAGE_HANDOFF";
     internal const string ReaderStreamSwitch = "ZALDAREN_READER_STREAM";
     private static int _localRuntimeDemands;
