@@ -1,18 +1,12 @@
 namespace ZaldaRen.DocumentEngine;
 
-/// <summary>A hold on finite OCR capacity; disposing it releases the hold exactly once.</summary>
+/// <summary>
+/// What a caller holds while it owns a share of the semantic reader (finite OCR's exclusive hold,
+/// an ask in hand). Disposing it runs the release once; a second dispose does nothing.
+/// </summary>
 internal sealed class FiniteOcrLease(Action release) : IDisposable
 {
     private Action? _release = release;
 
     public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
-}
-
-/// <summary>Finite OCR capacity is held by other work, so the exclusive hold was not taken.</summary>
-internal sealed class FiniteOcrBusyException : InvalidOperationException
-{
-    public FiniteOcrBusyException()
-        : base("Finite OCR capacity is in use by other work.")
-    {
-    }
 }

@@ -127,7 +127,7 @@ sealed partial class SemanticExtractionClient : IDisposable
                 EngineLog.Write(
                     $"The learned table plan could not read this document " +
                     $"({EngineLogTerm.Kind(ex)}); the ordinary table reading " +
-                    "was kept.");
+                    $"was kept.");
                 return generic;
             }
             if (generic is null)
@@ -228,7 +228,7 @@ sealed partial class SemanticExtractionClient : IDisposable
             : SharedSemanticReader.WithAttempt(question, 2);
         var enhanced = workContext?.OcrProfile == "enhanced" &&
             attempt is not null &&
-            attempt.Focus.ReaderVariant == CloudSemanticReaderVariant.Enhanced;
+            attempt.Focus.ReaderVariant == CloudSemanticReaderVariant.GraniteLineItems;
         var executionPlan = attempt is null
             ? null
             : SharedSemanticReader.Build(operation, attempt, true, enhanced);
