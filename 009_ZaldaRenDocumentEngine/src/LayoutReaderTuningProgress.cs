@@ -26,7 +26,7 @@ internal static class LayoutReaderTuningProgress
         // have no side effects; UpdatedAt is set after it, overriding any value it writes.
         return Running.AddOrUpdate(
             jobId,
-            _ => change(new LayoutReaderRunState("checking", now, now, 0, 0, 0, 0, 0, 0)) with { UpdatedAt = now },
+            _ => change(new LayoutReaderRunState("checking", now, now, 0, 0, 0, 0, 0, 0, null)) with { UpdatedAt = now },
             (_, current) => change(current) with { UpdatedAt = now });
     }
 

@@ -333,14 +333,14 @@ internal static class LookupApplication
             DataTableName: resolution.DataTableName,
             SourceFieldId: sourceFieldId,
             SourceValue: sourceValue,
-            Outcome: resolution.Match.Rung,
+            Rung: resolution.Match.Rung,
             Explanation: blank
                 ? $"The row this matched has nothing in \"{returnColumn}\"."
                 : resolution.Match.Explanation,
             RowNumber: resolution.Match.RowNumber,
             MatchedValue: resolution.Match.MatchedValue,
             ReturnColumn: returnColumn,
-            Blank: blank,
+            BlankOnMatchedRow: blank,
             Choices: null);
 
     private static FieldInterpretation Interpret(JobFieldDefinition definition, string value) =>

@@ -148,9 +148,9 @@ internal static class LookupSelfValidation
                 findColumn,
                 returnColumns,
                 valueKind,
-                SampledValues: 0,
+                SampledValueCount: 0,
                 SimulatedReadingCount: 0,
-                ReadingsAlteredByOcr: 0,
+                AlteredReadingCount: 0,
                 Seed: seed,
                 Rungs: [],
                 Notes: ["No row in this table has both a value to find and anything to return."]), []);
@@ -255,9 +255,9 @@ internal static class LookupSelfValidation
 
             rungs.Add(new LookupValidationRungReport(
                 rung,
-                RecoveredMatch: recovered,
+                Recovered: recovered,
                 WrongMatch: wrong,
-                NoMatch: readings.Count - recovered - wrong,
+                Refused: readings.Count - recovered - wrong,
                 RecoveryRate: Math.Round((double)recovered / totalReadings, 4),
                 WrongMatchRate: Math.Round((double)wrong / readings.Count, 4)));
         }
@@ -267,9 +267,9 @@ internal static class LookupSelfValidation
             findColumn,
             returnColumns,
             valueKind,
-            SampledValues: sample.Count,
+            SampledValueCount: sample.Count,
             SimulatedReadingCount: readings.Count,
-            ReadingsAlteredByOcr: altered,
+            AlteredReadingCount: altered,
             Seed: seed,
             Rungs: rungs,
             Notes: notes), rungSettings.Select(entry => entry.Running).ToList());

@@ -6,7 +6,10 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace ZaldaRen.DocumentEngine;
 
-internal sealed record TableRuleColumn(string Role, double Left, double Right, string? HeaderLabel = null);
+/// <summary>ColumnType marks a column's text alignment ("left-aligned", "right-aligned", "none"); unset, it is
+/// left out of the rule's JSON, so a rule's key stays what it was.</summary>
+internal sealed record TableRuleColumn(string Role, double Left, double Right, string? HeaderLabel = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ColumnType = null);
 
 internal sealed record TableRule
 {

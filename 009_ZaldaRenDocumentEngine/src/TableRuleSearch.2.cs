@@ -205,7 +205,7 @@ internal static partial class TableRuleSearch
                                          // A rule that yields nothing usable on an invoice does
                                          // not disagree with the set there, so it is not
                                          // disqualified.
-                                         return !result.Usable || SameTable(result.Rows, k.answer.Item1);
+                                         return !result.Usable || AnswerComparison.SameTable(result.Rows, k.answer.Item1);
                                      }))
             .OrderBy(item => mechanisms.Contains(item.Rule.ColumnMode) ? 1 : 0)
             .ThenByDescending(item => item.Score.Value).ThenByDescending(item => item.Order)

@@ -33,7 +33,7 @@ internal static partial class TableRuleSearch
         }
     }
 
-    internal sealed class SearchContext
+    internal sealed partial class SearchContext
     {
         public required IReadOnlyList<string> Roles { get; init; }
         public IReadOnlyList<string> Notes { get; init; } = Array.Empty<string>();

@@ -61,9 +61,8 @@ internal static partial class TableRuleSearch
             switch (rule.ColumnMode)
             {
                 case "ranges" or "header":
-                    // Widens each column bound that is set by 0.0012 on both sides; a bound left
-                    // null stays null.
-                    yield return ("missing-rows", rule with { Columns = rule.Columns.Select(column => column with { Left = column.Left is not null ? column.Left - 0.0012 : null, Right = column.Right is not null ? column.Right + 0.0012 : null }).ToArray() });
+                    // Widens each column by 0.0012 on both sides.
+                    yield return ("missing-rows", rule with { Columns = rule.Columns.Select(column => column with { Left = column.Left - 0.0012, Right = column.Right + 0.0012 }).ToArray() });
                     break;
             }
             yield break;
@@ -152,7 +151,7 @@ internal static partial class TableRuleSearch
                     // matches the role is moved by 0.02 to the left and to the right.
                     if (rule.ColumnMode is "ranges" or "header")
                         foreach (var shift in new[] { -0.02, 0.02 })
-                            yield return ("adjacent-value", rule with { Columns = rule.Columns.Select(column => column.Name == role ? column with { Left = column.Left + shift, Right = column.Right + shift } : column).ToArray() });
+                            yield return ("adjacent-value", rule with { Columns = rule.Columns.Select(column => column.Role == role ? column with { Left = column.Left + shift, Right = column.Right + shift } : column).ToArray() });
                 }
                 else
                     yield return ("look-alike", rule with { RepairLookAlikes = true });

@@ -37,7 +37,7 @@ internal static partial class TableRuleSearch
         {
             // Nothing is left to search on once the held-back pages are set aside, so keep what
             // the incumbent already produces.
-            return new Outcome(incumbent, Changed: false, report with { Outcome = "no-truth", Seconds = stopwatch.Elapsed.TotalSeconds });
+            return new Outcome(incumbent, Adopt: false, report with { Outcome = "no-truth", Seconds = stopwatch.Elapsed.TotalSeconds });
         }
 
         var pool = new List<(TableRule Rule, TableScore Score, int Check)>();
@@ -61,7 +61,7 @@ internal static partial class TableRuleSearch
             {
                 // An interrupted search always hands back the incumbent unchanged, whatever the
                 // pool holds by then.
-                return new Outcome(incumbent, Changed: false,
+                return new Outcome(incumbent, Adopt: false,
                     report with { Interrupted = true, Outcome = "interrupted", Seconds = stopwatch.Elapsed.TotalSeconds });
             }
             rounds++;
@@ -94,7 +94,7 @@ internal static partial class TableRuleSearch
                 {
                     continue;
                 }
-                foreach (var (key, repair) in ErrorTargeted(answer, target.Lines, target.Example, context))
+                foreach (var (key, repair) in RowProposals(answer, target.Example, target.Lines, context))
                 {
                     // Counts how often each error class was targeted, for the report.
                     inspected[key] = inspected.GetValueOrDefault(key) + 1;
@@ -168,6 +168,36 @@ internal static partial class TableRuleSearch
             // Greedy grows from the previous set, so each round builds on the last one's
             // selection.
             set = Greedy(set, pool.Select(item => item.Rule), runner, search);
+        }
+
+        // The chosen set against the model's own reading, on the examples both read: the model's
+        // score, the set's score, the tables they read differently, and the examples whose checks
+        // refused every rule.
+        (TableScore ModelOnAnswered, TableScore ChosenOnModelRead, int Disagreements, int CheckRefusals) ScoreRules(TableRuleSet candidate)
+        {
+            TableScore model = TableScore.Zero, chosen = TableScore.Zero;
+            int disagree = 0, refused = 0;
+            foreach (var example in examples)
+            {
+                var (lines, _, route) = Answer(candidate, runner, example.DocumentId, example.Pages, example.Layout);
+                if (route == "check") refused++;
+                if (lines is null || example.ModelRows is null) continue;
+                model += Judge(example.ModelRows, example.Truth);
+                chosen += Judge(lines, example.Truth);
+                if (!AnswerComparison.SameTable(lines, example.ModelRows)) disagree++;
+            }
+            return (model, chosen, disagree, refused);
+        }
+
+        // How a set reads one example: "+" right, "-" wrong, "." declined; the alternates take part
+        // only when asked.
+        string Marker(bool withAlternates, IReadOnlyList<TableRule> rules, IReadOnlyList<TableRule> alternates, string documentId)
+        {
+            var example = examples.First(item => item.DocumentId == documentId);
+            var lines = Answer(new TableRuleSet(rules, withAlternates ? alternates : Array.Empty<TableRule>()), runner,
+                example.DocumentId, example.Pages, example.Layout).Lines;
+            var score = Judge(lines, example.Truth);
+            return score.Right > 0 ? "+" : score.Wrong > 0 ? "-" : ".";
         }
 
         var finalists = new List<TableRuleSet>
