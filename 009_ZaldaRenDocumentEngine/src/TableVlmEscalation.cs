@@ -331,12 +331,13 @@ internal static partial class TableVlmEscalation
         EngineLog.Write(log);
         Console.Error.WriteLine($"@@TABLEVLM@@ pages={pages.Count} failed={string.Join("+", failed)} rows={completed.Count} adopted={(adopted ? 1 : 0)} ms={clock.ElapsedMilliseconds}");
         if (!adopted) return primary;
-        // The result is copied before its extraction and time are set, so the primary instance
-        // passed in is not changed. Elapsed time adds the escalation's cost to the primary's.
-        var result = primary with { };
-        result.Extraction = primary.Extraction with { LineItems = completed };
-        result.ElapsedMilliseconds = primary.ElapsedMilliseconds + clock.Elapsed.TotalMilliseconds;
-        return result;
+        // The result is a copy with its extraction and time set, so the primary instance passed
+        // in is not changed. Elapsed time adds the escalation's cost to the primary's.
+        return primary with
+        {
+            Extraction = primary.Extraction with { LineItems = completed },
+            ElapsedMilliseconds = primary.ElapsedMilliseconds + clock.Elapsed.TotalMilliseconds,
+        };
     }
 
     /// <summary>Cuts the region out of the page image, clipped to the page, as a base64 PNG.</summary>
