@@ -23,7 +23,7 @@ internal static class LayoutFieldReader
     {
         if (Interlocked.Exchange(ref _missingReported, 1) == 0)
         {
-            EngineLog.Write($"Layout field reader is on, but its runtime pack {PackId} is not installed; GLiNER reads every field until it is.");
+            EngineLog.Write($"Layout field reader is on, but its runtime pack {EngineLogTerm.Word(PackId)} is not installed; GLiNER reads every field until it is.");
         }
     }
 

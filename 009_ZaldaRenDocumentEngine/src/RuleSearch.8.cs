@@ -26,22 +26,22 @@ internal static partial class RuleSearch
         // Whether the answer is the printed value without its sign.
         var dropsSign = DropsPrintedSign(printed, answer, kind);
 
-        yield return ([.. SeparatorsTrimmed()], "separators trimmed");
+        yield return ([.. TrimSeparators()], "separators trimmed");
 
         // When the boundaries were drawn well, the value is already there.
         if (selected.Trim() == printed)
         {
             // The empty description marks the plain trimmed selection.
-            yield return ([Trimmed()], "");
-            yield return ([Trimmed(), ClosingPunctuationDropped()], "without closing punctuation");
+            yield return ([Trim()], "");
+            yield return ([Trim(), TrimTrailingPunctuation()], "without closing punctuation");
             yield return ([new ScalarRecipeOperation("trim", " .,;:#*|", null, 0, 0)], "trimmed of marks");
 
             if (shape is not null)
-                yield return ([Trimmed(), new ScalarRecipeOperation("reformat", shape, null, 0, 0)], $"as a {shape}");
+                yield return ([Trim(), new ScalarRecipeOperation("reformat", shape, null, 0, 0)], $"as a {shape}");
 
             if (dropsSign)
             {
-                yield return ([Trimmed(), new ScalarRecipeOperation("reformat", "magnitude", null, 0, 0)],
+                yield return ([Trim(), new ScalarRecipeOperation("reformat", "magnitude", null, 0, 0)],
                     "as the amount without its printed sign");
             }
         }
@@ -49,23 +49,23 @@ internal static partial class RuleSearch
         // The patterns are tried in reverse of the order Patterns returns them.
         foreach (var pattern in Enumerable.Reverse(Patterns(printed, kind)))
         {
-            yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trimmed()],
+            yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trim()],
                 $"shaped {Brief(pattern)}");
-            yield return ([Trimmed(), new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trimmed(),
-                ClosingPunctuationDropped()], $"shaped {Brief(pattern)}, trimmed");
-            yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), .. SeparatorsTrimmed()],
+            yield return ([Trim(), new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trim(),
+                TrimTrailingPunctuation()], $"shaped {Brief(pattern)}, trimmed");
+            yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), .. TrimSeparators()],
                 $"shaped {Brief(pattern)}, separators trimmed");
 
             if (shape is not null)
             {
-                yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trimmed(),
+                yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trim(),
                     new ScalarRecipeOperation("reformat", shape, null, 0, 0)],
                     $"shaped {Brief(pattern)}, as a {shape}");
             }
 
             if (dropsSign)
             {
-                yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trimmed(),
+                yield return ([new ScalarRecipeOperation("capture", pattern, null, 0, 0), Trim(),
                     new ScalarRecipeOperation("reformat", "magnitude", null, 0, 0)],
                     $"shaped {Brief(pattern)}, without its printed sign");
             }
@@ -88,7 +88,7 @@ internal static partial class RuleSearch
                 $"words {firstInBox + 1}-{firstInBox + held}");
 
             yield return ([new ScalarRecipeOperation("tokens", null, null, firstInBox, held),
-                ClosingPunctuationDropped()], $"words {firstInBox + 1}-{firstInBox + held}, trimmed");
+                TrimTrailingPunctuation()], $"words {firstInBox + 1}-{firstInBox + held}, trimmed");
 
             yield return ([new ScalarRecipeOperation("tokens", null, null, firstInBox, held),
                 new ScalarRecipeOperation("trim", " .,;:#*|()$", null, 0, 0)],
@@ -134,15 +134,15 @@ internal static partial class RuleSearch
             return at >= 0 && at + candidate.Length <= start;
         }))
         {
-            yield return ([new ScalarRecipeOperation("after", left, null, 0, 0), Trimmed()],
+            yield return ([new ScalarRecipeOperation("after", left, null, 0, 0), Trim()],
                 $"after \"{left}\"");
 
-            yield return ([new ScalarRecipeOperation("after", left, null, 0, 0), .. SeparatorsTrimmed()],
+            yield return ([new ScalarRecipeOperation("after", left, null, 0, 0), .. TrimSeparators()],
                 $"after \"{left}\", separators trimmed");
 
             // This takes as many words as the printed value holds, counted on whitespace.
             yield return ([new ScalarRecipeOperation("after", left, null, 0, 0),
-                new ScalarRecipeOperation("tokens", null, null, 0, printedWords), ClosingPunctuationDropped()],
+                new ScalarRecipeOperation("tokens", null, null, 0, printedWords), TrimTrailingPunctuation()],
                 $"{printedWords} word(s) after \"{left}\"");
 
             // A closing anchor counts only if its first occurrence after the opening anchor lies
@@ -151,7 +151,7 @@ internal static partial class RuleSearch
                 selected.IndexOf(candidate, selected.IndexOf(left, StringComparison.Ordinal) + left.Length,
                     StringComparison.Ordinal) >= endInclusive))
             {
-                yield return ([new ScalarRecipeOperation("between", left, right, 0, 0), Trimmed()],
+                yield return ([new ScalarRecipeOperation("between", left, right, 0, 0), Trim()],
                     $"between \"{left}\" and \"{right}\"");
             }
         }
@@ -160,7 +160,7 @@ internal static partial class RuleSearch
         foreach (var right in rights.Distinct().Where(candidate =>
             selected.IndexOf(candidate, StringComparison.Ordinal) >= endInclusive))
         {
-            yield return ([new ScalarRecipeOperation("before", right, null, 0, 0), Trimmed()],
+            yield return ([new ScalarRecipeOperation("before", right, null, 0, 0), Trim()],
                 $"before \"{right}\"");
 
             // The word offset counts words from the start of the selection up to the value. When
@@ -171,7 +171,7 @@ internal static partial class RuleSearch
                 var wordsBefore = Regex.Matches(selected[..start], @"\S+").Count;
                 yield return ([new ScalarRecipeOperation("before", right, null, 0, 0),
                     new ScalarRecipeOperation("tokens", null, null, wordsBefore, printedWords),
-                    ClosingPunctuationDropped()],
+                    TrimTrailingPunctuation()],
                     $"{printedWords} word(s) before \"{right}\"");
             }
         }
@@ -182,7 +182,7 @@ internal static partial class RuleSearch
             // yields none, the recipe starts with the trim.
             yield return ([.. Enumerable.Reverse(Patterns(printed, kind)).Take(1)
                     .Select(p => new ScalarRecipeOperation("capture", p, null, 0, 0)),
-                Trimmed(),
+                Trim(),
                 new ScalarRecipeOperation("replace", read, meant, retype ? 1 : 0, 0)],
                 $"with \"{read}\" read as \"{meant}\"");
         }
