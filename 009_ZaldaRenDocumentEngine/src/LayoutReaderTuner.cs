@@ -652,7 +652,7 @@ internal sealed class LayoutReaderTuner(
                     var decision = control.Observe(evaluation);
                     var point = new LayoutReaderValidationPoint(evaluation.Step, evaluation.Epochs, evaluation.Seconds,
                         Math.Round(evaluation.Score, 4), evaluation.Types.ToDictionary(pair => pair.Key,
-                            pair => new LayoutReaderValidationTally(pair.Value.Right, pair.Value.Answers)));
+                            pair => new LayoutReaderValidationTally(pair.Value.Hits, pair.Value.Scored)));
                     LayoutReaderTuningProgress.Update(jobId, state => state with
                     {
                         Step = evaluation.Step,
@@ -664,7 +664,7 @@ internal sealed class LayoutReaderTuner(
                     // Replayed evaluations come from a resumed run's checkpoints; they rebuild the
                     // curve and still get a command, but are not logged again.
                     if (evaluation.Replay) continue;
-                    EngineLog.Write($"Layout reader learning for {EngineLogTerm.Word(jobId)}: validation at step {evaluation.Step} ({evaluation.Epochs} epochs, {TimeSpan.FromSeconds(evaluation.Seconds)}): {Math.Round(evaluation.Score * 100, 1)}% (right {evaluation.Types.Values.Sum(t => t.Right)} of {evaluation.Types.Values.Sum(t => t.Answers)}); noise {Math.Round(decision.Noise * 100, 2)} pt, {decision.SinceGain} of {decision.Patience} evaluations without a gain, rate {decision.LearningRate * 1e6} e-6; kept {decision.Keep}; stop {decision.Stop}.");
+                    EngineLog.Write($"Layout reader learning for {EngineLogTerm.Word(jobId)}: validation at step {evaluation.Step} ({evaluation.Epochs} epochs, {TimeSpan.FromSeconds(evaluation.Seconds)}): {Math.Round(evaluation.Score * 100, 1)}% (right {evaluation.Types.Values.Sum(t => t.Hits)} of {evaluation.Types.Values.Sum(t => t.Scored)}); noise {Math.Round(decision.Noise * 100, 2)} pt, {decision.SinceGain} of {decision.Patience} evaluations without a gain, rate {decision.LearningRate * 1e6} e-6; kept {decision.Keep}; stop {decision.Stop}.");
                     try
                     {
                         await process.StandardInput.WriteLineAsync(Command(decision));
@@ -835,7 +835,7 @@ internal sealed class LayoutReaderTuner(
     internal static string CurveRow(ReaderEvaluation evaluation, ReaderTrainingDecision decision) =>
         FormattableString.Invariant($"{evaluation.Step},{evaluation.Epochs:0.###},{evaluation.Seconds / 60:0.00},{evaluation.Score:0.0000},")
         + string.Join(",", evaluation.Types.OrderBy(t => t.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(t => FormattableString.Invariant($"{t.Value.Right}/{t.Value.Answers}")))
+            .Select(t => FormattableString.Invariant($"{t.Value.Hits}/{t.Value.Scored}")))
         + FormattableString.Invariant($",{decision.Noise:0.0000},{decision.SinceGain},{decision.Patience},{decision.LearningRate:0.###e0},{(decision.Keep ? 1 : 0)},{decision.StoppedBy}");
 
     /// <summary>
