@@ -115,12 +115,13 @@ internal static partial class TableRuleSearch
 
     /// <summary>
     /// How the model's own reading of an example is wrong, as an error class, or null when it
-    /// reads the truth or there is no model reading.
+    /// already reads the truth: such an example says nothing about a rule. Without a model
+    /// reading the example is ranked as unread.
     /// </summary>
     private static string? Wrong(TableExample example)
     {
         var model = example.ModelRows;
-        if (model is null) return null;
+        if (model is null) return "unread";
         if (model.Count < example.Truth.Count) return "missing-rows";
         if (model.Count > example.Truth.Count) return "extra-rows";
         var score = Judge(model, example.Truth);
