@@ -46,8 +46,8 @@ internal sealed class EngineCloudExportSource : ICloudExportSource
         DateTimeOffset? fromUtc, int offset, int limit)
         => Finished
             .SelectMany(state => _store.ListExportedDocuments(jobId, offset, limit,
-                exportId: null, pendingSinceUtc: null,
-                state: state, outputSinceUtc: fromUtc).Documents)
+                query: null, documentType: null,
+                state: state, exportedFromUtc: fromUtc).Documents)
             .Select(document => new CloudExportCandidate(document.ExportId, document.JobId,
                 Label(document), document.VerifiedAtUtc ?? document.FrozenAtUtc))
             .ToList();
@@ -74,8 +74,43 @@ internal sealed class EngineCloudExportSource : ICloudExportSource
     /// and the two totals are added.
     /// </summary>
     public int CountExportedBefore(string jobId, DateTimeOffset beforeUtc)
-        => Finished.Sum(state => _store.ListExportedDocuments(jobId, 0, 1, exportId: null,
-            pendingSinceUtc: null, state: state, outputBeforeUtc: beforeUtc).Total);
+        => Finished.Sum(state => _store.ListExportedDocuments(jobId, 0, 1, query: null,
+            documentType: null, state: state, exportedToUtc: beforeUtc).Total);
+
+    /// <summary>
+    /// The exported document as it was frozen: its name, the fields it was sent with and its PDF,
+    /// read from the retained package. A record that is gone, or a PDF no longer the one sealed,
+    /// answers null.
+    /// </summary>
+    public CloudExportDocument Open(string exportId)
+    {
+        var summary = _store.GetExportDocument(exportId);
+        var stored = _store.GetStoredExport(exportId);
+        var artifact = stored?.Artifacts.FirstOrDefault(item => item.Role == PrimaryDocument);
+        if (summary is null || stored is null || artifact is null
+            || string.IsNullOrWhiteSpace(stored.LocalPackagePath))
+        {
+            return null!;
+        }
+        var pdf = ReadIfSame(Path.Combine(stored.LocalPackagePath, artifact.FileName), artifact);
+        if (pdf is null)
+        {
+            return null!;
+        }
+        var snapshot = stored.Snapshot;
+        // The job's own field order; a field read under its id first, then under its name.
+        var written = snapshot.DocumentType.Fields
+            .Select(field => (field.Name, Captured: snapshot.Document.Fields.FirstOrDefault(item => item.FieldId == field.Id)
+                ?? snapshot.Document.Fields.FirstOrDefault(item =>
+                    item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase))))
+            .Where(pair => pair.Captured is not null && !string.IsNullOrWhiteSpace(pair.Captured.Value))
+            .Select(pair => KeyValuePair.Create(pair.Name, pair.Captured!.Value!))
+            .ToList();
+        return new CloudExportDocument(exportId, summary.DocumentType,
+            summary.RealizedLogicalFolders ?? summary.LogicalFolders, summary.ResolvedBaseName, pdf,
+            snapshot.PdfProfile.StartsWith("pdfa", StringComparison.OrdinalIgnoreCase),
+            snapshot.FrozenAtUtc, CloudFields(snapshot, written));
+    }
 
     /// <summary>
     /// The fields a completed document is sent with.
