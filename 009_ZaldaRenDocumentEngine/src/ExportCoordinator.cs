@@ -49,7 +49,7 @@ internal sealed class ExportCoordinator
         if (Lent(held, jobId) is not null)
             return null;
         return _jobOperations is null ? null :
-            _jobOperations.EnterAsync(jobId, manual: true).AsTask().GetAwaiter().GetResult();
+            _jobOperations.EnterAsync(jobId, foreground: true).AsTask().GetAwaiter().GetResult();
     }
 
     // The shortest exceptions retry, doubled per consecutive failure up to the cap.
@@ -141,7 +141,7 @@ internal sealed class ExportCoordinator
         // Only a manual trigger enters as manual. The admission can treat manual and automatic
         // work differently.
         var jobAdmission = lent is not null ? null : _jobOperations?.EnterAsync(
-            jobId, manual: trigger == "manual").AsTask().GetAwaiter().GetResult();
+            jobId, foreground: trigger == "manual").AsTask().GetAwaiter().GetResult();
         try
         {
             var held = lent ?? jobAdmission;
@@ -191,7 +191,7 @@ internal sealed class ExportCoordinator
             if (requestedDocumentIds.Count == 0) {
                 return new ExportRunResult(
                     manualEligibility.Considered, 0, 0, manualEligibility.Blockers.Count, 0,
-                    manualEligibility.Blockers);
+                    manualEligibility.Blockers, []);
             }
         }
         else if (trigger == "continuous" && requestedDocumentIds is null) {
@@ -225,7 +225,7 @@ internal sealed class ExportCoordinator
             if (eligibility.Eligible == 0) {
                 return new ExportRunResult(
                     eligibility.Considered, 0, 0, eligibility.Blockers.Count, 0,
-                    eligibility.Blockers);
+                    eligibility.Blockers, []);
             }
             // When the caller named no documents, the set-aside filter works on the eligibility
             // snapshot's own ready ids.
@@ -241,7 +241,7 @@ internal sealed class ExportCoordinator
                         0,
                         eligibility.Blockers.Count + resting.Count,
                         0,
-                        eligibility.Blockers.Concat(resting.Values).ToList());
+                        eligibility.Blockers.Concat(resting.Values).ToList(), []);
                 }
                 requestedDocumentIds = attemptedDocumentIds;
             }
@@ -951,7 +951,7 @@ internal sealed class ExportCoordinator
                     _store.FailExport(exportId, Math.Max(1, current.AttemptCount),
                         unknown.Code,
                         "Content Central has not confirmed whether the exact operation was canceled.",
-                        retryable: true);
+                        uncertain: true);
                     throw;
                 }
                 if (outcome == ContentCentralCancelOutcome.Failed)

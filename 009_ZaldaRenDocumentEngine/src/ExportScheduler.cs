@@ -68,7 +68,7 @@ internal sealed class ExportScheduler : IDisposable
         _dispatch = dispatch is null
             ? (jobId, trigger, settingsRevision, token, heldJobOperation) =>
                 coordinator.Run(jobId, trigger, cancellationToken: token,
-                    settingsRevision: settingsRevision, heldJobOperation: heldJobOperation)
+                    expectedAutomaticSettingsRevision: settingsRevision, heldJobOperation: heldJobOperation)
             : (jobId, trigger, settingsRevision, token, _) =>
                 dispatch(jobId, trigger, settingsRevision, token);
         // The poll reads only the enabled settings rows, not every job.
