@@ -35,10 +35,11 @@ public sealed record ContentCentralCatalogPage(
 /// </summary>
 public sealed record ContentCentralFilingItem(
     string Kind,
-    string? FieldId,
-    string? Literal,
-    string? DatePart,
-    int? MaximumCharacters);
+    string? FieldId = null,
+    string? Literal = null,
+    string? DatePart = null,
+    int? MaximumCharacters = null,
+    string? GroupId = null);
 
 /// <summary>
 /// EmptyFieldText stands in for empty field values, and InvalidCharacterReplacement replaces

@@ -216,7 +216,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                         proposal.ApplyErrorMessage
                             ?? "Content Central rejected this setup before creating an operation.",
                         retryable: false,
-                        progressVerified: true);
+                        outcomeKnown: true);
                 }
                 else
                 {
@@ -227,7 +227,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                         "content-central-provisioning-in-progress",
                         "Another ZaldaRen process is dispatching this saved Content Central setup. Continue shortly to check the same operation.",
                         retryable: true,
-                        progressVerified: false);
+                        outcomeKnown: false);
                 }
             }
             else
@@ -258,14 +258,14 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                             safeCode,
                             "Content Central rejected this setup before creating an operation. Review the connection or prepare the setup again.",
                             retryable: false,
-                            progressVerified: true,
+                            outcomeKnown: true,
                             definiteRejection);
                     }
                     throw new ContentCentralDeliveryException(
                         "content-central-apply-outcome-uncertain",
                         "An earlier dispatch may already have reached Content Central. Continue this exact saved setup to reconcile it safely.",
                         retryable: true,
-                        progressVerified: false,
+                        outcomeKnown: false,
                         definiteRejection);
                 }
                 ValidateProvisioningOperation(operation, expectedOperationId: null);
@@ -357,7 +357,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 "content-central-provisioning-in-progress",
                 "Content Central is still building the accepted setup. Reopen Export to continue checking the same operation.",
                 retryable: true,
-                progressVerified: false);
+                outcomeKnown: false);
         }
         // Any state other than completed with a result, including needs-attention, ends here;
         // progressVerified follows whether Content Central reported the outcome as known.
@@ -367,7 +367,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 ContentCentralClient.SafeCode(operation.ErrorCode ?? "content-central-provisioning-needs-attention"),
                 "Content Central needs attention before it can finish the catalog setup.",
                 retryable: false,
-                progressVerified: operation.OutcomeKnown);
+                outcomeKnown: operation.OutcomeKnown);
         }
 
         try

@@ -15,7 +15,7 @@ namespace ZaldaRen.DocumentEngine
         ///     Proves the intended Content Central server, checks each bound catalog
         ///     against its current definition, and records the connection health.
         /// </summary>
-        internal async Task<DestinationConnection> RecheckConnectionAsync(
+        internal async Task<DestinationConnection> RecheckConnectionCoreAsync(
             string connectionId,
             CancellationToken cancellationToken,
             CancellationToken callerCancellation)

@@ -69,7 +69,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     field.Required,
                     false,
                     field.Kind is "text" or "identifier" ? MaximumSupportedCatalogImportDocumentTypes : null,
-                    Array.Empty<string>()));
+                    Array.Empty<string>(), null, null, false));
             }
 
             // SingleOrDefault throws if a type has more than one line-items field, so at most one
@@ -106,7 +106,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                         spec.Type == "text" ? MaximumSupportedCatalogImportDocumentTypes : null,
                         Array.Empty<string>(),
                         groupRemoteId,
-                        position++));
+                        position++, false));
                 }
             }
 

@@ -227,7 +227,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
             var remoteType = catalog.DocumentTypes.SingleOrDefault(value => value.Id.Equals(remoteTypeId, StringComparison.OrdinalIgnoreCase));
             if (remoteType is null || !remoteType.CanAddDocuments)
                 throw new InvalidDataException("Content Central changed a document type from the accepted existing-catalog proposal.");
-            var acceptedType = acceptedBinding.DocumentTypes.SingleOrDefault(value => value.RemoteTypeId.Equals(remoteTypeId, StringComparison.OrdinalIgnoreCase))
+            var acceptedType = acceptedBinding.DocumentTypes.SingleOrDefault(value => value.RemoteDocumentTypeId.Equals(remoteTypeId, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException("The reviewed existing-catalog mapping is missing a document type.");
             // The reviewed snapshot must list every remote field of the type, delivered or not.
             // Fields added or removed since review fail here.

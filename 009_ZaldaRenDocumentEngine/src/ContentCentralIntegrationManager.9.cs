@@ -92,6 +92,28 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         }
     }
 
+    /// <summary>
+    /// Awaits an operation and hands its failure to the operator in plain words, naming the server's
+    /// host; a cancellation by the caller passes through unchanged.
+    /// </summary>
+    private static async Task<T> WithOperatorFailureAsync<T>(
+        Task<T> operation,
+        Func<string?> host,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await operation.ConfigureAwait(false);
+        }
+        catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            var described = ContentCentralFailure.ToOperatorException(error, host());
+            if (ReferenceEquals(described, error))
+                throw;
+            throw described;
+        }
+    }
+
     private static JobDestinationBinding ReconcileAcceptedExistingBinding(
         JobDefinition job,
         DestinationConnection connection,

@@ -163,7 +163,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
             _applyDeadline,
             cancellationToken,
             "Content Central did not answer before the protected setup deadline. Reopen Export to continue the same setup safely.",
-            token => ApplyCatalogForJobCoreAsync(
+            token => ResumeAcceptedPlanApplyAsync(
                 jobId,
                 connectionId,
                 planId,
