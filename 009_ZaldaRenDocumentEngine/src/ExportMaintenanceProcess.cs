@@ -323,6 +323,99 @@ internal static partial class ExportMaintenanceProcess
 
 
     /// <summary>
+    /// Runs one claimed batch in a helper process: the helper is started with the batch's first
+    /// work id and lease, authorized through the start gate, watched through the progress gate,
+    /// its lease extended while it works, and ended when it stalls or the caller cancels. What it
+    /// leaves unfinished is released: the item it was on with a retry, the rest as untried. A
+    /// helper that cannot start here releases the whole batch untried and says so.
+    /// </summary>
+    internal static void RunOne(
+        DocumentStore store,
+        ExportMaintenanceBatch batch,
+        string dataRoot,
+        DateTimeOffset eligibleThroughUtc,
+        CancellationToken cancellationToken,
+        Action? onHelperCannotStart = null)
+    {
+        EventWaitHandle? start = null, progress = null;
+        Process? process = null;
+        using var lifetime = new ChildProcessLifetime();
+        try
+        {
+            var startGate = StartGatePrefix + Guid.NewGuid().ToString("N");
+            var progressGate = ProgressGatePrefix + Guid.NewGuid().ToString("N");
+            start = new EventWaitHandle(false, StartGateResetMode, startGate);
+            progress = new EventWaitHandle(false, EventResetMode.AutoReset, progressGate);
+            var startInfo = new ProcessStartInfo(ResolveEngineExecutable())
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = dataRoot,
+            };
+            foreach (var argument in new[] { WorkerMode, batch.First.WorkId, batch.LeaseToken, startGate,
+                         progressGate, eligibleThroughUtc.ToUniversalTime().ToString("O") })
+                startInfo.ArgumentList.Add(argument);
+            process = Process.Start(startInfo)
+                ?? throw new InvalidOperationException("The export maintenance helper did not start.");
+            lifetime.TryTrack(process);
+        }
+        catch (Exception error) when (error is PlatformNotSupportedException or FileNotFoundException
+            or System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
+        {
+            start?.Dispose();
+            progress?.Dispose();
+            store.ReleaseUnfinishedExportMaintenance(batch.WorkIds, batch.LeaseToken, null, null,
+                hasCurrentRow: false);
+            EngineLog.Write($"Export maintenance helper could not start after {EngineLogTerm.Word(error.GetType().Name)}.");
+            onHelperCannotStart?.Invoke();
+            return;
+        }
+        using (process)
+        using (start)
+        using (progress)
+        {
+            start.Set();
+            var lastProgress = Stopwatch.GetTimestamp();
+            var leaseExpiry = DateTimeOffset.UtcNow + InitialLease;
+            string? failure = null;
+            while (!process.WaitForExit(250))
+            {
+                if (progress.WaitOne(0))
+                    lastProgress = Stopwatch.GetTimestamp();
+                var now = DateTimeOffset.UtcNow;
+                if (leaseExpiry - now < LeaseRefreshThreshold)
+                {
+                    var extended = now + LeaseWindow;
+                    // A lease no other holder took stays ours; one that moved on ends the helper.
+                    if (store.ExtendExportMaintenanceLease(batch.WorkIds, batch.LeaseToken, now, extended) == 0)
+                        failure = "LeaseLost";
+                    leaseExpiry = extended;
+                }
+                if (cancellationToken.IsCancellationRequested)
+                    failure = "Canceled";
+                else if (HasWorkerStalled(lastProgress, Stopwatch.GetTimestamp()))
+                    failure = "WorkerStalled";
+                if (failure is not null)
+                {
+                    if (!TerminateAndConfirm(process, lifetime))
+                    {
+                        // A helper that may still be writing keeps its lease until it runs out.
+                        EngineLog.Write($"Export maintenance helper did not confirm its exit after {EngineLogTerm.Word(failure)}.");
+                        cancellationToken.ThrowIfCancellationRequested();
+                        return;
+                    }
+                    break;
+                }
+            }
+            if (failure is null && process.ExitCode != 0)
+                failure = "HelperExit" + process.ExitCode.ToString(CultureInfo.InvariantCulture);
+            store.ReleaseUnfinishedExportMaintenance(batch.WorkIds, batch.LeaseToken, failure,
+                attempt => RetryAt(attempt, eligibleThroughUtc));
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+    }
+
+    /// <summary>
     /// Doubles from 15 seconds and is capped at 4 hours. Attempts 0 and 1 give 15 s, attempt 3
     /// gives 60 s, and attempts 11 and above hit the cap of 15360 s, which is the 4-hour limit.
     /// </summary>
