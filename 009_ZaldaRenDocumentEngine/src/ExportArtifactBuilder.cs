@@ -106,6 +106,8 @@ internal static class ExportArtifactBuilder
         var pdfPath = Path.Combine(staging, baseName + ".pdf");
         WriteAtomically(snapshot, pdfPath, stream => WritePdf(snapshot, version, stream, beforePageReserve, beforePage));
         SearchablePdfValidator.RequireValid(snapshot, pdfPath, version);
+        if (snapshot.PdfProfile == "pdfa-2u")
+            PdfAValidator.RequireCompliant(pdfPath);
         var artifacts = new List<ExportArtifact> { Identify(pdfPath, PrimaryDocument, "application/pdf", snapshot.PdfProfile) };
         if (!snapshot.PdfOnly)
         {
