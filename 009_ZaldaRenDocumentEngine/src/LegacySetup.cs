@@ -125,14 +125,14 @@ public static class LegacySetupConversion
                 ruleFields.Add(new JobFieldDefinition(
                     Guid.NewGuid().ToString(),
                     fieldName,
-                    Field: null,
+                    SemanticId: null!,
                     Kind: kind,
                     Required: row.IsRequired == true,
-                    IncludeText: includeText,
-                    IncludeBarcode: row.ReadBarcode,
-                    Source: null,
-                    AllowMultipleValues: row.AllowMultipleValues == true,
-                    DisplayIndex: ruleFields.Count));
+                    ReadText: includeText,
+                    ReadBarcode: row.ReadBarcode,
+                    Description: null!,
+                    Multiple: row.AllowMultipleValues == true,
+                    Position: ruleFields.Count));
             }
 
             // An untouched starter kind is not brought over.
@@ -181,20 +181,18 @@ public static class LegacySetupConversion
         if (jobName.Length > JobNameAtMost) jobName = jobName.Substring(0, JobNameAtMost).TrimEnd();
 
         var job = new JobDefinition(
-            JobId: newJobId,
+            Id: newJobId,
             Name: jobName,
             Description: "Imported from earlier ZaldaRen",
-            Color: "blue",
-            Icon: "import",
-            State: "active",
-            DisplayIndex: 1,
-            DueAt: now,
+            Accent: "blue",
+            BootstrapMode: "import",
+            Status: "active",
+            SchemaVersion: 1,
             CreatedAt: now,
+            UpdatedAt: now,
             DocumentTypes: documentTypes,
-            DigitizationMode: "automatic",
-            LearningStance: new LearningStance(
-                LearnedRulesStartedAt: now,
-                LastAutomaticActionAt: now));
+            SeparationMode: "automatic",
+            LearningStance: new LearningStance());
         return new LegacyPreparedSetup(job, warnings);
     }
 }
