@@ -326,16 +326,16 @@ internal sealed partial class DocumentStore : IDisposable
                         continue;
                     }
                     checkedRows++;
-                    bool exact = InTolerance(line.Quantity, proof.Quantity)
-                                 && InTolerance(line.UnitPrice, proof.UnitPrice)
-                                 && InTolerance(line.Amount, proof.Amount);
+                    bool exact = SameAmount(line.Quantity, proof.Quantity)
+                                 && SameAmount(line.UnitPrice, proof.UnitPrice)
+                                 && SameAmount(line.Amount, proof.Amount);
                     // corrected counts rows whose extracted line already matched the correction.
                     // auto counts rows that the learned map would reproduce on any grid of the
                     // document.
                     if (exact) corrected++;
-                    if (rows.Any(row => InTolerance(row.Quantity, proof.Quantity)
-                                        && InTolerance(row.UnitPrice, proof.UnitPrice)
-                                        && InTolerance(row.Amount, proof.Amount)))
+                    if (rows.Any(row => SameAmount(row.Quantity, proof.Quantity)
+                                        && SameAmount(row.UnitPrice, proof.UnitPrice)
+                                        && SameAmount(row.Amount, proof.Amount)))
                         auto++;
                 }
             }
