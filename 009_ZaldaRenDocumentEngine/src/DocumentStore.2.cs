@@ -29,10 +29,10 @@ internal sealed partial class DocumentStore : IDisposable
         // whether the validation measurement passes for this field.
         if (result.Winner is null || result.Validation is null ||
             (result.Outcome != "validated" && result.Outcome != "validation-held") ||
-            !Valid(result.Validation) ||
+            !IsConsistentMeasurement(result.Validation) ||
             result.Search.Count == 0 || result.Search.Count > 6 ||
             result.Search.Select(measured => measured.Candidate).Distinct().Count() != result.Search.Count ||
-            result.Search.Any(measured => !Valid(measured.Measurement)) ||
+            result.Search.Any(measured => !IsConsistentMeasurement(measured.Measurement)) ||
             (result.Outcome == "validated") !=
                 BarcodeFieldExperiment.Passes(result.Validation, fieldId))
             throw new InvalidDataException("Barcode final verdict is incomplete or inconsistent.");

@@ -168,7 +168,7 @@ namespace ZaldaRen.DocumentEngine
                             TrainAgreementResult own = TrainAgreement(shared, byKey[key].Where(example => !example.HeldBack), kind);
                             int right = own.Right;
                             int against = own.Against.Count;
-                            string disagreements = DescribeAgainst(own.Against, against);
+                            string disagreements = DescribeDisagreements(own.Against, against);
                             // Declined answers are reported apart from disagreements and count
                             // neither right nor against. The reason given depends on whether any
                             // rule reads the capture-date fact.
@@ -181,7 +181,7 @@ namespace ZaldaRen.DocumentEngine
                             if (against > 0)
                                 RecordHeld(decided, key, shared, $"across {keys.Count} types: vetoed here, its train answers disagree ({right} right, {against} against: {disagreements}){unscored}");
                             else if (jobWide!.Against.Count > 0)
-                                RecordHeld(decided, key, shared, $"across {keys.Count} types: not extended to this type: the set disagrees with {jobWide.Against.Count} of the job's {jobWide.Right + jobWide.Against.Count} confirmed answer(s) it can score ({DescribeAgainst(jobWide.Against, jobWide.Against.Count)}), " + "and extends beyond the held-back gate only where it disagrees with none");
+                                RecordHeld(decided, key, shared, $"across {keys.Count} types: not extended to this type: the set disagrees with {jobWide.Against.Count} of the job's {jobWide.Right + jobWide.Against.Count} confirmed answer(s) it can score ({DescribeDisagreements(jobWide.Against, jobWide.Against.Count)}), " + "and extends beyond the held-back gate only where it disagrees with none");
                             else if (right < 1)
                                 RecordHeld(decided, key, shared, $"across {keys.Count} types: not for this type, which has no held-back document of its own and no train answer the set " + $"agrees with (it has {own.Answers} confirmed train answer(s) of its own){unscored}");
                             else
@@ -205,7 +205,7 @@ namespace ZaldaRen.DocumentEngine
                                 if (keys.Any(item => item.Item1.Equals(type.Name, StringComparison.OrdinalIgnoreCase)))
                                     continue;
                                 if (jobWide!.Against.Count > 0)
-                                    RecordHeld(decided, added, shared, $"across {keys.Count} types: not extended to this type, which has no answers yet: the set disagrees with {jobWide.Against.Count} of the job's {jobWide.Right + jobWide.Against.Count} confirmed answer(s) it can score " + $"({DescribeAgainst(jobWide.Against, jobWide.Against.Count)})");
+                                    RecordHeld(decided, added, shared, $"across {keys.Count} types: not extended to this type, which has no answers yet: the set disagrees with {jobWide.Against.Count} of the job's {jobWide.Right + jobWide.Against.Count} confirmed answer(s) it can score " + $"({DescribeDisagreements(jobWide.Against, jobWide.Against.Count)})");
                                 else
                                     AdoptAcrossTypes(job, decided, added, shared, kind, deliverFor, lookups, documents, evidence, $"answers here on job-wide agreement (no answers for this type yet; job {jobWide.Right} right, 0 against)");
                             }
