@@ -266,7 +266,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private static AbsorbOutcome? DeclineAbsorb(string jobId, string because)
+    private static AbsorbOutcome? AbsorbRefused(string jobId, string because)
     {
         Console.Error.WriteLine("[layout-index] " + jobId + ": absorbing declined — " + because);
         return null;

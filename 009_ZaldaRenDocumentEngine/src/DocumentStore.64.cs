@@ -19,13 +19,6 @@ internal sealed partial class DocumentStore : IDisposable
 {
     internal Action<string, string>? BeforeAbsorbPublishForTests { get; set; }
 
-    // A refused absorb gives null, which sends the job to a full rebuild; the reason is logged.
-    private static AbsorbOutcome AbsorbRefused(string jobId, string reason)
-    {
-        EngineLog.Write($"Layout index absorb refused job={EngineLogTerm.Word(jobId)} reason={EngineLogTerm.Word(reason)}");
-        return null!;
-    }
-
     // Reads the cached index, decides whether what was confirmed since can be
     // absorbed into it, and confirms the re-read revision still matches
     private AbsorbOutcome TryAbsorbConfirmations(string jobId)

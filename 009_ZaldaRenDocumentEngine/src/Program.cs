@@ -95,7 +95,7 @@ internal sealed partial class DocumentStore:IDisposable
       var fullCost=simulated.Rungs.Select(rung=>new LookupRungCost(rung.Rung,
           LookupSelfValidation.IsRunning(rung.Rung,rule.MatchLadder),rung.Recovered,
           simulated.SimulatedReadingCount,rung.WrongMatch,
-          $"{RungName(rung.Rung)} recovers {rung.RecoveryRate:P0} of the table's own values read back with glyphs misread.")).ToList();
+          $"{MatchingLabel(rung.Rung)} recovers {rung.RecoveryRate:P0} of the table's own values read back with glyphs misread.")).ToList();
       // Rungs are cumulative, so the last enabled rung stands for everything the rule as
       // configured will try. If none is enabled, the counts fall back to 0.
       var costOfSearch=fullCost.LastOrDefault(rung=>rung.Enabled);
@@ -139,7 +139,7 @@ internal sealed partial class DocumentStore:IDisposable
          }
 
          costs.Add(new LookupRungCost(rung,running,filled,recent.Count,wrongRows,
-             $"{RungName(rung)} fills {filled} of {recent.Count}"
+             $"{MatchingLabel(rung)} fills {filled} of {recent.Count}"
              +(wrongRows switch{1=>" · 1 wrong row.",0=>" · no wrong rows.",_=>$" · {wrongRows} wrong rows."})));
      }
 
@@ -405,12 +405,4 @@ WHERE data_table_id=$id ORDER BY row_number LIMIT $limit;
         // switches are not stored.
         NormalizeSpellingSwitches(rule.MatchLadder.Normalisation,valueKind,findColumn);
     }
-
-    // A rung's name as the lookup reports say it.
-    private static string RungName(string rung) => rung switch
-    {
-        "exact" => "Exact matching",
-        "character-confusion" => "Character-confusion matching",
-        _ => "Fuzzy matching",
-    };
 }
