@@ -310,7 +310,7 @@ internal sealed partial class DocumentStore {
         invalidate.ExecuteNonQuery();
     }
 
-    private static HashSet<string> ReadRetiredTypeDocuments(string jobId, SqliteTransaction transaction,
+    private static HashSet<string> ReadUntaughtTypeDocuments(string jobId, SqliteTransaction transaction,
         SqliteConnection connection) {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
