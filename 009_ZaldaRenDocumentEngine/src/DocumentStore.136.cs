@@ -322,7 +322,7 @@ internal sealed partial class DocumentStore {
         return result;
     }
 
-    private static Dictionary<string, HashSet<string>> ReadRetiredLearningFields(string jobId,
+    private static Dictionary<string, HashSet<string>> ReadUntaughtFields(string jobId,
         SqliteTransaction transaction, SqliteConnection connection) {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
