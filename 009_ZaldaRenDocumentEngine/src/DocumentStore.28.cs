@@ -57,7 +57,7 @@ internal sealed partial class DocumentStore : IDisposable
             job.Id,
             "answer-ledger",
             LedgerContext(job),
-            ids => ReadAnswerLedgerParts(transaction, job.Id, ids),
+            ids => LoadLedgerParts(transaction!, job, ids),
             LedgerSources);
 
     /// <summary>
@@ -76,7 +76,7 @@ internal sealed partial class DocumentStore : IDisposable
             job.Id,
             "table-pairs",
             LedgerContext(job),
-            ids => ReadTablePairParts(transaction, job.Id, ids));
+            ids => LoadTablePairs(transaction!, job, ids));
 
     /// <summary>
     /// Table pairs are ordered by original id, then by document key, both ordinal, which gives a
