@@ -146,7 +146,7 @@ internal sealed partial class DocumentStore : IDisposable
     private int _durableHandOffDepth;
     private long? _durableHandOffRestore;
     private static int _durableHandOffFailureLogged;
-    private static readonly HashSet<string> UngatedSeen;
+    private static readonly HashSet<string> UngatedSeen = new(StringComparer.Ordinal);
     private readonly string _snapshotReadConnectionString;
     private readonly string _credentialCleanupConnectionString;
     private readonly JsonSerializerOptions _json;
@@ -155,13 +155,14 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly object _readGate = new();
     private readonly HashSet<string> _activeJobImports;
     private readonly ConcurrentDictionary<string, string> _ownedJobWorkClaims;
-    private static readonly ConcurrentDictionary<string, CompletedJobWorkClaim> CompletedJobWorkClaims;
-    private static readonly int WorkOwnerProcessId;
-    private static readonly long WorkOwnerProcessStartedUtcTicks;
+    private static readonly ConcurrentDictionary<string, CompletedJobWorkClaim> CompletedJobWorkClaims = new(StringComparer.Ordinal);
+    private static readonly int WorkOwnerProcessId = Environment.ProcessId;
+    // Read the same way OwnerProcessLiveness reads another process, so the two compare.
+    private static readonly long WorkOwnerProcessStartedUtcTicks = Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks;
     private JobOperationAdmission _jobOperations;
     private readonly IReleaseLedger _releaseLedger;
     private string _writerGateOwner;
-    private static readonly ConcurrentDictionary<string, bool> GateOrderReported;
+    private static readonly ConcurrentDictionary<string, bool> GateOrderReported = new(StringComparer.Ordinal);
     private static readonly TimeSpan DisposeWaitBudget;
     private readonly CancellationTokenSource _closeStop;
     private int _disposeStarted;
@@ -535,7 +536,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal const double DisputedMapConfidence = 0.45;
     private readonly Dictionary<string, (string Version, IReadOnlyList<LayoutSnapshotEntry> Entries)> _scalarFieldLayouts;
     private long _scalarFieldLayoutParses;
-    private static readonly List<string> NoMarks;
+    private static readonly List<string> NoMarks = [];
     private readonly HashSet<string> _sealsInMeaningFormOrUnverifiable;
     internal const int ShapeCutAnswersNeeded = 5;
     private readonly Dictionary<string, (string, IReadOnlyList<ShapeCutVerdict>)> _shapeCuts;
