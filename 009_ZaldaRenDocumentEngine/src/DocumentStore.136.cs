@@ -310,7 +310,7 @@ internal sealed partial class DocumentStore {
         invalidate.ExecuteNonQuery();
     }
 
-    private static HashSet<string> ReadRetiredTypeDocuments(string jobId, SqliteTransaction transaction,
+    private static HashSet<string> ReadUntaughtTypeDocuments(string jobId, SqliteTransaction transaction,
         SqliteConnection connection) {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -322,7 +322,7 @@ internal sealed partial class DocumentStore {
         return result;
     }
 
-    private static Dictionary<string, HashSet<string>> ReadRetiredLearningFields(string jobId,
+    private static Dictionary<string, HashSet<string>> ReadUntaughtFields(string jobId,
         SqliteTransaction transaction, SqliteConnection connection) {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
