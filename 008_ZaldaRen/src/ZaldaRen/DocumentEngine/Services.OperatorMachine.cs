@@ -35,13 +35,13 @@ internal sealed class EngineOperatorMachineCommands : IEngineOperatorMachineComm
                     pipeline.LayoutFieldReaderWidth)
                 .RunAsync(
                     request.JobId,
-                    explorePromotions: true,
-                    cancellation: requestCancellation),
+                    force: true,
+                    cancellationToken: requestCancellation),
             "rasterize-page" => DocumentPipeline.Rasterize(request.Files[0], EnsureDirectory(request.Query!)).ToArray(),
             "workstation-health" => WithAffectedJobs(await pipeline.WorkstationHealthAsync(
                 store.GetRecordedStageRates(),
                 requestCancellation,
-                serviceBudget: request.HealthObserveOnly ? TimeSpan.Zero : null)),
+                waitForRuntimes: request.HealthObserveOnly ? TimeSpan.Zero : null)),
             "list-legacy-jobs" => await ListLegacyJobsAsync(requestCancellation, request.Query),
             "list-legacy-imports" => store.ListUnfinishedLegacyImports(),
             "import-legacy-job" => await ImportLegacyJobAsync(request.LegacyImport!, requestCancellation),
