@@ -46,8 +46,7 @@ internal sealed class EngineCloudExportSource : ICloudExportSource
         DateTimeOffset? fromUtc, int offset, int limit)
         => Finished
             .SelectMany(state => _store.ListExportedDocuments(jobId, offset, limit,
-                exportId: null, pendingSinceUtc: null,
-                state: state, outputSinceUtc: fromUtc).Documents)
+                state: state, exportedFromUtc: fromUtc).Documents)
             .Select(document => new CloudExportCandidate(document.ExportId, document.JobId,
                 Label(document), document.VerifiedAtUtc ?? document.FrozenAtUtc))
             .ToList();
@@ -74,8 +73,33 @@ internal sealed class EngineCloudExportSource : ICloudExportSource
     /// and the two totals are added.
     /// </summary>
     public int CountExportedBefore(string jobId, DateTimeOffset beforeUtc)
-        => Finished.Sum(state => _store.ListExportedDocuments(jobId, 0, 1, exportId: null,
-            pendingSinceUtc: null, state: state, outputBeforeUtc: beforeUtc).Total);
+        => Finished.Sum(state => _store.ListExportedDocuments(jobId, 0, 1,
+            state: state, exportedToUtc: beforeUtc).Total);
+
+    /// <summary>
+    /// The exported document as its retained package holds it: the primary PDF, read only while
+    /// its size and hash still match what the export recorded, filed under the export's own name
+    /// and folders, with its fields as the export wrote them. Null when the record or the file is
+    /// gone.
+    /// </summary>
+    public CloudExportDocument Open(string exportId)
+    {
+        var stored = _store.GetStoredExport(exportId);
+        var artifact = stored?.Artifacts.FirstOrDefault(item => item.Role == PrimaryDocument);
+        if (stored is null || artifact is null || string.IsNullOrWhiteSpace(stored.LocalPackagePath))
+            return null!;
+        var pdf = ReadIfSame(Path.Combine(stored.LocalPackagePath, artifact.FileName), artifact);
+        if (pdf is null)
+            return null!;
+        var snapshot = stored.Snapshot;
+        IReadOnlyList<KeyValuePair<string, string>> written = [.. snapshot.Document.Fields
+            .Where(field => !string.IsNullOrWhiteSpace(field.Value))
+            .Select(field => KeyValuePair.Create(field.Name, field.Value))];
+        return new CloudExportDocument(exportId, snapshot.DocumentType.Name, snapshot.Name.LogicalFolders,
+            snapshot.Name.ResolvedBaseName, pdf,
+            (artifact.Profile ?? snapshot.PdfProfile).StartsWith("pdfa", StringComparison.OrdinalIgnoreCase),
+            snapshot.FrozenAtUtc, CloudFields(snapshot, written));
+    }
 
     /// <summary>
     /// The fields a completed document is sent with.
