@@ -32,7 +32,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     /// Returns <c>null</c> when exclusive OCR is already held or the runtime is in use outside the
     /// lanes; otherwise a lease that gives the lanes back when disposed.
     /// </summary>
-    internal async Task<IDisposable?> TryEnterFiniteOcrAsync(CancellationToken cancellationToken)
+    internal async Task<IDisposable?> TryBeginFiniteOcrExclusiveAsync(CancellationToken cancellationToken)
     {
         await _startupGate.WaitAsync(cancellationToken);
 
