@@ -97,7 +97,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         if (_finiteOcrOwnershipFailure is not { } failure) return;
         var child = _finiteOcrUnconfirmedChild;
         bool exited;
-        try { exited = child is null || child.HasExited; } catch { exited = false; }
+        // A borrower's failure names no child of this reader: nothing proves its device free again.
+        try { exited = child is not null && child.HasExited; } catch { exited = false; }
         if (exited)
         {
             _finiteOcrUnconfirmedChild = null;
@@ -126,6 +127,20 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 _finiteOcrUnconfirmedChildStarted = null;
             }
             _finiteOcrOwnershipFailure = error;
+        }
+    }
+
+    /// <summary>
+    /// A process that borrowed the reader's device (the reasoner) did not confirm it let go: the
+    /// device stays fenced, as after a stopped child whose exit was never seen.
+    /// </summary>
+    internal void RecordDeviceBorrowerFailure(Exception failure)
+    {
+        EngineLog.Write($"A process that borrowed the document reader's device did not confirm its release ({EngineLogTerm.Kind(failure)}); the reader does not start on that device again in this run.");
+        lock (_finiteOcrOwnershipSync)
+        {
+            _finiteOcrUnconfirmedChild = null;
+            _finiteOcrOwnershipFailure = failure;
         }
     }
 

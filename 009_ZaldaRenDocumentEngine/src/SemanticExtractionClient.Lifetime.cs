@@ -93,4 +93,32 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         if (_understanding is null) StopRuntime(releaseReservationResidency: true, releaseResidentCache: true);
         _processLifetime.Dispose();
     }
+
+    /// <summary>
+    /// Waits up to <paramref name="limit"/> for the reader's warm-up; true when a host reader is
+    /// supplied or the local runtime is ready by then.
+    /// </summary>
+    internal async Task<bool> WaitForRuntimeAsync(TimeSpan limit, CancellationToken cancellationToken)
+    {
+        if (_understanding is not null) return true;
+        try
+        {
+            await _warmupTask.Value.WaitAsync(limit, cancellationToken);
+        }
+        catch (TimeoutException)
+        {
+            // Not ready within the limit: the state below says so.
+        }
+        return _runtimeReady;
+    }
+
+    /// <summary>Sheds this reader's model and each replica's, each within the limit; the lane names say which.</summary>
+    internal async Task<IReadOnlyList<(string Lane, CardRelease State)>> ReleaseCardsAsync(
+        TimeSpan limit, CancellationToken cancellationToken)
+    {
+        var released = new List<(string Lane, CardRelease State)> { ("primary", await ReleaseThisReaderAsync(limit, cancellationToken)) };
+        foreach (var replica in _replicas)
+            released.Add((replica._replicaCard, await replica.ReleaseThisReaderAsync(limit, cancellationToken)));
+        return released;
+    }
 }

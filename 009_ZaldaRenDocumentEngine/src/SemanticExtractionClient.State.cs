@@ -81,4 +81,31 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         "cpu" => !runtime.UsesGpu,
         var provider => string.Equals(runtime.Name, provider, StringComparison.OrdinalIgnoreCase),
     };
+
+    /// <summary>The reader's state in words for the engine's health answer.</summary>
+    internal string PublicDetail =>
+        _understanding is not null ? $"Reading through the host's reader {ReaderIdentity}."
+        : !ModelInstalled ? "The document understanding model is not installed."
+        : !AnyRuntimeInstalled ? "No document understanding runtime is installed."
+        : RefusedRuntimeReason is { } refused ? refused
+        : ActiveRuntimeName is { } runtime ? $"Ready on the {runtime} runtime."
+        : "Installed; it starts with the first document.";
+
+    /// <summary>A process exit code as Windows prints it (0xC0000005).</summary>
+    internal static string ExitCodeHex(int exitCode) => "0x" + unchecked((uint)exitCode).ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>What a runtime's exit code says, for the codes a native runtime dies with; null for any other.</summary>
+    internal static string? ExitCodeMeaning(int exitCode) => unchecked((uint)exitCode) switch
+    {
+        0xC0000005 => "access violation",
+        0xC0000017 or 0xC000012D => "out of memory",
+        0xC000001D => "illegal instruction (the processor lacks an instruction the runtime was built for)",
+        0xC00000FD => "stack overflow",
+        0xC0000135 => "a library the runtime needs was not found",
+        0xC0000142 => "a library failed to initialise",
+        0xC0000409 => "the runtime stopped itself on a failed check",
+        0xC000013A => "stopped by Ctrl+C or the console closing",
+        0x80000003 => "breakpoint reached",
+        _ => null,
+    };
 }
