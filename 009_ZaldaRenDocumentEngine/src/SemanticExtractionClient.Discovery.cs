@@ -1,0 +1,94 @@
+using ZaldaRen.CloudSemanticProtocol;
+
+namespace ZaldaRen.DocumentEngine;
+
+// Setup's example questions, asked as the shared reader words them: which document types a set
+// of examples holds, one vocabulary of them, a type's useful fields, and whether its examples
+// carry repeated business records.
+internal sealed partial class SemanticExtractionClient : IDisposable
+{
+    private async Task<T> AskSharedAsync<T>(
+        HeavySemanticOperation operation, CloudSemanticInput? question, string what,
+        CancellationToken cancellationToken, SemanticWorkContext? workContext = null) where T : class
+    {
+        var input = question ?? throw new InvalidDataException($"The {what} question could not be represented safely.");
+        var plan = SharedSemanticReader.Build(operation, input);
+        return await CompleteExtractionResponseAsync<T>(operation, [], plan.Prompt, plan.ResponseFormat,
+            cancellationToken, workContext, input)
+            ?? throw new InvalidDataException($"The reader returned no {what} answer.");
+    }
+
+    /// <summary>The general type and most specific subtype of each kind of document the headers show, each pair once.</summary>
+    internal async Task<IReadOnlyList<LabDocumentTypeCandidate>> DiscoverDetailedDocumentTypesFromListAsync(
+        IReadOnlyList<string> headers, CancellationToken cancellationToken)
+    {
+        if (headers.Count == 0) return [];
+        var answer = await AskSharedAsync<RawDetailedVocabulary>(HeavySemanticOperation.ClassifyOpen,
+            SharedSemanticReader.Examples(CloudSemanticReaderVariant.DocumentTypeSurvey, headers), "document type survey", cancellationToken);
+        return (answer.DocumentTypes ?? [])
+            .Where(type => !string.IsNullOrWhiteSpace(type.DocumentType))
+            .Select(type => new LabDocumentTypeCandidate(type.DocumentType.Trim(),
+                type.DocumentSubtype?.Trim() is { Length: > 0 } subtype ? subtype : null))
+            .DistinctBy(type => (type.DocumentType.ToUpperInvariant(), type.DocumentSubtype?.ToUpperInvariant()))
+            .ToArray();
+    }
+
+    /// <summary>One deduplicated list of type names from every batch's candidates, each name once whatever its case.</summary>
+    internal async Task<IReadOnlyList<string>> ConsolidateDocumentTypeVocabularyAsync(
+        IReadOnlyList<LabDocumentTypeCandidate> candidates, CancellationToken cancellationToken)
+    {
+        if (candidates.Count == 0) return [];
+        var answer = await AskSharedAsync<RawDocumentTypeVocabulary>(HeavySemanticOperation.ClassifyOpen,
+            SharedSemanticReader.Vocabulary(candidates), "type vocabulary", cancellationToken);
+        return (answer.DocumentTypes ?? [])
+            .Select(name => name.Trim())
+            .Where(name => name.Length > 0)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+    }
+
+    /// <summary>
+    /// The useful fields of one document type from its examples, split into document fields and
+    /// repeating-table columns. When fewer than four document fields come back, the examples are
+    /// asked once more with the follow-up wording; with <paramref name="keepIndependentFields"/>
+    /// the first review's fields stay beside the follow-up's, otherwise the follow-up replaces them.
+    /// </summary>
+    internal async Task<LabUsefulFieldDiscoveryResult> DiscoverUsefulFieldsFromExamplesAsync(
+        string documentType,
+        IReadOnlyList<string> examples,
+        CancellationToken cancellationToken,
+        SemanticWorkContext? workContext = null,
+        bool keepIndependentFields = false)
+    {
+        if (examples.Count == 0) return new LabUsefulFieldDiscoveryResult(false, [], []);
+        var first = await AskFieldsAsync(false);
+        var fields = first;
+        if (first.Count(field => !field.IsLineItem) < 4)
+        {
+            var followUp = await AskFieldsAsync(true);
+            fields = keepIndependentFields ? [.. first, .. followUp] : followUp;
+        }
+        var documentFields = NormalizeFieldNames(fields.Where(field => !field.IsLineItem).Select(field => field.Name).ToArray());
+        var columns = NormalizeFieldNames(fields.Where(field => field.IsLineItem).Select(field => field.Name).ToArray());
+        return new LabUsefulFieldDiscoveryResult(columns.Count > 0, documentFields, columns);
+
+        async Task<IReadOnlyList<RawUsefulFieldDecision>> AskFieldsAsync(bool sparseRetry) =>
+            (await AskSharedAsync<RawUsefulFieldDecisions>(HeavySemanticOperation.DiscoverFields,
+                SharedSemanticReader.Examples(CloudSemanticReaderVariant.UsefulFieldSchema, examples, documentType, sparseRetry: sparseRetry),
+                "useful field", cancellationToken, workContext)).Fields ?? [];
+    }
+
+    /// <summary>Whether the examples hold a table of repeated business records with the proposed columns.</summary>
+    internal async Task<bool> ConfirmRepeatingBusinessRecordsAsync(
+        string documentType,
+        IReadOnlyList<string> examples,
+        IReadOnlyList<string> columns,
+        CancellationToken cancellationToken,
+        SemanticWorkContext? workContext = null)
+    {
+        if (examples.Count == 0 || columns.Count == 0) return false;
+        return (await AskSharedAsync<RawLineItemPresence>(HeavySemanticOperation.DiscoverFields,
+            SharedSemanticReader.Examples(CloudSemanticReaderVariant.RepeatingRecordCheck, examples, documentType, columns),
+            "repeating record", cancellationToken, workContext)).HasLineItems;
+    }
+}
