@@ -15,13 +15,13 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         "Reliability",
         "CA2000:Dispose objects before losing scope",
         Justification = "A granted process lease is handed to its replica, whose disposal owns returning `_lentToReasoner`. Until that ownership transfer completes, every failure path disposes it in the `catch` below; once the replica holds it, the `_lentToReasoner` idle check is the lease that keeps the next document from starting that replica.")]
-    public async Task<GraphicsPlacement.LentCardLanes?> TryLendReplicaToReasonerAsync(
+    public async Task<GraphicsPlacement.LentCardLanes?> LendReplicaOnCardAsync(
         string card, CancellationToken cancellationToken)
     {
         // The card's resident replica, and only it: another card's replica reads a GPU this document may not
         // claim — every replica the writer does not own serves on the processor pool.
         var replica = _replicas.FirstOrDefault(
-            candidate => string.Equals(candidate.Card, card, StringComparison.OrdinalIgnoreCase));
+            candidate => string.Equals(candidate.ReplicaCard, card, StringComparison.OrdinalIgnoreCase));
         // The exchange both tests and claims the lend flag in one step, so two reasoning calls
         // racing for the same card cannot both proceed; the loser gets null without waiting.
         if (replica is null ||

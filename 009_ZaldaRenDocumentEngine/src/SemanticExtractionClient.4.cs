@@ -116,7 +116,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                     servingLanes--;
                     EngineLog.Write($"The document reader on {EngineLogTerm.Word(card)} is given back: {free} MiB free under its {floor} MiB floor. It takes no new ask; its asks in hand finish, then it stops.");
                     // The stop runs off this thread; asks already in hand finish first.
-                    _ = Task.Run(() => replica.StopForRoomAsync());
+                    _ = Task.Run(() => replica.StopReaderAfterGiveBackAsync());
                     break;
             }
             // Published every pass, even when no step was taken, so the room state stays current.
