@@ -91,4 +91,38 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             SharedSemanticReader.Examples(CloudSemanticReaderVariant.RepeatingRecordCheck, examples, documentType, columns),
             "repeating record", cancellationToken, workContext)).HasLineItems;
     }
+
+    private const int BootstrapSurveyBatch = 20;
+
+    /// <summary>
+    /// The folder bootstrap's type plan from each document group's header: the types surveyed in
+    /// batches of twenty headers, one vocabulary consolidated from every batch, then each header
+    /// classified among that vocabulary, <paramref name="concurrency"/> at a time. A header no type
+    /// fits is Unclassified and counted as a fallback. Null when no type came out of the survey.
+    /// </summary>
+    internal async Task<(List<string> Types, string[] Assignments, int FallbackCount)?> BootstrapHeadersAsync(
+        IReadOnlyList<PageGroup> groups,
+        IReadOnlyList<string> headers,
+        int concurrency,
+        CancellationToken cancellationToken)
+    {
+        if (headers.Count == 0) return null;
+        var candidates = new List<LabDocumentTypeCandidate>();
+        foreach (var batch in headers.Chunk(BootstrapSurveyBatch))
+            candidates.AddRange(await DiscoverDetailedDocumentTypesFromListAsync(batch, cancellationToken));
+        var types = (await ConsolidateDocumentTypeVocabularyAsync(candidates, cancellationToken)).ToList();
+        if (types.Count == 0) return null;
+        var assignments = new string[headers.Count];
+        await Parallel.ForEachAsync(Enumerable.Range(0, headers.Count),
+            new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, concurrency), CancellationToken = cancellationToken },
+            async (index, token) =>
+            {
+                var workContext = SemanticWorkContext.UnspecifiedLocalOnly with { PageCount = groups.ElementAtOrDefault(index)?.Pages.Count ?? 0 };
+                assignments[index] = (types.Count == 1
+                        ? await ClassifyThisOrNoneAsync(headers[index], types, token, workContext)
+                        : await ClassifyAmongAsync(headers[index], types, token, workContext))
+                    ?? DocumentPipeline.UnclassifiedDocumentType;
+            });
+        return (types, assignments, assignments.Count(DocumentPipeline.IsUnclassifiedBootstrapType));
+    }
 }
