@@ -68,7 +68,7 @@ internal sealed class ExportScheduler : IDisposable
         _dispatch = dispatch is null
             ? (jobId, trigger, settingsRevision, token, heldJobOperation) =>
                 coordinator.Run(jobId, trigger, cancellationToken: token,
-                    settingsRevision: settingsRevision, heldJobOperation: heldJobOperation)
+                    expectedAutomaticSettingsRevision: settingsRevision, heldJobOperation: heldJobOperation)
             : (jobId, trigger, settingsRevision, token, _) =>
                 dispatch(jobId, trigger, settingsRevision, token);
         // The poll reads only the enabled settings rows, not every job.
@@ -643,7 +643,7 @@ internal sealed class ExportScheduler : IDisposable
         }
         else
         {
-            EngineLog.Write("Export scheduler shutdown left cancellation-resistant work for process exit.");
+            EngineLog.Write($"Export scheduler shutdown left cancellation-resistant work for process exit.");
         }
     }
 }
