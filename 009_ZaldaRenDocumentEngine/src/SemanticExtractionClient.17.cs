@@ -167,7 +167,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                         // The probe result is applied only if no other writer replaced the
                         // recovery state while the lock was released; either way the current state
                         // is read back for the decisions below.
-                        if (ReferenceEquals(_gpuRecoveryState, gpuRecovery))
+                        if (_gpuRecoveryState == gpuRecovery)
                         {
                             _gpuRecoveryState = ObserveGpuRecoveryCapacity(
                                 gpuRecovery,
