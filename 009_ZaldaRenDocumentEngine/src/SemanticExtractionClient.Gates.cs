@@ -26,7 +26,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     {
         while (true)
         {
-            await EnsureRuntimeAsync(cancellationToken);
+            await StartUnderGateAsync(cancellationToken);
             var gate = _inferenceGate;
             await gate.WaitAsync(cancellationToken);
             if (Volatile.Read(ref _idleMaintenanceOwnsRuntime) == 0 && TryCaptureRuntimeGeneration(gate, out var generation))
@@ -49,7 +49,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
 
     private async Task BeginUngatedRuntimeUseAsync(CancellationToken cancellationToken)
     {
-        await EnsureRuntimeAsync(cancellationToken);
+        await StartUnderGateAsync(cancellationToken);
         if (!TryBeginUngatedRuntimeUse()) throw new FiniteOcrBusyException();
     }
 
