@@ -158,7 +158,10 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         return 1;
     }
 
-    /// <summary>The width the replica may take: what memory holds, no wider than planned nor than the parallelism kept.</summary>
-    internal static int ReplicaWidthSupported(int keptParallelism, int slots, int plannedSlots, int supportedByMemory) =>
-        Math.Max(1, Math.Min(supportedByMemory, Math.Min(plannedSlots, Math.Max(keptParallelism, 1))));
+    /// <summary>
+    /// The width the replica may take: what memory holds, no wider than planned; while the card
+    /// did not keep its parallelism (other work crowds it) the replica is not widened.
+    /// </summary>
+    internal static int ReplicaWidthSupported(bool keptParallelism, int slots, int plannedSlots, int supportedByMemory) =>
+        Math.Max(1, Math.Min(supportedByMemory, keptParallelism ? plannedSlots : Math.Min(slots, plannedSlots)));
 }
