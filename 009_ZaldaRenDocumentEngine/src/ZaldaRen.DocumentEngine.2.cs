@@ -75,7 +75,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
 
             // Busy here covers both a lane still held by an ask and an ungated use still counted
             // when the drain budget ran out.
-            return released ? CardRelease.Released : CardRelease.Busy;
+            return released ? CardRelease.Stopped : CardRelease.Busy;
         }
         finally
         {
