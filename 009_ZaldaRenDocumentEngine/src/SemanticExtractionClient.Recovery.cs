@@ -164,4 +164,35 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     /// </summary>
     internal static int ReplicaWidthSupported(bool keptParallelism, int slots, int plannedSlots, int supportedByMemory) =>
         Math.Max(1, Math.Min(supportedByMemory, keptParallelism ? plannedSlots : Math.Min(slots, plannedSlots)));
+
+    /// <summary>
+    /// The speed boost's retry: the card is measured now, on the spot. A reading that fits counts
+    /// as one fit probe and brings the next probe forward, so the return still rests on two fresh
+    /// readings; one that does not fit backs the probes off. An operator's ask counts as the demand
+    /// recovery waits for after finite OCR.
+    /// </summary>
+    internal Task<SpeedBoostRetry> RetrySpeedBoostAsync(CancellationToken cancellationToken, bool operatorAsked = true)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var (free, measured) = ResourceBudget.ProbeFreeVram();
+        var fits = measured && free >= ResourceBudget.ReaderReserveMegabytesFor(1);
+        if (operatorAsked) Volatile.Write(ref _gpuRecoveryRequiresDemand, 0);
+        string outcome;
+        lock (_gpuRecoverySync)
+        {
+            var now = DateTime.UtcNow.Ticks;
+            if (!_gpuRecoveryState.Armed)
+                outcome = "not-standing-in";
+            else if (!measured)
+                outcome = "not-measured";
+            else
+            {
+                _gpuRecoveryState = ObserveGpuRecoveryCapacity(_gpuRecoveryState, now, free, true);
+                if (fits) _gpuRecoveryState = _gpuRecoveryState with { NextProbeUtcTicks = now };
+                outcome = fits ? "fits-returns-when-idle" : "card-full";
+            }
+        }
+        EngineLog.Write($"Speed boost retry: {EngineLogTerm.Word(outcome)} ({(measured ? free : -1)} MiB free, operator={operatorAsked}).");
+        return Task.FromResult(new SpeedBoostRetry(free, measured, fits, outcome));
+    }
 }
