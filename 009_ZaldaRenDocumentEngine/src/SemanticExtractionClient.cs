@@ -30,7 +30,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private const string ModelFileName = "Qwen3.5-4B-Q4_K_M.gguf";
     private const string MmprojFileName = "Qwen3.5-4B-mmproj-F16.gguf";
     private const string BundledModelDirectory = "qwen3.5-4b-vision";
-    private static readonly ImageReaderModel QwenReader;
+    private static readonly ImageReaderModel QwenReader = new(ModelFileName, MmprojFileName, BundledModelDirectory, ModelIdentity);
     private static readonly ImageReaderModel GraniteReader;
     public const string ModelIdentity = "Qwen 3.5 4B Q4_K_M";
     internal const int DefaultDiscoveryScalarFieldBound = 12;
@@ -119,7 +119,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     internal const int GpuRecoveryMaximumBackoffLevel = 3;
     internal static readonly TimeSpan GpuRecoveryIdleAfter;
     internal static readonly TimeSpan GpuRecoveryProbeInterval;
-    internal static readonly TimeSpan IdleUnloadAfter;
+    internal static readonly TimeSpan IdleUnloadAfter = TimeSpan.FromMinutes(DefaultIdleUnloadMinutes);
     internal const int DefaultIdleUnloadMinutes = 15;
     private int _startupLinesNotKept;
     private const int StartupLogTailCap = 100;
@@ -161,7 +161,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     internal const double TablePageRetryDeadlineScale = 2d;
     private const string GraniteNativeScalarTask = "granite-native-scalar-schema-v1";
     private static int _callsInFlight;
-    private static readonly bool TraceCalls;
+    private static readonly bool TraceCalls = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1";
 
     internal static IReadOnlyList<BoundaryWindow> PlanBoundaryWindows(
         IReadOnlyList<PageResult> pages, IReadOnlyList<DocumentTypeSchema> documentTypes)
