@@ -29,28 +29,63 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     {
         var context = workContext ?? SemanticWorkContext.UnspecifiedLocalOnly;
         var legacyFormat = responseFormat as JsonElement? ?? JsonSerializer.SerializeToElement(responseFormat, _json);
-        // An ask with images carries its shared question as the vision question; a text ask as its
-        // cloud-safe input. Either way the prompt and format are the shared plan's.
-        var question = images.Count > 0 ? sharedVisionInput ?? sharedInput : sharedInput;
+        var tableQuestionCarriesOcr = (sharedInput ?? sharedVisionInput)?.Pages.Any(page => !string.IsNullOrWhiteSpace(page.OcrText)) ?? false;
         if (images.Count > 0 && IsImageReader)
-            images = await FitImagesToTokenSlotAsync(operation, images, prompt, legacyFormat, question, workContext, cancellationToken);
-        for (var attempt = 1; ; attempt++)
+            images = await FitImagesToTokenSlotAsync(operation, images, prompt, legacyFormat,
+                sharedVisionInput ?? sharedInput, workContext, cancellationToken);
+        (images, sharedInput, sharedVisionInput) = WithPageImages(images, sharedInput, sharedVisionInput, tableQuestionCarriesOcr);
+        var startedAt = DateTimeOffset.UtcNow;
+        var concurrentAtStart = Interlocked.Increment(ref _callsInFlight) - 1;
+        var executions = 0;
+        var truncated = false;
+        try
         {
-            var request = ShapeRequest(operation, context, images, prompt, legacyFormat, question, attempt);
-            request.Validate();
-            var response = await ExecuteWithLocalAdmissionAsync(context,
-                token => _heavySemanticExecutor.ExecuteAsync(request, token), cancellationToken);
-            try
+            for (var attempt = 1; ; )
             {
-                var answer = decode is not null ? decode(response) : SemanticAnswerCodec.Decode<T>(response, _json);
-                context.ObserveCompletedReader?.Invoke(ReaderIdentity);
-                return answer;
+                // An ask with images carries its shared question as the vision question; a text
+                // ask as its cloud-safe input. Either way the prompt and format are the shared plan's.
+                var request = ShapeRequest(operation, context, images, prompt, legacyFormat,
+                    images.Count > 0 ? sharedVisionInput ?? sharedInput : sharedInput, attempt);
+                request.Validate();
+                HeavySemanticResponse response;
+                try
+                {
+                    executions++;
+                    response = await ExecuteWithLocalAdmissionAsync(context,
+                        token => _heavySemanticExecutor.ExecuteAsync(request, token), cancellationToken);
+                }
+                catch (SemanticPromptExceedsContextException overflow) when (images.Count > 0)
+                {
+                    // The pages did not fit beside the question: fewer are sent, as many fewer as
+                    // the measured overshoot needs; the attempt is not spent.
+                    var kept = PageImagesAfterOverflow(images.Count, overflow.PromptTokens, overflow.ContextTokens,
+                        PageImageTokenCeiling, PriorityOf(images));
+                    var fewer = kept.Select(page => images[page]).ToArray();
+                    PageImages.Release(images);
+                    (images, sharedInput, sharedVisionInput) = WithPageImages(fewer, sharedInput, sharedVisionInput, tableQuestionCarriesOcr);
+                    continue;
+                }
+                truncated = response.FinishReason == HeavySemanticFinishReason.Length;
+                try
+                {
+                    var answer = decode is not null ? decode(response) : SemanticAnswerCodec.Decode<T>(response, _json);
+                    context.ObserveCompletedReader?.Invoke(ReaderIdentity);
+                    return answer;
+                }
+                catch (Exception error) when (attempt < MaxExtractionAttempts
+                    && error is JsonException or InvalidDataException && error is not SemanticAnswerTruncatedException)
+                {
+                    EngineLog.Write($"The reader's {EngineLogTerm.Word(operation.ToString())} answer could not be read ({EngineLogTerm.Kind(error)}); it is asked once more.");
+                    attempt++;
+                }
             }
-            catch (Exception error) when (attempt < MaxExtractionAttempts
-                && error is JsonException or InvalidDataException && error is not SemanticAnswerTruncatedException)
-            {
-                EngineLog.Write($"The reader's {EngineLogTerm.Word(operation.ToString())} answer could not be read ({EngineLogTerm.Kind(error)}); it is asked once more.");
-            }
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _callsInFlight);
+            if (TraceCalls)
+                Console.Error.WriteLine(FormatHeavySemanticCallTrace(operation, startedAt, DateTimeOffset.UtcNow,
+                    concurrentAtStart, executions, truncated));
         }
     }
 

@@ -245,6 +245,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 "length" => HeavySemanticFinishReason.Length,
                 _ => HeavySemanticFinishReason.Other,
             };
+            NoteAskAnswered();
+            ObserveServiceSeconds(Stopwatch.GetElapsedTime(started).TotalSeconds);
             return PublishFromRuntimeGeneration(use.Generation, () => new HeavySemanticResponse(
                 choice.Message.Content ?? string.Empty, finish, choice.FinishReason ?? string.Empty, LocalEngineInfo,
                 Stopwatch.GetElapsedTime(started).TotalMilliseconds, reply.Length) { ReaderIdentity = ReaderIdentity });
