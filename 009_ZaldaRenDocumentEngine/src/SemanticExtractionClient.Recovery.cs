@@ -69,9 +69,9 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         };
     }
 
-    private bool StandsInForCard { get { lock (_gpuRecoverySync) return _gpuRecoveryState.StandIn; } }
+    internal bool StandsInForCard { get { lock (_gpuRecoverySync) return _gpuRecoveryState.StandIn; } }
 
-    private bool StandsInForCrowdedCard { get { lock (_gpuRecoverySync) return _gpuRecoveryState is { StandIn: true, Crowded: true }; } }
+    internal bool StandsInForCrowdedCard { get { lock (_gpuRecoverySync) return _gpuRecoveryState is { StandIn: true, Crowded: true }; } }
 
     internal static RuntimeStartFailure ClassifyRuntimeStartFailure(Exception failure) => failure switch
     {
