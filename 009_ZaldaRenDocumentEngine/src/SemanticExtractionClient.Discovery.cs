@@ -125,4 +125,74 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             });
         return (types, assignments, assignments.Count(DocumentPipeline.IsUnclassifiedBootstrapType));
     }
+
+    /// <summary>
+    /// The faster setup's schema in one ask: the type's essential fields from its examples, each
+    /// marked as a line-item field or not, with the reader's own word on whether the examples repeat
+    /// business records (the faster setup trusts that word instead of asking again). Fewer than four
+    /// document fields are asked once more, kept beside the first answer with
+    /// <paramref name="keepIndependentFields"/>.
+    /// </summary>
+    internal async Task<LabUsefulFieldDiscoveryResult> DiscoverFasterBootstrapSchemaAsync(
+        string documentType,
+        IReadOnlyList<string> examples,
+        CancellationToken cancellationToken,
+        SemanticWorkContext? workContext = null,
+        bool keepIndependentFields = false)
+    {
+        if (examples.Count == 0) return new LabUsefulFieldDiscoveryResult(false, [], []);
+        var body = string.Join("\n\n", examples.Select((text, index) => $"--- DOCUMENT {index + 1} ---\n{text}\n--- END DOCUMENT {index + 1} ---"));
+        var format = new
+        {
+            type = "json_object",
+            schema = new
+            {
+                type = "object",
+                properties = new
+                {
+                    hasRepeatingRows = new { type = "boolean" },
+                    fields = new
+                    {
+                        type = "array",
+                        uniqueItems = true,
+                        items = new
+                        {
+                            type = "object",
+                            properties = new { name = new { type = "string", maxLength = 80 }, isLineItem = new { type = "boolean" } },
+                            required = new[] { "name", "isLineItem" },
+                            additionalProperties = false,
+                        },
+                    },
+                },
+                required = new[] { "hasRepeatingRows", "fields" },
+                additionalProperties = false,
+            },
+        };
+        var first = await AskAsync(false);
+        var answer = first;
+        if (first.Fields is not { } fields || fields.Count(field => !field.IsLineItem) < 4)
+        {
+            var followUp = await AskAsync(true);
+            answer = keepIndependentFields
+                ? followUp with { Fields = [.. first.Fields ?? [], .. followUp.Fields ?? []] }
+                : followUp;
+        }
+        var documentFields = NormalizeFieldNames((answer.Fields ?? []).Where(field => !field.IsLineItem).Select(field => field.Name).ToArray());
+        var columns = NormalizeFieldNames((answer.Fields ?? []).Where(field => field.IsLineItem).Select(field => field.Name).ToArray());
+        return new LabUsefulFieldDiscoveryResult(answer.HasRepeatingRows && columns.Count > 0, documentFields, columns);
+
+        async Task<RawCombinedUsefulFieldDecisions> AskAsync(bool sparse) =>
+            await CompleteExtractionResponseAsync<RawCombinedUsefulFieldDecisions>(
+                HeavySemanticOperation.DiscoverFields, [],
+                $"Review these examples of the {documentType} document type. "
+                    + (sparse
+                        ? "The first review found fewer than four document fields. Review the examples again and return 4 to 8 distinct essential fields when the pages support them. "
+                        : "Return 4 to 8 essential document fields a typical organization would use. ")
+                    + "Choose concrete fields that identify what the document is about and capture its main variable facts, dates, results, and amounts. Do not invent a field. "
+                    + "Include line-item fields when the documents contain repeated rows, and mark each field as a line-item field or not. "
+                    + "Say whether the examples contain a table with multiple rows of the same business record, where each row is a separate item or transaction.\n\n"
+                    + body,
+                format, cancellationToken, workContext)
+            ?? throw new InvalidDataException("The reader returned no faster schema answer.");
+    }
 }
