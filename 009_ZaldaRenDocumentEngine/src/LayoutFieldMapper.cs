@@ -119,6 +119,49 @@ internal static class LayoutFieldMapper
             yield return (LabelAbove, above, valueLines.Count);
     }
 
+    /// <summary>A header line that prints a date beside its label ("Invoice Date: 14/03/2024 Page 1").</summary>
+    internal sealed record CompositeDateHeader(string Label, string Date);
+
+    private static readonly System.Text.RegularExpressions.Regex DateHeader = new(
+        @"(?<label>\b[\p{L} ]*date)\s*[:#.-]?\s*(?<date>\d{1,4}[-/.]\d{1,2}[-/.]\d{1,4})(?![\p{N}])",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>The label and date of a line that prints a date after a date label, or null.</summary>
+    internal static CompositeDateHeader? ParseCompositeDateHeader(string? text) =>
+        DateHeader.Match(text ?? "") is { Success: true } match
+            ? new CompositeDateHeader(match.Groups["label"].Value.Trim(), match.Groups["date"].Value)
+            : null;
+
+    /// <summary>
+    /// The one line that prints the value as a number in another form ("$1,234.50" for 1234.50),
+    /// or null when none or several do.
+    /// </summary>
+    internal static int? UniquePrintedValueLine(PageResult page, string? value)
+    {
+        if (LayoutTableMapper.AsAmount(value) is not { } number) return null;
+        var lines = page.Lines.Select((line, index) => (line, index))
+            .Where(item => item.line.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
+                .Any(token => LayoutTableMapper.AsAmount(token.TrimEnd('.', ',', ';', ':')) == number))
+            .Select(item => item.index).ToList();
+        return lines.Count == 1 ? lines[0] : null;
+    }
+
+    /// <summary>
+    /// The one line whose text is the value once accents, case and spacing are set aside, or null
+    /// when none or several are.
+    /// </summary>
+    internal static int? UniqueDiacriticTextLine(PageResult page, string? value)
+    {
+        static string Plain(string? text) => new((text ?? "").Normalize(System.Text.NormalizationForm.FormD)
+            .Where(character => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.NonSpacingMark
+                && !char.IsWhiteSpace(character))
+            .Select(char.ToUpperInvariant).ToArray());
+        var wanted = Plain(value);
+        if (wanted.Length < 3) return null;
+        var lines = page.Lines.Select((line, index) => (line, index)).Where(item => Plain(item.line.Text) == wanted).Select(item => item.index).ToList();
+        return lines.Count == 1 ? lines[0] : null;
+    }
+
     static string Clean(string? text) =>
         string.Join(' ', (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 }
