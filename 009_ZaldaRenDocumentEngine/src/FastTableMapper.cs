@@ -48,10 +48,12 @@ internal static class FastTableMapper
     /// </summary>
     internal static string? RoleOf(string? heading)
     {
-        var text = (heading ?? "").Trim().ToLowerInvariant();
-        if (text.Length == 0) return null;
-        bool any(params string[] words) => words.Any(word => text.Contains(word, StringComparison.Ordinal));
-        if (any("qty", "quantity", "quant", "units", "hours", "hrs", "count")) return "quantity";
+        var text = " " + string.Join(' ', System.Text.RegularExpressions.Regex.Split((heading ?? "").ToLowerInvariant(), @"[^\p{L}\p{N}]+")
+            .Where(word => word.Length > 0)) + " ";
+        if (text.Trim().Length == 0) return null;
+        // Whole words only, so "Discount" is not a count nor "Context" an extension.
+        bool any(params string[] words) => words.Any(word => text.Contains(" " + word + " ", StringComparison.Ordinal));
+        if (any("qty", "quantity", "quant", "units", "hours", "hrs", "count", "no of")) return "quantity";
         if (any("unit price", "price", "rate", "unit cost", "each", "per unit")) return "unitPrice";
         if (any("amount", "total", "extended", "ext", "line total", "value", "cost", "sum")) return "amount";
         if (any("description", "item", "product", "service", "details", "particulars", "article", "name")) return "description";
