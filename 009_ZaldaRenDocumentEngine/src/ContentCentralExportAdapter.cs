@@ -10,6 +10,34 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal sealed partial class ContentCentralExportAdapter
 {
+    private static readonly JsonSerializerOptions ReceiptJson = new(JsonSerializerDefaults.Web);
+    private readonly DocumentStore _store;
+    private readonly IContentCentralCredentialStore _credentials;
+
+    public ContentCentralExportAdapter(DocumentStore store, IContentCentralCredentialStore credentials)
+        => (_store, _credentials) = (store, credentials);
+
+    /// <summary>The stored delivery's verified receipt for these sealed artifacts, or null.</summary>
+    internal VerifiedContentCentralReceipt? GetVerifiedReceiptForMetadataRecovery(ExportSnapshot snapshot,
+        IReadOnlyList<ExportArtifact> artifacts)
+        => ValidateVerifiedReceiptForCompletion(snapshot, artifacts,
+            _store.GetExportEffect(snapshot.ExportId, "contentCentralDelivery"), _store.GetInstallationId(), ReceiptJson);
+
+    /// <summary>
+    /// Seals the metadata rewritten with a receipt, only while the store still holds that exact
+    /// verified receipt for the identities sealed before.
+    /// </summary>
+    internal void SealFinalizedContentCentralMetadata(ExportSnapshot snapshot, IReadOnlyList<ExportArtifact> before,
+        IReadOnlyList<ExportArtifact> finalized, ContentCentralDocumentReceipt receipt)
+    {
+        var verified = GetVerifiedReceiptForMetadataRecovery(snapshot, before);
+        if (verified is null || verified.Receipt.DocumentId != receipt.DocumentId
+            || !verified.Receipt.OperationId.Equals(receipt.OperationId, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The Content Central metadata can only be sealed against its verified receipt.");
+        _store.ReplaceSealedContentCentralMetadataAfterVerifiedReceipt(snapshot.ExportId, before, finalized,
+            verified.ReceiptJson);
+    }
+
     /// <summary>
     /// The value as Content Central's type holds it: text as it is, a whole number, a decimal (the
     /// last of a point or comma taken as the decimal mark) or a date (year first, or day and month
