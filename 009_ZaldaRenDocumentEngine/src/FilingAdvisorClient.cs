@@ -497,4 +497,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             Path.Combine(AppContext.BaseDirectory, "filing-advisor-model", ModelFileName),
             Path.Combine(Environment.CurrentDirectory, ".native", "models", "filing-advisor-qwen3.5-4b-q4_k_m", ModelFileName),
             ProvisionedPacks.FilingAdvisorModel);
+
+    private static string? FirstExisting(params string?[] candidates)
+        => candidates.FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate) && File.Exists(candidate));
 }

@@ -202,6 +202,10 @@ internal static class FilingPlanEvaluator
         return !TryFilingDate(raw, out _) || ReviewState.IsUnreadTypedDate(field, type);
     }
 
+    /// <summary>Whether a field holds dates, which the filing plan may format by year or month.</summary>
+    internal static bool IsDateField(JobFieldDefinition field)
+        => field.Kind.Equals("date", System.StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Whether a date value names only a month while the token’s format asks for a day.
     /// </summary>
