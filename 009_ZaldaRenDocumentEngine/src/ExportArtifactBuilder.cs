@@ -55,14 +55,26 @@ internal static class ExportArtifactBuilder
     }
 
     /// <summary>
-    /// The runs of text a page's layer holds, in the order they are drawn: each recognised line
-    /// as the builder's font can write it, lines with nothing drawable left out.
+    /// The runs of text a page's layer holds, in the order they are drawn. This builder's PDF
+    /// writer places every glyph of a line on its own, so each character of a line, as the font
+    /// can write it, is one run, carrying the line's box.
     /// </summary>
     internal static IReadOnlyList<(string Text, SKRect Box)> SearchableTextRunsForBuilder(PageResult page,
         string builderVersion)
     {
         if (builderVersion != CurrentBuilderVersion)
             throw new NotSupportedException($"This export was written by PDF builder {builderVersion}, which this version cannot reproduce.");
+        return TextLines(page)
+            .SelectMany(line => line.Text.EnumerateRunes().Select(rune => (Text: rune.ToString(), line.Box)))
+            .ToList();
+    }
+
+    /// <summary>
+    /// Each recognised line as the builder's font can write it, with the box the reading gave it;
+    /// lines with nothing drawable are left out.
+    /// </summary>
+    private static IReadOnlyList<(string Text, SKRect Box)> TextLines(PageResult page)
+    {
         var coverage = Coverage();
         return (page.Lines ?? [])
             .Where(line => line.Polygon is { Count: > 0 })
@@ -147,7 +159,9 @@ internal static class ExportArtifactBuilder
                 beforePageReserve?.Invoke(page.Number);
                 using var picture = PagePicture(snapshot, page);
                 beforePage?.Invoke(page.Number);
-                var runs = SearchableTextRunsForBuilder(page, version);
+                // The version decides the runs the file must hold; an unknown one is refused here.
+                SearchableTextRunsForBuilder(page, version);
+                var runs = TextLines(page);
                 coverage.RequireTextFont(runs.Count);
                 float width = picture.Width, height = picture.Height;
                 var scale = (float)(72.0 / (page.DpiX > 0 ? page.DpiX : 300));
