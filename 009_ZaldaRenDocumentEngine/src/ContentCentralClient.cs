@@ -58,6 +58,51 @@ internal sealed class ContentCentralClient : IDisposable
         => SendAsync<ContentCentralOperation>(HttpMethod.Get,
             "operations/" + Uri.EscapeDataString(operationId), null, null, cancellationToken);
 
+    /// <summary>
+    /// Reserves one document export: the server takes the request (values, file details) and
+    /// answers its operation. The key makes a repeated reservation of the same request the same
+    /// operation.
+    /// </summary>
+    public Task<ContentCentralDocumentExportOperation> ReserveDocumentExportAsync(ExportWireRequest request,
+        string idempotencyKey, CancellationToken cancellationToken)
+        => SendAsync<ContentCentralDocumentExportOperation>(HttpMethod.Post, "document-exports", request,
+            idempotencyKey, cancellationToken);
+
+    public Task<ContentCentralDocumentExportOperation> GetDocumentExportAsync(string operationId,
+        CancellationToken cancellationToken)
+        => SendAsync<ContentCentralDocumentExportOperation>(HttpMethod.Get,
+            "document-exports/" + Uri.EscapeDataString(operationId), null, null, cancellationToken);
+
+    /// <summary>Sends the reserved operation's PDF, named by its hash so the server can prove it.</summary>
+    public async Task<ContentCentralDocumentExportOperation> UploadDocumentExportAsync(string operationId,
+        Stream pdf, string sha256, CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Put,
+            "document-exports/" + Uri.EscapeDataString(operationId) + "/content")
+        {
+            Content = new StreamContent(pdf),
+        };
+        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
+        request.Headers.Add("X-Content-Sha256", sha256);
+        using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw await RefusalAsync(response, cancellationToken).ConfigureAwait(false);
+        return await response.Content.ReadFromJsonAsync<ContentCentralDocumentExportOperation>(Json, cancellationToken)
+            .ConfigureAwait(false) ?? throw new InvalidDataException("Content Central answered with no body.");
+    }
+
+    public Task<ContentCentralDocumentExportOperation> CommitDocumentExportAsync(string operationId,
+        CancellationToken cancellationToken)
+        => SendAsync<ContentCentralDocumentExportOperation>(HttpMethod.Post,
+            "document-exports/" + Uri.EscapeDataString(operationId) + "/commit", new { operationId }, operationId,
+            cancellationToken);
+
+    public Task<ContentCentralDocumentExportOperation> CancelDocumentExportAsync(string operationId,
+        CancellationToken cancellationToken)
+        => SendAsync<ContentCentralDocumentExportOperation>(HttpMethod.Post,
+            "document-exports/" + Uri.EscapeDataString(operationId) + "/cancel", new { operationId }, null,
+            cancellationToken);
+
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, string? idempotencyKey,
         CancellationToken cancellationToken)
     {
