@@ -146,8 +146,8 @@ internal static class ExportReadinessEvaluator
     }
 
     internal static string RouteForType(DocumentResult document) =>
-        document.DocumentTypeTrust is DocumentTypeTrustLevel.ConfirmedExamples or
-            DocumentTypeTrustLevel.ConfirmedExample
+        // A type taken from the operator's confirmed examples is trusted as authorized-learned.
+        document.DocumentTypeTrust is DocumentTypeTrustLevel.AuthorizedLearned
             ? "confirmed-examples"
             : (document.DocumentTypeSource ?? "semantic-reader").StartsWith("layout", StringComparison.OrdinalIgnoreCase)
                 ? "layout"
