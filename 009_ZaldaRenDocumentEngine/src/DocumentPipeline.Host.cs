@@ -32,9 +32,9 @@ internal sealed partial class DocumentPipeline
     private readonly ModelReachabilityLedger _reachability = new();
 
     /// <summary>Whether the supplemental table reader is running, and how many documents it reads at once.</summary>
-    internal bool SupplementalAvailable => _supplemental.IsAvailable;
+    internal bool SupplementalAvailable => _supplemental?.IsAvailable == true;
 
-    internal int SupplementalCapacity => _supplemental.Capacity;
+    internal int SupplementalCapacity => _supplemental?.Capacity ?? 0;
 
     /// <summary>The lease of a turn that needed no local device: the reasoner runs elsewhere.</summary>
     private sealed class NoDeviceBorrowed : IDisposable
