@@ -160,7 +160,7 @@ sealed partial class DocumentPipeline : IDisposable
         PreparedPageStream prepared;
         try
         {
-            prepared = await PreparePagesAsync(files, stopLinked?.Token ?? cancellationToken, readBarcodes, progress, journal, reprocessSources, claimWorkRoot, releaseWorkRoot, offerPages, semanticScope, false, false, null, learningFramesOnly);
+            prepared = await PreparePagesAsync(files, stopLinked?.Token ?? cancellationToken, progress, journal, claimWorkRoot, releaseWorkRoot, reprocessSources, false, false, null, semanticScope, learningFramesOnly, offerPages, readBarcodes);
             if (journal is IPreparationTimingsJournal timingsJournal && timingsJournal.PreparationTimings() is { } preparationTimings)
                 prepared = prepared with { Timings = PipelineTimings.Combine(preparationTimings, prepared.Timings) };
             if (streamed is not null)

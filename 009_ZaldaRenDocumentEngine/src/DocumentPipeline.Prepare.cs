@@ -15,7 +15,7 @@ internal sealed partial class DocumentPipeline
         string[] files,
         CancellationToken cancellationToken,
         Action<PipelineProgress>? progress = null,
-        AcquisitionRecoveryJournal? journal = null,
+        IWaveJournal? journal = null,
         Action<string>? claimWorkRoot = null,
         Action<string>? releaseWorkRoot = null,
         IReadOnlyList<ReviewedReprocessSource>? reprocessSources = null,
@@ -24,7 +24,7 @@ internal sealed partial class DocumentPipeline
         string? preparationOwner = null,
         SemanticWorkContext? semanticContext = null,
         bool learningFramesOnly = false,
-        FramePageSource? recognizedSource = null,
+        Action<IReadOnlyList<PreparedPage>>? recognizedSource = null,
         bool thoroughBarcodes = false)
     {
         semanticContext = ResolveProcessingMode(semanticContext ?? SemanticWorkContext.ComputerDefault(), preparationOwner);
@@ -548,6 +548,47 @@ internal sealed partial class DocumentPipeline
 
                 Exception? pageFailure = null;
 
+                // A page is finished once; when it is the last of its source, the source's pages go
+                // on to the caller that reads sources as they are recognized.
+                void FinishPage(int index)
+                {
+                    if (sourceCompletion?.CompletePage(index) is { } span)
+                        recognizedSource!(Enumerable.Range(span.Start, span.Count)
+                            .Select(page => Prepared(pageInputs[page], pageResults[page])).ToList());
+                }
+
+                // A tripwire that crossed its threshold stops the wave: the pages already in flight
+                // finish and no new page is started.
+                void Tripped(string cause, NotReadTripwire tripped) =>
+                    EngineLog.Write($"The {EngineLogTerm.Word(cause)} failed {tripped.NotRead} page(s), {NotReadTripwire.ConsecutiveFailuresToStop} in a row with none read in between; this batch stops reading pages.");
+
+                // One step of one page, reported with the batch's counts as they stand.
+                void ReportActivity(PipelineActivity activity, string sourceName) =>
+                    progress?.Invoke(new PipelineProgress("recognizing", Volatile.Read(ref recognizedPages), pageInputs.Count,
+                        sourceName, pageInputs.Count, Volatile.Read(ref decodedBarcodes), 0, null, 0, 0,
+                        totalTimer.ElapsedMilliseconds, recognitionTimer.ElapsedMilliseconds, activity));
+
+                // How the text step of a read page ended: not read, blank, or read.
+                static (string Lane, string Detail) TextLaneActivity(PageResult page, int sourcePageNumber) =>
+                    !string.IsNullOrWhiteSpace(page.NotReadReason)
+                        ? ("failed", $"Page {sourcePageNumber} was NOT READ: {page.NotReadReason}")
+                        : page.Blank
+                            ? ("completed", $"Page {sourcePageNumber} is blank")
+                            : ("completed", $"Text read on page {sourcePageNumber}");
+
+                // Starts the work and adds its wall time, in milliseconds, to the given total once it ends.
+                static async Task<T> TimedTask<T>(Func<Task<T>> start, Action<long> elapsed)
+                {
+                    var timer = Stopwatch.StartNew();
+                    try { return await start(); }
+                    finally { elapsed(timer.ElapsedMilliseconds); }
+                }
+
+                // A page is admitted to the reader only while the wave goes on; once the page
+                // reader's tripwire stops it, the pages not yet started are left to the stop below.
+                Task AdmitReaderUnitThenRecognizeAsync(int index, CancellationToken token) =>
+                    tripwire.StopsWave ? Task.CompletedTask : ProcessPageAsync(index, token);
+
                 async Task ProcessPageAsync(int index, CancellationToken token)
                 {
                     try
@@ -600,7 +641,7 @@ internal sealed partial class DocumentPipeline
                                 ? input.SourceOccurrenceId : journalled.SourceOccurrenceId;
                             restored = await teachingSourceHashes.RestoreMissingAsync(restored, input.SourcePath, token);
                             pageResults[index] = await UpgradeJournalledBarcodePolicyAsync(restored, thoroughBarcodes,
-                                () => ReadBarcodesAsync(input.PagePath, requireCodesInMargin: true, token),
+                                () => ReadBarcodesAsync(input.PagePath, true, token),
                                 read => journal?.RecordRecognizedPage(input.SourcePath, input.SourcePageNumber, read));
                             var restoredResult = pageResults[index];
                             bool upgradeFailed = !string.IsNullOrWhiteSpace(restoredResult.NotReadReason);
@@ -642,7 +683,7 @@ internal sealed partial class DocumentPipeline
                             // When the allowance is overdue, the page gets a placeholder result carrying the
                             // waiting reason instead of being read. It still counts toward recognizedPages, so
                             // progress reaches the page total.
-                            if (reservation is PageReservation.Overdue or PageReservation.CheckinOverdue)
+                            if (reservation is PageReservation.AllowanceUsed or PageReservation.CheckinOverdue)
                             {
                                 pageResults[index] = new(input.BatchPageNumber, input.PagePath, "", 0, NothingReadThisPage,
                                     0, 0, [], [], [], false, 0, null, 0, 0, 0, false,
@@ -687,14 +728,13 @@ internal sealed partial class DocumentPipeline
                                     thoroughBarcodes,
                                     inner => ReadPageAsync(input.BatchPageNumber, input.PagePath,
                                         TimedTask(() => ReadTextAsync(inner), ms => Interlocked.Add(ref labTextMs, ms)),
-                                        TimedTask(() => ReadBarcodesAsync(input.PagePath, requireCodesInMargin: true, inner),
+                                        TimedTask(() => ReadBarcodesAsync(input.PagePath, thoroughBarcodes, inner),
                                             ms => Interlocked.Add(ref labBarcodeMs, ms)),
                                         inner),
                                     token),
                                 read => TurnAndVerifyAsync(
                                     read with { DeskewDegrees = input.DeskewDegrees }, input.PagePath, input.DeskewDegrees,
-                                    () => _ocr.RecognizeAsync(input.PagePath,
-                                        default(global::System.Threading.CancellationToken))),
+                                    () => RereadTextAsync(read, input.PagePath)),
                                 () => pageReserved = false);
                         }
                         catch
@@ -722,9 +762,7 @@ internal sealed partial class DocumentPipeline
                         page = await OperatorPageTurn.ApplyLessonsAsync(page, input.PagePath,
                             semanticContext?.JobId is { Length: > 0 } lessonJobId
                                 ? PageTurnLessonsFor?.Invoke(lessonJobId) : null,
-                            () => TurnAndVerifyAsync(page, input.PagePath, 0, () =>
-                                _ocr.RecognizeAsync(input.PagePath,
-                                    default(global::System.Threading.CancellationToken))));
+                            () => TurnAndVerifyAsync(page, input.PagePath, 0, () => RereadTextAsync(page, input.PagePath)));
                         // A page that was reserved but came back unread or blank gives its reservation back,
                         // so it is not counted against the allowance.
                         if (pageReserved && (!string.IsNullOrWhiteSpace(page.NotReadReason) || page.Blank))
@@ -761,7 +799,7 @@ internal sealed partial class DocumentPipeline
                                 input.SourceName, failed ? $"Page {input.SourcePageNumber} was NOT READ and is marked for a re-read"
                                     : $"Page {input.SourcePageNumber} text and barcodes complete", input.BatchPageNumber,
                                 page.PreviewPath, SourcePageNumber: input.SourcePageNumber,
-                                ReadingEvidence: failed ? null : PageRecognitionEvidence.FromPage(page))));
+                                Evidence: failed ? null : PageRecognitionEvidence.FromPage(page))));
                         FinishPage(index);
 
                         async Task<OcrPageResult> ReadTextAsync(CancellationToken inner)
@@ -1055,18 +1093,8 @@ internal sealed partial class DocumentPipeline
                         $"Page stage: {storedReadings.Reused} page(s) kept the batch's stored reading, {storedReadings.Refused} read again because the page image differs.");
                 }
 
-                var prepared = pageInputs.Select((input, index) => new PreparedPage(
-                    input.SourcePath,
-                    input.SourceName,
-                    input.SourceOccurrenceIndex,
-                    input.SourcePageNumber,
-                    input.BatchPageNumber,
-                    input.DurableBatchPageNumber,
-                    input.ForceDocumentStart,
-                    input.PagePath,
-                    input.DeskewDegrees,
-                    pageResults[index]))
-                    .ToList();
+                // A forced document start already stands on the page itself (StartsNewDocument).
+                var prepared = pageInputs.Select((input, index) => Prepared(input, pageResults[index])).ToList();
 
                 return new PreparedPageStream(
                     batchId,
