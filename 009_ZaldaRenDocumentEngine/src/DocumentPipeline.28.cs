@@ -33,7 +33,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
             // CancellationToken.None so a cancelled read still releases the capacity instead of
             // abandoning the release.
-            await EndFiniteOcrCapacityAsync(owner, CancellationToken.None);
+            await EndFiniteOcrPhaseAsync(owner, CancellationToken.None);
         }
     }
 

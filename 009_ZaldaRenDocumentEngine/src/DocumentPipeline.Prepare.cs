@@ -164,6 +164,66 @@ internal sealed partial class DocumentPipeline
                 var storedImageSources = 0;
                 var storedImageRefusals = new StoredPageImages.Refusals();
 
+                // Draws one source into its own folder: the pages this acquisition's journal prepared
+                // earlier are taken as they were, a reviewed re-read takes the batch's stored page
+                // images while the source is unchanged, and any other source is rasterized. A source
+                // that cannot be opened is left out with a warning; one that may open on another try
+                // (missing, locked or unreadable for now) counts as a recoverable drop.
+                async Task DrawPagesFromFileAsync(int sourceIndex)
+                {
+                    var file = files[sourceIndex];
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (journal?.PreparedSource(file) is { Count: > 0 } journalled
+                        && journalled.All(static page => File.Exists(page.PagePath)))
+                    {
+                        drawnSources[sourceIndex] = new DrawnSource(
+                            journalled.Select(static page => (page.PagePath, page.DeskewDegrees)).ToList(), true, null!);
+                        Interlocked.Add(ref drawnPages, journalled.Count);
+                        return;
+                    }
+
+                    var sourceRoot = Path.Combine(workRoot, $"source-{sourceIndex + 1:0000}");
+                    Directory.CreateDirectory(sourceRoot);
+                    var reprocessSource = reprocessSources?[sourceIndex];
+                    if (reprocessSource?.StoredImages is { } images)
+                    {
+                        var unchanged = await StoredPageImages.SourceUnchangedAsync(
+                            teachingSourceHashes, file, images, cancellationToken);
+                        var copies = unchanged ? StoredPageImages.CopyInto(images, sourceRoot) : null;
+                        if (copies is not null)
+                        {
+                            drawnSources[sourceIndex] = new DrawnSource(copies, false, null!, Stored: true);
+                            Interlocked.Increment(ref storedImageSources);
+                            Interlocked.Add(ref drawnPages, copies.Count);
+                            return;
+                        }
+                        storedImageRefusals.Add(unchanged ? StoredPageImages.CopyFailed : StoredPageImages.SourceHashDiffers);
+                    }
+                    else if (reprocessSource?.StoredImagesRefused is { } refused)
+                    {
+                        storedImageRefusals.Add(refused);
+                    }
+
+                    var missing = !File.Exists(file);
+                    try
+                    {
+                        if (missing) throw new FileNotFoundException("The source file is missing.", file);
+                        var paths = await Task.Run(() => RasterizeSource(_raster, file, sourceRoot, cancellationToken),
+                            cancellationToken);
+                        drawnSources[sourceIndex] = new DrawnSource(paths.Select(static path => (path, 0d)).ToList(), false, null!);
+                        Interlocked.Add(ref drawnPages, paths.Count);
+                    }
+                    catch (Exception failure) when (failure is not OperationCanceledException and not OutOfMemoryException)
+                    {
+                        var dropped = Interlocked.Increment(ref droppedSources);
+                        if (missing || failure is IOException or UnauthorizedAccessException)
+                            Interlocked.Increment(ref recoverableDrops);
+                        EngineFailureLog.SourceDropped(missing ? null : failure, dropped, files.Length);
+                        drawnSources[sourceIndex] = new DrawnSource([], false,
+                            $"{Path.GetFileName(file)} could not be opened, so its pages were left out of this batch.");
+                    }
+                }
+
                 if (prepareConcurrency == 1)
                 {
                     for (var sourceIndex = 0; sourceIndex < files.Length; sourceIndex++)
@@ -217,12 +277,13 @@ internal sealed partial class DocumentPipeline
                     var batchPageOffset = pageInputs.Count;
                     pageInputs.AddRange(drawn.Pages.Select((page, index) => new RasterizedPage(
                         file,
-                        sourceOccurrenceId,
-                        sourceIndex,
+                        Path.GetFileName(file),
                         index + 1,
-                        batchPageOffset + index + 1,
                         page.ImagePath,
-                        page.DeskewDegrees)));
+                        batchPageOffset + index + 1,
+                        page.DeskewDegrees,
+                        sourceIndex,
+                        SourceOccurrenceId: sourceOccurrenceId)));
 
                     // Copied source pages remain eligible for incremental recognition.
                     if (drawn.Reused || drawn.Stored)
@@ -370,10 +431,10 @@ internal sealed partial class DocumentPipeline
                     // marked prepared.
                     foreach (var span in sourceSpans.Where(static span => !span.Reused))
                     {
-                        TryCheckpoint("source", () => journal.MarkSourcePrepared(
+                        TryCheckpoint("source", () => journal.RecordPreparedSource(
                             span.Source,
-                            span.FirstPage,
-                            span.Pages));
+                            pageInputs.Skip(span.FirstPage).Take(span.Pages)
+                                .Select(static page => new JournalledPage(page.PagePath, page.DeskewDegrees)).ToList()));
                     }
                 }
 
@@ -1142,7 +1203,7 @@ internal sealed partial class DocumentPipeline
             if (ownedEnhancedOperation is not null)
             {
                 // Uses no token, so capacity is released even when the request was cancelled.
-                await EndFiniteOcrCapacityAsync(ownedEnhancedOperation, CancellationToken.None);
+                await EndFiniteOcrPhaseAsync(ownedEnhancedOperation, CancellationToken.None);
             }
         }
     }
