@@ -9,8 +9,7 @@ internal sealed partial class DocumentPipeline
     /// </summary>
     internal DocumentPipeline()
         : this(null,
-            () => (new SemanticExtractionClient(),
-                EngineHostDefaults.LocalPageReader(ResourceBudget.Detect(), OcrContract.RequestedProvider)),
+            DesktopReaders,
             EngineHostDefaults.PageRaster,
             EngineHostDefaults.BarcodeReader,
             PipelineOptions.Default.BarcodeConcurrency,
@@ -18,5 +17,17 @@ internal sealed partial class DocumentPipeline
             new FocusedRecoveryAdmissionGate(),
             null)
     {
+    }
+
+    /// <summary>
+    /// The desktop's readers, sized from one survey of this computer: the semantic reader on the
+    /// local runtime with its bundled model, planned at the processor's width (it widens itself once
+    /// a card proves able), and the host's page recogniser.
+    /// </summary>
+    private static (SemanticExtractionClient Semantic, IPageReader Ocr) DesktopReaders()
+    {
+        var budget = ResourceBudget.Detect();
+        return (new SemanticExtractionClient(null, null, null, budget.SemanticConcurrency(false)),
+            EngineHostDefaults.LocalPageReader(budget, OcrContract.RequestedProvider));
     }
 }
