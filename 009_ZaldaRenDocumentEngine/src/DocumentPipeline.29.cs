@@ -130,7 +130,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         using var readerWait = SetupOutageWait.Begin(limit, (state, recovered) =>
             reportActivity?.Invoke(new PipelineActivity("setup-waiting-for-reader",
                 "learning", recovered ? "completed" : "started", "Waiting for the reader",
-                ReaderWaitState: state)));
+                ReaderWait: state)));
         T completed;
         try
         {

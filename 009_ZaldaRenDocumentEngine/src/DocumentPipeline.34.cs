@@ -109,7 +109,7 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal static readonly TimeSpan OcrWarmupWaitLimit = TimeSpan.FromMinutes(5);
     internal static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
     { ".png", ".jpg", ".jpeg", ".tif", ".tiff", ".bmp", ".gif" };
-    private static readonly FocusedRecoveryAdmissionGate FocusedRecoveryAdmission = new(enabled: false);
+    private static readonly FocusedRecoveryAdmissionGate FocusedRecoveryAdmission = new(readmitsWhenChildIsGone: false);
     private static readonly TimeSpan ReaderStartAnswerWait = TimeSpan.FromSeconds(30);
     /// <summary>
     /// Twice the per-page OCR timeout plus 30 seconds gives a lane whose page has just started time
@@ -119,11 +119,11 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal static TimeSpan PhasePoolRetirementLimit { get; set; } = PhasePoolDrainLimit;
 
     /// <summary>
-    /// A marker for a page that no engine read. Every field is "none" and it is not flagged as a
-    /// fallback, so it cannot be taken for a real fallback read.
+    /// A marker for a page that no engine read. Every field is "none" and no engine stands
+    /// initialized behind it, so it cannot be taken for a real read.
     /// </summary>
     internal static readonly OcrEngineInfo NothingReadThisPage = new(
-        "none", "none", "none", "none", "none", "none", IsFallback: false);
+        "none", "none", "none", "none", "none", "none", Initialized: false);
     private static readonly int[] PageImageRestMilliseconds = [100, 250, 500];
 
     private static readonly ConcurrentDictionary<string, bool> ReportedOrientationCauses =

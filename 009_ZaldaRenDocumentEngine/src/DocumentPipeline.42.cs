@@ -84,9 +84,9 @@ internal sealed partial class DocumentPipeline : IDisposable
             if (ReasonerFailures > 0 || ReasonerSkipped > 0)
             {
                 FallbackRegister.Take(
-                    path: "setup-type-second-look",
-                    layer: "setup-reasoner",
-                    reason: "not-answered");
+                    registerId: "setup-type-second-look",
+                    component: "setup-reasoner",
+                    cause: "not-answered");
             }
 
             EngineLog.Write(

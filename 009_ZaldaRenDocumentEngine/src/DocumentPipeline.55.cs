@@ -125,8 +125,8 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
             return new FocusedOcrResourceHandoffException(
                 "A temporary OCR pool could not be confirmed stopped after its retirement failed.",
-                WorkerExitCode: null,
-                InnerException: retirementFailure);
+                processId: null,
+                innerException: retirementFailure);
         }
 
         // Only the timeout token's own cancellation counts as a timeout. An
