@@ -875,7 +875,7 @@ internal sealed partial class DocumentPipeline
                                 return ProcessingModePreference.ReadOcrAsync(
                                     _ => _ocr.RecognizeAsync(input.PagePath, _),
                                     _ => _ocr.RecognizeAsync(input.PagePath, _),
-                                    ReportEnhancedOcrFallback,
+                                    NoteEnhancedOcrFailure,
                                     inner);
                             }
                             return _ocr.RecognizeAsync(input.PagePath, inner);
