@@ -8,7 +8,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         () => _semantic.RequestedProvider,
         () => _semantic.UsesGpu,
         () => _semantic.IsAvailable,
-        survey => WorkstationHealthCheck.ExtractionDevice(_semantic, survey).Verdict,
+        survey => WorkstationHealthCheck.ExtractionDevice(_semantic, survey, null!).Verdict,
         () => (_helpers?.EndpointsFor(HelperWorkKind.Extract) ?? Array.Empty<HelperEndpoint>())
             .Any(endpoint => endpoint.CeilingFor(HelperWorkKind.Extract) > 0),
         usesGpu => _helpers?.RecordOwnSemanticBackend(usesGpu),
@@ -82,13 +82,13 @@ internal sealed partial class DocumentPipeline : IDisposable
         try
         {
             // Enhanced reading always asks for exclusive use, whatever the caller preferred.
-            await BeginAfterRequestScopedBorrowAsync(owner, token, enhanced || preferExclusive, captures, enhanced, oneDocument);
+            await PrepareFiniteOcrAsync(owner, enhanced, enhanced || preferExclusive, oneDocument, token);
         }
         catch (Exception error) when (enhanced && _finiteOcrGroup is null && ProcessingModePreference.CanFallBack(error))
         {
             EngineLog.Write($"Processing mode: enhanced reading unavailable; using standard reading ({EngineLogTerm.Kind(error)}).");
             FallbackRegister.Take("enhanced-ocr-standard", "enhanced-ocr", error);
-            await BeginAfterRequestScopedBorrowAsync(owner, token, false, captures, false, false);
+            await PrepareFiniteOcrAsync(owner, false, false, false, token);
         }
         // This is recorded after the borrow succeeds, so it reflects whether enhanced OCR was
         // actually granted rather than what the context asked for.

@@ -432,7 +432,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             try
             {
                 // Capacity that cannot be taken is treated as "no closer read", not as an error.
-                await BeginFiniteOcrCapacityAsync(owner, cancellationToken, true, null, true, true);
+                await PrepareFiniteOcrAsync(owner, true, true, true, cancellationToken);
             }
             catch (InvalidOperationException)
             {
