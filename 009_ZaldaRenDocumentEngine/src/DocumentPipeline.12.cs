@@ -47,7 +47,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         // precisely two item rows between them.
         var continuationIndex = first.Index + 3;
         if (continuationIndex >= allRows.Count ||
-            !IsProvedFocusedTableFooter(allRows[continuationIndex], first.Header!, completeRow: false))
+            !IsProvedFocusedTableFooter(allRows[continuationIndex], first.Header!, false))
             return null;
 
         var physicalRows = allRows.Skip(first.Index + 1)

@@ -58,7 +58,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
         var windows = pages
             .OrderBy(page => page.Number)
-            .SelectMany(page => FindFocusedLineItemWindows(page, includeCompactTables: true))
+            .SelectMany(page => FindFocusedLineItemWindows(page, allowMissingDescription: true))
             .ToList();
         var messyAgreements = windows
             .SelectMany(window => window.BodyRows.Select(row => new

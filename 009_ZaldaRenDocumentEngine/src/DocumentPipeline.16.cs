@@ -123,7 +123,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var additiveCount = 0;
         // Scans at most five bands after the footer, and never past the last band; a prelude that
         // needs more bands than that is not proved.
-        for (var index = footerIndex + 1, last = Math.Min(bands.Count - 1, footerIndex + 5);
+        for (int index = footerIndex + 1, last = Math.Min(bands.Count - 1, footerIndex + 5);
              index <= last; index++)
         {
             if (!TryReadFocusedFooterLedgerBand(bands[index], header,

@@ -35,7 +35,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     group.Key,
                     MergeSameIdentityCandidateRows(
                         window.BodyRows.Count,
-                        views.Select(candidate => BuildDirectPrintedRows(window, candidate.Page, requireRowRecognition: false)).ToList()),
+                        views.Select(candidate => BuildDirectPrintedRows(window, candidate.Page, allowOriginalFallback: true)).ToList()),
                     MergeSameIdentityCandidateRows(
                         window.BodyRows.Count,
                         views.Select(candidate => BuildSeparatorRepairRows(window, candidate.Page)).ToList()));
@@ -201,7 +201,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             .Select(group =>
             {
                 var cells = group
-                    .Select(candidate => BuildDirectPrintedRows(window, candidate.Page, requireRowRecognition: false)[rowIndex])
+                    .Select(candidate => BuildDirectPrintedRows(window, candidate.Page, allowOriginalFallback: true)[rowIndex])
                     .Select(row => column == FocusedColumn.Item ? row.Item : row.Description)
                     .Where(cell => cell is not null && !string.IsNullOrWhiteSpace(cell.Text))
                     .Select(cell => cell!)

@@ -326,7 +326,7 @@ sealed partial class DocumentPipeline
         repairedRows[conflict.index] = repaired;
         return new UniqueSubtotalAmountBandRepairResult(repairedRows, conflict.index);
         // Every rejection path returns the input rows unchanged, with no repaired index.
-        UniqueSubtotalAmountBandRepairResult Unrepaired() => new(rows);
+        UniqueSubtotalAmountBandRepairResult Unrepaired() => new(rows, null);
     }
 
     private static bool SameSubtotalAmountColumn(PositionedOcrLine candidate, PositionedOcrLine subtotal)

@@ -213,7 +213,7 @@ internal sealed partial class DocumentPipeline
     }
 
     static double? HeaderCenter(
-        IReadOnlyList<PositionedOcrLine> row, IReadOnlyList<string> accepted)
+        IReadOnlyList<PositionedOcrLine> row, params IReadOnlyList<string> accepted)
     {
         var matches = new List<(int Start, int Length, double Center)>();
         for (var start = 0; start < row.Count; start++)
