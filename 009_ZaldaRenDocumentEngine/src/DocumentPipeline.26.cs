@@ -235,7 +235,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                         : field)],
                 };
                 var prepared = BuildSchemaExtraction(
-                    pages, adjusted, raw, lookups: lookups, descriptionMap: descriptionMap);
+                    pages, adjusted, raw, lookups: lookups, layoutLineItemDescriptionMap: descriptionMap);
                 needs |= SupplementalTableNeeded(adjusted, prepared);
             }
         }
