@@ -117,7 +117,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 var reader = _finiteOcr;
                 // The callback clears the reader while the stop proceeds. On failure it is put
                 // back below, so the field names a live reader only while its pool may still run.
-                var failure = await TryStopPhasePoolAsync(
+                var failure = await RetirePhasePoolAsync(
                     reader, false, () => Volatile.Write(ref _finiteOcr, null));
                 if (failure is not null)
                 {
