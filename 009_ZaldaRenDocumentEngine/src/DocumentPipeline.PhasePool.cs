@@ -28,4 +28,22 @@ internal sealed partial class DocumentPipeline
         Interlocked.CompareExchange(ref _finiteOcrOwnershipFailure, failure, null);
         _semantic.RecordDeviceBorrowerFailure(failure);
     }
+
+    /// <summary>
+    /// Stops a phase pool that was never handed on, then gives back the lease that came with it. A
+    /// pool that cannot be confirmed stopped is recorded against its group, as a failed handoff is:
+    /// the group and the lease stay held and reading stays refused until restart.
+    /// </summary>
+    private async Task ReleaseAbandonedPhasePoolAsync(ILocalPageReader phasePool, IDisposable? lease, string groupId)
+    {
+        var failure = await RetirePhasePoolAsync(phasePool, true, null);
+        if (failure is null)
+        {
+            lease?.Dispose();
+            return;
+        }
+        _finiteOcrGroup = groupId;
+        _finiteSemanticLease = lease;
+        RefuseReadingUntilRestart(failure);
+    }
 }
