@@ -187,7 +187,8 @@ internal sealed partial class DocumentPipeline : IDisposable
                 [.. pages.Select(AmountShapedLineCount)],
                 [.. pages.Select(CarriesTableContinuationMarker)],
                 perPage,
-                budget)
+                budget,
+                PageLabelTokens)
             : new ExtractionBudget.PageSelection([.. Enumerable.Range(0, pages.Count)], true, "every page fits");
         var splitDenseTable = !fitsWhole && selection.Indexes.Count > 1
             && IsDenseMultiPageTableForBoundedAnswers([.. selection.Indexes.Select(index => pages[index])]);
