@@ -252,7 +252,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         if (page.OcrProfile != "enhanced" || page.OcrAlternatives is not { Count: > 0 } ||
             positioned.Count < 3)
             return positioned;
-        var medianHeight = Median(positioned.Select(line => line.Height));
+        var medianHeight = Median(positioned.Select(line => (double)line.Height));
         var stampIndexes = page.OcrAlternatives.Where(LooksLikeNumeric)
             .Select(group => group.LineIndex).ToHashSet();
         return positioned.Where(line => ShouldKeepPositionedFocusedLine(line, medianHeight, stampIndexes))
