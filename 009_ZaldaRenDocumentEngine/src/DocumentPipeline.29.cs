@@ -80,6 +80,29 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal static string CutToExpectedShape(string value, FieldSchema expected) =>
         expected.CutsToShape ? CutToExpectedShape(value, expected.Kind, expected.ValuePattern) : value;
 
+    /// <summary>
+    /// Cuts a read down to the one stretch of it the value pattern matches, its anchors aside: extra
+    /// words around a matching code are dropped. With no pattern, no such stretch or several
+    /// different ones, the read stands as it is; the kind adds nothing the pattern does not say.
+    /// </summary>
+    internal static string CutToExpectedShape(string value, string? kind, string? pattern)
+    {
+        if (string.IsNullOrWhiteSpace(value) || string.IsNullOrWhiteSpace(pattern)) return value;
+        var unanchored = pattern.Trim();
+        if (unanchored.StartsWith('^')) unanchored = unanchored[1..];
+        if (unanchored.EndsWith('$') && !unanchored.EndsWith("\\$", StringComparison.Ordinal)) unanchored = unanchored[..^1];
+        try
+        {
+            var stretches = Regex.Matches(value, unanchored, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100))
+                .Select(match => match.Value.Trim()).Where(stretch => stretch.Length > 0).Distinct(StringComparer.Ordinal).ToList();
+            return stretches.Count == 1 ? stretches[0] : value;
+        }
+        catch (Exception failure) when (failure is RegexMatchTimeoutException or ArgumentException)
+        {
+            return value;
+        }
+    }
+
     internal static FieldInterpretation ApplyExpectedFormat(FieldInterpretation interpretation, string value, FieldSchema expected)
     {
         if (MatchesExpectedFormat(value, expected))
