@@ -18,4 +18,23 @@ internal sealed partial class DocumentPipeline
     /// </summary>
     private static string NormalizeEvidence(string value) =>
         Regex.Replace(value.Trim(), @"[\s\u00a0]+", "");
+
+    /// <summary>
+    /// The reader's second opinion on contested pages. When it cannot be had (any failure but the
+    /// caller's own cancellation), each contested page is noted and nothing comes back, so those
+    /// gaps keep the printed-evidence answer.
+    /// </summary>
+    private static async Task<T?> SecondOpinionOrTextAsync<T>(Func<Task<T>> read, IReadOnlySet<int> wanted,
+        List<string> errors, CancellationToken cancellationToken) where T : class
+    {
+        try
+        {
+            return await read();
+        }
+        catch (Exception failure) when (!cancellationToken.IsCancellationRequested && failure is not OutOfMemoryException)
+        {
+            errors.AddRange(wanted.Order().Select(position => $"page {position} was not answered by the document reader"));
+            return null;
+        }
+    }
 }
