@@ -196,7 +196,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         if (!IsAvailable)
         {
             throw new PageNotReadException(
-                "The packaged PP-OCRv6 runtime is unavailable. ZaldaRen cannot read this page.");
+                "The packaged PP-OCRv6 runtime is unavailable. ZaldaRen cannot read this page.", 0);
         }
 
         // Demand, not completion: a page that had to WAIT for a lane still
@@ -602,7 +602,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
             }
             // A profile switch must stop the current child first. Otherwise two reader engines
             // could hold memory at once.
-            if (!StopProcess(confirmGone: false))
+            if (!StopProcess())
             {
                 throw ResourceHandoffFailure(
                     "OCR profile switch could not confirm the previous reader stopped.",
@@ -737,7 +737,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         {
             UseReaderProfile("standard");
             OcrPageWireResult response = await ExecuteWithRestartAsync<OcrPageWireResult>(
-                new { action = "ocr", path = imagePath, detectionSideLength, region, scale, medianKernel, boxedField },
+                new { command = "ocr", imagePath, detectionSideLength, region, scale, medianKernel, boxedField },
                 RecognitionTimeout,
                 cancellationToken,
                 null,
@@ -774,7 +774,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
         {
             UseReaderProfile("enhanced");
             EnhancedOcrEvidence evidence = await ExecuteWithRestartAsync<EnhancedOcrEvidence>(
-                new { action = "ocr-enhanced", path = imagePath, timeoutSeconds = 120, region },
+                new { command = "ocr-enhanced", imagePath, timeoutSeconds = 120, region },
                 TimeSpan.FromSeconds(125),
                 cancellationToken,
                 1,

@@ -435,14 +435,11 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                     var firstWidth = FocusedOcrResultInspector.RecognizedWidth(first);
                     var firstEvidence = HttpOcrClient.CloneCandidates(first.FocusedCandidates, imagePath, [], firstWidth);
                     var secondCandidates = firstEvidence;
-                    var decision = decideScale4?.Invoke(firstEvidence) ?? new FocusedScale4Decision(false, FocusedEmptyFieldTerminal.None);
-                    if (decision.Fire)
+                    var decision = decideScale4?.Invoke(firstEvidence) ?? FocusedScale4Decision.ProvenRedundant;
+                    if (decision == FocusedScale4Decision.Required)
                     {
                         var second = await worker.RecognizeFocusedRegionCandidatesAsync(imagePath, region, 4, 3, cancellationToken, OcrEntryKind.FocusedScale4);
-                        secondCandidates = FocusedScale4FailurePropagation.Apply(
-                            HttpOcrClient.CloneCandidates(second.FocusedCandidates, imagePath, firstEvidence, 0),
-                            firstEvidence,
-                            decision);
+                        secondCandidates = HttpOcrClient.CloneCandidates(second.FocusedCandidates, imagePath, firstEvidence, 0);
                     }
                     return HttpOcrClient.MergeFocusedCandidates(imagePath, firstEvidence, secondCandidates);
                 }
