@@ -54,7 +54,7 @@ sealed partial class EngineRequestRouter : IDisposable
                 stop = background.StopToken;
                 // Be polite to operations that only raced the quiet check while work begins.
                 await jobOperations.YieldWhileOtherOperationsRunAsync(
-                    background, polls: 600, pollInterval: TimeSpan.FromMilliseconds(100));
+                    background, maximumChecks: 600, interval: TimeSpan.FromMilliseconds(100));
                 using (store.JobDates(jobId))
                     foreach (var card in due)
                     {
@@ -68,7 +68,7 @@ sealed partial class EngineRequestRouter : IDisposable
                         // before the call so that bad output cannot orbit the model on every scan.
                         suggestedTypeFieldDesigns.AddOrUpdate(attempt, 1, (_, tries) => tries + 1);
                         var corpus = store.MemberDocumentPages(
-                            jobId, card.EvidenceDocumentIds!, maximumOpportunities: 8);
+                            jobId, card.EvidenceDocumentIds!, take: 8);
                         if (corpus.Count == 0) continue;
                         IReadOnlyList<SuggestedTypeField>? fields;
                         using var work = CancellationTokenSource.CreateLinkedTokenSource(stop);

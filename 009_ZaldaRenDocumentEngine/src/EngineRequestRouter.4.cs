@@ -21,7 +21,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             if (state == "completed")
                 EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} completed at {now}ms.");
             else
-                EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} {state} at {now}ms.");
+                EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} {EngineLogTerm.Word(state)} at {now}ms.");
             // Recording the start after logging means a restarted phase begins from zero, so its
             // earlier time is discarded.
             if (state == "started") { appendPhases[phase] = 0; appendPhaseStarted = now; }

@@ -57,7 +57,7 @@ internal sealed partial class EngineRequestRouter
             var now = clock.ElapsedTicks;
             // The delta is measured from the previous mark. Because the clock restarts after each
             // mark, elapsedTicks is already the time since the last step.
-            EngineLog.Write($"ListJobSuggestions {traceId} {step} elapsedTicks={now} deltaTicks={now - previous}");
+            EngineLog.Write($"ListJobSuggestions {EngineLogTerm.Word(traceId)} {EngineLogTerm.Word(step)} elapsedTicks={now} deltaTicks={now - previous}");
             previous = now;
             clock.Restart();
         }

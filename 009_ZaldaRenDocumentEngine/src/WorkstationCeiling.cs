@@ -139,7 +139,7 @@ internal static class WorkstationCeiling
         }
 
         var fingerprint = MachineFingerprint.Detect();
-        var facts = new MachineFacts(fingerprint.LogicalProcessors, fingerprint.MemoryGiB, ScreensOnReadingCards.Any());
+        var facts = new MachineFacts(fingerprint.LogicalProcessors, fingerprint.MemoryGiB, ScreensOnReadingCards.Any(), false);
         _bias = ConfiguredBias();
         _machine = fingerprint.Key;
         var remembered = MachineLevelStore.Load(_machine, _bias);
@@ -173,6 +173,10 @@ internal static class WorkstationCeiling
     }.Where(figure => figure.Value is null).Select(figure => figure.Name), .. reading.Silent ? ["silent"] : Array.Empty<string>()];
 
     internal static EngineLogTerm Figure(double? value) => EngineLogTerm.Word(value is { } figure ? Math.Round(figure, 1).ToString(CultureInfo.InvariantCulture) : "not-read");
+
+    /// <summary>The cards the engine may read on that drive a screen.</summary>
+    private static IEnumerable<GraphicsCard> ScreensOnReadingCards =>
+        GraphicsCards.Read(atStartup: true, out _)?.Where(card => card.Allowed && card.DisplayActive == true) ?? [];
 
     private static void StartForService()
     {
