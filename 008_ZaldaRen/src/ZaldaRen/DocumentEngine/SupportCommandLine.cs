@@ -1706,6 +1706,12 @@ internal static partial class SupportCommandLine
         }
     }
 
+    /// <summary>
+    /// The bytes themselves when every one of them is ASCII; null otherwise, which the callers take
+    /// for a fault on the channel.
+    /// </summary>
+    static byte[]? AsciiOnly(byte[] bytes) => Array.TrueForAll(bytes, value => value < 0x80) ? bytes : null;
+
     static string OneLine(string text)
     {
         // The result holds at most 400 characters, and control characters become spaces, so an
