@@ -193,7 +193,7 @@ internal sealed partial class EngineRequestRouter
             var knownRun = (request.PreparationCaptures ?? []).Sum(capture => capture.Files?.Length ?? 0);
             if (rolling)
             {
-                await pipeline.StartReadersForKnownRunAsync(knownRun);
+                await pipeline.StartReadersForKnownRunAsync(knownRun, CancellationToken.None);
             }
             else if (knownRun > 0)
             {
@@ -203,7 +203,7 @@ internal sealed partial class EngineRequestRouter
             }
             if (knownRun > 0)
             {
-                _ = WarmCardLanesAsync();
+                _ = pipeline.WarmCardLanesForKnownRunAsync(CancellationToken.None);
             }
             await pipeline.BeginProcessingOcrCapacityAsync(owner, CancellationToken.None, exclusive ?? pipeline.FiniteOcrExclusiveCapacity,
                 request.PreparationCaptures, semanticContext);
@@ -227,7 +227,7 @@ internal sealed partial class EngineRequestRouter
             // nothing and starts no readers.
             if (_knownRunAfterOcr.TryRemove(owner, out var storedContinuation))
             {
-                _ = StartReadersAfterOcrAsync(storedContinuation);
+                _ = pipeline.StartReadersAfterOcrAsync(storedContinuation, CancellationToken.None);
             }
         }
 
