@@ -5,7 +5,7 @@ namespace ZaldaRen.DocumentEngine;
 internal sealed partial class EngineRequestRouter : IDisposable
 {
     /// <summary>Appends work to a batch.</summary>
-    public async Task<ProcessResult> AppendToBatchAsync(EngineRequest request, Action<PipelineProgress> progress, CancellationToken cancellationToken)
+    public async Task<ProcessResult> AppendToBatchAsync(EngineRequest request, CancellationToken cancellationToken, Action<PipelineProgress> progress)
     {
         var appendClock = Stopwatch.StartNew();
         var appendPhases = new Dictionary<string, long>(StringComparer.Ordinal);

@@ -935,7 +935,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("No job was named.");
                         result = exporter.Run(
                             request.JobId, request.TriggerMode ?? "manual", request.DocumentIds,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "recover-exports":
                         result = exporter.Recover();
@@ -944,13 +944,13 @@ internal sealed partial class EngineRequestRouter
                         if (string.IsNullOrWhiteSpace(request.ExportId))
                             throw new InvalidDataException("No export was named.");
                         result = exporter.RetryExport(request.ExportId,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "retry-content-central-export":
                         if (string.IsNullOrWhiteSpace(request.ExportId))
                             throw new InvalidDataException("No export was named.");
                         result = exporter.RetryContentCentralExport(request.ExportId,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "exported-documents":
                         if (string.IsNullOrWhiteSpace(request.JobId))
@@ -1880,7 +1880,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("Exactly one document type is required.");
                         result = await PreparedDocumentCommands.ReadAsync(
                             store, request.JobId, lookups => pipeline.ReextractPreparedDocumentAsync(
-                                request.Document, schema, requestCancellation, lookups));
+                                request.Document, schema, requestCancellation, lookups: lookups));
                         break;
                     case "reclassify-prepared-document":
                         if (request.Document is null)

@@ -119,7 +119,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         if (string.IsNullOrWhiteSpace(request.JobId)
             || string.IsNullOrWhiteSpace(request.AcquisitionId)
             || !Guid.TryParse(request.AcquisitionId, out _)
-            || !store.ListJobs().Any(job => job.JobId == request.JobId))
+            || !store.ListJobs().Any(job => job.Id == request.JobId))
         {
             throw new InvalidDataException("A live job and its durable acquisition are required for folder preparation.");
         }
@@ -216,7 +216,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         var result = await pipeline.ReextractPreparedDocumentAsync(
             document with
             {
-                Fields = [.. document.Fields.Where(f => !string.Equals(f.Field, field, StringComparison.Ordinal))]
+                Fields = [.. document.Fields.Where(f => !string.Equals(f.Name, field, StringComparison.Ordinal))]
             },
             schema,
             token,
@@ -278,8 +278,8 @@ internal sealed partial class EngineRequestRouter : IDisposable
                         // Any changed field value on an untouched document means another write
                         // landed meanwhile. The exception lets the schema refresh retry from the
                         // newer batch.
-                        if (!string.Equals(field.Value, before.Fields.FirstOrDefault(candidate => string.Equals(candidate.Field, field.Field, StringComparison.Ordinal))?.Value, StringComparison.Ordinal))
-                            throw new DocumentStore.BatchChangedWhilePreservingException();
+                        if (!string.Equals(field.Value, before.Fields.FirstOrDefault(candidate => string.Equals(candidate.Name, field.Name, StringComparison.Ordinal))?.Value, StringComparison.Ordinal))
+                            throw new DocumentStore.BatchChangedWhilePreservingException("The batch changed before its reviewed state could be preserved. Try again.");
                     }
                 }
                 return FinalLineItemDescriptionProjection.ReprojectAffected(
