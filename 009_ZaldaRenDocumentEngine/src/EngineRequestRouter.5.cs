@@ -861,8 +861,7 @@ internal sealed partial class EngineRequestRouter
                     case "discard-content-central-proposal":
                         if (request.PendingContentCentralProposalDecision is null)
                             throw new InvalidDataException("No proposal was supplied.");
-                        result = DiscardContentCentralProposal(
-                            store,
+                        result = store.DeletePendingContentCentralProposal(
                             request.PendingContentCentralProposalDecision);
                         break;
                     case "apply-content-central-catalog":
@@ -1355,7 +1354,7 @@ internal sealed partial class EngineRequestRouter
                         if (string.IsNullOrWhiteSpace(request.JobId) || string.IsNullOrWhiteSpace(request.BatchId))
                             throw new InvalidDataException("No batch was named.");
                         result = store.GetLearningEligibility(request.JobId, request.BatchId,
-                            includeTeachingRecommendations: true).TeachingRecommendations ?? [];
+                            recommendationsOnly: true).TeachingRecommendations ?? [];
                         break;
                     case "learning-history":
                         if (string.IsNullOrWhiteSpace(request.JobId))
@@ -1721,7 +1720,7 @@ internal sealed partial class EngineRequestRouter
                                 string.IsNullOrWhiteSpace(request.BatchId) ||
                                 request.GroundTruthSet is null)
                                 throw new InvalidDataException("No job, batch or truth set was given.");
-                            result = ApplyGroundTruthChunk(
+                            result = store.ApplyGroundTruthSet(
                                 request.JobId,
                                 request.BatchId,
                                 request.GroundTruthSet);

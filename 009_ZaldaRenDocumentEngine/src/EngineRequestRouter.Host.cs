@@ -150,6 +150,17 @@ internal sealed partial class EngineRequestRouter : IDisposable
 
     JobDefinition SaveJobForProcessing(JobDefinition job) => store.SaveJob(job);
 
+    /// <summary>Writes the job's template to the file the request names; the answer is the receipt for that file.</summary>
+    static JobTemplateExportResult ExportJobTemplateTo(DocumentStore targetStore, EngineRequest request)
+    {
+        var (template, notes) = targetStore.ExportJobTemplate(request.JobId!, DocumentPipeline.ProductVersion);
+        return JobTemplates.WriteFile(template, request.Query!, notes);
+    }
+
+    /// <summary>Reads a template file and sets it up as a job of this engine.</summary>
+    JobTemplateImportResult ImportJobForProcessing(string path, IReadOnlyList<string>? readerPacks, JobImportIdentity? importAs) =>
+        store.ImportJobTemplate(JobTemplates.ReadFile(path), path, readerPacks, importAs);
+
     /// <summary>Deletes the job inside what is left of the request's time limit.</summary>
     async Task<bool> DeleteJobAsync(string jobId, string confirmationName, TimeSpan remaining)
     {
