@@ -5,7 +5,7 @@ namespace ZaldaRen.DocumentEngine;
 internal sealed partial class EngineRequestRouter : IDisposable
 {
     /// <summary>Appends work to a batch.</summary>
-    public async Task<ProcessResult> AppendToBatchAsync(EngineRequest request, Action<PipelineProgress> progress, CancellationToken cancellationToken)
+    public async Task<ProcessResult> AppendToBatchAsync(EngineRequest request, CancellationToken cancellationToken, Action<PipelineProgress> progress)
     {
         var appendClock = Stopwatch.StartNew();
         var appendPhases = new Dictionary<string, long>(StringComparer.Ordinal);
@@ -21,7 +21,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             if (state == "completed")
                 EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} completed at {now}ms.");
             else
-                EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} {state} at {now}ms.");
+                EngineLog.Write($"Append wave phase {EngineLogTerm.Word(phase)} {EngineLogTerm.Word(state)} at {now}ms.");
             // Recording the start after logging means a restarted phase begins from zero, so its
             // earlier time is discarded.
             if (state == "started") { appendPhases[phase] = 0; appendPhaseStarted = now; }

@@ -861,8 +861,7 @@ internal sealed partial class EngineRequestRouter
                     case "discard-content-central-proposal":
                         if (request.PendingContentCentralProposalDecision is null)
                             throw new InvalidDataException("No proposal was supplied.");
-                        result = DiscardContentCentralProposal(
-                            store,
+                        result = store.DeletePendingContentCentralProposal(
                             request.PendingContentCentralProposalDecision);
                         break;
                     case "apply-content-central-catalog":
@@ -935,7 +934,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("No job was named.");
                         result = exporter.Run(
                             request.JobId, request.TriggerMode ?? "manual", request.DocumentIds,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "recover-exports":
                         result = exporter.Recover();
@@ -944,13 +943,13 @@ internal sealed partial class EngineRequestRouter
                         if (string.IsNullOrWhiteSpace(request.ExportId))
                             throw new InvalidDataException("No export was named.");
                         result = exporter.RetryExport(request.ExportId,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "retry-content-central-export":
                         if (string.IsNullOrWhiteSpace(request.ExportId))
                             throw new InvalidDataException("No export was named.");
                         result = exporter.RetryContentCentralExport(request.ExportId,
-                            operation: operation);
+                            heldJobOperation: operation);
                         break;
                     case "exported-documents":
                         if (string.IsNullOrWhiteSpace(request.JobId))
@@ -1355,7 +1354,7 @@ internal sealed partial class EngineRequestRouter
                         if (string.IsNullOrWhiteSpace(request.JobId) || string.IsNullOrWhiteSpace(request.BatchId))
                             throw new InvalidDataException("No batch was named.");
                         result = store.GetLearningEligibility(request.JobId, request.BatchId,
-                            includeTeachingRecommendations: true).TeachingRecommendations ?? [];
+                            recommendationsOnly: true).TeachingRecommendations ?? [];
                         break;
                     case "learning-history":
                         if (string.IsNullOrWhiteSpace(request.JobId))
@@ -1721,7 +1720,7 @@ internal sealed partial class EngineRequestRouter
                                 string.IsNullOrWhiteSpace(request.BatchId) ||
                                 request.GroundTruthSet is null)
                                 throw new InvalidDataException("No job, batch or truth set was given.");
-                            result = ApplyGroundTruthChunk(
+                            result = store.ApplyGroundTruthSet(
                                 request.JobId,
                                 request.BatchId,
                                 request.GroundTruthSet);
@@ -1880,7 +1879,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("Exactly one document type is required.");
                         result = await PreparedDocumentCommands.ReadAsync(
                             store, request.JobId, lookups => pipeline.ReextractPreparedDocumentAsync(
-                                request.Document, schema, requestCancellation, lookups));
+                                request.Document, schema, requestCancellation, lookups: lookups));
                         break;
                     case "reclassify-prepared-document":
                         if (request.Document is null)
