@@ -106,8 +106,8 @@ internal static class GraphicsPlacementDiagnostics
                 totalMiB = card.TotalMiB, freeNowMiB = freeNow != null && freeNow.TryGetValue(card.Uuid, out var freeNvml) ? freeNvml : (int?)null, freeAtStartMiB = card.FreeMiB,
                 pciBusId = card.PciBusId, linkWidth = card.LinkWidth, allowed = card.Allowed,
                 rank = plan?.Rank, score = plan?.Score,
-                smActiveMean = busy.TryGetValue(card.Uuid, out var meter) && meter.Samples > 0
-                    ? Math.Round(meter.Sum / meter.Samples, 1) : (double?)null,
+                smActiveMean = busy.TryGetValue(card.Uuid, out var meter) && meter.Rounds > 0
+                    ? Math.Round(meter.Milliseconds / meter.Rounds, 1) : (double?)null,
                 tenants
             };
         }).ToArray();
