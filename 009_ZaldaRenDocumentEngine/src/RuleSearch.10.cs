@@ -12,7 +12,7 @@ internal static partial class RuleSearch
         if (page.PixelWidth <= 0 || page.PixelHeight <= 0 || example.Answer.Trim().Length == 0) yield break;
         // Lines without a box are dropped here, so every later step can rely on Box being
         // non-null; Index stays the line's position in page.Lines.
-        List<(int Index, OcrLine Line, ScalarRecipeBox Box)> scored = page.Lines.Select((line, index) => (index, line, Box: Area(line))).Where(item => item.Box is not null).ToList();
+        List<(int Index, OcrLine Line, ScalarRecipeBox Box)> scored = page.Lines.Select((line, index) => (index, line, Box: Box(line, page))).Where(item => item.Box is not null).ToList();
 
         bool exact = false;
         foreach ((int Index, OcrLine Line, ScalarRecipeBox Box) item in scored)

@@ -93,7 +93,7 @@ static partial class RuleSearch
                 .Where(candidate => seen.Add(candidate.Key))
                 .Take(Math.Max(0, candidateBudget - judged)).Select(candidate => new Scored(candidate, n)).ToList();
             judged += offspring.Count;
-            Parallel.ForEach(offspring, parallel, Judge);
+            Parallel.ForEach(offspring, parallel, scored => Judge(scored));
             // Offspring with nothing right never enter the pool, so they are never parents or
             // chain contenders.
             pool.AddRange(offspring.Where(scored => scored.Right > 0));
@@ -169,7 +169,7 @@ static partial class RuleSearch
                 // The cause is charged to the first member holding a value for the example. With
                 // none, an empty value is classified.
                 var owner = chain.FirstOrDefault(item => item.Values[i] is not null);
-                var cause = ClassifyError(owner?.Values[i] ?? "", examples[i], kind, owner?.Candidate.Page).Kind;
+                var cause = ClassifyError(owner?.Values[i] ?? "", examples[i], kind, owner?.Candidate.Page).Reason;
                 errors[cause] = errors.GetValueOrDefault(cause) + 1;
             }
 
@@ -185,6 +185,26 @@ static partial class RuleSearch
             Disagreed = disagreementCount,
             Errors = errors
         };
+
+        // Judges a candidate on the examples from..upTo (all of them unless a rung says otherwise).
+        void Judge(Scored scored, int from = 0, int upTo = int.MaxValue)
+        {
+            for (var i = from; i < Math.Min(upTo, n); i++)
+                scored.Judge(i, examples[i], kind, form);
+        }
+
+        // The time budget is spent, or the caller wants the machine back.
+        bool Expired() => clock.Elapsed >= limit || (yield?.Invoke() ?? false);
+
+        // A round's pool re-ranks the chain; a round that does not raise its score counts
+        // toward the profile's stale rounds.
+        void NearMiss()
+        {
+            chain = Improve(chain, pool, examples, kind);
+            var score = ChainScore(chain, n, kind);
+            if (score > best) { best = score; stale = 0; }
+            else stale++;
+        }
     }
 
     private static SearchedRule ToRule(Scored scored) => new(scored.Candidate.Recipe,
@@ -292,6 +312,14 @@ static partial class RuleSearch
                 }
             }
 
+            // A trial is adopted like a removal: a better score, or an equal one with fewer members.
+            void Adopt(List<Scored> trial)
+            {
+                var score = ChainScore(trial, n, kind);
+                if (score >= winning && (winner is null || score > winning || trial.Count < winner.Count))
+                { winning = score; winner = trial; }
+            }
+
             // Stops when no change beat the current chain, or when an equal score came without
             // fewer members. This also bounds the loop below its 32 passes.
             if (winner is null || winning < best || (winning == best && winner.Count >= current.Count)) break;
@@ -328,7 +356,7 @@ static partial class RuleSearch
                 if (chosen is not null) { disagreed = true; return null; }
                 return new IntakeAnswer("", rule, page, []);
             }
-            var value = Write(raw, rule.Names, rule.Dates, rule.Convention, pages, kind: kind);
+            var value = Write(raw, rule.Names, rule.Dates, rule.Convention, pages, null!, kind);
             if (repair && (shape is not null)) value = shape.Repair(value);
             // A value with no letter or digit is not an answer when every skeleton of
             // the field's shape asks for one.

@@ -141,13 +141,13 @@ internal static partial class RuleSearch
     {
         // Candidates set aside as normalising are offered last, after every page's own proposals.
         var normalising = shapes is null ? null : new List<Candidate>();
-        foreach (var candidate in ProposeOnPage(example, example.Page, null, kind, shapes, normalising))
+        foreach (var candidate in Candidates(example.Page, null!, example, kind, normalising, shapes))
             yield return candidate;
         // Last-page proposals come only from examples that have a distinct last page, matching the
         // decline in JudgeRead.
         if (example.HasLastPage)
         {
-            foreach (var candidate in ProposeOnPage(example, example.Pages[^1], LastPage, kind, shapes, normalising))
+            foreach (var candidate in Candidates(example.Pages[^1], LastPage, example, kind, normalising, shapes))
                 yield return candidate;
         }
 

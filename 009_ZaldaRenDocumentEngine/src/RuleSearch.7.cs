@@ -99,7 +99,7 @@ internal static partial class RuleSearch
     /// <summary>
     /// Shared across threads, hence a concurrent dictionary keyed by the pair of tallies.
     /// </summary>
-    private static readonly ConcurrentDictionary<(int A, int B), double> Bounds = new();
+    private static readonly ConcurrentDictionary<(int Wrong, int Answered), double> Bounds = new();
 
     /// <summary>
     /// Each pair maps a letter or mark that scans like a digit to that digit, for instance "O" and

@@ -359,6 +359,40 @@ internal static partial class RuleSearch
         return new BarrageOutcome(
             chosen, candidate, reason, examples.Count, heldBack.Count, found.Rounds,
             found.CandidatesTried, clock.Elapsed.TotalSeconds, found.Errors) { Yielded = yielded };
+
+        // A set is kept only while it wins its shootout at the held-back floor.
+        bool Safe(AdoptedFieldRules set) => set is not null && set.WinsWith(floor);
+
+        // The caller's yield, remembered so the outcome says the search gave way.
+        bool Yield()
+        {
+            if (!yield()) return false;
+            yielded = true;
+            return true;
+        }
+
+        // A set measured on this run's split: its search and held-back tallies and the heavy
+        // reader's on the same held-back answers. The set in force also carries what it scored on
+        // earlier periods (its held-back tallies then), so its evidence accumulates.
+        AdoptedFieldRules MergeIncumbent(AdoptedFieldRules set)
+        {
+            var carried = ReferenceEquals(set, incumbent);
+            var inherited = carried ? incumbent.HeldBack : RuleTally.Zero;
+            var inheritedModel = carried ? incumbent.ModelOnAnswered : RuleTally.Zero;
+            var (measured, verdicts, bounded) = Evaluate(set.Rules, heldBack, kind, set.Shape, set.Repair, set.Form);
+            var answered = heldBack.Where((_, index) => verdicts[index] != Verdict.Declined);
+            return set with
+            {
+                Examples = examples.Select(example => example.Original).Distinct(StringComparer.Ordinal).Count(),
+                Search = Evaluate(set.Rules, search, kind, set.Shape, set.Repair, set.Form).Tally,
+                HeldBack = measured + inherited,
+                ModelOnAnswered = ReaderOnAnswered(answered, heldBack, kind, inheritedModel),
+                ModelHeldBack = ModelTally(heldBack, kind),
+                Disagreed = bounded,
+                Inherited = inherited,
+                InheritedModel = inheritedModel
+            };
+        }
     }
 
     /// <summary>

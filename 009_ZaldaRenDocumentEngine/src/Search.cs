@@ -30,6 +30,9 @@ internal sealed record SearchExample(
     /// Held is passed through to RuleSearch.Same, so a held example may be compared differently
     /// from the others.
     /// </summary>
+    /// <summary>Whether the example carries an answer a seed can be learned from.</summary>
+    internal bool Selected => Answer.Trim().Length > 0;
+
     internal bool Answers(string value, string kind) =>
         RuleSearch.Same(value, Answer, kind, Held);
 
