@@ -35,7 +35,7 @@ internal static partial class RuleSearch
             var prefixLength = What.Length;
             // A label needs 2 to 40 characters and at least one letter, so pure numbers or
             // punctuation never become anchors.
-            if (prefixLength >= 2 && prefixLength <= 40 && System.Text.RegularExpressions.Regex.IsMatch(What, @"\p{L}")) foreach (var anchor in Labels(What, line.Text)) sources.Add((new ScalarRecipeSource(Stage: "value", Kind: "anchor-tail", Page: new ScalarRecipeBox(-1, -1, 1, 1), Label: anchor, Text: Everything, Operations: []), "the value after \"" + anchor + "\"", null));
+            if (prefixLength >= 2 && prefixLength <= 40 && System.Text.RegularExpressions.Regex.IsMatch(What, @"\p{L}")) foreach (var anchor in Labels(What, line.Text)) sources.Add((new ScalarRecipeSource(Id: "value", Selection: "anchor-tail", Region: new ScalarRecipeBox(-1, -1, 1, 1), Anchor: anchor, AnchorRegion: Everything, Operations: []), "the value after \"" + anchor + "\"", null));
 
             // Read from beside or below a nearby label line, at widening margins, clamped to the page.
             foreach ((int Index, OcrLine Line, ScalarRecipeBox Box) near in scored.Where(other => other.Index != index && LabelOf(other.Line.Text) is not null && Near(other.Box, valueBox)).Take(6))
@@ -58,7 +58,7 @@ internal static partial class RuleSearch
                         if (rows.Left >= rows.Right || rows.Top >= rows.Bottom) continue;
                         // A value whose top is at or below the label's bottom (within 0.002) is
                         // described as below, otherwise beside.
-                        sources.Add((new ScalarRecipeSource(Stage: "value", Kind: "rows", Page: rows, Label: text, Text: Everything, Operations: []), $"the value {(valueBox.Top > head.Bottom - 2e-3 ? "below" : "beside")} \"{text}\"", null));
+                        sources.Add((new ScalarRecipeSource(Id: "value", Selection: "rows", Region: rows, Anchor: text, AnchorRegion: Everything, Operations: []), $"the value {(valueBox.Top > head.Bottom - 2e-3 ? "below" : "beside")} \"{text}\"", null));
                     }
                 }
             }
@@ -73,7 +73,7 @@ internal static partial class RuleSearch
                     // Unlike the label-relative boxes, a block that runs off the page is dropped
                     // rather than shrunk.
                     if (block.Left < 0 || block.Top < 0 || block.Right > 1 || block.Bottom > 1 || block.Left >= block.Right || block.Top >= block.Bottom) continue;
-                    sources.Add((new ScalarRecipeSource(Stage: "value", Kind: "block", Page: block, Label: null, Text: null, Operations: []), "the value at this place on the page", Layout));
+                    sources.Add((new ScalarRecipeSource(Id: "value", Selection: "block", Region: block, Anchor: null, AnchorRegion: null, Operations: []), "the value at this place on the page", Layout));
                 }
             }
 
@@ -87,10 +87,10 @@ internal static partial class RuleSearch
                 var where = selection.IndexOf(answer, StringComparison.Ordinal);
                 if (where < 0) continue;
 
-                if (normalising is not null) foreach (var (operations, perN) in NormalisedCuts(selection, where, answer, example.Answer, shapes!))
+                if (normalising is not null) foreach (var (operations, perN) in Cuts(selection, where, answer, example.Answer, shapes!))
                     normalising.Add(FromCut(operations, perN));
 
-                foreach (var (operations, per) in Cuts(selection, where, answer, example.Answer, kind))
+                foreach (var (operations, per) in Candidates(selection, where, answer, kind, example.Answer))
                 {
                     // A reading found only after normalising the line goes to the normalised candidates instead of being offered.
                     if (normalised)
@@ -126,7 +126,7 @@ internal static partial class RuleSearch
             {
                 var block = new ScalarRecipeBox(Clamp(area.Left - thin), Clamp(area.Top - thin / 2), Clamp(area.Right + thin * 3), Clamp(area.Bottom + thin / 2));
                 if (block.Left < 0 || block.Top < 0 || block.Right > 1 || block.Bottom > 1) continue;
-                yield return new Candidate(Recipe(new ScalarRecipeSource(Stage: "value", Kind: "block", Page: block, Label: null, Text: null, Operations: [new ScalarRecipeOperation("trim")])), "the lines at this place on the page", layout) { Page = which };
+                yield return new Candidate(Recipe(new ScalarRecipeSource(Id: "value", Selection: "block", Region: block, Anchor: null, AnchorRegion: null, Operations: [new ScalarRecipeOperation("trim")])), "the lines at this place on the page", layout) { Page = which };
             }
 
             // At most four label lines outside the run are tried as anchors.
@@ -137,7 +137,7 @@ internal static partial class RuleSearch
                 {
                     var rows = new ScalarRecipeBox(Clamp(Math.Max(area.Left - labelBox.Left - thin, 0.001 - labelBox.Left)), Clamp(Math.Max(area.Top - labelBox.Top - thin / 2, 0.001 - labelBox.Top)), Clamp(Math.Min(area.Right - labelBox.Left + thin * 3, 0.999 - labelBox.Left)), Clamp(Math.Min(area.Bottom - labelBox.Top + thin / 2, 0.999 - labelBox.Top)));
                     if (rows.Left >= rows.Right || rows.Top >= rows.Bottom) continue;
-                    yield return new Candidate(Recipe(new ScalarRecipeSource(Stage: "value", Kind: "rows", Page: rows, Label: name, Text: Everything, Operations: [new ScalarRecipeOperation("trim")])), "the lines below \"" + name + "\"") { Page = which };
+                    yield return new Candidate(Recipe(new ScalarRecipeSource(Id: "value", Selection: "rows", Region: rows, Anchor: name, AnchorRegion: Everything, Operations: [new ScalarRecipeOperation("trim")])), "the lines below \"" + name + "\"") { Page = which };
                 }
             }
         }

@@ -194,7 +194,7 @@ internal static partial class RuleSearch
                         // The substring keeps the read's own casing, because the match ignores
                         // case.
                         var at = read.IndexOf(answer, StringComparison.OrdinalIgnoreCase);
-                        foreach (var (operations, description) in Cuts(read, at, read.Substring(at, answer.Length), answer, kind).Take(ParentsPerStep))
+                        foreach (var (operations, description) in Candidates(read, at, read.Substring(at, answer.Length), kind, answer).Take(ParentsPerStep))
                             candidates.Add(Mutated([.. source.Operations, .. operations], description));
                         break;
                     }
@@ -258,7 +258,7 @@ internal static partial class RuleSearch
         var span = Locate(text, example.Answer, kind);
         if (span is null) yield break;
         var (start, length) = span.Value;
-        foreach (var cut in Cuts(text, start, text.Substring(start, length), example.Answer, kind))
+        foreach (var cut in Candidates(text, start, text.Substring(start, length), kind, example.Answer))
             yield return cut;
     }
 

@@ -51,7 +51,7 @@ internal static partial class RuleSearch
     private static ScalarReadingRecipe Recipe(ScalarRecipeSource source) =>
         new(source.Operations.Any(op => op.Kind is "keep" or "shape") ? 4
             : source.Operations.Any(op => op.Kind is "replace" or "reformat") ? 3 : 2,
-            [new ScalarRecipeBranch("main", [source], ["value"])]);
+            [new ScalarRecipeBranch("main", [source], ["value"], "")]);
 
     private static string? Selected(ScalarRecipeSource source, PageResult page)
     {

@@ -194,10 +194,10 @@ internal static partial class RuleSearch
             // a fallback seed even after it has been used, so a step still has seeds when the new
             // wrong ones run out.
             List<int> wrong = Enumerable.Range(0, n).Where(label => current[label] == Verdict.Wrong)
-                .Concat(Enumerable.Range(0, n).Where(label => current[label] == Verdict.Missed)).ToList();
+                .Concat(Enumerable.Range(0, n).Where(label => current[label] == Verdict.Declined)).ToList();
             // Up to six failing examples not yet used as seeds.
             List<int> seeds = wrong.Where(label => !used.Contains(SeedKey(train[label]))).Take(6).ToList();
-            if (seeds.Count < 6) seeds.AddRange(Enumerable.Range(0, n).Where(label => current[label] == Verdict.Missed)
+            if (seeds.Count < 6) seeds.AddRange(Enumerable.Range(0, n).Where(label => current[label] == Verdict.Declined)
                 .Take(6 - seeds.Count));
             List<Scored> parents = best.Concat(frontier).Concat(
                     pool.OrderByDescending(item => item.Score).ThenBy(item => item.Declined))

@@ -75,10 +75,8 @@ internal static partial class RuleSearch
             yield break;
 
         var lines = page.Lines
-            .Select((line, index) => (Index: index, Line: line, Box: new ScalarRecipeBox(
-                line.Left / (double)page.PixelWidth, line.Top / (double)page.PixelHeight,
-                line.Right / (double)page.PixelWidth, line.Bottom / (double)page.PixelHeight)))
-            .Where(l => l.Line.Text.Trim().Length > 0)
+            .Select((line, index) => (Index: index, Line: line, Box: Box(line, page)!))
+            .Where(l => l.Box is not null && l.Line.Text.Trim().Length > 0)
             .ToList();
         // The match ignores case, so the printed value keeps the page's own casing and can differ
         // from the answer.
@@ -158,7 +156,7 @@ internal static partial class RuleSearch
 
                 // Only the first eight cuts are tried for each anchor and margin, so the order in
                 // which Cuts yields extents decides which ones survive.
-                foreach (var (operations, note) in Cuts(selected, start, printed, example.Answer, kind).Take(8))
+                foreach (var (operations, note) in Candidates(selected, start, printed, kind, example.Answer).Take(8))
                 {
                     var candidate = new Candidate(Recipe(source with { Operations = operations }),
                         "the value at its offset from \"" + anchor + "\", " + note, null);
