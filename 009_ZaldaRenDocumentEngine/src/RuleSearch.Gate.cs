@@ -106,6 +106,19 @@ internal static partial class RuleSearch
             : gate;
     }
 
+    /// <summary>Values set against their examples' confirmed answers: right, wrong, or left blank.</summary>
+    internal static OwnNameScore Score(IEnumerable<(string Value, SearchExample Example)> scored, string kind = "text")
+    {
+        int right = 0, wrong = 0, blank = 0;
+        foreach (var (value, example) in scored)
+        {
+            if ((value ?? "").Trim().Length == 0) blank++;
+            else if (example.Answers(value!, kind)) right++;
+            else wrong++;
+        }
+        return new OwnNameScore(right, wrong, blank);
+    }
+
     private static RuleTally Tally(IReadOnlyList<Verdict> verdicts) =>
         new(verdicts.Count(verdict => verdict == Verdict.Right), verdicts.Count(verdict => verdict == Verdict.Wrong),
             verdicts.Count(verdict => verdict is Verdict.Declined or Verdict.Seed));
