@@ -87,7 +87,7 @@ internal static partial class RuleSearch
                 var where = selection.IndexOf(answer, StringComparison.Ordinal);
                 if (where < 0) continue;
 
-                if (normalising is not null) foreach (var (operations, perN) in Cuts(selection, where, answer, example.Answer, shapes!))
+                if (normalising is not null) foreach (var (operations, perN) in NormalisedCuts(selection, where, answer, example.Answer, shapes!))
                     normalising.Add(FromCut(operations, perN));
 
                 foreach (var (operations, per) in Candidates(selection, where, answer, kind, example.Answer))

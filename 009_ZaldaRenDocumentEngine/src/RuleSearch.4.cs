@@ -10,7 +10,7 @@ internal static partial class RuleSearch
         var candidates = new List<Candidate>();
         var count = examples.Count;
 
-        string LayoutOf(int index) => Layout(examples[index]);
+        string LayoutOf(int index) => examples[index].Layout ?? "unrecognised";
 
         foreach (var rule in rules)
         {

@@ -6,17 +6,6 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal static partial class RuleSearch
 {
-    /// <summary>An example's layout; a page of no known layout is "unrecognised".</summary>
-    private static string Layout(SearchExample example) => example.Layout ?? "unrecognised";
-
-    /// <summary>A candidate reading the source, described by its template and the cut that shapes it.</summary>
-    private static Candidate FromSource(ScalarRecipeSource source, string per, Candidate template) =>
-        template with
-        {
-            Recipe = Recipe(source),
-            Description = per.Length == 0 ? template.Description : $"{template.Description}, {per}"
-        };
-
     /// <summary>
     /// A seed's candidates: the parent's source cut anew around the seed's answer, then what the
     /// seed's own pages propose, each marked with the seed and its rank.
