@@ -31,15 +31,6 @@ internal sealed partial class DocumentPipeline
     // The account of this pipeline's reader turns that could not reach the reader.
     private readonly ModelReachabilityLedger _reachability = new();
 
-    /// <summary>How many layout field reads run at once: the reader pool's width, one while none runs.</summary>
-    internal int LayoutFieldReaderWidth => Volatile.Read(ref _layoutFieldReaderPool)?.Width ?? 1;
-
-    /// <summary>Reads a layout's fields with the layout field reader; refused while no reader runs.</summary>
-    internal Task<LayoutQaResult> ReadLayoutFieldsAsync(LayoutQaRequest request, CancellationToken cancellationToken) =>
-        (Volatile.Read(ref _layoutFieldReaderPool)
-            ?? throw new LayoutFieldReaderUnavailableException("The layout field reader is not running on this computer."))
-        .ReadAsync(request, cancellationToken);
-
     /// <summary>Whether the supplemental table reader is running, and how many documents it reads at once.</summary>
     internal bool SupplementalAvailable => _supplemental?.IsAvailable == true;
 
