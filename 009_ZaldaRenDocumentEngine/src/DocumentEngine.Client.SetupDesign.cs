@@ -101,7 +101,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 // The guided design is intentionally capped by StepTimeout; its deadline is not
                 // a failed scan or an admitted partial parse. The ordinary question ladder
                 // remains the owner for resolution.
-                EngineLog.Write("Setup design ask reached its deadline; asking the chain instead.");
+                EngineLog.Write($"Setup design ask reached its deadline; asking the chain instead.");
                 return null;
             }
             finally
@@ -306,7 +306,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 // and the ordinary visible background state; cancellation still wins.
                 ReferenceCheckDisposition = "timed-out";
                 EngineLog.Write(
-                    "Optional setup reference reached its deadline; independent discovery retained.");
+                    $"Optional setup reference reached its deadline; independent discovery retained.");
                 return independent;
             }
             catch (HttpRequestException)
@@ -314,7 +314,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 token.ThrowIfCancellationRequested();
                 ReferenceCheckDisposition = "failed";
                 EngineLog.Write(
-                    "Optional setup reference transport failed; independent discovery retained.");
+                    $"Optional setup reference transport failed; independent discovery retained.");
                 return independent;
             }
             }
@@ -327,7 +327,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 // neither erase nor stall useful source evidence.
                 ReferenceCheckDisposition = "timed-out";
                 EngineLog.Write(
-                    "Optional setup reference reached its deadline waiting for the reasoner; independent discovery retained.");
+                    $"Optional setup reference reached its deadline waiting for the reasoner; independent discovery retained.");
                 return independentlyDiscovered;
             }
             finally

@@ -1857,7 +1857,7 @@ internal sealed class ExportCoordinator
         catch (Exception erred) when (DiskSpace.Caused(erred, _dataRoot))
         {
             EngineLog.Write(
-                "Export: a document waiting for room couldn't be marked, because the disk is full.");
+                $"Export: a document waiting for room couldn't be marked, because the disk is full.");
         }
     }
 

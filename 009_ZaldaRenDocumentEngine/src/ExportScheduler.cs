@@ -643,7 +643,7 @@ internal sealed class ExportScheduler : IDisposable
         }
         else
         {
-            EngineLog.Write("Export scheduler shutdown left cancellation-resistant work for process exit.");
+            EngineLog.Write($"Export scheduler shutdown left cancellation-resistant work for process exit.");
         }
     }
 }

@@ -139,7 +139,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             var session = await AdvisorSession.StartAsync(runtime, model, client._processLifetime,
                     token, reasoning: false, contextLimit: 24_576)
                 .ConfigureAwait(false);
-            EngineLog.Write("AI reviewer started: Qwen3.5-4B on the processor, reading OCR text");
+            EngineLog.Write($"AI reviewer started: Qwen3.5-4B on the processor, reading OCR text");
             return new AiReviewSession(client, session, releaseFailure);
         }
         catch (AdvisorShutdownException exception)
