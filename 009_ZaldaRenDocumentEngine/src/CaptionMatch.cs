@@ -42,6 +42,22 @@ internal static partial class CaptionMatch
     public static string Key(string text) => string.Join(' ', Words(text));
 
     /// <summary>
+    /// How much an answer and a caption overlap, from 0 to 1: twice the words they share over the
+    /// words of both (each word counted once), so an answer that repeats the caption scores 1.
+    /// </summary>
+    public static double Score(string answer, string caption)
+    {
+        var answerWords = Words(answer ?? string.Empty).ToHashSet(StringComparer.Ordinal);
+        var captionWords = Words(caption ?? string.Empty).ToHashSet(StringComparer.Ordinal);
+        if (answerWords.Count == 0 || captionWords.Count == 0)
+        {
+            return 0;
+        }
+        int shared = captionWords.Count(answerWords.Contains);
+        return 2.0 * shared / (answerWords.Count + captionWords.Count);
+    }
+
+    /// <summary>
     /// The index, within <paramref name="captions"/>, of the caption that
     /// answers the question; or <see langword="null"/> if no single caption
     /// clearly does.

@@ -31,7 +31,7 @@ internal static class ChoiceRecognition
 
         // Captions found near the answer's text. Indexes into `captions` below are also indexes
         // into `found`, since both keep the same order.
-        var found = page.Near(field.Value);
+        var found = page.Near([field.Value]);
         var captions = found.Select(caption => caption.Caption).ToArray();
         // Yields the index of the single best-matching caption, or null when none wins outright.
         var answered = CaptionMatch.Best(field.Value, captions);
@@ -69,7 +69,7 @@ internal static class ChoiceRecognition
                 // The verdict is taken over the ink of all member boxes together. The observation
                 // records only whether it came out as "one-mark".
                 captionOneMark = CheckboxMarks.Decide(
-                    group.Select(member => CheckboxMarks.InkInside(page.Image, member.Box))).Verdict == "one-mark";
+                    group.Select(member => CheckboxMarks.InkInside(page.Image, member.Box)).ToArray()).Verdict == "one-mark";
             }
         }
 
@@ -196,7 +196,7 @@ internal static class ChoiceRecognition
 
     /// <summary>One layout's print, re-read for the commonly named options.</summary>
     private static IReadOnlyList<OptionBox> OnOptions(IReadOnlyList<OptionBox> boxes, IReadOnlyList<string> options)
-        => options.Select(option => (option, printed: CaptionMatch.Best(option, boxes.Select(box => box.Option))))
+        => options.Select(option => (option, printed: CaptionMatch.Best(option, boxes.Select(box => box.Option).ToArray())))
             .Where(item => item.printed is not null)
             .Select(item => boxes[item.printed!.Value] with { Option = item.option })
             .ToArray();

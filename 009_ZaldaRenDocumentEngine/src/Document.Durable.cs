@@ -416,14 +416,17 @@ internal sealed partial class DocumentStore : IDisposable
         submitted = ReconcileTableLearningUse(correctingType ? null : stored, submitted);
         if (correctingType)
         {
-            DocumentResult record = submitted with { DocumentTypeVerified = true, DocumentTypeSource = null, ReaderTypeName = null };
             // The first prediction is kept across repeated corrections: an existing original wins
             // over the current stored type.
-            record.DocumentTypeOriginalPrediction = stored.DocumentTypeOriginalPrediction ?? stored.DocumentType;
-            record.DocumentTypeOriginalConfidence = stored.DocumentTypeOriginalConfidence ?? stored.DocumentTypeConfidence;
-            record.DocumentTypeExampleSupport = 0;
-            record.DocumentTypeMatchingCues = null;
-            record.DocumentTypeTrust = DocumentTypeTrustLevel.Unspecified;
+            DocumentResult record = submitted with
+            {
+                DocumentTypeVerified = true, DocumentTypeSource = null, ReaderTypeName = null,
+                DocumentTypeOriginalPrediction = stored.DocumentTypeOriginalPrediction ?? stored.DocumentType,
+                DocumentTypeOriginalConfidence = stored.DocumentTypeOriginalConfidence ?? stored.DocumentTypeConfidence,
+                DocumentTypeExampleSupport = 0,
+                DocumentTypeMatchingCues = null,
+                DocumentTypeTrust = DocumentTypeTrustLevel.Unspecified
+            };
             return record;
         }
         bool confirmingVerifiedType = corrections.Any((correction) => correction.TargetId.Equals(submitted.Id, StringComparison.Ordinal) &&
@@ -467,17 +470,17 @@ internal sealed partial class DocumentStore : IDisposable
         // Stored rows whose index occurs more than once are left out, so ambiguous rows never
         // vouch for a submitted row.
         var originals = (stored?.LineItems ?? Array.Empty<LineItemRow>())
-            .GroupBy((row) => row.Index).Where((group) => group.Count() == 1)
+            .GroupBy((row) => row.RowNumber).Where((group) => group.Count() == 1)
             .ToDictionary((group) => group.Key, (group) => group.Single());
-        HashSet<int> unique = submitted.LineItems.GroupBy((row) => row.Index).Where((group) => group.Count() == 1).Select((group) => group.Key).ToHashSet();
+        HashSet<int> unique = submitted.LineItems.GroupBy((row) => row.RowNumber).Where((group) => group.Count() == 1).Select((group) => group.Key).ToHashSet();
         return submitted with
         {
             LineItems = [.. submitted.LineItems.Select((row) =>
-                originals.TryGetValue(row.Index, out LineItemRow? original) &&
+                originals.TryGetValue(row.RowNumber, out LineItemRow? original) &&
                 row == original with { LearningExperimentId = row.LearningExperimentId, ExportReaderIdentity = row.ExportReaderIdentity } &&
                 original.LearningExperimentId == row.LearningExperimentId &&
                 original.ExportReaderIdentity == row.ExportReaderIdentity &&
-                unique.Contains(row.Index)
+                unique.Contains(row.RowNumber)
                     ? row
                     : row with { LearningExperimentId = null, ExportReaderIdentity = null })]
         };
