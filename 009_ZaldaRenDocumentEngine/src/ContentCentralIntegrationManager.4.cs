@@ -272,10 +272,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         }
         catch (Exception failure)
         {
-            EngineLog.Write(new EngineLogLine(49, 1)
-                .AppendLiteral("Protected credential cleanup was deferred after ")
-                .AppendFormatted(EngineLogTerm.Word(failure.GetType().Name))
-                .AppendLiteral("."));
+            EngineLog.Write($"Protected credential cleanup was deferred after {EngineLogTerm.Word(failure.GetType().Name)}.");
             EnsureCredentialCleanupRetry();
         }
     }
@@ -388,13 +385,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         }
         catch (Exception failure)
         {
-            EngineLog.Write(new EngineLogLine(68, 2)
-                .AppendLiteral("Protected credential cleanup claim release for ")
-                .AppendFormatted(EngineLogTerm.Word(claim.CredentialReference))
-                .AppendLiteral(" was deferred after ")
-                .AppendFormatted(
-                    EngineLogTerm.Word(failure.GetType().Name))
-                .AppendLiteral("."));
+            EngineLog.Write($"Protected credential cleanup claim release for {EngineLogTerm.Word(claim.CredentialReference)} was deferred after {EngineLogTerm.Word(failure.GetType().Name)}.");
             return false;
         }
     }
@@ -473,12 +464,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 catch (Exception failure)
                 {
                     EngineLog.Write(
-                        new EngineLogLine(55, 1)
-                            .AppendLiteral(
-                                "Protected credential cleanup retry was deferred after ")
-                            .AppendFormatted(
-                                EngineLogTerm.Word(failure.GetType().Name))
-                            .AppendLiteral("."));
+                        $"Protected credential cleanup retry was deferred after {EngineLogTerm.Word(failure.GetType().Name)}.");
                     drained = new CredentialCleanupDrainResult(
                         Pending: true,
                         Progressed: false);
@@ -524,12 +510,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     catch (Exception failure)
                     {
                         EngineLog.Write(
-                            new EngineLogLine(64, 1)
-                                .AppendLiteral(
-                                    "Protected credential cleanup retry state was unavailable after ")
-                                .AppendFormatted(
-                                    EngineLogTerm.Word(failure.GetType().Name))
-                                .AppendLiteral("."));
+                            $"Protected credential cleanup retry state was unavailable after {EngineLogTerm.Word(failure.GetType().Name)}.");
                     }
                 }
             }
