@@ -34,7 +34,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
     internal ContentCentralIntegrationManager(
         DocumentStore store,
         IContentCentralCredentialStore credentials,
-        Func<string, string, TimeSpan, ContentCentralClient> clientFactory,
+        Func<string, string, TimeSpan, ContentCentralClient>? clientFactory = null,
         TimeSpan? boundPreviewDeadline = null,
         int boundPreviewParallelism = 4,
         TimeSpan? connectionDeadline = null,
@@ -97,7 +97,8 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         }
         _store = store;
         _credentials = credentials;
-        _clientFactory = clientFactory;
+        // Without a factory the manager talks to the server itself.
+        _clientFactory = clientFactory ?? ((baseUrl, key, timeout) => new ContentCentralClient(baseUrl, key, timeout));
         _boundPreviewDeadline = resolvedBoundPreviewDeadline;
         _connectionDeadline = resolvedConnectionDeadline;
         _proposalDeadline = resolvedProposalDeadline;
