@@ -1,15 +1,11 @@
 namespace ZaldaRen.DocumentEngine;
 
-/// <summary>One window of pages the reader is asked about boundaries in, numbered in plan order.</summary>
+/// <summary>
+/// One run of consecutive pages asked together where documents begin; Index is the window's place
+/// in the batch and the slot its answer is kept in.
+/// </summary>
 internal sealed record BoundaryWindow(int Index, IReadOnlyList<PageResult> Pages)
 {
     /// <summary>How many pages the window holds.</summary>
     public int Count => Pages.Count;
-}
-
-/// <summary>Every window's answer about one page, in window order.</summary>
-internal sealed record BoundaryVote(int PageNumber, IReadOnlyList<SemanticBoundaryDecision> Answers)
-{
-    /// <summary>The windows that read the page disagree on whether it starts a document.</summary>
-    public bool Disputed => Answers.Select(answer => answer.StartsNewDocument).Distinct().Count() > 1;
 }

@@ -38,11 +38,8 @@ public sealed record ContentCentralFilingItem(
     string? FieldId = null,
     string? Literal = null,
     string? DatePart = null,
-    int? MaximumCharacters = null)
-{
-    /// <summary>The line-item group a "group" item names; null for every other kind.</summary>
-    public string? GroupId { get; init; }
-}
+    int? MaximumCharacters = null,
+    string? GroupId = null);
 
 /// <summary>
 /// EmptyFieldText stands in for empty field values, and InvalidCharacterReplacement replaces

@@ -1,141 +1,90 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// The engine's Content Central keys, under the data root's content-central-keys folder, each
-/// protected with Windows data protection for the current user. The desktop hands a new key over
-/// as a pending file named by its reference (reference.pending, the protected key); adopting it
-/// binds it to the server address it was entered for and gives it a fresh reference of its own, so
-/// a key is only ever read back for the address it was adopted with. Pending keys never adopted
-/// are listed for cleanup once they are old.
+/// Content Central API keys kept under the data root, protected for the current user (DPAPI). The
+/// desktop hands a key over as <c>&lt;reference&gt;.pending</c>; adopting it binds it to the server
+/// it was given for, and a key is only read back for that same server.
 /// </summary>
 internal sealed class ContentCentralCredentialStore : IContentCentralCredentialStore
 {
-    private const string Pending = ".pending";
-    private const string Adopted = ".key";
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("ZaldaRen Content Central key");
-
+    private const string FolderName = "content-central-keys";
     private readonly string _root;
-    private readonly object _gate = new();
 
-    internal ContentCentralCredentialStore(string dataRoot)
-    {
-        _root = Path.Combine(dataRoot, "content-central-keys");
-    }
+    public ContentCentralCredentialStore(string dataRoot)
+        => _root = Path.Combine(Path.GetFullPath(dataRoot), FolderName);
 
+    private sealed record StoredKey(string Origin, string ProtectedKey);
+
+    /// <summary>Binds a handed-over key to its server and answers the reference it is read by.</summary>
     public string AdoptReference(string reference, string baseUrl)
     {
-        Require(reference);
-        lock (_gate)
-        {
-            // A reference already adopted for this address stands as it is.
-            if (File.Exists(PathOf(reference, Adopted)))
-            {
-                _ = Read(reference, baseUrl);
-                return reference;
-            }
-            string pending = PathOf(reference, Pending);
-            if (!File.Exists(pending))
-            {
-                throw new InvalidDataException("That Content Central key is no longer waiting to be saved; enter it again.");
-            }
-            byte[] key = Unprotect(File.ReadAllBytes(pending));
-            try
-            {
-                string adopted = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-                byte[] bound = Encoding.UTF8.GetBytes(Normalize(baseUrl) + "\n" + Convert.ToBase64String(key));
-                try
-                {
-                    Directory.CreateDirectory(_root);
-                    string target = PathOf(adopted, Adopted);
-                    string temporary = target + ".tmp";
-                    File.WriteAllBytes(temporary, Protect(bound));
-                    File.Move(temporary, target);
-                }
-                finally
-                {
-                    CryptographicOperations.ZeroMemory(bound);
-                }
-                File.Delete(pending);
-                return adopted;
-            }
-            finally
-            {
-                CryptographicOperations.ZeroMemory(key);
-            }
-        }
+        var origin = Origin(baseUrl);
+        var kept = PathOf(reference, ".key");
+        if (File.Exists(kept))
+            return Load(kept).Origin == origin
+                ? reference
+                : throw new InvalidDataException("That Content Central key was given for another server.");
+        var pending = PathOf(reference, ".pending");
+        if (!File.Exists(pending))
+            throw new InvalidDataException("That Content Central key is no longer available. Enter it again.");
+        var adopted = Guid.NewGuid().ToString("N");
+        var json = JsonSerializer.Serialize(new StoredKey(origin, Convert.ToBase64String(File.ReadAllBytes(pending))));
+        var temporary = PathOf(adopted, ".tmp");
+        File.WriteAllText(temporary, json);
+        File.Move(temporary, PathOf(adopted, ".key"));
+        File.Delete(pending);
+        return adopted;
     }
 
     public string Read(string reference, string baseUrl)
     {
-        Require(reference);
-        string path = PathOf(reference, Adopted);
+        var path = PathOf(reference, ".key");
         if (!File.Exists(path))
-        {
-            throw new InvalidDataException("The saved Content Central key is missing; enter it again.");
-        }
-        byte[] bound = Unprotect(File.ReadAllBytes(path));
-        try
-        {
-            string text = Encoding.UTF8.GetString(bound);
-            int split = text.IndexOf('\n');
-            if (split < 0 || !string.Equals(text[..split], Normalize(baseUrl), StringComparison.Ordinal))
-            {
-                throw new InvalidDataException("The saved Content Central key belongs to a different server address.");
-            }
-            return Encoding.UTF8.GetString(Convert.FromBase64String(text[(split + 1)..]));
-        }
-        finally
-        {
-            CryptographicOperations.ZeroMemory(bound);
-        }
+            throw new InvalidDataException("The saved Content Central key is missing. Enter it again.");
+        var stored = Load(path);
+        if (stored.Origin != Origin(baseUrl))
+            throw new InvalidDataException("That Content Central key was given for another server.");
+        return Encoding.UTF8.GetString(ProtectedData.Unprotect(
+            Convert.FromBase64String(stored.ProtectedKey), null, DataProtectionScope.CurrentUser));
     }
 
     public void Delete(string reference)
     {
-        Require(reference);
-        lock (_gate)
-        {
-            File.Delete(PathOf(reference, Adopted));
-            File.Delete(PathOf(reference, Pending));
-        }
+        File.Delete(PathOf(reference, ".key"));
+        File.Delete(PathOf(reference, ".pending"));
     }
 
+    /// <summary>Handed-over keys that were never adopted, older than the instant given.</summary>
     public IReadOnlyList<string> ListCleanupCandidates(DateTimeOffset olderThanUtc)
-    {
-        if (!Directory.Exists(_root))
-        {
-            return [];
-        }
-        return Directory.EnumerateFiles(_root, "*" + Pending)
-            .Where(path => File.GetLastWriteTimeUtc(path) < olderThanUtc.UtcDateTime)
-            .Select(path => Path.GetFileNameWithoutExtension(path))
-            .Where(IsReference)
-            .Order(StringComparer.Ordinal)
-            .ToArray();
-    }
+        => !Directory.Exists(_root)
+            ? []
+            : Directory.EnumerateFiles(_root, "*.pending")
+                .Where(file => File.GetLastWriteTimeUtc(file) < olderThanUtc.UtcDateTime)
+                .Select(file => Path.GetFileNameWithoutExtension(file))
+                .Where(IsReference)
+                .ToList();
 
-    private string PathOf(string reference, string extension) => Path.Combine(_root, reference + extension);
+    private static StoredKey Load(string path)
+        => JsonSerializer.Deserialize<StoredKey>(File.ReadAllText(path))
+           ?? throw new InvalidDataException("The saved Content Central key is unreadable.");
 
-    private static string Normalize(string baseUrl) => baseUrl.Trim().TrimEnd('/').ToLowerInvariant();
-
-    /// <summary>A reference is a plain token (letters, digits, '-' and '_'), so it can never name a path outside the store.</summary>
-    private static bool IsReference(string? reference) =>
-        reference is { Length: > 0 and <= 128 } && reference.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_');
-
-    private static void Require(string reference)
+    private string PathOf(string reference, string extension)
     {
         if (!IsReference(reference))
-        {
-            throw new InvalidDataException("That is not a Content Central key reference.");
-        }
+            throw new InvalidDataException("The Content Central key reference is not valid.");
+        Directory.CreateDirectory(_root);
+        return Path.Combine(_root, reference + extension);
     }
 
-    private static byte[] Protect(byte[] data) =>
-        ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
+    private static bool IsReference(string reference)
+        => reference.Length is > 0 and <= 64 && reference.All(c => char.IsAsciiLetterOrDigit(c) || c == '-');
 
-    private static byte[] Unprotect(byte[] data) =>
-        ProtectedData.Unprotect(data, Entropy, DataProtectionScope.CurrentUser);
+    private static string Origin(string baseUrl)
+        => Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri)
+            ? uri.GetLeftPart(UriPartial.Authority).ToLowerInvariant()
+            : throw new InvalidDataException("The Content Central address is not valid.");
 }

@@ -31,6 +31,12 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         get { lock (_credentialCleanupDrainGate) return _retainedCredentialCleanup.Count; }
     }
 
+    /// <summary>The engine's manager, reaching each server through its own Content Central client.</summary>
+    internal ContentCentralIntegrationManager(DocumentStore store, IContentCentralCredentialStore credentials)
+        : this(store, credentials, (baseUrl, apiKey, timeout) => new ContentCentralClient(baseUrl, apiKey, timeout))
+    {
+    }
+
     internal ContentCentralIntegrationManager(
         DocumentStore store,
         IContentCentralCredentialStore credentials,

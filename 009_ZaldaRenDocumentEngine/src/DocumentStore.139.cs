@@ -9,18 +9,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private SqliteConnection _connection { get; }
-    private readonly StoreWriterConnection _writerConnection;
-    internal Action<string, string>? WholeReadUnderWriterGateForTests { get; set; }
-    private readonly JsonSerializerOptions _json;
-    private readonly object _gate;
-    internal static bool IncrementalDerivations { get; set; }
-    private const int DerivationHistory = 32;
-    private readonly Dictionary<(string, string), DocumentDerivation> _documentDerivations;
-    private readonly Dictionary<(string, string), DocumentDerivation> _otherDerivations;
-    private readonly Dictionary<(string, string), object> _documentDerivationGates;
-    private readonly Dictionary<(string, string), object> _otherDerivationGates;
-    private static long _derivationRevisions;
     /// <summary>
     /// Returns a copy of the cached per-document map for (jobId, name), patched from the change
     /// ledger when a kept derivation exists; otherwise loads it whole and keeps it if the ledger
@@ -44,7 +32,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             if (cold == ColdLoad.Refused)
                 return null!;
-            if (cold == ColdLoad.OnWriter)
+            if (cold == ColdLoad.Here)
                 return new DocumentParts<T>(load(connection, transaction, null), Interlocked.Increment(ref _derivationRevisions), null);
             using var snapshot = OpenReadSnapshotConnection(name);
             using var snapshotTransaction = snapshot.BeginTransaction(deferred: true);
@@ -111,8 +99,8 @@ internal sealed partial class DocumentStore : IDisposable
                 }
             }
             // On the writer-only path a large patch set is still loaded on the writer, because
-            // OnWriter never opens a snapshot.
-            if (patched && changedDocuments.Count > 400 && cold != ColdLoad.OnWriter)
+            // Here never opens a snapshot.
+            if (patched && changedDocuments.Count > 400 && cold != ColdLoad.Here)
             {
                 if (cold == ColdLoad.Refused)
                     return null!;
@@ -287,7 +275,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// Removes the gates together with the derivations. Callers waiting on a removed gate notice
     /// the swap and retry, and their later KeepWhileGateIs calls are refused.
     /// </summary>
-    private void ForgetDerivations(Dictionary<(string, string), DocumentDerivation> derivations, Func<(string, string), bool> forget)
+    private void ForgetDerivations(Dictionary<(string Job, string Name), DocumentDerivation> derivations, Func<(string Job, string Name), bool> forget)
     {
         var gates = ReferenceEquals(derivations, _documentDerivations) ? _documentDerivationGates : _otherDerivationGates;
         lock (gates)

@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>SQLite memory for captured values and user corrections.</summary>
-sealed partial class DocumentStore : IDisposable
+internal sealed partial class DocumentStore : IDisposable
 {
     /// <summary>The source document key: the example's source, else one made from its original text.</summary>
     internal static string SourceKey(SearchExample example) => example.Source ?? "document:" + example.Original;
@@ -56,9 +56,9 @@ sealed partial class DocumentStore : IDisposable
     /// <summary>
     /// Whether the value exports the same as the confirmed answer for the field's kind.
     /// </summary>
-    private static bool SameAsConfirmed(string value, ref aob fieldLocals, ref aoc answerLocals)
+    private static bool SameAsConfirmed(string value, JobFieldDefinition field, string confirmed)
         =>
-            AnswerComparison.SameExport(value, answerLocals.confirmed, fieldLocals.field.Kind);
+            AnswerComparison.SameExport(value, confirmed, field.Kind);
 
     /// <summary>
     /// Estimates a string as a fixed 22 bytes of overhead plus two bytes per UTF-16 char; "abc"
@@ -110,9 +110,9 @@ sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>Whether a stored decision still holds this key back: never, dismissed until the saved support has been exceeded, or snoozed until its date has passed.</summary>
-    private static bool IsHeldBack(string key, int support, ref aqf locals)
+    private static bool Obsolete(string key, int support, IReadOnlyDictionary<string, (string, int, string)> decisions, DateTimeOffset now)
         =>
-            locals.decisions.TryGetValue(
+            decisions.TryGetValue(
                        key,
                        out (string state, int support, string until) record
                    ) && record.state switch {
@@ -120,7 +120,7 @@ sealed partial class DocumentStore : IDisposable
                            true, "dismissed" =>
                            support <= record.support,
                            "snoozed" =>
-                           record.until is null || !DateTimeOffset.TryParse(record.until, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset date) || date > locals.now, _ =>
+                           record.until is null || !DateTimeOffset.TryParse(record.until, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTimeOffset date) || date > now, _ =>
                                false
                        };
 
@@ -176,21 +176,21 @@ sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal static List<T> ListFor<T>(Dictionary<string, List<T>> by, string document) => by.TryGetValue(document, out var found) ? found : by[document] = [];
 
-    private void NoteDifference(string name, object kept, object original, ref arq locals)
+    private void NoteDifference(string name, object kept, object original, List<string> differences)
     {
         // Values are compared through their serialized JSON with the store's options, so reference
         // equality and member types do not matter, only the output text.
         if (JsonSerializer.Serialize(kept, _json) != JsonSerializer.Serialize(original, _json))
         {
-            locals.differences.Add(name);
+            differences.Add(name);
         }
     }
 
     private Guard EnterUndoJobSuggestion() => Enter("UndoJobSuggestion");
 
-    private static JsonElement? FindMember(string name, ref asa locals)
+    private static JsonElement? FindMember(string name, JsonElement row)
     {
-        foreach (JsonProperty member in locals.row.EnumerateObject())
+        foreach (JsonProperty member in row.EnumerateObject())
         {
             // The first member whose name matches ignoring case wins.
             if (member.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -203,9 +203,9 @@ sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>A row member's number as invariant text; its raw text where it does not fit a decimal.</summary>
-    private static string? MemberDecimalText(string name, ref asa locals)
+    private static string? MemberDecimalText(string name, JsonElement row)
     {
-        if (!(FindMember(name, ref locals) is { ValueKind: JsonValueKind.Number } value))
+        if (!(FindMember(name, row) is { ValueKind: JsonValueKind.Number } value))
         {
             return null;
         }
@@ -228,41 +228,9 @@ sealed partial class DocumentStore : IDisposable
             ? int.MaxValue
             : document.Pages.Min(@page => @page.Number);
 
-    /// <summary>Registers the document under a trimmed key, skipping blank keys.</summary>
-    private static void RegisterKey(string key, string document, ref atn locals)
-    {
-        if (string.IsNullOrWhiteSpace(key))
-        {
-            return;
-        }
-
-        // Trimmed keys share one set, so " A" and "A" register together.
-        if (!locals.byKey.TryGetValue(key.Trim(), out HashSet<string>? documents))
-        {
-            // Document sets compare ordinally, so ids differing only in case stay separate.
-            locals.byKey[key.Trim()] = documents = new HashSet<string>(StringComparer.Ordinal);
-        }
-
-        documents.Add(document);
-    }
-
-    private static void RefuseCannotMove(
-        (int Index, string Word, TruthRowDocument? Truth, bool Solid) item, string word, string sentence, ref atu locals
-    )
-    {
-        locals.refused.Add(new TruthRowRefusal(item.Index, item.Word, "cannot-move", [word])
-        {
-            Sentence = sentence
-        });
-    }
-
-    /// <summary>A column as a string; null where it is null or not text.</summary>
-    private static string? ReadText(int index, ref atx locals)
-        =>
-            locals.reader.IsDBNull(index) ? null : locals.reader.GetValue(index) as string;
-
     /// <summary>Records a type-removal learning reset for the type or one of its fields and returns its id.</summary>
-    private string InsertTypeRemovalReset(string scope, JobFieldDefinition? field, ref aun locals)
+    private string InsertTypeRemovalReset(string scope, JobFieldDefinition? field, SqliteTransaction transaction,
+        JobDefinition job, JobDocumentTypeDefinition type, string now)
     {
         // The id is a 32-digit hex GUID with no hyphens.
         string id = Guid.NewGuid().ToString("N");
@@ -270,19 +238,19 @@ sealed partial class DocumentStore : IDisposable
         {
             // The insert joins the caller's transaction so the reset is rolled back with the rest
             // of the removal.
-            command.Transaction = locals.transaction;
+            command.Transaction = transaction;
             command.CommandText = @"INSERT INTO learning_resets(reset_id,job_id,type_id,scope,field_id,created_at,scope_name,origin)
 VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
             command.Parameters.AddWithValue("$reset", id);
-            command.Parameters.AddWithValue("$job", locals.job.Id);
-            command.Parameters.AddWithValue("$type", locals.type.Id);
+            command.Parameters.AddWithValue("$job", job.Id);
+            command.Parameters.AddWithValue("$type", type.Id);
             command.Parameters.AddWithValue("$scope", scope);
             // A whole-type reset stores a null field id.
             command.Parameters.AddWithValue("$field", @field?.Id ?? (object)DBNull.Value);
-            command.Parameters.AddWithValue("$at", locals.now);
+            command.Parameters.AddWithValue("$at", now);
             // Field resets are named "type: field" so they can be told apart from the type-wide
             // reset.
-            command.Parameters.AddWithValue("$name", @field is null ? locals.type.Name : locals.type.Name + ": " + @field.Name);
+            command.Parameters.AddWithValue("$name", @field is null ? type.Name : type.Name + ": " + @field.Name);
             command.ExecuteNonQuery();
         }
 
@@ -378,9 +346,9 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
             measurement.Answers.Count;
 
     /// <summary>The saved type and field names matching the given names, ignoring case, if both are stored.</summary>
-    private static (string type, string field)? FindSavedTypeField(string typeName, string fieldName, ref axl locals)
+    private static (string type, string field)? FindSavedTypeField(string typeName, string fieldName, JobDefinition saved)
     {
-        JobDocumentTypeDefinition? type = locals.saved.DocumentTypes.FirstOrDefault(
+        JobDocumentTypeDefinition? type = saved.DocumentTypes.FirstOrDefault(
             item => item.Name.Equals(
                         typeName, StringComparison.OrdinalIgnoreCase
                     )
@@ -394,7 +362,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
         return type is not null && field is not null ? (type.Name, field.Name) : null;
     }
 
-    private static void RewriteLayouts(JsonNode? node, ref axz locals)
+    private static void VisitRuleLayouts(JsonNode? node, Func<string, string, IReadOnlyList<string>> rewrite)
     {
         if (node is JsonObject obj)
         {
@@ -406,7 +374,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
                 {
                     // A single layout takes only the first replacement; an empty rewrite keeps the
                     // original name.
-                    obj[name] = locals.rewrite(name, layout!) is { Count: >= 1 } replacements ? replacements[0] : layout;
+                    obj[name] = rewrite(name, layout!) is { Count: >= 1 } replacements ? replacements[0] : layout;
                     continue;
                 }
 
@@ -425,7 +393,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
                             continue;
                         }
 
-                        foreach (string replacement in locals.rewrite(name, layoutName))
+                        foreach (string replacement in rewrite(name, layoutName))
                         {
                             if (seen.Add(replacement))
                             {
@@ -440,7 +408,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
                 // Members other than layout references are searched recursively, so nested layouts
                 // are rewritten too.
-                RewriteLayouts(value, ref locals);
+                VisitRuleLayouts(value, rewrite);
             }
         }
         else
@@ -452,7 +420,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
             foreach (JsonNode? item in array)
             {
-                RewriteLayouts(item, ref locals);
+                VisitRuleLayouts(item, rewrite);
             }
         }
     }
@@ -462,23 +430,12 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
         =>
             string.Join("\u001F", terms.Order(StringComparer.OrdinalIgnoreCase));
 
-    /// <summary>Records one probe: when it ran, its target and its kinds.</summary>
-    private static void StampProbe(string when, string target, string[] kinds, ref azy locals)
-    {
-        locals.stampAt.Value = when;
-        locals.stampTarget.Value = target;
-        locals.stampKinds.Value = JsonSerializer.Serialize(kinds);
-        // The parameters are set on a prepared command before each run, so the command is reused
-        // for every probe.
-        locals.stamp.ExecuteNonQuery();
-    }
-
     private void AddJunkAnswer(
         string batchId, string documentId, bool junk, string kind, DateTimeOffset at, string pagesJson,
-        [Optional, DefaultParameterValue(false)] bool fromAi, ref baf locals)
+        HashSet<string> seen, List<JunkAnswer> answers, ref int sparse, bool fromAi = false)
     {
         // A document already seen in this batch is one sample, not two.
-        if (!locals.seen.Add(batchId + "/" + documentId) || string.IsNullOrWhiteSpace(pagesJson))
+        if (!seen.Add(batchId + "/" + documentId) || string.IsNullOrWhiteSpace(pagesJson))
         {
             // A blank page payload also adds nothing.
             return;
@@ -493,7 +450,7 @@ VALUES($reset,$job,$type,$scope,$field,$at,$name,'type-removal');";
 
         var fingerprints = saved.Select(LayoutFingerprint.Marks).ToList();
         // Pages with fewer than eight layout marks are counted as sparse.
-        locals.sparse += fingerprints.Count(page => page.Count < 8);
-        locals.answers.Add(new JunkAnswer(batchId, documentId, junk, kind, at, saved, fingerprints, fromAi));
+        sparse += fingerprints.Count(page => page.Count < 8);
+        answers.Add(new JunkAnswer(batchId, documentId, junk, kind, at, saved, fingerprints, fromAi));
     }
 }

@@ -14,16 +14,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-private sealed partial class aru { // closure
-/// <summary>
-/// Only the field of the payload's type whose id matches gets the old value pattern and format
-/// example back; all other types and fields pass through unchanged.
-/// </summary>
-internal JobDocumentTypeDefinition adrh(JobDocumentTypeDefinition type) { return type.Id != payload!.TypeId ? type : type with { Fields = type.Fields.Select(adrc ?? (adrc = new Func<JobFieldDefinition, JobFieldDefinition>(adri))).ToList() }; }
-internal JobFieldDefinition adri(JobFieldDefinition field) { return field.Id != payload!.FieldId ? field : (field with { ValuePattern = oldField!.ValuePattern, FormatExample = oldField.FormatExample }); }
-}
-
-
 private sealed class arv { // closure
 public bool trace;
 public Stopwatch? clock;
@@ -318,7 +308,6 @@ public List<JobFieldDefinition>? scalar;
 public IReadOnlyList<string>? empty;
 public IReadOnlyDictionary<string, string>? fields;
 public TruthRowDocument? document;
-internal void advh(string reason, [Optional, DefaultParameterValue(null)] IEnumerable<string>? names, ref atn refusals, ref ato row) { refusals.refused.Add(new TruthRowRefusal(row.index,key!,reason,(names??Array.Empty<string>()).ToList())); }
 internal bool advi(JobDocumentTypeDefinition item) { return item.Status!="removed" && item.Name.Equals(typeName,StringComparison.OrdinalIgnoreCase); }
 internal bool advj(string name) { return !scalar!.Any(field=>field.Name.Equals(name.Trim(),StringComparison.OrdinalIgnoreCase)); }
 internal bool advk(string name) { return empty!.Any(blank=>blank.Trim().Equals(name.Trim(),StringComparison.OrdinalIgnoreCase)); }

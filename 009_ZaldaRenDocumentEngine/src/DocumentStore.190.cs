@@ -10,91 +10,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed partial class bie
-    {
-        internal void Phase(string phase)
-        {
-            if (confirmationClock is null)
-                return;
-            // Restarting after each log makes every phase report only the time since the previous
-            // phase. Without a clock, phases are skipped silently.
-            EngineLog.Write($"@@CONFIRMATION-PHASE@@ phase={EngineLogTerm.Word(phase)} duration_ms={confirmationClock.ElapsedMilliseconds}");
-            confirmationClock.Restart();
-        }
-
-        internal bool IsRequested(DocumentResult document)
-        {
-            return requestedIds.Contains(document.Id);
-        }
-
-        internal byte[] DocumentToken(DocumentResult document)
-        {
-            // The token is the SHA-256 of the document serialized with the store's _json options.
-            // Any change to the serialized shape or to those options changes every token, so
-            // tokens taken earlier stop matching.
-            return SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(document, affq._json));
-        }
-
-        internal DocumentStore.LearnedTypeNames ProofTypeNames()
-        {
-            // The type names are computed once and cached. A null result is not cached, so it is
-            // looked up again on each call.
-            return proofTypeNames ?? (proofTypeNames = affq.LearnedTypeNamesOf(proofJob));
-        }
-
-        internal DocumentStore.Guard EnterSaveCorrections()
-        {
-            return affq.Enter("SaveDocumentCorrections");
-        }
-
-        internal bool IsRequestedForCheck(DocumentResult document)
-        {
-            return requestedIds.Contains(document.Id);
-        }
-
-        internal bool TokenChanged(DocumentResult document)
-        {
-            byte[] expected;
-            // A document with no expected token counts as changed, so documents never seen by
-            // DocumentToken are always treated as changed. The hash must use the same _json
-            // options as DocumentToken, or every comparison will differ.
-            return !expectedDocumentTokens.TryGetValue(document.Id, out expected) ||
-                !CryptographicOperations.FixedTimeEquals(expected, SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(document, affq._json)));
-        }
-
-        internal bool IsRequestedForApply(DocumentResult document)
-        {
-            return requestedIds.Contains(document.Id);
-        }
-
-        internal bool HoldsUnconfirmed(DocumentCorrectionBatchEntry entry)
-        {
-            // Documents confirmed in this same operation never hold their corrections back.
-            return !confirmedHere.Contains(entry.Document.Id) &&
-                entry.Corrections.Any(correction => HoldsUntilConfirmed(
-                    correction.Kind, correction.MetadataJson));
-        }
-
-        internal bool WaitsForPersonById(string id)
-        {
-            // Only the durable current state is checked, not documents still being applied.
-            return durableCurrent.Documents.Any(document =>
-                document.Id.Equals(id, StringComparison.Ordinal) &&
-                WaitsForPerson(document));
-        }
-
-        internal DocumentResult Applied(DocumentResult document)
-        {
-            // Documents with no applied version are returned as given.
-            return appliedById.GetValueOrDefault(document.Id, document);
-        }
-
-        internal bool IsNotRequested(DocumentResult document)
-        {
-            return !requestedIds.Contains(document.Id);
-        }
-    }
-
     private sealed class DocumentIdFilter
     {
         public string documentId;
@@ -124,34 +39,6 @@ internal sealed partial class DocumentStore : IDisposable
             return correction.Kind.Equals(
                 "document-confirmed", StringComparison.Ordinal) &&
                 !correction.TargetId.Equals(prepared.Document.Id, StringComparison.Ordinal);
-        }
-    }
-
-    private sealed class CorrectionPhaseScope
-    {
-        public Stopwatch? correctionClock;
-        public DocumentResult document;
-
-        public CorrectionPhaseScope()
-        {
-        }
-
-        internal void Phase(string phase)
-        {
-            // Tracing is on only when the variable is exactly "1". The clock must be set whenever
-            // tracing is on.
-            if (Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1")
-                Console.Error.WriteLine($"@@CORRECTION-PHASE@@ phase={phase} elapsed_ms={correctionClock!.ElapsedMilliseconds}");
-        }
-
-        internal bool IsSameDocument(DocumentResult candidate)
-        {
-            return candidate.Id == document.Id;
-        }
-
-        internal bool IsOtherDocument(DocumentResult d)
-        {
-            return d.Id != document.Id;
         }
     }
 
@@ -678,7 +565,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private sealed class TableTruthScope
+    private sealed class TableTruthBatchScope
     {
         public IReadOnlySet<string>? inBatch;
         public Func<string, TeachingCandidate?>? original;
@@ -687,7 +574,7 @@ internal sealed partial class DocumentStore : IDisposable
         public SqliteTransaction? transaction;
         public Func<FieldValueExample, bool>? inBatchFilter;
 
-        public TableTruthScope()
+        public TableTruthBatchScope()
         {
         }
 
@@ -700,7 +587,7 @@ internal sealed partial class DocumentStore : IDisposable
     private sealed class TableKeyScope
     {
         public ValueTuple<string, string> key;
-        public TableTruthScope? tableScope;
+        public TableTruthBatchScope? tableScope;
 
         public TableKeyScope()
         {

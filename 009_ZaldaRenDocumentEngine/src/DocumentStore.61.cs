@@ -136,7 +136,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // Each successful read is cached so a later failed read can reuse the last known order
             // instead of the process culture.
-            return _lastJobDateOrders[jobId] = Engine.ReadJobDateOrder(this, jobId);
+            return _lastJobDateOrders[jobId] = ReadStoredJobDateOrder(jobId);
         }
         catch (Exception ex) when (ex is SqliteException or JsonException or IOException)
         {
@@ -321,6 +321,23 @@ internal sealed partial class DocumentStore : IDisposable
         // The in-memory records change only after commit, so a failed claim leaves them untouched.
         CompletedJobWorkClaims.TryRemove(localKey, out _);
         _ownedJobWorkClaims[localKey] = claimToken;
+    }
+
+    /// <summary>
+    /// Gives up this process's claim on a page-work root. The claim is recorded as completed
+    /// first, so a release the database refuses now is finished by a later pass.
+    /// </summary>
+    public void ReleaseJobWorkRoot(string jobId, string rootName)
+    {
+        ValidateJobWorkRootName(rootName);
+        var localKey = JobWorkClaimKey(jobId, rootName);
+        if (!_ownedJobWorkClaims.TryGetValue(localKey, out var claimToken))
+            return;
+        CompletedJobWorkClaims[localKey] = new CompletedJobWorkClaim(_dataRoot, jobId, rootName, claimToken);
+        using var guard = Enter(nameof(ReleaseJobWorkRoot));
+        using var transaction = _connection.BeginTransaction(deferred: false);
+        ReleaseCompletedJobWorkRootClaims(transaction);
+        transaction.Commit();
     }
 
     public void DiscardReleasedJobWorkRoot(string jobId, string rootName)

@@ -242,6 +242,12 @@ internal sealed partial class DocumentStore
     private DocumentResult SaveDocumentCorrectionCore(string jobId, string batchId, DocumentResult document, CorrectionInput correction, DocumentResult? expectedDocument = null, int? expectedJobSchemaVersion = null)
     {
         var correctionClock = Stopwatch.StartNew();
+        void MarkPhase(string phase)
+        {
+            // Tracing is on only when the variable is exactly "1".
+            if (Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1")
+                Console.Error.WriteLine($"@@CORRECTION-PHASE@@ phase={phase} elapsed_ms={correctionClock.ElapsedMilliseconds}");
+        }
         MarkPhase("core-enter");
         // Row add and delete renumber rows after the target, so one stored
         // row cannot replace its whole reviewed table. Rows and table changes
@@ -284,6 +290,13 @@ internal sealed partial class DocumentStore
         MarkPhase("store-complete");
         return target;
     }
+    /// <summary>One active document of a batch as stored; null when it is not there.</summary>
+    internal DocumentResult? GetBatchDocument(string jobId, string batchId, string documentId)
+    {
+        using var guard = Enter(nameof(GetBatchDocument));
+        return ReadSingleStoredDocument(jobId, batchId, documentId);
+    }
+
     private DocumentResult? ReadSingleStoredDocument(string jobId, string batchId, string documentId, SqliteTransaction? transaction = null)
     {
         using var command = _connection.CreateCommand();

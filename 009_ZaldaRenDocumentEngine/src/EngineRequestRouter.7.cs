@@ -147,7 +147,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         }
         using var lookups = store.OpenLookupPlan(request.JobId);
         var runtimeRoutes = store.ReadLayoutRuntimeRoutes(request.JobId);
-        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.LineItemDescriptionMaps;
+        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.Descriptions;
         var adoptedRoutes = PreparedDocumentCommands.AdoptedRoutesFor(store, request.JobId);
         var passStarted = Stopwatch.StartNew();
         SchemaRefreshReread.Outcome refresh = await SchemaRefreshReread.RunAsync(
@@ -231,7 +231,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             throw new InvalidDataException("The stored batch no longer contains its source-file provenance, so it cannot be re-read safely.");
         using var lookups = store.OpenLookupPlan(request.JobId);
         var runtimeRoutes = store.ReadLayoutRuntimeRoutes(request.JobId);
-        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.LineItemDescriptionMaps;
+        IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.Descriptions;
         IntakeRules intakeRules = store.ReadIntakeRules(request.JobId);
         ProcessResult result = await pipeline.ProcessAsync(
             files,
@@ -243,7 +243,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             request.BoundaryOpeningProfiles,
             request.BoundaryContinuationProfiles,
             lookups: lookups,
-            layouts: runtimeRoutes.LayoutIndex,
+            layouts: runtimeRoutes.Index,
             workLayouts: runtimeRoutes.WorkLayouts,
             tables: runtimeRoutes.Tables,
             numericTables: runtimeRoutes.NumericTables,
@@ -271,7 +271,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             result = result with { Documents = result.Documents.Where(document => !RereadStop.IsStopped(document)).ToList() };
         }
 
-        result = await ApplyConfirmedTypeExamplesAsync(request.JobId, result, request.DocumentTypes ?? Array.Empty<DocumentTypeSchema>(), cancellationToken, lookups, semantic: semanticContext);
+        result = await ApplyConfirmedTypeExamplesAsync(request.JobId, result, request.DocumentTypes ?? Array.Empty<DocumentTypeSchema>(), cancellationToken, lookups, semanticContext: semanticContext);
         result = FinalLineItemDescriptionProjection.Apply(result, descriptionMaps);
         result = await WithChoiceFieldsAsync(request.JobId, result, cancellationToken);
         // The stop is checked after the extra passes, so the documents read before the stop still

@@ -202,7 +202,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         var classification = string.IsNullOrWhiteSpace(knownDocumentType)
             ? LabUseDiscoveryTypeAuthority
                 ? new ClassificationCompletion(null, false)
-                : await ClassifyWithCompletionAsync(ocrText, cancellationToken, workContext, imagePaths, includeTableProfiles: true)
+                : await ClassifyWithCompletionAsync(ocrText, cancellationToken, workContext, imagePaths)
             : new ClassificationCompletion(knownDocumentType.Trim(), true);
         return new DiscoveryClassificationState(
             ocrText,
@@ -235,7 +235,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
                 DiscoveryResponseFormat(),
                 cancellationToken,
                 classification.WorkContext,
-                required: SharedSemanticReader.Discovery(
+                sharedInput: SharedSemanticReader.Discovery(
                     classification.OcrText,
                     classification.EvidenceIsComplete,
                     classification.WorkContext?.PageCount ?? 1));
@@ -463,7 +463,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             DiscoveryResponseFormat(),
             cancellationToken,
             workContext,
-            required: SharedSemanticReader.ResidualDiscovery(ocrText, evidenceIsComplete, pageCount, focus));
+            sharedInput: SharedSemanticReader.ResidualDiscovery(ocrText, evidenceIsComplete, pageCount, focus));
         var answer = await answerTask;
         // Unlike DiscoverFieldsAsync, field names are not trimmed here.
         var rawFields = answer.Fields
