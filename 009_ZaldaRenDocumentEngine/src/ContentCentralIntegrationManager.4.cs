@@ -40,7 +40,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
     internal ContentCentralIntegrationManager(
         DocumentStore store,
         IContentCentralCredentialStore credentials,
-        Func<string, string, TimeSpan, ContentCentralClient>? clientFactory = null,
+        Func<string, string, TimeSpan, ContentCentralClient> clientFactory,
         TimeSpan? boundPreviewDeadline = null,
         int boundPreviewParallelism = 4,
         TimeSpan? connectionDeadline = null,
@@ -103,8 +103,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
         }
         _store = store;
         _credentials = credentials;
-        // Without a factory the manager talks to the server itself.
-        _clientFactory = clientFactory ?? ((baseUrl, key, timeout) => new ContentCentralClient(baseUrl, key, timeout));
+        _clientFactory = clientFactory;
         _boundPreviewDeadline = resolvedBoundPreviewDeadline;
         _connectionDeadline = resolvedConnectionDeadline;
         _proposalDeadline = resolvedProposalDeadline;
