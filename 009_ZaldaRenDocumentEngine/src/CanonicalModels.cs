@@ -64,7 +64,7 @@ public sealed record FieldResult(
     double Confidence,
     string Source,
     bool NeedsReview,
-    int? EvidencePageNumber = null,
+    int EvidencePageNumber = 0,
     // Indexes refer to lines on the page given by EvidencePageNumber; null or empty means no cited
     // evidence.
     IReadOnlyList<int>? EvidenceLineIndexes = null,
