@@ -7,6 +7,9 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal sealed class BackgroundEngineReplacement(Func<bool> busy, Action<int> exitProcess)
 {
+    /// <summary>The exit code of an engine that ended itself to be replaced (EngineRestartPolicy's).</summary>
+    internal const int ReplacementExitCode = 75;
+
     private int _required;
     private int _replaced;
 
@@ -28,6 +31,6 @@ internal sealed class BackgroundEngineReplacement(Func<bool> busy, Action<int> e
             return;
         }
         EngineLog.Write($"The engine is replaced now that no request is in flight.");
-        exitProcess(EngineRestartPolicy.ReplacementExitCode);
+        exitProcess(ReplacementExitCode);
     }
 }

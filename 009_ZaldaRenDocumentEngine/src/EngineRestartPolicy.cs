@@ -11,7 +11,7 @@ namespace ZaldaRen.DocumentEngine;
 internal static class EngineRestartPolicy
 {
     /// <summary>The exit code of an engine that ended itself to be replaced.</summary>
-    internal const int ReplacementExitCode = 75;
+    internal const int ReplacementExitCode = BackgroundEngineReplacement.ReplacementExitCode;
 
     /// <summary>Whether the failure itself is one that requires replacing the process.</summary>
     internal static bool RequiresProcessReplacement(Exception? error) =>
