@@ -77,7 +77,7 @@ internal static class EnhancedScalarEscalation
                 || read_.Engine.Provider != "SelmetecEnhancedOCR/selmetec-enhanced-reader-v5/selmetec-enhanced-layers-v1")
                 throw new InvalidDataException("Enhanced escalation returned an incompatible reader.");
             PageResult merged = FocusedScalarEvidenceRecovery.RetainRecoveryEvidence(
-                page, read_, fields, allowBoundaryLetters: null);
+                page, read_, fields);
             // The new line indices are those appended past the original count, e.g. 12 lines
             // growing to 15 gives 12, 13, 14.
             return merged with

@@ -104,7 +104,7 @@ internal sealed record FieldShape(IReadOnlyList<string> Skeletons, string? Prefi
             return trimmed;
         var tokens = pages.SelectMany(page => page.Lines)
             .SelectMany(line => DateReading.Tokens(line.Text)).Select(token => token.Value)
-            .Where(token => Fits(token) && DateReading.Parse(token, reads == NumericDateOrder.MonthDayYear ? "MDY" : "DMY") == date)
+            .Where(token => Fits(token) && DateReading.Parse(token, reads == NumericDateOrder.MonthDay ? "MDY" : "DMY") == date)
             .Distinct(StringComparer.Ordinal)
             .ToList();
         // None or several distinct spellings on the pages leave the ISO value unchanged.
