@@ -12,6 +12,8 @@ internal static class DesktopEngineHost
         EngineHostDefaults.PageRaster = DesktopPageRaster.Instance;
         EngineHostDefaults.LocalPageReader = (budget, requestedProvider) => new PaddleOcrClient(budget, requestedProvider);
         EngineHostDefaults.SupportSnapshot = new DesktopSupportDatabaseSnapshot();
+        EngineHostDefaults.BarcodeReader = lanes => new SandboxedBarcodeReader(lanes);
+        EngineHostDefaults.ContentCentralCredentials = dataRoot => new ContentCentralCredentialStore(dataRoot);
         // The engine's apphost sits beside its assemblies; it has no .exe outside Windows.
         EngineHostDefaults.WorkerExecutable = () => Path.Combine(AppContext.BaseDirectory,
             OperatingSystem.IsWindows() ? "ZaldaRen.DocumentEngine.exe" : "ZaldaRen.DocumentEngine");
