@@ -35,11 +35,6 @@ internal sealed partial class DocumentStore
         _writerConnection.Open();
         Pragmas(_writerConnection, "PRAGMA busy_timeout = 30000; PRAGMA foreign_keys = ON;"
             + (openExisting ? "" : " PRAGMA journal_mode = WAL; PRAGMA synchronous = NORMAL;"));
-        lock (_gate)
-        {
-            if (openExisting) ValidateExistingMaintenanceSchema();
-            else Start(deferStartupRepairs);
-        }
         _readLanes = Enumerable.Range(0, Math.Max(1, ReadLaneCount)).Select(_ =>
         {
             var connection = new SqliteConnection(_snapshotReadConnectionString);
@@ -47,6 +42,9 @@ internal sealed partial class DocumentStore
             Pragmas(connection, "PRAGMA busy_timeout = 30000;");
             return new ReadLane(connection);
         }).ToArray();
+        // No other thread holds the store yet: each step takes the gates it needs itself.
+        if (openExisting) ValidateExistingMaintenanceSchema();
+        else Start(deferStartupRepairs);
     }
 
     /// <summary>The form the deferred repairs open their reading store in: over the existing file,
@@ -69,6 +67,7 @@ internal sealed partial class DocumentStore
     /// in that order: each step reads what the one before it made.</summary>
     private void Start(bool deferStartupRepairs)
     {
+        var clock = new StartupClock { store = this, startupTimer = System.Diagnostics.Stopwatch.StartNew() };
         EnsureBaseSchema();
         EnsureLedgerJournal();
         EnsureStartupRepairMarks();
@@ -101,9 +100,40 @@ internal sealed partial class DocumentStore
         ActivateTypesOfActiveJobs();
         DropEmptyLegacyCloudTables();
         RenameFormerBackupCopyFolder();
+        clock.Phase("schema");
         RebindStoredPathsToThisDataRoot();
         RecoverAbandonedWork();
-        if (deferStartupRepairs) DeferStartupRepairs();
+        clock.Phase("recovery");
+        // The repairs wait for the host only once the thresholds-only migration is recorded;
+        // until then, and whenever the host does not defer them, they run here.
+        if (deferStartupRepairs && DeferStartupRepairs())
+        {
+            _boundaryReplayDeferred = true;
+            return;
+        }
+        BackfillBoundaryVerifications();
+        clock.Phase("boundary-verifications");
+        var plan = PlanStartupRepairs(this, StoredBatchKeys());
+        _startupSkippedBatches = [];
+        _startupLeftToLive = [];
+        try
+        {
+            // Type observations feed the thresholds-only migration and the settled arithmetic.
+            var answers = plan.Marks ? plan.Answers : null;
+            var typeObservations = BackfillDocumentTypeObservations(plan.Repair, plan.Partial);
+            clock.Phase("type-observations");
+            BackfillDocumentTypeVerifications(answers);
+            clock.Phase("type-verifications");
+            MigrateToThresholdsOnlyReview(typeObservations.Batches ?? []);
+            BackfillSettledArithmetic(typeObservations, plan.Repair, plan.Partial);
+            clock.Phase("settled-arithmetic");
+            BackfillFieldValueObservations();
+            clock.Phase("field-observations");
+            BackfillFieldValueVerifications(answers);
+            clock.Phase("field-verifications");
+            MarkStartupRepaired(this, plan, _startupSkippedBatches);
+        }
+        finally { _ownStartupWrites = null; _startupSkippedBatches = null; _startupLeftToLive = null; }
     }
 
     /// <summary>The lane of the calling thread: a thread keeps one lane for its life.</summary>

@@ -215,10 +215,10 @@ internal sealed partial class DocumentStore
             event_id,
             job_id,
             kind,
-            metadata,
             metadata_json,
             occurred_at,
-            target_id
+            target_id,
+            UNIQUE (event_id)
         );
         CREATE TABLE IF NOT EXISTS credential_cleanup_queue (
             attempt_count,
@@ -619,9 +619,17 @@ internal sealed partial class DocumentStore
             destination_root,
             enabled,
             exceptions_root,
+            export_files,
+            filing_plan_json,
+            filing_plan_version,
             job_id,
             local_store_root,
+            pdf_profile,
+            retention_days,
+            schedule_local_time,
+            schedule_time_zone,
             settings_revision,
+            trigger_mode,
             type_routes,
             updated_at
         );
@@ -1038,24 +1046,6 @@ internal sealed partial class DocumentStore
             source_path,
             starts_new_document
         );
-        CREATE TABLE IF NOT EXISTS learning_correction_events (
-            after_json,
-            batch_id,
-            before_json,
-            job_id,
-            kind,
-            metadata_json,
-            occurred_at,
-            target_id
-        );
-        CREATE TABLE IF NOT EXISTS learning_document_type_observations (
-            batch_id,
-            document_id,
-            job_id,
-            verification_source,
-            verified_at,
-            verified_type
-        );
         CREATE TABLE IF NOT EXISTS learning_field_experiments (
             document_type,
             evidence_key,
@@ -1107,6 +1097,7 @@ internal sealed partial class DocumentStore
             status_json
         );
         CREATE TABLE IF NOT EXISTS learning_sessions (
+            checkpoint_number,
             ended_at,
             failures,
             job_id,
@@ -1128,6 +1119,7 @@ internal sealed partial class DocumentStore
             job_id,
             layout_id,
             outcome,
+            reader_invocations,
             reserved_at,
             result_json,
             rule_json,
@@ -1293,6 +1285,8 @@ internal sealed partial class DocumentStore
             evidence_json,
             job_id,
             kind,
+            named_kind_seal,
+            naming_policy_version,
             payload_json,
             snoozed_until,
             status,
@@ -1301,7 +1295,8 @@ internal sealed partial class DocumentStore
             target_field_id,
             target_type_id,
             title,
-            updated_at
+            updated_at,
+            UNIQUE (candidate_id)
         );
         CREATE TABLE IF NOT EXISTS suggestion_decisions (
             after_json,
