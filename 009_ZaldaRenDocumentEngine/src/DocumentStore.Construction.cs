@@ -69,9 +69,10 @@ internal sealed partial class DocumentStore
     {
         var clock = new StartupClock { store = this, startupTimer = System.Diagnostics.Stopwatch.StartNew() };
         EnsureBaseSchema();
+        // The retired-evidence tables come before the journal, whose triggers watch them.
+        EnsureLearningResetSchema();
         EnsureLedgerJournal();
         EnsureStartupRepairMarks();
-        EnsureLearningResetSchema();
         EnsureSuggestedTypeFieldsSchema();
         EnsureThresholdsOnlyReviewSchema();
         EnsureHeldWorkReleaseSchema();

@@ -2,7 +2,8 @@ namespace ZaldaRen.DocumentEngine;
 
 /// <summary>The store's base tables, in their plainest working form: each table holds the columns
 /// the store's own statements read and write, and the keys their ON CONFLICT clauses name. The
-/// tables and columns that later versions added are made by their own Ensure steps at startup.</summary>
+/// tables, views, columns and per-document indexes that later versions added are made by their own
+/// Ensure steps at startup.</summary>
 internal sealed partial class DocumentStore
 {
     private const string BaseSchema = """
@@ -1340,11 +1341,8 @@ internal sealed partial class DocumentStore
             installation_id,
             singleton_id INTEGER PRIMARY KEY CHECK (singleton_id = 1)
         );
-        CREATE INDEX IF NOT EXISTS ix_batch_documents_document_key ON batch_documents(job_id, document_id);
-        CREATE INDEX IF NOT EXISTS ix_batch_documents_job_identity_type ON batch_documents(job_id, document_type);
-        CREATE INDEX IF NOT EXISTS ix_batch_pages_document_key ON batch_pages(batch_id, document_id);
+        CREATE INDEX IF NOT EXISTS ix_batch_documents_job_identity_type ON batch_documents(job_id, document_id);
         CREATE INDEX IF NOT EXISTS ix_document_type_observations_job_document ON document_type_observations(job_id, document_id);
-        CREATE INDEX IF NOT EXISTS ix_field_value_observations_document_key ON field_value_observations(job_id, document_id);
         """;
 
     /// <summary>Creates whatever base table or index is missing, in one transaction.</summary>

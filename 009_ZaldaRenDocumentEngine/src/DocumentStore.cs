@@ -23,7 +23,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const string AiReviewConfirmedByPeople = "NOT EXISTS (SELECT 1 FROM ai_review_attempts a\n            WHERE a.job_id = d.job_id AND a.document_id = d.document_id AND a.outcome = 'confirmed')";
     private static readonly string AiReviewTypeByPeople;
-    internal static readonly string AiReviewTeachingExamplesSql = "SELECT o.verified_value FROM field_value_observations o\n" + TypeByDocumentJoin + "\nWHERE o.job_id = $jobId AND o.field_name = $field AND o.verified_value IS NOT NULL\n  AND TRIM(t.verified_type) = $type COLLATE NOCASE\nGROUP BY o.verified_value ORDER BY MAX(o.verified_at) DESC LIMIT $limit;";
+    internal static readonly string AiReviewTeachingExamplesSql = "SELECT o.verified_value FROM learning_field_value_observations o\n" + TypeByDocumentJoin + "\nWHERE o.job_id = $jobId AND o.field_name = $field AND o.verified_value IS NOT NULL\n  AND TRIM(t.verified_type) = $type COLLATE NOCASE\nGROUP BY o.verified_value ORDER BY MAX(o.verified_at) DESC LIMIT $limit;";
     /// <summary>
     /// A stored key text. Keep it exactly as it is.
     /// </summary>
@@ -41,7 +41,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const bool TuneFieldBarsAutomatically = false;
     private readonly ConcurrentDictionary<string, byte> _boundaryReplaysInFlight = new();
-    internal static readonly int[] TypeConfirmationRamp = [1, 2, 3];
+    internal static readonly int[] TypeConfirmationRamp = [1, 2, 5, 10];
     private bool _lastSaveWasRowTargeted;
     /// <summary>
     /// Documents are handled in batches of 500.
@@ -172,7 +172,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const int RepairSlice = 200;
     private bool _startupRepairsPending;
     internal const string DeletedState = "deleted";
-    internal static readonly string[] RemovedTypeSources = [TypeSuggestionSource, StoredFirstConfiguredTypeSource];
+    internal static readonly string[] RemovedTypeSources = [ReviewState.TypeFromRemovedType, ReviewState.TypeFromRemovedTypeAnswersKept, ReviewState.TypeFromRemovedTypeReread];
     /// <summary>
     /// The cleanup runs under a one-second command timeout and a 100 ms busy timeout.
     /// </summary>
@@ -345,7 +345,7 @@ internal sealed partial class DocumentStore : IDisposable
     private const int ImmediateFullReconciliationConfirmationBound = 200;
     private const int AbsorbedBeforeFullBound = 1000;
     private static readonly TimeSpan FullRebuildOwedAfter = TimeSpan.FromDays(1);
-    private static readonly string[] MembershipAlteringKinds = ["boundary-split", "boundary-merge", "boundary-undo", "page-removed", "document-type-correction"];
+    private static readonly string[] MembershipAlteringKinds = ["document-type-correction", "document-type-verified", "document-confirmed", "boundary-split", "boundary-merge", "boundary-undo", "page-removed", "page-turned"];
     /// <summary>
     /// The column list must stay in the same order as any reader that reads these columns by
     /// position.
@@ -385,7 +385,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// different value.
     /// </summary>
     private const string LayoutAlgorithmVersion = "layout-algo-v5-field-span-v7-confirmed-diacritics-accounting-composite-date-tax-order-fused-table-separator-v1-partial-row-refusal-v1-column-overlap-v1-numeric-spatial-v1003-exact-headers-v1-numeric-empty-lanes-v2-scalar-role-ambiguity-v1-one-vote-per-source-v1-inherited-takeover-v1\n";
-    private static readonly string ConfirmedTypesSql = "SELECT d.document_id, json_extract(d.document_json, '$.values'), d.document_type\nFROM batch_documents d\nWHERE d.job_id = $jobId AND d.document_type_verified = 1\nORDER BY d.batch_id, d.position;";
+    private static readonly string ConfirmedTypesSql = "SELECT o.document_id, o.verified_type, d.document_type_id\nFROM learning_document_type_observations o\nLEFT JOIN batch_documents d ON d.batch_id = o.batch_id AND d.document_id = o.document_id\nWHERE o.job_id = $jobId AND o.verified_type IS NOT NULL AND o.verified_at IS NOT NULL\nORDER BY o.verified_at, o.document_id;";
     private const int RuntimeLayoutMemoLimit = 4;
     private readonly RuntimeLayoutMemos<RuntimeLayoutMemoKey, (LayoutIndex Index, LayoutTuning Tuning)> _runtimeLayoutMemos = new(RuntimeLayoutMemoLimit);
     private readonly ConcurrentDictionary<string, byte> _layoutRebuildsStoppedByDeletion = new();
@@ -556,7 +556,9 @@ internal sealed partial class DocumentStore : IDisposable
     private const int RepairReplaySlice = 200;
     internal const string StartupRepairLogic = "2026-11-26 changed-documents";
     private const string RepairOwed = "owed";
-    private static readonly string[] LearningOutcomeTables = ["job_type_tuning", "job_layout_tuning", "job_boundary_tuning", "searched_rules", "lookup_rules"];
+    private static readonly string[] LearningOutcomeTables = ["job_type_tuning", "job_layout_tuning", "job_boundary_tuning", "job_junk_shape_tuning", "job_source_separation_tuning",
+        "job_own_name_tuning", "job_list_on_page_tuning", "job_list_agreement_tuning", "job_type_evidence_tuning", "searched_rules",
+        "scalar_recipe_lessons", "job_layout_reader_models"];
     private const string BatchMarkScope = "batch:";
     private const string RejudgeMarkScope = "rejudge:";
     private List<(long Start, long End)> _ownStartupWrites;
@@ -656,9 +658,13 @@ internal sealed partial class DocumentStore : IDisposable
     private readonly Dictionary<string, string> _learningSessionsBegun = new();
     internal const string UpdateStopReason = "ZaldaRen is installing an update.";
     private long _ledgerJournalPrunedAt;
-    private static readonly (string, string, string)[] JournaledTables = [("batch_documents", "{0}.job_id", "{0}.document_id"), ("batch_pages", "(SELECT d.job_id FROM batch_documents d WHERE d.batch_id = {0}.batch_id AND d.document_id = {0}.document_id)", "{0}.document_id"),
+    private static readonly (string, string, string)[] JournaledTables = [("batch_documents", "{0}.job_id", "{0}.document_id"),
+        ("batch_pages", "(SELECT d.job_id FROM batch_documents d WHERE d.batch_id = {0}.batch_id AND d.document_id = {0}.document_id)", "{0}.document_id"),
         ("field_value_observations", "{0}.job_id", "{0}.document_id"), ("document_type_observations", "{0}.job_id", "{0}.document_id"),
-        ("correction_events", "{0}.job_id", "CASE WHEN instr({0}.target_id, ':') > 0 THEN substr({0}.target_id, 1, instr({0}.target_id, ':') - 1) ELSE {0}.target_id END")];
+        ("correction_events", "{0}.job_id", "CASE WHEN instr({0}.target_id, ':') > 0 THEN substr({0}.target_id, 1, instr({0}.target_id, ':') - 1) ELSE {0}.target_id END"),
+        ("learning_retired_observations", "{0}.job_id", "{0}.document_id"),
+        ("learning_retired_events", "(SELECT e.job_id FROM correction_events e WHERE e.event_id = {0}.event_id)",
+            "(SELECT CASE WHEN instr(e.target_id, ':') > 0 THEN substr(e.target_id, 1, instr(e.target_id, ':') - 1) ELSE e.target_id END FROM correction_events e WHERE e.event_id = {0}.event_id)")];
     private const string RowMovedSource = "row-moved";
     private const string LayoutIndexJournalKey = "#layout-index";
     internal const string RowMovedSourceForTests = "row-moved";
