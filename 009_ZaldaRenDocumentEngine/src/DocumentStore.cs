@@ -241,8 +241,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// text.
     /// </summary>
     private const string NumericDate = "\\d{1,2}/\\d{1,2}/\\d{2,4}";
-    private static readonly Regex PrintedDateRange = new(@"(\d{1,2}/\d{1,2}/\d{2,4})\s*(?:-|–|to|through|thru)\s*(\d{1,2}/\d{1,2}/\d{2,4})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex AsksForStart = new(@"\b(start|begin|from)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex PrintedDateRange = new(NumericDate + @"\s*(?:-|–|to|through|thru)\s*(" + NumericDate + ")", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex AsksForStart = new(@"\b(start|begin|beginning|from)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private readonly Dictionary<string, Dictionary<string, DocumentAnchors>> _anchors = new();
     private static readonly HashSet<string> EntitySuffixes;
     /// <summary>
@@ -260,7 +260,21 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const string PeerConsideredSeedKey = "2026-10-17 field peer replacement considered";
     private readonly HashSet<string> _peerConsideredRead = new();
-    private static readonly FieldKeyedTable[] FieldKeyedTables = [];
+    private static readonly FieldKeyedTable[] FieldKeyedTables = [
+        new("field_value_observations", FieldKeyScope.Document),
+        new("searched_rules", FieldKeyScope.Type, "document_type"),
+        new("field_rule_search_state", FieldKeyScope.Type, "document_type"),
+        new("inherited_confirmed_shapes", FieldKeyScope.Type, "document_type"),
+        new("inherited_fast_reader_readings", FieldKeyScope.Type, "document_type"),
+        new("inherited_reader_comparisons", FieldKeyScope.Type, "document_type"),
+        new("job_own_name_tuning", FieldKeyScope.Type, "document_type"),
+        new("job_list_on_page_tuning", FieldKeyScope.Type, "document_type"),
+        new("job_list_agreement_tuning", FieldKeyScope.Type, "document_type"),
+        new("job_type_evidence_tuning", FieldKeyScope.Type, "document_type"),
+        new("layout_field_maps", FieldKeyScope.Layout),
+        new("inherited_layout_field_maps", FieldKeyScope.Layout),
+        new("lookup_rule_returns", FieldKeyScope.LookupReturn),
+    ];
     /// <summary>
     /// A stored key text. Keep it exactly as it is.
     /// </summary>
@@ -431,9 +445,13 @@ internal sealed partial class DocumentStore : IDisposable
     internal const int RecentRateBatchesExamined = 200;
     internal const int EnoughToSayAnything = 10;
     internal const int EnoughForARate = 10;
-    internal static readonly IReadOnlyList<string> LegacyCloudTables = [];
-    private static readonly IReadOnlyDictionary<string, string[]> LegacyCloudTableChildren = new Dictionary<string, string[]>(StringComparer.Ordinal);
-    private IReadOnlyList<string> _legacyCloudTablesKept;
+    internal static readonly IReadOnlyList<string> LegacyCloudTables = ["batch_document_cloud_routes", "layout_learning_generation_routes", "cloud_learning_operation_receipts",
+        "cloud_learning_routes", "job_cloud_learning_consents", "job_cloud_learning_enrollment"];
+    private static readonly IReadOnlyDictionary<string, string[]> LegacyCloudTableChildren = new Dictionary<string, string[]>(StringComparer.Ordinal)
+    {
+        ["cloud_learning_routes"] = ["batch_document_cloud_routes", "layout_learning_generation_routes"],
+    };
+    private IReadOnlyList<string> _legacyCloudTablesKept = [];
     private readonly Dictionary<(string, string, string), (string, ListNames)> _listNames = new();
     /// <summary>
     /// 64 MiB. The two limits below are 16 MiB and 4 MiB.
@@ -573,8 +591,8 @@ internal sealed partial class DocumentStore : IDisposable
     private const string ExistingTypeMark = " - a type this job already has.";
     internal const int LineItemShiftRowsNeeded = 4;
     internal const int LineItemShiftHeldOutNeeded = 1;
-    private static readonly Regex ReservedSeparatorBarcode = new(@"^(PATCH\s*T|ZALDAREN[-_ ]?SEPARATOR)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly string[] AnchorDateFormats = ["M/d/yyyy", "M/d/yy", "d/M/yyyy", "d/M/yy", "yyyy-MM-dd"];
+    private static readonly Regex ReservedSeparatorBarcode = new(@"^\s*DOCSTART", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly string[] AnchorDateFormats = ["M/d/yyyy", "MM/dd/yyyy", "M/d/yy", "MM/dd/yy", "M-d-yyyy", "yyyy-MM-dd", "MMMM d, yyyy", "MMM d, yyyy"];
     private const double OpeningClusterSimilarity = 0.5;
     private const double OpeningConflictSimilarity = 0.42;
     private const string MiningPartsName = "read:suggestion-mining";
