@@ -64,10 +64,10 @@ internal sealed partial class DocumentStore
             page_count,
             position,
             ready,
-            revision,
+            revision DEFAULT 0,
             source_name,
             validation_error_count,
-            workflow_state,
+            workflow_state DEFAULT 'active',
             UNIQUE (batch_id, document_id)
         );
         CREATE TABLE IF NOT EXISTS batch_pages (
@@ -163,7 +163,7 @@ internal sealed partial class DocumentStore
             apply_error_message,
             apply_idempotency_key,
             apply_operation_id,
-            apply_outcome_known,
+            apply_outcome_known DEFAULT 0,
             apply_result_json,
             apply_state,
             connection_id,
@@ -222,7 +222,7 @@ internal sealed partial class DocumentStore
             UNIQUE (event_id)
         );
         CREATE TABLE IF NOT EXISTS credential_cleanup_queue (
-            attempt_count,
+            attempt_count DEFAULT 0,
             claimed_at,
             credential_reference,
             last_error,
@@ -379,7 +379,7 @@ internal sealed partial class DocumentStore
             effect_id,
             effect_kind,
             export_id,
-            legacy_reserve_uncertain,
+            legacy_reserve_uncertain DEFAULT 0,
             operation_id,
             outcome_known,
             receipt_json,
@@ -1100,16 +1100,16 @@ internal sealed partial class DocumentStore
         CREATE TABLE IF NOT EXISTS learning_sessions (
             checkpoint_number,
             ended_at,
-            failures,
+            failures DEFAULT 0,
             job_id,
             mode,
             owner_process_id,
             owner_started_ticks,
-            refused,
+            refused DEFAULT 0,
             session_id,
             started_at,
             state,
-            tried,
+            tried DEFAULT 0,
             updated_at
         );
         CREATE TABLE IF NOT EXISTS learning_table_experiments (
@@ -1343,6 +1343,8 @@ internal sealed partial class DocumentStore
         );
         CREATE INDEX IF NOT EXISTS ix_batch_documents_job_identity_type ON batch_documents(job_id, document_id);
         CREATE INDEX IF NOT EXISTS ix_document_type_observations_job_document ON document_type_observations(job_id, document_id);
+        INSERT OR IGNORE INTO export_maintenance_state(singleton_id, next_kind) VALUES (1, 'staging-cleanup');
+        INSERT OR IGNORE INTO zaldaren_identity(singleton_id, installation_id) VALUES (1, lower(hex(randomblob(16))));
         """;
 
     /// <summary>Creates whatever base table or index is missing, in one transaction.</summary>
