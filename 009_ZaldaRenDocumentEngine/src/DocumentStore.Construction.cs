@@ -17,7 +17,9 @@ internal sealed partial class DocumentStore
         _hostFilingUse = hostFilingUse!;
         Diagnostics = diagnostics ?? StoreDiagnostics.None;
         CompanyTimeZone = companyTimeZone ?? TimeZoneInfo.Local;
-        _timesWriterGate = timesWriterGate;
+        // The store that boots the schema is the writing one: it alone renames, rebinds and moves
+        // stored paths; a handle over an existing file does so only when its caller says it writes.
+        _timesWriterGate = timesWriterGate || !openExisting;
         _layoutRebuilds = new LayoutRebuildSlots();
         string path = Path.GetFullPath(databasePath ?? Path.Combine(ZaldaRenPaths.DataRoot, "zaldaren.db"));
         _dataRoot = Path.GetDirectoryName(path)!;
