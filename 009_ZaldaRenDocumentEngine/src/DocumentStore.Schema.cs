@@ -1112,6 +1112,28 @@ internal sealed partial class DocumentStore
             tried DEFAULT 0,
             updated_at
         );
+        CREATE TABLE IF NOT EXISTS learning_table_checks (
+            job_id,
+            session_id,
+            evidence_key,
+            document_type,
+            recorded_at,
+            outcome,
+            stage,
+            documents_read,
+            reader_calls,
+            trials_json,
+            UNIQUE (job_id, session_id, evidence_key, stage)
+        );
+        CREATE TABLE IF NOT EXISTS learning_class_priorities (
+            session_id,
+            acquisition_id,
+            start_page,
+            recorded_at,
+            priorities_json,
+            test_set_identity,
+            document_type_id
+        );
         CREATE TABLE IF NOT EXISTS learning_table_experiments (
             completed_at,
             document_type,
