@@ -50,11 +50,11 @@ internal sealed partial class DocumentStore
     }
 
     /// <summary>The form the deferred repairs open their reading store in: over the existing file,
-    /// which the live store has already booted.</summary>
+    /// which the live store has already booted and is repairing, so this one boots and repairs
+    /// nothing itself.</summary>
     private DocumentStore(JsonSerializerOptions json, string? databasePath, bool repairsOnOpen, bool readOnly,
         bool deferRepairs, IFilingUse? hostFilingUse, StoreDiagnostics? diagnostics, TimeZoneInfo companyTimeZone)
-        : this(json, databasePath, openExisting: !repairsOnOpen || readOnly || deferRepairs,
-              deferStartupRepairs: deferRepairs, timesWriterGate: false, null, hostFilingUse, diagnostics, companyTimeZone)
+        : this(json, databasePath, openExisting: true, deferStartupRepairs: deferRepairs, timesWriterGate: false, null, hostFilingUse, diagnostics, companyTimeZone)
     {
     }
 
