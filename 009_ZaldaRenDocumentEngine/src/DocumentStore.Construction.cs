@@ -54,7 +54,8 @@ internal sealed partial class DocumentStore
     /// nothing itself.</summary>
     private DocumentStore(JsonSerializerOptions json, string? databasePath, bool repairsOnOpen, bool readOnly,
         bool deferRepairs, IFilingUse? hostFilingUse, StoreDiagnostics? diagnostics, TimeZoneInfo companyTimeZone)
-        : this(json, databasePath, openExisting: true, deferStartupRepairs: deferRepairs, timesWriterGate: false, null, hostFilingUse, diagnostics, companyTimeZone)
+        : this(json, databasePath, openExisting: true, deferStartupRepairs: deferRepairs, timesWriterGate: false,
+              null, hostFilingUse, diagnostics, companyTimeZone)
     {
     }
 
