@@ -45,7 +45,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
         // The read guard is wanted only for operator applies. Self-applied suggestions come from
         // the automatic path, which does its own reading.
-        using var guard = EnterWarmed(jobId!, prewarm: () => Enter("ApplyJobSuggestion"), readWanted: !selfApplied);
+        using var guard = EnterWarmed(jobId!, null, () => Enter("ApplyJobSuggestion"), skipWarm: selfApplied);
         using var transaction = _connection.BeginTransaction();
         var candidate = ReadSuggestionCandidate(transaction, jobId!, suggestionId)
                         ?? throw new InvalidDataException("Suggestion was not found.");

@@ -233,7 +233,7 @@ internal sealed partial class DocumentStore
                 jobId,
                 NextPendingUnfilingBatchOutsideGate(jobId, skippedBatches),
                 () => Enter(nameof(ContinueDocumentTypeRemoval)), forOperator,
-                mayAfford: false);
+                skipWarm: true);
             var gateClock = Stopwatch.StartNew();
             using var transaction = _connection.BeginTransaction();
             var next = NextPendingUnfiling(transaction, jobId, skippedBatches);

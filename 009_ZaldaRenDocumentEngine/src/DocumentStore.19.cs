@@ -287,7 +287,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal BoundaryLessonOpenWork ApplyBoundaryLessonToOpenWork(string jobId, string decisionId, CancellationToken token = default, bool forOperator = false)
     {
         // Runs inside the warmed store entry for this job under the boundary-lesson entry.
-        using var guard = EnterWarmed(jobId, null, () => EnterBoundaryLesson(), forOperator);
+        using var guard = EnterWarmed(jobId, null, () => EnterBesideConfirmations(jobId, null, nameof(ApplyBoundaryLessonToOpenWork)), forOperator);
         // The decision and its pair of outcomes, verbatim. A missing outcome — a decision the
         // reviewer resolved without a commit — replays nothing.
         string openingId, kind;

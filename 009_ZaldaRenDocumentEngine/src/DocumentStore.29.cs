@@ -16,8 +16,8 @@ internal sealed partial class DocumentStore : IDisposable
     {
         if (!IsStructuralBoundaryCorrection(correction)) throw new InvalidDataException("A boundary mutation must carry a split, merge, or undo correction.");
         if (removedDocumentIds.Count == 0 || replacements.Count == 0) throw new InvalidDataException("A boundary change must replace at least one document.");
-        WarmSaveReadings(jobId, [batchId], includeMainAnalysis: true);
-        using var guard = EnterWarmed(jobId, [batchId], () => Enter("SaveBoundaryMutation"), useWarmCache: true, allowInFlightWarmCache: true);
+        WarmSaveReadings(jobId, [batchId]);
+        using var guard = EnterWarmed(jobId, [batchId], () => Enter("SaveBoundaryMutation"), skipWarm: true);
         ProcessResult current;
         bool hasCompletedAnalysis;
         using (var transaction = _connection.BeginTransaction())

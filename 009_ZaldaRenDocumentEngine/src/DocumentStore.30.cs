@@ -166,9 +166,9 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // Readings are warmed before the guard is taken. The guard is entered through EnterWarmed,
         // which is given the same batch ids.
-        WarmSaveReadings(jobId, new[] { batchId }, ownsAssessments: true);
+        WarmSaveReadings(jobId, new[] { batchId });
         using Guard guard = EnterWarmed(jobId, new[] { batchId }, () => Enter(nameof(RemovePage)),
-            registerHistory: true);
+            skipWarm: true);
 
         ProcessResult batch = GetBatch(jobId, batchId) ??
             throw new InvalidDataException("That batch no longer exists.");
@@ -319,9 +319,9 @@ internal sealed partial class DocumentStore : IDisposable
         PageResult page,
         CorrectionInput correction)
     {
-        WarmSaveReadings(jobId, new[] { batchId }, ownsAssessments: true);
+        WarmSaveReadings(jobId, new[] { batchId });
         using Guard guard = EnterWarmed(jobId, new[] { batchId }, () => Enter(nameof(RestorePage)),
-            registerHistory: true);
+            skipWarm: true);
 
         ProcessResult batch = GetBatch(jobId, batchId) ??
             throw new InvalidDataException("That batch no longer exists.");

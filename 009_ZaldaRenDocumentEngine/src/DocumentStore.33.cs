@@ -17,7 +17,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal DocumentDeletionResult RestoreDocuments(
         string jobId, string batchId, IReadOnlyList<string> documentIds)
     {
-        using var guard = EnterWarmed(jobId, new(batchId),
+        using var guard = EnterWarmed(jobId, [batchId],
             () => Enter("RestoreDocuments"));
         using var transaction = _connection.BeginTransaction();
         _ = ReadJob(transaction, jobId) ?? throw new InvalidOperationException(

@@ -203,7 +203,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         // The write lock is taken only after all proofs are captured. This keeps the exclusive
         // section short, and every check below re-reads state under it.
-        using (var locked = EnterWarmed(jobId, [previous.BatchId], () => Enter(nameof(PreserveReviewedStateCore)), forOperator, allowProjected: true))
+        using (var locked = EnterWarmed(jobId, [previous.BatchId], () => Enter(nameof(PreserveReviewedStateCore)), forOperator, skipWarm: true))
         // The committing write deliberately derives its immutable manifest while this exclusive
         // transaction is open. That keeps manifest-before-response aligned with the returned
         // reviewed storage.

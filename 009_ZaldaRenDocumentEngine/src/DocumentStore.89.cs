@@ -241,7 +241,7 @@ internal sealed partial class DocumentStore : IDisposable
     public ProcessResult PreserveSchemaRefreshState(
         string jobId,ProcessResult openingSnapshot,ProcessResult refreshedSnapshot,
         bool forOperator=false){
-        WarmSaveReadings(jobId,new(openingSnapshot.BatchId),forOperator,verifyOnDisk:false);
+        WarmSaveReadings(jobId,[openingSnapshot.BatchId],forOperator);
         var reconciled=PrepareProjectedBatchState(
             jobId,openingSnapshot,refreshedSnapshot,allowExportedDocuments:true);
         return PreserveReviewedStateCore(
@@ -251,7 +251,7 @@ internal sealed partial class DocumentStore : IDisposable
     public ProcessResult PreserveProjectedBatchState(
         string jobId,ProcessResult openingSnapshot,ProcessResult refreshedSnapshot,
         bool forOperator=false){
-        WarmSaveReadings(jobId,new(openingSnapshot.BatchId),forOperator,verifyOnDisk:false);
+        WarmSaveReadings(jobId,[openingSnapshot.BatchId],forOperator);
         var reconciled=PrepareProjectedBatchState(jobId,openingSnapshot,refreshedSnapshot);
         return PreserveReviewedStateCore(
             jobId,reconciled.OpeningSnapshot,reconciled.CurrentSnapshot,
@@ -377,7 +377,7 @@ internal sealed partial class DocumentStore : IDisposable
     public ProcessResult PreserveBoundaryReclassificationState(
         string jobId,ProcessResult openingSnapshot,ProcessResult reclassifiedSnapshot,
         IReadOnlyCollection<string> affectedDocumentIds,bool forOperator=false){
-        WarmSaveReadings(jobId,new(openingSnapshot.BatchId),forOperator,verifyOnDisk:false);
+        WarmSaveReadings(jobId,[openingSnapshot.BatchId],forOperator);
         var prepared=ReadSnapshot<(
             (ProcessResult OpeningSnapshot,ProcessResult CurrentSnapshot) Documents,
             ProjectedPreservationSnapshot ProjectedCurrent)>(

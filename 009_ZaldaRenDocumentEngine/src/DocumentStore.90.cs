@@ -217,7 +217,7 @@ internal sealed partial class DocumentStore : IDisposable
         // not taken for a finished one; the finished flag stays false so the test hook does not
         // fire.
         MarkResettled(result.BatchId, ResettleUnderWay, finished: false);
-        WarmSaveReadings(jobId, [result.BatchId], waitForOtherSaves: false, checkCancellation: false);
+        WarmSaveReadings(jobId, [result.BatchId]);
         var turns = 0;
         long held = 0, waited = 0, longest = 0;
         var slices = new RescoreSlices(this);

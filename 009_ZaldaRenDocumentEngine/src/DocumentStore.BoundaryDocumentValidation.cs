@@ -78,7 +78,7 @@ internal sealed partial class DocumentStore
 
         token.ThrowIfCancellationRequested();
         using var exclusive = EnterBesideConfirmations(
-            jobId, callerMayPersist: null, nameof(CompleteBoundaryDocumentValidationCoreAsync));
+            jobId, null, nameof(CompleteBoundaryDocumentValidationCoreAsync));
         using var transaction = _connection.BeginTransaction();
         RequireLearningExperimentOwner(sessionId, jobId, transaction);
 

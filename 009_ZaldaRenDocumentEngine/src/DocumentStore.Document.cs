@@ -323,9 +323,8 @@ internal sealed partial class DocumentStore
             return hidden;
         }
         // Save readings are warmed before the start gate is taken, keeping that slow work out of
-        // the locked section. retainWarmed keeps them available for EnterWarmed below.
-        WarmSaveReadings(jobId, batches ?? Array.Empty<string>(), retainWarmed: true,
-            revisionDependency: batches is null);
+        // the locked section; EnterWarmed below takes the guard on what they kept.
+        WarmSaveReadings(jobId, batches ?? Array.Empty<string>(), everyBatch: batches is null);
         lock (_learningStartGate)
         {
             if (_learning.HasActiveWork(jobId))

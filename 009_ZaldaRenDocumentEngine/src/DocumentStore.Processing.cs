@@ -70,7 +70,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
         // Warm readings for the batch are saved before the undo reads the
         // document.
-        WarmSaveReadings(jobId, [batchId], includeAll: true);
+        WarmSaveReadings(jobId, [batchId]);
         string documentTypeName;
         lock (_learningStartGate)
         {
@@ -87,8 +87,8 @@ internal sealed partial class DocumentStore : IDisposable
             using var guard = EnterWarmed(
                 jobId,
                 [batchId],
-                warm: () => Enter("UndoFieldEdit"),
-                includeAll: true);
+                () => Enter("UndoFieldEdit"),
+                skipWarm: true);
 
         using var transaction = _connection.BeginTransaction();
         var job = ReadJob(transaction, jobId)

@@ -277,7 +277,7 @@ WHERE job_id = $j AND batch_id = $b AND document_id = $d AND verified_type IS NO
                 edits.Add(record with { Document = document, Corrections = marks });
             }
             if (edits.Count == 0) continue;
-            using var guard = EnterWarmed(jobId, group.Key);
+            using var guard = EnterWarmed(jobId, [group.Key]);
             using var transaction = _connection.BeginTransaction();
             // All corrections in one batch share one instant, used both for the event and for the
             // verification.

@@ -1,0 +1,69 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace ZaldaRen.DocumentEngine;
+
+internal sealed partial class DocumentStore
+{
+    /// <summary>
+    /// Warms the save readings of the batches outside the writer gate, then takes the gate through
+    /// <paramref name="enter"/> (the plain writer gate when none is given). A null batch list warms
+    /// the whole job. <paramref name="skipWarm"/> says the caller has already warmed the same batches (or may not
+    /// afford the warm here), so the guard is taken on what is kept.
+    /// </summary>
+    private Guard EnterWarmed(
+        string jobId, IReadOnlyCollection<string>? batchIds = null, Func<Guard>? enter = null,
+        bool forOperator = false, bool skipWarm = false)
+    {
+        if (!skipWarm)
+            WarmSaveReadings(jobId, batchIds ?? [], forOperator, everyBatch: batchIds is null);
+        return enter is null ? Enter(nameof(EnterWarmed)) : enter();
+    }
+
+    /// <summary>
+    /// Counts one confirmation under way for the job until the returned scope is disposed; work that
+    /// enters beside confirmations waits for it.
+    /// </summary>
+    private IDisposable ConfirmationUnderWay(string jobId)
+    {
+        lock (_confirmationsUnderWay)
+            _confirmationsUnderWay[jobId] = _confirmationsUnderWay.GetValueOrDefault(jobId) + 1;
+        t_confirmingOnThisThread++;
+        return new ConfirmationScope(this, jobId);
+    }
+
+    /// <summary>
+    /// Takes the writer gate for background work on the job once no confirmation is under way for
+    /// it, waiting at most <see cref="ConfirmationWaitMilliseconds"/>. A thread that is confirming
+    /// itself does not wait on its own confirmation. A wait that reaches the bound is reported once
+    /// per <paramref name="waits"/>.
+    /// </summary>
+    private Guard EnterBesideConfirmations(
+        string jobId, ConfirmationWaits? waits = null, [CallerMemberName] string caller = "unknown")
+    {
+        if (t_confirmingOnThisThread == 0 && !Monitor.IsEntered(_gate))
+        {
+            var waited = Stopwatch.StartNew();
+            while (ConfirmationsUnderWay(jobId) > 0)
+            {
+                if (waited.ElapsedMilliseconds >= ConfirmationWaitMilliseconds)
+                {
+                    if (waits is { BoundLogged: false })
+                    {
+                        waits.BoundLogged = true;
+                        Console.Error.WriteLine($"[confirmations] {caller}: went ahead after {ConfirmationWaitMilliseconds} ms beside confirmations");
+                    }
+                    break;
+                }
+                Thread.Sleep(5);
+            }
+        }
+        return Enter(caller);
+    }
+
+    private int ConfirmationsUnderWay(string jobId)
+    {
+        lock (_confirmationsUnderWay)
+            return _confirmationsUnderWay.GetValueOrDefault(jobId);
+    }
+}
