@@ -414,7 +414,7 @@ internal sealed partial class DocumentStore {
             foreach (var (document, name) in pending) {
                 // For example, an id-less document stored as "Bill" joins this type's set only
                 // when "Bill" now resolves to this type's current id.
-                if (names.CurrentIdOf(names.For(name)) == typeId) { result.Add(document); }
+                if (names.CurrentIdOf(names.For(name, "")) == typeId) { result.Add(document); }
             }
         }
         return result;

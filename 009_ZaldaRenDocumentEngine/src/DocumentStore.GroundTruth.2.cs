@@ -226,7 +226,7 @@ internal sealed partial class DocumentStore
                 entry.Document,
                 entry.Corrections.Any(IsBoundaryReviewCorrection));
             confirmed = ReconcileSubmittedDocumentTypeAuthority(
-                document, confirmed, entry.Corrections, allowTypeRejection: false, () => names ??= ReadLearnedTypeNames());
+                document, confirmed, entry.Corrections, allowTypeRejection: false, () => names ??= LearnedTypeNamesOf(jobId, _connection));
             var wholeKinds = entry.Corrections
                 .Where(static correction => correction.Kind.Equals("document-confirmed", StringComparison.Ordinal))
                 .ToList();
