@@ -78,7 +78,7 @@ internal sealed partial class DocumentStore
         var before = current;
         // Every answered document ends with its type at confidence 1 and every field verified,
         // whether or not it was confirmed as a whole.
-        current = current with { DocumentTypeConfidence = 1.0, DocumentTypeVerified = true, Fields = [.. current.Fields.Select(field => field with { Verified = true })] };
+        current = current with { DocumentTypeConfidence = 1.0, DocumentTypeVerified = true, Fields = [.. current.Fields.Select(field => ApplyDocumentTypeOverride(field with { Verified = true }))] };
         // Only the exact kind "document-type-correction" is recorded as a correction; any other
         // kind is recorded as a verification.
         var typeCorrection = entry.Type.Kind == "document-type-correction" ? "document-type-correction" : "document-type-verified";
@@ -92,6 +92,106 @@ internal sealed partial class DocumentStore
                 Json(new { id }), Json(new { id }), Json(new JsonObject { ["confirmedWithDocument"] = true }, entry.ConfirmedBy)));
         }
         return new DocumentCorrectionBatchEntry(current, corrections);
+
+        // Values are written with the store's serializer options; metadata carries the imported
+        // truth's origin.
+        string Json(object value, string? answeredBy = null) => value is JsonObject metadata
+            ? Metadata(metadata, answeredBy ?? "")
+            : JsonSerializer.Serialize(value, _json);
+
+        string Metadata(JsonObject metadata, string answeredBy)
+        {
+            metadata["importedTruth"] = new JsonObject
+            {
+                ["origin"] = origin?.DeepClone(),
+                ["identity"] = entry.Identity
+            };
+
+            if (source is not null)
+            {
+                // The source is added only when it is known, so a missing source leaves no empty
+                // key in the metadata.
+                metadata["importedTruth"]!["source"] = source;
+            }
+
+            // Only the ai-reviewer answerer is written into confirmedBy. Any other answerer leaves
+            // that key out.
+            if (answeredBy == "ai-reviewer")
+            {
+                metadata["confirmedBy"] = "ai-reviewer";
+            }
+
+            return metadata.ToJsonString();
+        }
+
+        void ApplyCorrection(FieldResult field, string? value, string? canonical, string? status,
+            string kind, string? predicted, string answeredBy)
+        {
+            // Only an exact, case-sensitive "field-value-correction" counts as a correction. For a
+            // correction, the field's source becomes the operator, confidence becomes 1 and the
+            // evidence lines are cleared. A plain verification keeps the field's own evidence.
+            var correction = kind.Equals("field-value-correction", StringComparison.Ordinal);
+            var verified = field with
+            {
+                Value = value,
+                CanonicalValue = canonical,
+                ValidationStatus = status ?? field.ValidationStatus,
+                Verified = true,
+                NeedsReview = false,
+                Source = correction ? CalibrationEndedByOperator : field.Source,
+                Confidence = correction ? 1d : field.Confidence,
+                EvidenceLineIndexes = correction ? [] : field.EvidenceLineIndexes
+            };
+
+            // A page cited for this field overrides the evidence page and is flagged as cited.
+            if (citedPages is not null && citedPages.TryGetValue(field.Name, out var page))
+            {
+                verified = verified with { EvidencePageNumber = page, EvidencePageCited = true };
+            }
+
+            // The before snapshot keeps the predicted value when there is one, so the correction
+            // log records what the engine guessed rather than the already-verified value.
+            var before = field with { Value = predicted ?? field.Value, Verified = false };
+
+            // The replacement matches by reference, so field must be the same instance that is
+            // held in current.Fields. An equal copy would leave the list unchanged while a
+            // correction is still logged.
+            current = current with
+            {
+                Fields = [.. current.Fields.Select(item => ReferenceEquals(item, field) ? verified : item)]
+            };
+
+            corrections.Add(new CorrectionInput(
+                correction ? "field-value-correction" : "field-value-verified",
+                $"{id}:{field.Name}",
+                Json(new { documentId = id, fieldName = field.Name, field = before }),
+                Json(new { documentId = id, fieldName = field.Name, field = verified }),
+                Json(new JsonObject
+                {
+                    ["fieldKind"] = field.FieldKind,
+                    ["evidencePageNumber"] = verified.EvidencePageNumber,
+                    ["evidenceLineIndexes"] = new JsonArray((verified.EvidenceLineIndexes ?? []).Select(index => (JsonNode)index).ToArray())
+                }, answeredBy)));
+        }
+
+        FieldResult ApplyDocumentTypeOverride(FieldResult field)
+        {
+            if (!field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase))
+            {
+                return field;
+            }
+
+            // The Document type field always mirrors the document's chosen type and is marked
+            // verified from the operator's selection.
+            return field with
+            {
+                Value = current.DocumentType,
+                Confidence = 1d,
+                Source = "operator selected type",
+                NeedsReview = false,
+                Verified = true
+            };
+        }
     }
 
     internal void RecordTemplateOrigin(string jobId, JobTemplateOrigin origin, string? templatePath, JobTrainingSetApplyResult? trainingSet)
