@@ -197,6 +197,11 @@ internal sealed partial class DocumentStore : IDisposable
         bool Printed(decimal? value, List<decimal> printed)
             => !value.HasValue || printed.Any(candidate => Math.Abs(candidate - value.Value) <= 0.02m);
 
+        // A read value matches a correction's value within the same 0.02; a value the correction
+        // leaves out matches anything.
+        bool InTolerance(decimal? read, decimal? proof)
+            => !proof.HasValue || (read.HasValue && Math.Abs(read.Value - proof.Value) <= 0.02m);
+
         decimal? ParseCell(string cell)
         {
             var text = cell.Trim();

@@ -66,4 +66,27 @@ internal sealed partial class DocumentStore
         lock (_confirmationsUnderWay)
             return _confirmationsUnderWay.GetValueOrDefault(jobId);
     }
+
+    /// <summary>
+    /// One turn of deferred startup repair: <paramref name="work"/> runs under the writer gate, and
+    /// the turn's wait for the gate and its hold are added to the repair's counters.
+    /// </summary>
+    private (long WaitedMs, long HeldMs) RepairTurn(Action work, string phase)
+    {
+        _deferredRepairsStopping.ThrowIfCancellationRequested();
+        var clock = Stopwatch.StartNew();
+        long waited, held;
+        using (Enter(phase))
+        {
+            waited = clock.ElapsedMilliseconds;
+            work();
+            held = clock.ElapsedMilliseconds - waited;
+        }
+        Interlocked.Add(ref _repairWaitedMs, waited);
+        Interlocked.Add(ref _repairHeldMs, held);
+        for (long longest = Interlocked.Read(ref _repairLongestHoldMs); held > longest;
+             longest = Interlocked.Read(ref _repairLongestHoldMs))
+            if (Interlocked.CompareExchange(ref _repairLongestHoldMs, held, longest) == longest) break;
+        return (waited, held);
+    }
 }
