@@ -16,7 +16,7 @@ internal sealed partial class DocumentStore : IDisposable
         Dictionary<string, string> confirmedType, Dictionary<string, PageResult> pageOf,
         SqliteTransaction? transaction, SqliteConnection? readConnection = null)
     {
-        var retiredFields = ReadUntaughtFields(jobId, transaction, readConnection ?? _connection);
+        var retiredFields = ReadRetiredLearningFields(jobId, transaction, readConnection ?? _connection);
         var removedFields = RemovedFieldIds(jobId, readConnection ?? _connection, transaction);
         var documents = new Dictionary<string, LayoutEvidenceDocument>(StringComparer.Ordinal);
         // Ids are bound as numbered parameters in groups of 100, which keeps each statement's

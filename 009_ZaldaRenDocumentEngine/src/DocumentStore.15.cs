@@ -262,7 +262,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         // Both passes over the batches run inside one transaction, so the negative-truth set and
         // the rewrite see the same stored state.
-        Dictionary<string, HashSet<string>> untaught = ReadUntaughtFields(jobId, transaction, _connection);
+        Dictionary<string, HashSet<string>> untaught = ReadRetiredLearningFields(jobId, transaction, _connection);
         foreach (string batchId in batchIds)
         {
             foreach (DocumentResult document in ReadBatch(transaction, jobId, batchId)?.Documents ?? Array.Empty<DocumentResult>())
