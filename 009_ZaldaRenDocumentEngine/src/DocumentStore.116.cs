@@ -213,10 +213,10 @@ WHERE job_id = $jobId AND batch_id = $batchId AND document_id = $documentId AND 
                 ?? throw new InvalidDataException("The batch of a document taken out of training could not be read.");
             var restored = movedBatch.Documents.Where(document => moved.Contains(document.Id)).ToList();
             foreach (var document in movedBatch.Documents.Where(document => !moved.Contains(document.Id))
-                .OrderBy(ProducedFirst))
+                .OrderBy(FirstPageNumber))
             {
-                var first = ProducedFirst(document);
-                var index = restored.FindIndex(inTask => ProducedFirst(inTask) > first);
+                var first = FirstPageNumber(document);
+                var index = restored.FindIndex(inTask => FirstPageNumber(inTask) > first);
                 restored.Insert(index < 0 ? restored.Count : index, document);
             }
             SaveBatch(transaction, jobId, movedBatch with { Documents = restored }, null, null, null, false, null, false);

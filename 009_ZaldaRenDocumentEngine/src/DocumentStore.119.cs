@@ -173,7 +173,7 @@ internal sealed partial class DocumentStore
             // Pending rows are written in the same transaction as the saved setup. A crash after
             // the commit leaves them for ResumeDocumentTypeRemovals.
             RecordPendingUnfiling(transaction, jobId, type.Id, plan.ActiveByBatch);
-            MarkLayoutEvidenceDirty(transaction, jobId, "", packets: true, observations: true);
+            MarkLayoutEvidenceDirty(transaction, jobId, "", true, true);
             BumpSuggestionEvidenceRevision(transaction, jobId);
             transaction.Commit();
             phase("commit");

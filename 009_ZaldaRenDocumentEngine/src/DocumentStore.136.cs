@@ -90,7 +90,7 @@ internal sealed partial class DocumentStore {
         Forget(transaction, jobId, request.Scope, type, field);
         // Only a document-type reset changes the layout attribute itself; field and line-item
         // resets still mark inherited layout evidence dirty so it is recomputed.
-        MarkLayoutEvidenceDirty(transaction, jobId, changedAttribute: request.Scope == "document-type", includeInherited: true);
+        MarkLayoutEvidenceDirty(transaction, jobId, "", request.Scope == "document-type", true);
         // Bumping the revision makes suggestion consumers treat earlier evidence snapshots as
         // stale.
         BumpSuggestionEvidenceRevision(transaction, jobId);

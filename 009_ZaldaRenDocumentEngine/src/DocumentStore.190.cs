@@ -151,7 +151,7 @@ internal sealed partial class DocumentStore : IDisposable
             // instead.
             if (!storedById.TryGetValue(document.Id, out var stored))
                 return structural
-                    ? ClearDocumentTypeTrustForBoundary(document)
+                    ? ClearDocumentTypeTrustForBoundary(document, null)
                     : ReconcileUnownedDocumentTypeAuthority(
                         document,
                         correction.TargetId.Equals(document.Id, StringComparison.Ordinal) ? [correction] : []);

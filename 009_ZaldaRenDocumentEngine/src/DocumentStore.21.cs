@@ -274,7 +274,7 @@ internal sealed partial class DocumentStore : IDisposable
             ? CalibrationEnded(stance, now, CalibrationEndedByReady)
             : stance);
         transaction.Commit();
-        EngineLog.Write("Calibration ended by itself: the job is ready.");
+        EngineLog.Write($"Calibration ended by itself: the job is ready.");
         return true;
     }
 

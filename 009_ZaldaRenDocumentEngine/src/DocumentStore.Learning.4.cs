@@ -232,7 +232,7 @@ WHERE reservation_id=$id AND session_id=$session AND job_id=$job AND field_id=$f
         if (previous?.TypeTeachingAdmitted != manifest.TypeTeachingAdmitted ||
             previous?.TeachingDecision != manifest.TeachingDecision)
             MarkLayoutEvidenceDirty(transaction, jobId, "legacy-private",
-                enableOnFirstAdmission: true, writeOperatorLabels: false);
+                membership: true, maps: false);
         if (manifest.State == "copied")
         {
             var job = ReadJob(transaction, jobId);
@@ -318,7 +318,7 @@ VALUES($job,$example,$training,$type,$page,$reading)
         // redelivered one inserts nothing and must not mutate job state.
         if (command.ExecuteNonQuery() > 0)
             MarkLayoutEvidenceDirty(transaction, jobId, "legacy-private",
-                enableOnFirstAdmission: true, writeOperatorLabels: false);
+                membership: true, maps: false);
         transaction.Commit();
     }
 

@@ -341,8 +341,7 @@ ORDER BY occurred_at, rowid;
         }
         foreach (var (input, occurredAt) in survivors)
         {
-            ApplyFieldValueVerification(transaction, jobId, batchId, input, occurredAt,
-                rebuildFieldSearch: true);
+            ApplyFieldValueVerification(transaction, jobId, batchId, input, occurredAt);
         }
         // No verification survived the undo, so the cell has nothing left to
         // vouch for and must not keep the value that was taken back.
@@ -444,7 +443,7 @@ WHERE f.job_id=$job AND f.batch_id=$batch AND f.document_id=$document AND f.fiel
                 Documents = batch.Documents.Select(value => value.Id == documentId ? updated : value).ToArray(),
             },
             [documentId]);
-        MarkLayoutEvidenceDirty(transaction, jobId, batchId);
+        MarkLayoutEvidenceDirty(transaction, jobId, batchId, false, true);
         transaction.Commit();
         // Notifying happens only after commit, so listeners never see a rewind that might still
         // roll back.

@@ -33,6 +33,16 @@ internal sealed partial class DocumentStore
         return (fastReaderRecords, confirmedShapes);
     }
 
+    // The saved job's own spelling of a type and one of its fields, matched without regard to case
+    // or surrounding spaces; null when the job no longer has that field.
+    private static (string Type, string Field)? TemplateFieldPlace(JobDefinition saved, string documentType, string field)
+    {
+        var type = saved.DocumentTypes.FirstOrDefault(candidate => candidate.Status != "removed"
+            && candidate.Name.Trim().Equals(documentType.Trim(), StringComparison.OrdinalIgnoreCase));
+        var match = type?.Fields.FirstOrDefault(candidate => candidate.Name.Trim().Equals(field.Trim(), StringComparison.OrdinalIgnoreCase));
+        return match is null ? null : (type!.Name, match.Name);
+    }
+
     // Returns how many readings were kept and how many held-back answers they
     // stand for. Only fast reader sources for fields the saved job still has
     // count, and a shape is kept only with plausible counts; an update that

@@ -22,7 +22,7 @@ internal sealed partial class DocumentStore
             // The journal head is captured before writing, so this slice's own ledger range can be
             // excluded from later touched-since checks.
             var after = backfill!.store!.LedgerJournalHead();
-            var touched = backfill!.store!.TouchedSince(backfill!.head, backfill.own!);
+            var touched = backfill!.store!.TouchedSince(backfill!.head, backfill.own!, false);
             // If the whole store or this job was touched since head, the slice is skipped
             // entirely. Otherwise only the documents touched by key are dropped.
             var current = touched.Everything || touched.Jobs.Contains(backfill.jobId!) ? [] : slice.Where(document => !touched.Keys.Contains(ReplayKey(backfill!.jobId!, document.Id))).ToList();
@@ -57,5 +57,5 @@ internal sealed partial class DocumentStore
     /// Holds restore state. Sent-back and restored ids filter which documents are restored.
     /// </summary>
     private sealed class DocumentRestore { public DocumentStore? store; public HashSet<string>? sentBack; public HashSet<string>? restored; public Func<DocumentResult, bool>? restoredFilter; internal Guard EnterRestore() => store!.Enter("RestoreDocuments"); internal bool NotSentBack(string id) => !sentBack!.Contains(id); internal bool NotRestored(DocumentResult document) => !restored!.Contains(document.Id); internal bool IsRestored(DocumentResult document) => restored!.Contains(document.Id); }
-    private sealed class LaterThanFirst { public int first; internal bool IsLater(DocumentResult other) => ilb(other) > first; }
+    private sealed class LaterThanFirst { public int first; internal bool IsLater(DocumentResult other) => FirstPageNumber(other) > first; }
 }

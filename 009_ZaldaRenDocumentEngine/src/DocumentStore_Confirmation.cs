@@ -68,6 +68,14 @@ internal sealed partial class DocumentStore : IDisposable
         return latest.Values.OfType<ConfirmationOnRecord>().ToList();
     }
 
+    // The fingerprint the document's latest confirmation on record stands for; null when it has
+    // none, or when that confirmation was withdrawn or cannot be derived.
+    private string? ReadDocumentConfirmationFingerprint(
+        SqliteTransaction transaction, string jobId, string batchId, string documentId) =>
+        ConfirmationsOnRecord(transaction.Connection!, transaction, jobId)
+            .LastOrDefault(confirmation => confirmation.BatchId == batchId && confirmation.DocumentId == documentId)
+            ?.Effective;
+
     // The page picture files of the document, in page order, with their
     // sizes and hashes, each read where locate says it lies.
     // Any page without a path or whose file cannot be read refuses the
@@ -276,7 +284,7 @@ internal sealed partial class DocumentStore : IDisposable
                 jobs[confirmation.JobId] = job = ReadJob(transaction, confirmation.JobId);
             if (job is null || StoredDocumentJson(_connection, transaction, confirmation) is not { } storedText
                 || JsonSerializer.Deserialize<DocumentResult>(storedText, _json) is not { } asSealed
-                || PageAssetsAt(asSealed, locate: path => MoveStoredPath(path, replacements)) is not { } assets)
+                || PageAssetsAt(asSealed, locate: path => MoveStoredPaths(path, replacements)) is not { } assets)
             {
                 unmatchable++;
                 continue;
@@ -420,7 +428,7 @@ internal sealed partial class DocumentStore : IDisposable
             };
             SaveBatch(
                 transaction, jobId, updated, ids,
-                protectedDocumentIds: failed ? [.. existing.Documents.Where(item => !ids.Contains(item.Id)).Select(item => item.Id)] : null);
+                skeletonDocumentIds: failed ? [.. existing.Documents.Where(item => !ids.Contains(item.Id)).Select(item => item.Id)] : null);
             transaction.Commit();
             return confirmed.Count;
         }
