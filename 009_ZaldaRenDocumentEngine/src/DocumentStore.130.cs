@@ -67,7 +67,7 @@ internal sealed partial class DocumentStore : IDisposable
             ? null
             : field.ReviewBelow;
         return new JobFieldDefinition(
-            FieldId: fieldId,
+            Id: fieldId,
             Name: field.Name,
             SemanticId: field.SemanticId,
             Kind: field.Kind,

@@ -463,20 +463,8 @@ internal sealed partial class DocumentStore : IDisposable
             StringComparer.Ordinal);
         // int.MaxValue puts no cap on the number of selections.
         var requests = TeachingSelection.Select(perceived, opportunities, int.MaxValue)
-            .Select(selection => new TeachingPlanRequest(
-                selection.Position,
-                positions[selection.Candidate.DocumentId],
-                selection.Candidate.DocumentId,
-                selection.Candidate.SourcePath,
-                selection.Candidate.SourceFingerprint,
-                selection.Separation,
-                selection.RestartAnchor,
-                selection.RestartKey,
-                selection.Candidate.PageCount,
-                selection.Candidate.AnyPageAnalysed,
-                selection.FamilyGeneral,
-                selection.RaysFired,
-                selection.OpportunityIds))
+            .Select(recommendation => new TeachingPlanRequest(
+                recommendation.DocumentId, positions[recommendation.DocumentId], recommendation.OpportunityIds))
             .ToArray();
         Mark("select");
         return new TeachingPlan(opportunities, requests);

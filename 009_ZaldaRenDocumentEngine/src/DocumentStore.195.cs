@@ -84,7 +84,7 @@ internal sealed partial class DocumentStore : IDisposable
 		// The job is read under Enter, but the evidence read and the describes that follow run
 		// outside it.
 		using (Enter("TableUncoveredSourcesAsync"))
-			type = ReadJob(jobId)?.DocumentTypes.SingleOrDefault(candidate => candidate.Id == plan.DocumentTypeId);
+			type = ReadJob(jobId)?.DocumentTypes.SingleOrDefault(candidate => candidate.Name.Equals(plan.DocumentType, StringComparison.OrdinalIgnoreCase));
 
 		if (type is null || !type.Fields.Any(field => field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)))
 			return none;

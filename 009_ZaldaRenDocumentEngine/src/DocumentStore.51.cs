@@ -587,7 +587,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // The writability check and the store both happen under the cache lock, so a job that
             // cannot be written is never left with a remembered answer.
-            if (!JobMayBeWritten(guard: null, jobId))
+            if (!JobMayBeWritten(null, jobId))
                 _nothingReady.Remove(jobId);
             else
                 _nothingReady[jobId] = (seen, Environment.TickCount64, answer);

@@ -98,7 +98,7 @@ internal sealed partial class DocumentStore : IDisposable
         new TableRuleIntake(this, jobId,
             _tableRuleUse.GetOrAdd(jobId, _ => new TableRuleUseCounter()));
 
-    private bool JobMayBeWritten(SqliteTransaction transaction, string jobId)
+    private bool JobMayBeWritten(SqliteTransaction? transaction, string jobId)
     {
         return JobExists(transaction, jobId) && !IsDeletedJob(transaction, jobId);
     }

@@ -311,7 +311,7 @@ internal sealed partial class DocumentStore : IDisposable
         PreparedLayoutIndex? prepared = compact ? PrepareStoredLayoutIndex(snapshot) : null;
         bool preparedCompact = prepared?.Rows is not null;
         if (preparedCompact)
-            WriteLayoutRows(transaction, jobId, prepared!.Rows!, replace: true);
+            WriteLayoutRows(transaction, jobId, prepared!.Rows!, current: false);
         else if (compact)
             DeleteLayoutRows(transaction, jobId);
         using SqliteCommand command = transaction.Connection.CreateCommand();

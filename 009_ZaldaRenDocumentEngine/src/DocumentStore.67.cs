@@ -218,7 +218,7 @@ internal sealed partial class DocumentStore : IDisposable
             var layouts = new List<LayoutSnapshotEntry>(rows.Layouts.Count);
             foreach (var row in rows.Layouts)
             {
-                var entry = JsonSerializer.Deserialize<LayoutSnapshotEntry>(row.EntryJson);
+                var entry = JsonSerializer.Deserialize<LayoutSnapshotEntry>(row.Entry);
                 if (entry is null) return null;
                 // A layout with no stored marks keeps whatever marks its entry JSON carried. A
                 // null mark list reads as empty.

@@ -301,7 +301,7 @@ internal sealed partial class DocumentStore : IDisposable
             };
             // Any withdrawal ends whole-document confirmation, so the preview assesses this
             // document again.
-            updated.ConfirmedAsWhole = false;
+            updated = updated with { ConfirmedAsWhole = false };
             var read = ReadBatch(tx, jobId, batchId)
                 ?? throw new InvalidDataException("That batch no longer exists.");
             // The batch is read again inside the transaction, and only this document is replaced

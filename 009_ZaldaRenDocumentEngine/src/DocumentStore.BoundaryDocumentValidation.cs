@@ -67,8 +67,8 @@ internal sealed partial class DocumentStore
                 jobId, sessionId, engine, BoundaryValidationScope, SemanticProtocol,
                 evidenceKey, owner, documents, originals, task),
             token,
-            textCascadeReceipt: result.Validation.Route is "text-cascade" or "image-cascade",
-            excludedRefusals: refusals);
+            useCascade: result.Validation.Route is "text-cascade" or "image-cascade",
+            refusals: refusals);
         // The replay must serialize to exactly the same JSON as the round-tripped input, so any
         // field the caller altered, or any nondeterminism in the experiment, rejects the whole
         // result.

@@ -44,7 +44,7 @@ internal sealed partial class DocumentStore
             while (pending!.TryPeek(out var work))
             {
                 var plan = work.Plan;
-                var key = ijp(work);
+                var key = TableWorkKey(work);
                 // A sealed experiment whose key starts with this work's key plus ":" means this
                 // table already reserved its final check, possibly over other original pages.
                 var wasSealed = frozen!.Sealed && frozen.Key?.StartsWith(key + ":", StringComparison.Ordinal) == true;

@@ -10,4 +10,7 @@ internal sealed partial class DocumentStore
     /// compare unequal.
     /// </summary>
     internal sealed record TeachingPlan(IReadOnlyList<TeachingOpportunity> Opportunities, IReadOnlyList<TeachingPlanRequest> Requests);
+
+    /// <summary>One document the plan asks to be taught, at its position in the batch, with the opportunities it serves.</summary>
+    internal sealed record TeachingPlanRequest(string DocumentId, int Position, IReadOnlyList<string> OpportunityIds);
 }

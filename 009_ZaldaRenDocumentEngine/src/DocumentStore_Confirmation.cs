@@ -76,6 +76,15 @@ internal sealed partial class DocumentStore : IDisposable
             .LastOrDefault(confirmation => confirmation.BatchId == batchId && confirmation.DocumentId == documentId)
             ?.Effective;
 
+    // A document counts as confirmed as a whole only while its latest confirmation on record is
+    // sealed by the proof measured for it, and the proof still matches the document and its pages.
+    private bool DocumentWasConfirmedAsWhole(SqliteTransaction transaction, JobDefinition job, string batchId,
+        DocumentResult document, IReadOnlyDictionary<string, DocumentConfirmationProof> proofs) =>
+        document.ConfirmedAsWhole
+        && proofs.TryGetValue(document.Id, out var proof)
+        && proof.Seals(ReadDocumentConfirmationFingerprint(transaction, job.Id, batchId, document.Id))
+        && proof.Matches(job, document, _json);
+
     // The page picture files of the document, in page order, with their
     // sizes and hashes, each read where locate says it lies.
     // Any page without a path or whose file cannot be read refuses the
