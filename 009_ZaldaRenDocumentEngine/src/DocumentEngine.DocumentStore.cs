@@ -135,6 +135,16 @@ internal sealed partial class DocumentStore : IDisposable
         Console.Error.WriteLine($"[field-map] {jobId}: rebuilt {maps.Count} maps across {layouts.Count} layouts");
     }
 
+    // What the field mapper is told about a field: its kind, from the job's type that the layout
+    // was learned for.
+    private static LayoutFieldMapper.Context LayoutFieldContext(string layoutId, string fieldName,
+        IReadOnlyList<JobDocumentTypeDefinition> definitions, IReadOnlyDictionary<string, string> typeOf) =>
+        new(typeOf.TryGetValue(layoutId, out var typeName)
+            ? definitions.Where(type => type.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase))
+                .SelectMany(type => type.Fields)
+                .FirstOrDefault(field => field.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase))?.Kind
+            : null);
+
     private List<LayoutFieldMap> LearnLayoutFieldMaps(
         string jobId, IReadOnlyList<LayoutFingerprint.LearnedLayout> layouts,
         Dictionary<string, string> confirmedType, Dictionary<string, PageResult> pageOf,
@@ -147,7 +157,7 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var evidence in CollectLayoutFieldEvidence(jobId, layouts, confirmedType, pageOf, transaction, readConnection))
         {
             var map = LayoutFieldMapper.Learn(evidence.LayoutId, evidence.FieldName, evidence.Examples,
-                LayoutFieldContext(evidence.LayoutId, evidence.FieldName, definitions, typeOf, inForce));
+                LayoutFieldContext(evidence.LayoutId, evidence.FieldName, definitions, typeOf));
             if (map != null) maps.Add(map);
         }
         return maps;

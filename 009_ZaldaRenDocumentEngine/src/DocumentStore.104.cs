@@ -389,4 +389,8 @@ internal sealed partial class DocumentStore : IDisposable
 
         return drafts;
     }
+
+    // Whether the mapping reads the example's value back from one of the document's pages.
+    private static bool Found(LayoutFieldMap mapping, DocumentResult document, string source, string value) =>
+        document.Pages.Any(page => LayoutFieldMapper.Extract(mapping, page)?.Value == value);
 }

@@ -53,7 +53,7 @@ internal sealed partial class DocumentStore : IDisposable
         using var originals = await TableOriginalLease.OpenAsync(documents.Values.Concat(evidence.ScalarCollateral).ToDictionary(x => x.DocumentId, StringComparer.Ordinal).Select(x => new KeyValuePair<string, IReadOnlyList<PageResult>>(x.Key, x.Value.Originals)), token, evidence.ScalarCollateral.Select(document => document.DocumentId).ToHashSet(StringComparer.Ordinal));
         // The pages fingerprinted at planning time must equal the pages in the lease. Otherwise
         // the evidence moved while planning was awaited.
-        if (plan.PageFingerprints.Any(pair => !originals.Fingerprints[pair.Key].SequenceEqual(pair.Value, StringComparer.OrdinalIgnoreCase))) throw new InvalidDataException("Original table evidence changed after planning.");
+        if (plan.PageFingerprints.Any(pair => !originals.Pages[pair.Key].SequenceEqual(pair.Value, StringComparer.OrdinalIgnoreCase))) throw new InvalidDataException("Original table evidence changed after planning.");
         // The reuse key exists only when a reader identity is given. Identical evidence, context,
         // page fingerprints and reader then map to the same key, so a finished negative result can
         // be returned without reading again. Without a reader identity, every call runs in full.
@@ -78,7 +78,7 @@ internal sealed partial class DocumentStore : IDisposable
         var truth = documents.ToDictionary(x => x.Key, x => x.Value.Truth, StringComparer.Ordinal);
         Task<TableRepairExperiment.Reading> ReadDocument(string documentId, DocumentTypeSchema readSchema, CancellationToken cancel) => read(documents[documentId].Originals, readSchema, cancel);
         report("Checking table-reading ideas for " + type.Name);
-        var proposals = await TableRepairExperiment.ProposeAsync(schema, plan.Training.Select(x => x.DocumentId).ToArray(), plan.Training.ToDictionary(x => x.DocumentId, x => x.PreOso, StringComparer.Ordinal), plan.Training.ToDictionary(x => x.DocumentId, x => x.Truth, StringComparer.Ordinal), ReadDocument, token);
+        var proposals = await TableRepairExperiment.ProposeAsync(schema, plan.Training.Select(x => x.DocumentId).ToArray(), plan.Training.ToDictionary(x => x.DocumentId, x => plan.Fingerprints[x.DocumentId], StringComparer.Ordinal), plan.Training.ToDictionary(x => x.DocumentId, x => x.Truth, StringComparer.Ordinal), ReadDocument, token);
         token.ThrowIfCancellationRequested();
         // This key covers the proposed candidates as well as the inputs, so a different candidate
         // set gives a different validation record even when the evidence is the same.

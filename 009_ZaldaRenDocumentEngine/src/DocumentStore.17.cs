@@ -68,7 +68,7 @@ internal sealed partial class DocumentStore : IDisposable
         long previousPhase = 0;
         // Each delta is measured from the previous mark truncated to whole milliseconds, so deltas
         // can carry a fraction of a millisecond more than the true gap.
-        void Phase(string name, int count) { if (traceSave) { var now = saveClock.Elapsed.TotalMilliseconds; EngineLog.Write($$"""@@SAVE-PHASE@@ {{name}} count={{count}} delta={{now - previousPhase}} total={{now}}"""); previousPhase = (long)now; } }
+        void Phase(string name, int count) { if (traceSave) { var now = saveClock.Elapsed.TotalMilliseconds; EngineLog.Write($$"""@@SAVE-PHASE@@ {{EngineLogTerm.Word(name)}} count={{count}} delta={{now - previousPhase}} total={{now}}"""); previousPhase = (long)now; } }
         var settlingJob = ReadJob(transaction, jobId);
         // A CANCELLED JOB MUST NEVER RECEIVE A FINISHING BATCH OUT OF THE BLUE. The settling job
         // is read FRESH in this save's own transaction, and a permanently deleted job refuses the
@@ -207,7 +207,7 @@ internal sealed partial class DocumentStore : IDisposable
             GatePhases.NoteCurrent("full_save", 1);
             if (traceSave)
             {
-                EngineLog.Write($"{"@@SAVE-BATCH-PLAN@@"} mode=full reason=no-changed-document-set");
+                EngineLog.Write($"@@SAVE-BATCH-PLAN@@ mode=full reason=no-changed-document-set");
             }
         }
         Phase(targeted is null ? "plan-full" : "plan-targeted", targeted?.Count ?? result.Documents.Count);

@@ -179,7 +179,7 @@ internal sealed partial class DocumentStore : IDisposable
                     {
                         return;
                     }
-                    EngineLog.Write($"job={jobId}");
+                    EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
                     // A newer request has already replaced this one, so this turn leaves the newer
                     // request in place.
                     if (_boundaryLearningTimers.TryGetValue(jobId, out var current) &&
@@ -239,13 +239,13 @@ internal sealed partial class DocumentStore : IDisposable
             thisStart = DateTimeOffset.UtcNow;
             _boundaryLearningStarted[jobId] = thisStart;
         }
-        EngineLog.Write($"job={jobId}");
+        EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
         BoundaryLearningTurnForTests?.Invoke("before gate", jobId);
         // Only one pass trains at a time.
         lock (_boundaryLearningRunGate)
         {
             var outcome = LearnNowCore(jobId, null, ReplayCache.UntilChange);
-            EngineLog.Write($"job={jobId}");
+            EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
             BoundaryLearningSoonFinishedForTests?.Invoke(jobId, outcome);
             return outcome;
         }

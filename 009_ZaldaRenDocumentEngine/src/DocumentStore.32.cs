@@ -24,7 +24,7 @@ internal sealed partial class DocumentStore : IDisposable
         long phaseStarted = 0;
         void Timed(string phase)
         {
-            EngineLog.Write($"Store deferred startup phase={phase} elapsed_ms={clock.ElapsedMilliseconds - phaseStarted}");
+            EngineLog.Write($"Store deferred startup phase={EngineLogTerm.Word(phase)} elapsed_ms={clock.ElapsedMilliseconds - phaseStarted}");
             phaseStarted = clock.ElapsedMilliseconds;
         }
         _repairHeldMs = 0; _repairWaitedMs = 0; _repairLongestHoldMs = 0;

@@ -161,6 +161,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             System.Threading.Tasks.Task.Run(async () =>
             {
+                var released = false;
                 try
                 {
                     // The loop repeats while incremental requests arrived during a build. Only the
@@ -173,6 +174,7 @@ internal sealed partial class DocumentStore : IDisposable
                             .Delay(TimeSpan.FromMilliseconds(LayoutRepository.LayoutThinkMilliseconds))
                             .ConfigureAwait(false);
                         using Guard guard = Enter(nameof(TryQueueLayoutIndexRebuild) + "#background");
+                        long through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
                         BuildLayoutIndexUnlocked(
                             jobId,
                             confirmationsKey,
@@ -180,24 +182,23 @@ internal sealed partial class DocumentStore : IDisposable
                             documentCount,
                             ownerPid,
                             admittedForceFull);
-                        int remainingIncrementals = _layoutRebuilds.CompleteAttempt(jobId);
-                        if (remainingIncrementals <= 0)
+                        // Another pass runs only while newer work is owed; declining releases the slot.
+                        if (!_layoutRebuilds.ContinueIfOwed(jobId, through, out admittedForceFull))
                         {
+                            released = true;
                             break;
                         }
-
-                        admittedForceFull = false;
                     }
                 }
                 catch (Exception exception)
                 {
-                    EngineLog.Write($"inference: layout build failed for {jobId}: {exception.Message}");
+                    EngineLog.Write($"inference: layout build failed for {EngineLogTerm.Word(jobId)}: {EngineLogTerm.Kind(exception)}");
                 }
                 finally
                 {
                     // The rebuild slot and the activity are always released, even when the build
                     // throws.
-                    _layoutRebuilds.Finish(jobId);
+                    if (!released) _layoutRebuilds.Abandon(jobId);
                     updateActivity.Dispose();
                 }
             });
@@ -528,7 +529,7 @@ internal sealed partial class DocumentStore : IDisposable
         void Phase(string name, int count)
         {
             long now = timer.ElapsedMilliseconds;
-            EngineLog.Write($"LayoutReplay: {name} ms={now - phaseStarted} now_ms={now} count={count}");
+            EngineLog.Write($"LayoutReplay: {EngineLogTerm.Word(name)} ms={now - phaseStarted} now_ms={now} count={count}");
             phaseStarted = now;
         }
     }

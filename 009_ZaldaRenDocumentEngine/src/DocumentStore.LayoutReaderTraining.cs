@@ -87,10 +87,18 @@ WHERE job_id=$job AND outcome IN ('adopted', 'held', 'failed')
         var heldBack = LayoutReaderTuning.HeldBack(documents);
         return new
         {
-            train = documents.Where(d => !heldBack.Contains(d.DocumentId)).Select(LayoutReaderDocumentSummary).ToList(),
-            heldBack = documents.Where(d => heldBack.Contains(d.DocumentId)).Select(LayoutReaderDocumentSummary).ToList()
+            train = documents.Where(d => !heldBack.Contains(d.Id)).Select(LayoutReaderDocumentSummary).ToList(),
+            heldBack = documents.Where(d => heldBack.Contains(d.Id)).Select(LayoutReaderDocumentSummary).ToList()
         };
     }
+
+    // One training document as the split shows it: which document, of what type, how many pages
+    // and confirmed answers, and where it came from.
+    private static object LayoutReaderDocumentSummary(ReaderTrainingDocument document) => new
+    {
+        id = document.Id, type = document.Type, pages = document.Pages.Count,
+        answers = document.Answers.Count, source = document.Source
+    };
 
     internal IReadOnlyList<string> DocumentSourceNames(
         string jobId, IEnumerable<string> documentIds)
