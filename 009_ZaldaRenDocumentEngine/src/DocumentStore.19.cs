@@ -19,7 +19,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // Highest page already in the prior result; 0 when it has no pages, so an empty previous
         // result does not throw from Max.
-        var priorMax = previous.Documents.SelectMany(d => d.Pages).Select(p => p.PageNumber).DefaultIfEmpty(0).Max();
+        var priorMax = previous.Documents.SelectMany(d => d.Pages).Select(p => p.Number).DefaultIfEmpty(0).Max();
         long count;
         using (var countCmd = _connection.CreateCommand())
         {
@@ -39,8 +39,7 @@ internal sealed partial class DocumentStore : IDisposable
         // to its source by index below.
         var newDocuments = addition.Documents.Select(d => d with
         {
-            DocumentId = d.DocumentId,
-            Pages = d.Pages.Select(p => p with { PageNumber = p.PageNumber + pageOffset }).ToList(),
+            Pages = d.Pages.Select(p => p with { Number = p.Number + pageOffset }).ToList(),
         }).ToList();
 
         var timings = PipelineTimings.Combine(previous.Timings, addition.Timings);
@@ -54,7 +53,7 @@ internal sealed partial class DocumentStore : IDisposable
             BootstrapProposal = addition.BootstrapProposal ?? previous.BootstrapProposal,
             BlankPagesRemoved = previous.BlankPagesRemoved is not null || addition.BlankPagesRemoved is not null
                 ? checked((previous.BlankPagesRemoved ?? 0) + (addition.BlankPagesRemoved ?? 0)) : null,
-            RemovedBoundaryPages = addition.RemovedBoundaryPages?.Select(p => p with { PageNumber = p.PageNumber + pageOffset }).ToArray(),
+            RemovedBoundaryPages = addition.RemovedBoundaryPages?.Select(p => p with { Number = p.Number + pageOffset }).ToArray(),
         };
         // newDocuments was built from addition.Documents in the same order, so equal indexes pair
         // each source document with its shifted copy.
@@ -65,17 +64,17 @@ internal sealed partial class DocumentStore : IDisposable
 
         GatePhases.MarkCurrent("append-shift");
         // A join extends finished batches, so the batch table's write cost here is real work.
-        GatePhases.NoteCurrent("pages", addition.Documents.Sum(d => (long)d.PageCount));
+        GatePhases.NoteCurrent("pages", addition.Documents.Sum(d => (long)d.Pages.Count));
         // Row estimate per document: one per page, one per page-to-page pair (PageCount - 1,
-        // floored at 0 for an empty document), plus one per field and per warning.
-        GatePhases.NoteCurrent("rows", addition.Documents.Sum(d => (long)d.Pages.Count + Math.Max(0, d.PageCount - 1) + d.ExtractedFields.Count + d.Warnings.Count));
+        // floored at 0 for an empty document), plus one per field and per validation finding.
+        GatePhases.NoteCurrent("rows", addition.Documents.Sum(d => (long)d.Pages.Count + Math.Max(0, d.Pages.Count - 1) + d.Fields.Count + d.ValidationFindings.Count));
         // The first appended page number is pageOffset + 1. Only the new document ids are passed,
         // so earlier documents are saved as they were.
         return SaveBatch(
             jobId,
             merged,
             acquisitionId,
-            [.. newDocuments.Select(d => d.DocumentId)],
+            [.. newDocuments.Select(d => d.Id)],
             pageOffset + 1,
             skeletonDocumentIds: skeletonDocumentIds,
             answerWholeBatch: answerWholeBatch);
