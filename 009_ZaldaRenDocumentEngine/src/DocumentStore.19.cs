@@ -216,7 +216,8 @@ internal sealed partial class DocumentStore : IDisposable
                     _boundaryLearningRun = null;
                     wait.Cancel();
                     runCancel?.Cancel();
-                    runTask?.FireAndForget("DocumentStore boundary-learning run tail");
+                    // The run's tail is left to finish alone; a fault it ends with is observed, not rethrown.
+                    runTask?.ContinueWith(static task => _ = task.Exception, TaskContinuationOptions.OnlyOnFaulted);
                     Monitor.Exit(_boundaryLearningRunGate);
                 }
             }
