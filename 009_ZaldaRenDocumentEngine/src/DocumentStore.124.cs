@@ -107,7 +107,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // disappear.
                 foreach (var (key, ids) in spentByKey)
                     foreach (var documentId in ids)
-                        AddValue(previous, documentId, key);
+                        AddDocumentKey(previous, documentId, key);
                 changedSources = null;
             }
             var changedKeys = new HashSet<(string Kind, string Field)>();
@@ -125,7 +125,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // unlinked before the key's answers are reloaded.
                 foreach (var documentId in previous.Known.GetValueOrDefault(key) ?? [])
                     if (previous.SpentByKey.GetValueOrDefault(key)?.Contains(documentId) != true)
-                        RemoveValue(previous, documentId, key);
+                        RemoveDocumentKey(previous, documentId, key);
                 previous.Known.Remove(key);
                 previous.Observations.Remove(key);
                 previous.Eligible.Remove(key);
@@ -143,7 +143,7 @@ internal sealed partial class DocumentStore : IDisposable
                         previous.Known[key] = examples.Select(answer => answer.DocumentId)
                             .ToHashSet(StringComparer.Ordinal);
                         foreach (var documentId in previous.Known[key])
-                            AddValue(previous, documentId, key);
+                            AddDocumentKey(previous, documentId, key);
                     }
                 }
                 // The stored version is what the next call compares against. A missing version is

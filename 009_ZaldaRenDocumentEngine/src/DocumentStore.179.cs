@@ -243,18 +243,6 @@ private sealed class BoundaryReplayScope {
 	  return store.DeletedPageNumbers(connection, transaction, batchId);
  }
 }
-private sealed class CheckpointScope {
- public SqliteConnection connection;
- public long pageBytes;
- public CheckpointScope() { }
- internal long PendingLogBytes() {
-  var (busy, logFrames, checkpointed) = LogCheckpoint(connection, "PRAGMA wal_checkpoint(NOOP);", 3);
-	  // Pending bytes are uncheckpointed log frames times page size, e.g. 120 frames with 40
-	  // checkpointed at 4096 bytes gives 327680. A busy checkpoint or a negative frame count
-	  // reports long.MaxValue, so any size threshold treats the log as needing attention.
-	  return busy == 0 && logFrames >= 0 ? (logFrames - checkpointed) * pageBytes : long.MaxValue;
- }
-}
 private sealed class DataTableScope {
  public System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<string>> byTable;
  public DataTableScope() { }

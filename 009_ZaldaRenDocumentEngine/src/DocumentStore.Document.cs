@@ -269,6 +269,13 @@ internal sealed partial class DocumentStore
                     Add(byName, Path.GetFileName(sourceName), row);
             }
         }
+        // A key met again with a different capture is ambiguous: it is kept as null, which drops it
+        // for good.
+        static void Add(Dictionary<string, DocumentCapture> map, string key, DocumentCapture row)
+        {
+            if (!map.TryGetValue(key, out var held)) map[key] = row;
+            else if (held is not null && held != row) map[key] = null!;
+        }
         var result = new Dictionary<string, DocumentCapture>(StringComparer.OrdinalIgnoreCase);
         // Name keys are written first and path keys second, so if a full path ever equals a
         // file-name key, the path entry wins.

@@ -89,4 +89,14 @@ internal sealed partial class DocumentStore
             if (Interlocked.CompareExchange(ref _repairLongestHoldMs, held, longest) == longest) break;
         return (waited, held);
     }
+
+    /// <summary>Records a one-time migration as done, so <see cref="MigrationCompleted"/> finds it.</summary>
+    private void MarkMigrationCompleted(string key)
+    {
+        using var command = _connection.CreateCommand();
+        command.CommandText = "INSERT OR IGNORE INTO engine_migrations(migration_key, completed_at) VALUES($key, $at);";
+        command.Parameters.AddWithValue("$key", key);
+        command.Parameters.AddWithValue("$at", DateTimeOffset.UtcNow.ToString("O"));
+        command.ExecuteNonQuery();
+    }
 }
