@@ -183,7 +183,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         // A list that no rule uses gets an empty name list rather than none.
         return new DataTableCatalog(
-            tables.Select(table => table with { RuleNames = ruleNamesByTable.TryGetValue(table.Id, out IReadOnlyList<string>? names) ? names : [] }).ToList(),
+            tables.Select(table => table with { UsedByRuleNames = ruleNamesByTable.TryGetValue(table.Id, out IReadOnlyList<string>? names) ? names : [] }).ToList(),
             rules);
     }
 
@@ -381,7 +381,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         using Guard _ = Enter("SaveLookupRule");
         // The rule is normalized first, so every check and write below sees the normalized form.
-        LookupRuleDefinition rule = NormalizeLookupRule(jobId, requested, creating: true);
+        LookupRuleDefinition rule = NormalizeLookupRule(jobId, requested, requireName: true);
         // This first ownership check runs outside the transaction to fail early. It is repeated
         // inside the transaction because another save could land in between.
         using (SqliteCommand existingRule = _connection.CreateCommand())
