@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
 namespace ZaldaRen.DocumentEngine;
@@ -38,4 +39,15 @@ internal sealed partial class DocumentStore
             reader.GetInt32(0), reader.GetDouble(1), reader.GetDouble(2),
             reader.GetInt32(3), reader.GetDouble(4), reader.GetDouble(5));
     }
+
+    /// <summary>A retirement that changed nothing, with the reason it was refused.</summary>
+    private static DocumentTruthRetirement RetirementRefused(string documentId, string? batchId, string reason) =>
+        new(documentId, batchId!, Array.Empty<string>(), false, 0, false, 0, reason);
+
+    /// <summary>
+    /// The revision of a document's stored truth as a settlement decided on it: a digest of the whole
+    /// stored document, so any confirmation or edit that lands after the decision makes it stale.
+    /// </summary>
+    private string GroundTruthRevision(DocumentResult document) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(document, _json)));
 }
