@@ -81,7 +81,7 @@ var rows=ReadDocumentSkeletonRows(_connection,transaction,batchId,documents);
 // The shape hash covers only the skeleton's id and pages, so other skeleton edits leave the batch
 // shape unchanged.
 return rows.ToDictionary(row=>row.Skeleton.Id,row=>new DocumentStore.SkeletonPart(row.Position,row.Skeleton,SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{row.Skeleton.Id,row.Skeleton.Pages},_json)),row.PageCount),StringComparer.Ordinal);},null,true);
-List<(string,string,bool,int,int)>KeptStoredOrder(SqliteTransaction transaction,string jobId,string batchId)=>KeptSkeletonParts(transaction,jobId,batchId).Parts.Values.OrderBy(part=>part.Position).Select(part=>(part.Skeleton.Id,part.Skeleton.DocumentType,part.Skeleton.DocumentTypeVerified,(int)part.PageCount,(int)part.Position)).ToList();
+List<(string DocumentId,string Key,bool TypeConfirmed,int PageCount,int Position)>KeptStoredOrder(SqliteTransaction transaction,string jobId,string batchId)=>KeptSkeletonParts(transaction,jobId,batchId).Parts.Values.OrderBy(part=>part.Position).Select(part=>(part.Skeleton.Id,part.Skeleton.DocumentType,part.Skeleton.DocumentTypeVerified,(int)part.PageCount,(int)part.Position)).ToList();
 internal IReadOnlyList<(string Name,Action Drop)> KeptReadingsForTests(){
 var drops=new List<(string,Action)>();
 // Each readings dictionary sweeps alone.

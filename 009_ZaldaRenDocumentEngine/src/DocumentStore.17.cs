@@ -313,7 +313,7 @@ internal sealed partial class DocumentStore : IDisposable
             // A FIRST write has nothing to delete.
             if (existingBatch)
             {
-                DeleteSearchRows(transaction, result.BatchId, existingBatch: true);
+                DeleteSearchRows(transaction, result.BatchId, batchExisted: true, documentIds: null);
                 Phase("search-delete-full", -1);
             }
             IndexPages(transaction, jobId, result.BatchId, result.Documents);

@@ -48,6 +48,10 @@ internal sealed partial class DocumentStore : IDisposable
                 return Full("invalid-active-position");
             hasMoves |= stored[index].Position != index;
         }
+        // The stored row at this index is still the same document with the same page count.
+        bool PrefixUnchanged((string DocumentId, string Key, bool TypeConfirmed, int PageCount, int Position) row, int index) =>
+            index < result.Documents.Count && row.DocumentId == result.Documents[index].Id
+            && row.PageCount == result.Documents[index].Pages.Count;
         const string prefixMismatchReason = "prefix-page-count-mismatch";
         var samePrefix = stored.Count <= result.Documents.Count
             && stored.Select(PrefixUnchanged).All(same => same);
@@ -83,6 +87,18 @@ internal sealed partial class DocumentStore : IDisposable
                 if (stored[index].PageCount != result.Documents[index].Pages.Count)
                     return Full(prefixMismatchReason);
         }
+        // Where a stored row lands in the result: unchanged before a regrouped window, nowhere
+        // (-1) inside it, and moved by the window's shift after it.
+        int ResultIndexForStored(int storedIndex) =>
+            window is null || storedIndex < window.Start ? storedIndex
+            : storedIndex < window.StoredEnd ? -1
+            : storedIndex + window.Shift;
+        // The document a stored row stands for in the result; a row the window replaced keeps its
+        // stored id.
+        string ResultDocumentId(int storedIndex) =>
+            ResultIndexForStored(storedIndex) is >= 0 and var resultIndex && resultIndex < result.Documents.Count
+                ? result.Documents[resultIndex].Id
+                : stored[storedIndex].DocumentId;
         // Keep the result's document indexes as identities.
         var changedIndexes = new SortedSet<int>();
         var documentIndex = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -148,8 +164,8 @@ ORDER BY page_position;
         if (window is not null)
         {
             // Search rows are dropped before the document rows they refer to are released.
-            DeleteSearchRows(transaction, result.BatchId, retainedDocumentSearch: true,
-                retainedDocumentIds: window.StoredIds);
+            DeleteSearchRows(transaction, result.BatchId, batchExisted: true,
+                documentIds: window.StoredIds);
             // Release the stored document records the regrouped window replaces.
             using var release = _connection.CreateCommand();
             release.Transaction = transaction;
@@ -251,6 +267,9 @@ ORDER BY page_position;
         (RegroupedWindow?, string) Full(string reason) { return (null, reason); }
         if (firstNewPageNumber.HasValue) return Full("regroup-with-append");
         var documents = result.Documents;
+        // The stored row is still the same document, with the same page count, at this index.
+        bool PrefixUnchanged((string DocumentId, string Key, bool TypeConfirmed, int PageCount, int Position) row, int index) =>
+            row.DocumentId == documents[index].Id && row.PageCount == documents[index].Pages.Count;
         var start = 0;
         while (start < stored.Count && start < documents.Count
             && PrefixUnchanged(stored[start], start)) start++;

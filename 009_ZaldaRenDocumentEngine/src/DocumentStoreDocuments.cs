@@ -169,6 +169,15 @@ internal sealed partial class DocumentStore : IDisposable
         update.ExecuteNonQuery();
     }
 
+    // A column holding a JSON array of header terms, as a set; null when the column is empty or
+    // not a JSON array of strings.
+    private static IReadOnlySet<string>? ReadTermSet(SqliteDataReader reader, int column)
+    {
+        if (reader.IsDBNull(column)) return null;
+        try { return JsonSerializer.Deserialize<string[]>(reader.GetString(column))?.ToHashSet(StringComparer.Ordinal); }
+        catch (JsonException) { return null; }
+    }
+
     private IReadOnlyList<(BoundaryObservationRow Row, IReadOnlySet<string> Terms, IReadOnlySet<string> BeforeTerms)> ReadBatchGapPages(
         string jobId,
         string batchId)
