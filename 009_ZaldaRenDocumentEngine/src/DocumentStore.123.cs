@@ -33,7 +33,7 @@ internal sealed partial class DocumentStore : IDisposable
                     "WHERE job_id=$job AND " + OnlyDocuments(documents, "document_id") + "\n" +
                     "ORDER BY observed_at, rowid;";
                 command.Parameters.AddWithValue("$job", jobId);
-                command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+                command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
                 using var reader = command.ExecuteReader();
                 while (reader.Read())
                 {
@@ -98,7 +98,7 @@ internal sealed partial class DocumentStore : IDisposable
                     "    AND c.verification_source IN ($tc,$tv)\n" +
                     "    AND TRIM(c.verified_type)<>TRIM(t.verified_type) COLLATE NOCASE);";
                 command.Parameters.AddWithValue("$job", jobId);
-                command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+                command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
                 command.Parameters.AddWithValue("$fc", "field-value-correction");
                 command.Parameters.AddWithValue("$fv", "field-value-verified");
                 command.Parameters.AddWithValue("$tc", "document-type-correction");
@@ -153,7 +153,7 @@ internal sealed partial class DocumentStore : IDisposable
                     "  AND " + OnlyDocuments(documents, "d.document_id") + ";";
                 command.Parameters.AddWithValue("$job", jobId);
                 command.Parameters.AddWithValue("$batch", batchId);
-                command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+                command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
                 using var reader = command.ExecuteReader();
                 while (reader.Read())
                     projections[reader.GetString(0)] = Project(

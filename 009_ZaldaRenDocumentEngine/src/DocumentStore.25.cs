@@ -22,7 +22,7 @@ internal sealed partial class DocumentStore : IDisposable
         if (previouslyConfirmed.Count == 0) return result;
         // Only documents held for a person are flipped, and documents already flagged are left as
         // they are.
-        return result with { Documents = new(result.Documents.Select(document => previouslyConfirmed.Contains(document.Id) && document.ChangedInReview is not true ? document with { ChangedInReview = true } : document)) };
+        return result with { Documents = [.. result.Documents.Select(document => previouslyConfirmed.Contains(document.Id) && document.ChangedInReview is not true ? document with { ChangedInReview = true } : document)] };
     }
     private bool StoredWaitsForPerson(SqliteTransaction transaction, string jobId, string batchId, string documentId)
     {
@@ -371,4 +371,7 @@ ORDER BY events.occurred_at DESC,events.event_id DESC LIMIT 1;
         // match the identity captured before recognition.
         return fingerprint is { Length: 64 } ? new LegacyTableConfirmation(document, reader.GetString(0), fingerprint) : null;
     }
+
+    // A box measure is a fraction of the page: finite and between 0 and 1.
+    private static bool IsValidMeasure(double value) => double.IsFinite(value) && value is >= 0 and <= 1;
 }

@@ -24,7 +24,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Build the type as it would read after the moves. A matched field takes the move's new id
         // (or keeps its own when there is none) and the new name. Unmatched fields stay as they
         // are.
-        var typeMoved = typeBefore with { Fields = new([.. typeBefore.Fields.Select(field => moves.FirstOrDefault(move => move.FieldId == field.Id) is { } found ? field with { Id = found.NewFieldId ?? field.Id, Name = found.To } : field)]) };
+        var typeMoved = typeBefore with { Fields = [.. typeBefore.Fields.Select(field => moves.FirstOrDefault(move => move.FieldId == field.Id) is { } found ? field with { Id = found.NewFieldId ?? field.Id, Name = found.To } : field)] };
         // Compare the serialized meanings of the moved and saved types. Any difference drops every
         // seal, because a seal is kept only when the rename changed nothing but what the moves
         // describe.

@@ -64,7 +64,7 @@ WHERE EXISTS (SELECT 1 FROM batch_documents d WHERE d.document_id = wanted.value
             // reading held.
             if (field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase))
             {
-                fields.Add(field with { Value = type.Name, Verified = false, EvidencePageNumber = field.EvidencePageNumber is int evidencePage ? Renumbered(evidencePage) : null });
+                fields.Add(field with { Value = type.Name, Verified = false, EvidencePageNumber = field.EvidencePageNumber is int typePage ? Renumbered(typePage) : null });
                 continue;
             }
             var definition = type.Fields.FirstOrDefault(item => item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));

@@ -28,7 +28,7 @@ internal sealed partial class DocumentStore : IDisposable
             command.Parameters.AddWithValue("$batchId", batchId);
             // A null filter is sent as DBNull so that the driven match in the SQL sees an SQL NULL
             // rather than an unbound parameter.
-            command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+            command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -94,7 +94,7 @@ internal sealed partial class DocumentStore : IDisposable
                 WHERE p.batch_id = $batchId AND p.page_position = 0 AND {DrivenMatch(documents, "p.document_id")};
                 """;
             command.Parameters.AddWithValue("$batchId", batchId);
-            command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+            command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
             using var reader = command.ExecuteReader();
             while (reader.Read()) firstPage[reader.GetString(0)] = ReviewImpactBucket(reader.GetDouble(1));
         }
