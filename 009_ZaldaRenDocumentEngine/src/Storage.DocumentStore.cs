@@ -197,7 +197,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// All four counts are read in one snapshot transaction, so they describe a single state of
     /// correction_events and batch_documents.
     /// </summary>
-    public ReviewOutcomes GetReviewOutcomes(string jobId, DateTimeOffset now) => ReadSnapshot((connection, transaction) =>
+    public ReviewOutcomes GetReviewOutcomes(string jobId, DateTimeOffset now) => ReadSnapshot<ReviewOutcomes>((connection, transaction) =>
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -280,7 +280,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// The window includes fromUtc and excludes untilUtc, so back-to-back windows never count the
     /// same confirmation twice.
     /// </summary>
-    public ReviewWeek GetReviewWeek(string jobId, DateTimeOffset fromUtc, DateTimeOffset untilUtc) => ReadSnapshot((connection, transaction) =>
+    public ReviewWeek GetReviewWeek(string jobId, DateTimeOffset fromUtc, DateTimeOffset untilUtc) => ReadSnapshot<ReviewWeek>((connection, transaction) =>
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
