@@ -372,4 +372,11 @@ internal sealed partial class DocumentStore : IDisposable
     private IReadOnlyDictionary<string, SourcePagesPart> TeachingSourcePages(
         string jobId,
         SqliteTransaction? transaction) => TeachingSourcePageParts(jobId, transaction).Parts;
+
+    // A line item's evidence is on the page when it names no page (or page 0) or names that page.
+    private static bool EmptyLineItemEvidencePage(JsonElement item, long page) =>
+        item.ValueKind != JsonValueKind.Object
+        || !item.TryGetProperty("pageNumber", out var number)
+        || number.ValueKind == JsonValueKind.Null
+        || (number.TryGetInt64(out var value) && (value == 0 || value == page));
 }

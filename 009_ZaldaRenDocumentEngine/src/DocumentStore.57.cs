@@ -359,4 +359,17 @@ WHERE job_id = $jobId AND batch_id = $batchId AND document_id = $documentId;
         // A missing document, or one with no type id, gives false.
         return command.ExecuteScalar() is string type && type.Length > 0 && removed.Contains((type, answer.FieldId));
     }
+
+    // A field correction's before or after snapshot, when it parses as an object naming its field.
+    private static JsonObject? ImportedDocument(string? json)
+    {
+        if (json is null) return null;
+        try
+        {
+            return JsonNode.Parse(json) is JsonObject snapshot && snapshot["fieldName"]?.GetValueKind() == JsonValueKind.String
+                ? snapshot
+                : null;
+        }
+        catch (JsonException) { return null; }
+    }
 }
