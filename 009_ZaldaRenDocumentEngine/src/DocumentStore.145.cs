@@ -322,8 +322,8 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 Fields = [.. schema.Fields.Select(static @field => @field with
                 {
-                    IsRequired = @field.Kind == "line-items" ||
-                        @field.IsRequired
+                    Required = @field.Kind == "line-items" ||
+                        @field.Required
                 })]
             };
             foreach (var document in evidence.ScalarCollateral)
