@@ -95,6 +95,37 @@ ON CONFLICT(job_id,batch_id,page_number) DO UPDATE SET
         command.Parameters.AddWithValue("$frame", page.SourcePageNumber);
         command.ExecuteNonQuery();
     }
+    // Records each self-applied boundary lesson that decided this page the way it stands, one row
+    // per page and lesson; a later use of the same page replaces the earlier one. A lesson that is
+    // no longer applied writes nothing.
+    private void RecordBoundaryLessonUse(
+        SqliteTransaction transaction, string jobId, string batchId,
+        string documentId, PageResult page)
+    {
+        foreach (var receipt in page.BoundaryLessonReceipts ?? [])
+        {
+            if (receipt.JobId != jobId || receipt.StartsNewDocument != page.StartsNewDocument) continue;
+            using var command = _connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = @"DELETE FROM learning_boundary_lesson_uses
+WHERE job_id=$job AND batch_id=$batch AND page_number=$page AND decision_id=$decision;
+INSERT INTO learning_boundary_lesson_uses
+    (job_id,batch_id,document_id,page_number,decision_id,starts_new_document,source_path,source_page_number)
+SELECT $job,$batch,$document,$page,s.decision_id,$starts,$source,$frame
+FROM suggestion_decisions s
+JOIN suggestion_candidates c ON c.candidate_id=s.candidate_id AND c.status='applied'
+WHERE s.job_id=$job AND s.decision_id=$decision AND s.decision='self-apply';";
+            command.Parameters.AddWithValue("$job", jobId);
+            command.Parameters.AddWithValue("$batch", batchId);
+            command.Parameters.AddWithValue("$document", documentId);
+            command.Parameters.AddWithValue("$page", page.Number);
+            command.Parameters.AddWithValue("$decision", receipt.DecisionId);
+            command.Parameters.AddWithValue("$starts", page.StartsNewDocument ? 1 : 0);
+            command.Parameters.AddWithValue("$source", page.SourcePath ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("$frame", page.SourcePageNumber);
+            command.ExecuteNonQuery();
+        }
+    }
     private (int BoundaryMethods, int ProcessedPages) ReadBoundaryImprovementUse(string jobId)
     {
         using var read = _readConnection.CreateCommand();
