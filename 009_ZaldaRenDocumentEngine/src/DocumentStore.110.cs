@@ -24,7 +24,7 @@ internal sealed partial class DocumentStore : IDisposable
         var unreadable = new Dictionary<string, List<(string BatchId, JsonException Cause)>>(StringComparer.Ordinal);
         // A null filter is bound as DBNull so `$documents` is always present, and the same value
         // is bound to all three queries, so each query narrows to the same set of documents.
-        object documentParameter = DocumentFilter(documents) ?? DBNull.Value;
+        object documentParameter = (object?)DocumentFilter(documents) ?? DBNull.Value;
         using (var command = connection.CreateCommand())
         {
             command.Transaction = transaction;
@@ -35,7 +35,7 @@ internal sealed partial class DocumentStore : IDisposable
                   AND verified_value IS NOT NULL
                   AND trim(verified_value) <> ''
                   AND {TeachesField("field_value_observations", "$jobId")}
-                  AND {OnlyDocuments(documents, "field_value_observations.document_id", hasWhere: true)};
+                  AND {OnlyDocuments(documents, "field_value_observations.document_id")};
                 """;
             command.Parameters.AddWithValue("$jobId", jobId);
             command.Parameters.AddWithValue("$documents", documentParameter);
@@ -59,7 +59,7 @@ internal sealed partial class DocumentStore : IDisposable
             command.Transaction = transaction;
             command.CommandText = $"""
                 SELECT d.batch_id, d.document_id, d.document_json FROM batch_documents AS d
-                WHERE d.job_id = $jobId AND d.workflow_state = 'active' AND {OnlyDocuments(documents, "d.document_id", hasWhere: true)};
+                WHERE d.job_id = $jobId AND d.workflow_state = 'active' AND {OnlyDocuments(documents, "d.document_id")};
                 """;
             command.Parameters.AddWithValue("$jobId", jobId);
             command.Parameters.AddWithValue("$documents", documentParameter);
@@ -101,7 +101,7 @@ internal sealed partial class DocumentStore : IDisposable
                   AND TRIM(COALESCE(json_extract(document_json, '$.readerTypeName'), '')) <> ''
                   AND (workflow_state = '{DeletedState}'
                        OR json_extract(document_json, '$.exceptionRoute') IS NOT NULL)
-                  AND {OnlyDocuments(documents, "document_id", hasWhere: true)};
+                  AND {OnlyDocuments(documents, "document_id")};
                 """;
             command.Parameters.AddWithValue("$jobId", jobId);
             // Both sides are trimmed and lowercased, so any casing of this label counts, and an
@@ -156,8 +156,7 @@ internal sealed partial class DocumentStore : IDisposable
             MiningPartsName,
             reviewerTeaches == 1 ? "reviewer-teaches" : "people-teach",
             documents => LoadMiningParts(connection, transaction, jobId, documents),
-            ["field_value_observations", "correction_events", "batch_documents"],
-            includeArchived: false);
+            ["field_value_observations", "correction_events", "batch_documents"]);
     }
 
 
