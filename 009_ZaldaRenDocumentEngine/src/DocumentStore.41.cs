@@ -33,9 +33,7 @@ internal sealed partial class DocumentStore
             }
             catch (Exception error) when (error is System.Text.Json.JsonException or FormatException or InvalidDataException or OverflowException)
             {
-                EngineLog.Write(new EngineLogLine(41, 2).AppendLiteral("Export settings for ")
-                    .AppendFormatted(EngineLogTerm.Word(jobId)).AppendLiteral(" were skipped after ")
-                    .AppendFormatted(EngineLogTerm.Word(error.GetType().Name)).AppendLiteral("."));
+                EngineLog.Write($"Export settings for {EngineLogTerm.Word(jobId)} were skipped after {EngineLogTerm.Word(error.GetType().Name)}.");
             }
         }
         return settings;

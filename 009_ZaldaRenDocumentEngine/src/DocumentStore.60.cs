@@ -385,7 +385,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private int SettleTypesFromLearningRecorded(string jobId, out (int, int, long, TypeProfileTuning)? evidenceAfterWrite)
+    private int SettleTypesFromLearningRecorded(string jobId, out (int Applied, int Corrections, long Signature, TypeProfileTuning Tuning)? evidenceAfterWrite)
     {
         var before = HeldWork(jobId);
         // The snapshot and watermark come before the settle, so only the releases it causes are
