@@ -216,7 +216,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 ConfirmedAsWhole = false,
                 FlaggedAfterExport = null,
-                Fields = new(document.Fields.Select(field => field.EvidenceWordIndexes is null ? field : field with { EvidenceWordIndexes = null }))
+                Fields = [.. document.Fields.Select(field => field.EvidenceWordIndexes is null ? field : field with { EvidenceWordIndexes = null })]
             };
         // The Meaning form hashes a fixed form number, 2, together with the type's sealed meaning.
         // It zeroes DocumentTypeSchemaVersion, so a version bump that keeps the meaning leaves the
@@ -294,19 +294,19 @@ internal sealed partial class DocumentStore : IDisposable
     {
         SourcePath = "",
         SourcePaths = null,
-        Pages = new(document.Pages.Select(page => page with
+        Pages = [.. document.Pages.Select(page => page with
         {
             PreviewPath = "",
             SourcePath = null
-        }))
+        })]
     };
 
     // Seals the first page as the confirmed opening of the document.
     private static DocumentResult WithVerifiedOpening(DocumentResult document) => document with
     {
-        Pages = new(document.Pages.Select((page, index) => index != 0
+        Pages = [.. document.Pages.Select((page, index) => index != 0
             ? page
-            : page with { BoundaryConfidence = 1, BoundaryReasons = ["You confirmed this document starts here"] }))
+            : page with { BoundaryConfidence = 1, BoundaryReasons = ["You confirmed this document starts here"] })]
     };
     internal bool RecordFilesystemArtifactDelivered(
         string exportId, string role, string sha256)

@@ -107,20 +107,20 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var layout in layouts)
         {
             // One held member disqualifies the whole layout, even if other members are confirmed.
-            if (layout.Members.Any(member => tableTruth.HeldDocumentIds.Contains(member.DocId)))
+            if (layout.Members.Any(member => tableTruth.HeldDocumentIds.Contains(member.DocumentId)))
                 continue;
             var examples = new List<(string Text, IReadOnlyList<LayoutTableMapper.MappedRow> Rows)>();
             var members = layout.Members
-                .Where(member => rowsByDocumentMapped.ContainsKey(member.DocId))
+                .Where(member => rowsByDocumentMapped.ContainsKey(member.DocumentId))
                 .ToList();
             var complete = true;
             foreach (var member in members)
             {
-                var rows = rowsByDocumentMapped[member.DocId];
+                var rows = rowsByDocumentMapped[member.DocumentId];
                 // A confirmed member with no known page also refuses the layout, the same as rows
                 // recorded on another page.
-                if (!pageOf.TryGetValue(member.DocId, out var page) ||
-                    rowsByDocument[member.DocId].Any(row => row.PageNumber != page.Number))
+                if (!pageOf.TryGetValue(member.DocumentId, out var page) ||
+                    rowsByDocument[member.DocumentId].Any(row => row.PageNumber != page.Number))
                 {
                     // A confirmed row off its recorded page cannot attribute
                     // the whole document: refuse the layout rather than build
@@ -214,17 +214,17 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var layout in layouts)
         {
             if (layout.Members.Any(
-                    member => tableTruth.HeldDocumentIds.Contains(member.DocId)))
+                    member => tableTruth.HeldDocumentIds.Contains(member.DocumentId)))
                 continue;
             var examples = new List<(PageResult Page, IReadOnlyList<LayoutTableMapper.MappedRow> Rows, string EvidenceKey)>();
             var members = layout.Members
-                .Where(member => confirmedByDocument.ContainsKey(member.DocId))
+                .Where(member => confirmedByDocument.ContainsKey(member.DocumentId))
                 .ToList();
             var complete = true;
             foreach (var member in members)
             {
-                var rows = confirmedByDocument[member.DocId];
-                if (!pageOf.TryGetValue(member.DocId, out var page) ||
+                var rows = confirmedByDocument[member.DocumentId];
+                if (!pageOf.TryGetValue(member.DocumentId, out var page) ||
                     rows.Any(row => row.PageNumber != page.Number))
                 {
                     complete = false;
@@ -239,7 +239,7 @@ internal sealed partial class DocumentStore : IDisposable
                         row.Quantity,
                         row.UnitPrice,
                         row.Amount))],
-                    NumericEvidenceKey(member.DocId)));
+                    NumericEvidenceKey(member.DocumentId)));
             }
             if (!complete) continue;
             if (LayoutNumericTableMapper.LearnPages(layout.Id, examples)
