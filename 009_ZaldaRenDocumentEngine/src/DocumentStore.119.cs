@@ -173,7 +173,7 @@ internal sealed partial class DocumentStore
             // Pending rows are written in the same transaction as the saved setup. A crash after
             // the commit leaves them for ResumeDocumentTypeRemovals.
             RecordPendingUnfiling(transaction, jobId, type.Id, plan.ActiveByBatch);
-            MarkLayoutEvidenceDirty(transaction, jobId, "", packets: true, observations: true);
+            MarkLayoutEvidenceDirty(transaction, jobId, "", true, true);
             BumpSuggestionEvidenceRevision(transaction, jobId);
             transaction.Commit();
             phase("commit");
@@ -233,7 +233,7 @@ internal sealed partial class DocumentStore
                 jobId,
                 NextPendingUnfilingBatchOutsideGate(jobId, skippedBatches),
                 () => Enter(nameof(ContinueDocumentTypeRemoval)), forOperator,
-                mayAfford: false);
+                skipWarm: true);
             var gateClock = Stopwatch.StartNew();
             using var transaction = _connection.BeginTransaction();
             var next = NextPendingUnfiling(transaction, jobId, skippedBatches);

@@ -269,6 +269,13 @@ internal sealed partial class DocumentStore
                     Add(byName, Path.GetFileName(sourceName), row);
             }
         }
+        // A key met again with a different capture is ambiguous: it is kept as null, which drops it
+        // for good.
+        static void Add(Dictionary<string, DocumentCapture> map, string key, DocumentCapture row)
+        {
+            if (!map.TryGetValue(key, out var held)) map[key] = row;
+            else if (held is not null && held != row) map[key] = null!;
+        }
         var result = new Dictionary<string, DocumentCapture>(StringComparer.OrdinalIgnoreCase);
         // Name keys are written first and path keys second, so if a full path ever equals a
         // file-name key, the path entry wins.
@@ -323,9 +330,8 @@ internal sealed partial class DocumentStore
             return hidden;
         }
         // Save readings are warmed before the start gate is taken, keeping that slow work out of
-        // the locked section. retainWarmed keeps them available for EnterWarmed below.
-        WarmSaveReadings(jobId, batches ?? Array.Empty<string>(), retainWarmed: true,
-            revisionDependency: batches is null);
+        // the locked section; EnterWarmed below takes the guard on what they kept.
+        WarmSaveReadings(jobId, batches ?? Array.Empty<string>(), everyBatch: batches is null);
         lock (_learningStartGate)
         {
             if (_learning.HasActiveWork(jobId))

@@ -28,7 +28,7 @@ internal sealed partial class DocumentStore : IDisposable
             command.Parameters.AddWithValue("$batchId", batchId);
             // A null filter is sent as DBNull so that the driven match in the SQL sees an SQL NULL
             // rather than an unbound parameter.
-            command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+            command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -94,7 +94,7 @@ internal sealed partial class DocumentStore : IDisposable
                 WHERE p.batch_id = $batchId AND p.page_position = 0 AND {DrivenMatch(documents, "p.document_id")};
                 """;
             command.Parameters.AddWithValue("$batchId", batchId);
-            command.Parameters.AddWithValue("$documents", DocumentFilter(documents) ?? DBNull.Value);
+            command.Parameters.AddWithValue("$documents", (object?)DocumentFilter(documents) ?? DBNull.Value);
             using var reader = command.ExecuteReader();
             while (reader.Read()) firstPage[reader.GetString(0)] = ReviewImpactBucket(reader.GetDouble(1));
         }
@@ -197,7 +197,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// All four counts are read in one snapshot transaction, so they describe a single state of
     /// correction_events and batch_documents.
     /// </summary>
-    public ReviewOutcomes GetReviewOutcomes(string jobId, DateTimeOffset now) => ReadSnapshot((connection, transaction) =>
+    public ReviewOutcomes GetReviewOutcomes(string jobId, DateTimeOffset now) => ReadSnapshot<ReviewOutcomes>((connection, transaction) =>
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -280,7 +280,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// The window includes fromUtc and excludes untilUtc, so back-to-back windows never count the
     /// same confirmation twice.
     /// </summary>
-    public ReviewWeek GetReviewWeek(string jobId, DateTimeOffset fromUtc, DateTimeOffset untilUtc) => ReadSnapshot((connection, transaction) =>
+    public ReviewWeek GetReviewWeek(string jobId, DateTimeOffset fromUtc, DateTimeOffset untilUtc) => ReadSnapshot<ReviewWeek>((connection, transaction) =>
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
