@@ -54,6 +54,7 @@ internal sealed partial class DocumentStore
     private void StopCheckpoints()
     {
         _checkpointStop.Cancel();
+        _logTrimStop.Cancel();
         _logTrimRetry?.Dispose();
         _checkpointIdle.Wait(TimeSpan.FromSeconds(10));
     }

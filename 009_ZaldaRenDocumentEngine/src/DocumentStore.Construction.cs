@@ -180,13 +180,4 @@ internal sealed partial class DocumentStore
             }
         }
     }
-
-    /// <summary>Stops the off-gate checkpoints and log trims and waits for a running one to end.</summary>
-    private void StopCheckpoints()
-    {
-        _checkpointStop.Cancel();
-        _logTrimStop.Cancel();
-        _logTrimRetry?.Dispose();
-        _checkpointIdle.Wait();
-    }
 }

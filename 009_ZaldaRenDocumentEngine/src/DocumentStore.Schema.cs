@@ -1319,7 +1319,8 @@ internal sealed partial class DocumentStore
             target_type_id,
             title,
             updated_at,
-            UNIQUE (candidate_id)
+            UNIQUE (candidate_id),
+            UNIQUE (job_id, suggestion_key)
         );
         CREATE TABLE IF NOT EXISTS suggestion_decisions (
             after_json,

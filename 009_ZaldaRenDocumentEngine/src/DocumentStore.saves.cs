@@ -57,10 +57,10 @@ internal sealed partial class DocumentStore
     private DocumentStore OpenSnapshotStore() => new(
         _json,
         new SqliteConnectionStringBuilder(_snapshotReadConnectionString).DataSource,
-        hasWriteConnection: true,
-        startScheduler: false,
-        isReadOnlySnapshot: true,
-        releaseLedger: null,
+        openExisting: true,
+        deferStartupRepairs: false,
+        timesWriterGate: false,
+        ledger: null,
         hostFilingUse: _hostFilingUse,
         diagnostics: Diagnostics,
         companyTimeZone: CompanyTimeZone);
