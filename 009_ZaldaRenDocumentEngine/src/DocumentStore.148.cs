@@ -472,8 +472,8 @@ internal sealed partial class DocumentStore : IDisposable
 
     private TeachingProof ReadTeachingProof(
         JobDefinition job,
-        SqliteTransaction transaction,
-        ConfirmedTableTruthReplay tableTruth = null)
+        SqliteTransaction? transaction = null,
+        ConfirmedTableTruthReplay? tableTruth = null)
     {
         return ReadTeachingProof(job.Id, job.DocumentTypes, transaction, tableTruth);
     }

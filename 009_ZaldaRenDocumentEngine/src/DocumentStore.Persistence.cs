@@ -17,7 +17,7 @@ internal sealed partial class DocumentStore : IDisposable
     // reused while incremental derivations are on; the layout field and table maps are read each call.
     private TeachingProof ReadTeachingProof(
         string jobId, IReadOnlyList<JobDocumentTypeDefinition> types,
-        SqliteTransaction transaction, ConfirmedTableTruthReplay? tableTruth = null)
+        SqliteTransaction? transaction, ConfirmedTableTruthReplay? tableTruth = null)
     {
         // Keys are the upper-cased trimmed type name and upper-cased field name; TryAdd keeps the
         // first kind when two active types collapse to the same key.
@@ -88,7 +88,7 @@ internal sealed partial class DocumentStore : IDisposable
             else itemProof = new TeachingProof();
             for (var index = reusePrefix; index < fieldList.Count; ++index)
             {
-                itemProof.RecordField(itemKey.DocumentType, itemKey.FieldId, type,
+                itemProof.RecordField(itemKey.Item1, itemKey.Item2, type,
                     fieldList[index].Example.PredictedValue,
                     fieldList[index].Example.VerifiedValue ?? "",
                     fieldList[index].Source, fieldList[index].Layout);

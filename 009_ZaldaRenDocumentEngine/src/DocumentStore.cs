@@ -704,7 +704,7 @@ internal sealed partial class DocumentStore : IDisposable
     private static readonly IReadOnlyList<string> TableReadingChangeKinds = ["line-item-correction", "line-item-added", "line-item-deleted", "line-items-verified"];
     internal const string ConfirmedCopySource = "copy of a confirmed document";
     private readonly Dictionary<string, (string Signature, TeachingProof Proof)> _ledgerProofs = new();
-    private readonly Dictionary<string, (string Signature, Dictionary<(string, string), (long, List<DedicatedAnswer>, TeachingProof)> Proofs)> _fieldProofs = new();
+    private readonly Dictionary<string, (string Signature, Dictionary<(string, string), (long Version, List<DedicatedAnswer> Answers, TeachingProof? Proof)> Proofs)> _fieldProofs = new();
     private readonly Dictionary<string, (string Signature, TeachingProof Proof)> _tableProofs = new();
     /// <summary>
     /// This starts at FROM, so the caller supplies the SELECT. Only the job's latest adoption time
