@@ -183,6 +183,15 @@ internal sealed partial class DocumentStore : IDisposable
             return null;
         }
         return new OtherBoxFinding(majority, answers.Count == 1 ? answers[0] : null);
+
+        static bool IsMajorityLabel(FieldPlacement.PrintedLabel label, string majority) => FieldPlacement.SameLabel(label.Text, majority);
+        // Another box on the page holds the value and nothing else.
+        static bool IsWholeOtherBox(FieldPlacement.PrintedLabel label, string anchor, string key) =>
+            !FieldPlacement.SameLabel(label.Text, anchor) && label.Answer is { } answer && FieldPlacement.ValueKey(answer.Value) == key;
+        // Where the value is a whole other box, the majority's box holds it only whole too.
+        static bool HoldsOwnValue(FieldPlacement.PrintedLabel label, string key, bool whole) =>
+            label.Answer is { } answer && (whole ? FieldPlacement.ValueKey(answer.Value) == key
+                : FieldPlacement.ValueKey(answer.Value).Contains(key, StringComparison.Ordinal));
     }
 
     internal static bool IsPeerWeighable(FieldResult field)
