@@ -126,7 +126,7 @@ internal static partial class FieldPlacement
     {
         if (schemaFieldNames.Count(name => SameLabel(name, fieldName)) > 1) return null;
         var answer = Unique(AnswersUnder(pages, label => SameLabel(label, fieldName)));
-        return answer is not null && (kind is null || FieldValueInterpreter.Interpret(kind, answer.Value).Status != "invalid") ? answer : null;
+        return answer is not null && (kind is null || FieldValueInterpreter.Interpret(kind, answer.Value).Status == "valid") ? answer : null;
     }
 
     private static bool Names(string? text, params string[] words) =>
@@ -145,7 +145,7 @@ internal static partial class FieldPlacement
     {
         if (!Names(documentType, "purchase order") || !Names(fieldName, "number", "no") || Names(fieldName, "invoice")) return null;
         var answer = Unique(AnswersUnder(pages, OrderLabel).Where(item => Identifier(item.Value)));
-        return answer is not null && (kind is null || FieldValueInterpreter.Interpret(kind, answer.Value).Status != "invalid") ? answer : null;
+        return answer is not null && (kind is null || FieldValueInterpreter.Interpret(kind, answer.Value).Status == "valid") ? answer : null;
     }
 
     /// <summary>An order-reference field takes the identifier printed under the order label, when it
