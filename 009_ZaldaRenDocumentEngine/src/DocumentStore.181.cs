@@ -23,7 +23,7 @@ public long previous;
 /// Each call logs the time since the previous phase and the total elapsed time, then moves the mark
 /// forward so phases do not overlap.
 /// </summary>
-internal void adrj(string phase) { if (!trace) { return; } long milliseconds=clock!.ElapsedMilliseconds; EngineLog.Write(new EngineLogLine(57, 4).AppendLiteral("Suggestion refresh trace=").AppendFormatted(EngineLogTerm.Word(traceId!)).AppendLiteral(" phase=").AppendFormatted(EngineLogTerm.Word(phase)).AppendLiteral(" duration_ms=").AppendFormatted(milliseconds-previous).AppendLiteral(" elapsed_ms=").AppendFormatted(milliseconds)); previous=milliseconds; }
+internal void adrj(string phase) { if (!trace) { return; } long milliseconds=clock!.ElapsedMilliseconds; EngineLog.Write($"Suggestion refresh trace={EngineLogTerm.Word(traceId!)} phase={EngineLogTerm.Word(phase)} duration_ms={milliseconds-previous} elapsed_ms={milliseconds}"); previous=milliseconds; }
 }
 
 
@@ -40,7 +40,7 @@ internal Guard adrl() { return adrk.Enter("SaveOrAppendWave"); }
 /// documents; with no earlier batch, or once that limit is reached, the wave is saved as a new
 /// batch. Batch ids starting with "training-" are never chosen for appending.
 /// </summary>
-internal ProcessResult adrm(ProcessResult wave) { using SqliteCommand current=adrk._connection.CreateCommand(); current.CommandText="SELECT batch_id FROM batches WHERE job_id = $jobId AND batch_id NOT LIKE $training ORDER BY completed_at DESC LIMIT 1;"; current.Parameters.AddWithValue("$jobId",jobId); current.Parameters.AddWithValue("$training","training-%"); string? latest=current.ExecuteScalar() as string; if (latest is null||(sessionBatchDocuments is int session&&adrk.BatchDocumentCount(jobId!,latest)>=session)) return adrk.SaveBatch(jobId!,wave,acquisitionId,null,null,null,Trusted:true); return adrk.AppendToBatchLatestCore(jobId!,latest,wave,acquisitionId,wholeDocumentThreshold,Trusted:true); }
+internal ProcessResult adrm(ProcessResult wave) { using SqliteCommand current=adrk._connection.CreateCommand(); current.CommandText="SELECT batch_id FROM batches WHERE job_id = $jobId AND batch_id NOT LIKE $training ORDER BY completed_at DESC LIMIT 1;"; current.Parameters.AddWithValue("$jobId",jobId); current.Parameters.AddWithValue("$training","training-%"); string? latest=current.ExecuteScalar() as string; if (latest is null||(sessionBatchDocuments is int session&&adrk.BatchDocumentCount(jobId!,latest)>=session)) return adrk.SaveBatch(jobId!,wave,acquisitionId,null,null,null,answerWholeBatch:true); return adrk.AppendToBatchLatestCore(jobId!,latest,wave,acquisitionId,wholeDocumentThreshold,answerWholeBatch:true); }
 internal ProcessResult adrn() { return adrm(held!.Committed); }
 }
 
@@ -51,7 +51,7 @@ public Dictionary<string, DocumentStore.RuleRowRestore>? byRow;
 /// Restore keys are "documentId:rowNumber"; rows without a saved restore stay unchanged, and only
 /// the quantity, prices, amount and arithmetic flag are written back.
 /// </summary>
-internal DocumentResult adrz(DocumentResult document) { DocumentResult result=document with { }; result.LineItems=document.LineItems.Select(row=> byRow!.TryGetValue($"{document.Id}:{row.RowNumber}", out DocumentStore.RuleRowRestore? restore) ? (row with { Quantity=restore.Quantity, UnitPrice=restore.UnitPrice, Amount=restore.Amount, ArithmeticValidated=restore.ArithmeticValidated }) : row).ToList(); return result; }
+internal DocumentResult adrz(DocumentResult document) { DocumentResult result=document with { LineItems=document.LineItems.Select(row=> byRow!.TryGetValue($"{document.Id}:{row.RowNumber}", out DocumentStore.RuleRowRestore? restore) ? (row with { Quantity=restore.Quantity, UnitPrice=restore.UnitPrice, Amount=restore.Amount, ArithmeticValidated=restore.ArithmeticValidated }) : row).ToList() }; return result; }
 }
 
 
@@ -148,12 +148,15 @@ internal DocumentResult adtr(DocumentResult document)
     // original.
     var pages = document.Pages.Select(adtm ?? (adtm = new Func<PageResult, PageResult>(adts))).ToList();
     var fieldDocument = DocumentPipeline.WithNotReadSentencesFor(document, pages);
-    var renumberedDocument = fieldDocument with { Pages = pages };
-    renumberedDocument.Fields = fieldDocument.Fields.Select(adtn ?? (adtn = new Func<FieldResult, FieldResult>(adtt))).ToList();
-    // Line items come from the original document, not fieldDocument, because
-    // WithNotReadSentencesFor is only used here to rebuild fields and findings.
-    renumberedDocument.LineItems = document.LineItems.Select(adto ?? (adto = new Func<LineItemRow, LineItemRow>(adtu))).ToList();
-    renumberedDocument.ValidationFindings = [.. fieldDocument.ValidationFindings.Select(adtq ?? (adtq = new Func<ValidationFinding, ValidationFinding>(adtv)))];
+    var renumberedDocument = fieldDocument with
+    {
+        Pages = pages,
+        Fields = fieldDocument.Fields.Select(adtn ?? (adtn = new Func<FieldResult, FieldResult>(adtt))).ToList(),
+        // Line items come from the original document, not fieldDocument, because
+        // WithNotReadSentencesFor is only used here to rebuild fields and findings.
+        LineItems = document.LineItems.Select(adto ?? (adto = new Func<LineItemRow, LineItemRow>(adtu))).ToList(),
+        ValidationFindings = [.. fieldDocument.ValidationFindings.Select(adtq ?? (adtq = new Func<ValidationFinding, ValidationFinding>(adtv)))]
+    };
     return renumberedDocument;
 }
 /// <summary>
@@ -161,20 +164,19 @@ internal DocumentResult adtr(DocumentResult document)
 /// and "New acquisition" is put ahead of any existing reasons. Example: with pageOffset 4, the
 /// scan's page 1 becomes page 5 and is marked as a document start.
 /// </summary>
-internal PageResult adts(PageResult page) { PageResult result=page with { }; result.Number=page.Number+pageOffset; result.StartsNewDocument=page.Number==1||page.StartsNewDocument; result.BoundaryConfidence=page.Number==1?1.0:page.BoundaryConfidence; result.BoundaryReasons=page.Number==1 ? new[]{"New acquisition"}.Concat(page.BoundaryReasons??Array.Empty<string>()).ToArray() : page.BoundaryReasons; return result; }
+internal PageResult adts(PageResult page) { PageResult result=page with { Number=page.Number+pageOffset, StartsNewDocument=page.Number==1||page.StartsNewDocument, BoundaryConfidence=page.Number==1?1.0:page.BoundaryConfidence, BoundaryReasons=page.Number==1 ? new[]{"New acquisition"}.Concat(page.BoundaryReasons??Array.Empty<string>()).ToArray() : page.BoundaryReasons }; return result; }
 internal FieldResult adtt(FieldResult field) {
-    FieldResult result=field with {EvidencePageNumber=field.EvidencePageNumber+pageOffset};
     var use=field.LearnedScalarRouteUse;
     // A route use with PageNumber 0 or below is kept as it is, so a use that carries no page is
     // not moved by the offset.
-    result.LearnedScalarRouteUse=use is not null&&use.PageNumber>0?use with{PageNumber=use.PageNumber+pageOffset}:field.LearnedScalarRouteUse;
+    FieldResult result=field with {EvidencePageNumber=field.EvidencePageNumber+pageOffset, LearnedScalarRouteUse=use is not null&&use.PageNumber>0?use with{PageNumber=use.PageNumber+pageOffset}:field.LearnedScalarRouteUse};
     return result;
 }
 /// <summary>
 /// CellEvidence keeps null when absent; when present its page shifts by the same offset as the row
 /// so both still point to the same page.
 /// </summary>
-internal LineItemRow adtu(LineItemRow row) { LineItemRow result=row with { PageNumber=row.PageNumber+pageOffset }; result.CellEvidence=row.CellEvidence is null?null:row.CellEvidence with { PageNumber=row.CellEvidence.PageNumber+pageOffset }; return result; }
+internal LineItemRow adtu(LineItemRow row) { LineItemRow result=row with { PageNumber=row.PageNumber+pageOffset, CellEvidence=row.CellEvidence is null?null:row.CellEvidence with { PageNumber=row.CellEvidence.PageNumber+pageOffset } }; return result; }
 internal ValidationFinding adtv(ValidationFinding finding) { return finding.WithPagesRenumbered(adtp ?? (adtp = new Func<int, int?>(adtw))); }
 internal int? adtw(int number) { return number+pageOffset; }
 internal string adtx(string warning) { return DocumentStore.NotReadWarningRenumbered(warning,pageOffset); }
@@ -183,7 +185,7 @@ internal string adtx(string warning) { return DocumentStore.NotReadWarningRenumb
 /// checked addition, so an offset that overflows int throws OverflowException instead of wrapping
 /// to a negative page number.
 /// </summary>
-internal PageResult adty(PageResult page) { PageResult result=page with { }; result.Number=checked(page.Number+pageOffset); result.BoundaryReasons=page.Number==1 ? new[]{"New acquisition"}.Concat(page.BoundaryReasons??Array.Empty<string>()).ToArray() : page.BoundaryReasons; return result; }
+internal PageResult adty(PageResult page) { PageResult result=page with { Number=checked(page.Number+pageOffset), BoundaryReasons=page.Number==1 ? new[]{"New acquisition"}.Concat(page.BoundaryReasons??Array.Empty<string>()).ToArray() : page.BoundaryReasons }; return result; }
 }
 
 
@@ -297,7 +299,7 @@ internal bool advf(DocumentResult item) { return back!.Contains(item.Id); }
 
 private sealed class atm { // closure
 public int first;
-internal bool advg(DocumentResult other) { return ipc(other)>first; }
+internal bool advg(DocumentResult other) { return FirstPageNumber(other)>first; }
 }
 
 
@@ -341,7 +343,7 @@ internal JobTrainingSetAnswer advy(string name, string value)
     // answer differing only in surrounding spaces counts as verified and not as a correction.
     var source=(current??"").Trim()==value.Trim() ? "field-value-verified" : "field-value-correction";
     var interpretation=FieldValueInterpreter.Interpret(description.Kind,value);
-    return new(description.Name,value,interpretation.CanonicalValue,interpretation.Status,"person",source,null,current);
+    return new(description.Name,value,interpretation.CanonicalValue,interpretation.Status,"person",source,null,current,null,null);
 }
 internal JobTrainingSetAnswer advz(KeyValuePair<string, string> pair) { return advy(pair.Key,pair.Value??""); }
 internal JobTrainingSetAnswer adwa(string name) { return advy(name,""); }

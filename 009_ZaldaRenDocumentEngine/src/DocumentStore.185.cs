@@ -236,30 +236,6 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
     
-    private sealed class BoundaryLessonScope
-    {
-        public DocumentStore store;
-        public string jobId;
-        public BoundaryTuning tuning;
-
-        public BoundaryLessonScope()
-        {
-        }
-
-        internal Guard EnterGuard()
-        {
-            return store.EnterBesideConfirmations(jobId, null, "ApplyBoundaryLessonToOpenWork");
-        }
-
-        internal BoundaryReplayConfiguration ReplayConfiguration(JobDefinition setting)
-        {
-            // Missing opening or continuation profiles become empty lists, so the replay
-            // configuration never carries null profile lists.
-            return new(setting.SeparationMode, setting.SeparationBarcodeText, setting.BoundaryOpeningProfiles ?? [],
-                setting.BoundaryContinuationProfiles ?? [], tuning);
-        }
-    }
-    
     private sealed class LearningResetScope
     {
         public LearningResetRequest request;

@@ -337,8 +337,8 @@ internal sealed partial class DocumentStore : IDisposable
             return BoundaryLessonOpenWork.None;
         }
         var tuning = BoundaryTuningFor(jobId);
-        var definition = BoundaryReplayConfiguration(current);
-        var restoredCareer = BoundaryReplayConfiguration(openWorkDefinition);
+        var definition = ReplayConfiguration(current);
+        var restoredCareer = ReplayConfiguration(openWorkDefinition);
         var batchIds = new List<string>();
         using (var command = _connection.CreateCommand())
         {
@@ -391,6 +391,12 @@ internal sealed partial class DocumentStore : IDisposable
             joined: opened,
             split: continued,
             restored: 0));
+
+        // Missing opening or continuation profiles become empty lists, so the replay
+        // configuration never carries null profile lists.
+        BoundaryReplayConfiguration ReplayConfiguration(JobDefinition setting) =>
+            new(setting.SeparationMode, setting.SeparationBarcodeText, setting.BoundaryOpeningProfiles ?? [],
+                setting.BoundaryContinuationProfiles ?? [], tuning);
     }
 
     /// <summary>What the operator-readable graph summary says the open work now holds, by effect.</summary>
