@@ -206,5 +206,17 @@ internal sealed partial class DocumentStore : IDisposable
                 .Distinct(StringComparer.Ordinal).Count(), StringComparer.OrdinalIgnoreCase);
         return new LearningEligibility(jobId, DateTimeOffset.UtcNow, areas, Teaching(),
             TrainingReadiness.ForJob(types.Values.ToArray(), areas, confirmedByType));
+
+        IReadOnlyList<TeachingRecommendation>? Teaching()
+        {
+            // With no batch, there is nothing to read and the result is null, not an empty list.
+            if (batchId is null) return null;
+            return ReadTeachingRecommendations(jobId, batchId,
+                types.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase),
+                confirmedTypes.Where(pair => readableTypeDocuments.Contains(pair.Key.Document))
+                    .GroupBy(pair => pair.Value, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(group => group.Key, group => group.Select(pair => pair.Key.Document).Distinct(StringComparer.Ordinal).Count(), StringComparer.OrdinalIgnoreCase),
+                fields.Where(pair => scalarTargets.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value));
+        }
     }
 }

@@ -8,14 +8,14 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed partial class TeachingRecommendationScope
+    private sealed partial class ConfirmedTypeIndex
     {
         internal IReadOnlyList<TeachingRecommendation> ReadRecommendations()
         {
             // With no batch, there is nothing to read and the result is null, not an empty list.
             if (batchId is not null)
             {
-                return aelo.ReadTeachingRecommendations(jobId, batchId,
+                return store.ReadTeachingRecommendations(jobId, batchId,
                     types.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase),
                     confirmedTypes.Where(pair => readableTypeDocuments.Contains(pair.Key.Item2))
                         .GroupBy(pair => pair.Value, StringComparer.OrdinalIgnoreCase)
@@ -45,7 +45,7 @@ internal sealed partial class DocumentStore : IDisposable
     private sealed class TypeFieldScope
     {
         public JobDocumentTypeDefinition type;
-        public TeachingRecommendationScope recommendations;
+        public ConfirmedTypeIndex recommendations;
         public Func<JobFieldDefinition, bool> fieldFilter;
 
         public TypeFieldScope()
