@@ -8,6 +8,12 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    /// <summary>
+    /// The failure ledger holds a learner by the field it works on, so a plan keeps its key when its
+    /// evidence, schema or reading context changes.
+    /// </summary>
+    private static string WorkKeyFor(DedicatedFieldPlan plan) => plan.DocumentType + ":" + plan.Field;
+
     private sealed partial class ConfirmedTypeIndex
     {
         internal IReadOnlyList<TeachingRecommendation> ReadRecommendations()
@@ -400,7 +406,7 @@ internal sealed partial class DocumentStore : IDisposable
                 string serious = changedContext ? "context-changed" : LearnerFailureLedger.Kind(exception);
                 // When the ledger reports that the plan is now held, the attempt is closed out
                 // with a held summary and nothing is rethrown.
-                if (failures.Record("guidance", DocumentStore.iqh(plan), label, serious))
+                if (failures.Record("guidance", WorkKeyFor(plan), label, serious))
                 {
                     attempted.Add(attemptKey);
                     memo.Clear();
@@ -445,7 +451,7 @@ internal sealed partial class DocumentStore : IDisposable
         internal bool IsEligible(DedicatedFieldPlan plan)
         {
             return !learning.attempted.Contains(AttemptKey(plan))
-                && !learning.failures.IsHeld("guidance", DocumentStore.iqh(plan));
+                && !learning.failures.IsHeld("guidance", WorkKeyFor(plan));
         }
     }
     
@@ -607,29 +613,32 @@ internal sealed partial class DocumentStore : IDisposable
         internal async Task<ProductionLearningReading> ReadProductionAsync(string id,
             DocumentTypeSchema settings, CancellationToken cancellation)
         {
-            bbx reading = new()
-            {
-                aeoy = this,
-                id = id,
-                settings = settings
-            };
             CheckCurrent();
             report($"Comparing complete reading guidance for {requested.Field}");
-            reading.readKey = JsonSerializer.Serialize(new
+            var readKey = JsonSerializer.Serialize(new
             {
-                id = reading.id,
-                settings = reading.settings
+                id,
+                settings
             }, store._json);
             // When there is a frozen experiment, reads are memoised under a key built from the
             // document id and the serialized settings. A resumed run then reuses the same
             // readings.
             var read = frozen == null
-                ? await reading.aepa(cancellation)
-                : await frozen.ReadAsync(reading.readKey, reading.aepa, cancellation);
+                ? await ReadAsync(cancellation)
+                : await frozen.ReadAsync(readKey, ReadAsync, cancellation);
             // Yielding to queued work is skipped after reads that belong to the validation set.
             // This way the validation reads complete instead of being abandoned part-way.
-            CheckCurrent(!requested.Validation.Any(reading.aepc));
+            CheckCurrent(!requested.Validation.Any(example => example.DocumentId == id));
             return read;
+
+            async Task<ProductionLearningReading> ReadAsync(CancellationToken token)
+            {
+                var reading = await readProduction(originals[id].Pages, settings, token);
+                // A reading made under another job context is refused rather than compared.
+                if (reading.ContextKey != productionContext)
+                    throw new InvalidDataException("The reader returned another job context.");
+                return reading;
+            }
         }
 
         internal Task<bool> ReserveValidationAsync(string winner,
