@@ -7,29 +7,6 @@ using Microsoft.Data.Sqlite;
 namespace ZaldaRen.DocumentEngine;
 internal sealed partial class DocumentStore : IDisposable
 {
-private sealed partial class LayoutSummaryScope {
- internal LearnedLayoutSummary Summarise(LearnedLayoutSummary layout) {
-  
-			LearnedLayoutSummary current = layout with
-			{
-				Share = documentsSeen == 0 ? 0 : (double)layout.Documents / documentsSeen,
-				RecognisedFromLayout = recognisedFromLayout.GetValueOrDefault("layout " + layout.Id),
-				FieldMapCount = currentFieldMaps.GetValueOrDefault(layout.Id).Item1,
-				FieldMapBuiltFrom = currentFieldMaps.GetValueOrDefault(layout.Id).Item2,
-				TableMapBuiltFrom = currentTableMaps.TryGetValue(layout.Id, out var tableCoverage) ? tableCoverage : null,
-				NumericTableMapBuiltFrom = currentNumericTableMaps.TryGetValue(layout.Id, out var numericCoverage) ? numericCoverage : null
-			};
-			// These usage counts are set after the with-expression; a missing layout id leaves
-			// them at 0.
-			current.FullTableMapUsedDocuments = fullTableUse.GetValueOrDefault(layout.Id).Item1;
-			current.FullTableMapUsedRows = fullTableUse.GetValueOrDefault(layout.Id).Item2;
-			current.NumericTableMapUsedDocuments = numericTableUse.GetValueOrDefault(layout.Id).Item1;
-			current.NumericTableMapUsedRows = numericTableUse.GetValueOrDefault(layout.Id).Item2;
-			current.NumericDescriptionRouteUsedDocuments = numericDescriptionUse.GetValueOrDefault(layout.Id).Item1;
-			current.NumericDescriptionRouteUsedRows = numericDescriptionUse.GetValueOrDefault(layout.Id).Item2;
-			return current;
-  }
-}
 private sealed class ReviewImpactScope {
  public double[] candidates;
  public bool touched;
@@ -39,10 +16,9 @@ private sealed class ReviewImpactScope {
  public ReviewImpactScope() { }
  internal JobDocumentTypeDefinition CopyType(JobDocumentTypeDefinition type) {
   
-				JobDocumentTypeDefinition changedType = type with { };
 			// The field selector is created once and cached, and each type copy gets a fresh
 			// Fields array so the source type's list is never shared.
-			changedType.Fields = [.. type.Fields.Select(keepFieldSelector ?? (keepFieldSelector = KeepField))];
+			JobDocumentTypeDefinition changedType = type with { Fields = [.. type.Fields.Select(keepFieldSelector ?? (keepFieldSelector = KeepField))] };
 			return changedType;
   
  }
@@ -128,7 +104,7 @@ private sealed class ListAgreementScope {
  }
 }
 private sealed class LearningSliceScope {
- public System.Collections.Generic.IReadOnlyDictionary<string, ZaldaRen.CloudSemanticProtocol.LearningSlice> slices;
+ public System.Collections.Generic.IReadOnlyDictionary<string, LearningSlice> slices;
  public System.Func<SearchExample, bool> hasSlice;
  public LearningSliceScope() { }
  internal bool HasSlice(SearchExample example) {
@@ -271,7 +247,7 @@ private sealed class SourceStartScope {
 	return first with
 	{
 		StartsNewDocument = isSourceStart,
-		BoundaryConfidence = isSourceStart ? BoundaryConfidenceLevel.Confirmed : BoundaryConfidenceLevel.Unknown,
+		BoundaryConfidence = isSourceStart ? 1 : 0,
 		BoundaryReasons = isSourceStart ? ["Source file begins here"] : []
 	};
   }
@@ -407,7 +383,7 @@ private sealed class OfflineSchemaScope {
 		false,
 		null,
 		schema?.Fields.FirstOrDefault(item => item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase))?.Id, field.Kind,
-		Reader: field.Reader == null ? null : new FieldReaderEvidence("", field.Reader), ReaderCheck: field.ReaderCheck);
+		ReaderEvidence: field.Reader == null ? null : new FieldReaderEvidence("", field.Reader)) { ReaderCheck = field.ReaderCheck };
   }
 }
 private sealed class SchemaFieldScope {
