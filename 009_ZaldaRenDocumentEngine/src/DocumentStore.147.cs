@@ -122,6 +122,51 @@ internal sealed partial class DocumentStore : IDisposable
             return new TableRepairLearningResult("validation-already-recorded", proposals, result);
         }
         return new TableRepairLearningResult(result.Outcome, proposals, result);
+
+        void SaveCheck(string outcome, string stage, int documentsRead, int readerCalls, IReadOnlyList<TableRepairExperiment.Measurement> trials)
+        {
+            using var guard = Enter(nameof(RunTableRepairLearningExperimentAsync));
+            requireContextCurrent?.Invoke();
+            using var transaction = _connection.BeginTransaction();
+            RequireLearningExperimentOwner(sessionId, jobId, transaction);
+            // The evidence is read again inside this transaction and compared with the serialized
+            // snapshot in `opening`. If another writer changed it, the check is refused instead of
+            // being saved against evidence it never measured.
+            if (JsonSerializer.Serialize(ReadTableRepairEvidence(transaction, jobId, typeId), _json) != opening)
+                throw new InvalidOperationException("The table evidence changed before saving its check.");
+            using var check = _connection.CreateCommand();
+            check.Transaction = transaction;
+            // With INSERT OR IGNORE, a row that breaks a uniqueness or key constraint on this
+            // table is skipped without an error. The transaction still commits, so a repeated
+            // check leaves the earlier row as it was.
+            check.CommandText = "INSERT OR IGNORE INTO learning_table_checks\n(job_id,session_id,evidence_key,document_type,recorded_at,outcome,stage,documents_read,reader_calls,trials_json)\nVALUES($job,$session,$key,$type,$at,$outcome,$stage,$documents,$calls,$trials);";
+            check.Parameters.AddWithValue("$job", jobId);
+            check.Parameters.AddWithValue("$session", sessionId);
+            // When `inputKey` is set, the check is stored under it. Otherwise it falls back to
+            // `key`.
+            check.Parameters.AddWithValue("$key", inputKey ?? key);
+            check.Parameters.AddWithValue("$type", type.Name);
+            check.Parameters.AddWithValue("$at", DateTimeOffset.UtcNow.ToString("O"));
+            check.Parameters.AddWithValue("$outcome", outcome);
+            check.Parameters.AddWithValue("$stage", stage);
+            check.Parameters.AddWithValue("$documents", documentsRead);
+            check.Parameters.AddWithValue("$calls", readerCalls);
+            check.Parameters.AddWithValue("$trials", JsonSerializer.Serialize(trials, _json));
+            // This is the last point where cancellation is honoured. Once the insert runs, the
+            // commit follows without checking the token again.
+            token.ThrowIfCancellationRequested();
+            check.ExecuteNonQuery();
+            transaction.Commit();
+        }
+
+        // `ToDictionary` throws if two final sources share a `DocumentId`, so the final list
+        // must name each document only once.
+        Task<bool> PersistTableValidationAsync(string validationKey, TableRepairReplay.Settings winner, IReadOnlyList<TableRepairReplay.FinalSource> final, CancellationToken cancellation)
+        {
+            requireContextCurrent?.Invoke();
+            return Task.FromResult(ReserveTableRepairValidation(sessionId, jobId, table.Id, validationKey, champion, winner, final, cancellation,
+                final.ToDictionary(x => x.DocumentId, x => plan.PageFingerprints[x.DocumentId], StringComparer.Ordinal)));
+        }
     }
 
     private string? TableReadingWinnerSettled(string jobId, string typeId, string fieldId, TableRepairReplay.Settings winner)

@@ -8,8 +8,8 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal sealed record TableRepairLearningResult(
     string Outcome,
-    TableRepairExperiment.Proposals Proposals,
-    TableRepairExperiment.Result Experiment,
+    TableRepairExperiment.Proposals? Proposals = null,
+    TableRepairExperiment.Result? Experiment = null,
     bool Reused = false);
 
 /// <summary>
