@@ -12,50 +12,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed class TableRepairFilter
-    {
-        public TableRepairReplay.Settings champion;
-        public TableRepairEvidence expectedEvidence;
-        public TableRepairExperiment.Result result;
-        public System.Collections.Generic.HashSet <string> searched;
-        public System.Collections.Generic.HashSet <string> final;
-        public System.Collections.Generic.HashSet <object> baseline;
-
-        internal bool IsNotChampionOrInvalid(ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement x)
-        {
-            return x.Candidate == champion || !DocumentStore.ValidTableRepairScores(x.Scores);
-        }
-
-        internal bool ScalarCollateralMismatch(TableRepairReplay.ScalarCollateralScore x)
-        {
-            var expected = expectedEvidence.ScalarCollateral.Single(d => d.DocumentId == x.DocumentId).Truth;
-            var nonLineItemFields = expectedEvidence.Type.Fields.Count(f => !f.Kind.Equals("line-items",
-            StringComparison.OrdinalIgnoreCase));
-            // A scalar-collateral score matches only if the confirmed count equals the truth's
-            // field count and the unconfirmed count covers every other non-line-item field. For
-            // example, with 10 fields of which 2 are line-items and a truth of 5 fields, it
-            // expects 5 confirmed and 3 unconfirmed.
-            return x.ConfirmedFields != expected.Fields.Count || x.UnconfirmedFields != nonLineItemFields - expected.Fields.Count;
-        }
-
-        internal bool IsWinner(ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement x)
-        {
-            return x.Candidate == result.Winner;
-        }
-
-        internal bool IsSearchedOrFinal(TableRepairReplay.PipelineScore x)
-        {
-            return searched.Contains(x.Table.DocumentId) || final.Contains(x.Table.DocumentId);
-        }
-
-        internal bool ScoresDifferFromBaseline(TableRepairExperiment.Measurement x)
-        {
-            // The comparison is by set, so the order and number of repeats in the scores do not
-            // affect the result.
-            return !baseline.SetEquals(x.Scores.Select(iqn));
-        }
-    }
-
     private sealed class TeachingSelectionPhases
     {
         public Stopwatch phaseClock;
@@ -404,15 +360,15 @@ internal sealed partial class DocumentStore : IDisposable
             study.betterSender = TrainSenderReader(matured,
             picture);
             int todayRight = tested.Count(study.IsTodayMatch),
-                mappedRight = tested.Count(study.aeye),
-                rememberedRight = tested.Count(study.aeyf);
-            var results = tested.Select(study.aeyg).ToList();
+                mappedRight = tested.Count(study.BetterAnswerRight),
+                rememberedRight = tested.Count(study.BetterMappedRight);
+            var results = tested.Select(study.SenderReading).ToList();
             CaseValueLearner habit = how == "today" ? null : study.better;
             if (habit != null && how == "sender reader")
             {
                 habit.Sender = study.betterSender;
             }
-            each[f] = (new CaseFieldToday(study.field.Type, study.field.Field, how, todayRight, mappedRight, tested.Count, rememberedRight, results.Count(study.aeyi), results.Count(study.aeyj), tested.Count(study.aeyk)),
+            each[f] = (new CaseFieldToday(study.field.Type, study.field.Field, how, todayRight, mappedRight, tested.Count, rememberedRight, results.Count(study.SenderRight), results.Count(study.SenderWrong), tested.Count(study.TodayWrong)),
             habit);
         }
 
@@ -428,7 +384,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         internal CaseValueLearner TrainValueLearner(List <CaseFieldExample> from, JobPicture picture)
         {
-            return CaseValueLearner.Train(from.Select(valueDocumentSelector ??= ValueDocumentOf).ToList(), from.Select(row => row.Today).ToList(), lists, picture, from.Select(row => row.Example.SourceName).ToList());
+            return CaseValueLearner.Train(from.Select(valueDocumentSelector ??= ValueDocumentOf).ToList(), from.Select(row => row.Today).ToList(), lists, picture, from.Select(row => row.Example.Predicted).ToList());
         }
 
         internal CaseDocument ValueDocumentOf(CaseFieldExample row)
@@ -501,7 +457,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         internal int SenderScore(CaseFieldExample row)
         {
-            string guess = ikr(sender, learner.GetCaseDocument(row.Example), row.Today, value => field.Through(value, learner.listed));
+            string guess = ReadSender(sender, learner.GetCaseDocument(row.Example), row.Today, value => field.Through(value, learner.listed));
             return guess is [] && row.Truth.Length > 0 ? 0 : field.Same(guess, row.Truth) ? 1 : -4;
         }
 

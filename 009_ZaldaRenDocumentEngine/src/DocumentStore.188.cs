@@ -5,19 +5,19 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed partial class bff
+    private sealed partial class CaseFieldScorer
     {
         internal bool BetterAnswerRight(CaseFieldExample row) =>
-            @field.Same(@field.Through(Given(better.Answer(aexu.aexl(row.Example), row.Example.Predicted).Item1),
-                aexu.listed) ?? row.Today, row.Truth);
+            @field.Same(@field.Through(Given(better.Answer(learner.GetCaseDocument(row.Example), row.Example.Predicted).Item1),
+                learner.listed) ?? row.Today, row.Truth);
 
         internal bool BetterMappedRight(CaseFieldExample row) =>
-            @field.Same(@field.Through(better.Mapped(row.Example.Predicted), aexu.listed) ?? row.Today, row.Truth);
+            @field.Same(@field.Through(better.Mapped(row.Example.Predicted), learner.listed) ?? row.Today, row.Truth);
 
         internal (CaseFieldExample, string?) SenderReading(CaseFieldExample row) =>
-            (row, ikr(betterSender, aexu.aexl(row.Example), row.Today, ThroughListed));
+            (row, ReadSender(betterSender, learner.GetCaseDocument(row.Example), row.Today, ThroughListed));
 
-        internal string? ThroughListed(string value) => @field.Through(value, aexu.listed);
+        internal string? ThroughListed(string value) => @field.Through(value, learner.listed);
 
         internal bool SenderRight((CaseFieldExample, string?) item) =>
             @field.Same(item.Item2, item.Item1.Truth);
