@@ -254,6 +254,26 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
+    /// <summary>
+    /// Chooses, per field, how its value is best read: today's reading, the operator's mapping, value
+    /// memory or the sender reader, each measured on validation rows and reported on held-out test rows.
+    /// </summary>
+    internal static List<(CaseFieldToday Judgment, CaseValueLearner Habit)> ChooseFieldReaders(IReadOnlyList<CaseFieldEvidence> fields,
+        IReadOnlyList<string> lists, bool final = false,
+        IReadOnlyDictionary<(string Type, string Field), (CaseValueLearner Learner, bool LearnedHere)>? inherited = null,
+        ConcurrentDictionary<(string Type, string Field), InheritedFieldMeasure>? verdicts = null)
+    {
+        var learner = new CaseFieldLearner
+        {
+            pages = new(StringComparer.Ordinal), fields = fields, lists = lists, inherited = inherited,
+            listed = lists.ToHashSet(StringComparer.OrdinalIgnoreCase), verdicts = verdicts, final = final,
+            each = new (CaseFieldToday Row, CaseValueLearner Habit)?[fields.Count]
+        };
+        // Each field writes only its own slot; fields with nothing learned leave theirs empty.
+        CaseWork.For(fields.Count, learner.LearnField);
+        return [.. learner.each.OfType<(CaseFieldToday, CaseValueLearner)>()];
+    }
+
     private sealed class CaseFieldLearner
     {
         public ConcurrentDictionary <string, CaseDocument> pages;

@@ -91,9 +91,9 @@ internal sealed partial class DocumentStore : IDisposable
 
             CaseFieldJudge Train(List<CaseFieldExample> from) => CaseFieldJudge.Train(
                 from.Select(DocumentOfRow).ToList(),
-                from.Select(wd.vas.yyp).ToList(),
+                from.Select(row => row.Truth).ToList(),
                 7,
-                from.Select(wd.vas.yyq).ToList(),
+                from.Select(row => row.Today).ToList(),
                 (value, truth) => evidence.Same(value, truth),
                 null, null, null);
 
