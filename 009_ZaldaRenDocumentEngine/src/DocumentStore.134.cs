@@ -143,8 +143,8 @@ internal sealed partial class DocumentStore : IDisposable
         if (recommendationsOnly)
             return new LearningEligibility(jobId, DateTimeOffset.UtcNow, areas, Teaching());
         var dedicatedTeachingCounts = new Dictionary<(string Type, string Field), int>();
-        var dedicatedPlans = ReadDedicatedFieldPlans(jobId, validateFailedRetries: true,
-            pendingOnly: true, dedicatedTeachingCounts);
+        var dedicatedPlans = ReadDedicatedFieldPlans(jobId, includeCompleted: false,
+            includeBarcodeOnly: true, dedicatedTeachingCounts);
         var productionSpent = ReadSpentFieldTeachingDocuments(ReadJob(jobId), null, productionOnly: true);
         foreach (var type in types.Values)
             foreach (var field in type.Fields.Where(field =>
@@ -194,9 +194,7 @@ internal sealed partial class DocumentStore : IDisposable
                 areas.Add(LearningEligibilityPolicy.Table(type.Name, documents));
             }
             areas.AddRange(ReadDedicatedTableReadiness(jobId,
-                types.Values.ToArray(), tableTruth, transaction: null,
-                batchId: null, confirmedTypes: null, expectedTable: null,
-                allowZeroReadLineItems: null));
+                types.Values.ToArray(), tableTruth, transaction: null));
         }
         var (boundaryDocuments, boundaryGroups) = ReadBoundaryTeachingCounts(jobId, null);
         areas.Add(LearningEligibilityPolicy.Boundaries(boundaryDocuments, boundaryGroups));
