@@ -131,8 +131,8 @@ ORDER BY position;
                 2,
                 advisoryScanCounts.GetValueOrDefault(type),
                 advisoryConfirmed,
-                TypeCoverageEnabled: true,
-                ConfirmedSourceDocumentIds: ids));
+                BasicCoverage: true,
+                CandidateDocumentIds: ids));
         }
         // A single job-wide opportunity sums every type's confirmations and scans against a target
         // of 8. It draws on all unverified-type documents at once.
@@ -229,8 +229,8 @@ WHERE d.job_id=$job AND d.batch_id=$batch AND d.workflow_state='active'
                 4,
                 advisoryScanCounts.GetValueOrDefault(pair.Type),
                 false,
-                TypeCoverageEnabled: true,
-                ConfirmedSourceDocumentIds: ids));
+                BasicCoverage: true,
+                CandidateDocumentIds: ids));
         }
         // Map-proof opportunities use the number of distinct documents as their scan count, not
         // the batch scans.
