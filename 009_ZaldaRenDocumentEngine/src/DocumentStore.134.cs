@@ -143,8 +143,8 @@ internal sealed partial class DocumentStore : IDisposable
         if (recommendationsOnly)
             return new LearningEligibility(jobId, DateTimeOffset.UtcNow, areas, Teaching());
         var dedicatedTeachingCounts = new Dictionary<(string Type, string Field), int>();
-        var dedicatedPlans = ReadDedicatedFieldPlans(jobId, validateFailedRetries: true,
-            pendingOnly: true, dedicatedTeachingCounts);
+        var dedicatedPlans = ReadDedicatedFieldPlans(jobId, includeCompleted: false,
+            includeBarcodeOnly: true, dedicatedTeachingCounts);
         var productionSpent = ReadSpentFieldTeachingDocuments(ReadJob(jobId), null, productionOnly: true);
         foreach (var type in types.Values)
             foreach (var field in type.Fields.Where(field =>
@@ -194,9 +194,7 @@ internal sealed partial class DocumentStore : IDisposable
                 areas.Add(LearningEligibilityPolicy.Table(type.Name, documents));
             }
             areas.AddRange(ReadDedicatedTableReadiness(jobId,
-                types.Values.ToArray(), tableTruth, transaction: null,
-                batchId: null, confirmedTypes: null, expectedTable: null,
-                allowZeroReadLineItems: null));
+                types.Values.ToArray(), tableTruth, transaction: null));
         }
         var (boundaryDocuments, boundaryGroups) = ReadBoundaryTeachingCounts(jobId, null);
         areas.Add(LearningEligibilityPolicy.Boundaries(boundaryDocuments, boundaryGroups));
@@ -206,5 +204,17 @@ internal sealed partial class DocumentStore : IDisposable
                 .Distinct(StringComparer.Ordinal).Count(), StringComparer.OrdinalIgnoreCase);
         return new LearningEligibility(jobId, DateTimeOffset.UtcNow, areas, Teaching(),
             TrainingReadiness.ForJob(types.Values.ToArray(), areas, confirmedByType));
+
+        IReadOnlyList<TeachingRecommendation>? Teaching()
+        {
+            // With no batch, there is nothing to read and the result is null, not an empty list.
+            if (batchId is null) return null;
+            return ReadTeachingRecommendations(jobId, batchId,
+                types.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase),
+                confirmedTypes.Where(pair => readableTypeDocuments.Contains(pair.Key.Document))
+                    .GroupBy(pair => pair.Value, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(group => group.Key, group => group.Select(pair => pair.Key.Document).Distinct(StringComparer.Ordinal).Count(), StringComparer.OrdinalIgnoreCase),
+                fields.Where(pair => scalarTargets.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value));
+        }
     }
 }

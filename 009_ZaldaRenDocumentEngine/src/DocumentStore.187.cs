@@ -12,146 +12,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
-    private sealed partial class TableRepairContext
-    {
-        internal void RecordTableRepairCheck(string outcome, string stage, int documentsRead, int readerCalls, System.Collections.Generic.IReadOnlyList <ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement> trials)
-        {
-            using var guard = store.Enter("RunTableRepairLearningExperimentAsync");
-            aeva();
-            using var transaction =
-            store._connection.BeginTransaction();
-            store.RequireLearningExperimentOwner(sessionId, jobId, transaction);
-            // The evidence is read again inside this transaction and compared with the serialized
-            // snapshot in `opening`. If another writer changed it, the check is refused instead of
-            // being saved against evidence it never measured.
-            if (JsonSerializer.Serialize(store.ReadTableRepairEvidence(transaction, jobId, typeId), store._json) != opening)
-            {
-                throw
-                new InvalidOperationException("The table evidence changed before saving its check.");
-            }
-            using var check = store._connection.CreateCommand();
-            check.Transaction =
-            transaction;
-            // With INSERT OR IGNORE, a row that breaks a uniqueness or key constraint on this
-            // table is skipped without an error. The transaction still commits, so a repeated
-            // check leaves the earlier row as it was.
-            check.CommandText = "INSERT OR IGNORE INTO learning_table_checks\n(job_id,session_id,evidence_key,document_type,recorded_at,outcome,stage,documents_read,reader_calls,trials_json)\nVALUES($job,$session,$key,$type,$at,$outcome,$stage,$documents,$calls,$trials);";
-            check.Parameters.AddWithValue("$job",
-            jobId);
-            check.Parameters.AddWithValue("$session",
-            sessionId);
-            // When `inputKey` is set, the check is stored under it. Otherwise it falls back to
-            // `key`.
-            check.Parameters.AddWithValue("$key",
-            inputKey ?? key);
-            check.Parameters.AddWithValue("$type",
-            type.Name);
-            check.Parameters.AddWithValue("$at",
-            DateTimeOffset.UtcNow.ToString("O"));
-            check.Parameters.AddWithValue("$outcome",
-            outcome);
-            check.Parameters.AddWithValue("$stage",
-            stage);
-            check.Parameters.AddWithValue("$documents",
-            documentsRead);
-            check.Parameters.AddWithValue("$calls",
-            readerCalls);
-            check.Parameters.AddWithValue("$trials",
-            JsonSerializer.Serialize(trials,
-            store._json));
-            // This is the last point where cancellation is honoured. Once the insert runs, the
-            // commit follows without checking the token again.
-            token.ThrowIfCancellationRequested();
-            check.ExecuteNonQuery();
-            transaction.Commit();
-        }
-
-        internal System.Threading.Tasks.Task <bool> TryReserveValidation(ZaldaRen.DocumentEngine.TableRepairReplay.Settings winner, System.Collections.Generic.IReadOnlyList <ZaldaRen.DocumentEngine.TableRepairReplay.FinalSource> final, System.Threading.CancellationToken cancellation)
-        {
-            aeva();
-            // In adopt mode, a winner that was already settled is taken over instead of being
-            // reserved a second time. The method then returns false, and `winnerSettled` holds the
-            // settled value.
-            if (adopt)
-            {
-                var later = store.TableReadingWinnerSettled(jobId, type.Id, table.Id, winner);
-                if (later != null)
-                {
-                    winnerSettled =
-                later;
-                    return Task.FromResult(false);
-                }
-            }
-            // `ToDictionary` throws if two final sources share a `DocumentId`, so the final list
-            // must name each document only once. The fingerprint selector is cached in a field so
-            // the delegate is built only once.
-            return Task.FromResult(store.ReserveTableRepairValidation(sessionId, jobId, table.Id, key, champion, winner, final, cancellation, final.ToDictionary(x => x.DocumentId, pageFingerprintSelector ??= FingerprintsOf, StringComparer.Ordinal)));
-        }
-
-        internal System.Collections.Generic.IReadOnlyList <string> FingerprintsOf(ZaldaRen.DocumentEngine.TableRepairReplay.FinalSource x)
-        {
-            // The dictionary indexer throws if the plan holds no fingerprints for this document.
-            return plan.PageFingerprints[x.DocumentId];
-        }
-
-        internal bool IsChosenCandidate(ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement x)
-        {
-            return x.Candidate == chosen;
-        }
-
-        internal void PublishIfValidated(SqliteTransaction transaction, TableRepairExperiment.Result frozen)
-        {
-            if (frozen.Outcome == "validated")
-            {
-                store.PublishTableRepair(transaction, jobId, type.Id, table.Id, key, frozen);
-            }
-        }
-    }
-
-    private sealed class TableRepairFilter
-    {
-        public TableRepairReplay.Settings champion;
-        public TableRepairEvidence expectedEvidence;
-        public TableRepairExperiment.Result result;
-        public System.Collections.Generic.HashSet <string> searched;
-        public System.Collections.Generic.HashSet <string> final;
-        public System.Collections.Generic.HashSet <object> baseline;
-
-        internal bool IsNotChampionOrInvalid(ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement x)
-        {
-            return x.Candidate == champion || !DocumentStore.ValidTableRepairScores(x.Scores);
-        }
-
-        internal bool ScalarCollateralMismatch(TableRepairReplay.ScalarCollateralScore x)
-        {
-            var expected = expectedEvidence.ScalarCollateral.Single(d => d.DocumentId == x.DocumentId).Truth;
-            var nonLineItemFields = expectedEvidence.Type.Fields.Count(f => !f.Kind.Equals("line-items",
-            StringComparison.OrdinalIgnoreCase));
-            // A scalar-collateral score matches only if the confirmed count equals the truth's
-            // field count and the unconfirmed count covers every other non-line-item field. For
-            // example, with 10 fields of which 2 are line-items and a truth of 5 fields, it
-            // expects 5 confirmed and 3 unconfirmed.
-            return x.ConfirmedFields != expected.Fields.Count || x.UnconfirmedFields != nonLineItemFields - expected.Fields.Count;
-        }
-
-        internal bool IsWinner(ZaldaRen.DocumentEngine.TableRepairExperiment.Measurement x)
-        {
-            return x.Candidate == result.Winner;
-        }
-
-        internal bool IsSearchedOrFinal(TableRepairReplay.PipelineScore x)
-        {
-            return searched.Contains(x.Table.DocumentId) || final.Contains(x.Table.DocumentId);
-        }
-
-        internal bool ScoresDifferFromBaseline(TableRepairExperiment.Measurement x)
-        {
-            // The comparison is by set, so the order and number of repeats in the scores do not
-            // affect the result.
-            return !baseline.SetEquals(x.Scores.Select(iqn));
-        }
-    }
-
     private sealed class TeachingSelectionPhases
     {
         public Stopwatch phaseClock;
@@ -394,6 +254,26 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
+    /// <summary>
+    /// Chooses, per field, how its value is best read: today's reading, the operator's mapping, value
+    /// memory or the sender reader, each measured on validation rows and reported on held-out test rows.
+    /// </summary>
+    internal static List<(CaseFieldToday Judgment, CaseValueLearner Habit)> ChooseFieldReaders(IReadOnlyList<CaseFieldEvidence> fields,
+        IReadOnlyList<string> lists, bool final = false,
+        IReadOnlyDictionary<(string Type, string Field), (CaseValueLearner Learner, bool LearnedHere)>? inherited = null,
+        ConcurrentDictionary<(string Type, string Field), InheritedFieldMeasure>? verdicts = null)
+    {
+        var learner = new CaseFieldLearner
+        {
+            pages = new(StringComparer.Ordinal), fields = fields, lists = lists, inherited = inherited,
+            listed = lists.ToHashSet(StringComparer.OrdinalIgnoreCase), verdicts = verdicts, final = final,
+            each = new (CaseFieldToday Row, CaseValueLearner Habit)?[fields.Count]
+        };
+        // Each field writes only its own slot; fields with nothing learned leave theirs empty.
+        CaseWork.For(fields.Count, learner.LearnField);
+        return [.. learner.each.OfType<(CaseFieldToday, CaseValueLearner)>()];
+    }
+
     private sealed class CaseFieldLearner
     {
         public ConcurrentDictionary <string, CaseDocument> pages;
@@ -500,15 +380,15 @@ internal sealed partial class DocumentStore : IDisposable
             study.betterSender = TrainSenderReader(matured,
             picture);
             int todayRight = tested.Count(study.IsTodayMatch),
-                mappedRight = tested.Count(study.aeye),
-                rememberedRight = tested.Count(study.aeyf);
-            var results = tested.Select(study.aeyg).ToList();
+                mappedRight = tested.Count(study.BetterAnswerRight),
+                rememberedRight = tested.Count(study.BetterMappedRight);
+            var results = tested.Select(study.SenderReading).ToList();
             CaseValueLearner habit = how == "today" ? null : study.better;
             if (habit != null && how == "sender reader")
             {
                 habit.Sender = study.betterSender;
             }
-            each[f] = (new CaseFieldToday(study.field.Type, study.field.Field, how, todayRight, mappedRight, tested.Count, rememberedRight, results.Count(study.aeyi), results.Count(study.aeyj), tested.Count(study.aeyk)),
+            each[f] = (new CaseFieldToday(study.field.Type, study.field.Field, how, todayRight, mappedRight, tested.Count, rememberedRight, results.Count(study.SenderRight), results.Count(study.SenderWrong), tested.Count(study.TodayWrong)),
             habit);
         }
 
@@ -524,7 +404,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         internal CaseValueLearner TrainValueLearner(List <CaseFieldExample> from, JobPicture picture)
         {
-            return CaseValueLearner.Train(from.Select(valueDocumentSelector ??= ValueDocumentOf).ToList(), from.Select(row => row.Today).ToList(), lists, picture, from.Select(row => row.Example.SourceName).ToList());
+            return CaseValueLearner.Train(from.Select(valueDocumentSelector ??= ValueDocumentOf).ToList(), from.Select(row => row.Today).ToList(), lists, picture, from.Select(row => row.Example.Predicted).ToList());
         }
 
         internal CaseDocument ValueDocumentOf(CaseFieldExample row)
@@ -597,7 +477,7 @@ internal sealed partial class DocumentStore : IDisposable
 
         internal int SenderScore(CaseFieldExample row)
         {
-            string guess = ikr(sender, learner.GetCaseDocument(row.Example), row.Today, value => field.Through(value, learner.listed));
+            string guess = ReadSender(sender, learner.GetCaseDocument(row.Example), row.Today, value => field.Through(value, learner.listed));
             return guess is [] && row.Truth.Length > 0 ? 0 : field.Same(guess, row.Truth) ? 1 : -4;
         }
 
