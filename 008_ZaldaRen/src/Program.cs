@@ -247,8 +247,8 @@ internal class Program
                                 "The request router is not built yet.");
                             return router.ReclassifyBoundaryDocumentsAsync(
                                 new EngineRequest(Guid.NewGuid().ToString("N"),
-                                    "reclassify-boundary-documents", jobId, Types: types, ExplicitBatchId: batchId,
-                                    Ids: ids),
+                                    "reclassify-boundary-documents", jobId, DocumentTypes: types, BatchId: batchId,
+                                    DocumentIds: ids),
                                 token);
                         },
                         () => jobOperations.HasForegroundOperations

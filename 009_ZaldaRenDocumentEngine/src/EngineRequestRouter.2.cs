@@ -103,8 +103,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
 		// the lessons learn their columns and rows from the same evidence.
 		var prepared = await pipeline.ReextractPreparedDocumentAsync(
 			document with { Fields = [], LineItems = [] }, schema, token,
-			marksPartialEvidence: false,
-			context: pipeline.ResolveProcessingMode(store.LearningExecutionFor(jobId), null));
+			semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(jobId), null));
 		// Only description, quantity, unit price and amount pass into the learning rows; other
 		// line-item values are dropped here.
 		return [.. prepared.LineItems.Select(row => new LayoutTableMapper.MappedRow(
@@ -200,19 +199,19 @@ internal sealed partial class EngineRequestRouter : IDisposable
 		// Learning pauses whenever foreground operations exist or the job is paused, checked
 		// through the callback on each yield point.
 		return store.StartLearning(jobId, null, reviewerInputOrForeground, mode, null,
-			extract: (document, schema, token) => ReadLearningTableAsync(jobId, document, schema, token),
-			readBarcodeBlind: (pages, schema, token) => BarcodeBlindReader.ReadAsync(pipeline, store, jobId, pages, schema, token),
+			readDedicatedTable: (document, schema, token) => ReadLearningTableAsync(jobId, document, schema, token),
+			readBarcode: (pages, schema, token) => BarcodeBlindReader.ReadAsync(pipeline, store, jobId, pages, schema, token),
 			readTableRepair: (pages, schema, context, token) =>
 				pipeline.ReadTableRepairEvidenceAsync(store, jobId, pages, schema, context.Lookups, context.DescriptionMap, token),
-			readProductionEvidence: (pages, schema, token) => store.ReadProductionLearningAsync(
+			readProduction: (pages, schema, token) => store.ReadProductionLearningAsync(
 				pipeline, jobId, pages, schema,
 				new SemanticWorkContext(SemanticExecutionOrigin.LearningReplay, jobId, null, 0,
 					ProcessingModePreference.Read(extractionPreference)), token),
-			productionReaderIdentity: () => pipeline.TableLearningReaderIdentity + "|" +
+			tableReaderIdentity: () => pipeline.TableLearningReaderIdentity + "|" +
 				ProcessingModePreference.Read(extractionPreference),
-			readBoundaryImage: (pages, token) => BoundaryImageReader.ReadAsync(pipeline, store, jobId, pages, token),
-			readDecisive: () => pipeline.TableLearningReaderIdentity,
-			proposeRules: pipeline.ProposeLearningRulesAsync, resume);
+			readBoundaryImages: (pages, token) => BoundaryImageReader.ReadAsync(pipeline, store, jobId, pages, token),
+			boundaryReaderIdentity: () => pipeline.TableLearningReaderIdentity,
+			reasonLearningRules: pipeline.ProposeLearningRulesAsync, resume: resume);
 	}
 
 	/// <summary>

@@ -558,7 +558,7 @@ internal sealed partial class EngineRequestRouter
                     case "retry-speed-boost":
                         result = await pipeline.RetrySpeedBoostAsync(
                             requestCancellation,
-                            configureWorkers: !request.HealthObserveOnly);
+                            operatorAsked: !request.HealthObserveOnly);
                         break;
                     case "prepare-performance-test":
                         result = await pipeline.PreparePerformanceTestAsync(
@@ -927,7 +927,7 @@ internal sealed partial class EngineRequestRouter
                         if (string.IsNullOrWhiteSpace(request.JobId))
                             throw new InvalidDataException("No job was named.");
                         result = store.InspectLocalExportEligibility(request.JobId, "manual",
-                            request.DocumentIds, mustBeComplete: true);
+                            request.DocumentIds);
                         break;
                     case "run-export":
                         if (string.IsNullOrWhiteSpace(request.JobId))
@@ -1624,7 +1624,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("No job or truth rows were given.");
                         result = store.ApplyTruthRows(
                             request.JobId, request.Origin, request.Rows,
-                            request.Training ?? false, publish: true);
+                            request.Training ?? false, forOperator: true);
                         break;
                     case "read-content-central-export":
                         if (string.IsNullOrWhiteSpace(request.JobId) ||
@@ -1912,7 +1912,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("No pages were supplied.");
                         result = await pipeline.ClassifyPreparedDocumentAsync(
                             request.Pages, request.DocumentTypes ?? [], requestCancellation,
-                            SemanticContextFor(request), exhaustive: false);
+                            SemanticContextFor(request));
                         break;
                     case "begin-finite-ocr":
                         result = await ChangeFiniteOcrCapacityAsync(request, begin: true);
@@ -1941,8 +1941,8 @@ internal sealed partial class EngineRequestRouter
                         if (request.Files is not { Length: > 0 })
                             throw new InvalidDataException("At least one file is required.");
                         result = await pipeline.PreparePagesAsync(
-                            request.Files, requestCancellation, configureWorkers: false, report,
-                            layoutHint: SemanticContextFor(request));
+                            request.Files, requestCancellation, report,
+                            semanticContext: SemanticContextFor(request));
                         break;
                     case "reprocess-reviewed":
                         if (string.IsNullOrWhiteSpace(request.JobId) ||

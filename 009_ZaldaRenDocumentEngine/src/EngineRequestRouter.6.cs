@@ -81,7 +81,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
                 releaseWorkRoot: WorkRootReleaseFor(jobId),
                 semanticContext: context,
                 intakeRules: intakeRules);
-            result = await ApplyConfirmedTypeExamplesAsync(jobId, result, request.DocumentTypes, cancellationToken, boundaryLookups, forOperator: true, context: context);
+            result = await ApplyConfirmedTypeExamplesAsync(jobId, result, request.DocumentTypes, cancellationToken, boundaryLookups, semanticContext: context);
             result = FinalLineItemDescriptionProjection.Apply(result, descriptionRoutes);
             timer.Stop();
             var reviewable = result.Documents.Sum(document => document.Pages.Count);
@@ -220,7 +220,6 @@ internal sealed partial class EngineRequestRouter : IDisposable
             },
             schema,
             token,
-            forceReprepare: false,
             semanticContext: context);
         // null (not ""), so a request that asked for nothing and one that asked
         // for something but did not take it can never be told apart wrongly.

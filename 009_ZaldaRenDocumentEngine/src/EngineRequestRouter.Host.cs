@@ -143,8 +143,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
     {
         var prepared = await pipeline.ReextractPreparedDocumentAsync(
             document with { Fields = [], LineItems = [] }, schema, token,
-            marksPartialEvidence: false,
-            context: pipeline.ResolveProcessingMode(store.LearningExecutionFor(jobId), null));
+            semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(jobId), null));
         return prepared.Fields.FirstOrDefault(field => field.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase))?.Value;
     }
 
