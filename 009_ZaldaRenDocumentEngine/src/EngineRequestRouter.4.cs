@@ -77,6 +77,10 @@ internal sealed partial class EngineRequestRouter : IDisposable
             truthSuppliedFiles: request.TruthSuppliedFiles,
             earnedTypeFor: EarnedTypeFor(request.JobId));
         StartAppendPhase("append-pipeline", "completed");
+        // The wave's plain reading takes the confirmed types of the job's active types before it is stored.
+        Task<ProcessResult> ApplyActiveConfirmedTypeToPlainStoredAsync(ProcessResult plain) =>
+            ApplyConfirmedTypeExamplesAsync(request.JobId, plain, request.DocumentTypes ?? [], cancellationToken,
+                lookups, semanticContext: semanticContext);
         // Recovery is taken here because the saved result is written with Recovery cleared and it
         // is put back on the returned result at the end.
         var recovery = stored.Recovery;
@@ -99,8 +103,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
                 request.BatchId,
                 SourceEnd.Close(stored, request) with { Recovery = null },
                 request.AcquisitionId,
-                hint: request.HoldTrailingDocument == true ? new WaveHold(request.Files) : null,
-                requireDurableFiling: true));
+                hold: request.HoldTrailingDocument == true ? new WaveHold(request.Files) : null));
             StartAppendPhase("wave-persistence", "completed");
             // Junk cleanup is limited to this wave's document ids, leaving documents from earlier
             // waves untouched.

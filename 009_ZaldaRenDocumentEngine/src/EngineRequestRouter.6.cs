@@ -223,7 +223,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
             semanticContext: context);
         // null (not ""), so a request that asked for nothing and one that asked
         // for something but did not take it can never be told apart wrongly.
-        return result.Fields.FirstOrDefault(result => string.Equals(result.Field, field, StringComparison.Ordinal))?.Value;
+        return result.Fields.FirstOrDefault(result => string.Equals(result.Name, field, StringComparison.Ordinal))?.Value;
     }
 
     private async Task<ProcessResult> RereadBatchFieldsAsync(EngineRequest request, CancellationToken cancellationToken, bool forOperator)
