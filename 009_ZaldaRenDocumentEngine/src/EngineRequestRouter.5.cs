@@ -1186,7 +1186,7 @@ internal sealed partial class EngineRequestRouter
                             throw new InvalidDataException("No job was named.");
                         if (request.DocumentTypes is not { Count: > 0 })
                             throw new InvalidDataException("No document types were named to measure.");
-                        result = await MeasureJobNowAsync(request, requestCancellation, report);
+                        result = await MeasureJobSpeedAsync(request, requestCancellation, report);
                         break;
                     // Accepted and declined suggestions, newest first.
                     case "list-job-suggestion-history":

@@ -320,7 +320,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         {
             try
             {
-                var refreshed = await RefreshBatchSchemaOnceAsync(request, cancellationToken);
+                var refreshed = await RefreshBatchSchemaCoreAsync(request, cancellationToken);
                 return refreshed;
             }
             catch (DocumentStore.BatchChangedWhilePreservingException) when (attempt < 3)

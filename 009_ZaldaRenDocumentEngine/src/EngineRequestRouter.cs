@@ -311,7 +311,7 @@ internal sealed partial class EngineRequestRouter
     {
         try
         {
-            return await ReprocessReviewedUntilStoppedAsync(request, cancellationToken, progress, stopBeforeNextDocument);
+            return await HandleRefreshBatchSchemaAsync(request, progress, cancellationToken, stopBeforeNextDocument);
         }
         catch (OperationCanceledException) when (stopBeforeNextDocument.IsCancellationRequested &&
                                                    !cancellationToken.IsCancellationRequested)
@@ -354,7 +354,7 @@ internal sealed partial class EngineRequestRouter
         Interlocked.Increment(ref boundaryRereadsRunning);
         try
         {
-            return await ReclassifyBoundaryDocumentsCoreAsync(request, cancellationToken, forOperator);
+            return await RereadBatchFieldsAsync(request, cancellationToken, forOperator);
         }
         finally
         {
