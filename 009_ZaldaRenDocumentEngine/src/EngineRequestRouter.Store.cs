@@ -70,4 +70,11 @@ internal sealed partial class EngineRequestRouter
             return recovery is null ? stored : stored with { Recovery = recovery };
         }
     }
+
+    /// <summary>The job's learning picture; asking for it also queues the job's new layouts to be named soon.</summary>
+    LearningAccelerationReport NameNewLayoutsSoon(string jobId, LearningAccelerationReport report)
+    {
+        parts.LayoutNaming?.Queue(jobId);
+        return report;
+    }
 }
