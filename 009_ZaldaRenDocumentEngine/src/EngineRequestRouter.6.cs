@@ -148,11 +148,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
                 temporaryDirectoryRoot: temporaryDirectoryRoot,
                 ephemeralWorkRootCreated: ephemeralWorkRootCreated,
                 releaseWorkRoot: releaseWorkRoot,
-                semanticContext: ToolExecutionContext.Create(
-                    ToolBackendChoice.ResolveAgainst(
-                        defaultBackend: null,
-                        store.LearningExecutionFor(request.JobId),
-                        new DeterministicIntelligenceProvider())),
+                semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(request.JobId)),
                 recoveryJournal: journal));
         if (preparedPages.Timings is { } preparationTimings
             && journal is IPreparationTimingsJournal timings)
