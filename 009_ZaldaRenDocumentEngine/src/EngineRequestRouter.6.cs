@@ -277,8 +277,9 @@ internal sealed partial class EngineRequestRouter : IDisposable
                             throw new DocumentStore.BatchChangedWhilePreservingException("The batch changed before its reviewed state could be preserved. Try again.");
                     }
                 }
-                return FinalLineItemDescriptionProjection.ReprojectAffected(
-                    saved, documentIds, descriptionRoutes);
+                // Only the documents this re-read touched take the learned descriptions again.
+                return saved with { Documents = [.. saved.Documents.Select(document => documentIds.Contains(document.Id)
+                    ? FinalLineItemDescriptionProjection.Apply(document, descriptionRoutes) : document)] };
             },
             cancellationToken,
             pipeline.DocumentRereadsAtOnce);
