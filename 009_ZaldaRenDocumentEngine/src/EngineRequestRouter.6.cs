@@ -81,7 +81,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
                 releaseWorkRoot: WorkRootReleaseFor(jobId),
                 semanticContext: context,
                 intakeRules: intakeRules);
-            result = await ApplyConfirmedTypeExamplesAsync(jobId, result, request.DocumentTypes, cancellationToken, boundaryLookups, forOperator: true, context: context);
+            result = await ApplyConfirmedTypeExamplesAsync(jobId, result, request.DocumentTypes, cancellationToken, boundaryLookups, semanticContext: context);
             result = FinalLineItemDescriptionProjection.Apply(result, descriptionRoutes);
             timer.Stop();
             var reviewable = result.Documents.Sum(document => document.Pages.Count);
@@ -148,11 +148,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
                 temporaryDirectoryRoot: temporaryDirectoryRoot,
                 ephemeralWorkRootCreated: ephemeralWorkRootCreated,
                 releaseWorkRoot: releaseWorkRoot,
-                semanticContext: ToolExecutionContext.Create(
-                    ToolBackendChoice.ResolveAgainst(
-                        defaultBackend: null,
-                        store.LearningExecutionFor(request.JobId),
-                        new DeterministicIntelligenceProvider())),
+                semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(request.JobId)),
                 recoveryJournal: journal));
         if (preparedPages.Timings is { } preparationTimings
             && journal is IPreparationTimingsJournal timings)
@@ -220,11 +216,10 @@ internal sealed partial class EngineRequestRouter : IDisposable
             },
             schema,
             token,
-            forceReprepare: false,
             semanticContext: context);
         // null (not ""), so a request that asked for nothing and one that asked
         // for something but did not take it can never be told apart wrongly.
-        return result.Fields.FirstOrDefault(result => string.Equals(result.Field, field, StringComparison.Ordinal))?.Value;
+        return result.Fields.FirstOrDefault(result => string.Equals(result.Name, field, StringComparison.Ordinal))?.Value;
     }
 
     private async Task<ProcessResult> RereadBatchFieldsAsync(EngineRequest request, CancellationToken cancellationToken, bool forOperator)
@@ -282,8 +277,9 @@ internal sealed partial class EngineRequestRouter : IDisposable
                             throw new DocumentStore.BatchChangedWhilePreservingException("The batch changed before its reviewed state could be preserved. Try again.");
                     }
                 }
-                return FinalLineItemDescriptionProjection.ReprojectAffected(
-                    saved, documentIds, descriptionRoutes);
+                // Only the documents this re-read touched take the learned descriptions again.
+                return saved with { Documents = [.. saved.Documents.Select(document => documentIds.Contains(document.Id)
+                    ? FinalLineItemDescriptionProjection.Apply(document, descriptionRoutes) : document)] };
             },
             cancellationToken,
             pipeline.DocumentRereadsAtOnce);
@@ -321,7 +317,7 @@ internal sealed partial class EngineRequestRouter : IDisposable
         {
             try
             {
-                var refreshed = await RefreshBatchSchemaOnceAsync(request, cancellationToken);
+                var refreshed = await RefreshBatchSchemaCoreAsync(request, cancellationToken);
                 return refreshed;
             }
             catch (DocumentStore.BatchChangedWhilePreservingException) when (attempt < 3)
