@@ -208,7 +208,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                     // Paired examples and the validated independent inventory share this
                     // bounded shortlist request.
                     ReferenceRetrieval = await AskAsync(
-                        new("shortlist", type, examples, Fields: independent),
+                        new("shortlist", type, examples, Schema: independent),
                         cancellation.Token);
                     candidates = SetupSchemaLibrary.ParseShortlist(ReferenceRetrieval);
                 }
@@ -256,8 +256,8 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 // matched id. That exception lands in the "refused" path.
                 var family = SetupSchemaLibrary.Families.Single(item => item.Id == match.FamilyId);
                 ReferenceProposal = await AskAsync(new(
-                    "check", null, examples, Fields: independent,
-                    AdaptFamilyId: family.Id), cancellation.Token);
+                    "check", null, examples, Schema: independent,
+                    FamilyId: family.Id), cancellation.Token);
                 var proposal = ReferenceProposal;
                 using var proposalDocument = JsonDocument.Parse(proposal);
                 // A model that replies with exactly an empty array has no suggestion to audit;
@@ -266,8 +266,8 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 var verification = proposalDocument.RootElement.GetProperty("changes").GetArrayLength() == 0
                     ? "{\"acceptedProposalIds\":[]}"
                     : await AskAsync(new(
-                        "verify", null, examples, Fields: independent,
-                        AdaptFamilyId: family.Id, ProposalJson: proposal),
+                        "verify", null, examples, Schema: independent,
+                        FamilyId: family.Id, PriorAnswer: proposal),
                         cancellation.Token);
                 ReferenceVerification = verification;
                 var reviewed = SetupSchemaLibrary.ApplyVerified(

@@ -345,26 +345,23 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         internal async Task<IReadOnlyList<LabDocumentTypeCandidate>> DiscoverTypesAsync(
             IReadOnlyList<string> evidence, CancellationToken token)
         {
-            // Discovery keeps names as returned (join: false), while consolidation and
+            // Discovery keeps names as returned (requireDistinct: false), while consolidation and
             // classification ask for joined names.
             var names = await ReadTypeNamesAsync(new SetupStepRequest("discover-types", null, evidence),
-                token, join: false);
+                token, requireDistinct: false);
             return names.Select(name => new LabDocumentTypeCandidate(name, null)).ToArray();
         }
         internal Task<IReadOnlyList<string>> ConsolidateTypesAsync(
             IReadOnlyList<LabDocumentTypeCandidate> candidates, CancellationToken token) =>
             ReadTypeNamesAsync(new SetupStepRequest("consolidate-types",
-                    DocumentType: null, Evidence: null, Vocabulary: null, Discovered: null,
-                    Schema: null, AskedFields: null,
-                    TypeVocabulary: JsonSerializer.Serialize(candidates)),
-                token, join: true);
+                    DocumentType: null, PriorAnswer: JsonSerializer.Serialize(candidates)),
+                token, requireDistinct: true);
         internal async Task<string?> ClassifyTypeAsync(
             string evidence, IReadOnlyList<string> vocabulary, CancellationToken token)
         {
             var names = await ReadTypeNamesAsync(new SetupStepRequest("classify-type", null,
-                    Evidence: [evidence], Vocabulary: vocabulary, Discovered: null,
-                    Schema: null, AskedFields: null),
-                token, join: true);
+                    Texts: [evidence], Names: vocabulary),
+                token, requireDistinct: true);
             // Classification only succeeds when exactly one name comes back. Zero or several names
             // give null, so the caller never receives an ambiguous type.
             return names.Count == 1 ? names[0] : null;

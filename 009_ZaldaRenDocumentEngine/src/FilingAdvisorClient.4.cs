@@ -49,7 +49,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 await _reads.WaitAsync(step.Token);
                 entered = true;
                 string answer = await AskAsync(new SetupStepRequest("critical", null, examples, null, discovered, family.Id,
-                    null, unnamed.Select(role => role.Id).ToArray(), Stateless: true), step.Token);
+                    null, unnamed.Select(role => role.Id).ToArray()), step.Token);
                 (LabUsefulFieldDiscoveryResult result, string[] added, SetupSchemaLibrary.Role[] claimed) =
                     SetupSchemaLibrary.ApplyCritical(answer, unnamed, discovered, examples, 80, family);
                 kept = result;
@@ -58,7 +58,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 if (claimed.Length > 0)
                 {
                     string again = await AskAsync(new SetupStepRequest("critical", null, examples, null, result, family.Id,
-                        null, claimed.Select(role => role.Id).ToArray(), Stateless: false), step.Token);
+                        null, claimed.Select(role => role.Id).ToArray()), step.Token);
                     (LabUsefulFieldDiscoveryResult reasked, string[] readded, _) =
                         SetupSchemaLibrary.ApplyCritical(again, claimed, result, examples, 80, family);
                     result = reasked;
@@ -121,7 +121,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 return await SetupFieldKinds.ReadValidatedAsync(async (retry, readToken) =>
                 {
                     string response = await AskAsync(new SetupStepRequest("field-kinds", type, examples, fields,
-                        Retry: retry, Stateless: true), readToken);
+                        Attempt: retry), readToken);
                     LastFieldKindResponse = response;
                     return response;
                 }, fields, examples, step.Token);
@@ -157,8 +157,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             try
             {
                 ReferenceRetrieval = await AskAsync(new SetupStepRequest("shortlist", type, asked, null,
-                    new LabUsefulFieldDiscoveryResult(false, Array.Empty<string>(), Array.Empty<string>()),
-                    Stateless: true), token);
+                    new LabUsefulFieldDiscoveryResult(false, Array.Empty<string>(), Array.Empty<string>())), token);
                 // At most three plausible families are returned.
                 return [.. SetupFamilyCandidates.Plausible(SetupSchemaLibrary.ParseShortlist(ReferenceRetrieval), texts).Take(3)];
             }

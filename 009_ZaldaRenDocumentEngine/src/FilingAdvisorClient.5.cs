@@ -50,7 +50,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 await _reads.WaitAsync(local.Token).ConfigureAwait(false);
                 read = true;
                 var proposal = await AskAsync(new SetupStepRequest("coverage", type, examples, names,
-                    MatchedReference: matchedReference?.Id), local.Token).ConfigureAwait(false);
+                    FamilyId: matchedReference?.Id), local.Token).ConfigureAwait(false);
                 LastCoverageProposal = proposal;
                 var proposed = SetupSchemaCoverage.Parse(proposal, names, names, examples, ignoreUnsafeGroup: true,
                     ignoreUnsafeRestrictions: true);
@@ -59,7 +59,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 if (proposed.Length is not 0)
                 {
                     var verify = await AskAsync(new SetupStepRequest("coverage-verify", type,
-                        MatchedReference: matchedReference?.Id, Aliases: proposed), local.Token).ConfigureAwait(false);
+                        FamilyId: matchedReference?.Id, Aliases: proposed), local.Token).ConfigureAwait(false);
                     LastCoverageVerification = verify;
                     decisions = SetupSchemaCoverage.Verify(verify, proposed);
                 }

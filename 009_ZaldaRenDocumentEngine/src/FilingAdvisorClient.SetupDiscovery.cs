@@ -159,7 +159,7 @@ internal sealed partial class FilingAdvisorClient
                 : null;
             if (matchedReference is not null)
                 prior = "Independently reviewed reference-schema ID: " + matchedReference.Id + Environment.NewLine + "Independently reviewed reference fields: " + string.Join("; ", matchedReference.Roles.Select(role => role.Field));
-            var step = new SetupStepRequest("merge-schema-coverage", type, examples, [.. existing], Text: prior, PageEvidence: string.Join('\n', additional));
+            var step = new SetupStepRequest("merge-schema-coverage", type, examples, [.. existing], PriorAnswer: prior, PageEvidence: string.Join('\n', additional));
             var answer = await AskAsync(step, token);
             if (answer is null)
                 return [.. existing.Concat(additional).Distinct(StringComparer.OrdinalIgnoreCase)];
