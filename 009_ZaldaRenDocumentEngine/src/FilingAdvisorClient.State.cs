@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class FilingAdvisorClient : IDisposable
@@ -5,6 +7,27 @@ internal sealed partial class FilingAdvisorClient : IDisposable
     /// <summary>Ends the child processes this client started (the lifetime exists only once one
     /// was started).</summary>
     public void Dispose() => _lifetime?.Dispose();
+
+    /// <summary>One chat-completion body for the advisor's local model server: the prompt alone,
+    /// answered deterministically in the given JSON schema, with thinking on only when asked.</summary>
+    private static JsonNode GenerationRequest(string prompt, JsonObject schema, bool reasoning) => new JsonObject
+    {
+        ["model"] = "zaldaren-local",
+        ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = prompt }),
+        ["temperature"] = 0,
+        ["seed"] = 1337,
+        ["max_tokens"] = 65536,
+        ["response_format"] = new JsonObject { ["type"] = "json_object", ["schema"] = schema.DeepClone() },
+        ["chat_template_kwargs"] = new JsonObject { ["enable_thinking"] = reasoning },
+        ["cache_prompt"] = true
+    };
+
+    /// <summary>A refusal as the repair prompt quotes it: one line of at most 400 characters.</summary>
+    private static string Bound(string message)
+    {
+        var line = string.Join(' ', message.Split((char[])['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)).Trim();
+        return line.Length <= 400 ? line : line[..397] + "...";
+    }
 
     internal sealed partial class SetupSchemaSession : IAsyncDisposable
     {
