@@ -13,7 +13,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         Action<SemanticDiscoveryStage>? setupCompleted, Action<PipelineActivity>? reportActivity,
         ISetupManifest? setupManifest, ISetupSchemaRecorder? recordSchemaDecision,
         ISetupJournal? setupJournal, IReadOnlyList<PageGroup> groups,
-        IReadOnlyList<string?>? workItemKeys, SemanticScopeDecision semanticScope,
+        IReadOnlyList<string?>? workItemKeys, SemanticWorkContext semanticScope,
         CancellationToken cancellationToken)
     {
         // An empty batch or an unavailable semantic service yields null rather than an empty
