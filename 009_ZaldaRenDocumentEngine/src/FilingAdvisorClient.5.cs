@@ -110,9 +110,9 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         var model = ResolveModel()
                     ?? throw new InvalidOperationException("The optional intelligent filing advisor is not installed. The deterministic suggestion remains available.");
         // A start failure on one runtime falls back to the processor through
-        // StartWithCpuFallbackAsync; only the resulting session and the model's file name are
+        // StartOnRuntimesAsync; only the resulting session and the model's file name are
         // returned.
-        var session = await StartWithCpuFallbackAsync(
+        var session = await StartOnRuntimesAsync(
             ResolveRuntimes(),
             (runtime, startToken) => AdvisorSession.StartAsync(runtime, model, _processLifetime, startToken),
             token).ConfigureAwait(false);

@@ -11,17 +11,17 @@ sealed partial class FilingAdvisorClient : IDisposable
     /// configuration with standard fallback, or the standard advisor alone. The owner client is
     /// disposed on any failure before the session takes it over.
     /// </summary>
-    public static async Task<SetupSchemaSession> BeginSetupSchemaSessionAsync(
-        ReasonerUse use,
+    public static async Task<SetupSchemaSession> StartSetupSchemaSessionAsync(
+        CancellationToken token,
+        Action<Exception?>? releaseFailure,
         bool visualEvidence,
         IReasonerConnection? reasoner,
-        CancellationToken token,
-        Action<Exception?>? releaseFailure = null)
+        ReasonerUse reasonerUse = ReasonerUse.SetupDesign)
     {
         var owner = new FilingAdvisorClient();
 
         Task<(AdvisorSession Session, string Identity)> OpenStandardAsync(CancellationToken cancellation)
-            => owner.OpenStandardSchemaAsync(use, visualEvidence, cancellation);
+            => owner.OpenStandardSchemaAsync(reasonerUse, visualEvidence, cancellation);
 
         try
         {
@@ -33,7 +33,7 @@ sealed partial class FilingAdvisorClient : IDisposable
                 // reads page images, text evidence otherwise.
                 var session = await AdvisorSession.OpenAsync(
                     reasoner,
-                    use,
+                    reasonerUse,
                     visualEvidence && reasoner.ReadsPageImages,
                     false,
                     token);
@@ -59,7 +59,7 @@ sealed partial class FilingAdvisorClient : IDisposable
                 opened = await StartWithStandardAdvisorFallbackAsync(
                     cancellation => owner.OpenBonsaiSchemaAsync(
                         bonsai,
-                        use,
+                        reasonerUse,
                         visualEvidence,
                         cancellation),
                     OpenStandardAsync,
