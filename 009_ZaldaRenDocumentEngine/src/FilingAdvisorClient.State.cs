@@ -22,12 +22,35 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         ["cache_prompt"] = true
     };
 
+    /// <summary>The content of a finished chat completion; an answer the length limit cut, or an
+    /// empty one, is refused.</summary>
+    internal static string CompletedAnswer(string responseText)
+    {
+        using var response = JsonDocument.Parse(responseText);
+        var choice = response.RootElement.GetProperty("choices")[0];
+        if (choice.TryGetProperty("finish_reason", out var finish) && finish.ValueKind == JsonValueKind.String && finish.GetString() == "length")
+            throw new InvalidDataException("The filing advisor's answer reached its length limit.");
+        var content = choice.GetProperty("message").GetProperty("content");
+        return content.ValueKind == JsonValueKind.String && content.GetString() is { Length: > 0 } text
+            ? text : throw new InvalidDataException("The filing advisor returned no answer.");
+    }
+
+    /// <summary>The installed llama-server runtimes the advisor may start on, the card's first.</summary>
+    internal static IReadOnlyList<RuntimeChoice> ResolveRuntimes() =>
+        [.. new[] { (Path: ProvisionedPacks.LlamaCuda, Gpu: true), (Path: ProvisionedPacks.LlamaCpu, Gpu: false) }
+            .Where(runtime => runtime.Path is not null && File.Exists(runtime.Path))
+            .Select(runtime => new RuntimeChoice(runtime.Path!, runtime.Gpu))];
+
     /// <summary>A refusal as the repair prompt quotes it: one line of at most 400 characters.</summary>
     private static string Bound(string message)
     {
         var line = string.Join(' ', message.Split((char[])['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)).Trim();
         return line.Length <= 400 ? line : line[..397] + "...";
     }
+
+    /// <summary>One llama-server runtime: its executable, whether it runs on a card, its backend
+    /// library, and whether that card is another vendor's (Vulkan).</summary>
+    internal sealed record RuntimeChoice(string Executable, bool UsesGpu, string? BackendLibrary = null, bool VendorCard = false);
 
     internal sealed partial class SetupSchemaSession : IAsyncDisposable
     {
