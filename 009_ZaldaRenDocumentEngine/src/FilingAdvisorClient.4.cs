@@ -121,7 +121,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 return await SetupFieldKinds.ReadValidatedAsync(async (retry, readToken) =>
                 {
                     string response = await AskAsync(new SetupStepRequest("field-kinds", type, examples, fields,
-                        Attempt: retry), readToken);
+                        Attempt: retry ? 1 : 0), readToken);
                     LastFieldKindResponse = response;
                     return response;
                 }, fields, examples, step.Token);
