@@ -21,7 +21,7 @@ sealed partial class FilingAdvisorClient : IDisposable
         var owner = new FilingAdvisorClient();
 
         Task<(AdvisorSession Session, string Identity)> OpenStandardAsync(CancellationToken cancellation)
-            => owner.OpenStandardSchemaAsync(reasonerUse, visualEvidence, cancellation);
+            => owner.StartAdvisorAsync(cancellation);
 
         try
         {

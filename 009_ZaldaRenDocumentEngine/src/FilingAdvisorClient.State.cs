@@ -41,6 +41,22 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             .Where(runtime => runtime.Path is not null && File.Exists(runtime.Path))
             .Select(runtime => new RuntimeChoice(runtime.Path!, runtime.Gpu))];
 
+    /// <summary>Opens the Bonsai session; a Bonsai start that fails (not cancelled, not a failed
+    /// shutdown) falls back to the standard advisor.</summary>
+    private static async Task<T> StartWithStandardAdvisorFallbackAsync<T>(
+        Func<CancellationToken, Task<T>> bonsai, Func<CancellationToken, Task<T>> standard, CancellationToken token)
+    {
+        try
+        {
+            return await bonsai(token);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException && ex is not AdvisorShutdownException)
+        {
+            EngineLog.Write($"Setup schema reasoner: Bonsai did not start ({EngineLogTerm.Kind(ex)}); the standard advisor opens.");
+            return await standard(token);
+        }
+    }
+
     /// <summary>A refusal as the repair prompt quotes it: one line of at most 400 characters.</summary>
     private static string Bound(string message)
     {
