@@ -50,7 +50,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 await _reads.WaitAsync(local.Token).ConfigureAwait(false);
                 read = true;
                 var proposal = await AskAsync(new SetupStepRequest("coverage", type, examples, names,
-                    MatchedReference: matchedReference?.Id), local.Token).ConfigureAwait(false);
+                    FamilyId: matchedReference?.Id), local.Token).ConfigureAwait(false);
                 LastCoverageProposal = proposal;
                 var proposed = SetupSchemaCoverage.Parse(proposal, names, names, examples, ignoreUnsafeGroup: true,
                     ignoreUnsafeRestrictions: true);
@@ -59,7 +59,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 if (proposed.Length is not 0)
                 {
                     var verify = await AskAsync(new SetupStepRequest("coverage-verify", type,
-                        MatchedReference: matchedReference?.Id, Aliases: proposed), local.Token).ConfigureAwait(false);
+                        FamilyId: matchedReference?.Id, Aliases: proposed), local.Token).ConfigureAwait(false);
                     LastCoverageVerification = verify;
                     decisions = SetupSchemaCoverage.Verify(verify, proposed);
                 }
@@ -110,9 +110,9 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         var model = ResolveModel()
                     ?? throw new InvalidOperationException("The optional intelligent filing advisor is not installed. The deterministic suggestion remains available.");
         // A start failure on one runtime falls back to the processor through
-        // StartWithCpuFallbackAsync; only the resulting session and the model's file name are
+        // StartOnRuntimesAsync; only the resulting session and the model's file name are
         // returned.
-        var session = await StartWithCpuFallbackAsync(
+        var session = await StartOnRuntimesAsync(
             ResolveRuntimes(),
             (runtime, startToken) => AdvisorSession.StartAsync(runtime, model, _processLifetime, startToken),
             token).ConfigureAwait(false);
