@@ -371,7 +371,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         public IReadOnlyDictionary<int, string> progressiveTypeAssignments;
         public DocumentResult?[] understood;
         public SemaphoreSlim? homogeneousAssemblyLanes;
-        public UnderstandingStages understandingStages;
+        public UnderstandingStageHostOptions understandingStages;
         public IReadOnlyDictionary<int, SemanticDiscoveryResult> fastBootstrapDiscoveries;
         public int homogeneousUnitsCompletedLocally;
         public HelperDispatch dispatch;

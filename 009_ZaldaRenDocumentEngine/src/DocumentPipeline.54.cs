@@ -108,6 +108,28 @@ sealed partial class DocumentPipeline : IDisposable
             OcrContract.RequestedProvider,
             _semantic.RequestedProvider,
             homogeneousLabRequested);
+        // The batch's settings and the values its understanding reads, held for the local
+        // functions below (the closure the speculative and streamed reads share).
+        var session = new DocumentSessionContext
+        {
+            schemaSignature = schemaSignature,
+            semanticScope = semanticScope,
+            totalTimer = totalTimer,
+            truthSupplied = truthSupplied,
+            homogeneousLabRequested = homogeneousLabRequested,
+            readingReport = readingReport,
+            RunContext = new DocumentRunContext
+            {
+                journal = journal, Pipeline = this, files = files, fileSources = fileSources, boundaryTuning = boundaryTuning,
+                separationMode = separationMode, separationBarcodeText = separationBarcodeText,
+                boundaryOpeningProfiles = boundaryOpeningProfiles, boundaryContinuationProfiles = boundaryContinuationProfiles,
+                documentTypes = documentTypes, maxDocumentsToUnderstand = maxDocumentsToUnderstand,
+                stopBeforeNextDocument = stopBeforeNextDocument, layouts = layouts,
+                layoutLineItemDescriptionMaps = layoutLineItemDescriptionMaps, earnedType = earnedType,
+                layoutFieldMaps = layoutFieldMaps, intakeRules = intakeRules, layoutNumericTableMaps = layoutNumericTableMaps,
+                layoutTableMaps = layoutTableMaps, lookups = lookups, reprocessSources = reprocessSources!,
+            },
+        };
         LabCpuOcrSemanticOverlap? speculativeUnderstanding = null;
         if (overlapEligible)
         {
@@ -116,6 +138,7 @@ sealed partial class DocumentPipeline : IDisposable
             int concurrency = _semantic.IsAvailable ? _semantic.PlannedConcurrency : _semantic.MaxConcurrency;
             speculativeUnderstanding = new LabCpuOcrSemanticOverlap(schemaSignature, PlanUnderstandingUnitConcurrency(concurrency), DiscoverSpeculativelyAsync, cancellationToken);
         }
+        session.speculativeUnderstanding = speculativeUnderstanding;
 
         var pending = journal?.Pending;
         // The resume notice is shown only when the journal holds pages or documents from an
@@ -200,6 +223,17 @@ sealed partial class DocumentPipeline : IDisposable
                 }
             }
         }
+
+        // A prepared page read ahead of the whole batch is discovered under its own document scope.
+        Task<SemanticDiscoveryResult> DiscoverSpeculativelyAsync(IReadOnlyList<PageResult> pages, CancellationToken token) =>
+            session.DiscoverDocument(pages, token);
+
+        // A streamed prefix is understood as a batch of its own, reporting no progress.
+        Task UnderstandStreamAsync(PreparedPageStream prefix, IWaveJournal prefixJournal, StreamedUnderstanding.Pass pass, CancellationToken token) =>
+            session.ProcessStreamedPrefix(prefix, prefixJournal, pass, token);
+
+        Task<ProcessResult> FinishBatchAsync(PreparedPageStream preparation, IWaveJournal? batchJournal, Action<PipelineProgress>? batchProgress, StreamedUnderstanding.Pass? pass, CancellationToken token) =>
+            session.ProcessPreparedAsync(preparation, batchJournal, batchProgress, pass, token);
     }
 
     /// <summary>
