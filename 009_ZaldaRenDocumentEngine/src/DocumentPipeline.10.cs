@@ -321,8 +321,8 @@ internal sealed partial class DocumentPipeline : IDisposable
 
         if (row
             .Where(state.IsOutsideMarkerAndAmount)
-            .Where(PredicateCache.Instance.HasText)
-            .Any(PredicateCache.Instance.IsDisallowedProofMetadata))
+            .Where(fragment => !string.IsNullOrWhiteSpace(fragment.Text))
+            .Any(fragment => !IsAllowedSubtotalProofMetadata(fragment.Text)))
             return false;
 
         // The amount is read with .Value, which relies on IsAmountCell accepting only text that

@@ -306,7 +306,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 // Set before the fallback so table evidence below is marked as read page by page,
                 // matching the reader that actually answered.
                 faster = true;
-                semantic = await ReadFasterAfterProcessorTimeoutAsync(error, original.Pages.Count, ReadFasterAsync);
+                semantic = await ReadWithFastReadersAfterTimeoutAsync(original.Pages.Count, error, ReadFasterAsync);
             }
         }
         // Off-task line-item recovery runs only when saved rows will not be kept and the rows did

@@ -11,37 +11,7 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentPipeline : IDisposable
 {
-    sealed partial class PageRecognitionState
-    {
-        internal Task<PageResult> StartRecognition()
-            => RecognitionScope.ocrDispatch.RecognizePageAsync(
-                input.BatchPageNumber,
-                input.PagePath,
-                RecognitionScope.Batch.Run.thoroughBarcodes,
-                RecognizeEnhancedAsync,
-                token);
-
-        internal void ReleaseReservation()
-        {
-            // Only a page that actually holds a reservation gives one back; the callback may be
-            // unset, in which case nothing is released.
-            if (pageReserved)
-            {
-                RecognitionScope.Batch.Run.Pipeline.ReleasePageReservation?.Invoke(input.SourceOccurrenceId, input.SourcePageNumber);
-            }
-        }
-
-        internal Task<PageResult> StartRecognitionAlternate()
-            => RecognitionScope.ocrDispatch.RecognizePageAsync(
-                input.BatchPageNumber,
-                input.PagePath,
-                RecognitionScope.Batch.Run.thoroughBarcodes,
-                RecognizeEnhancedAsync,
-                token);
-
-        internal void RecordJournal()
-            => RecognitionScope.Batch.Run.journal?.RecordRecognizedPage(input.SourcePath, input.SourcePageNumber, page);
-    }
+    // PageRecognitionState's lambdas stand restored in PreparePagesAsync's ProcessPageAsync (DocumentPipeline.Prepare.cs).
 
     sealed class PageRenumberingContext
     {

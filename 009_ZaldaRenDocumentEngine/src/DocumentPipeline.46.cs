@@ -435,7 +435,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         internal Task<bool> AwaitReaderDownload() =>
             SetupOutageWait.UntilAnsweredAsync<bool>(
                 "reader-download",
-                RunScope.RunContext.CanContinueAsync ??= _ => Task.FromResult(RunScope.RunContext.Pipeline._semantic.AdoptDeliveredProjector()),
+                RunScope.RunContext.CanContinueAsync ??= new Func<CancellationToken, Task<bool>>(_ => Task.FromResult(RunScope.RunContext.Pipeline._semantic.AdoptDeliveredProjector())),
                 installed => !installed,
                 cancellationToken);
 

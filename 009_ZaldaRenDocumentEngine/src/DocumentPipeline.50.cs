@@ -10,9 +10,9 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentPipeline : IDisposable
 {
-    private async Task<SemanticDiscoveryResult> ReadBootstrapTableWhenAvailableAsync(
-        SemanticDiscoveryResult discovery,
+    internal async Task<SemanticDiscoveryResult> CompletePreparedDiscoveryAsync(
         DocumentPipeline.PreparedDiscoveryClassificationState classification,
+        SemanticDiscoveryResult discovery,
         CancellationToken cancellationToken)
     {
         var pages = classification.Pages;

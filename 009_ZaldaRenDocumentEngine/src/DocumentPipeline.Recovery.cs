@@ -520,22 +520,6 @@ internal sealed partial class DocumentPipeline : IDisposable
             settledFieldNames.Contains(field.Name) && !string.IsNullOrWhiteSpace(field.Value);
     }
 
-    private sealed partial class TitleLineFinder
-    {
-        public int pageTop;
-        public double topmostTolerance;
-        public double medianHeight;
-        public LayoutBox<OcrLine, int, int, int, int, int>[] titleLines = null!;
-        public List<DocumentTypeSchema> matches = null!;
-        public List<OcrLine> witnesses = null!;
-        public double headerBottom;
-        public IReadOnlyList<DocumentTypeSchema> schemas = null!;
-
-        /// <summary>
-        /// A title line must start within the tolerance of the page top and be at least 1.5 times
-        /// the median height, e.g. 30 or more when the median is 20.
-        /// </summary>
-        internal bool IsTitleLine(LayoutBox<OcrLine, int, int, int, int, int> line) =>
-            line.Top <= pageTop + topmostTolerance && line.Height >= medianHeight * 1.5;
-    }
+    // TitleLineFinder's captured values and its top-line test stand as the locals of the printed-title match in
+    // DocumentPipeline.Setup.cs, the method it was the closure of.
 }

@@ -142,4 +142,25 @@ internal sealed partial class DocumentPipeline
             };
         }
     }
+
+    sealed partial class ExtractionContext
+    {
+        // The document read the extraction dispatch routes: the fast readers when chosen, else the
+        // document model, and the fast readers after all when the model on the processor times out.
+        internal async Task<SemanticExtractionResult> ReadSemanticAsync(CancellationToken token)
+        {
+            var routes = new ExtractionRoutes { token = token, Extraction = this };
+            if (useFaster)
+                return await routes.ReadFasterPrepared();
+            try
+            {
+                return await routes.ExtractCore();
+            }
+            catch (Exception error) when (GroupScope.Cursor.RunScope.RunContext.Pipeline.ProcessorModelTimedOut(error, token))
+            {
+                useFaster = true;
+                return await ReadWithFastReadersAfterTimeoutAsync(GroupScope.group.Pages.Count, error, routes.ReadFasterPrepared);
+            }
+        }
+    }
 }

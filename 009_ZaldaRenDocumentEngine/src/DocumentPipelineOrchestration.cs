@@ -434,7 +434,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         internal Task<IReadOnlyList<BoundaryCascade.PageFingerprint>> ReadFingerprintsAsync()
         {
             return Fingerprints.Pipeline._semantic.FingerprintPagesAsync(
-                Fingerprints.pages.Select(PredicateCache.Instance.GetPagePath).ToList(),
+                Fingerprints.pages.Select(page => page.PreviewPath).ToList(),
                 wanted,
                 Fingerprints.AddFingerprintError,
                 Fingerprints.cancellationToken,
