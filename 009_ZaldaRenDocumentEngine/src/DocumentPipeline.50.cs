@@ -38,35 +38,31 @@ internal sealed partial class DocumentPipeline : IDisposable
                     $"Page {ExtractionContentBuilder.PageLabel(index, pages.Count)} evidence\n{BuildSpatialText(page)}"));
             var tableContext = classification.Context.ForDocument(pages);
             var evidenceIsComplete = WholeTableTextEvidenceIsComplete(pages);
-            // Nothing in this method assigns tableReadIssue, so the issue already on the discovery
-            // is kept.
+            // The table reads report their issue here; without one, the issue already on the
+            // discovery is kept.
             string? tableReadIssue = null;
             var rows = await ReadBootstrapTableWithBoundedRegionsAsync(
                 Environment.GetEnvironmentVariable(BoundedBootstrapTablesLabVariable),
-                isLaboratory: true,
+                freshBootstrap: true,
                 discovery.HasLineItems,
                 _helpers?.Count ?? 0,
                 pages,
-                async token =>
-                {
-                    ZaldaRen.DocumentEngine.SemanticDiscovery.SemanticDiscoveryService.LogSemanticRequest("bootstrap-whole-table", "start", "prepared");
-                    return await _semantic.ReadLineItemsFromPreparedAsync(
-                        classification.ImagePaths,
-                        tableText,
-                        classification.OcrText,
-                        discovery.DocumentType,
-                        discovery.Confidence,
-                        discovery.Evidence,
-                        discovery.JsonQuality?.Issues ?? [],
-                        discovery.JsonQuality?.QualityGate,
-                        tableContext,
-                        0,
-                        1,
-                        token);
-                },
-                token => ReadSemanticBootstrapEvidenceAsync(classification.ImagePaths, pages, classification.OcrText, discovery.DocumentType, classification.Capacity, token),
-                (evidence, token) => _semantic.ReadLineItemsFromBootstrapEvidenceAsync(evidence, tableContext, discovery.DocumentType, discovery.Confidence, evidenceIsComplete, token),
+                ReadWholeTableAsync,
+                token => BuildTableEvidenceAsync(pages, [SemanticExtractionClient.DiscoveredLineItemSchema(discovery.DocumentType)], _semantic, token),
+                (evidence, token) => !evidence.IsComplete
+                    ? ReadWholeTableAsync(token)
+                    : _semantic.ExtractDiscoveredLineItemRegionsAsync(
+                        discovery.DocumentType, evidence.Regions, token, evidence.IsComplete, tableContext,
+                        classification.ImagePaths, pages.Select(page => EnhancedOcrEvidence.ReadingContext(page)).ToArray(),
+                        issue => tableReadIssue = issue),
                 cancellationToken);
+
+            // The whole table read from the spatial text and the page pictures together.
+            Task<IReadOnlyList<SemanticLineItem>> ReadWholeTableAsync(CancellationToken token) =>
+                _semantic.ExtractDiscoveredLineItemsAsync(
+                    discovery.DocumentType, tableText, classification.ImagePaths, token, evidenceIsComplete, tableContext,
+                    pages.Select(page => EnhancedOcrEvidence.ReadingContext(page)).ToArray(),
+                    issue => tableReadIssue = issue);
             // Elapsed time is measured from when classification started, so it covers
             // classification as well as the table read.
             return (_semantic.MarkPreparedDiscoveryComplete(discovery with

@@ -20,6 +20,10 @@ internal sealed partial class DocumentPipeline
     internal static bool ClassificationEvidenceIsComplete(IReadOnlyList<PageResult> pages) =>
         NotReadPageNumbers(pages).Count == 0;
 
+    /// <summary>A whole table's text is the whole document only when every page was read.</summary>
+    internal static bool WholeTableTextEvidenceIsComplete(IReadOnlyList<PageResult> pages) =>
+        NotReadPageNumbers(pages).Count == 0;
+
     /// <summary>How often each word or number occurs in a line, without regard to case.</summary>
     internal static Dictionary<string, int> TokenCounts(string text)
     {
