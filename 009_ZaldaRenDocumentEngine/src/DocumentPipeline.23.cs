@@ -125,7 +125,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             var reservation = reserve(page.SourceOccurrenceId, page.SourcePageNumber);
             // Both refusals return the page unread with a waiting message instead of reading, so
             // no recognition work is spent while the allowance cannot be held.
-            if (reservation is PageReservation.ServiceUnavailable or PageReservation.CheckinOverdue)
+            if (reservation is PageReservation.AllowanceUsed or PageReservation.CheckinOverdue)
             {
                 return page with
                 {
@@ -154,6 +154,20 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
 
         return reread;
+
+        // The new reading keeps the page's source identity, and follows the job's turn lessons,
+        // reading the page again when a lesson turns it.
+        Task<PageResult> ApplyPageTurnDefaults(PageResult original, PageResult read, PageTurnLessons? taught) =>
+            OperatorPageTurn.ApplyLessonsAsync(
+                read with
+                {
+                    SourcePath = original.SourcePath,
+                    SourcePageNumber = original.SourcePageNumber,
+                    SourceOccurrenceId = original.SourceOccurrenceId,
+                    TeachingSourceHash = original.TeachingSourceHash,
+                    BarcodeReadThorough = original.BarcodeReadThorough,
+                },
+                original.PreviewPath, taught, readAsync);
     }
 
     internal Func<string, PageTurnLessons>? PageTurnLessonsFor { get; set; }
@@ -519,5 +533,9 @@ internal sealed partial class DocumentPipeline : IDisposable
         // The first assembled text is returned as the main text. Evidence counts as complete only
         // when no page was left out.
         return new ExtractionEvidence(firstText!, missing.Count == 0, covered, allNumbers, regions, coverage);
+
+        // A window's pages in document order, each under its page line as the bounded read shows them.
+        string AssemblePages(IEnumerable<int> indexes) =>
+            string.Join("\n\n", indexes.Select(index => $"--- DOCUMENT PAGE {pages[index].Number} OF {pages.Count} ---\n{rendered[index].Trim()}"));
     }
 }
