@@ -15,45 +15,45 @@ internal sealed partial class DocumentPipeline : IDisposable
             DocumentTypeConfidence = 0,
             DocumentTypeVerified = false,
             DocumentTypeSource = null,
-            ReaderTypeName = readerTypeName
+            ReaderTypeName = readerTypeName,
+            // The `??` keeps the very first prediction across repeated reclassifications; only a
+            // document with no earlier original records its current type as the original.
+            DocumentTypeOriginalPrediction = original.DocumentTypeOriginalPrediction ?? original.DocumentType,
+            // Same rule as the prediction: the first recorded confidence wins over later ones.
+            DocumentTypeOriginalConfidence = original.DocumentTypeOriginalConfidence ?? original.DocumentTypeConfidence,
+            DocumentTypeExampleSupport = 0,
+            DocumentTypeMatchingCues = null,
+            DocumentTypeTrust = DocumentTypeTrustLevel.Unspecified,
+            TypeShapeAgreement = null,
+            // A field survives if it is the type field, was verified, holds a value, or came from
+            // something other than a failed read; only blank, unverified failed-read fields are
+            // dropped. The type field itself is reset to unclassified and left for review.
+            Fields = original.Fields
+                .Where(field => field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase)
+                    || field.Verified
+                    || !string.IsNullOrWhiteSpace(field.Value)
+                    || !IsFailedReadSource(field.Source))
+                .Select(field => field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase)
+                    ? field with
+                    {
+                        Value = "Unclassified document",
+                        Confidence = 0,
+                        Verified = false,
+                        NeedsReview = true,
+                        Source = IsFailedReadSource(field.Source) ? "Local document evidence" : field.Source
+                    }
+                    : field)
+                .ToList(),
+            // Findings that only reported the failed read are dropped, since the read they describe no
+            // longer stands for this document.
+            ValidationFindings = original.ValidationFindings
+                .Where(finding => !FailedReadFindingCodes.Contains(finding.Code))
+                .ToList(),
+            // Stored pages carry no read-failure reason.
+            NotReadReason = DocumentNotReadReason(readerModelUnreachable: null, original.Pages),
+            NotReadCause = null,
+            NeedsReview = true,
         };
-        // The `??` keeps the very first prediction across repeated reclassifications; only a
-        // document with no earlier original records its current type as the original.
-        reclassifiedWithoutAType.DocumentTypeOriginalPrediction = original.DocumentTypeOriginalPrediction ?? original.DocumentType;
-        // Same rule as the prediction: the first recorded confidence wins over later ones.
-        reclassifiedWithoutAType.DocumentTypeOriginalConfidence = original.DocumentTypeOriginalConfidence ?? original.DocumentTypeConfidence;
-        reclassifiedWithoutAType.DocumentTypeExampleSupport = 0;
-        reclassifiedWithoutAType.DocumentTypeMatchingCues = null;
-        reclassifiedWithoutAType.DocumentTypeTrust = DocumentTypeTrustLevel.Unspecified;
-        reclassifiedWithoutAType.TypeShapeAgreement = null;
-        // A field survives if it is the type field, was verified, holds a value, or came from
-        // something other than a failed read; only blank, unverified failed-read fields are
-        // dropped. The type field itself is reset to unclassified and left for review.
-        reclassifiedWithoutAType.Fields = original.Fields
-            .Where(field => field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase)
-                || field.Verified
-                || !string.IsNullOrWhiteSpace(field.Value)
-                || !IsFailedReadSource(field.Source))
-            .Select(field => field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase)
-                ? field with
-                {
-                    Value = "Unclassified document",
-                    Confidence = 0,
-                    Verified = false,
-                    NeedsReview = true,
-                    Source = IsFailedReadSource(field.Source) ? "Local document evidence" : field.Source
-                }
-                : field)
-            .ToList();
-        // Findings that only reported the failed read are dropped, since the read they describe no
-        // longer stands for this document.
-        reclassifiedWithoutAType.ValidationFindings = original.ValidationFindings
-            .Where(finding => !FailedReadFindingCodes.Contains(finding.Code))
-            .ToList();
-        // Stored pages carry no read-failure reason.
-        reclassifiedWithoutAType.NotReadReason = DocumentNotReadReason(readerModelUnreachable: null, reclassifiedWithoutAType.Pages);
-        reclassifiedWithoutAType.NotReadCause = null;
-        reclassifiedWithoutAType.NeedsReview = true;
         return reclassifiedWithoutAType;
     }
 
@@ -124,6 +124,43 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
 
         return BuildReclassifiedDocument(original, schemas, semantic, lookups, scalarEvidence, ReadAsTheReaderSawIt(tableEvidence, faster), adopted);
+
+        // The read under the types asked: the fast readers when chosen, else the document model,
+        // and the fast readers after all when the model on the processor times out.
+        async Task<SemanticExtractionResult> RunSemanticAsync(CancellationToken token)
+        {
+            if (faster)
+                return await ReadFasterAsync(token);
+            try
+            {
+                return await _semantic.ExtractAsync(
+                    imagePaths, readerSchemas, scalarEvidence.Text, token, scalarEvidence.IsComplete,
+                    documentTypeIsKnown: readerSchemas.Count == 1 && !oneTypeAsked,
+                    forceConfiguredDocumentType: !typeMayBeUnknown,
+                    tableEvidence.Text, false, null, scalarEvidence.Regions, tableEvidence.Regions, tableEvidence.IsComplete, evidenceScope,
+                    [.. original.Pages.Select(page => EnhancedOcrEvidence.ReadingContext(page, null))]);
+            }
+            catch (Exception error) when (ProcessorModelTimedOut(error, token))
+            {
+                faster = true;
+                return await ReadWithFastReadersAfterTimeoutAsync(original.Pages.Count, error, () => ReadFasterAsync(token));
+            }
+        }
+
+        Task<SemanticExtractionResult> ReadFasterAsync(CancellationToken token) =>
+            ReadFasterPreparedAsync(original.Pages, readerSchemas, evidenceScope, token, typeMayBeUnknown: typeMayBeUnknown, classifyOneType: oneTypeAsked);
+
+        static bool readTargetsType(SemanticExtraction extraction, DocumentTypeSchema schema) =>
+            schema.Name.Equals(extraction.DocumentType.Value, StringComparison.OrdinalIgnoreCase);
+
+        // More types than one ask holds: the reader names the document's kind in its own words,
+        // and the configured type of that name is the one read; none when no type carries it.
+        async Task<(DocumentTypeSchema? ReaderDocumentType, string ReaderTypeName)> IdentifyLargeSchemaAsync(
+            IReadOnlyList<DocumentTypeSchema> candidates, CancellationToken token)
+        {
+            var named = (await _semantic.ClassifyAsync(classificationText, token, context, imagePaths))?.Trim() ?? string.Empty;
+            return (candidates.FirstOrDefault(schema => schema.Name.Equals(named, StringComparison.OrdinalIgnoreCase)), named);
+        }
     }
 
     internal static DocumentResult BuildReclassifiedDocument(DocumentResult original, IReadOnlyList<DocumentTypeSchema> schemas, SemanticExtractionResult semantic, LookupPlan? lookups = null, ExtractionEvidence? scalarEvidence = null, ExtractionEvidence? tableEvidence = null, AdoptedRouteStep.Answers? adopted = null)
