@@ -290,7 +290,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
             else
             {
-                EngineLog.Write("Page markers: no re-read; the page reader did not report its first-read detection size.");
+                EngineLog.Write($"Page markers: no re-read; the page reader did not report its first-read detection size.");
             }
             return 0;
         }

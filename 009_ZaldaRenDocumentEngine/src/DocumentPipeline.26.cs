@@ -68,7 +68,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 "Configured document type; not operator confirmed");
         }
         if (context.Origin == SemanticExecutionOrigin.Benchmark)
-            EngineLog.Write("Performance CPU reading: starting field and table readers.");
+            EngineLog.Write($"Performance CPU reading: starting field and table readers.");
         // This job's layout reader model, or null when none was ordered or the job has no id.
         // The reader asks below capture this job's model on the way in.
         LayoutQaModel layoutModel = LayoutFieldReader.IsEnabled && !string.IsNullOrEmpty(context.JobId)
@@ -106,7 +106,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             scalarsFullyMapped: scalarsFullyMapped, mappedRows: mappedRows,
             cancellationToken: cancellationToken);
         if (layoutModel is not null)
-            EngineLog.Write("Faster extraction read with this job's layout reader fine-tune.");
+            EngineLog.Write($"Faster extraction read with this job's layout reader fine-tune.");
 
         EngineLog.Write($"Faster extraction: {pages.Count} page(s); layout reader supplied " +
                         $"{result.LayoutValues} value(s); GLiNER asked for {result.GlinerAsked} " +
@@ -289,7 +289,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             semanticContext ?? SemanticWorkContext.UnspecifiedLocalOnly);
         var evidence = await BuildScalarEvidenceAsync(
             original.Pages, [readerSchema], _semantic, cancellationToken,
-            overrideMarkedPageNumbers: barcodeMarkedPageNumbers);
+            evidencePages: barcodeMarkedPageNumbers);
         var tableEvidence = await BuildTableEvidenceAsync(
             original.Pages, [readerSchema], _semantic, cancellationToken);
         var context = evidenceScope.ForDocument(original.Pages);

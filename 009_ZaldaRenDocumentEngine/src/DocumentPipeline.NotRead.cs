@@ -20,6 +20,9 @@ internal sealed partial class DocumentPipeline
         ?? (string.IsNullOrWhiteSpace(readerModelUnreachable) ? null
             : "The reading model could not be reached, so this document was not read. It is read again once the model answers.");
 
+    /// <summary>The cause a read gives for leaving its document unread; nothing when it gave none.</summary>
+    internal static string? NotReadCauseOf(SemanticExtractionResult semantic) => semantic.NotReadCause;
+
     /// <summary>The finding that holds a document in review for its pages that were not read.</summary>
     internal static ValidationFinding PageNotReadFinding(IReadOnlyList<PageResult> notRead) =>
         new(FindingCode.PageNotRead, "error",

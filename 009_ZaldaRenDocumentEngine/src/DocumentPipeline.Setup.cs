@@ -126,7 +126,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 // resume tries it again.
                 if (result is null)
                 {
-                    EngineLog.Write("Setup resumed: a recovered type had no complete example within the evidence budget; it keeps no design receipt.");
+                    EngineLog.Write($"Setup resumed: a recovered type had no complete example within the evidence budget; it keeps no design receipt.");
                     continue;
                 }
                 EngineLog.Write($"Setup resumed: a recovered type designed again with {result.Discovered.DocumentFields.Count} field(s).");
