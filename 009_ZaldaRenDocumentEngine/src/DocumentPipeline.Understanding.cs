@@ -105,10 +105,12 @@ internal sealed partial class DocumentPipeline
                     // A group that could not be understood is kept, unread, for review.
                     EngineLog.Write($"Document {groupIndex} could not be understood ({EngineLogTerm.Kind(error)}); it is kept for review.");
                     scope.understandingFailed = true;
-                    document = blank with { NeedsReview = true, NotReadReason = DocumentNotReadReason(error.Message, group.Pages) };
+                    document = blank with { NeedsReview = true, NotReadReason = DocumentNotReadReason(ModelReachability.WhyUnreachable(error), group.Pages) };
                 }
                 understood[groupIndex] = document;
-                scope.RecordUnderstoodDocument();
+                // A group that failed is not checkpointed, so a resumed run reads it again.
+                if (!scope.understandingFailed)
+                    scope.RecordUnderstoodDocument();
             }
             else
             {
