@@ -426,6 +426,6 @@ internal sealed partial class DocumentPipeline : IDisposable
         // returned without calling the reader.
         if (!_semantic.ReadsBoundaries || pages.Count <= 1)
             return System.Threading.Tasks.Task.FromResult<IReadOnlyList<SemanticBoundaryDecision>>(Array.Empty<SemanticBoundaryDecision>());
-        return _semantic.AnalyzeBoundariesAsync(pages, documentTypes, cancellationToken, dispatcher, progress: null);
+        return _semantic.AnalyzeBoundariesAsync(pages, documentTypes, cancellationToken, dispatcher, onWindowDone: null);
     }
 }
