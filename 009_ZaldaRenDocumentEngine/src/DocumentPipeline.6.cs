@@ -198,16 +198,16 @@ internal sealed partial class DocumentPipeline : IDisposable
                     {
                         var renumbered = row with
                         {
-                            PageNumber = row.PageNumber + pageOffset
+                            PageNumber = row.PageNumber + pageOffset,
+                            // Cell evidence carries its own page number, so it is shifted by the same
+                            // offset as its row.
+                            CellEvidence = row.CellEvidence is null
+                                ? null
+                                : row.CellEvidence with
+                                {
+                                    PageNumber = row.CellEvidence.PageNumber + pageOffset
+                                }
                         };
-                        // Cell evidence carries its own page number, so it is shifted by the same
-                        // offset as its row.
-                        renumbered.CellEvidence = row.CellEvidence is null
-                            ? null
-                            : row.CellEvidence with
-                            {
-                                PageNumber = row.CellEvidence.PageNumber + pageOffset
-                            };
                         return renumbered;
                     }).ToList(),
                     // Findings carry pages as numbers, and this document's
@@ -224,22 +224,21 @@ internal sealed partial class DocumentPipeline : IDisposable
             .ToList();
 
         var workflow = InferWorkflow(mergedTypes);
-        // Everything not set below is kept from the previous result. Only the completion time
+        // Everything not set here is kept from the previous result. Only the completion time
         // comes from the added sample.
         var combined = previous with
         {
-            CompletedAt = addition.CompletedAt
-        };
-        combined.Documents = [.. projectedDocuments, .. additionDocuments];
-        // Duplicate warnings are dropped by exact text, keeping the first occurrence in order.
-        combined.Warnings = previous.Warnings
-            .Concat(addition.Warnings)
-            .Distinct(StringComparer.Ordinal)
-            .ToList();
-        combined.Timings = PipelineTimings.Combine(previous.Timings, addition.Timings);
-        // DocumentsAvailable takes the larger of the two counts. DocumentsRead adds the two
-        // together, using the document counts when a proposal leaves it null.
-        combined.BootstrapProposal = new JobBootstrapProposal(
+            CompletedAt = addition.CompletedAt,
+            Documents = [.. projectedDocuments, .. additionDocuments],
+            // Duplicate warnings are dropped by exact text, keeping the first occurrence in order.
+            Warnings = previous.Warnings
+                .Concat(addition.Warnings)
+                .Distinct(StringComparer.Ordinal)
+                .ToList(),
+            Timings = PipelineTimings.Combine(previous.Timings, addition.Timings),
+            // DocumentsAvailable takes the larger of the two counts. DocumentsRead adds the two
+            // together, using the document counts when a proposal leaves it null.
+            BootstrapProposal = new JobBootstrapProposal(
             mergedTypes,
             (previous.BootstrapProposal?.Notes ?? [])
             .Concat(addition.BootstrapProposal?.Notes ?? [])
@@ -278,7 +277,8 @@ internal sealed partial class DocumentPipeline : IDisposable
             .OrderBy(discovery => discovery.AfterDocumentsRead)
             .ToList(),
             mergedEvidence,
-            null);
+            null),
+        };
 
         return combined;
     }
