@@ -196,15 +196,13 @@ internal sealed partial class DocumentPipeline : IDisposable
         // Fields, line items and findings are renumbered through the same map as the pages; a page
         // number not present in the recovered pages throws here instead of being carried over
         // stale.
+        var renumbering = new PageRenumberingContext { pageNumberMap = pageNumberMap, restoredByCurrentNumber = restoredByCurrentNumber, document = document };
         return document with
         {
             Pages = [.. document.Pages.Select(page => restoredByCurrentNumber[pageNumberMap[page.Number]])],
-            Fields = [.. document.Fields.Select(field =>
-                field with { PageNumber = pageNumberMap[field.PageNumber] })],
-            LineItems = [.. document.LineItems.Select(row =>
-                row with { PageNumber = pageNumberMap[row.PageNumber] })],
-            ValidationFindings = [.. document.ValidationFindings.Select(finding =>
-                finding with { PageNumber = pageNumberMap[finding.PageNumber] })],
+            Fields = [.. document.Fields.Select(renumbering.RemapField)],
+            LineItems = [.. document.LineItems.Select(renumbering.RemapLineItem)],
+            ValidationFindings = [.. document.ValidationFindings.Select(renumbering.RenumberFinding)],
         };
     }
 
