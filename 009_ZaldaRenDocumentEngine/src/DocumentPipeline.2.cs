@@ -322,8 +322,8 @@ internal sealed partial class DocumentPipeline : IDisposable
                     cancellationToken);
             return new LabDetailedDocumentTypeResult(
                 index + 1,
-                result.Name,
-                result.DocumentType,
+                result.Type,
+                result.Subtype,
                 stopwatch.Elapsed.TotalMilliseconds);
         }));
     }
