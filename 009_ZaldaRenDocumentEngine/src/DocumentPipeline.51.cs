@@ -193,7 +193,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     documentType, selection.DocumentFields, [],
                     rankingTexts, recordSchemaDecision,
                     schemaToken,
-                    review: SetupSchemaCoverage.MatchedReference(
+                    matchedReference: SetupSchemaCoverage.MatchedReference(
                         setupReasoner.LastReferenceReview))
             };
             // Omission checks run last so fields dropped by review or merge can come back.
