@@ -80,6 +80,32 @@ internal sealed partial class DocumentStore : IDisposable
             EngineLog.Write($"Own name job={EngineLogTerm.Word(jobId)} type={EngineLogTerm.Word(type)} field={EngineLogTerm.Word(field)} state={EngineLogTerm.Word(state)} next={EngineLogTerm.Word(adopted?.NextBest ?? "none")} answers={adopted?.Answers ?? 0} reads={adopted?.ReadsOfUs ?? 0} put_right={adopted?.PutRight ?? 0} left_blank={adopted?.LeftBlank ?? 0} swapped={adopted?.Swapped ?? 0}");
     }
 
+    /// <summary>The job's own-name lessons in force and its adopted list agreements; null when
+    /// it has adopted neither.</summary>
+    internal OwnNames? ReadOwnNames(string jobId)
+    {
+        var (rows, confirmed, lists, agreement) = ReadSnapshot((connection, transaction) => (
+            OwnNameRows(connection, transaction, jobId), ReadConfirmedNames(connection, transaction, jobId),
+            ReadCaseLists(connection, transaction, jobId), ListAgreementRows(connection, transaction, jobId)));
+        var fields = new Dictionary<(string Type, string Field), OwnNameField>();
+        foreach (var ((type, field), row) in rows)
+        {
+            if (row.State != "adopted" || row.NextBest.Length == 0)
+                continue;
+            // The pairs are the job's picture as measured; the kept pairs and the known names come
+            // from the field's confirmed answers, and the listed names hold the sender to them.
+            var picture = JobPicture.Of(System.Text.Json.JsonSerializer.Deserialize<List<string>>(row.PairsJson) ?? []);
+            var key = (type.ToUpperInvariant(), field.ToUpperInvariant());
+            var answers = confirmed.GetValueOrDefault(key) ?? [];
+            fields[key] = new OwnNameField(picture, OwnNameLearning.KeptPairs(answers, picture),
+                OwnNameField.KnownNames(answers, OwnNameField.Written(lists, null)), row.NextBest, row.NextConfidence, lists.Count > 0);
+        }
+        var agreed = agreement.Where(item => item.Value.State == "adopted").ToDictionary(
+            item => (item.Key.DocumentType.ToUpperInvariant(), item.Key.Field.ToUpperInvariant()),
+            item => new OwnNames.ListAgreed(item.Value.Mode, item.Value.Confidence, PlaceOf(item.Value.PlaceJson)));
+        return fields.Count == 0 && agreed.Count == 0 ? null : new OwnNames(fields, agreed);
+    }
+
     /// <summary>The job's current own-names row per type/field key (the latest adoption).</summary>
     private static Dictionary<(string Type, string Field), OwnNameRow> OwnNameRows(SqliteConnection connection, SqliteTransaction? transaction, string jobId)
     {
