@@ -1045,7 +1045,7 @@ internal sealed partial class DocumentPipeline
                             continue;
                         }
 
-                        if (frame.State is not ReviewedReprocessFrameState.Keep)
+                        if (frame.State is not ReviewedReprocessFrameState.Active)
                         {
                             throw new InvalidDataException("An excluded source page reached reviewed re-read recognition.");
                         }

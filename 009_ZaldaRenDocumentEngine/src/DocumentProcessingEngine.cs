@@ -19,14 +19,6 @@ namespace ZaldaRen.DocumentEngine
         [property: JsonIgnore] int SourceOccurrenceIndex = -1,
         [property: JsonIgnore] int? DurableBatchPageNumber = null);
 
-    // How a batch page of a reviewed re-read is handled.
-    internal enum ReviewedReprocessFrameState
-    {
-        Target,
-        NeutralGap,
-        Trailing
-    }
-
     /// <summary>
     /// Links a page of the source to its page in the batch. The two numbers are kept separately and
     /// need not be equal.

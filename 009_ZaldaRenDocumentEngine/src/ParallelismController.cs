@@ -83,18 +83,7 @@ internal sealed class ParallelismController : IDisposable
             }
             var gate = new StageGate(stage, min, initial, max, external);
             _gates[stage] = gate;
-            EngineLog.Write(new EngineLogLine(88, 5)
-                .AppendLiteral("Run-time parallelism for ")
-                .AppendFormatted(EngineLogTerm.Word(stage))
-                .AppendLiteral(": starts at ")
-                .AppendFormatted(gate.Allowed)
-                .AppendLiteral(" worker(s), may move between ")
-                .AppendFormatted(gate.Min)
-                .AppendLiteral(" and ")
-                .AppendFormatted(gate.Max)
-                .AppendLiteral(", controller on ")
-                .AppendFormatted(Enabled)
-                .AppendLiteral("."));
+            EngineLog.Write($"Run-time parallelism for {EngineLogTerm.Word(stage)}: starts at {gate.Allowed} worker(s), may move between {gate.Min} and {gate.Max}, controller on {Enabled}.");
             return gate;
         }
     }
@@ -293,20 +282,7 @@ internal sealed class ParallelismController : IDisposable
                 var gate = gates.First(g => g.Stage == stage);
                 int previous = gate.Allowed;
                 gate.SetAllowed(target);
-                EngineLog.Write(new EngineLogLine(67, 6)
-                    .AppendLiteral("Run-time parallelism: ")
-                    .AppendFormatted(EngineLogTerm.Word(stage))
-                    .AppendLiteral(" ")
-                    .AppendFormatted(previous)
-                    .AppendLiteral(" -> ")
-                    .AppendFormatted(gate.Allowed)
-                    .AppendLiteral(" worker(s) at ")
-                    .AppendFormatted(Math.Round(sample.CpuPercent))
-                    .AppendLiteral("% processor, ")
-                    .AppendFormatted(sample.AvailableMemoryBytes / 1048576)
-                    .AppendLiteral(" MiB free (")
-                    .AppendFormatted(EngineLogTerm.Word(reason.Replace(' ', '-')))
-                    .AppendLiteral(")."));
+                EngineLog.Write($"Run-time parallelism: {EngineLogTerm.Word(stage)} {previous} -> {gate.Allowed} worker(s) at {Math.Round(sample.CpuPercent)}% processor, {sample.AvailableMemoryBytes / 1048576} MiB free ({EngineLogTerm.Word(reason.Replace(' ', '-'))}).");
             }
             foreach (var load in loads.Where(l => cardStages.Contains(l.Stage) && (l.Active > 0 || l.Waiting > 0)))
             {
@@ -317,22 +293,7 @@ internal sealed class ParallelismController : IDisposable
                     var gate = gates.First(g => g.Stage == load.Stage);
                     int previous = gate.Allowed;
                     gate.SetAllowed(target);
-                    if (gate.Allowed != previous) EngineLog.Write(new EngineLogLine(103, 7)
-                        .AppendLiteral("Run-time parallelism: ")
-                        .AppendFormatted(EngineLogTerm.Word(load.Stage))
-                        .AppendLiteral(" ")
-                        .AppendFormatted(previous)
-                        .AppendLiteral(" -> ")
-                        .AppendFormatted(gate.Allowed)
-                        .AppendLiteral(" card lane(s) at ")
-                        .AppendFormatted(Math.Round(sample.CpuPercent))
-                        .AppendLiteral("% processor, ")
-                        .AppendFormatted(card.FreeMegabytes ?? -1)
-                        .AppendLiteral(" MiB graphics memory free, reader on card ")
-                        .AppendFormatted(card.ReaderOnCard)
-                        .AppendLiteral(" (")
-                        .AppendFormatted(EngineLogTerm.Word(cardReason.Replace(' ', '-')))
-                        .AppendLiteral(")."));
+                    if (gate.Allowed != previous) EngineLog.Write($"Run-time parallelism: {EngineLogTerm.Word(load.Stage)} {previous} -> {gate.Allowed} card lane(s) at {Math.Round(sample.CpuPercent)}% processor, {card.FreeMegabytes ?? -1} MiB graphics memory free, reader on card {card.ReaderOnCard} ({EngineLogTerm.Word(cardReason.Replace(' ', '-'))}).");
                     // The processor reason wins when both paths changed something; a card reason
                     // is recorded only when no processor stage moved.
                     if (cardReason.Length > 0) reason = reason.Length > 0 ? reason : cardReason;
@@ -345,10 +306,7 @@ internal sealed class ParallelismController : IDisposable
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            EngineLog.Write(new EngineLogLine(58, 1)
-                .AppendLiteral("Run-time parallelism tick failed (")
-                .AppendFormatted(EngineLogTerm.Kind(ex))
-                .AppendLiteral("); widths are unchanged."));
+            EngineLog.Write($"Run-time parallelism tick failed ({EngineLogTerm.Kind(ex)}); widths are unchanged.");
         }
     }
 
