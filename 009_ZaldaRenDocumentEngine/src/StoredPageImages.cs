@@ -120,11 +120,11 @@ internal static class StoredPageImages
         var frames = source.Frames.OrderBy(frame => frame.SourcePageNumber).ToList();
         {
             // After sorting, page k must be numbered k + 1; a gap, duplicate or page numbered 0
-            // fails here, as does any page not in the Start state.
+            // fails here, as does any page not in the Active state.
             for (var k = 0; k < frames.Count; k++)
             {
                 var frame = frames[k];
-                if (frame.SourcePageNumber != k + 1 || frame.State is not DocumentPageState.Start)
+                if (frame.SourcePageNumber != k + 1 || frame.State is not ReviewedReprocessFrameState.Active)
                     return (null, PageNumbering);
             }
         }
