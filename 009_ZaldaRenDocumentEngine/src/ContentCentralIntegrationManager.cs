@@ -456,10 +456,10 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 jobId,
                 connectionId,
                 plan,
-                overrides: null,
-                sourceFingerprint: ProvisioningSourceFingerprint(job, "bind-existing", null),
-                request: request,
-                existingBinding: binding,
+                sourceFilingPlan: null,
+                sourceJobFingerprint: ProvisioningSourceFingerprint(job, "bind-existing", null),
+                sourceProvisioningRequest: request,
+                sourceDestinationBinding: binding,
                 proposalIntentId: proposalIntentId);
             IReadOnlyList<ContentCentralMappingDecision> decisions = BuildMappingDecisions(
                 job, catalog, binding, choices);
