@@ -191,12 +191,12 @@ internal sealed partial class DocumentPipeline : IDisposable
                 {
                     PageResult page = pages[index];
                     // A page is sent when its own number was asked for. It is also sent when it
-                    // follows an asked-for page and carries a page label, or when it precedes an
-                    // asked-for page that carries a page label.
+                    // follows an asked-for page and carries a page label (its printed "page n of m"),
+                    // or when it precedes an asked-for page that carries a page label.
                     bool wantedPage = wanted.Contains(page.Number)
-                        || (index > 0 && wanted.Contains(pages[index - 1].Number) && page.PageLabel is not null)
+                        || (index > 0 && wanted.Contains(pages[index - 1].Number) && fingerprints[index].PageSequence is not null)
                         || (index + 1 < pages.Length && wanted.Contains(pages[index + 1].Number)
-                            && pages[index + 1].PageLabel is not null);
+                            && fingerprints[index + 1].PageSequence is not null);
                     if (wantedPage) selected.Add(page);
                 }
                 // The count is captured from inside the delegate, so it reflects the selection
