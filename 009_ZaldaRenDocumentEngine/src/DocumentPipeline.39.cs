@@ -29,10 +29,11 @@ internal sealed partial class DocumentPipeline : IDisposable
     /// </summary>
     private sealed record FocusedLineItemRetryPlan(
         IReadOnlyList<FocusedLineItemWindow> Windows,
-        bool ReviewOnFailure,
-        bool RequiresNumericConsensus,
-        bool PreserveOriginalDescriptions,
+        bool RequiresFocusedReviewAfter,
+        bool RequiresArithmeticProof,
+        bool RequiresCompleteAlignment,
         bool RequiresFocusedSubtotalProof,
+        bool AcceptRetryWithoutConfirmation,
         bool EvidenceOnly = false);
     internal sealed record FocusedContinuationLineItemPlan(
         FocusedLineItemWindow Window,

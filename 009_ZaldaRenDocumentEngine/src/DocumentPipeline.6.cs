@@ -112,7 +112,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     : ProjectBootstrapDocument(
                         document,
                         bootstrapType,
-                        applyValidationOnly: true);
+                        readBeforeTypeChanged: true);
             })
             .ToList();
         // New pages are numbered after the highest earlier page number, not after the page count.
@@ -154,7 +154,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     : ProjectBootstrapDocument(
                         document,
                         mappedType,
-                        applyValidationOnly: false);
+                        readBeforeTypeChanged: false);
                 return projected with
                 {
                     Pages = projected.Pages.Select(page =>

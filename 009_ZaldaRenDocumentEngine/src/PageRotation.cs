@@ -44,6 +44,39 @@ public static class PageRotation
     public static bool WasTurned(string imagePath) => File.Exists(AsScannedPathFor(imagePath));
 
     /// <summary>
+    /// Turns the page on disk by <paramref name="degrees"/> (90, 180 or 270). The first turn keeps the scan
+    /// as the as-scanned original, with its geometry record; the turned page's point size swaps at a quarter
+    /// turn. The degrees applied, or 0 when the angle is no quarter turn or the page could not be turned,
+    /// the page then left as it was.
+    /// </summary>
+    public static int Turn(string imagePath, int degrees)
+    {
+        degrees = (degrees % 360 + 360) % 360;
+        if (degrees is not (90 or 180 or 270) || string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath)) { return 0; }
+        try
+        {
+            using var original = SKBitmap.Decode(imagePath);
+            using var turned = original is null ? null : Rotate(original, degrees);
+            var format = Path.GetExtension(imagePath).ToLowerInvariant() is ".jpg" or ".jpeg"
+                ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
+            using var encoded = turned?.Encode(format, 100);
+            if (encoded is null) { return 0; }
+            var asScanned = AsScannedPathFor(imagePath);
+            var sidecar = PageGeometry.SidecarPath(imagePath);
+            if (!File.Exists(asScanned))
+            {
+                File.Copy(imagePath, asScanned);
+                if (File.Exists(sidecar)) { File.Copy(sidecar, PageGeometry.SidecarPath(asScanned), overwrite: true); }
+            }
+            var (_, _, pointWidth, pointHeight) = PageGeometry.Read(imagePath);
+            WholeFile.Write(imagePath, unfinished => { using var output = File.Create(unfinished); encoded.SaveTo(output); });
+            if (File.Exists(sidecar) && degrees != 180) { PageGeometry.Write(imagePath, pointHeight, pointWidth); }
+            return degrees;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return 0; }
+    }
+
+    /// <summary>
     /// Cuts a rotated page back to its preserved original and discards the copy. <c>false</c> when
     /// there is nothing to restore.
     /// </summary>
