@@ -85,7 +85,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 exact.CanonicalValue,
                 exact.ValidationStatus,
                 exact.ValidationMessage,
-                Kind: exact.Kind);
+                FieldKind: exact.Kind);
             // Only the first blank or agreeing field takes the printed value. The other blank or
             // agreeing duplicates are dropped, so the field appears once.
             if (fieldsWithAgreedValueOrNoValue.Count > 0)
