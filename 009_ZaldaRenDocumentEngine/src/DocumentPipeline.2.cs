@@ -531,11 +531,12 @@ internal sealed partial class DocumentPipeline : IDisposable
                                 index,
                                 document.Pages)).ToArray(),
                         document.Pages)
-                    .Select(row => new LabLineItemValue(
+                    .Select((row, index) => new LabLineItemValue(
                         row.Description,
                         row.Quantity,
                         row.UnitPrice,
-                        row.Amount))
+                        row.Amount,
+                        entry.Value[index].EvidenceText))
                     .ToArray()
                 : entry.Value,
             StringComparer.Ordinal);
