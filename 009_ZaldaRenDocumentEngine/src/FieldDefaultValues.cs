@@ -6,7 +6,7 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal static class FieldDefaultValues
 {
-    internal const string Source = "Default value";
+    internal const string Source = "Configured default";
 
     /// <summary>The fields with each blank or missing schema field that has a default given its default;
     /// a value the document printed stands.</summary>
