@@ -30,6 +30,16 @@ internal sealed partial class DocumentPipeline
             + "could not be read. The document stays in review until they are read again.",
             NotReadPageNumbers(notRead));
 
+    /// <summary>The finding that holds a document in review when the reading model answered for only
+    /// part of it; <paramref name="unreached"/> is the reader's account of what it could not reach.</summary>
+    internal static ValidationFinding PartiallyUnreachableFinding(string unreached) =>
+        new(FindingCode.ModelPartiallyUnreachable, "error",
+            $"The reading model could not be reached for part of this document ({unreached}). Check its fields against the page.");
+
+    /// <summary>A reader's warning about its own reading (a fallback it took), kept on the document.</summary>
+    internal static ValidationFinding SemanticWarningFinding(string warning) =>
+        new(FindingCode.PartialSemanticProcessing, "warning", warning);
+
     private static List<int> NotReadPageNumbers(IReadOnlyList<PageResult> pages) =>
         [.. pages.Where(page => !string.IsNullOrWhiteSpace(page.NotReadReason)).Select(page => page.Number)];
 }
