@@ -5,7 +5,7 @@ namespace ZaldaRen.DocumentEngine;
 /// table reader). Its results carry <see cref="Provider"/>; their table rows come from the designed
 /// table reader, so no legacy supplemental table is laid over them.
 /// </summary>
-internal sealed class FastExtractionReader
+internal sealed partial class FastExtractionReader
 {
     internal const string Provider = "ZaldaRen faster extraction";
     /// <summary>The most OCR text the GLiNER worker takes in one request.</summary>
@@ -13,17 +13,6 @@ internal sealed class FastExtractionReader
 
     /// <summary>Whether a reading from this provider may take the legacy supplemental table.</summary>
     internal static bool AllowsLegacySupplements(string? provider) => provider != Provider;
-
-    /// <summary>One reading of a document: its result, what the layout reader supplied, what GLiNER
-    /// was asked and supplied, the designed table reader's proposal (null when it was not called)
-    /// and why the layout reader was missing (null when it answered).</summary>
-    internal sealed record Reading(
-        SemanticExtractionResult Result,
-        int LayoutValues,
-        int GlinerAsked,
-        int GlinerValues,
-        FastTableProposal? TableEvidence,
-        string? LayoutUnavailable);
 
     /// <summary>The text the scalar reader is sent, and whose offsets its candidates use: the pages'
     /// OCR text cut to the reader's limit, never inside a surrogate pair.</summary>
