@@ -198,7 +198,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         return new DocumentResult(
             Guid.NewGuid().ToString("N"), sourceName, sourcePaths[0], "Unclassified document", 0, pages,
             fields, [], findings,
-            TypeStandsForDocument: true, SourcePaths: sourcePaths, NotReadReason: DocumentNotReadReason(null, pages),
+            NeedsReview: true, SourcePaths: sourcePaths, NotReadReason: DocumentNotReadReason(null, pages),
             RecognisedLayoutId: recognisedLayoutId) { ReaderTypeName = readerTypeName };
     }
 
