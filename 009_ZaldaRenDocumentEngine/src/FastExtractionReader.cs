@@ -5,7 +5,7 @@ namespace ZaldaRen.DocumentEngine;
 /// table reader). Its results carry <see cref="Provider"/>; their table rows come from the designed
 /// table reader, so no legacy supplemental table is laid over them.
 /// </summary>
-internal sealed class FastExtractionReader
+internal sealed partial class FastExtractionReader
 {
     internal const string Provider = "ZaldaRen faster extraction";
     /// <summary>The most OCR text the GLiNER worker takes in one request.</summary>
