@@ -34,20 +34,36 @@ internal sealed class TypeEvidence
     /// </summary>
     internal DocumentTypeSuggestion? Suggest(DocumentResult document, JsonSerializerOptions json)
     {
-        if (_knowledge is null || _inForce.Count == 0) return null;
-        var page = TypeEvidenceLearning.Page.Of(document, json);
-        var current = new TypeEvidenceLearning.Current(document.DocumentType, document.DocumentTypeConfidence, true);
-        var answers = new List<TypeEvidenceLearning.Answer?>
-        {
-            _knowledge.Decide(_knowledge.Sender(page), current, page),
-            TypeEvidenceLearning.AtAdoptedBar(_inForce, _knowledge.Decide(_knowledge.Neighbour(page), current, page)),
-            _knowledge.Proved(page, current),
-        };
-        answers.AddRange(_knowledge.Phrases(page).Select(answer => _knowledge.Decide(answer, current, page)));
-        answers.AddRange(_knowledge.PageCues(page).Select(answer => _knowledge.Decide(answer, current, page)));
-        if (TypeEvidenceLearning.Combine(_inForce, [.. answers]) is not { } said) return null;
+        if (InForceAnswer(document, json, decide: true) is not { } said) return null;
         return new DocumentTypeSuggestion(said.Type,
             said.Similarity > 0 ? said.Similarity : TypeEvidenceLearning.DecisiveShare,
             said.Support, said.Cues, said.Reason);
+    }
+
+    /// <summary>
+    /// Whether the evidence itself reads the page as the type it already has: the case route
+    /// names it, or the in-force signals, read before the change rules, agree on it.
+    /// </summary>
+    internal bool Supports(DocumentResult document, JsonSerializerOptions json) =>
+        CaseRoute?.Suggest(document)?.SuggestedType.Equals(document.DocumentType, StringComparison.OrdinalIgnoreCase) == true
+        || InForceAnswer(document, json, decide: false)?.Type.Equals(document.DocumentType, StringComparison.OrdinalIgnoreCase) == true;
+
+    private TypeEvidenceLearning.Answer? InForceAnswer(DocumentResult document, JsonSerializerOptions json, bool decide)
+    {
+        if (_knowledge is null || _inForce.Count == 0) return null;
+        var knowledge = _knowledge;
+        var page = TypeEvidenceLearning.Page.Of(document, json);
+        var current = new TypeEvidenceLearning.Current(document.DocumentType, document.DocumentTypeConfidence, true);
+        TypeEvidenceLearning.Answer? Ruled(TypeEvidenceLearning.Answer? answer) =>
+            decide ? knowledge.Decide(answer, current, page) : answer;
+        var answers = new List<TypeEvidenceLearning.Answer?>
+        {
+            Ruled(knowledge.Sender(page)),
+            TypeEvidenceLearning.AtAdoptedBar(_inForce, Ruled(knowledge.Neighbour(page))),
+            decide ? knowledge.Proved(page, current) : knowledge.ProvedOn(page).FirstOrDefault(),
+        };
+        answers.AddRange(knowledge.Phrases(page).Select(Ruled));
+        answers.AddRange(knowledge.PageCues(page).Select(Ruled));
+        return TypeEvidenceLearning.Combine(_inForce, [.. answers]);
     }
 }
