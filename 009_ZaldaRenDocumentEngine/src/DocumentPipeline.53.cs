@@ -11,7 +11,7 @@ internal sealed partial class DocumentPipeline : IDisposable
     // =====================================================================
     internal async Task<IReadOnlyDictionary<int, SemanticDiscoveryResult>> ExtractSemanticAsync(
         Action<SemanticDiscoveryStage>? setupCompleted, Action<PipelineActivity>? reportActivity,
-        ISetupManifest? setupManifest, ISetupSchemaRecorder? recordSchemaDecision,
+        ISetupManifest? setupManifest, Action<SetupSchemaDecisionReceipt>? recordSchemaDecision,
         ISetupJournal? setupJournal, IReadOnlyList<PageGroup> groups,
         IReadOnlyList<string?>? workItemKeys, SemanticWorkContext semanticScope,
         CancellationToken cancellationToken)
