@@ -10,10 +10,11 @@ internal sealed partial class DocumentStore : IDisposable
 {
     public async Task<ProductionInstructionResult> RunInstructionLearningExperimentAsync(
         string sessionId, string jobId, DedicatedFieldPlan requested,
-        ProductionOwnership busy, Action<string> report, CancellationToken token,
-        ProductionReadFunction? readProduction = null, Func<string?>? readerIdentity = null,
-        AiInstructionReasoning? reason = null, ReadingMemoStore? memo = null,
-        RetainedOriginalCoverage? coverage = null, FrozenReasoning? frozen = null)
+        Func<bool> busy, Action<string> report, CancellationToken token,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<ProductionLearningReading>>? readProduction = null,
+        Func<string?>? readerIdentity = null,
+        Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>>? reason = null, LearningRuleMemo? memo = null,
+        RetainedOriginalCoverage? coverage = null, FrozenExperiment? frozen = null)
     {
         DedicatedFieldPlan originalRequested = requested;
         RetainedOriginalCoverage adoption = coverage ?? new();
@@ -86,13 +87,13 @@ internal sealed partial class DocumentStore : IDisposable
         var target = type.Fields.Single(value => value.Id == requested.Field);
         var schema = ToDocumentTypeSchema(type);
         IReadOnlyList<string> candidates = DedicatedFieldExperiment.Propose(requested);
-        AiInstructionReasoning? reasoning = null;
+        LearningRuleProposals? reasoning = null;
         int trainingBaselineReads = 0;
         List<LearningRuleReading> trainingBaseline = new();
         // Assistant rule development runs only when a reasoner is supplied and at least one
         // training example's prediction already has the same content as its confirmed value.
         bool trainingRules = reason is not null && requested.Training.Any(value =>
-            FieldRules.SameInstructionContent(value.PredictedValue, value.ConfirmedValue,
+            FieldRules.SameInstructionContent(value.PredictedValue, value.VerifiedValue,
                 requested.Kind));
         // Nothing to measure: there are no proposed candidates and no way to develop any from
         // training rules.
@@ -155,7 +156,7 @@ internal sealed partial class DocumentStore : IDisposable
             List<LearningRuleExample> trainingExamples = new();
             Dictionary<string, DocumentResult> trainingOriginals = new(StringComparer.Ordinal);
             Dictionary<string, string> trainingFingerprints = new(StringComparer.Ordinal);
-            ProductionFieldTruth?[] trainingTruth = ReadProductionFieldTruth(
+            var trainingTruth = ReadProductionFieldTruth(
                 jobId, type, requested.Training);
             foreach (FieldValueExample example in requested.Training)
             {
@@ -234,7 +235,7 @@ internal sealed partial class DocumentStore : IDisposable
             LearningRuleProposals rules = await LearningRuleReasoning.DevelopAsync(new(
                     requested.DocumentType, requested.Field, requested.Kind,
                     requested.BaselineInstruction, trainingExamples),
-                reason.ProposeRulesAsync, reason.JudgeAsync, token);
+                reason, ReadTrainingAsync, token);
             reasoning = rules;
             ThrowIfUnowned(true);
             // Assistant candidates come first, then the proposed ones. The baseline instruction
@@ -453,7 +454,22 @@ internal sealed partial class DocumentStore : IDisposable
         void ThrowIfUnowned(bool cancellable)
         {
             if (cancellable) token.ThrowIfCancellationRequested();
-            busy.ThrowIfBusy();
+            if (busy()) throw new DedicatedLearningYieldException();
+        }
+
+        // A teaching example read as the job reads it today, and read again under a proposed rule:
+        // the target field's value is what the rule proposals are judged against.
+        Task<LearningRuleFeedback> FeedbackAsync(LearningRuleExample example, CancellationToken ct) =>
+            ReadTargetAsync(example.DocumentId, schema, ct);
+
+        Task<LearningRuleFeedback> ReadTrainingAsync(string documentId, string instruction, CancellationToken ct) =>
+            ReadTargetAsync(documentId, schema with { Fields = [.. schema.Fields.Select(field => field.Id == target.Id
+                ? field with { ReadingInstruction = instruction } : field)] }, ct);
+
+        async Task<LearningRuleFeedback> ReadTargetAsync(string documentId, DocumentTypeSchema settings, CancellationToken ct)
+        {
+            ProductionLearningReading reading = await readProduction!(originals[documentId].Pages, settings, ct);
+            return new(reading.Document.Fields.FirstOrDefault(field => field.Name == requested.Field)?.Value ?? "", []);
         }
     }
 }
