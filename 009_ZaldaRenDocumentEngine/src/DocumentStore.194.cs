@@ -363,9 +363,7 @@ internal sealed partial class DocumentStore : IDisposable
             requested.Search.Select(row => row.DocumentId).ToArray(),
             requested.Validation.Select(row => row.DocumentId).ToArray(),
             fingerprints, exactTruth, candidates,
-            (instruction, candidateSchema, ct) => RunInstructionReading(jobId, sessionId,
-                instruction, candidateSchema, target.Id, originals, ct,
-                tableTrial?.Truth),
+            ReadCandidateAsync,
             (evidenceKey, documentIds, ct) => ValueScoringAvailableAsync(
                 jobId, documentIds, evidenceKey, ct),
             token, tableTrial?.Truth);
@@ -465,6 +463,24 @@ internal sealed partial class DocumentStore : IDisposable
         Task<LearningRuleFeedback> ReadTrainingAsync(string documentId, string instruction, CancellationToken ct) =>
             ReadTargetAsync(documentId, schema with { Fields = [.. schema.Fields.Select(field => field.Id == target.Id
                 ? field with { ReadingInstruction = instruction } : field)] }, ct);
+
+        // One original read under a candidate's schema. Inside a frozen experiment identical reads
+        // run once, so a resumed pass reuses them; a reading from another job context is refused.
+        async Task<ProductionLearningReading> ReadCandidateAsync(string id, DocumentTypeSchema settings, CancellationToken ct)
+        {
+            ThrowIfStale();
+            report($"Comparing complete reading guidance for {requested.Field}");
+            return frozen is null ? await ReadAsync(ct)
+                : await frozen.ReadAsync(JsonSerializer.Serialize(new { id, settings }, _json), ReadAsync, ct);
+
+            async Task<ProductionLearningReading> ReadAsync(CancellationToken cancel)
+            {
+                ProductionLearningReading reading = await readProduction!(originals[id].Pages, settings, cancel);
+                if (reading.ContextKey != productionContext)
+                    throw new InvalidDataException("The reader returned another job context.");
+                return reading;
+            }
+        }
 
         async Task<LearningRuleFeedback> ReadTargetAsync(string documentId, DocumentTypeSchema settings, CancellationToken ct)
         {
