@@ -357,6 +357,24 @@ internal sealed partial class DocumentStore : IDisposable
             // fresh pass. A resumed pass already owns its reservation, so it skips this check.
             if (!resumed && validated.ExecuteScalar() is not null) return AdoptionRequiredResult();
         }
+        // The final set is reserved for the winner before it is read. A resumed pass takes over its
+        // own unfinished reservation; a fresh reservation seals the frozen experiment to it.
+        Task<bool> ReserveValidationAsync(string winner, IReadOnlyList<string> ids, CancellationToken ct)
+        {
+            using var edit = Enter(nameof(RunInstructionLearningExperimentAsync));
+            ThrowIfStale();
+            RequireProductionTableTrialCurrent(jobId, tableTrial);
+            BarcodeFinalSource[] finals = ids.Select(id => new BarcodeFinalSource(id, fingerprints[id])).ToArray();
+            if (resumed)
+                return Task.FromResult(OwnUnfinishedScalarReservation(sessionId, jobId, target.Id, evidenceKey,
+                    frozen!.Reservation, InstructionReservationCandidate(winner), finals, tableTrial?.FinalPages(ids)));
+            bool reserved = ReserveInstructionValidation(sessionId, jobId, target.Id, evidenceKey,
+                winner, finals, ct, tableTrial?.FinalPages(ids));
+            if (reserved)
+                frozen?.Seal(ScalarReservationId(sessionId, jobId, target.Id, evidenceKey),
+                    FrozenReadingPlan.Of(planTarget, requested, adoption));
+            return Task.FromResult(reserved);
+        }
         ProductionInstructionResult result = await ProductionInstructionExperiment.RunAsync(
             schema, target.Id,
             requested.Training.Select(row => row.DocumentId).ToArray(),
@@ -364,8 +382,7 @@ internal sealed partial class DocumentStore : IDisposable
             requested.Validation.Select(row => row.DocumentId).ToArray(),
             fingerprints, exactTruth, candidates,
             ReadCandidateAsync,
-            (evidenceKey, documentIds, ct) => ValueScoringAvailableAsync(
-                jobId, documentIds, evidenceKey, ct),
+            ReserveValidationAsync,
             token, tableTrial?.Truth);
         result = result with { Reasoning = reasoning, TrainingBaselineReads = trainingBaselineReads,
             TrainingBaseline = trainingBaseline };
