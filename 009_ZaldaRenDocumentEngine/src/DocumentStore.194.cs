@@ -472,6 +472,20 @@ internal sealed partial class DocumentStore : IDisposable
             if (busy()) throw new DedicatedLearningYieldException();
         }
 
+        // The originals' finals are already reserved or published: the block is recorded with what
+        // the training pass learned so far.
+        ProductionInstructionResult AdoptionRequiredResult()
+        {
+            ProductionInstructionResult blocked = new("validation-already-reserved", null, [])
+            {
+                Reasoning = reasoning,
+                TrainingBaselineReads = trainingBaselineReads,
+                TrainingBaseline = trainingBaseline
+            };
+            RecordInstructionResult(sessionId, jobId, requested, blocked, token);
+            return blocked;
+        }
+
         // A teaching example read as the job reads it today, and read again under a proposed rule:
         // the target field's value is what the rule proposals are judged against.
         Task<LearningRuleFeedback> FeedbackAsync(LearningRuleExample example, CancellationToken ct) =>
