@@ -14,17 +14,17 @@ internal sealed record InheritedFieldMeasure(InheritedFieldVerdict Verdict, int 
 
     /// <summary>
     /// Pays and rows are stored as given whatever the verdict, so a caller can still read the raw
-    /// figures behind an Unknown.
+    /// figures behind an Inherited.
     /// </summary>
     internal static InheritedFieldMeasure Of(bool ownChosen, int ownPay, int inheritedPay, int todayPay, int rows)
     {
         // A group's own choice stands only while its pay at least matches the inherited pay, ties
         // included. Without its own choice, today must beat inherited by SetAsideBy, so inherited
-        // 10 needs today 18; 17 stays Unknown.
-        InheritedFieldVerdict verdict = ownChosen && ownPay >= inheritedPay ? InheritedFieldVerdict.OwnEvidenceStands
-            : !ownChosen && todayPay >= inheritedPay + SetAsideBy ? InheritedFieldVerdict.TodayAgrees
-            : InheritedFieldVerdict.Unknown;
-        // Unknown covers both a group whose own pay falls short and a today reading that has not
+        // 10 needs today 18; 17 stays Inherited.
+        InheritedFieldVerdict verdict = ownChosen && ownPay >= inheritedPay ? InheritedFieldVerdict.Own
+            : !ownChosen && todayPay >= inheritedPay + SetAsideBy ? InheritedFieldVerdict.SetAside
+            : InheritedFieldVerdict.Inherited;
+        // Inherited covers both a group whose own pay falls short and a today reading that has not
         // cleared the margin.
         return new InheritedFieldMeasure(verdict, ownPay, inheritedPay, todayPay, rows);
     }
