@@ -1022,6 +1022,10 @@ internal static partial class AiReview
     private static bool IsInterpreted(string kind) =>
         IsNumeric(kind) || kind.Trim().Equals("date", StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Whether a read interprets as the kind, numbers also through the lenient reading.</summary>
+    private static bool ReadsAs(string kind, string read) =>
+        FieldValueInterpreter.Interpret(kind, read).Status == "valid" || IsNumeric(kind) && LenientNumber(kind, read) is not null;
+
     /// <summary>
     /// The interpreted comparison for a date or numeric kind, or null where neither side
     /// interprets. Numbers fall back to a lenient reading of signs and currency marks.
