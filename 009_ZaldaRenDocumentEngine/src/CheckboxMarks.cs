@@ -20,9 +20,7 @@ internal static class CheckboxMarks
     /// <summary>The highest confidence a reading gets.</summary>
     internal const double Ceiling = 0.98;
 
-    /// <summary>
-    /// Not read anywhere in this file.
-    /// </summary>
+    /// <summary>The review floor: a reading below it is a warning that a reader sees.</summary>
     internal const double Sure = 0.85;
 
     /// <summary>The ink inside a box, its outline left out by a margin of a fifth of its size and at least two pixels; a box too small for an interior reads none.</summary>

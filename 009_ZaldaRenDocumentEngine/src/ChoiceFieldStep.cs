@@ -281,10 +281,10 @@ internal static class ChoiceFieldStep
         {
             Value = value,
             CanonicalValue = value.Length == 0 ? null : value,
-            ValidationStatus = value.Length == 0 ? "empty" : EntryValidation.Status(confidence),
+            ValidationStatus = value.Length == 0 ? "empty" : confidence >= CheckboxMarks.Sure ? "valid" : "warning",
             ValidationMessage = null,
             Confidence = confidence,
-            NeedsReview = confidence < TextConfidence.ReviewFloor,
+            NeedsReview = confidence < CheckboxMarks.Sure,
             Source = Source,
             EvidencePageNumber = pageNumber,
             EvidenceLineIndexes = marked < 0 ? Array.Empty<int>() : reading.Lines[marked],
