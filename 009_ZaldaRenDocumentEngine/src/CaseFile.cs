@@ -257,7 +257,7 @@ internal static class CaseFile
             // never learned one (19 Jun 2026) — is readable; it carries
             // no judgment to consult.
             var types = reader.ReadBoolean()
-                ? CaseLearner.Load(reader, allowFamilies: version >= 4)
+                ? CaseLearner.Load(reader, withRetypeBar: version >= 4)
                 : null;
             var gaps = reader.ReadBoolean()
                 ? CaseGapLearner.Load(reader, patient: version >= 7, asksCounted: version >= 5)
