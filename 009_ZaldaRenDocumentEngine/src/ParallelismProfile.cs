@@ -126,7 +126,7 @@ internal sealed record ParallelismProfile(
                 Math.Clamp(Math.Min((int)Math.Round(logical * 0.6, MidpointRounding.AwayFromZero), MemoryWorkers(stage)), 1, logical), 1),
             // One interpreter, its threads planned over the unreserved threads.
             "setup-model" => new StageKnobs(1, ResourceBudget.PlanSemanticWorkerThreads(
-                parallel: false, reserve: Math.Max(1, logical - ReservedThreads(logical)), phaseFloor: 8, batchCached: false)),
+                usesGpu: false, cpuBudget: Math.Max(1, logical - ReservedThreads(logical)), gpuFeederThreads: 8, explicitlyConfigured: false)),
             // One document lane, its threads from the unmeasured reader plan.
             "reader" => new StageKnobs(1, ReaderThreadPlan.Unmeasured(
                 machine.PhysicalCores, Math.Max(1, logical - ReservedThreads(logical)))),
