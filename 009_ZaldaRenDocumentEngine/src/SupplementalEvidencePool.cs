@@ -147,8 +147,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             _admission = ParallelismController.Instance.Register(
                 "tables",
                 tables.MinWorkers,
-                Math.Min(tables.Start.Workers, ceiling), ceiling,
-                coreBudgetStageNames: null, initialWorkers: ceiling, tuneDown: false);
+                Math.Min(tables.Start.Workers, ceiling), ceiling);
         }
 
         if (IsAvailable)
