@@ -207,9 +207,8 @@ internal sealed class ListNames
             }
         }
 
-        // Answers keep their case (fold: false), so a key matches only an answer written with the
-        // same case.
-        var answers = grades.Select(text => LookupKeys.NormalizeName(text, fold: false))
+        // Answers are normalized as the keys are, with no confusion fold (see LookupKeys.Fold).
+        var answers = grades.Select(text => LookupKeys.NormalizeName(text))
             .Where(text => text.Length > 0).Distinct(StringComparer.Ordinal).ToList();
         // No readable text at all: nothing contradicts the entry.
         if (answers.Count == 0) return true;
