@@ -11,7 +11,7 @@ internal sealed record ListAgreementAnswer(
     IReadOnlyList<PageResult> Pages)
 {
     /// <summary>Whether the record is held back from learning.</summary>
-    public bool HeldBack => Slice != LearningSlice.Learning;
+    public bool HeldBack => Slice != LearningSlice.Train;
 
     /// <summary>The lines of the first page, empty where there is
     /// none.</summary>
