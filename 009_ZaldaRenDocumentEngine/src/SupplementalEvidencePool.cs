@@ -788,8 +788,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 var plan = TableCardLanes.Plan(
                     GraphicsPlacement.Known ?? GraphicsPlacement.Decide(false),
                     Environment.GetEnvironmentVariable("CUDA_VISIBLE_DEVICES"),
-                    Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"), 1,
-                    attachTimingObservation: false);
+                    Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"), 1);
                 if (plan.Count > 0)
                 {
                     // The operator asked for the card route (ZALDAREN_EVIDENCE_CUDA_SITE unset
@@ -806,7 +805,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                             $"({EngineLogTerm.Word("ZALDAREN_EVIDENCE_CUDA_SITE")} unset " +
                             "or not a directory). TableFormer reads on the processor.");
                     }
-                    FallbackRegister.Take("table-card-processor", "table-reader", reason: "no-card-pack");
+                    FallbackRegister.Take("table-card-processor", "table-reader", cause: "no-card-pack");
                 }
             }
             else if (!_disposed && IsAvailable && site is not null)
@@ -814,8 +813,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 lanes = TableCardLanes.Plan(
                         GraphicsPlacement.Known ?? GraphicsPlacement.Decide(false),
                         Environment.GetEnvironmentVariable("CUDA_VISIBLE_DEVICES"),
-                        Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"), 1,
-                        attachTimingObservation: false)
+                        Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"), 1)
                     // Two lanes on one card need the card's own measured room (ADR-0112): the
                     // planner's worst-case estimate cost every session the half of the idle card the
                     // v0.25 table session does not need (issue #1654 = phase-18-04). The per-lane
@@ -937,7 +935,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         {
             return lanes;
         }
-        var free = GraphicsCards.FreeByCard(sample: false, out _);
+        var free = GraphicsCards.FreeByCard(atStartup: false, out _);
         return free is null
             ? lanes
             : lanes.OrderByDescending(lane =>
@@ -1006,7 +1004,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             }
             // Every path that did not answer reaches this line, faulted or not, so each processor
             // fallback is counted once per card attempt.
-            FallbackRegister.Take("table-card-processor", "table-reader", reason: outcome ?? "unknown");
+            FallbackRegister.Take("table-card-processor", "table-reader", cause: outcome ?? "unknown");
             return (false, default!);
         }
         finally
