@@ -115,7 +115,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
         var key = Guid.NewGuid().ToString("N");
         _store.RecordWaveEntry(_jobId, _acquisitionId,
             "preparation-timings-v1", key, timings,
-            persist: true);
+            replaceExisting: true);
         lock (_gate) _preparationTimings[key] = timings;
     }
 
@@ -151,7 +151,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
     {
         // The entry is written to the store before the cache, so an entry found in memory has
         // always been passed to the store first.
-        _store.RecordWaveEntry(_jobId, _acquisitionId, kind, key, entry, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, kind, key, entry, replaceExisting: true);
         var json = _store.ToJournalJson(entry);
         lock (_gate) _setupEntries[SetupEntryKey(kind, key)] = json;
     }
@@ -208,7 +208,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
         // Here the cache is updated before the store write, the reverse of the setup and table
         // records.
         lock (_gate) _sources[key] = pages;
-        _store.RecordWaveEntry(_jobId, _acquisitionId, "source", key, pages, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, "source", key, pages, replaceExisting: true);
     }
 
     // Pages.
@@ -263,7 +263,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
     {
         var key = WaveKeys.Page(WaveKeys.Source(sourcePath), sourcePageNumber);
         lock (_gate) _pages[key] = page;
-        _store.RecordWaveEntry(_jobId, _acquisitionId, "page", key, page, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, "page", key, page, replaceExisting: true);
     }
 
     // Whole-stream results.
@@ -289,7 +289,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
     public void RecordBoundaries(string streamKey, IReadOnlyList<SemanticBoundaryDecision> decisions)
     {
         lock (_gate) _boundaries[streamKey] = decisions;
-        _store.RecordWaveEntry(_jobId, _acquisitionId, "boundaries", streamKey, decisions, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, "boundaries", streamKey, decisions, replaceExisting: true);
     }
 
     // Understood documents.
@@ -314,7 +314,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
     public void RecordUnderstoodDocument(string groupKey, DocumentResult document)
     {
         lock (_gate) _documents[groupKey] = document;
-        _store.RecordWaveEntry(_jobId, _acquisitionId, "document", groupKey, document, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, "document", groupKey, document, replaceExisting: true);
     }
 
     public EnhancedTableCheckpoint? ReadEnhancedTable(string key)
@@ -325,7 +325,7 @@ internal sealed class StoreWaveJournal : ZaldaRen.DocumentEngine.IWaveJournal, Z
 
     public void RecordEnhancedTable(string key, EnhancedTableCheckpoint checkpoint)
     {
-        _store.RecordWaveEntry(_jobId, _acquisitionId, "enhanced-table-v1", key, checkpoint, persist: true);
+        _store.RecordWaveEntry(_jobId, _acquisitionId, "enhanced-table-v1", key, checkpoint, replaceExisting: true);
         lock (_gate) _enhancedTables[key] = checkpoint;
     }
 
