@@ -24,9 +24,9 @@ internal sealed partial class DocumentStore : IDisposable
             if (_store is null || Monitor.IsEntered(_store._gate))
                 return;
             var waited = Stopwatch.StartNew();
-            // The wait is bounded by RepairYieldMilliseconds, so a steady stream of writers cannot
+            // The wait is bounded by RescoreHoldMilliseconds, so a steady stream of writers cannot
             // stall the run.
-            while (Volatile.Read(ref _store._writerGateWaiters) > 0 && waited.ElapsedMilliseconds < RepairYieldMilliseconds)
+            while (Volatile.Read(ref _store._writerGateWaiters) > 0 && waited.ElapsedMilliseconds < RescoreHoldMilliseconds)
                 Thread.Sleep(1);
         }
 
