@@ -33,9 +33,9 @@ internal static class BarcodeBlindReader
         return ReadWithEvidenceCoreAsync(
             originals, schema,
             (files, claim, release, cancellation) => pipeline.PreparePagesAsync(
-                files, cancellation, adaptCache: true,
+                files, cancellation,
                 claimWorkRoot: claim, releaseWorkRoot: release,
-                execution: execution),
+                semanticContext: execution),
             (pages, frozenSchema, cancellation) => pipeline.ExtractPreparedDocumentAsync(pages, [frozenSchema], cancellation, execution),
             consumeEvidence,
             root => store.ClaimJobWorkRoot(jobId, root),
