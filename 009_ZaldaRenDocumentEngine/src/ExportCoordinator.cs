@@ -185,7 +185,7 @@ internal sealed class ExportCoordinator
         // current ready set here.
         if (trigger == "manual" && requestedDocumentIds is null) {
             var manualEligibility = _store.InspectLocalExportEligibility(
-                jobId, trigger, manualReview: true);
+                jobId, trigger, null);
             requestedDocumentIds = manualEligibility.EligibleDocumentIds;
             routeBlockers = manualEligibility.Blockers;
             if (requestedDocumentIds.Count == 0) {
@@ -196,7 +196,7 @@ internal sealed class ExportCoordinator
         }
         else if (trigger == "continuous" && requestedDocumentIds is null) {
             var eligibility = _store.InspectLocalExportEligibility(
-                jobId, trigger, enforceQueuePolicy: true);
+                jobId, trigger, null, applySavedDestinationHolds: true);
             if (eligibility.EligibleDocumentIds.Count > 0) {
                 requestedDocumentIds = eligibility.EligibleDocumentIds;
                 routeBlockers = eligibility.Blockers;
