@@ -213,6 +213,29 @@ SELECT EXISTS(
         return result;
     }
 
+    /// <summary>
+    /// An export frozen without a generator identity and never packaged takes the installed PDF
+    /// builder's identity before its first package, so a later rebuild uses the same generator.
+    /// </summary>
+    internal StoredExport AdoptInstalledPdfBuilderBeforeFirstPackage(StoredExport item)
+    {
+        if (item.Snapshot.Generator is not null || item.Artifacts.Count > 0) return item;
+        var snapshot = item.Snapshot with { Generator = new ExportGeneratorSnapshot(
+            DocumentPipeline.ProductVersion, ExportArtifactBuilder.CurrentBuilderVersion) };
+        using var gate = Enter(nameof(AdoptInstalledPdfBuilderBeforeFirstPackage));
+        using var command = _connection.CreateCommand();
+        command.CommandText = """
+UPDATE document_exports SET snapshot_json=$snapshot,updated_at=$now
+WHERE export_id=$exportId AND json_valid(snapshot_json)
+  AND json_extract(snapshot_json,'$.generator') IS NULL
+  AND state NOT IN ('exported','purged','canceled');
+""";
+        command.Parameters.AddWithValue("$snapshot", JsonSerializer.Serialize(snapshot, _json));
+        command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+        command.Parameters.AddWithValue("$exportId", snapshot.ExportId);
+        return command.ExecuteNonQuery() == 1 ? item with { Snapshot = snapshot } : item;
+    }
+
     public bool StartExportArtifactBuildAttempt(string exportId, int attemptNumber)
         => StartExportAttemptCore(exportId, attemptNumber, "building", authorizeArtifactReseal: true);
 
