@@ -50,7 +50,7 @@ internal static class BoundaryDocumentExperiment
         var refused = false;
         var profiles = BoundaryProfileCandidates.Generate(
             champion,
-            planning,
+            [planning],
             token,
             candidate => refusals?.Refuses(champion, candidate) == true && (refused = true));
         var barcodes = BoundaryBarcodeCandidates.Generate(champion, planning, token,
