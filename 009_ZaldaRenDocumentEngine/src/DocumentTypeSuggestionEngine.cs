@@ -567,3 +567,49 @@ internal static partial class DocumentTypeSuggestionEngine
 
     private sealed record TypeBarcodeFeature(string Symbology, string Value);
 }
+
+/// <summary>
+/// A document's structural markers for type evidence: the printed labels ("label:"), the headings ("heading:"),
+/// the title ("title:", the topmost line of the first page) and the shapes of the values printed beside labels
+/// ("shape:"). The snapshot above stores them; <see cref="TypeEvidenceLearning"/> pairs them.
+/// </summary>
+internal static class TypePageCues
+{
+    private const string ShapePrefix = "shape:";
+
+    /// <summary>A printed value's shape says what is printed, not which marker the page carries, so it is never paired.</summary>
+    internal static bool IsPrintedShape(string cue) => cue.StartsWith(ShapePrefix, StringComparison.Ordinal);
+
+    internal static IReadOnlyList<string> Of(IReadOnlyList<PageResult> pages)
+    {
+        var cues = new List<string>();
+        foreach (var page in pages)
+        {
+            var lines = page.Lines.Where(line => line.Text.Any(char.IsLetter))
+                .OrderBy(line => line.Polygon is { Count: > 0 } ? line.Polygon.Min(point => point.Y) : int.MaxValue).ToList();
+            if (page == pages[0] && lines.Count > 0) cues.Add("title:" + Normalize(lines[0].Text));
+            foreach (var line in lines)
+            {
+                var text = line.Text.Trim();
+                var colon = text.IndexOf(':');
+                if (colon > 0 && Words(text[..colon]) is > 0 and <= 4)
+                {
+                    cues.Add("label:" + Normalize(text[..colon]));
+                    var value = text[(colon + 1)..].Trim();
+                    if (value.Length > 0) cues.Add(ShapePrefix + SetupFieldKinds.ValueShape(value));
+                }
+                else if (Words(text) is > 0 and <= 4 && text.Where(char.IsLetter).All(char.IsUpper))
+                {
+                    cues.Add("heading:" + Normalize(text));
+                }
+            }
+        }
+        return cues.Distinct(StringComparer.Ordinal).ToArray();
+    }
+
+    private static int Words(string text) => text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
+
+    private static string Normalize(string text) =>
+        string.Join(' ', new string([.. text.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ')])
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries));
+}
