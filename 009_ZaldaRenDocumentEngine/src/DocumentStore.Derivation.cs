@@ -4,10 +4,6 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore
 {
-    /// <summary>Where the store's change ledger stands: the newest journal row's sequence and the
-    /// token it was written with.</summary>
-    internal readonly record struct LedgerCursor(long Sequence, long Token);
-
     /// <summary>A per-document map handed out by DeriveKept: the parts, the revision they were
     /// derived at, and the kept steps (from revision, to revision, changed documents) that led there.</summary>
     internal sealed record DocumentParts<T>(
