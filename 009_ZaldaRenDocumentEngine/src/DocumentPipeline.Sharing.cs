@@ -3,187 +3,190 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentPipeline
 {
-    /// <summary>The setup reasoner reads each document's type; the reader takes the rest.</summary>
-    private async Task<(List<string> Vocabulary, string[] Assignments, int Asked)?> AssignDocumentTypesAsync(CancellationToken cancellationToken)
+    private sealed partial class FastBootstrapRun
     {
-        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Finding document types", $"Starting with {groups.Count} representative documents", 0, groups[0].Pages[0].PreviewPath));
-        var loading = ProgressStream.Phase("Loading the setup model");
-        IDisposable? waiting = null;
-        // The device is borrowed only for the setup reasoner and is returned in the outermost
-        // finally.
-        if (useSetupReasoner)
-            waiting = await app.BorrowReasonerDeviceAsync(cancellationToken).ConfigureAwait(false);
-        try
+        /// <summary>The setup reasoner reads each document's type; the reader takes the rest.</summary>
+        private async Task<(List<string> Vocabulary, string[] Assignments, int Asked)?> AssignDocumentTypesAsync(CancellationToken cancellationToken)
         {
-            FilingAdvisorClient.SetupSchemaSession? typeReasoner = useSetupReasoner
-                ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, app._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: app.Reasoner).ConfigureAwait(false)
-                : null;
+            reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Finding document types", $"Starting with {groups.Count} representative documents", 0, groups[0].Pages[0].PreviewPath));
+            var loading = ProgressStream.Phase("Loading the setup model");
+            IDisposable? waiting = null;
+            // The device is borrowed only for the setup reasoner and is returned in the outermost
+            // finally.
+            if (useSetupReasoner)
+                waiting = await setup.pipeline.BorrowReasonerDeviceAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (typeReasoner is not null)
-                    typeReasoner.Budgets = app._semantic.SetupBudgets;
-                // More than one ask at a time is considered only when both a type session and a
-                // reasoner are present.
-                var typeAsksAtOnce = SetupTypeAsksAtOnce(app._semantic.SetupDesignsAtOnce, typeReasoner is not null && app.Reasoner is not null);
-                var typeSessions = typeAsksAtOnce > 1 && typeReasoner is not null
-                    ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, app._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: app.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
+                FilingAdvisorClient.SetupSchemaSession? typeReasoner = useSetupReasoner
+                    ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: setup.pipeline.Reasoner).ConfigureAwait(false)
                     : null;
                 try
                 {
-                    // The batch width is set only when a session pool exists to serve parallel
-                    // asks.
-                    if (typeSessions is not null)
-                        typeReasoner!.DesignsAtOnce = typeAsksAtOnce;
-                    // The loading phase ends once the setup sessions are ready, before any
-                    // question is asked.
-                    loading.Dispose();
-                    // Three or more documents with the same page shape get one combined question; the rest
-                    // keep one question apiece.
-                    IReadOnlyList<int>? surveyed = null;
-                    // The survey is thinned only on the fast processor path and only when there
-                    // are more than two documents.
-                    if (typeReasoner?.FastProcessorSetup == true && groups.Count > 2)
+                    if (typeReasoner is not null)
+                        typeReasoner.Budgets = setup.pipeline._semantic.SetupBudgets;
+                    // More than one ask at a time is considered only when both a type session and a
+                    // reasoner are present.
+                    var typeAsksAtOnce = SetupTypeAsksAtOnce(setup.pipeline._semantic.SetupDesignsAtOnce, typeReasoner is not null && setup.pipeline.Reasoner is not null);
+                    var typeSessions = typeAsksAtOnce > 1 && typeReasoner is not null
+                        ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: setup.pipeline.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
+                        : null;
+                    try
                     {
-                        surveyed = BootstrapTypeGroups.Plan(Enumerable.Range(0, groups.Count).Select(index => (index, groups[index].Pages[0])).ToArray()).Ask;
-                        EngineLog.Write($"Setup type survey on the processor: {surveyed.Count} of {groups.Count} documents represent their page shapes.");
-                        // From here on surveyHeaders holds only the surveyed representatives, in
-                        // the order of surveyed.
-                        surveyHeaders = surveyed.Select(index => surveyHeaders[index]).ToArray();
-                    }
-                    var oneShotProcessor = typeReasoner?.OneShotProcessorSetup == true;
-                    // Short answers are on by default in one-shot mode; only the value "0" turns
-                    // them off.
-                    var shortClassify = oneShotProcessor && Environment.GetEnvironmentVariable("ZALDAREN_LAB_CPU_SHORT_CLASSIFY")?.Trim() != "0";
-                    if (oneShotProcessor)
-                    {
-                        surveyHeaders = surveyHeaders.Select(ProcessorOneShotSetup.SurveyHeader).ToArray();
-                        EngineLog.Write($"Setup type survey, one-shot lab: {surveyHeaders.Length} short header(s), {surveyHeaders.Sum(header => header.Length)} character(s).");
-                    }
-                    var typed = await BootstrapDocumentTypeSurvey.RunAsync(
-                        surveyHeaders,
-                        (index, vocabulary, t) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t),
-                        (finished, total) => LogDocumentTypes(finished, total, typeReasoner, timer.Elapsed, surveyed, groups[0].Pages[0].PreviewPath),
-                        cancellationToken,
-                        maxDegreeOfParallelism: typeAsksAtOnce,
-                        thoughtBudgetTokens: oneShotProcessor ? 64 : null).ConfigureAwait(false);
-                    reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Organizing document types", "Combining matching names into a clean list", 0, groups[0].Pages[0].PreviewPath));
-                    var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => AskConsolidatedDocumentTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
-                    // Duplicates are removed case-insensitively, so "Invoice" and "invoice" become
-                    // one entry, and the first spelling seen is kept.
-                    var vocabulary = groupy.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                    // The unclassified placeholder is never offered as a type; if it was the only
-                    // name found, the step returns null.
-                    vocabulary.RemoveAll(IsUnclassifiedBootstrapType);
-                    if (vocabulary.Count == 0)
-                        return null;
-                    var assignments = new string[groups.Count];
-                    var unresolved = new List<int>();
-                    for (var index = 0; index < headers.Length; index++)
-                    {
-                        // A header that prints exactly one vocabulary name is assigned without a
-                        // question; no match or several matches leave the document to be asked.
-                        var unique = UniquePrintedType(vocabulary, headers[index]);
-                        if (unique is null)
-                            unresolved.Add(index);
-                        else
-                            assignments[index] = unique;
-                    }
-                    var assignedDocuments = groups.Count - unresolved.Count;
-                    reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Matched {assignedDocuments} of {groups.Count} documents", 0, groups[0].Pages[0].PreviewPath, AssignedCount: assignedDocuments, Total: groups.Count));
-                    // Grouping by page shapes thins the matching turns the same way it thinned the survey:
-                    // a group of three or more documents asks one question about its front page, the agreed
-                    // name sorts the whole group, and only a short group or a group that disagrees asks per document.
-                    IReadOnlyList<BootstrapTypeGroups.Group>? matchingGroups = null;
-                    // The shape grouping only pays off with three or more unresolved documents, in
-                    // line with the three-per-group threshold.
-                    if (typeReasoner?.AsksTypeOfRepresentatives == true && unresolved.Count > 2)
-                    {
-                        var matching = BootstrapTypeGroups.Plan(unresolved.Select(index => (index, groups[index].Pages[0])).ToArray());
-                        matchingGroups = matching.Groups;
-                        unresolved = matching.Ask.ToList();
-                        // Representatives are part of Ask, and the other group members are what it
-                        // saves. For example, 12 unresolved documents forming one group of 8 (2
-                        // representatives, 6 others) plus 4 loners give 6 questions instead of 12.
-                        EngineLog.Write($"Setup type assignment by page shape: {matching.Groups.Count} group(s) of three or more cover {matching.Groups.Sum(group => group.Representatives.Count + group.Others.Count)} document(s); {unresolved.Count} question(s) instead of {matching.Ask.Count + matching.Groups.Sum(group => group.Others.Count)}.");
-                    }
-                    var typeTally = new SetupTypeTally();
-                    // With the setup reasoner, the width matches the number of type sessions;
-                    // otherwise the general classification concurrency applies. Each task writes
-                    // only its own index in assignments.
-                    await Parallel.ForEachAsync(unresolved, new ParallelOptions { MaxDegreeOfParallelism = useSetupReasoner ? typeAsksAtOnce : classificationConcurrency, CancellationToken = cancellationToken }, async (index, t) => assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t).ConfigureAwait(false)).ConfigureAwait(false);
-                    if (matchingGroups is not null && typeReasoner is not null)
-                    {
-                        var isolated = new List<int>();
-                        foreach (var group in matchingGroups)
-                        {
-                            // Only the representatives' answers are compared. When they agree, the
-                            // other members take that name without being asked; when they do not,
-                            // every other member is asked on its own below.
-                            var agreed = BootstrapTypeGroups.AgreedAnswer(group.Representatives.Select(index => assignments[index]).ToArray());
-                            if (agreed is not null)
-                            {
-                                foreach (var index in group.Others)
-                                    assignments[index] = agreed;
-                                continue;
-                            }
-                            isolated.AddRange(group.Others);
-                        }
-                        // Without a session pool only one reasoner session exists, so the isolated
-                        // members are asked one at a time on it.
+                        // The batch width is set only when a session pool exists to serve parallel
+                        // asks.
                         if (typeSessions is not null)
-                            await Parallel.ForEachAsync(isolated, new ParallelOptions { MaxDegreeOfParallelism = typeAsksAtOnce, CancellationToken = cancellationToken }, async (index, t) => assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t).ConfigureAwait(false)).ConfigureAwait(false);
-                        else
-                            foreach (var index in isolated)
-                                assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: null, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: cancellationToken).ConfigureAwait(false);
-                        if (isolated.Count > 0)
-                            EngineLog.Write($"Setup type assignment by page shape: {isolated.Count} member(s) of disagreeing groups were asked one by one.");
+                            typeReasoner!.DesignsAtOnce = typeAsksAtOnce;
+                        // The loading phase ends once the setup sessions are ready, before any
+                        // question is asked.
+                        loading.Dispose();
+                        // Three or more documents with the same page shape get one combined question; the rest
+                        // keep one question apiece.
+                        IReadOnlyList<int>? surveyed = null;
+                        // The survey is thinned only on the fast processor path and only when there
+                        // are more than two documents.
+                        if (typeReasoner?.FastProcessorSetup == true && groups.Count > 2)
+                        {
+                            surveyed = BootstrapTypeGroups.Plan(Enumerable.Range(0, groups.Count).Select(index => (index, groups[index].Pages[0])).ToArray()).Ask;
+                            EngineLog.Write($"Setup type survey on the processor: {surveyed.Count} of {groups.Count} documents represent their page shapes.");
+                            // From here on surveyHeaders holds only the surveyed representatives, in
+                            // the order of surveyed.
+                            surveyHeaders = surveyed.Select(index => surveyHeaders[index]).ToArray();
+                        }
+                        var oneShotProcessor = typeReasoner?.OneShotProcessorSetup == true;
+                        // Short answers are on by default in one-shot mode; only the value "0" turns
+                        // them off.
+                        var shortClassify = oneShotProcessor && Environment.GetEnvironmentVariable("ZALDAREN_LAB_CPU_SHORT_CLASSIFY")?.Trim() != "0";
+                        if (oneShotProcessor)
+                        {
+                            surveyHeaders = surveyHeaders.Select(ProcessorOneShotSetup.SurveyHeader).ToArray();
+                            EngineLog.Write($"Setup type survey, one-shot lab: {surveyHeaders.Length} short header(s), {surveyHeaders.Sum(header => header.Length)} character(s).");
+                        }
+                        var typed = await BootstrapDocumentTypeSurvey.RunAsync(
+                            surveyHeaders,
+                            (index, vocabulary, t) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t),
+                            (finished, total) => LogDocumentTypes(finished, total, typeReasoner, timer.Elapsed, surveyed, groups[0].Pages[0].PreviewPath),
+                            cancellationToken,
+                            maxDegreeOfParallelism: typeAsksAtOnce,
+                            thoughtBudgetTokens: oneShotProcessor ? 64 : null).ConfigureAwait(false);
+                        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Organizing document types", "Combining matching names into a clean list", 0, groups[0].Pages[0].PreviewPath));
+                        var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => AskConsolidatedDocumentTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
+                        // Duplicates are removed case-insensitively, so "Invoice" and "invoice" become
+                        // one entry, and the first spelling seen is kept.
+                        var vocabulary = groupy.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                        // The unclassified placeholder is never offered as a type; if it was the only
+                        // name found, the step returns null.
+                        vocabulary.RemoveAll(IsUnclassifiedBootstrapType);
+                        if (vocabulary.Count == 0)
+                            return null;
+                        var assignments = new string[groups.Count];
+                        var unresolved = new List<int>();
+                        for (var index = 0; index < headers.Length; index++)
+                        {
+                            // A header that prints exactly one vocabulary name is assigned without a
+                            // question; no match or several matches leave the document to be asked.
+                            var unique = UniquePrintedType(vocabulary, headers[index]);
+                            if (unique is null)
+                                unresolved.Add(index);
+                            else
+                                assignments[index] = unique;
+                        }
+                        var assignedDocuments = groups.Count - unresolved.Count;
+                        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Matched {assignedDocuments} of {groups.Count} documents", 0, groups[0].Pages[0].PreviewPath, AssignedCount: assignedDocuments, Total: groups.Count));
+                        // Grouping by page shapes thins the matching turns the same way it thinned the survey:
+                        // a group of three or more documents asks one question about its front page, the agreed
+                        // name sorts the whole group, and only a short group or a group that disagrees asks per document.
+                        IReadOnlyList<BootstrapTypeGroups.Group>? matchingGroups = null;
+                        // The shape grouping only pays off with three or more unresolved documents, in
+                        // line with the three-per-group threshold.
+                        if (typeReasoner?.AsksTypeOfRepresentatives == true && unresolved.Count > 2)
+                        {
+                            var matching = BootstrapTypeGroups.Plan(unresolved.Select(index => (index, groups[index].Pages[0])).ToArray());
+                            matchingGroups = matching.Groups;
+                            unresolved = matching.Ask.ToList();
+                            // Representatives are part of Ask, and the other group members are what it
+                            // saves. For example, 12 unresolved documents forming one group of 8 (2
+                            // representatives, 6 others) plus 4 loners give 6 questions instead of 12.
+                            EngineLog.Write($"Setup type assignment by page shape: {matching.Groups.Count} group(s) of three or more cover {matching.Groups.Sum(group => group.Representatives.Count + group.Others.Count)} document(s); {unresolved.Count} question(s) instead of {matching.Ask.Count + matching.Groups.Sum(group => group.Others.Count)}.");
+                        }
+                        var typeTally = new SetupTypeTally();
+                        // With the setup reasoner, the width matches the number of type sessions;
+                        // otherwise the general classification concurrency applies. Each task writes
+                        // only its own index in assignments.
+                        await Parallel.ForEachAsync(unresolved, new ParallelOptions { MaxDegreeOfParallelism = useSetupReasoner ? typeAsksAtOnce : classificationConcurrency, CancellationToken = cancellationToken }, async (index, t) => assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t).ConfigureAwait(false)).ConfigureAwait(false);
+                        if (matchingGroups is not null && typeReasoner is not null)
+                        {
+                            var isolated = new List<int>();
+                            foreach (var group in matchingGroups)
+                            {
+                                // Only the representatives' answers are compared. When they agree, the
+                                // other members take that name without being asked; when they do not,
+                                // every other member is asked on its own below.
+                                var agreed = BootstrapTypeGroups.AgreedAnswer(group.Representatives.Select(index => assignments[index]).ToArray());
+                                if (agreed is not null)
+                                {
+                                    foreach (var index in group.Others)
+                                        assignments[index] = agreed;
+                                    continue;
+                                }
+                                isolated.AddRange(group.Others);
+                            }
+                            // Without a session pool only one reasoner session exists, so the isolated
+                            // members are asked one at a time on it.
+                            if (typeSessions is not null)
+                                await Parallel.ForEachAsync(isolated, new ParallelOptions { MaxDegreeOfParallelism = typeAsksAtOnce, CancellationToken = cancellationToken }, async (index, t) => assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t).ConfigureAwait(false)).ConfigureAwait(false);
+                            else
+                                foreach (var index in isolated)
+                                    assignments[index] = await AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: null, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: cancellationToken).ConfigureAwait(false);
+                            if (isolated.Count > 0)
+                                EngineLog.Write($"Setup type assignment by page shape: {isolated.Count} member(s) of disagreeing groups were asked one by one.");
+                        }
+                        // Without the setup reasoner there is no second reader, so a single blank
+                        // assignment fails the whole step.
+                        if (!useSetupReasoner && assignments.Any(string.IsNullOrWhiteSpace))
+                            return null;
+                        // Sessions, reasoner and borrowed device are released here, before the second
+                        // look, so the reader runs without holding them. The finally blocks below
+                        // cover early returns and exceptions thrown before this point.
+                        if (typeSessions is not null)
+                            await typeSessions.DisposeAsync().ConfigureAwait(false);
+                        if (typeReasoner is not null)
+                            EngineLog.Write($"Setup step: document types found and matched in {timer.Elapsed.TotalSeconds} s; reasoner={EngineLogTerm.Word(typeReasoner.DeviceWord)} recipe={EngineLogTerm.Word(typeReasoner.RecipeWord)}.");
+                        if (typeReasoner is not null)
+                            await typeReasoner.DisposeAsync().ConfigureAwait(false);
+                        waiting?.Dispose();
+                        if (!useSetupReasoner)
+                            return (vocabulary, assignments, unresolved.Count);
+                        // Blank entries are documents the setup reasoner left unnamed; only these go
+                        // to the second reader.
+                        var abstained = assignments.Count(string.IsNullOrWhiteSpace);
+                        var answered = 0;
+                        if (abstained > 0)
+                        {
+                            reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Taking a second look at {abstained} document(s) the setup reasoner could not name", 0, groups[0].Pages[0].PreviewPath));
+                            answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskPageTypeAsync(groups[index].Pages[0], cancellationToken: cancellationToken, prompt: BootstrapTypeAssignmentPrompt, reason: ProgressReason.BootstrapDocumentType), cancellationToken, setup.pipeline._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
+                            EngineLog.Write($"Setup type assignment: the setup reasoner named no type for {abstained} of {groups.Count} document(s); the reader named {abstained - answered}, and {answered} stay Unclassified Document for the operator to name.");
+                        }
+                        typeTally.WriteLogLine(answered);
+                        // The result needs at least one named type; otherwise the caller gets null
+                        // just as with an empty vocabulary.
+                        return HasNamedBootstrapType(assignments) ? (vocabulary, assignments, unresolved.Count) : null;
                     }
-                    // Without the setup reasoner there is no second reader, so a single blank
-                    // assignment fails the whole step.
-                    if (!useSetupReasoner && assignments.Any(string.IsNullOrWhiteSpace))
-                        return null;
-                    // Sessions, reasoner and borrowed device are released here, before the second
-                    // look, so the reader runs without holding them. The finally blocks below
-                    // cover early returns and exceptions thrown before this point.
-                    if (typeSessions is not null)
-                        await typeSessions.DisposeAsync().ConfigureAwait(false);
-                    if (typeReasoner is not null)
-                        EngineLog.Write($"Setup step: document types found and matched in {timer.Elapsed.TotalSeconds} s; reasoner={EngineLogTerm.Word(typeReasoner.DeviceWord)} recipe={EngineLogTerm.Word(typeReasoner.RecipeWord)}.");
-                    if (typeReasoner is not null)
-                        await typeReasoner.DisposeAsync().ConfigureAwait(false);
-                    waiting?.Dispose();
-                    if (!useSetupReasoner)
-                        return (vocabulary, assignments, unresolved.Count);
-                    // Blank entries are documents the setup reasoner left unnamed; only these go
-                    // to the second reader.
-                    var abstained = assignments.Count(string.IsNullOrWhiteSpace);
-                    var answered = 0;
-                    if (abstained > 0)
+                    finally
                     {
-                        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Taking a second look at {abstained} document(s) the setup reasoner could not name", 0, groups[0].Pages[0].PreviewPath));
-                        answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskPageTypeAsync(groups[index].Pages[0], cancellationToken: cancellationToken, prompt: BootstrapTypeAssignmentPrompt, reason: ProgressReason.BootstrapDocumentType), cancellationToken, app._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
-                        EngineLog.Write($"Setup type assignment: the setup reasoner named no type for {abstained} of {groups.Count} document(s); the reader named {abstained - answered}, and {answered} stay Unclassified Document for the operator to name.");
+                        if (typeSessions is not null)
+                            await typeSessions.DisposeAsync().ConfigureAwait(false);
                     }
-                    typeTally.WriteLogLine(answered);
-                    // The result needs at least one named type; otherwise the caller gets null
-                    // just as with an empty vocabulary.
-                    return HasNamedBootstrapType(assignments) ? (vocabulary, assignments, unresolved.Count) : null;
                 }
                 finally
                 {
-                    if (typeSessions is not null)
-                        await typeSessions.DisposeAsync().ConfigureAwait(false);
+                    if (typeReasoner is not null)
+                        await typeReasoner.DisposeAsync().ConfigureAwait(false);
                 }
             }
             finally
             {
-                if (typeReasoner is not null)
-                    await typeReasoner.DisposeAsync().ConfigureAwait(false);
+                waiting?.Dispose();
             }
-        }
-        finally
-        {
-            waiting?.Dispose();
         }
     }
 }
