@@ -215,7 +215,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             // Only documents of this type that already have an overlapped result slot are started, and
             // only when the overlap gate accepts the current reasoner settings.
             foreach (int index in Enumerable.Range(0, groups.Count)
-                .Where(index => overlappedReads.Use(useSetupReasoner && !overlapProcessorReads)
+                .Where(index => useSetupReasoner && !overlapProcessorReads
                     && string.Equals(
                         assignments[index],
                         documentType,
@@ -224,7 +224,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             {
                 overlappedReads.Start(async transferToken =>
                 {
-                    if (NeedsScalarRead(index))
+                    if (!ScalarsSettled(index))
                     {
                         SemanticDiscoveryResult fields = await ReadScalarAsync(
                             index,
@@ -238,15 +238,12 @@ internal sealed partial class DocumentPipeline : IDisposable
                             documentType,
                             fields.Fields,
                             schema.LineItemFields.Count > 0,
-                            fields.DurationMs,
-                            answerStartedMs: fields.AnswerStartedMs)
+                            fields.ElapsedMilliseconds)
                         {
-                            RawResponse = fields.RawResponse,
-                            SetupReadFailure = fields.SetupReadFailure,
-                            SetupAnswers = fields.SetupAnswers
+                            SetupReadFailure = fields.SetupReadFailure
                         };
                         overlapLocalSchemas = true;
-                        if (SetupSampleCanFinish(index))
+                        if (CanFinishDocument(index))
                         {
                             FinishSetupSample(
                                 index,
@@ -255,7 +252,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     }
                     // The table read waits for its own design-first turn after the scalar step, so a
                     // document may finish twice, once after fields and once after tables.
-                    if (schema.LineItemFields.Count > 0 && NeedsTableRead(index))
+                    if (schema.LineItemFields.Count > 0 && !TablesSettled(index))
                     {
                         using IDisposable? turn = designFirst is null
                             ? null
@@ -263,14 +260,14 @@ internal sealed partial class DocumentPipeline : IDisposable
                         double readStarted = setupTimes.Now;
                         try
                         {
-                            await ReadTablesAsync(index, transferToken);
+                            await CompleteTableReadAsync(index, transferToken);
                         }
                         finally
                         {
                             // Read time is recorded even when the read throws or is cancelled.
                             setupTimes.Read(assignments[index], index, readStarted);
                         }
-                        if (SetupSampleCanFinish(index))
+                        if (CanFinishDocument(index))
                         {
                             FinishSetupSample(
                                 index,
@@ -401,19 +398,21 @@ internal sealed partial class DocumentPipeline : IDisposable
                 LineItemRecoveryIssue = tableRecoveryIssues[index],
                 LineItemsReadIssue = tableReadIssue[index]
             };
-            result.SetupTableDeferred = tables ? tableDeferred[index] : null;
+            result = result with { SetupTableDeferred = tables ? tableDeferred[index] : null };
             // Without the setup reasoner no failure is reported. A truncated read that never completed
             // takes priority over the generic retry message; a document counts as fully read only when
             // fields and any tables completed.
-            result.SetupReadFailure = !useSetupReasoner
+            return result with
+            {
+                SetupReadFailure = !useSetupReasoner
                 ? null
                 : (!scalarReadCompleted[index] && scalarTruncated[index])
                     || (tables && !tableReadCompleted[index] && tableTruncated[index])
                     ? SetupReadTruncated
                     : scalarReadCompleted[index] && (!tables || tableReadCompleted[index])
                         ? null
-                        : "Some document information could not be read after retrying. Retry this document to finish reading it.";
-            return result;
+                        : "Some document information could not be read after retrying. Retry this document to finish reading it."
+            };
         }
 
         private async Task<bool> ReadTablesInTurnAsync(int index, CancellationToken token)
@@ -474,7 +473,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             double readStarted = setupTimes.Now;
             try
             {
-                await ReadTablesAsync(index, token);
+                await CompleteTableReadAsync(index, token);
             }
             finally
             {
@@ -533,5 +532,54 @@ internal sealed partial class DocumentPipeline : IDisposable
         /// </summary>
         private SemanticDiscoveryResult SampleResult(int index) =>
             samples.RestoredReading(index) ?? SetupResult(index);
+
+        /// <summary>
+        /// Records the document's sample once it can finish, with the given reading or, without one,
+        /// the reading this run restored or built for it.
+        /// </summary>
+        private void FinishSetupSample(int index, Func<SemanticDiscoveryResult>? reading = null)
+        {
+            if (CanFinishDocument(index))
+            {
+                samples.Finished(index, ReadingKeyFor(index), reading ?? (() => SampleResult(index)));
+            }
+        }
+
+        /// <summary>
+        /// Reads the document's fields; a truncated answer is recorded as such rather than as a
+        /// completed read.
+        /// </summary>
+        private async Task ReadScalarValuesAsync(int index, CancellationToken token) =>
+            scalarReadCompleted[index] = await TryCompleteBootstrapReadAsync(
+                () => ReadScalarAnswersAsync(index, token),
+                token,
+                truncated => RecordScalarTruncation(index, truncated));
+
+        /// <summary>
+        /// Reads the document's table; true when the read neither completed nor was truncated, so
+        /// the remaining-table step reads it once more.
+        /// </summary>
+        private async Task<bool> ReadTableRowsAsync(int index, CancellationToken token)
+        {
+            await CompleteTableReadAsync(index, token);
+            return !TablesSettled(index);
+        }
+
+        /// <summary>Reads one document's fields of its designed schema, its table left to the table read.</summary>
+        private Task<SemanticDiscoveryResult> ReadScalarAsync(
+            int index,
+            IReadOnlyList<PageResult> pages,
+            FastBootstrapSchema schema,
+            CancellationToken token) =>
+            setup.pipeline.ReadFasterDiscoveryAsync(
+                pages,
+                assignments[index],
+                schema.ScalarFields,
+                false,
+                semanticScope,
+                token,
+                null,
+                schema.FieldDescriptions,
+                schema.Kind);
     }
 }

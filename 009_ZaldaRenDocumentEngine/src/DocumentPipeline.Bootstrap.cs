@@ -20,7 +20,7 @@ internal sealed partial class DocumentPipeline
             var setupReasoner = setupSession ?? sharedSetupReasoner;
             var designDetail = schemaProgress.Started(documentType);
             using var observation = SetupQuestionObservation.Begin(design?.For(documentType));
-            design?.Started(documentType, TypeLabelFor(documentType));
+            design?.Started(documentType, FirstPreviewOfType(documentType));
             // Answer counts are reported only when a reasoner is present and no design listener shows
             // progress itself.
             var reportAnswers = setupReasoner is not null && design is null;
@@ -35,7 +35,7 @@ internal sealed partial class DocumentPipeline
                         "Choosing useful fields for " + documentType,
                         designDetail,
                         0,
-                        TypeLabelFor(documentType),
+                        FirstPreviewOfType(documentType),
                         null,
                         null,
                         null,
@@ -49,21 +49,20 @@ internal sealed partial class DocumentPipeline
                         null,
                         null));
             }
-            using var answerWatch = reportAnswers ? SetupAnswerWatch.Begin(ReportSetupAnswers) : null;
-            // Only groups with a positive minimum sample count feed the setup design, so a group with
-            // zero samples contributes no pages or sample paths.
-            var setupTypeIndexes = Enumerable.Range(0, groups.Count).Where(index => groups[index].MinSamples > 0).ToArray();
+            using var answerWatch = reportAnswers ? SetupAnswerWatch.Begin(milliseconds => ReportFieldAnswerProgress(documentType, designDetail, milliseconds)) : null;
+            // Only the documents assigned this type feed its setup design, with their pages and keys.
+            var setupTypeIndexes = Enumerable.Range(0, groups.Count).Where(index => IsAssignedTo(index, documentType)).ToArray();
             var combinedFasterSchema = semanticScope.ExtractionPreference == "faster";
-            var setupDesign = await DesignSetupTypeAsync(
+            var setupDesign = await setup.pipeline.DesignSetupTypeAsync(
                 documentType,
-                useSetupReasoner ? setupDesignDocuments[documentType] : setupTypeIndexes.Select(PagesForType).ToArray(),
-                new List<string>(setupTypeIndexes.Select(SamplePath)),
+                useSetupReasoner ? setupDesignDocuments[documentType] : setupTypeIndexes.Select(DocumentPages).ToArray(),
+                new List<string>(setupTypeIndexes.Select(WorkItemKey)),
                 useSetupReasoner ? setupEvidence[documentType] : null,
                 setupReasoner,
                 semanticScope,
                 design,
-                RememberSchemaDecision,
-                DesignStartedForSetupWork,
+                KeepSchemaDecision,
+                CountSchemaCoverageCall,
                 schemaToken);
             // A null design means there is nothing to learn for this type, so no schema is finished or
             // queued.
@@ -109,28 +108,28 @@ internal sealed partial class DocumentPipeline
                 // mode is on, so finishing waits until the queued finalizers are drained later; the
                 // lock keeps concurrent bootstraps from corrupting the shared list.
                 lock (pendingSchemaFinalizers)
-                    pendingSchemaFinalizers.Add(() => FinishDesignStartedSchemaAsync(
-                        design,
+                    pendingSchemaFinalizers.Add(() => CommitDiscoveredFieldsAsync(
                         documentType,
-                        designed,
+                        schemaToken,
                         discovered,
-                        setupEvidence,
-                        fieldDescriptions,
-                        fieldKinds,
                         combinedFasterSchema,
-                        awaitListeners: true));
+                        examples,
+                        setupReasoner,
+                        examplePages,
+                        fieldKinds,
+                        fieldDescriptions));
                 return;
             }
-            await FinishDesignStartedSchemaAsync(
-                design,
+            await CommitDiscoveredFieldsAsync(
                 documentType,
-                designed,
+                schemaToken,
                 discovered,
-                setupEvidence,
-                fieldDescriptions,
-                fieldKinds,
                 combinedFasterSchema,
-                awaitListeners: true);
+                examples,
+                setupReasoner,
+                examplePages,
+                fieldKinds,
+                fieldDescriptions);
             // Processor reads start only after the schema is finished, so they never read with an
             // unfinished layout.
             if (overlapProcessorReads) StartProcessorReadAfterSchema(documentType);
@@ -138,6 +137,18 @@ internal sealed partial class DocumentPipeline
             finally
             {
                 if (setupSession is not null) await setupSession.DisposeAsync();
+            }
+        }
+
+        /// <summary>
+        /// Starts the processor's reads of one type's documents as soon as its schema is finished,
+        /// beside the design of the next type.
+        /// </summary>
+        private void StartProcessorReadAfterSchema(string documentType)
+        {
+            foreach (int index in Enumerable.Range(0, groups.Count).Where(index => IsAssignedTo(index, documentType)))
+            {
+                overlappedReads.Start(token => ReadOverlappedAsync(index, token));
             }
         }
     }

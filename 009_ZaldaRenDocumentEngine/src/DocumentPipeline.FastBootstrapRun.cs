@@ -63,7 +63,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         public bool sideBySide;
         public FilingAdvisorClient.SetupSchemaSession? setupReasoner;
         public FilingAdvisorClient.SetupSchemaSession? sharedSetupReasoner;
-        public ISetupDesignProgress? design;
+        public SetupDesignProgress? design;
         public List<Func<ValueTask>> pendingSchemaFinalizers = [];
         public AmdIntelSetupOnCard.DesignFirst? designFirst;
         public int designsLeft;

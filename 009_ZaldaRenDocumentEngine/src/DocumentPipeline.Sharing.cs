@@ -18,7 +18,7 @@ internal sealed partial class DocumentPipeline
             try
             {
                 FilingAdvisorClient.SetupSchemaSession? typeReasoner = useSetupReasoner
-                    ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: setup.pipeline.Reasoner).ConfigureAwait(false)
+                    ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: setup.pipeline.Reasoner).ConfigureAwait(false)
                     : null;
                 try
                 {
@@ -28,7 +28,7 @@ internal sealed partial class DocumentPipeline
                     // reasoner are present.
                     var typeAsksAtOnce = SetupTypeAsksAtOnce(setup.pipeline._semantic.SetupDesignsAtOnce, typeReasoner is not null && setup.pipeline.Reasoner is not null);
                     var typeSessions = typeAsksAtOnce > 1 && typeReasoner is not null
-                        ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, reusePageSchema: false, reasoner: setup.pipeline.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
+                        ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: setup.pipeline.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
                         : null;
                     try
                     {
@@ -91,7 +91,7 @@ internal sealed partial class DocumentPipeline
                                 assignments[index] = unique;
                         }
                         var assignedDocuments = groups.Count - unresolved.Count;
-                        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Matched {assignedDocuments} of {groups.Count} documents", 0, groups[0].Pages[0].PreviewPath, AssignedCount: assignedDocuments, Total: groups.Count));
+                        reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Matched {assignedDocuments} of {groups.Count} documents", 0, groups[0].Pages[0].PreviewPath, StepCompleted: assignedDocuments, StepTotal: groups.Count));
                         // Grouping by page shapes thins the matching turns the same way it thinned the survey:
                         // a group of three or more documents asks one question about its front page, the agreed
                         // name sorts the whole group, and only a short group or a group that disagrees asks per document.
