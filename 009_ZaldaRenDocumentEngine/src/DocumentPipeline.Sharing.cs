@@ -63,13 +63,17 @@ internal sealed partial class DocumentPipeline
                         }
                         var typed = await BootstrapDocumentTypeSurvey.RunAsync(
                             surveyHeaders,
-                            (index, vocabulary, t) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: typeSessions, classificationSession: typeReasoner, reason: ProgressReason.BootstrapDocumentType, shortAnswer: shortClassify, cancellationToken: t),
+                            (startIndex, batch, t) => typeSessions is not null
+                                ? typeSessions.AskAsync((session, askToken) => session.DiscoverTypesAsync(batch, askToken), t)
+                                : typeReasoner is not null
+                                    ? typeReasoner.DiscoverTypesAsync(batch, t)
+                                    : setup.pipeline._semantic.DiscoverDetailedDocumentTypesFromListAsync(batch, t),
                             (finished, total) => LogDocumentTypes(finished, total, typeReasoner, timer.Elapsed, surveyed, groups[0].Pages[0].PreviewPath),
                             cancellationToken,
-                            maxDegreeOfParallelism: typeAsksAtOnce,
-                            thoughtBudgetTokens: oneShotProcessor ? 64 : null).ConfigureAwait(false);
+                            batchedWidth: typeAsksAtOnce,
+                            localBatchSize: oneShotProcessor ? ProcessorOneShotSetup.SurveyBatch : null).ConfigureAwait(false);
                         reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Organizing document types", "Combining matching names into a clean list", 0, groups[0].Pages[0].PreviewPath));
-                        var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => AskConsolidatedDocumentTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
+                        var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => typeReasoner is null ? setup.pipeline._semantic.ConsolidateDocumentTypeVocabularyAsync(candidates, t) : typeReasoner.ConsolidateTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
                         // Duplicates are removed case-insensitively, so "Invoice" and "invoice" become
                         // one entry, and the first spelling seen is kept.
                         var vocabulary = groupy.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -163,7 +167,7 @@ internal sealed partial class DocumentPipeline
                         if (abstained > 0)
                         {
                             reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Taking a second look at {abstained} document(s) the setup reasoner could not name", 0, groups[0].Pages[0].PreviewPath));
-                            answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskPageTypeAsync(groups[index].Pages[0], cancellationToken: cancellationToken, prompt: BootstrapTypeAssignmentPrompt, reason: ProgressReason.BootstrapDocumentType), cancellationToken, setup.pipeline._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
+                            answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: null, classificationSession: null, reason: ProgressReason.BootstrapDocumentType, shortAnswer: false, cancellationToken: cancellationToken), cancellationToken, setup.pipeline._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
                             EngineLog.Write($"Setup type assignment: the setup reasoner named no type for {abstained} of {groups.Count} document(s); the reader named {abstained - answered}, and {answered} stay Unclassified Document for the operator to name.");
                         }
                         typeTally.WriteLogLine(answered);
@@ -186,6 +190,119 @@ internal sealed partial class DocumentPipeline
             finally
             {
                 waiting?.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Asks for one document's type among the vocabulary: through the setup reasoner (a pooled
+        /// session when there is a pool) when one is given, otherwise through the reader. A blank
+        /// answer names no type; a failed reasoner ask is logged and answers blank, so the second
+        /// look settles the document.
+        /// </summary>
+        private async Task<string> AskDocumentTypeAsync(
+            PageResult page,
+            IReadOnlyList<string> vocabulary,
+            int documentIndex,
+            SetupTypeSessions? sessions,
+            FilingAdvisorClient.SetupSchemaSession? classificationSession,
+            ProgressReason reason,
+            bool shortAnswer,
+            CancellationToken cancellationToken)
+        {
+            var header = shortAnswer ? ProcessorOneShotSetup.SurveyHeader(headers[documentIndex]) : headers[documentIndex];
+            if (classificationSession is null)
+                return await setup.pipeline._semantic.ClassifyAmongAsync(header, vocabulary, cancellationToken,
+                    semanticScope.ForDocument([page]), [page.PreviewPath]).ConfigureAwait(false) ?? "";
+            try
+            {
+                return (sessions is not null
+                    ? await sessions.AskAsync((session, token) => session.ClassifyTypeAsync(header, vocabulary, token), cancellationToken).ConfigureAwait(false)
+                    : await classificationSession.ClassifyTypeAsync(header, vocabulary, cancellationToken).ConfigureAwait(false)) ?? "";
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                EngineLog.Write($"Setup {EngineLogTerm.Word(reason.ToString())} ask for document {documentIndex + 1} named no type: {EngineLogTerm.Kind(ex)}.");
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Reports the type survey's progress after each batch, with the preview of the batch's last
+        /// surveyed document, and logs the survey's time and reasoner once every header is read.
+        /// </summary>
+        private void LogDocumentTypes(
+            int documentsRead,
+            int lastIndex,
+            FilingAdvisorClient.SetupSchemaSession? typeReasoner,
+            TimeSpan elapsed,
+            IReadOnlyList<int>? surveyed,
+            string? firstPreview)
+        {
+            var total = surveyHeaders.Length;
+            reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Finding document types",
+                $"Compared {documentsRead} of {total} documents", 0,
+                groups[surveyed?[lastIndex] ?? lastIndex].Pages[0].PreviewPath ?? firstPreview,
+                StepCompleted: documentsRead, StepTotal: total));
+            if (documentsRead >= total)
+                EngineLog.Write($"Setup step: {total} header(s) surveyed for their types in {Math.Round(elapsed.TotalSeconds, 1)} s; reasoner={EngineLogTerm.Word(typeReasoner?.DeviceWord ?? "reader")}.");
+        }
+    }
+
+    /// <summary>
+    /// The second look at the documents the setup reasoner left blank: the reader is asked for each
+    /// one, and a document it cannot name either is Unclassified. A timed-out ask is asked once more,
+    /// unless the vendor card re-asks timeouts itself. Returns how many stay Unclassified.
+    /// </summary>
+    internal static async Task<int> SettleAbstainedBootstrapTypesAsync(
+        string[] assignments,
+        Func<int, CancellationToken, Task<string>> ask,
+        CancellationToken cancellationToken,
+        bool cardReasksTimeouts,
+        SetupTypeTally tally)
+    {
+        int[] abstained = [.. Enumerable.Range(0, assignments.Length).Where(index => string.IsNullOrWhiteSpace(assignments[index]))];
+        tally.Abstained = abstained.Length;
+        var timedOut = new List<int>();
+        foreach (var index in abstained)
+            if (await AskAsync(index).ConfigureAwait(false))
+                timedOut.Add(index);
+        if (timedOut.Count > 0 && cardReasksTimeouts)
+            tally.Retry = SetupTypeTally.RetrySkippedVendorCard;
+        else if (timedOut.Count > 0)
+        {
+            tally.Retry = SetupTypeTally.RetryRan;
+            foreach (var index in timedOut)
+            {
+                tally.Retried++;
+                if (await AskAsync(index).ConfigureAwait(false))
+                    tally.TimedOutAgain++;
+                else if (!IsUnclassifiedBootstrapType(assignments[index]))
+                    tally.Recovered++;
+            }
+        }
+        return abstained.Count(index => IsUnclassifiedBootstrapType(assignments[index]));
+
+        // One ask; true when it timed out. A blank answer or a failure leaves the document Unclassified.
+        async Task<bool> AskAsync(int index)
+        {
+            assignments[index] = UnclassifiedDocumentType;
+            try
+            {
+                var named = await ask(index, cancellationToken).ConfigureAwait(false);
+                if (!string.IsNullOrWhiteSpace(named) && !IsUnclassifiedBootstrapType(named))
+                    assignments[index] = named;
+                return false;
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested && ex is OperationCanceledException or TimeoutException)
+            {
+                tally.TimedOut++;
+                return true;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                tally.Failed++;
+                EngineFailureLog.Handled(EngineFailureSite.OpenClassification, ex);
+                return false;
             }
         }
     }
