@@ -74,7 +74,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 {
                     try
                     {
-                        matched = await setup.pipeline._semantic.ClassifyAmongAsync(
+                        matched = await pipeline._semantic.ClassifyAmongAsync(
                             headers[index],
                             keptVocabulary,
                             cancellationToken,
@@ -482,6 +482,11 @@ internal sealed partial class DocumentPipeline : IDisposable
             FinishSetupSample(index);
         }
 
+        private ValueTask DesignSchemaAsync(string type, CancellationToken schemaToken) =>
+            IsUnclassifiedBootstrapType(type)
+                ? ValueTask.CompletedTask
+                : DesignTypeSchemaAsync(type, schemaToken);
+
         private bool TypeHasTables(string type) => schemas[type].LineItemFields.Count > 0;
 
         private async ValueTask ReadScalarWorkAsync(int index, CancellationToken token)
@@ -571,7 +576,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             IReadOnlyList<PageResult> pages,
             FastBootstrapSchema schema,
             CancellationToken token) =>
-            setup.pipeline.ReadFasterDiscoveryAsync(
+            pipeline.ReadFasterDiscoveryAsync(
                 pages,
                 assignments[index],
                 schema.ScalarFields,

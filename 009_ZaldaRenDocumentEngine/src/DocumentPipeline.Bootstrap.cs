@@ -14,7 +14,7 @@ internal sealed partial class DocumentPipeline
             schemaToken.ThrowIfCancellationRequested();
             // In side-by-side mode each document type gets its own setup session, disposed in the
             // finally block; otherwise the shared reasoner is used and nothing is disposed here.
-            var setupSession = sideBySide ? await setup.pipeline.StartSetupTypeSessionAsync(designsAtOnce, schemaToken) : null;
+            var setupSession = sideBySide ? await pipeline.StartSetupTypeSessionAsync(designsAtOnce, schemaToken) : null;
             try
             {
             var setupReasoner = setupSession ?? sharedSetupReasoner;
@@ -53,7 +53,7 @@ internal sealed partial class DocumentPipeline
             // Only the documents assigned this type feed its setup design, with their pages and keys.
             var setupTypeIndexes = Enumerable.Range(0, groups.Count).Where(index => IsAssignedTo(index, documentType)).ToArray();
             var combinedFasterSchema = semanticScope.ExtractionPreference == "faster";
-            var setupDesign = await setup.pipeline.DesignSetupTypeAsync(
+            var setupDesign = await pipeline.DesignSetupTypeAsync(
                 documentType,
                 useSetupReasoner ? setupDesignDocuments[documentType] : setupTypeIndexes.Select(DocumentPages).ToArray(),
                 new List<string>(setupTypeIndexes.Select(WorkItemKey)),
@@ -132,23 +132,11 @@ internal sealed partial class DocumentPipeline
                 fieldDescriptions);
             // Processor reads start only after the schema is finished, so they never read with an
             // unfinished layout.
-            if (overlapProcessorReads) StartProcessorReadAfterSchema(documentType);
+            if (overlapProcessorReads) StartOverlappedReads(documentType);
             }
             finally
             {
                 if (setupSession is not null) await setupSession.DisposeAsync();
-            }
-        }
-
-        /// <summary>
-        /// Starts the processor's reads of one type's documents as soon as its schema is finished,
-        /// beside the design of the next type.
-        /// </summary>
-        private void StartProcessorReadAfterSchema(string documentType)
-        {
-            foreach (int index in Enumerable.Range(0, groups.Count).Where(index => IsAssignedTo(index, documentType)))
-            {
-                overlappedReads.Start(token => ReadOverlappedAsync(index, token));
             }
         }
     }

@@ -14,21 +14,21 @@ internal sealed partial class DocumentPipeline
             // The device is borrowed only for the setup reasoner and is returned in the outermost
             // finally.
             if (useSetupReasoner)
-                waiting = await setup.pipeline.BorrowReasonerDeviceAsync(cancellationToken).ConfigureAwait(false);
+                waiting = await pipeline.BorrowReasonerDeviceAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 FilingAdvisorClient.SetupSchemaSession? typeReasoner = useSetupReasoner
-                    ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: setup.pipeline.Reasoner).ConfigureAwait(false)
+                    ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: pipeline.Reasoner).ConfigureAwait(false)
                     : null;
                 try
                 {
                     if (typeReasoner is not null)
-                        typeReasoner.Budgets = setup.pipeline._semantic.SetupBudgets;
+                        typeReasoner.Budgets = pipeline._semantic.SetupBudgets;
                     // More than one ask at a time is considered only when both a type session and a
                     // reasoner are present.
-                    var typeAsksAtOnce = SetupTypeAsksAtOnce(setup.pipeline._semantic.SetupDesignsAtOnce, typeReasoner is not null && setup.pipeline.Reasoner is not null);
+                    var typeAsksAtOnce = SetupTypeAsksAtOnce(pipeline._semantic.SetupDesignsAtOnce, typeReasoner is not null && pipeline.Reasoner is not null);
                     var typeSessions = typeAsksAtOnce > 1 && typeReasoner is not null
-                        ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, setup.pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: setup.pipeline.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
+                        ? new SetupTypeSessions(typeReasoner, cancellationToken => FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken, pipeline._semantic.RecordDeviceBorrowerFailure, visualEvidence: false, reasoner: pipeline.Reasoner, reasonerUse: ReasonerUse.SetupDesign))
                         : null;
                     try
                     {
@@ -67,13 +67,13 @@ internal sealed partial class DocumentPipeline
                                 ? typeSessions.AskAsync((session, askToken) => session.DiscoverTypesAsync(batch, askToken), t)
                                 : typeReasoner is not null
                                     ? typeReasoner.DiscoverTypesAsync(batch, t)
-                                    : setup.pipeline._semantic.DiscoverDetailedDocumentTypesFromListAsync(batch, t),
+                                    : pipeline._semantic.DiscoverDetailedDocumentTypesFromListAsync(batch, t),
                             (finished, total) => LogDocumentTypes(finished, total, typeReasoner, timer.Elapsed, surveyed, groups[0].Pages[0].PreviewPath),
                             cancellationToken,
                             batchedWidth: typeAsksAtOnce,
                             localBatchSize: oneShotProcessor ? ProcessorOneShotSetup.SurveyBatch : null).ConfigureAwait(false);
                         reportActivity?.Invoke(new PipelineActivity("bootstrap:type-list", "learning", "started", "Organizing document types", "Combining matching names into a clean list", 0, groups[0].Pages[0].PreviewPath));
-                        var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => typeReasoner is null ? setup.pipeline._semantic.ConsolidateDocumentTypeVocabularyAsync(candidates, t) : typeReasoner.ConsolidateTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
+                        var groupy = await BootstrapDocumentTypeSurvey.ConsolidateAsync(typed, (candidates, t) => typeReasoner is null ? pipeline._semantic.ConsolidateDocumentTypeVocabularyAsync(candidates, t) : typeReasoner.ConsolidateTypesAsync(candidates, t), cancellationToken).ConfigureAwait(false);
                         // Duplicates are removed case-insensitively, so "Invoice" and "invoice" become
                         // one entry, and the first spelling seen is kept.
                         var vocabulary = groupy.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -167,7 +167,7 @@ internal sealed partial class DocumentPipeline
                         if (abstained > 0)
                         {
                             reportActivity?.Invoke(new PipelineActivity("bootstrap:type-assignment", "learning", "started", "Matching documents to types", $"Taking a second look at {abstained} document(s) the setup reasoner could not name", 0, groups[0].Pages[0].PreviewPath));
-                            answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: null, classificationSession: null, reason: ProgressReason.BootstrapDocumentType, shortAnswer: false, cancellationToken: cancellationToken), cancellationToken, setup.pipeline._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
+                            answered = await SettleAbstainedBootstrapTypesAsync(assignments, (index, cancellationToken) => AskDocumentTypeAsync(groups[index].Pages[0], vocabulary, documentIndex: index, sessions: null, classificationSession: null, reason: ProgressReason.BootstrapDocumentType, shortAnswer: false, cancellationToken: cancellationToken), cancellationToken, pipeline._semantic.ReasksTimeoutsOnCard, typeTally).ConfigureAwait(false);
                             EngineLog.Write($"Setup type assignment: the setup reasoner named no type for {abstained} of {groups.Count} document(s); the reader named {abstained - answered}, and {answered} stay Unclassified Document for the operator to name.");
                         }
                         typeTally.WriteLogLine(answered);
@@ -211,7 +211,7 @@ internal sealed partial class DocumentPipeline
         {
             var header = shortAnswer ? ProcessorOneShotSetup.SurveyHeader(headers[documentIndex]) : headers[documentIndex];
             if (classificationSession is null)
-                return await setup.pipeline._semantic.ClassifyAmongAsync(header, vocabulary, cancellationToken,
+                return await pipeline._semantic.ClassifyAmongAsync(header, vocabulary, cancellationToken,
                     semanticScope.ForDocument([page]), [page.PreviewPath]).ConfigureAwait(false) ?? "";
             try
             {
