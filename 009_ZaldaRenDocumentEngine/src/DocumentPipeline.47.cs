@@ -561,12 +561,13 @@ internal sealed partial class DocumentPipeline : IDisposable
                 truncated => RecordScalarTruncation(index, truncated));
 
         /// <summary>
-        /// Reads the document's table; true when the read neither completed nor was truncated, so
-        /// the remaining-table step reads it once more.
+        /// Reads the document's table and finishes its sample when it can; true when the read
+        /// neither completed nor was truncated, so the remaining-table step reads it once more.
         /// </summary>
         private async Task<bool> ReadTableRowsAsync(int index, CancellationToken token)
         {
             await CompleteTableReadAsync(index, token);
+            FinishSetupSample(index);
             return !TablesSettled(index);
         }
 

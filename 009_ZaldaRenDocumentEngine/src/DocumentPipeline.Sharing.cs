@@ -195,7 +195,8 @@ internal sealed partial class DocumentPipeline
 
         /// <summary>
         /// Asks for one document's type among the vocabulary: through the setup reasoner (a pooled
-        /// session when there is a pool) when one is given, otherwise through the reader. A blank
+        /// session, given the whole header, when there is a pool; the short survey header on a
+        /// one-shot processor) when one is given, otherwise through the reader. A blank
         /// answer names no type; a failed reasoner ask is logged and answers blank, so the second
         /// look settles the document.
         /// </summary>
@@ -216,7 +217,7 @@ internal sealed partial class DocumentPipeline
             try
             {
                 return (sessions is not null
-                    ? await sessions.AskAsync((session, token) => session.ClassifyTypeAsync(header, vocabulary, token), cancellationToken).ConfigureAwait(false)
+                    ? await sessions.AskAsync((session, token) => session.ClassifyTypeAsync(headers[documentIndex], vocabulary, token), cancellationToken).ConfigureAwait(false)
                     : await classificationSession.ClassifyTypeAsync(header, vocabulary, cancellationToken).ConfigureAwait(false)) ?? "";
             }
             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
