@@ -43,7 +43,7 @@ internal sealed partial class DocumentPipeline
         int documentsAvailable = 0)
     {
         // A default of 0 for documentsAvailable is passed through unchanged to normalisation.
-        var normalized = NormalizeDiscoveredSchemas(enrichedDocuments, documentsAvailable);
+        (List<DocumentResult> Documents, JobBootstrapProposal Proposal) normalized = NormalizeDiscoveredSchemas(enrichedDocuments, documentsAvailable);
         var drafts = new List<JobDocumentTypeDefinition>(normalized.Proposal.DocumentTypes.Count);
         // Schema normalisation clones every definition and may give a refreshed
         // type a fresh id. Types and fields whose semantic id matches a
@@ -114,7 +114,7 @@ internal sealed partial class DocumentPipeline
                 // domain wording cannot narrow a General discovery panel.
                 var diagnosticSchema = new DocumentTypeSchema(
                     plan.Focus.DocumentType,
-                    plan.Focus.Exclusions.Select(exclusion => new FieldSchema(exclusion.Name, "text", false, SemanticRole: exclusion.SemanticRole)).ToList());
+                    plan.Focus.Exclusions.Select(exclusion => new FieldSchema(exclusion.Name, "text", false, Description: exclusion.SemanticRole)).ToList());
                 var context = semanticScope.ForDocument(document.Pages);
                 var result = await dispatch.DiscoverResidualAsync(
                     document.Pages,
@@ -161,7 +161,7 @@ internal sealed partial class DocumentPipeline
         // replace it.
         var evidence = FindEvidenceWithFallback(pages, field.EvidenceText, [value]);
         var reconciled = DateEvidenceReconciler.Reconcile(
-            field.Kind, value, pages, evidence.PageNumber, evidence.EvidenceSpans);
+            field.Kind, value, pages, evidence.PageNumber, evidence.LineIndexes);
         value = reconciled.Value;
         var interpretation = reconciled.Interpretation;
         var barcode = MatchingBarcode(pages, value);
@@ -170,16 +170,16 @@ internal sealed partial class DocumentPipeline
             Value: value,
             // A schema-valid field is not evidence by itself. A projection with
             // no matching page/barcode span remains a guess.
-            Confidence: barcode is not null ? .9 : interpretation.Status == "warning" ? DoubtedValueConfidence : GroundedConfidence(pages, evidence.PageNumber, evidence.EvidenceSpans, value),
-            ConfidenceReason: barcode is not null ? $"barcode ({barcode.Barcode.Symbology})" : "Local document evidence",
-            IsGuess: barcode is null && (evidence.EvidenceSpans.Count == 0 || interpretation.Status == "warning"),
-            PageNumber: barcode?.PageNumber ?? evidence.PageNumber,
-            EvidenceSpans: evidence.EvidenceSpans,
+            Confidence: barcode is not null ? .9 : interpretation.Status == "warning" ? DoubtedValueConfidence : GroundedConfidence(pages, evidence.PageNumber, evidence.LineIndexes, value),
+            Source: barcode is not null ? $"barcode ({barcode.Barcode.Symbology})" : "Local document evidence",
+            NeedsReview: barcode is null && (evidence.LineIndexes.Count == 0 || interpretation.Status == "warning"),
+            EvidencePageNumber: barcode?.PageNumber ?? evidence.PageNumber,
+            EvidenceLineIndexes: evidence.LineIndexes,
             CanonicalValue: interpretation.CanonicalValue,
-            InterpretationStatus: interpretation.Status,
-            InterpretationMessage: interpretation.Message,
-            CanonicalizationTrusted: false,
-            Barcode: barcode?.Barcode,
+            ValidationStatus: interpretation.Status,
+            ValidationMessage: interpretation.Message,
+            Verified: false,
+            BarcodeEvidence: barcode?.Barcode,
             // The residual model reports its own kind for the field it read;
             // pass that through instead of leaving it null.
             FieldKind: field.Kind);

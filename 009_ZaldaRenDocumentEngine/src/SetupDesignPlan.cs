@@ -93,7 +93,7 @@ internal sealed class SetupDesignPlan ( string? typeName, SetupSchemaLibrary.Fam
 			// A field counts as named when the document prints its name outright, or when the
 			// label grounded and the folded name equals the folded label. Only a named field has
 			// its name rewritten from the printed words below.
-			bool named = SetupPrintedValues.Find(documents, field.Name).Printed || (ground.Printed && SetupPrintedLabels.Fold(field.Name) == SetupPrintedLabels.Fold(printed ?? field.Label));
+			bool named = SetupPrintedValues.Find(documents, field.Name).Understood || (ground.Printed && SetupPrintedLabels.Fold(field.Name) == SetupPrintedLabels.Fold(printed ?? field.Label));
 			if ( ground.Printed )
 			{
 				// Phrase may be null even when Printed is true. That case is handled by clearing

@@ -26,7 +26,7 @@ internal static class SetupFamilyCandidates
         var named = SetupSchemaAlignment.NameMatch(typeName);
         // With no sample pages, heads.Length is zero and 0 * 2 >= 0 holds, so any matched family
         // wins.
-        if (named.Family is { } named_found && (named.Certain || Printed(named_found, heads) * 2 >= heads.Length))
+        if (named.Family is { } named_found && (named.Exact || Printed(named_found, heads) * 2 >= heads.Length))
             return new[] { named_found };
 
         var ranked = SetupSchemaLibrary.Families.Select(family => (family, Printed(family, heads)))

@@ -14,7 +14,7 @@ internal static partial class SetupLabelMiner
     /// </summary>
     static readonly HashSet<string> Operators = new(StringComparer.Ordinal) { "less", "plus", "add", "minus", "deduct" };
 
-    internal static ValueTuple<string, string?>? LabelOf(string line)
+    internal static (string Head, string? Continuation)? LabelOf(string line)
     {
         var text = line.Trim();
         text = SetupPrintedLabels.StripItemNumber(text);
