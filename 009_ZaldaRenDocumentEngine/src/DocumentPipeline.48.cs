@@ -19,7 +19,7 @@ internal sealed partial class DocumentPipeline : IDisposable
     private sealed partial class FastBootstrapRun
     {
         /// <summary>Designs or restores the fields of one document type and reports when they are ready.</summary>
-        private async ValueTask DesignSchemaAsync(string documentType, CancellationToken schemaToken)
+        private async ValueTask DesignTypeSchemaAsync(string documentType, CancellationToken schemaToken)
         {
             var startedAt = setupTimes.Now;
             // A restored schema is reported as ready straight away; only new types go through
@@ -33,14 +33,14 @@ internal sealed partial class DocumentPipeline : IDisposable
                 // schema while another task replaces it.
                 lock (schemas)
                 {
-                    setup.reportActivity?.Invoke(new PipelineActivity(
+                    reportActivity?.Invoke(new PipelineActivity(
                         "bootstrap:fields",
                         "learning",
                         "started",
                         documentType + " fields ready",
                         schemaProgress.Ready(),
                         0,
-                        FirstPreviewFor(documentType),
+                        FirstPreviewOfType(documentType),
                         [.. schema.ScalarFields, .. schema.LineItemFields.Count > 0 ? new[] { "Line items" } : Array.Empty<string>()],
                         null,
                         [documentType],
@@ -66,7 +66,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     // designFirst is optional; when present it marks this type as being designed
                     // for the whole call.
                     using (designFirst?.Designing())
-                        await DesignFieldsAsync(documentType, schemaToken);
+                        await BootstrapSchemasAsync(documentType, schemaToken);
                 }
                 catch
                 {
@@ -85,14 +85,14 @@ internal sealed partial class DocumentPipeline : IDisposable
             {
                 lock (schemas)
                 {
-                    setup.reportActivity?.Invoke(new PipelineActivity(
+                    reportActivity?.Invoke(new PipelineActivity(
                         "bootstrap:fields",
                         "learning",
                         "started",
                         "Chose fields for " + documentType,
                         detail,
                         0,
-                        FirstPreviewFor(documentType),
+                        FirstPreviewOfType(documentType),
                         null,
                         null,
                         null,
@@ -125,10 +125,10 @@ internal sealed partial class DocumentPipeline : IDisposable
             // Widening runs only when the reasoner ran on the vendor card, the semantic step was
             // not planned on the processor, and the lab environment switch allows it.
             if (!setupReasoner.OnVendorCard
-                || setup.pipeline._semantic.PlannedOnProcessor
+                || pipeline._semantic.PlannedOnProcessor
                 || !AmdIntelSetupOnCard.WidenAfterSetupEnabled(Environment.GetEnvironmentVariable("ZALDAREN_LAB_AMDINTEL_WIDEN_AFTER_SETUP")))
                 return;
-            await setup.pipeline._semantic.WidenAfterSetupReasonerAsync(schemaToken);
+            await pipeline._semantic.WidenAfterSetupReasonerAsync(schemaToken);
         }
 
         /// <summary>Reads the fields and tables of one sample document, reusing a stored reading when there is one.</summary>
@@ -136,24 +136,24 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
             // A stored reading under the same sample key skips the whole read; the out value is
             // not used here.
-            var stored = samples.Restore(index, SampleKey(index), timer.Elapsed.TotalMilliseconds, out _);
+            var stored = samples.Restore(index, ReadingKeyFor(index), timer.Elapsed.TotalMilliseconds, out _);
             if (stored is not null)
                 return stored;
 
             var documentType = assignments[index];
             var schema = schemas[documentType];
-            var reading = await setup.pipeline.ReadFasterDiscoveryAsync(
-                setup.groups[index].Pages,
+            var reading = await pipeline.ReadFasterDiscoveryAsync(
+                groups[index].Pages,
                 documentType,
                 schema.ScalarFields,
                 schema.LineItemFields.Count > 0,
-                setup.semanticScope,
+                semanticScope,
                 token,
                 schema.LineItemFields,
                 schema.FieldDescriptions,
                 schema.Kind);
             // The result is stored as a factory so the sample store decides when to take it.
-            samples.Finished(index, SampleKey(index), () => reading);
+            samples.Finished(index, ReadingKeyFor(index), () => reading);
             return reading;
         }
 
@@ -191,14 +191,14 @@ internal sealed partial class DocumentPipeline : IDisposable
             var answered = schemaProgress.Answered(documentType, milliseconds);
             lock (schemas)
             {
-                setup.reportActivity?.Invoke(new PipelineActivity(
+                reportActivity?.Invoke(new PipelineActivity(
                     "bootstrap:fields",
                     "learning",
                     "started",
                     "Choosing useful fields for " + documentType,
                     designDetail,
                     0,
-                    FirstPreviewFor(documentType),
+                    FirstPreviewOfType(documentType),
                     null,
                     null,
                     null,
@@ -233,12 +233,12 @@ internal sealed partial class DocumentPipeline : IDisposable
             var repeating = discovered.RepeatingTableColumns.Count >= 2
                 && (combinedFasterSchema
                     ? discovered.HasRepeatingRows
-                    : await setup.pipeline._semantic.ConfirmRepeatingBusinessRecordsAsync(
+                    : await pipeline._semantic.ConfirmRepeatingBusinessRecordsAsync(
                         documentType,
                         examples,
                         discovered.RepeatingTableColumns,
-                        setupReasoner is not null ? setup.cancellationToken : schemaToken,
-                        setup.semanticScope.ForDocument(examplePages)));
+                        setupReasoner is not null ? cancellationToken : schemaToken,
+                        semanticScope.ForDocument(examplePages)));
             if (repeating)
                 lineItemFields = discovered.RepeatingTableColumns.ToArray();
 
@@ -266,14 +266,14 @@ internal sealed partial class DocumentPipeline : IDisposable
                     FieldDescriptions = fieldDescriptions
                 };
                 var schema = schemas[documentType];
-                setup.reportActivity?.Invoke(new PipelineActivity(
+                reportActivity?.Invoke(new PipelineActivity(
                     "bootstrap:fields",
                     "learning",
                     "started",
                     documentType + " fields ready",
                     schemaProgress.Ready(),
                     0,
-                    FirstPreviewFor(documentType),
+                    FirstPreviewOfType(documentType),
                     [.. schema.ScalarFields, .. schema.LineItemFields.Count > 0 ? new[] { "Line items" } : Array.Empty<string>()],
                     null,
                     [documentType],
@@ -291,7 +291,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             // The design tracker and publishing run outside the lock and read back the schema just
             // stored.
             design?.Ready(documentType, schemas[documentType].ScalarFields, schemas[documentType].LineItemFields.Count);
-            PublishSchema(documentType);
+            RecordSetupSchema(documentType);
         }
 
         /// <summary>Reads one sample document's values and reports how many documents have been read.</summary>
@@ -320,19 +320,19 @@ internal sealed partial class DocumentPipeline : IDisposable
             lock (fastResults)
             {
                 fastResults[index] = reading;
-                setup.reportActivity?.Invoke(new PipelineActivity(
+                reportActivity?.Invoke(new PipelineActivity(
                     "bootstrap:values",
                     "learning",
                     "started",
                     "Reading fields and tables",
-                    $"{fastResults.Count} of {setup.groups.Count} documents read",
+                    $"{fastResults.Count} of {groups.Count} documents read",
                     0,
-                    setup.groups[index].Pages[0].PreviewPath,
+                    groups[index].Pages[0].PreviewPath,
                     null,
                     null,
                     null,
                     fastResults.Count,
-                    setup.groups.Count,
+                    groups.Count,
                     0,
                     null,
                     0,
@@ -354,7 +354,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             {
                 scalarAnswers[index] = new Dictionary<string, string>();
                 Interlocked.Increment(ref scalarDocumentsRead);
-                ScalarDocumentRead(index);
+                ReportValuesProgress(index);
                 return;
             }
 
@@ -370,19 +370,19 @@ internal sealed partial class DocumentPipeline : IDisposable
                 0,
                 null);
             var evidence = await BuildScalarEvidenceAsync(
-                setup.groups[index].Pages,
+                groups[index].Pages,
                 [scalarSchema],
-                setup.pipeline._semantic,
+                pipeline._semantic,
                 token,
                 null,
                 null);
-            var context = setup.semanticScope.ForDocument(setup.groups[index].Pages);
-            var textAnswer = await setup.pipeline._semantic.ExtractCompactScalarsFromOcrAsync(
+            var context = semanticScope.ForDocument(groups[index].Pages);
+            var textAnswer = await pipeline._semantic.ExtractCompactScalarsFromOcrAsync(
                 index.ToString(CultureInfo.InvariantCulture),
                 documentType,
                 schema.ScalarFields,
                 evidence.Text,
-                setup.groups[index].Pages.Select(page => page.PreviewPath).ToArray(),
+                groups[index].Pages.Select(page => page.PreviewPath).ToArray(),
                 token,
                 context,
                 useSetupReasoner,
@@ -396,16 +396,16 @@ internal sealed partial class DocumentPipeline : IDisposable
             {
                 scalarAnswers[index] = textAnswer;
                 Interlocked.Increment(ref scalarDocumentsRead);
-                ScalarDocumentRead(index);
+                ReportValuesProgress(index);
                 return;
             }
 
-            var imageAnswer = await setup.pipeline._semantic.ExtractCompactScalarsFromOcrAsync(
+            var imageAnswer = await pipeline._semantic.ExtractCompactScalarsFromOcrAsync(
                 index.ToString(CultureInfo.InvariantCulture),
                 documentType,
                 imageRetryFields,
                 evidence.Text,
-                setup.groups[index].Pages.Select(page => page.PreviewPath).ToArray(),
+                groups[index].Pages.Select(page => page.PreviewPath).ToArray(),
                 token,
                 context,
                 useSetupReasoner,
@@ -416,10 +416,10 @@ internal sealed partial class DocumentPipeline : IDisposable
             scalarAnswers[index] = MergeGroundedFastBootstrapAnswers(textAnswer, imageAnswer, evidence.Text, imageRetryFields);
             // The counter goes up only after the answers are stored, the same way on every path.
             Interlocked.Increment(ref scalarDocumentsRead);
-            ScalarDocumentRead(index);
+            ReportValuesProgress(index);
         }
 
         private void RecordScalarTruncation(int index, SemanticAnswerTruncatedException truncated) =>
-            RecordTruncation(scalarTruncated, index, "field", truncated);
+            MarkAnswerTruncated(scalarTruncated, index, "field", truncated);
     }
 }

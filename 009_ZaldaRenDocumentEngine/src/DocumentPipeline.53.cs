@@ -9,49 +9,49 @@ internal sealed partial class DocumentPipeline : IDisposable
     // =====================================================================
     // The orchestrator: one job through semantic work.
     // =====================================================================
-    internal async Task<IReadOnlyDictionary<int, SemanticDiscoveryResult>> ExtractSemanticAsync(
-        Action<SemanticDiscoveryStage>? setupCompleted, Action<PipelineActivity>? reportActivity,
-        ISetupManifest? setupManifest, Action<SetupSchemaDecisionReceipt>? recordSchemaDecision,
-        ISetupJournal? setupJournal, IReadOnlyList<PageGroup> groups,
-        IReadOnlyList<string?>? workItemKeys, SemanticWorkContext semanticScope,
-        CancellationToken cancellationToken)
+    internal async Task<IReadOnlyDictionary<int, SemanticDiscoveryResult>?> PrepareFastBootstrapDiscoveriesAsync(
+        IReadOnlyList<PageGroup> groups, SemanticWorkContext semanticScope,
+        IReadOnlyList<string?> workItemKeys, Action<PipelineActivity>? reportActivity,
+        CancellationToken cancellationToken, Action<SetupSchemaDecisionReceipt>? recordSchemaDecision,
+        ISetupJournal? setupJournal)
     {
         // An empty batch or an unavailable semantic service yields null rather than an empty
         // dictionary, so callers treat both as "no semantic results".
         if (groups.Count == 0 || !_semantic.IsAvailable)
             return null;
-        var receiptsByType = new Dictionary<string, List<SetupSchemaDecisionReceipt>>(StringComparer.OrdinalIgnoreCase);
+        return await new FastBootstrapRun(this, groups, semanticScope, workItemKeys, reportActivity,
+            cancellationToken, recordSchemaDecision, setupJournal).RunAsync();
+    }
+
+    private sealed partial class FastBootstrapRun
+    {
+    internal async Task<IReadOnlyDictionary<int, SemanticDiscoveryResult>?> RunAsync()
+    {
+        receiptsByType = new Dictionary<string, List<SetupSchemaDecisionReceipt>>(StringComparer.OrdinalIgnoreCase);
         // Header-first bootstrap: build every compact evidence header before any
         // model read, then discover the vocabulary and type sets.
         await using IAsyncDisposable readyFlashAfter =
-            await _semantic.KeepFlashAttentionForSetupAsync(cancellationToken);
-        bool useSetupReasoner = UsesSetupReasoner();
-        int semanticConcurrency = _semantic.PlannedConcurrencyFor(semanticScope);
-        Stopwatch bootstrapTimer = Stopwatch.StartNew();
-        string[] headers = groups.Select(group => BuildFastBootstrapHeader(group.Pages.Select(page => page.Text))).ToArray();
-        string[] surveyHeaders = semanticScope.ExtractionPreference == "faster"
+            await pipeline._semantic.KeepFlashAttentionForSetupAsync(cancellationToken);
+        useSetupReasoner = UsesSetupReasoner();
+        semanticConcurrency = pipeline._semantic.PlannedConcurrencyFor(semanticScope);
+        timer = Stopwatch.StartNew();
+        headers = groups.Select(group => BuildFastBootstrapHeader(group.Pages.Select(page => page.Text))).ToArray();
+        surveyHeaders = semanticScope.ExtractionPreference == "faster"
             ? headers.Select(FasterBootstrapSurveyHeader).ToArray()
             : headers;
-        int classificationConcurrency = Math.Max(1, _semantic.PlannedConcurrency);
-        (List<string> Types, string[] Assignments, int FallbackCount)? savedPlan = null;
-        await ReadSetupManifestAsync(setupManifest =>
-        {
-            // A saved plan is used only when it holds both Types and Assignments. A missing or
-            // unparsable Fallback count reads as zero.
-            var rawPlan = setupManifest.TryLoad("setup-plan");
-            if (rawPlan is { Count: > 0 }
-                && rawPlan.TryGetValue("Types", out string? rawTypes)
-                && rawPlan.TryGetValue("Assignments", out string? rawAssignments))
-                savedPlan = ([.. JsonSerializer.Deserialize(rawTypes, JobJsonContext.Default.StringArray) ?? []], JsonSerializer.Deserialize(rawAssignments, JobJsonContext.Default.StringArray) ?? [], rawPlan.TryGetValue("Fallback", out string? fallback) && int.TryParse(fallback, out int savedFallback) ? savedFallback : 0);
-        });
-        (List<string> Types, string[] Assignments)? existingPlan = SetupResume.Plan(savedPlan, workItemKeys);
+        classificationConcurrency = Math.Max(1, pipeline._semantic.PlannedConcurrency);
+        // A journaled plan is resumed only when it covers the work items; documents it does not
+        // know are matched against its vocabulary.
+        if (setupJournal is not null)
+            LoadSavedPlan();
+        var existingPlan = SetupResume.Plan(savedPlan, workItemKeys);
         (List<string> Types, string[] Assignments, int FallbackCount)? bootstrap = existingPlan is { } resumed
-            ? (resumed.Types, resumed.Assignments, savedPlan?.FallbackCount ?? 0)
-            : await _semantic.BootstrapHeadersAsync(groups, headers, classificationConcurrency, cancellationToken);
+            ? await ResumeTypeAssignmentsAsync(resumed.Vocabulary, resumed.Identities)
+            : await pipeline._semantic.BootstrapHeadersAsync(groups, headers, classificationConcurrency, cancellationToken);
         // Bootstrap returns null when no plan could be built, and the job then ends without
         // results.
         if (bootstrap is null) return null;
-        var vocabulary = bootstrap.Value.Types; var assignments = bootstrap.Value.Assignments; int plannedFallbackCount = bootstrap.Value.FallbackCount;
+        vocabulary = bootstrap.Value.Types; assignments = bootstrap.Value.Assignments; int plannedFallbackCount = bootstrap.Value.FallbackCount;
         // Every unclassified spelling is normalised to the single unclassified type name, so later
         // comparisons and schema lookups see one key.
         for (int index = 0; index < assignments.Length; index++)
@@ -66,11 +66,11 @@ internal sealed partial class DocumentPipeline : IDisposable
         // The plan is journaled only when every group has a work-item key. Without a key per
         // group, a resumed job could not match assignments back to its documents.
         if (workItemKeys.Count == groups.Count && workItemKeys.All(key => key is not null))
-            await ReadSetupManifestAsync(setupManifest => setupManifest.Store("setup-plan", new Dictionary<string, string> { ["Types"] = JsonSerializer.Serialize(vocabulary.ToArray(), JobJsonContext.Default.StringArray), ["Assignments"] = JsonSerializer.Serialize(assignments, JobJsonContext.Default.StringArray), ["Fallback"] = plannedFallbackCount.ToString() }));
+            WriteSetupJournal(RecordSetupPlan);
 
-        ConcurrentDictionary<string, FastBootstrapSchema> schemas = new(StringComparer.OrdinalIgnoreCase);
-        int schemaCoverageCalls = 0;
-        string[] assignedTypes = [.. assignments
+        schemas = new(StringComparer.OrdinalIgnoreCase);
+        schemaCoverageCalls = 0;
+        assignedTypes = [.. assignments
             .Where(type => !IsUnclassifiedBootstrapType(type))
             .Distinct(StringComparer.OrdinalIgnoreCase)];
         // Unclassified documents get an empty schema up front, so they count toward
@@ -84,14 +84,13 @@ internal sealed partial class DocumentPipeline : IDisposable
         // Setup journaling: a requeued job reads its journal back and does not
         // designate a type it already accepted.
         int totalSchemaTypes = assignedTypes.Length + (includesUnclassifiedType ? 1 : 0);
-        var restoredSchemaTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        restoredSchemaTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Saved schema decisions are restored only on a resumed plan. A freshly bootstrapped plan
         // may assign types differently from any earlier journal.
         if (existingPlan is not null)
             foreach (string type in assignedTypes)
             {
-                SetupSchemaDecision? saved = null;
-                await ReadSetupManifestAsync(setupManifest => saved = SetupSchemaDecision.Load(setupManifest, type));
+                SetupSchemaEntry? saved = setupJournal?.SetupSchema(type);
                 // A saved decision with no scalar and no line-item fields is treated as not
                 // designed, so that type is designed again.
                 if (saved is not null
@@ -112,7 +111,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
         // This is false when there are no assigned types, so a job with only unclassified
         // documents still takes the normal path below.
-        bool allTypesRestored = assignedTypes.Length > 0
+        allTypesRestored = assignedTypes.Length > 0
             && restoredSchemaTypes.Count == assignedTypes.Length;
         if (restoredSchemaTypes.Count > 0)
             EngineLog.Write($"Setup resumed from its journal: {restoredSchemaTypes.Count} of {assignedTypes.Length} type(s) keep their designed fields.");
@@ -120,13 +119,13 @@ internal sealed partial class DocumentPipeline : IDisposable
             "completed", "Document types identified",
             $"Preparing fields for {assignedTypes.Length} document types", 0,
             null, null, null, assignedTypes));
-        var schemaProgress = new BootstrapSchemaProgress(assignedTypes.Length);
-        var setupTimes = new SetupStepTimes(bootstrapTimer);
-        var setupEvidence = new Dictionary<string, IReadOnlyList<int?>>(StringComparer.OrdinalIgnoreCase);
-        var setupDesignDocuments = new Dictionary<string, IReadOnlyList<IReadOnlyList<PageResult>>>(StringComparer.OrdinalIgnoreCase);
-        var wholeTokens = new int?[groups.Count];
-        var samples = new SetupSampleLedger(setupJournal, workItemKeys, [.. groups.Select(group => group.Pages)]);
-        bool fasterQuestion = semanticScope.ExtractionPreference == "faster";
+        schemaProgress = new BootstrapSchemaProgress(assignedTypes.Length);
+        setupTimes = new SetupStepTimes(timer);
+        setupEvidence = new Dictionary<string, IReadOnlyList<int?>>(StringComparer.OrdinalIgnoreCase);
+        setupDesignDocuments = new Dictionary<string, IReadOnlyList<IReadOnlyList<PageResult>>>(StringComparer.OrdinalIgnoreCase);
+        wholeTokens = new int?[groups.Count];
+        samples = new SetupSampleLedger(setupJournal, workItemKeys, [.. groups.Select(group => group.Pages)]);
+        fasterQuestion = semanticScope.ExtractionPreference == "faster";
 
         IProgressSink? setupMeasuring = ProgressStream.Phase("Measuring the samples");
         if (useSetupReasoner)
@@ -139,7 +138,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     .Where(index => string.Equals(assignments[index], type, StringComparison.OrdinalIgnoreCase)
                         && wholeTokens[index] is null)];
                 if (ofType.Length == 0) continue;
-                SetupDesignEvidence evidence = await SetupDesignEvidenceAsync([.. ofType.Select(index => groups[index].Pages)], CountSetupEvidenceTokensAsync, cancellationToken);
+                SetupDesignEvidence evidence = await SetupDesignEvidenceAsync([.. ofType.Select(index => groups[index].Pages)], pipeline.CountSetupEvidenceTokensAsync, cancellationToken);
                 setupEvidence[type] = evidence.Counts;
                 setupDesignDocuments[type] = evidence.Documents;
                 // The two lists can differ in length, so the loop stops at the shorter one. Any
@@ -150,7 +149,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
         }
 
-        string?[] tableDeferred = new string[groups.Count];
+        tableDeferred = new string[groups.Count];
         // Documents still lacking a whole token count are the long ones. During setup their tables
         // are read from the first pages only.
         int summarisedGroups = Enumerable.Range(0, groups.Count).Count(index => wholeTokens[index] is null);
@@ -159,32 +158,32 @@ internal sealed partial class DocumentPipeline : IDisposable
         setupMeasuring.Dispose();
         IProgressSink? setupLoading = ProgressStream.Phase("Loading the setup model");
         using IDisposable? setupReasonerDevice = useSetupReasoner && !allTypesRestored
-            ? await BorrowReasonerDeviceAsync(cancellationToken,
+            ? await pipeline.BorrowReasonerDeviceAsync(cancellationToken,
                 SetupVisualEvidenceEnabled() ? 11 * 1024 : 10 * 1024)
             : null;
         // When every type was restored from the journal, no reasoner or device is borrowed,
         // because nothing needs designing.
-        await using FilingAdvisorClient.SetupSchemaSession? setupReasoner = useSetupReasoner && !allTypesRestored
+        await using FilingAdvisorClient.SetupSchemaSession? ownedSetupReasoner = setupReasoner = useSetupReasoner && !allTypesRestored
             ? await FilingAdvisorClient.StartSetupSchemaSessionAsync(cancellationToken,
-                _semantic.RecordDeviceBorrowerFailure,
-                SetupVisualEvidenceEnabled(), Reasoner, ReasonerUse.SetupDesign)
+                pipeline._semantic.RecordDeviceBorrowerFailure,
+                SetupVisualEvidenceEnabled(), pipeline.Reasoner, ReasonerUse.SetupDesign)
             : null;
         setupLoading.Dispose();
-        SetupDesignMode setupDesignSetting = _semantic.SetupDesign;
-        int designsAtOnce = SetupDesignsAtOnce(_semantic.SetupDesignsAtOnce,
-            setupReasoner is not null && Reasoner is not null, assignedTypes.Length);
-        bool sideBySide = designsAtOnce > 1;
-        FilingAdvisorClient.SetupSchemaSession? sharedSetupReasoner = setupReasoner;
+        SetupDesignMode setupDesignSetting = pipeline._semantic.SetupDesign;
+        designsAtOnce = SetupDesignsAtOnce(pipeline._semantic.SetupDesignsAtOnce,
+            setupReasoner is not null && pipeline.Reasoner is not null, assignedTypes.Length);
+        sideBySide = designsAtOnce > 1;
+        sharedSetupReasoner = setupReasoner;
         if (setupReasoner is not null)
-            ConfigureSetupSession(setupReasoner, designsAtOnce);
-        ISetupDesignProgress? design = setupReasoner is null || setupDesignSetting == SetupDesignMode.Off
+            pipeline.ConfigureSetupSession(setupReasoner, designsAtOnce);
+        design = setupReasoner is null || !SetupDesignQuestions.Enabled(!setupReasoner.OnGraphicsCard, setupDesignSetting)
             ? null : StartSetupDesignProgress(assignedTypes, designsAtOnce, schemaProgress,
                 reportActivity);
-        List<Func<ValueTask>> pendingSchemaFinalizers = [];
-        bool overlapLocalSchemas = false;
-        AmdIntelSetupOnCard.DesignFirst? designFirst = null;
+        pendingSchemaFinalizers = [];
+        overlapLocalSchemas = false;
+        designFirst = null;
         if (setupReasoner is not null)
-            EngineLog.Write($"Setup devices: reasoner={EngineLogTerm.Word(setupReasoner.DeviceWord)} recipe={EngineLogTerm.Word(setupReasoner.RecipeWord)} reader={EngineLogTerm.Word(!_semantic.PlannedOnProcessor ? ResourceBudget.SelectedNonNvidiaAdapter() is null ? "graphics-card" : "vulkan-card" : "processor")} ocr={EngineLogTerm.Word(OcrContract.RequestedProvider is { Length: > 0 } provider ? provider : "default")} profile={EngineLogTerm.Word(semanticScope.ExtractionPreference)} types={assignedTypes.Length} documents={groups.Count}");
+            EngineLog.Write($"Setup devices: reasoner={EngineLogTerm.Word(setupReasoner.DeviceWord)} recipe={EngineLogTerm.Word(setupReasoner.RecipeWord)} reader={EngineLogTerm.Word(!pipeline._semantic.PlannedOnProcessor ? ResourceBudget.SelectedNonNvidiaAdapter() is null ? "graphics-card" : "vulkan-card" : "processor")} ocr={EngineLogTerm.Word(OcrContract.RequestedProvider is { Length: > 0 } provider ? provider : "default")} profile={EngineLogTerm.Word(semanticScope.ExtractionPreference)} types={assignedTypes.Length} documents={groups.Count}");
         // The overlap is considered only for a single design at a time on the vendor card and
         // outside the faster profile. Side-by-side designs already occupy the card.
         if (setupReasoner is not null
@@ -192,11 +191,11 @@ internal sealed partial class DocumentPipeline : IDisposable
             && !sideBySide
             && semanticScope.ExtractionPreference != "faster")
         {
-            var (residentFreeMiB, residentMeasured) = _freeCardMemory();
-            int accountedReaders = _semantic.PlannedOnProcessor
+            var (residentFreeMiB, residentMeasured) = pipeline._freeCardMemory();
+            int accountedReaders = pipeline._semantic.PlannedOnProcessor
                 ? 0
-                : ResourceBudget.Detect().SemanticConcurrency(gpu: true);
-            AmdIntelSetupOnCard.OverlapPlan overlap = _semantic.PlannedOnProcessor
+                : ResourceBudget.Detect().SemanticConcurrency(usesGpu: true);
+            AmdIntelSetupOnCard.OverlapPlan overlap = pipeline._semantic.PlannedOnProcessor
                 ? new(0, false, residentFreeMiB)
                 : AmdIntelSetupOnCard.Plan(
                     residentFreeMiB, residentMeasured, accountedReaders);
@@ -209,7 +208,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                     ? overlap.OcrLaneOnCard ? "reader-and-ocr-lane-beside-reasoner"
                         : "reader-beside-reasoner-ocr-on-processor"
                     : "serial-on-card")} reader_slots={overlap.ReaderSlots} (account {accountedReaders}) card_ocr_lane={overlap.OcrLaneOnCard} design_first={EngineLogTerm.Word(designFirst is null ? "off" : "one-read-while-designing")}; judged on {residentFreeMiB} MiB free" +
-                $" with the reasoner resident (measured={residentMeasured}, reader on the card={!_semantic.PlannedOnProcessor}).");
+                $" with the reasoner resident (measured={residentMeasured}, reader on the card={!pipeline._semantic.PlannedOnProcessor}).");
             // Once overlap is chosen, the reasoner device lease is released early so the reader
             // can share the card. Without that release, reading would wait for every design to
             // finish.
@@ -221,7 +220,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             && semanticScope.ExtractionPreference != "faster"
             && setupReasoner.OnGraphicsCard)
         {
-            var (cardFreeMiB, cardMeasured) = _freeCardMemory();
+            var (cardFreeMiB, cardMeasured) = pipeline._freeCardMemory();
             // A dedicated reasoner card lease means the reasoner and reader sit on different
             // cards, so overlap needs no memory check.
             if (setupReasonerDevice is GraphicsPlacement.ReasonerCardLease lease)
@@ -231,7 +230,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
             else
             {
-                overlapLocalSchemas = GpuSetupScheduling.AdmitsReaderBesideReasoner(true, !_semantic.PlannedOnProcessor, cardFreeMiB, cardMeasured);
+                overlapLocalSchemas = GpuSetupScheduling.AdmitsReaderBesideReasoner(true, !pipeline._semantic.PlannedOnProcessor, cardFreeMiB, cardMeasured);
                 if (overlapLocalSchemas)
                 {
                     EngineLog.Write($"Setup overlap on the card: {cardFreeMiB} MiB free with the setup reasoner resident; each type's documents are read while the next type is designed.");
@@ -239,19 +238,19 @@ internal sealed partial class DocumentPipeline : IDisposable
                 }
             }
         }
-        bool overlapSchemas = overlapLocalSchemas;
-        int designsLeft = assignedTypes.Length;
+        overlapSchemas = overlapLocalSchemas;
+        designsLeft = assignedTypes.Length;
         // Processor overlap applies only to the faster profile and only when the card overlap is
         // off. The lab variable disables it only when set to exactly "0".
-        bool overlapProcessorReads = setupReasoner is { FastProcessorSetup: true }
+        overlapProcessorReads = setupReasoner is { FastProcessorSetup: true }
             && !overlapSchemas
             && semanticScope.ExtractionPreference == "faster"
             && Environment.GetEnvironmentVariable("ZALDAREN_LAB_CPU_SETUP_OVERLAP") != "0";
-        Dictionary<int, SemanticDiscoveryResult> overlappedResults = [];
-        await using OverlappedSetupReads overlappedReads = new(SupplementalCapacity, cancellationToken);
+        overlappedResults = [];
+        await using OverlappedSetupReads ownedOverlappedReads = overlappedReads = new(pipeline.SupplementalCapacity, cancellationToken);
 
         if (overlapProcessorReads)
-            EngineLog.Write("Setup overlap on the processor: each type's documents are read while the next type is designed.");
+            EngineLog.Write($"Setup overlap on the processor: each type's documents are read while the next type is designed.");
         // In the serial path, every type is designed first, and only then is the reasoner released
         // and reading started.
         if (!overlapSchemas)
@@ -259,12 +258,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             await RunBootstrapSchemaWorkAsync(
                 assignedTypes,
                 useSetupReasoner ? designsAtOnce : semanticConcurrency,
-                (type, token) => TrySchemaFirstAsync(type, groups, schemas, reportActivity,
-                    foundSchema => RecordAcceptedSchema(recordSchemaDecision, receiptsByType, foundSchema),
-                    receipt => RecordRejectedSchemaReceipt(recordSchemaDecision, receiptsByType, receipt),
-                    schemaProgress, sharedSetupReasoner,
-                    sideBySide,
-                    setupManifest, token), cancellationToken);
+                DesignSchemaAsync, cancellationToken);
             using (ProgressStream.Phase("Finishing the field lists"))
             {
                 var releaseStarted = setupTimes.Now;
@@ -281,7 +275,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             // A single missing type abandons the whole job.
             if (!useSetupReasoner && schemas.Count != totalSchemaTypes)
                 return null;
-            if (useSetupReasoner && !SetupFieldsAreDesigned())
+            if (useSetupReasoner && !SettleDesignedTypes())
                 return null;
         }
 
@@ -294,8 +288,8 @@ internal sealed partial class DocumentPipeline : IDisposable
             {
                 string type = assignments[index];
                 overlappedResults[index] = IsUnclassifiedBootstrapType(type)
-                    ? new SemanticDiscoveryResult(type, type, Array.Empty<SemanticDiscoveryField>(), false, bootstrapTimer.Elapsed.TotalMilliseconds)
-                    : await ReadGroupAsync(index, cancellationToken);
+                    ? new SemanticDiscoveryResult(type, type, Array.Empty<SemanticDiscoveryField>(), false, timer.Elapsed.TotalMilliseconds)
+                    : await ReadFastDiscoveryAsync(index, cancellationToken);
             }
             return overlappedResults;
         }
@@ -307,39 +301,34 @@ internal sealed partial class DocumentPipeline : IDisposable
             // pass. The lock is needed because a Dictionary cannot take concurrent writes.
             await Parallel.ForEachAsync(
                 Enumerable.Range(0, groups.Count),
-                new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, SupplementalCapacity), CancellationToken = cancellationToken },
-                async (groupIndex, token) =>
-                {
-                    SemanticDiscoveryResult read = await ReadGroupAsync(groupIndex, token);
-                    lock (fastResults)
-                        fastResults[groupIndex] = read;
-                });
+                new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, pipeline.SupplementalCapacity), CancellationToken = cancellationToken },
+                (groupIndex, token) => ReadFastValuesAsync(fastResults, groupIndex, token));
             return fastResults;
         }
 
-        IReadOnlyDictionary<string, string?>?[] scalarAnswers = new IReadOnlyDictionary<string, string?>?[groups.Count];
-        bool[] scalarReadCompleted = new bool[groups.Count];
-        bool[] tableReadCompleted = new bool[groups.Count];
-        bool[] scalarTruncated = new bool[groups.Count];
-        bool[] tableTruncated = new bool[groups.Count];
-        int scalarDocumentsRead = 0, tableDocumentsRead = 0;
+        scalarAnswers = new IReadOnlyDictionary<string, string?>?[groups.Count];
+        scalarReadCompleted = new bool[groups.Count];
+        tableReadCompleted = new bool[groups.Count];
+        scalarTruncated = new bool[groups.Count];
+        tableTruncated = new bool[groups.Count];
+        scalarDocumentsRead = 0; tableDocumentsRead = 0;
         // Tables are queued here only for fully measured documents whose schema has line items. In
         // the overlap path, the pipeline itself schedules the table reads.
-        int[] tableIndexes = overlapSchemas
+        tableIndexes = overlapSchemas
             ? Array.Empty<int>()
             : Enumerable.Range(0, groups.Count).Where(index =>
                 wholeTokens[index] is null
                 && schemas.TryGetValue(assignments[index], out var tableSchema)
                 && tableSchema.LineItemFields.Count > 0)
                 .ToArray();
-        int[] restoredCounted = new int[groups.Count];
+        restoredCounted = new int[groups.Count];
         if (!overlapSchemas)
-            FillFromGroup(0);
-        IReadOnlyList<SemanticLineItem>?[] tableAnswers = new IReadOnlyList<SemanticLineItem>?[groups.Count];
-        LineItemRecoveryEvidence?[] tableRecoveryEvidence = new LineItemRecoveryEvidence?[groups.Count];
-        string?[] tableRecoveryIssues = new string?[groups.Count];
-        IReadOnlyList<SemanticLineItem>?[] initialTableAnswers = new IReadOnlyList<SemanticLineItem>?[groups.Count];
-        string?[] tableReadIssue = new string?[groups.Count];
+            ReportValuesProgress(0);
+        tableAnswers = new IReadOnlyList<SemanticLineItem>?[groups.Count];
+        tableRecoveryEvidence = new LineItemRecoveryEvidence?[groups.Count];
+        tableRecoveryIssues = new string?[groups.Count];
+        initialTableAnswers = new IReadOnlyList<SemanticLineItem>?[groups.Count];
+        tableReadIssue = new string?[groups.Count];
         // In the overlap path, each type's documents are read as soon as its schema is accepted,
         // while the remaining types are still being designed.
         if (overlapSchemas)
@@ -348,22 +337,15 @@ internal sealed partial class DocumentPipeline : IDisposable
                 includesUnclassifiedType ? [.. assignedTypes, UnclassifiedDocumentType] : assignedTypes,
                 [.. assignments.Cast<string>()],
                 overlapLocalSchemas ? 1 : semanticConcurrency,
-                (type, token) => TrySchemaFirstAsync(
-                    type, groups, schemas, reportActivity,
-                    receipt => RecordAcceptedSchema(recordSchemaDecision, receiptsByType, receipt),
-                    receipt => RecordRejectedSchemaReceipt(recordSchemaDecision, receiptsByType, receipt),
-                    schemaProgress, setupReasoner, sideBySide,
-                    setupManifest, token,
-                    reportAcceptedSchema: false,
-                    assuresUniformTypes: true),
+                DesignSchemaAsync,
                 schemas.ContainsKey,
-                type => BootstrapSchemaProgress.IsCompleted(setupManifest?.TryLoad(SetupSchemaDecision.Prefix + type)),
-                RequeueIncompleteMarkedReadAsync,
-                ProcessorWithholdsProvisionAsync,
-                FillFromGroupAsync,
+                TypeHasTables,
+                ReadScalarsInTurnAsync,
+                ReadTablesInTurnAsync,
+                ReadRemainingTablesInTurnAsync,
                 cancellationToken,
-                index => schemaProgress.PlanSample(index),
-                ReaderSlotAffinity.On ? new Func<int, CancellationToken, Task<bool>>(ReadOnReaderSlotAsync) : null,
+                LineCount,
+                ReadDocumentInTurnAsync,
                 useSetupReasoner);
             if (!fastBootstrapSchemasComplete)
                 return null;
@@ -371,7 +353,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 return null;
             if (useSetupReasoner)
             {
-                if (!SetupFieldsAreDesigned())
+                if (!SettleDesignedTypes())
                     return null;
                 // Unclassified documents have no fields to read. Marking them completed with empty
                 // answers keeps them in the result instead of dropping them.
@@ -389,15 +371,11 @@ internal sealed partial class DocumentPipeline : IDisposable
             Task schemaFillTask = Parallel.ForEachAsync(
                 Enumerable.Range(0, groups.Count),
                 new ParallelOptions { MaxDegreeOfParallelism = semanticConcurrency, CancellationToken = cancellationToken },
-                async (groupIndex, _) =>
-                {
-                    GroupFillResult result = await FillFromGroupAsync(groupIndex);
-                    tableAnswers[groupIndex] = result.Items;
-                });
+                ReadScalarWorkAsync);
             // Table reads are staggered only on a single processor lane, so they do not compete
             // with scalar reads for that one slot.
-            bool staggerTableStart = _semantic.UsesGpu is false && semanticConcurrency <= 1;
-            Task tablePhaseTask = StartBootstrapTablePhaseAsync(schemaFillTask, staggerTableStart, RetryDeferredTablesAsync);
+            bool staggerTableStart = pipeline._semantic.UsesGpu is false && semanticConcurrency <= 1;
+            Task tablePhaseTask = StartBootstrapTablePhaseAsync(schemaFillTask, staggerTableStart, RunTableWork);
             await Task.WhenAll(schemaFillTask, tablePhaseTask);
         }
 
@@ -412,12 +390,10 @@ internal sealed partial class DocumentPipeline : IDisposable
                 // returned saturated provisions for its schema. Each such document is read once
                 // more.
                 await RetryIncompleteSetupReadsAsync(groups.Count, semanticConcurrency,
-                    index => scalarTruncated[index],
-                    index => tableTruncated[index] || (scalarReadCompleted[index]
-                        && schemas.TryGetValue(assignments[index], out var sampleSchema)
-                        && SaturatedScalarProvisionIdentities(scalarAnswers[index], sampleSchema).Count > 0),
-                    RequeueIncompleteMarkedReadAsync,
-                    RetryInitialMarkedReadAsync,
+                    ScalarsSettled,
+                    TablesSettled,
+                    ReadScalarsInTurnAsync,
+                    ReadTablesFromStartAsync,
                     cancellationToken);
             }
         }
@@ -439,7 +415,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             // type without a schema always counts as needing attention.
             bool designedFieldsComplete = schema?.ScalarFields.All(field => answers.TryGetValue(field, out string? cardAnswer) && !string.IsNullOrWhiteSpace(cardAnswer)) == true;
             bool sawLineItem = rows is { Count: > 0 };
-            var fields = answers.Where(answer => !string.IsNullOrWhiteSpace(answer.Value)).Select(answer => new SemanticDiscoveryField(answer.Key, answer.Value!, null)).ToArray();
+            var fields = answers.Where(answer => !string.IsNullOrWhiteSpace(answer.Value)).Select(answer => new SemanticDiscoveryField(answer.Key, schema?.Kind(answer.Key) ?? "text", answer.Value!, answer.Value!)).ToArray();
             // A document with no fields, no rows and no restored counted rows is marked as needing
             // attention even when its schema has no scalar fields.
             bool presenceOnly = fields.Length == 0 && !sawLineItem && restoredCounted[index] == 0;
@@ -450,7 +426,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             // A line-item-only schema with no scalar fields would otherwise be invisible
             // in the results window (#107): the table status alone carries its row count.
             if (fields.Length == 0 && sawLineItem)
-                fields = [new SemanticDiscoveryField("line_item_table", $"{rows!.Count} rows", null)];
+                fields = [new SemanticDiscoveryField("line_item_table", "text", $"{rows!.Count} rows", "")];
             string tableStatus = fields.Length == 0 ? "" : tableDeferred[index] is not null
                 ? tableTruncated[index]
                     ? $"; {tableDeferred[index]} deferred: truncated from the scalar read"
@@ -471,14 +447,15 @@ internal sealed partial class DocumentPipeline : IDisposable
                 ? $"first read; {tableDeferred[index]}: {(tableTruncated[index] ? "table truncated from the scalar read" : tableReadIssue[index])}{sawSummary}"
                 : $"{completedReadStatus}; {fields.Length} field(s), {(sawLineItem ? $"{rows!.Count} line items" : "no line items")}{tableStatus}{sawSummary}";
             string fileStatus = semanticStatus == "needs-attention" ? "needs-attention" : "holding-for-review";
-            return new SemanticDiscoveryResult(type, answerStatus, fields, false, bootstrapTimer.Elapsed.TotalMilliseconds, lineItems: rows, fileStatus: fileStatus, semanticStatus: semanticStatus);
+            return new SemanticDiscoveryResult(type, answerStatus, fields, false, timer.Elapsed.TotalMilliseconds, LineItems: rows);
         });
         if (samples.Progress.Restored > 0)
             EngineLog.Write($"Setup resumed from its journal: {samples.Progress.Restored} of {groups.Count} sample(s) kept their readings and were not read again.");
         // The planned vocabulary question count allows one question per 20 documents, rounded up,
         // plus one. For example, 45 documents give (45+19)/20+1 = 4.
-        Console.Error.WriteLine($"@@FAST-BOOTSTRAP@@ documents={groups.Count} types={schemas.Count} planned_vocabulary_questions={(groups.Count + 19) / 20 + 1} type_fallback_documents={plannedFallbackCount} schemas_completed={schemas.Count} schema_coverage_questions={schemaCoverageCalls} scalar_documents_completed={scalarReadCompleted.Count(completed => completed)} table_documents_completed={tableReadCompleted.Count(completed => completed)} retained_documents={result.Count} actual_calls_source=request_attempt_traces elapsed_ms={bootstrapTimer.Elapsed.TotalMilliseconds:0.###}");
+        Console.Error.WriteLine($"@@FAST-BOOTSTRAP@@ documents={groups.Count} types={schemas.Count} planned_vocabulary_questions={(groups.Count + 19) / 20 + 1} type_fallback_documents={plannedFallbackCount} schemas_completed={schemas.Count} schema_coverage_questions={schemaCoverageCalls} scalar_documents_completed={scalarReadCompleted.Count(completed => completed)} table_documents_completed={tableReadCompleted.Count(completed => completed)} retained_documents={result.Count} actual_calls_source=request_attempt_traces elapsed_ms={timer.Elapsed.TotalMilliseconds:0.###}");
 
         return result;
+    }
     }
 }
