@@ -9,7 +9,9 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentPipeline : IDisposable
 {
-    private async Task<SetupTypeDesign?> DesignSetupTypeAsync(
+    /// <summary>The setup's own form of <c>DesignSetupTypeAsync</c>: the type's name first; the
+    /// design itself is the one of the documents-first form.</summary>
+    private Task<SetupTypeDesign?> DesignSetupTypeAsync(
         string documentType,
         IReadOnlyList<IReadOnlyList<PageResult>> documents,
         IReadOnlyList<string> workItemKeys,
@@ -20,15 +22,8 @@ internal sealed partial class DocumentPipeline : IDisposable
         Action<SetupSchemaDecisionReceipt> recordSchemaDecision,
         Action? countCoverageQuestion,
         CancellationToken schemaToken)
-    {
-        var probe = setupReasoner.ProbeSchemaFields(
-            documentType,
-            setupTokenCounts,
-            schemaToken,
-            "Designing schema " + documentType);
-        var discovered = await probe.ConfigureAwait(false);
-        return new SetupTypeDesign(documentType, documents, discovered);
-    }
+        => DesignSetupTypeAsync(documents, documentType, semanticScope, setupTokenCounts, setupReasoner, design,
+            recordSchemaDecision, countCoverageQuestion, schemaToken);
 
     /// <summary>
     /// Which of the recovered documents' types this setup still has to design -
@@ -101,7 +96,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 cancellationToken, _semantic.RecordDeviceBorrowerFailure,
                 SetupVisualEvidenceEnabled(), Reasoner, ReasonerUse.SetupDesign);
             loadingFieldModel.Dispose();
-            ConfigureSetupSession(setupReasoner, initialPages: 1);
+            ConfigureSetupSession(setupReasoner, designsAtOnce: 1);
             foreach (var type in types)
             {
                 var indexes = RecoveredGroupIndexesOf(type);
@@ -150,10 +145,10 @@ internal sealed partial class DocumentPipeline : IDisposable
     {
         void Retire(bool orphan)
         {
-            tally.Blank++;
+            tally.Abstained++;
             if (orphan)
             {
-                tally.Orphaned++;
+                tally.TimedOut++;
             }
         }
 
@@ -295,38 +290,30 @@ internal sealed partial class DocumentPipeline : IDisposable
         Func<bool>? giveWay = null,
         Action? holdsSharedDevice = null)
     {
-        var setupDocuments = new List<FilingAdvisorClient.SetupDocument>();
-        foreach (var document in documents)
-        {
-            // An unclassified bootstrap type is described as not yet determined, rather than by
-            // its placeholder name.
-            var suggested = $"(setup has {(IsUnclassifiedBootstrapType(typeName) ? "not yet determined" : typeName)} document: {FieldValueLines(document, singular: true, required: false)})";
-            var lines = await GroupBoilPassCommitAsync(EvidenceOf(document), "Designing schema " + typeName, SemanticPassSchema.CaptureSuggestion, [suggested], cancellationToken);
-            setupDocuments.Add(new([.. ValueLineItems(document)], lines.Lines));
-        }
-
-        var suggestion = await _semantic.SuggestSchemaFieldsAsync(
-            typeName,
-            setupDocuments,
-            giveWay,
-            holdsSharedDevice,
-            new SemanticWorkContext(
-            semanticScope.WorkItemKey + "/schema-fields/" + DocumentSchemaRegistry.EffectiveSignature(typeName, semanticScope.DocumentTypeSignature(typeName)),
-            ["schema-fields", typeName, DocumentSchemaRegistry.EffectiveSignature(typeName, semanticScope.DocumentTypeSignature(typeName))],
-            semanticScope.ApiSemanticNotes,
-            semanticScope.Rendering,
-            semanticScope.OcrProfile,
-            semanticScope.SchemaSignatures,
-            semanticScope.ClientActivities,
-            semanticScope.ServiceProfiles),
-            cancellationToken);
-        // No suggestion is treated as a failure rather than as an empty field list.
-        if (suggestion is null)
+        // The type is designed from these documents the way setup designs a type: the documents
+        // that fit the evidence budget, on the reasoner's device, which gives way to reading.
+        var evidence = await SetupDesignEvidenceAsync(documents, CountSetupEvidenceTokensAsync, cancellationToken);
+        using var device = await BorrowReasonerDeviceAsync(cancellationToken, 11264, giveWay);
+        if (device is not GraphicsPlacement.ReasonerCardLease and not NoDeviceBorrowed)
+            holdsSharedDevice?.Invoke();
+        await using var setupReasoner = await FilingAdvisorClient.StartSetupSchemaSessionAsync(
+            cancellationToken, _semantic.RecordDeviceBorrowerFailure,
+            SetupVisualEvidenceEnabled(), Reasoner, ReasonerUse.SetupDesign);
+        ConfigureSetupSession(setupReasoner, designsAtOnce: 1);
+        var design = await DesignSetupTypeAsync(evidence.Documents, typeName, semanticScope, evidence.Counts,
+            setupReasoner, null, null, null, cancellationToken);
+        // No design is treated as a failure rather than as an empty field list.
+        if (design is null)
         {
             throw new InvalidOperationException($"The reasoner learned no fields for {typeName}, which discovery pass promises before a schema is declared.");
         }
 
-        return suggestion.Fields;
+        var suggester = new FieldSuggester
+        {
+            design = design,
+            kinds = await setupReasoner.ClassifyFieldKindsAsync(typeName, design.Discovered.DocumentFields, design.Examples, cancellationToken)
+        };
+        return [.. design.Discovered.DocumentFields.Select(suggester.BuildSuggestedField)];
     }
 
     /// <summary>
@@ -342,7 +329,7 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal static string? ReaderOwnTypeName(string? name)
     {
         if (!string.IsNullOrWhiteSpace(name) &&
-            !DocumentStore.IsNonAnswerTypeName(name) &&
+            !IsUnclassifiedBootstrapType(name) &&
             !CanonicalTypeName(name).Equals("Unclassified document", StringComparison.OrdinalIgnoreCase))
         {
             return CanonicalTypeName(name);
@@ -353,17 +340,13 @@ internal sealed partial class DocumentPipeline : IDisposable
 
     internal static bool ReadHasValuesFor(SemanticExtraction extraction, DocumentTypeSchema settled)
     {
-        var settledFieldNames = settled.Fields.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // When any settled field holds line items, only line items with at least one value decide,
-        // and header fields are ignored.
-        if (settled.Fields.Any(f => f.ContainsLineItems))
+        // A read has values for the settled schema when one of its settled fields holds a value
+        // that is not blank.
+        var filter = new SettledFieldFilter
         {
-            return extraction.LineItems.Any(item => item.Values.Count > 0);
-        }
-
-        return extraction.Fields.Any(
-            f => settledFieldNames.Contains(f.Name) &&
-                f.Confidence is null or >= SemanticReaderClient.SemanticExtractionClient.MinimumExtractionConfidence);
+            settledFieldNames = settled.Fields.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase)
+        };
+        return extraction.Fields.Any(filter.IsSettled);
     }
 
     /// <summary>
@@ -408,7 +391,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
 
         var canonical = CanonicalTypeName(named);
-        if (DocumentStore.IsNonAnswerTypeName(canonical) ||
+        if (IsUnclassifiedBootstrapType(canonical) ||
             canonical.Equals("Unclassified document", StringComparison.OrdinalIgnoreCase))
         {
             return null;
