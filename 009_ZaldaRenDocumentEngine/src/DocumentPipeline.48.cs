@@ -421,5 +421,8 @@ internal sealed partial class DocumentPipeline : IDisposable
 
         private void RecordScalarTruncation(int index, SemanticAnswerTruncatedException truncated) =>
             MarkAnswerTruncated(scalarTruncated, index, "field", truncated);
+
+        private void RecordTableTruncation(int index, SemanticAnswerTruncatedException truncated) =>
+            MarkAnswerTruncated(tableTruncated, index, "table", truncated);
     }
 }

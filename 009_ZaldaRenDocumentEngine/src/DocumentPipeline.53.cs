@@ -47,7 +47,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var existingPlan = SetupResume.Plan(savedPlan, workItemKeys);
         (List<string> Types, string[] Assignments, int FallbackCount)? bootstrap = existingPlan is { } resumed
             ? await ResumeTypeAssignmentsAsync(resumed.Vocabulary, resumed.Identities)
-            : await pipeline._semantic.BootstrapHeadersAsync(groups, headers, classificationConcurrency, cancellationToken);
+            : await AssignDocumentTypesAsync(cancellationToken);
         // Bootstrap returns null when no plan could be built, and the job then ends without
         // results.
         if (bootstrap is null) return null;
