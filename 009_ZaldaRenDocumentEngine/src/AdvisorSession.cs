@@ -136,11 +136,11 @@ internal sealed class AdvisorSession : IAsyncDisposable
     /// Asks one question and returns the answer's text. The instruction (with any guide) is the system
     /// message; evidence goes before the prompt; images ride along as PNG data. A grammar, when given,
     /// shapes the answer in place of the JSON format; a lean ask places its own page content and reads
-    /// an answer cut by the length limit.
+    /// an answer cut by the length limit. No answer cap given means the session's default.
     /// </summary>
     internal async Task<string> GenerateAsync(string prompt, JsonObject? format, CancellationToken token,
         string? system = null, string? image = null, IReadOnlyList<string>? images = null,
-        TimeSpan? timeout = null, int maxTokens = DefaultAnswerTokens, string? guide = null,
+        TimeSpan? timeout = null, int? maxTokens = null, string? guide = null,
         string? headerReserve = null, FilingAdvisorClient.LeanAsk? lean = null, string? evidence = null)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
@@ -154,7 +154,7 @@ internal sealed class AdvisorSession : IAsyncDisposable
             if (pictures.Length > 0)
                 throw new InvalidOperationException("The host's reasoner connection carries no page images.");
             var text = string.IsNullOrEmpty(instruction) ? question : instruction + "\n\n" + question;
-            var choice = await _host.CompleteHostAsync(_use, text, format?.ToJsonString(), maxTokens, -1, _reasoning, deadline.Token);
+            var choice = await _host.CompleteHostAsync(_use, text, format?.ToJsonString(), maxTokens ?? DefaultAnswerTokens, -1, _reasoning, deadline.Token);
             return choice.Content;
         }
         var content = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = question });
@@ -170,7 +170,7 @@ internal sealed class AdvisorSession : IAsyncDisposable
             ["messages"] = messages,
             ["temperature"] = 0,
             ["seed"] = 1337,
-            ["max_tokens"] = maxTokens,
+            ["max_tokens"] = maxTokens ?? DefaultAnswerTokens,
             ["chat_template_kwargs"] = new JsonObject { ["enable_thinking"] = _reasoning },
             ["cache_prompt"] = true,
         };

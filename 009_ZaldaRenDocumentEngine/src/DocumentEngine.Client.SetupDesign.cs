@@ -182,12 +182,9 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             // A supplied discovery skips the validated ask entirely and is not reported to the
             // observation again.
             var independent = independentlyDiscovered ??
-                await ReadValidatedSetupSchemaAsync((directUseful, stepToken) =>
-                    AskAsync(new("useful", type, examples, SampleLines: directUseful
-                        ? LabUsefulFieldDiscoveryPrompts.DirectSampleLines(
-                            LabUsefulSetupDesigner.Collect(examples))
-                        : null,
-                        VisualEvidence: visualEvidence.Length == 0 ? null : visualEvidence),
+                await ReadValidatedSetupSchemaAsync((retry, stepToken) =>
+                    AskAsync(new("discover-schema", type, examples, Attempt: retry ? 1 : 0,
+                        PageEvidence: visualEvidence.Length == 0 ? null : visualEvidence),
                         stepToken), cancellation.Token);
             IndependentlyDiscoveredFields = independent.DocumentFields.ToArray();
             if (independentlyDiscovered is null)
@@ -214,7 +211,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 }
                 ReferenceCandidates = candidates.Select(family => family.Id).ToArray();
                 ReferenceCheckDisposition = "matching";
-                AlignmentReviewState match;
+                SetupSchemaLibrary.Review match;
                 // The first unparseable match answer gets one retry with correction 1. A second
                 // InvalidDataException is not caught here and ends in the "refused" path.
                 for (var correction = 0;; correction++)
@@ -228,7 +225,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                     try
                     {
                         match = SetupSchemaLibrary.ParseMatch(
-                            ReferenceMatch, examples, candidates, caveatsRequired: true);
+                            ReferenceMatch, examples, candidates, blockedEvidence: true);
                         break;
                     }
                     catch (InvalidDataException) when (correction == 0)
@@ -272,7 +269,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 ReferenceVerification = verification;
                 var reviewed = SetupSchemaLibrary.ApplyVerified(
                     proposal, verification, match, independent, examples,
-                    caveatsRequired: true, independentlyDiscovered is null ? 32 : 80);
+                    blockedEvidence: true, independentlyDiscovered is null ? 32 : 80);
                 LastReferenceReview = reviewed.Review;
                 ReferenceCheckDisposition = "completed";
                 SetupQuestionObservation.Current?.Found(reviewed.Schema);

@@ -131,19 +131,13 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             ?? throw new InvalidOperationException("This setup session has no local reasoner.");
         internal string ModelIdentity { get; }
         internal string? LastFieldKindResponse { get; private set; }
-        internal async Task<IReadOnlyDictionary<string, string>> ClassifyFieldKindsAsync(
+        internal Task<IReadOnlyDictionary<string, string>> ClassifyFieldKindsAsync(
             string type,
             IReadOnlyList<string> fields,
             IReadOnlyList<string> examples,
             CancellationToken token)
-        {
-            var schema = SetupSchemaDecisionSchemas.FieldKinds();
-            var prompt = SetupFieldKinds.Prompt(type, fields, examples);
-            var response = await GenerateReasoningAsync(
-                prompt, schema, token, "field-kinds");
-            LastFieldKindResponse = response;
-            return SetupFieldKinds.Parse(response, fields);
-        }
+            // The field-kinds step, read and validated with one repair round.
+            => ReadFieldKindsAsync(type, examples, fields, token);
         internal bool FastProcessorSetup =>
             FastProcessorSetupFor(_session?.ProcessorRecipe,
                 Environment.GetEnvironmentVariable("ZALDAREN_LAB_CPU_SETUP"));

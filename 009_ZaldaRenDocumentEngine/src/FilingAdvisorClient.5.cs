@@ -52,8 +52,8 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 var proposal = await AskAsync(new SetupStepRequest("coverage", type, examples, names,
                     FamilyId: matchedReference?.Id), local.Token).ConfigureAwait(false);
                 LastCoverageProposal = proposal;
-                var proposed = SetupSchemaCoverage.Parse(proposal, names, names, examples, ignoreUnsafeGroup: true,
-                    ignoreUnsafeRestrictions: true);
+                var proposed = SetupSchemaCoverage.Parse(proposal, names, names, examples, requireEarlierTarget: true,
+                    blockedEvidence: true);
                 // Verification runs only when the model proposed at least one usable alias;
                 // otherwise Compact receives no decisions.
                 if (proposed.Length is not 0)

@@ -85,12 +85,10 @@ internal sealed partial class FilingAdvisorClient
 
         private async Task<LabUsefulFieldDiscoveryResult> DiscoverOrReviewAsync(string type, IReadOnlyList<string> examples, CancellationToken token, IReadOnlyList<IReadOnlyList<PageResult>>? sourceDocuments, LabUsefulFieldDiscoveryResult? independentlyDiscovered, bool reviewReference)
         {
-            // Image description runs first so its text can ride along with the schema question. An
-            // empty description is sent as null rather than as an empty string.
-            var visualEvidence = await DescribeSetupImagesAsync(type, examples, sourceDocuments ?? [], token);
-            var schema = await EstablishSetupSchemaAsync(type, examples,
-                (retry, readToken) => AskAsync(new SetupStepRequest("discover-schema", type, examples, null, null, null, null, null, null, null, retry ? 1 : 0, true, visualEvidence.Length == 0 ? null : visualEvidence), readToken),
-                token, sourceDocuments, independentlyDiscovered, reviewReference);
+            // The schema is learned (page images described first, then the validated ask and the
+            // optional reference review) in LearnUsefulSchemaAsync.
+            var schema = await LearnUsefulSchemaAsync(type, examples, sourceDocuments, independentlyDiscovered, token, reviewReference)
+                ?? throw new InvalidDataException("The setup schema could not be learned.");
             return _owner.AddLabHeuristicCoverage(type, schema, UsefulSourceDocumentsOrDefault(type, examples, sourceDocuments));
         }
 
@@ -113,63 +111,15 @@ internal sealed partial class FilingAdvisorClient
             }
         }
 
-        internal async Task<LabUsefulFieldDiscoveryResult> AddCriticalOmissionsAsync(string type, LabUsefulFieldDiscoveryResult discovered, IReadOnlyList<string> examples, CancellationToken token)
-        {
-            var answer = await AskAsync(new SetupStepRequest("review-critical-roles", type, examples, null, discovered), token);
-            // A null answer leaves the discovery unchanged. Malformed JSON still throws from
-            // Parse.
-            if (answer is null) return discovered;
-            using var document = JsonDocument.Parse(answer);
-            var root = document.RootElement;
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("roles", out var roles) || roles.ValueKind != JsonValueKind.Array)
-                throw new InvalidDataException("Critical-role review answer is invalid.");
-            var existing = discovered.Fields.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var added = new List<string>();
-            foreach (var item in roles.EnumerateArray())
-            {
-                if (Text(item, "status") != "missing_required") continue;
-                if (!Enum.TryParse<CriticalSetupRole>(Text(item, "roleId"), true, out var role)) continue;
-                var proposed = Text(item, "existingField")?.Trim();
-                // An existing field is reused only when it names a field already discovered,
-                // matched ignoring case.
-                var phrase = proposed is { Length: > 0 } && existing.Contains(proposed) ? proposed : null;
-                var created = Text(item, "proposedField")?.Trim();
-                var reusable = ProposedFieldIsReusable(created);
-                var field = phrase ?? (reusable ? created : null);
-                // Even a reused existing field is skipped when the proposed name is not reusable.
-                // Add returning false also drops a field already present or already added by an
-                // earlier role.
-                if (field is null || !reusable || !existing.Add(field)) continue;
-                // Fields are recorded in the catalog only after passing every check, so each
-                // accepted role is recorded once.
-                DocumentFieldCatalog.RecordApproved(CriticalRoleFields.Kind(role), field, type);
-                added.Add(field);
-            }
-            EngineLog.Write($"Setup critical-role review: {added.Count} expected role(s) filled.");
-            return added.Count == 0 ? discovered : discovered with { Fields = [.. discovered.Fields, .. added] };
-        }
+        /// <summary>The critical roles the discovered schema omits, added from cited evidence: the
+        /// critical-field check of the matched reference family.</summary>
+        internal Task<LabUsefulFieldDiscoveryResult> AddCriticalOmissionsAsync(string type, LabUsefulFieldDiscoveryResult discovered, IReadOnlyList<string> examples, CancellationToken token) =>
+            CheckCriticalFieldsAsync(discovered, examples, token);
 
-        internal async Task<IReadOnlyList<string>> MergeCoverageAsync(string type, IReadOnlyList<string> existing, IReadOnlyList<string> additional, IReadOnlyList<string> examples, Action<SetupSchemaDecisionReceipt> record, CancellationToken token, SetupSchemaLibrary.Family? matchedReference = null)
-        {
-            var lib = SetupSchemaLibrary.Load();
-            // A library review only supplies the reference when no reference is passed in. A
-            // passed reference replaces that text below.
-            var prior = matchedReference is null && lib.Review(type, examples) is { } review && lib.Families.FirstOrDefault(f => f.Id == review.FamilyId) is { } matched
-                ? ("Reference-schema ID: " + matched.Id + Environment.NewLine + "Reference fields: " + string.Join("; ", matched.Roles.Select(r => r.Field)) + Environment.NewLine + "The latest corrected reference fields supersede older examples. Preserve coverage that still applies and add only clear or independently observed non-duplicate omissions.")
-                : null;
-            if (matchedReference is not null)
-                prior = "Independently reviewed reference-schema ID: " + matchedReference.Id + Environment.NewLine + "Independently reviewed reference fields: " + string.Join("; ", matchedReference.Roles.Select(role => role.Field));
-            var step = new SetupStepRequest("merge-schema-coverage", type, examples, [.. existing], PriorAnswer: prior, PageEvidence: string.Join('\n', additional));
-            var answer = await AskAsync(step, token);
-            if (answer is null)
-                return [.. existing.Concat(additional).Distinct(StringComparer.OrdinalIgnoreCase)];
-            // This count of trimmed, non-empty, case-insensitive inputs decides whether the
-            // receipt reports expanded, filtered or preserved coverage.
-            var before = new HashSet<string>(existing.Concat(additional).Where(value => value.Trim().Length > 0).Select(value => value.Trim()), StringComparer.OrdinalIgnoreCase);
-            var merged = SetupSchemaProposal.TrimFlatFields(SetupSchemaProposal.Adjudicate(SetupSchemaProposal.Parse(answer), type, examples).Item1.Item1);
-            record(new("merge-coverage", prior ?? "Label-graded observed coverage", step.Evidence + Environment.NewLine + string.Join(Environment.NewLine, examples), "", answer, existing, additional, merged, before.Count < merged.Count ? "Expanded coverage" : before.Count > merged.Count ? "Filtered coverage" : "Coverage preserved"));
-            return merged;
-        }
+        /// <summary>Merges additional coverage into the existing fields: the coverage consolidation,
+        /// guided by the matched reference family when one is given.</summary>
+        internal Task<IReadOnlyList<string>> MergeCoverageAsync(string type, IReadOnlyList<string> existing, IReadOnlyList<string> additional, IReadOnlyList<string> examples, Action<SetupSchemaDecisionReceipt> record, CancellationToken token, SetupSchemaLibrary.Family? matchedReference = null) =>
+            ConsolidateCoverageAsync(type, existing, additional, examples, matchedReference, record, token);
 
         public async ValueTask DisposeAsync()
         {
