@@ -113,6 +113,49 @@ internal sealed partial class DocumentPipeline : IDisposable
             this.setupJournal = setupJournal;
         }
 
+        private BootstrapState? _tableState;
+
+        /// <summary>The run as its table workers (TableExtraction, LineItemRecovery) see it: the same
+        /// per-document slots, the pages a table is read from, and the run's progress report.</summary>
+        private BootstrapState TableState => LazyInitializer.EnsureInitialized(ref _tableState, () => new BootstrapState
+        {
+            Owner = new BootstrapState.Job
+            {
+                engine = pipeline,
+                groups = groups,
+                semanticScope = semanticScope,
+                reportActivity = reportActivity,
+                setupJournal = setupJournal!,
+            },
+            assignments = assignments,
+            headers = headers,
+            surveyHeaders = surveyHeaders,
+            initialTableAnswers = initialTableAnswers,
+            tableAnswers = tableAnswers,
+            tableRecoveryEvidence = tableRecoveryEvidence,
+            tableRecoveryIssues = tableRecoveryIssues,
+            tableTruncated = tableTruncated,
+            allTypesRestored = allTypesRestored,
+            samples = samples,
+            timer = timer,
+            WorkPages = TableReadPages,
+            SamplePages = ReadingKeyFor,
+            // The workers count a finished table on their own view; the run's count goes up with it.
+            PublishProgress = index =>
+            {
+                Interlocked.Increment(ref tableDocumentsRead);
+                ReportValuesProgress(index);
+            },
+        })!;
+
+        /// <summary>Reads one document's table: the first read of its rows, then the recovery of
+        /// rows the first read got grossly wrong.</summary>
+        private async Task ReadTableAnswersAsync(int index, CancellationToken token)
+        {
+            await new TableExtraction { index = index, token = token, State = TableState }.ExtractTableAsync();
+            await new LineItemRecovery { index = index, token = token, State = TableState }.RecoverAsync();
+        }
+
         /// <summary>Starts the processor read of every document of a type whose fields are ready,
         /// beside the design of the next type.</summary>
         private void StartOverlappedReads(string documentType)
