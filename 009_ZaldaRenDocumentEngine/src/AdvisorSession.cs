@@ -71,9 +71,11 @@ internal sealed class AdvisorSession : IAsyncDisposable
     }
 
     /// <summary>Starts the runtime's llama-server with the model on a free local port and waits until it
-    /// answers its health check; the child is tracked by the owner's lifetime.</summary>
+    /// answers its health check; the child is tracked by the owner's lifetime. With a projector the
+    /// model reads page images.</summary>
     internal static async Task<AdvisorSession> StartAsync(FilingAdvisorClient.RuntimeChoice runtime, string model,
-        ChildProcessLifetime lifetime, CancellationToken token, bool reasoning = false, int contextLimit = 16384)
+        ChildProcessLifetime lifetime, CancellationToken token, bool reasoning = false, int contextLimit = 16384,
+        string? projector = null)
     {
         int port;
         using (var probe = new TcpListener(IPAddress.Loopback, 0))
@@ -94,13 +96,18 @@ internal sealed class AdvisorSession : IAsyncDisposable
             "--ctx-size", contextLimit.ToString(System.Globalization.CultureInfo.InvariantCulture),
             "--n-gpu-layers", runtime.UsesGpu ? "999" : "0", "--jinja", "--api-key", apiKey])
             start.ArgumentList.Add(argument);
+        if (projector is not null)
+        {
+            start.ArgumentList.Add("--mmproj");
+            start.ArgumentList.Add(projector);
+        }
         var process = Process.Start(start) ?? throw new InvalidOperationException("The filing advisor's runtime did not start.");
         lifetime.TryTrack(process);
         process.BeginErrorReadLine();
         process.BeginOutputReadLine();
         var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
-        var session = new AdvisorSession(null, ReasonerUse.FilingSelection, reasoning, process, http, false, runtime, contextLimit);
+        var session = new AdvisorSession(null, ReasonerUse.FilingSelection, reasoning, process, http, projector is not null, runtime, contextLimit);
         try
         {
             var clock = Stopwatch.StartNew();

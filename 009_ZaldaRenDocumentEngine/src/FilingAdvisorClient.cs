@@ -61,7 +61,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 }
                 EngineLog.Write($"AI reviewer started: the host's reasoner with source images");
                 return new AiReviewSession(hostOwner, session, releaseFailure,
-                    imagesRequested: false);
+                    readsText: false);
             }
             catch
             {
@@ -88,10 +88,10 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             AdvisorSession session = await AdvisorSession.StartAsync(
                 new RuntimeChoice(configuration.Runtime, true, null, false),
                 configuration.Model, owner._processLifetime, token, true,
-                false, projector, false, 4096, null);
+                projector: projector);
             EngineLog.Write($"AI reviewer started: Bonsai-2-27B-PQ2_0 with source images");
             return new AiReviewSession(owner, session, releaseFailure,
-                imagesRequested: false);
+                readsText: false);
         }
         // A child that failed to shut down must be released by the caller.
         catch (AdvisorShutdownException ex)
@@ -163,7 +163,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             AdvisorSession session = AdvisorSession.BeginOwnedInProcess(
                 reviewer.Client, timeToFirstTokenMs: 0,
                 ownedSummary: ProcessorReviewer.ReviewerIdentity(reviewer.Handle));
-            return new AiReviewSession(owner, session, releaseFailure, imagesRequested: false);
+            return new AiReviewSession(owner, session, releaseFailure, readsText: true);
         }
         catch
         {
@@ -192,8 +192,10 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         string prompt = BuildPrompt(job, examples);
         JsonObject schema = BuildSchema(job);
         string answer;
+        string modelIdentity;
         if (reasoner is not null)
         {
+            modelIdentity = reasoner.ReasonerIdentity;
             // The host's reasoner answers the same text prompt and schema.
             MeteredChoice choice = await reasoner.CompleteHostAsync(
                 ReasonerUse.FilingSelection, prompt, schemaJson: schema.ToJsonString(),
@@ -210,6 +212,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
             catch (ProcessorReviewer.DecisionUnavailableException ex) { throw new FilingAdvisorSelectionException(ex.Message); }
             // await using disposes the loaded reviewer after the completion, including when it
             // throws or is cancelled.
+            modelIdentity = ProcessorReviewer.ReviewerIdentity(reviewer.Handle);
             await using (reviewer)
                 answer = await reviewer.Client.CompleteFullAsync(
                     prompt, maxTokens: 65536, minTokens: -1, cancellationToken);
@@ -226,11 +229,12 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         // The Bonsai route returns from here with its own result, so the compile step below runs
         // only for the host reasoner and processor routes.
         return await RunAsync(() => ProposeCoreAsync(
-            configuration, model, projector, prompt, schema, cancellationToken));
+            job, configuration, model, projector, prompt, schema, cancellationToken), cancellationToken);
         }
         // Compile throws when it refuses the selection, and ParseSelection throws on a null
         // result.
-        return FilingAdvisorCompiler.Compile(ParseSelection(answer), job);
+        FilingAdvisorSelection selection = ParseSelection(answer);
+        return new FilingAdvisorResult(FilingAdvisorCompiler.Compile(selection, job), selection, modelIdentity, PromptContract, false);
     }
 
     /// <summary>One repair turn: null when the answer compiles, else a
