@@ -141,7 +141,7 @@ internal sealed class AdvisorSession : IAsyncDisposable
 
     /// <summary>
     /// Asks one question and returns the answer's text. The instruction (with any guide) is the system
-    /// message; evidence goes before the prompt; images ride along as PNG data. A grammar, when given,
+    /// message; evidence goes before the prompt; images ride along as the PNG data URLs they are given. A grammar, when given,
     /// shapes the answer in place of the JSON format; a lean ask places its own page content and reads
     /// an answer cut by the length limit. No answer cap given means the session's default.
     /// </summary>
@@ -166,7 +166,7 @@ internal sealed class AdvisorSession : IAsyncDisposable
         }
         var content = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = question });
         foreach (var picture in pictures)
-            content.Add(new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = "data:image/png;base64," + picture } });
+            content.Add(new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = picture } });
         var messages = new JsonArray(
             new JsonObject { ["role"] = "system", ["content"] = instruction },
             new JsonObject { ["role"] = "user", ["content"] = content });

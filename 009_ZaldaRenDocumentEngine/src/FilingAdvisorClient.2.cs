@@ -519,5 +519,21 @@ sealed partial class FilingAdvisorClient : IDisposable
                 [.. Enumerable.Range(1, pngDataUrls.Count)
                     .Select(number => LeanReviewPrompt.PageLabel(number, pngDataUrls.Count))],
                 task);
+
+        /// <summary>
+        /// The user turn of a lean ask: each page's label, then its image, in page order, and the
+        /// task last.
+        /// </summary>
+        internal static JsonArray Pages(IReadOnlyList<string> pngDataUrls, IReadOnlyList<string> labels, string task)
+        {
+            var content = new JsonArray();
+            for (var index = 0; index < pngDataUrls.Count; index++)
+            {
+                content.Add(new JsonObject { ["type"] = "text", ["text"] = labels[index] });
+                content.Add(new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = pngDataUrls[index] } });
+            }
+            content.Add(new JsonObject { ["type"] = "text", ["text"] = task });
+            return content;
+        }
     }
 }
