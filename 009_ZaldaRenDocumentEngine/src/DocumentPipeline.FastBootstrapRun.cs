@@ -27,6 +27,20 @@ internal sealed partial class DocumentPipeline : IDisposable
     }
 
     /// <summary>
+    /// Runs a bootstrap read that says whether rows remain to be read, and tells whether it completed:
+    /// finished with nothing left to read. A truncated answer is handed to the truncation callback
+    /// and reads as not completed; any other failure propagates.
+    /// </summary>
+    internal static async Task<bool> TryCompleteBootstrapReadAsync(
+        Func<Task<bool>> read,
+        CancellationToken token,
+        Action<SemanticAnswerTruncatedException>? truncated = null)
+    {
+        var more = true;
+        return await TryCompleteBootstrapReadAsync(async () => { more = await read(); }, token, truncated) && !more;
+    }
+
+    /// <summary>
     /// One job's fast setup bootstrap (PrepareFastBootstrapDiscoveriesAsync): the job's arguments and
     /// every value its steps share, so the steps (type assignment, schema design, field and table
     /// reads, journaling) run as members of one run.
