@@ -71,9 +71,11 @@ internal sealed class AdvisorSession : IAsyncDisposable
     }
 
     /// <summary>Starts the runtime's llama-server with the model on a free local port and waits until it
-    /// answers its health check; the child is tracked by the owner's lifetime.</summary>
+    /// answers its health check; the child is tracked by the owner's lifetime. With a projector the
+    /// model reads page images.</summary>
     internal static async Task<AdvisorSession> StartAsync(FilingAdvisorClient.RuntimeChoice runtime, string model,
-        ChildProcessLifetime lifetime, CancellationToken token, bool reasoning = false, int contextLimit = 16384)
+        ChildProcessLifetime lifetime, CancellationToken token, bool reasoning = false, int contextLimit = 16384,
+        string? projector = null)
     {
         int port;
         using (var probe = new TcpListener(IPAddress.Loopback, 0))
@@ -94,13 +96,18 @@ internal sealed class AdvisorSession : IAsyncDisposable
             "--ctx-size", contextLimit.ToString(System.Globalization.CultureInfo.InvariantCulture),
             "--n-gpu-layers", runtime.UsesGpu ? "999" : "0", "--jinja", "--api-key", apiKey])
             start.ArgumentList.Add(argument);
+        if (projector is not null)
+        {
+            start.ArgumentList.Add("--mmproj");
+            start.ArgumentList.Add(projector);
+        }
         var process = Process.Start(start) ?? throw new InvalidOperationException("The filing advisor's runtime did not start.");
         lifetime.TryTrack(process);
         process.BeginErrorReadLine();
         process.BeginOutputReadLine();
         var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
-        var session = new AdvisorSession(null, ReasonerUse.FilingSelection, reasoning, process, http, false, runtime, contextLimit);
+        var session = new AdvisorSession(null, ReasonerUse.FilingSelection, reasoning, process, http, projector is not null, runtime, contextLimit);
         try
         {
             var clock = Stopwatch.StartNew();
@@ -134,13 +141,13 @@ internal sealed class AdvisorSession : IAsyncDisposable
 
     /// <summary>
     /// Asks one question and returns the answer's text. The instruction (with any guide) is the system
-    /// message; evidence goes before the prompt; images ride along as PNG data. A grammar, when given,
+    /// message; evidence goes before the prompt; images ride along as the PNG data URLs they are given. A grammar, when given,
     /// shapes the answer in place of the JSON format; a lean ask places its own page content and reads
-    /// an answer cut by the length limit.
+    /// an answer cut by the length limit. No answer cap given means the session's default.
     /// </summary>
     internal async Task<string> GenerateAsync(string prompt, JsonObject? format, CancellationToken token,
         string? system = null, string? image = null, IReadOnlyList<string>? images = null,
-        TimeSpan? timeout = null, int maxTokens = DefaultAnswerTokens, string? guide = null,
+        TimeSpan? timeout = null, int? maxTokens = null, string? guide = null,
         string? headerReserve = null, FilingAdvisorClient.LeanAsk? lean = null, string? evidence = null)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
@@ -154,12 +161,12 @@ internal sealed class AdvisorSession : IAsyncDisposable
             if (pictures.Length > 0)
                 throw new InvalidOperationException("The host's reasoner connection carries no page images.");
             var text = string.IsNullOrEmpty(instruction) ? question : instruction + "\n\n" + question;
-            var choice = await _host.CompleteHostAsync(_use, text, format?.ToJsonString(), maxTokens, -1, _reasoning, deadline.Token);
+            var choice = await _host.CompleteHostAsync(_use, text, format?.ToJsonString(), maxTokens ?? DefaultAnswerTokens, -1, _reasoning, deadline.Token);
             return choice.Content;
         }
         var content = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = question });
         foreach (var picture in pictures)
-            content.Add(new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = "data:image/png;base64," + picture } });
+            content.Add(new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = picture } });
         var messages = new JsonArray(
             new JsonObject { ["role"] = "system", ["content"] = instruction },
             new JsonObject { ["role"] = "user", ["content"] = content });
@@ -170,7 +177,7 @@ internal sealed class AdvisorSession : IAsyncDisposable
             ["messages"] = messages,
             ["temperature"] = 0,
             ["seed"] = 1337,
-            ["max_tokens"] = maxTokens,
+            ["max_tokens"] = maxTokens ?? DefaultAnswerTokens,
             ["chat_template_kwargs"] = new JsonObject { ["enable_thinking"] = _reasoning },
             ["cache_prompt"] = true,
         };
