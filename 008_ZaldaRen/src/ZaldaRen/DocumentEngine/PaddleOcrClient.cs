@@ -419,7 +419,7 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                         decodeWorkingSetBytes,
                         cancellationToken,
                         requiresWarmup: !worker.HasWarmed);
-                    OcrPageResult first;
+                    FocusedOcrResult first;
                     try
                     {
                         // The first pass reads at scale 2 with median kernel 3. The scale 4 pass
