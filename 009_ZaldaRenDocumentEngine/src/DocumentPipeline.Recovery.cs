@@ -9,6 +9,10 @@ internal sealed partial class DocumentPipeline : IDisposable
 {
     private sealed partial class TableExtraction
     {
+        public int index;
+        public CancellationToken token;
+        public BootstrapState State = null!;
+
         /// <summary>
         /// Reads the line-item table for one document: a bounded whole-table read first, then
         /// separate reads for continuation pages whose rows that read did not already cite, and
@@ -16,12 +20,12 @@ internal sealed partial class DocumentPipeline : IDisposable
         /// </summary>
         internal async Task ExtractTableAsync()
         {
-            var documentType = apou.assignments[index];
-            var pages = apou.WorkPages(index);
+            var documentType = State.assignments[index];
+            var pages = State.WorkPages(index);
             // True when only some of the group's pages are worked on; such a read is never marked
             // as complete text evidence and leaves a deferral reason for the table.
-            var opening = pages.Count < apou.Owner.groups[index].Pages.Count;
-            var context = apou.Owner.semanticScope.ForDocument(pages);
+            var opening = pages.Count < State.Owner.groups[index].Pages.Count;
+            var context = State.Owner.semanticScope.ForDocument(pages);
             // A single page is sent as plain spatial text; several pages get numbered separators,
             // e.g. "--- DOCUMENT PAGE 2 OF 3 ---", so rows can be tied back to a page.
             var tableText = pages.Count == 1 ? BuildSpatialText(pages[0]) : string.Join("\n\n",
@@ -31,19 +35,19 @@ internal sealed partial class DocumentPipeline : IDisposable
             // an issue last is the one kept here.
             string? firstReadIssue = null;
             var first = await ReadBootstrapTableWithBoundedRegionsAsync(null, true, true,
-                apou.Owner.engine._helpers?.Count ?? 0, pages,
+                State.Owner.engine._helpers?.Count ?? 0, pages,
                 ReadWholeTableAsync,
                 readToken => BuildTableEvidenceAsync(pages,
                     [SemanticExtractionClient.DiscoveredLineItemSchema(documentType)],
-                    apou.Owner.engine._semantic, readToken),
+                    State.Owner.engine._semantic, readToken),
                 (evidence, readToken) => !evidence.IsComplete
                     ? ReadWholeTableAsync(readToken)
-                    : apou.Owner.engine._semantic.ExtractDiscoveredLineItemRegionsAsync(
+                    : State.Owner.engine._semantic.ExtractDiscoveredLineItemRegionsAsync(
                         documentType,
                         evidence.Regions,
                         readToken,
                         evidence.IsComplete,
-                        apou.Owner.semanticScope.ForDocument(pages),
+                        State.Owner.semanticScope.ForDocument(pages),
                         pages.Select(page => page.PreviewPath).ToArray(),
                         pages.Select(page => EnhancedOcrEvidence.ReadingContext(page)).ToArray(),
                         issue => firstReadIssue = issue),
@@ -65,7 +69,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 // Continuation pages are read in parallel, each alone with only its own preview,
                 // and without a complete-evidence claim.
                 var continuationRows = await Task.WhenAll(continuationPages.Select((page, at) =>
-                    apou.Owner.engine._semantic.ExtractDiscoveredLineItemsAsync(
+                    State.Owner.engine._semantic.ExtractDiscoveredLineItemsAsync(
                         documentType,
                         BuildSpatialText(page),
                         [page.PreviewPath],
@@ -76,7 +80,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                         issue => continuationReadIssues[at] = issue)));
                 tableRows = MergeFastBootstrapContinuationRows(first, continuationRows);
             }
-            apou.initialTableAnswers[index] = tableRows;
+            State.initialTableAnswers[index] = tableRows;
             // The first read's issue comes before the continuation issues; nulls and repeated
             // texts are dropped before joining with spaces.
             var issues = continuationReadIssues
@@ -86,16 +90,16 @@ internal sealed partial class DocumentPipeline : IDisposable
                 .ToArray();
             // Null rather than an empty string when nothing was reported, so callers can test for
             // no issue.
-            apou.tableReadIssue[index] = issues.Length == 0 ? null : string.Join(" ", issues);
-            apou.tableDeferred[index] = opening
-                ? SetupTableDeferredReason(pages.Count, apou.Owner.groups[index].Pages.Count)
+            State.tableReadIssue[index] = issues.Length == 0 ? null : string.Join(" ", issues);
+            State.tableDeferred[index] = opening
+                ? SetupTableDeferredReason(pages.Count, State.Owner.groups[index].Pages.Count)
                 : null;
 
             // Fallback for the bounded read and for region reads whose evidence is incomplete; the
             // text counts as complete only for a whole document whose page text passes the
             // completeness check.
             Task<IReadOnlyList<SemanticLineItem>> ReadWholeTableAsync(CancellationToken readToken) =>
-                apou.Owner.engine._semantic.ExtractDiscoveredLineItemsAsync(
+                State.Owner.engine._semantic.ExtractDiscoveredLineItemsAsync(
                     documentType,
                     tableText,
                     pages.Select(page => page.PreviewPath).ToArray(),
@@ -107,7 +111,14 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
 
         internal void RecordTruncation(SemanticAnswerTruncatedException truncated) =>
-            MarkAnswerTruncated(apou.tableTruncated, index, "table", truncated);
+            MarkAnswerTruncated(State.tableTruncated, index, "table", truncated);
+    }
+
+    /// <summary>Marks one document's answer part as cut off at the answer ceiling, and logs what was cut.</summary>
+    private static void MarkAnswerTruncated(bool[] truncated, int index, string part, SemanticAnswerTruncatedException exception)
+    {
+        truncated[index] = true;
+        EngineLog.Write($"Setup {EngineLogTerm.Word(part)} answer of document {index + 1} ran out of room ({EngineLogTerm.Word(exception.Kind)}, {exception.Pages} page(s), limit {exception.AnswerTokenLimit} tokens).");
     }
 
     /// <summary>
@@ -199,15 +210,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             if (typeReasoner is not null)
                 return await typeReasoner.DiscoverTypesAsync(batch, token);
 
-            // Only the first page of each group in the batch forms the semantic scope; this
-            // assumes the batch lines up with the groups from startIndex on.
-            var firstPages = State.Owner.groups
-                .Skip(startIndex)
-                .Take(batch.Count)
-                .Select(group => group.Pages[0])
-                .ToArray();
-            return await State.Owner.engine._semantic.DiscoverDetailedDocumentTypesFromListAsync(
-                batch, token, State.Owner.semanticScope.ForDocument(firstPages));
+            return await State.Owner.engine._semantic.DiscoverDetailedDocumentTypesFromListAsync(batch, token);
         }
 
         internal void ReportTypeListProgress(int documentsRead, int previewIndex)
@@ -242,9 +245,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
             if (typeReasoner is null)
             {
-                return State.Owner.engine._semantic.ConsolidateDocumentTypeVocabularyAsync(batch, token,
-                    State.Owner.semanticScope.ForDocument(
-                        State.Owner.groups.Select(group => group.Pages[0]).ToArray()));
+                return State.Owner.engine._semantic.ConsolidateDocumentTypeVocabularyAsync(batch, token);
             }
             return typeReasoner.ConsolidateTypesAsync(batch, token);
         }
