@@ -624,4 +624,19 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
         return Health();
     }
+
+    /// <summary>
+    /// Waits until the page reader that a background re-read's field reading rests on has warmed;
+    /// a failed warm-up lets the re-read go on and meet its own failure.
+    /// </summary>
+    internal async Task FieldReaderReadyAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            if (_ocr is not null) await _ocr.Ready.WaitAsync(cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException and not OutOfMemoryException)
+        {
+        }
+    }
 }
