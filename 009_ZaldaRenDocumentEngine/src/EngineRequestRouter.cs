@@ -222,7 +222,7 @@ internal sealed partial class EngineRequestRouter
         }
         else
         {
-            await pipeline.EndFiniteOcrCapacityAsync(owner);
+            await pipeline.EndFiniteOcrPhaseAsync(owner, CancellationToken.None);
             // The parked count is removed exactly once. A second end for the same owner finds
             // nothing and starts no readers.
             if (_knownRunAfterOcr.TryRemove(owner, out var storedContinuation))

@@ -1,0 +1,18 @@
+namespace ZaldaRen.DocumentEngine;
+
+internal sealed partial class DocumentPipeline
+{
+    /// <summary>The open classification of one text: the kind the reader names, or empty when it names none.</summary>
+    internal async Task<string> ClassifyOpenAsync(string text, CancellationToken cancellationToken, SemanticWorkContext context)
+        => await _semantic!.ClassifyAsync(text, cancellationToken, context) ?? string.Empty;
+
+    /// <summary>The pages of one finite-folder source file; null when the file cannot be counted.</summary>
+    internal static int? CountFiniteSourcePages(string file)
+    {
+        try { return EngineHostDefaults.PageRaster.PageCount(file); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return null;
+        }
+    }
+}
