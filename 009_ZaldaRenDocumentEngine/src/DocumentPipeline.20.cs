@@ -222,7 +222,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             foreach (var indexedRow in indexedPage.NumericRows(valuesKey))
             {
                 var row = indexedRow.Row;
-                var rowText = indexedRow.RowText;
+                var rowText = indexedRow.Description;
                 // Rows sharing no description text with the item are dropped even when their
                 // numbers match.
                 var descriptionScore = LineItemDescriptionScore(item.Description, rowText);
@@ -266,7 +266,16 @@ internal sealed partial class DocumentPipeline : IDisposable
             CitedValueIndexes(item.Quantity),
             CitedValueIndexes(item.UnitPrice),
             CitedValueIndexes(item.Amount));
+
+        // The cited fragments of one value: those of the chosen row that read as that amount.
+        IReadOnlyList<int> CitedValueIndexes(decimal? value) => CitedRowValueIndexes(selected[0].Row, value);
     }
+
+    private static IReadOnlyList<int> CitedRowValueIndexes(IReadOnlyList<PositionedOcrLine> row, decimal? value) =>
+        value is null
+            ? []
+            : row.Where(fragment => fragment.SourceIndex >= 0 && LayoutTableMapper.AsAmount(fragment.Text) == value)
+                .Select(fragment => fragment.SourceIndex).Distinct().Order().ToList();
 
     internal static LineItemCellEvidence? FindUniqueExactPartialLineItemCellCitations(
         SemanticLineItem item,
@@ -384,6 +393,8 @@ internal sealed partial class DocumentPipeline : IDisposable
             quantityIndexes,
             unitPriceIndexes,
             amountIndexes);
+
+        IReadOnlyList<int> CitedValueIndexes(decimal? value) => CitedRowValueIndexes(selected.Row, value);
     }
 
     internal static string LineItemReadIssueMessage => $"{EngineText.ProductName} could not reliably match every line item to the table. Check and confirm each row.";
