@@ -62,13 +62,13 @@ internal sealed partial class DocumentPipeline
         var alignment = AlignLineItemColumnsWithEvidence(item, grounding);
         var byColumn = alignment.Evidence;
         return byColumn is not null
-                && alignment.Row.Quantity == item.Quantity
-                && alignment.Row.UnitPrice == item.UnitPrice
-                && alignment.Row.Amount == item.Amount
+                && alignment.Item.Quantity == item.Quantity
+                && alignment.Item.UnitPrice == item.UnitPrice
+                && alignment.Item.Amount == item.Amount
                 && byColumn.QuantityLineIndexes.Count > 0
                 && byColumn.UnitPriceLineIndexes.Count > 0
                 && byColumn.AmountLineIndexes.Count > 0
-            ? string.Equals(alignment.Row.Description, item.Description, StringComparison.Ordinal)
+            ? string.Equals(alignment.Item.Description, item.Description, StringComparison.Ordinal)
                 ? byColumn
                 : byColumn with { DescriptionLineIndexes = [] }
             : null;
@@ -376,10 +376,52 @@ internal sealed partial class DocumentPipeline
         return false;
     }
 
+    /// <summary>
+    /// The pages with a focused line-item recovery read in: inside each recovered body region the
+    /// recovery's lines (and their words) stand in place of the page reading's; the rest of the page
+    /// and every page without a recovery come back as they were.
+    /// </summary>
+    internal static IReadOnlyList<PageResult> ApplyLineItemRecoveryEvidence(
+        IReadOnlyList<PageResult> pages, LineItemRecoveryEvidence? recovery)
+    {
+        if (recovery is null) return pages;
+        List<LineItemRecoveryPageEvidence> sources = [new(recovery.PageNumber, recovery.BodyRegion, recovery.Page, recovery.PrintedRowCount)];
+        sources.AddRange(recovery.AdditionalPages ?? []);
+        var result = pages.ToList();
+        foreach (var source in sources)
+        {
+            var at = result.FindIndex(page => page.Number == source.PageNumber);
+            if (at < 0) continue;
+            var page = result[at];
+            var region = source.BodyRegion;
+            bool inside(OcrLine line)
+            {
+                if (line.Polygon.Count == 0) return false;
+                var x = line.Polygon.Average(point => point.X);
+                var y = line.Polygon.Average(point => point.Y);
+                return x >= region.X && x < region.X + region.Width && y >= region.Y && y < region.Y + region.Height;
+            }
+            var entries = page.Lines.Select((line, index) => (Line: line, Words: page.Words.Where(word => word.LineIndex == index).ToList()))
+                .Where(entry => !inside(entry.Line))
+                .Concat(source.Page.Lines.Select((line, index) => (Line: line, Words: source.Page.Words.Where(word => word.LineIndex == index).ToList()))
+                    .Where(entry => inside(entry.Line)))
+                .OrderBy(entry => entry.Line.Polygon.Count == 0 ? 0 : entry.Line.Polygon.Min(point => point.Y))
+                .ThenBy(entry => entry.Line.Polygon.Count == 0 ? 0 : entry.Line.Polygon.Min(point => point.X))
+                .ToList();
+            result[at] = page with
+            {
+                Lines = entries.Select(entry => entry.Line).ToList(),
+                Words = entries.SelectMany((entry, index) => entry.Words.Select(word => word with { LineIndex = index })).ToList(),
+                Text = string.Join('\n', entries.Select(entry => entry.Line.Text)),
+            };
+        }
+        return result;
+    }
+
     static int LineItemDescriptionScore(string semantic, string printed)
     {
-        var semanticTokens = Tokens(semantic);
-        var printedTokens = Tokens(printed);
+        var semanticTokens = LineTokens(semantic);
+        var printedTokens = LineTokens(printed);
         // The score is the total length of semantic tokens also found in the printed text, so zero
         // means no shared token.
         return semanticTokens.Where(printedTokens.Contains).Sum(token => token.Length);
