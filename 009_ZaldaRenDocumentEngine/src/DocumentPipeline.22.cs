@@ -32,18 +32,18 @@ internal sealed partial class DocumentPipeline : IDisposable
 
     private static OcrPageResult BuildNumericMapFocusedEvidencePage(NumericMapFocusedPlan plan, IReadOnlyList<NumericMapFocusedCandidate> candidates)
     {
-        var selected = candidates.OrderByDescending(candidate => candidate.Candidate.Confidence).First();
+        var selected = candidates.OrderByDescending(candidate => candidate.Candidate.Page.Confidence).First();
         var lines = new List<OcrLine>(selected.HeaderLines);
         // The floor sits half the Quantity-to-UnitPrice header gap left of Quantity; with Quantity
         // at 400 and UnitPrice at 500 it is 350.
         var numericFloor = plan.PrintedHeader.Quantity - ((plan.PrintedHeader.UnitPrice - plan.PrintedHeader.Quantity) / 2d);
         for (var rowIndex = 0; rowIndex < plan.Window.BodyRows.Count; rowIndex++)
         {
-            // Non-numeric and unknown lines are kept; numeric column lines survive only if a word
-            // starts at or right of the floor.
+            // Non-numeric fragments are kept; a numeric fragment survives only if it starts at or
+            // right of the floor.
             lines.AddRange(plan.Window.BodyRows[rowIndex]
-                .Where(item => item.Column is not StructuredOcrColumn.Quantity and not StructuredOcrColumn.UnitPrice and not StructuredOcrColumn.Amount or StructuredOcrColumn.Unknown || item.Words.Any(w => w.Bounds.Left >= numericFloor))
-                .Select(item => item.Line));
+                .Where(item => LayoutTableMapper.AsAmount(AccountingToken(item.Text)) is null || item.Left >= numericFloor)
+                .Select(item => CombineEvidenceLine(item.Text, [item], plan.Window.Page.Lines)));
             foreach (var select in new Func<FocusedPrintedRow, DirectPrintedCell?>[] { item => item.Quantity, item => item.UnitPrice, item => item.Amount })
             {
                 // First throws when no candidate has a number for this cell, so every candidate
@@ -54,15 +54,15 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
         }
         // Distinct removes evidence lines taken twice before sorting into reading order.
-        lines = lines.Distinct().OrderBy(line => line.Top).ThenBy(line => line.Left).ToList();
-        var words = lines.Select((line, index) => new OcrWord(line.Text, new OcrBounds(line.Left, line.Top, line.Right, line.Bottom), line.Confidence, index + 1, index + 1, 1)).ToList();
+        lines = lines.Distinct().OrderBy(line => FocusedCellEvidenceRegion(line).Y).ThenBy(line => FocusedCellEvidenceRegion(line).X).ToList();
+        var words = lines.Select((line, index) => new OcrWord(line.Text, line.Confidence, index, FocusedCellEvidenceRegion(line))).ToList();
         return selected.Candidate.Page with
         {
             Text = string.Join('\n', lines.Select(line => line.Text)),
             Confidence = lines.Count == 0 ? 0 : lines.Average(line => line.Confidence),
             Lines = lines,
             Words = words,
-            ElapsedMilliseconds = candidates.Sum(candidate => candidate.Candidate.ElapsedMilliseconds)
+            ElapsedMilliseconds = candidates.Sum(candidate => candidate.Candidate.Page.ElapsedMilliseconds)
         };
     }
 
@@ -221,6 +221,47 @@ internal sealed partial class DocumentPipeline : IDisposable
             .ToList()
             .Any(value => value != proposed && value != -proposed)) return null;
         return acquisitions.OrderByDescending(item => item.Cell!.Evidence.Confidence).Select(item => item.Cell!).First();
+    }
+
+    /// <summary>
+    /// Applies one agreed cell: the value goes into the row, the change is counted, and the cell's
+    /// own evidence line is kept as a recovery page. The reading's OCR time is charged to its first
+    /// kept cell only.
+    /// </summary>
+    private static void ApplyFocusedCell(
+        DirectPrintedCell? cell, Action<decimal> apply, ref int changedCells, ref bool chargedElapsed,
+        FocusedWindowReading reading, List<LineItemRecoveryPageEvidence> recoveryPages, int expectedRows)
+    {
+        if (cell?.Number is not { } value) return;
+        apply(value);
+        changedCells++;
+        recoveryPages.Add(new LineItemRecoveryPageEvidence(
+            reading.Window.Page.Number,
+            FocusedCellEvidenceRegion(cell.Evidence),
+            BuildFocusedCellEvidencePage(reading.Selected.Page, cell, !chargedElapsed),
+            expectedRows));
+        chargedElapsed = true;
+    }
+
+    /// <summary>
+    /// The column check of a separator repair: the focused reading must have printed the row's two
+    /// other columns as the rebuilt row holds them, so only the repaired column changes.
+    /// </summary>
+    private static bool AcceptFocusedColumnReading(
+        FocusedWindowReading reading, decimal quantity, decimal unitPrice, decimal amount, FocusedColumn column, int rowIndex)
+    {
+        if (rowIndex >= reading.Printed.Count) return false;
+        var printed = reading.Printed[rowIndex];
+        return (column == FocusedColumn.Quantity || printed.Quantity?.Number == quantity)
+            && (column == FocusedColumn.UnitPrice || printed.UnitPrice?.Number == unitPrice)
+            && (column == FocusedColumn.Amount || printed.Amount?.Number == amount);
+    }
+
+    private static class LooseRepeatedNumericLimitCorrection
+    {
+        /// <summary>A cell's text cut to what a number parses from: digits, separators and a minus sign.</summary>
+        internal static string ParseableDigits(string text) =>
+            new(text.Where(character => char.IsAsciiDigit(character) || character is '.' or ',' or '-').ToArray());
     }
 
     private static bool StrictPrintedLineItemBalances(decimal quantity, decimal unitPrice, decimal amount)
