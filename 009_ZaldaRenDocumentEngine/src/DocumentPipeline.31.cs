@@ -16,7 +16,7 @@ internal sealed partial class DocumentPipeline : IDisposable
 
         var canonical = CanonicalTypeName(named);
         // Placeholder type names never match a schema, even one configured under that name.
-        if (DocumentStore.IsNonAnswerTypeName(canonical))
+        if (IsUnclassifiedBootstrapType(canonical))
             return null;
 
         var exact = documentTypes.FirstOrDefault(schema =>
@@ -54,7 +54,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var type = text.Length == 0
             ? "Unclassified document"
             : NormalizeDiscoveredType(text);
-        return DocumentStore.IsNonAnswerTypeName(type)
+        return IsUnclassifiedBootstrapType(type)
             ? "Unclassified document"
             : type;
     }
@@ -284,7 +284,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 return readings.Select(candidate => NormalizeDiscoveredAliasValue(candidate.Field.Value!))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .All(value => document.LineItems.Any(row =>
-                        NormalizeDiscoveredAliasValue(row.Tokens).Split(' ')
+                        NormalizeDiscoveredAliasValue(row.Description).Split(' ')
                             .Contains(value, StringComparer.OrdinalIgnoreCase)));
 
             case "quantity":
@@ -306,6 +306,21 @@ internal sealed partial class DocumentPipeline : IDisposable
 
         return false;
     }
+
+    /// <summary>
+    /// A row value read again as a document field: every reading parses to a value that some row
+    /// holds in the same column.
+    /// </summary>
+    private static bool RepeatedLineScalarEcho(
+        DocumentResult document,
+        IReadOnlyList<DiscoveredFieldAliasCandidate> readings,
+        Func<LineItemRow, decimal?> select) =>
+        readings.Select(candidate => LayoutTableMapper.AsAmount(candidate.Field.Value))
+            .All(value => value is not null && document.LineItems.Any(row => select(row) == value));
+
+    /// <summary>A type name's identity: its letters and digits, lower-cased ("Purchase-Order" is "purchaseorder").</summary>
+    private static string TypeIdentityKey(string name) =>
+        new(name.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
 
     /// <summary>
     /// Compared ordinally against exact source strings, so any change to those labels elsewhere
