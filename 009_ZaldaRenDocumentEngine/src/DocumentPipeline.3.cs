@@ -181,6 +181,12 @@ internal sealed partial class DocumentPipeline : IDisposable
             "Barcode decoding runs on the processor on every computer. A graphics card would not make it faster.");
     }
 
+    /// <summary>
+    /// The decode profile pages are read with: the quick scan for separator codes, and the slower
+    /// thorough scan only where a read asks for it.
+    /// </summary>
+    private static string ThoroughBarcodeProfileName() => "quick scan; thorough scan on request";
+
     private static AcceleratorReport RasterizationHealth(RecordedStageRates rates)
     {
         return new AcceleratorReport(
