@@ -224,7 +224,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, concurrency), CancellationToken = stop.Token },
                 async (index, token) =>
                 {
-                    if (!await TryCompleteBootstrapReadAsync(() => read(index, token), token))
+                    if (!await ReadDocumentAsync(() => read(index, token), token))
                     {
                         // Recovery is started without being awaited, so the loop moves on to the
                         // next read while it runs.

@@ -645,4 +645,19 @@ internal sealed partial class DocumentPipeline
 
         return new SchemaExtraction(fields, lineItems, issues);
     }
+
+    /// <summary>
+    /// The findings the kept rows raise on their own: a row whose amount does not equal quantity ×
+    /// unit price (within the two cents a sound reading may drift).
+    /// </summary>
+    private static List<ValidationFinding> ValidateExtraction(
+        IReadOnlyList<LineItemRow> lineItems, IReadOnlyList<PageResult> pages, SemanticExtraction extraction)
+    {
+        var issues = new List<ValidationFinding>();
+        if (lineItems.Any(row => row.Quantity is not null && row.UnitPrice is not null && row.Amount is not null
+                && !LineItemBalances(row.Quantity, row.UnitPrice, row.Amount)))
+            issues.Add(new ValidationFinding(FindingCode.LineItemArithmetic, "warning",
+                "One or more line-item amounts do not equal quantity × unit price."));
+        return issues;
+    }
 }
