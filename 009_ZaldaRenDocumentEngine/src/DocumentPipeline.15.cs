@@ -244,6 +244,17 @@ internal sealed partial class DocumentPipeline : IDisposable
         return true;
     }
 
+    /// <summary>An enhanced line whose readings include a number: a stamped figure may stand over the table.</summary>
+    static bool LooksLikeNumeric(OcrAlternativeGroup group) =>
+        group.LineIndex >= 0 && group.Readings.Any(reading => LayoutTableMapper.AsAmount(reading.Line.Text) is not null);
+
+    /// <summary>
+    /// Keeps every line but a numeric stamp standing taller than one and a half times the page's
+    /// median line: such a figure is stamped over the table, not printed in a row.
+    /// </summary>
+    static bool ShouldKeepPositionedFocusedLine(PositionedOcrLine line, double medianHeight, IReadOnlySet<int> stampIndexes) =>
+        !stampIndexes.Contains(line.SourceIndex) || line.Height <= medianHeight * 1.5;
+
     static List<PositionedOcrLine> PositionFocusedTableLines(PageResult page)
     {
         var positioned = PositionOcrLines(page.Lines, null);
