@@ -275,59 +275,60 @@ internal sealed partial class DocumentPipeline : IDisposable
 
     private static bool HasExactNumericSideSubtotalEvidence(IReadOnlyList<PositionedOcrLine> row, FocusedLineItemHeader header)
     {
-        var state = new NumericSideSubtotalEvidenceState();
-        state.header = header;
         // The floor sits halfway back from the Quantity column by half the Quantity-to-UnitPrice
         // spacing. For example, Quantity 300 and UnitPrice 400 give 300 - 50 = 250.
-        state.numericFloor = state.header.Quantity - (state.header.UnitPrice - state.header.Quantity) / 2d;
-        return row.Any(state.IsSubtotalLabel) && row.Any(state.IsNumericSideAmount);
+        var numericFloor = header.Quantity - (header.UnitPrice - header.Quantity) / 2d;
+        return row.Any(fragment => IsNumericSideSubtotalLabel(fragment, numericFloor))
+            && row.Any(fragment => fragment.Left >= numericFloor && LayoutTableMapper.AsAmount(fragment.Text) is not null);
     }
+
+    // A "Subtotal" label printed on the numeric side of the table, where the footer labels stand.
+    private static bool IsNumericSideSubtotalLabel(PositionedOcrLine fragment, double numericFloor) =>
+        fragment.Left >= numericFloor && ExactFooterProofKey(fragment.Text) == "subtotal";
 
     private static bool LooksLikeSparsePostSubtotalTableBody(IReadOnlyList<PositionedOcrLine> row, FocusedLineItemHeader header)
     {
-        var state = new SparsePostSubtotalBodyState();
-        state.header = header;
-        state.numericFloor = state.header.Quantity - (state.header.UnitPrice - state.header.Quantity) / 2d;
-        var hasDescription = row.Any(state.IsDescriptionText);
-        var hasNumericValue = row.Any(state.IsNumericSideValue);
+        var numericFloor = header.Quantity - (header.UnitPrice - header.Quantity) / 2d;
+        var hasDescription = row.Any(fragment => fragment.CenterX > (header.Item + header.Description) / 2d
+            && fragment.CenterX < numericFloor && fragment.Text.Any(char.IsLetter));
+        var hasNumericValue = row.Any(fragment => fragment.CenterX >= numericFloor && LayoutTableMapper.AsAmount(fragment.Text) is not null);
         if (!hasDescription || !hasNumericValue)
             return false;
 
         // A row with description text and a numeric value counts as table body only when it
         // carries no subtotal label.
-        return !row.Any(state.IsSubtotalLabel);
+        return !row.Any(fragment => IsNumericSideSubtotalLabel(fragment, numericFloor));
     }
 
     private static bool TryReadExactPostTableSubtotalBand(IReadOnlyList<PositionedOcrLine> row, FocusedLineItemHeader header, out decimal subtotal)
     {
-        var state = new PostTableSubtotalBandState();
-        state.header = header;
         subtotal = 0m;
-        if (LooksLikePrintedTableBody(row, state.header))
+        if (LooksLikePrintedTableBody(row, header))
             return false;
 
-        state.numericFloor = state.header.Quantity - (state.header.UnitPrice - state.header.Quantity) / 2d;
-        state.markers = row.Where(state.IsSubtotalMarker).ToList();
-        state.amountCells = row.Where(state.IsAmountCell).ToList();
+        var numericFloor = header.Quantity - (header.UnitPrice - header.Quantity) / 2d;
+        var unitAmountBoundary = (header.UnitPrice + header.Amount) / 2d;
+        var markers = row.Where(fragment => IsNumericSideSubtotalLabel(fragment, numericFloor)).ToList();
+        var amountCells = row.Where(fragment => fragment.Left >= unitAmountBoundary && LayoutTableMapper.AsAmount(fragment.Text) is not null).ToList();
         // The band needs exactly one marker and exactly one amount cell, with the marker to the
         // left of the amount. Two amounts or a right-hand label make the reading ambiguous.
-        if (state.markers.Count != 1
-            || state.amountCells.Count != 1
-            || state.markers[0].Left >= state.amountCells[0].Left)
+        if (markers.Count != 1
+            || amountCells.Count != 1
+            || markers[0].Left >= amountCells[0].Left)
             return false;
 
-        if (row.Any(state.IsConflictingCell))
+        bool outsideMarkerAndAmount(PositionedOcrLine fragment) => !markers.Contains(fragment) && !amountCells.Contains(fragment);
+        // Any other text on the numeric side is a second label or value.
+        if (row.Any(fragment => outsideMarkerAndAmount(fragment) && fragment.Left >= numericFloor && !string.IsNullOrWhiteSpace(fragment.Text)))
             return false;
 
         if (row
-            .Where(state.IsOutsideMarkerAndAmount)
+            .Where(outsideMarkerAndAmount)
             .Where(fragment => !string.IsNullOrWhiteSpace(fragment.Text))
             .Any(fragment => !IsAllowedSubtotalProofMetadata(fragment.Text)))
             return false;
 
-        // The amount is read with .Value, which relies on IsAmountCell accepting only text that
-        // AsAmount can parse.
-        subtotal = LayoutTableMapper.AsAmount(state.amountCells[0].Text).Value;
+        subtotal = LayoutTableMapper.AsAmount(amountCells[0].Text)!.Value;
         return true;
     }
 
