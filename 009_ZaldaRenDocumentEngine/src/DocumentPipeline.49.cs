@@ -268,6 +268,45 @@ internal sealed partial class DocumentPipeline : IDisposable
     }
 
     /// <summary>
+    /// Whether the local reader runs on a card once its start has settled, waiting at most the
+    /// warm-up limit; a reader not started by then counts as not on the card.
+    /// </summary>
+    private async Task<bool> ReaderOnCardOnceStartedAsync(CancellationToken cancellationToken) =>
+        await _semantic.WaitForRuntimeAsync(OcrWarmupWaitLimit, cancellationToken) && _semantic.UsesGpu == true;
+
+    /// <summary>
+    /// The heavy reader's answers with Selmetec Extract's read in for the fields this job measured
+    /// it the better reader of; a field Selmetec Extract left empty keeps the heavy reader's answer.
+    /// Counts the fields whose heavy-reader answer the choice replaced.
+    /// </summary>
+    private static (SemanticExtractionResult Merged, int ChosenHere) PairReaders(
+        FieldSchema[] fields,
+        SemanticExtractionResult semantic,
+        IReadOnlyList<LayoutFieldReader.Selection> read,
+        IReadOnlySet<string> layoutAnswers)
+    {
+        var answers = semantic.Extraction.Fields.ToList();
+        var chosen = 0;
+        foreach (var field in fields.Where(field => layoutAnswers.Contains(field.Name)))
+        {
+            if (read.FirstOrDefault(selection => selection.Field == field.Name && !string.IsNullOrWhiteSpace(selection.Value)) is not { } selection)
+                continue;
+            var answer = new SemanticField(field.Name, selection.Value!, selection.Probability, selection.Value);
+            var at = answers.FindIndex(candidate => candidate.Name == field.Name);
+            if (at < 0)
+            {
+                answers.Add(answer);
+                continue;
+            }
+            answers[at] = answer;
+            chosen++;
+        }
+        return chosen == 0 && answers.Count == semantic.Extraction.Fields.Count
+            ? (semantic, 0)
+            : (semantic with { Extraction = semantic.Extraction with { Fields = answers } }, chosen);
+    }
+
+    /// <summary>
     /// Recovers the fast reading's fields through focused rereads, each taken
     /// under the admission gate. When a reread ran, the result's elapsed time
     /// covers the fast reading and the recovery together.
@@ -292,9 +331,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 attempted = true;
                 // Each reread holds an admission turn only for the duration of its own reread.
                 // Waiting for the turn observes the recovery's token.
-                using var gpuTurn = await admission
-                    .AcquireAsync(FastTableFocusedRecovery.CacheKey, waitingToken);
-                return await reread(plan, waitingToken);
+                return await admission.RunAsync(turnToken => reread(plan, turnToken), waitingToken);
             },
             cancellationToken);
         // If no reread ran, the fast reading's own timing stands unchanged.
