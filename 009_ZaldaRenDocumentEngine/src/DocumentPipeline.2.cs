@@ -8,6 +8,9 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal int SemanticReaderAdmissionWidth =>
         _semantic!.ReaderAdmissionWidth;
 
+    /// <summary>How many independent document readings may run at once now: a slot of every reader that serves now.</summary>
+    internal int IndependentReadingsAtOnce => SemanticReaderAdmissionWidth;
+
     /// <summary>
     /// Never plans fewer than one unit, so a semantic concurrency of zero or below still yields 1.
     /// </summary>
