@@ -84,11 +84,14 @@ internal sealed partial class DocumentPipeline : IDisposable
         EngineLog.Write(
             $"Suggested type fields: designed {documentFields.Count} field(s) from " +
             $"{documents.Count} document(s).");
-        return [.. documentFields.Select(name => new SuggestedTypeField(
-            name,
-            DefaultExtractionFor(name),
-            ChooseKind(name, kinds)))];
+        return [.. documentFields.Select(name => new SuggestedTypeField(name, ChooseKind(name, kinds)))];
     }
+
+    /// <summary>A suggested field's kind: the one the design or the session gave it, else the kind its name reads as.</summary>
+    private static string ChooseKind(string name, IReadOnlyDictionary<string, string>? kinds) =>
+        kinds is not null && kinds.TryGetValue(name, out var kind) && !string.IsNullOrWhiteSpace(kind)
+            ? kind
+            : InferFastBootstrapFieldKind(name);
 
     /// <summary>
     /// Ends the OCR preparation a folder selection owns: stops its phase pool and
