@@ -79,7 +79,9 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
             // A large configuration is narrowed by its own words, measured against the same amount
             // of the document the ask itself sends.
-            schemasForAsk = await NarrowLargeSchemaAsync(schemas, (candidates, ct) => _semantic.SuggestUndefinedTypeAsync(imagePaths, candidates, context, ct), cancellationToken);
+            schemasForAsk = await NarrowLargeSchemaAsync(schemas, async (candidates, ct) =>
+                await _semantic.ClassifyAmongAsync(string.Join("\n\n", original.Pages.Select(page => page.Text)), candidates, ct, context, imagePaths) ?? "",
+                cancellationToken);
         }
         // Narrowing can still leave more types than one ask holds. The large-schema identification
         // then picks one type or gives up, and giving up returns the untyped document.
