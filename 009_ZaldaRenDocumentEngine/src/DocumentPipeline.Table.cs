@@ -326,7 +326,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         // The enhanced escalation is shared by both focused reads and disposed when recovery ends.
         using var enhanced = new EnhancedTableEscalation(
             (documentPath, expectedRegion, token) =>
-                _extractor.ExtractEnhancedTableAsync(documentPath, expectedRegion, semanticContext, token),
+                ReadEnhancedEvidenceEscalationAsync(documentPath, expectedRegion, token),
             tableJournal);
         return await RecoverGrosslyOffTaskLineItemsAdaptiveCoreAsync(
             pages,
@@ -354,5 +354,16 @@ internal sealed partial class DocumentPipeline : IDisposable
         // The stage event is emitted in finally, so failed or cancelled reads are timed as well.
         try { return await read(); }
         finally { EmitDocumentStageEvidence("document-stage", phase, clock); }
+    }
+
+    /// <summary>
+    /// Records one document stage's time from its start timestamp under the stage's name, and
+    /// writes it to the log as that kind of evidence.
+    /// </summary>
+    private static void EmitDocumentStageEvidence(string kind, string phase, long started)
+    {
+        var milliseconds = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
+        DocumentStageClock.Record(phase, milliseconds);
+        EngineLog.Write($"@@{EngineLogTerm.Word(kind.ToUpperInvariant())}@@ phase={EngineLogTerm.Word(phase)} duration_ms={(long)milliseconds}");
     }
 }
