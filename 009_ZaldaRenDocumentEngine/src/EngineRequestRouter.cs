@@ -86,7 +86,7 @@ internal sealed partial class EngineRequestRouter
             {
                 try
                 {
-                    await AskDoubtedLayoutsAsync(jobId, doubted);
+                    await AskAboutLayoutsAsync(jobId, doubted);
                     if (guesses.Count > 0)
                     {
                         using var progress = ProgressStream.Phase("Classifying suggested pictures");
@@ -238,24 +238,6 @@ internal sealed partial class EngineRequestRouter
             exclusive = pipeline.FiniteOcrExclusiveCapacity,
             rolling = rolling && !pipeline.FiniteOcrExclusiveCapacity
         };
-    }
-
-    // One doubted layout per pass.
-    private async Task AskDoubtedLayoutsAsync(string jobId,
-                                              IReadOnlyList<DocumentStore.DoubtedLayoutCandidate> candidates)
-    {
-        // Only the first candidate is ever turned into a question; the loop breaks after it
-        // whether or not a question came back, so later candidates wait for a later listing.
-        foreach (var candidate in candidates)
-        {
-            var question = TypeMakingSpecInferer.DoubtedLayoutQuestion(candidate);
-            if (question is not null)
-            {
-                store.Remember(jobId, question);
-            }
-
-            break;
-        }
     }
 
     private async Task<ProcessResult> ContinueBootstrapAsync(EngineRequest request,
