@@ -15,4 +15,11 @@ internal sealed partial class DocumentPipeline
             return null;
         }
     }
+
+    /// <summary>
+    /// Replaces the helper pool with the given helpers (none clears it), told whether this
+    /// workstation's own reader runs on a card and which app version owns it.
+    /// </summary>
+    internal HelperAdmission SetHelpers(IReadOnlyList<HelperEndpointDescriptor> helpers, string? ownerAppVersion) =>
+        _helpers.Replace(helpers, _semantic.UsesGpu, ownerAppVersion);
 }
