@@ -22,4 +22,7 @@ internal sealed partial class DocumentPipeline
     /// </summary>
     internal HelperAdmission SetHelpers(IReadOnlyList<HelperEndpointDescriptor> helpers, string? ownerAppVersion) =>
         _helpers.Replace(helpers, _semantic.UsesGpu, ownerAppVersion);
+
+    /// <summary>Withdraws the unreachable-model notes of documents a later re-read did read.</summary>
+    internal void SettleModelReachability(IEnumerable<string> readAgain) => _reachability.Settle(readAgain);
 }
