@@ -136,20 +136,14 @@ internal sealed partial class EngineRequestRouter : IDisposable
         var preparedPages = await FolderPreparationWork.PrepareAsync(
             store,
             request.JobId,
-            (ephemeralWorkRootCreated, releaseWorkRoot) => pipeline.PrepareWaveAsync(
+            (ephemeralWorkRootCreated, releaseWorkRoot) => pipeline.PreparePagesAsync(
                 request.Files,
-                request.SeparationMode,
-                request.SeparationBarcodeText,
+                CancellationToken.None,
                 progress,
-                onPagesReady: null,
-                request.BoundaryOpeningProfiles,
-                request.BoundaryContinuationProfiles,
-                boundaryOpeners: null,
-                temporaryDirectoryRoot: temporaryDirectoryRoot,
-                ephemeralWorkRootCreated: ephemeralWorkRootCreated,
+                journal,
+                claimWorkRoot: ephemeralWorkRootCreated,
                 releaseWorkRoot: releaseWorkRoot,
-                semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(request.JobId)),
-                recoveryJournal: journal));
+                semanticContext: pipeline.ResolveProcessingMode(store.LearningExecutionFor(request.JobId))));
         if (preparedPages.Timings is { } preparationTimings
             && journal is IPreparationTimingsJournal timings)
         {
