@@ -76,7 +76,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             : null;
         var mappedColumns = FastTableMapper.DesignedColumns.For(selected);
         Func<IReadOnlyList<PageResult>, CancellationToken, Task<FastTableProposal>> tableRead =
-            (input, token) => TableReader.ProposeFullTableAsync(input, token, mappedColumns);
+            (input, token) => _tables.ProposeFullTableAsync(input, token, mappedColumns);
         Func<LayoutQaRequest, CancellationToken, Task<LayoutQaResult>> layoutRead =
             LayoutFieldReader.IsEnabled
                 ? (request, token) => LayoutFieldReaders.ReadAsync(request with { Model = layoutModel }, token)

@@ -32,6 +32,9 @@ internal sealed partial class DocumentPipeline
         }
     }
 
+    /// <summary>The layout reader fine-tune a job serves for a type, as the store keeps it (the host sets it); null for none.</summary>
+    internal Func<string, string, LayoutQaModel?>? LayoutReaderModelFor { get; set; }
+
     /// <summary>How many layout field reads run at once.</summary>
     internal int LayoutFieldReaderWidth => LayoutFieldReaders.Width;
 
