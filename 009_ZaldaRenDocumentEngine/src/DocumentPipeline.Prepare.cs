@@ -509,6 +509,11 @@ internal sealed partial class DocumentPipeline
                 // A cold enhanced worker must not share a CPU/GPU window with
                 // rasterization. Capacity is obtained only when enhanced
                 // recognition actually remains to be done.
+                // Triage: a page the journal already holds a reading of that this profile may reuse
+                // needs no enhanced recognition.
+                PageResult? SourcePageTriage(RasterizedPage input, string profile) =>
+                    journal?.RecognizedPage(input.SourcePath, input.SourcePageNumber) is { } known
+                    && OcrReadingProfile.CanReuse(known, profile) ? known : null;
                 PageResult?[]? enhancedRecovery = enhancedOcr
                     ? pageInputs.Select(input => SourcePageTriage(input, ocrProfile)).ToArray()
                     : null;
