@@ -143,14 +143,14 @@ internal sealed partial class DocumentPipeline : IDisposable
         var missingDividerX = header.UnitPrice - header.Quantity;
         var missingQuantity = header.Quantity - Math.Max(24, missingDividerX);
         var missingUnit = missingQuantity - Math.Max(24, missingDividerX / 2);
-        // The printed quantity, unit price and amount columns shift into the amount, net and total
-        // slots of the focused header.
+        // The synthetic columns stand in the item and description slots of the focused header;
+        // the printed quantity, unit price and amount columns keep their own slots.
         var focusedHeader = new FocusedLineItemHeader(
-            QuantityX: missingUnit,
-            UnitPriceX: missingQuantity,
-            AmountX: header.Quantity,
-            NetPriceX: header.UnitPrice,
-            TotalPriceX: header.Amount);
+            missingUnit,
+            missingQuantity,
+            header.Quantity,
+            header.UnitPrice,
+            header.Amount);
         var window = new FocusedLineItemWindow(
             page,
             headerRegion,
@@ -200,7 +200,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         if (fragments.Count == 0) return null;
         var headerRows = BandIntoPrintedRows(fragments)
             .Select(band => (Band: band,
-                Header: TryReadPrintedLineItemHeader(band)))
+                Header: FindPrintedLineItemHeader(band)))
             .Where(entry => entry.Header is not null && IsUsableNumericMapHeader(entry.Header))
             .ToList();
         // The focused pass must show exactly one usable header row; none or several rejects the
@@ -211,9 +211,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         // counted as labels.
         var headerLines = headerBand
             .Where(fragment => !fragment.Text.Trim().StartsWith("$", StringComparison.Ordinal))
-            .Select(fragment => new OcrLine(fragment.Text, fragment.Confidence, fragment.BoxPoints is null
-                ? null
-                : OcrGeometry.FromPoints(fragment.BoxPoints)))
+            .Select(fragment => CombineEvidenceLine(fragment.Text, [fragment], candidate.Page.Lines))
             .Distinct()
             .ToList();
         // Fewer than three distinct header lines rejects the candidate.
@@ -238,19 +236,36 @@ internal sealed partial class DocumentPipeline : IDisposable
             if (line.CenterY >= rowTop && line.CenterY < rowBottom)
                 preservedRows[nearestRowIndex].Add(line);
         }
-        // As in the plan, synthetic columns lie left of the printed quantity, here spaced by the
-        // quantity to unit price gap and 1.5 times it.
+        // As in the plan, synthetic item and description columns lie left of the printed
+        // quantity, here spaced by the quantity to unit price gap and 1.5 times it.
         var numericHeader = new FocusedLineItemHeader(
-            QuantityX: printedHeader.Quantity - (printedHeader.UnitPrice - printedHeader.Quantity) * 1.5,
-            UnitPriceX: printedHeader.Quantity - (printedHeader.UnitPrice - printedHeader.Quantity),
-            AmountX: printedHeader.Quantity,
-            NetPriceX: printedHeader.UnitPrice,
-            TotalPriceX: printedHeader.Amount);
-        var rows = preservedRows.Select(row => ReadHeaderlessFocusedRow(row, numericHeader)).ToList();
+            printedHeader!.Quantity - (printedHeader.UnitPrice - printedHeader.Quantity) * 1.5,
+            printedHeader.Quantity - (printedHeader.UnitPrice - printedHeader.Quantity),
+            printedHeader.Quantity,
+            printedHeader.UnitPrice,
+            printedHeader.Amount);
+        var rows = preservedRows.Select(row => ReadHeaderlessFocusedRow(row, candidate.Page.Lines, numericHeader)).ToList();
         // Any unusable row rejects the whole candidate.
         if (!rows.All(IsUsableNumericMapFocusedRow)) return null;
         return new NumericMapFocusedCandidate(candidate, headerLines, rows);
     }
+
+    /// <summary>A header the numeric map can place its columns by: quantity, unit price and amount from left to right.</summary>
+    static bool IsUsableNumericMapHeader(PrintedLineItemHeader header) =>
+        header.Quantity < header.UnitPrice && header.UnitPrice < header.Amount;
+
+    /// <summary>One focused row read by the header's column positions alone, with no printed header row of its own.</summary>
+    static FocusedPrintedRow ReadHeaderlessFocusedRow(
+        IReadOnlyList<PositionedOcrLine> row, IReadOnlyList<OcrLine> source, FocusedLineItemHeader header) =>
+        new(DirectTextCell(row, source, header, FocusedColumn.Item),
+            DirectTextCell(row, source, header, FocusedColumn.Description),
+            DirectNumberCell(row, source, header, FocusedColumn.Quantity),
+            DirectNumberCell(row, source, header, FocusedColumn.UnitPrice),
+            DirectNumberCell(row, source, header, FocusedColumn.Amount)!);
+
+    /// <summary>A focused row the numeric map can use: it gives all three numbers.</summary>
+    static bool IsUsableNumericMapFocusedRow(FocusedPrintedRow row) =>
+        row.Quantity?.Number is not null && row.UnitPrice?.Number is not null && row.Amount?.Number is not null;
 
     static NumericMapFocusedCandidate? MergeNumericMapFocusedIdentity(
         IGrouping<string, NumericMapFocusedCandidate> group)
