@@ -418,6 +418,51 @@ internal sealed partial class DocumentPipeline
         return result;
     }
 
+    /// <summary>
+    /// The page's printed line-item table read spatially as a four-column numeric grid
+    /// (description, quantity, unit price, amount): the rows under its printed header down to the
+    /// first band that does not read as a row, each cell with the source lines it was read from.
+    /// Its physical identity hashes the header positions and every cell's lines, so a row that
+    /// moves or is renumbered never matches a learned one. Null without a printed header or a row.
+    /// </summary>
+    internal static TableGrid? ReadSpatialNumericGrid(PageResult page)
+    {
+        var bands = BandIntoPrintedRows(PositionOcrLines(page.Lines));
+        var headerIndex = bands.FindIndex(band => FindPrintedLineItemHeader(band) is not null);
+        if (headerIndex < 0) return null;
+        var header = FindPrintedLineItemHeader(bands[headerIndex])!;
+        var rows = new List<IReadOnlyList<string>>();
+        var cells = new List<IReadOnlyList<IReadOnlyList<int>>>();
+        foreach (var band in bands.Skip(headerIndex + 1))
+        {
+            if (ReadPrintedLineItem(band, header) is not { } row) break;
+            rows.Add([row.Description, Number(row.Quantity), Number(row.UnitPrice), Number(row.Amount)]);
+            cells.Add([row.DescriptionLineIndexes, row.QuantityLineIndexes, row.UnitPriceLineIndexes, row.AmountLineIndexes]);
+        }
+        if (rows.Count == 0) return null;
+        var floor = header.Quantity - (header.UnitPrice - header.Quantity) / 2;
+        double[] edges = [0, floor, (header.Quantity + header.UnitPrice) / 2, (header.UnitPrice + header.Amount) / 2,
+            Math.Max(page.PixelWidth, header.Amount + (header.Amount - header.UnitPrice) / 2)];
+        string[] headings = ["Description", "Quantity", "Unit Price", "Amount"];
+        var columns = headings.Select((heading, column) =>
+        {
+            var values = rows.Select(row => row[column]).Where(value => value.Length > 0).ToList();
+            return new TableColumn(heading, (int)edges[column], (int)edges[column + 1], column == 0 ? "text" : "number",
+                values.Count, values.Take(4).ToList());
+        }).ToList();
+        var identity = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join("|",
+            new[] { $"{header.Quantity:R},{header.UnitPrice:R},{header.Amount:R}" }
+                .Concat(cells.Select(row => string.Join(";", row.Select(cell => string.Join(",", cell)))))))));
+        return new TableGrid(page.Number, columns, rows, "spatial-numeric")
+        {
+            NumericRendererVersion = LayoutNumericTableMapper.SpatialRendererVersion,
+            PhysicalIdentity = identity,
+            PhysicalCellLineIndexes = cells,
+        };
+
+        static string Number(decimal? value) => value?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    }
+
     static int LineItemDescriptionScore(string semantic, string printed)
     {
         var semanticTokens = LineTokens(semantic);
