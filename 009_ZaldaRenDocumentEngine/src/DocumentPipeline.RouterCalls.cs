@@ -25,4 +25,11 @@ internal sealed partial class DocumentPipeline
 
     /// <summary>Withdraws the unreachable-model notes of documents a later re-read did read.</summary>
     internal void SettleModelReachability(IEnumerable<string> readAgain) => _reachability.Settle(readAgain);
+
+    /// <summary>
+    /// Sheds the local reader's model and its replicas' before the filing advisor takes the
+    /// machine. The caller holds every reader slot, so no ask is in flight to wait for.
+    /// </summary>
+    internal void UnloadSemanticRuntime() =>
+        _semantic.ReleaseCardsAsync(CardReleaseDrainLimit, CancellationToken.None).GetAwaiter().GetResult();
 }
