@@ -77,4 +77,20 @@ internal sealed partial class EngineRequestRouter
         parts.LayoutNaming?.Queue(jobId);
         return report;
     }
+
+    /// <summary>
+    /// A window of a batch's documents whole, for ground truth: the named documents in the batch's
+    /// order when ids are given, else up to <paramref name="limit"/> documents from
+    /// <paramref name="offset"/> (held between 1 and 1,000).
+    /// </summary>
+    ProcessResult ReadGroundTruthDocuments(string jobId, string batchId, int offset, int limit, string[]? documentIds)
+    {
+        var batch = store.GetBatch(jobId, batchId)
+            ?? throw new InvalidDataException("The batch could not be found. Reopen the job before reading its ground truth.");
+        var named = documentIds?.ToHashSet(StringComparer.Ordinal);
+        IEnumerable<DocumentResult> documents = named is { Count: > 0 }
+            ? batch.Documents.Where(document => named.Contains(document.Id))
+            : batch.Documents.Skip(Math.Max(0, offset)).Take(Math.Clamp(limit, 1, 1000));
+        return batch with { Documents = [.. documents] };
+    }
 }
