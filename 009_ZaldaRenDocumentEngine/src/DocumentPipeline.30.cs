@@ -241,6 +241,10 @@ internal sealed partial class DocumentPipeline : IDisposable
         return new SetupDesignEvidence(documentsOut, counts, unfit, whole);
     }
 
+    /// <summary>The design evidence one document (or its opening) puts in the setup prompt, as the design counts it.</summary>
+    private static string OpeningPrompt(IReadOnlyList<PageResult> pages) =>
+        BuildBootstrapSchemaEvidence([.. pages.Select(page => page.Text)]);
+
     /// <summary>
     /// Which pages one table-reading attempt serves: a document that does not fit the evidence budget whole
     /// reads from its opening pages first.
@@ -327,7 +331,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var session = await FilingAdvisorClient.StartSetupSchemaSessionAsync(
             token,
             _semantic.RecordDeviceBorrowerFailure,
-            designerCanReadPrompt: false,
+            false,
             Reasoner,
             ReasonerUse.SetupDesign);
         session.Budgets = _semantic.SetupBudgets;
@@ -357,7 +361,7 @@ internal sealed partial class DocumentPipeline : IDisposable
 
     internal static PipelineActivity DesignActivity(SetupDesignChange change, BootstrapSchemaProgress counts)
         => new("bootstrap:fields", "learning", "started", DesignLabel(change), null, 0, change.PreviewPath, null, null,
-            [change.Type], counts.DesignedCount, counts.Total, 0, null, 0, 0, SetupDesign: change.Snapshot);
+            [change.Type], counts.DesignedCount, counts.Total, 0, null, 0, 0, Design: change.Snapshot);
 
     /// <summary>The running row's label for a field setup in one change: the single type's name, or how many document types were
     /// on the ask at once — one row regardless, since choosing fields is one in-flight design.</summary>
@@ -401,22 +405,15 @@ internal sealed partial class DocumentPipeline : IDisposable
         return (adjudicated, descriptions);
     }
 
-    /// <summary>The borrow's declared per-field kinds, applied to whatever fields the saved schema carries — the host's
-    /// decision may have replaced them — with the locally inferred kind remaining for any field the borrow did not kind.
-    /// A declared-absent role keeps the inferred kind: the host has no such family to declare from.</summary>
+    /// <summary>The design's declared per-field kinds, applied to whatever fields the saved schema carries, with the
+    /// locally inferred kind remaining for any field the design did not kind.</summary>
     private static IReadOnlyDictionary<string, string> DesignedKinds(string documentType, FilingAdvisorClient.SetupSchemaSession.DesignedType designed, IReadOnlyList<string> fields, FilingAdvisorClient.SetupSchemaSession reasoner)
     {
-        var family = SetupEssentialFields.Resolve(documentType, fields, SetupSchemaCoverage.MatchedReference([reasoner.LastReferenceReview]));
-        // A default immutable array is treated as empty so the queries that follow do not fail on
-        // it.
-        var declared = designed.Roles.IsDefaultOrEmpty ? [] : designed.Roles;
-        var byRole = declared.Where(assignment => assignment.FieldKind is not null && !assignment.IsAbsent)
-            .GroupBy(assignment => assignment.Role, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Last().FieldKind!, StringComparer.Ordinal);
         // Duplicate field names are removed before building the map, since a repeated key would
         // throw.
         return fields.Distinct(StringComparer.Ordinal).ToDictionary(
             field => field,
-            field => SetupEssentialFields.RoleFor(field, family) is { } role && byRole.TryGetValue(role, out var kind)
+            field => designed.Kinds.TryGetValue(field, out var kind) && !string.IsNullOrWhiteSpace(kind)
                 ? kind
                 : InferFastBootstrapFieldKind(field), StringComparer.Ordinal);
     }

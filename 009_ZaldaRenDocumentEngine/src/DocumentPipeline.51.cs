@@ -105,11 +105,11 @@ internal sealed partial class DocumentPipeline : IDisposable
                 $"Setup design, one-shot lab: {oneShotSampleTexts.Count} sample(s), widened={setupEvidenceWidened},{oneShotSampleTexts.Sum(text => text.Length)} character(s) of evidence (full: {sampleTexts.Concat(coverageTexts).Sum(text => text.Length)}).");
         // A single-ask design replaces discovery, the coverage pass and the review below.
         FilingAdvisorClient.SetupSchemaSession.DesignedType? designed =
-            setupReasoner is { DesignsInOneAsk: true } ? await setupReasoner.DesignTypeAsync(
+            setupReasoner is { SetupDesign: SetupDesignMode.OneAskPerType } ? await setupReasoner.DesignSetupSchemaAsync(
                 documentType,
                 [.. sampleTexts, .. coverageTexts],
-                oneShotEvidenceDocuments, schemaToken,
-                oneShotSampleTexts) : null;
+                oneShotSampleTexts,
+                oneShotEvidenceDocuments, schemaToken) : null;
         // Order of preference: the one-ask design, then the reasoner, then local faster discovery,
         // then local useful-field discovery.
         LabUsefulFieldDiscoveryResult selection = designed is not null
