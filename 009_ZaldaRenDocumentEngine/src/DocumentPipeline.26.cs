@@ -120,14 +120,14 @@ internal sealed partial class DocumentPipeline : IDisposable
             $"layoutMissing={(result.LayoutUnavailable is not null ? 1 : 0)}");
         // FasterReadingMemo shares work here too: two jobs recovering the same plan
         // (same page artifacts) ask once and each records the answer.
-        var completed = await CompleteFasterTableReadingAsync(
+        var completed = await TryFocusedRecoveryAsync(
             pages, selected, result,
-            (plan, token) => FasterReadingMemo.OcrAsync(
+            async (plan, token) => await FasterReadingMemo.OcrAsync(
                 ReaderOnProcessor && FasterReadingMemo.Enabled, "focused-table",
-                plan.Page.PreviewPath, plan.OcrRegion,
+                plan.Window.Page.PreviewPath, plan.Window.OcrRegion,
                 () => PageReaderCalls.RecognizeFocusedRegionCandidatesAsync(
-                    _ocr, plan.Page.PreviewPath, plan.OcrRegion, token)),
-            cancellationToken, _focusedRecoveryAdmission);
+                    _ocr, plan.Window.Page.PreviewPath, plan.Window.OcrRegion, token)) ?? [],
+            _focusedRecoveryAdmission, cancellationToken);
 
         // VLM table overlay: the completed reading is escalated to the table VLM when it is
         // enabled; otherwise the completed reading stands.
