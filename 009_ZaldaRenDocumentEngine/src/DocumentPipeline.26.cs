@@ -99,7 +99,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var reader = new FastExtractionReader(
             (text, fields, token) => FastScalar.ExtractAsync(text, fields, token),
             tableRead, layoutRead,
-            token => ProbeFieldReaderAsync(token));
+            token => FastScalar.ProbeAsync(token));
         // Table rows come from the designed table reader.
         var result = await reader.ExtractAsync(pages, selected,
             type with { Value = selected.Name },
