@@ -128,20 +128,19 @@ internal sealed partial class EngineRequestRouter : IDisposable
         SemanticWorkContext semanticContext = SemanticContextFor(request);
         ProcessResult active = store.GetBatch(request.JobId, request.BatchId)
             ?? throw new InvalidDataException("The active batch could not be found. Reopen the job before refreshing its fields.");
+        // The request's schema for a document: the one with its type id, else the one with its type's name.
+        DocumentTypeSchema? SchemaOf(DocumentResult document) => (request.DocumentTypes ?? []).FirstOrDefault(schema =>
+            document.DocumentTypeId is { Length: > 0 } id ? schema.Id == id : schema.Name.Equals(document.DocumentType, StringComparison.OrdinalIgnoreCase));
         // The format-checks-only path does not read anything again: each document keeps its
-        // content and only its FormatChecks are rebuilt, with an empty schema list when the
-        // request carries none.
+        // content and only its stored field values are checked again against the formats of the
+        // request's schema for its type.
         if (request.FormatChecksOnly)
         {
             ProcessResult checkedOnly = active with
             {
-                Documents = active.Documents.Select(document => document with
-                {
-                    FormatChecks = DocumentFormatChecks.For(
-                        document,
-                        document.DocumentTypeId,
-                        request.DocumentTypes ?? Array.Empty<DocumentTypeSchema>())
-                }).ToList()
+                Documents = active.Documents.Select(document => SchemaOf(document) is { } schema
+                    ? DocumentPipeline.RecheckStoredFieldFormats(document, schema)
+                    : document).ToList()
             };
             return store.PreserveSchemaRefreshState(request.JobId, active, checkedOnly);
         }
@@ -150,45 +149,21 @@ internal sealed partial class EngineRequestRouter : IDisposable
         IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> descriptionMaps = runtimeRoutes.Descriptions;
         var adoptedRoutes = PreparedDocumentCommands.AdoptedRoutesFor(store, request.JobId);
         var passStarted = Stopwatch.StartNew();
+        // A document whose type the request carries no schema for keeps its reading; the others
+        // are read again for the schema's fields, their rows and type kept. The pass stops taking
+        // documents once its read budget is spent; the rest read on the next pass.
         SchemaRefreshReread.Outcome refresh = await SchemaRefreshReread.RunAsync(
             active.Documents,
-            document => document with
-            {
-                Warnings = document.Warnings.Where(warning => !warning.Contains("could not be read again for the changed fields and was left as it was", StringComparison.Ordinal)).ToArray()
-            },
-            async document =>
-            {
-                string documentWorkId = $"{request.JobId}:{document.Id}";
-                string priorVerdict = document.Separation.Verdict;
-                // The recovery switches on the page reader are shared statics, set for this
-                // document only and always reset in the finally block below, so they do not carry
-                // over into the next document or a later pass.
-                StoredPageReading.AllowBoundaryRecovery = !PageBoundaryReadDiagnostics.ShouldAutomaticallyRecover(document.Separation);
-                // Recovery stops once the pass has run for 600 seconds or once this document's
-                // separation verdict differs from the one it had at the start.
-                StoredPageReading.RecoveryPassed = () => passStarted.Elapsed.TotalSeconds >= 600 || priorVerdict != document.Separation.Verdict;
-                using var events = new EngineWorkEventScope(this);
-                DocumentResult refreshedDocument;
-                try
-                {
-                    refreshedDocument = PreparedDocumentCommands.AdoptedResult(
-                        document,
-                        semanticContext.Resolve(document, ReadWarnings.None, semanticContext.CommittedSa) with { Warnings = Array.Empty<string>() },
-                        adoptedRoutes);
-                }
-                finally
-                {
-                    StoredPageReading.AllowBoundaryRecovery = false;
-                    StoredPageReading.RecoveryPassed = null;
-                }
-                return refreshedDocument with
-                {
-                    Separation = events.PreserveRefreshFailures(documentWorkId),
-                    LearnedPages = documentWorkId
-                };
-            },
+            document => SchemaOf(document) is null ? document : null,
+            document => pipeline.ReextractPreparedDocumentAsync(
+                document, SchemaOf(document)!, cancellationToken,
+                verifyType: document.DocumentTypeVerified,
+                typeConfidence: document.DocumentTypeConfidence,
+                lookups: lookups,
+                semanticContext: semanticContext,
+                adoptedRoutes: adoptedRoutes),
             cancellationToken,
-            () => !pipeline.ShouldStopBeforeNextDocument);
+            () => passStarted.Elapsed >= SchemaRefreshReread.ReadBudget);
         ProcessResult refreshed = FinalLineItemDescriptionProjection.Apply(active with { Documents = refresh.Documents.ToArray() }, descriptionMaps);
         ProcessResult preserved = store.PreserveSchemaRefreshState(request.JobId, active, refreshed);
         // SchemaRefreshRemaining is set only when some documents were deferred, so a full pass
