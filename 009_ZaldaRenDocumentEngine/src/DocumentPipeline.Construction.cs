@@ -44,6 +44,7 @@ internal sealed partial class DocumentPipeline
         _fastScalarClient?.Dispose();
         _supplemental?.Dispose();
         _helperTransport?.Dispose();
+        if (_tableVlm.IsValueCreated) _tableVlm.Value.Dispose();
         // Readers a host supplied are the host's to stop; only this pipeline's own readers end here.
         if (OwnsLocalReaders)
         {

@@ -22,6 +22,8 @@ internal sealed partial class DocumentPipeline : IDisposable
     private readonly bool? _hostEnhancedCloserReads;
     private readonly bool _hostEnhancedProfileWaves;
     private readonly FocusedRecoveryAdmissionGate _focusedRecoveryAdmission;
+    // The table escalation's VLM reader, started on its first read.
+    private readonly Lazy<TableVlmClient> _tableVlm = new(() => new TableVlmClient());
 
     private readonly IPageReader _sharedOcr;
     private ILocalPageReader? _finiteOcr;
