@@ -62,13 +62,13 @@ internal sealed partial class DocumentPipeline
         var alignment = AlignLineItemColumnsWithEvidence(item, grounding);
         var byColumn = alignment.Evidence;
         return byColumn is not null
-                && alignment.Row.Quantity == item.Quantity
-                && alignment.Row.UnitPrice == item.UnitPrice
-                && alignment.Row.Amount == item.Amount
+                && alignment.Item.Quantity == item.Quantity
+                && alignment.Item.UnitPrice == item.UnitPrice
+                && alignment.Item.Amount == item.Amount
                 && byColumn.QuantityLineIndexes.Count > 0
                 && byColumn.UnitPriceLineIndexes.Count > 0
                 && byColumn.AmountLineIndexes.Count > 0
-            ? string.Equals(alignment.Row.Description, item.Description, StringComparison.Ordinal)
+            ? string.Equals(alignment.Item.Description, item.Description, StringComparison.Ordinal)
                 ? byColumn
                 : byColumn with { DescriptionLineIndexes = [] }
             : null;
@@ -376,10 +376,97 @@ internal sealed partial class DocumentPipeline
         return false;
     }
 
+    /// <summary>
+    /// The pages with a focused line-item recovery read in: inside each recovered body region the
+    /// recovery's lines (and their words) stand in place of the page reading's; the rest of the page
+    /// and every page without a recovery come back as they were.
+    /// </summary>
+    internal static IReadOnlyList<PageResult> ApplyLineItemRecoveryEvidence(
+        IReadOnlyList<PageResult> pages, LineItemRecoveryEvidence? recovery)
+    {
+        if (recovery is null) return pages;
+        List<LineItemRecoveryPageEvidence> sources = [new(recovery.PageNumber, recovery.BodyRegion, recovery.Page, recovery.PrintedRowCount)];
+        sources.AddRange(recovery.AdditionalPages ?? []);
+        var result = pages.ToList();
+        foreach (var source in sources)
+        {
+            var at = result.FindIndex(page => page.Number == source.PageNumber);
+            if (at < 0) continue;
+            var page = result[at];
+            var region = source.BodyRegion;
+            bool inside(OcrLine line)
+            {
+                if (line.Polygon.Count == 0) return false;
+                var x = line.Polygon.Average(point => point.X);
+                var y = line.Polygon.Average(point => point.Y);
+                return x >= region.X && x < region.X + region.Width && y >= region.Y && y < region.Y + region.Height;
+            }
+            var entries = page.Lines.Select((line, index) => (Line: line, Words: page.Words.Where(word => word.LineIndex == index).ToList()))
+                .Where(entry => !inside(entry.Line))
+                .Concat(source.Page.Lines.Select((line, index) => (Line: line, Words: source.Page.Words.Where(word => word.LineIndex == index).ToList()))
+                    .Where(entry => inside(entry.Line)))
+                .OrderBy(entry => entry.Line.Polygon.Count == 0 ? 0 : entry.Line.Polygon.Min(point => point.Y))
+                .ThenBy(entry => entry.Line.Polygon.Count == 0 ? 0 : entry.Line.Polygon.Min(point => point.X))
+                .ToList();
+            result[at] = page with
+            {
+                Lines = entries.Select(entry => entry.Line).ToList(),
+                Words = entries.SelectMany((entry, index) => entry.Words.Select(word => word with { LineIndex = index })).ToList(),
+                Text = string.Join('\n', entries.Select(entry => entry.Line.Text)),
+            };
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// The page's printed line-item table read spatially as a four-column numeric grid
+    /// (description, quantity, unit price, amount): the rows under its printed header down to the
+    /// first band that does not read as a row, each cell with the source lines it was read from.
+    /// Its physical identity hashes the header positions and every cell's lines, so a row that
+    /// moves or is renumbered never matches a learned one. Null without a printed header or a row.
+    /// </summary>
+    internal static TableGrid? ReadSpatialNumericGrid(PageResult page)
+    {
+        var bands = BandIntoPrintedRows(PositionOcrLines(page.Lines));
+        var headerIndex = bands.FindIndex(band => FindPrintedLineItemHeader(band) is not null);
+        if (headerIndex < 0) return null;
+        var header = FindPrintedLineItemHeader(bands[headerIndex])!;
+        var rows = new List<IReadOnlyList<string>>();
+        var cells = new List<IReadOnlyList<IReadOnlyList<int>>>();
+        foreach (var band in bands.Skip(headerIndex + 1))
+        {
+            if (ReadPrintedLineItem(band, header) is not { } row) break;
+            rows.Add([row.Description, Number(row.Quantity), Number(row.UnitPrice), Number(row.Amount)]);
+            cells.Add([row.DescriptionLineIndexes, row.QuantityLineIndexes, row.UnitPriceLineIndexes, row.AmountLineIndexes]);
+        }
+        if (rows.Count == 0) return null;
+        var floor = header.Quantity - (header.UnitPrice - header.Quantity) / 2;
+        double[] edges = [0, floor, (header.Quantity + header.UnitPrice) / 2, (header.UnitPrice + header.Amount) / 2,
+            Math.Max(page.PixelWidth, header.Amount + (header.Amount - header.UnitPrice) / 2)];
+        string[] headings = ["Description", "Quantity", "Unit Price", "Amount"];
+        var columns = headings.Select((heading, column) =>
+        {
+            var values = rows.Select(row => row[column]).Where(value => value.Length > 0).ToList();
+            return new TableColumn(heading, (int)edges[column], (int)edges[column + 1], column == 0 ? "text" : "number",
+                values.Count, values.Take(4).ToList());
+        }).ToList();
+        var identity = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join("|",
+            new[] { $"{header.Quantity:R},{header.UnitPrice:R},{header.Amount:R}" }
+                .Concat(cells.Select(row => string.Join(";", row.Select(cell => string.Join(",", cell)))))))));
+        return new TableGrid(page.Number, columns, rows, "spatial-numeric")
+        {
+            NumericRendererVersion = LayoutNumericTableMapper.SpatialRendererVersion,
+            PhysicalIdentity = identity,
+            PhysicalCellLineIndexes = cells,
+        };
+
+        static string Number(decimal? value) => value?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    }
+
     static int LineItemDescriptionScore(string semantic, string printed)
     {
-        var semanticTokens = Tokens(semantic);
-        var printedTokens = Tokens(printed);
+        var semanticTokens = LineTokens(semantic);
+        var printedTokens = LineTokens(printed);
         // The score is the total length of semantic tokens also found in the printed text, so zero
         // means no shared token.
         return semanticTokens.Where(printedTokens.Contains).Sum(token => token.Length);
