@@ -88,7 +88,7 @@ internal sealed partial class DocumentStore : IDisposable
             Dictionary<string, T>? loaded = null;
             if (dictionary is not null)
             {
-                using (GuardWriterBackedRead())
+                using (GuardWriterBackedRead(connection))
                 {
                     patched = TryLedgerChanges(connection, transaction, jobId, kept!.Cursor, out changedCursor, out changedDocuments, sources, rowMoves);
                     // Patch sets of up to 400 documents are read on the current connection. Larger
@@ -178,7 +178,7 @@ internal sealed partial class DocumentStore : IDisposable
                 return new DocumentParts<T>(loadedFromSnapshot, snapshotRevision, null);
             }
             LedgerCursor cursor;
-            using (GuardWriterBackedRead())
+            using (GuardWriterBackedRead(connection))
                 cursor = CurrentLedgerCursor(connection, transaction);
             // The ledger already moved, so nothing will be kept. The gate is released before the
             // whole load so other callers are not held up by a result that cannot be cached.
@@ -211,6 +211,12 @@ internal sealed partial class DocumentStore : IDisposable
                 Monitor.Exit(gate);
         }
     }
+    /// <summary>
+    /// A ledger read on the shared read connection holds the read gate; on any other connection
+    /// it holds the writer gate, which the writer's own callers already hold (it is reentrant).
+    /// </summary>
+    private Guard GuardWriterBackedRead(SqliteConnection connection)
+        => connection == _readConnection ? EnterRead() : Enter();
     private bool DerivationKept(bool writerSide, string jobId, string name)
     {
         var derivations = writerSide ? _documentDerivations : _otherDerivations;
@@ -350,7 +356,7 @@ internal sealed partial class DocumentStore : IDisposable
         // whatever is actually stored, which may differ if another writer got there first.
         mode.Apply(context);
         RecordWaveEntry(jobId, acquisitionId, ProcessingModeJournalKind,
-            "mode", mode, preserveExisting: false);
+            "mode", mode, replaceExisting: true);
         return ReadProcessingMode(jobId, acquisitionId)?.Apply(context) ?? context;
     }
     /// <summary>
@@ -358,9 +364,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private const string ProcessingModeJournalKind = "processing-mode-v1";
     /// <summary>
-    /// Builds a learning pass that makes at most 4 selection rounds and retries when the reader is
-    /// busy. Attempted items and failures are remembered across rounds of the same returned
-    /// delegate.
+    /// Builds the guidance learning pass: attempted items, failures, the rule memo and the frozen
+    /// experiment are remembered across rounds of the same returned delegate.
     /// </summary>
     internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome>> InstructionLearningWork(
         string sessionId,
@@ -370,541 +375,21 @@ internal sealed partial class DocumentStore : IDisposable
         Func<string>? readerIdentity = null,
         Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>>? reason = null)
     {
-        var attempted = new HashSet<string>(StringComparer.Ordinal);
-        var memo = new LearningRuleMemo();
-        var failures = LearnerFailures(sessionId);
-        var frozen = new FrozenExperiment();
-        return async (report, token) =>
+        var learning = new GuidanceLearningScope
         {
-            // Each round returns or loops. Hitting the round limit gives Retry, not Complete, so
-            // work that is not finished is picked up later.
-            for (var loop = 0; ; loop++)
-            {
-                if (loop >= 4 || busy()) return ReadingLearningOutcome.Retry("bounded");
-                string? acquisitionId = null;
-                DedicatedFieldPlan? plan = null;
-                lock (_gate)
-                {
-                    using var command = _connection.CreateCommand();
-                    command.CommandText = @"SELECT priorities_json,recorded_at,acquisition_id,test_set_identity,document_type_id
-FROM learning_class_priorities WHERE session_id=$session ORDER BY recorded_at,acquisition_id,start_page;";
-                    command.Parameters.AddWithValue("$session", sessionId);
-                    using var reader = command.ExecuteReader();
-                    // Priorities are taken oldest first. The first field of the first eligible
-                    // item, ordered by field name, becomes the plan. Items already attempted, from
-                    // another learning class, or without a page start are skipped.
-                    while (acquisitionId is null && reader.Read())
-                    {
-                        var target = JsonSerializer.Deserialize<LearningAttempt>(reader.GetString(0), _json);
-                        if (target is null || !SameLearningClass(target, _acquisitions.GetSnapshot()) ||
-                            attempted.Contains(target.ItemId)) continue;
-                        foreach (var field in target.Fields.OrderBy(f => f.Field, StringComparer.Ordinal))
-                        {
-                            var candidate = new DedicatedFieldPlan(target.DocumentType, field.Field);
-                            if (LearnerHasFinishedFailure(sessionId, candidate, failures)) continue;
-                            if (AcquisitionPageStart(target) is not null)
-                            {
-                                acquisitionId = target.AcquisitionId;
-                                plan = candidate;
-                                break;
-                            }
-                        }
-                    }
-                }
-                // Nothing left to learn ends the pass as complete.
-                if (acquisitionId is null || plan is null) return ReadingLearningOutcome.Complete();
-                var collected = SavedResults(acquisitionId, jobId);
-                var selectedProduction = plan.Kind == "line-items"
-                    ? SavedResults(acquisitionId).Select(record => record.page).ToArray()
-                    : collected.Select(record => record.page).ToArray();
-                var truth = GroundTruthFieldsForPages(
-                    SavedResults(acquisitionId)[0].page.CorpusRoot ?? string.Empty,
-                    plan.DocumentType,
-                    SavedResults(acquisitionId).Select(record => record.page.SourcePage));
-                // Without labeled truth the score comes from the collected output itself. With
-                // truth, the output is scored against it.
-                IReadOnlyDictionary<string, string> scored = truth is not { Count: > 0 }
-                    ? (plan.Kind == "line-items"
-                        ? TruthFields(collected)
-                        : ScorableFields(collected, plan.DocumentType))
-                    : TruthScoredOutputFields(plan.DocumentType, collected, truth);
-                // The experiment's truth is the retained scored fields under this acquisition. The
-                // full ground truth is used only when scoring against it kept nothing.
-                var experimentTruth = truth is not { Count: > 0 }
-                    ? new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
-                    {
-                        [acquisitionId] = RetainedTruthFields(scored)
-                    }
-                    : scored.Count > 0
-                        ? new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
-                            { [acquisitionId] = RetainedTruthFields(scored) }
-                        : truth;
-                var scorable = experimentTruth.Sum(item => item.Value.Count);
-                // The production read runs only when every selected page is collected and there is
-                // something to score. Otherwise reading stays null and the branches below schedule
-                // recovery.
-                var synchronous = !busy() && collected.Count == selectedProduction.Length && scorable > 0 && loop < 4 &&
-                    AttentionLearningThreshold.AdmitsScorableFields(selectedProduction, scored.Count);
-                var reading = synchronous
-                    ? await readProduction(selectedProduction, new DocumentTypeSchemaCatalog(_contract).ForDocumentType(plan.DocumentType), token).ConfigureAwait(false)
-                    : null;
-                lock (_gate)
-                {
-                    // The cancellation check sits inside the lock and before the transaction, so a
-                    // cancelled run writes nothing.
-                    token.ThrowIfCancellationRequested();
-                    using var transaction = _connection.BeginTransaction();
-                    RequireLearningExperimentOwner(sessionId, jobId, transaction);
-                    var suppressed = SuppressFinishedLearnerFailure(
-                        transaction,
-                        sessionId,
-                        plan,
-                        failures);
-                    var supported = plan.Kind == "line-items" ||
-                        (plan.Kind == "attention-learning"
-                            ? AttentionLearningThreshold.AdmitsScorableFields(
-                                collected.Select(record => record.page).ToArray(),
-                                scorable)
-                            : SchemaLearningThreshold.AdmitsScorableFields(collected.Select(record => record.page).ToArray(), scorable));
-                    if (!suppressed && reading is not null && collected.Count == selectedProduction.Length && scorable > 0 && supported)
-                    {
-                        ProductionInstructionResult? experiment = null;
-                        var testSetIdentity = ScoredTruthIdentity(experimentTruth);
-                        // Up to 3 tries. A frozen experiment that cannot evaluate is deleted and
-                        // the next try starts a fresh search.
-                        for (var attempt = 0; attempt < 3 && experiment is null; attempt++)
-                        {
-                            token.ThrowIfCancellationRequested();
-                            frozen ??= FrozenExperiment.Load(sessionId, jobId, acquisitionId, plan, testSetIdentity);
-                            experiment = frozen is null
-                                ? ProductionInstructionLearning.Evaluate(
-                                    plan,
-                                    collected,
-                                    experimentTruth,
-                                    reading,
-                                    null,
-                                    report,
-                                    readerModelId: readerIdentity?.Invoke(),
-                                    learningReason: reason,
-                                    testSet: acquisitionId,
-                                    memo: memo)
-                                : frozen.Evaluate(plan, collected, experimentTruth, reading, readerIdentity?.Invoke(), report, reason);
-                            if (experiment is null)
-                            {
-                                frozen = null;
-                                FrozenExperiment.Delete(transaction, acquisitionId, plan);
-                            }
-                        }
-                        token.ThrowIfCancellationRequested();
-                        frozen ??= FrozenExperiment.Load(sessionId, jobId, acquisitionId, plan, testSetIdentity);
-                        // Only rejected or no-improvement results advance the frozen queue.
-                        if (experiment?.Outcome is "rejected" or "no_observed_improvement") frozen?.Record(experiment);
-                        testSetIdentity = ScoredTruthIdentity(experimentTruth);
-                        FrozenExperiment.Save(transaction, sessionId, jobId, acquisitionId, plan, testSetIdentity, frozen, _json);
-                        token.ThrowIfCancellationRequested();
-                        if (experiment is not null)
-                        {
-                            using var expire = _connection.CreateCommand();
-                            expire.Transaction = transaction;
-                            // Earlier results for this field are marked not applied before the new
-                            // one is recorded, so at most the newest result stays applied.
-                            expire.CommandText = @"UPDATE learning_field_results SET applied=0
-WHERE session_id=$session AND job_id=$job AND document_type=$type AND field_name LIKE '%:' || $wave";
-                            expire.Parameters.AddWithValue("$session", sessionId);
-                            expire.Parameters.AddWithValue("$job", jobId);
-                            expire.Parameters.AddWithValue("$type", plan.DocumentType);
-                            expire.Parameters.AddWithValue("$wave", plan.Field);
-                            expire.ExecuteNonQuery();
-                            RecordInstructionResultCore(transaction, sessionId, jobId, plan, experiment);
-                            if (experiment.Outcome == "validated" && experiment.CandidateInstructions is { Count: > 0 } candidateInstructions)
-                            {
-                                // The candidate id is a SHA-256 of the serialized instructions, so
-                                // identical instructions always register under the same id.
-                                var candidateId = "attention:" + SHA256.HashData(Encoding.UTF8.GetBytes(
-                                    JsonSerializer.Serialize(candidateInstructions, _json)))
-                                    .Aggregate(new StringBuilder(), (b, value) => b.Append(value.ToString("x2"))).ToString();
-                                LearningAttentionRevisionStore.Register(transaction, plan.DocumentType, plan.Field, plan.SchemaKey, plan.EvidenceKey, candidateId, candidateInstructions, jobId);
-                            }
-                            // The savepoint lets a failed head selection be undone without losing
-                            // the result already recorded in this transaction.
-                            transaction.Save("selected_revision_identity");
-                            try
-                            {
-                                if (!LearningAttentionRevisionStore.TrySelectRecordedHead(
-                                    transaction,
-                                    plan.DocumentType,
-                                    plan.Field,
-                                    out var identity,
-                                    out var missing))
-                                    throw new InvalidOperationException("The recorded Attention Revision chain is malformed.");
-                                SelectedAttentionInstructions(
-                                    _writerConnection,
-                                    transaction,
-                                    plan.DocumentType,
-                                    plan.Field,
-                                    plan.SchemaKey,
-                                    identity,
-                                    missing);
-                            }
-                            catch (Exception ex) when (ex is not OperationCanceledException)
-                            {
-                                // Only the work after the savepoint is rolled back. The outer
-                                // transaction stays open; leaving through the using block disposes
-                                // it.
-                                transaction.Rollback("selected_revision_identity");
-                                Console2.Error($"[{jobId}] could not acknowledge accepted corrections: {ex.Message}");
-                                return ReadingLearningOutcome.Retry("corrections");
-                            }
-                            CreateProductionRevision(
-                                transaction,
-                                sessionId,
-                                jobId,
-                                new LearningRevisionRequest(
-                                    plan.DocumentType,
-                                    plan.Field,
-                                    plan.SchemaKey,
-                                    plan.EvidenceKey,
-                                    plan.Instruction,
-                                    true,
-                                    [],
-                                    experiment.BeforeRight,
-                                    experiment.Judged,
-                                    acquisitionId,
-                                    null,
-                                    "rejected"),
-                                readerIdentity?.Invoke(),
-                                experiment);
-                            if (experiment.Outcome == "validated")
-                            {
-                                transaction.Commit();
-                                return ReadingLearningOutcome.Complete();
-                            }
-                            transaction.Commit();
-                        }
-                        else if (frozen?.Exhausted == true) transaction.Commit();
-                        else transaction.Rollback();
-                    }
-                    else if (truth is not { Count: > 0 } && collected.Count == selectedProduction.Length && scorable > 0 && supported)
-                        transaction.Commit();
-                    else if (truth is not { Count: > 0 } && !busy() && scorable > 0 && supported
-                        ? CanScheduleRecovery(transaction, LearningRecovery.UnlabeledLearning, acquisitionId, plan, "waiting")
-                        : CanScheduleRecovery(
-                            transaction,
-                            truth is { Count: > 0 }
-                                ? LearningRecovery.UnsupportedLabeledLearning
-                                : busy()
-                                    ? LearningRecovery.ReaderBusy
-                                    : collected.Count == selectedProduction.Length
-                                        ? LearningRecovery.UnlabeledLearning
-                                        : LearningRecovery.PurposedReadingOutstanding,
-                            acquisitionId, plan, "waiting"))
-                        transaction.Commit();
-                    else
-                    {
-                        // Past this point the item cannot proceed, so it is marked attempted and
-                        // the next round picks another.
-                        attempted.Add(plan.ItemId);
-                        transaction.Commit();
-                        if (truth is { Count: > 0 } && reading is not null)
-                            RecordOutcome(sessionId, jobId, LearningRecovery.UnsupportedLabeledLearning, acquisitionId, attempted.Count);
-                        else if (truth is not { Count: > 0 } && !busy() && scorable > 0 && synchronous && supported)
-                        {
-                            var bounded = TrainingReaderCallBudget(plan, scorable);
-                            RecordMeasurement(sessionId, jobId, acquisitionId,
-                                LearningMeasurement.AttentionLearningExperiment(
-                                    acquisitionId, reading.Request.Reads, bounded, 0, 0, 0,
-                                    reasoningMs: 0, totalMs: 0));
-                            RecordOutcome(sessionId, jobId, LearningRecovery.UnlabeledLearning, acquisitionId, attempted.Count);
-                        }
-                    }
-                }
-            }
+            busy = busy,
+            store = this,
+            jobId = jobId,
+            readerIdentity = readerIdentity!,
+            attempted = new HashSet<string>(StringComparer.Ordinal),
+            failures = LearnerFailures(sessionId),
+            sessionId = sessionId,
+            readProduction = readProduction,
+            reason = reason!,
+            memo = new LearningRuleMemo(),
+            frozen = new FrozenExperiment()
         };
-    }
-
-    /// <summary>
-    /// Runs one experiment for a requested field and records the result. A schema-key mismatch or
-    /// missing supplemental truth ends it early with a schema or skipped result.
-    /// </summary>
-    internal async Task<ProductionInstructionResult> RunInstructionLearningExperimentAsync(
-        string sessionId,
-        string jobId,
-        DedicatedFieldPlan requested,
-        Func<bool> busy,
-        Action<string> report,
-        CancellationToken token,
-        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<ProductionLearningReading>> readProduction,
-        Func<string>? readerIdentity = null,
-        Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>>? reason = null,
-        LearningRuleMemo? memo = null,
-        RetainedOriginalCoverage? coverage = null,
-        FrozenExperiment? frozen = null)
-    {
-        var acquisitionId = AcquisitionIdentity(requested.AcquisitionId
-            ?? throw new ArgumentException("Dedicated learning requires an acquisition.", nameof(requested)));
-        var collected = SavedResults(acquisitionId);
-        var currentAttentionSchema = SchemaKeyForCatalog(
-            DocumentTypeSchema.FromContract(_settings, requested.DocumentType).AttentionKeyIdentity(),
-            _settings);
-        // The plan's schema key is stale, so a schema-proof result is recorded under the current
-        // key and no experiment runs.
-        if (currentAttentionSchema != requested.SchemaKey)
-            using (Enter())
-            using (var transaction = _connection.BeginTransaction())
-            {
-                RequireLearningExperimentOwner(sessionId, jobId, transaction);
-                var schemaPlan = new DedicatedFieldPlan(
-                    requested.DocumentType,
-                    requested.Field,
-                    requested.Kind,
-                    schemaKey: currentAttentionSchema);
-                var method = schemaPlan.Kind == "line-items"
-                    ? "live_complete_table_schema_proof"
-                    : "live_field_schema_proof";
-                var result = ProductionInstructionResult.Schema(
-                    schemaPlan,
-                    method,
-                    collected.Sum(record => record.page.Model?.ReadCalls ?? record.page.StageCalls));
-                RecordInstructionResultCore(transaction, sessionId, jobId, schemaPlan, result);
-                transaction.Commit();
-                return result;
-            }
-        var plan = requested;
-        var pages = collected.Select(record => record.page).ToArray();
-        var schema = new DocumentTypeSchemaCatalog(_contract).ForDocumentType(requested.DocumentType);
-        var supplemental = GroundTruthFieldsForCollectedPages(collected, requested.DocumentType, [acquisitionId]);
-        if (pages.Length == 0 || supplemental is not { Count: > 0 })
-            return ProductionInstructionResult.Skipped(new() { Attempted = true, Outcome = "unverified", Reason = "live_unlabeled_learning_requires_supplemental_truth" });
-        var prior = SavedResults(acquisitionId).Take(ResolvedLearningPages(acquisitionId))
-            .OrderBy(record => record.attempt).ThenBy(record => record.page.SourcePage).ToArray();
-        // When earlier results already cover every page, they are reused and no new production
-        // read is made.
-        var reading = prior.Length == pages.Length
-            ? new ProductionLearningReading(new ModelTaskRequest("complement"), new LearnedReadingResponse(), [])
-            : await readProduction(pages, schema, token).ConfigureAwait(false);
-        var measurement = reading.Request with
-        {
-            TaskName = prior.Length == pages.Length
-                ? "reuse the dedicated" + (requested.Kind == "line-items" ? " table" : string.Empty) + " learning pass"
-                : "hold out the" + (requested.Kind == "line-items" ? " table" : string.Empty) + " field and continue unrestricted OCR"
-        };
-        // A read with no revisions still has its call reservation and measurement recorded before
-        // it is skipped.
-        if (reading.Response.Revisions is not { Count: > 0 })
-        {
-            RecordCallReservation(sessionId, jobId, RemainingReaderReads(measurement), LearningCallReason.Experiment);
-            RecordMeasurement(sessionId, jobId, acquisitionId, LearningMeasurement.ModelTask(measurement));
-            return ProductionInstructionResult.Skipped(new() { Outcome = "unverified", Reason = reading.Response.SchemaViolation ?? "structured_open_production_read_incomplete", Measurement = measurement });
-        }
-        RecordMeasurement(sessionId, jobId, acquisitionId, LearningMeasurement.ModelTask(measurement));
-        var observedTruth = plan.Kind == "line-items"
-            ? null
-            : ObservedExperimentTruthFields(plan, collected, supplemental, reading.Response);
-        var truthSource = plan.Kind == "line-items" || observedTruth is not { Count: > 0 }
-            ? supplemental
-            : observedTruth;
-        var truth = TruthScoredOutputFields(
-            requested.DocumentType,
-            collected,
-            truthSource);
-        if (truth.Count == 0)
-            return ProductionInstructionResult.Skipped(new() { Outcome = "unverified", Reason = "live_unlabeled_learning_scored_no_truth_without_testing_alone", Measurement = measurement });
-        // Observed truth replaces the supplemental truth only when it is non-empty.
-        var experimentTruth = observedTruth is { Count: > 0 } ? truthSource : new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
-        {
-            [acquisitionId] = truth
-        };
-        var truthIdentity = ScoredTruthIdentity(experimentTruth);
-        var learningDocument = collected.FirstOrDefault()?.page.SourceDocument?.Trim() ?? string.Empty;
-        // Evidence outside the source document is refused unless coverage was given for that same
-        // document.
-        if ((coverage is null || learningDocument != coverage.Document) &&
-            ProductionInstructionLearning.PhysicalEvidenceDocument(schema, plan, reading.Response, learningDocument))
-            return ProductionInstructionResult.Skipped(new() { Outcome = "unverified", Reason = "quit_dedicated_physical_evidence_not_scoped_to_source_document", Measurement = measurement });
-        var baselineFields = RetainedModelViewFields(schema, plan, reading.Response);
-        var corrections = requested.Kind == "line-items"
-            ? new Dictionary<string, RetainedLearningCorrection>(StringComparer.Ordinal)
-            : RetainedLearningCorrections(schema, plan, reading.Response, learningDocument, coverage);
-        frozen ??= FrozenExperiment.Load(sessionId, jobId, acquisitionId, plan, truthIdentity);
-        BarcodeInstructionLearning.Measure requestedBarcodeMeasure(string acquisition) => (readerPlan, measuredReading, followUpProtocol) =>
-        {
-            var barcodePages = SavedResults(acquisition)
-                .OrderBy(record => record.page.SourcePage)
-                .Select(record => record.page)
-                .ToArray();
-            return BarcodeInstructionLearning.MeasureFollowUp(
-                sessionId,
-                jobId,
-                acquisition,
-                barcodeHistoryPath,
-                barcodePages,
-                readerPlan,
-                measuredReading,
-                this,
-                followUpProtocol,
-                token,
-                report);
-        };
-        var outcome = ProductionInstructionLearning.Evaluate(
-            plan,
-            collected,
-            experimentTruth,
-            reading,
-            baselineFields,
-            report,
-            corrections,
-            token,
-            retainedSource: requestedBarcodeMeasure,
-            readerModelId: readerIdentity?.Invoke(),
-            learningReason: reason,
-            testSet: acquisitionId,
-            memo: memo,
-            capabilityLearnings: collected.Select(record => record.page.CapabilityLearning!).ToArray(),
-            cachedExperimentHandoff: requested.Kind == "line-items");
-        token.ThrowIfCancellationRequested();
-        // The schema is checked again under the lock, because the catalog may have changed during
-        // the long evaluation.
-        lock (_gate)
-        {
-            token.ThrowIfCancellationRequested();
-            using var transaction = _connection.BeginTransaction();
-            RequireLearningExperimentOwner(sessionId, jobId, transaction);
-            var attentionIdentity = new DocumentTypeSchema(
-                schema.DocumentType,
-                schema.DisplayName,
-                schema.VisualLabels,
-                AttentionLearningDescriptors(schema.Descriptors)).AttentionKeyIdentity();
-            if (SchemaKeyForCatalog(attentionIdentity, _settings) != plan.SchemaKey)
-            {
-                var result = ProductionInstructionResult.Schema(
-                    new DedicatedFieldPlan(
-                        requested.DocumentType,
-                        requested.Field,
-                        requested.Kind,
-                        schemaKey: SchemaKeyForCatalog(attentionIdentity, _settings)),
-                    plan.Kind == "line-items"
-                        ? "live_complete_table_schema_proof"
-                        : "live_field_schema_proof",
-                    reading.Request.Reads,
-                    observed: truth,
-                    reading: reading.Response);
-                RecordInstructionResultCore(transaction, sessionId, jobId, result.Request, result);
-                transaction.Commit();
-                return result;
-            }
-            var authority = LearningAttentionRevisionStore.EnsureComplement(
-                transaction, requested.DocumentType, requested.Field, plan.SchemaKey,
-                requested.EvidenceKey, schema, reading.Response);
-            // Without complement authority a savepoint marks this point; the result is then turned
-            // into an unverified skip and committed.
-            if (!authority) transaction.Save("observable_attention_complement");
-            var instructionHistory = plan.Kind == "line-items"
-                ? new Dictionary<string, LearnedFieldInstructions>()
-                : SelectedAttentionInstructions(_writerConnection, transaction,
-                    requested.DocumentType, requested.Field, plan.SchemaKey);
-            // Only instructions with this exact descriptor role may be recorded as a revision.
-            var barcodeAuthority = requested.Instruction.Descriptor.Role ==
-                "fixed-field local technical mark within the document";
-            if (!authority || !barcodeAuthority)
-            {
-                outcome = ProductionInstructionResult.Skipped(new()
-                {
-                    Attempted = true,
-                    Outcome = "unverified",
-                    Reason = "nonconforming_attention_revision",
-                    ReaderCalls = outcome.ReaderCalls,
-                    TrainingBaselineReads = outcome.TrainingBaselineReads,
-                    Tokens = outcome.Tokens,
-                    BeforeRight = outcome.BeforeRight,
-                    Judged = outcome.Judged,
-                    Reasoning = outcome.Reasoning
-                });
-                if (transaction.IsActive) transaction.Commit();
-                return outcome;
-            }
-            var attentionPlan = new DedicatedFieldPlan(
-                plan.DocumentType,
-                plan.Field,
-                plan.Kind,
-                instruction: plan.Instruction,
-                instructionHistory: instructionHistory,
-                schemaKey: plan.SchemaKey,
-                evidenceKey: requested.EvidenceKey);
-            outcome = outcome with { Request = attentionPlan };
-            RecordInstructionResultCore(transaction, sessionId, jobId, attentionPlan, outcome);
-            frozen?.Record(outcome);
-            FrozenExperiment.Save(
-                transaction,
-                sessionId,
-                jobId,
-                acquisitionId,
-                plan,
-                truthIdentity,
-                frozen,
-                _json);
-            token.ThrowIfCancellationRequested();
-            if (transaction.IsActive) transaction.Commit();
-        }
-        if (outcome.Outcome == "validated")
-        {
-            report($"Verified physical pixels and read role support for {requested.Field}; queueing dedicated case-level proof.");
-            ProductionLearningEvent("learning_candidate_queued", new()
-            {
-                ["session_id"] = sessionId,
-                ["job_id"] = jobId,
-                ["test_set"] = "ungraded:" + acquisitionId,
-                ["acquisition_id"] = acquisitionId,
-                ["document_type"] = plan.DocumentType,
-                ["field"] = plan.Field,
-                ["method"] = outcome.Method,
-                ["physical_understood_before"] = outcome.BeforeRight,
-                ["physical_understood_after"] = outcome.BeforeRight,
-                ["physical_values_judged"] = outcome.Judged,
-                ["attention_learning_runs"] = outcome.Proposals?.Count,
-                ["role_supported"] = outcome.Coverage?.CandidateCorrectInAllSupportingRuns == true,
-                ["coverage_delta"] = 0,
-                ["coverage_trusted"] = false
-            });
-            return outcome;
-        }
-        report($"Rejected {requested.Field}: {outcome.Reason}.");
-        ProductionLearningEvent($"reader_instruction_{outcome.Outcome}", new()
-        {
-            ["session_id"] = sessionId,
-            ["job_id"] = jobId,
-            ["test_set"] = "ungraded:" + acquisitionId,
-            ["document_type"] = plan.DocumentType,
-            ["field"] = plan.Field,
-            ["method"] = outcome.Method,
-            ["reader_calls"] = reading.Request.Reads + outcome.TrainingReaderCalls,
-            ["baseline_reads"] = outcome.TrainingBaselineReads,
-            ["tokens"] = outcome.Tokens,
-            ["physical_understood_before"] = outcome.BeforeRight,
-            ["physical_understood_after"] = outcome.AfterRight,
-            ["physical_values_judged"] = outcome.Judged,
-            ["regressions"] = outcome.Regressions,
-            ["adjudication_reader_calls"] = outcome.Adjudication?.UnderlyingEvidence?.Request.Reads,
-            ["adjudication_verdict"] = outcome.Adjudication?.Verdict,
-            ["reason"] = outcome.Reason,
-            ["instruction_description"] = outcome.Request.Instruction?.Descriptor.Description,
-            ["hypotheses_tested"] = outcome.Hypotheses?.Count,
-            ["rule_search_rounds"] = outcome.LearningReasoning?.Rounds,
-            ["rule_requests"] = outcome.LearningReasoning?.RequestCalls,
-            ["continuation_tokens"] = outcome.LearningReasoning?.MaximumTokens,
-            ["continuation_token_budget"] = outcome.LearningReasoning?.ReservedTokens,
-            ["reasoning_stop_reason"] = outcome.LearningReasoning?.StopReason,
-            ["corrections_after_judgement"] = BarcodeInstructionLearning.EditDistance(
-                RoutineWorkSummary(outcome.After),
-                RoutineWorkSummary(outcome.Candidate))
-        });
-        RecordMetric("reader_instruction_experiment", FieldScore(outcome.BeforeRight, outcome.Judged),
-            metadata: ProductionFieldMetricMetadata(
-                requested.DocumentType,
-                requested.Field,
-                method: "comparative",
-                outputState: "physically_seen"));
-        if (frozen?.Exhausted == true) report("Exhausted the frozen bounded search queue for this field; retaining the last evidenced Instruction and continuing the run.");
-        return outcome;
+        return learning.LearnNextGuidanceAsync;
     }
 
     /// <summary>
