@@ -282,6 +282,25 @@ WHERE d.job_id=$job AND d.batch_id=$batch AND d.workflow_state='active'
     }
 
     /// <summary>
+    /// Adds the batch's boundary opportunities (<see cref="BoundaryTeachingCheckpoints"/> in its
+    /// combined form), each kept only for the documents that need teaching. Runs outside a
+    /// transaction, as the shortlist's own reads do.
+    /// </summary>
+    private void AddBoundaryTeachingOpportunities(string jobId, string batchId, IReadOnlySet<string> needsTeaching,
+        List<TeachingOpportunity> opportunities)
+    {
+        if (needsTeaching.Count == 0 || ReadJob(jobId) is not { } job || ReadBatchCore(jobId, batchId) is not { } batch) { return; }
+        var boundary = new List<TeachingOpportunity>();
+        BoundaryTeachingCheckpoints(null!, job, batch, null, boundary);
+        opportunities.AddRange(boundary
+            .Select(opportunity => opportunity with
+            {
+                CandidateDocumentIds = opportunity.CandidateDocumentIds.Where(needsTeaching.Contains).ToHashSet(StringComparer.Ordinal)
+            })
+            .Where(opportunity => opportunity.CandidateDocumentIds.Count > 0));
+    }
+
+    /// <summary>
     /// Runs every part of learning in turn, one part at a time, calling
     /// <paramref name="beforeEachPart"/> before each so a caller can share its
     /// time with readers between parts. <see cref="t_yieldBetweenPieces"/> holds
@@ -426,15 +445,15 @@ GROUP BY b.job_id;
                     // The earliest past field that differs from the current one in any tracked
                     // setting becomes the target. If none differs, the field rolls back to itself.
                     var prior = ancestors.FirstOrDefault(field => properties.Any(property =>
-                        !SameSetting(field, previousField, property))) ?? previousField;
+                        !SameProperty(field, previousField, property))) ?? previousField;
                     // The learned pattern, learned prefix and learned count are left out, so a
                     // change to them alone never counts as retiring a format.
-                    var retiredFormat = properties.Any(property =>
+                    var retiredFieldFormat = properties.Any(property =>
                         property is not ("learnedFromCount" or "valuePattern" or "barcodeValuePrefix") &&
                         !SameProperty(prior, fields[index], property));
                     // The value pattern and barcode prefix are always cleared here. The learned
                     // count drops to 0 when a format setting is retired.
-                    var withoutSetting = previousField with
+                    var fieldWithoutSetting = previousField with
                     {
                         ReadingInstruction = prior.ReadingInstruction,
                         ValuePattern = null,
@@ -444,26 +463,26 @@ GROUP BY b.job_id;
                         BarcodeValuePrefix = null,
                         ShiftLineItemColumns = prior.ShiftLineItemColumns,
                         RepairUnbalancedQuantity = prior.RepairUnbalancedQuantity,
-                        LearnedFromCount = retiredFormat ? 0 : prior.LearnedFromCount
+                        LearnedFromCount = retiredFieldFormat ? 0 : prior.LearnedFromCount
                     };
                     // A retired format keeps the current version and source. Otherwise the field
                     // takes the prior's version, source, pattern, prefix and count.
-                    fields[index] = retiredFormat
+                    fields[index] = retiredFieldFormat
                         ? previousField.Version == prior.Version && previousField.Source == prior.Source
-                            ? withoutSetting
-                            : withoutSetting with { Version = previousField.Version, Source = previousField.Source }
+                            ? fieldWithoutSetting
+                            : fieldWithoutSetting with { Version = previousField.Version, Source = previousField.Source }
                         : previousField with
                         {
                             Version = prior.Version,
                             Source = prior.Source,
-                            ReadingInstruction = withoutSetting.ReadingInstruction,
+                            ReadingInstruction = fieldWithoutSetting.ReadingInstruction,
                             ValuePattern = prior.ValuePattern,
-                            FormatExample = withoutSetting.FormatExample,
-                            ReadBarcode = withoutSetting.ReadBarcode,
-                            BarcodeSymbology = withoutSetting.BarcodeSymbology,
+                            FormatExample = fieldWithoutSetting.FormatExample,
+                            ReadBarcode = fieldWithoutSetting.ReadBarcode,
+                            BarcodeSymbology = fieldWithoutSetting.BarcodeSymbology,
                             BarcodeValuePrefix = prior.BarcodeValuePrefix,
-                            ShiftLineItemColumns = withoutSetting.ShiftLineItemColumns,
-                            RepairUnbalancedQuantity = withoutSetting.RepairUnbalancedQuantity,
+                            ShiftLineItemColumns = fieldWithoutSetting.ShiftLineItemColumns,
+                            RepairUnbalancedQuantity = fieldWithoutSetting.RepairUnbalancedQuantity,
                             LearnedFromCount = prior.LearnedFromCount
                         };
                     changed = true;
@@ -493,7 +512,7 @@ GROUP BY b.job_id;
             var earlierAncestor = history.Select(entry =>
             {
                 var retained = entry.Definition.DocumentTypes.FirstOrDefault(documentType => documentType.Id == type.Id);
-                return retained is not null && properties.Any(property => !SameTypeProperty(retained, typeOnly, property)
+                return retained is not null && properties.Any(property => !SameProperty(retained, typeOnly, property)
                     && (property == "readingInstruction" || !entry.Reason.EndsWith("-forget", StringComparison.Ordinal)))
                     ? retained : null;
             }).FirstOrDefault(candidate => candidate is not null);
@@ -517,7 +536,7 @@ GROUP BY b.job_id;
                 };
             var retiredFormat = properties.Any(property =>
                 property is not ("learnedFromCount" or "valuePattern" or "barcodeValuePrefix") &&
-                !SameTypeProperty(priorType, typeOnly, property));
+                !SameProperty(priorType, typeOnly, property));
             var withoutSetting = typeOnly with
             {
                 ReadingInstruction = priorType.ReadingInstruction,
@@ -564,6 +583,42 @@ GROUP BY b.job_id;
         }).ToList();
         return changed ? SaveJobCore(transaction, job with { DocumentTypes = documentTypes }, "learning-reset") : job;
     }
+
+    /// <summary>Whether two fields hold the same value for one learned setting.</summary>
+    private static bool SameProperty(JobFieldDefinition left, JobFieldDefinition right, string property)
+        => Equals(LearnedSetting(left, property), LearnedSetting(right, property));
+
+    /// <summary>Whether two document types hold the same value for one learned setting.</summary>
+    private static bool SameProperty(JobDocumentTypeDefinition left, JobDocumentTypeDefinition right, string property)
+        => Equals(LearnedSetting(left, property), LearnedSetting(right, property));
+
+    private static object? LearnedSetting(JobFieldDefinition field, string property) => property switch
+    {
+        "readingInstruction" => field.ReadingInstruction,
+        "valuePattern" => field.ValuePattern,
+        "formatExample" => field.FormatExample,
+        "readBarcode" => field.ReadBarcode,
+        "barcodeSymbology" => field.BarcodeSymbology,
+        "barcodeValuePrefix" => field.BarcodeValuePrefix,
+        "shiftLineItemColumns" => field.ShiftLineItemColumns,
+        "repairUnbalancedQuantity" => field.RepairUnbalancedQuantity,
+        "learnedFromCount" => field.LearnedFromCount,
+        _ => throw new ArgumentOutOfRangeException(nameof(property), property, "Not a learned setting.")
+    };
+
+    /// <summary>A type holds no line-item column or quantity repair of its own: those read as off.</summary>
+    private static object? LearnedSetting(JobDocumentTypeDefinition type, string property) => property switch
+    {
+        "readingInstruction" => type.ReadingInstruction,
+        "valuePattern" => type.ValuePattern,
+        "formatExample" => type.FormatExample,
+        "readBarcode" => type.ReadBarcode,
+        "barcodeSymbology" => type.BarcodeSymbology,
+        "barcodeValuePrefix" => type.BarcodeValuePrefix,
+        "shiftLineItemColumns" or "repairUnbalancedQuantity" => false,
+        "learnedFromCount" => type.LearnedFromCount,
+        _ => throw new ArgumentOutOfRangeException(nameof(property), property, "Not a learned setting.")
+    };
 
     internal LearningResetResult ResetLearning(string jobId, LearningResetRequest request)
     {

@@ -18,7 +18,7 @@ namespace ZaldaRen.DocumentEngine;
 /// <param name="ReviewBelow">Confidence below which the field's value is sent to review; null means no gate.</param>
 /// <param name="ReviewBelowSource">Names what a <paramref name="ReviewBelow"/> gate exists for.</param>
 /// <param name="DefaultValue">A value used for this field unless the document prints one itself.</param>
-public sealed record JobFieldDefinition(
+public sealed partial record JobFieldDefinition(
     string Id,
     string Name,
     string SemanticId,

@@ -60,7 +60,7 @@ public sealed record FieldLookupAssignment(
 /// One document type: its identity, descriptive metadata, schema version,
 /// position, and fields.
 /// </summary>
-public sealed record JobDocumentTypeDefinition(
+public sealed partial record JobDocumentTypeDefinition(
     string                       Id,
     string                       Name,
     string                       SemanticId,
