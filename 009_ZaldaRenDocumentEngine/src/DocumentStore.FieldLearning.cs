@@ -317,7 +317,7 @@ internal sealed partial class DocumentStore
             {
                 using var command = _connection.CreateCommand();
                 command.Transaction = transaction;
-                var check = JobScopedWhere(table);
+                var check = JobScopeFilter(table);
                 // An unverified observation under the new name gives way to one the operator
                 // verified for the same document under the old name.
                 var stated = table.Table != "field_value_observations" ? "" : """
@@ -428,6 +428,56 @@ internal sealed partial class DocumentStore
         if (renamed + removed > 0)
         {
             EngineLog.Write($"Job {EngineLogTerm.Word(saved.Id)}: {renamed} field(s) renamed, {removed} removed; what they learned went with them.");
+        }
+
+        // A type saved without a name keys nothing: type-keyed rows cannot follow its fields.
+        bool TypeNameMissingFromSavedType(FieldMove move) => string.IsNullOrWhiteSpace(move.TypeNameNow);
+
+        // The rows of one field-keyed table that belong to the moved field, under its old name:
+        // type-keyed rows under the type's old or new name, document rows of the type's
+        // documents, layout rows of the type's layouts, and lookup returns of the job's rules
+        // (by field id as well when two fields of the type share the old name).
+        string FieldKeyedWhere(FieldKeyedTable table, FieldMove move, SqliteCommand command)
+        {
+            command.Parameters.AddWithValue("$job", saved.Id);
+            command.Parameters.AddWithValue("$typeId", move.Before.Id);
+            command.Parameters.AddWithValue("$fieldId", move.FieldId);
+            command.Parameters.AddWithValue("$from", move.From);
+            command.Parameters.AddWithValue("$typeBefore", move.Before.Name.Trim());
+            command.Parameters.AddWithValue("$typeNow", move.TypeNameNow.Trim());
+            var where = JobScopeFilter(table) + " AND field_name=$from COLLATE NOCASE";
+            switch (table.Scope)
+            {
+                case FieldKeyScope.Type:
+                    return where + $" AND {table.TypeColumn} COLLATE NOCASE IN ($typeBefore,$typeNow)";
+                case FieldKeyScope.Document:
+                    return where + """
+                         AND document_id IN (SELECT document_id FROM batch_documents WHERE job_id=$job AND (document_type_id=$typeId
+                            OR (IFNULL(document_type_id,'')='' AND document_type COLLATE NOCASE IN ($typeBefore,$typeNow))))
+                        """;
+                case FieldKeyScope.Layout:
+                    command.Parameters.AddWithValue("$layouts", JsonSerializer.Serialize(
+                        TypeLayoutIds(transaction, saved.Id, move.Before, LayoutIndexParts.List).ids));
+                    return where + " AND layout_id IN (SELECT value FROM json_each($layouts))";
+                default:
+                    return FromNameRepeats(move) ? where + " AND field_id=$fieldId" : where;
+            }
+        }
+
+        // The table's columns, in their declared order.
+        List<string> ColumnsOf(string table)
+        {
+            using var command = _connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = "SELECT name FROM pragma_table_info($table) ORDER BY cid;";
+            command.Parameters.AddWithValue("$table", table);
+            using var reader = command.ExecuteReader();
+            var columns = new List<string>();
+            while (reader.Read())
+            {
+                columns.Add(reader.GetString(0));
+            }
+            return columns;
         }
     }
 
