@@ -173,12 +173,11 @@ internal sealed partial class DocumentStore
                 var versionNow = LearningEvidenceVersion(jobId);
                 GatePhases.MarkCurrent("evidence-version");
                 // Settlement stops as soon as the learning evidence differs from the snapshot
-                // taken before the first read. That snapshot covers version, count and tuning. The
-                // count returned so far still reflects slices that were already committed, so a
-                // partial run reports only what it actually wrote.
-                if (versionNow.Version != versionBeforeRead.Version
-                    || versionNow.Count != versionBeforeRead.Count
-                    || versionNow.Tuning != versionBeforeRead.Tuning)
+                // taken before the first read. That snapshot covers the confirmation and correction
+                // counts, the evidence revision and the tuning. The count returned so far still
+                // reflects slices that were already committed, so a partial run reports only what
+                // it actually wrote.
+                if (versionNow != versionBeforeRead)
                 {
                     // A confirmation arrived while this batch was being scored.
                     return confirmedUnchanged;
@@ -323,7 +322,7 @@ internal sealed partial class DocumentStore
                 && receipt is not null
                 && monitorId is not null
                 && (!receipts.TryGetValue((batchId, document.Id), out var awarded)
-                    || awarded.MonitorId != monitorId || awarded.ReceiptDigest != receipt);
+                    || awarded.AdoptedAt != monitorId || awarded.DocumentType != receipt);
             if (unchanged && !preSettledReceiptOwed)
             {
                 SettlementUnchangedForTests?.Invoke();
