@@ -29,6 +29,51 @@ internal sealed partial class DocumentStore
             read, busy, readProduction, failures, readerIdentity, attempted);
     }
 
+    /// <summary>
+    /// One barcode-learning turn: the first plan that was neither measured in this session nor is
+    /// held by the session's learner failures runs, adopting a validated reading. Null when the
+    /// engine is busy or nothing is waiting.
+    /// </summary>
+    private async Task<ReadingLearningOutcome?> BarcodeLearningWork(Action<string>? report, CancellationToken token,
+        string sessionId, string jobId,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<BarcodeBlindReading>> read,
+        Func<bool> busy, Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken,
+            Task<ProductionLearningReading>>? readProduction, LearnerFailureLedger failures,
+        Func<string>? readerIdentity, HashSet<string> attempted)
+    {
+        token.ThrowIfCancellationRequested();
+        if (busy()) return null;
+        static string AttemptKey(DedicatedFieldPlan plan) => plan.EvidenceKey + ":" + plan.SchemaKey;
+        var plan = ReadDedicatedFieldPlans(jobId, true, true).FirstOrDefault(candidate =>
+            !attempted.Contains(AttemptKey(candidate)) && !failures.IsHeld("barcode", WorkKeyFor(candidate)));
+        if (plan is null) return null;
+        var learnedWhat = "Barcode reading for " + plan.Field + " on " + plan.DocumentType;
+        var retained = new RetainedOriginalCoverage();
+        try
+        {
+            var result = await RunBarcodeLearningExperimentAsync(sessionId, jobId, plan, read, busy, report, token,
+                true, readProduction, readerIdentity, retained);
+            // Marked only after a finished run, so a yield or a fault leaves the plan retryable.
+            attempted.Add(AttemptKey(plan));
+            var outcome = result.Outcome == "validated" && result.Validation is { } validation
+                ? new ReadingLearningOutcome(true, "Improved barcode reading for " + plan.Field + ": "
+                    + validation.BeforeRight + " to " + validation.AfterRight + " correct values on "
+                    + validation.Answers.Count + " final checked values." + retained.Sentence())
+                : new ReadingLearningOutcome(false, plan.Field + ": " + LearningHoldNarration.Explain(result.Outcome)
+                    + " The current reading is unchanged." + retained.Sentence()) { Measured = result.DocumentsRead > 0 };
+            return outcome with { MissingOriginals = retained.LeftOut };
+        }
+        catch (Exception failure) when (failure is InvalidOperationException or InvalidDataException or IOException
+            or TimeoutException)
+        {
+            // A failure the ledger holds ends this plan for the session; any other is thrown on.
+            var kind = LearnerFailureLedger.Kind(failure);
+            if (!failures.Record("barcode", WorkKeyFor(plan), learnedWhat, kind)) throw;
+            attempted.Add(AttemptKey(plan));
+            return new ReadingLearningOutcome(false, LearnerFailureLedger.HeldSummary(learnedWhat, kind)) { Measured = false };
+        }
+    }
+
     /// <summary>Runs one barcode learning experiment for the requested plan.</summary>
     internal Task<BarcodeExperimentResult> RunBarcodeLearningExperimentAsync(
         string sessionId, string jobId, DedicatedFieldPlan requested, DocumentPipeline pipeline, Func<bool> busy,
@@ -62,7 +107,7 @@ internal sealed partial class DocumentStore
         var readerStamp = readerIdentity?.Invoke();
         string openingJob;
         long openingRevision;
-        JobTypeDefinition type;
+        JobDocumentTypeDefinition type;
         using (Enter(nameof(RunBarcodeLearningExperimentAsync)))
         {
             using var transaction = _connection.BeginTransaction();
@@ -75,7 +120,7 @@ internal sealed partial class DocumentStore
             var plans = ReadDedicatedFieldPlans(jobId, true, true).ToArray();
             // The caller's plan is replaced by the freshly read one with the same experiment key,
             // so stale training or validation lists are never used.
-            requested = plans.SingleOrDefault(plan => plan.ExperimentKey == requested.ExperimentKey)
+            requested = plans.SingleOrDefault(plan => plan.EvidenceKey == requested.EvidenceKey && plan.SchemaKey == requested.SchemaKey)
                 ?? throw new InvalidOperationException("The confirmed learning evidence changed before the experiment.");
             type = ReadJobTypeForExperiment(jobId, requested);
             if (readProduction is not null)
@@ -89,7 +134,7 @@ internal sealed partial class DocumentStore
                 if (readProduction is null && type.Fields.Any(definition => definition.Kind == "line-items"))
                     throw new InvalidOperationException("This reading change needs a table-aware comparison before adoption.");
                 // An operator refusal ends the run before any reading is spent.
-                if (BarcodeChangeRefused(null, jobId, type.Fields.Single(definition => definition.Id == requested.TargetFieldId).Id))
+                if (BarcodeChangeRefused(null, jobId, type.Fields.Single(definition => definition.Name == requested.Field).Id))
                     return new BarcodeExperimentResult("operator-refused", null, [], null, 0);
             }
         }
@@ -102,7 +147,7 @@ internal sealed partial class DocumentStore
             return new BarcodeExperimentResult("insufficient-independent-originals", null, [], null, 0);
         // From here the plan holds only documents with independent retained originals.
         requested = independent;
-        var target = type.Fields.Single(definition => definition.Id == requested.TargetFieldId);
+        var target = type.Fields.Single(definition => definition.Name == requested.Field);
         var schema = ToDocumentTypeSchema(type);
         FieldValueExample[] examples = [.. requested.Training.Concat(requested.Search).Concat(requested.Validation)];
         var originals = new Dictionary<string, DocumentResult>(StringComparer.Ordinal);
@@ -204,20 +249,21 @@ internal sealed partial class DocumentStore
             candidates,
             async (documentId, cancellation) =>
             {
+                ThrowIfStopped();
+                report?.Invoke("Checking a reading improvement for " + requested.Field);
                 var reading = await read(originals[documentId].Pages, schema, cancellation);
-                return new BarcodeReplayDocument(reading.BarcodeHash, reading.InitialReads, reading.ExtendedReads, reading.MeasuredRoundTrips);
+                return new BarcodeReplayDocument(documentId, reading.Pages, reading.Answer, truth[documentId], reading.SourceFingerprint);
             },
-            async (barcode, documentIds, cancellation) =>
+            (winner, documentIds, cancellation) =>
             {
-                var lookupExamples = requested.Training.Concat(requested.Search);
-                return await retainedBarcodeLookupTransfers(lookupExamples, schema, barcode, documentIds,
-                    (fieldId, documentId) => originals[documentId].Pages.Select(page =>
-                    {
-                        var value = page.GetValue(fieldId)?.Value;
-                        // Where the value cannot be located on the page, its projected rectangle
-                        // stands in as the location.
-                        return value is null ? null : DocumentXPath.FindValueInPage(page, fieldId, value) ?? ProjectionRectangle(value);
-                    }), cancellation);
+                // The holdout is reserved under the store guard, once the table trial is known
+                // to be current, so the reservation matches the state that was checked.
+                using var guard = Enter(nameof(RunBarcodeLearningExperimentAsync));
+                ThrowIfStopped();
+                RequireProductionTableTrialCurrent(jobId, tableTrial);
+                return Task.FromResult(ReserveBarcodeValidation(sessionId, jobId, target.Id, evidenceKey, winner,
+                    [.. documentIds.Select(id => new BarcodeFinalSource(id, fingerprints[id]))], cancellation,
+                    tableTrial?.FinalPages(documentIds)));
             }, token,
             readProduction is null ? null : (string documentId, DocumentTypeSchema productionSchema, CancellationToken cancellation) =>
                 readProduction(originals[documentId].Pages, productionSchema, cancellation),
