@@ -68,6 +68,43 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
+    /// Proposes guidance for the fields of one document type (field-wide when the type is null)
+    /// that the setup defines and no instruction covers yet: when the confirmed answers mostly
+    /// share one written shape and some readings were wrong, the proposal tells the reader that
+    /// shape. Answers counts the documents to re-read (the latest answer per document); Evidence
+    /// counts every confirmed reading.
+    /// </summary>
+    private static void ProposeFieldInstructionsFor(JobDefinition job, HashSet<string> instructed,
+        List<FieldInstructionProposal> proposals, string? documentType,
+        IReadOnlyList<(string Document, string Field, string Predicted, string Verified)> rows)
+    {
+        var types = job.DocumentTypes.Where(type => documentType is null
+            || type.Name.Equals(documentType, StringComparison.OrdinalIgnoreCase)).ToList();
+        foreach (var field in rows.GroupBy(row => row.Field, StringComparer.OrdinalIgnoreCase))
+        {
+            var name = field.Key.ToLowerInvariant();
+            if (!types.Any(type => type.Fields.Any(defined => defined.Name.Equals(field.Key, StringComparison.OrdinalIgnoreCase)))
+                || (documentType is null
+                    ? instructed.Any(key => key.EndsWith("|" + name, StringComparison.Ordinal))
+                    : instructed.Contains(documentType.ToLowerInvariant() + "|" + name)))
+            {
+                continue;
+            }
+            var answers = field.GroupBy(row => row.Document, StringComparer.Ordinal).Select(group => group.Last()).ToList();
+            var shape = answers.GroupBy(row => WrittenShape(row.Verified), StringComparer.Ordinal)
+                .OrderByDescending(group => group.Count()).First();
+            var wrong = answers.Count(row => !string.Equals(row.Predicted.Trim(), row.Verified.Trim(), StringComparison.Ordinal));
+            if (shape.Key.Length == 0 || wrong == 0 || shape.Count() * 2 <= answers.Count)
+            {
+                continue;
+            }
+            proposals.Add(new FieldInstructionProposal(field.Key, shape.Key,
+                $"Read {field.Key} exactly as printed; it is written in the form {shape.Key} (A a letter, 9 a digit), for example \"{shape.Last().Verified.Trim()}\".",
+                answers.Count, field.Count(), documentType));
+        }
+    }
+
+    /// <summary>
     /// Promotes one PROVEN reading instruction for a field inside one document type. The proof
     /// criteria are the ones the quality measure uses: the instruction must actually improve
     /// documents it was judged on (measured BEFORE and AFTER, never assumed) while corrupting
@@ -328,5 +365,34 @@ internal sealed partial class DocumentStore : IDisposable
         if (takenOver is not null && takenOver.Count > 0)
             (fieldMaps, tableMaps, numericMaps) = WithTakenOverMaps(takenOver, fieldMaps, tableMaps, numericMaps);
         return (index, fieldMaps, tableMaps, numericMaps, ReadLayoutLineItemDescriptionMaps(jobId));
+    }
+
+    /// <summary>
+    /// The maps of each layout that took over an inherited one, with the inherited layout's maps
+    /// added under the local id: field maps whose names the local layout lacks, and table maps
+    /// where the local layout has none of its own.
+    /// </summary>
+    private static (IReadOnlyDictionary<string, IReadOnlyList<LayoutFieldMap>>,
+        IReadOnlyDictionary<string, LayoutTableMapper.TableMap>,
+        IReadOnlyDictionary<string, LayoutNumericTableMapper.NumericMap>) WithTakenOverMaps(
+        IReadOnlyDictionary<string, string> takenOver,
+        IReadOnlyDictionary<string, IReadOnlyList<LayoutFieldMap>> fieldMaps,
+        IReadOnlyDictionary<string, LayoutTableMapper.TableMap> tableMaps,
+        IReadOnlyDictionary<string, LayoutNumericTableMapper.NumericMap> numericMaps)
+    {
+        var fields = new Dictionary<string, IReadOnlyList<LayoutFieldMap>>(fieldMaps, StringComparer.Ordinal);
+        var tables = new Dictionary<string, LayoutTableMapper.TableMap>(tableMaps, StringComparer.Ordinal);
+        var numeric = new Dictionary<string, LayoutNumericTableMapper.NumericMap>(numericMaps, StringComparer.Ordinal);
+        foreach (var (local, inheritedId) in takenOver)
+        {
+            var own = fieldMaps.GetValueOrDefault(local) ?? [];
+            var ownNames = own.Select(map => map.FieldName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var added = (fieldMaps.GetValueOrDefault(inheritedId) ?? [])
+                .Where(map => !ownNames.Contains(map.FieldName)).Select(map => map with { LayoutId = local }).ToList();
+            if (added.Count > 0) fields[local] = [.. own, .. added];
+            if (!tables.ContainsKey(local) && tableMaps.TryGetValue(inheritedId, out var table)) tables[local] = table with { LayoutId = local };
+            if (!numeric.ContainsKey(local) && numericMaps.TryGetValue(inheritedId, out var map)) numeric[local] = map with { LayoutId = local };
+        }
+        return (fields, tables, numeric);
     }
 }

@@ -12,7 +12,7 @@ internal sealed partial class DocumentStore
                 long phaseStarted = System.Diagnostics.Stopwatch.GetTimestamp(); void Mark(string phase) { double elapsed = System.Diagnostics.Stopwatch.GetElapsedTime(phaseStarted).TotalMilliseconds; phaseStarted = System.Diagnostics.Stopwatch.GetTimestamp(); if (Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1") EngineLog.Write($"Learning acceleration report phase={EngineLogTerm.Word(phase)} elapsed_ms={(long)elapsed}"); }
         var policy = TypeTuningFor(jobId);
         Mark("type-policy");
-        var cachedLayouts = ReadLearnedLayouts(jobId, layoutField: true);
+        var cachedLayouts = ReadLearnedLayouts(jobId, forSetup: true);
         Mark("layouts");
         var cachedScalarFields = GetLearningAccelerationScalarFields(jobId);
         Mark("scalar-fields");
@@ -101,11 +101,11 @@ GROUP BY TRIM(d.document_type);
         return new LearningAccelerationReport(types, cachedLayouts, cachedScalarFields, cachedCapability,
             new LearningImprovementUse(
                 5,
-                cachedTableUse.Rules, cachedTableUse.Documents, cachedTableUse.Typed,
-                fieldUse.Rules, fieldUse.Adopted, fieldUse.Considered,
-                typeTuningUse.Rules, typeTuningUse.Adopted,
-                layoutUse.Rules, layoutUse.Documents,
-                boundaryUse.Rules, boundaryUse.Adopted));
+                cachedTableUse.Experiments, cachedTableUse.Documents, cachedTableUse.Lines,
+                fieldUse.Found, fieldUse.Fields, fieldUse.Uses,
+                typeTuningUse.Judgements, typeTuningUse.Receipts,
+                layoutUse.laws, layoutUse.uses,
+                boundaryUse.BoundaryMethods, boundaryUse.ProcessedPages));
     }
 
     private static bool ReadMetadataBoolean(string json, string propertyName)

@@ -382,8 +382,8 @@ WHERE e.job_id=$job ORDER BY e.example_id
         var manifest = LegacyManifest(jobId);
         // The champion replays without grouping and the candidate with grouping. Both use the same
         // job, so their right sets can be compared by id.
-        var champion = ReplayLayoutRoute(jobId, null, default, group: false);
-        var candidate = ReplayLayoutRoute(jobId, null, default, group: true);
+        var champion = ReplayLayoutRoute(jobId, null, default, includeLegacyCandidates: false);
+        var candidate = ReplayLayoutRoute(jobId, null, default, includeLegacyCandidates: true);
         var admitted = LegacyTeachingQualifies(champion, candidate);
         return manifest with
         {
