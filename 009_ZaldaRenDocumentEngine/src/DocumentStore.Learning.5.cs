@@ -32,7 +32,7 @@ internal sealed partial class DocumentStore {
                 byId[member] = layout;
         var availableFields = new HashSet<(string LayoutId, string FieldName)>();
         IReadOnlyDictionary<(string Layout, string Field), AdoptedFieldRules> fieldRules =
-            ReadSnapshot((connection, transaction) => AdoptedFieldRulesOf(connection, transaction, jobId));
+            ReadSnapshot((_, transaction) => ReadAdoptedFieldRules(transaction, jobId));
         var ruled = fieldRules.Keys.ToHashSet();
         var ruledProved = fieldRules
             .Where(rule => rule.Value.Acts && rule.Value.HeldBack.Right > 0)
@@ -274,6 +274,53 @@ internal sealed partial class DocumentStore {
                 })));
         // The status is "checking" while a check is pending, otherwise "settled".
         return MeasureLearningCapability(areas, pending ? "checking" : "settled");
+
+        // A scope's type: its one distinct confirmed category, or its own type when it has none.
+        // A repeated scope id, conflicting categories or an unconfigured type give "".
+        string ScopeTypeOf(LayoutSnapshotEntry scope, HashSet<string> types)
+        {
+            if (duplicateScopeIds.Contains(scope.Id)) return "";
+            var categories = scope.Confirmed.Where(category => !string.IsNullOrWhiteSpace(category))
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var type = categories.Count == 1 ? categories[0] : categories.Count == 0 ? scope.DocumentType : null;
+            return type is null || !types.Contains(type) ? "" : type;
+        }
+
+        // One area: each distinct task counts its type's scopes (at least one), the validated
+        // ones, and its progress averaged over the scopes; a route proof stands in for a type
+        // that no scope has.
+        void Add(string area, int weight, IEnumerable<(string Type, string Field)> tasks,
+            Func<LayoutSnapshotEntry, string, bool> validated, Func<LayoutSnapshotEntry, string, int> support,
+            Func<LayoutSnapshotEntry, string, bool> ready, Func<string, string, bool> routeEarned)
+        {
+            List<(string Type, string Field)> work = [.. tasks.Distinct()];
+            if (work.Count == 0) return;
+            int capabilities = 0, confirmedCapabilities = 0;
+            double measuredProgress = 0;
+            foreach (var task in work)
+            {
+                List<LayoutSnapshotEntry> selected = [.. scopes.Where(item => scopeTypes[item.Id].Equals(task.Type, StringComparison.OrdinalIgnoreCase))];
+                // While learning is pending, no scope counts as validated.
+                var quality = pending ? 0 : selected.Count(item => validated(item, task.Field));
+                var routeProved = selected.Count == 0 && !pending && task.Type != "" && routeEarned(task.Type, task.Field);
+                capabilities += Math.Max(1, selected.Count);
+                confirmedCapabilities += quality + (routeProved ? 1 : 0);
+                measuredProgress += TaskCoverage([.. selected.Select(item => CapabilitySkillProgress(
+                    support(item, task.Field), ready(item, task.Field), validated(item, task.Field)))], routeProved);
+            }
+            areas.Add(new(area, weight, work.Count, capabilities, confirmedCapabilities, measuredProgress / work.Count));
+        }
+    }
+
+    /// <summary>Judged checks a learned scope or break kind needs before it counts as proved.</summary>
+    private const int LearningProofsPerRule = 5;
+
+    /// <summary>Distinct supporting pages a kind of page break needs before it counts.</summary>
+    private static class BoundaryQuorum
+    {
+        internal const int Support = 4;
+
+        internal static bool Adopted(int supporting) => supporting >= Support;
     }
     /// <summary>
     ///     Folds an earned case route into the document types, upper-cased field names and page-break flag it
