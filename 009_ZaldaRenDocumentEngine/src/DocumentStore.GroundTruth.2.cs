@@ -3,6 +3,7 @@ namespace ZaldaRen.DocumentEngine;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 
 internal sealed partial class DocumentStore
 {
@@ -20,7 +21,7 @@ internal sealed partial class DocumentStore
 
         foreach (var entry in answers.SelectMany(static entry => entry.Corrections))
         {
-            RejectEngineOwnedCorrection(entry, boundaryWorkflow: false);
+            RejectEngineOwnedCorrection(entry);
         }
 
         foreach (var change in boundaries)
@@ -38,8 +39,8 @@ internal sealed partial class DocumentStore
 
         var layoutEvidenceDebt = allCorrections
             .Select(static correction => LayoutEvidenceDebtFor(correction.Kind)).ToList();
-        var pageBarrierChanged = layoutEvidenceDebt.Any(static debt => debt.PageBarriers);
-        var layoutLabelsChanged = layoutEvidenceDebt.Any(static debt => debt.LayoutLabels);
+        var pageBarrierChanged = layoutEvidenceDebt.Any(static debt => debt.Membership);
+        var layoutLabelsChanged = layoutEvidenceDebt.Any(static debt => debt.Maps);
         var reads = Stopwatch.StartNew();
         var involved = new HashSet<string>(
             boundaries.SelectMany(static change => change.RemovedDocumentIds),
@@ -119,23 +120,10 @@ internal sealed partial class DocumentStore
                 return;
             }
 
-            // The record is copied so that filtering pages touches only the copy, never the stored
-            // document other workers are reading. Ignored pages and pages resolved by a merge are
-            // left out before the revision is compared.
-            var plan = english with { };
-            plan.Pages = plan.Pages is null
-                ? null
-                : [.. plan.Pages.Where(static page => !(page.Ignored || page.ResolvedByMerge))];
-
-            if (plan.PageIdsJson is null && plan.Pages is null)
-            {
-                return;
-            }
-
-            // A difference means the row changed after the reviewer read it. The entire set is
-            // refused, not just that entry, because the answers were built against the older
-            // state.
-            if (ReviewRevision(plan) != revision)
+            // A difference means the row changed after the reviewer read it (the revision is the
+            // digest of the stored truth). The entire set is refused, not just that entry,
+            // because the answers were built against the older state.
+            if (GroundTruthRevision(english) != revision)
             {
                 moved.Add(id);
             }
@@ -221,12 +209,12 @@ internal sealed partial class DocumentStore
                 continue;
             }
 
-            var confirmed = OnStoredPages(
+            var confirmed = PreserveAuthoritativePageContent(
                 document,
                 entry.Document,
                 entry.Corrections.Any(IsBoundaryReviewCorrection));
             confirmed = ReconcileSubmittedDocumentTypeAuthority(
-                document, confirmed, entry.Corrections, allowTypeRejection: false, () => names ??= LearnedTypeNamesOf(jobId, _connection));
+                document, confirmed, entry.Corrections, structuralMutation: false, () => names ??= LearnedTypeNamesOf(jobId, _connection));
             var wholeKinds = entry.Corrections
                 .Where(static correction => correction.Kind.Equals("document-confirmed", StringComparison.Ordinal))
                 .ToList();
@@ -408,9 +396,7 @@ internal sealed partial class DocumentStore
                     jobId,
                     batchId,
                     change.Correction,
-                    verifiedAt: createdAt,
-                    layoutRepair: null,
-                    pageBarrierChanged: false);
+                    occurredAt: createdAt);
                 foreach (var superseded in change.Superseded ?? [])
                 {
                     InsertCorrectionEvent(serializationTransaction, jobId, batchId, createdAt, superseded);
@@ -427,11 +413,11 @@ internal sealed partial class DocumentStore
                     StringComparer.Ordinal);
             WriteAnswerLedger(
                 serializationTransaction, currentJob, jobId, batchId, applied, confirmationProofs.Proofs, ownedState, createdAt,
-                saved: result.Documents
+                written: result.Documents
                     .Where(document => applied.Any(entry => entry.Document.Id == document.Id))
                     .ToDictionary(static document => document.Id, StringComparer.Ordinal));
 
-            if (layoutEvidenceDebt.Any(static debt => debt.PageBarriers || debt.LayoutLabels))
+            if (layoutEvidenceDebt.Any(static debt => debt.Membership || debt.Maps))
             {
                 MarkLayoutEvidenceDirty(
                     serializationTransaction,
@@ -465,7 +451,7 @@ internal sealed partial class DocumentStore
             .ToHashSet(StringComparer.Ordinal);
 
         return new GroundTruthSetResult(
-            [.. applied.Select(entry => new GroundTruthSetDocument(entry.Document, !unsealed.Contains(entry.Document.Id)))],
+            [.. applied.Select(entry => new GroundTruthSetDocument(entry.Document.Id, !unsealed.Contains(entry.Document.Id)))],
             chunkSkipped,
             refusedWithWork,
             [.. changedByBoundary.Select(static document => document.Id)],
@@ -501,5 +487,86 @@ internal sealed partial class DocumentStore
         FieldEvidenceChanged?.Invoke(jobId);
         RefreshScalarRecipeReadingsAfterCommit(jobId);
         RequestBoundaryLearning(jobId);
+    }
+
+    /// <summary>Proofs and row parses of one truth set run side by side, one a processor.</summary>
+    private static readonly ParallelOptions ProofParallelism = new() { MaxDegreeOfParallelism = Environment.ProcessorCount };
+
+    /// <summary>The batch's active documents, in position order.</summary>
+    private List<string> ReadActiveDocumentOrder(SqliteTransaction transaction, string batchId)
+    {
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT document_id FROM batch_documents WHERE batch_id=$batch AND workflow_state='active' ORDER BY position;";
+        command.Parameters.AddWithValue("$batch", batchId);
+        using var reader = command.ExecuteReader();
+        var order = new List<string>();
+        while (reader.Read()) order.Add(reader.GetString(0));
+        return order;
+    }
+
+    /// <summary>The stored JSON of the named active documents of a batch, by document id.</summary>
+    private Dictionary<string, string> ReadActiveDocumentRows(SqliteTransaction transaction, string jobId, string batchId,
+        IReadOnlyCollection<string> documentIds)
+    {
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT document_id, document_json FROM batch_documents
+            WHERE job_id=$job AND batch_id=$batch AND workflow_state='active'
+              AND document_id IN (SELECT value FROM json_each($documents));
+            """;
+        command.Parameters.AddWithValue("$job", jobId);
+        command.Parameters.AddWithValue("$batch", batchId);
+        command.Parameters.AddWithValue("$documents", JsonSerializer.Serialize(documentIds));
+        using var reader = command.ExecuteReader();
+        var rows = new Dictionary<string, string>(StringComparer.Ordinal);
+        while (reader.Read()) rows[reader.GetString(0)] = reader.GetString(1);
+        return rows;
+    }
+
+    /// <summary>One stored row as its document; a row that no longer parses, or parses to another
+    /// document, refuses the set.</summary>
+    private DocumentResult AttachLocalConfirmation(string documentId, string json)
+    {
+        var document = JsonSerializer.Deserialize<DocumentResult>(json, _json);
+        return document is not null && document.Id == documentId
+            ? document
+            : throw new InvalidDataException("A stored document of this truth set could not be read.");
+    }
+
+    /// <summary>
+    /// The document as a whole confirmation saves it: confirmed as a whole, its type verified,
+    /// every field and row verified, and nothing left for review.
+    /// </summary>
+    private static DocumentResult PrepareConfirmedDocument(DocumentResult document) => document with
+    {
+        ConfirmedAsWhole = true,
+        NeedsReview = false,
+        DocumentTypeVerified = true,
+        Fields = [.. document.Fields.Select(field => field with { Verified = true, NeedsReview = false })],
+        LineItems = [.. document.LineItems.Select(row => row with { Verified = true })],
+    };
+
+    /// <summary>The proof a whole confirmation carries; a document without a type refuses it.</summary>
+    private DocumentConfirmationProof? PrepareConfirmationProof(JobDefinition job, DocumentResult document,
+        IReadOnlyList<CorrectionInput> corrections)
+        => corrections.Any(IsWholeConfirmation) ? TryCaptureDocumentConfirmationProof(job, document, true) : null;
+
+    /// <summary>
+    /// Frees the positions a chunk grows into: every active document after the chunk's last
+    /// removed one moves down by the growth, last first, so each write lands on a free slot.
+    /// </summary>
+    private void MakeRoomForChunk(string jobId, string batchId, IReadOnlyList<string> before,
+        IReadOnlyList<string> after, IReadOnlySet<string> removed)
+    {
+        var growth = after.Count - before.Count;
+        var last = before.ToList().FindLastIndex(removed.Contains);
+        if (growth <= 0 || last < 0) return;
+        using var guard = EnterWarmed(jobId, [batchId], () => Enter(nameof(MakeRoomForChunk)));
+        using var transaction = _connection.BeginTransaction(deferred: false);
+        MoveDocumentRows(transaction, batchId, [.. Enumerable.Range(last + 1, before.Count - last - 1).Reverse()
+            .Select(index => (before[index], (long)(index + growth)))]);
+        transaction.Commit();
     }
 }
