@@ -13,115 +13,26 @@ internal sealed partial class DocumentStore : IDisposable
 	private static string? Given(string value) => value.Length == 0 ? null : value;
 
 	private static string? InheritedReads(CaseValueLearner reader, bool mappingOnly, CaseDocument document, string today, CaseFieldEvidence field, IReadOnlySet<string> listed) =>
-		reader.Blanks(document, today) ? "" : (field.Through(mappingOnly ? reader.Mapped(today) : Given(reader.Answer(document, today).Answer), listed) ?? today);
+		reader.Blanks(document, today) ? "" : (field.Through(mappingOnly ? reader.Mapped(today) : Given(reader.Answer(document, today).Value), listed) ?? today);
 
 	internal static List<(CaseFieldEvidence Field, IReadOnlyList<string> Types)> PoolFieldsAcrossTypes(IReadOnlyList<CaseFieldEvidence> fields, Func<string, string, string?> kindOf) =>
 		fields.Where(field => field.Deliver == null && kindOf(field.Type, field.Field) != null).GroupBy(field => (field.Field.ToUpperInvariant(), kindOf(field.Type, field.Field)!.ToUpperInvariant())).Where(group => group.Count() >= 2)
 			.Select(group => (new CaseFieldEvidence(PooledType, group.First().Field, [.. group.SelectMany(field => field.Examples)], group.First().Same), (IReadOnlyList<string>)group.Select(field => field.Type).ToList())).ToList();
 
+	/// <summary>
+	/// Chooses, per field, whether a trained judge reads its value better than today's reading, each
+	/// measured on validation rows and reported on held-out test rows (see FieldJudgeChoice.JudgeField).
+	/// </summary>
 	internal static List<(CaseJudgeToday Evaluation, CaseFieldJudge Saved)> ChooseFieldJudges(IReadOnlyList<CaseFieldEvidence> fields, IReadOnlyList<string> lists, bool final = false, IReadOnlyDictionary<(string Type, string Field), CaseFieldJudge>? inherited = null, ConcurrentDictionary<(string Type, string Field), InheritedFieldMeasure>? verdicts = null)
 	{
-		List<(CaseJudgeToday Evaluation, CaseFieldJudge Saved)> output = [];
-		var listed = lists.ToHashSet(StringComparer.OrdinalIgnoreCase);
-		var pages = new ConcurrentDictionary<string, CaseDocument>(StringComparer.Ordinal);
-		// Work runs in parallel, so each field writes only its own slot; null slots, for fields
-		// with nothing to offer, are dropped when the results are gathered.
-		var each = new (CaseJudgeToday Today, CaseFieldJudge Saved)?[fields.Count];
-		CaseWork.For(fields.Count, index =>
+		var choice = new FieldJudgeChoice
 		{
-		var field = fields[index];
-		var todayEvidence = field.Begin(listed);
-		var parents = new List<(string Getter, string Value)>();
-		if (field.Same != null) parents.Add((field.Same, ""));
-		if (field.Deliver != null)
-		{
-			var reader = new CaseValueLearner(field.Deliver);
-			var blanks = todayEvidence.Examples.Where(example => reader.Blanks(example.Document, todayEvidence.Today)).Select(example => example.Document.Id).ToHashSet(StringComparer.Ordinal);
-			// Fields with fewer than 25 blank documents skip inheritance entirely and fall through
-			// to the plain parent chain.
-			if (blanks.Count >= 25)
-			{
-				var mappingOnly = field.Deliver.StartsWith("\0value-mapping", StringComparison.Ordinal);
-				var key = (field.Type, field.Field);
-				// An inherited gate is reused only when it is enabled, has a gate, and its Begin
-				// prefix agrees with whether this reader is mapping-only; otherwise the field is
-				// relearned below.
-				var gate = inherited != null && inherited.TryGetValue(key, out var claim) && claim is { Enabled: true, Gate: not null, Begin: var end } && mappingOnly == field.Deliver.StartsWith(end, StringComparison.Ordinal) ? claim.Gate : null;
-				if (gate != null)
-				{
-					// The three samples are the examples with a non-blank value, all examples, and
-					// today's examples, in that order; each is read from its first document, and a
-					// null read becomes "". All three sets must be non-empty or First throws.
-					var explanation = new[] { field.Examples.Where(example => !string.IsNullOrWhiteSpace(example.Value)).ToList().AsReadOnly(), field.Examples, todayEvidence.Examples }.Select(samples => InheritedReads(reader, mappingOnly, samples.First().Document, todayEvidence.Today, field, listed) ?? "").ToArray();
-					// A cached measure is trusted only while its file count, file hash and spec
-					// all match the current gate; any change forces a fresh score, which is then
-					// stored back in the shared verdicts map.
-					if (!verdicts!.TryGetValue(key, out var measure) || measure.Files != gate.Count || measure.FileHash != gate.FileHash || measure.Spec != gate.Spec)
-					{
-						var learned = new CaseFieldJudge(field.Type, field.Field, !string.IsNullOrWhiteSpace(field.Begin(listed).Answer), false, null, gate.Count, (document, complete) => CaseCorrection.ReadJudge(reader, mappingOnly, [.. field.Examples.Where(example => !string.IsNullOrWhiteSpace(example.Value)).Concat(field.Examples).Concat(todayEvidence.Examples).DistinctBy(example => example.Document.Id)], todayEvidence.Today, document, complete), field.Through);
-						var lines = CaseInheritedEvaluation.Score(learned, [.. field.Examples.Where(example => !string.IsNullOrWhiteSpace(example.Value))], field.Examples, todayEvidence.Examples, explanation, field.Eligible).Lines;
-						verdicts[key] = measure = new InheritedFieldMeasure(gate.Count, gate.FileHash, gate.Spec, lines[0].Xs.Length == 2, lines);
-					}
-					if (measure.OnHistory && measure.Improves) each[index] = (todayEvidence with { Inherited = new CaseFieldDecision(CaseFieldDecisionKind.UsedProven, "inherited today-derived reading — same gate", []) }, new CaseFieldJudge(field.Type, field.Field, !string.IsNullOrWhiteSpace(field.Begin(listed).Answer), false, null, gate.Count, (document, complete) => CaseCorrection.ReadJudge(reader, mappingOnly, [.. field.Examples.Where(example => !string.IsNullOrWhiteSpace(example.Value)).Concat(field.Examples).Concat(todayEvidence.Examples).DistinctBy(example => example.Document.Id)], todayEvidence.Today, document, complete), field.Through, gate.Count, gate.FileHash, gate.Spec));
-					return;
-				}
-				// With no today answer the learner itself becomes a parent; value-mapping learners
-				// carry the today-date suffix version as their fallback value.
-				if (string.IsNullOrWhiteSpace(field.Begin(listed).Answer)) parents.Add((field.Deliver, field.Deliver.StartsWith("\0value-mapping", StringComparison.Ordinal) ? CaseLearnerVersion.Of("\0suffix", CaseLearnerVersions.TodayDateSuffix) : ""));
-				else
-				{
-					var examples = field.Examples.Where(example => !string.IsNullOrWhiteSpace(example.Value)).ToList();
-					var explanation = new[] { examples.AsReadOnly(), field.Examples, todayEvidence.Examples }.Select(samples => InheritedReads(reader, mappingOnly, samples.First().Document, todayEvidence.Today, field, listed) ?? "").ToArray();
-					if (!verdicts!.TryGetValue((field.Type, field.Field), out var measure))
-					{
-						var learned = new CaseFieldJudge(field.Type, field.Field, !string.IsNullOrWhiteSpace(field.Begin(listed).Answer), false, null, 0, (document, complete) => CaseCorrection.ReadJudge(reader, mappingOnly, [.. examples.Concat(field.Examples).Concat(todayEvidence.Examples).DistinctBy(example => example.Document.Id)], todayEvidence.Today, document, complete), field.Through);
-						var lines = CaseInheritedEvaluation.Score(learned, examples.AsReadOnly(), field.Examples, todayEvidence.Examples, explanation, field.Eligible).Lines;
-						verdicts[(field.Type, field.Field)] = measure = new InheritedFieldMeasure(0, "", null, lines[0].Xs.Length == 2, lines);
-					}
-					var displayed = measure.Lines.Select(line => line.File.Trim()).ToArray();
-					// Outside the final pass an improving measure is accepted as is. In the final
-					// pass it is accepted only when some line of up to 500 counted entries would
-					// display differently once filled with today's reading, or when the line count
-					// no longer matches the three explanation samples.
-					if ((!final || measure.Lines.Length != explanation.Length || measure.Lines.Where((line, fileIndex) => CaseInheritedEvaluation.FillLine(line, explanation[fileIndex]) != displayed[fileIndex] && CaseNumbers.Counts(line.File) <= 500).Select(_ => true).FirstOrDefault(false))
-						&& measure.OnHistory && measure.Improves)
-					{
-						each[index] = (todayEvidence with { Inherited = new CaseFieldDecision(CaseFieldDecisionKind.UsedProven, "inherited today-derived reading — " + measure.Lines[0].File, [.. measure.Lines.Where((_, fileIndex) => explanation[fileIndex] is "" or "today").Select((line, fileIndex) => new CaseExplanationEntry(line.File.Trim(), line.Think.Trim(), CaseInheritedEvaluation.FillLine(line, explanation[fileIndex]) == displayed[fileIndex]))]) }, new CaseFieldJudge(field.Type, field.Field, !string.IsNullOrWhiteSpace(field.Begin(listed).Answer), false, null, 0, (document, complete) => CaseCorrection.ReadJudge(reader, mappingOnly, [.. examples.Concat(field.Examples).Concat(todayEvidence.Examples).DistinctBy(example => example.Document.Id)], todayEvidence.Today, document, complete), field.Through, 0, "", null, displayed));
-						return;
-					}
-					parents.Add((field.Deliver, field.Deliver.StartsWith("\0value-mapping", StringComparison.Ordinal) ? CaseLearnerVersion.Of("\0suffix", CaseLearnerVersions.TodayDateSuffix) : ""));
-				}
-			}
-		}
-		// No parent means no usable reading, so this field adds no judge at all.
-		if (parents.Count == 0) return;
-		each[index] = (todayEvidence with { Inherited = new CaseFieldDecision(CaseFieldDecisionKind.NotStrongEnough, "nothing had a measured gain") }, new CaseFieldJudge(field.Type, field.Field, !string.IsNullOrWhiteSpace(field.Begin(listed).Answer), false, null, 0,
-			(document, complete) =>
-			{
-				var resolved = parents.Select(parent =>
-				{
-					// An empty getter marks the Same parent, which is read from the stored
-					// document's parent pages instead of a learner.
-					if (parent.Getter == "")
-					{
-						var saved = field.Through(document.Parent().Read(field.Field, 1024, [.. pages.GetOrAdd(document.Id, complete)]), listed);
-						return (Saved: saved == null ? "" : saved, Today: saved ?? "");
-					}
-					var reader = new CaseValueLearner(parent.Getter);
-					var answer = reader.Answer(document, parent.Value);
-					// The learner's answer is used only when it is non-empty and passes the field
-					// filter; otherwise the parent's fallback value is used.
-					var under = Given(answer.Answer) is { } value && field.Through(value, listed) is { } usable ? usable : parent.Value;
-					return (Saved: under, Today: under);
-				}).Distinct().ToArray();
-				// Several distinct readings are settled by following the judged stream; a single
-				// reading is taken directly without that cost.
-				var selected = resolved.Length == 1 ? resolved[0] : FieldOutcome(CaseCorrection.FollowJudgedStream(document, null, [.. pages.GetOrAdd(document.Id, complete)], today => Turning(fields, lists, today, resolved)));
-				return (Saved: selected.Saved, Today: selected.Today, null);
-			}, field.Through));
-		});
-		output.AddRange(each.OfType<(CaseJudgeToday Evaluation, CaseFieldJudge Saved)>());
-		return output;
+			pages = new(StringComparer.Ordinal), fields = fields, listed = lists.ToHashSet(StringComparer.OrdinalIgnoreCase),
+			inherited = inherited, verdicts = verdicts, final = final, each = new (CaseJudgeToday, CaseFieldJudge?)?[fields.Count]
+		};
+		// Each field writes only its own slot; fields with nothing to offer leave theirs empty.
+		CaseWork.For(fields.Count, choice.JudgeField);
+		return [.. choice.each.OfType<(CaseJudgeToday, CaseFieldJudge)>()];
 	}
 
 	private static AcceptanceLearnedToday CaseLearnedToday(IReadOnlyDictionary<string, (string Type, bool Text)> documents, IReadOnlyList<CaseConfirmedGap> gaps, IReadOnlyList<CaseFieldEvidence> fields, Func<HashSet<string>, IReadOnlyList<CaseConfirmedGap>, CaseStoredPages> readPages)
@@ -227,8 +138,8 @@ internal sealed partial class DocumentStore : IDisposable
 			// only the row id rebound.
 			using var parsed = JsonDocument.Parse((string)command.ExecuteScalar()!);
 			var read = CaseReading.Pages(parsed.RootElement);
-			if (row.Wanted) result.Add(new KeyValuePair<string, CaseDocument>(row.Id, new CaseDocument(row.Id, read.Select(page => page.Value).ToList())));
-			if (row.Unanswered) waiting.Add((row.Id, row.Stored, new CaseDocument(row.Id, read.Select(page => page.Value).ToList())));
+			if (row.Wanted) result.Add(new KeyValuePair<string, CaseDocument>(row.Id, new CaseDocument(row.Id, read.Select(page => page.Page).ToList())));
+			if (row.Unanswered) waiting.Add((row.Id, row.Stored, new CaseDocument(row.Id, read.Select(page => page.Page).ToList())));
 			// Only pages that some gap needs are kept in the page map.
 			foreach (var (page, value) in read) if (wanted.Contains((row.Batch, page))) pages[(row.Batch, page)] = value;
 		}
