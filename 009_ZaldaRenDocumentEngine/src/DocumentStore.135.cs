@@ -283,15 +283,17 @@ WHERE d.job_id=$job AND d.batch_id=$batch AND d.workflow_state='active'
 
     /// <summary>
     /// Adds the batch's boundary opportunities (<see cref="BoundaryTeachingCheckpoints"/> in its
-    /// combined form), each kept only for the documents that need teaching. Runs outside a
-    /// transaction, as the shortlist's own reads do.
+    /// combined form), each kept only for the documents that need teaching. The shortlist's own
+    /// reads run outside a transaction, so these take a read-only one of their own.
     /// </summary>
     private void AddBoundaryTeachingOpportunities(string jobId, string batchId, IReadOnlySet<string> needsTeaching,
         List<TeachingOpportunity> opportunities)
     {
-        if (needsTeaching.Count == 0 || ReadJob(jobId) is not { } job || ReadBatchCore(jobId, batchId) is not { } batch) { return; }
+        if (needsTeaching.Count == 0) { return; }
+        using var transaction = _connection.BeginTransaction(deferred: true);
+        if (ReadJob(transaction, jobId) is not { } job || ReadBatch(transaction, jobId, batchId) is not { } batch) { return; }
         var boundary = new List<TeachingOpportunity>();
-        BoundaryTeachingCheckpoints(null!, job, batch, null, boundary);
+        BoundaryTeachingCheckpoints(transaction, job, batch, null, boundary);
         opportunities.AddRange(boundary
             .Select(opportunity => opportunity with
             {
