@@ -212,11 +212,12 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
     /// <summary>
-    /// A ledger read on the shared read connection holds the read gate; on any other connection
-    /// it holds the writer gate, which the writer's own callers already hold (it is reentrant).
+    /// A ledger read on the shared writer connection holds the writer gate (reentrant, so the
+    /// writer's own callers pass straight through); a thread's read lane or a snapshot connection
+    /// needs none.
     /// </summary>
-    private Guard GuardWriterBackedRead(SqliteConnection connection)
-        => connection == _readConnection ? EnterRead() : Enter();
+    private IDisposable? GuardWriterBackedRead(SqliteConnection connection)
+        => ReferenceEquals(connection, _writerConnection) ? Enter() : null;
     private bool DerivationKept(bool writerSide, string jobId, string name)
     {
         var derivations = writerSide ? _documentDerivations : _otherDerivations;
