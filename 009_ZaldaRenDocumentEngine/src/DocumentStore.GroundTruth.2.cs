@@ -554,19 +554,35 @@ internal sealed partial class DocumentStore
         => corrections.Any(IsWholeConfirmation) ? TryCaptureDocumentConfirmationProof(job, document, true) : null;
 
     /// <summary>
-    /// Frees the positions a chunk grows into: every active document after the chunk's last
-    /// removed one moves down by the growth, last first, so each write lands on a free slot.
+    /// Frees the positions a chunk grows into: every active document stored after the chunk's
+    /// last removed one moves down by the growth, last first, so each write lands on a free slot.
     /// </summary>
     private void MakeRoomForChunk(string jobId, string batchId, IReadOnlyList<string> before,
         IReadOnlyList<string> after, IReadOnlySet<string> removed)
     {
         var growth = after.Count - before.Count;
-        var last = before.ToList().FindLastIndex(removed.Contains);
-        if (growth <= 0 || last < 0) return;
-        using var guard = EnterWarmed(jobId, [batchId], () => Enter(nameof(MakeRoomForChunk)));
+        var last = before.LastOrDefault(removed.Contains);
+        if (growth <= 0 || last is null) return;
+        using var guard = Enter(nameof(MakeRoomForChunk));
         using var transaction = _connection.BeginTransaction(deferred: false);
-        MoveDocumentRows(transaction, batchId, [.. Enumerable.Range(last + 1, before.Count - last - 1).Reverse()
-            .Select(index => (before[index], (long)(index + growth)))]);
+        var moves = new List<(string DocumentId, long Position)>();
+        using (var command = _connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = """
+                SELECT document_id, position FROM batch_documents
+                WHERE job_id=$job AND batch_id=$batch AND workflow_state='active'
+                  AND position > (SELECT position FROM batch_documents
+                      WHERE batch_id=$batch AND document_id=$last AND workflow_state='active')
+                ORDER BY position DESC;
+                """;
+            command.Parameters.AddWithValue("$job", jobId);
+            command.Parameters.AddWithValue("$batch", batchId);
+            command.Parameters.AddWithValue("$last", last);
+            using var reader = command.ExecuteReader();
+            while (reader.Read()) moves.Add((reader.GetString(0), reader.GetInt64(1) + growth));
+        }
+        MoveDocumentRows(transaction, batchId, moves);
         transaction.Commit();
     }
 }
