@@ -405,6 +405,6 @@ VALUES($batch,$page,$json);";
         string evidenceKey, BoundaryReplayConfiguration champion,
         BoundaryExperimentSource source, BoundaryDocumentExperimentResult result,
         CancellationToken token = default)
-        => CompleteBoundaryDocumentValidationCoreAsync(sessionId, jobId, evidenceKey,
-            champion, source, result, null, token, null);
+        => CompleteBoundaryDocumentValidationCoreAsync(jobId, sessionId, evidenceKey,
+            champion, result, source, null, null, token);
 }

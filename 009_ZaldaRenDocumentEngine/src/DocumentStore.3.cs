@@ -61,6 +61,37 @@ ORDER BY adopted_at DESC LIMIT 1;";
         };
     }
 
+    // The job's self-applied boundary lessons still in force: each holds the configuration the
+    // decision committed and the one it replaced, both replayed under the tuning as read.
+    private IReadOnlyList<BoundaryRuntimeLesson> RuntimeBoundaryLessons(
+        SqliteConnection connection, SqliteTransaction transaction, string jobId, BoundaryTuning tuning)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = @"SELECT d.decision_id, d.before_json, d.after_json
+FROM suggestion_decisions d JOIN suggestion_candidates c ON c.candidate_id=d.candidate_id
+WHERE d.job_id=$job AND d.decision='self-apply' AND c.status='applied'
+  AND c.kind IN ('boundary-opening','boundary-continuation')
+  AND d.before_json IS NOT NULL AND d.after_json IS NOT NULL
+ORDER BY d.occurred_at, d.decision_id;";
+        command.Parameters.AddWithValue("$job", jobId);
+        var lessons = new List<BoundaryRuntimeLesson>();
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            var before = JsonSerializer.Deserialize<JobDefinition>(reader.GetString(1), _json);
+            var after = JsonSerializer.Deserialize<JobDefinition>(reader.GetString(2), _json);
+            if (before is null || after is null) continue;
+            lessons.Add(new BoundaryRuntimeLesson(jobId, reader.GetString(0),
+                ReplayConfigurationOf(after, tuning), ReplayConfigurationOf(before, tuning)));
+        }
+        return lessons;
+    }
+
+    private static BoundaryReplayConfiguration ReplayConfigurationOf(JobDefinition job, BoundaryTuning tuning) =>
+        new(job.SeparationMode, job.SeparationBarcodeText ?? "",
+            job.BoundaryOpeningProfiles ?? [], job.BoundaryContinuationProfiles ?? [], tuning);
+
     private void RecordBoundaryImprovementUse(
         SqliteTransaction transaction, string jobId, string batchId,
         string documentId, PageResult page)
@@ -300,7 +331,7 @@ SELECT COUNT(DISTINCT method),
         if (result is null) throw new InvalidDataException(
             "The boundary stream is unavailable.");
         var visiblePages = HydrateHistoricalBatch(
-                result, connection, transaction, retainedPageReadLimit: null)
+                result, connection, transaction)
             .Documents.SelectMany(document => document.Pages)
             .OrderBy(page => page.Number).ToArray();
         var retainedBoundaryPages = new List<PageResult>();

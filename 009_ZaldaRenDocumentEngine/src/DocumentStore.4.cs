@@ -143,8 +143,8 @@ ORDER BY f.verified_at,f.document_id;";
                 PredictedValue: reader.GetString(4),
                 PredictedConfidence: reader.GetDouble(5),
                 VerifiedValue: reader.GetString(6),
-                OriginalValue: null,
-                EvidenceText: null,
+                CanonicalValue: null,
+                ValidationStatus: null,
                 VerificationSource: reader.GetString(7),
                 VerifiedAt: DateTimeOffset.Parse(reader.GetString(8), CultureInfo.InvariantCulture),
                 FeaturesJson: reader.GetString(9)));
@@ -321,6 +321,28 @@ SELECT 1 FROM learning_field_validation_documents WHERE job_id=$job AND document
             && proof.Seals(afterSeal);
         return afterDocument with {ConfirmedAsWhole = confirmedWhole};
     }
+
+    // One consistent read of an active retained document, its job and the fingerprint its latest
+    // confirmation on record stands for; null when the document or its job is gone.
+    private (JobDefinition Job, DocumentResult Document, string? Seal)? ReadDedicatedFieldSnapshot(
+        string jobId, string batchId, string documentId) => ReadSnapshot((connection, transaction) =>
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT document_json FROM batch_documents
+            WHERE job_id = $jobId AND batch_id = $batchId AND document_id = $documentId AND workflow_state = 'active'
+            LIMIT 1;
+            """;
+        command.Parameters.AddWithValue("$jobId", jobId);
+        command.Parameters.AddWithValue("$batchId", batchId);
+        command.Parameters.AddWithValue("$documentId", documentId);
+        if (command.ExecuteScalar() is not string json
+            || JsonSerializer.Deserialize<DocumentResult>(json, _json) is not { } document
+            || ReadJob(transaction, jobId) is not { } job)
+            return ((JobDefinition, DocumentResult, string?)?)null;
+        return (job, document, ReadDocumentConfirmationFingerprint(transaction, jobId, batchId, documentId));
+    });
 
     private JobDocumentTypeDefinition ReadJobTypeForExperiment(string jobId, DedicatedFieldPlan plan)
     {

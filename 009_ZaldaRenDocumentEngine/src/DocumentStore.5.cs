@@ -21,31 +21,32 @@ internal sealed partial class DocumentStore : IDisposable
         using var guard = Enter();
         // Only an accepted plan with the same field, instruction and schema counts as current;
         // SingleOrDefault throws if two accepted plans match.
-        var current = ReadDedicatedFieldPlans(jobId, acceptedOnly: true)
+        var current = ReadDedicatedFieldPlans(jobId, includeCompleted: true)
             .SingleOrDefault(candidate =>
                 candidate.Field == plan.Field &&
-                candidate.SelectedInstruction == plan.SelectedInstruction &&
+                candidate.BaselineInstruction == plan.BaselineInstruction &&
                 candidate.SchemaKey == plan.SchemaKey);
         var canApply = current is not null &&
                        result.EvidenceKey == plan.EvidenceKey &&
                        result.CanAdopt;
         if (canApply)
         {
-            var finalDocuments = plan.Search.Concat(plan.Validation).Select(example => example.DocumentResult).ToArray();
+            var finalDocuments = plan.Search.Concat(plan.Validation).DistinctBy(example => example.DocumentId)
+                .Select(example => ReadDedicatedFieldDocument(jobId, example.BatchId, example.DocumentId)).ToArray();
             // The stored source key must match one rebuilt from the planned search and validation
-            // documents, and every one of those documents must still be accepted; otherwise the
+            // documents, and every one of those documents must still be retained; otherwise the
             // evidence behind the result has moved.
-            var finalSource = finalDocuments.All(choice => choice.Accepted)
-                              && result.SourceKey == DedicatedSourceKey(finalDocuments.Select(choice => choice.Choice));
+            var finalSource = finalDocuments.All(document => document is not null)
+                              && result.SourceKey == DedicatedSourceKey(finalDocuments!);
             canApply = finalSource;
-            // The validation answers are compared as ordinally sorted multisets, so order does not
+            // The validation documents are compared as ordinally sorted multisets, so order does not
             // matter but a duplicate or missing answer does.
             var finalRightSetMatches = result.Validation.Instruction == result.SelectedInstruction &&
                                        result.Validation.Answers
-                                           .Select(answer => answer.Answer)
+                                           .Select(answer => answer.DocumentId)
                                            .Order(StringComparer.Ordinal)
                                            .SequenceEqual(plan.Validation
-                                               .Select(example => example.Answer)
+                                               .Select(example => example.DocumentId)
                                                .Order(StringComparer.Ordinal));
             canApply &= finalRightSetMatches;
             using var verify = _connection.CreateCommand();
