@@ -103,95 +103,14 @@ internal sealed partial class DocumentStore : IDisposable
         Func<DocumentResult, DocumentTypeSchema, CancellationToken, Task<IReadOnlyList<LayoutTableMapper.MappedRow>?>> read,
         Func<bool> busy)
     {
-        TableLearningStamp? stamp = null;
-        var pending = new Queue<TableWork>();
-        var frozen = new FrozenExperiment();
-        return async (progress, cancel) =>
+        // One table's work per call, run by DedicatedTableLearning (DocumentStore.Tables.cs),
+        // which keeps the queue, its stamp and the frozen experiment between calls.
+        var learning = new DedicatedTableLearning
         {
-            if (frozen.Paused || busy())
-                return null;
-            if (pending.Count == 0)
-                foreach (var item in ReadDedicatedTableWork(jobId))
-                    pending.Enqueue(item);
-            if (pending.Count == 0)
-                return null;
-            var work = pending.Peek();
-            var plan = work.Plan;
-            ValidateTablePlan(plan);
-            // Unreconciled finals block all new trials; the queued item stays at the head so it is
-            // retried on a later call.
-            if (HasUnreconciledTableFinals(jobId))
-                return null;
-            // A trial whose validation documents are already used, or whose exact plan already has
-            // a search record, is dropped without running.
-            if (TableTrialAlreadySpent(jobId, plan))
-            {
-                pending.Dequeue();
-                return null;
-            }
-            progress?.Invoke(TableLearningStatus.Researching(plan.DocumentType));
-            DedicatedTableExperiment.Result result;
-            int readerInvocations;
-            try
-            {
-                cancel.ThrowIfCancellationRequested();
-                (result, readerInvocations) = await DedicatedTableExperiment.RunAsync(plan.Training,
-                    (example, rule, trialCancel) =>
-                        read(work.Documents[example.DocumentId], work.Type, trialCancel), frozen, cancel);
-                // These outcomes leave the item queued and record nothing, so the same plan is
-                // tried again later.
-                if (result.Outcome == "order-changed" || result.Outcome == "not-ready")
-                    return null;
-            }
-            catch (OperationCanceledException)
-            {
-                return null;
-            }
-            catch (Exception error)
-            {
-                // Any other failure before validation is stored as an interrupted search with an
-                // empty rule and zero reader calls, which also makes the plan count as spent.
-                RecordInterruptedTableFinal(sessionId, jobId, plan, new DedicatedTableExperiment.Rule([], 0), 0);
-                pending.Dequeue();
-                return new TableLearningOutcome(false, $"{plan.DocumentType}: {LearningHoldNarration.Explain(error.Message)}");
-            }
-            for (var index = 0; index < result.Validation.Count; index++)
-            {
-                progress?.Invoke(TableLearningStatus.Validating(plan.DocumentType, index, result.Validation.Count));
-                // Yields between validation documents so the loop stays cooperative; cancellation
-                // is checked after each rest.
-                await DocumentLearningState.Resting;
-                cancel.ThrowIfCancellationRequested();
-                var measurement = result.Validation[index];
-                // Single throws if the measured document is not exactly once in the plan's
-                // validation set; that throw is caught below and recorded as interrupted.
-                var stored = plan.Validation.Single(x => x.DocumentId == measurement.DocumentId);
-                try
-                {
-                    var reopened = DedicatedTableExperiment.Reopen(
-                        DedicatedTableExperiment.Reproduce(result.Rule, stored), result.Rule);
-                    var parsed = await DedicatedTableExperiment.MeasureTableAsync(reopened.Example, result.Rule, cancel);
-                    // Each validation table is rebuilt from the stored example and parsed again;
-                    // any difference from the recorded measurement marks the result as not
-                    // reproducible.
-                    if (parsed.Exact != measurement.Exact || parsed.Summary != measurement.Summary)
-                        throw new InvalidOperationException("The table rule and grouping are reproducible, but final parsing changed the table.");
-                }
-                catch (OperationCanceledException)
-                {
-                    return null;
-                }
-                catch (Exception error)
-                {
-                    RecordInterruptedTableFinal(sessionId, jobId, plan, result.Rule, readerInvocations);
-                    pending.Dequeue();
-                    return new TableLearningOutcome(false, $"{plan.DocumentType}: {LearningHoldNarration.Explain(error.Message)}");
-                }
-            }
-            // The stamp passes as the resumed flag; it stays null here, so this path always uses
-            // the insert-or-ignore form.
-            return CompleteTableWork(sessionId, jobId, work, result, stamp);
+            busy = busy, store = this, jobId = jobId, sessionId = sessionId,
+            frozen = new FrozenExperiment(), read = read!
         };
+        return (progress, cancel) => learning.LearnNextTableAsync(progress ?? (_ => { }), cancel);
     }
     private bool TableFinalCouldBeReserved(string jobId, DedicatedTablePlan plan,
         IReadOnlyDictionary<string, IReadOnlyList<string>> pageFingerprints)

@@ -29,6 +29,12 @@ public static class LayoutTableMapper
 
         /// <summary>Every header anchor the examples printed, when they printed more than one.</summary>
         public IReadOnlyList<string>? HeaderVariants { get; init; }
+
+        /// <summary>The validated column rule a dedicated table experiment published for this layout; it reads the rows when set.</summary>
+        internal DedicatedTableExperiment.Rule? ColumnRule { get; init; }
+
+        /// <summary>The experiment that published <see cref="ColumnRule"/>, stamped on every row it reads.</summary>
+        public string? ColumnExperimentId { get; init; }
     }
 
     public sealed record MappedRow(string Description, decimal? Quantity, decimal? UnitPrice, decimal? Amount)
@@ -159,6 +165,9 @@ public static class LayoutTableMapper
     /// </summary>
     internal static IReadOnlyList<MappedRow>? Extract(TableMap map, string text)
     {
+        if (map.ColumnRule is { } rule)
+            return DedicatedTableExperiment.Extract(rule, text)?
+                .Select(row => row with { LearningExperimentId = map.ColumnExperimentId }).ToList();
         var lines = Lines(text);
         var headers = Enumerable.Range(0, lines.Length)
             .Where(index => IsHeader(map, AnchorOf(lines[index])))
