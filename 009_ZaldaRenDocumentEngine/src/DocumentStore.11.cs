@@ -273,11 +273,11 @@ internal sealed partial class DocumentStore : IDisposable
                 document, index == 0,
                 TypeOf(job, document), typeCheckpoints.Contains(index),
                 job.ReviewPolicy,
-                fieldTeachingCheckpoint: fieldCheckpoints.Contains(index),
-                tableTeachingCheckpoint: tableCheckpoints.Contains(index),
-                boundaryTeachingCheckpoint: seamCheckpoints.Contains(index),
-                repairedForProcessing: false,
-                job.Filing, copyMakingTypeNotInJob: NamesTypeNotInJob(job, document));
+                fieldCheckpoint: fieldCheckpoints.Contains(index),
+                tableCheckpoint: tableCheckpoints.Contains(index),
+                boundaryCheckpoint: seamCheckpoints.Contains(index),
+                stampMissingReasons: false,
+                job.Filing, typeNotInJob: NamesTypeNotInJob(job, document));
             // Settle hands back the same instance when nothing changes.
             if (!ReferenceEquals(settled, document)) return SettleDifference(document, settled);
         }
@@ -324,10 +324,10 @@ internal sealed partial class DocumentStore : IDisposable
                 ReviewState.Settle(
                     document, document.Id == ordinalId,
                     TypeOf(job, document), typeCheckpoint, job.ReviewPolicy,
-                    fieldTeachingCheckpoint: document.FieldTeachingRequested,
-                    tableTeachingCheckpoint: document.TableTeachingRequested,
-                    boundaryTeachingCheckpoint: document.BoundaryTeachingRequested,
-                    repairedForProcessing: false, job.Filing, copyMakingTypeNotInJob: NamesTypeNotInJob(job, document)));
+                    fieldCheckpoint: document.FieldTeachingRequested,
+                    tableCheckpoint: document.TableTeachingRequested,
+                    boundaryCheckpoint: document.BoundaryTeachingRequested,
+                    stampMissingReasons: false, job.Filing, typeNotInJob: NamesTypeNotInJob(job, document)));
             exportDocument.Value = document.Id;
             // Exported documents are never stale; a document counts as stale only when settling
             // with and without a type checkpoint both change it, since the checkpoint is not

@@ -230,13 +230,13 @@ LIMIT 1;
             var source = sourceSeparation[index];
             // The separation block is left null when the policy found neither a value nor a known
             // source.
-            var sourceResult = source.DivisionValue != null || source.Source != "unknown"
+            var sourceResult = source.Separation != "unknown" || source.Kind != null
                 ? new
                 {
-                    value = source.DivisionValue,
-                    source = source.Source,
+                    value = source.Separation == "unknown" ? null : source.Separation,
+                    source = source.Kind ?? "unknown",
                     fileIdentity = SourceSeparationLearning.FileIdentity(right.Page),
-                    rejected = source.DivisionRejected,
+                    opensFile = source.OpensFile,
                     detectedStart = right.Page.DetectedStart ?? right.Page.StartsNewDocument,
                     detectedByRulesOnly = right.Page.DetectedByRulesOnly,
                     observedBreakSheetSeparation = right.Page.BreakSheet != null
@@ -522,7 +522,7 @@ VALUES ($jobId, $batchId, $documentId, $fieldName, $predictedValue, $confidence,
             {
                 // A start stopped between copying and tidying: finish moving
                 // the stored paths.
-                MoveStoredPathsAndClearMark(former, current, copyMissingFiles: false);
+                MoveStoredPathsAndClearMark(former, current, rename: false);
             }
             else if (markerPresent)
             {
@@ -579,6 +579,6 @@ VALUES ($jobId, $batchId, $documentId, $fieldName, $predictedValue, $confidence,
         // Marked before anything is moved, so an interruption after this
         // point is finished by a later start.
         WriteRenameMark();
-        MoveStoredPathsAndClearMark(former, current, copyMissingFiles: true, setAsideEmpty);
+        MoveStoredPathsAndClearMark(former, current, rename: true, setAsideEmpty);
     }
 }

@@ -290,6 +290,62 @@ internal sealed partial class DocumentStore : IDisposable
             null);
     }
 
+    // Whether a field is left out of a field-only retirement: names match without case.
+    private static bool NotSelected(IReadOnlyList<string> onlyFields, string field) =>
+        !onlyFields.Contains(field, StringComparer.OrdinalIgnoreCase);
+
+    // Records one learning reset that a retirement's evidence is filed under, and returns its id.
+    private string RecordRetirementReset(SqliteTransaction transaction, JobDefinition job, string typeId,
+        string now, string scope, string? fieldId, string scopeName)
+    {
+        var resetId = Guid.NewGuid().ToString("N");
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            INSERT INTO learning_resets(reset_id,job_id,type_id,scope,field_id,created_at,scope_name)
+            VALUES($reset,$job,$type,$scope,$field,$at,$name);
+            """;
+        command.Parameters.AddWithValue("$reset", resetId);
+        command.Parameters.AddWithValue("$job", job.Id);
+        command.Parameters.AddWithValue("$type", typeId);
+        command.Parameters.AddWithValue("$scope", scope);
+        command.Parameters.AddWithValue("$field", (object?)fieldId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$at", now);
+        command.Parameters.AddWithValue("$name", scopeName);
+        command.ExecuteNonQuery();
+        return resetId;
+    }
+
+    // The one document-type reset a whole-document retirement files its type and events under,
+    // recorded on first use.
+    private string WholeDocumentRetirementReset(SqliteTransaction transaction, JobDefinition job, string typeId,
+        string now, ref string? reset) =>
+        reset ??= RecordRetirementReset(transaction, job, typeId, now, "document-type", null, "retired: document");
+
+    // A retired field keeps its value but no longer stands confirmed.
+    private static FieldResult WithoutRetiredConfirmation(FieldResult field, IReadOnlyList<string> retired) =>
+        retired.Contains(field.Name, StringComparer.OrdinalIgnoreCase) ? field with { Verified = false } : field;
+
+    // The fields retired from learning, per document: what learning_retired_observations holds
+    // under the field scope for the job.
+    private static Dictionary<string, HashSet<string>> ReadRetiredLearningFields(
+        string jobId, SqliteTransaction? transaction, SqliteConnection connection)
+    {
+        var retired = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT document_id, field_name FROM learning_retired_observations WHERE job_id=$job AND scope='field';";
+        command.Parameters.AddWithValue("$job", jobId);
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            if (!retired.TryGetValue(reader.GetString(0), out var fields))
+                retired[reader.GetString(0)] = fields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            fields.Add(reader.GetString(1));
+        }
+        return retired;
+    }
+
     // Reverts, field by field, corrections that only the machine reviewer made;
     // any field a person touched is skipped with the reason.
     private DocumentTruthRetirement RevertMachineCorrections(
