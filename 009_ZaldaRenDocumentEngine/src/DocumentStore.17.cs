@@ -18,7 +18,7 @@ internal sealed partial class DocumentStore : IDisposable
         // With no skeleton list, or an empty one, every document that does not state a mark is a
         // candidate. Otherwise only skeleton documents are. Ids are compared ordinally and
         // deduplicated before the query.
-        var wanted = result.Documents.Where(document => document.SourceComplete is null && (skeletons is null || skeletons.Contains(document.Id))).Select(document => document.Id).Distinct(StringComparer.Ordinal).ToArray();
+        var wanted = result.Documents.Where(document => !document.SourceComplete && (skeletons is null || skeletons.Contains(document.Id))).Select(document => document.Id).Distinct(StringComparer.Ordinal).ToArray();
         if (wanted.Length == 0)
         {
             return result;
@@ -52,7 +52,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // The mark is carried only when the page count is unchanged. With a stored count of 4,
             // a document that now has 5 pages keeps a null mark.
-            if (document.SourceComplete is not null || !stored.TryGetValue(document.Id, out var expectedPageCount) || document.Pages.Count != expectedPageCount)
+            if (document.SourceComplete || !stored.TryGetValue(document.Id, out var expectedPageCount) || document.Pages.Count != expectedPageCount)
             {
                 return document;
             }
@@ -170,8 +170,8 @@ internal sealed partial class DocumentStore : IDisposable
             // teaching projection, are added to the targeted rows. The merged list is deduplicated
             // and sorted, so [3,1] plus [1,5] gives [1,3,5].
             targeted = targeted.Concat(result.Documents.Select((document, index) => (document, index))
-                .Where(item => item.document.TableAssignmentRequests.Count > 0 || item.document.FieldValueRequests.Count > 0
-                    || BoundariesDifferFromProjection(item.document.Pages, standing.TryGetValue(item.document.Id, out var projected) ? projected.Pages : null))
+                .Where(item => item.document.TableTeachingRequested || item.document.FieldTeachingRequested
+                    || BoundariesDifferFromProjection(item.document, standing.GetValueOrDefault(item.document.Id)))
                 .Select(item => item.index)).Distinct().Order().ToArray();
         }
         // This is recorded before any write, so it reflects the plan even if a later step throws.
@@ -224,8 +224,8 @@ internal sealed partial class DocumentStore : IDisposable
         if (targeted is null)
         {
             // In a full save, every document is settled, and only the first position gets the
-            // first-document flag. Filing is allowed unless the job's filing is blocked.
-            result = result with { Documents = result.Documents.Select((document, index) => ReviewState.Settle(StandingRepairs(document, TypeOf(settlingJob, document), rules, fastReader, settlingJob?.BoundaryOpeningProfiles), index == 0, TypeOf(settlingJob, document), checkpoint.Contains(index), settlingJob?.ReviewPolicy, fieldCheckpoint.Contains(index), tableCheckpoint.Contains(index), boundaryCheckpoint.Contains(index), !(settlingJob?.Filing?.Blocked ?? false), settlingJob?.Filing, NamesTypeNotInJob(settlingJob, document))).ToList() };
+            // first-document flag.
+            result = result with { Documents = result.Documents.Select((document, index) => ReviewState.Settle(StandingRepairs(document, TypeOf(settlingJob, document), rules, fastReader, settlingJob?.BoundaryOpeningProfiles), index == 0, TypeOf(settlingJob, document), checkpoint.Contains(index), settlingJob?.ReviewPolicy, fieldCheckpoint.Contains(index), tableCheckpoint.Contains(index), boundaryCheckpoint.Contains(index), true, settlingJob?.Filing, NamesTypeNotInJob(settlingJob, document))).ToList() };
         }
         else
         {
@@ -438,5 +438,47 @@ internal sealed partial class DocumentStore : IDisposable
             documents[index] = storedDocument;
         }
         return result with { Documents = documents };
+    }
+
+    // A document whose boundary teaching differs from its stored projection, or that has none
+    // stored, changed its rows: a targeted save writes it.
+    private static bool BoundariesDifferFromProjection(DocumentResult document, TeachingProjection? projected) =>
+        projected is null || projected.BoundaryTeachingRequested != document.BoundaryTeachingRequested;
+
+    // The stored projection holds standing user teaching the settle reads: a teaching request or
+    // a confirmed field on an active document.
+    private static bool IncorporatesUserTeaching(TeachingProjection projected, DocumentResult document) =>
+        projected.Active && (projected.FieldTeachingRequested || projected.TableTeachingRequested
+            || projected.BoundaryTeachingRequested || projected.Fields.Any(field => field.Verified));
+
+    // Records, per document the layout read under an adopted layout improvement of this job, the
+    // use of that adoption; ReadLayoutImprovementUse counts them. A document read otherwise drops
+    // any use recorded for it before.
+    private void RecordLayoutImprovementUses(SqliteTransaction transaction, string jobId, string batchId,
+        IEnumerable<DocumentResult> documents)
+    {
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            DELETE FROM learning_layout_improvement_uses WHERE job_id=$job AND batch_id=$batch AND document_id=$document;
+            INSERT INTO learning_layout_improvement_uses(job_id,batch_id,document_id,document_type,layout_id,adopted_at)
+            SELECT $job,$batch,$document,$type,$layout,$adopted WHERE $adopted IS NOT NULL;
+            """;
+        command.Parameters.AddWithValue("$job", jobId);
+        command.Parameters.AddWithValue("$batch", batchId);
+        var document = command.Parameters.Add("$document", SqliteType.Text);
+        var type = command.Parameters.Add("$type", SqliteType.Text);
+        var layout = command.Parameters.Add("$layout", SqliteType.Text);
+        var adopted = command.Parameters.Add("$adopted", SqliteType.Text);
+        foreach (var item in documents)
+        {
+            var receipt = item.LayoutImprovementReceipt;
+            var used = receipt is not null && receipt.JobId == jobId && item.RecognisedLayoutId is not null;
+            document.Value = item.Id;
+            type.Value = (object?)item.DocumentType ?? DBNull.Value;
+            layout.Value = (object?)item.RecognisedLayoutId ?? DBNull.Value;
+            adopted.Value = used ? receipt!.AdoptedAt : DBNull.Value;
+            command.ExecuteNonQuery();
+        }
     }
 }
