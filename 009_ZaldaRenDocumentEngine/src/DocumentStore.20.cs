@@ -18,8 +18,8 @@ internal sealed partial class DocumentStore : IDisposable
 
         var differences = BoundaryConfigurationReplay.CompareStarts(
                 withoutLesson, withLesson, stream, DocumentPipeline.UseBoundaryCascade, token)
-            .Where(gap => gap.WithoutStart != gap.WithStart)
-            .ToDictionary(gap => gap.PageNumber, gap => gap.WithStart);
+            .Where(gap => gap.BeforeStart != gap.AfterStart)
+            .ToDictionary(gap => gap.PageNumber, gap => gap.AfterStart);
         // Nothing moves when the lesson changes no start; the open transaction is disposed without
         // any write.
         if (differences.Count == 0) return (0, 0, 0);
@@ -249,7 +249,7 @@ WHERE job_id = $job AND batch_id = $batch;
     internal static IReadOnlySet<int> BoundaryCorrectionPages(string? beforeJson, string? afterJson, string? metadataJson)
     {
         var answered = new HashSet<int>();
-        foreach (var element in MetadataElements(metadataJson).Where(element => element.ValueKind == JsonValueKind.Object))
+        foreach (var element in RootElements(metadataJson).Where(element => element.ValueKind == JsonValueKind.Object))
             foreach (var property in element.EnumerateObject())
             {
                 if (property.Value.ValueKind == JsonValueKind.Number &&
@@ -259,8 +259,8 @@ WHERE job_id = $job AND batch_id = $batch;
                     foreach (var child in property.Value.EnumerateArray())
                         if (child.ValueKind == JsonValueKind.Number && child.TryGetInt32(out var listed)) answered.Add(listed);
             }
-        var beforeStarts = Pages(beforeJson);
-        var afterStarts = Pages(afterJson);
+        var beforeStarts = DocumentStartPages(beforeJson);
+        var afterStarts = DocumentStartPages(afterJson);
         answered.UnionWith(beforeStarts.Except(afterStarts));
         answered.UnionWith(afterStarts.Except(beforeStarts));
         return answered;

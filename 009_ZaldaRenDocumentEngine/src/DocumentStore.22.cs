@@ -405,8 +405,18 @@ internal sealed partial class DocumentStore : IDisposable
             && taughtRows.EnumerateArray().All(row => row.TryGetProperty("source", out var source) && (source.GetString()?.StartsWith("layout-table:", StringComparison.Ordinal) ?? false)));
     }
 
-    internal ((string, double) Warm, (string, double) Cold) DescribeCapabilityFullLoadsForTests(string jobId) =>
-        (Measure(false), Measure(true));
+    internal ((string, double) Warm, (string, double) Cold) DescribeCapabilityFullLoadsForTests(string jobId)
+    {
+        // One full capability measurement, with the kept derivations (warm) or without (cold):
+        // its evaluation state and the milliseconds it took.
+        (string, double) Measure(bool cold)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            var report = MeasureLearningCapabilityForTests(jobId, kept: !cold);
+            return (report.EvaluationState, watch.Elapsed.TotalMilliseconds);
+        }
+        return (Measure(false), Measure(true));
+    }
 
     internal LearningCapabilityReport MeasureLearningCapabilityForTests(string jobId, bool kept)
     {
@@ -438,7 +448,7 @@ internal sealed partial class DocumentStore : IDisposable
     internal static (IReadOnlyList<CaseFieldEvidence> Fields, IReadOnlyList<string> Lists) CaseFieldEvidenceReadOnly(SqliteConnection connection, string jobId, JsonSerializerOptions json)
     {
         var fields = new List<CaseFieldEvidence>();
-        ScoreAcceptance(connection, transaction: null, ReadBarrageEvidenceReadOnly(connection, jobId, json, null), null, null, null, fields, recommend: false);
+        ScoreAcceptance(connection, transaction: null, ReadBarrageEvidenceReadOnly(connection, jobId, json, null), null, null, null, fields, forRoute: false);
         return (fields, ReadCaseLists(connection, null, jobId));
     }
 
@@ -449,7 +459,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Scoring and list reading run as two separate snapshots, so the fields and the lists may
         // reflect different moments.
         ReadSnapshot((connection, transaction) => ScoreAcceptance(connection, transaction,
-            LoadBarrageEvidence(connection, transaction, jobId), lookups, null, null, fields, recommend: false));
+            LoadBarrageEvidence(connection, transaction, jobId), lookups, null, null, fields, forRoute: false));
         var lists = ReadSnapshot((connection, transaction) => ReadCaseLists(connection, transaction, jobId));
         return (fields, lists);
     }
