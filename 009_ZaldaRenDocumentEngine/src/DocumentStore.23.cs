@@ -181,7 +181,7 @@ internal sealed partial class DocumentStore : IDisposable {
         lock (_caseRoutes) return new CaseRouteStatus(jobId, held is not null, held?.Route.Answers ?? 0,
             _caseRoutesTraining.Contains(jobId), _caseRoutesWaiting.Contains(jobId),
             held?.Route.TypeLearner?.RetypeBar, earned, 6, note,
-            inherited: own is null && held is not null);
+            Inherited: own is null && held is not null);
     }
 
     internal CaseRoute? CaseRouteFor(string jobId) {
@@ -236,7 +236,7 @@ internal sealed partial class DocumentStore : IDisposable {
 
     // How long an export waits for a job's route that is still training; past it the export goes
     // ahead and logs that the route is older than its answers.
-    internal TimeSpan CaseRouteExportWait { get; set; } = CaseRouteTraining.MostWaitingMilliseconds;
+    internal TimeSpan CaseRouteExportWait { get; set; } = EngineHostDefaults.CaseRoutes.FirstRouteWait;
 
     internal (bool Incomplete, TimeSpan Waited) AwaitCaseRouteForExport(string jobId) {
         bool Training() { lock (_caseRoutes) return _caseRoutesTraining.Contains(jobId); }

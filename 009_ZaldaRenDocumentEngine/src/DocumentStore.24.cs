@@ -67,7 +67,7 @@ internal sealed partial class DocumentStore : IDisposable
         var earnedGaps = gapLearner?.IfEarned(gapThreshold);
         // The held route is read before the field readers so they can be measured against it on
         // this job.
-        var inherited = CaseRouteHeldFor(jobId, requireApplicable: true)?.Route;
+        var inherited = CaseRouteHeldFor(jobId, inherited: true)?.Route;
         // What the held route's readers and judges measure per field on this job, kept for
         // the log
         var inheritedMeasures = new ConcurrentDictionary<(string DocumentType, string Field), InheritedFieldMeasure>();
@@ -100,6 +100,52 @@ internal sealed partial class DocumentStore : IDisposable
             },
             [.. documents.Select(item => item.Value)], labels, earnedGaps, reads, senders, picture);
     }
+    // Who sent each answered document, in the documents' order: the sender line its first page
+    // prints, or the document itself where none stands out; the type learner folds by sender.
+    private static List<string> CaseSendersOf(string jobId, IReadOnlyList<KeyValuePair<string, CaseDocument>> documents)
+    {
+        var picture = JobPicture.Learn(documents.Select(item => item.Value));
+        return [.. documents.Select(item => CaseParties.Sender(item.Value, picture) ?? item.Key)];
+    }
+
+    // The route's field readers and judges, chosen on the job's scored field evidence against the
+    // held route's, with readers pooled across the types that share a field name, and the list
+    // delivery each listed field is held to.
+    private (Dictionary<(string, string), (CaseValueLearner, bool)> Readers,
+        Dictionary<(string, string), CaseFieldJudge> Judges,
+        Dictionary<(string, string), (IReadOnlySet<string> Published, Func<string, string> Onto)> Held) CaseFieldReaders(
+        string jobId, List<string> lists, CaseRouteTimes times, CaseRoute? inherited,
+        ConcurrentDictionary<(string DocumentType, string Field), InheritedFieldMeasure> readerVerdicts,
+        ConcurrentDictionary<(string DocumentType, string Field), InheritedFieldMeasure> judgeVerdicts)
+    {
+        var run = new AcceptanceRun
+        {
+            store = this, jobId = jobId, lookups = OpenLookupSnapshotPlanQuietly(jobId), fields = [], lists = lists,
+            inherited = inherited, readerVerdicts = readerVerdicts, judgeVerdicts = judgeVerdicts,
+            listed = lists.ToHashSet(StringComparer.Ordinal)
+        };
+        times.InEvidence(run.ReadScorecard);
+        times.FieldsWeighed = run.fields.Count;
+        run.definition = ReadSnapshot(run.ReadDefinition);
+        run.readers = times.InReaders(run.ChosenReaders);
+        // A field name several types share, none of them with a reader of its own, is read by one
+        // reader trained on all their examples.
+        run.pooled = [.. run.fields
+            .Where(evidence => !run.readers.ContainsKey((evidence.Type, evidence.Field)))
+            .GroupBy(evidence => (evidence.Field, Kind: run.KindOf(evidence.Type, evidence.Field)))
+            .Where(group => group.Count() > 1)
+            .Select(group => (new CaseFieldEvidence(group.First().Type, group.Key.Field,
+                    [.. group.SelectMany(evidence => evidence.Examples)], group.First().Same, group.First().Deliver),
+                (IReadOnlyList<string>)[.. group.Select(evidence => evidence.Type)]))];
+        times.InReaders(run.PoolReaders);
+        times.ReadersKept = run.readers.Count;
+        var judges = times.InJudges(run.ChosenJudges);
+        times.JudgesKept = judges.Count;
+        var held = run.fields.Where(evidence => evidence.Deliver is not null)
+            .ToDictionary(evidence => (evidence.Type, evidence.Field), run.Delivery);
+        return (run.readers, judges, held);
+    }
+
     // When a job holds a route from earlier work these lines say how that route serves this
     // job per type, for page breaks and per field, next to what the job earned on its own
     private static void LogInheritedOnJob(
