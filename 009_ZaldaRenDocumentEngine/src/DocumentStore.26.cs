@@ -44,8 +44,7 @@ internal sealed partial class DocumentStore : IDisposable
                         ReviewState.Settle(
                             document,
                             false,
-                            review: null,
-                            removeStaleTableVerification: true)))
+                            policy: null)))
                 {
                     continue;
                 }
@@ -69,7 +68,7 @@ internal sealed partial class DocumentStore : IDisposable
             foreach (LegacyTableConfirmation candidate in candidates)
             {
                 DocumentConfirmationProof proof = TryCaptureDocumentConfirmationProof(
-                    job, candidate.Document, requireFrozen: false);
+                    job, candidate.Document, failIfUnavailable: false);
                 if (proof is null)
                 {
                     continue;
@@ -156,7 +155,7 @@ internal sealed partial class DocumentStore : IDisposable
                         .Where(document => only.Contains(document.Id) is false)
                         .Select(document => document.Id)
                         .ToList(),
-                    keepStandingTeaching: keepStandingTeaching);
+                    teachingSettledAfter: keepStandingTeaching);
             }
             // The result reports Documents only when a selection was given and the save actually
             // targeted rows; otherwise the whole batch was rewritten and is reported that way.

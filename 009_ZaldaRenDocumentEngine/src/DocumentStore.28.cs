@@ -79,12 +79,12 @@ internal sealed partial class DocumentStore : IDisposable
             ids => LoadTablePairs(transaction!, job, ids));
 
     /// <summary>
-    /// Table pairs are ordered by original id, then by document key, both ordinal, which gives a
-    /// stable order independent of culture and dictionary order.
+    /// Table pairs are ordered by the batch they were observed in, then by document key, both
+    /// ordinal, which gives a stable order independent of culture and dictionary order.
     /// </summary>
     private static List<CorrectionRules.TablePair> TablePairs(DocumentParts<TablePairPart> tables) => tables.Parts
-        .SelectMany(part => part.Value.Pairs.Select(pair => (pair.OriginalId, part.Key, Pair: pair.Pair)))
-        .OrderBy(item => item.OriginalId, StringComparer.Ordinal)
+        .SelectMany(part => part.Value.Pairs.Select(pair => (Batch: pair.Row, part.Key, Pair: pair.Pair)))
+        .OrderBy(item => item.Batch, StringComparer.Ordinal)
         .ThenBy(item => item.Key, StringComparer.Ordinal)
         .Select(item => item.Pair)
         .ToList();
@@ -251,14 +251,10 @@ internal sealed partial class DocumentStore : IDisposable
             var confirmationWaited = correction.Kind == "document-confirmed"
                 ? ReadWaitedBeforeConfirmation(transaction, jobId, result.BatchId, correction.TargetId)
                 : null;
-            // Boundary actions are saved as chronological document mutations.
-            var boundaryAction = correction.Kind is "boundary-verified" or "boundary-split" or "boundary-merge" or "boundary-undo";
             SaveBatch(transaction, jobId, result, changedDocumentIds, null, skeletonDocumentIds,
-                directBoundaryMutation: false,
-                confirmedDocumentIds: wholeDocumentConfirmation
+                pendingWholeConfirmations: wholeDocumentConfirmation
                     ? new HashSet<string>(StringComparer.Ordinal) { correction.TargetId }
-                    : null,
-                chronologicalDocumentMutation: boundaryAction);
+                    : null);
             var savedAt = DateTimeOffset.UtcNow;
             // Sealing may return a different correction, and the event row below records that
             // returned version.
@@ -300,7 +296,7 @@ internal sealed partial class DocumentStore : IDisposable
             // confirmations, and for corrections whose metadata says they were confirmed with the
             // document.
             if (correction.Kind is "document-confirmed" or "boundary-verified" or "boundary-split" or "boundary-merge" or "boundary-undo" || ReadMetadataBoolean(correction.MetadataJson, "confirmedWithDocument")) RefreshBoundaryTeaching(transaction, jobId, result.BatchId);
-            if (layoutEvidenceDebt.BecameContributable || layoutEvidenceDebt.RetractedSealedEdge) MarkLayoutEvidenceDirty(transaction, jobId, result.BatchId, layoutEvidenceDebt.BecameContributable, layoutEvidenceDebt.RetractedSealedEdge);
+            if (layoutEvidenceDebt.Membership || layoutEvidenceDebt.Maps) MarkLayoutEvidenceDirty(transaction, jobId, result.BatchId, layoutEvidenceDebt.Membership, layoutEvidenceDebt.Maps);
             BeforeCorrectionCommitForTests?.Invoke(jobId);
             // The confirmation marker is released, the journal pruned, and recipe readings
             // refreshed only after commit. None of them then act on writes that could still roll

@@ -78,15 +78,15 @@ internal sealed partial class DocumentStore : IDisposable
         var replacementIdSet = normalizedReplacements.Select(document => document.Id).ToHashSet(StringComparer.Ordinal);
         var result = SaveCorrectionCore(
             jobId, normalizedCurrent, correction,
-            additionalReviewedDocumentIds: replacementIdSet.ToArray(),
-            markAllForReview: false,
-            unconfirmedDocumentIds: hasCompletedAnalysis
+            changedDocumentIds: replacementIdSet.ToArray(),
+            allowPageMutationCorrection: false,
+            skeletonDocumentIds: hasCompletedAnalysis
                 ? normalizedDocuments.Where(document => !replacementIdSet.Contains(document.Id)).Select(document => document.Id).ToList()
                 : null,
-            priorCurrent: current);
+            durableBatch: current);
         var debt = LayoutEvidenceDebtFor(correction.Kind);
-        if (debt.Layout || debt.ItemDebtAuthorized) QueueLayoutCatchUpForConfirmation(jobId);
-        if (debt.ItemDebtAuthorized) FieldEvidenceChanged?.Invoke(jobId);
+        if (debt.Membership || debt.Maps) QueueLayoutCatchUpForConfirmation(jobId);
+        if (debt.Maps) FieldEvidenceChanged?.Invoke(jobId);
         RecordVisiblePagesBefore(jobId, batchId, normalizedReplacements);
         var (joinQuestionCount, joinQuestionRejections) = SaveJoinLookalikeQuestions(
             jobId, hasCompletedAnalysis ? WithStartQuestions(result) : result, JoinedPageOf(correction));
@@ -224,13 +224,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Remove exactly the review flags decodeDocumentResult never carries over the bridge.
         // The remaining OCR and interpretation material—pages, source paths, alignment evidence, and
         // slot candidates—must be identical before the boundary mutation can proceed.
-        var comparable = WithoutReadModel(document) with{
-            ConfirmedAsWhole = false,
-            NeedsTeaching = false,
-            FieldTeachingRequested = false,
-            TableTeachingRequested = false,
-            BoundaryTeachingRequested = false,
-            Pages = document.Pages.Select(page => page with{ BoundaryReasons = page.BoundaryReasons ?? Array.Empty<string>() }).ToList()};
+        var comparable = ComparableRevision(document);
         // Round-trips through JsonDocument so the token is computed over the serialized shape with
         // _json's options, not over CLR object identity.
         using var parsed = JsonDocument.Parse(JsonSerializer.SerializeToUtf8Bytes(comparable, _json));
@@ -238,6 +232,56 @@ internal sealed partial class DocumentStore : IDisposable
         using (var writer = new Utf8JsonWriter(buffer))
             WriteCanonicalJson(writer, parsed.RootElement);
         return SHA256.HashData(buffer.ToArray());
+    }
+
+    private DocumentResult ComparableRevision(DocumentResult document) =>
+        WithoutReadModel(document) with{
+            ConfirmedAsWhole = false,
+            NeedsTeaching = false,
+            FieldTeachingRequested = false,
+            TableTeachingRequested = false,
+            BoundaryTeachingRequested = false,
+            Pages = document.Pages.Select(page => page with{ BoundaryReasons = page.BoundaryReasons ?? Array.Empty<string>() }).ToList()};
+
+    // The comparable revision of a document as JSON, the shape the revision token hashes.
+    private JsonElement ToJsonValue(DocumentResult document) =>
+        JsonSerializer.SerializeToElement(ComparableRevision(document), _json);
+
+    // Adds the path of every value where the two revisions differ: ".name" for a property, "[]"
+    // for an array's elements, and " length" where two arrays differ in length.
+    private static void CollectDifferences(JsonElement stored, JsonElement expected, string path, List<string> causes)
+    {
+        if (stored.ValueKind != expected.ValueKind)
+        {
+            causes.Add(path);
+            return;
+        }
+        switch (stored.ValueKind)
+        {
+            case JsonValueKind.Object:
+                var names = stored.EnumerateObject().Select(property => property.Name)
+                    .Union(expected.EnumerateObject().Select(property => property.Name), StringComparer.Ordinal);
+                foreach (var name in names)
+                {
+                    if (stored.TryGetProperty(name, out var left) && expected.TryGetProperty(name, out var right))
+                        CollectDifferences(left, right, path + "." + name, causes);
+                    else
+                        causes.Add(path + "." + name);
+                }
+                break;
+            case JsonValueKind.Array:
+                if (stored.GetArrayLength() != expected.GetArrayLength())
+                {
+                    causes.Add(path + "[] length");
+                    break;
+                }
+                foreach (var (left, right) in stored.EnumerateArray().Zip(expected.EnumerateArray()))
+                    CollectDifferences(left, right, path + "[]", causes);
+                break;
+            default:
+                if (stored.GetRawText() != expected.GetRawText()) causes.Add(path);
+                break;
+        }
     }
 
     private IEnumerable<string> BoundaryRevisionDifferences(DocumentResult stored, DocumentResult expected)
