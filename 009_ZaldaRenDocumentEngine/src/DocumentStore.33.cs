@@ -103,10 +103,10 @@ internal sealed partial class DocumentStore : IDisposable
         var beforeFull = ReadBatch(transaction, jobId, batchId) ?? throw new InvalidDataException("The batch of a restored document could not be read.");
         // The active documents that were not just restored keep their relative order. They form
         // the base list that the restored documents are inserted into.
-        var activeOrder = beforeFull.Documents.Where(d => d.WorkflowState == DocumentWorkflow.Active && !reentered.Contains(d.DocumentId)).ToList();
+        var activeOrder = beforeFull.Documents.Where(d => !reentered.Contains(d.Id)).ToList();
         // Restored documents are inserted in scan order, so each insert already sees the restored
         // documents that scanned earlier.
-        foreach (var document in beforeFull.Documents.Where(d => reentered.Contains(d.DocumentId)).OrderBy(SourceScanOrder))
+        foreach (var document in beforeFull.Documents.Where(d => reentered.Contains(d.Id)).OrderBy(SourceScanOrder))
         {
             int first = SourceScanOrder(document);
             // Each document goes in before the first active document that scanned later. For
@@ -121,6 +121,10 @@ internal sealed partial class DocumentStore : IDisposable
         transaction.Commit();
         return new DocumentDeletionResult(restored, refused);
     }
+    // Where a document came in the scan: the batch page number its first page was read as.
+    private static int SourceScanOrder(DocumentResult document) =>
+        document.Pages.Count == 0 ? int.MaxValue : document.Pages.Min(page => page.Number);
+
     internal DeletedDocumentList ListDeletedDocuments(string jobId, int offset = 0, int limit = 50, string? deletedBy = null)
     {
         // The filter is checked before any database work. A null filter lists both kinds of
@@ -182,7 +186,7 @@ internal sealed partial class DocumentStore : IDisposable
                         rows.Add(new DeletedDocument(jobId, reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3),
                             reader.GetInt32(4), [], DateTimeOffset.Parse(reader.GetString(5), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
                             by, reader.GetString(7), reader.IsDBNull(8) ? null : reader.GetString(8), reader.IsDBNull(9) ? null : reader.GetString(9),
-                            Note: by == "learned-junk" ? "Deleted automatically: looks like earlier pages that weren't documents." : null));
+                            ReasonText: by == "learned-junk" ? "Deleted automatically: looks like earlier pages that weren't documents." : null));
                     }
                 }
                 // An empty page skips the pages query, so json_each is never handed an empty key

@@ -167,17 +167,10 @@ internal sealed partial class DocumentStore : IDisposable
                 null,
                 FilingPlanEvaluator.StarterPlan(job),
                 DateTimeOffset.UtcNow,
-                NamingTemplate: null,
-                AutomaticHoldPolicy: null,
-                DefaultOverwrite: true,
-                null,
-                DeliveryDestinationKind: "content-central",
+                DestinationKind: "content-central",
                 DestinationBindingId: binding.BindingId,
-                DestinationBindingRevision: 0L,
-                AutomaticHoldActions: null,
-                AutomaticOverwriteActions: null,
-                NameParts: null,
-                SourceFormat: "pdf-data-text"));
+                Revision: 0L,
+                Files: "pdf-data-text"));
         transaction.Commit();
         return new CatalogBackedJobResult(job, binding, warnings);
     }
@@ -231,7 +224,7 @@ internal sealed partial class DocumentStore : IDisposable
                 || !Guid.TryParse(requested.RemoteCatalogId, out Guid remoteCatalogId)
                 || remoteCatalogId == Guid.Empty
                 || requested.DocumentTypes is null
-                || requested.DocumentTypes.Count(type => type.DeliverValue) != contentCentralTypes.Count
+                || requested.DocumentTypes.Count(type => type.HoldReason is null) != contentCentralTypes.Count
                 || requested.DocumentTypes
                     .Select(type => type.LocalDocumentTypeId)
                     .Distinct(StringComparer.Ordinal).Count()
@@ -275,14 +268,14 @@ internal sealed partial class DocumentStore : IDisposable
             }
             IReadOnlyList<string> unsentLocalFields =
                 binding.UnsentLocalFieldIds ?? Array.Empty<string>();
-            // An unsent local field must be listed once and must name a configured field of this
-            // type that is itself marked not to deliver a value.
+            // An unsent local field must be listed once and must name a field of this type that
+            // the binding sends nowhere.
             if (unsentLocalFields.Count
                 != unsentLocalFields.Distinct(StringComparer.Ordinal).Count()
                 || unsentLocalFields.Any(
                     fieldId => !localType.Fields.Any(
                         field => field.Id == fieldId
-                            && field.Status == "configured" && !field.DeliverValue)))
+                            && binding.Fields?.Any(bound => bound.LocalFieldId == fieldId) != true)))
             {
                 throw new InvalidDataException(
                     "The destination binding contains an invalid unsent local field choice.");

@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+
 namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore
@@ -120,6 +123,45 @@ WHERE job_id = $jobId AND last_scheduled_local_date = $date;
         var saved = SaveExportSettingsCore(transaction, requested);
         transaction.Commit();
         return saved;
+    }
+
+    // Writes a job's export settings in the open transaction, one row per job, under the next
+    // settings revision, and returns them as stored.
+    private ExportJobSettings SaveExportSettingsCore(SqliteTransaction transaction, ExportJobSettings requested)
+    {
+        _ = ReadJob(transaction, requested.JobId) ?? throw new InvalidDataException("That job no longer exists.");
+        var revision = ReadExportSettings(_connection, transaction, requested.JobId) is { } stored ? stored.Revision + 1 : 0L;
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            DELETE FROM job_export_settings WHERE job_id=$job;
+            INSERT INTO job_export_settings(job_id,destination_root,trigger_mode,pdf_profile,retention_days,
+                filing_plan_json,filing_plan_version,updated_at,schedule_local_time,schedule_time_zone,enabled,
+                local_store_root,destination_kind,destination_binding_id,settings_revision,exceptions_root,
+                export_files,type_routes)
+            VALUES($job,$root,$trigger,$profile,$retention,$plan,$version,$now,$time,$zone,$enabled,
+                $store,$kind,$binding,$revision,$exceptions,$files,$routes);
+            """;
+        command.Parameters.AddWithValue("$job", requested.JobId);
+        command.Parameters.AddWithValue("$root", requested.DestinationRoot);
+        command.Parameters.AddWithValue("$trigger", requested.TriggerMode);
+        command.Parameters.AddWithValue("$profile", requested.PdfProfile);
+        command.Parameters.AddWithValue("$retention", (object?)requested.RetentionDays ?? DBNull.Value);
+        command.Parameters.AddWithValue("$plan", JsonSerializer.Serialize(requested.FilingPlan, _json));
+        command.Parameters.AddWithValue("$version", requested.FilingPlan.Version);
+        command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+        command.Parameters.AddWithValue("$time", (object?)requested.ScheduleLocalTime ?? DBNull.Value);
+        command.Parameters.AddWithValue("$zone", (object?)requested.ScheduleTimeZone ?? DBNull.Value);
+        command.Parameters.AddWithValue("$enabled", requested.Enabled ? 1 : 0);
+        command.Parameters.AddWithValue("$store", (object?)requested.LocalStoreRoot ?? DBNull.Value);
+        command.Parameters.AddWithValue("$kind", requested.DestinationKind);
+        command.Parameters.AddWithValue("$binding", (object?)requested.DestinationBindingId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$revision", revision);
+        command.Parameters.AddWithValue("$exceptions", (object?)requested.ExceptionsRoot ?? DBNull.Value);
+        command.Parameters.AddWithValue("$files", requested.Files);
+        command.Parameters.AddWithValue("$routes", JsonSerializer.Serialize(requested.TypeRoutes, _json));
+        command.ExecuteNonQuery();
+        return ReadExportSettings(_connection, transaction, requested.JobId)!;
     }
 
     /// <summary>Atomically saves an export configuration and the concrete destination binding it selects.</summary>
