@@ -50,7 +50,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// the corpus prints those pages give, and the digest of the legacy layout rows.
     /// </summary>
     private (
-        LedgerCursor Cursor, LayoutTuning Bars, List<(string Type, string Source, PageResult Page, bool StoredVerified, string Digest)> Corpus,
+        LedgerCursor Cursor, LayoutTuning Bars, List<(string DocumentId, string Layout, PageResult Page, bool Verified, string Source)> Corpus,
         string CorpusKey,
         Dictionary<long, DoubtedStoredPrint?> Stored, List<DoubtedCorpusPrint> Prints, string LegacyDigest) ReadDoubtedLayoutCorpus(
             string jobId, LayoutTuning? bars)
@@ -86,8 +86,8 @@ internal sealed partial class DocumentStore : IDisposable
         // stay in the returned corpus.
         var prints = read.Corpus
             .Where(entry => digests.ContainsKey(entry.Page))
-            .Select(entry => new DoubtedCorpusPrint(entry.Type, entry.Source, entry.StoredVerified,
-                entry.Digest, digests[entry.Page]))
+            .Select(entry => new DoubtedCorpusPrint(entry.DocumentId, entry.Layout, entry.Verified,
+                entry.Source, digests[entry.Page]))
             .ToList();
         // The tuning is never null here: it was either given or filled inside the read callback.
         return (read.Cursor, tuning!, read.Corpus, read.CorpusKey, stored, prints, legacyDigest);
@@ -117,12 +117,12 @@ internal sealed partial class DocumentStore : IDisposable
                 out var changed, DoubtedLayoutSources, true)) return null;
         var current = LayoutCorpusRows(snapshot, snap, jobId, false);
         // Rows the memo never saw, and rows whose corpus key the ledger changed, are read over again.
-        var changedAskedCurrent = current.Where(row => !memo.Stored.ContainsKey(row.Position)
-            || changed.Contains(row.CorpusKey)).ToList();
+        var changedAskedCurrent = current.Where(row => !memo.Stored.ContainsKey(row.RowId)
+            || changed.Contains(row.DocumentId)).ToList();
         var fresh = new Dictionary<long, DoubtedStoredPrint?>(changedAskedCurrent.Count);
         // Only new or changed rows are read again; every other row reuses its print from the memo.
         ReadStoredCorpusPages(snapshot, snap, changedAskedCurrent, true, (row, page) =>
-            fresh[row.Position] = page is null ? null : StoredPrintOf(page.Value), false, true);
+            fresh[row.RowId] = page is null ? null : StoredPrintOf(page.Value), false, true);
         // A row whose stored page was not read again leaves the memo unproven.
         if (fresh.Count != changedAskedCurrent.Count) return null;
         var untaught = ReadRetiredTypeDocuments(jobId, snap, snapshot);
@@ -133,8 +133,8 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // A row that is neither fresh nor new must be in the memo's stored prints, since rows
             // absent from it were all read again above.
-            var page = fresh.TryGetValue(row.Position, out var again) ? again : memo.Stored[row.Position];
-            stored[row.Position] = page;
+            var page = fresh.TryGetValue(row.RowId, out var again) ? again : memo.Stored[row.RowId];
+            stored[row.RowId] = page;
             // A row with no stored page keeps its null in the stored map but adds no print.
             if (page is not { } print) continue;
             // A row the verdict gives nothing for is left out, just as it would be when the memo
@@ -438,12 +438,12 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// Settles a stored document under its job's review policy and filing, deriving its accepted layout.
+    /// Settles a stored document under its job's review policy and filing.
     /// </summary>
     private DocumentResult SettleStored(JobDefinition job, DocumentResult document, int position) =>
-        ReviewState.Settle(document, position == 0, TypeOf(job, document), named: false,
+        ReviewState.Settle(document, position == 0, TypeOf(job, document), typeCheckpoint: false,
             job.ReviewPolicy, document.FieldTeachingRequested, document.TableTeachingRequested,
-            document.BoundaryTeachingRequested, deriveAcceptedLayout: true, job.Filing,
+            document.BoundaryTeachingRequested, stampMissingReasons: true, job.Filing,
             NamesTypeNotInJob(job, document));
 
     private void WriteSettledDocument(SqliteTransaction transaction, JobDefinition job,

@@ -443,11 +443,11 @@ internal sealed partial class DocumentStore : IDisposable
                     EngineText.ProductName + " cannot read this exported document's saved details. Its files were left untouched; contact support before removing its backup copy.",
                     [],
                     "filesystem",
-                    State: maintenance?.State ?? "needs-attention",
-                    Kind: maintenance?.Kind,
-                    Message: maintenance?.Message ?? "Export cleanup needs attention because its saved document details are invalid.",
-                    AttemptCount: maintenance?.AttemptCount ?? attemptCount,
-                    NextAttemptAtUtc: maintenance?.NextAttemptAtUtc));
+                    MaintenanceState: maintenance?.State ?? "needs-attention",
+                    MaintenanceKind: maintenance?.Kind,
+                    MaintenanceMessage: maintenance?.Message ?? "Export cleanup needs attention because its saved document details are invalid.",
+                    MaintenanceAttemptCount: maintenance?.AttemptCount ?? attemptCount,
+                    MaintenanceNextAttemptAtUtc: maintenance?.NextAttemptAtUtc));
             }
         }
         return exports;

@@ -199,6 +199,45 @@ SELECT EXISTS(
     }
 
     /// <summary>
+    /// The export's latest queued cleanup or purge, as a summary shows it: quarantined work needs
+    /// attention, leased work is running, other work is scheduled. Null when none is queued or
+    /// the row cannot be read.
+    /// </summary>
+    private ExportMaintenanceSummary? TryGetExportMaintenanceSummary(string exportId)
+    {
+        using var _ = Enter(nameof(TryGetExportMaintenanceSummary));
+        using var command = _connection.CreateCommand();
+        command.CommandText = """
+            SELECT kind, attempt_count, next_attempt_at, quarantined_at, attention_code, lease_token, lease_expires_at
+            FROM export_maintenance_queue WHERE export_id=$exportId
+            ORDER BY quarantined_at IS NULL, rowid DESC LIMIT 1;
+            """;
+        command.Parameters.AddWithValue("$exportId", exportId);
+        try
+        {
+            using var reader = command.ExecuteReader();
+            if (!reader.Read()) return null;
+            var kind = reader.IsDBNull(0) ? null : reader.GetString(0);
+            var attempts = reader.IsDBNull(1) ? 0 : reader.GetInt32(1);
+            DateTimeOffset? next = reader.IsDBNull(2) ? null : DateTimeOffset.Parse(reader.GetString(2), CultureInfo.InvariantCulture);
+            var code = reader.IsDBNull(4) ? null : reader.GetString(4);
+            var what = kind == "retention-purge" ? "Removing the retained backup copy" : "Export cleanup";
+            if (!reader.IsDBNull(3))
+                return new ExportMaintenanceSummary("needs-attention", kind, code,
+                    $"{what} needs attention ({code ?? "stopped"}).", attempts, null);
+            var leased = !reader.IsDBNull(5) && !reader.IsDBNull(6)
+                && DateTimeOffset.Parse(reader.GetString(6), CultureInfo.InvariantCulture) > DateTimeOffset.UtcNow;
+            return leased
+                ? new ExportMaintenanceSummary("running", kind, null, $"{what} is running.", attempts, next)
+                : new ExportMaintenanceSummary("scheduled", kind, null, $"{what} is scheduled.", attempts, next);
+        }
+        catch (Exception exception) when (exception is FormatException or InvalidCastException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Ordinal comparison because document ids are matched exactly.
     /// </summary>
     private HashSet<string> ReturnedForReviewDocumentIds(SqliteTransaction transaction, string batchId)
