@@ -283,9 +283,10 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 continue;
             }
-            sealed_[Name(nameof(ReviewPolicy.ErrorTolerance))] = null;
-            sealed_[Name(nameof(ReviewPolicy.CalibrationRisk))] = 0.5;
-            sealed_[Name(nameof(ReviewPolicy.SpotCheckRate))] = 0.05;
+            // These members left ReviewPolicy; their sealed values stay so earlier seals still match.
+            sealed_[Name("ErrorTolerance")] = null;
+            sealed_[Name("CalibrationRisk")] = 0.5;
+            sealed_[Name("SpotCheckRate")] = 0.05;
         }
         return sealed_;
     }

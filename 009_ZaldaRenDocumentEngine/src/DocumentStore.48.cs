@@ -97,10 +97,10 @@ internal sealed partial class DocumentStore : IDisposable
     // SingleOrDefault throws if two bindings claim the same local type. Ids are compared ignoring
     // case, so "INV" and "inv" collide.
     var matched = binding.DocumentTypes.SingleOrDefault(entry =>
-        string.Equals(entry.Schema.LocalTypeId, type.Id, StringComparison.OrdinalIgnoreCase));
+        string.Equals(entry.LocalDocumentTypeId, type.Id, StringComparison.OrdinalIgnoreCase));
     if (matched is null) return [UnmatchedTypeBlocker(type.Name)];
     var problems = new List<string>();
-    foreach (var field in matched.Fields.Where(field => field.Status == "Mapped"))
+    foreach (var field in matched.Fields.Where(field => field.DeliverValue))
     {
       // A line-item id has the form "root:…:column". The part before the first colon names the
       // local field, and the part after the last colon names the column.
@@ -161,7 +161,7 @@ internal sealed partial class DocumentStore : IDisposable
       }
       // The canonical value when one exists, otherwise the captured text.
       var result = document.Fields.FirstOrDefault(candidate =>
-          string.Equals(candidate.FieldDefinitionId, rootId, StringComparison.OrdinalIgnoreCase));
+          string.Equals(candidate.FieldId, rootId, StringComparison.OrdinalIgnoreCase));
       var raw = result?.CanonicalValue ?? result?.Value;
       if (field.Multiple && !string.IsNullOrWhiteSpace(raw))
       {
