@@ -384,6 +384,31 @@ internal sealed partial class DocumentStore : IDisposable
         finally { transaction.Dispose(); }
     }
 
+    // The eligibility time through which the last full claim found nothing ready; null once a
+    // claim leased work, or before any claim ran.
+    private DateTimeOffset? _exportMaintenanceEmptyThrough;
+
+    private void CacheEmptyExportMaintenanceBacklog(DateTimeOffset eligibleThrough) =>
+        _exportMaintenanceEmptyThrough = eligibleThrough;
+
+    private void CacheRetainedExportMaintenanceBacklog() => _exportMaintenanceEmptyThrough = null;
+
+    // Whether any unquarantined maintenance row is due through the given time. A claim at or
+    // before the time the last claim found nothing through asks no further.
+    private bool ExportMaintenanceBacklogReady(
+        SqliteConnection connection, SqliteTransaction transaction, DateTimeOffset eligibleThrough)
+    {
+        if (_exportMaintenanceEmptyThrough is { } empty && eligibleThrough <= empty) return false;
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT EXISTS(SELECT 1 FROM export_maintenance_queue
+            WHERE quarantined_at IS NULL AND due_at <= $through AND next_attempt_at <= $through);
+            """;
+        command.Parameters.AddWithValue("$through", eligibleThrough.ToString("O"));
+        return Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) == 1;
+    }
+
     // The remaining slots may name only purges on that exact root; malformed
     // rows cannot prove containment and are quarantined.
     private List<ExportMaintenanceClaim> LeaseSameRootRetentionPurges(
