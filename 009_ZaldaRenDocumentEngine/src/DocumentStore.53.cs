@@ -294,7 +294,7 @@ internal sealed partial class DocumentStore : IDisposable
             if (batch is not null)
             {
                 var (restored, warnings) = UnfileRemovedTypeDocuments(
-                    job, batch, [snapshot.DocumentId], attachmentsById: null);
+                    job, batch, [snapshot.DocumentId], skeletons: null);
                 // The helper returns the same batch instance when nothing changed, which skips the
                 // save.
                 if (!ReferenceEquals(restored, batch))
@@ -563,18 +563,17 @@ internal sealed partial class DocumentStore : IDisposable
         }
         var settings = GetExportSettings(jobId);
         var job = ReadJob(jobId);
-        // Hold route names are recomputed from current settings by type name; a name matching no
-        // type takes the route for no type. Without settings or a job the holds are stored as
-        // given.
+        // Hold route keys are recomputed from current settings by the hold's first type; a type
+        // the job no longer has takes the route for no type. Without settings or a job the holds
+        // are stored as given.
         if (settings is not null && job is not null)
             holds = [.. holds.Select(hold =>
             {
-                if (hold.TypeName is null) return hold;
-                var type = job.DocumentTypes.FirstOrDefault(value =>
-                    value.Name.Equals(hold.TypeName, StringComparison.OrdinalIgnoreCase));
+                if (hold.DocumentTypeIds is not { Count: > 0 } typeIds) return hold;
+                var type = job.DocumentTypes.FirstOrDefault(value => value.Id == typeIds[0]);
                 return hold with
                 {
-                    Route = HoldRouteName.Format(settings.RouteFor(type?.Id)),
+                    RouteKey = settings.RouteFor(type?.Id).Key,
                 };
             })];
         _routeHolds[jobId] = (settingsRevision, holds);

@@ -299,16 +299,16 @@ internal sealed partial class DocumentStore : IDisposable
         // skeleton path below returns one winning peer answer.
         var settled = SettledShape(char.IsLetter) ?? SettledShape(char.IsDigit);
         if (settled is not null) return settled;
-        var kindShape = Shape(mine);
+        var kindShape = WrittenShape(mine);
         var skeletonOf = Skeleton(kindShape);
         // The skeleton path needs a skeleton of at least four characters and at least four peers
         // that share it.
         if (skeletonOf.Length < 4) return null;
-        var branded = peers.Where(answer => Skeleton(Shape(answer)) == skeletonOf).ToList();
+        var branded = peers.Where(answer => Skeleton(WrittenShape(answer)) == skeletonOf).ToList();
         if (branded.Count < 4) return null;
         // The most common shape wins. Ties go to the ordinally smaller shape, so the result does
         // not depend on peer order.
-        var winner = branded.GroupBy(answer => Shape(answer), StringComparer.Ordinal)
+        var winner = branded.GroupBy(answer => WrittenShape(answer), StringComparer.Ordinal)
             .OrderByDescending(group => group.Count()).ThenBy(group => group.Key, StringComparer.Ordinal)
             .First();
         // The winner must reach PrecisionFloor of the candidates and must differ from the value's
@@ -320,10 +320,10 @@ internal sealed partial class DocumentStore : IDisposable
             if (!mine.Any(marks)) return null;
             var marked = peers.Where(answer => answer.Any(marks)).ToList();
             if (marked.Count < 4) return null;
-            var top = marked.GroupBy(answer => Shape(answer), StringComparer.Ordinal)
+            var top = marked.GroupBy(answer => WrittenShape(answer), StringComparer.Ordinal)
                 .OrderByDescending(group => group.Count()).ThenBy(group => group.Key, StringComparer.Ordinal)
                 .First();
-            return top.Count() >= PrecisionFloor * marked.Count && top.Key != Shape(mine) ? top.Key : null;
+            return top.Count() >= PrecisionFloor * marked.Count && top.Key != WrittenShape(mine) ? top.Key : null;
         }
     }
 
@@ -341,6 +341,10 @@ internal sealed partial class DocumentStore : IDisposable
             || answer.Verified || answerConfirmed) return true;
         return answer.ConfidenceBasis is { Answers: > 0 };
     }
+
+    // A written shape with its separators dropped: the letters and digits in their order, so
+    // "AA-999" and "AA 999" share the skeleton "AA999".
+    private static string Skeleton(string shape) => new([.. shape.Where(c => c is 'A' or '9')]);
 
     private static string ShapeTrimmed(string text)
     {
