@@ -300,11 +300,11 @@ internal sealed partial class DocumentStore : IDisposable
         var settled = SettledShape(char.IsLetter) ?? SettledShape(char.IsDigit);
         if (settled is not null) return settled;
         var kindShape = WrittenShape(mine);
-        var skeletonOf = Skeleton(kindShape);
+        var skeletonOf = ShapeMarks(kindShape);
         // The skeleton path needs a skeleton of at least four characters and at least four peers
         // that share it.
         if (skeletonOf.Length < 4) return null;
-        var branded = peers.Where(answer => Skeleton(WrittenShape(answer)) == skeletonOf).ToList();
+        var branded = peers.Where(answer => ShapeMarks(WrittenShape(answer)) == skeletonOf).ToList();
         if (branded.Count < 4) return null;
         // The most common shape wins. Ties go to the ordinally smaller shape, so the result does
         // not depend on peer order.
@@ -341,10 +341,6 @@ internal sealed partial class DocumentStore : IDisposable
             || answer.Verified || answerConfirmed) return true;
         return answer.ConfidenceBasis is { Answers: > 0 };
     }
-
-    // A written shape with its separators dropped: the letters and digits in their order, so
-    // "AA-999" and "AA 999" share the skeleton "AA999".
-    private static string Skeleton(string shape) => new([.. shape.Where(c => c is 'A' or '9')]);
 
     private static string ShapeTrimmed(string text)
     {

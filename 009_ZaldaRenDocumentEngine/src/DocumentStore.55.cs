@@ -90,8 +90,10 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 if (!results.TryGetValue(field.EvidencePageNumber, out var page))
                 {
-                    results[field.EvidencePageNumber] = page = AnchorPage(pages, field.EvidencePageNumber);
+                    results[field.EvidencePageNumber] = page = StoredTextPage(field.EvidencePageNumber, pages)!;
                 }
+                // A page stored without lines gives no anchor.
+                if (page is null) continue;
                 // TryAdd keeps the first anchor per field name; only that first reading is tested
                 // as an unlabelled box.
                 if (labels.TryAdd(field.Name, FieldPlacement.AnchorLabel(page, field.EvidenceLineIndexes, field.Value))
@@ -240,7 +242,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             return false;
         }
-        return WordOrders(words).Any(order => collapsedText.Contains(string.Concat(order), StringComparison.Ordinal));
+        return Orderings(words).Any(order => collapsedText.Contains(string.Concat(order), StringComparison.Ordinal));
     }
 
     internal static bool GroundAcrossLines { get; set; }
@@ -283,6 +285,41 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 return true;
             }
+        }
+        return false;
+    }
+
+    // Whether the rest of the target, from matched on, reads on as unused lines in reading order
+    // after previous: the first line ends with the target's opening, lines between are wholly
+    // inside it, and the last begins with what remains. Two lines at least make a chain.
+    private static bool ChainsAcross(string target,
+        List<(string Text, double Left, double Top, double Right, double Bottom)> placed, bool[] used, int matched,
+        (string Text, double Left, double Top, double Right, double Bottom)? previous, int lines)
+    {
+        for (var index = 0; index < placed.Count; index++)
+        {
+            if (used[index]) continue;
+            var line = placed[index];
+            // A later line sits below the previous one, or beside it to the right on its band.
+            if (previous is { } before && !(line.Top >= before.Bottom - (before.Bottom - before.Top) / 2
+                || line.Left >= before.Right && line.Top < before.Bottom)) continue;
+            used[index] = true;
+            var found = false;
+            if (matched == 0)
+            {
+                for (var length = Math.Min(line.Text.Length, target.Length - 1); length > 0 && !found; length--)
+                    found = line.Text.EndsWith(target[..length], StringComparison.Ordinal)
+                        && ChainsAcross(target, placed, used, length, line, lines + 1);
+            }
+            else
+            {
+                var remaining = target[matched..];
+                found = line.Text.StartsWith(remaining, StringComparison.Ordinal)
+                    || remaining.StartsWith(line.Text, StringComparison.Ordinal) && line.Text.Length < remaining.Length
+                        && ChainsAcross(target, placed, used, matched + line.Text.Length, line, lines + 1);
+            }
+            used[index] = false;
+            if (found) return true;
         }
         return false;
     }
