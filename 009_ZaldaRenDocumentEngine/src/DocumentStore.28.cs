@@ -310,6 +310,68 @@ internal sealed partial class DocumentStore : IDisposable
         finally { confirmationProof?.Dispose(); }
     }
 
+    // The submitted batch with its whole-document confirmation target prepared as confirmed.
+    private ProcessResult PrepareWholeDocumentConfirmation(ProcessResult result, CorrectionInput correction,
+        IReadOnlyCollection<string>? changedDocumentIds)
+    {
+        if (!correction.Kind.Equals("document-confirmed", StringComparison.Ordinal)) return result;
+        return result with { Documents = [.. result.Documents.Select(document =>
+            document.Id.Equals(correction.TargetId, StringComparison.Ordinal)
+            && changedDocumentIds?.Contains(document.Id, StringComparer.Ordinal) != false
+                ? PrepareConfirmedDocument(document) : document)] };
+    }
+
+    // A prepared confirmation as the save will settle it: a confirmed document takes no standing
+    // repairs and no teaching checkpoints, so its proof measures the document that is stored.
+    private static DocumentResult SettlePreparedConfirmationDocument(JobDefinition job, DocumentResult document,
+        bool opensTheBatch) =>
+        ReviewState.Settle(document, opensTheBatch, TypeOf(job, document), true, job.ReviewPolicy,
+            false, false, false, true, job.Filing, NamesTypeNotInJob(job, document));
+
+    // A whole-document confirmation carries the fingerprint its proof measured, and whether the
+    // document waited for review before it; that is what ConfirmationsOnRecord reads back. When
+    // the written document is given, the proof must still match it.
+    private CorrectionInput SealWholeDocumentConfirmation(SqliteTransaction transaction, string jobId, string batchId,
+        CorrectionInput correction, DocumentConfirmationProof? proof, bool? waited,
+        DocumentResult? written = null, JobDefinition? job = null)
+    {
+        if (!correction.Kind.Equals("document-confirmed", StringComparison.Ordinal)) return correction;
+        if (proof is null || !proof.DocumentId.Equals(correction.TargetId, StringComparison.Ordinal)
+            || written is not null && job is not null && !proof.Matches(job, written, _json))
+            throw new InvalidDataException("The document changed before its confirmation could be sealed.");
+        var metadata = (string.IsNullOrWhiteSpace(correction.MetadataJson)
+            ? null
+            : System.Text.Json.Nodes.JsonNode.Parse(correction.MetadataJson) as System.Text.Json.Nodes.JsonObject)
+            ?? new System.Text.Json.Nodes.JsonObject();
+        metadata["confirmedDocumentFingerprint"] = proof.Fingerprint;
+        if (waited is { } wasWaiting) metadata["waitedForReview"] = wasWaiting;
+        return correction with { MetadataJson = metadata.ToJsonString() };
+    }
+
+    // A whole-document confirmation also confirms the fields it left blank: each is recorded as a
+    // verified blank answer, attributed to the confirmer.
+    private void AppendConfirmedBlankFieldValues(SqliteTransaction transaction, string jobId, string batchId,
+        DocumentResult document, DateTimeOffset confirmedAt, string? confirmedBy)
+    {
+        foreach (var field in document.Fields.Where(field => string.IsNullOrWhiteSpace(field.Value))
+                     .DistinctBy(field => field.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            var verified = new CorrectionInput(
+                "field-value-verified",
+                document.Id + ":" + field.Name,
+                null,
+                JsonSerializer.Serialize(new
+                {
+                    documentId = document.Id,
+                    fieldName = field.Name,
+                    field = new { value = "", canonicalValue = (string?)null, validationStatus = (string?)null, fieldId = field.FieldId }
+                }),
+                JsonSerializer.Serialize(new { confirmedBy, confirmedWithDocument = true }));
+            InsertCorrectionEvent(transaction, jobId, batchId, confirmedAt, verified);
+            ApplyFieldValueVerification(transaction, jobId, batchId, verified, confirmedAt);
+        }
+    }
+
     private bool? ReadWaitedBeforeConfirmation(SqliteTransaction transaction, string jobId, string batchId, string documentId)
     {
         using var command = _connection.CreateCommand();
