@@ -80,6 +80,114 @@ internal sealed partial class DocumentStore : IDisposable
             breaks,
             notes,
             null);
+        // A confirmed answer as the case learner reads it: its slice, the answer, and what the
+        // rules in force deliver for it today.
+        CaseFieldExample ToCaseFieldExample(SearchExample example, string kind, Func<string, string>? deliver,
+            AdoptedFieldRules? inForce) =>
+            new(example, slices.GetValueOrDefault(example.Original), example.Answer,
+                RuleSearch.Delivers(inForce, example, kind, deliver).Value ?? "");
+    }
+
+    // What the rules in force deliver for an example now, before the job's lookup.
+    private static string? ReadToday(SearchExample example, string kind, AdoptedFieldRules? inForce) =>
+        RuleSearch.Delivers(inForce, example, kind, null).Value;
+
+    private static bool IsAcceptanceField((string JobId, string Field, string Value) row, string type, string field) =>
+        string.Equals(row.JobId, type, StringComparison.OrdinalIgnoreCase)
+        && string.Equals(row.Field, field, StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsTestDocument(IReadOnlyDictionary<string, LearningSlice> slices, string documentId) =>
+        slices.TryGetValue(documentId, out var slice) && slice == LearningSlice.Test;
+
+    private static bool IsTestExample(IReadOnlyDictionary<string, LearningSlice> slices, SearchExample example) =>
+        IsTestDocument(slices, example.Original);
+
+    // Every example in the split is a case: the learner trains on train and validation and is
+    // shown against the test slice.
+    private static bool IsCaseExample(IReadOnlyDictionary<string, LearningSlice> slices, SearchExample example) =>
+        slices.ContainsKey(example.Original);
+
+    // The export's comparison: the same value, through the job's lookup list where there is one.
+    private static bool SameAcceptanceValue(string kind, Func<string, string>? deliver, string expected, string actual) =>
+        AnswerComparison.SameValue(actual, expected, kind, deliver is not null);
+
+    // A reading scored against each example's confirmed answer: no reading is unknown, a value its
+    // kind cannot read waits for a person, else right or wrong as the export compares.
+    private static AcceptanceTally ScoreReadings(IReadOnlyList<SearchExample> examples, string kind,
+        Func<string, string>? deliver, Func<SearchExample, string?> reading)
+    {
+        int right = 0, wrong = 0, needsReview = 0, unknown = 0;
+        foreach (var example in examples)
+        {
+            var value = reading(example);
+            if (value is null) unknown++;
+            else if (AnswerComparison.HeldForForm(value, kind)) needsReview++;
+            else if (SameAcceptanceValue(kind, deliver, example.Answer, deliver is null ? value : deliver(value))) right++;
+            else wrong++;
+        }
+        return new AcceptanceTally(right, wrong, needsReview, unknown, examples.Count);
+    }
+
+    // The split of the job's documents, and the first readings of their confirmed types and page
+    // breaks; read only, so an unrecorded source takes the slice it would be assigned. The case
+    // route's confirmed documents and breaks are gathered alongside when asked for.
+    private static (Dictionary<string, LearningSlice> Slices, List<(string DocumentId, string? FirstReading, string Confirmed)> Types,
+        List<(string DocumentId, bool FirstReading, bool Confirmed)> Breaks) ReadAcceptanceRows(
+        SqliteConnection connection, SqliteTransaction? transaction, DocumentStore.BarrageEvidence evidence, string jobId,
+        Dictionary<string, (string FirstReading, bool Changed)>? confirmedDocuments, List<CaseConfirmedGap>? confirmedGaps,
+        bool forRoute)
+    {
+        var members = evidence.Documents.Values
+            .Select(document => new LearningSplit.Member(document.Id, LearningSplit.SourceKey(document), document.DocumentType ?? ""))
+            .Concat(evidence.Examples.SelectMany(pair => pair.Value
+                .Where(example => !evidence.Documents.ContainsKey(example.Original))
+                .Select(example => new LearningSplit.Member(example.Original, example.Source ?? "document:" + example.Original, pair.Key.JobId))))
+            .DistinctBy(member => member.DocumentId, StringComparer.Ordinal)
+            .ToList();
+        var slices = LearningSplit.ResolveDocuments(connection, transaction!, jobId, members, false);
+        var types = new List<(string, string?, string)>();
+        using (var command = connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = """
+                SELECT document_id, predicted_type, verified_type FROM learning_document_type_observations
+                WHERE job_id=$job AND verified_type IS NOT NULL AND verified_at IS NOT NULL
+                ORDER BY verified_at, document_id;
+                """;
+            command.Parameters.AddWithValue("$job", jobId);
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                var row = (reader.GetString(0), reader.IsDBNull(1) ? null : reader.GetString(1), reader.GetString(2).Trim());
+                types.Add(row);
+                if (confirmedDocuments is not null)
+                    confirmedDocuments[row.Item1] = (row.Item3, IsTestDocument(slices, row.Item1));
+            }
+        }
+        var breaks = new List<(string, bool, bool)>();
+        using (var command = connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = """
+                SELECT o.batch_id, o.right_page_number, p.document_id, o.predicted_start, o.verified_start
+                FROM boundary_observations o
+                JOIN batch_pages p ON p.batch_id=o.batch_id AND p.page_number=o.right_page_number
+                WHERE o.job_id=$job AND o.verified_start IS NOT NULL
+                ORDER BY o.batch_id, o.right_page_number;
+                """;
+            command.Parameters.AddWithValue("$job", jobId);
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                var predicted = !reader.IsDBNull(3) && reader.GetInt64(3) != 0;
+                var confirmed = reader.GetInt64(4) != 0;
+                var documentId = reader.GetString(2);
+                breaks.Add((documentId, predicted, confirmed));
+                confirmedGaps?.Add(new CaseConfirmedGap(reader.GetString(0), reader.GetInt64(1), confirmed,
+                    IsTestDocument(slices, documentId), predicted));
+            }
+        }
+        return (slices, types, breaks);
     }
 
     private void RecordAcquisitionSources(SqliteTransaction? transaction, string jobId, string? acquisitionId, ProcessResult result, int? firstNewPageNumber)
