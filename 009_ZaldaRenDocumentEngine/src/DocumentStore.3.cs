@@ -89,7 +89,7 @@ ORDER BY d.occurred_at, d.decision_id;";
     }
 
     private static BoundaryReplayConfiguration ReplayConfigurationOf(JobDefinition job, BoundaryTuning tuning) =>
-        new(job.SeparationMode, job.SeparationBarcodeText ?? "",
+        new(job.SeparationMode, job.SeparationBarcodeText!,
             job.BoundaryOpeningProfiles ?? [], job.BoundaryContinuationProfiles ?? [], tuning);
 
     private void RecordBoundaryImprovementUse(
