@@ -69,7 +69,7 @@ namespace ZaldaRen.DocumentEngine
                 List<ValueTuple<string, string>> keys = keyGroup.ToList();
                 // If any member type already has a searched set in force, the whole group is
                 // skipped, so a pooled set never displaces a set searched for one type.
-                if (!keys.Any(key => inForce.TryGetValue(key, out AdoptedFieldRules? existing) && existing.Searched))
+                if (!keys.Any(key => inForce.TryGetValue((key.Item1.ToUpperInvariant(), key.Item2.ToUpperInvariant()), out AdoptedFieldRules? existing) && !string.IsNullOrEmpty(existing.SearchedAt)))
                 {
                     string kind = kindOf(keys[0].Item1, keys[0].Item2);
                     Dictionary<ValueTuple<string, string>, IReadOnlyList<SearchExample>> byKey = keys.ToDictionary(key => key, key => (IReadOnlyList<SearchExample>)examples[key]);
@@ -104,7 +104,7 @@ namespace ZaldaRen.DocumentEngine
                         List<ValueTuple<string, string>> factsOnly = new List<(string, string)>();
                         foreach (ValueTuple<string, string> key in keys)
                         {
-                            List<SearchExample> held = byKey[key].Where(example => example.HeldBack).ToList();
+                            List<SearchExample> held = byKey[key].Where(example => sliceOf(example) == LearningSlice.Test).ToList();
                             // Types with no held-back documents are kept aside only when the set
                             // reads intake facts alone; any other set cannot be judged for them
                             // and is turned down below.
@@ -142,7 +142,7 @@ namespace ZaldaRen.DocumentEngine
                             continue;
                         }
                         // A shared set has to be right on the test side of every answering type together.
-                        List<SearchExample> pooledTest = answering.SelectMany(item => byKey[item.Key].Where(example => example.HeldBack)).ToList();
+                        List<SearchExample> pooledTest = answering.SelectMany(item => byKey[item.Key].Where(example => sliceOf(example) == LearningSlice.Test)).ToList();
                         // The pooled gate combines the per-type gates, and it knows whether any
                         // type had an incumbent the set could beat.
                         FieldGate gate = RuleSearch.PooledGate(new(answering.Select(item => item.Gate).ToList()), answering.Any(item => item.CouldBeat));
@@ -165,7 +165,7 @@ namespace ZaldaRen.DocumentEngine
                         {
                             // A facts-only type is scored on its own train examples only, because
                             // by this point it has no held-back examples.
-                            TrainAgreementResult own = TrainAgreement(shared, byKey[key].Where(example => !example.HeldBack), kind);
+                            TrainAgreementResult own = TrainAgreement(shared, byKey[key].Where(example => sliceOf(example) != LearningSlice.Test), kind);
                             int right = own.Right;
                             int against = own.Against.Count;
                             string disagreements = DescribeDisagreements(own.Against, against);
@@ -376,6 +376,92 @@ namespace ZaldaRen.DocumentEngine
             command.Parameters.AddWithValue("$t", type);
             command.Parameters.AddWithValue("$f", field);
             command.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// The filing use a job's settle reads: the host's ruling where the host gives one, else
+        /// the job's own export settings.
+        /// </summary>
+        private JobFilingUse FilingUseFor(SqliteConnection connection, SqliteTransaction transaction, JobDefinition job)
+        {
+            return _hostFilingUse != null ? HostFilingUse(_hostFilingUse, job) : JobFilingUse.From(ReadExportSettings(connection, transaction, job.Id), job);
+        }
+
+        /// <summary>
+        /// Adds a pooled clause to a type's decision. A set the type's own search adopted stands; the
+        /// clause is added to its report, or makes the report when the type has none.
+        /// </summary>
+        private static void RecordClause(
+            Dictionary<ValueTuple<string, string>, ValueTuple<AdoptedFieldRules, RuleSearchReport>> decided,
+            ValueTuple<string, string> key, string clause)
+        {
+            if (decided.TryGetValue(key, out ValueTuple<AdoptedFieldRules, RuleSearchReport> existing))
+            {
+                decided[key] = (existing.Item1, existing.Item2 with { Decision = existing.Item2.Decision + "; " + clause });
+                return;
+            }
+            decided[key] = (null!, new RuleSearchReport(key.Item1, key.Item2, 0, 0, false, clause, 0, 0, 0, 0, [], [], 0, 0, 0,
+                new Dictionary<string, int>(), []));
+        }
+
+        /// <summary>
+        /// Records a pooled set held back for a type: not adopted, with the rules it would have used.
+        /// </summary>
+        private static void RecordHeld(
+            Dictionary<ValueTuple<string, string>, ValueTuple<AdoptedFieldRules, RuleSearchReport>> decided,
+            ValueTuple<string, string> key, AdoptedFieldRules held, string clause)
+        {
+            if (decided.TryGetValue(key, out ValueTuple<AdoptedFieldRules, RuleSearchReport> existing) && existing.Item1 != null)
+            {
+                RecordClause(decided, key, clause);
+                return;
+            }
+            decided[key] = (null!, new RuleSearchReport(key.Item1, key.Item2, held.Examples, 0, false, clause, held.Rules.Count, 0, 0, 0,
+                [held.HeldBack.Right, held.HeldBack.Wrong, held.HeldBack.Declined], [], held.Disagreed, 0, 0,
+                new Dictionary<string, int>(), [.. held.Rules.Select(rule => $"{rule.Description} (right {rule.Right}, wrong {rule.Wrong})")]));
+        }
+
+        /// <summary>
+        /// The set in force for a type's field, where the job still has that field.
+        /// </summary>
+        private static AdoptedFieldRules? RunIncumbent(IReadOnlyDictionary<ValueTuple<string, string>, AdoptedFieldRules> inForce,
+            JobDefinition job, ValueTuple<string, string> key)
+        {
+            bool defined = job.DocumentTypes.Any(type => type.Status != "removed"
+                && type.Name.Equals(key.Item1, StringComparison.OrdinalIgnoreCase)
+                && type.Fields.Any(field => field.Name.Equals(key.Item2, StringComparison.OrdinalIgnoreCase)));
+            return defined && inForce.TryGetValue((key.Item1.ToUpperInvariant(), key.Item2.ToUpperInvariant()), out AdoptedFieldRules? rules)
+                ? rules
+                : null;
+        }
+
+        /// <summary>
+        /// Adopts a pooled set for one type's field: learned again against the type's whole confirmed
+        /// answer set, and reported as adopted across types.
+        /// </summary>
+        private static void AdoptAcrossTypes(
+            JobDefinition job,
+            Dictionary<ValueTuple<string, string>, ValueTuple<AdoptedFieldRules, RuleSearchReport>> decided,
+            ValueTuple<string, string> key,
+            AdoptedFieldRules shared,
+            string kind,
+            Func<string, string, Func<string, string>> deliverFor,
+            LookupPlan lookups,
+            IReadOnlyDictionary<string, DocumentResult> documents,
+            BarrageEvidence evidence,
+            string clause)
+        {
+            // A type's own adopted search stands over a pooled set.
+            if (decided.TryGetValue(key, out ValueTuple<AdoptedFieldRules, RuleSearchReport> existing) && existing.Item1 != null)
+                return;
+            AdoptedFieldRules adopted = evidence.Confirmed is not null
+                && evidence.Confirmed.TryGetValue(key, out List<(IReadOnlyList<PageResult> Pages, string Value)>? confirmed)
+                ? RuleSearch.LearnedFromAll(shared, confirmed)
+                : shared;
+            decided[key] = (adopted, new RuleSearchReport(key.Item1, key.Item2, shared.Examples, 0, true,
+                $"adopted across types ({kind}): {clause}", shared.Rules.Count, 0, 0, 0,
+                [shared.HeldBack.Right, shared.HeldBack.Wrong, shared.HeldBack.Declined], [], shared.Disagreed, 0, 0,
+                new Dictionary<string, int>(), [.. shared.Rules.Select(rule => $"{rule.Description} (right {rule.Right}, wrong {rule.Wrong})")]));
         }
 
         private JobDefinition? WithFilingUse(SqliteConnection connection, SqliteTransaction transaction, JobDefinition? job)
