@@ -23,7 +23,8 @@ internal sealed partial class DocumentStore : IDisposable {
         var basis=DedicatedTeachingBasis(jobId,transaction,spent); phaseClock?.Record("dedicated-basis");
         var current=new Dictionary<string,TeachingCandidate>(StringComparer.Ordinal);
         foreach(var source in currentSources??Array.Empty<TeachingCandidate>()) current[source.DocumentId]=source;
-        var recheckedDocuments=current.Where(pair=>pair.Value.RecheckEnabled).Select(pair=>pair.Key).ToHashSet(StringComparer.Ordinal);
+        // A current source whose pages moved since the basis took it is rechecked.
+        var recheckedDocuments=current.Where(pair=>basis.SourceIds.Contains(pair.Key) && !SamePages(pair.Value,basis.Originals.GetValueOrDefault(pair.Key))).Select(pair=>pair.Key).ToHashSet(StringComparer.Ordinal);
         phaseClock?.Record("dedicated-restated"); var layoutLearning=ReadLayoutLearningStateUnlocked(jobId,transaction);
         phaseClock?.Record("dedicated-layout-state");
         // Layout members are used only when layout learning has caught up with no error; otherwise
@@ -34,6 +35,12 @@ internal sealed partial class DocumentStore : IDisposable {
         // Table truth, table-final documents and source pages are loaded lazily, at most once, and
         // shared with the table request pass through ref.
         ConfirmedTableTruthReplay? truth=null; HashSet<string>? tableFinalDocuments=null; IReadOnlyDictionary<string,SourcePagesPart>? allSourcePages=null;
+        // A document's original is the current source first, then the one the basis took; its
+        // pages are that original's source pages. Through the job's stored source pages, a
+        // document the batch and the basis both miss still finds its original.
+        TeachingCandidate? original(string id)=>current.TryGetValue(id,out var candidate) ? candidate : basis.Originals.GetValueOrDefault(id);
+        IEnumerable<string> PagesOf(string id)=>original(id)?.SourcePages ?? [];
+        TeachingCandidate? throughSourcePages(string id)=>original(id) ?? (allSourcePages ??= TeachingSourcePages(jobId,transaction)).GetValueOrDefault(id)?.Candidate;
         foreach(var ((type,field),ids) in candidates) {
             if(ids.Count==0 || !fields.TryGetValue((type,field),out var target)) continue;
             var known=basis.Known.GetValueOrDefault((type,field))??new(); var spentKnown=basis.Spent.GetValueOrDefault((type,field))??new();
@@ -41,11 +48,11 @@ internal sealed partial class DocumentStore : IDisposable {
             // are rebuilt from every page of those documents, not taken from the stored basis, so
             // recheck pages count as used.
             var used=recheckedDocuments.Count>0 && (known.Overlaps(recheckedDocuments)||spentKnown.Overlaps(recheckedDocuments))
-                ? known.Concat(spentKnown).SelectMany(layoutPageGraph.Pages).ToHashSet(StringComparer.Ordinal)
+                ? known.Concat(spentKnown).SelectMany(PagesOf).ToHashSet(StringComparer.Ordinal)
                 : basis.UsedPages.GetValueOrDefault((type,field)) ?? new();
             // Candidates are compared by canonical page, so a page already used under any document
             // alias is dropped.
-            ids.RemoveWhere(id=>used.Contains(layoutPageGraph.CanonicalPage(id)));
+            ids.RemoveWhere(id=>PagesOf(id).Any(used.Contains));
             if(target.ReadText) foreach(var (layout,members) in layouts ?? Array.Empty<(LayoutSnapshotEntry,HashSet<string>)>()) {
                 if(!layout.DocumentType.Equals(type,StringComparison.OrdinalIgnoreCase)) continue;
                 if(TeachingSelection.LayoutFieldCoverageOfMembers(layout.Id,type,field,members,known,ids) is {} coverage) opportunities.Add(coverage);
@@ -76,13 +83,13 @@ internal sealed partial class DocumentStore : IDisposable {
             }
             // Once table-final documents exist, originals are resolved through the page graph so
             // that split or merged documents map to one original.
-            var originalOf=tableFinal.Count==0 ? original : (Func<string,TeachingCandidate>)(id=>layoutPageGraph.CanonicalDocument(id));
+            var originalOf=tableFinal.Count==0 ? (Func<string,TeachingCandidate?>)original : throughSourcePages;
             var (independent,independentInherited)=DedicatedFieldExperiment.IndependentOriginals(
                 eligible,originalOf,spentDocuments);
             var additional=DedicatedFieldExperiment.AdditionalTeachingDocuments(independent,independentInherited,target.ReadText);
             if(additional>0) {
-                var pages=tableFinal.SelectMany(layoutPageGraph.Pages).ToHashSet(StringComparer.Ordinal);
-                var members=ids.Where(id=>!pages.Contains(layoutPageGraph.CanonicalPage(id))).ToHashSet(StringComparer.Ordinal);
+                var pages=tableFinal.SelectMany(PagesOf).ToHashSet(StringComparer.Ordinal);
+                var members=ids.Where(id=>!PagesOf(id).Any(pages.Contains)).ToHashSet(StringComparer.Ordinal);
                 if(members.Count>0) opportunities.Add(new($"field-experiment:{JsonSerializer.Serialize(new[]{type,field})}",
                     0,additional,members.Count,false,false,members));
             }
@@ -93,7 +100,7 @@ internal sealed partial class DocumentStore : IDisposable {
     }
     private void AddFieldExperimentTableRequests(
         string jobId,JobDefinition job,IReadOnlyDictionary<(string Type,string Field),JobFieldDefinition> fields,
-        DedicatedTeachingBase basis,TeachingProof proof,Func<string,TeachingCandidate> original,
+        DedicatedTeachingBase basis,TeachingProof proof,Func<string,TeachingCandidate?> original,
         List<TeachingOpportunity> opportunities,SqliteTransaction? transaction,
         IReadOnlySet<string> inBatch,ref ConfirmedTableTruthReplay? tableTruth,
         ref HashSet<string>? tableFinalDocuments,ref IReadOnlyDictionary<string,SourcePagesPart>? allSourcePages) {
@@ -112,8 +119,8 @@ internal sealed partial class DocumentStore : IDisposable {
             var heldCoveredByTeaching=eligible.Where(answer=>truth.RowsByDocument.TryGetValue(answer.DocumentId,out var rows)
                 && rows.Count>0 && !truth.HeldDocumentIds.Contains(answer.DocumentId)).ToArray();
             // A finalized table family is measured on its own.
-            var spentDocuments=spent.Where(item=>item.Type.Equals(type,StringComparison.OrdinalIgnoreCase)
-                && item.Field.Equals(field,StringComparison.Ordinal)).Select(item=>item.Document).ToHashSet(StringComparer.Ordinal);
+            var spentDocuments=spent.Where(item=>item.DocumentType.Equals(type,StringComparison.OrdinalIgnoreCase)
+                && item.Field.Equals(field,StringComparison.Ordinal)).Select(item=>item.DocumentId).ToHashSet(StringComparer.Ordinal);
             var tableFinal=new HashSet<string>(StringComparer.Ordinal);
             if(target.ReadText) {
                 tableFinal=tableFinalDocuments??=ReadTableFinalDocuments(jobId,transaction);
@@ -122,18 +129,18 @@ internal sealed partial class DocumentStore : IDisposable {
             // The source page map is copied to a local because a lambda cannot capture a ref
             // parameter; it is written back afterwards so later fields reuse it.
             var sourcePages=allSourcePages;
-            var originalOf=tableFinal.Count==0 ? original : (Func<string,TeachingCandidate>)(id
-                =>layoutPageGraph.CanonicalDocument(id,sourcePages));
+            var originalOf=tableFinal.Count==0 ? original : (Func<string,TeachingCandidate?>)(id
+                =>original(id) ?? (sourcePages ??= TeachingSourcePages(jobId,transaction)).GetValueOrDefault(id)?.Candidate);
             var (independent,independentInherited)=DedicatedFieldExperiment.IndependentOriginals(
                 heldCoveredByTeaching,originalOf,spentDocuments);
             var additional=DedicatedFieldExperiment.AdditionalTeachingDocuments(independent,independentInherited,target.ReadText);
             allSourcePages=sourcePages;
             if(additional==0) continue;
-            var tableFinalPages=tableFinal.SelectMany(layoutPageGraph.Pages).ToHashSet(StringComparer.Ordinal);
+            var tableFinalPages=tableFinal.SelectMany(id=>original(id)?.SourcePages ?? []).ToHashSet(StringComparer.Ordinal);
             // Members come from all eligible answers, minus pages of table-final documents, not
             // from the candidate ids.
             var members=eligible.Select(answer=>answer.DocumentId)
-                .Where(id=>!tableFinalPages.Contains(layoutPageGraph.CanonicalPage(id))).ToHashSet(StringComparer.Ordinal);
+                .Where(id=>!(original(id)?.SourcePages ?? []).Any(tableFinalPages.Contains)).ToHashSet(StringComparer.Ordinal);
             if(members.Count>0) opportunities.Add(new(
                 $"{FieldExperimentTablesPrefix}{JsonSerializer.Serialize(new[]{type,field})}",0,additional,
                 members.Count,false,false,members));
