@@ -32,8 +32,8 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var route in routes.Where(route => onlyLayouts == null || onlyLayouts.Contains(route.Layout)))
         {
             var learned = layouts.FirstOrDefault(layout => layout.Id == route.Layout);
-            var types = (job?.DocumentTypes.Where(type => type.Id == learned?.DocumentTypeId || string.Equals(type.Name, learned?.DocumentType, StringComparison.OrdinalIgnoreCase)) ?? []).ToArray();
-            var members = learned?.Members.Where(member => truth.ConfirmedTableDocuments.Contains(member.DocumentId)).ToArray() ?? [];
+            var types = (job?.DocumentTypes.Where(type => string.Equals(type.Name, learned?.DocumentType, StringComparison.OrdinalIgnoreCase)) ?? []).ToArray();
+            var members = learned?.Members.Where(member => truth.RowsByDocument.ContainsKey(member.DocumentId)).ToArray() ?? [];
             DedicatedTableExperiment.Rule? rule = null;
             // Unreadable rule JSON leaves the rule null, which marks the route invalid instead of
             // failing the transaction.
@@ -46,8 +46,8 @@ internal sealed partial class DocumentStore : IDisposable
                 && DedicatedSchemaKey(types[0]) == route.Fields
                 && learned?.DocumentType.Equals(route.Type, StringComparison.OrdinalIgnoreCase) == true
                 && members.Length >= 11
-                && !learned!.Members.Any(member => truth.ConfirmedTableDocuments.Contains(member.DocumentId) && !pages.ContainsKey(member.DocumentId))
-                && members.All(member => DedicatedTableExperiment.Supports(pages[member.DocumentId], rule!));
+                && !learned!.Members.Any(member => truth.RowsByDocument.ContainsKey(member.DocumentId) && !pages.ContainsKey(member.DocumentId))
+                && members.All(member => DedicatedTableExperiment.Extract(rule!, DocumentPipeline.BuildSpatialText(pages[member.DocumentId])) is not null);
             using var write = _connection.CreateCommand();
             write.Transaction = transaction;
             write.CommandText = "UPDATE learning_table_routes SET generation=$generation,renderer_version=$renderer,built_from=$from,updated_at=$at WHERE job_id=$job AND layout_id=$layout;";
@@ -104,7 +104,10 @@ internal sealed partial class DocumentStore : IDisposable
         var cohorts = basis.Cohorts;
         var current = new Dictionary<string, TeachingCandidate>(StringComparer.Ordinal);
         foreach (var source in currentSources ?? []) current[source.DocumentId] = source;
-        var currentIds = current.Where(pair => pair.Value.CandidateRunId == jobId).Select(pair => pair.Key).ToHashSet(StringComparer.Ordinal);
+        // A current source whose pages moved from the ones the basis read is claimed afresh.
+        var currentIds = current.Where(pair => basis.Pages.TryGetValue(pair.Key, out var part) && !SamePages(pair.Value, part.Candidate)).Select(pair => pair.Key).ToHashSet(StringComparer.Ordinal);
+        IEnumerable<string> ObservedPages(string id) =>
+            (current.TryGetValue(id, out var candidate) ? candidate : basis.Pages.GetValueOrDefault(id)?.Candidate)?.SourcePages ?? [];
         var tableFinals = ReadTableFinalDocuments(jobId, transaction);
         var tableFinalPages = tableFinals.SelectMany(ObservedPages).ToHashSet(StringComparer.Ordinal);
         var eligibilities = new List<LearningAreaEligibility>();
@@ -137,7 +140,7 @@ internal sealed partial class DocumentStore : IDisposable
             // Offered pages must be layout members whose candidate type matches, are not already
             // in the cohort and whose pages are not already used.
             var eligiblePages = (cohort.Layout.Members ?? [])
-                .Where(candidate => candidates.TryGetValue(candidate, out var candidateType) && DocumentTypeBinding.CandidateMatchesType(candidateType, cohort.Type, types) == true)
+                .Where(candidate => candidates.TryGetValue(candidate, out var candidateType) && string.Equals(candidateType?.Trim(), cohort.Type.Name.Trim(), StringComparison.OrdinalIgnoreCase))
                 .Except(cohort.Documents, StringComparer.Ordinal)
                 .Where(page => !usedPages.Contains(page))
                 .ToHashSet(StringComparer.Ordinal);
