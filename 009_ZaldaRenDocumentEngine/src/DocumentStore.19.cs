@@ -162,93 +162,22 @@ internal sealed partial class DocumentStore : IDisposable
         // spacing 60s with the last start 50s ago leaves 10s, which beats the 4s quiet time. If no
         // pass ran before, or the spacing has already passed, the quiet time alone applies.
         var delay = spacing > BoundaryLearningQuiet ? spacing : BoundaryLearningQuiet;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await Task.Delay(delay, wait.Token);
-                wait.Token.ThrowIfCancellationRequested();
-
-                // The run gate lets one boundary pass run at a time.
-                if (!Monitor.TryEnter(_boundaryLearningRunGate, TimeSpan.Zero))
-                {
-                    // Outside tests a busy gate ends the turn; under a test hook the
-                    // turn logs the busy gate before it stands down.
-                    if (BoundaryLearningTurnForTests is null)
-                    {
-                        return;
-                    }
-                    EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
-                    // A newer request has already replaced this one, so this turn leaves the newer
-                    // request in place.
-                    if (_boundaryLearningTimers.TryGetValue(jobId, out var current) &&
-                        !ReferenceEquals(current, wait))
-                    {
-                        return;
-                    }
-                    if (!_boundaryLearningTimers.TryAdd(jobId, wait))
-                    {
-                        wait.Cancel();
-                    }
-                    return;
-                }
-                Task? runTask = null;
-                CancellationTokenSource? runCancel = null;
-                try
-                {
-                    // Publishing the turn lets StopBoundaryLearningSoon cancel it. The recorded
-                    // task is already complete, so shutdown's wait on it returns at once.
-                    _boundaryLearningRun = (runTask = Task.CompletedTask, runCancel = wait);
-                    var outcome = await Task.Run(() =>
-                        RunBoundaryLearningSoonAsync(jobId));
-                    // The finish hook fires only when no newer request replaced this one while the
-                    // pass ran.
-                    if (_boundaryLearningTimers.TryGetValue(jobId, out var notifyIfCurrent) &&
-                        ReferenceEquals(notifyIfCurrent, wait))
-                    {
-                        BoundaryLearningSoonFinishedForTests?.Invoke(jobId, outcome);
-                    }
-                }
-                finally
-                {
-                    // Clearing the run and exiting the gate in finally keeps a failing pass from
-                    // leaving the gate held, which would block every later turn.
-                    _boundaryLearningRun = null;
-                    wait.Cancel();
-                    runCancel?.Cancel();
-                    // The run's tail is left to finish alone; a fault it ends with is observed, not rethrown.
-                    runTask?.ContinueWith(static task => _ = task.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                    Monitor.Exit(_boundaryLearningRunGate);
-                }
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        });
+        // The pass runs on its own after the quiet wait, as BoundaryLearningDelay.StartBoundaryLearning
+        // (DocumentStore.184.cs) runs it: a later request cancels this wait, and only the newest
+        // request's timer is removed.
+        _ = new BoundaryLearningDelay { delay = delay, wait = wait, store = this, jobId = jobId }.StartBoundaryLearning();
     }
 
     /// <summary>Starts a boundary pass for one job now and returns its verdict.</summary>
-    internal async Task<ReadingLearningOutcome> RunBoundaryLearningSoonAsync(string jobId)
+    internal async Task<ReadingLearningOutcome?> RunBoundaryLearningSoonAsync(string jobId)
     {
-        DateTimeOffset thisStart;
-        // The gate is re-entrant on the same thread, so taking it here works whether or not the
-        // caller already holds it. Recording the start under the gate keeps the spacing that later
-        // requests read consistent.
-        lock (_boundaryLearningRunGate)
-        {
-            thisStart = DateTimeOffset.UtcNow;
-            _boundaryLearningStarted[jobId] = thisStart;
-        }
         EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
         BoundaryLearningTurnForTests?.Invoke("before gate", jobId);
-        // Only one pass trains at a time.
-        lock (_boundaryLearningRunGate)
-        {
-            var outcome = LearnNowCore(jobId, null, ReplayCache.UntilChange);
-            EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
-            BoundaryLearningSoonFinishedForTests?.Invoke(jobId, outcome);
-            return outcome;
-        }
+        // LearnReadingAfterBoundaryAsync (DocumentStore.191.cs) takes the run gate, records the
+        // start, runs the pass as a learning session and reports it to the finish hook.
+        var outcome = await LearnReadingAfterBoundaryAsync(jobId);
+        EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
+        return outcome;
     }
 
     /// <summary>
