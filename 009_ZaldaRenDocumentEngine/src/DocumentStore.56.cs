@@ -96,15 +96,20 @@ internal sealed partial class DocumentStore : IDisposable
         return rows;
     }
 
+    // The stored documents given, read as peer corpus entries by PeerDocumentQuery (DocumentStore.177.cs).
+    private Dictionary<string, List<(long, long, PeerCorpusEntry)>> PeerCorpusRows(string jobId, IReadOnlyCollection<string> documentIds) =>
+        new PeerDocumentQuery { store = this, jobId = jobId }.Load(documentIds)
+            .ToDictionary(pair => pair.Key, pair => pair.Value.Select(row => (row.batchRow, row.position, row.entry)).ToList(), StringComparer.Ordinal);
+
     private List<PeerCorpusEntry> ReadPeerCorpus(string jobId)
     {
         using var longLived = EnterRead();
         // The validity string changes whenever one of the three switches changes, so a corpus
         // derived under other settings is not reused. With all three on it reads
         // "anchors+unlabelled+joined"; with all off it is empty.
-        return DeriveByDocument<List<(long, long, PeerCorpusEntry)>>(_readConnection, null, jobId, "read:peer-corpus",
-                validity: (WeighOtherBox ? "anchors" : "")
-                          + (OtherBoxUnlabelled ? "+unlabelled" : "") + (GroundAcrossLines ? "+joined" : ""),
+        return DeriveByDocument<List<(long, long, PeerCorpusEntry)>>(_readConnection, null!, jobId, "read:peer-corpus",
+                (WeighOtherBox ? "anchors" : "")
+                + (OtherBoxUnlabelled ? "+unlabelled" : "") + (GroundAcrossLines ? "+joined" : ""),
                 documentIds => PeerCorpusRows(jobId, documentIds), null, true)
             .Parts.Values
             .SelectMany(rows => rows)
@@ -157,129 +162,129 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     public int RefreshFieldPeerEvidence(string jobId, IReadOnlySet<string>? scope = null)
     {
-        // Phase timing runs only when ZALDAREN_TRACE_CALLS is exactly "1"; otherwise phaseClock
-        // stays null and PhaseMark does nothing.
-        var phaseClock = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1"
-            ? Stopwatch.StartNew() : null;
-        // Each mark reports the time since the previous mark, not since the start, because the
-        // clock restarts after every trace.
-        void PhaseMark(string name, int count = -1)
+        // The pass runs through PeerWeighing (DocumentStore.177.cs), which holds what the weighing
+        // reads: the corpus by type, the records, the shape groups, the schemas and the results.
+        // Phase timing runs only when ZALDAREN_TRACE_CALLS is exactly "1".
+        var weighing = new PeerWeighing
         {
-            phaseClock?.Stop();
-            if (phaseClock is not null) Trace("peer-evidence:phase", jobId, $"{name}:{count}:{phaseClock.Elapsed}");
-            phaseClock?.Restart();
-        }
-        var corpus = ReadPeerCorpus(jobId);
-        PhaseMark("corpus", corpus.Count);
+            phaseClock = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1" ? Stopwatch.StartNew() : null,
+            store = this, jobId = jobId, scope = scope,
+            corpus = ReadPeerCorpus(jobId),
+            replacements = new(), measured = new(StringComparer.Ordinal), deferredOpen = [],
+        };
+        weighing.Phase("corpus", weighing.corpus.Count);
         // An empty corpus returns before anything is marked weighed or saved.
-        if (corpus.Count == 0) return 0;
-        var weighedBefore = PeerWeighedOf(jobId);
-        List<(string DocumentId, string Type, string Field, bool Agreed)> readings;
-        HashSet<string>? removedFields;
-        using (EnterRead())
+        if (weighing.corpus.Count == 0) return 0;
+        weighing.weighedBefore = PeerWeighedOf(jobId);
+        // Fields the designer removed must not charge anything toward removing others: a record
+        // on a position or shape says nothing about a different page that has no field there.
+        using (EnterRead()) weighing.removedFields = RemovedFieldIds(jobId, _readConnection, null!);
+        var readings = ReaderFieldReadings(jobId);
+        // Per (type, field): how many reader readings agreed out of all of them.
+        weighing.fieldRecord = readings.GroupBy(reading => (reading.Type, reading.Field))
+            .ToDictionary(group => group.Key, group => (group.Count(reading => reading.Agreed), group.Count()));
+        if (readings.Any(reading => !reading.Agreed) && weighing.corpus.Any(entry => !entry.NeedsReview && !entry.ConfirmedAsWhole))
         {
-            // Fields the designer removed must not charge anything toward removing others:
-            // a record on a position or shape says nothing about a different page that has
-            // no field there at all.
-            removedFields = RemovedFieldIds(jobId, _readConnection);
+            // Only a reader disagreement needs the shape groups; an all-agreeing corpus has no
+            // disagreers to excuse, so this whole-store rescan is skipped.
+            weighing.Phase("readings");
+            weighing.shapeOf = ShapeGroupsOf(jobId);
+            weighing.shapeRecord = readings.Select(reading => (reading.DocumentId, reading.Type, reading.Field, reading.Agreed))
+                .Where(weighing.HasShape)
+                .GroupBy(weighing.ShapeKey)
+                .ToDictionary(group => group.Key, group => (group.Count(reading => reading.Item4), group.Count()));
         }
-
-        readings = ReaderFieldReadings(jobId);
-        // Per (type, field): how many reader readings agreed out of all of them, e.g. 7 agreed of
-        // 10 gives (7, 10).
-        var fieldRecord = readings.GroupBy(reading => (reading.Type, reading.Field))
-            .ToDictionary(group => group.Key, group => (Agreed: group.Count(reading => reading.Agreed), Total: group.Count()));
-        Dictionary<(string Type, string Group), (int Agreed, int Total)>? shapeOf = null;
-        Dictionary<(string Type, string Field, int Bucket), (int Agreed, int Total)>? shapeRecord = null;
-        if (readings.Any(reading => !reading.Agreed) && corpus.Any(entry => !entry.NeedsReview && !entry.ConfirmedAsWhole))
-        {
-            // Only a reader disagreement (or a person's review) needs them; an all-agreeing
-            // corpus has no disagreers to excuse, so this whole-store rescan is skipped.
-            PhaseMark("readings", -1);
-            shapeOf = ShapeGroupsOf(jobId);
-            // Readings are kept only when some peer of the same type has a spelling for the field
-            // that is neither joined across lines nor found at a position, and then are bucketed
-            // by the reading document's shape group.
-            shapeRecord = readings.Where(reading =>
-                    corpus.Any(entry => entry.Type == reading.Type && entry.JoinedPrinted?.Contains(reading.Field) is not true && Passage.FieldSpellingsAmong(
-                            entry.Answers.GetValueOrDefault(reading.Field), entry.Type != reading.Type ? new[]
-                            {
-                                (reading.Field,
-                                    entry.Answers.GetValueOrDefault(reading.Field) is { Length: > 0 } spelled ? spelled
-                                        : entry.Type is DocumentImportNormalizer.OtherDocumentName
-                                          && entry.ConfirmedAsWhole && entry.NeedsReview
-                                          && OtherBoxUnlabelled
-                                        ? DocumentImportNormalizer.UnlabelledBoxOf(entry.Text) : null)
-                            } : []).Any(hit => hit.Index < 0)
-                        && SpellingAt(entry, reading.Field, shapeOf).Spelled is not null))
-                .GroupBy(reading => (reading.Type, reading.Field,
-                    Bucket: ShapeGroupOf(reading.DocumentId, shapeOf).Bucket))
-                .ToDictionary(group => group.Key, group => (Agreed: group.Count(reading => reading.Agreed),
-                    Total: group.Count()));
-        }
-        PhaseMark("records", -1);
-
-        // Each unreviewed document is compared against the same confirmed peer corpus. Keep
-        // the record and result immutable so the possibly expensive candidate scans share one
-        // plan; persistence remains on this thread.
-        var byType = corpus.GroupBy(entry => entry.Type)
-            .ToDictionary(group => group.Key, group => group.ToList());
-        // The index a document has within its own type's list, taken from the first occurrence
-        // should an id appear twice.
-        var positionOf = byType.Values.SelectMany(list => list.Select((entry, index) => (entry, index)))
+        weighing.Phase("records");
+        weighing.byType = weighing.corpus.GroupBy(entry => entry.Type).ToDictionary(group => group.Key, group => group.ToList());
+        // The index a document has within its own type's list, from its first occurrence.
+        weighing.positionOf = weighing.byType.Values.SelectMany(list => list.Select((entry, index) => (entry, index)))
             .GroupBy(item => item.entry.DocumentId).ToDictionary(group => group.Key, group => group.First().index);
-        var replacements = new Dictionary<(string Document, string Field), FieldPlacement.LabelAnswer>();
-        var job = ReadJob(jobId);
-        var schemas = new Dictionary<string, IReadOnlyList<FieldSchema>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var type in job?.DocumentTypes ?? [])
-            if (type.Status != "removed") schemas.TryAdd(type.Name.Trim(), ToDocumentTypeSchema(type).Fields);
-        var measured = new Dictionary<string, Dictionary<string, FieldPeerEvidence>>(StringComparer.Ordinal);
-        var deferredOpen = new List<string>();
-        foreach (var self in corpus.Where(entry => !entry.NeedsReview))
+        weighing.job = ReadJob(jobId);
+        weighing.schemas = new(StringComparer.OrdinalIgnoreCase);
+        foreach (var type in weighing.job?.DocumentTypes ?? [])
+            if (type.Status != "removed") weighing.schemas.TryAdd(type.Name.Trim(), ToDocumentTypeSchema(type).Fields);
+        foreach (var self in weighing.corpus.Where(weighing.NeedsWeighing))
         {
-            // A document whose surface is not supposed to change (already weighed, and its
-            // examination still current) is not worth reading again on every field result:
-            // these peer reads are not free.
-            var weighed = !self.NeedsReview && weighedBefore.Contains(self.DocumentId);
-            // A document already weighed but now open for review is skipped here and recorded as
-            // deferred instead of being measured.
+            if (!weighing.InScope(self.DocumentId)) continue;
+            // A document already weighed and now open for review is deferred rather than read
+            // again; one already weighed keeps its evidence and takes only the shape record.
+            var weighed = weighing.weighedBefore.Contains(self.DocumentId);
             if (weighed && IsOpenForReview(jobId, self.DocumentId))
             {
-                deferredOpen.Add(self.DocumentId);
+                weighing.deferredOpen.Add(self.DocumentId);
                 continue;
             }
-            // A document already weighed reads no peers and gets anchor-only evidence for each
-            // field.
-            var peers = weighed ? [] : PeersOf(self, byType[self.Type]);
+            var peers = weighed ? [] : weighing.PeersOf(self);
             var byField = new Dictionary<string, FieldPeerEvidence>(StringComparer.OrdinalIgnoreCase);
-            foreach (var field in self.Fields.Where(CanCarryPeerEvidence))
+            foreach (var field in self.Fields.Where(field => weighing.IsWeighable(self, field)))
             {
+                var evidence = weighing.WithShapeRecord(self, weighed ? field : field with { PeerEvidence = weighing.Weigh(self, peers, field) });
                 // TryAdd keeps the first field when two names differ only in case.
-                byField.TryAdd(field.Name, weighed
-                    ? AnchorOnlyEvidence(self, field) : PeerEvidenceFor(self, peers, field));
+                if (evidence is not null) byField.TryAdd(field.Name, evidence);
             }
-            // A document with no field able to carry evidence gets no entry and so falls into the
-            // weighed set below.
-            if (self.Fields.Any(CanCarryPeerEvidence)) measured[self.DocumentId] = byField;
+            if (byField.Count > 0) weighing.measured[self.DocumentId] = byField;
         }
         AfterPeerPlanForTests?.Invoke(jobId);
-        // Documents measured in this pass are not marked here; only those left unmeasured are
-        // marked weighed.
-        MarkPeerWeighed(jobId, corpus.Select(entry => entry.DocumentId).Where(id => !measured.ContainsKey(id)));
+        // Documents measured in this pass are not marked here; only those left unmeasured are.
+        MarkPeerWeighed(jobId, weighing.corpus.Select(entry => entry.DocumentId).Where(id => !weighing.measured.ContainsKey(id)));
         SavePeerWeighed(jobId);
-        PhaseMark("measure", measured.Count);
-        if (measured.Count == 0)
+        weighing.Phase("measure", weighing.measured.Count);
+        if (weighing.measured.Count == 0)
         {
-            NoteDeferredOpen(jobId, DeferredByPeerEvidence, deferredOpen);
+            NoteDeferredOpen(jobId, DeferredByPeerEvidence, weighing.deferredOpen);
             return 0;
         }
-
         // The weighed set is saved again and deferred documents noted even when persisting throws.
         try
         {
-            return PersistPeerWeights(jobId, measured, replacements);
+            return PersistPeerWeights(jobId, weighing);
         }
-        finally { SavePeerWeighed(jobId); NoteDeferredOpen(jobId, DeferredByPeerEvidence, deferredOpen); }
+        finally { SavePeerWeighed(jobId); NoteDeferredOpen(jobId, DeferredByPeerEvidence, weighing.deferredOpen); }
+    }
+
+    /// <summary>
+    /// Writes the weighed evidence onto each measured document that is still active and not
+    /// confirmed whole: every field reweighed by its evidence, or replaced by the answer another
+    /// box gives, then the document settled again. Returns how many documents changed.
+    /// </summary>
+    private int PersistPeerWeights(string jobId, PeerWeighing weighing)
+    {
+        using var guard = Enter(nameof(PersistPeerWeights));
+        using var transaction = _connection.BeginTransaction();
+        var job = ReadJob(transaction, jobId);
+        if (job is null) return 0;
+        var changed = 0;
+        foreach (var (documentId, byField) in weighing.measured)
+        {
+            string batchId; int position; DocumentResult? document;
+            using (var read = _connection.CreateCommand())
+            {
+                read.Transaction = transaction;
+                read.CommandText = "SELECT batch_id, position, document_json FROM batch_documents WHERE job_id=$job AND document_id=$document AND workflow_state='active' LIMIT 1;";
+                read.Parameters.AddWithValue("$job", jobId);
+                read.Parameters.AddWithValue("$document", documentId);
+                using var reader = read.ExecuteReader();
+                if (!reader.Read()) continue;
+                batchId = reader.GetString(0);
+                position = reader.GetInt32(1);
+                document = JsonSerializer.Deserialize<DocumentResult>(reader.GetString(2), _json);
+            }
+            if (document is null || document.ConfirmedAsWhole) continue;
+            var touched = false;
+            var fields = document.Fields.Select(field =>
+            {
+                if (field.Verified || !byField.TryGetValue(field.Name, out var evidence)) return field;
+                var reweighed = Reweighed(field, evidence, weighing.replacements.GetValueOrDefault((documentId, field.Name)),
+                    weighing.SchemaOf(document.DocumentType, field));
+                touched |= reweighed is not null;
+                return reweighed ?? field;
+            }).ToList();
+            if (!touched) continue;
+            WriteSettledDocument(transaction, job, jobId, batchId, documentId, SettleStored(job, document with { Fields = fields }, position));
+            changed++;
+        }
+        transaction.Commit();
+        return changed;
     }
 
     private static bool SameFieldName(string left, string right) =>
