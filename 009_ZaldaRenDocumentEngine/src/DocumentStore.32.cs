@@ -44,7 +44,7 @@ internal sealed partial class DocumentStore : IDisposable
         var batches = plan.Repair;
         // Partially planned batches count only their listed documents; the rest count their full
         // stored document count.
-        var documents = snapshot.StoredDocumentCount(batches.Where(batch => !plan.Partial.ContainsKey(batch.BatchId)).ToList())
+        var documents = snapshot.StoredDocumentCount(batches.Where(batch => !plan.Partial.ContainsKey(batch.Item2)).ToList())
             + plan.Partial.Values.Sum(answers => (long)answers.Count);
         EngineLog.Write($"Store deferred startup plan batches={batches.Count} documents={documents} unchanged_batches={plan.Unchanged}");
         Timed("plan");
@@ -171,57 +171,23 @@ internal sealed partial class DocumentStore : IDisposable
     private void RepairTypeObservations(DocumentStore snapshot, string jobId, TypeRepairRead read)
     {
         var (result, stored, head) = read;
-        // Only documents whose serialized features differ from the stored observation are
-        // rewritten; equal JSON is compared ordinally, so key order matters.
-        var unobserved = result.Documents.Where(document => document.ReaderTypeFeatures is { Count: > 0 } features
-            && (!stored.TryGetValue(document.DocumentId, out var storedJson)
-                || !JsonSerializer.Serialize(features, _json).Equals(storedJson, StringComparison.Ordinal))).ToList();
-        var own = new List<(long, long)>();
+        // TypeObservationBackfill and TypeObservationSlice (DocumentStore.TypeObservations.cs)
+        // carry the pass: only documents whose stored features differ from a fresh build are
+        // rewritten, and a slice leaves to newer live changes what the journal shows was touched
+        // since the batch was read, this pass's own writes aside.
+        var backfill = new TypeObservationBackfill { stored = stored, store = this, head = head, own = [], jobId = jobId, result = result };
         // Slices of 200 keep each writer turn short; cancellation is checked between slices, never
         // inside one.
-        foreach (var slice in unobserved.Chunk(200))
+        foreach (var slice in result.Documents.Where(backfill.FeaturesChanged).Chunk(200))
         {
             _deferredRepairsStopping.ThrowIfCancellationRequested();
-            var gone = false;
-            RepairTurn(() =>
-            {
-                using var transaction = _connection.BeginTransaction();
-                // The journal head after this repair's own earlier commits; a rise beyond that
-                // means another writer touched the batch since it was read.
-                var after = LedgerJournalHeadAfterOwnWrites(transaction, own);
-                var raised = HeadRaised(jobId, result.BatchId, transaction, head, after,
-                    staleness => RepairDeferredToIntegration(this, jobId, result.BatchId, "staleness", staleness, head, transaction));
-                // ReplaceAndUpdateBatch must touch exactly one batch; any other count means the
-                // batch is gone, so the slice is rolled back and the rest of the batch is
-                // abandoned.
-                if (!raised && ReplaceAndUpdateBatch(transaction, result.Job, result.BatchId, """
-                    SET result_json = json_set(result_json, '$.result.documents[' || indexes.value || '].readerTypeFeatures',
-                        json(document_observations.features_json))
-                    FROM json_each($indexes) AS indexes
-                    JOIN document_type_observations AS document_observations
-                        ON document_observations.job_id = $job AND document_observations.batch_id = $batch
-                        AND document_observations.document_id = document_json ->> '$.documentId'
-                    WHERE batch_id = $batch AND CAST(indexes.key AS INTEGER) = batch_documents.position
-                    """, new SqliteParameter("$indexes", JsonSerializer.Serialize(slice.Select((_, index) => index)))) != 1)
-                {
-                    gone = true;
-                    transaction.Rollback();
-                    return;
-                }
-                AddBatchDocumentObservationsForRepair(transaction, jobId, result.BatchId, slice.Select(
-                    document => (document, stored: !document.ReaderTypeFeatures!.Equals(
-                        stored.TryGetValue(document.DocumentId, out var previous) ? previous : null))));
-                // Records the span this commit moved the head through, so later slices do not
-                // mistake it for outside writes.
-                own.Add((head, LedgerJournalHeadAfterOwnWrites(transaction, own)));
-                transaction.Commit();
-            }, "RepairTypeObservations");
+            var turn = new TypeObservationSlice { slice = slice, backfill = backfill };
+            RepairTurn(turn.IndexCurrentSlice, "RepairTypeObservations");
             // A vanished batch stops this batch only; the loop over other batches continues.
-            if (gone) return;
+            if (turn.gone) return;
         }
     }
 
-    // One batch's stored observations, restricted to the given documents when asked.
     private Dictionary<string, string> StoredTypeFeatures(string jobId, string batchId, SqliteTransaction transaction,
         IReadOnlyCollection<string>? only)
     {
@@ -281,7 +247,7 @@ internal sealed partial class DocumentStore : IDisposable
             settled = snapshot.StoredBatch(result.BatchId);
         // Fingerprint is taken from the batch as reread after settling, so the next startup
         // compares against the settled state.
-        if (settled is not null) MarkResettled(result.BatchId, ResettleFingerprint(snapshot, jobId, settled), stable: true);
+        if (settled is not null) MarkResettled(result.BatchId, ResettleFingerprint(snapshot, jobId, settled), finished: true);
         EngineLog.Write($"Store deferred resettle batch={EngineLogTerm.Word(result.BatchId)} documents={result.Documents.Count} writer_gate_ms={settleMs} writer_gate_wait_ms={waitedMs} turns={turns} longest_turn_ms={longestMs}; differs in {EngineLogTerm.Word(why)}");
     }
     internal DocumentDeletionResult DeleteDocuments(string jobId, string batchId, IReadOnlyList<string> documentIds)
