@@ -79,12 +79,12 @@ internal sealed partial class DocumentStore : IDisposable
             ids => LoadTablePairs(transaction!, job, ids));
 
     /// <summary>
-    /// Table pairs are ordered by original id, then by document key, both ordinal, which gives a
-    /// stable order independent of culture and dictionary order.
+    /// Table pairs are ordered by the batch they were observed in, then by document key, both
+    /// ordinal, which gives a stable order independent of culture and dictionary order.
     /// </summary>
     private static List<CorrectionRules.TablePair> TablePairs(DocumentParts<TablePairPart> tables) => tables.Parts
-        .SelectMany(part => part.Value.Pairs.Select(pair => (pair.OriginalId, part.Key, Pair: pair.Pair)))
-        .OrderBy(item => item.OriginalId, StringComparer.Ordinal)
+        .SelectMany(part => part.Value.Pairs.Select(pair => (Batch: pair.Row, part.Key, Pair: pair.Pair)))
+        .OrderBy(item => item.Batch, StringComparer.Ordinal)
         .ThenBy(item => item.Key, StringComparer.Ordinal)
         .Select(item => item.Pair)
         .ToList();
@@ -251,14 +251,10 @@ internal sealed partial class DocumentStore : IDisposable
             var confirmationWaited = correction.Kind == "document-confirmed"
                 ? ReadWaitedBeforeConfirmation(transaction, jobId, result.BatchId, correction.TargetId)
                 : null;
-            // Boundary actions are saved as chronological document mutations.
-            var boundaryAction = correction.Kind is "boundary-verified" or "boundary-split" or "boundary-merge" or "boundary-undo";
             SaveBatch(transaction, jobId, result, changedDocumentIds, null, skeletonDocumentIds,
-                directBoundaryMutation: false,
-                confirmedDocumentIds: wholeDocumentConfirmation
+                pendingWholeConfirmations: wholeDocumentConfirmation
                     ? new HashSet<string>(StringComparer.Ordinal) { correction.TargetId }
-                    : null,
-                chronologicalDocumentMutation: boundaryAction);
+                    : null);
             var savedAt = DateTimeOffset.UtcNow;
             // Sealing may return a different correction, and the event row below records that
             // returned version.
@@ -300,7 +296,7 @@ internal sealed partial class DocumentStore : IDisposable
             // confirmations, and for corrections whose metadata says they were confirmed with the
             // document.
             if (correction.Kind is "document-confirmed" or "boundary-verified" or "boundary-split" or "boundary-merge" or "boundary-undo" || ReadMetadataBoolean(correction.MetadataJson, "confirmedWithDocument")) RefreshBoundaryTeaching(transaction, jobId, result.BatchId);
-            if (layoutEvidenceDebt.BecameContributable || layoutEvidenceDebt.RetractedSealedEdge) MarkLayoutEvidenceDirty(transaction, jobId, result.BatchId, layoutEvidenceDebt.BecameContributable, layoutEvidenceDebt.RetractedSealedEdge);
+            if (layoutEvidenceDebt.Membership || layoutEvidenceDebt.Maps) MarkLayoutEvidenceDirty(transaction, jobId, result.BatchId, layoutEvidenceDebt.Membership, layoutEvidenceDebt.Maps);
             BeforeCorrectionCommitForTests?.Invoke(jobId);
             // The confirmation marker is released, the journal pruned, and recipe readings
             // refreshed only after commit. None of them then act on writes that could still roll
@@ -312,6 +308,68 @@ internal sealed partial class DocumentStore : IDisposable
             return result;
         }
         finally { confirmationProof?.Dispose(); }
+    }
+
+    // The submitted batch with its whole-document confirmation target prepared as confirmed.
+    private ProcessResult PrepareWholeDocumentConfirmation(ProcessResult result, CorrectionInput correction,
+        IReadOnlyCollection<string>? changedDocumentIds)
+    {
+        if (!correction.Kind.Equals("document-confirmed", StringComparison.Ordinal)) return result;
+        return result with { Documents = [.. result.Documents.Select(document =>
+            document.Id.Equals(correction.TargetId, StringComparison.Ordinal)
+            && changedDocumentIds?.Contains(document.Id, StringComparer.Ordinal) != false
+                ? PrepareConfirmedDocument(document) : document)] };
+    }
+
+    // A prepared confirmation as the save will settle it: a confirmed document takes no standing
+    // repairs and no teaching checkpoints, so its proof measures the document that is stored.
+    private static DocumentResult SettlePreparedConfirmationDocument(JobDefinition job, DocumentResult document,
+        bool opensTheBatch) =>
+        ReviewState.Settle(document, opensTheBatch, TypeOf(job, document), true, job.ReviewPolicy,
+            false, false, false, true, job.Filing, NamesTypeNotInJob(job, document));
+
+    // A whole-document confirmation carries the fingerprint its proof measured, and whether the
+    // document waited for review before it; that is what ConfirmationsOnRecord reads back. When
+    // the written document is given, the proof must still match it.
+    private CorrectionInput SealWholeDocumentConfirmation(SqliteTransaction transaction, string jobId, string batchId,
+        CorrectionInput correction, DocumentConfirmationProof? proof, bool? waited,
+        DocumentResult? written = null, JobDefinition? job = null)
+    {
+        if (!correction.Kind.Equals("document-confirmed", StringComparison.Ordinal)) return correction;
+        if (proof is null || !proof.DocumentId.Equals(correction.TargetId, StringComparison.Ordinal)
+            || written is not null && job is not null && !proof.Matches(job, written, _json))
+            throw new InvalidDataException("The document changed before its confirmation could be sealed.");
+        var metadata = (string.IsNullOrWhiteSpace(correction.MetadataJson)
+            ? null
+            : System.Text.Json.Nodes.JsonNode.Parse(correction.MetadataJson) as System.Text.Json.Nodes.JsonObject)
+            ?? new System.Text.Json.Nodes.JsonObject();
+        metadata["confirmedDocumentFingerprint"] = proof.Fingerprint;
+        if (waited is { } wasWaiting) metadata["waitedForReview"] = wasWaiting;
+        return correction with { MetadataJson = metadata.ToJsonString() };
+    }
+
+    // A whole-document confirmation also confirms the fields it left blank: each is recorded as a
+    // verified blank answer, attributed to the confirmer.
+    private void AppendConfirmedBlankFieldValues(SqliteTransaction transaction, string jobId, string batchId,
+        DocumentResult document, DateTimeOffset confirmedAt, string? confirmedBy)
+    {
+        foreach (var field in document.Fields.Where(field => string.IsNullOrWhiteSpace(field.Value))
+                     .DistinctBy(field => field.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            var verified = new CorrectionInput(
+                "field-value-verified",
+                document.Id + ":" + field.Name,
+                null,
+                JsonSerializer.Serialize(new
+                {
+                    documentId = document.Id,
+                    fieldName = field.Name,
+                    field = new { value = "", canonicalValue = (string?)null, validationStatus = (string?)null, fieldId = field.FieldId }
+                }),
+                JsonSerializer.Serialize(new { confirmedBy, confirmedWithDocument = true }));
+            InsertCorrectionEvent(transaction, jobId, batchId, confirmedAt, verified);
+            ApplyFieldValueVerification(transaction, jobId, batchId, verified, confirmedAt);
+        }
     }
 
     private bool? ReadWaitedBeforeConfirmation(SqliteTransaction transaction, string jobId, string batchId, string documentId)
