@@ -308,7 +308,7 @@ internal sealed partial class DocumentStore : IDisposable
             // Any member without a page, or with a page that matches no inherited layout, voids
             // the whole credit.
             if (page is null) return null;
-            var match = inheritedOnly.Match(page, gridOf: _ => gridOf(documentId));
+            var match = inheritedOnly.Match(page, inkOf: _ => gridOf(documentId));
             if (match.LayoutId is not { } layoutId) return null;
             // A confirmed match supplies the document's label. An unnamed match corroborates only an unnamed
             // inherited layout, so an unrelated confirmation can neither turn an unnamed layout into a training

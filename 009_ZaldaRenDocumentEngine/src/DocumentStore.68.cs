@@ -413,7 +413,7 @@ internal sealed partial class DocumentStore : IDisposable
     void ClearLayoutMaps(
         string table,
         string jobId,
-        IReadOnlySet<string>? onlyLayouts,
+        IReadOnlySet<string>? onlyLayouts = null,
         SqliteTransaction? transaction = null)
     {
         // An empty set would produce "IN ()", which is a syntax error in SQLite, so it returns

@@ -96,7 +96,7 @@ internal sealed partial class DocumentStore : IDisposable
                     }
                     // Membership counts as attempted only if it was due at capture time. Maps
                     // count as attempted if either kind of work was due.
-                    PublishLayoutLearningState(jobId, capture, attemptedMembership: capture.MembershipDue, attemptedMaps: capture.MembershipDue || capture.MapsDue);
+                    PublishLayoutLearningState(jobId, capture, membershipEvaluated: capture.MembershipDue, mapsEvaluated: capture.MembershipDue || capture.MapsDue);
                 }
                 else if (capture.MembershipDue)
                 {
@@ -125,7 +125,7 @@ internal sealed partial class DocumentStore : IDisposable
                                 // negative return means the snapshot was larger than that, so
                                 // nothing was rebuilt and the incremental result is reported with
                                 // a note.
-                                var rebuilt = BuildLayoutIndexNow(jobId, cacheHash, cacheFingerprint, maximumStreams: 200);
+                                var rebuilt = BuildLayoutIndexNow(jobId, cacheHash, cacheFingerprint, exactSnapshotDocumentBound: 200);
                                 report = rebuilt >= 0
                                     ? new LayoutIndexBuildReport("full", clock.ElapsedMilliseconds, rebuilt, 0, 0, 0, ConfirmedTypesUnlocked(jobId).Count, 0, null)
                                     : IncrementalReport(clock, incremental, "the bounded setup reconciliation was held because its exact snapshot grew past 200 documents");
@@ -139,14 +139,14 @@ internal sealed partial class DocumentStore : IDisposable
                     }
                     // Both membership and maps are marked attempted whichever route was taken,
                     // because a full rebuild also refreshes the maps.
-                    PublishLayoutLearningState(jobId, capture, attemptedMembership: true, attemptedMaps: true);
+                    PublishLayoutLearningState(jobId, capture, membershipEvaluated: true, mapsEvaluated: true);
                 }
                 else if (capture.MapsDue)
                 {
                     // Only map freshness remains. The current snapshot remains bound, partial coverage stays
                     // exact, and full output is not recomputed or repersisted.
                     RefreshLayoutMapsNow(jobId);
-                    PublishLayoutLearningState(jobId, capture, attemptedMembership: false, attemptedMaps: true);
+                    PublishLayoutLearningState(jobId, capture, membershipEvaluated: false, mapsEvaluated: true);
                     report = new LayoutIndexBuildReport("incremental", clock.ElapsedMilliseconds, 0, 0, 0, 0, ConfirmedTypesUnlocked(jobId).Count, 0, "field and line-item maps refreshed from the latest confirmations");
                 }
                 else
@@ -179,7 +179,7 @@ internal sealed partial class DocumentStore : IDisposable
                             {
                                 // This bound of 200 matches the one in the membership branch. A
                                 // negative result is reported as held in the same way.
-                                var bounded = BuildLayoutIndexNow(jobId, reconcileHash, reconcileFingerprint, maximumStreams: 200);
+                                var bounded = BuildLayoutIndexNow(jobId, reconcileHash, reconcileFingerprint, exactSnapshotDocumentBound: 200);
                                 report = bounded >= 0
                                     ? new LayoutIndexBuildReport("full", clock.ElapsedMilliseconds, bounded, 0, 0, 0, ConfirmedTypesUnlocked(jobId).Count, 0, null)
                                     : IncrementalReport(clock, incremental, "the bounded setup reconciliation was held because its exact snapshot grew past 200 documents");

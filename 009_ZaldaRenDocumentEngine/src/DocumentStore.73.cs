@@ -70,8 +70,8 @@ internal sealed partial class DocumentStore : IDisposable
                     jobId,
                     route.BatchId ?? string.Empty,
                     route.Count,
-                    wait: false,
-                    ignoreDurableFence: false);
+                    false,
+                    false);
             }
             catch (Exception fallback) when (_closing || fallback is not OutOfMemoryException)
             {

@@ -210,7 +210,7 @@ internal sealed partial class DocumentStore : IDisposable
             (rebuildStamp, rebuildCacheRevision) = LayoutCacheKey(jobId);
         // A null stamp means there is no layout cache to rebuild for this job.
         if (rebuildStamp is not null)
-            QueueLayoutIndexRebuild(jobId, rebuildStamp, rebuildCacheRevision, thorough: true);
+            QueueLayoutIndexRebuild(jobId, rebuildStamp, rebuildCacheRevision, forceFull: true);
         return $"Document recognition moved: right on {challenger.Right}, wrong on {challenger.Wrong} of {challenger.Labels} answers "
                + $"- was right on {beaten.Right}, wrong on {beaten.Wrong} - {summary}";
     }

@@ -217,6 +217,10 @@ LIMIT 1;
             throw new InvalidDataException("A document-type answer could not be reconciled to the saved document.");
         }
         var type = document.DocumentType.Trim();
+        // Stored type names resolve against the job's live types and its schema history.
+        var names = LearnedTypeNamesOf(jobId, _connection, transaction);
+        (string Id, string Name)? TypeOf(string name, string typeId = "") =>
+            names.TypeOf(name, typeId ?? "") is { } found ? (found.TypeId, found.TypeName) : null;
         string? agrees = null, everPredicted = null;
         using (var read = _connection.CreateCommand())
         {
@@ -439,8 +443,8 @@ WHERE job_id = $jobId
                 : "checking";
         return new(
             status,
-            isolatedDocuments.Count == 0 ? 0 : isolatedDocuments.Max(route => route.ConfirmedDocuments),
-            isolatedDocuments.Count(route => route.ConfirmedDocuments >= 2),
+            isolatedDocuments.Count == 0 ? 0 : isolatedDocuments.Max(route => route.Evidence),
+            isolatedDocuments.Count(route => route.Evidence >= 2),
             mapDocuments,
             evidenceDocuments.Count,
             evidenceObservations);

@@ -50,7 +50,7 @@ internal sealed partial class DocumentStore : IDisposable
             var clock = Stopwatch.StartNew();
             foreach (var (key, whole) in evidence.Examples)
             {
-                var label = evidence.Fields.First(item => item.Type == key.Type && item.Field == key.Field).Label;
+                var label = evidence.Fields.First(item => item.Type == key.Type && item.Field == key.Field).Kind;
                 var forTraining = whole.Where(example => known.Contains(example.Original)).ToList();
                 var held = whole.Where(example => next.Contains(example.Original)).ToList();
                 // Rules adopted in the previous week are handed back to the search as its starting
@@ -129,7 +129,7 @@ internal sealed partial class DocumentStore : IDisposable
         // returns.
         using var readAhead = OpenLookupSnapshotPlanQuietly(jobId);
         var deliver = LookupDelivery(readAhead, evidence.Job, type, field);
-        var kind = evidence.Fields.First(item => item.Type == type && item.Field == field).Label;
+        var kind = evidence.Fields.First(item => item.Type == type && item.Field == field).Kind;
         // Examples are split by transaction where one exists and otherwise by the original file,
         // so examples from one transaction stay together on the same side of the split.
         var slices = LearningSplitFor(jobId, evidence.Examples[(type, field)].Select(example =>
@@ -173,7 +173,7 @@ internal sealed partial class DocumentStore : IDisposable
         var fields = new List<object>();
         foreach (var ((type, field), whole) in evidence.Examples)
         {
-            var label = evidence.Fields.First(item => item.Type == type && item.Field == field).Label;
+            var label = evidence.Fields.First(item => item.Type == type && item.Field == field).Kind;
             // This is a single run over every example with no prior rules, unlike the weekly
             // replay.
             var barrage = RuleSearch.Barrage(whole, label,

@@ -38,18 +38,18 @@ internal sealed partial class DocumentStore : IDisposable
         var split = LearningSplitFor(jobId, examples
             .SelectMany(pair => pair.Value.Select(example => 
                 new LearningSplit.Member(example.Original, 
-                    ClusterFamily(example), pair.Key.DocumentType))));
+                    ClusterFamily(example), pair.Key.Type))));
         var states = ReadFieldSearchStates(jobId);
         // Fields that can be trained come before verify-only ones; within those, fields with more
         // testing examples, then more training examples, then more examples overall go first, so
         // the budget reaches the richest fields before it runs out.
         var order = examples
-            .OrderBy(item => split.IsVerifyOnly(item.Key.DocumentType,
+            .OrderBy(item => split.IsVerifyOnly(item.Key.Type,
                                                 item.Key.Field))
             .ThenByDescending(item => split.TestingExamples(
-                item.Key.DocumentType, item.Key.Field).Count)
+                item.Key.Type, item.Key.Field).Count)
             .ThenByDescending(item => item.Value.Count(example =>
-                !split.IsTest(example.Original, item.Key.DocumentType)))
+                !split.IsTest(example.Original, item.Key.Type)))
             .ThenByDescending(item => item.Value.Count)
             .ToList();
         var reports = new List<RuleSearchReport>();
@@ -60,7 +60,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Only fields with testing examples count toward the budget share; when none exist the
         // lookup snapshot is not opened at all.
         var budgeted = order.Count(item => split.TestingExamples(
-            item.Key.DocumentType, item.Key.Field).Count > 0);
+            item.Key.Type, item.Key.Field).Count > 0);
         // The clock restarts here so evidence loading and ordering do not eat into the search
         // budget.
         started.Restart();

@@ -12,23 +12,23 @@ internal sealed partial class DocumentStore
     /// </summary>
     internal sealed partial record BarrageEvidence(
         JobDefinition Job,
-        IReadOnlyDictionary<(string JobId, string ParameterKey), AdoptedFieldRules> InForce,
+        IReadOnlyDictionary<(string Type, string Field), AdoptedFieldRules> InForce,
         IReadOnlyDictionary<string, DocumentResult> Documents,
         IReadOnlyList<string> Arrival,
         IReadOnlyDictionary<string, string> VerifiedTypes,
-        IReadOnlyList<(string JobId, string Field, string Value)> Fields,
-        IReadOnlyDictionary<(string JobId, string ParameterKey), List<SearchExample>> Examples)
+        IReadOnlyList<(string Type, string Field, string Kind)> Fields,
+        IReadOnlyDictionary<(string Type, string Field), List<SearchExample>> Examples)
     {
         /// <summary>
         /// The reckoning a Job has PROVEN, keyed (Job, parameter key) like everything else
         /// that decodes this stamp. Read ONLY here (<see cref="ConfirmationOnRecord"/>) --
         /// the hub's advice and the end user's reviewing window read the same record.
         /// </summary>
-        public IReadOnlyDictionary<(string JobId, string ParameterKey), string> Stamps { get; init; }
+        public IReadOnlyDictionary<(string Type, string Field), string> Stamps { get; init; }
             = new Dictionary<(string, string), string>();
 
         /// <summary>Per (Job, field): (run, value) proofs in review order (<see cref="ConfirmedReckoning(Document,string,string,string[])"/>).</summary>
-        public IReadOnlyDictionary<(string JobId, string ParameterKey), List<(IReadOnlyList<PageResult> Pages, string Value)>> Confirmed { get; init; }
+        public IReadOnlyDictionary<(string Type, string Field), List<(IReadOnlyList<PageResult> Pages, string Value)>> Confirmed { get; init; }
             = new Dictionary<(string, string), List<(IReadOnlyList<PageResult> Pages, string Value)>>();
 
         /// <summary>
