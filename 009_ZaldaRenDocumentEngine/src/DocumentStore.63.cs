@@ -105,8 +105,8 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // Preserve every legacy multi-file name for later human judgement.
         if (requested.DocumentTypes.Any(type => type.Name.Contains('+')))
-            requested = requested with { DocumentTypes = new(requested.DocumentTypes.Select( type =>
-                type with { Name = Multi(type.Name) })) };
+            requested = requested with { DocumentTypes = [.. requested.DocumentTypes.Select( type =>
+                type with { Name = Multi(type.Name) })] };
         // A job id that is missing but present in deleted_jobs is refused, so a deleted identity
         // is never brought back by an upsert.
         var current = ReadJob(transaction, requested.Id);
@@ -119,9 +119,9 @@ internal sealed partial class DocumentStore : IDisposable
         {
             removedEarlier = current?.RemovedDocumentTypes;
             if (removedEarlier is not null && removedEarlier.Count > 0 &&
-                requested.DocumentTypes.Any(type => removedEarlier.Any(removed => removed.DocumentTypeId == type.Id)))
-                requested = requested with { DocumentTypes = new(requested.DocumentTypes.Where(type =>
-                    !removedEarlier.Any(removed => removed.DocumentTypeId == type.Id))) };
+                requested.DocumentTypes.Any(type => removedEarlier.Any(removed => removed.Id == type.Id)))
+                requested = requested with { DocumentTypes = [.. requested.DocumentTypes.Where(type =>
+                    !removedEarlier.Any(removed => removed.Id == type.Id))] };
         }
         var now = DateTimeOffset.UtcNow;
         // Each real save moves the job one version ahead. A new job starts at 1.
@@ -162,7 +162,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Selective removal is history. Keep the persisted record so retained
         // files still reveal why later fields are absent.
         var removedForSave = (removedDocumentTypes ?? current?.RemovedDocumentTypes ?? Array.Empty<RemovedDocumentType>())
-            .Where(removed => removed.DocumentTypeId != KeepTogetherPageRules.VendorSemanticType).ToList();
+            .Where(removed => removed.Id != KeepTogetherPageRules.VendorSemanticType).ToList();
         // Status falls back to "provisional" when no types remain and to "active" otherwise. Any
         // other normalization comes from NormalizeStatus.
         var normalized = requested with

@@ -100,15 +100,15 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var page in currentFirstPages)
         {
             firstPages[page.DocumentId] = page.FirstPage;
-            if (page.AreaDPIComplete && !string.IsNullOrWhiteSpace(page.DPI)) areaDPIs[page.DocumentId] = page.DPI!;
+            if (page.Verified && !string.IsNullOrWhiteSpace(page.TypeGuid)) areaDPIs[page.DocumentId] = page.TypeGuid!;
         }
         InheritedLayouts inherited;
         using (Enter("TryAbsorbConfirmations")) inherited = InheritedLayoutsOf(jobId, null);
         List<(string, string, PageResult, bool, string)> localPages;
         using (EnterRead()) localPages = LegacyLayoutPages(_readConnection, null, jobId, false);
         var membershipPages = currentFirstPages
-            .Where(page => page.AreaDPIComplete && !string.IsNullOrWhiteSpace(page.DPI))
-            .Select(page => (DocumentId: page.DocumentId, DPI: page.DPI!, FirstPage: page.FirstPage))
+            .Where(page => page.Verified && !string.IsNullOrWhiteSpace(page.TypeGuid))
+            .Select(page => (DocumentId: page.DocumentId, DPI: page.TypeGuid!, FirstPage: page.FirstPage))
             .Concat(localPages
                 .Where(page => page.Item4 && !string.IsNullOrWhiteSpace(page.Item2))
                 .Select(page => (DocumentId: page.Item1, DPI: page.Item2!, FirstPage: page.Item3)))
@@ -136,6 +136,20 @@ internal sealed partial class DocumentStore : IDisposable
         }
         var inkByLayout = snapshot.Ink.ToDictionary(entry => entry.Key, entry => entry.Value.ToList(), StringComparer.Ordinal);
         var pendingGrids = new List<(string Run, double Target, byte[] Values)>();
+        // A page's ink grid, read from the cache or the preview; grids read fresh are stored with the index.
+        float[]? InkOf(PageResult page) => InkGridUnlocked(page, pendingGrids);
+        // The first page an index joins to a layout that does not hold its document, described; null
+        // when every join agrees with the layouts' members.
+        string? JoinAgreesWithRebuild(LayoutIndex built, IEnumerable<(string DocumentId, string DPI, PageResult FirstPage)> pages)
+        {
+            foreach (var page in pages)
+            {
+                if (built.Match(page.FirstPage, InkOf!).LayoutId is not { } joined) continue;
+                if (!snapshot.Layouts.Any(entry => entry.Id == joined && entry.Members?.Contains(page.DocumentId) == true))
+                    return $"{page.DocumentId} belongs with {joined}";
+            }
+            return null;
+        }
         var updated = new List<string>();
         var absorbed = 0;
         var deferred = new List<string>();
@@ -307,7 +321,7 @@ internal sealed partial class DocumentStore : IDisposable
         var prepared = PrepareStoredLayoutIndex(absorbedSnapshot);
         // Only layouts that gained a member or a confirmed type get their field, table and line
         // item maps rebuilt; the rest keep their stored maps.
-        var changedLayoutIds = new HashSet<string>(changedLayouts.Select(SnapshotEntryId), StringComparer.Ordinal);
+        var changedLayoutIds = new HashSet<string>(changedLayouts.Select(layout => snapshot.Layouts[layout].Id), StringComparer.Ordinal);
         var changedLayoutEntries = changedLayouts.Select(id => snapshot.Layouts[id]).ToList();
         foreach (var (sha256, page) in RowConfirmedPagesForUnlocked(jobId, changedLayoutEntries, firstPages))
             firstPages[sha256] = page;

@@ -267,6 +267,11 @@ internal sealed partial class DocumentStore : IDisposable
         return snapshot with { Layouts = layouts, Ink = ink, TakenOver = takenOver };
     }
 
+    /// <summary>The inherited layout a local layout took over: the one its credit names, if that one is inherited.</summary>
+    private static LayoutSnapshotEntry? InheritedCounterpartOf(LayoutSnapshotEntry local,
+        IReadOnlyDictionary<string, LayoutSnapshotEntry> inheritedById) =>
+        local.Credits is { } credited && inheritedById.TryGetValue(credited, out var foreign) ? foreign : null;
+
     /// <summary>Carries confirmed identities to stored layouts only when every credited page is corroborated then
     /// confirmed. Direct membership, not match ranking, is the acceptance rule.</summary>
     /// <returns>Local layout id → the inherited layout id its members corroborate.</returns>

@@ -105,9 +105,9 @@ internal sealed partial class DocumentStore : IDisposable
         var modelConfirmedPages = new Dictionary<string, PageResult>(StringComparer.Ordinal);
         foreach (var confirmed in confirmedPages)
         {
-            modelConfirmedPages[confirmed.DocumentId] = confirmed.Page;
-            if (confirmed.ConfirmedLayout && !string.IsNullOrWhiteSpace(confirmed.Layout))
-                confirmedLayouts[confirmed.DocumentId] = confirmed.Layout;
+            modelConfirmedPages[confirmed.DocumentId] = confirmed.FirstPage;
+            if (confirmed.Verified && !string.IsNullOrWhiteSpace(confirmed.TypeGuid))
+                confirmedLayouts[confirmed.DocumentId] = confirmed.TypeGuid;
         }
         // Row-confirmed pages are only looked up when layouts exist. A row-confirmed page for a
         // document replaces its model-confirmed page.
@@ -115,7 +115,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             foreach (var rowConfirmed in RowConfirmedPagesForUnlocked(
                          jobId, layouts, modelConfirmedPages))
-                modelConfirmedPages[rowConfirmed.DocumentId] = rowConfirmed.Page;
+                modelConfirmedPages[rowConfirmed.DocumentId] = rowConfirmed.FirstPage;
         }
 
         var plan = current.Count == 0

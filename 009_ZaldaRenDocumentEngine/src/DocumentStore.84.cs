@@ -59,7 +59,7 @@ internal sealed partial class DocumentStore : IDisposable
             DocumentTypeOriginalConfidence = document.TypeConfidence,
             LineItems = [.. document.PredictedRows.Select(row => row with { Verified = false })],
             ConfirmedAsWhole = false,
-            Fields = [.. document.Fields.Select(field => new FieldResult(field.Name, field.Reader, field.Kind, false, null, field.Predicted, 0.5, field.Warnings))],
+            Fields = [.. document.Fields.Select(field => new FieldResult(field.Name, field.Predicted, 0.5, field.Source, false, FieldKind: field.Kind))],
         };
     }
 
@@ -85,14 +85,20 @@ internal sealed partial class DocumentStore : IDisposable
         System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
         Dictionary<(string Type, string Field), AdoptedFieldRules> adopted = [];
         var groups = documents
+            .Where(document => document.Final is { Pages.Count: > 0 } && document.Type is not null)
             .SelectMany(document => document.Fields
                 .Where(field => field.Verified is not null && field.Reader is not null && field.Predicted is not null && field.Reader != field.Predicted)
                 .Select(field => (
-                    Type: document.Type,
+                    Type: document.Type!,
                     Field: field.Name,
-                    Example: new SearchExample(document.Id, field.Name, document.Type, field.Kind, field.Predicted!, field.Reader!, field.Verified!, CasePage(document.Pages.FirstOrDefault(), field.Name), Prose: field.SetAside is not null, Lines: document.Pages.FirstOrDefault()?.Lines, SpaceMap: field.SpaceMap))))
+                    field.Kind,
+                    Example: new SearchExample(document.Id, document.Final!.Pages[0], field.Verified!,
+                        document.Final.RecognisedLayoutId ?? "unrecognised")
+                    {
+                        Pages = document.Final.Pages, Model = field.Reader, Predicted = field.Predicted,
+                    })))
             .GroupBy(item => (item.Type, item.Field))
-            .OrderByDescending(group => job.Types.FirstOrDefault(definition => definition.Name == group.Key.Type)?.Fields.Any(definition => definition.Name == group.Key.Field) == true ? 1 : 0)
+            .OrderByDescending(group => job.DocumentTypes.FirstOrDefault(definition => definition.Name == group.Key.Type)?.Fields.Any(definition => definition.Name == group.Key.Field) == true ? 1 : 0)
             .ThenByDescending(group => group.Count())
             .ToArray();
 
@@ -107,11 +113,11 @@ internal sealed partial class DocumentStore : IDisposable
             if (examples.Count < 2) continue;
             // Each search gets a tenth of the budget, but never under two seconds: 30 seconds
             // gives 3 each, and 10 seconds gives 2.
-            BarrageOutcome outcome = RuleSearch.Barrage(examples, group.First().Example.Kind, null, TimeSpan.FromSeconds(Math.Max(2d, seconds / 10d)), maxCandidates: 1500);
+            BarrageOutcome outcome = RuleSearch.Barrage(examples, group.First().Kind, null, TimeSpan.FromSeconds(Math.Max(2d, seconds / 10d)), candidateBudget: 1500);
             AdoptedFieldRules? seen = outcome.Adopted ?? outcome.Challenger;
             string? trace = Environment.GetEnvironmentVariable("ZALDAREN_OFFLINE_TRACE");
             if (!string.IsNullOrEmpty(trace) && (trace == "*" || trace.Split(',').Contains(group.Key.Field, StringComparer.OrdinalIgnoreCase)))
-                File.AppendAllText(Path.Combine(Path.GetTempPath(), "zaldaren-offline-trace.log"), $"{documents.Count} t={stopwatch.Elapsed.TotalSeconds:0.0} {group.Key.Type}/{group.Key.Field}: examples {outcome.Examples} {outcome.Decision} tried {outcome.CandidatesTried}; {string.Join(" | ", (seen?.Rules ?? Array.Empty<SearchedRule>()).Select(rule => $"{rule.Label}[{rule.Discrimination:F2}]"))}; answers {string.Join(",", examples.Take(6).Select(item => item.Answer))}{Environment.NewLine}");
+                File.AppendAllText(Path.Combine(Path.GetTempPath(), "zaldaren-offline-trace.log"), $"{documents.Count} t={stopwatch.Elapsed.TotalSeconds:0.0} {group.Key.Type}/{group.Key.Field}: examples {outcome.Examples} {outcome.Decision} tried {outcome.CandidatesTried}; {string.Join(" | ", (seen?.Rules ?? Array.Empty<SearchedRule>()).Select(rule => $"{rule.Description}[{rule.Right}/{rule.Wrong}]"))}; answers {string.Join(",", examples.Take(6).Select(item => item.Answer))}{Environment.NewLine}");
             // Only adopted rules are kept, and a challenger appears only in the trace. Keys are
             // upper-cased to match the in-force lookup.
             if (outcome.Adopted is { } rules) adopted[(group.Key.Type.ToUpperInvariant(), group.Key.Field.ToUpperInvariant())] = rules;

@@ -130,11 +130,10 @@ internal sealed partial class DocumentStore : IDisposable
         using var readAhead = OpenLookupSnapshotPlanQuietly(jobId);
         var deliver = LookupDelivery(readAhead, evidence.Job, type, field);
         var kind = evidence.Fields.First(item => item.Type == type && item.Field == field).Kind;
-        // Examples are split by transaction where one exists and otherwise by the original file,
-        // so examples from one transaction stay together on the same side of the split.
+        // Examples are split by source where one exists and otherwise by the original file,
+        // so examples from one source stay together on the same side of the split.
         var slices = LearningSplitFor(jobId, evidence.Examples[(type, field)].Select(example =>
-            new LearningSplit.Member(example.Transaction ?? example.Original, example.Layout ?? "unrecognised",
-                                     example.AllPages)));
+            new LearningSplit.Member(example.Original, example.Source ?? "document:" + example.Original, type)));
         var examples = Keyed(evidence.Examples[(type, field)], readAhead, evidence.Job, type, field, evidence.Documents);
         // Stored rules are keyed by upper-cased type and field, so the lookup upper-cases them to
         // match.
@@ -148,17 +147,19 @@ internal sealed partial class DocumentStore : IDisposable
         // cover answered examples only. They split into examples that were written and examples
         // that were not.
         var generalised = examples.Select(example => (Example: example,
-                Answer: set is null ? null : RuleSearch.Answer(set, example.AllPages, example.Layout)?.Value))
+                Answer: set is null ? null : RuleSearch.Answer(set, example.AllPages, example.Layout ?? "unrecognised", out _)?.Value))
                                   .Where(item => item.Answer is not null).ToList();
         return (decision,
                 RuleSearch.Score(generalised.Select(item => (item.Answer, item.Example))),
                 RuleSearch.Score(generalised.Select(item => (item.Example.Answer, item.Example))),
                 RuleSearch.Score(generalised.Select(item => (item.Answer, item.Example))
-                                            .Where(item => item.Example.Wrote)),
+                                            .Where(item => Wrote(item.Example))),
                 RuleSearch.Score(generalised.Select(item => (item.Example.Answer, item.Example))
-                                            .Where(item => !item.Example.Wrote)),
-                generalised.Count(item => item.Example.Wrote),
-                generalised.Count(item => !item.Example.Wrote));
+                                            .Where(item => !Wrote(item.Example))),
+                generalised.Count(item => Wrote(item.Example)),
+                generalised.Count(item => !Wrote(item.Example)));
+        // An example was written when its confirmed answer is not the value first predicted for it.
+        bool Wrote(SearchExample example) => example.Predicted is null || !example.Answers(example.Predicted, kind);
     }
     /// <summary>
     /// Runs the barrage once per field over all of a job's examples, then compares the adopted and
@@ -191,7 +192,7 @@ internal sealed partial class DocumentStore : IDisposable
                 Type = type, Field = field, Adopted = won is not null, barrage.Decision,
                 HeldBack = answering is null ? null : new[] { answering.HeldBack.Right, answering.HeldBack.Wrong, answering.HeldBack.Declined },
                 Searched = answering is null ? null : new[] { answering.ModelOnAnswered.Right, answering.ModelOnAnswered.Wrong, answering.ModelOnAnswered.Declined },
-                Rules = barrage.Adopted?.Rules.Select(rule => rule.Rule.Describe()).ToArray() ?? Array.Empty<string>(),
+                Rules = barrage.Adopted?.Rules.Select(rule => rule.Description).ToArray() ?? Array.Empty<string>(),
                 ByLayout = answering is null ? null : LayoutTallies(answering, whole, label),
             });
         }
@@ -202,9 +203,9 @@ internal sealed partial class DocumentStore : IDisposable
         {
             var source = Path.GetFileName(document.SourceName ?? "");
             var before = baseline.GetValueOrDefault(source);
-            foreach (var (type, field, label) in evidence.Fields.Where(item => item.Type == document.Type))
+            foreach (var (type, field, label) in evidence.Fields.Where(item => item.Type == document.DocumentType))
             {
-                var transferred = document.Fields.FirstOrDefault(transferred => Same(transferred.Name, field));
+                var transferred = document.Fields.FirstOrDefault(transferred => transferred.Name.Equals(field, StringComparison.OrdinalIgnoreCase));
                 var model = adopted.TryGetValue((type.ToUpperInvariant(), field.ToUpperInvariant()), out var rules)
                     ? RuleSearch.Answer(rules, document.Pages, document.RecognisedLayoutId ?? "unrecognised", out _)?.Value : null;
                 var research = searchedAhead.TryGetValue((type.ToUpperInvariant(), field.ToUpperInvariant()), out var ahead)
@@ -234,11 +235,14 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var group in examples.GroupBy(example => example.Layout ?? "unrecognised", StringComparer.Ordinal))
             tallies[group.Key] = new
             {
-                HeldBack = Tally(set.Rules, group.Where(example => held.Contains(example.Original)), kind),
-                Rest = Tally(set.Rules, group.Where(example => unused.Contains(example.Original)), kind),
+                HeldBack = RuleSearch.Evaluate(set.Rules, [.. group.Where(example => held.Contains(example.Original))], kind, set.Shape, set.Repair, set.Form).Tally,
+                Rest = RuleSearch.Evaluate(set.Rules, [.. group.Where(example => unused.Contains(example.Original))], kind, set.Shape, set.Repair, set.Form).Tally,
             };
         return tallies;
     }
+    // Whether a value read for a file is its confirmed answer; no value is never right.
+    private static bool Spaced(string? value, string answer, string kind) =>
+        value is not null && RuleSearch.Same(value, answer, kind, held: false);
     private Dictionary<string, Dictionary<string, string>> ReadBaselineFields(string database)
     {
         var result = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);

@@ -283,7 +283,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Only verified documents are rescored, whether or not they are confirmed, so the checks
         // look at documents outside the training answers.
         var rows = verifiedResults.Values
-            .Where(item => item.Verification == "verified")
+            .Where(item => item.DocumentTypeVerified)
             .ToList();
 
         foreach (var schema in job.DocumentTypes)
