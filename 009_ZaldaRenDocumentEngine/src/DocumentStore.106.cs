@@ -30,7 +30,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
         // A null split means too few verified rows to hold any back, so nothing is proposed rather
         // than learning from unchecked data.
-        if (HeldOut.Split(confirmedStarts) is not var (candidates, confirmation)) return [];
+        if (HeldOut.Split(confirmedStarts, 1) is not var (candidates, confirmation)) return [];
         IReadOnlyList<VerifiedBoundaryBarcodeObservation> evidence = candidates;
         List<(VerifiedBoundaryBarcodeObservation Page, BoundaryBarcode Barcode, string Prefix)> pageBarcodes = evidence
             .Where(item => item.IsStart)
@@ -49,7 +49,7 @@ internal sealed partial class DocumentStore : IDisposable
             string symbology = group.First().Barcode.Symbology;
             bool CarriesPattern(VerifiedBoundaryBarcodeObservation page) => page.Barcodes.Any(barcode =>
                 barcode.Symbology.Equals(group.Key.Item1, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(DeriveBoundaryPrefix(barcode.Value), group.Key.Prefix, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(DeriveBoundaryPrefix(barcode.Value), group.Key.Item2, StringComparison.OrdinalIgnoreCase));
             // A pattern is dropped if any confirmed continuation page carries it, across learning
             // and held-out rows alike; one conflict is enough.
             if (confirmedStarts.Any(item => !item.IsStart && CarriesPattern(item))) continue;
@@ -62,7 +62,7 @@ internal sealed partial class DocumentStore : IDisposable
             double precision = holdoutSupport / (double)(holdoutSupport + falseStarts);
             if (precision < SeparationPrecisionFloor) continue;
             string symbologyKey = symbology.ToLowerInvariant();
-            string prefixKey = group.Key.Prefix;
+            string prefixKey = group.Key.Item2;
             suggestions.Add(new SuggestionCandidateDraft(
                 $"boundary-barcode:{symbologyKey}:{prefixKey.ToLowerInvariant()}",
                 "boundary-barcode",
@@ -147,10 +147,10 @@ internal sealed partial class DocumentStore : IDisposable
         IReadOnlyList<BoundaryObservationRow> rows)
     {
         if (!job.SeparationMode.Equals("automatic", StringComparison.OrdinalIgnoreCase)) return [];
-        if (HeldOut.Split(ReadGapAnswers(rows)) is not var (learningBoundaries, holdoutBoundaries)) return [];
+        if (HeldOut.Split(ReadGapAnswers(rows), 1) is not var (learningBoundaries, holdoutBoundaries)) return [];
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var suggestions = new List<SuggestionCandidateDraft>();
-        foreach (var lesson in BoundaryContinuationLessons.Find(learningBoundaries, corroborated: false))
+        foreach (var lesson in BoundaryContinuationLessons.Find(learningBoundaries, false))
         {
             // Support comes from held-out continuation pages the lesson covers at the 0.5
             // threshold, not from the learning set; the shown text uses lesson.Support instead.
@@ -219,7 +219,7 @@ internal sealed partial class DocumentStore : IDisposable
             var candidates = group.ToList();
             // Each type/field pair is split separately; a pair with too few values to split is
             // skipped.
-            if (HeldOut.Split(candidates) is not var (learningValues, holdoutValues)) continue;
+            if (HeldOut.Split(candidates, 1) is not var (learningValues, holdoutValues)) continue;
             int collected = learningValues.Select(item => (item.BatchId, item.DocumentId)).Distinct().Count();
             foreach (var patternGroup in learningValues.GroupBy(item => item.Pattern, StringComparer.Ordinal))
             {

@@ -322,6 +322,16 @@ VALUES (
 		}
 	}
 
+	// A gap page someone answered: its right page was confirmed as a start or as a continuation.
+	private static bool IsClosedPageHeaderTerms(
+		(BoundaryObservationRow Row, IReadOnlySet<string> PageTerms, IReadOnlySet<string> PageBeforeTerms) page) =>
+		page.Row.VerifiedStart is not null;
+
+	// The answer a closed gap page gives: whether it opens a document, with its terms and those of the page before.
+	private static BoundaryGapAnswer IsOpeningPageHeaderTerms(
+		(BoundaryObservationRow Row, IReadOnlySet<string> PageTerms, IReadOnlySet<string> PageBeforeTerms) page) =>
+		new(page.Row.BatchId, page.Row.RightPageNumber, page.Row.VerifiedStart == true, page.PageTerms, page.PageBeforeTerms);
+
 	private static IReadOnlyList<BoundaryGapAnswer> ReadGapAnswers(IReadOnlyList<BoundaryObservationRow> rows)
 	{
 		List<BoundaryGapAnswer> answers = new();

@@ -20,7 +20,7 @@ internal sealed partial class DocumentStore : IDisposable
         var split = HeldOut.Split(observations, 1);
         if (split is null)
             return [];
-        IReadOnlyList<VerifiedBoundaryOpeningObservation> priorOnly = split.Value.Prior, held = split.Value.Held;
+        IReadOnlyList<VerifiedBoundaryOpeningObservation> priorOnly = split.Value.Adapt, held = split.Value.HeldOut;
         var index = new TermSetIndex();
         var corrected = priorOnly
             .Where(item => item.IsStart)
@@ -166,7 +166,7 @@ internal sealed partial class DocumentStore : IDisposable
             [.. document.Fields
                 .Where(field => !string.IsNullOrWhiteSpace(field.Value))
                 .Select(field => new FieldResult("", field.Value, 0, "", false, 1))],
-            [], [], Unusable: false)
+            [], [], NeedsReview: false)
         {
             // Type metadata is copied so the slim copy can still be judged for trust the same way
             // as the original.

@@ -371,7 +371,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // A document whose page cannot be found keeps its layout's map.
             if (!pages.TryGetValue(documentId, out var page)) continue;
-            var layoutId = inheritedLayouts.Match(page, PageInk).LayoutId;
+            var layoutId = inheritedLayouts.Match(page, candidate => InkGridUnlocked(candidate, pendingGrids)!).LayoutId;
             // The comparison is strict: a verification at exactly the import time does not retire
             // the map.
             if (layoutId is not null &&

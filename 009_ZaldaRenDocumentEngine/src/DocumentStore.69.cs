@@ -16,7 +16,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         using var reader = OpenReadSnapshotConnection("layout-corpus-whole");
         using var transaction = reader.BeginTransaction(deferred: true);
-        var retiredTypes = ReadRetiredTypeDocuments(jobId, transaction, reader);
+        var retiredTypes = ReadUntaughtTypeDocuments(jobId, transaction, reader);
         var typeNames = LearnedTypeNamesOf(jobId, reader, transaction);
         var documents = new List<(string DocumentId, string DocumentType, PageResult FirstPage, bool LabelVerified, string Source)>();
         ReadStoredCorpusPages(
@@ -178,7 +178,7 @@ internal sealed partial class DocumentStore : IDisposable
                 each: (row, part) => parts[row.RowId] = part,
                 keepPages: keepPages,
                 wantKey: wantKey);
-            var retiredTypes = ReadRetiredTypeDocuments(jobId, lastTransaction, lastReader);
+            var retiredTypes = ReadUntaughtTypeDocuments(jobId, lastTransaction, lastReader);
             var typeNames = LearnedTypeNamesOf(jobId, lastReader, lastTransaction);
             // The hash is created only when a key is wanted. It covers rows in last2 order, which
             // is rowid order, and then the legacy candidates in the order they are returned, so

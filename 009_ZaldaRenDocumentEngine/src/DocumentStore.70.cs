@@ -9,6 +9,17 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    // One value of the reader's saved state, or null when it is missing or of another kind.
+    private static string? ReaderStateString(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String
+            ? value.GetString() : null;
+    private static int? ReaderStateInt(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number
+            && value.TryGetInt32(out var number) ? number : null;
+    private static double? ReaderStateDouble(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number
+            ? value.GetDouble() : null;
+
     internal static LayoutReaderResumeState ReadLayoutReaderResume(string folder)
     {
         string path = System.IO.Path.Combine(folder, "state.json");
@@ -47,7 +58,7 @@ internal sealed partial class DocumentStore : IDisposable
                         frames.Add(new LayoutReaderValidationPoint(
                             evaluation.Step, evaluation.Epochs, evaluation.Seconds,
                             Math.Round(evaluation.Score, 4),
-                            evaluation.Types.ToDictionary(pair => pair.Key, pair => new LayoutReaderValidationTally(pair.Value.Right, pair.Value.Total))));
+                            evaluation.Types.ToDictionary(pair => pair.Key, pair => new LayoutReaderValidationTally(pair.Value.Hits, pair.Value.Scored))));
                     }
                 }
             }

@@ -371,8 +371,8 @@ internal sealed partial class DocumentStore : IDisposable
             !documentChangeCount ? null : [.. read.Documents
                 .Where(item => !item.Id.Equals(documentId, StringComparison.Ordinal)).Select(item => item.Id)]);
         var layoutDebt = LayoutEvidenceDebtFor(correction.Kind);
-        if (layoutDebt.UpdateCoaches || layoutDebt.ClearCoaches) QueueLayoutCatchUpForConfirmation(jobId);
-        if (layoutDebt.ClearCoaches) FieldEvidenceChanged?.Invoke(jobId);
+        if (layoutDebt.Membership || layoutDebt.Maps) QueueLayoutCatchUpForConfirmation(jobId);
+        if (layoutDebt.Maps) FieldEvidenceChanged?.Invoke(jobId);
         // If the stored copy cannot be read back, the replacement that was sent is returned
         // instead.
         var stored = ReadSingleStoredDocument(jobId, batchId, documentId) ?? replacement;

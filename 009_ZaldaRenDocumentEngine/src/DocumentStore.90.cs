@@ -170,7 +170,7 @@ internal sealed partial class DocumentStore : IDisposable
         IReadOnlyList<(string, bool)> typeVerified = [.. documents.Select(document => (document.DocumentType ?? "", document.DocumentTypeVerified))];
         var learned = TypeCheckpoints(typeVerified, TypeConfirmationsElsewhere(transaction, jobId, batch.BatchId),
             ConfirmedCopyPositions(transaction, jobId, batch.BatchId, documents));
-        var (backed, agreeing, fingerprint) = EvidenceTeachingCheckpoints(transaction, job, batch with { Documents = documents }, cancellation: null);
+        var (backed, agreeing, fingerprint) = EvidenceTeachingCheckpoints(transaction, job, batch with { Documents = documents });
         var rules = CorrectionRulesFor(transaction, job);
         var fastReaderKnown = FastReaderTrackRecordFor(transaction, job);
         var waiting = new List<string>();

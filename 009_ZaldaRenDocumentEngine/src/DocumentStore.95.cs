@@ -32,7 +32,7 @@ internal sealed partial class DocumentStore : IDisposable
                     Confidence: 1,
                     Source: "rule",
                     NeedsReview: false,
-                    Page: 1)
+                    EvidencePageNumber: 1)
                 {
                     FieldId = configured.Id,
                 }]);
@@ -83,7 +83,7 @@ internal sealed partial class DocumentStore : IDisposable
                 Confidence: 0,
                 Source: "rule",
                 NeedsReview: false,
-                Page: 1)
+                EvidencePageNumber: 1)
             {
                 FieldId = target.Id,
             })
@@ -179,16 +179,18 @@ internal sealed partial class DocumentStore : IDisposable
     internal IntakeRules ReadIntakeRules(string jobId)
     {
         var tableRules = ReadIntakeTableRules(jobId);
-        var rules = new IntakeRules(
-            ReadSnapshot((_, transaction) => ReadAdoptedFieldRules(transaction, jobId)),
-            tableRules) { OwnNames = ReadOwnNames(jobId) };
         var priors = ReadFieldPagePriors(jobId);
-        // An empty result is stored as null, so consumers have one test for "none".
-        rules.PagePriors = priors is { Count: > 0 } ? priors : null;
         var captureChannels = ReadSnapshot((connection, transaction) =>
             CapturesBySource(connection, transaction, jobId));
-        rules.CapturesBySource = captureChannels is { Count: > 0 } ? captureChannels : null;
-        return rules;
+        return new IntakeRules(
+            ReadSnapshot((_, transaction) => ReadAdoptedFieldRules(transaction, jobId)),
+            tableRules)
+        {
+            OwnNames = ReadOwnNames(jobId),
+            // An empty result is stored as null, so consumers have one test for "none".
+            PagePriors = priors is { Count: > 0 } ? priors : null,
+            CapturesBySource = captureChannels is { Count: > 0 } ? captureChannels : null,
+        };
     }
 
     IReadOnlyDictionary<(string Type, string Field), AdoptedFieldRules> ReadAdoptedFieldRules(

@@ -13,6 +13,10 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    // Whether a value is the field's confirmed answer, compared the way the field's kind is.
+    private static bool Agrees(string value, JobFieldDefinition field, string confirmed) =>
+        AnswerComparison.SameAnswer(value, confirmed, field.Kind);
+
     /// <summary>
     /// Decides, per document type and field, whether cutting predicted values to their expected
     /// shape helps, from verified answers, caching per job until the stamp changes. Returns empty
@@ -176,11 +180,11 @@ internal sealed partial class DocumentStore : IDisposable
 
     internal CorpusForLearn CorpusForLearnForTests(string jobId, bool keyed)
         => keyed
-            ? FirstPagesWithVerdictKeyedOfUnlocked(jobId, allowInterrupt: false)
-            : new(FirstPagesWithVerdictOfUnlocked(jobId, allowInterrupt: false), "");
+            ? FirstPagesWithVerdictKeyedOfUnlocked(jobId)
+            : new(FirstPagesWithVerdictOfUnlocked(jobId), "");
 
     internal SlimCorpusForLearn SlimCorpusForLearnForTests(string jobId)
-        => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId, allowInterrupt: false);
+        => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId);
 
     internal long CorpusPageReadsForTests => Interlocked.Read(ref _corpusPageReads);
 
@@ -276,8 +280,8 @@ internal sealed partial class DocumentStore : IDisposable
     internal WholeJobLearn LearnWholeJob(string jobId, string caller, SlimCorpusForLearn corpus,
         LayoutTuning bars, CancellationToken stop, bool withWeights = false)
         => LearnWholeJob(jobId, caller, corpus,
-            readSlim: () => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId, allowInterrupt: false),
-            readPages: () => FirstPagesWithVerdictKeyedOfUnlocked(jobId, allowInterrupt: false),
+            readSlim: () => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId),
+            readPages: () => FirstPagesWithVerdictKeyedOfUnlocked(jobId),
             confirmedOf: VerifiedIdsOf, bars, stop, withWeights);
 
     static IReadOnlyCollection<string> VerifiedIdsOf(SlimCorpusForLearn corpus)

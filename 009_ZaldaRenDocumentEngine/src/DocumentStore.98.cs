@@ -330,6 +330,37 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>The replay's mark: it changes whenever the startup repair logic does.</summary>
     private string BoundaryReplayLogic() => Fingerprint([(Diagnostics.StartupRepairLogic ?? StartupRepairLogic) + "\u001F" + "boundary-verifications"]);
 
+    // One step of the catch-up: inside the caller's turn when it gives one, otherwise at once.
+    private static void CatchUpWork(Func<Action, (long Work, long Waited)> turn, string step, Action work)
+    {
+        if (turn is null) work();
+        else turn(work);
+    }
+
+    /// <summary>The batch pages its boundary answers touch.</summary>
+    private HashSet<int> ReadReviewAnswerPages(string batchId)
+    {
+        var pages = new HashSet<int>();
+        using var command = _connection.CreateCommand();
+        command.CommandText = $"SELECT kind, before_json, after_json, metadata_json FROM correction_events AS e WHERE e.batch_id = $batch AND {IsBoundaryAnswer("e")} AND {NotRetired("e")};";
+        command.Parameters.AddWithValue("$batch", batchId);
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            var metadata = reader.IsDBNull(3) ? null : reader.GetString(3);
+            foreach (var key in new[] { "splitBeforeBatchPage", "removedBoundaryBeforeBatchPage", "verifiedStartBatchPage" })
+                if (ReadMetadataPage(metadata, key) is { } page) pages.Add(page);
+            pages.UnionWith(ReadMetadataPages(metadata, "verifiedDocumentBatchPages"));
+            if (reader.GetString(0).Equals("boundary-undo", StringComparison.OrdinalIgnoreCase))
+            {
+                var before = ReadDocumentStarts(reader.IsDBNull(1) ? null : reader.GetString(1));
+                var after = ReadDocumentStarts(reader.IsDBNull(2) ? null : reader.GetString(2));
+                pages.UnionWith(before.Union(after).Where(page => before.Contains(page) != after.Contains(page)));
+            }
+        }
+        return pages;
+    }
+
     private void BackfillBoundaryVerifications(Func<Action, (long Work, long Waited)> turn = null)
     {
         string logic = BoundaryReplayLogic();
@@ -382,6 +413,11 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private void ReplayBoundaryAnswers(Func<Action, (long Work, long Waited)> turn, IEnumerable<string> batches, bool newAnswers, IReadOnlyDictionary<string, HashSet<int>> onlyPages)
     {
+        // Each answer is applied as a replay, to the batch's owed pages alone when those are given.
+        void ApplyReplayedBoundaryAnswer(SqliteTransaction transaction, string jobId, string batchId,
+            CorrectionInput correction, DateTimeOffset occurredAt) =>
+            ApplyBoundaryVerification(transaction, jobId, batchId, correction, occurredAt,
+                onlyPages?.GetValueOrDefault(batchId), replay: true);
         using (var command = _connection.CreateCommand())
         {
             string newRows = newAnswers
@@ -511,7 +547,7 @@ internal sealed partial class DocumentStore : IDisposable
         try
         {
             // A null from HydrateBatch falls back to the unhydrated header.
-            prepared.Add((batchId, historical ? HydrateHistoricalBatch(anterior, _connection) : documents == null ? HydrateBatch(anterior, _connection) ?? anterior : HydrateDocuments(anterior, null, documents)));
+            prepared.Add((batchId, historical ? HydrateHistoricalBatch(anterior, _connection, null) : documents == null ? HydrateBatch(anterior, _connection, null) ?? anterior : HydrateDocuments(anterior, null, documents)));
             Diagnostics.StartupBatchRead?.Invoke(prepared[^1].Result);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
