@@ -285,7 +285,7 @@ internal sealed partial class DocumentStore : IDisposable
             confirmedOf: VerifiedIdsOf, bars, stop, withWeights);
 
     static IReadOnlyCollection<string> VerifiedIdsOf(SlimCorpusForLearn corpus)
-        => [.. corpus.Rows.Where(row => row.Verified).Select(row => row.DocumentId)];
+        => [.. corpus.Rows.Where(row => row.Accepted).Select(row => row.DocumentId)];
 
     internal WholeJobLearn LearnWholeJob(string jobId, string caller, SlimCorpusForLearn corpus,
         Func<SlimCorpusForLearn> readSlim, Func<CorpusForLearn> readPages,
@@ -300,6 +300,16 @@ internal sealed partial class DocumentStore : IDisposable
         stop.ThrowIfCancellationRequested();
         if (SharedLayoutLearnBypassForTests)
             return Run(null);
+
+        // Learns the corpus alone, outside any flight: the pages given, or the pages read now.
+        WholeJobLearn Run(CorpusForLearn? pages)
+        {
+            var read = pages ?? readPages();
+            var slim = read.Slim();
+            var seeds = confirmedOf(slim);
+            Interlocked.Increment(ref _sharedLearnRuns);
+            return new WholeJobLearn(Copy(RunLearn(DocumentsOf(read), seeds, seeds, bars, stop), withWeights), slim);
+        }
 
         var confirmed = confirmedOf(corpus);
         // The same confirmed ids serve as both seeds and settled ids.
@@ -387,7 +397,7 @@ internal sealed partial class DocumentStore : IDisposable
                     var runnerSeeds = confirmed;
                     var runnerKey = corpus.CorpusKey;
                     // Independent of this request: the leader may walk away.
-                    _ = Task.Run(() => RunSharedLearn(job, flight, runnerKey, pagesOf, runnerSeeds, bars));
+                    _ = Task.Run(() => RunFlight(job, flight, runnerKey, pagesOf, runnerSeeds, bars));
                 }
 
                 // A cancelled waiter leaves the flight; the last one to leave cancels it unless it
