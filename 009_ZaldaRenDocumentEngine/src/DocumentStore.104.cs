@@ -13,6 +13,11 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    // Whether a field already reads the value, ignoring case and spacing.
+    private static bool MineEngagedField(FieldResult read, string value) =>
+        read.Value is { Length: > 0 } reading
+        && CollapseWhitespace(reading).Equals(CollapseWhitespace(value), StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Suggests adding a field to a document type when printings of that type show the
     /// field's label beside a value, no field on the type collects it yet, and another

@@ -71,8 +71,8 @@ WHERE json_valid(definition_json)
                 var document = batch.Documents[position];
                 if (!document.NeedsReview || document.ConfirmedAsWhole || alreadyExported.Contains(document.Id)) continue;
                 var settled = ReviewState.Settle(document, position == 0, TypeOf(job, document),
-                    directionIsTop: true, job.ReviewPolicy, omitted: false, requested: false, corrected: false,
-                    partProduced: true, job.Filing, NamesTypeNotInJob(job, document));
+                    true, job.ReviewPolicy, false, false, false,
+                    true, job.Filing, NamesTypeNotInJob(job, document));
                 if (settled.NeedsReview) continue;
                 using var hold = _connection.CreateCommand();
                 hold.Transaction = transaction;

@@ -141,7 +141,7 @@ internal sealed partial class DocumentStore : IDisposable
                         {
                             // Pages count from 1; a document with no pages recorded has a count of
                             // 0, so any page on its row is refused.
-                            var outside = pages.Where(pair => pair.Value < 1 || pair.Value > document.CapturedPageCount)
+                            var outside = pages.Where(pair => pair.Value < 1 || pair.Value > document.PageCount)
                                 .Select(pair => $"{pair.Key}={pair.Value}").ToList();
                             if (outside.Count > 0)
                                 Fail("page-out-of-range", outside);
@@ -418,7 +418,7 @@ ORDER BY batch_id, position;
                         id,
                         reader.GetString(1),
                         reader.GetString(2),
-                        LearningSplit.SourceKey(
+                        TruthRowSourceKey(
                             ReadString(4),
                             ReadString(5),
                             ReadString(3),
@@ -432,6 +432,13 @@ ORDER BY batch_id, position;
                 return result;
             }
         );
+
+    // The source a stored document came from, keyed as LearningSplit.SourceKey keys it: its
+    // content hash, else its file, else the document itself.
+    private static string TruthRowSourceKey(string? hash, string? sourcePath, string? sourceName, string documentId) =>
+        hash is { Length: > 0 } ? "content:" + hash.ToUpperInvariant()
+        : !string.IsNullOrWhiteSpace(sourcePath) ? "source:" + Path.GetFullPath(sourcePath).ToUpperInvariant()
+        : "document:" + documentId;
 
     /// <summary>
     /// The idempotence key: a digest of what lands — document, type, fields, empties,

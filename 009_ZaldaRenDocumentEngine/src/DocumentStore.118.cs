@@ -55,8 +55,15 @@ internal sealed partial class DocumentStore : IDisposable
     // answers recorded.
     private static JobTrainingSetDocument TruthRowEntry(DocumentResult stored, JobDocumentTypeDefinition type, TruthRow row, string identity)
     {
-        var answers = (row.Fields ?? new Dictionary<string, string>()).Select(field => new JobTrainingSetAnswer(new JobTrainingSetField(field.Key, type.Fields.FirstOrDefault(candidate => candidate.Name.Equals(field.Key, StringComparison.OrdinalIgnoreCase))?.Id, field.Key, type.Fields.FirstOrDefault(candidate => candidate.Name.Equals(field.Key, StringComparison.OrdinalIgnoreCase))?.Kind ?? "Unclassified"), field.Value))
-            .Concat((row.Empty ?? []).Select(name => new JobTrainingSetAnswer(new JobTrainingSetField(name, type.Fields.FirstOrDefault(candidate => candidate.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Id, name, type.Fields.FirstOrDefault(candidate => candidate.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Kind ?? "Unclassified"), "")))
+        // Each answer is the person's, a correction where the stored reading said otherwise.
+        JobTrainingSetAnswer Answer(string name, string value)
+        {
+            var read = stored.Fields.FirstOrDefault(field => field.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            var kind = (read?.Value ?? "").Trim().Equals(value.Trim(), StringComparison.Ordinal) ? "field-value-verified" : "field-value-correction";
+            return new JobTrainingSetAnswer(name, value, null, null, "person", kind, null, read?.Value, read?.Confidence, null);
+        }
+        var answers = (row.Fields ?? new Dictionary<string, string>()).Select(field => Answer(field.Key, field.Value))
+            .Concat((row.Empty ?? []).Select(name => Answer(name, "")))
             .ToList();
         var planned = type.Fields.Where(field => !field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)).ToList();
         // Complete only when the type has no line-items fields and every field is answered, either

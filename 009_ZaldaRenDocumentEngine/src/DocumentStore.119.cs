@@ -369,7 +369,7 @@ internal sealed partial class DocumentStore
     {
         QueueTypeRemovalBackgroundWork(jobId, "recipe-re-check", () =>
         {
-            RefreshScalarRecipeReadings(jobId, fieldName: null, stale: null);
+            RefreshScalarRecipeReadings(jobId, null, null);
             return Task.CompletedTask;
         });
     }
