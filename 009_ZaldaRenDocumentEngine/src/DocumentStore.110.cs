@@ -233,7 +233,7 @@ internal sealed partial class DocumentStore : IDisposable
                             if (unreadableBatch == batchId) throw new JsonException(cause.Message, cause);
                         // Only the first document recorded for this batch is taken. A document
                         // with no entry for this batch adds nothing.
-                        var document = part.Documents.FirstOrDefault(item => item.BatchId == batchId).Document;
+                        var document = part.Documents.FirstOrDefault(item => item.Item1 == batchId).Item2;
                         if (document != null) documents.Add(document);
                     }
             }
@@ -249,7 +249,7 @@ internal sealed partial class DocumentStore : IDisposable
             .SelectMany(part => part.Strangers)
             .OrderByDescending(stranger => stranger.Rowid)
             .Take(ConfirmationWaitMilliseconds)
-            .Select(stranger => stranger.Stranger));
+            .Select(stranger => stranger.Row));
     }
 
     internal SuggestionSnapshotHandle? ReadSuggestionSnapshotForTests(string jobId)
@@ -302,9 +302,9 @@ internal sealed partial class DocumentStore : IDisposable
     {
         var snapshot = (SuggestionMiningSnapshot)handle.Snapshot;
         return $"{snapshot.FieldValues.Count} verified values, {snapshot.BatchResults.Count} batches " +
-            $"({snapshot.BatchResults.Sum(DocumentCountOf)} documents), " +
+            $"({snapshot.BatchResults.Sum(row => row.Result.Documents.Count)} documents), " +
             $"{snapshot.BoundaryObservations.Count} boundary rows " +
-            $"({snapshot.BoundaryObservations.Count(IsRuledOn)} ruled on, " +
+            $"({snapshot.BoundaryObservations.Count(row => row.VerifiedStart is not null)} ruled on, " +
             $"{ReadVerifiedOpenings(snapshot.BoundaryObservations).Count} of them with header terms to cluster), " +
             $"{snapshot.LineItemCorrections.Count} table corrections";
     }

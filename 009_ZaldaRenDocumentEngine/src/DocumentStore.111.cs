@@ -355,8 +355,8 @@ internal sealed partial class DocumentStore : IDisposable
         {
             if (!trace) return;
             var total = clock.ElapsedMilliseconds;
-            CaptureWork.TraceCallsTrace.WriteLine(
-                $"{traceId} SQL RefreshJobSuggestions {clock.Elapsed} path={jobId} phase={phase} phaseMs={total - previous} totalMs={total}");
+            EngineLog.Write(
+                $"{EngineLogTerm.Word(traceId)} SQL RefreshJobSuggestions {clock.Elapsed} path={EngineLogTerm.Word(jobId)} phase={EngineLogTerm.Word(phase)} phaseMs={total - previous} totalMs={total}");
             previous = total;
         }
         Mark("gate-wait-start");

@@ -186,7 +186,7 @@ internal sealed partial class DocumentStore : IDisposable
             // A value format whose rule this engine no longer materialises would promise patches
             // the processor has nowhere to record; one it never exposed has none to promise.
             if (kind == "field-format" && !FieldFormatStillSupported(null, job,
-                reader.GetString(11), operatorGenerated: false))
+                reader.GetString(11), allowAutomaticReplacement: false))
                 continue;
 
             // Like the value format: a decodable barcode family whose recipe this engine no
@@ -231,6 +231,41 @@ internal sealed partial class DocumentStore : IDisposable
         }
 
         return suggestions;
+    }
+
+    /// <summary>
+    /// The type name a document-type suggestion proposes, and whether that name is only the
+    /// reader's guess; no label for other kinds or a payload that cannot be read.
+    /// </summary>
+    private static (string? Label, bool IsGuess) ProposedLabelOf(string kind, string? payload)
+    {
+        if (kind != "document-type" || string.IsNullOrWhiteSpace(payload)) return (null, false);
+        try
+        {
+            var proposal = JsonSerializer.Deserialize<DocumentTypeSuggestionPayload>(
+                payload, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            return string.IsNullOrWhiteSpace(proposal?.ProposedName)
+                ? (null, false)
+                : (proposal.ProposedName.Trim(), proposal.NamedByReader);
+        }
+        catch (JsonException)
+        {
+            return (null, false);
+        }
+    }
+
+    /// <summary>The member documents the evidence lists by id, or null when it lists none.</summary>
+    private static IReadOnlyList<string>? EvidenceMemberIds(string? evidenceJson)
+    {
+        if (string.IsNullOrWhiteSpace(evidenceJson)) return null;
+        using var evidence = TryReadSuggestionDetailJson(evidenceJson);
+        var root = evidence?.RootElement;
+        if (root?.ValueKind == JsonValueKind.Object && root.Value.TryGetProperty("memberDocumentIds", out var members))
+            root = members;
+        if (root?.ValueKind != JsonValueKind.Array) return null;
+        var ids = root.Value.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.String)
+            .Select(item => item.GetString()!).ToArray();
+        return ids.Length > 0 ? ids : null;
     }
 
     /// <summary>
@@ -501,15 +536,15 @@ internal sealed partial class DocumentStore : IDisposable
 
     public JobSuggestionApplyResult ApplyJobAdjustment(string jobId, string suggestionId, string? proposedNameOverride = null, IReadOnlyList<string>? excludedMemberIds = null, IReadOnlyList<string>? keptFieldNames = null)
     {
-        // Operator adjustments always check for stale candidates and never refine the operator
-        // example.
+        // Operator adjustments are never self-applied and always go through the operator's
+        // decision.
         return ApplyJobSuggestion(
             jobId,
             suggestionId,
-            refineOperatorExample: false,
+            selfApplied: false,
             proposedNameOverride,
             excludedMemberIds,
-            checkStaleCandidates: true,
+            requireOperatorDecision: true,
             keptFieldNames);
     }
 }

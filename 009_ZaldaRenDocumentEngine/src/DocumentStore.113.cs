@@ -154,7 +154,7 @@ WHERE job_id = $jobId AND candidate_id = $candidateId
         // cannot be overwritten by a stale copy.
         var target = ApplySuggestionPayload(before, candidate, proposedNameOverride, suggestedFields);
         if (candidate.Suggestion.Kind == "field-format" &&
-            !FieldFormatStillSupported(transaction, before, candidate.PayloadJson, harden: false))
+            !FieldFormatStillSupported(transaction, before, candidate.PayloadJson, allowAutomaticReplacement: false))
         {
             throw new InvalidDataException(
                 "This format no longer fits your confirmed values. It was not applied. " +

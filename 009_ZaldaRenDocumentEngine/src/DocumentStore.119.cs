@@ -106,6 +106,10 @@ internal sealed partial class DocumentStore
     /// </summary>
     internal static TimeSpan TypeRemovalForegroundBudget { get; set; } = TimeSpan.FromSeconds(2);
 
+    // The job a type is removed from, read inside the removal's transaction.
+    private JobDefinition ReadJobForTypeRemoval(SqliteTransaction transaction, string jobId) =>
+        ReadJob(transaction, jobId) ?? throw new InvalidDataException("That job no longer exists.");
+
     internal DocumentTypeRemovalImpact PreviewDocumentTypeRemoval(string jobId, string typeId)
     {
         lock (_learningStartGate)
