@@ -31,25 +31,56 @@ internal sealed partial class DocumentStore : IDisposable
         // detected against this mark before saving.
         var resetMark = LearningResetMark(jobId);
         var evidence = LoadBarrageEvidence(jobId);
-        RemeasureOwnNames(jobId, evidence);
+        MeasureAndRecordOwnNames(jobId, evidence);
         var (job, saved, verifiedResults, _, verifiedTypes, fields, examples) = evidence;
         // The split is built from every example of every field, so a document keeps the same train
         // or test role across fields of its type.
         var split = LearningSplitFor(jobId, examples
             .SelectMany(pair => pair.Value.Select(example => 
                 new LearningSplit.Member(example.Original, 
-                    ClusterFamily(example), pair.Key.Type))));
+                    example.Source ?? "document:" + example.Original, pair.Key.Type))));
         var states = ReadFieldSearchStates(jobId);
+        // The slice an example's document falls in; documents outside the split train.
+        LearningSlice LearningSliceOf(SearchExample example) => split.GetValueOrDefault(example.Original);
+        bool IsTest(string documentId, string type) => split.GetValueOrDefault(documentId) == LearningSlice.Test;
+        List<SearchExample> TestingExamples(string type, string field) =>
+            [.. examples[(type, field)].Where(example => LearningSliceOf(example) == LearningSlice.Test)];
+        // A field none of whose examples trains can only be verified.
+        bool IsVerifyOnly(string type, string field) =>
+            !examples[(type, field)].Any(example => LearningSliceOf(example) == LearningSlice.Train);
+        string RecordedSimpleField(string id, string type, string field) =>
+            fields.FirstOrDefault(item => item.Type == type && item.Field == field).Kind ?? "text";
+        // The same field under the job's other types, of the same kind: its examples are pooled.
+        IEnumerable<(string Type, string Field)> PooledNamesAcross(string id, string type, string field) =>
+            examples.Keys.Where(key => !key.Type.Equals(type, StringComparison.OrdinalIgnoreCase)
+                && key.Field.Equals(field, StringComparison.OrdinalIgnoreCase)
+                && RecordedSimpleField(id, key.Type, key.Field).Equals(RecordedSimpleField(id, type, field), StringComparison.OrdinalIgnoreCase));
+        IEnumerable<SearchExample> ExamplesForName(string id, (string Type, string Field) name) => examples[name];
+        // What the field's confirmed answers looked like when searched; a settled field whose
+        // stamp has not moved is not searched again.
+        string SearchStamp(string id, string type, string field) =>
+            evidence.Stamps.GetValueOrDefault((type, field)) ?? "0:";
+        (string, string, string) SeenKey(string id, string type, string field) =>
+            (id, type.ToUpperInvariant(), field.ToUpperInvariant());
+        void MarkSearchStarted(string id, string type, string field)
+        {
+            lock (_barrageSeen) _barrageSeen.TryAdd(SeenKey(id, type, field), "0:");
+        }
+        bool ShouldSearchField(string id, string type, string field)
+        {
+            lock (_barrageSeen)
+                return _barrageSeen.GetValueOrDefault(SeenKey(id, type, field)) != SearchStamp(id, type, field);
+        }
         // Fields that can be trained come before verify-only ones; within those, fields with more
         // testing examples, then more training examples, then more examples overall go first, so
         // the budget reaches the richest fields before it runs out.
         var order = examples
-            .OrderBy(item => split.IsVerifyOnly(item.Key.Type,
+            .OrderBy(item => IsVerifyOnly(item.Key.Type,
                                                 item.Key.Field))
-            .ThenByDescending(item => split.TestingExamples(
+            .ThenByDescending(item => TestingExamples(
                 item.Key.Type, item.Key.Field).Count)
             .ThenByDescending(item => item.Value.Count(example =>
-                !split.IsTest(example.Original, item.Key.Type)))
+                !IsTest(example.Original, item.Key.Type)))
             .ThenByDescending(item => item.Value.Count)
             .ToList();
         var reports = new List<RuleSearchReport>();
@@ -59,12 +90,14 @@ internal sealed partial class DocumentStore : IDisposable
             List<(string DocumentType, string Field, FieldSearchState State)>();
         // Only fields with testing examples count toward the budget share; when none exist the
         // lookup snapshot is not opened at all.
-        var budgeted = order.Count(item => split.TestingExamples(
+        var budgeted = order.Count(item => TestingExamples(
             item.Key.Type, item.Key.Field).Count > 0);
         // The clock restarts here so evidence loading and ordering do not eat into the search
         // budget.
         started.Restart();
         using var lookups = budgeted > 0 ? OpenLookupSnapshotPlanQuietly(jobId) : null;
+        // The job's lookup delivery for a field, when it has one.
+        Func<string, string>? Limit(string type, string field) => LookupDelivery(lookups, job, type, field);
         var searched = new List<((string JobId, string DocumentType, string Field) Scope, string Stamp)>();
         var errors = 0;
         var premised = 0;
@@ -130,12 +163,11 @@ internal sealed partial class DocumentStore : IDisposable
                 decision = RuleSearch.TrainAndDecide(
                     Keyed(usedExamples, lookups, job, documentType, field, verifiedResults),
                     LearningSliceOf, kind, rulesInForce,
-                    FavouredFormForTests ?? adoptedFieldValues.GetValueOrDefault(
-                        (documentType.ToUpperInvariant(), field.ToUpperInvariant())),
-                    FieldRuleTrainingBudgetForTests ?? TrainingBudget.OfTime(fieldBudget),
-                    yield, Limit(documentType, field),
-                    example => IsTestExample(jobId, split, states,
-                                             documentType, field, example));
+                    budget: FieldRuleTrainingBudgetForTests ?? TrainingBudget.OfTime(fieldBudget),
+                    yield: yield,
+                    resume: states.GetValueOrDefault((documentType.ToUpperInvariant(), field.ToUpperInvariant())),
+                    isTest: example => IsTestExample(split, example),
+                    initial: Limit(documentType, field));
                 report = decision.Outcome;
             }
             catch (Exception exception) when (exception is not OutOfMemoryException and not OperationCanceledException)
