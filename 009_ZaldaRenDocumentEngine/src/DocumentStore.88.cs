@@ -234,22 +234,21 @@ internal sealed partial class DocumentStore : IDisposable
             resolvedDocuments.Add(freshDocument with
             {
                 Pages = readablePages,
-                Fields = new(freshDocument.Fields.Select(field => field with
+                Fields = [.. freshDocument.Fields.Select(field => field with
                 {
-                    PageNumber = pageNumbers.TryGetValue(field.PageNumber, out var page)
-                        ? page : field.PageNumber
-                })),
-                ValidationFindings = new(freshDocument.ValidationFindings.Select(finding => finding with
+                    EvidencePageNumber = pageNumbers.TryGetValue(field.EvidencePageNumber, out var page)
+                        ? page : field.EvidencePageNumber
+                })],
+                ValidationFindings = [.. freshDocument.ValidationFindings.Select(finding => finding with
                 {
-                    PageNumber = finding.PageNumber is { } page &&
-                        pageNumbers.TryGetValue(page, out var number)
-                            ? number : finding.PageNumber
-                })),
-                LineItems = new(freshDocument.LineItems.Select(item => item with
+                    PageNumbers = finding.PageNumbers?.Select(page =>
+                        pageNumbers.TryGetValue(page, out var number) ? number : page).ToList()
+                })],
+                LineItems = [.. freshDocument.LineItems.Select(item => item with
                 {
                     PageNumber = pageNumbers.TryGetValue(item.PageNumber, out var page)
                         ? page : item.PageNumber
-                })),
+                })],
                 ConfirmedAsWhole = false
             });
         }

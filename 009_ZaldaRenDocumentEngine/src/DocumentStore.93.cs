@@ -204,16 +204,16 @@ FROM correction_events WHERE job_id = $j AND json_valid(metadata_json) AND json_
             // A recorded capture takes precedence over the import, legacy and live rules below.
             if (capture.TryGetValue(id, out var row))
             {
-                dates[id] = new DocumentFacts(DocumentFacts.ParseDate(row.On, zone), row.Source, name);
+                dates[id] = new DocumentFacts(DocumentFacts.ParseDate(row.On, zone), row.Source, name, false);
                 continue;
             }
             // Imported and legacy documents carry no date; live arrivals take their batch's date.
             if (corrected.Contains(id) || SourceSeparation.NormalizeKind(document.Pages[0].SourceKind) == "legacy")
-                dates[id] = new DocumentFacts(null, null, name);
+                dates[id] = new DocumentFacts(null, null, name, false);
             else if (DocumentFacts.ArrivedLive(document.Pages))
                 dates[id] = new DocumentFacts(batchOf.TryGetValue(id, out var arrived) && batchDate.TryGetValue(arrived, out var on)
-                    ? DocumentFacts.ParseDate(on, zone) : null, "arrival", name, Arrived: true);
-            else dates[id] = new DocumentFacts(null, null, name);
+                    ? DocumentFacts.ParseDate(on, zone) : null, "arrival", name, Live: true);
+            else dates[id] = new DocumentFacts(null, null, name, false);
         }
         return dates;
     }
