@@ -314,13 +314,13 @@ internal sealed partial class DocumentStore : IDisposable
         // runs outside SQLite's serialization point.
         List<(string PreviewPath, string Type, PageResult Verdict, bool IsTarget, string GridKey)> pages
             = FirstPagesWithVerdictOfUnlocked(jobId, includeLegacyCandidates);
-        IReadOnlyDictionary<string, string> types = ConfiguredTypes(jobId);
+        var types = ConfiguredTypes(jobId);
         cancellationToken.ThrowIfCancellationRequested();
         Phase("read-snapshot", pages.Count);
 
         var preparedMarks = new LayoutFingerprint.PreparedMarks(pages.Select(page => page.Verdict), bars.Marks);
         Phase("prepare-marks", pages.Count);
-        LayoutInheritance inherited;
+        InheritedLayouts? inherited;
         using (Guard inheritanceGuard = Enter(nameof(ReplayLayoutRouteCore)))
         {
             inherited = InheritedLayoutsOf(jobId, null);
