@@ -147,6 +147,9 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
+    // How long a queued rebuild waits before each pass, so confirmations arriving together are learned once.
+    private const int LayoutThinkMilliseconds = 250;
+
     private bool TryQueueLayoutIndexRebuild(
         string jobId,
         string confirmationsKey,
@@ -182,17 +185,15 @@ internal sealed partial class DocumentStore : IDisposable
                         // The delay before each build lets further confirmations gather into one
                         // pass.
                         await System.Threading.Tasks.Task
-                            .Delay(TimeSpan.FromMilliseconds(LayoutRepository.LayoutThinkMilliseconds))
+                            .Delay(TimeSpan.FromMilliseconds(LayoutThinkMilliseconds))
                             .ConfigureAwait(false);
-                        using Guard guard = Enter(nameof(TryQueueLayoutIndexRebuild) + "#background");
-                        long through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
-                        BuildLayoutIndexUnlocked(
-                            jobId,
-                            confirmationsKey,
-                            ConfirmationsIn(confirmationsKey),
-                            documentCount,
-                            ownerPid,
-                            admittedForceFull);
+                        long through;
+                        using (Enter(nameof(TryQueueLayoutIndexRebuild) + "#background"))
+                            through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
+                        // A pass that need not be full first tries to absorb the new confirmations,
+                        // as RebuildLayoutIndexNow does; the whole job is learned when it cannot.
+                        if (admittedForceFull || TryAbsorbConfirmations(jobId) is null)
+                            BuildLayoutIndexNow(jobId, confirmationsKey, documentCount);
                         // Another pass runs only while newer work is owed; declining releases the slot.
                         if (!_layoutRebuilds.ContinueIfOwed(jobId, through, out admittedForceFull))
                         {
