@@ -185,9 +185,19 @@ internal sealed partial class DocumentStore : IDisposable
             return ReadLayoutRuntimeRoutesUnshared(jobId);
         // Concurrent readers of the same job share one unshared read, taken under the read gate,
         // rather than each reading on its own.
-        return _routesReadings.Read(jobId, () => _readGate.Enter(),
+        return _routesReadings.Read(jobId, () => EnterRead(),
             () => ReadLayoutRuntimeRoutesUnshared(jobId), LayoutRoutesReaderForTests);
     }
+
+    /// <summary>The layout routes read on the caller's own turn: the runtime index and its maps.</summary>
+    private (LayoutIndex Index,
+            IReadOnlyDictionary<string, IReadOnlyList<LayoutFieldMap>> Fields,
+            IReadOnlyDictionary<string, LayoutTableMapper.TableMap> Tables,
+            IReadOnlyDictionary<string, LayoutNumericTableMapper.NumericMap> NumericTables,
+            IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> Descriptions)
+        ReadLayoutRuntimeRoutesUnshared(string jobId) =>
+        (ReadLayoutIndex(jobId)!, ReadLayoutFieldMaps(jobId), ReadLayoutTableMaps(jobId),
+            ReadLayoutNumericTableMaps(jobId), ReadLayoutLineItemDescriptionMaps(jobId));
 
     /// <summary>Learn rows proving this sender's column model from printed totals and corrections.</summary>
     public IReadOnlyList<SenderRuleReport> LearnSenderRules(string jobId)
