@@ -35,7 +35,7 @@ internal sealed partial class DocumentStore : IDisposable
             : [];
         byte[] confirmedHash;
         JobDefinition? confirmationJob;
-        (string Path, string Fingerprint)[]? protection;
+        BatchCorrectionProtection? protection;
         IReadOnlyDictionary<string, string>? confirmationFingerprints;
         if (projectedSnapshot is not null)
         {
@@ -134,7 +134,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // Older unchanged rows may prove the immediately prior revision. Generic workstation or owner
                 // assignment updates that revision's hash before this engine can replay through both proofs.
                 if (sealedRevisions.TryGetValue(revision.Id, out var prior)
-                    && TryCaptureDocumentConfirmationProof(confirmationJob, prior) is { } priorProof)
+                    && TryCaptureDocumentConfirmationProof(confirmationJob, prior, false) is { } priorProof)
                 {
                     // When the prior sealed revision still satisfies the stored fingerprint, it
                     // replaces the new revision outright. This keeps the confirmed identity
@@ -235,7 +235,7 @@ internal sealed partial class DocumentStore : IDisposable
                     ? freshProjectedRevision != projectedSnapshot.Revision
                     : !CryptographicOperations.FixedTimeEquals(previousHash, freshHash))
                 || (!correctionStampMatches
-                    && (!SameBatchCorrectionProtection(protection, ReadBatchCorrectionProtection(jobId, previous.BatchId, writing))
+                    && (!SameBatchCorrectionProtection(protection!, ReadBatchCorrectionProtection(jobId, previous.BatchId, writing))
                         || !SameConfirmationFingerprints(confirmationFingerprints!, ReadDocumentConfirmationFingerprints(jobId, previous.BatchId, writing)))))
             {
                 throw new BatchChangedWhilePreservingException("The job, batch, or its corrections changed while reviewed pages were being proved. Try again.");
@@ -423,6 +423,27 @@ internal sealed partial class DocumentStore : IDisposable
     /// committed hash against that snapshot. That deliberately permits a background import
     /// projection while refusing a manual edit already durable before the attempt.
     /// </summary>
+    // Preserves reviewed work with no projected snapshot: the batch is read and proved as it stands.
+    private ProcessResult PreserveReviewedState(string jobId, ProcessResult previous, ProcessResult reprocessed,
+        bool forOperator = false) =>
+        PreserveReviewedStateCore(jobId, previous, reprocessed, null, forOperator);
+
+    /// <summary>
+    /// The batch's corrections as one stamp: how many there are and the newest row, so a
+    /// correction recorded or taken away changes it.
+    /// </summary>
+    private static string ReadCorrectionStamp(Microsoft.Data.Sqlite.SqliteTransaction transaction, string jobId, string batchId)
+    {
+        using var command = transaction.Connection!.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COUNT(*), COALESCE(MAX(rowid), 0) FROM correction_events WHERE job_id = $job AND batch_id = $batch;";
+        command.Parameters.AddWithValue("$job", jobId);
+        command.Parameters.AddWithValue("$batch", batchId);
+        using var reader = command.ExecuteReader();
+        reader.Read();
+        return $"{reader.GetInt64(0)}:{reader.GetInt64(1)}";
+    }
+
     public ProcessResult PreserveReviewedReprocessState(string jobId, ProcessResult openingSnapshot, ProcessResult reprocessedSnapshot, bool forOperator = false)
     {
         // The save readings are warmed before preparation. Preparation and the preserving write
