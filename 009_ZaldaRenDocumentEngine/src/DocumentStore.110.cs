@@ -252,6 +252,14 @@ internal sealed partial class DocumentStore : IDisposable
             .Select(stranger => stranger.Row));
     }
 
+    // A batch's documents as the mining parts keep them: the first document recorded under each id.
+    private static BatchResultRow AsThePartsKeepIt(BatchResultRow row) =>
+        row with { Result = row.Result with { Documents = [.. row.Result.Documents.DistinctBy(document => document.Id)] } };
+
+    // A batch whose documents each appear again later under the same id.
+    private static BatchResultRow WithLaterSameIdDocuments(BatchResultRow row) =>
+        row with { Result = row.Result with { Documents = [.. row.Result.Documents, .. row.Result.Documents] } };
+
     internal SuggestionSnapshotHandle? ReadSuggestionSnapshotForTests(string jobId)
     {
         var snapshot = ReadSuggestionMiningSnapshot(jobId, false);

@@ -277,7 +277,7 @@ internal sealed partial class DocumentStore : IDisposable
                     // Up to three attempts in all, waiting 200 ms and then 400 ms; a third
                     // InvalidOperationException escapes and stops the call, leaving the earlier
                     // sets applied.
-                    result = ApplyGroundTruthSet(jobId, chunk.Key, new GroundTruthSet(Entries: acc), forOperator);
+                    result = ApplyGroundTruthSet(jobId, chunk.Key, new GroundTruthSet(Answers: acc), forOperator);
                 }
                 catch (InvalidOperationException) when (attempts < 3)
                 {
