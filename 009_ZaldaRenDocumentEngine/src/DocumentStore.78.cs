@@ -44,6 +44,14 @@ internal sealed partial class DocumentStore : IDisposable
       .Select(route => (route.LayoutId, route.FieldName, route.Examples.Count))];
   }
 
+  // One reading of the learning panel's parts as text, so a kept reading and a full one compare as strings.
+  private string DescribeLearningPanelPart((int Experiments, int Documents, int Lines) tableUse,
+    IReadOnlyList<(string, string, int)> fieldEvidence, LearningCapabilityReport capability) =>
+    $"tables {tableUse.Experiments}/{tableUse.Documents}/{tableUse.Lines}; fields "
+    + string.Join(",", fieldEvidence.OrderBy(item => item.Item1, StringComparer.Ordinal)
+        .ThenBy(item => item.Item2, StringComparer.Ordinal).Select(item => $"{item.Item1}:{item.Item2}={item.Item3}"))
+    + "; capability " + JsonSerializer.Serialize(capability, _json);
+
   internal (string, string) DescribeLearningPanelPartsForTests(string jobId)
   {
     IReadOnlyList<LayoutSnapshotEntry> entries = ParsedLayoutEntries(jobId);
