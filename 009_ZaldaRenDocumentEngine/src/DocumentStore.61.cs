@@ -222,6 +222,14 @@ internal sealed partial class DocumentStore : IDisposable
         return job;
     }
 
+    // Whether AI-reviewed answers teach is read into every derived part; a save that flips it
+    // makes the job's derivations start over.
+    private void RestartDerivationsIfTeachingChanged(SqliteTransaction transaction, JobDefinition? prior, JobDefinition saved)
+    {
+        if (prior?.LearningStance?.AiReviewTeachingStoppedAt == saved.LearningStance?.AiReviewTeachingStoppedAt) return;
+        ForgetDerivations(_documentDerivations, key => key.Job == saved.Id);
+    }
+
     private void RejectUnresolvedAcceptedContentCentralJobShapeChange(
         SqliteTransaction transaction,
         JobDefinition requested)
