@@ -542,6 +542,22 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
+    /// The receipt of the layout tuning this job adopted, when the tuning in force is an adopted
+    /// one and the index was built under it; null otherwise. Read on the writer connection, whose
+    /// gate the caller holds.
+    /// </summary>
+    private LayoutImprovementReceipt? ReadLayoutImprovementReceipt(string jobId, LayoutTuning tuning, string builtAt)
+    {
+        if (tuning == LayoutTuning.InForce) return null;
+        using var command = _connection.CreateCommand();
+        command.CommandText = "SELECT MAX(adopted_at) FROM job_layout_tuning WHERE job_id = $jobId;";
+        command.Parameters.AddWithValue("$jobId", jobId);
+        return command.ExecuteScalar() is string adoptedAt && string.CompareOrdinal(builtAt, adoptedAt) >= 0
+            ? new LayoutImprovementReceipt(jobId, adoptedAt)
+            : null;
+    }
+
+    /// <summary>
     /// Reads the usable snapshot for the engine's in-memory publication slot.
     /// The header is read first; the full index is rebuilt only when the memo
     /// no longer matches it.
