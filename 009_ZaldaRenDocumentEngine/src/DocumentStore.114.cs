@@ -64,9 +64,37 @@ internal sealed partial class DocumentStore : IDisposable
 
         JobDefinition? job = null;
         (string Id, JobDocumentTypeDefinition? Type)[] types = [];
-        TableEvidenceRead? evidence = null;
-        TableTruthRead? truthParts = null;
+        DocumentParts<TableEvidencePart>? evidence = null;
+        DocumentParts<TableTruthPart>? truthParts = null;
         TableTruthRead? truth = null;
+        // Reads the job, its eligible types, and the table truth and evidence parts on one
+        // snapshot. True also when there is nothing to read; false when the parts could not be
+        // read under the given cold-load rule.
+        bool ReadLeases(SqliteTransaction transaction, ColdLoad cold)
+        {
+            var connection = transaction.Connection!;
+            // Results are cleared first so a run that returns early never leaves parts from an
+            // earlier run.
+            truthParts = null;
+            evidence = null;
+            job = ReadJob(transaction, jobId);
+            if (job is null) return true;
+            var activeJob = job;
+            // A type id gets its definition only when TableEvidenceEligible accepts it; otherwise
+            // the entry stays with a null type.
+            types = [.. typeIds(activeJob).Select(id => (id, TableEvidenceEligible(activeJob,
+                activeJob.DocumentTypes.SingleOrDefault(x => x.Id == id))
+                    ? activeJob.DocumentTypes.Single(x => x.Id == id) : null))];
+            if (!types.Any(item => item.Type is not null)) return true;
+            truthParts = ReadSideTableTruthParts(connection, transaction, jobId, cold);
+            if (truthParts is null) return false;
+            evidence = DeriveKept(connection, transaction, jobId, "read:table-evidence", "",
+                (_, loadTransaction, documents) => LoadTableEvidenceParts(loadTransaction, jobId, documents),
+                cold, ["batch_documents", "document_type_observations", "field_value_observations",
+                    "learning_retired_observations", "correction_events", "table_prediction_observations"],
+                false);
+            return evidence is not null;
+        }
         // The leases are read once under the read gate; when that read is refused, a private
         // snapshot connection reads them after the gate has been released.
         bool leased;
