@@ -133,9 +133,10 @@ internal sealed partial class DocumentStore : IDisposable
         var learned = LearnedTypeNamesOf(jobId, _readConnection, null,
             () => EnterRead());
         var parts = LayoutEvidenceDerivation(jobId);
-        // One part without backing makes the whole answer come from the full evaluation, never a
-        // mix of the two.
-        if (parts.Parts.Values.Any(part => part.BackedBy == null))
+        // One part without backing (confirmed rows whose model could not be read, or a read that
+        // resolved another document) makes the whole answer come from the full evaluation, never
+        // a mix of the two.
+        if (parts.Parts.Values.Any(part => part.OtherIdentity || part.Confirmed.Count > 0 && !part.Read))
         {
             if (IncrementalDerivations) CountPanelPartsLoaded("fallback:layout-field-evidence", null);
             // A part without backing falls back to the full evaluation.
@@ -145,7 +146,7 @@ internal sealed partial class DocumentStore : IDisposable
         var evidenceDocuments = new HashSet<string>(StringComparer.Ordinal);
         // Rows are folded in rowid order so that, when a document id repeats, the page number from
         // the highest rowid wins.
-        foreach (var row in parts.Parts.Values.SelectMany(part => part.Rows).OrderBy(row => row.Rowid))
+        foreach (var row in parts.Parts.Values.SelectMany(part => part.Confirmed).OrderBy(row => row.RowId))
         {
             pageNumberOf[row.DocumentId] = row.FirstPageNumber;
             if (row.Verified && !string.IsNullOrWhiteSpace(learned.For(row.DocumentType, row.DocumentTypeId)))
@@ -159,7 +160,7 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var (documentId, part) in parts.Parts)
             if (part.Untaught.Count > 0)
                 retiredFields[documentId] = new HashSet<string>(part.Untaught, StringComparer.OrdinalIgnoreCase);
-        HashSet<string> removedFields;
+        HashSet<(string TypeId, string FieldId)> removedFields;
         using (Guard _ = EnterRead()) removedFields = RemovedFieldIds(jobId, _readConnection, null);
         var result = new List<(string PageLayout, string FieldName, int Evidence)>();
         foreach (var entry in entries)
@@ -167,16 +168,16 @@ internal sealed partial class DocumentStore : IDisposable
             // Entries whose member and mark lists differ in length are skipped entirely.
             if (entry.Members == null || entry.Members.Count != entry.Marks.Count) continue;
             // Only documents that verified with a learned type name count, and only when their
-            // derived type id matches the layout entry's.
+            // derived type id resolves to the layout entry's type name.
             var members = entry.Members.Where(evidenceDocuments.Contains)
                 .Select(id => (Id: id, First: parts.Parts[id]))
-                .Where(member => member.First.DocumentTypeId == entry.DocumentTypeId)
+                .Where(member => learned.TypeOf(entry.DocumentType, member.First.DocumentTypeId ?? "") is not null)
                 .ToList();
             if (members.Count == 0) continue;
-            var firstPageNumbers = members.ToDictionary(member => member.Id, member => member.First.FirstPageNumber);
+            var firstPageNumbers = members.ToDictionary(member => member.Id, member => pageNumberOf[member.Id]);
             // Field names group case-insensitively, so "Total" and "total" from two documents give
             // one field with a count of 2; the first spelling seen becomes the key.
-            foreach (var field in members.SelectMany(member => member.First.Fields)
+            foreach (var field in members.SelectMany(member => member.First.Fields ?? [])
                          .GroupBy(field => field.Name, StringComparer.OrdinalIgnoreCase))
                 result.Add((entry.Id, field.Key, field.Count()));
         }
@@ -355,7 +356,8 @@ internal sealed partial class DocumentStore : IDisposable
         // The second argument records whether a model was found; a part built without one has null
         // type id and fields.
         return new LayoutEvidencePart(built, model != null, model?.DocumentTypeId,
-            model != null ? model.Fields.Select(field => new LayoutEvidenceField(field.Name)).ToList() : null,
+            model != null ? model.Fields.Select(field => new LayoutEvidenceField(field.Name, field.FieldId ?? "",
+                field.FieldKind ?? "", !string.IsNullOrWhiteSpace(field.Value), field.Verified, field.EvidencePageNumber)).ToList() : null,
             foreign);
     }
 }
