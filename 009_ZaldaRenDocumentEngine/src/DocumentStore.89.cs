@@ -474,6 +474,14 @@ internal sealed partial class DocumentStore : IDisposable
             "document type removed, read again",StringComparison.Ordinal)
            ||document.DocumentTypeVerified);
 
+    /// <summary>
+    /// A document unfiled when its type was removed that still waits for a person to pick its type
+    /// again: neither its type nor the whole document has been confirmed since.
+    /// </summary>
+    internal static bool AwaitsRemovedTypeRepick(DocumentResult document) =>
+        string.Equals(document.DocumentTypeSource, "document type removed", StringComparison.Ordinal)
+        && !document.DocumentTypeVerified && !document.ConfirmedAsWhole;
+
     private BatchCorrectionProtection ReadBatchCorrectionProtection(
         string jobId,string batchId,SqliteTransaction? transaction=null){
         using var command=(transaction?.Connection??_connection).CreateCommand();
