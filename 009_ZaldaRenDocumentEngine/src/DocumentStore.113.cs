@@ -15,6 +15,23 @@ namespace ZaldaRen.DocumentEngine;
 /// </summary>
 internal sealed partial class DocumentStore : IDisposable
 {
+    /// <summary>
+    /// Applies an adopted boundary lesson to open work, after its decision committed. A failure
+    /// there is logged and leaves the work for a later pass: it cannot undo the decision.
+    /// </summary>
+    internal BoundaryLessonOpenWork? ApplyBoundaryLessonSafely(string jobId, string decisionId, bool confirmed = false)
+    {
+        try
+        {
+            return ApplyBoundaryLessonToOpenWork(jobId, decisionId, forOperator: confirmed);
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException)
+        {
+            EngineFailureLog.Handled(EngineFailureSite.BoundaryLessonOpenWork, failure);
+            return null;
+        }
+    }
+
     public JobSuggestionApplyResult ApplyJobSuggestion(
         string jobId, string suggestionId,
         bool selfApplied = false, string? proposedNameOverride = null,
