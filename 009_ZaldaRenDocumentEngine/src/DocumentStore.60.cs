@@ -612,6 +612,33 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     internal static bool IsHostHold(string cause) => cause is not null && HostHoldCauses.Contains(cause);
 
+    /// <summary>
+    /// Active documents parked as not read, in store order and at most <paramref name="limit"/>:
+    /// where each stands, its cause, and since when a host holds it (empty when none does).
+    /// </summary>
+    private IReadOnlyList<(string JobId, string BatchId, string DocumentId, string Cause, string HoldSince)>
+        ListNotReadDocuments(int limit)
+    {
+        using var guard = EnterRead();
+        using var command = _readConnection.CreateCommand();
+        command.CommandText = """
+            SELECT job_id, batch_id, document_id, json_extract(document_json, '$.notReadCause'),
+                   COALESCE(json_extract(document_json, '$.hostHold.since'), '')
+            FROM batch_documents
+            WHERE workflow_state = 'active' AND json_valid(document_json)
+              AND json_extract(document_json, '$.notReadCause') IS NOT NULL
+            ORDER BY rowid
+            LIMIT $limit;
+            """;
+        command.Parameters.AddWithValue("$limit", limit);
+        using var reader = command.ExecuteReader();
+        var documents = new List<(string, string, string, string, string)>();
+        while (reader.Read())
+            documents.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2),
+                Convert.ToString(reader.GetValue(3), System.Globalization.CultureInfo.InvariantCulture)!, reader.GetString(4)));
+        return documents;
+    }
+
     public IReadOnlyList<HostHoldEntry> ListHostHolds(string causePrefix) =>
         ListNotReadDocuments(10000)
             .Where(item => IsHostHold(item.Cause) && item.Cause.StartsWith(causePrefix, StringComparison.Ordinal))
