@@ -106,6 +106,130 @@ internal sealed partial class DocumentStore
     /// </summary>
     internal static TimeSpan TypeRemovalForegroundBudget { get; set; } = TimeSpan.FromSeconds(2);
 
+    /// <summary>
+    /// What removing a type will do, worked out inside the removal's transaction: the type's
+    /// documents (whose learning retires), the active ones not yet exported by batch (which are
+    /// unfiled and move to Review), and the counts the operator confirms. A type whose name
+    /// another type shares is blocked, as for Reset learning: its name-keyed learning would
+    /// reach the other type.
+    /// </summary>
+    private TypeRemovalPlan PlanTypeRemoval(SqliteTransaction transaction, JobDefinition job,
+        JobDocumentTypeDefinition type)
+    {
+        var documents = SelectTypeDocuments(transaction, job.Id, type.Id, type.Name);
+        var activeByBatch = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+        int toReview = 0, exported = 0, confirmed = 0, toRepick = 0, withValues = 0;
+        using (var command = _connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = """
+                SELECT d.batch_id, d.document_id, COALESCE(d.document_type_verified, 0),
+                       EXISTS (SELECT 1 FROM document_exports e
+                               WHERE e.batch_id = d.batch_id AND e.document_id = d.document_id),
+                       EXISTS (SELECT 1 FROM field_value_observations o
+                               WHERE o.job_id = d.job_id AND o.document_id = d.document_id
+                                 AND o.verified_value IS NOT NULL)
+                FROM batch_documents d
+                WHERE d.job_id = $job AND d.workflow_state = 'active'
+                  AND d.document_id IN (SELECT value FROM json_each($documents));
+                """;
+            command.Parameters.AddWithValue("$job", job.Id);
+            command.Parameters.AddWithValue("$documents", JsonSerializer.Serialize(documents));
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                var typeConfirmed = reader.GetInt64(2) != 0;
+                if (typeConfirmed) confirmed++;
+                // An exported document keeps its type: what left the job is not filed again.
+                if (reader.GetInt64(3) != 0)
+                {
+                    exported++;
+                    continue;
+                }
+                toReview++;
+                if (typeConfirmed) toRepick++;
+                if (reader.GetInt64(4) != 0) withValues++;
+                if (!activeByBatch.TryGetValue(reader.GetString(0), out var batch))
+                    activeByBatch[reader.GetString(0)] = batch = new HashSet<string>(StringComparer.Ordinal);
+                batch.Add(reader.GetString(1));
+            }
+        }
+        return new TypeRemovalPlan(
+            new DocumentTypeRemovalImpact(type.Id, type.Name, job.SchemaVersion, toReview, exported, confirmed,
+                job.DocumentTypes.Count == 1, SharedTypeNameReason(job, type), toRepick, withValues),
+            documents, activeByBatch);
+    }
+
+    /// <summary>
+    /// Retires what the removed type taught, under type-removal resets: its documents' type
+    /// answers, each field's answers and its tables, and the suggestions, routes and learned rows
+    /// built on them.
+    /// </summary>
+    private void RetireRemovedTypeLearning(SqliteTransaction transaction, JobDefinition job,
+        JobDocumentTypeDefinition type, HashSet<string> documents)
+    {
+        var now = DateTimeOffset.UtcNow.ToString("O");
+        var resetId = InsertTypeRemovalReset("document-type", null, transaction, job, type, now);
+        RetireSelectedLearningEvidence(transaction, resetId, job.Id, "document-type", "", documents);
+        foreach (var field in type.Fields)
+        {
+            var scope = field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase) ? "line-items" : "field";
+            var fieldReset = InsertTypeRemovalReset(scope, scope == "field" ? field : null, transaction, job, type, now);
+            RetireSelectedLearningEvidence(transaction, fieldReset, job.Id, scope, field.Name, documents);
+            Forget(transaction, job.Id, scope, type, scope == "field" ? field : null);
+        }
+        RetireLearningSuggestions(transaction, resetId, job.Id, type, "document-type", null, wholeType: true);
+        RetireLearningRoutes(transaction, job.Id, type, "document-type", null, wholeType: true);
+    }
+
+    /// <summary>The export setup forgets the removed type: its filing rule, its route and its destination binding.</summary>
+    private void RemoveTypeFromExportSetup(SqliteTransaction transaction, string jobId, string typeId)
+    {
+        if (ReadExportSettings(_connection, transaction, jobId) is { } settings
+            && (settings.FilingPlan.Rules.Any(rule => rule.DocumentTypeId == typeId)
+                || settings.TypeRoutes.Any(route => route.DocumentTypeId == typeId)))
+        {
+            SaveExportSettingsCore(transaction, settings with
+            {
+                FilingPlan = settings.FilingPlan with
+                {
+                    Rules = [.. settings.FilingPlan.Rules.Where(rule => rule.DocumentTypeId != typeId)],
+                },
+                TypeRoutes = [.. settings.TypeRoutes.Where(route => route.DocumentTypeId != typeId)],
+            });
+        }
+        if (ReadJobDestinationBinding(transaction, jobId) is { } binding
+            && binding.DocumentTypes.Any(bound => bound.LocalDocumentTypeId == typeId))
+        {
+            SaveJobDestinationBindingCore(transaction, binding with
+            {
+                DocumentTypes = [.. binding.DocumentTypes.Where(bound => bound.LocalDocumentTypeId != typeId)],
+            });
+        }
+    }
+
+    /// <summary>
+    /// Unfiles one pending chunk of a removed type's documents in a batch. A document a person has
+    /// since filed under a live type, or that carries another type than the one removed, stays.
+    /// </summary>
+    private int UnfileRemovalChunk(SqliteTransaction transaction, JobDefinition job, string batchId,
+        IReadOnlyList<string> documentIds, IReadOnlyDictionary<string, string> documentTypeIds)
+    {
+        var unfiled = 0;
+        foreach (var documentId in documentIds)
+        {
+            if (ReadActiveDocument(transaction, job.Id, batchId, documentId) is not { Document: { } document, ActiveRowPosition: var position })
+                continue;
+            if (TypeOf(job, document) is not null
+                || document.DocumentTypeId is { Length: > 0 } typeId && typeId != documentTypeIds.GetValueOrDefault(documentId))
+                continue;
+            WriteSettledDocument(transaction, job, job.Id, batchId, documentId,
+                SettleStored(job, UnfileRemovedTypeDocument(document), position));
+            unfiled++;
+        }
+        return unfiled;
+    }
+
     // The job a type is removed from, read inside the removal's transaction.
     private JobDefinition ReadJobForTypeRemoval(SqliteTransaction transaction, string jobId) =>
         ReadJob(transaction, jobId) ?? throw new InvalidDataException("That job no longer exists.");
