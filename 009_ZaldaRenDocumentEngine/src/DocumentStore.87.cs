@@ -284,8 +284,8 @@ internal sealed partial class DocumentStore : IDisposable
         }
         var activeFrames = ReadStoredReprocessPages(openingSnapshot.BatchId);
         var removedFrames = ReadCurrentlyRemovedReprocessPages(jobId, openingSnapshot.BatchId);
-        var activePages = openingSnapshot.Documents.SelectMany(ActiveReprocessPages).ToList();
-        var hasCurrentFrameTruth = activeFrames.Any(frame => frame.State != ReprocessFrameState.Unknown);
+        var activePages = openingSnapshot.Documents.SelectMany(document => document.Pages).ToList();
+        var hasCurrentFrameTruth = activeFrames.Any(frame => frame.Frame is not null);
         var hasRemovedFrames = removedFrames.Count > 0;
         // A page number that is zero or negative anywhere means the batch predates durable page
         // numbering. A full read of every input file is allowed only when no frame state or
@@ -300,7 +300,7 @@ internal sealed partial class DocumentStore : IDisposable
             }
             // A baseline-only batch deliberately owns no line-number cursor. Do not infer scope from
             // narrower earlier output pages, which are not a durable proof of source-line numbering.
-            var fullRead = openingSnapshot.Documents.SelectMany(document => document.InputFiles)
+            var fullRead = openingSnapshot.Documents.SelectMany(document => document.SourcePaths ?? [document.SourcePath])
                 .Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             return new ReviewedReprocessPlan(fullRead, null);
         }
@@ -423,6 +423,12 @@ internal sealed partial class DocumentStore : IDisposable
     /// committed hash against that snapshot. That deliberately permits a background import
     /// projection while refusing a manual edit already durable before the attempt.
     /// </summary>
+    // The review work a document carries: its confirmed type, each confirmed field and row, and a
+    // whole-document confirmation.
+    private static int DocumentArtifactCount(DocumentResult document) =>
+        (document.DocumentTypeVerified ? 1 : 0) + (document.ConfirmedAsWhole ? 1 : 0)
+        + document.Fields.Count(field => field.Verified) + document.LineItems.Count(row => row.Verified);
+
     // Preserves reviewed work with no projected snapshot: the batch is read and proved as it stands.
     private ProcessResult PreserveReviewedState(string jobId, ProcessResult previous, ProcessResult reprocessed,
         bool forOperator = false) =>
