@@ -454,7 +454,7 @@ internal sealed partial class DocumentStore : IDisposable
             CancellationToken = cancellationToken
         }, index =>
         {
-            (string previewPath, _, PageResult _, bool _, string _) = held[index];
+            (string previewPath, _, PageResult heldPage, bool _, string _) = held[index];
             BeforeLayoutReplayFoldForTests?.Invoke(index);
             cancellationToken.ThrowIfCancellationRequested();
             // Leave-one-out. The held target is taken out of the labels and the training frames,
@@ -470,8 +470,20 @@ internal sealed partial class DocumentStore : IDisposable
                 trainingFrames, trainingLabels.Keys, trainingLabels.Keys, bars,
                 out _, out _, preparedMarks, pairLanes, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            answers[index] = LayoutFingerprint.Match(
-                gridOf[previewPath], foldDecoys, bars.Acceptance, pairLanes, cancellationToken);
+            // The held page is matched against an index of this fold's layouts alone, each named by
+            // its members' confirmed types, under the bars being replayed.
+            var foldIndex = new LayoutIndex(
+                [.. foldDecoys.Select(layout => (layout.Id, layout.DocumentType ?? "",
+                    (IReadOnlyList<string>)[.. layout.Members
+                        .Select(member => trainingLabels.GetValueOrDefault(member.DocumentId)).OfType<string>()],
+                    (IReadOnlyList<HashSet<string>>)[.. layout.Members.Select(member => member.Marks)]))],
+                foldDecoys.Where(layout => layout.Split is not null)
+                    .ToDictionary(layout => layout.Id, layout => layout.Split!, StringComparer.Ordinal),
+                foldDecoys.Where(layout => layout.Naming is not null)
+                    .ToDictionary(layout => layout.Id, layout => layout.Naming!, StringComparer.Ordinal),
+                bars);
+            var heldMatch = foldIndex.Match(heldPage);
+            answers[index] = heldMatch.LayoutId is null ? null! : heldMatch.DocumentType;
             // The counter is shared by all lanes, so it is incremented atomically before the
             // progress record is rewritten.
             Interlocked.Increment(ref completedFolds);
