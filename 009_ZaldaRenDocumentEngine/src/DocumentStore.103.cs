@@ -57,7 +57,7 @@ internal sealed partial class DocumentStore : IDisposable
             var pageOf = rows.ToDictionary(r => r.DocumentId, r => r.Page, StringComparer.Ordinal);
             var byId = wholeJob.Corpus.Rows.ToDictionary(
                 r => r.DocumentId,
-                r => (DocumentId: r.DocumentId, Cr: r.DocumentType, Page: pageOf[r.DocumentId], Accepted: r.Accepted, Head: r.Source),
+                r => (DocumentId: r.DocumentId, Cr: r.Cr, Page: pageOf[r.DocumentId], Accepted: r.Accepted, Head: r.Head),
                 StringComparer.Ordinal);
             foreach (var layout in by)
             {
@@ -152,11 +152,11 @@ internal sealed partial class DocumentStore : IDisposable
             var key = LayoutKeyOf(layout.Shared);
             if (answered.Contains(key)) continue;
             var members = layout.Members.Select(m => byId.GetValueOrDefault(m.DocumentId)).Where(p => p.DocumentId is not null)
-                .Where(p => p.Accepted && !string.IsNullOrWhiteSpace(p.DocumentType) && !IsNonAnswerTypeName(p.DocumentType)).ToList();
+                .Where(p => p.Accepted && !string.IsNullOrWhiteSpace(p.Cr) && !IsNonAnswerTypeName(p.Cr)).ToList();
             if (members.Count < 3) continue;
             // Names are trimmed and compared case-insensitively. "Invoice" and "invoice " count as
             // one name, and the first spelling seen is the one recorded.
-            var names = members.Select(p => p.DocumentType.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var names = members.Select(p => p.Cr.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // Confirmed members that disagree on the name leave the layout unnamed.
             if (names.Count != 1) continue;
             recorded.Add((key, names[0], members.Count, members.Select(p => p.DocumentId).ToList()));
