@@ -479,7 +479,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// again: neither its type nor the whole document has been confirmed since.
     /// </summary>
     internal static bool AwaitsRemovedTypeRepick(DocumentResult document) =>
-        string.Equals(document.DocumentTypeSource, ReviewState.TypeFromRemovedType, StringComparison.Ordinal)
+        document.DocumentTypeSource is ReviewState.TypeFromRemovedType or ReviewState.TypeFromRemovedTypeAnswersKept
         && !document.DocumentTypeVerified && !document.ConfirmedAsWhole;
 
     private BatchCorrectionProtection ReadBatchCorrectionProtection(
