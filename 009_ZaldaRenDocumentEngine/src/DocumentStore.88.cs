@@ -29,7 +29,7 @@ internal sealed partial class DocumentStore : IDisposable
         var openingProjection = openingSnapshot.Documents.SelectMany(document => document.Pages).ToList();
         var readProjection = reprocessedSnapshot.Documents.SelectMany(document => document.Pages).ToList();
         // The current path is taken only when every page in the opening, re-read and stored sets
-        // has positive numbers and a source path. Stored pages also need a real fingerprint, and
+        // has positive numbers and a source path. Stored pages also need their source frame, and
         // no removed page may already carry an occurrence id.
         var durableIdentityComplete =
             openingProjection.All(page =>
@@ -38,7 +38,7 @@ internal sealed partial class DocumentStore : IDisposable
                 page.Number > 0 && page.SourcePageNumber > 0 && !string.IsNullOrWhiteSpace(page.SourcePath)) &&
             activePages.All(page =>
                 page.PageNumber > 0 && !string.IsNullOrWhiteSpace(page.SourcePath) &&
-                page.SourcePageNumber > 0 && page.MemberFingerprint != "sha256:0") &&
+                page.Frame is { SourcePageNumber: > 0 }) &&
             removedPages.All(page => page.SourceOccurrenceId is null);
 
         // Legacy rows from before page removal existed do not prove which pages
@@ -265,14 +265,14 @@ internal sealed partial class DocumentStore : IDisposable
 
         var openingDocumentIds = openingSnapshot.Documents.Select(document => document.Id).ToHashSet(StringComparer.Ordinal);
         // Documents that were not in the opening snapshot, for example ones from a later
-        // acquisition, are carried over unchanged. Ordering by Index interleaves them with the
+        // acquisition, are carried over unchanged. Ordering by first page interleaves them with the
         // re-read documents.
         var retained = latest.Documents.Where(document => !openingDocumentIds.Contains(document.Id)).ToList();
-        var candidateDocuments = resolvedDocuments.Concat(retained).OrderBy(document => document.Index).ToList();
-        // Pages whose member fingerprint equals TerminalMemberFingerprint mark exported documents;
-        // no merged or retained document may reuse one of those ids.
+        var candidateDocuments = resolvedDocuments.Concat(retained).OrderBy(FirstPageNumber).ToList();
+        // Terminal pages mark exported documents; no merged or retained document may reuse one of
+        // those ids.
         var terminalDocumentIds = activePages
-            .Where(page => page.MemberFingerprint == TerminalMemberFingerprint)
+            .Where(page => page.State == ReprocessFrameState.Terminal)
             .Select(page => page.DocumentId).ToHashSet(StringComparer.Ordinal);
         if (candidateDocuments.Any(document => terminalDocumentIds.Contains(document.Id)))
         {

@@ -40,7 +40,7 @@ internal sealed partial class DocumentStore : IDisposable
                 reader.GetString(5),
                 reader.GetString(6).Equals("active",StringComparison.Ordinal)
                     ?ReprocessFrameState.Active
-                    :ReprocessFrameState.Exported));
+                    :ReprocessFrameState.Terminal));
         }
         return pages;
     }
