@@ -9,6 +9,17 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    // One value of the reader's saved state, or null when it is missing or of another kind.
+    private static string? ReaderStateString(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String
+            ? value.GetString() : null;
+    private static int? ReaderStateInt(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number
+            && value.TryGetInt32(out var number) ? number : null;
+    private static double? ReaderStateDouble(System.Text.Json.JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number
+            ? value.GetDouble() : null;
+
     internal static LayoutReaderResumeState ReadLayoutReaderResume(string folder)
     {
         string path = System.IO.Path.Combine(folder, "state.json");
@@ -47,7 +58,7 @@ internal sealed partial class DocumentStore : IDisposable
                         frames.Add(new LayoutReaderValidationPoint(
                             evaluation.Step, evaluation.Epochs, evaluation.Seconds,
                             Math.Round(evaluation.Score, 4),
-                            evaluation.Types.ToDictionary(pair => pair.Key, pair => new LayoutReaderValidationTally(pair.Value.Right, pair.Value.Total))));
+                            evaluation.Types.ToDictionary(pair => pair.Key, pair => new LayoutReaderValidationTally(pair.Value.Hits, pair.Value.Scored))));
                     }
                 }
             }
@@ -136,6 +147,9 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
+    // How long a queued rebuild waits before each pass, so confirmations arriving together are learned once.
+    private const int LayoutThinkMilliseconds = 250;
+
     private bool TryQueueLayoutIndexRebuild(
         string jobId,
         string confirmationsKey,
@@ -171,17 +185,15 @@ internal sealed partial class DocumentStore : IDisposable
                         // The delay before each build lets further confirmations gather into one
                         // pass.
                         await System.Threading.Tasks.Task
-                            .Delay(TimeSpan.FromMilliseconds(LayoutRepository.LayoutThinkMilliseconds))
+                            .Delay(TimeSpan.FromMilliseconds(LayoutThinkMilliseconds))
                             .ConfigureAwait(false);
-                        using Guard guard = Enter(nameof(TryQueueLayoutIndexRebuild) + "#background");
-                        long through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
-                        BuildLayoutIndexUnlocked(
-                            jobId,
-                            confirmationsKey,
-                            ConfirmationsIn(confirmationsKey),
-                            documentCount,
-                            ownerPid,
-                            admittedForceFull);
+                        long through;
+                        using (Enter(nameof(TryQueueLayoutIndexRebuild) + "#background"))
+                            through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
+                        // A pass that need not be full first tries to absorb the new confirmations,
+                        // as RebuildLayoutIndexNow does; the whole job is learned when it cannot.
+                        if (admittedForceFull || TryAbsorbConfirmations(jobId) is null)
+                            BuildLayoutIndexNow(jobId, confirmationsKey, documentCount);
                         // Another pass runs only while newer work is owed; declining releases the slot.
                         if (!_layoutRebuilds.ContinueIfOwed(jobId, through, out admittedForceFull))
                         {
@@ -303,13 +315,13 @@ internal sealed partial class DocumentStore : IDisposable
         // runs outside SQLite's serialization point.
         List<(string PreviewPath, string Type, PageResult Verdict, bool IsTarget, string GridKey)> pages
             = FirstPagesWithVerdictOfUnlocked(jobId, includeLegacyCandidates);
-        IReadOnlyDictionary<string, string> types = ConfiguredTypes(jobId);
+        var types = ConfiguredTypes(jobId);
         cancellationToken.ThrowIfCancellationRequested();
         Phase("read-snapshot", pages.Count);
 
         var preparedMarks = new LayoutFingerprint.PreparedMarks(pages.Select(page => page.Verdict), bars.Marks);
         Phase("prepare-marks", pages.Count);
-        LayoutInheritance inherited;
+        InheritedLayouts? inherited;
         using (Guard inheritanceGuard = Enter(nameof(ReplayLayoutRouteCore)))
         {
             inherited = InheritedLayoutsOf(jobId, null);
@@ -442,7 +454,7 @@ internal sealed partial class DocumentStore : IDisposable
             CancellationToken = cancellationToken
         }, index =>
         {
-            (string previewPath, _, PageResult _, bool _, string _) = held[index];
+            (string previewPath, _, PageResult heldPage, bool _, string _) = held[index];
             BeforeLayoutReplayFoldForTests?.Invoke(index);
             cancellationToken.ThrowIfCancellationRequested();
             // Leave-one-out. The held target is taken out of the labels and the training frames,
@@ -458,8 +470,20 @@ internal sealed partial class DocumentStore : IDisposable
                 trainingFrames, trainingLabels.Keys, trainingLabels.Keys, bars,
                 out _, out _, preparedMarks, pairLanes, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            answers[index] = LayoutFingerprint.Match(
-                gridOf[previewPath], foldDecoys, bars.Acceptance, pairLanes, cancellationToken);
+            // The held page is matched against an index of this fold's layouts alone, each named by
+            // its members' confirmed types, under the bars being replayed.
+            var foldIndex = new LayoutIndex(
+                [.. foldDecoys.Select(layout => (layout.Id, layout.DocumentType ?? "",
+                    (IReadOnlyList<string>)[.. layout.Members
+                        .Select(member => trainingLabels.GetValueOrDefault(member.DocumentId)).OfType<string>()],
+                    (IReadOnlyList<HashSet<string>>)[.. layout.Members.Select(member => member.Marks)]))],
+                foldDecoys.Where(layout => layout.Split is not null)
+                    .ToDictionary(layout => layout.Id, layout => layout.Split!, StringComparer.Ordinal),
+                foldDecoys.Where(layout => layout.Naming is not null)
+                    .ToDictionary(layout => layout.Id, layout => layout.Naming!, StringComparer.Ordinal),
+                bars);
+            var heldMatch = foldIndex.Match(heldPage);
+            answers[index] = heldMatch.LayoutId is null ? null! : heldMatch.DocumentType;
             // The counter is shared by all lanes, so it is incremented atomically before the
             // progress record is rewritten.
             Interlocked.Increment(ref completedFolds);

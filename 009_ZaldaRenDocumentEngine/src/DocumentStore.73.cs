@@ -70,8 +70,8 @@ internal sealed partial class DocumentStore : IDisposable
                     jobId,
                     route.BatchId ?? string.Empty,
                     route.Count,
-                    wait: false,
-                    ignoreDurableFence: false);
+                    false,
+                    false);
             }
             catch (Exception fallback) when (_closing || fallback is not OutOfMemoryException)
             {
@@ -105,9 +105,9 @@ internal sealed partial class DocumentStore : IDisposable
         var modelConfirmedPages = new Dictionary<string, PageResult>(StringComparer.Ordinal);
         foreach (var confirmed in confirmedPages)
         {
-            modelConfirmedPages[confirmed.DocumentId] = confirmed.Page;
-            if (confirmed.ConfirmedLayout && !string.IsNullOrWhiteSpace(confirmed.Layout))
-                confirmedLayouts[confirmed.DocumentId] = confirmed.Layout;
+            modelConfirmedPages[confirmed.DocumentId] = confirmed.FirstPage;
+            if (confirmed.Verified && !string.IsNullOrWhiteSpace(confirmed.TypeGuid))
+                confirmedLayouts[confirmed.DocumentId] = confirmed.TypeGuid;
         }
         // Row-confirmed pages are only looked up when layouts exist. A row-confirmed page for a
         // document replaces its model-confirmed page.
@@ -115,7 +115,7 @@ internal sealed partial class DocumentStore : IDisposable
         {
             foreach (var rowConfirmed in RowConfirmedPagesForUnlocked(
                          jobId, layouts, modelConfirmedPages))
-                modelConfirmedPages[rowConfirmed.DocumentId] = rowConfirmed.Page;
+                modelConfirmedPages[rowConfirmed.DocumentId] = rowConfirmed.FirstPage;
         }
 
         var plan = current.Count == 0
@@ -185,9 +185,19 @@ internal sealed partial class DocumentStore : IDisposable
             return ReadLayoutRuntimeRoutesUnshared(jobId);
         // Concurrent readers of the same job share one unshared read, taken under the read gate,
         // rather than each reading on its own.
-        return _routesReadings.Read(jobId, () => _readGate.Enter(),
+        return _routesReadings.Read(jobId, () => EnterRead(),
             () => ReadLayoutRuntimeRoutesUnshared(jobId), LayoutRoutesReaderForTests);
     }
+
+    /// <summary>The layout routes read on the caller's own turn: the runtime index and its maps.</summary>
+    private (LayoutIndex Index,
+            IReadOnlyDictionary<string, IReadOnlyList<LayoutFieldMap>> Fields,
+            IReadOnlyDictionary<string, LayoutTableMapper.TableMap> Tables,
+            IReadOnlyDictionary<string, LayoutNumericTableMapper.NumericMap> NumericTables,
+            IReadOnlyDictionary<string, LayoutLineItemDescriptionMapper.DescriptionMap> Descriptions)
+        ReadLayoutRuntimeRoutesUnshared(string jobId) =>
+        (ReadLayoutIndex(jobId)!, ReadLayoutFieldMaps(jobId), ReadLayoutTableMaps(jobId),
+            ReadLayoutNumericTableMaps(jobId), ReadLayoutLineItemDescriptionMaps(jobId));
 
     /// <summary>Learn rows proving this sender's column model from printed totals and corrections.</summary>
     public IReadOnlyList<SenderRuleReport> LearnSenderRules(string jobId)
