@@ -155,31 +155,8 @@ internal sealed partial class DocumentStore : IDisposable
         var attempted = new HashSet<string>(StringComparer.Ordinal);
         var failures = LearnerFailures(sessionId);
         var frozen = new FrozenExperiment();
-        return async (report, token) =>
-        {
-            // The loop is bounded by the failure count, so it ends even when the frozen order
-            // keeps returning keys already tried.
-            for (var checkedCount = 0; checkedCount < failures.Count; checkedCount++)
-            {
-                token.ThrowIfCancellationRequested();
-                // The check runs before each experiment, so an engine that becomes busy stops the
-                // pass without starting another read.
-                if (busy()) return null;
-                var failure = failures[frozen.NextIndex(failures, this)];
-                var requested = failure.Failure.Plan;
-                if (!attempted.Add(requested.EvidenceKey)) continue;
-                var result = await RunFormatLearningExperimentAsync(sessionId, jobId, requested, read, busy,
-                    report, token, readProduction, readerIdentity, frozen: frozen);
-                if (result.Passed) return new ReadingLearningOutcome(result.Outcome, result.ReaderCalls,
-                    SessionOutcome: result.SessionOutcome);
-                // A failed experiment that still produced a session outcome ends the pass, so that
-                // outcome is reported rather than lost.
-                if (result.SessionOutcome is not null)
-                    return new ReadingLearningOutcome(result.Outcome, result.ReaderCalls,
-                        SessionOutcome: result.SessionOutcome);
-            }
-            return null;
-        };
+        return (report, token) => LearnOneFormatAsync(sessionId, jobId, read, readProduction, readerIdentity,
+            attempted, failures, frozen, busy, report, token);
     }
 
     /// <summary>

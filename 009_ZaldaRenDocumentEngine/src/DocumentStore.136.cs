@@ -215,7 +215,7 @@ internal sealed partial class DocumentStore {
         }
         // A document-type reset may rewrite the whole stored index below, so it reads all parts;
         // the other scopes only need the layout list.
-        var (layoutIds, snapshot) = TypeLayoutIds(transaction, jobId, type, scope == "document-type" ? LayoutIndexParts.All : LayoutIndexParts.List);
+        var (layoutIds, snapshot) = TypeLayoutIds(transaction, jobId, type, scope == "document-type" ? LayoutIndexParts.Full : LayoutIndexParts.List);
         var tables = scope == "field"
             ? new[] { "layout_field_maps", "inherited_layout_field_maps" }
             : scope == "line-items"

@@ -86,7 +86,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome>>
+    internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome?>>
         TableInstructionLearningWork(
         string sessionId, string jobId, Func<bool> busy,
         Func<IReadOnlyList<PageResult>, DocumentTypeSchema,
@@ -94,63 +94,13 @@ internal sealed partial class DocumentStore : IDisposable
         Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>> reason,
         Func<string>? readerIdentity = null)
     {
-        var failures = LearnerFailures(sessionId);
+        // The attempted keys, the failures and the memo are captured once when the work is built,
+        // so each evidence key is tried at most once for the lifetime of the returned delegate.
         var attempted = new HashSet<string>(StringComparer.Ordinal);
+        var failures = LearnerFailures(sessionId);
         var memo = new LearningRuleMemo();
-        return async (report, token) =>
-        {
-            var bank = await LearningExample.BuildAsync(
-                ReadJobInputs(jobId),
-                TableLearner.Aggregate,
-                (inputs, _) => KnownTableType(jobId, inputs.Select(static row => row.DocumentType))
-                    ? LearningExample.Ready
-                    : Task.FromResult(new LearningExample(null,
-                        repair: LearningExample.ScalarAnswer)),
-                token, memo);
-            foreach (var (target, action, vote, entries, inputs) in bank.Entries)
-            {
-                if (!KnownTableType(jobId, inputs.Select(static row => row.DocumentType)))
-                    continue;
-                // Each action is tried at most once for the lifetime of the returned delegate,
-                // because the set is captured outside it and survives between runs.
-                if (!attempted.Add(action)) continue;
-                var typeId = inputs.Single().DocumentType;
-                bool busyNow;
-                // The busy callback is read under the gate lock, and a busy model skips this entry
-                // rather than waiting.
-                lock (_gate) busyNow = busy();
-                if (busyNow) continue;
-                await AbandonStaleInstructionValidationAsync(typeId);
-                var evidence = ReadTableRepairEvidence(jobId, typeId);
-                var result = await RunTableInstructionLearningAsync(
-                    sessionId, jobId, evidence, busy, read, reason, report, memo,
-                    readerIdentity, token);
-                // The first validated candidate finishes the rule and ends the run. Derivation
-                // only starts when the model is not busy, and the outcome counts one learned rule.
-                if (result.Candidate != null)
-                {
-                    report($"{target} rule validated");
-                    FinishTableRule(typeId, jobId);
-                    if (!await ModelIsBusyAsync())
-                    {
-                        await DerivationStarter();
-                        await LearningDerivationStarter();
-                    }
-                    return new ReadingLearningOutcome(1, target, action);
-                }
-                // A validation that was already recorded is not treated as a learner failure and
-                // is not abandoned.
-                if (result.Outcome != "validation-already-recorded")
-                {
-                    RecordLearnerFailure(failures, vote);
-                    await abandonInstructionValidation(typeId);
-                }
-                if (result.Reasoning != null)
-                    ProductionLearningPipeline.RecordClueAttempt(
-                        this, sessionId, jobId, vote, result.Reasoning);
-            }
-            return new ReadingLearningOutcome();
-        };
+        return (report, token) => LearnTableInstructionAsync(sessionId, jobId, busy, read, reason, report,
+            memo, readerIdentity, token, attempted, failures);
     }
 
     /// Runs one coherent trial family from its original pages. Training may
@@ -231,7 +181,7 @@ internal sealed partial class DocumentStore : IDisposable
             // different pages than the plan chose.
             if (plan.PageFingerprints.Where(pair => documents.ContainsKey(pair.Key))
                 .Any(pair => !originals.Pages.TryGetValue(pair.Key, out var pages)
-                    || !DocumentPageFingerprint.MatchesInOrder(pair.Value, pages)))
+                    || !pages.SequenceEqual(pair.Value, StringComparer.OrdinalIgnoreCase)))
                 throw new InvalidDataException("Table instruction originals changed after planning.");
             using (Enter("RunTableInstructionLearningAsync"))
             {
@@ -269,18 +219,15 @@ internal sealed partial class DocumentStore : IDisposable
                     SourcePages = document.Originals
                 });
             }
-            var receiptPlan = new DedicatedFieldPlan(key, table.Name, "line-items",
-                evidence.Type.Name, table.ReadingInstruction, [], [], [],
-                DedicatedSchemaKey(evidence.Type));
             // When the current guidance already reads every training table correctly, no reasoning
             // runs and the result only records how many baseline reads were made.
             if (examples.All(example => LearningRuleReasoning.Matches(
                     example.PredictedValue, example.ConfirmedValue, "line-items")))
             {
-                return Completed(new ProductionInstructionResult("current-training-correct", null, [], null, 0) with
+                return new ProductionInstructionResult("current-training-correct", null, [], null, 0) with
                 {
                     TrainingBaselineReads = examples.Count
-                });
+                };
             }
             var reasoning = await LearningRuleReasoning.DevelopAsync(
                 new(evidence.Type.Name, table.Name, "line-items",
@@ -291,9 +238,7 @@ internal sealed partial class DocumentStore : IDisposable
                 reason,
                 (_, _, _) => throw new InvalidOperationException("Table training requires a typed proposal."),
                 token,
-                (document, proposal, cancel) =>
-                    TableGuidanceProposal.EvaluateProductionFeedbackAsync(
-                        receiptPlan, proposal, documents[document], cancel));
+                ReadPlannedTrainingAsync);
             var result = await ProductionInstructionExperiment.RunAsync(
                 schema, table.Id,
                 training.Select(static y => y.DocumentId).ToArray(),
@@ -305,8 +250,7 @@ internal sealed partial class DocumentStore : IDisposable
                 reasoning.Candidates.Select(static candidate => candidate.Instruction).ToArray(),
                 (document, experiment, cancel) => read(
                     documents[document].Originals, experiment, cancel),
-                (document, pages, cancel) => TableAssetStore.RequireResolvableAsync(
-                    sessionId, document, pages, cancel),
+                ReserveFinalsAsync,
                 token,
                 documents.ToDictionary(static pair => pair.Key,
                     static pair => (IReadOnlyList<LineItemRow>)pair.Value.Truth.Rows), null,
@@ -314,7 +258,7 @@ internal sealed partial class DocumentStore : IDisposable
             result = result with { Reasoning = reasoning, TrainingBaselineReads = examples.Count };
             await originals.RequireUnchangedAsync(token);
             lock (_gate) using (Enter("RunTableInstructionLearningAsync")) { }
-            if (result.Validation == null) return Completed(result);
+            if (result.Validation == null) return result;
             var collateral = new List<TableRepairReplay.ScalarCollateralScore>();
             // The challenger differs from the current schema only in marking the line-item field
             // required. Collateral reads compare the two on the same pages.
@@ -377,6 +321,31 @@ internal sealed partial class DocumentStore : IDisposable
                     result, _ => { }, token, evidence.Type.Id))
                 return result with { Outcome = "validation-already-recorded" };
             return result;
+
+            // A training document read under a typed proposal: its instruction and, when it
+            // carries one, its table reading plan replace the table field's own.
+            async Task<LearningRuleFeedback> ReadPlannedTrainingAsync(string documentId,
+                LearningRuleProposal proposal, CancellationToken cancel)
+            {
+                var reading = await read(documents[documentId].Originals, schema with
+                {
+                    Fields = [.. schema.Fields.Select(field => field.Id == table.Id
+                        ? field with { ReadingInstruction = proposal.Instruction,
+                            TableReadingPlan = proposal.TableReadingPlan ?? field.TableReadingPlan }
+                        : field)]
+                }, cancel);
+                return new(LearningRuleReasoning.TableValue(reading.Document.LineItems), []);
+            }
+
+            // The final documents and their leased pages are reserved for the winner before they
+            // are read, under the same key the validation is later completed with.
+            Task<bool> ReserveFinalsAsync(string winner, IReadOnlyList<string> ids, CancellationToken cancel)
+            {
+                using (Enter("RunTableInstructionLearningAsync"))
+                    return Task.FromResult(ReserveInstructionValidation(sessionId, jobId, table.Id, key, winner,
+                        ids.Select(id => new BarcodeFinalSource(id, fingerprints[id])).ToArray(), cancel,
+                        ids.ToDictionary(id => id, id => originals.Pages[id], StringComparer.Ordinal)));
+            }
         }
         finally { originals?.Dispose(); }
     }

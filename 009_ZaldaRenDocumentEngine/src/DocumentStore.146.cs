@@ -194,6 +194,10 @@ WHERE job_id=$job AND batch_id=$batch AND document_id=$document
                     if (stamp != TableRepairContextStamp(jobId) || readerStamp != readerIdentity?.Invoke())
                         throw new DedicatedLearningYieldException();
                 }, stamp, adopt, readerStamp);
+
+            // The description map of the layout the first page matches, under the routes read above.
+            LayoutLineItemDescriptionMapper.DescriptionMap? ReadingMaps(IReadOnlyList<PageResult> pages) =>
+                pages.Count == 0 ? null : TableRepairDescriptionMap(layouts?.Match(pages[0]), maps);
         }
         finally { lookups?.Dispose(); }
     }

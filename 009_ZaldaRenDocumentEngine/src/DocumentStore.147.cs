@@ -116,9 +116,9 @@ internal sealed partial class DocumentStore : IDisposable
             if (collateral.Any(x => x.RegressedFields > 0 || x.NewFindings > 0)) result = result with { Outcome = "collateral-held" };
             await originals.RequireUnchangedAsync(token); token.ThrowIfCancellationRequested();
             // When adopting, publishing runs inside the same transaction as the validation record.
-            // A false return from publishing throws, so neither the validation nor the adoption is
+            // A refused publication throws, so neither the validation nor the adoption is
             // kept. A false return from validation means the record already existed.
-            if (!CompleteTableRepairValidationCore(sessionId, jobId, table.Id, key, champion, result, token, evidence, () => token.ThrowIfCancellationRequested(), adopt ? (transaction, selected) => { if (!PublishTableRepairCore(sessionId, jobId, type.Id, table.Id, key, selected, confirmSession: false, transaction: transaction)) throw new InvalidDataException("The current reading context no longer owns this table learning."); } : null))
+            if (!CompleteTableRepairValidationCore(sessionId, jobId, table.Id, key, champion, result, token, evidence, () => token.ThrowIfCancellationRequested(), adopt ? (transaction, selected) => PublishTableRepair(transaction, jobId, type.Id, table.Id, key, selected) : null))
             return new TableRepairLearningResult("validation-already-recorded", proposals, result);
         }
         return new TableRepairLearningResult(result.Outcome, proposals, result);

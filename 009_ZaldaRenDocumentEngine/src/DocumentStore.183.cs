@@ -22,8 +22,11 @@ internal sealed partial class DocumentStore : IDisposable
     /// neither been measured under the current reading context and reader nor been held.
     /// </summary>
     /// <param name="busy">True while other work is waiting for the reader.</param>
-    public async Task<ReadingLearningOutcome> LearnOneFormatAsync(Func<bool> busy,
-        Action<string> report, CancellationToken token)
+    public async Task<ReadingLearningOutcome?> LearnOneFormatAsync(string sessionId, string jobId,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<BarcodeBlindReading>> read,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<ProductionLearningReading>>? readProduction,
+        Func<string>? readerIdentity, HashSet<string> attempted, LearnerFailureLedger failures, FrozenExperiment frozen,
+        Func<bool> busy, Action<string> report, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
         // Other work is already waiting for the reader: yield to it.
@@ -61,8 +64,8 @@ internal sealed partial class DocumentStore : IDisposable
             try
             {
                 result = await RunFormatLearningExperimentAsync(
-                    sessionId, jobId, plan, read, busy, report, token, readProduction, readerIdentity,
-                    retained, frozen);
+                    jobId, plan, frozen, busy, report, read, token, readerIdentity, sessionId,
+                    readProduction, retained);
             }
             catch (Exception interrupted) when (interrupted is not DedicatedLearningYieldException)
             {
@@ -142,12 +145,12 @@ internal sealed partial class DocumentStore : IDisposable
                 + $"site={EngineLogTerm.Word(siteType?.DeclaringType?.Name ?? siteType?.Name ?? "unknown")} "
                 + $"line={(site?.GetFileLineNumber() ?? 0)}");
             // A fault that is not held is still marked attempted, so this session does not pick
-            // the same candidate again; the Retryable flag is set only for IOException.
+            // the same candidate again; the operational-failure flag is set only for IOException.
             attempted.Add(key);
             return new ReadingLearningOutcome(
                 false,
                 "Kept the current format for " + plan.Field + "; the comparison could not safely finish.",
-                Retryable: failure is IOException) { Measured = false };
+                failure is IOException) { Measured = false };
         }
     }
 }

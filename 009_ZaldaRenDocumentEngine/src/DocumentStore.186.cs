@@ -10,7 +10,8 @@ namespace ZaldaRen.DocumentEngine;
 internal sealed partial class DocumentStore : IDisposable
 {
     private async Task<ReadingLearningOutcome?> LearnTableRequirementAsync(string sessionId, string jobId, Func<bool> busy, Func<IReadOnlyList<PageResult>, DocumentTypeSchema, TableRepairReadingContext,
-        CancellationToken, Task<TableRepairExperiment.Reading>> read, Action<string> report, Func<string>? readerIdentity, CancellationToken token)
+        CancellationToken, Task<TableRepairExperiment.Reading>> read, Action<string> report, Func<string>? readerIdentity, CancellationToken token,
+        HashSet<string> requirementLearningAttempted, LearnerFailureLedger learningFailures)
     {
         token.ThrowIfCancellationRequested();
         if (busy()) throw new DedicatedLearningYieldException();
@@ -48,7 +49,7 @@ internal sealed partial class DocumentStore : IDisposable
         try
         {
             var result = await RunTableRepairLearningWithContextAsync(sessionId, jobId, learning.Type.Id, read,
-                busy, report, token, reuseStaleAfterSuccess: true, readerIdentity: readerIdentity);
+                busy, report, token, readerIdentity: readerIdentity);
             // The key is recorded only after the run returns, so a yield or caller cancellation
             // leaves the evidence untried and it is picked again.
             requirementLearningAttempted.Add(key!);
@@ -88,7 +89,8 @@ internal sealed partial class DocumentStore : IDisposable
     private async Task<ReadingLearningOutcome?> LearnTableInstructionAsync(string sessionId, string jobId, Func<bool> busy,
         Func<IReadOnlyList<PageResult>, DocumentTypeSchema, CancellationToken, Task<ProductionLearningReading>> read,
         Func<LearningRuleRequest, CancellationToken, Task<LearningRuleProposals>> reason, Action<string> report,
-        LearningRuleMemo memo, Func<string>? readerIdentity, CancellationToken token)
+        LearningRuleMemo memo, Func<string>? readerIdentity, CancellationToken token,
+        HashSet<string> requirementLearningAttempted, LearnerFailureLedger learningFailures)
     {
         TableRepairEvidence? learning = null;
         string? key = null, requestIdentity = null;
