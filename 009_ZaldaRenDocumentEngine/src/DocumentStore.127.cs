@@ -32,6 +32,22 @@ internal sealed partial class DocumentStore : IDisposable
             pages = CanonicalItems(basis.UsedPages),
         }, _json);
 
+    /// <summary>One text per observation key: candidate and location joined by a unit separator.</summary>
+    private static string ObservationKey((string CandidateId, string Location) key) =>
+        key.CandidateId + "\u001F" + key.Location;
+
+    /// <summary>Document and layout keys in ordinal order, each with its items sorted.</summary>
+    private static IEnumerable<object> CanonicalItems(
+        IReadOnlyDictionary<(string DocumentId, string LayoutId), HashSet<string>> items) =>
+        items.OrderBy(pair => pair.Key.DocumentId, StringComparer.Ordinal)
+            .ThenBy(pair => pair.Key.LayoutId, StringComparer.Ordinal)
+            .Select(pair => new
+            {
+                document = pair.Key.DocumentId,
+                layout = pair.Key.LayoutId,
+                items = pair.Value.Order(StringComparer.Ordinal),
+            });
+
     /// <summary>
     /// Sources and duplicates are sorted; cohorts and rows keep the order given, so callers must
     /// supply types in a stable order for the text to repeat.
@@ -181,8 +197,7 @@ internal sealed partial class DocumentStore : IDisposable
             || result.ReaderCalls != searched.Count * (result.Search.Count + 1)
             + finalDocuments.Count * 2
             || result.Search.Any(candidate =>
-                candidate.TableReadingPlan?.AllowsKnownScalarFields != true
-                && candidate.InputFieldIds.Any(measuredFields.Contains))
+                candidate.InputFieldIds.Any(measuredFields.Contains))
             || result.Search.Any(candidate => !candidate.NewlyCorrectedFieldIds
                 .All(measuredFields.Contains))
             || !tableTarget
@@ -297,6 +312,18 @@ internal sealed partial class DocumentStore : IDisposable
         token.ThrowIfCancellationRequested();
         transaction.Commit();
         return completed;
+
+        // A measurement improves when it passes the experiment's own rule for its target: the
+        // table rule for a table, the field rule otherwise.
+        bool PriorityImprovement(BarcodeReplayMeasurement measured) => tableTarget
+            ? ProductionInstructionExperiment.PassesTable(measured)
+            : BarcodeFieldExperiment.Passes(measured, fieldId);
+
+        // The documents a measurement read: those with an answer and those with a scored table.
+        HashSet<string> DocumentKeys(BarcodeReplayMeasurement measured) =>
+            measured.Answers.Select(answer => answer.DocumentId)
+                .Concat(measured.Tables?.Select(table => table.Cells.DocumentId) ?? [])
+                .ToHashSet(StringComparer.Ordinal);
     }
 
     public (JobTemplateFile Template, JobTemplates.ExportNotes Notes) ExportJobTemplate(
