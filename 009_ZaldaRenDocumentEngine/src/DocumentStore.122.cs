@@ -78,7 +78,7 @@ WHERE d.job_id=$job AND json_type(f.value,'$.instructionRead')='object';
             var matched = validations
                 .Where(candidate => candidate.Document == rows.GetString(1)
                     && candidate.Field == rows.GetString(2)
-                    && candidate.Instruction == receipt.Instruction
+                    && candidate.Instruction == receipt.InstructionSha256
                     && candidate.At <= receipt.ReadAt)
                 .OrderByDescending(candidate => candidate.At)
                 .Select(candidate => (string?)candidate.Experiment)
@@ -207,7 +207,7 @@ WHERE d.job_id=$job AND json_type(f.value,'$.instructionRead')='object';
             RequireLearningExperimentOwner(sessionId, jobId, transaction);
             // The reservation holds the serialized candidate, so this must serialize identically
             // for the string comparison to match.
-            var candidate = JsonSerializer.Serialize(new FieldFormatCandidate("field-format", result.Winner), _json);
+            var candidate = JsonSerializer.Serialize(new { kind = "field-format", candidate = result.Winner }, _json);
             string reservationId;
             using (var owner = _connection.CreateCommand())
             {
@@ -288,5 +288,5 @@ UPDATE learning_barcode_reservations SET result_json=$result,completed_at=$at WH
         => DeriveKept(connection, transaction, jobId, "read:table-truth", "",
             (loadConnection, loadTransaction, documents) =>
                 LoadTableTruthParts(loadConnection, loadTransaction, jobId, documents),
-            cold, ["correction_events", RetiredEventsSource]);
+            cold, ["correction_events", RetiredEventsSource], false);
 }

@@ -34,11 +34,11 @@ internal sealed partial class DocumentStore : IDisposable
             // entered again.
             if (guarded)
             {
-                OwnLearningExperiment(transaction: null, jobId, sessionId);
+                RequireLearningExperimentOwner(sessionId!, jobId, null!);
                 return;
             }
             using (Enter(nameof(RunFormatLearningExperimentAsync)))
-                OwnLearningExperiment(transaction: null, jobId, sessionId);
+                RequireLearningExperimentOwner(sessionId!, jobId, null!);
         }
         CancelIfStopped();
         string? productionContext = null;
@@ -58,8 +58,9 @@ internal sealed partial class DocumentStore : IDisposable
             transaction.Rollback();
             // The caller's plan is replaced by the stored one for the same field. A missing plan
             // means the confirmed evidence changed and the run stops.
-            var evidence = ReadDedicatedFieldPlans(jobId, includeSource: true);
-            requested = evidence.SingleOrDefault(plan => plan.FieldId == requested.FieldId)
+            var evidence = ReadDedicatedFieldPlans(jobId, true, false);
+            requested = evidence.SingleOrDefault(plan => plan.Field == requested.Field
+                    && plan.DocumentType == requested.DocumentType)
                 ?? throw new InvalidOperationException("The confirmed format evidence changed.");
             type = ReadJobTypeForExperiment(jobId, requested);
             // Without a production reader, only barcode comparison coverage can be checked, and
@@ -73,7 +74,7 @@ internal sealed partial class DocumentStore : IDisposable
             // An operator refusal is recorded as a result, so the refusal shows up the same way as
             // any other outcome.
             if (FormatChangeRefused(null, jobId, type.Fields.Single(
-                field => string.Equals(field.Name, requested.FieldName, StringComparison.OrdinalIgnoreCase)).Id))
+                field => string.Equals(field.Name, requested.Field, StringComparison.OrdinalIgnoreCase)).Id))
             {
                 var refused = new FieldFormatExperimentResult(
                     "operator-refused", null, [], null, 0);
@@ -85,7 +86,7 @@ internal sealed partial class DocumentStore : IDisposable
         // missing, adoption is refused and nothing is recorded. When independent originals are too
         // few, that outcome is recorded.
         var independent = await ReadIndependentReadingPlanAsync(
-            jobId, requested, () => CancelIfStopped(), token, originalSourcesChanged: false, coverage: coverage);
+            jobId, requested, () => CancelIfStopped(), token, coverage: coverage);
         if (coverage.RefusesAdoption)
             return new FieldFormatExperimentResult("originals-missing", null, [], null, 0);
         if (independent is null)
@@ -101,7 +102,7 @@ internal sealed partial class DocumentStore : IDisposable
         IReadOnlyList<FieldFormatCandidate> candidates;
         using (Enter(nameof(RunFormatLearningExperimentAsync)))
         {
-            target = type.Fields.Single(field => string.Equals(field.Id, requested.FieldId, StringComparison.Ordinal));
+            target = type.Fields.Single(field => string.Equals(field.Name, requested.Field, StringComparison.OrdinalIgnoreCase));
             candidates = BuildFieldFormatCandidates(
                 target, requested, IsAutomaticallyOwnedFormat(null, jobId, type.Id, target));
         }
@@ -113,7 +114,7 @@ internal sealed partial class DocumentStore : IDisposable
         }
         // The target is looked up again from the type because the candidate lookup above ran under
         // the lock, and this value is the one used in later steps.
-        target = type.Fields.Single(field => string.Equals(field.Id, requested.FieldId, StringComparison.Ordinal));
+        target = type.Fields.Single(field => string.Equals(field.Name, requested.Field, StringComparison.OrdinalIgnoreCase));
         var documentType = ToDocumentTypeSchema(type);
         var originals = new Dictionary<string, DocumentResult>(StringComparer.Ordinal);
         var fingerprints = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -157,9 +158,7 @@ internal sealed partial class DocumentStore : IDisposable
             scoredTruth = ScoredTruthIdentity(scoredTruth)
         }, _json))));
         var barcodeFinalSources = requested.Validation
-            .Select(row => new BarcodeFinalSource(
-                    row.DocumentId, requested.FieldId, row.BatchId,
-                    fingerprints[row.DocumentId], row.Value))
+            .Select(row => new BarcodeFinalSource(row.DocumentId, fingerprints[row.DocumentId]))
             .ToArray();
         var productionFinalPages = tableTrial?.FinalPages(requested.Validation.Select(row => row.DocumentId).ToArray());
         var resumed = BeginFrozen(
@@ -230,23 +229,23 @@ UNION ALL SELECT 1 FROM learning_barcode_final_sources WHERE job_id=$job AND fie
             scoredTruth,
             candidates,
             (documentId, schema, ct) => read(originals[documentId].Pages, schema, ct),
-            async (candidate, rows, ct) =>
+            (candidate, ids, ct) =>
             {
-                // A candidate passes only if every row passes. When a table trial exists, each row
-                // is also checked against pages normalized for that candidate.
-                foreach (var row in rows)
-                {
-                    var document = originals[row];
-                    var normalizedPages = tableTrial is null
-                        ? null
-                        : await tableTrial.MaterializeAsync(document, candidate, documentType, ct);
-                    var accepted = RowPassesField(
-                        target.Kind, target.Constraints, candidate.Value,
-                        document.ResolvedFieldRecords,
-                        normalizedPages?.Select(page => page.ResolvedFieldRecords).ToArray());
-                    if (!accepted) return false;
-                }
-                return true;
+                // The final set is reserved for the winner before it is read. A resumed pass takes
+                // over its own unfinished reservation; a fresh reservation seals the frozen
+                // experiment to it.
+                using var guard = Enter(nameof(RunFormatLearningExperimentAsync));
+                RequireOwnership(guarded: true);
+                var finals = barcodeFinalSources.Where(row => ids.Contains(row.DocumentId)).ToArray();
+                var pages = tableTrial?.FinalPages(ids);
+                if (resumed)
+                    return Task.FromResult(OwnUnfinishedScalarReservation(sessionId!, jobId, target.Id, evidenceKey,
+                        frozen.Reservation!, JsonSerializer.Serialize(new { kind = "field-format", candidate }, _json),
+                        finals, pages ?? new Dictionary<string, IReadOnlyList<string>>()));
+                var reserved = ReserveFormatValidation(sessionId!, jobId, target.Id, evidenceKey, candidate, finals, ct, pages);
+                if (reserved && ScalarReservationId(sessionId!, jobId, target.Id, evidenceKey) is { } reservation)
+                    frozen.Seal(reservation);
+                return Task.FromResult(reserved);
             }, token,
             readProduction is null
                 ? null
@@ -304,8 +303,12 @@ UNION ALL SELECT 1 FROM learning_barcode_final_sources WHERE job_id=$job AND fie
             // validation.
             if (!CompleteFormatValidationCore(
                     sessionId, jobId, target.Id, evidenceKey, result,
-                    transaction => measured.Require(
-                        this, transaction, jobId, "format adoption"), token))
+                    transaction =>
+                    {
+                        if (!MeasuredEvidenceUnchanged(transaction, jobId, measured))
+                            throw new InvalidOperationException(
+                                "Confirmed format evidence changed before adoption.");
+                    }, token))
                 return result with { Outcome = "validation-already-recorded" };
         }
         finally { foreach (var source in sources) source.Dispose(); }
