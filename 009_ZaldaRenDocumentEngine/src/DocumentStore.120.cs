@@ -253,7 +253,7 @@ internal sealed partial class DocumentStore : IDisposable
                     {
                         try
                         {
-                            pair.ReadSaveReadings(jobId, reading, wholeJob, SaveReadingPart.Batches, touched);
+                            pair.ReadSaveReadings(jobId, reading, wholeJob, SaveReadingPart.Rules, touched);
                         }
                         catch (Exception exc)
                         {
@@ -751,7 +751,6 @@ WHERE job_id=$job AND batch_id NOT IN (SELECT value FROM json_each($skipped));",
         coldBatches = [];
         wholeJob = false;
         keptAhead = false;
-        bool ahead = false;
         string? definition = ReadJobJson(transaction, jobId);
         if (definition == null)
         {
@@ -793,26 +792,28 @@ WHERE job_id=$job AND batch_id NOT IN (SELECT value FROM json_each($skipped));",
         /// addition, and what the ledger below the job's newest row yields;
         /// rebuilt for the transaction's own snapshot, so each question after
         /// the first is lookup rather than query.
-        Dictionary<(LedgerCursor Newest, string Name, bool Added), bool> journalSays = [];
-        LedgerCursor? viewNewest = null;
-        string? currentContext = null;
+        LedgerFreshness freshness = new()
+        {
+            ledgerContext = ledgerContext, store = this, jobId = jobId, jobJson = definition,
+            transaction = transaction, connection = connection, journalSays = [],
+        };
         /// A lot compares the batch's valid pages, so a schema or index edit
         /// changes its name's answer while no journal row moves: what the
         /// editor saves moves the effective context first, and every batch of
         /// the job is then cold.
-        wholeJob = cachedJob.Any(pair => EnsureDerivationMove(connection, transaction, jobId, definition, ledgerContext, pair, journalSays, ref viewNewest, ref currentContext, ref ahead));
+        wholeJob = !cachedJob.All(freshness.IsFreshEntry);
         foreach (KeyValuePair<string, Dictionary<string, string>?> readAheadBatch in readAheadCached)
         {
             string batch = readAheadBatch.Key;
             Dictionary<string, string>? cachedBatch = readAheadBatch.Value;
             if (cachedBatch == null
-                || cachedBatch.Any(pair => EnsureDerivationMove(connection, transaction, jobId, definition, ledgerContext, pair, journalSays, ref viewNewest, ref currentContext, ref ahead)))
+                || !cachedBatch.All(freshness.IsFreshPair))
             {
                 coldBatches.Add(batch);
             }
         }
 
-        keptAhead = ahead;
+        keptAhead = freshness.ahead;
         return wholeJob || coldBatches.Count > 0;
     }
 
