@@ -9,6 +9,7 @@ internal sealed partial class DocumentStore : IDisposable
 {
     private sealed partial class PageNumberLookup
     {
+        public BoundaryReplayStream stream = null!;
         internal bool HasPage(int number) => stream.Pages.Any(page => page.Number == number);
     }
 
@@ -542,5 +543,33 @@ internal sealed partial class DocumentStore : IDisposable
         public JobDocumentTypeDefinition? schema;
         public DocumentTypeSchema? shapes;
         public ConfirmedDocumentRevalidator revalidator = null!;
+
+        /// <summary>
+        /// A field read again under its configured kind and expected format. A verified field, or
+        /// one the schema no longer configures, stands as it is; a changed reading marks the
+        /// document touched and counts one cleared field.
+        /// </summary>
+        internal FieldResult RevalidateField(FieldResult field)
+        {
+            if (field.Verified || field.Value is null) return field;
+            shapes ??= ToDocumentTypeSchema(schema!);
+            var shape = shapes.Fields.FirstOrDefault(item => field.FieldId is not null
+                ? item.Id == field.FieldId
+                : item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
+            if (shape is null) return field;
+            var interpretation = DocumentPipeline.ApplyExpectedFormat(
+                FieldValueInterpreter.Interpret(shape.Kind, field.Value), field.Value, shape);
+            if (interpretation.CanonicalValue == field.CanonicalValue
+                && interpretation.Status == field.ValidationStatus
+                && interpretation.Message == field.ValidationMessage) return field;
+            revalidator.touched = true;
+            revalidator.context.cleared++;
+            return field with
+            {
+                CanonicalValue = interpretation.CanonicalValue,
+                ValidationStatus = interpretation.Status,
+                ValidationMessage = interpretation.Message,
+            };
+        }
     }
 }

@@ -49,6 +49,8 @@ internal sealed partial class DocumentStore : IDisposable
 		Active,
 		Terminal,
 		Removed,
+		/// <summary>A frame whose re-read has not settled yet.</summary>
+		Pending,
 	}
 
 	private enum Resettled
