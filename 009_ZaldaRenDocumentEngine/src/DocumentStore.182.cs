@@ -32,8 +32,8 @@ internal sealed partial class DocumentStore : IDisposable
                 using var lifecycle = store.JobOperations == null
                     ? null
                     : await store.JobOperations.EnterAsync(
-                            jobId, trusted: false,
-                            reason: "QueueTypeRemovalBackgroundWork");
+                            jobId, foreground: false,
+                            caller: "QueueTypeRemovalBackgroundWork");
                 using var _ = store.JobDates(jobId);
                 // Work is skipped once the store starts closing, so shutdown does not start new
                 // removal work.
@@ -54,6 +54,28 @@ internal sealed partial class DocumentStore : IDisposable
                 updateActivity?.Dispose();
             }
         }
+    }
+
+    /// <summary>
+    /// A document filed under a removed type, unfiled: no type, the removed one kept as the
+    /// original prediction, its "Document type" field cleared, and the removal named as the source.
+    /// </summary>
+    private static DocumentResult UnfileRemovedTypeDocument(DocumentResult document)
+    {
+        var clearing = new TypeFieldClearing();
+        return document with
+        {
+            DocumentType = "Unclassified document",
+            DocumentTypeId = null,
+            DocumentTypeSchemaVersion = 0,
+            DocumentTypeConfidence = 0,
+            DocumentTypeVerified = false,
+            DocumentTypeSource = ReviewState.TypeFromRemovedType,
+            DocumentTypeOriginalPrediction = document.DocumentTypeOriginalPrediction ?? document.DocumentType,
+            DocumentTypeOriginalConfidence = document.DocumentTypeOriginalConfidence ?? document.DocumentTypeConfidence,
+            ConfirmedAsWhole = false,
+            Fields = [.. document.Fields.Select(clearing.Clear)],
+        };
     }
 
     private sealed class RemovedTypeIdMatch
@@ -264,17 +286,17 @@ internal sealed partial class DocumentStore : IDisposable
                             var rescored = document with
                             {
                                 DocumentTypeConfidence = confidence,
-                                TypeShapeAgreement = expected
-                            };
-                            // Only unverified "Document type" fields take the new confidence;
-                            // verified ones keep what the user confirmed.
-                            rescored.Fields = [.. document.Fields.Select(field =>
+                                TypeShapeAgreement = expected,
+                                // Only unverified "Document type" fields take the new confidence;
+                                // verified ones keep what the user confirmed.
+                                Fields = [.. document.Fields.Select(field =>
                                     field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase) && !field.Verified
                                     ? field with
                                     {
                                         Confidence = confidence
                                     }
-                                    : field)];
+                                    : field)]
+                            };
                             return rescored;
                         }).ToList();
                     if (touched.Count == 0)
