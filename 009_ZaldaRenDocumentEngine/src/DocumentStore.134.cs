@@ -169,7 +169,8 @@ internal sealed partial class DocumentStore : IDisposable
                 var hardValidationPin = field.ReadText &&
                     dedicated is not null &&
                     dedicated.Training.Concat(dedicated.Search).Concat(dedicated.Validation)
-                        .Any(IsHardValidationPin);
+                        .Any(example => productionSpent.Contains((type.Name.Trim().ToUpperInvariant(),
+                            field.Name.ToUpperInvariant(), example.DocumentId)));
                 if (hardValidationPin)
                     areaEligibility = areaEligibility with { HoldReason =
                         "More fresh confirmed examples are needed before another reading comparison." };
@@ -216,5 +217,21 @@ internal sealed partial class DocumentStore : IDisposable
                     .ToDictionary(group => group.Key, group => group.Select(pair => pair.Key.Document).Distinct(StringComparer.Ordinal).Count(), StringComparer.OrdinalIgnoreCase),
                 fields.Where(pair => scalarTargets.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value));
         }
+    }
+
+    /// <summary>
+    /// The job's confirmed page pairs: how many were confirmed as a document start and how many
+    /// as a continuation.
+    /// </summary>
+    private (int Starts, int Continuations) ReadBoundaryTeachingCounts(string jobId, SqliteTransaction? transaction)
+    {
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COALESCE(SUM(verified_start=1),0), COALESCE(SUM(verified_start=0),0)\n"
+            + "FROM boundary_observations WHERE job_id=$job AND verified_start IS NOT NULL;";
+        command.Parameters.AddWithValue("$job", jobId);
+        using var reader = command.ExecuteReader();
+        reader.Read();
+        return (reader.GetInt32(0), reader.GetInt32(1));
     }
 }

@@ -52,17 +52,17 @@ internal sealed partial class DocumentStore : IDisposable
         DedicatedFieldPlan plan, Action? checkWork, CancellationToken token, bool excludeInstructionFinals = false,
         RetainedOriginalCoverage? coverage = null)
     {
-        var evidence = await ReadReadingOriginalsAsync(jobId, plan, checkWork, token, excludeInstructionFinals,
-            coverage: coverage);
+        var evidence = await ConfirmedBarcodeSourcesAsync(plan, jobId, false, checkWork ?? (() => { }), token,
+            excludeInstructionFinals, coverage);
         var unfinishedTables = await TableUncoveredSourcesAsync(jobId, plan,
-            evidence.Fingerprints, checkWork, token);
+            evidence.Sources, checkWork ?? (() => { }), token);
         // First tries a plan restricted to unreadable sources plus tables with uncovered sources;
         // if that yields none, falls back to a plan keyed only on the uncovered tables, or on none
         // at all when every table is covered.
-        var specific = ReadingSourcePlan.Create(jobId, plan, evidence.Fingerprints,
-            evidence.UnreadableSources.Concat(unfinishedTables)
+        var specific = ReadingSourcePlan.Create(jobId, plan, evidence.Sources,
+            evidence.ConfirmedFinals.Concat(unfinishedTables)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase));
-        return specific ?? ReadingSourcePlan.Create(jobId, plan, evidence.Fingerprints,
+        return specific ?? ReadingSourcePlan.Create(jobId, plan, evidence.Sources,
             unfinishedTables.Count == 0 ? null : unfinishedTables);
     }
 
@@ -189,7 +189,7 @@ internal ReviewedAccuracyReplay ReplayReviewedScalarValues(string jobId, string 
                 };
             }
         }
-        var recipes = ReadUsingScalarRecipes(jobId, document, extend: false);
+        var recipes = ReadUsingScalarRecipes(jobId, document, false);
         foreach (var use in recipes.Reading.Uses) suggestions[use.FieldId] = use.After.Value;
         using var openLookup = OpenLookupPlan(jobId);
         var lookupApplied = openLookup is null ? recipes.Reading.Document.Fields
