@@ -150,8 +150,8 @@ internal sealed partial class DocumentStore : IDisposable
                 readerModels.Count == 0 ? null : readerModels, fastRecords.Count == 0 ? null : fastRecords,
                 confirmedShapes.Count == 0 ? null : confirmedShapes, choiceFields.Count == 0 ? null : choiceFields,
                 comparison.Count == 0 ? null : comparison, junkShapes.Count == 0 ? null : junkShapes,
-                caseRouteDeclared?.Route, learnedRows.Count == 0 ? null : learnedRows);
-        return (learned, new JobTemplates.ExportNotes(contested, notes, facts, caseRouteDeclared?.Hash));
+                caseRouteDeclared?.Row, learnedRows.Count == 0 ? null : learnedRows);
+        return (learned, new JobTemplates.ExportNotes(contested, notes, facts, caseRouteDeclared?.Bytes));
     }
 
     /// <summary>The natural keys to treat as already present for one append-only import: a row
@@ -222,7 +222,8 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // A table the file carries but this build does not declare is skipped; the default
             // tuple has a null Table.
-            var declared = JobTemplates.CarriedLearnedTables.FirstOrDefault(entry => entry.Table == carried.Table);
+            (string Table, string[] Columns, IReadOnlyDictionary<string, string> Prefix) declared =
+                JobTemplates.CarriedLearnedTables.FirstOrDefault(entry => entry.Source == carried.Table);
             if (declared.Table is null)
             {
                 continue;

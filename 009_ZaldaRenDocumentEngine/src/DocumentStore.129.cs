@@ -75,16 +75,14 @@ internal sealed partial class DocumentStore : IDisposable
                     .ToList())).ToList(),
             SeparationMode: template.Job.SeparationMode ?? "automatic",
             SeparationBarcodeText: template.Job.SeparationBarcodeText,
-            BarcodeSymbologies: null,
-            BarcodeSeparatorSince: null,
-            BoundaryOpenings: (learned?.BoundaryOpenings ?? [])
+            BoundaryOpeningProfiles: (learned?.BoundaryOpenings ?? [])
                 .Select(profile => new BoundaryOpeningProfile(
                     Guid.NewGuid().ToString(), profile.OpeningTerms ?? [],
                     profile.SupportCount, profile.StartsOnlyOnOpenings,
                     profile.StartsOnlyOnOpenings ? profile.CopyKeyLabel : null,
                     profile.PrintedStart))
                 .ToList(),
-            BoundaryContinuations: (learned?.BoundaryContinuations ?? [])
+            BoundaryContinuationProfiles: (learned?.BoundaryContinuations ?? [])
                 .Select(profile => new BoundaryContinuationProfile(
                     Guid.NewGuid().ToString(), profile.ContinuationTerms ?? [],
                     profile.SupportCount,
@@ -189,8 +187,8 @@ internal sealed partial class DocumentStore : IDisposable
                 tableColumns += rows.Count;
                 WriteImportedDataTable(
                     jobId, table.Name.Trim(), table.SourceFileName ?? table.Name.Trim(),
-                    tableIds[table.Id], fileBytes: null, RowChecksum(columns, rows), DateTimeOffset.UtcNow,
-                    new DelimitedTable(columns, rows));
+                    tableIds[table.Id], replacingDataTableId: null, RowChecksum(columns, rows), DateTimeOffset.UtcNow,
+                    new DelimitedTable(columns, rows, ',', []));
             }
 
             foreach (var rule in lookups)
@@ -240,8 +238,8 @@ internal sealed partial class DocumentStore : IDisposable
                         FastReaderRecords = (learned.FastReaderRecords ?? [])
                             .Where(record => adoptedReaderTypes.Contains(record.DocumentType)).ToList()
                     });
-            if (fieldRecords.Fields > 0)
-                warnings.Add($"The fast readers' record on {fieldRecords.Fields} {(fieldRecords.Fields == 1 ? "field" : "fields")} came with it: {fieldRecords.Satisfied} confirmed {(fieldRecords.Satisfied == 1 ? "reading" : "readings")}.");
+            if (fieldRecords.KeptReadings > 0)
+                warnings.Add($"The fast readers' record on {fieldRecords.KeptReadings} {(fieldRecords.KeptReadings == 1 ? "field" : "fields")} came with it: {fieldRecords.HeldBackAnswers} confirmed {(fieldRecords.HeldBackAnswers == 1 ? "reading" : "readings")}.");
             var comparisons = WriteInheritedReaderComparisons(
                 jobId, saved, ReaderComparisonsCarried(learned));
             if (comparisons > 0)
@@ -255,9 +253,9 @@ internal sealed partial class DocumentStore : IDisposable
                 warnings.Add($"{junkShapes} {(junkShapes == 1 ? "page shape" : "page shapes")} that aren't documents came with it: matching pages are deleted as they arrive.");
             using (var learningTransaction = _connection.BeginTransaction())
             {
-                // replaceExisting is false because the job is new, and these rows commit in their
-                // own transaction apart from the staged job.
-                var adopted = WriteInheritedLearnedRows(learningTransaction, jobId, learned, replaceExisting: false);
+                // Own rows are kept (the job is new, so there are none yet), and these rows commit in
+                // their own transaction apart from the staged job.
+                var adopted = WriteInheritedLearnedRows(learningTransaction, jobId, learned, keepOwn: true);
                 learningTransaction.Commit();
                 if (adopted > 0)
                     warnings.Add($"{adopted} adopted {(adopted == 1 ? "lesson" : "lessons")} about the job's own name, its lists, its type evidence, page breaks and settings came with it.");
