@@ -241,6 +241,9 @@ internal sealed partial class DocumentStore : IDisposable
         return result;
     }
 
+    /// <summary>The page's key: its teaching source hash and source page, or null when unkeyable.</summary>
+    private static string? PageKey(PageResult page) => PageKey(page.TeachingSourceHash, page.SourcePageNumber);
+
     /* Pages differing only in origin page number (backup-offset page sets) carry the same content across the
      * batches of one logical source, so selection is limited to equal content identity; equal pages otherwise key
      * one whole original. */
@@ -357,20 +360,20 @@ internal sealed partial class DocumentStore : IDisposable
             Fields = new global::System.Collections.Generic.List<FieldResult>(original.Fields
                 .Select(field => field with
                 {
-                    SourcePageNumbers = field.SourcePageNumbers
-                        .Select(page => pageOf.TryGetValue(page, out var copied) ? copied : page).ToArray()
+                    EvidencePageNumber = pageOf.TryGetValue(field.EvidencePageNumber, out var copied)
+                        ? copied : field.EvidencePageNumber
                 })),
             LineItems = new global::System.Collections.Generic.List<LineItemRow>(original.LineItems.Select(row =>
                 row with
                 {
-                    SourcePageNumbers = row.SourcePageNumbers
-                        .Select(page => pageOf.TryGetValue(page, out var copied) ? copied : page).ToArray()
+                    PageNumber = pageOf.TryGetValue(row.PageNumber, out var copied) ? copied : row.PageNumber
                 }))
         };
-        // If merging a verified value with the held list would change it, the carried answer would
-        // no longer equal what was confirmed, so the whole carry-over is dropped.
+        // A verified value on a field held to a list, that no person gave, would be laid over by
+        // the list again, so the carried answer would no longer equal what was confirmed and the
+        // whole carry-over is dropped.
         if (answered.Fields.Where(field => field.Verified).Any(field =>
-                !TableReader.MergeHeldValue(field.Name, field.Value.NonEmpty, heldToList).Equals(field.Value.NonEmpty)))
+                heldToList?.Invoke(field.Name) == true && !ListDelivery.PersonSource(field.Source)))
         {
             return copy;
         }
