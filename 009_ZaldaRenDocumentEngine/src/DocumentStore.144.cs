@@ -251,15 +251,12 @@ WHERE reservation_id=$id AND completed_at IS NULL;
         // Bind the admitted lesson set to the exact lookup/truth/production
         // surface that may grant it authority.
         var context = ProductionLearningContextKey(jobId);
-        var revision = ReadSuggestionEvidenceRevision(jobId: jobId);
+        var revision = ReadSuggestionEvidenceRevision(null, jobId);
         string? observedScope = null;
-        // The fallback runs the runtime with an empty type, so no recipe can apply. It still
-        // carries the context and revision read at the start.
+        // The fallback is the document as it stands with no recipe use, as the runtime reads it
+        // under no active type. It still carries the context and revision read at the start.
         ScalarRecipePendingReading? Fallback() => new(
-            document, ScalarRecipeRuntime.Read(jobId, document, new JobDocumentTypeDefinition
-            {
-                Id = "", Name = "", Status = "", Fields = [],
-            }), context, revision);
+            document, new ScalarRecipeRuntimeReading(document, Array.Empty<ScalarRecipeRuntimeUse>()), context, revision);
         var job = ReadJob(jobId);
         var type = job?.DocumentTypes.SingleOrDefault(t =>
             t.Id == document.DocumentTypeId && t.Status == "active");
@@ -269,17 +266,17 @@ WHERE reservation_id=$id AND completed_at IS NULL;
         // No active recipe can alter this document.
         if (lessons.Count == 0) return Fallback();
         // This list is shared with the ink reader across every page matched during this call.
-        var grids = new List<(string Id, double Rotation, byte[]? Grid)>();
-        float[]? ink(PageResult page) => ReadPageInk(jobId, page, grids);
+        var grids = new List<(string Path, double Skew, byte[] Bytes)>();
+        float[]? ink(PageResult page) => InkGridUnlocked(page, grids);
         // Runtime routes are preferred, and the stored layout index is only consulted when
         // validateExisting is set.
-        var layouts = ReadLayoutRuntimeRoutes(jobId).Layouts ?? (validateExisting ? ReadLayoutIndex(jobId) : null);
+        var layouts = ReadLayoutRuntimeRoutes(jobId).Index ?? (validateExisting ? ReadLayoutIndex(jobId) : null);
         if (layouts is null) return Fallback();
         var observedLayout = layouts.Match(document.Pages[0], ink)?.RuleLayoutId;
         if (observedLayout is null) return Fallback();
         var scope = layouts.RuleScopeKey(observedLayout);
         observedScope = scope;
-        var observations = ReadDedicatedFieldObservations(jobId, origin: null, allowStale: true);
+        var observations = ReadDedicatedFieldObservations(jobId);
         var retained = new Dictionary<(string Batch, string Document), DocumentResult>();
         using var route = OpenLookupPlan(jobId);
         var (admitted, contradicted) = AdmitScalarRecipeLessons(
@@ -297,7 +294,7 @@ WHERE reservation_id=$id AND completed_at IS NULL;
         // If the context or truth changed while reading, the result could mix two states, so the
         // fallback is returned instead.
         if (context != ProductionLearningContextKey(jobId) ||
-            revision != ReadSuggestionEvidenceRevision(jobId: jobId)) return Fallback();
+            revision != ReadSuggestionEvidenceRevision(null, jobId)) return Fallback();
         return new ScalarRecipePendingReading(document, runtime, context, revision)
         {
             ContradictedLessons = contradicted, ObservedScopeKey = observedScope,
