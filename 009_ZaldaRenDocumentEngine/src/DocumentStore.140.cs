@@ -276,6 +276,10 @@ internal sealed partial class DocumentStore : IDisposable
             }
         }
         return true;
+
+        // A page's identity without its image: its original file and page in that file.
+        static IEnumerable<string> Pages(DocumentResult document) => document.Pages.Select(page =>
+            Path.GetFullPath(page.SourcePath).ToUpperInvariant() + ":" + page.SourcePageNumber);
     }
     
     internal SemanticWorkContext LearningExecutionFor(string jobId)
@@ -284,7 +288,7 @@ internal sealed partial class DocumentStore : IDisposable
         var job = ReadJob(jobId) ?? throw new InvalidDataException("The learning job no longer exists.");
         return ProductionLearningSource.LocalExecution(
             new SemanticWorkContext(SemanticExecutionOrigin.LearningReplay,
-                ProcessingModePreference: ProcessingModePreference.Read()), job);
+                ExtractionPreference: ProcessingModePreference.Read()), job);
     }
 
     /// <summary>
@@ -301,7 +305,16 @@ internal sealed partial class DocumentStore : IDisposable
         // Pages sharing a source file are read once; paths are normalized and compared
         // case-insensitively so the same file is not opened twice.
         var files = source.Select(page => Path.GetFullPath(page.SourcePath)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var selections = files.Select((path, index) => new ReviewedReprocessSource(path, index)).ToArray();
+        // Each file is read on exactly the frames of its original pages; only the document's own
+        // first page is forced to start it.
+        var selections = files.Select((path, index) =>
+        {
+            var framePages = source.Where(page => Path.GetFullPath(page.SourcePath)
+                .Equals(path, StringComparison.OrdinalIgnoreCase)).ToArray();
+            return new ReviewedReprocessSource(path, index, framePages[0].SourceOccurrenceId ?? "",
+                [.. framePages.Select(page => new ReviewedReprocessFrame(page.SourcePageNumber, page.Number,
+                    ReviewedReprocessFrameState.Active, ReferenceEquals(page, source[0])))]);
+        }).ToArray();
         var locks = new List<FileStream>();
         var roots = new HashSet<string>(StringComparer.Ordinal);
         LookupPlan? lookups = null;
@@ -358,9 +371,10 @@ internal sealed partial class DocumentStore : IDisposable
                 throw new InvalidDataException("Original bytes changed during the production reading.");
             }
             var selected = ProductionLearningSource.SelectExact(source, candidate, result.Documents);
-            var ink = selected.Pages.Select(page => (page.PreviewPath, page.OriginalConfidence, Image: page.RejectedHandwrittenInk))
-                .Where(item => item.Image is not null)
-                .Select(item => (item.PreviewPath, item.OriginalConfidence, item.Image!))
+            var ink = selected.Pages.Select(page => (page.PreviewPath, Skew: PageInkGrid.SkewOf(page)))
+                .Select(item => (item.PreviewPath, item.Skew, Ink: PageInkGrid.Read(item.PreviewPath, item.Skew)))
+                .Where(item => item.Ink is not null)
+                .Select(item => (item.PreviewPath, item.Skew, item.Ink!))
                 .ToArray();
             return new ProductionLearningReading(
                 selected,
