@@ -52,13 +52,13 @@ foreach(var page in state.CountedPages.Keys.Where(key=>key.EndsWith("\u001F"+doc
 // Revisions are stored after the counts are adjusted, so the next call compares against the parts
 // just applied.
 state.Truth=truth.Revision;state.Sources=sourceParts.Revision;state.Pages=pages.Revision;var kept=state;
-var built=new DocumentStore.TableReadiness(){Sources=sourcesByDocument,Duplicates=duplicated,Pages=pages.Parts};
-// Cohorts are recomputed for every layout rather than read from state.ByLayout; a layout with no
-// dedicated cohort still gets a plain cohort of its members.
-built.Cohorts=[..(layouts??Array.Empty<DocumentStore.LayoutSnapshotEntry>()).Select(layout=>(TableCohort)(DedicatedTableCohorts([layout],types,replay,sourcesByDocument,duplicated,pageOwners).SingleOrDefault()??new TableCohort(layout.Members??new List<string>()){Layout=layout}))];
+var built=new DocumentStore.TableReadiness(){Sources=sourcesByDocument,Duplicates=duplicated,Pages=pages.Parts,
+// Cohorts are recomputed for every layout rather than read from state.ByLayout; a layout whose
+// type reads no single table has no cohort.
+Cohorts=[..DedicatedTableCohorts(layouts??Array.Empty<DocumentStore.LayoutSnapshotEntry>(),types,replay,sourcesByDocument,duplicated,pageOwners)],
 // The lambda closes over the kept state, so later incremental updates to its counted pages show
 // through this basis.
-built.UsedPages=documentId=>kept.CountedPages.Keys.Where(key=>key.EndsWith("\u001F"+documentId,StringComparison.Ordinal)).Select(key=>key.Split('\u001F',3)[1]).ToHashSet(StringComparer.Ordinal);
+UsedPages=documentId=>kept.CountedPages.Keys.Where(key=>key.EndsWith("\u001F"+documentId,StringComparison.Ordinal)).Select(key=>key.Split('\u001F',3)[1]).ToHashSet(StringComparer.Ordinal)};
 state.Basis=built;
 // With incremental derivations off, the state is built fresh each call and never stored.
 if(IncrementalDerivations)_tableReadiness[jobId]=state;return state.Basis;}}
@@ -80,7 +80,7 @@ if(documents==null)GatePhases.NoteCurrent("skeletons_full_reload",1);
 var rows=ReadDocumentSkeletonRows(_connection,transaction,batchId,documents);
 // The shape hash covers only the skeleton's id and pages, so other skeleton edits leave the batch
 // shape unchanged.
-return rows.ToDictionary(row=>row.Skeleton.Id,row=>new DocumentStore.SkeletonPart(row.Position,row.Skeleton,SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{row.Skeleton.Id,row.Skeleton.Pages},_json)),row.PageCount),StringComparer.Ordinal);},null,true);
+return rows.ToDictionary(row=>row.Document.Id,row=>new DocumentStore.SkeletonPart(row.Position,row.Document,SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{row.Document.Id,row.Document.Pages},_json)),row.AnalysePages),StringComparer.Ordinal);},null,true);
 List<(string DocumentId,string Key,bool TypeConfirmed,int PageCount,int Position)>KeptStoredOrder(SqliteTransaction transaction,string jobId,string batchId)=>KeptSkeletonParts(transaction,jobId,batchId).Parts.Values.OrderBy(part=>part.Position).Select(part=>(part.Skeleton.Id,part.Skeleton.DocumentType,part.Skeleton.DocumentTypeVerified,(int)part.PageCount,(int)part.Position)).ToList();
 internal IReadOnlyList<(string Name,Action Drop)> KeptReadingsForTests(){
 var drops=new List<(string,Action)>();
@@ -88,23 +88,20 @@ var drops=new List<(string,Action)>();
 foreach(var(dictionary,kind)in(IEnumerable<(Dictionary<(string,string),DocumentDerivation> Dictionary,string Kind)>)[(_documentDerivations,"writer"),(_otherDerivations,"read")]){
 List<string>names;
 lock(dictionary)names=dictionary.Keys.Select(key=>key.Item2).Distinct().Order(StringComparer.Ordinal).ToList();
-foreach(var name in names)drops.Add(($"derivation {name} ({kind})",()=>WithDocumentDerivation(dictionary,name,_=>(null,null))));}
+foreach(var name in names)drops.Add(($"derivation {name} ({kind})",()=>ForgetDerivations(dictionary,key=>key.Name==name)));}
 void CacheDrop<TKey,TValue>(string kind,Dictionary<TKey,TValue>cache)where TKey:notnull{List<TKey>keys;lock(cache)keys=[.. cache.Keys];
 // An entry holding an empty derivation or string dictionary is left in place rather than removed.
 foreach(var key in keys)drops.Add(($"{kind} {key}",()=>{lock(cache){if(!cache.TryGetValue(key,out var held))return;if(held is Dictionary<string,DocumentStore.DocumentDerivation>derivations&&derivations.Count==0)return;if(held is System.Collections.Generic.IReadOnlyDictionary<string,string>again&&again.Count==0)return;cache.Remove(key);}}));}
 CacheDrop("table truths",_tableTruths);CacheDrop("table truths (read)",_readTableTruths);
 CacheDrop("answer indexes",_answerIndexes);CacheDrop("teaching layouts",_teachingLayouts);CacheDrop("teaching memberships",_teachingMemberships);CacheDrop("scalar field layouts",_scalarFieldLayouts);
 CacheDrop("dedicated teaching",_dedicatedTeaching);CacheDrop("layout members",_layoutMemberSets);CacheDrop("table sources",_tableSources);CacheDrop("table readiness",_tableReadiness);CacheDrop("ledger proofs",_ledgerProofs);CacheDrop("field proofs",_fieldProofs);CacheDrop("table proofs",_tableProofs);CacheDrop("correction rules",_correctionRules);CacheDrop("field rule groups",_fieldRuleGroups);CacheDrop("fast reader records",_fastReaderRecords);CacheDrop("peer anchors",_anchors);CacheDrop("peer weighed",_peerWeighed);
-// Only layout memos idle longer than the idle window are dropped; a drop is reported to Lifetime
-// only when the count fell.
-drops.Add(("runtime layout memos",()=>{var mark=DateTime.UtcNow.Ticks-LayoutMemoIdleMicroseconds*10;var before=_processLayoutMemos.Count;RunLayoutMemoGuided.DropAllPast(mark);if(before-_processLayoutMemos.Count>0)Lifetime("layout_memo",before-_processLayoutMemos.Count);}));
+drops.Add(("runtime layout memos",_runtimeLayoutMemos.Clear));
 CacheDrop("applied learning",_appliedLearning);
 drops.Add(("prepared table pages",_preparedTablePages.Clear));
 CacheDrop("searched rules",_searchedRules);
 CacheDrop("table rule cache",_tableRuleCache);
 CacheDrop("held work judged",_heldWorkJudged);CacheDrop("held work repaired",_heldWorkRepaired);CacheDrop("held work owed",_heldWorkOwed);CacheDrop("deferred open documents",_deferredOpen);CacheDrop("published layout members",_publishedLayoutMembers);
-// Doubts past the idle window and proof suspensions older than ten seconds are removed; the static
-// clears reset state shared across stores.
-drops.Add(("doubted layouts",()=>{var mark=DateTime.UtcNow.Ticks-LayoutMemoIdleMicroseconds*10;var before=_doubtedLayouts.Count;foreach(var pair in _doubtLastWork)if(pair.Value<mark)_doubtedLayouts.Remove(pair.Key);foreach(var pair in _proofSuspends)if(pair.Value<Stopwatch.GetTimestamp()-TimeSpan.FromSeconds(10).Ticks)_proofSuspends.Remove(pair.Key);if(before-_doubtedLayouts.Count>0)Lifetime("doubt",before-_doubtedLayouts.Count);}));drops.Add(("shared layout learns",CloseSharedLayoutLearns));CacheDrop("filing use",_filingUse);CacheDrop("nothing ready",_nothingReady);drops.Add(("static teaching candidates",TeachingSelection.ClearForTests));drops.Add(("static names and plain values",()=>{TeachingProof.ClearForTests();CorrectionRules.ClearForTests();}));
+// The static clears reset state shared across stores.
+CacheDrop("doubted layouts",_doubtedLayouts);drops.Add(("shared layout learns",CloseSharedLayoutLearns));CacheDrop("filing use",_filingUse);CacheDrop("nothing ready",_nothingReady);drops.Add(("static teaching candidates",TeachingSelection.ClearForTests));drops.Add(("static names and plain values",()=>{TeachingProof.ClearForTests();CorrectionRules.ClearForTests();}));
 return drops;}
 }
