@@ -266,12 +266,15 @@ internal sealed partial class DocumentStore : IDisposable
         var experiment = await BoundaryDocumentExperiment.RunAsync(
             champion,
             target,
-            (configuration, predictions, learningToken) => BoundaryLearningParticipation(
-                this, jobId, batchId, configuration, predictions, learningToken,
-                () => { ThrowIfInterrupted(); return frozenReader; }),
+            // The final documents are reserved for the winner before they are measured.
+            (configuration, predictions, learningToken) =>
+            {
+                ThrowIfInterrupted();
+                return Task.FromResult(ReserveBoundaryDocumentValidation(
+                    sessionId, jobId, evidenceKey, champion, configuration, target, learningToken));
+            },
             token,
-            strictSearch: true,
-            graphRefusals: refusals);
+            refusals: refusals);
         ThrowIfCanceled();
         // The bare comparison key is returned only when the search held and every trial measured
         // all gaps. Any other result gets the "result:" prefix, so it never matches the
@@ -297,7 +300,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Originals stay locked and are fingerprinted again before the lesson is recorded,
         // so the proof cannot drift under the decision.
         List<FileStream> locks = [];
-        BoundaryLessonAdoption? adoptedDecision = null;
+        string? adoptedDecision = null;
         try
         {
             // Each original is opened once. Paths are deduplicated case-insensitively after
@@ -332,13 +335,13 @@ internal sealed partial class DocumentStore : IDisposable
                         "Original boundary evidence changed; no lesson was adopted.");
             }
             var recorded = await CompleteBoundaryDocumentValidationCoreAsync(
-                sessionId,
-                jobId,
-                evidenceKey,
-                champion,
-                target,
-                experiment,
-                transaction =>
+                sessionId: sessionId,
+                jobId: jobId,
+                evidenceKey: evidenceKey,
+                champion: champion,
+                source: target,
+                result: experiment,
+                onCompleted: transaction =>
                 {
                     // Adoption runs inside the recording transaction callback. It therefore
                     // happens only if this call records the validation.
@@ -347,8 +350,8 @@ internal sealed partial class DocumentStore : IDisposable
                         adoptedDecision = AdoptBoundaryLesson(transaction, jobId, experiment, comparison!);
                     }
                 },
-                token,
-                refusals);
+                token: token,
+                refusals: refusals);
             // Follow-up work is applied only after the record committed with an adopted decision.
             var openWork = recorded && adopt && adoptedDecision is not null
                 ? ApplyBoundaryLessonSafely(jobId, adoptedDecision)
