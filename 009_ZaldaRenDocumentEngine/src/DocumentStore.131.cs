@@ -314,7 +314,7 @@ internal sealed partial class DocumentStore : IDisposable
                 notes.Add($"{count} confirmed {(count == 1 ? "document was" : "documents were")} left out because {reason}.");
             }
 
-            var slices = LearningSplitFor(jobId, kept.Select(entry => new LearningSplit.Member(entry.Document.Id, entry.SplitKey, types[entry.Document.Id])));
+            var slices = LearningSplitFor(jobId, kept.Select(entry => new LearningSplit.Member(entry.Document.Id, entry.SplitKey, types[entry.Document.Id].Name)));
             var written = new List<JobTrainingSetSlice>(kept.Count);
             var identities = new HashSet<string>(StringComparer.Ordinal);
             var number = 0;
@@ -405,6 +405,12 @@ internal sealed partial class DocumentStore : IDisposable
             throw;
         }
     }
+
+    // The active document, its job, its confirmation fingerprint and its capture, read from one
+    // snapshot; null when the document or its job is gone.
+    private (JobDefinition, DocumentResult, string, DocumentCapture)? ReadTrainingCapture(
+        string jobId, string batchId, string documentId) =>
+        new DocumentSnapshotScope { store = this, jobId = jobId, batchId = batchId, documentId = documentId }.Read();
 
     // A document counts as confirmed as a whole only when its confirmation proof still
     // matches the stored document and seals the recorded capture.
