@@ -9,45 +9,72 @@ internal sealed partial class DocumentStore : IDisposable
 {
     private HashSet<string> OwnCopiesOf(string jobId, IReadOnlyList<JobTrainingSetDocument> incoming)
     {
-        var hashes = incoming
-            .Where(document => document.Reading is not null)
-            .Select(document => document.Reading!.SourceSha256)
-            .Distinct(StringComparer.Ordinal)
-            .ToList();
-        var ids = ReadSnapshot(
-            (connection, transaction) => KnownIdentities(connection, transaction, jobId, hashes));
-        var set = incoming
-            .Where(document => ids.Contains(document.Id))
-            .Select(document => document.Id)
-            .ToHashSet(StringComparer.Ordinal);
-        // With no readings carrying a source hash, only ids already known to the store count as
-        // own copies, and the page-set scan is skipped.
+        var wanted = incoming.Select(document => document.Identity).ToHashSet(StringComparer.Ordinal);
+        // Identities this job already imported count as own copies whatever their pages.
+        var set = ReadSnapshot((connection, transaction) => KnownIdentities(connection, transaction, jobId));
+        set.IntersectWith(wanted);
+        // Only an incoming document keyed by its content can be a copy of one of this job's own
+        // documents; with none, the page scan is skipped.
+        var hashes = incoming.Select(document => document.SourceKey)
+            .Where(key => key.StartsWith(ContentKeyPrefix, StringComparison.Ordinal))
+            .Select(key => key[ContentKeyPrefix.Length..])
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (hashes.Count == 0) return set;
-        var wanted = incoming.Select(document => document.Id).ToHashSet(StringComparer.Ordinal);
-        // Rows are grouped per image, and the first row's page hash stands for the group.
-        foreach (var group in ReadSnapshot(Sets).GroupBy(row => row.Image))
+        foreach (var document in ReadSnapshot((connection, transaction) => OwnContentDocuments(connection, transaction, jobId, hashes)))
         {
-            var rows = group.ToList();
-            var pageSha = rows[0].PageSha;
-            if (pageSha is null || pageSha.Length == 0) continue;
+            // A single missing page image makes the document's identity incomputable, so it is
+            // skipped rather than hashed partially. Pages are hashed in page order, as exported.
             var files = new List<string>();
-            foreach (var (_, file, _) in rows)
+            foreach (var page in document.Pages.OrderBy(page => page.Number))
             {
-                // A single missing file makes the group's identity incomputable, so the whole
-                // group is skipped rather than hashed partially.
-                if (!File.Exists(file)) { files.Clear(); break; }
-                using var stream = File.OpenRead(file);
+                if (string.IsNullOrWhiteSpace(page.PreviewPath) || !File.Exists(page.PreviewPath)) { files.Clear(); break; }
+                using var stream = File.OpenRead(page.PreviewPath);
                 files.Add(JobTrainingSets.Hex(SHA256.HashData(stream)));
             }
             if (files.Count == 0) continue;
-            // The page hash is upper-cased, so a lower-case stored hash yields the same identity
-            // as an upper-case one.
-            var id = JobTrainingSets.Identity($"sha256:{pageSha.ToUpperInvariant()}", files);
-            // Only identities among the incoming documents are added; other local sets are
-            // ignored.
+            // The identity is the one an export of this document would carry; only identities
+            // among the incoming documents are added.
+            var id = JobTrainingSets.Identity(LearningSplit.SourceKey(document), files);
             if (wanted.Contains(id)) set.Add(id);
         }
         return set;
+    }
+
+    private const string ContentKeyPrefix = "content:";
+
+    /// <summary>The identities this job has already imported from training sets.</summary>
+    private static HashSet<string> KnownIdentities(SqliteConnection connection, SqliteTransaction transaction, string jobId)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT identity FROM job_imported_truth WHERE job_id = $j AND state = 'done';";
+        command.Parameters.AddWithValue("$j", jobId);
+        using var reader = command.ExecuteReader();
+        var identities = new HashSet<string>(StringComparer.Ordinal);
+        while (reader.Read()) identities.Add(reader.GetString(0));
+        return identities;
+    }
+
+    /// <summary>This job's own documents whose first page carries one of the teaching hashes.</summary>
+    private List<DocumentResult> OwnContentDocuments(SqliteConnection connection, SqliteTransaction transaction, string jobId,
+        IReadOnlySet<string> hashes)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT document_json FROM batch_documents
+            WHERE job_id = $j AND workflow_state IN ('active', 'training') AND json_valid(document_json)
+              AND upper(json_extract(document_json, '$.pages[0].teachingSourceHash'))
+                  IN (SELECT upper(value) FROM json_each($hashes));
+            """;
+        command.Parameters.AddWithValue("$j", jobId);
+        command.Parameters.AddWithValue("$hashes", JsonSerializer.Serialize(hashes));
+        using var reader = command.ExecuteReader();
+        var documents = new List<DocumentResult>();
+        while (reader.Read())
+            if (JsonSerializer.Deserialize<DocumentResult>(reader.GetString(0), _json) is { } document)
+                documents.Add(document);
+        return documents;
     }
 
     private System.ValueTuple<int, int> RestoreChunk(
@@ -105,7 +132,7 @@ internal sealed partial class DocumentStore : IDisposable
                     {
                         // Maps the restored position to the page's recorded number, so a document
                         // restored from pages 3 and 5 maps 1 to 3 and 2 to 5.
-                        numbers[index + 1] = item.Page.PageNumber;
+                        numbers[index + 1] = item.Page.Number;
                         return item.Ocr;
                     }).ToList(),
                     numbers,
@@ -119,18 +146,21 @@ internal sealed partial class DocumentStore : IDisposable
             // chunk was unloadable.
             if (prepared.Count == 0) return (0, unloadable);
             var origin = JsonSerializer.Deserialize<JobTrainingSetOrigin>(originJson, _json)!;
+            // Each document keeps its source key, and its origins chain ends with this import.
             var provenance = prepared.ToDictionary(
-                item => item.Document.Id, item => ProvenanceOf(item.Document, origin),
+                item => item.Document.Identity,
+                item => ((string?)item.Document.SourceKey,
+                    (string?)JsonSerializer.Serialize((item.Document.Origins ?? []).Append(origin).ToList(), _json)),
                 StringComparer.Ordinal);
             // Pending rows and their review holds are written before SaveBatch, so a failure
             // during the save leaves pending rows whose batch does not exist yet.
-            RecordPending(jobId, batchId, prepared.Select(item => (item.Document.Id, item.Result.Document)), originJson, provenance: provenance);
+            RecordPending(jobId, batchId, prepared.Select(item => (item.Document.Identity, item.Result.Id)), originJson, provenance: provenance);
             RestoreStageForTests?.Invoke("before-save", prepared.Count);
             SaveBatch(jobId, new ProcessResult(
                 batchId,
                 completedAt,
                 completedAt,
-                new MutableList<DocumentResult>(prepared.Select(item => item.Result).ToList()),
+                prepared.Select(item => item.Result).ToList(),
                 Array.Empty<string>()), null, null, null, null, true);
             batches.Add(batchId);
             RestoreStageForTests?.Invoke("saved", prepared.Count);
@@ -176,7 +206,7 @@ internal sealed partial class DocumentStore : IDisposable
         // does not overwrite a type answer already given.
         var answered = TypeAnsweredDocuments(jobId, batchId);
         var restorable = documents
-            .Where(item => !answered.Contains(item.Result.Document))
+            .Where(item => !answered.Contains(item.Result.Id))
             .ToList();
         if (restorable.Count > 0)
         {
@@ -185,10 +215,14 @@ internal sealed partial class DocumentStore : IDisposable
             // then 400 ms, and the third lets the exception escape.
             for (var attempt = 1; ; attempt++)
             {
-                var corrections = restorable.Select(item => CorrectionEntry(item, origin)).ToList();
+                // Each answer is laid on the document as the batch now holds it, with the import's
+                // origin chained after the document's earlier ones.
+                var corrections = restorable.Select(item => ImportedTruthEntry(
+                    GetBatchDocument(jobId, batchId, item.Result.Id) ?? item.Result, item.Document,
+                    WithChain(origin, item.Document.Origins))).ToList();
                 try
                 {
-                    ApplyGroundTruthSet(jobId, batchId, new GroundTruthSet(Corrections: corrections), false);
+                    ApplyGroundTruthSet(jobId, batchId, new GroundTruthSet(Answers: corrections), false);
                     break;
                 }
                 catch (InvalidOperationException) when (attempt < 3)
@@ -201,15 +235,18 @@ internal sealed partial class DocumentStore : IDisposable
         // and nothing was applied.
         RecordRestoredTimes(jobId, batchId, documents);
         var zone = JobZone(job);
+        // A document carries its capture date and source from the set: the date is read in the job's
+        // zone, and a capture the set itself imported says it came from the set's origin.
         var observations = documents
-            .Where(item => item.Result.Spans is not null)
-            .Select(item => (item.Result.Document, DateOnly.FromDateTime(
-                item.Result.CompletedAt.ToOffset(TimeSpan.Zero).DateTime), zone))
+            .Where(item => item.Document.Reading.Capture is { } capture && DocumentFacts.ParseDate(capture.On, zone) is not null)
+            .Select(item => (item.Result.Id, DocumentFacts.ParseDate(item.Document.Reading.Capture!.On, zone)!.Value,
+                item.Document.Reading.Capture.Imported ? item.Document.Reading.Capture.Source
+                    : item.Document.Reading.Capture.Source + " at the training set's origin"))
             .ToList();
         if (observations.Count > 0)
         {
             // Capture rows are written under the store's gate in their own transaction, only when
-            // at least one document has spans.
+            // at least one document carries a capture.
             using var gate = Enter("CompleteRestored");
             using var transaction = _connection.BeginTransaction();
             WriteDocumentCaptures(transaction, jobId, observations);
@@ -291,7 +328,7 @@ internal sealed partial class DocumentStore : IDisposable
             sourceKey.Value = detail.Item1 ?? (object)DBNull.Value;
             origins.Value = detail.Item2 ?? (object)DBNull.Value;
             command.ExecuteNonQuery();
-            if (hold) WriteAiReviewAttempt(transaction, jobId, batchId, document, RestoreHoldOutcome, new Optional<bool>(true));
+            if (hold) WriteAiReviewAttempt(transaction, jobId, batchId, document, RestoreHoldOutcome, new { held = true });
         }
         transaction.Commit();
     }
