@@ -6,6 +6,11 @@ internal sealed partial class DocumentStore : IDisposable
 {
     private sealed partial class TypeNormalization
     {
+        public DocumentStore store = null!;
+        public JobDefinition? current;
+        public bool activatesTypes;
+        public List<JobDocumentTypeDefinition> normalizedTypes = null!;
+
         internal JobDocumentTypeDefinition NormalizeType(JobDocumentTypeDefinition type, int typePosition)
         {
             // The stored type is matched by exact, case-sensitive id; a renamed type with the same
@@ -40,7 +45,7 @@ internal sealed partial class DocumentStore : IDisposable
             // The schema version is kept when the normalised type fingerprints the same as the
             // stored one and bumped by one otherwise; a type with no stored counterpart starts at
             // 1 (0 + 1).
-            var schemaVersion = previous is not null && aciu.TypeFingerprint(previous) == aciu.TypeFingerprint(normalized)
+            var schemaVersion = previous is not null && store.TypeFingerprint(previous) == store.TypeFingerprint(normalized)
                 ? previous.SchemaVersion
                 : (previous?.SchemaVersion ?? 0) + 1;
             return normalized with { SchemaVersion = schemaVersion };
@@ -302,8 +307,8 @@ internal sealed partial class DocumentStore : IDisposable
             return new LayoutReaderTypeState(
                 schema.Name,
                 inForce is null ? "base" : "fine-tuned",
-                inForce is null ? null : imv(inForce),
-                [.. typeRows.Where(r => r != inForce && (inForce is null || string.CompareOrdinal(r.AdoptedAt, inForce.AdoptedAt) < 0)).Select(imv)],
+                inForce is null ? null : ModelVersionOf(inForce),
+                [.. typeRows.Where(r => r != inForce && (inForce is null || string.CompareOrdinal(r.AdoptedAt, inForce.AdoptedAt) < 0)).Select(ModelVersionOf)],
                 verdicts.GetValueOrDefault(schema.Name));
         }
     }
@@ -365,8 +370,7 @@ internal sealed partial class DocumentStore : IDisposable
         /// </summary>
         internal string ReplayFold(int targetIndex)
         {
-            var fold = new aer();
-            fold.acoe = this;
+            var fold = new ReplayFold { replay = this };
             // Cancellation is checked both before and after the test hook so a hook that cancels
             // stops the fold before any work.
             cancellationToken.ThrowIfCancellationRequested();
@@ -374,7 +378,7 @@ internal sealed partial class DocumentStore : IDisposable
             store.BeforeLayoutReplayFoldForTests?.Invoke(targetIndex);
             cancellationToken.ThrowIfCancellationRequested();
             fold.target = held[targetIndex];
-            var remaining = pages.Where(fold.acog).ToList();
+            var remaining = pages.Where(fold.IsTraining).ToList();
             fold.confirmedType = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var page in remaining)
             {
@@ -388,8 +392,7 @@ internal sealed partial class DocumentStore : IDisposable
             // against, so the answer stays null.
             if (fold.confirmedType.Count > 0 || inherited is not null)
             {
-                var credit = new aes();
-                credit.acoj = fold;
+                var credit = new ReplayFoldCredit { fold = fold };
                 IReadOnlyList<LayoutFingerprint.LearnedLayout> learned = fold.confirmedType.Count <= 0
                     ? Array.Empty<LayoutFingerprint.LearnedLayout>()
                     : LayoutFingerprint.Learn(
@@ -409,7 +412,7 @@ internal sealed partial class DocumentStore : IDisposable
                     gridOf,
                     inherited,
                     bars);
-                var layouts = learned.Select(credit.acok).ToList();
+                var layouts = learned.Select(credit.ToEntry).ToList();
                 var inkOf = new Dictionary<string, List<float[]>>(StringComparer.Ordinal);
                 foreach (var layout in learned)
                 {
@@ -420,7 +423,7 @@ internal sealed partial class DocumentStore : IDisposable
                         inkOf[layout.Id] = grids;
                 }
                 var snapshot = new LayoutIndexSnapshot(layouts, inkOf, null, null, 0d, 0d, bars, null, null);
-                answer = DocumentPipeline.RecogniseLayout(IndexFrom(WithInherited(snapshot, inherited)), [fold.target.Item3], types, fold.acoi)?.DocumentType;
+                answer = DocumentPipeline.RecogniseLayout(IndexFrom(WithInherited(snapshot, inherited)), [fold.target.Item3], types, fold.InkOf)?.DocumentType;
             }
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -440,5 +443,42 @@ internal sealed partial class DocumentStore : IDisposable
         }
 
         internal bool HasGrid((string, string, PageResult, bool, string) target) => gridOf.ContainsKey(target.Item1);
+    }
+
+    /// <summary>One leave-one-out fold of the layout replay: the held page and the confirmed types
+    /// of the pages it learns from.</summary>
+    private sealed class ReplayFold
+    {
+        public LayoutReplay replay = null!;
+        public (string, string, PageResult, bool, string) target;
+        public Dictionary<string, string> confirmedType = null!;
+
+        // Every page but the held one teaches the fold.
+        internal bool IsTraining((string, string, PageResult, bool, string) page) =>
+            !string.Equals(page.Item1, target.Item1, StringComparison.Ordinal);
+
+        // The held page is matched on its own decoded ink.
+        internal float[] InkOf(PageResult page) => replay.gridOf.GetValueOrDefault(target.Item1)!;
+    }
+
+    /// <summary>A fold's learned layouts as index entries, each crediting the inherited layout its
+    /// members corroborate.</summary>
+    private sealed class ReplayFoldCredit
+    {
+        public ReplayFold fold = null!;
+        public Dictionary<string, string> replayCredits = null!;
+
+        internal LayoutSnapshotEntry ToEntry(LayoutFingerprint.LearnedLayout layout) => new(
+            layout.Id,
+            layout.DocumentType,
+            [.. layout.Members.Select(member => fold.confirmedType.GetValueOrDefault(member.DocumentId, ""))],
+            [.. layout.Members.Select(member => member.Marks.ToList())],
+            [.. layout.Members.Select(member => member.DocumentId)],
+            layout.Split?.Family,
+            layout.Split?.Marks.ToList(),
+            layout.Naming?.Marks.ToList(),
+            layout.Naming?.HasContrast,
+            replayCredits.GetValueOrDefault(layout.Id),
+            layout.Copies is { Count: > 0 } copies ? [.. copies.Order(StringComparer.Ordinal)] : null);
     }
 }

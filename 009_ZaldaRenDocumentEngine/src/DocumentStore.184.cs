@@ -13,6 +13,9 @@ internal sealed partial class DocumentStore : IDisposable
 {
     private sealed partial class ImportedPageBuilder
     {
+        public Dictionary<int, int> numbers = null!;
+        public PageNumberCounter numberSource = null!;
+
         internal PageResult CreateImportedPage(ValueTuple<JobTrainingSetPage, string, PageResult> item, int index)
         {
             // Imported pages get fresh numbers from the shared counter, and the old-to-new pairing
@@ -30,6 +33,27 @@ internal sealed partial class DocumentStore : IDisposable
                     : []
             };
         }
+    }
+
+    /// <summary>The page numbers handed out so far to one import's pages.</summary>
+    private sealed class PageNumberCounter
+    {
+        public int number;
+    }
+
+    /// <summary>
+    /// A digest of the job's document answers (with <paramref name="documentAnswersOnly"/> false,
+    /// of its junk answers too), so a measurement can tell whether the answers it stood on moved.
+    /// </summary>
+    private string NonJunkDigest(SqliteConnection connection, SqliteTransaction transaction, string jobId,
+        bool documentAnswersOnly)
+    {
+        var (answers, _, _) = ReadJunkEvidence(connection, transaction, jobId);
+        var keys = answers.Where(answer => !documentAnswersOnly || !answer.Junk)
+            .Select(answer => answer.BatchId + "/" + answer.DocumentId + "/" + answer.Kind)
+            .Order(StringComparer.Ordinal);
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(string.Join("\n", keys))));
     }
 
     private sealed class BoundaryLearningDelay
@@ -213,7 +237,7 @@ internal sealed partial class DocumentStore : IDisposable
                 IReadOnlyList<JunkShapeLearning.Shape> marked;
                 IReadOnlyList<string> nonJunk;
                 return (store.MeasureJunkShapes(snapshotConnection, snapshot, jobId, notEstablished,
-                    out marked, out nonJunk), marked, nonJunk, NonJunkDigest(snapshotConnection, snapshot, jobId,
+                    out marked, out nonJunk), marked, nonJunk, store.NonJunkDigest(snapshotConnection, snapshot, jobId,
                     true));
             }
         internal void InsertJunkShapeTuning(string shapeId, string state, IReadOnlyList<HashSet<string>> members,
