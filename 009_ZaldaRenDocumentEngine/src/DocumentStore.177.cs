@@ -13,6 +13,22 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     private sealed partial class CoverSearch
     {
+        public string target = null!;
+
+        /// <summary>
+        /// Two boxes adjoin when they share a line and the gap between them is no wider than the
+        /// taller box, or share a column and sit at most that far apart from one line to the next.
+        /// </summary>
+        private static bool Adjoins((double Left, double Top, double Right, double Bottom) before,
+            (double Left, double Top, double Right, double Bottom) box)
+        {
+            var height = Math.Max(before.Bottom - before.Top, box.Bottom - box.Top);
+            var sameLine = before.Top < box.Bottom && box.Top < before.Bottom;
+            var sameColumn = before.Left < box.Right && box.Left < before.Right;
+            return sameLine && Math.Max(box.Left - before.Right, before.Left - box.Right) <= height
+                || sameColumn && Math.Max(box.Top - before.Bottom, before.Top - box.Bottom) <= height;
+        }
+
         /// <summary>
         /// Depth-first search that marks a piece as used, tries the rest of the target, then
         /// unmarks it, so every piece leaves as it came in. A match needs at least two pieces and
@@ -289,7 +305,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 string? ownLabel = OwnLabel(self, probe.field.Name);
                 var peerLabels = probe.peers.Select(probe.PeerLabel).OfType<string>().ToList();
-                finding = OtherBoxOf(ownLabel, new EquatableList<string>(peerLabels),
+                finding = OtherBoxOf(ownLabel, peerLabels,
                     anchors.Labels.GetValueOrDefault(probe.field.EvidencePageNumber) ?? [],
                     probe.field.Value,
                     identifier && anchors.Unlabelled.Contains(probe.field.Name));
@@ -400,5 +416,68 @@ internal sealed partial class DocumentStore : IDisposable
         {
             return (scope is null || scope.Contains(id)) && !AlreadyMeasured(id);
         }
+    }
+
+    /// <summary>Whether a field of one entry, by name, is one of the removed fields.</summary>
+    private sealed class RemovedNameProbe
+    {
+        public PeerWeighing outer = null!;
+        public string name = null!;
+        public PeerCorpusEntry entry = null!;
+
+        internal bool IsRemovedNamed(FieldResult field) =>
+            field.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && outer.IsRemovedField(entry, field);
+    }
+
+    /// <summary>A peer's own field by name, leaving out a removed one.</summary>
+    private sealed class NamedFieldProbe
+    {
+        public PeerWeighing outer = null!;
+        public string name = null!;
+        public PeerCorpusEntry other = null!;
+
+        internal bool IsNamed(FieldResult field) =>
+            field.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && !outer.IsRemovedField(other, field);
+    }
+
+    /// <summary>Whether one entry's field is weighed.</summary>
+    private sealed class WeighableProbe
+    {
+        public PeerWeighing outer = null!;
+        public PeerCorpusEntry entry = null!;
+
+        internal bool IsWeighableField(FieldResult field) => outer.IsWeighable(entry, field);
+    }
+
+    /// <summary>One field weighed against its peers: their answers, labels and values for it.</summary>
+    private sealed class PeerFieldProbe
+    {
+        public PeerWeighing outer = null!;
+        public FieldResult field = null!;
+        public List<PeerCorpusEntry> peers = null!;
+        public string value = null!;
+        public string? ownLabel;
+
+        // A peer agrees when its answer for the field collapses to the same value.
+        internal bool Agrees(PeerCorpusEntry peer) =>
+            outer.PeerAnswer(peer, field.Name) is { } answer && answer == value;
+
+        internal string? PeerLabel(PeerCorpusEntry peer) => outer.OwnLabel(peer, field.Name);
+
+        // A value the field's kind does not admit is rejected.
+        internal bool Rejects(string? candidate) => AnswerComparison.HeldForForm(candidate, field.FieldKind);
+
+        // Each peer with its own field of this name, when it has one that is not removed.
+        internal IEnumerable<(PeerCorpusEntry, FieldResult?)> PeerFields() => peers.Select(peer =>
+            (peer, peer.Fields.FirstOrDefault(item => item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase)
+                && !outer.IsRemovedField(peer, item))));
+
+        internal bool IsComparable((PeerCorpusEntry, FieldResult?) pair) =>
+            !string.IsNullOrWhiteSpace(pair.Item2?.Value);
+
+        internal IReadOnlyList<string> PeerValues() =>
+            [.. PeerFields().Where(IsComparable).Select(pair => pair.Item2!.Value!)];
+
+        internal bool IsOwnLabel(FieldPlacement.PrintedLabel label) => FieldPlacement.SameLabel(label.Text, ownLabel);
     }
 }
