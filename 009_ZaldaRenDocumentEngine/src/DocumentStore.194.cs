@@ -458,6 +458,28 @@ internal sealed partial class DocumentStore : IDisposable
             foreach (FileStream source in documentSources) source.Dispose();
         }
         return result;
+
+        // The validated finals are recorded as this field's guidance finals, so a later reading
+        // comparison can leave them out; an instruction-scoped record names the production pass.
+        void RecordFinalSource(SqliteTransaction transaction, bool instructionScope)
+        {
+            foreach (var document in requested.Validation)
+            {
+                using var command = _connection.CreateCommand();
+                command.Transaction = transaction;
+                command.CommandText = """
+INSERT INTO learning_field_validation_documents(job_id,document_type,field_name,document_id,experiment_id)
+VALUES($job,$type,$field,$document,$experiment);
+""";
+                command.Parameters.AddWithValue("$job", jobId);
+                command.Parameters.AddWithValue("$type", requested.DocumentType);
+                command.Parameters.AddWithValue("$field", requested.Field);
+                command.Parameters.AddWithValue("$document", document.DocumentId);
+                command.Parameters.AddWithValue("$experiment", instructionScope
+                    ? $"production:{sessionId}:{evidenceKey}" : evidenceKey);
+                command.ExecuteNonQuery();
+            }
+        }
         }
         finally { tableTrial?.Dispose(); }
 
