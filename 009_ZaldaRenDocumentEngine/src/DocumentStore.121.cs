@@ -138,8 +138,8 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// The next format-learning pass over the session's learner failures,
-    /// or <c>null</c> when nothing promising is waiting or the engine is busy.
+    /// The next format-learning comparison over the job's dedicated field plans,
+    /// or <c>null</c> when none is waiting; a busy engine yields.
     /// </summary>
     internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome?>> FormatLearningWork(
         string sessionId, string jobId,
