@@ -24,7 +24,7 @@ internal sealed partial class DocumentStore
                 && SameTypeName(item.Name, layout.DocumentType)
                 && item.Fields.Count(field => field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)) == 1);
             if (type is null) continue;
-            var members = (layout.Members ?? layout.Confirmed ?? []).Distinct(StringComparer.Ordinal)
+            var members = (layout.Members ?? []).Distinct(StringComparer.Ordinal)
                 .Where(id => truth.RowsByDocument.ContainsKey(id) && !truth.HeldDocumentIds.Contains(id)
                     && shapes.TryGetValue(id, out var shape) && SameTypeName(shape.Type, type.Name))
                 .OrderBy(id => position.GetValueOrDefault(id, int.MaxValue))
