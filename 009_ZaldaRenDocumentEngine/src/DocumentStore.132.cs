@@ -204,22 +204,22 @@ internal sealed partial class DocumentStore : IDisposable
         RecordRestoredReadings(jobId, batchId, documents);
         // Documents whose type is already verified in this batch are left out, so the applied set
         // does not overwrite a type answer already given.
-        var answered = TypeAnsweredDocuments(jobId, batchId);
-        var restorable = documents
-            .Where(item => !answered.Contains(item.Result.Id))
-            .ToList();
+        var selector = new DatedSourceSelector
+        {
+            answered = TypeAnsweredDocuments(jobId, batchId), store = this, jobId = jobId, batchId = batchId,
+            zone = JobZone(job),
+        };
+        var restorable = documents.Where(selector.IsNotAnswered).ToList();
         if (restorable.Count > 0)
         {
-            var origin = System.Text.Json.Nodes.JsonNode.Parse(originJson);
+            // Each answer is laid on the document as the batch now holds it, with the import's
+            // origin chained after the document's earlier ones.
+            var mapper = new ImportedTruthMapper { origin = System.Text.Json.Nodes.JsonNode.Parse(originJson)!, selector = selector };
             // Up to three attempts; an InvalidOperationException on the first two waits 200 ms,
             // then 400 ms, and the third lets the exception escape.
             for (var attempt = 1; ; attempt++)
             {
-                // Each answer is laid on the document as the batch now holds it, with the import's
-                // origin chained after the document's earlier ones.
-                var corrections = restorable.Select(item => ImportedTruthEntry(
-                    GetBatchDocument(jobId, batchId, item.Result.Id) ?? item.Result, item.Document,
-                    WithChain(origin, item.Document.Origins))).ToList();
+                var corrections = restorable.Select(mapper.MapImportedTruth).ToList();
                 try
                 {
                     ApplyGroundTruthSet(jobId, batchId, new GroundTruthSet(Answers: corrections), false);
@@ -234,14 +234,11 @@ internal sealed partial class DocumentStore : IDisposable
         // Runs after the corrections are applied, and also when every document was type-answered
         // and nothing was applied.
         RecordRestoredTimes(jobId, batchId, documents);
-        var zone = JobZone(job);
-        // A document carries its capture date and source from the set: the date is read in the job's
-        // zone, and a capture the set itself imported says it came from the set's origin.
+        // A document carries its capture date and source from the set, when it has a readable one.
         var observations = documents
-            .Where(item => item.Document.Reading.Capture is { } capture && DocumentFacts.ParseDate(capture.On, zone) is not null)
-            .Select(item => (item.Result.Id, DocumentFacts.ParseDate(item.Document.Reading.Capture!.On, zone)!.Value,
-                item.Document.Reading.Capture.Imported ? item.Document.Reading.Capture.Source
-                    : item.Document.Reading.Capture.Source + " at the training set's origin"))
+            .Where(item => item.Document.Reading.Capture is { } capture
+                && DocumentFacts.ParseDate(capture.On, selector.zone) is not null)
+            .Select(selector.SelectDatedSource)
             .ToList();
         if (observations.Count > 0)
         {
