@@ -91,9 +91,9 @@ internal static class BatchReadingReport
         {
             return AskKind.CloserLook;
         }
-        return operation == HeavySemanticOperation.VisibleReadTable
-            || operation == HeavySemanticOperation.VisibleReadLineItems
-            || operation == HeavySemanticOperation.VisibleReadRepair
+        return operation == HeavySemanticOperation.ExtractLineItems
+            || operation == HeavySemanticOperation.RetryFocusedLineItems
+            || operation == HeavySemanticOperation.ExtractLineItemDescriptions
                 ? AskKind.LineItems
                 : AskKind.Fields;
     }

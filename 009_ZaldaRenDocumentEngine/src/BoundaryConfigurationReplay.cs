@@ -218,7 +218,7 @@ internal static class BoundaryConfigurationReplay
                 BoundaryReasons = stream.SourceStarts.Contains(page.Number)
                     ? ["Source file begins here"] : []
             }).ToArray();
-            Dictionary<int, int> positions = pages.Select((page, index) => (page.Number, index))
+            Dictionary<int, int> positions = pages.Select((page, index) => (page.Number, Index: index))
                 .ToDictionary(pair => pair.Number, pair => pair.Index);
             // Acquisitions are cut from the original pages, because the "New acquisition" reasons
             // are overwritten below. The rewritten copies are then substituted by page number.

@@ -142,7 +142,7 @@ internal static class BoundaryDocumentExperiment
                 ConfirmedStarts = stream.ConfirmedStarts.Where(pair => gaps.Contains(pair.Key))
                     .ToDictionary(pair => pair.Key, pair => pair.Value)
             };
-            return BoundaryConfigurationReplay.MeasureScoped(champion, candidate, scoped,
+            return BoundaryConfigurationReplay.MeasureScoped(champion, candidate, [scoped],
                 new Dictionary<string, IReadOnlySet<int>> { [scoped.Id] = gaps }, token, useCascade);
         }
         var search = new List<BoundaryCandidateMeasurement>();
@@ -198,8 +198,8 @@ internal static class BoundaryDocumentExperiment
         // A winner that holds on the final documents is still replayed on the whole stream, so
         // damage outside the confirmed documents can hold it back as "collateral-held".
         var whole = useCascade
-            ? BoundaryConfigurationReplay.MeasureCascade(champion, winner.Candidate, StreamOf(winner.Candidate), token)
-            : BoundaryConfigurationReplay.Measure(champion, winner.Candidate, StreamOf(winner.Candidate), token);
+            ? BoundaryConfigurationReplay.MeasureCascade(champion, winner.Candidate, [StreamOf(winner.Candidate)], token)
+            : BoundaryConfigurationReplay.Measure(champion, winner.Candidate, [StreamOf(winner.Candidate)], token);
         return new(SafeOnEveryAnswer(whole) ? "validated" : "collateral-held",
             winner.Candidate, search.AsReadOnly(), validation, whole, plan);
     }
@@ -227,7 +227,7 @@ internal static class BoundaryDocumentExperiment
         bool useCascade,
         CancellationToken token)
         => BoundaryConfigurationReplay.CompareStarts(champion, candidate, stream, useCascade, token)
-            .Count(gap => gap.Champion != gap.Candidate);
+            .Count(gap => gap.BeforeStart != gap.AfterStart);
 
     /// <summary>
     /// Applied both to the search documents and to the reserved final documents; an empty document

@@ -29,14 +29,9 @@ internal static class BoundaryImageReader
             (files, claim, release, cancellation) => pipeline.PreparePagesAsync(
                 files,
                 cancellation,
-                reportProgress: false,
-                reportPage: null,
-                reportClassification: null,
-                reportGrouping: null,
-                reportClaim: claim,
-                reportRelease: release,
-                plannedPageBoxes: null,
-                execution: execution),
+                claimWorkRoot: claim,
+                releaseWorkRoot: release,
+                semanticContext: execution),
             async (pages, fingerprint, cancellation) => new BoundaryImageReading(
                 await pipeline.ReadBoundaryFingerprintsAsync(pages, cancellation),
                 fingerprint),

@@ -51,7 +51,7 @@ public static class CaseDiscovery
     }
 
     /// <summary>Smaller, quicker trees for the many trainings a search runs.</summary>
-    private static CaseLearnerOptions Fast => new(Passes: 3, Depth: 6, Trees: 40, MinRows: 30, Stop: 4.0, Splits: 128, Seed: 17);
+    private static CaseLearnerOptions Fast => new(Folds: 3, FactRounds: 40, JudgeRounds: 40, WrongCostsRight: 4.0, SpotlightSize: 128, Seed: 17);
 
     /// <summary>
     /// Chooses the signals a splitter reads: cross-validated mistakes on the first slice
@@ -83,7 +83,7 @@ public static class CaseDiscovery
         {
             // Settings an earlier split proved on this slice would memorise it rather than learn
             // signals, so they stay off here.
-            CaseLearner oof = CaseLearner.Train(trainRows.Select(i => documents[first[i]]).ToList(), trainRows.Select(i => labels[i]).ToList(), Fast, signals, followMemory: null, alsoKeep: null);
+            CaseLearner oof = CaseLearner.Train(trainRows.Select(i => documents[first[i]]).ToList(), trainRows.Select(i => labels[i]).ToList(), Fast, signals);
             foreach (int i in testRows)
             {
                 string guess = oof.Answer(documents[first[i]]).Type;
@@ -167,7 +167,7 @@ public static class CaseDiscovery
             {
                 pictures[train] = trainPicture = JobPicture.Learn(trained);
             }
-            CaseLearner learner = CaseLearner.Train(trained, train.Select(i => answers[i]).ToList(), Fast, signals, followMemory: null, alsoKeep: keep, picture: trainPicture);
+            CaseLearner learner = CaseLearner.Train(trained, train.Select(i => answers[i]).ToList(), Fast, signals, discovered: keep, picture: trainPicture);
             rightCount = test.Count(i => learner.Answer(documents[i]).Type == answers[i]);
             // A wrong answer costs four times what a right one earns: 10 right and 2 wrong out of
             // 12 scores 10 − 8 = 2.

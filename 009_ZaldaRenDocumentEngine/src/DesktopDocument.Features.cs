@@ -376,7 +376,7 @@ internal sealed partial class DocumentStore
             ? null
             : learned with
             {
-                FieldRules = [.. (learned.FieldRules ?? []).Where(rules => !ownFields.Contains(rules.FieldId))],
+                FieldRules = [.. (learned.FieldRules ?? []).Where(rules => !ownFields.Contains(RuleKey(rules.DocumentType, rules.Field)))],
                 TableRules = [.. (learned.TableRules ?? []).Where(rules => !ownTables.Contains(rules.DocumentType))],
                 LayoutReaderModels = learned.LayoutReaderModels is null
                     ? null

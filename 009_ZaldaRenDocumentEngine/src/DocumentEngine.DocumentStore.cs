@@ -61,12 +61,12 @@ internal sealed partial class DocumentStore : IDisposable
                 .Where(entry => entry.Document != null)
                 .ToList();
             if (members.Count == 0) continue;
-            var firstPageNumbers = members.ToDictionary(entry => entry.Id, entry => pageOf[entry.Id].PageNumber);
+            var firstPageNumbers = members.ToDictionary(entry => entry.Id, entry => pageOf[entry.Id].Number);
             foreach (var group in members
                 .SelectMany(entry => entry.Document!.Fields
                     .Where(field => TeachesLayoutField(entry.Id, confirmedType[entry.Id], firstPageNumbers[entry.Id],
-                        field.Verified, field.Name, field.FieldId, field.Kind, !string.IsNullOrWhiteSpace(field.Value),
-                        field.PageNumber, retiredFields, removedFields))
+                        field.Verified, field.Name, field.FieldId, field.FieldKind, !string.IsNullOrWhiteSpace(field.Value),
+                        field.EvidencePageNumber, retiredFields, removedFields))
                     .Select(field => (DocumentId: entry.Id, Field: field, ValueLines: field.ValueLines)))
                 .GroupBy(example => example.Field.Name, StringComparer.OrdinalIgnoreCase))
             {
@@ -355,7 +355,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // Bounded-memory corpus read without materialized page bodies.
         var slimRead = ReadLayoutCorpusInPieces(
-            jobId, includeLegacyCandidates, "layout-corpus-slim", continuation: null, wantKey: true, materializeFull: false);
+            jobId, includeLegacyCandidates, "layout-corpus-slim", wantKey: true, keepPages: false);
         return new SlimCorpusForLearn(slimRead.Entries, slimRead.CorpusKey);
     }
 
@@ -366,7 +366,7 @@ internal sealed partial class DocumentStore : IDisposable
         // The counter is incremented atomically, so counts from concurrent readers are not lost.
         Interlocked.Increment(ref _corpusPageReads);
         var read = ReadLayoutCorpusInPieces(
-            jobId, includeLegacyCandidates, "layout-corpus", continuation: null, wantKey, materializeFull: true);
+            jobId, includeLegacyCandidates, "layout-corpus", wantKey: wantKey, keepPages: true);
         return new CorpusForLearn(read.Corpus, read.CorpusKey);
     }
 }

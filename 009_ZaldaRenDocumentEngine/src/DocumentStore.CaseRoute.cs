@@ -459,6 +459,32 @@ internal sealed partial class DocumentStore
     }
 
     /// <summary>
+    /// A setup imported over a job drops the route an earlier setup brought, then installs this
+    /// setup's route, if it carries one. True when a route was installed.
+    /// </summary>
+    private bool ReplaceInheritedCaseRoute(string jobId, JobTemplateLearned? learned,
+        string? templatePath, List<string> notes)
+    {
+        lock (_caseRouteFiles)
+        {
+            lock (_caseRoutes)
+            {
+                _caseRoutes.Remove(jobId + InheritedCaseRouteKey);
+                _caseRouteForgets++;
+            }
+            try
+            {
+                File.Delete(InheritedCaseRoutePath(jobId));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                EngineFailureLog.Handled(EngineFailureSite.CaseRouteFile, ex);
+            }
+        }
+        return WriteInheritedCaseRoute(jobId, learned, templatePath, notes);
+    }
+
+    /// <summary>
     /// Installs a template's route as this job's inherited file only after the name, hash and
     /// format checks all pass. Every refusal adds a note and returns false, so the job trains its
     /// own route.

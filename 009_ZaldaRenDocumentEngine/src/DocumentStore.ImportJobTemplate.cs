@@ -286,13 +286,13 @@ INSERT OR REPLACE INTO table_barrage_rules(
         if (table)
         {
             EngineLog.Write($"Imported line-item table rule set declines on {layouts} layout(s) this file does not carry: "
-                + "those entries were dropped and the rules keep answering, as measured (dropping held "
-                + "Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
+                + $"those entries were dropped and the rules keep answering, as measured (dropping held "
+                + $"Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
             return;
         }
         EngineLog.Write($"Imported field rule set declines on {layouts} layout(s) this file does not carry: "
-            + "those entries were dropped and the rules keep answering, as measured (dropping held "
-            + "Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
+            + $"those entries were dropped and the rules keep answering, as measured (dropping held "
+            + $"Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
     }
 
     private List<JobTemplateFieldMap> ReadLayoutFieldMapsForTemplate(string jobId)

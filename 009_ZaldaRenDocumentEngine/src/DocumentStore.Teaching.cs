@@ -13,8 +13,10 @@ internal sealed partial class DocumentStore
     {
         var phaseClock = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1"
             ? System.Diagnostics.Stopwatch.StartNew() : null;
-        void Phase(string label) => EngineLog.Write(phaseClock is null ? null
-            : $"Teaching selection {label}: {phaseClock.Elapsed}");
+        void Phase(string label)
+        {
+            if (phaseClock is not null) EngineLog.Write($"Teaching selection {EngineLogTerm.Word(label)}: {phaseClock.Elapsed}");
+        }
         var configuredFields = TeachingFields(job);
         var configured = configuredFields.Keys.ToHashSet();
         // With no configured teaching fields no document can be chosen.
@@ -138,7 +140,7 @@ internal sealed partial class DocumentStore
         Phase("scalar-dedicated");
         opportunities.AddRange(demands.Where(pair => pair.Value.Count > 0)
             .Select(pair => new TeachingOpportunity($"field:{JsonSerializer.Serialize(new[] { pair.Key.Item1, pair.Key.Item2 })}",
-                configuredFields[pair.Key], 1, pair.Value.Count, false, false, pair.Value)));
+                answers[pair.Key].Count, 1, pair.Value.Count, false, false, pair.Value)));
         opportunities.AddRange(mapEvidence.Where(pair => pair.Value.Files.Count > 0)
             .Select(pair => new TeachingOpportunity(
                 $"field-map-proof:{JsonSerializer.Serialize(new[] { pair.Key.Item1, pair.Key.Item2, pair.Key.Item3 })}",

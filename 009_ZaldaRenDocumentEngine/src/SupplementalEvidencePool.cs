@@ -267,8 +267,8 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         if (Interlocked.Exchange(ref _loggedShared, current) != current && _clients.Length > 0)
         {
             EngineLog.Write(shared
-                ? $"Optional evidence reader is sharing the machine: at most {Math.Min(SharedLanes, _clients.Length)} lane(s) x {SharedThreads} threads."
-                : $"Optional evidence reader is using the machine: {_clients.Length} lane(s) x {_idleThreads} threads.");
+                ? new($"Optional evidence reader is sharing the machine: at most {Math.Min(SharedLanes, _clients.Length)} lane(s) x {SharedThreads} threads.")
+                : new($"Optional evidence reader is using the machine: {_clients.Length} lane(s) x {_idleThreads} threads."));
         }
 
         return shared;
@@ -801,9 +801,9 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                     {
                         EngineLog.Write(
                             $"TableFormer card lanes: none; {plan.Count} card(s) allow one " +
-                            "but the graphics-card table reading pack is not in use " +
+                            $"but the graphics-card table reading pack is not in use " +
                             $"({EngineLogTerm.Word("ZALDAREN_EVIDENCE_CUDA_SITE")} unset " +
-                            "or not a directory). TableFormer reads on the processor.");
+                            $"or not a directory). TableFormer reads on the processor.");
                     }
                     FallbackRegister.Take("table-card-processor", "table-reader", cause: "no-card-pack");
                 }
@@ -830,16 +830,16 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                     EngineLog.Write(
                         $"TableFormer card lanes planned: {lanes.Length} lane(s) on {lanes.Length} " +
                         $"card(s), first {EngineLogTerm.Word(lanes[0].Lane.Uuid ?? "the-one-card")}, " +
-                        "2 processor thread(s) each, priced " +
-                        "1024 MiB cold and " +
-                        "256 MiB warm (ADR-0112).");
+                        $"2 processor thread(s) each, priced " +
+                        $"1024 MiB cold and " +
+                        $"256 MiB warm (ADR-0112).");
                 }
                 else if (Interlocked.Exchange(ref _cardPlanNoneLogged, 1) == 0)
                 {
                     // First problem of a run the cadence repeats later: the operator sees why the
                     // handoffs land in the current-session directory (silent fallback otherwise).
-                    EngineLog.Write("TableFormer card lanes: none (no card the placement allows); " +
-                        "TableFormer reads on the processor, and the lanes are planned again each minute.");
+                    EngineLog.Write($"TableFormer card lanes: none (no card the placement allows); " +
+                        $"TableFormer reads on the processor, and the lanes are planned again each minute.");
                 }
             }
 
@@ -911,7 +911,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 if (Environment.TickCount64 - Interlocked.Read(ref _roomStopLoggedAt) >= 60_000)
                 {
                     Interlocked.Exchange(ref _roomStopLoggedAt, Environment.TickCount64);
-                    EngineLog.Write("A TableFormer card lane gave its card back: " +
+                    EngineLog.Write($"A TableFormer card lane gave its card back: " +
                         $"{EngineLogTerm.Word(candidate.Lane.Uuid ?? "the one card")} had " +
                         $"{freeMebibytes} MiB free, short of its growth and floor.");
                 }
