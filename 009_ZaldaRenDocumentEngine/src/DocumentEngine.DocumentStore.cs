@@ -67,7 +67,7 @@ internal sealed partial class DocumentStore : IDisposable
                     .Where(field => TeachesLayoutField(entry.Id, confirmedType[entry.Id], firstPageNumbers[entry.Id],
                         field.Verified, field.Name, field.FieldId, field.FieldKind, !string.IsNullOrWhiteSpace(field.Value),
                         field.EvidencePageNumber, retiredFields, removedFields))
-                    .Select(field => (DocumentId: entry.Id, Field: field, ValueLines: field.ValueLines)))
+                    .Select(field => (DocumentId: entry.Id, Field: field, ValueLines: field.EvidenceLineIndexes)))
                 .GroupBy(example => example.Field.Name, StringComparer.OrdinalIgnoreCase))
             {
                 var examples = group

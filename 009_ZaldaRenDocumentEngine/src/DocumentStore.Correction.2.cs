@@ -68,9 +68,9 @@ internal sealed partial class DocumentStore
         var winner = result.Search.SingleOrDefault(x => x.Candidate == result.Winner);
         if (winner is null || !TableRepairExperiment.Passes(winner.Scores))
             throw new InvalidDataException("The table repair result has no successful search winner.");
-        // The baseline key is the source hash, else the first page fingerprint, else an empty
-        // string; every candidate must score this same population so the comparison is fair.
-        var baseline = winner.Scores.Select(x => x.SourceHash ?? x.PageFingerprints?[0] ?? "").ToHashSet(StringComparer.Ordinal);
+        // The baseline key is the scored document; every candidate must score this same
+        // population so the comparison is fair.
+        var baseline = winner.Scores.Select(x => x.Table.DocumentId).ToHashSet(StringComparer.Ordinal);
         var searched = winner.Scores.Select(x => x.Table.DocumentId).ToHashSet(StringComparer.Ordinal);
         var final = result.Final.Select(x => x.Table.DocumentId).ToHashSet(StringComparer.Ordinal);
         if (expectedEvidence is not null && result.Training is null)
@@ -85,7 +85,7 @@ internal sealed partial class DocumentStore
         // final documents must report 8 calls, and the two sets must not overlap.
         if (searched.Overlaps(final) || result.ReaderCalls != searched.Count + final.Count ||
             result.Search.Any(x => !baseline.SetEquals(x.Scores.Select(
-                y => y.SourceHash ?? y.PageFingerprints?[0] ?? ""))))
+                y => y.Table.DocumentId))))
             throw new InvalidDataException("Table repair candidates must share one independent search population and champion.");
         // Cancellation is honoured before the guard and transaction are taken, so an abandoned
         // call leaves no partial state.

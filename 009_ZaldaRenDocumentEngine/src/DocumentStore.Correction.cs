@@ -297,21 +297,10 @@ internal sealed partial class DocumentStore
         var answers = new List<JunkAnswer>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var sparse = 0;
-        void Take(string batch, string document, bool junk, string kind, DateTimeOffset at, string? pages, bool teachesJunkShapeNegative)
-        {
-            // The key is batch and document joined by a slash; the first answer taken for a
-            // document wins, so the reading order decides which kind of answer counts: deletes and
-            // restores, then confirmations, then AI check answers.
-            if (!seen.Add(batch + "/" + document)) return; // an AI answer about a deleted document counts once
-            // Searching from index 1 skips the opening bracket of the pages array, so the cut
-            // lands at the start of the second page. For "[a][b]" first is 3 and only "[a" is
-            // fingerprinted. Without a second bracket the whole text is used.
-            var first = string.IsNullOrEmpty(pages) ? -1 : pages.IndexOf('[', 1);
-            // An answer counts only when its first page yields at least MinMarks fingerprint
-            // marks; a sparse document answer is dropped without being counted.
-            if (JunkShapeLearning.FingerprintMarks(first < 0 ? pages ?? "" : pages![..first]).Count >= JunkShapeLearning.MinMarks) answers.Add(new JunkAnswer(batch, document, junk, kind, at, pages, teachesJunkShapeNegative, null));
-            else if (junk) sparse++; // too little stable text to fingerprint: counted apart
-        }
+        // The first answer taken for a document wins, so the reading order decides which kind of
+        // answer counts: deletes and restores, then confirmations, then AI check answers.
+        void Take(string batch, string document, bool junk, string kind, DateTimeOffset at, string? pages, bool fromAi) =>
+            AddJunkAnswer(batch, document, junk, kind, at, pages ?? "", seen, answers, ref sparse, fromAi);
         using (var command = connection.CreateCommand())
         {
             command.Transaction = transaction;

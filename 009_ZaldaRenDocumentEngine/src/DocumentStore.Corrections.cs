@@ -39,10 +39,10 @@ internal sealed partial class DocumentStore
             .Select(correction => LayoutEvidenceDebtFor(correction.Kind))
             .ToList();
         // The layout flags are worked out from the request alone and are only acted on after the
-        // write. CurrentLayout from any correction raises the floor, and CorrectionAnchor from any
-        // correction marks anchors as changed.
-        var layoutDebtFloor = layoutDebt.Any(debt => debt.CurrentLayout);
-        var changedLayoutAnchors = layoutDebt.Any(debt => debt.CorrectionAnchor);
+        // write. Membership from any correction raises the floor, and Maps from any correction
+        // marks anchors as changed.
+        var layoutDebtFloor = layoutDebt.Any(debt => debt.Membership);
+        var changedLayoutAnchors = layoutDebt.Any(debt => debt.Maps);
         var requestedIds = entries.Select(entry => entry.Document.Id).ToHashSet(StringComparer.Ordinal);
         // Diagnosis only (ZALDAREN_TRACE_CALLS).
         Stopwatch? confirmationClock = Environment.GetEnvironmentVariable("ZALDAREN_TRACE_CALLS") == "1"

@@ -434,24 +434,22 @@ WHERE job_id = $jobId;
         {
             return null;
         }
-        // The evidence must hold exactly one entry per document, with distinct data tables, and
+        // The evidence must hold exactly one entry per document, with distinct document ids, and
         // its row sums must equal the stored totals. Example: three entries with 4, 5 and 6
         // supporting rows must match supportingRows = 15. Summing as long keeps a large total from
         // overflowing before the comparison.
         if (evidence is null || evidence.Count != builtFromDocuments
-            || evidence.Any(item => !ValidDataTable(item.DataTableId))
-            || evidence.Select(item => item.DataTableId).Distinct(StringComparer.Ordinal).Count()
+            || evidence.Any(item => string.IsNullOrWhiteSpace(item.DocumentId))
+            || evidence.Select(item => item.DocumentId).Distinct(StringComparer.Ordinal).Count()
                 != builtFromDocuments
             || evidence.Sum(item => (long)item.SupportingRows) != supportingRows
             || evidence.Sum(item => (long)item.RefusedRows) != refusedRows)
             return null;
-        // Source and table ids are replaced by position, for example "doc#2" and "doc#2:table", so
-        // the template keeps the counts without the job's own ids. The same order gives the same
-        // labels every time.
+        // Document ids are replaced by position, for example "doc#2", so the template keeps the
+        // counts without the job's own ids. The same order gives the same labels every time.
         return JsonSerializer.Serialize(evidence.Select((item, index) => item with
         {
-            SourceId = $"doc#{index + 1}",
-            DataTableId = $"doc#{index + 1}:table"
+            DocumentId = $"doc#{index + 1}"
         }).ToList(), _json);
     }
 

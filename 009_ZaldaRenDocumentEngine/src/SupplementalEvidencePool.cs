@@ -970,7 +970,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 // passes through the finally below.
                 value = await work(lane.Client);
             }
-            catch (InvalidOperationException) when (!TableCardLanes.Judge(lane.Client.LastOutcome).Record)
+            catch (InvalidOperationException) when (!TableCardLanes.Judge(lane.Client.LastOutcome).ready)
             {
                 // The worker died or timed out with nothing learned. Faulted below when the outcome
                 // carries an honest failure; a bare dead pipe keeps the stage fallback (ADR-0118).
