@@ -112,7 +112,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // For each batch only the latest invalidation matters, because it is compared against each
         // table's last reset.
-        var invalidations = parts.Parts.Values.SelectMany(part => part.Invalidations).GroupBy(item => item.Batch, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Max(item => item.Order), StringComparer.Ordinal);
+        var invalidations = parts.Parts.Values.SelectMany(part => part.Invalidations).GroupBy(item => item.BatchId, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Max(item => item.At), StringComparer.Ordinal);
         var confirmed = new Dictionary<string, IReadOnlyList<LineItemRow>>(StringComparer.Ordinal);
         var ambiguous = new HashSet<string>(StringComparer.Ordinal);
         var compatibilityAmbiguous = new HashSet<string>(StringComparer.Ordinal);

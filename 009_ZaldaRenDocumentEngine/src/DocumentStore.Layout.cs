@@ -10,6 +10,13 @@ namespace ZaldaRen.DocumentEngine;
 internal sealed partial class DocumentStore
 {
     /// <summary>
+    /// A member stands in its layout's match index unless the layout corralled it as a copy of
+    /// another member, as the stored index reads it back.
+    /// </summary>
+    private static bool ConfirmedIn(LayoutFingerprint.LearnedLayout layout, string documentId) =>
+        layout.Copies?.Contains(documentId) != true;
+
+    /// <summary>
     /// Rebuilds the job's layout index from its verdicted first pages and stores it in one
     /// transaction. Returns the number of learned layouts, 0 when the job may no longer be written
     /// or an empty index was published, and -1 when the snapshot bound holds the rebuild back.
@@ -30,7 +37,7 @@ internal sealed partial class DocumentStore
         var membershipWatermark = MembershipWatermarkUnlocked(jobId);
 
         // Run the whole learn over the job's verdicted first pages.
-        var keyedPages = FirstPagesWithVerdictKeyedOfUnlocked(jobId, ocrText: false);
+        var keyedPages = FirstPagesWithVerdictKeyedOfUnlocked(jobId);
         var pageRows = keyedPages.Rows;
 
         if (pageRows.Count == 0)
@@ -62,11 +69,11 @@ internal sealed partial class DocumentStore
         var tuning = LayoutTuningFor(jobId);
         var heldCorpus = keyedPages.Slim();
         var learnedLayouts = LearnWholeJob(jobId, nameof(BuildLayoutIndexNow),
-                heldCorpus: heldCorpus,
-                currentCorpus: () => heldCorpus,
-                keyedCurrentCorpus: () => keyedPages,
-                requiredIds: corpus => [.. corpus.Rows
-                    .Where(row => row.ConfirmedAccepted && !string.IsNullOrWhiteSpace(row.ConfirmedType))
+                heldCorpus,
+                () => heldCorpus,
+                () => keyedPages,
+                corpus => [.. corpus.Rows
+                    .Where(row => row.Accepted && !string.IsNullOrWhiteSpace(row.Cr))
                     .Select(row => row.DocumentId)],
                 tuning, cancellation.Token, true)
             .Result;
@@ -128,7 +135,7 @@ internal sealed partial class DocumentStore
                 .ToList(),
             (IReadOnlyList<HashSet<string>>)layout.Members
                 .Where(m => ConfirmedIn(layout, m.DocumentId))
-                .Select(m => m.Field)
+                .Select(m => m.Marks)
                 .ToList())).ToList();
         var index = new LayoutIndex(layouts, splits, namings);
 
@@ -187,7 +194,7 @@ internal sealed partial class DocumentStore
         var matchMembers = new HashSet<string>(StringComparer.Ordinal);
         foreach (var layout in learned)
             foreach (var member in layout.Members)
-                matchMembers.UnionWith(member.Field);
+                matchMembers.UnionWith(member.Marks);
         // Weights are trimmed to the fields that appear in some layout member. The returned scale
         // is persisted with them.
         var (linkWeightFrequency, matchLinkScale) = TrimWeights(linkWeights, matchMembers);
@@ -198,7 +205,7 @@ internal sealed partial class DocumentStore
             layout.DocumentType,
             // Each member's confirmed type, empty for members without one.
             [..layout.Members.Select(member => confirmedType.GetValueOrDefault(member.DocumentId, ""))],
-            [..layout.Members.Select(member => member.Field.ToList())],
+            [..layout.Members.Select(member => member.Marks.ToList())],
             [..layout.Members.Select(member => member.DocumentId)],
             layout.Split?.Family,
             layout.Split?.Marks.ToList(),

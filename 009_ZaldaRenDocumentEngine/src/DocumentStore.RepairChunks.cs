@@ -10,22 +10,22 @@ internal sealed partial class DocumentStore
     {
         /// <summary>
         /// Order matters. Type observations feed the threshold migration and settled arithmetic,
-        /// and each afkk call follows the phase it names.
+        /// and each Phase call follows the phase it names.
         /// </summary>
         internal void RunDeferredBackfills()
         {
-            var typeObservations = afkm.afkj.BackfillDocumentTypeObservations(startupOnly, startupPlan.Partial);
-            afkm.afkk("type-observations", null, false);
-            afkm.afkj.BackfillDocumentTypeVerifications(startupAnswers, null);
-            afkm.afkk("type-verifications", null, false);
+            var typeObservations = clock!.store!.BackfillDocumentTypeObservations(startupOnly, startupPlan.Partial);
+            clock!.Phase("type-observations", null, false);
+            clock!.store!.BackfillDocumentTypeVerifications(startupAnswers, null);
+            clock!.Phase("type-verifications", null, false);
             // A null observation list migrates as empty.
-            afkm.afkj.MigrateToThresholdsOnlyReview(typeObservations.Item1 ?? new List<(string, ProcessResult)>());
-            afkm.afkj.BackfillSettledArithmetic(typeObservations, startupOnly, startupPlan.Partial);
-            afkm.afkk("settled-arithmetic", null, false);
-            afkm.afkj.BackfillFieldValueObservations();
-            afkm.afkk("field-observations", null, false);
-            afkm.afkj.BackfillFieldValueVerifications(startupAnswers, null);
-            afkm.afkk("field-verifications", null, false);
+            clock!.store!.MigrateToThresholdsOnlyReview(typeObservations.Item1 ?? new List<(string, ProcessResult)>());
+            clock!.store!.BackfillSettledArithmetic(typeObservations, startupOnly, startupPlan.Partial);
+            clock!.Phase("settled-arithmetic", null, false);
+            clock!.store!.BackfillFieldValueObservations();
+            clock!.Phase("field-observations", null, false);
+            clock!.store!.BackfillFieldValueVerifications(startupAnswers, null);
+            clock!.Phase("field-verifications", null, false);
         }
     }
 
@@ -65,11 +65,11 @@ internal sealed partial class DocumentStore
             // the excluded keys is stale.
             if (excluded != null)
             {
-                var stored = reader.StoredBatch(batchId, aliasGeneration: null, includeExactKeys: excluded);
+                var stored = reader.StoredBatch(batchId, only: excluded);
                 if (stored == null || !reader.ListedReviewStateStale(jobId, stored, excluded)) return null;
             }
             // The full batch is read without exact-key filtering.
-            return reader.StoredBatch(batchId, aliasGeneration: null, includeExactKeys: null);
+            return reader.StoredBatch(batchId);
         }
         internal (long First, long Last) FieldTurn(Action write) => store!.RepairTurn(write, "field-verifications");
     }

@@ -64,13 +64,13 @@ WHERE EXISTS (SELECT 1 FROM batch_documents d WHERE d.document_id = wanted.value
             // reading held.
             if (field.Name.Equals("Document type", StringComparison.OrdinalIgnoreCase))
             {
-                fields.Add(field with { Value = type.Name, Verified = false, EvidencePageNumber = field.EvidencePageNumber is int typePage ? Renumbered(typePage) : null });
+                fields.Add(field with { Value = type.Name, Verified = false, EvidencePageNumber = Renumbered(field.EvidencePageNumber) });
                 continue;
             }
             var definition = type.Fields.FirstOrDefault(item => item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
             // Fields the bank's type does not define are dropped, not carried over.
             if (definition is null) continue;
-            var restored = field with { Name = definition.Name, FieldId = definition.Id, FieldKind = definition.Kind, Verified = false, EvidencePageNumber = field.EvidencePageNumber is int evidencePage ? Renumbered(evidencePage) : null };
+            var restored = field with { Name = definition.Name, FieldId = definition.Id, FieldKind = definition.Kind, Verified = false, EvidencePageNumber = Renumbered(field.EvidencePageNumber) };
             // The lookup uses the reading's spelling of the name, which works only because the
             // dictionary ignores case. A null validation status in the answer keeps the reading's
             // own status.

@@ -149,15 +149,15 @@ internal sealed partial class DocumentStore
         if (verdicts.Count == 0) return agreement;
         known ??= ReaderTypeRecord(jobId);
         var learned = LearnWholeJob(jobId, "RefreshTypeShapeAgreement:" + entry, corpus,
-            LayoutTuningFor(jobId), CloseToken, liveReaderRecord: false);
+            LayoutTuningFor(jobId), CloseToken);
         var groups = learned.Result.Layouts;
         var siblings = learned.Corpus.Rows;
         var typeOf = new Dictionary<string, string>(StringComparer.Ordinal);
         // Pages whose type came from the configured default are left out, as are legacy pages
         // unless whole, so they neither vote nor get scored.
-        foreach (var page in siblings.Where(page => page.Item4 != StoredFirstConfiguredTypeSource
-            && (!page.DocumentId.StartsWith("legacy:", StringComparison.Ordinal) || page.WholeDocument)))
-            typeOf[page.DocumentId] = page.TypeLabel;
+        foreach (var page in siblings.Where(page => page.Head != StoredFirstConfiguredTypeSource
+            && (!page.DocumentId.StartsWith("legacy:", StringComparison.Ordinal) || page.Accepted)))
+            typeOf[page.DocumentId] = page.Cr;
         foreach (var layout in groups)
         {
             var members = layout.Members

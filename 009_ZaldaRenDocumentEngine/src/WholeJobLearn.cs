@@ -14,13 +14,13 @@ using ZaldaRen.CloudSemanticProtocol;
 /// The corpus Learn works on: every loaded document together with its pages'
 /// outcomes and the digest that names the corpus as a whole.
 /// </summary>
-internal sealed record CorpusForLearn(List<(string Document, string Path, PageResult Outcome, bool WentBack, string ExamplarSource)> Rows, string CorpusKey)
+internal sealed record CorpusForLearn(List<(string DocumentId, string Cr, PageResult Page, bool Accepted, string Head)> Rows, string CorpusKey)
 {
     /// <summary>
     /// The same corpus without the page outcomes.
     /// </summary>
     internal SlimCorpusForLearn Slim() =>
-        new(Rows.Select(row => (row.Document, row.Path, row.WentBack, row.ExamplarSource)).ToList(), CorpusKey);
+        new(Rows.Select(row => (row.DocumentId, row.Cr, row.Accepted, row.Head)).ToList(), CorpusKey);
 }
 
 /// <summary>
@@ -28,7 +28,7 @@ internal sealed record CorpusForLearn(List<(string Document, string Path, PageRe
 /// the recognised words. Pages hold words and letters the size of the scan
 /// itself, so carrying them along would make the corpus weigh megabytes.
 /// </summary>
-internal sealed record SlimCorpusForLearn(List<(string Document, string Path, bool WentBack, string ExamplarSource)> Rows, string CorpusKey);
+internal sealed record SlimCorpusForLearn(List<(string DocumentId, string Cr, bool Accepted, string Head)> Rows, string CorpusKey);
 
 /// <summary>
 /// A whole-job learn's answer: the learned layouts and the two weight maps the
