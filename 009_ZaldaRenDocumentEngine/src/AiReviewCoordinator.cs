@@ -1256,7 +1256,7 @@ internal sealed partial class AiReviewCoordinator : IDisposable
                 return;
             }
 
-            var code = FilingAdvisorClient.AdvisorStartupFailureCode(error);
+            var code = FallbackRegister.CauseOf(error);
             ComponentHealth.RecordCause("ai-reviewer", error, null, null);
             if (pass.Background)
                 BackgroundStartFailed(code);

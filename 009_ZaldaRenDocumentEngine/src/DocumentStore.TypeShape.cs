@@ -251,6 +251,11 @@ WHERE job_id = $jobId AND document_type_verified = 0
         var record = ReaderTypeRecord(jobId);
         var agreement = MeasureTypeShapeAgreement(jobId, record, entry);
         var planned = new List<(string BatchId, HashSet<string> Candidates)>();
+        var rescore = new TypeShapeRescore
+        {
+            jobId = jobId, record = record, agreement = agreement, planned = planned, store = this,
+            recordReleases = recordReleases,
+        };
         if (RefreshOutsideWriterGate)
         {
             var batchIds = BatchIdsOfLivingJob(jobId);
@@ -258,7 +263,7 @@ WHERE job_id = $jobId AND document_type_verified = 0
             // Outside the gate a page a wave just exported may have been read here: filter each
             // batch by its own transaction under the gate.
             foreach (var plan in ScanBatchesOutsideGate(batchIds, (onConnection, transaction, batchId) =>
-                AgreementCandidates(record, agreement, onConnection, transaction, batchId)))
+                rescore.ChangedCandidates(onConnection, transaction, batchId)))
             {
                 var batchId = plan.BatchId;
                 var candidates = plan.Candidates;
@@ -286,7 +291,7 @@ WHERE job_id = $jobId AND document_type_verified = 0
             using var scanTransaction = _connection.BeginTransaction();
             foreach (var batchId in BatchIdsOf(scanTransaction, jobId))
             {
-                var candidates = AgreementCandidates(record, agreement, _connection, scanTransaction, batchId);
+                var candidates = rescore.ChangedCandidates(_connection, scanTransaction, batchId);
                 candidates.ExceptWith(ExportedOrFrozenDocumentIds(scanTransaction, batchId));
                 if (scope is not null) candidates.IntersectWith(scope);
                 if (candidates.Count == 0) continue;
@@ -302,12 +307,16 @@ WHERE job_id = $jobId AND document_type_verified = 0
         var deferredOpen = new List<string>();
         try
         {
-            rescored = RescorePlannedAgreement(jobId, recordReleases, record, agreement, planned, now, slices, deferredOpen);
+            rescore.now = now;
+            rescore.slices = slices;
+            rescore.deferredOpen = deferredOpen;
+            rescore.Rescore();
+            rescored = rescore.rescored;
         }
         finally
         {
             // Deferred opens are reported even when the rescore throws part way through.
-            NoteDeferredOpen(jobId, deferredByCaller: DeferredByTypeAgreement, deferredOpen);
+            NoteDeferredOpen(jobId, DeferredByTypeAgreement, deferredOpen);
         }
         return rescored;
     }
@@ -340,6 +349,98 @@ WHERE job_id = $jobId AND document_type_verified = 0
             return GetBatch(jobId, saved.BatchId) ?? saved;
         }
         catch (Exception error) { EngineFailureLog.Handled(EngineFailureSite.WaveRescore, error); return saved; }
+    }
+
+    /// <summary>The job's batches, read on a snapshot of their own outside the writer gate; null when the job is gone.</summary>
+    private List<string>? BatchIdsOfLivingJob(string jobId)
+    {
+        using var connection = OpenReadSnapshotConnection(nameof(BatchIdsOfLivingJob));
+        using var transaction = connection.BeginTransaction(deferred: true);
+        using (var job = connection.CreateCommand())
+        {
+            job.Transaction = transaction;
+            job.CommandText = "SELECT EXISTS(SELECT 1 FROM jobs WHERE job_id = $jobId);";
+            job.Parameters.AddWithValue("$jobId", jobId);
+            if (Convert.ToInt64(job.ExecuteScalar()) == 0) return null;
+        }
+        List<string> ids = [];
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT batch_id FROM batches WHERE job_id = $jobId;";
+        command.Parameters.AddWithValue("$jobId", jobId);
+        using var reader = command.ExecuteReader();
+        while (reader.Read()) ids.Add(reader.GetString(0));
+        return ids;
+    }
+
+    /// <summary>Scans each batch on a snapshot of its own, outside the writer gate, one batch at a time.</summary>
+    private IEnumerable<(string BatchId, HashSet<string> Candidates)> ScanBatchesOutsideGate(
+        IReadOnlyList<string> batchIds, Func<SqliteConnection, SqliteTransaction, string, HashSet<string>> scan)
+    {
+        foreach (var batchId in batchIds)
+        {
+            HashSet<string> candidates;
+            using (var connection = OpenReadSnapshotConnection(nameof(ScanBatchesOutsideGate)))
+            using (var transaction = connection.BeginTransaction(deferred: true))
+                candidates = scan(connection, transaction, batchId);
+            yield return (batchId, candidates);
+        }
+    }
+
+    /// <summary>The open review pages of one batch that carry no wait reasons.</summary>
+    private static HashSet<string> UnstampedWaitingDocuments(SqliteConnection connection, SqliteTransaction transaction, string jobId, string batchId)
+    {
+        var candidates = new HashSet<string>(StringComparer.Ordinal);
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText =
+            @"SELECT document_id FROM batch_documents
+WHERE job_id=$jobId AND batch_id=$batchId AND needs_review=1 AND workflow_state='active'
+  AND json_type(document_json, '$.waitReasons') IS NULL;";
+        command.Parameters.AddWithValue("$jobId", jobId);
+        command.Parameters.AddWithValue("$batchId", batchId);
+        using var reader = command.ExecuteReader();
+        while (reader.Read()) candidates.Add(reader.GetString(0));
+        return candidates;
+    }
+
+    /// <summary>
+    /// <see cref="StampMissingWaitReasons"/> outside the writer gate: the batches are scanned on
+    /// snapshots of their own, and the pages are stamped slice by slice, each slice under the gate.
+    /// </summary>
+    private int StampMissingWaitReasonsInSlices(string jobId)
+    {
+        var batchIds = BatchIdsOfLivingJob(jobId);
+        if (batchIds is null) return 0;
+        var planned = ScanBatchesOutsideGate(batchIds, (connection, transaction, batchId) =>
+            UnstampedWaitingDocuments(connection, transaction, jobId, batchId)).Where(plan => plan.Candidates.Count > 0).ToList();
+        var stamped = 0;
+        var slices = new RescoreSlices(this);
+        foreach (var (batchId, found) in planned)
+            foreach (var chunk in slices.Of(found))
+            {
+                using var guard = EnterWarmed(jobId, [batchId]);
+                using var hold = slices.Hold();
+                // The job may have gone while the gate was awaited.
+                if (ReadJob(jobId) is null) return stamped;
+                using var transaction = _connection.BeginTransaction();
+                // What the scan found is checked again under the gate: a page stamped, closed or
+                // exported since is left alone.
+                var candidates = UnstampedWaitingDocuments(_connection, transaction, jobId, batchId);
+                candidates.IntersectWith(chunk);
+                candidates.ExceptWith(ExportedOrFrozenDocumentIds(transaction, batchId));
+                if (candidates.Count == 0) { transaction.Rollback(); continue; }
+                var batch = ReadBatchForCorrections(transaction, jobId, batchId, candidates, out var readWhole, out _);
+                if (batch is null) { transaction.Rollback(); continue; }
+                IReadOnlyCollection<string>? untouched = readWhole
+                    ? batch.Documents.Where(item => !candidates.Contains(item.Id!)).Select(item => item.Id!).ToArray()
+                    : null;
+                SaveBatch(transaction, jobId, batch, candidates, null, untouched, false, null, false);
+                NoteOwedResettle(jobId, batchId, candidates);
+                transaction.Commit();
+                stamped += candidates.Count;
+            }
+        return stamped;
     }
 
     /// <summary>Stamps wait reasons on the job's open review pages that carry none; returns how many pages were stamped.</summary>

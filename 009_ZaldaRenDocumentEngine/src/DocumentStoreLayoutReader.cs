@@ -263,8 +263,8 @@ internal sealed partial class DocumentStore
                 using var json = JsonDocument.Parse(reader.GetString(3));
                 var report = json.RootElement;
                 last ??= new LayoutReaderAttemptState(reader.GetString(0), reader.GetString(1), reader.GetInt32(2),
-                    report.GetOptionalString("summary") ?? "", report.GetOptionalString("device"),
-                    (int)report.GetOptionalDouble("steps"), report.GetOptionalDouble("trainSeconds"));
+                    LayoutTextProperty(report, "summary") ?? "", LayoutTextProperty(report, "device"),
+                    (int)LayoutNumberProperty(report, "steps"), LayoutNumberProperty(report, "trainSeconds"));
                 if (!latestDecided)
                 {
                     // Verdicts come from the newest attempt that actually decided — an early 'skipped' result
@@ -282,7 +282,7 @@ internal sealed partial class DocumentStore
                         var verdict = JsonSerializer.Deserialize<ReaderTypeVerdict>(element, _json);
                         if (verdict is not null)
                             lastVerdicts[verdict.Type] = new LayoutReaderTypeVerdict(verdict.Adopt, verdict.Reason,
-                                verdict.HeldBackDocuments, ToModelVersion(verdict.Incumbent), ToModelVersion(verdict.Candidate), verdict.Regressions);
+                                verdict.HeldBackDocuments, HeldBackScore(verdict.Incumbent), HeldBackScore(verdict.Candidate), verdict.Regressions);
                     }
                 }
             }

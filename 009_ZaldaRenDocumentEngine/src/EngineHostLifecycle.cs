@@ -257,7 +257,7 @@ internal sealed class EngineHostLifecycle
             AiReviewWorkstation.KeptForAMinute(
                 () => pipeline.AiReviewCapable() && pipeline.AiReviewerInstalled()),
             AiReviewWorkstation.KeptForAMinute(pipeline.AiReviewerInstalled));
-        AskAi.Use(AiReviewWorkstation.KeptForAMinute(pipeline.AskAiCapable));
+        AskAi.Use(pipeline.AskAiCapable());
         // Page reservation is wired only when the ledger default is on; otherwise the pipeline's
         // own settings remain.
         if (EngineHostDefaults.PageLedger)

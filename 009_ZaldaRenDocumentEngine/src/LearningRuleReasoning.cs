@@ -73,11 +73,11 @@ internal static class LearningRuleReasoning
     internal static int EstimateTokens(string text) => (text.Length + 2) / 3;
 
     /// <summary>
-    /// Prompt budget left from the configured reasoning context after the
-    /// output allowance and the fixed reserve.
+    /// Prompt budget left from the reasoning context the advisor's runtime starts with
+    /// (AdvisorSession.StartAsync: 16 Ki) after the output allowance and the fixed reserve.
     /// </summary>
     internal static int DefaultPromptTokens =>
-        FilingAdvisorClient.AdvisorContextSize(true, true, false) -
+        16384 -
         8192 -
         2048;
 
@@ -144,7 +144,7 @@ internal static class LearningRuleReasoning
     {
         // Line-item examples carry their cell-level differences into the first round, so the
         // advisor sees which cells failed before any attempt exists.
-        if (request.Kind == FieldKinds.LineItems)
+        if (request.Kind == "line-items")
             request = request with
             {
                 Training = request.Training.Select(example => example with
@@ -204,7 +204,7 @@ internal static class LearningRuleReasoning
                     // A table plan needs both a line-item field and the planned reader. Otherwise
                     // the plan would be silently ignored by readTraining, so this throws instead.
                     if (candidate.TableReadingPlan is not null &&
-                        (request.Kind != FieldKinds.LineItems || readPlannedTraining is null))
+                        (request.Kind != "line-items" || readPlannedTraining is null))
                         throw new InvalidDataException("This learner cannot execute a table strategy.");
                     candidate.TableReadingPlan?.Validate();
                     // Each candidate is read on every training example. readerCalls therefore
@@ -219,7 +219,7 @@ internal static class LearningRuleReasoning
                     {
                         OtherFieldMistakes = feedback.OtherFieldMistakes,
                         TargetReviewIssues = feedback.TargetReviewIssues,
-                        TargetDifferences = request.Kind == FieldKinds.LineItems
+                        TargetDifferences = request.Kind == "line-items"
                             ? TableDifferences(value, example.ConfirmedValue)
                             : []
                     });
@@ -274,12 +274,12 @@ internal static class LearningRuleReasoning
         // Single throws if the target or any compared field is missing from the reading or the
         // schema, or appears twice there.
         var schemaField = schema.Fields.Single(field => field.Id == targetId);
-        var value = schemaField.Kind.Equals(FieldKinds.LineItems, StringComparison.OrdinalIgnoreCase)
+        var value = schemaField.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)
             ? TableValue(reading.LineItems)
             : reading.Fields.Single(field => field.FieldId == targetId).Value;
         var others = new List<LearningRuleFieldMistake>();
         foreach (var field in schema.Fields.Where(field =>
-            field.Id != targetId && !field.Kind.Equals(FieldKinds.LineItems, StringComparison.OrdinalIgnoreCase)))
+            field.Id != targetId && !field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)))
         {
             // Only scalar fields with an operator-confirmed value are compared. A confirmed blank
             // counts any non-blank prediction as a mistake.
@@ -293,11 +293,11 @@ internal static class LearningRuleReasoning
         var review = new List<string>();
         // Review issues are collected only for scalar targets. A line-item target always reports
         // none here.
-        if (!schemaField.Kind.Equals(FieldKinds.LineItems, StringComparison.OrdinalIgnoreCase))
+        if (!schemaField.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase))
         {
             var target = reading.Fields.Single(field => field.FieldId == targetId);
             if (target.NeedsReview) review.Add("The production reader still requires review of this field.");
-            if (target.ValidationStatus == ValidationStatuses.Warning)
+            if (target.ValidationStatus == "warning")
                 review.Add(string.IsNullOrWhiteSpace(target.ValidationMessage)
                     ? "The field has an unresolved validation warning." : target.ValidationMessage);
         }
@@ -338,7 +338,7 @@ internal static class LearningRuleReasoning
         static LineItemRow[] Rows(string json) => (JsonSerializer.Deserialize<TableCells[]>(json)
             ?? throw new InvalidDataException("Missing table cells."))
             .Select((row, index) => new LineItemRow(index + 1, row.Description, row.Quantity, row.UnitPrice, row.Amount, 0, false, row.PageNumber, Array.Empty<int>(), false, null, null)).ToArray();
-        if (!kind.Equals(FieldKinds.LineItems, StringComparison.OrdinalIgnoreCase))
+        if (!kind.Equals("line-items", StringComparison.OrdinalIgnoreCase))
             return string.IsNullOrWhiteSpace(confirmed)
                 ? string.IsNullOrWhiteSpace(value)
                 : FieldRules.SameInstructionContent(value, confirmed, kind);
@@ -374,7 +374,7 @@ internal static class LearningRuleReasoning
     {
         var format = Format();
         // This is an ordinal, case-sensitive comparison.
-        if (kind != FieldKinds.LineItems) return format;
+        if (kind != "line-items") return format;
         var item = format["properties"]!["candidates"]!["items"]!;
         item["properties"]!["tableReadingPlan"] = JsonNode.Parse("""
         {"type":"object","properties":{"source":{"type":"string","enum":["ocr","image-and-ocr"]},"separateItemCode":{"type":"boolean"},"preserveRowsAndNumbers":{"type":"boolean"}},"required":["source","separateItemCode","preserveRowsAndNumbers"],"additionalProperties":false}
@@ -401,7 +401,7 @@ internal static class LearningRuleReasoning
         var result = new List<LearningRuleProposal>();
         foreach (var candidate in candidates.EnumerateArray())
         {
-            var tableKind = kind == FieldKinds.LineItems;
+            var tableKind = kind == "line-items";
             // The exact property count blocks unknown keys. Line items need instruction,
             // explanation and plan, and other kinds need only the first two.
             if (candidate.ValueKind != JsonValueKind.Object
