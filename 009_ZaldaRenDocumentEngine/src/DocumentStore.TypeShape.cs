@@ -7,6 +7,13 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore
 {
+    /// <summary>
+    /// A document waits while it needs review and no one has confirmed it whole, as a confirmation
+    /// snapshots it.
+    /// </summary>
+    private static bool IsWaitingDocument(DocumentResult document) =>
+        document.NeedsReview && !document.ConfirmedAsWhole;
+
     /// <summary>The remove is the person's call; a wave already filed stands untouched.</summary>
     private static (ProcessResult Result, IReadOnlyCollection<string>? Changed) UnfileRemovedTypeDocuments(
         JobDefinition job, ProcessResult result, IReadOnlyCollection<string>? changed, IReadOnlyCollection<string>? skeletons)
@@ -24,10 +31,10 @@ internal sealed partial class DocumentStore
             // unfiled.
             if (IsWaitingDocument(document) || !IsRemovedTypeName(job, document.DocumentType)
                 || skeletonIds is null || document.Id is null || !skeletonIds.Contains(document.Id)
-                || document.WorkflowState != DocumentWorkflowState.Active)
+                || document.WorkflowState != DocumentWorkflow.Active)
                 return document;
             (unfiled ??= []).Add(document.Id);
-            return AsUnfiled(document);
+            return UnfileRemovedTypeDocument(document);
         }).ToList();
         // Removed types are also dropped from the bootstrap proposal, so an unfiled page cannot be
         // offered its removed type again.
@@ -317,6 +324,29 @@ WHERE job_id = $jobId AND document_type_verified = 0
         {
             // Deferred opens are reported even when the rescore throws part way through.
             NoteDeferredOpen(jobId, DeferredByTypeAgreement, deferredOpen);
+        }
+        return rescored;
+    }
+
+    /// <summary>
+    /// Re-scores every job's type-shape agreement at start, against the reader's record as it
+    /// stands now; returns how many pages were re-scored. One job's failure leaves the others to run.
+    /// </summary>
+    internal int RejudgeLayoutReaderTypeAgreement()
+    {
+        var rescored = 0;
+        foreach (var job in ListJobs())
+        {
+            if (_closing) break;
+            try
+            {
+                rescored += RefreshTypeShapeAgreement(job.Id, entry: nameof(RejudgeLayoutReaderTypeAgreement));
+            }
+            catch (Exception error) when (_closing && error is not OutOfMemoryException) { break; }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                EngineFailureLog.Handled(EngineFailureSite.WaveRescore, error);
+            }
         }
         return rescored;
     }

@@ -47,6 +47,21 @@ internal sealed partial class DocumentStore : IDisposable
         return (askedCount, [.. questions.Keys]);
     }
 
+    /// <summary>
+    /// Releases the start questions a join raised once the joined page opens a document again:
+    /// the join they asked about no longer stands.
+    /// </summary>
+    private static (List<DocumentResult> Documents, List<string> Released) ReleaseJoinLookalikes(List<DocumentResult> documents)
+    {
+        var release = new StartQuestionRelease
+        {
+            openings = documents.Where(document => document.Pages.Count > 0)
+                .Select(document => document.Pages[0].Number).ToHashSet(),
+            released = [],
+        };
+        return ([.. documents.Select(release.Release)], release.released);
+    }
+
     private ProcessResult WithStartQuestions(ProcessResult batch)
     {
         var marks = new Dictionary<string, (int? Page, int? By, bool Confirmed)>(StringComparer.Ordinal);

@@ -31,9 +31,21 @@ internal static class PageImageBudget
     }
 
     /// <summary>Waits until the image at <paramref name="path"/> fits, then holds its share until disposed.</summary>
-    internal static Lease Admit(string path, double copies = 1.0)
+    internal static Lease Admit(string path, double copies = 1.0) =>
+        Hold((long)Math.Ceiling(DecodedBytes(path) * Math.Max(1.0, copies)));
+
+    /// <summary>Waits until the encoded image in <paramref name="encoded"/> fits, as a file's does.</summary>
+    internal static Lease Admit(byte[] encoded, double copies = 1.0)
     {
-        var bytes = (long)Math.Ceiling(DecodedBytes(path) * Math.Max(1.0, copies));
+        long decoded;
+        using (var data = SKData.CreateCopy(encoded))
+        using (var codec = SKCodec.Create(data))
+            decoded = codec is null ? encoded.Length : (long)codec.Info.Width * codec.Info.Height * 4;
+        return Hold((long)Math.Ceiling(decoded * Math.Max(1.0, copies)));
+    }
+
+    static Lease Hold(long bytes)
+    {
         lock (sync)
         {
             while (admitted > 0 && admitted + bytes > baseBytes + budgetBytes)

@@ -214,15 +214,13 @@ internal static partial class PageReadingOrder
                 word.MeasuredBox is null ? null : FlipBox(word.MeasuredBox)))
             .OrderBy(word => word.LineIndex).ThenBy(word => word.Box.X)
             .ToArray();
-        PageResult result = page with
+        // The copy gets its own line and word lists, so the source page keeps its originals.
+        return page with
         {
-            Text = string.Join("\n", mirrored.Select(entry => entry.Line.Text))
+            Text = string.Join("\n", mirrored.Select(entry => entry.Line.Text)),
+            Lines = mirrored.Select(entry => entry.Line).ToList(),
+            Words = words
         };
-        // Lines and words are set after the copy is made, so the copy gets its own lists and the
-        // source page keeps its originals.
-        result.Lines = mirrored.Select(entry => entry.Line).ToList();
-        result.Words = words;
-        return result;
     }
 
     /// <summary>
@@ -464,11 +462,11 @@ internal static partial class PageReadingOrder
         PageResult result = page with
         {
             Text = string.Join("\n", lines.Select(line => line.Text)),
-            Lines = lines
+            Lines = lines,
+            // Word boxes are rebuilt from the turned lines rather than rotated. Only word text
+            // survives, and measured boxes are dropped.
+            Words = lines.SelectMany(WordsAcross).ToArray()
         };
-        // Word boxes are rebuilt from the turned lines rather than rotated. Only word text
-        // survives, and measured boxes are dropped.
-        result.Words = lines.SelectMany(WordsAcross).ToArray();
         return result;
     }
 

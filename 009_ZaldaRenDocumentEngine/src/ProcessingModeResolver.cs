@@ -170,8 +170,8 @@ internal sealed class ProcessingModeResolver
         string resolved = ExtractionProfilePolicy.ForHeavyReaderOnProcessor(
             context.ExtractionPreference,
             context.ExtractionPreferenceAutomatic,
-            readerOnProcessor: true,
-            helperAdmitted: helperAdmitted);
+            heavyReaderOnProcessor: true,
+            hasCompatibleSemanticHelper: helperAdmitted);
         if (resolved == context.ExtractionPreference)
         {
             return context;

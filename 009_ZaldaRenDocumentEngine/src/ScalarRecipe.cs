@@ -25,8 +25,8 @@ internal sealed record ScalarRecipeTrialMeasurement(
                 ? string.IsNullOrWhiteSpace(b.Truth)
                 : FieldRules.SameInstructionContent(a.Truth, b.Truth, Kind))));
 
-    /// <summary>The net change in right answers; outside the no-claim objective only accepted right answers count.</summary>
-    internal int Gain => Objective != ScalarRecipeObjective.NoClaim
+    /// <summary>The net change in right answers; outside the accuracy objective only accepted right answers count.</summary>
+    internal int Gain => Objective != ScalarRecipeObjective.Accuracy
         ? Answers.Count(a => a.AfterRight && a.AfterAccepted) - Answers.Count(a => a.BeforeRight && a.BeforeAccepted)
         : Answers.Count(a => a.AfterRight) - Answers.Count(a => a.BeforeRight);
 

@@ -170,7 +170,7 @@ internal static class ScalarRecipeExecutor
     private static Text Select(ScalarRecipeSource source, PageResult page, Action<string, ScalarRecipeBox, IReadOnlyList<int>> trace)
     {
         var pageBounds = PageBounds(page); var pageRegion = source.Region; var support = new List<ScalarRecipeSpan>();
-        (int Index, OcrLine Line, ScalarRecipeBox Box)[] SelectedLines(ScalarRecipeBox region) => page.Lines.Select((line, index) => (index, line, pageBounds[index] ?? Bounds(line, page))).Where(item => Inside(item.Box, region)).ToArray();
+        (int Index, OcrLine Line, ScalarRecipeBox Box)[] SelectedLines(ScalarRecipeBox region) => page.Lines.Select((line, index) => (Index: index, Line: line, Box: pageBounds[index] ?? Bounds(line, page))).Where(item => Inside(item.Box, region)).ToArray();
         if (source.Anchor != null)
         {
             var anchors = SelectedLines(source.AnchorRegion!).Where(a => a.Line.Text.Contains(source.Anchor, StringComparison.OrdinalIgnoreCase)).ToArray();

@@ -94,7 +94,7 @@ internal static class ScalarRecipeProjection
             interpretation.Message,
             FieldId: field.Id,
             FieldKind: field.Kind);
-        var candidateFields = document.Fields.Select(f => f.FieldId == fieldId ? answer : f)
+        IReadOnlyList<FieldResult> candidateFields = document.Fields.Select(f => f.FieldId == fieldId ? answer : f)
             .ToArray();
         if (lookups is not null)
             candidateFields = LookupApplication.Apply(
@@ -104,18 +104,15 @@ internal static class ScalarRecipeProjection
         candidateFields = candidateFields.Select(f =>
             document.Fields.FirstOrDefault(old => old.FieldId == f.FieldId && old.Verified) ?? f)
             .ToArray();
-        // Review is settled with expected-format warnings disallowed and existing review kept,
-        // while the document's teaching requests are carried over unchanged.
+        // Review is settled with the document's teaching requests carried over unchanged.
         var projected = ReviewState.Settle(
             document with { Fields = candidateFields },
-            allowExpectedFormatWarnings: false,
+            opensTheBatch: false,
             schema,
-            sameDocumentAsPriorCompleted: false,
-            policy,
-            documentRequested: document.FieldTeachingRequested,
-            tableRequested: document.TableTeachingRequested,
-            boundaryRequested: document.BoundaryTeachingRequested,
-            respectExistingReview: true);
+            policy: policy,
+            fieldCheckpoint: document.FieldTeachingRequested,
+            tableCheckpoint: document.TableTeachingRequested,
+            boundaryCheckpoint: document.BoundaryTeachingRequested);
         // Only warning or error findings absent from the current document count as new. Other
         // fields are compared by their serialized JSON form, so any change to value, confidence,
         // status or spans, or a dropped field, marks review as changed.

@@ -162,7 +162,7 @@ internal static class SelectiveBootstrapPlanner
         foreach (var layout in members.OrderBy(item => item.Id, StringComparer.Ordinal))
         {
             var batchIndexes = layout.Members
-                .Select(member => idToIndex[member.Id])
+                .Select(member => idToIndex[member.DocumentId])
                 .Distinct()
                 .OrderBy(index => index)
                 .ToList();
@@ -234,7 +234,7 @@ internal static class SelectiveBootstrapPlanner
         if (strongDocuments.Any(document =>
             document.NotReadReason is not null || document.Pages.Count != 1 ||
             document.ValidationFindings.Count > 0 || document.DocumentTypeVerified ||
-            document.DocumentTypeTrust != TrustLevel.NotWritable ||
+            document.DocumentTypeTrust != DocumentTypeTrustLevel.Unspecified ||
             document.Fields.Any(field => field.Verified || field.LearnedScalarRouteUse is not null) ||
             document.LineItems.Any(row => row.Verified) || HasSelectiveSource(document)))
             return RouteDecision.Refuse("a strong reading is incomplete or invalid");
@@ -726,8 +726,7 @@ internal static class SelectiveBootstrapPlanner
             route.DocumentTypeSchemaVersion.ToString(CultureInfo.InvariantCulture));
         AddProof(proof, "route-field-contract", route.FieldContractSignature ?? string.Empty);
         AddProof(proof, "route-type-cue", FormattableString.Invariant(
-            $"{route.DocumentTypeCue.Identity}|{route.DocumentTypeCue.LineOrdinal}|" +
-            $"{route.DocumentTypeCue.RowBand}|{route.DocumentTypeCue.ColumnBand}"));
+            $"{route.DocumentTypeCue.Identity}|{route.DocumentTypeCue.LineOrdinal}|{route.DocumentTypeCue.RowBand}|{route.DocumentTypeCue.ColumnBand}"));
         foreach (var field in route.Fields.OrderBy(field => field.Map.FieldName, StringComparer.Ordinal))
             AddProof(proof, "route-field", string.Join('|',
                 Normalize(field.Map.FieldName), Normalize(field.Kind), field.FieldId ?? string.Empty,

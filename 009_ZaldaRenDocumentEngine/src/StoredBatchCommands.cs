@@ -22,9 +22,9 @@ namespace ZaldaRen.DocumentEngine
                 updated = await project(batch, lookups);
             }
 
-            // The cache is kept here, and the projected batch goes through
-            // PreserveProjectedBatchState rather than replacing the stored batch outright.
-            return store.PreserveProjectedBatchState(jobId, batch, updated, preserveCache: true);
+            // The projected batch goes through PreserveProjectedBatchState rather than replacing
+            // the stored batch outright.
+            return store.PreserveProjectedBatchState(jobId, batch, updated);
         }
     }
 }

@@ -153,8 +153,7 @@ internal sealed class StreamedUnderstanding : IAsyncDisposable
 
         var stream = new PreparedPageStream(
             "streamed-early-pass", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow,
-            prefix, Array.Empty<string>(), timings: null, dispatch: null, imagePreparation: null,
-            helpersConnected: 0, helpersHonored: 0);
+            prefix, Array.Empty<string>());
         var pass = new Pass(this, speculative: true);
         _running = Task.Run(async () =>
         {
