@@ -140,7 +140,7 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                     token, reasoning: false, contextLimit: 24_576)
                 .ConfigureAwait(false);
             EngineLog.Write($"AI reviewer started: Qwen3.5-4B on the processor, reading OCR text");
-            return new AiReviewSession(client, session, releaseFailure);
+            return new AiReviewSession(client, session, releaseFailure, readsText: true);
         }
         catch (AdvisorShutdownException exception)
         {

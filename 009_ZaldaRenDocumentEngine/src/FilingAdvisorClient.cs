@@ -140,39 +140,11 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         }
     }
 
-    /// <summary>The processor route's review session — see
-    /// <see cref="ProcessorReviewer"/>.</summary>
-    private static async Task<AiReviewSession> StartProcessorReviewSessionAsync(
-        CancellationToken token, Action<Exception>? releaseFailure)
-    {
-        // A missing selection fails before any model load or owner is created.
-        var chosen = ProcessorReviewer.SelectedModel()
-            ?? throw new InvalidOperationException(
-                "No candidate is selected — ZALDAREN_REVIEW_MODEL=processor requires a named or single-installed candidate pack.")
-            ;
-        // LongRunning asks the scheduler for a dedicated thread, so the native model load does not
-        // occupy a pool thread.
-        ProcessorReviewer reviewer = await Task.Factory.StartNew(
-            () => ProcessorReviewer.LoadForReview(chosen), token,
-            TaskCreationOptions.LongRunning, TaskScheduler.Default);
-        EngineLog.Write($"AI reviewer starting: the setup decider's model, in-process native generation ({EmbeddedResources.BonsaiAdvisorPackModel})");
-        // No owned child: disposing the session unloads the native model.
-        var owner = new FilingAdvisorClient();
-        try
-        {
-            AdvisorSession session = AdvisorSession.BeginOwnedInProcess(
-                reviewer.Client, timeToFirstTokenMs: 0,
-                ownedSummary: ProcessorReviewer.ReviewerIdentity(reviewer.Handle));
-            return new AiReviewSession(owner, session, releaseFailure, readsText: true);
-        }
-        catch
-        {
-            // The reviewer is released here because no session has taken it over yet.
-            await reviewer.DisposeAsync();
-            owner.Dispose();
-            throw;
-        }
-    }
+    /// <summary>The processor route's review session — see <see cref="ProcessorReviewer"/>: the
+    /// advisor's own model on this machine's processor, reading the pages' OCR text.</summary>
+    private static Task<AiReviewSession> StartProcessorReviewSessionAsync(
+        CancellationToken token, Action<Exception>? releaseFailure) =>
+        StartAiReviewerAsync(token, releaseFailure);
 
     /// <summary>
     /// The lifetime is created lazily, only on first use when a child is started.
@@ -204,18 +176,17 @@ internal sealed partial class FilingAdvisorClient : IDisposable
         }
         else if (ProcessorReviewer.Chosen())
         {
-            // The processor route proposes in-process on this machine.
-            ProcessorReviewer reviewer;
+            // The processor route proposes with the advisor's own model on this machine.
+            (AdvisorSession Session, string ModelIdentity) advisor;
             // The processor's unavailability is rethrown as a filing-selection failure, carrying
             // the same message.
-            try { reviewer = ProcessorReviewer.LoadForDecision(); }
-            catch (ProcessorReviewer.DecisionUnavailableException ex) { throw new FilingAdvisorSelectionException(ex.Message); }
-            // await using disposes the loaded reviewer after the completion, including when it
-            // throws or is cancelled.
-            modelIdentity = ProcessorReviewer.ReviewerIdentity(reviewer.Handle);
-            await using (reviewer)
-                answer = await reviewer.Client.CompleteFullAsync(
-                    prompt, maxTokens: 65536, minTokens: -1, cancellationToken);
+            try { advisor = await StartAdvisorAsync(cancellationToken); }
+            catch (InvalidOperationException ex) { throw new FilingAdvisorSelectionException(ex.Message); }
+            modelIdentity = advisor.ModelIdentity;
+            // await using stops the advisor after the completion, including when it throws or is
+            // cancelled.
+            await using (advisor.Session)
+                answer = await advisor.Session.GenerateAsync(prompt, schema, cancellationToken, maxTokens: 65536);
         }
         else
         {
