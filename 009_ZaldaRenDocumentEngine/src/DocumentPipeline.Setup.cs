@@ -152,8 +152,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             }
         }
 
-        using var limit = new CancellationTokenSource(
-            ZaldaRen.SemanticReader.DocumentTypeProtocol.BoundaryTimeoutMilliseconds);
+        using var limit = new CancellationTokenSource(SemanticExtractionClient.BoundaryWindowTimeout);
         // Linking the tokens means either the caller's cancellation or the time limit stops the
         // ask.
         using var bounded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, limit.Token);

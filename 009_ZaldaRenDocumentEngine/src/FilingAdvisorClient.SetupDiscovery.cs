@@ -89,8 +89,14 @@ internal sealed partial class FilingAdvisorClient
             // optional reference review) in LearnUsefulSchemaAsync.
             var schema = await LearnUsefulSchemaAsync(type, examples, sourceDocuments, independentlyDiscovered, token, reviewReference)
                 ?? throw new InvalidDataException("The setup schema could not be learned.");
-            return _owner.AddLabHeuristicCoverage(type, schema, UsefulSourceDocumentsOrDefault(type, examples, sourceDocuments));
+            return _owner.AddLabHeuristicCoverage(type, schema, UsefulSourceDocumentsOrDefault(examples, sourceDocuments));
         }
+
+        /// <summary>The source documents the label heuristics can read: those given, one per
+        /// example; none otherwise.</summary>
+        private static IReadOnlyList<IReadOnlyList<PageResult>> UsefulSourceDocumentsOrDefault(
+            IReadOnlyList<string> examples, IReadOnlyList<IReadOnlyList<PageResult>>? sourceDocuments) =>
+            sourceDocuments is { Count: > 0 } && sourceDocuments.Count == examples.Count ? sourceDocuments : [];
 
         internal static void LogCriticalDecisions(string answer)
         {
