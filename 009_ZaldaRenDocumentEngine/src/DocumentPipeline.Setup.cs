@@ -14,16 +14,16 @@ internal sealed partial class DocumentPipeline : IDisposable
     private Task<SetupTypeDesign?> DesignSetupTypeAsync(
         string documentType,
         IReadOnlyList<IReadOnlyList<PageResult>> documents,
-        IReadOnlyList<string> workItemKeys,
+        IReadOnlyList<string?> workItemKeys,
         IReadOnlyList<int?> setupTokenCounts,
         FilingAdvisorClient.SetupSchemaSession setupReasoner,
         SemanticWorkContext semanticScope,
-        SetupDesignProgress? design,
-        Action<SetupSchemaDecisionReceipt> recordSchemaDecision,
-        Action? countCoverageQuestion,
-        CancellationToken schemaToken)
+        SetupDesignProgress? design = null,
+        Action<SetupSchemaDecisionReceipt>? recordSchemaDecision = null,
+        Action? countCoverageQuestion = null,
+        CancellationToken cancellationToken = default)
         => DesignSetupTypeAsync(documents, documentType, semanticScope, setupTokenCounts, setupReasoner, design,
-            recordSchemaDecision, countCoverageQuestion, schemaToken);
+            recordSchemaDecision, countCoverageQuestion, cancellationToken);
 
     /// <summary>
     /// Which of the recovered documents' types this setup still has to design -
