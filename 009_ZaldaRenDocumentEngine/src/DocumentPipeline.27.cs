@@ -314,6 +314,69 @@ internal sealed partial class DocumentPipeline : IDisposable
         return document with { Fields = fields };
     }
 
+    /// <summary>
+    /// Applies what the operator confirmed before to a batch. A document whose type no person
+    /// pinned takes the configured type its confirmed examples suggest (the job's type evidence
+    /// first, then the examples' term profiles), unless a confident reading of a configured type
+    /// holds against a suggestion that is not clearly more confident. The first
+    /// <paramref name="reextractBudget"/> retyped documents are read again under their new type
+    /// when <paramref name="reextractTypeChanges"/> asks it; the others are held for the new
+    /// type's fields. The job's case route and own names are applied last.
+    /// </summary>
+    internal async Task<ProcessResult> ApplyConfirmedTypeExamplesAsync(
+        ProcessResult batch,
+        IReadOnlyList<DocumentTypeSchema> documentTypes,
+        IReadOnlyList<DocumentTypeExample> examples,
+        System.Text.Json.JsonSerializerOptions json,
+        CancellationToken cancellationToken,
+        LookupPlan? lookups,
+        TypeProfileTuning tuning,
+        bool reextractTypeChanges,
+        SemanticWorkContext? semanticContext,
+        int reextractBudget,
+        AdoptedRoutes? adoptedRoutes,
+        TypeEvidence? typeEvidence,
+        CaseRoute? caseRoute,
+        OwnNames? ownNames)
+    {
+        var documents = new List<DocumentResult>(batch.Documents.Count);
+        foreach (var document in batch.Documents)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var suggestion = document.DocumentTypeVerified || !string.IsNullOrWhiteSpace(document.NotReadReason)
+                ? null
+                : typeEvidence?.Suggest(document, json) ?? DocumentTypeSuggestionEngine.Suggest(document, examples, json, tuning);
+            var schema = suggestion is null ? null
+                : documentTypes.FirstOrDefault(type => type.Name.Equals(suggestion.SuggestedType, StringComparison.OrdinalIgnoreCase));
+            if (schema is null || schema.Name.Equals(document.DocumentType, StringComparison.OrdinalIgnoreCase)
+                || HoldConfidentReaderTypeConflict(document, documentTypes, suggestion!.Confidence))
+            {
+                documents.Add(document);
+                continue;
+            }
+            var held = HeldForTypeEvidenceRead(document, schema, suggestion, document.DocumentType, document.DocumentTypeConfidence);
+            if (!reextractTypeChanges || reextractBudget <= 0)
+            {
+                documents.Add(held);
+                continue;
+            }
+            reextractBudget--;
+            var read = await ReextractPreparedDocumentAsync(document, schema, cancellationToken,
+                verifyType: false, typeConfidence: suggestion.Confidence, preserveExistingLineItems: false,
+                lookups: lookups, semanticContext: semanticContext, adoptedRoutes: adoptedRoutes);
+            documents.Add(read with
+            {
+                DocumentTypeSource = held.DocumentTypeSource,
+                DocumentTypeTrust = held.DocumentTypeTrust,
+                DocumentTypeOriginalPrediction = held.DocumentTypeOriginalPrediction,
+                DocumentTypeOriginalConfidence = held.DocumentTypeOriginalConfidence,
+                DocumentTypeExampleSupport = held.DocumentTypeExampleSupport,
+                DocumentTypeMatchingCues = held.DocumentTypeMatchingCues,
+            });
+        }
+        return batch with { Documents = caseRoute is null ? documents : WithCaseRouteFields(documents, caseRoute, ownNames, lookups) };
+    }
+
     // The routes are applied first, then the own names; a document they changed gets its
     // fields delivered again.
     internal static List<DocumentResult> WithCaseRouteFields(
