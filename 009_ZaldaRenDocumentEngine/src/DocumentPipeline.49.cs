@@ -19,6 +19,38 @@ internal sealed partial class DocumentPipeline : IDisposable
         CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(groupId);
+        // The group's readiness can be called off while it is prepared (CancelFiniteOcrReadiness).
+        using var readiness = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _finiteOcrReadiness[groupId] = readiness;
+        cancellationToken = readiness.Token;
+        try
+        {
+            await PrepareFiniteOcrCoreAsync(groupId, enhanced, preferExclusive, oneDocument, cancellationToken);
+        }
+        finally
+        {
+            _finiteOcrReadiness.TryRemove(KeyValuePair.Create(groupId, readiness));
+        }
+    }
+
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, CancellationTokenSource> _finiteOcrReadiness =
+        new(StringComparer.Ordinal);
+
+    /// <summary>Calls off a finite OCR group's preparation while it is under way; whether one was.</summary>
+    internal object CancelFiniteOcrReadiness(string groupId)
+    {
+        var running = _finiteOcrReadiness.TryGetValue(groupId, out var readiness);
+        if (running) readiness!.Cancel();
+        return new { groupId, cancelled = running };
+    }
+
+    private async Task PrepareFiniteOcrCoreAsync(
+        string groupId,
+        bool enhanced,
+        bool preferExclusive,
+        bool oneDocument,
+        CancellationToken cancellationToken)
+    {
         await _finiteOcrGate.WaitAsync(cancellationToken);
         IDisposable? lease = null;
         ILocalPageReader? phasePool = null;
