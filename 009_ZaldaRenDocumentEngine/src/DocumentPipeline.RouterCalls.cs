@@ -32,4 +32,17 @@ internal sealed partial class DocumentPipeline
     /// </summary>
     internal void UnloadSemanticRuntime() =>
         _semantic.ReleaseCardsAsync(CardReleaseDrainLimit, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Readies the readers a performance test of the given extraction preference reads with, so the
+    /// test measures reading rather than start-up: the page reader always, GLiNER for the faster
+    /// preference, the document reader otherwise. Answers with the engine's health.
+    /// </summary>
+    internal async Task<EngineHealth> PreparePerformanceTestAsync(string? extractionPreference, CancellationToken cancellationToken)
+    {
+        await WaitForOcrReadyAsync(cancellationToken);
+        if (extractionPreference == "faster") await FastScalar.PrepareAsync(cancellationToken);
+        else await _semantic.WaitForRuntimeAsync(OcrWarmupWaitLimit, cancellationToken);
+        return Health();
+    }
 }
