@@ -216,6 +216,28 @@ internal sealed partial class EngineRequestRouter : IDisposable
         return result.Fields.FirstOrDefault(result => string.Equals(result.Name, field, StringComparison.Ordinal))?.Value;
     }
 
+    /// <summary>
+    /// Reads one document of a batch again after its pages changed: under the configured type its
+    /// first page's learned layout names, else classified again among the request's types.
+    /// </summary>
+    private Task<DocumentResult> ReadBatchDocumentAsync(
+        DocumentResult document,
+        IReadOnlyList<DocumentTypeSchema> documentTypes,
+        LookupPlan lookups,
+        LayoutIndex? layouts,
+        CancellationToken cancellationToken,
+        SemanticWorkContext semanticContext,
+        AdoptedRoutes adoptedRoutes)
+    {
+        var layoutType = document.Pages.Count == 0 || layouts is null ? null
+            : DocumentPipeline.RecogniseLayout(layouts, document.Pages, documentTypes)?.DocumentType;
+        return documentTypes.FirstOrDefault(type => type.Name.Equals(layoutType, StringComparison.OrdinalIgnoreCase)) is { } schema
+            ? pipeline.ReextractPreparedDocumentAsync(document, schema, cancellationToken, verifyType: false,
+                lookups: lookups, semanticContext: semanticContext, adoptedRoutes: adoptedRoutes)
+            : pipeline.ReclassifyPreparedDocumentAsync(document, documentTypes, cancellationToken, lookups, semanticContext,
+                adoptedRoutes: adoptedRoutes);
+    }
+
     private async Task<ProcessResult> RereadBatchFieldsAsync(EngineRequest request, CancellationToken cancellationToken, bool forOperator)
     {
         // A recommendation from a capable backend, when one is configured on the job,
@@ -240,16 +262,13 @@ internal sealed partial class EngineRequestRouter : IDisposable
         outcome = await BoundaryReread.RunAsync(
             batch,
             affectedIds,
-            document => PreparedDocumentCommands.ReadBatchDocumentAsync(
-                store,
-                pipeline,
+            document => ReadBatchDocumentAsync(
                 document,
-                request.Files,
+                request.DocumentTypes ?? [],
                 lookups,
                 layouts,
                 cancellationToken,
                 semanticContext,
-                forOperator,
                 priorAdoptedRoutes),
             (saved, documentIds) =>
             {
