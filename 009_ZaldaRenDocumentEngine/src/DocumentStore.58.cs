@@ -1,3 +1,5 @@
+using System.IO;
+using System.Globalization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -536,6 +538,120 @@ namespace ZaldaRen.DocumentEngine
         {
             // A missing or JSON-null property is shown as the text "none".
             return root.TryGetProperty(name, out JsonElement value) && value.ValueKind != JsonValueKind.Null ? value.ToString() : "none";
+        }
+
+        /// <summary>
+        /// Scores a job's reading against a truth file: a JSON array of truth rows, each naming its
+        /// document by a source key (the content hash, the source path or file name, the source name
+        /// or the document id), with the type and the field values people confirmed, and the fields
+        /// they confirmed blank. A row that names no document, or several, is not scored.
+        /// </summary>
+        private static FreshReadScore ScoreFreshReads(SqliteConnection connection, SqliteTransaction? transaction, JobDefinition job, string truthFile)
+        {
+            if (string.IsNullOrWhiteSpace(truthFile) || !Path.IsPathFullyQualified(truthFile))
+                throw new InvalidDataException("The truth file must be given as a full path.");
+            List<TruthRow> rows = JsonSerializer.Deserialize<List<TruthRow>>(File.ReadAllText(truthFile),
+                new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? [];
+            var documents = new Dictionary<string, (string? Type, bool Confirmed, Dictionary<string, string?> Fields)>(StringComparer.Ordinal);
+            var byKey = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+            void Index(string? key, string documentId)
+            {
+                if (string.IsNullOrWhiteSpace(key)) return;
+                if (!byKey.TryGetValue(key.Trim(), out HashSet<string>? set)) byKey[key.Trim()] = set = new HashSet<string>(StringComparer.Ordinal);
+                set.Add(documentId);
+            }
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = "SELECT document_id, json_extract(document_json, '$.documentType'), json_extract(document_json, '$.sourceName'),\n"
+                    + "    json_extract(document_json, '$.pages[0].teachingSourceHash'), json_extract(document_json, '$.pages[0].sourcePath'),\n"
+                    + "    COALESCE(json_extract(document_json, '$.confirmedAsWhole'), 0), json_extract(document_json, '$.fields')\n"
+                    + "FROM batch_documents WHERE job_id = $j AND workflow_state <> 'deleted' AND json_valid(document_json);";
+                command.Parameters.AddWithValue("$j", job.Id);
+                using SqliteDataReader reader = command.ExecuteReader();
+                while (reader.Read())
+                {
+                    string id = reader.GetString(0);
+                    string? Text(int index) => reader.IsDBNull(index) ? null : reader.GetValue(index) as string;
+                    var fields = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+                    if (Text(6) is { } fieldsJson)
+                    {
+                        using JsonDocument parsed = JsonDocument.Parse(fieldsJson);
+                        foreach (JsonElement field in parsed.RootElement.EnumerateArray())
+                            if (field.TryGetProperty("name", out JsonElement name) && name.ValueKind == JsonValueKind.String)
+                                fields.TryAdd(name.GetString()!, field.TryGetProperty("value", out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null);
+                    }
+                    documents[id] = (Text(1), Convert.ToInt64(reader.GetValue(5), CultureInfo.InvariantCulture) != 0, fields);
+                    Index(id, id);
+                    Index(Text(2), id);
+                    if (Text(3) is { } hash) { Index(hash, id); Index("content:" + hash, id); }
+                    if (Text(4) is { Length: > 0 } path) { Index(path, id); Index(Path.GetFileName(path), id); }
+                }
+            }
+            // Who confirmed each document whole: the machine reviewer, or a person.
+            var machine = new HashSet<string>(StringComparer.Ordinal);
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = "SELECT target_id FROM correction_events WHERE job_id = $j AND kind = 'document-confirmed'\n"
+                    + "  AND json_valid(metadata_json) AND json_extract(metadata_json, '$.confirmedBy') = 'ai-reviewer';";
+                command.Parameters.AddWithValue("$j", job.Id);
+                using SqliteDataReader reader = command.ExecuteReader();
+                while (reader.Read()) machine.Add(reader.GetString(0));
+            }
+            var firstTypes = new Dictionary<string, string?>(StringComparer.Ordinal);
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = "SELECT document_id, predicted_type FROM document_type_observations WHERE job_id = $j;";
+                command.Parameters.AddWithValue("$j", job.Id);
+                using SqliteDataReader reader = command.ExecuteReader();
+                while (reader.Read()) firstTypes[reader.GetString(0)] = reader.IsDBNull(1) ? null : reader.GetString(1);
+            }
+            int matched = 0, ambiguous = 0, typesRight = 0, typesOf = 0, firstTypesRight = 0, machineConfirmed = 0, personConfirmed = 0;
+            var typeMisses = new List<string>();
+            var scores = new Dictionary<(string Type, string Field), (int Right, int Of)>();
+            foreach (TruthRow row in rows)
+            {
+                if (!byKey.TryGetValue((row.SourceKey ?? "").Trim(), out HashSet<string>? matching) || matching.Count == 0) continue;
+                if (matching.Count > 1) { ambiguous++; continue; }
+                matched++;
+                string documentId = matching.First();
+                var document = documents[documentId];
+                if (document.Confirmed)
+                {
+                    if (machine.Contains(documentId)) machineConfirmed++;
+                    else personConfirmed++;
+                }
+                string? type = string.IsNullOrWhiteSpace(row.Type) ? document.Type : row.Type.Trim();
+                if (!string.IsNullOrWhiteSpace(row.Type))
+                {
+                    typesOf++;
+                    if (string.Equals(document.Type?.Trim(), type, StringComparison.OrdinalIgnoreCase)) typesRight++;
+                    else if (typeMisses.Count < 100) typeMisses.Add($"{row.SourceKey}: {type}, read as {document.Type ?? "(none)"}");
+                    if (string.Equals(firstTypes.GetValueOrDefault(documentId)?.Trim(), type, StringComparison.OrdinalIgnoreCase)) firstTypesRight++;
+                }
+                JobDocumentTypeDefinition? schema = job.DocumentTypes.FirstOrDefault(candidate => candidate.Name.Equals(type, StringComparison.OrdinalIgnoreCase));
+                IEnumerable<(string Field, string Expected)> expected = (row.Fields ?? new Dictionary<string, string>())
+                    .Select(pair => (pair.Key, pair.Value))
+                    .Concat((row.Empty ?? []).Select(name => (name, "")));
+                foreach ((string field, string value) in expected)
+                {
+                    string kind = schema?.Fields.FirstOrDefault(item => item.Name.Equals(field, StringComparison.OrdinalIgnoreCase))?.Kind ?? "text";
+                    string? read = document.Fields.GetValueOrDefault(field);
+                    bool right = value.Trim().Length == 0
+                        ? string.IsNullOrWhiteSpace(read)
+                        : read is not null && AnswerComparison.SameValue(read, value, kind, false);
+                    (string, string) key = (type ?? "", field);
+                    (int Right, int Of) score = scores.GetValueOrDefault(key);
+                    scores[key] = (score.Right + (right ? 1 : 0), score.Of + 1);
+                }
+            }
+            return new FreshReadScore(job.Id, rows.Count, matched, documents.Count, typesRight, typesOf,
+                [.. scores.OrderBy(pair => pair.Key.Type, StringComparer.OrdinalIgnoreCase).ThenBy(pair => pair.Key.Field, StringComparer.OrdinalIgnoreCase)
+                    .Select(pair => new FreshFieldScore(pair.Key.Type, pair.Key.Field, pair.Value.Right, pair.Value.Of))],
+                $"{matched} of {rows.Count} truth row(s) named one document of this job's read; {ambiguous} named several and {rows.Count - matched - ambiguous} named none.",
+                typeMisses, machineConfirmed, personConfirmed, firstTypesRight);
         }
 
         /// <summary>
