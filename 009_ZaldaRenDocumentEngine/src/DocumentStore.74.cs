@@ -168,6 +168,93 @@ internal sealed partial class DocumentStore : IDisposable
         return hash.ToHashCode();
     }
 
+    /// <summary>
+    /// Adopts a winning document-type setting: its row becomes the job's newest in
+    /// job_type_tuning, with the answers it was measured on (both slices together, as the session
+    /// reports the setting it beat) and the fitness before and after; the narration says what moved.
+    /// </summary>
+    public string AdoptTypeTuning(string jobId, LearningCandidate candidate, CandidateScore beaten)
+    {
+        var tuning = candidate.Tuning
+            ?? throw new InvalidOperationException("A document type candidate carries the setting it measured.");
+        var held = candidate.Validation ?? new CandidateScore(0, 0, 0, 0, 0, 0, 0);
+        var answered = candidate.Mining.Answered + held.Answered;
+        var right = candidate.Mining.Right + held.Right;
+        var wrong = candidate.Mining.Wrong + held.Wrong;
+        var labels = answered + candidate.Mining.Declined + held.Declined;
+        // Each wrong answer costs four right ones, as the session scores it.
+        var fitness = labels == 0 ? 0 : (right - wrong * 4.0) / labels;
+        using (var guard = Enter(nameof(AdoptTypeTuning)))
+        {
+            using var command = _connection.CreateCommand();
+            command.CommandText = """
+                INSERT INTO job_type_tuning (
+                    job_id, adopted_at, examples_needed, stability_share, distinguishing_share, matching_cues_needed,
+                    coverage_floor, winning_margin, labels_measured, fitness_before, fitness_after)
+                VALUES ($job, $at, $examples, $stability, $distinguishing, $cues,
+                    $coverage, $margin, $measured, $before, $after);
+                """;
+            AddCreditedTuningParameters(command, jobId, tuning);
+            command.Parameters.AddWithValue("$at", DateTimeOffset.UtcNow.ToString("O"));
+            command.Parameters.AddWithValue("$measured", labels);
+            command.Parameters.AddWithValue("$before", beaten.Fitness);
+            command.Parameters.AddWithValue("$after", fitness);
+            command.ExecuteNonQuery();
+        }
+        return $"Document types moved: right on {right}, wrong on {wrong} of {labels} answers "
+               + $"- was right on {beaten.Right}, wrong on {beaten.Wrong} - {candidate.Summary}";
+    }
+
+    /// <summary>
+    /// The field-rule learner a session rotates: one timed rule search over the job's fields while
+    /// the engine is idle, yielding to foreground work; nothing when no field was searched.
+    /// </summary>
+    internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome?>> FieldRuleLearningWork(
+        string jobId, Func<bool> busy) =>
+        (report, token) => Task.Run<ReadingLearningOutcome?>(() =>
+        {
+            if (busy()) return null;
+            report("Searching rules for the job's fields");
+            var reports = SearchRules(jobId, 60, () => busy() || token.IsCancellationRequested);
+            if (reports.Count == 0) return null;
+            var answered = reports.Count(item => item.Adopted);
+            return new ReadingLearningOutcome(answered > 0,
+                $"Rules searched for {reports.Count} field(s); {answered} answered by rules.");
+        }, token);
+
+    /// <summary>
+    /// The table-repair learner a session rotates: each pass takes the first active type with
+    /// untried table evidence and compares a repaired reading. The evidence tried and the
+    /// failures held stay with the session.
+    /// </summary>
+    internal Func<Action<string>, CancellationToken, Task<ReadingLearningOutcome?>> TableRepairLearningWork(
+        string sessionId, string jobId,
+        Func<IReadOnlyList<PageResult>, DocumentTypeSchema, TableRepairReadingContext, CancellationToken,
+            Task<TableRepairExperiment.Reading>> read,
+        Func<bool> busy, Func<string>? readerIdentity)
+    {
+        var attempted = new HashSet<string>(StringComparer.Ordinal);
+        var failures = LearnerFailures(sessionId);
+        return (report, token) => LearnTableRequirementAsync(sessionId, jobId, busy, read, report, readerIdentity,
+            token, attempted, failures);
+    }
+
+    /// <summary>
+    /// The type evidence a learning session measures settings against: the job's independent
+    /// confirmed examples, and as labels each one's document, confirmed type and cue terms.
+    /// </summary>
+    private (IReadOnlyList<(string DocumentID, string TypeName, HashSet<string> Ids)> Labels,
+        IReadOnlyList<DocumentTypeExample> Examples) LearningEvidence(string jobId)
+    {
+        var examples = DocumentTypeSuggestionEngine.IndependentExamples(
+            GetDocumentTypeExamples(jobId, ConfirmationWaitMilliseconds), _json);
+        return ([.. examples.Where(example => !string.IsNullOrWhiteSpace(example.VerifiedType))
+                .Select(example => (example.DocumentId, example.VerifiedType,
+                    DocumentTypeSuggestionEngine.TermsOf(example.FeaturesJson, _json)))
+                .Where(label => label.Item3.Count > 0)],
+            examples);
+    }
+
     /// <summary>Fitness-tested: recorded per job, affecting only that job. And that
     /// job's layout cache is discarded at once — a reading earned under the old
     /// settings must not outlive the settings that earned it.</summary>
