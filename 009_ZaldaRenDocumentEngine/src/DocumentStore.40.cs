@@ -125,7 +125,7 @@ internal sealed partial class DocumentStore : IDisposable
             fresh[row.Position] = page is null ? null : StoredPrintOf(page.Value), false, true);
         // A row whose stored page was not read again leaves the memo unproven.
         if (fresh.Count != changedAskedCurrent.Count) return null;
-        var untaught = ReadRetiredTypeDocuments(jobId, snap, snapshot);
+        var untaught = ReadUntaughtTypeDocuments(jobId, snap, snapshot);
         var learned = LearnedTypeNamesOf(jobId, snapshot, snap, null);
         var stored = new Dictionary<long, DoubtedStoredPrint?>(current.Count);
         var prints = new List<DoubtedCorpusPrint>(memo.Corpus.Count);

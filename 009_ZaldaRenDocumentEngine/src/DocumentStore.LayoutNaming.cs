@@ -11,7 +11,7 @@ internal sealed partial class DocumentStore
     /// </summary>
     private List<(string ArtifactDocumentId, string Type, PageResult Page, bool Verified)> FirstPagesWithVerdictOf(string jobId)
     {
-        var untaught = ReadRetiredTypeDocuments(jobId, null, _connection);
+        var untaught = ReadUntaughtTypeDocuments(jobId, null, _connection);
         var learnedTypeNames = LearnedTypeNamesOf(jobId, _connection);
         var pages = new List<(string ArtifactDocumentId, string Type, PageResult Page, bool Verified)>();
         foreach (var batchId in BatchIdsOfCore(jobId))
