@@ -76,7 +76,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             : null;
         var mappedColumns = FastTableMapper.DesignedColumns.For(selected);
         Func<IReadOnlyList<PageResult>, CancellationToken, Task<FastTableProposal>> tableRead =
-            (input, token) => TableReader.ProposeFullTableAsync(input, token, mappedColumns);
+            (input, token) => _tables.ProposeFullTableAsync(input, token, mappedColumns);
         Func<LayoutQaRequest, CancellationToken, Task<LayoutQaResult>> layoutRead =
             LayoutFieldReader.IsEnabled
                 ? (request, token) => LayoutFieldReaders.ReadAsync(request with { Model = layoutModel }, token)
@@ -99,7 +99,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         var reader = new FastExtractionReader(
             (text, fields, token) => FastScalar.ExtractAsync(text, fields, token),
             tableRead, layoutRead,
-            token => ProbeFieldReaderAsync(token));
+            token => FastScalar.ProbeAsync(token));
         // Table rows come from the designed table reader.
         var result = await reader.ExtractAsync(pages, selected,
             type with { Value = selected.Name },
@@ -120,14 +120,14 @@ internal sealed partial class DocumentPipeline : IDisposable
             $"layoutMissing={(result.LayoutUnavailable is not null ? 1 : 0)}");
         // FasterReadingMemo shares work here too: two jobs recovering the same plan
         // (same page artifacts) ask once and each records the answer.
-        var completed = await CompleteFasterTableReadingAsync(
+        var completed = await TryFocusedRecoveryAsync(
             pages, selected, result,
-            (plan, token) => FasterReadingMemo.OcrAsync(
+            async (plan, token) => await FasterReadingMemo.OcrAsync(
                 ReaderOnProcessor && FasterReadingMemo.Enabled, "focused-table",
-                plan.Page.PreviewPath, plan.OcrRegion,
+                plan.Window.Page.PreviewPath, plan.Window.OcrRegion,
                 () => PageReaderCalls.RecognizeFocusedRegionCandidatesAsync(
-                    _ocr, plan.Page.PreviewPath, plan.OcrRegion, token)),
-            cancellationToken, _focusedRecoveryAdmission);
+                    _ocr, plan.Window.Page.PreviewPath, plan.Window.OcrRegion, token)) ?? [],
+            _focusedRecoveryAdmission, cancellationToken);
 
         // VLM table overlay: the completed reading is escalated to the table VLM when it is
         // enabled; otherwise the completed reading stands.

@@ -286,13 +286,13 @@ INSERT OR REPLACE INTO table_barrage_rules(
         if (table)
         {
             EngineLog.Write($"Imported line-item table rule set declines on {layouts} layout(s) this file does not carry: "
-                + "those entries were dropped and the rules keep answering, as measured (dropping held "
-                + "Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
+                + $"those entries were dropped and the rules keep answering, as measured (dropping held "
+                + $"Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
             return;
         }
         EngineLog.Write($"Imported field rule set declines on {layouts} layout(s) this file does not carry: "
-            + "those entries were dropped and the rules keep answering, as measured (dropping held "
-            + "Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
+            + $"those entries were dropped and the rules keep answering, as measured (dropping held "
+            + $"Harbor Fastener Part No at 88%; an inert rule lost it to 85-86%).");
     }
 
     private List<JobTemplateFieldMap> ReadLayoutFieldMapsForTemplate(string jobId)
@@ -434,24 +434,22 @@ WHERE job_id = $jobId;
         {
             return null;
         }
-        // The evidence must hold exactly one entry per document, with distinct data tables, and
+        // The evidence must hold exactly one entry per document, with distinct document ids, and
         // its row sums must equal the stored totals. Example: three entries with 4, 5 and 6
         // supporting rows must match supportingRows = 15. Summing as long keeps a large total from
         // overflowing before the comparison.
         if (evidence is null || evidence.Count != builtFromDocuments
-            || evidence.Any(item => !ValidDataTable(item.DataTableId))
-            || evidence.Select(item => item.DataTableId).Distinct(StringComparer.Ordinal).Count()
+            || evidence.Any(item => string.IsNullOrWhiteSpace(item.DocumentId))
+            || evidence.Select(item => item.DocumentId).Distinct(StringComparer.Ordinal).Count()
                 != builtFromDocuments
             || evidence.Sum(item => (long)item.SupportingRows) != supportingRows
             || evidence.Sum(item => (long)item.RefusedRows) != refusedRows)
             return null;
-        // Source and table ids are replaced by position, for example "doc#2" and "doc#2:table", so
-        // the template keeps the counts without the job's own ids. The same order gives the same
-        // labels every time.
+        // Document ids are replaced by position, for example "doc#2", so the template keeps the
+        // counts without the job's own ids. The same order gives the same labels every time.
         return JsonSerializer.Serialize(evidence.Select((item, index) => item with
         {
-            SourceId = $"doc#{index + 1}",
-            DataTableId = $"doc#{index + 1}:table"
+            DocumentId = $"doc#{index + 1}"
         }).ToList(), _json);
     }
 
