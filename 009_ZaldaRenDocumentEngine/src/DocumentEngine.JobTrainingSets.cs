@@ -283,7 +283,7 @@ internal sealed partial class DocumentStore
         // Every batch touched here, whether adopted or restored, is finished together as one
         // ground-truth set before its documents are marked.
         if (batches.Count > 0) FinishGroundTruthSet(jobId, batches, false);
-        foreach (var batchId in batches) MarkTrainingDocuments(jobId, batchId);
+        foreach (var batchId in batches) MarkTrainingDocuments(jobId, batchId, null, true);
         // Read back which imported rows actually came in rather than trusting the planned count.
         var brought = ReadImportedRows(jobId).Where(row => row.Value.State == Pending && batches.Contains(row.Value.Batch)).ToList();
         FinishRestore(jobId, brought.Select(row => row.Key));

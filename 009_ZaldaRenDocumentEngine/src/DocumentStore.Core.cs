@@ -221,7 +221,7 @@ internal sealed partial class DocumentStore : IDisposable
         using var tx = _connection.BeginTransaction();
         phases.Mark("begin");
         SaveBatch(tx, jobId, result, changedDocumentIds,
-            firstNewPageNumber, skeletonDocumentIds, isLatestBatch: false);
+            firstNewPageNumber, skeletonDocumentIds);
         var commitWatch = Stopwatch.StartNew();
         // The commit marker and sources go into the same transaction as the documents, so a crash
         // leaves either all of them or none.
@@ -275,7 +275,7 @@ internal sealed partial class DocumentStore : IDisposable
         // Null when no commit marker exists or its batch row is absent; the caller then goes on to
         // write.
         if (cmd.ExecuteScalar() is not string payload) return null;
-        var committed = HydrateBatch(JsonSerializer.Deserialize<ProcessResult>(payload, _json), _connection);
+        var committed = HydrateBatch(JsonSerializer.Deserialize<ProcessResult>(payload, _json), _connection, null);
         // A held wave's recorded consumed count replaces the one in the stored batch payload.
         if (committed is not null && ConsumedSourceCount(jobId, acquisitionId) is { } consumed)
             return committed with { ConsumedSourceCount = consumed };
@@ -367,8 +367,8 @@ internal sealed partial class DocumentStore : IDisposable
                 var batch = wave.BatchId;
                 // A wave whose batch id is blank or equal to a journal record kind name cannot be
                 // stored under that id, so a fresh one is minted instead.
-                if (string.IsNullOrWhiteSpace(batch) || batch == WaveJournalRecordKinds.Source
-                    || batch == WaveJournalRecordKinds.Page || batch == WaveJournalRecordKinds.Document)
+                if (string.IsNullOrWhiteSpace(batch) || batch == WaveJournalKind.Source
+                    || batch == WaveJournalKind.Page || batch == WaveJournalKind.Document)
                     batch = $"batch-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}"[..31];
                 return SaveBatch(jobId, wave with { BatchId = batch },
                     acquisitionId, answerWholeBatch: false);
@@ -498,9 +498,9 @@ internal sealed partial class DocumentStore : IDisposable
         // Otherwise only skeletons are read.
         if (probedHeader.Documents.Count > 0 || probedCount < 0 || probedCount + addition.Documents.Count <= wholeDocumentThreshold)
         {
-            var fullPrevious = HydrateBatch(probedHeader, _connection);
+            var fullPrevious = HydrateBatch(probedHeader, _connection, null);
             return AppendToBatchCore(jobId, fullPrevious, addition, acquisitionId,
-                documentNeighborhoodIds: null, answerWholeBatch);
+                skeletonDocumentIds: null, answerWholeBatch);
         }
 
         var documentSkeletons = ReadDocumentSkeletons(_connection, transaction: null, batchId);
@@ -512,7 +512,20 @@ internal sealed partial class DocumentStore : IDisposable
         // The skeleton ids are passed as the neighborhood so the append works against those
         // documents rather than a fully hydrated batch.
         return AppendToBatchCore(jobId, probedHeader with { Documents = documentSkeletons }, addition, acquisitionId,
-            documentNeighborhoodIds: [.. documentSkeletons.Select(document => document.Id)], answerWholeBatch);
+            skeletonDocumentIds: [.. documentSkeletons.Select(document => document.Id)], answerWholeBatch);
+    }
+
+    /// <summary>
+    /// The job's most recently completed batch, training batches aside: the open workbench a wave
+    /// is filed into. The same choice <see cref="LatestWorkBatchOutsideGate"/> makes before the gate.
+    /// </summary>
+    private string? LatestWorkBatchId(string jobId)
+    {
+        using var command = _connection.CreateCommand();
+        command.CommandText = "SELECT batch_id FROM batches WHERE job_id = $jobId AND batch_id NOT LIKE $training ORDER BY completed_at DESC LIMIT 1;";
+        command.Parameters.AddWithValue("$jobId", jobId);
+        command.Parameters.AddWithValue("$training", "training-%");
+        return command.ExecuteScalar() as string;
     }
 
     /// <summary>
@@ -522,6 +535,6 @@ internal sealed partial class DocumentStore : IDisposable
     public ProcessResult AppendToBatch(string jobId, ProcessResult previous, ProcessResult addition, string? acquisitionId = null)
     {
         using var guard = EnterWarmed(jobId, [previous.BatchId], () => Enter(), false, false);
-        return AppendToBatchCore(jobId, previous, addition, acquisitionId, documentNeighborhoodIds: null, answerWholeBatch: true);
+        return AppendToBatchCore(jobId, previous, addition, acquisitionId, skeletonDocumentIds: null, answerWholeBatch: true);
     }
 }

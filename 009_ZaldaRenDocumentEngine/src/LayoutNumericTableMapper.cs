@@ -482,7 +482,7 @@ public static class LayoutNumericTableMapper
         var rows = descriptions.Select(description => new SemanticLineItem(description.Trim(),
             null, null, null, 0.5, description, "semantic-description-only")).ToList();
         if (Recover(map, plan.Grid, rows) is not { ChangedRows: var changed } recovery ||
-            changed != plan.ExpectedRows || !recovery.Rows.All(row => row.HasItem))
+            changed != plan.ExpectedRows || !recovery.Rows.All(row => row is { Quantity: not null, UnitPrice: not null, Amount: not null }))
         {
             return null;
         }

@@ -1892,7 +1892,7 @@ public sealed class LearningLoop : IDisposable
             if (!_marksTried)
             {
                 _marksTried = true;
-                var marks = _anchor! with { Marks = _anchor!.Marks == LayoutMarks.Learn ? LayoutMarks.Write : LayoutMarks.Learn };
+                var marks = _anchor! with { Marks = _anchor!.Marks == LayoutMarks.Shipped ? LayoutMarks.TableAware : LayoutMarks.Shipped };
                 if (seen.Add(marks)) return marks;
             }
             while (_axesSwept < AxisCount)
