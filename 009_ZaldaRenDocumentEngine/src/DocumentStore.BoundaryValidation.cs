@@ -330,7 +330,7 @@ WHERE job_id=$job AND field_id=$field;
             return 0;
         }
 
-        var spent = ReadSpentFieldTeachingDocuments(job, null, demoted: false);
+        var spent = ReadSpentFieldTeachingDocuments(job, null, productionOnly: false);
         return plan.Validation.Count(document => !spent.Contains((
             plan.DocumentType.Trim().ToUpperInvariant(),
             plan.Field.ToUpperInvariant(),
@@ -496,7 +496,7 @@ FROM learning_field_results WHERE job_id=$job ORDER BY recorded_at DESC LIMIT $l
                         if (!historicalTargets.TryGetValue(key, out var target))
                         {
                             historicalTargets[key] = target = ReadHistoricalLearningTarget(
-                                jobId, key.TypeName, key.FieldName, key.SchemaKey);
+                                jobId, key.DocumentType, key.Field, key.SchemaKey);
                         }
 
                         return target;

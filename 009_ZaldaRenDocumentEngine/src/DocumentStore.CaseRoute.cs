@@ -254,6 +254,36 @@ internal sealed partial class DocumentStore
     }
 
     /// <summary>
+    /// The route trained again on the signals a held-out search discovers, keeping the trained
+    /// route's gaps and field readers; null when the search keeps no signal or the kept signals do
+    /// not pay on the test slice the search never saw.
+    /// </summary>
+    private static CaseRoute? CaseDiscoveredRoute(List<CaseDocument> documents, List<string> labels,
+        CaseGapLearner? gapLearner,
+        IReadOnlyDictionary<(string, string), (CaseValueLearner Values, bool Literal)>? fields,
+        IReadOnlyDictionary<(string, string), CaseFieldJudge>? judges,
+        IReadOnlyDictionary<(string, string), (IReadOnlySet<string> Published, Func<string, string> Onto)>? held,
+        List<string> reads, List<string> senders, JobPicture? picture, CaseInheritedOnJob? inheritedOnJob)
+    {
+        if (!CaseDiscoveryWorth(documents, labels))
+        {
+            return null;
+        }
+        var slices = CaseDiscovery.Split([.. documents.Select(document => document.Id)]);
+        var found = CaseDiscovery.Search(documents, labels, slices, picture: picture);
+        if (found.Kept.Count == 0 || found.TestPayAfter <= found.TestPayBefore)
+        {
+            return null;
+        }
+        var learner = CaseLearner.Train(documents, labels,
+            discovered: found.Kept.ToHashSet(StringComparer.Ordinal), reads: reads, senders: senders, picture: picture);
+        return new CaseRoute(learner, gapLearner, documents.Count, fields, judges, held)
+        {
+            InheritedOnJob = inheritedOnJob
+        };
+    }
+
+    /// <summary>
     /// Discovery needs at least 2 distinct labels (ordinal) and at least 200 documents. For
     /// example, 199 documents with 5 labels is not enough.
     /// </summary>
