@@ -8,6 +8,9 @@ internal sealed partial class DocumentPipeline : IDisposable
     internal int SemanticReaderAdmissionWidth =>
         _semantic!.ReaderAdmissionWidth;
 
+    /// <summary>How many independent document readings may run at once now: a slot of every reader that serves now.</summary>
+    internal int IndependentReadingsAtOnce => SemanticReaderAdmissionWidth;
+
     /// <summary>
     /// Never plans fewer than one unit, so a semantic concurrency of zero or below still yields 1.
     /// </summary>
@@ -623,5 +626,20 @@ internal sealed partial class DocumentPipeline : IDisposable
         {
         }
         return Health();
+    }
+
+    /// <summary>
+    /// Waits until the page reader that a background re-read's field reading rests on has warmed;
+    /// a failed warm-up lets the re-read go on and meet its own failure.
+    /// </summary>
+    internal async Task FieldReaderReadyAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            if (_ocr is not null) await _ocr.Ready.WaitAsync(cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException and not OutOfMemoryException)
+        {
+        }
     }
 }

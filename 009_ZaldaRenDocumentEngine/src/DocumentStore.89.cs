@@ -40,7 +40,7 @@ internal sealed partial class DocumentStore : IDisposable
                 reader.GetString(5),
                 reader.GetString(6).Equals("active",StringComparison.Ordinal)
                     ?ReprocessFrameState.Active
-                    :ReprocessFrameState.Exported));
+                    :ReprocessFrameState.Terminal));
         }
         return pages;
     }
@@ -473,6 +473,14 @@ internal sealed partial class DocumentStore : IDisposable
         &&(!string.Equals(document.DocumentTypeSource,
             "document type removed, read again",StringComparison.Ordinal)
            ||document.DocumentTypeVerified);
+
+    /// <summary>
+    /// A document unfiled when its type was removed that still waits for a person to pick its type
+    /// again: neither its type nor the whole document has been confirmed since.
+    /// </summary>
+    internal static bool AwaitsRemovedTypeRepick(DocumentResult document) =>
+        document.DocumentTypeSource is ReviewState.TypeFromRemovedType or ReviewState.TypeFromRemovedTypeAnswersKept
+        && !document.DocumentTypeVerified && !document.ConfirmedAsWhole;
 
     private BatchCorrectionProtection ReadBatchCorrectionProtection(
         string jobId,string batchId,SqliteTransaction? transaction=null){

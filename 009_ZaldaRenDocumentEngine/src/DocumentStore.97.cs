@@ -13,6 +13,10 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore : IDisposable
 {
+    // Whether a value is the field's confirmed answer, compared the way the field's kind is.
+    private static bool Agrees(string value, JobFieldDefinition field, string confirmed) =>
+        AnswerComparison.SameAnswer(value, confirmed, field.Kind);
+
     /// <summary>
     /// Decides, per document type and field, whether cutting predicted values to their expected
     /// shape helps, from verified answers, caching per job until the stamp changes. Returns empty
@@ -176,11 +180,11 @@ internal sealed partial class DocumentStore : IDisposable
 
     internal CorpusForLearn CorpusForLearnForTests(string jobId, bool keyed)
         => keyed
-            ? FirstPagesWithVerdictKeyedOfUnlocked(jobId, allowInterrupt: false)
-            : new(FirstPagesWithVerdictOfUnlocked(jobId, allowInterrupt: false), "");
+            ? FirstPagesWithVerdictKeyedOfUnlocked(jobId)
+            : new(FirstPagesWithVerdictOfUnlocked(jobId), "");
 
     internal SlimCorpusForLearn SlimCorpusForLearnForTests(string jobId)
-        => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId, allowInterrupt: false);
+        => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId);
 
     internal long CorpusPageReadsForTests => Interlocked.Read(ref _corpusPageReads);
 
@@ -276,12 +280,12 @@ internal sealed partial class DocumentStore : IDisposable
     internal WholeJobLearn LearnWholeJob(string jobId, string caller, SlimCorpusForLearn corpus,
         LayoutTuning bars, CancellationToken stop, bool withWeights = false)
         => LearnWholeJob(jobId, caller, corpus,
-            readSlim: () => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId, allowInterrupt: false),
-            readPages: () => FirstPagesWithVerdictKeyedOfUnlocked(jobId, allowInterrupt: false),
+            readSlim: () => FirstPagesWithVerdictSlimKeyedOfUnlocked(jobId),
+            readPages: () => FirstPagesWithVerdictKeyedOfUnlocked(jobId),
             confirmedOf: VerifiedIdsOf, bars, stop, withWeights);
 
     static IReadOnlyCollection<string> VerifiedIdsOf(SlimCorpusForLearn corpus)
-        => [.. corpus.Rows.Where(row => row.Verified).Select(row => row.DocumentId)];
+        => [.. corpus.Rows.Where(row => row.Accepted).Select(row => row.DocumentId)];
 
     internal WholeJobLearn LearnWholeJob(string jobId, string caller, SlimCorpusForLearn corpus,
         Func<SlimCorpusForLearn> readSlim, Func<CorpusForLearn> readPages,
@@ -296,6 +300,16 @@ internal sealed partial class DocumentStore : IDisposable
         stop.ThrowIfCancellationRequested();
         if (SharedLayoutLearnBypassForTests)
             return Run(null);
+
+        // Learns the corpus alone, outside any flight: the pages given, or the pages read now.
+        WholeJobLearn Run(CorpusForLearn? pages)
+        {
+            var read = pages ?? readPages();
+            var slim = read.Slim();
+            var seeds = confirmedOf(slim);
+            Interlocked.Increment(ref _sharedLearnRuns);
+            return new WholeJobLearn(Copy(RunLearn(DocumentsOf(read), seeds, seeds, bars, stop), withWeights), slim);
+        }
 
         var confirmed = confirmedOf(corpus);
         // The same confirmed ids serve as both seeds and settled ids.
@@ -383,7 +397,7 @@ internal sealed partial class DocumentStore : IDisposable
                     var runnerSeeds = confirmed;
                     var runnerKey = corpus.CorpusKey;
                     // Independent of this request: the leader may walk away.
-                    _ = Task.Run(() => RunSharedLearn(job, flight, runnerKey, pagesOf, runnerSeeds, bars));
+                    _ = Task.Run(() => RunFlight(job, flight, runnerKey, pagesOf, runnerSeeds, bars));
                 }
 
                 // A cancelled waiter leaves the flight; the last one to leave cancels it unless it
