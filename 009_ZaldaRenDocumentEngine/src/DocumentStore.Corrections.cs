@@ -473,9 +473,7 @@ internal sealed partial class DocumentStore
                     batchId,
                     structuredCorrection,
                     occurredAt,
-                    applyConfirmedRoute: false,
-                    applyConfirmedExtractor: false,
-                    typedCandidate: written is not null && written.TryGetValue(entry.Document.Id, out var typedCorrection)
+                    written: written is not null && written.TryGetValue(entry.Document.Id, out var typedCorrection)
                         ? typedCorrection
                         : null);
                 ApplyFieldValueVerification(transaction, jobId, batchId, structuredCorrection, occurredAt);

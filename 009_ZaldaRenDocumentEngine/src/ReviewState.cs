@@ -370,7 +370,7 @@ public static class ReviewState
             return null;
         }
 
-        var removedTypeRepick = DocumentStore.AwaitsRemovedTypeRepick(document);
+        var removedTypeRepick = DocumentStore.HasRemovedTypeSource(document);
         // A document waiting for a new type after its type was removed keeps its no-type route
         // even when the policy would not release it.
         if (removedTypeRepick && current is { Reason: "no-type" })
