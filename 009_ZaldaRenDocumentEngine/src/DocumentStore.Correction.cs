@@ -441,6 +441,41 @@ internal sealed partial class DocumentStore
             "Measured on the job's answers: a person's junk deletes and the AI check's \"not a document\" answers (junk), and the newest confirmed documents' first pages and every Restore of an automatic delete (documents). The AI check's answers count for a shape only when its junk answers also hold a person's Delete. The search is the oldest two thirds of all the answers, junk and documents: its junk answers make the shapes, and a shape is scored on the search in sample, only on the answers no shape in force already deletes; the newest third is held back and never seen by the search. A document is deleted only when one shape recognises every page; a page with too little stable text is never recognised. A shape in force is measured again on its own and retired when it deletes a document answer or fewer junk answers than the support bar (one a setup file brought, measured on its origin's answers: only when it deletes a document answer). A person's delete of a typed document, of one the reader named, or of a removed type's document teaches no junk, and neither does the AI check's \"not a document\" about a removed type's document, one whose type a person confirmed, or one whose newest delete or Restore was a person's (the person's answer decides); the learner's own deletes are no answer. Nothing is adopted until the job is established (Calibration ended by itself, or its ready measure passes): a new job's deletes are kept and count from then on.");
     }
 
+    /// <summary>
+    /// Measures the job's junk shapes and records the outcome: the winners adopted and the shapes
+    /// in force that failed retired, in one transaction. A measurement whose document answers moved
+    /// before the write is dropped; the next notice measures again.
+    /// </summary>
+    internal void LearnJunkShapes(string jobId)
+    {
+        // Read before the snapshot is opened, because it takes its own guard.
+        var writer = new JunkShapeTuningWriter { store = this, jobId = jobId, notEstablished = JunkLearningNotEstablished(jobId)! };
+        var (measurement, marked, nonJunk, digest) = ReadSnapshot(writer.MeasureJunkShapeReport);
+        if (marked.Count == 0 && nonJunk.Count == 0) return;
+        BeforeJunkShapeAdoptionForTests?.Invoke(jobId);
+        using var guard = Enter(nameof(LearnJunkShapes));
+        using var transaction = _connection.BeginTransaction();
+        if (NonJunkDigest(_connection, transaction, jobId, true) != digest) return;
+        writer.transaction = transaction;
+        writer.at = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
+        writer.report = measurement;
+        var inForce = ReadJunkShapesInForce(_connection, transaction, jobId);
+        foreach (var shape in marked)
+        {
+            var candidate = measurement.Candidates.First(new JunkShapeIdMatcher { shape = shape }.MatchesShape);
+            writer.InsertJunkShapeTuning(shape.Id, JunkShapeLearning.Adopted, shape.Members, candidate.Search,
+                candidate.HeldBack, JunkShapeLearning.Adopted, candidate);
+        }
+        foreach (var shapeId in nonJunk)
+        {
+            if (!inForce.TryGetValue(shapeId, out var shape)) continue;
+            var check = measurement.InForce.First(new JunkShapeInForceMatcher { shapeId = shapeId }.MatchesShapeId);
+            writer.InsertJunkShapeTuning(shapeId, JunkShapeLearning.Retired, shape.Members, check.Measured,
+                check.Measured, JunkShapeLearning.RetiredBecause(check), check);
+        }
+        transaction.Commit();
+    }
+
     internal JunkShapeReport MeasureJunkShapes(string jobId)
     {
         // This is read before the snapshot is opened, because it takes its own guard and reads of
