@@ -61,7 +61,10 @@ internal sealed partial class DocumentPipeline : IDisposable
             counts,
             session,
             semanticScope,
-            cancellationToken: cancellationToken);
+            design: null,
+            recordSchemaDecision: static _ => { },
+            countCoverageQuestion: null,
+            schemaToken: cancellationToken);
         // A type name and countable evidence that still yield no design give an empty list, unlike
         // the earlier null returns for unusable input.
         if (design is null)
