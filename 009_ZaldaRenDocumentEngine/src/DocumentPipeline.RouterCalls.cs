@@ -45,4 +45,7 @@ internal sealed partial class DocumentPipeline
         else await _semantic.WaitForRuntimeAsync(OcrWarmupWaitLimit, cancellationToken);
         return Health();
     }
+
+    /// <summary>How many readers classify documents at once: the reader's planned width, at least one.</summary>
+    internal int ClassificationReaderCount => Math.Max(1, _semantic.PlannedConcurrency);
 }
