@@ -92,9 +92,10 @@ internal sealed partial class DocumentStore : IDisposable
     private static string? ReadToday(SearchExample example, string kind, AdoptedFieldRules? inForce) =>
         RuleSearch.Delivers(inForce, example, kind, null).Value;
 
-    private static bool IsAcceptanceField((string JobId, string Field, string Value) row, string type, string field) =>
-        string.Equals(row.JobId, type, StringComparison.OrdinalIgnoreCase)
-        && string.Equals(row.Field, field, StringComparison.OrdinalIgnoreCase);
+    // An evidence field row (type, field, kind) of the given type and field.
+    private static bool IsAcceptanceField((string, string, string) row, string type, string field) =>
+        string.Equals(row.Item1, type, StringComparison.OrdinalIgnoreCase)
+        && string.Equals(row.Item2, field, StringComparison.OrdinalIgnoreCase);
 
     private static bool IsTestDocument(IReadOnlyDictionary<string, LearningSlice> slices, string documentId) =>
         slices.TryGetValue(documentId, out var slice) && slice == LearningSlice.Test;
@@ -141,7 +142,7 @@ internal sealed partial class DocumentStore : IDisposable
             .Select(document => new LearningSplit.Member(document.Id, LearningSplit.SourceKey(document), document.DocumentType ?? ""))
             .Concat(evidence.Examples.SelectMany(pair => pair.Value
                 .Where(example => !evidence.Documents.ContainsKey(example.Original))
-                .Select(example => new LearningSplit.Member(example.Original, example.Source ?? "document:" + example.Original, pair.Key.JobId))))
+                .Select(example => new LearningSplit.Member(example.Original, example.Source ?? "document:" + example.Original, pair.Key.Item1))))
             .DistinctBy(member => member.DocumentId, StringComparer.Ordinal)
             .ToList();
         var slices = LearningSplit.ResolveDocuments(connection, transaction!, jobId, members, false);
