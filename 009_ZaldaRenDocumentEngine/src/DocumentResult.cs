@@ -70,6 +70,11 @@ public sealed record DocumentResult(
     // use, since internal properties are skipped by default.
     internal LayoutImprovementReceipt? LayoutImprovementReceipt { get; init; }
 
+    // The stored row's workflow state lives in its own column, not in the document's JSON; a
+    // document read or handed in a batch stands in the active set.
+    [JsonIgnore]
+    internal string WorkflowState { get; init; } = DocumentWorkflow.Active;
+
     // Left out of the JSON when null, so results without a capture serialize without the key, and
     // a missing key reads back as null.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
