@@ -521,4 +521,27 @@ internal sealed partial class DocumentStore
             }
         }
     }
+    /// <summary>
+    /// Records a confirmed document's table as the person's answer: one line-items-verified event
+    /// holding the rows as they stand, the form the table truth replays. A document whose type
+    /// has no table records none. A whole-document confirmation verifies every visible row; a
+    /// table confirmation records the rows as the person confirmed them.
+    /// </summary>
+    private void AppendConfirmedLineItems(SqliteTransaction transaction, JobDefinition job, string jobId,
+        string batchId, DocumentResult document, DateTimeOffset occurredAt,
+        bool structurallyVerifyVisibleRows, string? confirmedBy)
+    {
+        if (TypeOf(job, document) is not { } type
+            || !type.Fields.Any(field => field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)))
+            return;
+        IReadOnlyList<LineItemRow> rows = structurallyVerifyVisibleRows
+            ? [.. document.LineItems.Select(row => row with { Verified = true })]
+            : document.LineItems;
+        var metadata = confirmedBy is null
+            ? null
+            : new System.Text.Json.Nodes.JsonObject { ["confirmedBy"] = confirmedBy }.ToJsonString();
+        InsertCorrectionEvent(transaction, jobId, batchId, occurredAt, new CorrectionInput(
+            "line-items-verified", document.Id, null,
+            JsonSerializer.Serialize(new VerifiedRowsPayload(document.Id, rows), _json), metadata));
+    }
 }
