@@ -362,7 +362,7 @@ internal sealed partial class DocumentStore
             // The layout the product reads: a document's page one, and only those bands.
             IReadOnlyList<CasePage> pages = document.Pages.Count == 0
                 ? []
-                : [.. CasePages.Of(document.Pages[0])];
+                : [CasePages.Of(document.Pages[0])];
             return new CaseDocument(document.Id, pages);
         }));
         foreach (KeyValuePair<(string Document, string Field), List<SearchExample>> entry in evidence.Examples
@@ -378,7 +378,8 @@ internal sealed partial class DocumentStore
             }
 
             // A field the lookup delivers nothing for binds no list reading.
-            if (LookupDelivery(lookups, evidence.Job, docType, field) is null)
+            Func<string, string>? deliver = LookupDelivery(lookups, evidence.Job, docType, field);
+            if (deliver is null)
             {
                 continue;
             }
@@ -391,17 +392,17 @@ internal sealed partial class DocumentStore
 
             // Assignments in force are keyed in upper case, so type and field are upper-cased
             // before the lookup.
-            evidence.InForce.TryGetValue((docType.ToUpperInvariant(), field.ToUpperInvariant()), out ListAssignment? inForce);
+            AdoptedFieldRules? inForce = evidence.InForce.TryGetValue((docType.ToUpperInvariant(), field.ToUpperInvariant()), out AdoptedFieldRules? rules) ? rules : null;
+            // One answer per confirmed case, measured on what the rules in force deliver, as the
+            // own-name measure reads it.
             List<OwnNameAnswer> answers = [.. examples
                 .Where(example => slices.ContainsKey(example.Original))
                 .Select(example => new OwnNameAnswer(
                     example.Original,
                     slices[example.Original],
                     example.Answer.Trim(),
-                    (example.Model ?? "").Trim(),
-                    (example.Delivered ?? "").Trim(),
-                    inForce?.Items[example.Original] ?? "",
-                    example.AllPages))];
+                    example.Fixed ? null : RuleSearch.Delivers(inForce, example, kind, deliver).Value,
+                    CasePages.Of(example.Page).Lines))];
 
             ListOnPageVerdict verdict = ListOnPageLearning.Judge(
                 docType,
@@ -409,7 +410,7 @@ internal sealed partial class DocumentStore
                 answers,
                 names,
                 picture,
-                (value, truth) => AnswerComparison.SameValue(value, truth, kind));
+                (value, truth) => AnswerComparison.SameValue(value, truth, kind, true));
             verdicts.Add(verdict);
             if (verdict.InForce)
             {
@@ -417,7 +418,7 @@ internal sealed partial class DocumentStore
                 // learned place and fuzzy names come only from the rest.
                 List<OwnNameAnswer> used = [.. answers.Where(answer => !answer.HeldBack)];
                 (HashSet<(int Page, int Band)> place, HashSet<string> fuzzy) = ListOnPageLearning.Learn(
-                    used, names, (value, truth) => AnswerComparison.SameValue(value, truth, kind), verdict.Fuzzy);
+                    used, names, (value, truth) => AnswerComparison.SameValue(value, truth, kind, true), verdict.Fuzzy);
                 lessons[(docType, field)] = new ListOnPageField(
                     names,
                     place,
