@@ -529,4 +529,55 @@ internal sealed partial class DocumentStore
             throw;
         }
     }
+    /// <summary>
+    /// Confirmation proofs for the job's active documents confirmed whole (only the requested ones
+    /// when a list is given), each held over the page files it measured, so an export matches the
+    /// bytes behind a document against its own confirmation. A document whose pages cannot be
+    /// held is counted as unavailable.
+    /// </summary>
+    private DocumentConfirmationProofSet CaptureExistingDocumentConfirmationProofs(
+        string jobId, IReadOnlyCollection<string>? requestedDocumentIds)
+    {
+        var job = ReadJob(jobId) ?? throw new InvalidDataException("That job no longer exists.");
+        var requested = requestedDocumentIds?.ToHashSet(StringComparer.Ordinal);
+        var confirmed = ReadSnapshot((connection, transaction) =>
+        {
+            using var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = """
+                SELECT batch_id, document_id FROM batch_documents
+                WHERE job_id = $jobId AND workflow_state = 'active'
+                  AND CASE WHEN json_valid(document_json)
+                           THEN COALESCE(json_extract(document_json, '$.confirmedAsWhole'), 0) ELSE 0 END = 1
+                ORDER BY rowid;
+                """;
+            command.Parameters.AddWithValue("$jobId", jobId);
+            using var reader = command.ExecuteReader();
+            var rows = new List<(string BatchId, string DocumentId)>();
+            while (reader.Read())
+                if (requested is null || requested.Contains(reader.GetString(1)))
+                    rows.Add((reader.GetString(0), reader.GetString(1)));
+            return rows;
+        });
+        var proofs = new List<DocumentConfirmationProof>();
+        var unavailable = 0;
+        try
+        {
+            foreach (var (batchId, documentId) in confirmed)
+            {
+                if (GetBatchDocument(jobId, batchId, documentId) is not { } document) continue;
+                if (TryCaptureDocumentConfirmationProof(job, document, false) is { } proof) proofs.Add(proof);
+                else unavailable++;
+            }
+        }
+        catch
+        {
+            // Proofs already taken hold page files until the set owns them.
+            foreach (var proof in proofs) proof.Dispose();
+            throw;
+        }
+        var set = new DocumentConfirmationProofSet(proofs) { Unavailable = unavailable };
+        AfterConfirmationProofsCapturedForTests?.Invoke(jobId);
+        return set;
+    }
 }
