@@ -21,4 +21,41 @@ internal sealed partial class DocumentStore
     /// because the source of a source's verified reading is that source's own
     /// document, which the loader declared - a condition, not a prophecy.</summary>
     internal sealed record AiReviewTeaching(IReadOnlyDictionary<string, IReadOnlyList<string>> Examples);
+    /// <summary>
+    /// Releases a document the AI reviewer could not settle: the attempt is recorded and the
+    /// document is marked with the reviewer's reasons (and the exception route, when one is given).
+    /// What the review leaves (a document that stands, or the reviewed copy) is written only while
+    /// the job's schema is the one it was reviewed under; otherwise the stored document is marked.
+    /// An exported document keeps its stored form; the attempt is still recorded.
+    /// </summary>
+    internal void MarkAiReviewUnsettled(string jobId, string batchId, string documentId, IReadOnlyList<string> reasons,
+        (string Outcome, object Detail) attempt, (DocumentResult Document, int SchemaVersion)? leaveAs,
+        DocumentExceptionRoute? route, DocumentResult? stands)
+    {
+        using var guard = EnterWarmed(jobId, [batchId]);
+        using var transaction = _connection.BeginTransaction();
+        var job = ReadJob(transaction, jobId);
+        if (job is null) return;
+        WriteAiReviewAttempt(transaction, jobId, batchId, documentId, attempt.Outcome, attempt.Detail);
+        var candidates = new HashSet<string>(StringComparer.Ordinal) { documentId };
+        candidates.ExceptWith(ExportedOrFrozenDocumentIds(transaction, batchId));
+        if (candidates.Count > 0
+            && ReadBatchForCorrections(transaction, jobId, batchId, candidates, out var usedSkeletons, out _) is { } batch
+            && batch.Documents.FirstOrDefault(document => document.Id == documentId) is { } current)
+        {
+            var reviewedUnder = leaveAs is { } left && left.SchemaVersion == job.SchemaVersion;
+            var basis = (reviewedUnder ? stands ?? leaveAs!.Value.Document : null) ?? current;
+            var marked = basis with { AiReviewUnsettled = reasons, ExceptionRoute = route ?? basis.ExceptionRoute };
+            IReadOnlyCollection<string>? untouched = usedSkeletons
+                ? batch.Documents.Where(item => item.Id != documentId).Select(item => item.Id).ToArray()
+                : null;
+            SaveBatch(transaction, jobId, batch with
+                {
+                    Documents = [.. batch.Documents.Select(document => document.Id == documentId ? marked : document)]
+                },
+                candidates, null, untouched, false, null, false);
+            NoteOwedResettle(jobId, batchId, candidates);
+        }
+        transaction.Commit();
+    }
 }
