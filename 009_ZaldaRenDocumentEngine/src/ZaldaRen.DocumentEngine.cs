@@ -311,6 +311,41 @@ internal sealed partial class SaveBookkeeping : IDisposable
         _signal.Release();
     }
 
+    /// <summary>
+    /// After each notice, for every pending job: a confirmation settles the waiting documents'
+    /// types from what was learned, and every save stamps the wait reasons its open review pages
+    /// lack. The work runs off the request that saved.
+    /// </summary>
+    private async Task RunAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            try { await _signal.WaitAsync(_stop.Token); }
+            catch (OperationCanceledException) { break; }
+            while (!_stop.IsCancellationRequested)
+            {
+                string? jobId;
+                bool confirmation;
+                lock (_pending)
+                {
+                    jobId = _pending.Keys.FirstOrDefault();
+                    if (jobId is null) break;
+                    confirmation = _pending[jobId];
+                    _pending.Remove(jobId);
+                }
+                try
+                {
+                    if (confirmation) _store.SettleTypesFromLearning(jobId);
+                    _store.StampMissingWaitReasons(jobId);
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    EngineLog.Write($"Save bookkeeping skipped ({EngineLogTerm.Kind(ex)}); the next save brings it again.");
+                }
+            }
+        }
+    }
+
     public void Dispose()
     {
         _stop.Cancel();
