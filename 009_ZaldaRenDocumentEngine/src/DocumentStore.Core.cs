@@ -148,6 +148,28 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
+    /// <summary>The pages of the job's active documents among the given ids, as stored.</summary>
+    private IEnumerable<(string DocumentId, IReadOnlyList<PageResult> Pages)> LoadContentPages(
+        SqliteConnection connection, SqliteTransaction transaction, string jobId, IReadOnlyList<string> documentIds)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT document_id, document_json FROM batch_documents
+            WHERE job_id = $jobId AND workflow_state = 'active'
+              AND document_id IN (SELECT value FROM json_each($ids));
+            """;
+        command.Parameters.AddWithValue("$jobId", jobId);
+        command.Parameters.AddWithValue("$ids", JsonSerializer.Serialize(documentIds));
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            if (reader.IsDBNull(1)) continue;
+            var document = JsonSerializer.Deserialize<DocumentResult>(reader.GetString(1), _json);
+            if (document is not null) yield return (reader.GetString(0), document.Pages);
+        }
+    }
+
     /// <summary>First rendered text of each asked document's leading page, in
     /// the asked sequence, omitting ids with no readable first page. Request
     /// order bounds the read (take inspects only the asked prefix).</summary>
@@ -166,24 +188,19 @@ internal sealed partial class DocumentStore : IDisposable
         return ReadSnapshot((connection, transaction) =>
         {
             var firstTexts = new Dictionary<string, string>(wanted.Count, StringComparer.Ordinal);
-            foreach (var pages in LoadContentPages(connection, transaction, jobId, wanted))
+            foreach (var (documentId, pages) in LoadContentPages(connection, transaction, jobId, wanted))
             {
                 // Rows for ids that were not asked for are ignored.
-                if (!asked.Contains(pages.DocumentId)) continue;
-                // First rendered text wins: pages that ship embedded text win
-                // the page-number tie. First occurrence wins, empty text
-                // included.
-                var leading = pages.Pages
-                    .Where(page => page.Number == 1)
-                    .OrderByDescending(page => !string.IsNullOrWhiteSpace(page.Assertions?.IdentifierText))
-                    .FirstOrDefault();
-                if (leading is not null) firstTexts.TryAdd(pages.DocumentId, DocumentRecognitionText(leading));
-                // The scan stops once enough first pages are found. Ids with no page 1 never count
+                if (!asked.Contains(documentId)) continue;
+                // A document's leading page is its first; its recognised text is what it reads
+                // as. First occurrence wins, empty text included.
+                if (pages.Count > 0) firstTexts.TryAdd(documentId, pages[0].Text);
+                // The scan stops once enough first pages are found. Ids with no page never count
                 // toward it.
                 if (firstTexts.Count == enough) break;
             }
             // Each asked document's first page, in request order.
-            return asked.Where(firstTexts.ContainsKey).Select(id => firstTexts[id]).ToList();
+            return wanted.Where(firstTexts.ContainsKey).Select(id => firstTexts[id]).ToList();
         });
     }
 
