@@ -47,25 +47,20 @@ internal sealed partial class DocumentStore
                     static pair => pair.Value)
             }
         };
-        // The owner JSON must match the stored candidate_json byte for byte, so property order and
-        // the serializer options have to stay as they were when the reservation was made.
-        var owner = JsonSerializer.Serialize(new
-            { type = "boundary-document-partition", champion, shadow = result.Winner,
-              sourceId = source.Stream.Id, final = result.Plan.Final },
-            _json);
+        // The owner JSON must match the stored candidate_json byte for byte, so it is built by the
+        // same helper the reservation used.
+        var owner = BoundaryReservationOwner(champion, result.Winner, source, result.Plan);
         var winnerJson = JsonSerializer.Serialize(result.Winner, _json);
         var finalJson = JsonSerializer.Serialize(result.Plan.Final, _json);
-        var positions = source.Stream.Pages.Select((page, index) => (page.Number, index))
-            .ToDictionary(static item => item.Number, static item => item.index);
-        // Each final page maps to its source fingerprint by stream position; a page number absent
-        // from the stream throws KeyNotFoundException here.
-        var originals = result.Plan.Final.SelectMany(static document => document.Pages)
-            .Select(page => (source.PageFingerprints[positions[page]], $"{page}")).ToHashSet();
+        // The reserved final sources, as the reservation stored them: identity and fingerprint.
+        var originals = BoundaryFinalSources(source, result.Plan)
+            .Select(final => (final.DocumentId, final.SourceFingerprint)).ToHashSet();
+        // The replay reserves nothing: the reservation made for the winner stands, so the
+        // experiment's reservation step holds only for the candidate it was made for.
         var replay = await BoundaryDocumentExperiment.RunAsync(
             champion, source,
-            (engine, documents, task) => ValidateDedicatedBarcodeEvidenceAsync(
-                jobId, sessionId, engine, BoundaryValidationScope, SemanticProtocol,
-                evidenceKey, owner, documents, originals, task),
+            (engine, documents, task) => Task.FromResult(BoundaryReservationStands(
+                sessionId, jobId, evidenceKey, BoundaryReservationOwner(champion, engine, source, result.Plan))),
             token,
             useCascade: result.Validation.Route is "text-cascade" or "image-cascade",
             refusals: refusals);
@@ -133,5 +128,20 @@ internal sealed partial class DocumentStore
         token.ThrowIfCancellationRequested();
         transaction.Commit();
         return completed;
+    }
+    /// <summary>Whether the boundary reservation under this evidence key is held for this owner.</summary>
+    private bool BoundaryReservationStands(string sessionId, string jobId, string evidenceKey, string owner)
+    {
+        using var guard = Enter(nameof(BoundaryReservationStands));
+        using var find = _connection.CreateCommand();
+        find.CommandText = """
+            SELECT candidate_json FROM learning_barcode_reservations
+            WHERE session_id=$session AND job_id=$job AND field_id=$scope AND evidence_key=$key;
+            """;
+        find.Parameters.AddWithValue("$session", sessionId);
+        find.Parameters.AddWithValue("$job", jobId);
+        find.Parameters.AddWithValue("$scope", BoundaryValidationScope);
+        find.Parameters.AddWithValue("$key", evidenceKey);
+        return find.ExecuteScalar() is string stored && stored == owner;
     }
 }

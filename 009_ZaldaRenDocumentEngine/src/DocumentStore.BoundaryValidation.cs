@@ -273,15 +273,47 @@ WHERE job_id=$job AND field_id=$field;
         // of reserving only part of the pages.
         var plan = BoundaryDocumentPlanner.Create(source)
             ?? throw new InvalidDataException("The boundary document partitions are incomplete.");
-        // Each page number is mapped to its index in the stream. The identity and the fingerprint
-        // both use this index, so a page number missing from the stream throws
-        // KeyNotFoundException.
+        return ReserveScalarReadingValidation(
+            sessionId,
+            jobId,
+            BoundaryValidationScope,
+            evidenceKey,
+            BoundaryReservationOwner(champion, candidate, source, plan),
+            BoundaryFinalSources(source, plan),
+            token,
+            false,
+            null,
+            false,
+            1);
+    }
+
+    /// <summary>
+    /// The candidate a boundary reservation is held for, as its candidate_json stores it; a replay
+    /// of the reservation names its owner in exactly this form.
+    /// </summary>
+    private string BoundaryReservationOwner(BoundaryReplayConfiguration champion,
+        BoundaryReplayConfiguration candidate, BoundaryExperimentSource source, BoundaryDocumentPlan plan) =>
+        JsonSerializer.Serialize(new
+        {
+            format = "boundary-document-partition",
+            champion,
+            candidate,
+            stream = source.Stream.Id,
+            final = plan.Final
+        }, _json);
+
+    /// <summary>
+    /// Every page of every final document, reserved as a held-out source: its stream position as
+    /// the identity and its fingerprint. Later teaching skips these pages through
+    /// SpentBoundaryFinalSources. A page number missing from the stream throws
+    /// KeyNotFoundException.
+    /// </summary>
+    private BarcodeFinalSource[] BoundaryFinalSources(BoundaryExperimentSource source, BoundaryDocumentPlan plan)
+    {
         var positions = source.Stream.Pages
             .Select((page, index) => (Number: page.Number, Index: index))
             .ToDictionary(item => item.Number, item => item.Index);
-        // Every page of every final document is reserved as a held-out source. Later teaching then
-        // skips these pages through SpentBoundaryFinalSources.
-        var finalSources = plan.Final
+        return plan.Final
             .SelectMany(document => document.Pages)
             .Select(number =>
             {
@@ -295,25 +327,6 @@ WHERE job_id=$job AND field_id=$field;
                     source.PageFingerprints[position]);
             })
             .ToArray();
-        return ReserveScalarReadingValidation(
-            sessionId,
-            jobId,
-            BoundaryValidationScope,
-            evidenceKey,
-            JsonSerializer.Serialize(new
-            {
-                format = "boundary-document-partition",
-                champion,
-                candidate,
-                stream = source.Stream.Id,
-                final = plan.Final
-            }, _json),
-            finalSources,
-            token,
-            false,
-            null,
-            false,
-            1);
     }
 
     /// <summary>
