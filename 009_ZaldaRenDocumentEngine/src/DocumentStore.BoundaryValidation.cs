@@ -21,11 +21,11 @@ internal sealed partial class DocumentStore
             return new HashSet<int>();
         }
 
-        var (totalTaught, uncertainTaught) = ReadBoundaryTeachingCounts(job.Id, transaction);
-        // Teaching stops once at least 2 boundaries have been taught, at least 2 of them
-        // uncertain, and the two counts sum to 8 or more. For example, 6 taught with 2 uncertain
-        // (sum 8) stops it, while 7 taught with 1 uncertain never does.
-        if (totalTaught >= 2 && uncertainTaught >= 2 && totalTaught + uncertainTaught >= 8)
+        var (starts, continuations) = ReadBoundaryTeachingCounts(job.Id, transaction);
+        // Teaching stops once at least 2 starts and 2 continuations have been confirmed and the
+        // two counts sum to 8 or more. For example, 6 starts with 2 continuations (sum 8) stops
+        // it, while 7 starts with 1 continuation never does.
+        if (starts >= 2 && continuations >= 2 && starts + continuations >= 8)
         {
             return new HashSet<int>();
         }
@@ -129,8 +129,8 @@ WHERE job_id=$job AND batch_id=$batch AND verified_start IS NOT NULL;
 
         var opportunities = new List<TeachingOpportunity>();
         AddBoundaryOpportunities(
-            totalTaught,
-            uncertainTaught,
+            starts,
+            continuations,
             uncertainStarts,
             uncertainInteriors,
             opportunities);
@@ -151,6 +151,57 @@ WHERE job_id=$job AND batch_id=$batch AND verified_start IS NOT NULL;
             .Where(candidate => chosen.Contains(candidate.DocumentId))
             .Select(candidate => candidate.Position)
             .ToHashSet();
+    }
+
+    /// <summary>
+    /// The page pairs a person already answered, as teaching keys of the two pages' sources, so
+    /// the same two source pages are never asked about again.
+    /// </summary>
+    private HashSet<string> ReadAnsweredBoundaryPairs(string jobId, SqliteTransaction? transaction)
+    {
+        using var command = _connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            SELECT l.source_path, l.source_page_number, l.teaching_source_hash,
+                   r.source_path, r.source_page_number, r.teaching_source_hash
+            FROM boundary_observations o
+            JOIN batch_pages l ON l.batch_id = o.batch_id AND l.page_number = o.left_page_number
+            JOIN batch_pages r ON r.batch_id = o.batch_id AND r.page_number = o.right_page_number
+            WHERE o.job_id = $job AND o.verified_start IS NOT NULL;
+            """;
+        command.Parameters.AddWithValue("$job", jobId);
+        using var reader = command.ExecuteReader();
+        var answered = new HashSet<string>(StringComparer.Ordinal);
+        while (reader.Read())
+        {
+            // A page with no recorded source cannot be matched to a later scan of it.
+            if (reader.IsDBNull(0) || reader.IsDBNull(1) || reader.IsDBNull(3) || reader.IsDBNull(4)) continue;
+            answered.UnionWith(TeachingSelection.BoundaryPairKeys(
+                (reader.GetString(0), reader.GetInt32(1), reader.IsDBNull(2) ? null : reader.GetString(2)),
+                (reader.GetString(3), reader.GetInt32(4), reader.IsDBNull(5) ? null : reader.GetString(5))));
+        }
+        return answered;
+    }
+
+    /// <summary>
+    /// The page-break opportunities, measured as the learning eligibility measures the breaks:
+    /// confirmed starts and confirmed continuations against their class minimum, and all confirmed
+    /// pairs against the pair total. Documents with an uncertain start serve the starts, those with
+    /// an uncertain break inside serve the continuations, and both serve the pairs.
+    /// </summary>
+    private static void AddBoundaryOpportunities(int starts, int continuations,
+        HashSet<string> uncertainStarts, HashSet<string> uncertainInteriors, List<TeachingOpportunity> opportunities)
+    {
+        if (uncertainStarts.Count > 0)
+            opportunities.Add(new TeachingOpportunity("boundary-starts", starts,
+                LearningEligibilityPolicy.BoundaryClassPairs, uncertainStarts.Count, false, true, uncertainStarts));
+        if (uncertainInteriors.Count > 0)
+            opportunities.Add(new TeachingOpportunity("boundary-continuations", continuations,
+                LearningEligibilityPolicy.BoundaryClassPairs, uncertainInteriors.Count, false, true, uncertainInteriors));
+        var either = uncertainStarts.Union(uncertainInteriors).ToHashSet(StringComparer.Ordinal);
+        if (either.Count > 0)
+            opportunities.Add(new TeachingOpportunity("boundary-pairs", starts + continuations,
+                LearningEligibilityPolicy.BoundaryPairs, either.Count, false, false, either));
     }
 
     /// <summary>
