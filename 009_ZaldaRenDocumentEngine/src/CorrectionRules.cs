@@ -182,8 +182,10 @@ public static class CorrectionRules
         // Words are repaired before notes are cut, and notes before codes are stripped, since the
         // note and code matches compare the repaired text.
         document = ApplyItemCodes(ApplyDescriptionNotes(ApplyDescriptionWords(document, rules), rules), rules);
+        // A no-price rule acts where the reader priced a row a person did not write, the rows it
+        // was learned from.
         if (rules.Any(rule => rule.Family == "table-no-price" && rule.DocumentType.Equals(document.DocumentType, StringComparison.OrdinalIgnoreCase))
-            && document.LineItems.Any(row => row.Source == DocumentPipeline.TableNoPriceSource))
+            && document.LineItems.Any(row => !OperatorOwned(row) && !(row.Quantity is null && row.UnitPrice is null)))
             document = document with
             {
                 LineItems = [.. document.LineItems.Select(row => OperatorOwned(row) ? row : row with
