@@ -22,21 +22,25 @@ internal sealed partial class DocumentStore
     /// document, which the loader declared - a condition, not a prophecy.</summary>
     internal sealed record AiReviewTeaching(IReadOnlyDictionary<string, IReadOnlyList<string>> Examples);
     /// <summary>
-    /// Releases a document the AI reviewer could not settle: the attempt is recorded and the
-    /// document is marked with the reviewer's reasons (and the exception route, when one is given).
-    /// What the review leaves (a document that stands, or the reviewed copy) is written only while
-    /// the job's schema is the one it was reviewed under; otherwise the stored document is marked.
-    /// An exported document keeps its stored form; the attempt is still recorded.
+    /// Releases a document the AI reviewer could not settle: the attempt, when given, is recorded,
+    /// and the document is marked with the reviewer's reasons (and the exception route, when one is
+    /// given) and settled again. The reviewer only reviews documents no one changed in review, so a
+    /// change mark on it now is the reviewer's own and is dropped. What the review leaves (a
+    /// document that stands, or the reviewed copy) is written only while the job's schema is the
+    /// one it was reviewed under; otherwise the stored document is marked. An exported document
+    /// keeps its stored form. True when the document changed.
     /// </summary>
-    internal void MarkAiReviewUnsettled(string jobId, string batchId, string documentId, IReadOnlyList<string> reasons,
-        (string Outcome, object Detail) attempt, (DocumentResult Document, int SchemaVersion)? leaveAs,
-        DocumentExceptionRoute? route, DocumentResult? stands)
+    internal bool MarkAiReviewUnsettled(string jobId, string batchId, string documentId, IReadOnlyList<string> reasons,
+        (string Outcome, object Detail)? attempt = null, (DocumentResult Document, int SchemaVersion)? leaveAs = null,
+        DocumentExceptionRoute? route = null, DocumentResult? stands = null)
     {
         using var guard = EnterWarmed(jobId, [batchId]);
         using var transaction = _connection.BeginTransaction();
         var job = ReadJob(transaction, jobId);
-        if (job is null) return;
-        WriteAiReviewAttempt(transaction, jobId, batchId, documentId, attempt.Outcome, attempt.Detail);
+        if (job is null) return false;
+        if (attempt is { } tried)
+            WriteAiReviewAttempt(transaction, jobId, batchId, documentId, tried.Outcome, tried.Detail);
+        var changed = false;
         var candidates = new HashSet<string>(StringComparer.Ordinal) { documentId };
         candidates.ExceptWith(ExportedOrFrozenDocumentIds(transaction, batchId));
         if (candidates.Count > 0
@@ -45,17 +49,30 @@ internal sealed partial class DocumentStore
         {
             var reviewedUnder = leaveAs is { } left && left.SchemaVersion == job.SchemaVersion;
             var basis = (reviewedUnder ? stands ?? leaveAs!.Value.Document : null) ?? current;
-            var marked = basis with { AiReviewUnsettled = reasons, ExceptionRoute = route ?? basis.ExceptionRoute };
-            IReadOnlyCollection<string>? untouched = usedSkeletons
-                ? batch.Documents.Where(item => item.Id != documentId).Select(item => item.Id).ToArray()
-                : null;
-            SaveBatch(transaction, jobId, batch with
-                {
-                    Documents = [.. batch.Documents.Select(document => document.Id == documentId ? marked : document)]
-                },
-                candidates, null, untouched, false, null, false);
-            NoteOwedResettle(jobId, batchId, candidates);
+            var marked = basis with
+            {
+                AiReviewUnsettled = reasons,
+                ExceptionRoute = route ?? basis.ExceptionRoute,
+                ChangedInReview = null,
+            };
+            marked = ReviewState.Settle(marked, schema: TypeOf(job, marked), policy: job.ReviewPolicy,
+                fieldCheckpoint: marked.FieldTeachingRequested, tableCheckpoint: marked.TableTeachingRequested,
+                boundaryCheckpoint: marked.BoundaryTeachingRequested, filing: job.Filing);
+            changed = !JsonSerializer.Serialize(marked, _json).Equals(JsonSerializer.Serialize(current, _json), StringComparison.Ordinal);
+            if (changed)
+            {
+                IReadOnlyCollection<string>? untouched = usedSkeletons
+                    ? batch.Documents.Where(item => item.Id != documentId).Select(item => item.Id).ToArray()
+                    : null;
+                SaveBatch(transaction, jobId, batch with
+                    {
+                        Documents = [.. batch.Documents.Select(document => document.Id == documentId ? marked : document)]
+                    },
+                    candidates, null, untouched, false, null, false);
+                NoteOwedResettle(jobId, batchId, candidates);
+            }
         }
         transaction.Commit();
+        return changed;
     }
 }
