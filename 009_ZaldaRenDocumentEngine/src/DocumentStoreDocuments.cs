@@ -62,6 +62,49 @@ internal sealed partial class DocumentStore : IDisposable
         return ([.. documents.Select(release.Release)], release.released);
     }
 
+    /// <summary>
+    /// After a join at <paramref name="joinedPage"/>, asks about the batch's other page breaks that
+    /// look like the one joined: up to <see cref="JoinLookalikeAsks"/> documents opening on an
+    /// unverified break whose pages resemble the joined break's are questioned, most alike first.
+    /// Returns the documents with the questions on them, the ids asked about, and how many of them
+    /// the question newly holds for review.
+    /// </summary>
+    private (List<DocumentResult> Documents, IReadOnlyList<string> Asked, int AskedCount) AskAboutJoinLookalikes(
+        string jobId, string batchId, List<DocumentResult> documents, int joinedPage)
+    {
+        var gaps = ReadBatchGapPages(jobId, batchId);
+        var seed = gaps.FirstOrDefault(gap => gap.Row.RightPageNumber == joinedPage);
+        if (seed.Row is null) return (documents, [], 0);
+        var opening = new Dictionary<int, int>();
+        for (var index = 0; index < documents.Count; index++)
+            if (documents[index].Pages.Count > 0) opening.TryAdd(documents[index].Pages[0].Number, index);
+        var review = new JoinedGapReview
+        {
+            joinedPage = joinedPage,
+            seed = seed,
+            comparesBefore = seed.BeforeTerms is { Count: > 0 },
+            opening = opening,
+            documents = documents,
+            store = this,
+            jobId = jobId,
+        };
+        var chosen = gaps
+            .Where(review.IsOtherGap)
+            .Select(review.WithResemblance)
+            .Where(gap => gap.Item2 is not null && !review.IsSettled(gap) && review.IsOpenUnverified(gap))
+            .Select(review.ToCandidate)
+            .Where(review.IsEligible)
+            .OrderByDescending(gap => gap.Item2)
+            .ThenBy(gap => gap.Item1)
+            .Take(JoinLookalikeAsks)
+            .ToList();
+        if (chosen.Count == 0) return (documents, [], 0);
+        review.marked = [.. documents];
+        foreach (var (page, _, index) in chosen)
+            review.marked[index] = documents[index] with { StartQuestionedPage = page, StartQuestionedBy = joinedPage };
+        return (review.marked, [.. chosen.Select(review.MarkedId)], chosen.Count(review.IsClear));
+    }
+
     private ProcessResult WithStartQuestions(ProcessResult batch)
     {
         var marks = new Dictionary<string, (int? Page, int? By, bool Confirmed)>(StringComparer.Ordinal);
