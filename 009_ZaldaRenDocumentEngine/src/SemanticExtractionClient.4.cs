@@ -338,8 +338,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             try
             {
                 await GraphicsPlacement.AdmitOneAsync(replica._replicaCard);
-                var started = await replica.TryCreateHeavyExecutorAsync(new(["vision"], false, null, null), CancellationToken.None);
-                if (started is not null) await started.DisposeAsync();
+                await replica.EnsureRuntimeAsync(CancellationToken.None);
                 replica.NoteLastUse();
                 EngineLog.Write($"A document reader replica is serving on {EngineLogTerm.Word(replica._replicaCard)}: {replica._sharedContextTokens} context tokens, {replica.MaxConcurrencyHere} slots in {replica._plannedInferenceConcurrency} groups.");
             }
@@ -385,8 +384,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             started.Add((replica, Task.Run(async () =>
             {
                 await GraphicsPlacement.AdmitOneAsync(replica._replicaCard);
-                var executor = await replica.TryCreateHeavyExecutorAsync(new(["vision"], false, null, null), CancellationToken.None);
-                if (executor is not null) await executor.DisposeAsync();
+                // A start that fails is logged by the warm-up; the run reads on the readers that serve.
+                await replica.WarmUpAsync(null, CancellationToken.None);
                 replica.NoteLastUse();
             })));
         }
