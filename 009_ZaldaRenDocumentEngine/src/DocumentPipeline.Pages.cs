@@ -30,7 +30,7 @@ internal sealed partial class DocumentPipeline
     /// gives a page marked not read, with the reason and the attempts, that keeps its barcodes; any
     /// other failure of the text read is the caller's.
     /// </summary>
-    private static PageResult ComposePage(int pageNumber, string imagePath, Task<OcrPageResult> ocr, TimedBarcodes barcodes)
+    internal static PageResult ComposePage(int pageNumber, string imagePath, Task<OcrPageResult> ocr, TimedBarcodes barcodes)
     {
         if (ocr.IsFaulted && ocr.Exception!.GetBaseException() is PageNotReadException notRead)
         {

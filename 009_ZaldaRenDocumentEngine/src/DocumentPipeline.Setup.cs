@@ -21,9 +21,9 @@ internal sealed partial class DocumentPipeline : IDisposable
         SetupDesignProgress? design = null,
         Action<SetupSchemaDecisionReceipt>? recordSchemaDecision = null,
         Action? countCoverageQuestion = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken schemaToken = default)
         => DesignSetupTypeAsync(documents, documentType, semanticScope, setupTokenCounts, setupReasoner, design,
-            recordSchemaDecision, countCoverageQuestion, cancellationToken);
+            recordSchemaDecision, countCoverageQuestion, schemaToken);
 
     /// <summary>
     /// Which of the recovered documents' types this setup still has to design -

@@ -59,7 +59,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     /// The model must be installed; a vision projector delivered beside it after the reader was
     /// built is taken up (looked for at most once an interval).
     /// </summary>
-    private bool AdoptDeliveredProjector()
+    internal bool AdoptDeliveredProjector()
     {
         if (_modelPath is null || !File.Exists(_modelPath)) return false;
         var now = DateTime.UtcNow.Ticks;

@@ -1383,7 +1383,7 @@ internal static partial class SupportCommandLine
     {
         try
         {
-            var parameter = ZaldaRen.ServiceHost.MachineRecordRegistry.Read(
+            var parameter = ZaldaRen.Service.MachineRecordRegistry.Read(
                 Microsoft.Win32.Registry.LocalMachine,
                 @"SYSTEM\CurrentControlSet\Services\ZaldaRen\Parameters");
             return parameter?.DataRoot is { } dataRoot && Path.IsPathFullyQualified(dataRoot)
