@@ -19,6 +19,8 @@ internal sealed partial class DocumentPipeline : IDisposable
         public IReadOnlyList<SemanticLineItem>?[] tableAnswers = null!;
         public LineItemRecoveryEvidence?[] tableRecoveryEvidence = null!;
         public string?[] tableRecoveryIssues = null!;
+        public string?[] tableReadIssue = null!;
+        public string?[] tableDeferred = null!;
         public bool[] tableTruncated = null!;
         public int tableDocumentsRead;
         public bool allTypesRestored;

@@ -148,6 +148,8 @@ internal sealed partial class DocumentPipeline : IDisposable
             tableAnswers = tableAnswers,
             tableRecoveryEvidence = tableRecoveryEvidence,
             tableRecoveryIssues = tableRecoveryIssues,
+            tableReadIssue = tableReadIssue,
+            tableDeferred = tableDeferred,
             tableTruncated = tableTruncated,
             allTypesRestored = allTypesRestored,
             samples = samples,
