@@ -150,8 +150,6 @@ internal sealed partial class DocumentPipeline : IDisposable
             tableRecoveryIssues = tableRecoveryIssues,
             tableReadIssue = tableReadIssue,
             tableDeferred = tableDeferred,
-            tableReadIssue = tableReadIssue,
-            tableDeferred = tableDeferred,
             tableTruncated = tableTruncated,
             allTypesRestored = allTypesRestored,
             samples = samples,
