@@ -103,10 +103,6 @@ internal sealed partial class DocumentStore : IDisposable
     private JobDefinition SaveJobCore(SqliteTransaction transaction, JobDefinition requested,
         string? historyReason = null, IReadOnlyList<RemovedDocumentType>? removedDocumentTypes = null)
     {
-        // Preserve every legacy multi-file name for later human judgement.
-        if (requested.DocumentTypes.Any(type => type.Name.Contains('+')))
-            requested = requested with { DocumentTypes = [.. requested.DocumentTypes.Select( type =>
-                type with { Name = Multi(type.Name) })] };
         // A job id that is missing but present in deleted_jobs is refused, so a deleted identity
         // is never brought back by an upsert.
         var current = ReadJob(transaction, requested.Id);
@@ -131,38 +127,16 @@ internal sealed partial class DocumentStore : IDisposable
         var activatesTypes = NormalizeStatus(requested.Status,
             requested.DocumentTypes.Count == 0 ? "provisional" : "active") == "active"
             && ReadJobDestinationBinding(transaction, requested.Id)?.SchemaAuthority != "destination";
-        var normalizedTypes = requested.DocumentTypes.OrderBy(type => type.Position).Select(type =>
-        {
-            // The vendor semantic type is compared against its own fixed definition, not the
-            // stored copy, so its calibration and version always come from that definition.
-            var existing = type.Id == KeepTogetherPageRules.VendorSemanticType
-                ? VendorSemanticType(type.Id)
-                : current?.DocumentTypes.FirstOrDefault(old => old.Id == type.Id);
-            // Learned calibration is owned by storage. Saving a job must not
-            // erase it merely because the submitted contract is older.
-            return type with
-            {
-                DocumentRule = KeepTogetherPageRules.Normalize(type.DocumentRule) ?? existing?.DocumentRule,
-                SemanticId = type.Id == KeepTogetherPageRules.VendorSemanticType
-                    ? KeepTogetherPageRules.VendorSemanticType
-                    : type.SemanticId,
-                SchemaVersion = FieldShapeFingerprint(type) == (existing is null ? null : FieldShapeFingerprint(existing))
-                    ? existing?.SchemaVersion ?? 1
-                    : schemaVersion,
-                // Second-page testing may improve, never lower, the stored
-                // exact-text boundary threshold.
-                CoverSheetProfile = type.CoverSheetProfile?.ConfirmedOnSecondPage != true
-                    || existing?.CoverSheetProfile is not { ConfirmedOnSecondPage: false } protectedExact
-                    || protectedExact.TextMatchConfidence == 1
-                    ? type.CoverSheetProfile
-                    : protectedExact with { MinimumConfidence = Math.Max(
-                        type.CoverSheetProfile.MinimumConfidence, protectedExact.MinimumConfidence) }
-            };
-        }).ToList();
+        // Each type is normalised against its stored copy (TypeNormalization): trimmed text, dense
+        // positions, provisional types activated when the job activates them, and its own schema
+        // version kept unless the type itself changed.
+        var normalization = new TypeNormalization { store = this, current = current, activatesTypes = activatesTypes };
+        var normalizedTypes = normalization.normalizedTypes =
+            requested.DocumentTypes.OrderBy(type => type.Position).Select(normalization.NormalizeType).ToList();
         // Selective removal is history. Keep the persisted record so retained
         // files still reveal why later fields are absent.
         var removedForSave = (removedDocumentTypes ?? current?.RemovedDocumentTypes ?? Array.Empty<RemovedDocumentType>())
-            .Where(removed => removed.Id != KeepTogetherPageRules.VendorSemanticType).ToList();
+            .Where(normalization.StaysRemoved).ToList();
         // Status falls back to "provisional" when no types remain and to "active" otherwise. Any
         // other normalization comes from NormalizeStatus.
         var normalized = requested with
@@ -182,25 +156,7 @@ internal sealed partial class DocumentStore : IDisposable
             SchemaVersion = schemaVersion,
             CreatedAt = current?.CreatedAt ?? (requested.CreatedAt == default ? now : requested.CreatedAt),
             UpdatedAt = now,
-            DocumentTypes = normalizedTypes,
-            BoundaryOpeningProfiles = (requested.BoundaryOpeningProfiles ?? Array.Empty<BoundaryOpeningProfile>())
-                .Where(profile => !string.IsNullOrWhiteSpace(profile.SourceTypeId) &&
-                    !string.IsNullOrWhiteSpace(profile.SourceFingerprint) &&
-                    !string.IsNullOrWhiteSpace(profile.TargetTypeId))
-                .GroupBy(profile => string.Concat(profile.SourceTypeId, '|', profile.SourceFingerprint), StringComparer.Ordinal)
-                .Select(group => group.OrderByDescending(profile => profile.LearnedFromCount).First())
-                .Where(profile => normalizedTypes.Any(type => type.Id == profile.SourceTypeId) &&
-                    normalizedTypes.Any(type => type.Id == profile.TargetTypeId))
-                .ToList(),
-            // Each layout signature keeps one winner, and profiles of removed
-            // document types are dropped.
-            BoundaryContinuationProfiles = (requested.BoundaryContinuationProfiles ?? Array.Empty<BoundaryContinuationProfile>())
-                .Where(profile => !string.IsNullOrWhiteSpace(profile.TypeId) &&
-                    !string.IsNullOrWhiteSpace(profile.OwnedLayoutFingerprint))
-                .GroupBy(profile => string.Concat(profile.TypeId, '|', profile.OwnedLayoutFingerprint), StringComparer.Ordinal)
-                .Select(group => group.OrderByDescending(profile => profile.LearnedFromCount).First())
-                .Where(profile => normalizedTypes.Any(type => type.Id == profile.TypeId))
-                .ToList()
+            DocumentTypes = normalizedTypes
         };
         // This happens after normalization and before comparing with current,
         // so no existing identity can bypass the check.
