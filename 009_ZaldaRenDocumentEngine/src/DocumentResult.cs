@@ -9,7 +9,7 @@ namespace ZaldaRen.DocumentEngine;
 /// Review and teaching tools read exactly this, so these are records carrying data,
 /// never behaviour.
 /// </summary>
-public sealed record DocumentResult(
+public sealed partial record DocumentResult(
     string Id,
     string SourceName,
     string SourcePath,

@@ -240,15 +240,16 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>The evidence a job's documents are scored from: its rules, prepared results, examples, pinned values and facts.</summary>
     internal sealed partial record BarrageEvidence
     {
-        internal required JobDefinition Job { get; init; }
-        internal required IReadOnlyDictionary<(string Type, string Field), AdoptedFieldRules> Rules { get; init; }
-        internal required IReadOnlyDictionary<string, DocumentResult> Prepared { get; init; }
-        internal required IReadOnlyList<string> JobIds { get; init; }
-        internal required IReadOnlyDictionary<string, string> JobIdByDocumentId { get; init; }
-        internal required IReadOnlyList<(string Type, string Field, string Handling)> Singles { get; init; }
-        internal required IReadOnlyDictionary<(string Type, string Field), List<SearchExample>> SearchExamples { get; init; }
-        internal required IReadOnlyDictionary<(string Type, string Field), string> PinnedValues { get; init; }
-        internal required IReadOnlyDictionary<(string Type, string Field), List<(IReadOnlyList<PageResult> Pages, string Stamp)>> HotspotSources { get; init; }
-        internal required IReadOnlyDictionary<string, DocumentFacts> FactsByDocument { get; init; }
+        // The same evidence under the names this piece gave it; the positional record in
+        // DocumentStore.Barrage.cs is the one built (Job stands there as its first member).
+        internal IReadOnlyDictionary<(string Type, string Field), AdoptedFieldRules> Rules => InForce;
+        internal IReadOnlyDictionary<string, DocumentResult> Prepared => Documents;
+        internal IReadOnlyList<string> JobIds => Arrival;
+        internal IReadOnlyDictionary<string, string> JobIdByDocumentId => VerifiedTypes;
+        internal IReadOnlyList<(string Type, string Field, string Handling)> Singles => Fields;
+        internal IReadOnlyDictionary<(string Type, string Field), List<SearchExample>> SearchExamples => Examples;
+        internal IReadOnlyDictionary<(string Type, string Field), string> PinnedValues => Stamps;
+        internal IReadOnlyDictionary<(string Type, string Field), List<(IReadOnlyList<PageResult> Pages, string Stamp)>> HotspotSources => Confirmed;
+        internal IReadOnlyDictionary<string, DocumentFacts> FactsByDocument => Facts;
     }
 }

@@ -149,7 +149,7 @@ internal sealed partial class DocumentStore : IDisposable
                     // revision is then tried in its place.
                     priorProof.Dispose();
                 }
-                if (TryCaptureDocumentConfirmationProof(confirmationJob, revision) is { } currentProof)
+                if (TryCaptureDocumentConfirmationProof(confirmationJob, revision, false) is { } currentProof)
                 {
                     confirmationProofList.Add(currentProof);
                 }
@@ -458,4 +458,22 @@ internal sealed partial class DocumentStore : IDisposable
         var (current, confirmed) = PrepareReviewedReprocessState(jobId, openingSnapshot, reprocessedSnapshot);
         return PreserveReviewedState(jobId, current, confirmed, forOperator);
     }
+
+    /// <summary>
+    /// A reread takes over its prior read's rulings (the sealed reviewed rows and the job hash
+    /// they were sealed under) only when it was read from the same content; otherwise it stands
+    /// as read.
+    /// </summary>
+    private static DocumentResult PreserveReadRulings(DocumentResult prior, DocumentResult current) =>
+        prior.ReviewedRowsSealed
+            && prior.ProcessedSha256 == current.ProcessedSha256
+            && prior.SourceSha256 == current.SourceSha256
+            && prior.AcquisitionFingerprint == current.AcquisitionFingerprint
+            ? current with
+            {
+                ReviewedRows = prior.ReviewedRows,
+                ReviewedRowsSealedForJobHash = prior.ReviewedRowsSealedForJobHash,
+                RulingsPreserved = true
+            }
+            : current;
 }

@@ -407,57 +407,35 @@ internal sealed partial class DocumentStore : IDisposable
         // Map agreement is marked even when there are no rules to apply.
         if (rules.Count == 0 || document.Pages.Count == 0 || document.ConfirmedAsWhole) return document;
         var changed = false;
-        JobFieldDefinition[] schemaFields = null;
-        var forms = new IntakeRules(rules, null);
         var fields = document.Fields.Select(field =>
         {
             // Only unverified fields waiting for review, or fields carrying a warning, are
             // candidates. The key is upper-cased to match the cache.
             if (field is ({ Verified: false, NeedsReview: true } or { ValidationStatus: "warning" })
-                && rules.TryGetValue((document.DocumentTypeName.ToUpperInvariant(), field.Name.ToUpperInvariant()), out var set))
+                && rules.TryGetValue((document.DocumentType.ToUpperInvariant(), field.Name.ToUpperInvariant()), out var set))
             {
-                var cleared = field with { NeedsReview = false };
-                if (LookupEvidence.NeedsExactLearnedRouteReceipt(set.Rule))
-                    cleared = cleared with { LearnedRoute = FieldLookupResolution.ReceiptFor(set.Rule) };
-                var readerChecked = field.FormRead is { Length: > 0 } read
-                    && (field.ValidationMessage ?? "").StartsWith(IntakeRules.FormsBySourceMarker, StringComparison.Ordinal);
-                // A field the reader's form source already settles is
-                // verified by that reading.
-                if (Validation.MayAnswerFromFormSource(schema) && field.FormRead is { Length: > 0 }
-                    && field.ValidationMessage is { Length: > 0 } knownWith
-                    && knownWith.StartsWith(SourceGround.FormsBySource, StringComparison.Ordinal))
+                // The rules answer from the document's own pages; a veto, or no answer, leaves
+                // the field as it stands.
+                var found = RuleSearch.Answer(set, document.Pages, document.RecognisedLayoutId ?? "unrecognised", out var vetoed);
+                if (vetoed || found is null || found.Value.Length == 0) return field;
+                var cleared = field with { NeedsReview = false, Source = RuleAnswerSource(set, found.Rule) };
+                var readerChecked = field.FormRead is { Length: > 0 };
+                var kind = schema.Fields.FirstOrDefault(item => item.Id == field.FieldId
+                    || item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase))?.Kind ?? field.FieldKind ?? set.Kind;
+                // The rule holds when it answers the stored value itself.
+                if (ReaderAgreesWithRule(field.Value ?? "", found.Value) && ReaderAgreesWithRule(found.Value, field.Value ?? ""))
                 {
-                    cleared = cleared with
-                    {
-                        Verified = true,
-                        NeedsReview = false,
-                        ValidationStatus = "success",
-                        ValidationMessage = SourceGround.FormsBySource
-                            + " verified by reader (" + field.FormRead + ")",
-                    };
-                    return cleared;
-                }
-                if (Validation.RuleHoldsAsClose(field.Confidence, field.FormRead, set.Rule))
-                {
-                    if (!Validation.LaysOutWithinItsSource(
-                            ref schemaFields, field, schema, document))
-                        return field with { NeedsReview = true };
                     // A reader who disputes the rule's answer keeps the
                     // dispute on the stored answer and the field in review.
-                    var disputes = readerChecked && !ReaderAgreesWithRule(field.FormRead,
-                        document.ReportingName switch
+                    var disputes = readerChecked && !ReaderAgreesWithRule(field.FormRead!, found.Value);
+                    var verdict = FieldValueInterpreter.Interpret(kind, field.Value);
+                    changed = true;
+                    if (!disputes && verdict.Status != "warning")
+                        return cleared with
                         {
-                            var name when (name ?? "").Contains(field.Value, StringComparison.OrdinalIgnoreCase) => name,
-                            var name => field.Value + " " + name,
-                        });
-                    var verdict = disputes
-                        ? Validation.Valid(cleared, field.Value + cleared.Source
-                            + ' ' + Validation.ReaderDisputes(field.FormRead)) with { NeedsReview = true }
-                        : Validation.ValidateForm(cleared, document, schema.Fields.FirstOrDefault(item =>
-                            item.Id == cleared.FieldId
-                            || item.Name.Equals(cleared.Name, StringComparison.OrdinalIgnoreCase)));
-                    if (verdict.Status != "warning")
-                        return verdict with { Verified = true, NeedsReview = false };
+                            Verified = true, NeedsReview = false, CanonicalValue = verdict.CanonicalValue,
+                            ValidationStatus = verdict.Status, ValidationMessage = verdict.Message,
+                        };
                     return cleared with
                     {
                         ValidationStatus = verdict.Status,
@@ -465,11 +443,18 @@ internal sealed partial class DocumentStore : IDisposable
                         NeedsReview = disputes,
                     };
                 }
-                // When no routed read is set, the original field is returned and the cleared copy
-                // is dropped.
-                if (!forms.SetRoutedRead(cleared, rules)) return field;
+                // Otherwise the rule's answer is routed in, the value as read kept beside it;
+                // when it is not a valid value, the original field is returned and the cleared
+                // copy is dropped.
+                var routed = FieldValueInterpreter.Interpret(kind, found.Value);
+                if (routed.Status != "valid") return field;
                 changed = true;
-                return cleared;
+                return cleared with
+                {
+                    Value = found.Value, CanonicalValue = routed.CanonicalValue,
+                    ValidationStatus = routed.Status, ValidationMessage = routed.Message,
+                    EvidencePageNumber = found.Page.Number, FormRead = field.FormRead ?? field.Value,
+                };
             }
             return field;
         }).ToList();
