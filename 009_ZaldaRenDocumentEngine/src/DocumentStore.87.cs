@@ -93,7 +93,7 @@ internal sealed partial class DocumentStore : IDisposable
                 matchedPages.Add(DocumentPageKey(candidate));
             }
             var preserved = matched ? PreserveReadRulings(candidate!, current) : current;
-            var revision = current with
+            var revision = preserved with
             {
                 Id = matched ? candidate!.Id : Guid.NewGuid().ToString("N"),
                 Owner = matched ? candidate!.Owner : null,
