@@ -19,7 +19,9 @@ public sealed partial record DocumentResult
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ReviewedRowsSealedForJobHash { get; init; }
 
-    public System.Collections.Generic.IReadOnlyList<DocumentReviewedRow> ReviewedRows { get; init; } = [];
+    // Null (and left out of the JSON) on a document no one reviewed rows on.
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public System.Collections.Generic.IReadOnlyList<DocumentReviewedRow>? ReviewedRows { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ProcessedSha256 { get; init; }
