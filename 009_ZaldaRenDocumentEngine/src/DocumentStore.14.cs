@@ -203,7 +203,7 @@ internal sealed partial class DocumentStore : IDisposable
         // moment older than the job definition read inside the transaction.
         var profile = GetReviewImpactProfile(jobId);
         if (profile is null) return null;
-        var byField = profile.Fields.Where(field => !string.IsNullOrEmpty(field.Name)).ToDictionary(field => field.Name, field => field.Deflections, StringComparer.Ordinal);
+        var byField = profile.Fields.Where(field => !string.IsNullOrEmpty(field.FieldId)).ToDictionary(field => field.FieldId!, field => field.Documents, StringComparer.Ordinal);
         using var guard = Enter(nameof(AutoTuneReviewBars));
         using var transaction = _connection.BeginTransaction();
         var definition = ReadJob(transaction, jobId);
@@ -217,18 +217,20 @@ internal sealed partial class DocumentStore : IDisposable
             var fields = documentType.Fields.ToArray();
             for (var i = 0; i < fields.Length; i++)
             {
-                if (!byField.TryGetValue(fields[i].Name, out var histogram) || !fields[i].AutoConfident) continue;
-                // The extra 0.001 puts a bin whose lower bound equals the auto-act threshold into
-                // the band instead of the auto side.
-                var high = PresentationRule.AutoActThreshold + 0.001;
-                var toBand = histogram.Where(bin => bin.Lower >= PresentationRule.HighLow && bin.Lower < high).Sum(bin => bin.Count + bin.Correction + bin.Verification);
-                var toAuto = histogram.Where(bin => bin.Lower >= high && bin.Lower <= 1.0).Sum(bin => bin.Count + bin.Correction + bin.Verification);
-                // This drops auto-confidence when too few items reach the band. For example, with
-                // 5 in the band and 100 auto, the limit is the larger of 10 and 105/4, so 5 passes
-                // the test. The single | evaluates both UserConfirms calls.
-                if (BoundaryAlone(fields[i]) is { } boundaryFields && toBand < Math.Max(10, (toBand + toAuto) / 4) && (UserConfirms(boundaryFields.Account) > 0 | UserConfirms(boundaryFields.Payee) > 0))
+                if (!byField.TryGetValue(fields[i].Name, out var histogram) || !IsMachineSetReviewBar(fields[i])) continue;
+                // The band runs from the job's field bar to the field's machine-set bar; the extra
+                // 0.001 puts the bucket that equals the field's bar into the band instead of the
+                // auto side.
+                var high = fields[i].ReviewBelow!.Value + 0.001;
+                var low = definition.ReviewPolicy?.Fields ?? ReviewPolicy.DefaultFields;
+                var toBand = histogram.Where((_, bucket) => bucket / 100d >= low && bucket / 100d < high).Sum();
+                var toAuto = histogram.Where((_, bucket) => bucket / 100d >= high).Sum();
+                // This drops the machine-set bar when too few items reach the band while the
+                // operator still confirms the field. For example, with 5 in the band and 100 auto,
+                // the limit is the larger of 10 and 105/4, so 5 passes the test.
+                if (toBand < Math.Max(10, (toBand + toAuto) / 4) && UserConfirms(transaction, jobId, fields[i].Name) > 0)
                 {
-                    fields[i] = fields[i] with { AutoConfident = false };
+                    fields[i] = fields[i] with { ReviewBelow = null, ReviewBelowSource = null };
                     touched = true;
                 }
             }
@@ -242,7 +244,8 @@ internal sealed partial class DocumentStore : IDisposable
         // boundary outcomes are known. A bar already moved is left alone.
         if (boundaryTotal >= 200 && Math.Abs(review.Boundary - PrecisionFloor) < 0.001)
         {
-            var lower = candidates.FirstOrDefault(candidate => SnapPolicy.Qualified(boundaryTotal, profile.BoundarySettled, profile.BoundaryCorrected, candidate));
+            var (settled, corrected) = ReadBoundaryOutcomes(transaction, jobId);
+            var lower = candidates.FirstOrDefault(candidate => SnapPolicy.Qualified(boundaryTotal, settled, corrected, candidate));
             if (lower != 0 && Math.Abs(lower - review.Boundary) > 0.001) { touched = true; review = review with { Boundary = lower }; }
         }
         // If nothing changed, nothing is written and the definition is returned exactly as read.
