@@ -7,7 +7,7 @@ internal sealed partial class DocumentStore
     /// <summary>
     /// Proposes document types: each layout answer that still stands proposes the operator's name
     /// for its member documents still held in the mined batches, and the named strangers outside
-    /// those batches propose the reader's name, grouped without regard to case, as a guess.
+    /// those batches propose the reader's name, grouped without regard to case.
     /// </summary>
     private IReadOnlyList<SuggestionCandidateDraft> MineDocumentTypeSuggestions(JobDefinition job,
         IReadOnlyDictionary<string, ProcessResult> batches, IReadOnlyList<LayoutTypeAnswerRow> answers,
@@ -29,13 +29,12 @@ internal sealed partial class DocumentStore
         foreach (var group in (strangers ?? []).Where(row => !row.Deleted && !string.IsNullOrWhiteSpace(row.ReaderTypeName))
                      .GroupBy(row => row.ReaderTypeName.Trim(), StringComparer.OrdinalIgnoreCase))
         {
-            if (job.DocumentTypes.Any(type => type.Name.Equals(group.Key, StringComparison.OrdinalIgnoreCase))) continue;
             var members = group.Select(row => row.DocumentId).Distinct(StringComparer.Ordinal).ToList();
             var marks = group.Select(row => row.HeadText).Where(text => !string.IsNullOrWhiteSpace(text))
                 .Distinct(StringComparer.Ordinal).ToList();
-            // The reader's own name is unproven until an operator keeps it.
+            // The reader's own name stays a guess until the job carries a type of that name.
             drafts.Add(DocumentTypeDraft($"document-type:reader:{group.Key.ToLowerInvariant()}", group.First().ReaderTypeName.Trim(),
-                marks, members, true, 0, job));
+                marks, members, !HasTypeNamed(job, group.Key), 0, job));
         }
         return drafts;
     }
