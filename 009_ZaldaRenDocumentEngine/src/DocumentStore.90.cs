@@ -245,6 +245,22 @@ internal sealed partial class DocumentStore : IDisposable
                 AfterResettleSliceForTests?.Invoke();
             }
         return (turns, held, waited, longest);
+
+        // One turn of the writer gate for a step: its wait and hold count toward the pass's totals.
+        Resettled Persist(string phase, Func<Resettled> step)
+        {
+            var outcome = Resettled.WholeBatch;
+            var (waitedMs, heldMs) = RepairTurn(() => outcome = step(), phase);
+            turns++;
+            held += heldMs;
+            waited += waitedMs;
+            longest = Math.Max(longest, heldMs);
+            return outcome;
+        }
+
+        // The whole batch at once, when its rows are not kept in slices.
+        Resettled MergeAgreementRows(ProcessResult batch) =>
+            ResettleLegacyBatchPreservingConfirmation(jobId, batch.BatchId);
     }
 
     /// <summary>A test's window into the re-settling pass: which batch it has applied to the rows.</summary>
