@@ -92,7 +92,7 @@ internal sealed partial class DocumentStore
 
             var schema = assessment.Schema!;
             var route = settings.RouteFor(schema.Id);
-            if (assessment.Exception is null && HeldByDestination(assessment, schema, route) is { } held)
+            if (assessment.Exception is null && HeldByDestination(schema, route) is { } held)
             {
                 blockers.Add(document.SourceName + ": " + held);
                 continue;
@@ -121,19 +121,15 @@ internal sealed partial class DocumentStore
         return new FreezeReadSet(job, settings, binding, destinationConnection!, batchId, documents, blockers,
             ComputeFreezeStateToken(transaction, jobId, batchId, envelope));
 
-        // The holds the caller's destination preflight named: a route it found unusable, a document type the
-        // destination refuses, and page files larger together than the destination accepts in one upload.
-        string? HeldByDestination(LocalExportDocumentAssessment assessment, JobDocumentTypeDefinition schema,
-            ExportResolvedRoute route)
+        // The holds the caller's destination preflight named: a route it found unusable and a document type the
+        // destination refuses. (The upload limit it measured is applied to the rendered PDF at delivery.)
+        string? HeldByDestination(JobDocumentTypeDefinition schema, ExportResolvedRoute route)
         {
             if (unavailableRoutes is not null && unavailableRoutes.TryGetValue(route.Key, out var unavailable))
                 return unavailable;
             if (blockedDestinationDocumentTypes is not null
                 && blockedDestinationDocumentTypes.TryGetValue(schema.Id, out var refused))
                 return refused;
-            if (expectedMaximumUploadBytes is { } most && !route.FilesByName
-                && assessment.Document.Pages.Sum(page => File.Exists(page.PreviewPath) ? new FileInfo(page.PreviewPath).Length : 0L) > most)
-                return $"This document is larger than the destination accepts in one upload ({most} bytes).";
             return null;
         }
     }
