@@ -23,8 +23,9 @@ internal sealed partial class DocumentStore
         /// <summary>Brings the peer evidence the judge reads up to date.</summary>
         public int PrepareHeldWork() => Store.RefreshFieldPeerEvidence(JobId);
 
-        /// <summary>Applies what the job's corrections taught to its waiting work.</summary>
-        public int ApplyCorrections() => Store.ApplyLearningToWaitingWork(JobId);
+        /// <summary>Settles the waiting work's types from what the job's corrections taught; the releases it
+        /// causes are recorded with this wake's cause, once.</summary>
+        public int ApplyCorrections() => Store.SettleTypesFromLearning(JobId);
 
         /// <summary>Re-scores the agreement marks stamped on the job's reader- and learning-typed pages.</summary>
         public int RewriteLearnedMarks() => Store.RefreshTypeShapeAgreement(JobId, entry: nameof(RejudgeHeldWork));
