@@ -154,8 +154,10 @@ internal sealed partial class DocumentStore
             foreach (var chunk in ids.Order(StringComparer.Ordinal).Chunk(ResettleChunk))
             {
                 if (shouldYield?.Invoke() == true) return (resettled, false);
-                InOwnPass(() => ResettleLegacyBatchPreservingConfirmation(
-                    jobId, batch.Key, chunk.ToHashSet(StringComparer.Ordinal)));
+                // The writer gate is held for one chunk at a time, so foreground writes get in between.
+                using (Enter(nameof(ResettleInChunks)))
+                    InOwnPass(() => ResettleLegacyBatchPreservingConfirmation(
+                        jobId, batch.Key, chunk.ToHashSet(StringComparer.Ordinal)));
                 Interlocked.Add(ref _lastResettleHydrated, chunk.Length);
                 foreach (var id in chunk) settledKey?.Invoke((batch.Key, id));
                 resettled += chunk.Length;
