@@ -11,6 +11,16 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class SemanticExtractionClient : IDisposable
 {
+    /// <summary>
+    /// Once the reasoner's reservation on the lent card stands, the stopped replica gives back its
+    /// residency on that card; the next document after the resume starts it again.
+    /// </summary>
+    internal Task ReleaseStandInAfterReservationAsync()
+    {
+        StopRuntime(releaseReservationResidency: true, releaseResidentCache: false);
+        return Task.CompletedTask;
+    }
+
     [SuppressMessage(
         "Reliability",
         "CA2000:Dispose objects before losing scope",
