@@ -5,7 +5,7 @@ namespace ZaldaRen.DocumentEngine;
 
 /// <summary>Re-reads one page of a document already read into a job when the operator
 /// turns the page — the Turn page review action.</summary>
-internal static class OperatorPageTurn
+internal static partial class OperatorPageTurn
 {
     /// <summary>The progress stage a page-turn review action works in.</summary>
     internal const string ProgressStage = "turn-page";
