@@ -59,7 +59,8 @@ internal static partial class OperatorPageTurn
         catch
         {
             // An unsaved turn puts the image back the way the stored page holds it.
-            SetTurn(page.PreviewPath, onDisk, page.RotationDegrees);
+            if (ownership is null || !store.PageTurnWasSaved(jobId, batchId, documentId, page.Number, ownership.Id))
+                SetTurn(page.PreviewPath, onDisk, page.RotationDegrees);
             throw;
         }
     }
