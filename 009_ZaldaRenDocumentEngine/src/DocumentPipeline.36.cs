@@ -46,7 +46,11 @@ internal sealed partial class DocumentPipeline : IDisposable
         int SourceOccurrenceIndex = -1,
         bool ForceDocumentStart = false,
         int? DurableBatchPageNumber = null,
-        string SourceOccurrenceId = "");
+        string SourceOccurrenceId = "")
+    {
+        /// <summary>The straightening look at the page as it now stands on disk.</summary>
+        internal PageDeskew.PageAnalysis Analysis => PageDeskew.Analyse(PagePath);
+    }
 
     internal sealed partial record PositionedOcrLine(
         string Text,
