@@ -332,16 +332,17 @@ internal sealed partial class DocumentPipeline : IDisposable
             pages,
             documentTypes,
             first,
-            new AdaptiveFocusedWindowReread((focusedPages, schema, wholePageCount, token) =>
+            new AdaptiveFocusedWindowReread((window, decideScale4, token) =>
                 MeasureFocusedRecoveryReadAsync(
                     "focused-table-bounded",
-                    () => ReadFocusedTableDocumentTypesAsync(
-                        focusedPages, schema, wholePageCount, enhanced, token))),
-            (schema, documentPath, pageNumber, token) =>
+                    async () => await enhanced.SupplementAsync(window.Page, window.OcrRegion,
+                        await _ocr.RecognizeFocusedRegionCandidatesAsync(
+                            window.Page.PreviewPath, window.OcrRegion, decideScale4, token), token))),
+            (schema, printedRows, maximumRows, token) =>
                 MeasureFocusedRecoveryReadAsync(
                     "focused-denominator-page",
-                    () => ReadFocusedTableDenominatorPageAsync(
-                        schema, documentPath, pageNumber, enhanced, token)),
+                    () => _semantic.RetryFocusedLineItemsAsync(
+                        schema, printedRows, maximumRows, token, semanticContext)),
             cancellationToken,
             (read, token) => MeasureFocusedRecoveryReadAsync(
                 "whole-document-table-ledger", () => read(token)));
