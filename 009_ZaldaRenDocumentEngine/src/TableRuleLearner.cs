@@ -3,7 +3,7 @@ namespace ZaldaRen.DocumentEngine;
 // Waits for table-rule recordings, then rebuilds the learned-table format from them - and only while
 // the engine is idle, so learning never competes for the one intelligence lock. A busy machine is the normal
 // case, so the rebuild resumes in small slices. Fire-and-forget off the Learn call, like RulesSuggester.
-internal sealed class TableRuleLearner : IDisposable
+internal sealed partial class TableRuleLearner : IDisposable
 {
     private readonly DocumentStore _store;
     private readonly Func<bool> _busy;
