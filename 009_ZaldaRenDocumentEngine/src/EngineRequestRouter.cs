@@ -116,7 +116,7 @@ internal sealed partial class EngineRequestRouter
         var classificationContext = SemanticContextFor(request);
         await JournalledCaptureSourceSeparation.PrepareAndClassifyAsync(
             store, pipeline, request.JobId!, request.AcquisitionId!,
-            request.PreparationFilesFile, pipeline.ArchiveJobStorageRoot,
+            request.Files!, pipeline.ArchiveJobStorageRoot,
             rolling, classificationContext,
             readers => TuneJournalledSourceSeparation(request, readers), progress);
         return new QueuedClassificationResult(
