@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace ZaldaRen.DocumentEngine.Tests;
@@ -26,28 +25,10 @@ public sealed class EngineStartTests : IDisposable
         var (exit, output) = Run([], "{\"id\":\"r1\",\"command\":\"list-jobs\"}\n");
 
         Assert.Equal(0, exit);
-        var answer = output.Split('\n').Select(line => line.Trim()).Single(line => line.Contains("\"r1\""));
-        using var response = JsonDocument.Parse(answer);
-        Assert.True(response.RootElement.GetProperty("ok").GetBoolean());
-        Assert.Equal(0, response.RootElement.GetProperty("result").GetArrayLength());
+        var response = EngineProcess.Answer(output, "r1");
+        Assert.True(response.GetProperty("ok").GetBoolean());
+        Assert.Equal(0, response.GetProperty("result").GetArrayLength());
     }
 
-    private (int Exit, string Output) Run(string[] args, string input)
-    {
-        var start = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.dll"));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["ZALDAREN_DATA_ROOT"] = _data;
-        using var engine = Process.Start(start)!;
-        var error = engine.StandardError.ReadToEndAsync();
-        engine.StandardInput.Write(input);
-        engine.StandardInput.Close();
-        var output = engine.StandardOutput.ReadToEnd();
-        Assert.True(engine.WaitForExit(120_000), "the engine did not end: " + error.Result);
-        return (engine.ExitCode, output);
-    }
+    private (int Exit, string Output) Run(string[] args, string input) => EngineProcess.Run(_data, args, input);
 }
