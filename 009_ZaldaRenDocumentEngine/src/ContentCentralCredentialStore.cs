@@ -1,13 +1,16 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using ZaldaRen.CloudExport.Desktop;
 
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// Content Central API keys kept under the data root, protected for the current user (DPAPI). The
-/// desktop hands a key over as <c>&lt;reference&gt;.pending</c>; adopting it binds it to the server
-/// it was given for, and a key is only read back for that same server.
+/// Content Central API keys kept under the data root, protected for the current user (DPAPI, through
+/// the cloud token store's crypt32 code, with the reference as entropy). The desktop hands a key over
+/// as <c>&lt;reference&gt;.pending</c>; adopting it protects it and binds it to the server it was given
+/// for, and a key is only read back for that same server. References are <c>cred_</c> and letters or
+/// digits, the form the store keeps.
 /// </summary>
 internal sealed class ContentCentralCredentialStore : IContentCentralCredentialStore
 {
@@ -31,8 +34,11 @@ internal sealed class ContentCentralCredentialStore : IContentCentralCredentialS
         var pending = PathOf(reference, ".pending");
         if (!File.Exists(pending))
             throw new InvalidDataException("That Content Central key is no longer available. Enter it again.");
-        var adopted = Guid.NewGuid().ToString("N");
-        var json = JsonSerializer.Serialize(new StoredKey(origin, Convert.ToBase64String(File.ReadAllBytes(pending))));
+        var adopted = $"cred_{Guid.NewGuid():N}";
+        var key = File.ReadAllBytes(pending);
+        var json = JsonSerializer.Serialize(new StoredKey(origin,
+            Convert.ToBase64String(DpapiCloudTokenStore.Transform(key, adopted, protect: true))));
+        CryptographicOperations.ZeroMemory(key);
         var temporary = PathOf(adopted, ".tmp");
         File.WriteAllText(temporary, json);
         File.Move(temporary, PathOf(adopted, ".key"));
@@ -48,8 +54,8 @@ internal sealed class ContentCentralCredentialStore : IContentCentralCredentialS
         var stored = Load(path);
         if (stored.Origin != Origin(baseUrl))
             throw new InvalidDataException("That Content Central key was given for another server.");
-        return Encoding.UTF8.GetString(ProtectedData.Unprotect(
-            Convert.FromBase64String(stored.ProtectedKey), null, DataProtectionScope.CurrentUser));
+        return Encoding.UTF8.GetString(DpapiCloudTokenStore.Transform(
+            Convert.FromBase64String(stored.ProtectedKey), reference, protect: false));
     }
 
     public void Delete(string reference)
@@ -81,7 +87,8 @@ internal sealed class ContentCentralCredentialStore : IContentCentralCredentialS
     }
 
     private static bool IsReference(string reference)
-        => reference.Length is > 0 and <= 64 && reference.All(c => char.IsAsciiLetterOrDigit(c) || c == '-');
+        => reference.Length is > 5 and <= 64 && reference.StartsWith("cred_", StringComparison.Ordinal)
+           && reference[5..].All(char.IsAsciiLetterOrDigit);
 
     private static string Origin(string baseUrl)
         => Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri)

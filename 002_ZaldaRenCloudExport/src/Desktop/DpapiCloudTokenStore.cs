@@ -63,7 +63,8 @@ public sealed class DpapiCloudTokenStore : ICloudTokenStore
     private string PathOf(string accountId) =>
         CloudIds.IsAccountId(accountId) ? Path.Combine(_folder, accountId + ".bin") : throw new ArgumentException("Not an account id.", nameof(accountId));
 
-    private static byte[] Transform(byte[] data, string accountId, bool protect)
+    /// <summary>Seals or opens bytes for the current user with the given entropy; the engine's Content Central key store shares it.</summary>
+    public static byte[] Transform(byte[] data, string accountId, bool protect)
     {
         var entropy = Encoding.UTF8.GetBytes(accountId);
         var input = GCHandle.Alloc(data, GCHandleType.Pinned);
