@@ -423,12 +423,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 // but never before the first segment.
                 if (plannedFolderItems.Count > 0)
                 {
-                    plannedFolderItems.Add(new ContentCentralFilingItem(
-                        "new-folder",
-                        null,
-                        null,
-                        "none",
-                        null));
+                    plannedFolderItems.Add(new ContentCentralFilingItem("new-folder"));
                 }
                 plannedFolderItems.AddRange(CompileFilingExpression(segment, fieldBindings));
             }

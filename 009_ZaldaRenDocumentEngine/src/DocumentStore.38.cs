@@ -282,10 +282,10 @@ internal sealed partial class DocumentStore : IDisposable
             }
             if (requested.DestinationKind == "content-central")
             {
-                // SingleOrDefault throws if a local type has more than one lineItems field, so at
+                // SingleOrDefault throws if a local type has more than one line-items field, so at
                 // most one table per type is accepted.
                 JobFieldDefinition? table = localType.Fields.SingleOrDefault(
-                    field => field.Kind == "lineItems");
+                    field => field.Kind == "line-items");
                 foreach (DestinationFieldBinding field in binding.Fields)
                 {
                     if (!field.LocalDocumentTypeId.Equals(localType.Id, StringComparison.Ordinal)

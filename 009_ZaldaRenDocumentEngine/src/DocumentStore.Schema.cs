@@ -152,7 +152,8 @@ internal sealed partial class DocumentStore
             connection_id,
             job_id,
             remote_connection_id,
-            server_instance_id
+            server_instance_id,
+            UNIQUE (server_instance_id, remote_connection_id, apply_idempotency_key)
         );
         CREATE TABLE IF NOT EXISTS content_central_pending_proposals (
             apply_accepted_at,
