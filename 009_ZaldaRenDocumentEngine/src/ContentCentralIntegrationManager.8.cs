@@ -300,13 +300,16 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     .SetEquals(usedRemoteFields))
                 throw new InvalidDataException("The reviewed existing-catalog mapping does not match its exact delivered fields.");
             // As in the create-new check, a group item with no mapped group throws
-            // KeyNotFoundException.
+            // KeyNotFoundException. A delivered field's item names its proposal id, so it is
+            // compared under the remote field id it was bound to.
+            ContentCentralFilingItem Remote(ContentCentralFilingItem item) => item.Kind == "group"
+                ? item with { GroupId = groupMap[item.GroupId!] }
+                : item.FieldId is not null && externalToRemote.TryGetValue(item.FieldId, out var remoteId)
+                    ? item with { FieldId = remoteId } : item;
             var normalizedFiling = proposedType.Filing with
             {
-                FolderItems = [.. proposedType.Filing.FolderItems.Select(item => item.Kind == "group"
-                    ? item with { GroupId = groupMap[item.GroupId!] } : item)],
-                FileItems = [.. proposedType.Filing.FileItems.Select(item => item.Kind == "group"
-                    ? item with { GroupId = groupMap[item.GroupId!] } : item)]
+                FolderItems = [.. proposedType.Filing.FolderItems.Select(Remote)],
+                FileItems = [.. proposedType.Filing.FileItems.Select(Remote)]
             };
             if (remoteType.Filing.FolderBuildingEnabled != normalizedFiling.FolderBuildingEnabled ||
                 remoteType.Filing.FileBuildingEnabled != normalizedFiling.FileBuildingEnabled ||

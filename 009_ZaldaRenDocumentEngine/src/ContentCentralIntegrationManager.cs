@@ -576,10 +576,10 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
             ContentCentralFilingDefinition filing = remoteType.Filing with
             {
                 FolderItems = remoteType.Filing.FolderItems
-                    .Select(value => value with { FieldId = externalByRemote.GetValueOrDefault(value.FieldId) ?? value.FieldId })
+                    .Select(value => value.FieldId is null ? value : value with { FieldId = externalByRemote.GetValueOrDefault(value.FieldId) ?? value.FieldId })
                     .ToList(),
                 FileItems = remoteType.Filing.FileItems
-                    .Select(value => value with { FieldId = externalByRemote.GetValueOrDefault(value.FieldId) ?? value.FieldId })
+                    .Select(value => value.FieldId is null ? value : value with { FieldId = externalByRemote.GetValueOrDefault(value.FieldId) ?? value.FieldId })
                     .ToList()
             };
             documentTypes.Add(new IntegrationProposedDocumentType(
