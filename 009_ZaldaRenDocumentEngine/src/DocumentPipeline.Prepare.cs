@@ -922,7 +922,7 @@ internal sealed partial class DocumentPipeline
                 await ocrDispatch.RunUnitsAsync(
                     pageInputs.Count,
                     (index, unitCancellation) => AdmitReaderUnitThenRecognizeAsync(index, unitCancellation),
-                    _ => tripwire.StopsWave || barcodeUpgradeTripwire.StopsWave,
+                    index => pageResults[index] is not null || tripwire.StopsWave || barcodeUpgradeTripwire.StopsWave,
                     cancellationToken);
 
                 // The OCR stop is checked first. A barcode stop throws only when OCR also read no

@@ -217,7 +217,7 @@ internal sealed partial class DocumentStore : IDisposable
             result = FillSkeletonDocuments(transaction, result, skeletonDocumentIds, targeted, firstNewPageNumber);
         }
         Phase("fill-skeletons", -1);
-        var keptRequests = KeepConfirmedTeachingRequests(result.Documents, fieldCheckpoint, tableCheckpoint, boundaryCheckpoint, pendingWholeConfirmations);
+        var keptRequests = KeepConfirmedTeachingRequests(result.Documents, fieldCheckpoint, tableCheckpoint, boundaryCheckpoint, pendingWholeConfirmations ?? new HashSet<string>());
         (fieldCheckpoint, tableCheckpoint, boundaryCheckpoint) = keptRequests;
         var rules = CorrectionRulesFor(transaction, settlingJob);
         var fastReader = FastReaderTrackRecordFor(transaction, settlingJob);

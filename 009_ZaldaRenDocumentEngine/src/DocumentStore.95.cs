@@ -305,7 +305,7 @@ internal sealed partial class DocumentStore : IDisposable
         // stamps.
         var repaired = RecheckFormats(fastReader.ApplyTo(
             MarkMapAgreement(CorrectionRules.ApplyTo(ReadTypedDatesAsSaved(document, schema), correctionRules, schema))), schema);
-        return AskAi.FieldsOf(schema).Count != 0
+        return schema is not null && AskAi.FieldsOf(schema).Count != 0
             ? AskAi.Hold(repaired, schema, AskAi.Here())
             : repaired;
     }

@@ -69,7 +69,9 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
                         : (int?)null,
                     timeoutSeconds = payload.TryGetProperty("timeoutSeconds", out var timeoutElement) && timeoutElement.ValueKind == JsonValueKind.Number
                         ? timeoutElement.GetInt32()
-                        : (int?)null
+                        : (int?)null,
+                    // The focused passes name the variants the worker reads the region in.
+                    variants = payload.TryGetProperty("variants", out var variantsElement) ? variantsElement : (JsonElement?)null
                 },
                 _json);
             // Linking the lifetime token lets Dispose abort an exchange that is in flight.
