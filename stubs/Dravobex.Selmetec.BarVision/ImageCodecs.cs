@@ -27,15 +27,11 @@ namespace Dravobex.Selmetec.BarVision
         }
     }
 
-    /// <summary>
-    /// The codecs of this process. The built-in SkiaSharp codec (PNG, JPEG, BMP, GIF, WebP, on every
-    /// platform) comes first; registered codecs follow in the order they were registered, so they
-    /// serve the formats the built-in one does not claim.
-    /// </summary>
+    /// <summary>The codecs of this process, in the order they were registered.</summary>
     public static class ImageCodecs
     {
         private static readonly object Gate = new();
-        private static IImageCodec[] _codecs = [new SkiaImageCodec()];
+        private static IImageCodec[] _codecs = [];
 
         public static void Register(IImageCodec codec)
         {

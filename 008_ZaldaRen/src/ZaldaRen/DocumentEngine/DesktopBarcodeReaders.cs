@@ -16,15 +16,12 @@ internal static class DesktopBarcodeReaders
 
     /// <summary>
     /// Registers the image codecs and the decoding engines, once per process, and names the
-    /// engines that are registered: none when the decoder's files are missing. The library's
-    /// built-in codec reads the page images everywhere; GDI+ adds its formats (TIFF) on Windows.
+    /// engines that are registered: none when the decoder's files are missing. GDI+ reads the page
+    /// images (TIFF, BMP, JPEG, GIF, PNG).
     /// </summary>
     internal static IReadOnlyList<string> RegisterBarcodeEngines()
     {
-        if (OperatingSystem.IsWindows())
-        {
-            SystemDrawingImageCodec.Register();
-        }
+        SystemDrawingImageCodec.Register();
         try
         {
             ZBarEngine.Register();
