@@ -190,6 +190,15 @@ public static class LegacySetupDump
         // A null text parses as an empty dump, which then fails only through the missing required
         // sections.
         var (tables, mistakes) = Parse(text ?? "");
+        return Source(tables, mistakes, job, out warnings);
+    }
+
+    /// <summary>
+    /// The setup of one job in tables read from a dump, or from the setup database itself
+    /// (<see cref="LegacyJobReader"/>), with the defects found reading them.
+    /// </summary>
+    internal static LegacySetupSource Source(Dictionary<string, Table> tables, List<string> mistakes, string job, out IReadOnlyList<string> warnings)
+    {
         var warningLines = new List<string>();
         mistakes.AddRange(Required.Where(name => !tables.ContainsKey(name))
             .Select(name => "section " + name + " is missing."));

@@ -1,7 +1,8 @@
 // Stands in for the HKEY_LOCAL_MACHINE registry key that holds ZaldaRen's machine record, where
 // .NET runs without a registry: each key is a folder under the machine-record root, and its
 // values are one JSON file in it. The root is ZALDAREN_MACHINE_RECORD, else a folder in the
-// machine's common application data.
+// machine's common application data. The engine reads the earlier installation's keys from it
+// too (SOFTWARE\Dravobex\ZaldaRen and its entry under ...\CurrentVersion\Uninstall).
 using System.Text.Json;
 
 namespace ZaldaRen.Stubs.Windows;
@@ -25,6 +26,10 @@ public static class MachineRecordFolder
         var file = Path.Combine(FolderOf(keyPath), ValuesFile);
         return File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : null;
     }
+
+    /// <summary>The names of the keys directly beneath the key.</summary>
+    public static IEnumerable<string> SubKeyNames(string keyPath) =>
+        Directory.Exists(FolderOf(keyPath)) ? Directory.EnumerateDirectories(FolderOf(keyPath)).Select(Path.GetFileName).OfType<string>() : [];
 
     /// <summary>Sets values of the key, making it when it is not there.</summary>
     public static void Write(string keyPath, IReadOnlyDictionary<string, string> values)
