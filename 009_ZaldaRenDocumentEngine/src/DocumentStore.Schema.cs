@@ -334,12 +334,15 @@ internal sealed partial class DocumentStore
             UNIQUE (export_id)
         );
         CREATE TABLE IF NOT EXISTS document_type_observations (
+            adapted_tags,
             batch_id,
             document_id,
             features_json,
             job_id,
+            operator_protected,
             predicted_confidence,
             predicted_type,
+            source_path,
             verification_source,
             verified_at,
             verified_type,
@@ -406,6 +409,12 @@ internal sealed partial class DocumentStore
             updated_at,
             work_id,
             UNIQUE (kind, export_id)
+        );
+        CREATE TABLE IF NOT EXISTS export_dispatch_state (
+            job_id,
+            last_attempt_at,
+            last_scheduled_local_date,
+            UNIQUE (job_id)
         );
         CREATE TABLE IF NOT EXISTS export_maintenance_state (
             next_kind,
@@ -778,6 +787,7 @@ internal sealed partial class DocumentStore
             document_type,
             field_name,
             furniture_json,
+            answers_measured,
             fuzzy,
             job_id,
             pairs_json,
@@ -854,6 +864,7 @@ internal sealed partial class DocumentStore
             labels_measured,
             matching_cues_needed,
             stability_share,
+            summary,
             winning_margin
         );
         CREATE TABLE IF NOT EXISTS job_work_cleanup_queue (
@@ -1090,6 +1101,18 @@ internal sealed partial class DocumentStore
             job_id,
             layout_id
         );
+        -- Made here, before EnsureLearningResetSchema makes it without the origin that its writers
+        -- name ('reset' when unnamed, 'withdrawal', 'type-removal').
+        CREATE TABLE IF NOT EXISTS learning_resets (
+            reset_id TEXT PRIMARY KEY,
+            job_id TEXT NOT NULL REFERENCES jobs(job_id) ON DELETE CASCADE,
+            type_id TEXT NOT NULL,
+            scope TEXT NOT NULL CHECK(scope IN ('field','document-type','line-items')),
+            field_id TEXT,
+            created_at TEXT NOT NULL,
+            scope_name TEXT NOT NULL,
+            origin TEXT NOT NULL DEFAULT 'reset'
+        );
         CREATE TABLE IF NOT EXISTS learning_session_checkpoints (
             area,
             checkpoint_number,
@@ -1264,6 +1287,9 @@ internal sealed partial class DocumentStore
             restore_id,
             row_number,
             unit_price
+        );
+        CREATE TABLE IF NOT EXISTS scalar_recipe_attempts (
+            job_id
         );
         CREATE TABLE IF NOT EXISTS scalar_recipe_lessons (
             algorithm,
