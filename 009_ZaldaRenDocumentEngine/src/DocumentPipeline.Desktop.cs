@@ -17,6 +17,9 @@ internal sealed partial class DocumentPipeline
             new FocusedRecoveryAdmissionGate(),
             null)
     {
+        // The pool of helper machines (empty until set-helpers names some), proven against this
+        // build and the readers made above.
+        _helpers = new HelperPool(ProductVersion, _semantic.ReaderIdentity, () => _ocr.RecognizerIdentity);
     }
 
     /// <summary>
