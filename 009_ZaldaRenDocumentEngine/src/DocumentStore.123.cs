@@ -167,8 +167,8 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// Builds the teaching view of one stored document JSON. The three *TeachingRequested
-    /// properties must exist and be booleans, otherwise GetProperty or GetBoolean throws.
+    /// Builds the teaching view of one stored document JSON. A *TeachingRequested property is
+    /// left out of the JSON when false (DocumentResult writes it only when set).
     /// </summary>
     private TeachingProjection Project(
         bool active,
@@ -255,13 +255,12 @@ internal sealed partial class DocumentStore : IDisposable
             layout,
             tableAllowed,
             lineItems,
-            root.GetProperty("fieldTeachingRequested")
-                .GetBoolean(),
-            root.GetProperty("tableTeachingRequested")
-                .GetBoolean(),
-            root.GetProperty("boundaryTeachingRequested")
-                .GetBoolean(),
+            Requested("fieldTeachingRequested"),
+            Requested("tableTeachingRequested"),
+            Requested("boundaryTeachingRequested"),
             ReviewState.HeldOnlyAsUncertain(waitReasons, documentTypeSource));
+
+        bool Requested(string name) => root.TryGetProperty(name, out var flag) && flag.GetBoolean();
 
         // page is only read after firstPage matched, so it is always assigned when this runs.
         bool LineItemEvidenceOnPage(JsonElement item) => EmptyLineItemEvidencePage(item, page);

@@ -33,7 +33,7 @@ internal sealed class DesktopPageRaster : IPageRaster
         {
             // The file is opened and released up front.
             using (File.OpenRead(source)) { }
-            using var image = Image.FromFile(source);
+            using var image = OpenImage(source);
             var dimension = new FrameDimension(image.FrameDimensionsList[0]);
             // Only TIFF files are walked frame by frame. Any other image gives its first frame
             // only.
@@ -207,6 +207,17 @@ internal sealed class DesktopPageRaster : IPageRaster
     // resolution was measured has to follow the pixels.
     private static bool IsQuarterTurn(RotateFlipType turn) => turn is RotateFlipType.Rotate90FlipNone
         or RotateFlipType.Rotate270FlipNone or RotateFlipType.Rotate90FlipX or RotateFlipType.Rotate270FlipX;
+
+    // GDI+ answers a file it cannot read as an image (empty, cut short, not an image) with
+    // OutOfMemoryException; that source is refused as bad data rather than failing the batch.
+    private static Image OpenImage(string source)
+    {
+        try { return Image.FromFile(source); }
+        catch (OutOfMemoryException unreadable)
+        {
+            throw new InvalidDataException($"{Path.GetFileName(source)} is not an image that can be read.", unreadable);
+        }
+    }
 
     // A missing, relative, unsupported or unreadable file has no page count.
 #pragma warning disable CA1416
