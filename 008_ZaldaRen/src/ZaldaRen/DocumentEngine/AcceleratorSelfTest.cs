@@ -57,6 +57,9 @@ internal static class AcceleratorSelfTest
             try
             {
                 var (cardTexts, cardRate) = await ReadAllAsync(card, inputs, cancellationToken);
+                // Lanes that fell back to the processor read nothing on the card.
+                if (card.AdmissionLaneDevices.All(device => device is null || device.Equals("cpu", StringComparison.OrdinalIgnoreCase)))
+                    throw new NotSupportedException("Every lane read on the processor.");
                 var differences = cardTexts.Where((text, index) => !string.Equals(text, processorTexts[index], StringComparison.Ordinal)).Count();
                 stages.Add(new Stage(backend, differences == 0, processorRate, cardRate, "pages/min", differences, inputs.Count));
             }
