@@ -27,7 +27,10 @@ internal sealed partial class DocumentPipeline
     private static (SemanticExtractionClient Semantic, IPageReader Ocr) DesktopReaders()
     {
         var budget = ResourceBudget.Detect();
-        return (new SemanticExtractionClient(null, null, null, budget.SemanticConcurrency(false)),
+        return (new SemanticExtractionClient(
+                ProvisionedPacks.SemanticModel(SemanticExtractionClient.ModelFileName),
+                ProvisionedPacks.DeliveredSemanticProjector(SemanticExtractionClient.MmprojFileName),
+                null, budget.SemanticConcurrency(false)),
             EngineHostDefaults.LocalPageReader(budget, OcrContract.RequestedProvider));
     }
 }

@@ -17,7 +17,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         _mmprojPath = mmprojPath;
         _replicaCard = replicaCard;
         _requestedProvider = NormalizeRequestedProvider(null);
-        _runtimes = [];
+        // The provisioned runtimes, the card's first; one that is not installed keeps a null executable.
+        _runtimes = [new("cuda", true, true, ProvisionedPacks.LlamaCuda!), new("cpu", true, false, ProvisionedPacks.LlamaCpu!)];
         _gpuReaderPlanned = replicaCard is not null;
         _plannedInferenceConcurrency = Math.Max(1, plannedSlots);
         _vocabularyTokenCounter = new VocabularyTokenCounter(null, null);

@@ -14,10 +14,10 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private const string RetryWording = "\nThe previous response was malformed or truncated. Return complete valid JSON and keep every evidenceText as short as possible.";
     internal const int PageImageTokenCeiling = 1792;
     internal const int ImageAskReplyReserveTokens = 1024;
-    private static readonly HashSet<string> LabelCurrencyCodes;
+    private static readonly HashSet<string> LabelCurrencyCodes = ["usd", "eur", "gbp", "chf", "cad", "aud", "nzd", "jpy", "cny", "inr", "sek", "nok", "dkk", "pln", "czk", "mxn", "brl", "zar"];
     private const int BoundaryPageTextChars = 900;
-    internal static readonly string[] StartReasons;
-    internal static readonly string[] ContinueReasons;
+    internal static readonly string[] StartReasons = ["new document heading", "new document number", "new sender or recipient", "page numbering restarts"];
+    internal static readonly string[] ContinueReasons = ["same document continues", "page numbering continues", "table continues", "closing or signature page"];
     internal const int LineItemAnswerBound = 96;
     internal const double UncalibratedTypeConfidence = 0.5;
     private const int PartiesPageCharacters = 3000;
@@ -27,8 +27,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private int _finiteOcrUnconfirmedChildId;
     private DateTime? _finiteOcrUnconfirmedChildStarted;
     private Process _childStoppedByEngine;
-    private const string ModelFileName = "Qwen3.5-4B-Q4_K_M.gguf";
-    private const string MmprojFileName = "Qwen3.5-4B-mmproj-F16.gguf";
+    internal const string ModelFileName = "Qwen3.5-4B-Q4_K_M.gguf";
+    internal const string MmprojFileName = "Qwen3.5-4B-mmproj-F16.gguf";
     private const string BundledModelDirectory = "qwen3.5-4b-vision";
     private static readonly ImageReaderModel QwenReader = new(ModelFileName, MmprojFileName, BundledModelDirectory, ModelIdentity);
     private static readonly ImageReaderModel GraniteReader;
@@ -135,7 +135,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     internal static readonly TimeSpan ProjectorLookInterval;
     private int _countedOnCard;
     internal const string NoCandidateMatches = "None of these";
-    private static readonly int ClassificationHeadCharacters;
+    private static readonly int ClassificationHeadCharacters = 2000;
     private static readonly bool LabUseDiscoveryTypeAuthority;
     internal const string TableReadingLimitReached = "One section of this table reached its safe reading limit. Repeated rows were removed, but some rows may be missing. Check the table against the page.";
     internal const string TemplateRetryUsed = "Template extraction was unavailable; product-shape retry used.";
@@ -156,7 +156,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     internal static readonly TimeSpan CrowdedCardWait;
     internal static readonly TimeSpan StartupOutputCatchUpLimit;
     internal static readonly TimeSpan ExitedOutputDrainLimit;
-    internal static readonly TimeSpan UsualRuntimeStartLimit;
+    internal static readonly TimeSpan UsualRuntimeStartLimit = TimeSpan.FromMinutes(3);
     private const long StartupLogMaxBytes = 2097152L;
     internal const double TablePageRetryDeadlineScale = 2d;
     private const string GraniteNativeScalarTask = "granite-native-scalar-schema-v1";
