@@ -56,8 +56,11 @@ def main(argv):
         with open(manifest_path, encoding="utf-8") as existing:
             manifest = json.load(existing)
     manifest.setdefault("packs", {}).update(packs)
-    with open(manifest_path, "w", encoding="utf-8") as written:
+    # Written aside and moved in, so an engine starting meanwhile reads the old manifest or the new, never half of one.
+    aside = "%s.%d" % (manifest_path, os.getpid())
+    with open(aside, "w", encoding="utf-8") as written:
         json.dump(manifest, written, indent=2)
+    os.replace(aside, manifest_path)
     return 0
 
 
