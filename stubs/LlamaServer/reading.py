@@ -195,7 +195,7 @@ class Filler:
     def fill(self, schema, path, text):
         for key in ("oneOf", "anyOf"):
             if key in schema:
-                return self.fill(self.pick(schema[key], path), path, text)
+                return self.fill(schema[key][0], path, text)
         if "const" in schema:
             return schema["const"]
         kind = schema.get("type")
@@ -256,10 +256,6 @@ class Filler:
             return self.subtype(text)
         if lowered in ("evidencetext", "evidence", "reason"):
             return text.lines[0] if text.lines else None
-        if name in self.context.field_kinds or self.mentioned(name):
-            return self.context.value(name, text)
-        if lowered == "description":
-            return None
         return self.context.value(name, text)
 
     def number(self, schema, path, text):
@@ -307,7 +303,6 @@ class Filler:
             values = self.useful_fields()
         elif name in ("repeatingTableColumns", "lineItemFields"):
             headings, rows = self.context.whole.table()
-            evidence = [cell for line in self.context.prompt.split("\n") for cell in re.split(r"\s{2,}|\s*\|\s*", line)]
             values = [title_case(heading) for heading in headings] if rows else []
         elif name.endswith("Numbers"):
             values = self.numbers(name, schema)
@@ -325,9 +320,6 @@ class Filler:
             values = unique
         return values[:high]
 
-    def pick(self, options, path):
-        return options[0]
-
     def known_kinds(self):
         marker = self.context.prompt.find("KNOWN KINDS")
         if marker < 0:
@@ -341,13 +333,12 @@ class Filler:
                 return title_case(line)
         return kind
 
-    def mentioned(self, name):
-        return bool(re.search(r"^(?:- )?" + re.escape(name) + r"\s*(?::|$)", self.context.prompt, re.M))
-
     def starts(self, text):
-        return text is self.context.pages[0] if self.context.pages else True if not text.lines else \
-            any(set(w.lower() for w in re.findall(r"[A-Za-z]+", line)) & KIND_WORDS and len(line.split()) <= 4
-                and not re.search(r"[\d:]", line) for line in text.lines[:12])
+        """A page starts a document when it is the first, or prints a title naming a document kind near its top."""
+        if not self.context.pages or text is self.context.pages[0]:
+            return True
+        return any(set(w.lower() for w in re.findall(r"[A-Za-z]+", line)) & KIND_WORDS and len(line.split()) <= 4
+                   and not re.search(r"[\d:]", line) for line in text.lines[:12])
 
     def reason(self, options, text):
         starting = self.starts(text)
@@ -454,7 +445,12 @@ class Filler:
                 value["format"] = formats[0] if name == "folderParts" else formats[-1]
             return value, profile.get(field_id, {})
 
-        parts = [part(option) for option in options]
+        # Fields the sampled pages printed come first; a field they never printed is passed over while others were.
+        parts = sorted((part(option) for option in options),
+                       key=lambda pair: -pair[1].get("examplesAvailableWithinProfileLimit", 0))
+        sampled = any(field.get("examplesAvailableWithinProfileLimit") for _, field in parts)
+        parts = [(value, field) for value, field in parts if field.get("filingSelectionAllowed", True)
+                 and (not sampled or not value.get("fieldId") or field.get("examplesAvailableWithinProfileLimit"))]
         dates = [value for value, field in parts if "format" in value]
         others = [value for value, field in parts if value.get("fieldId") and "format" not in value
                   and field.get("kind") not in ("currency", "number")]

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -39,6 +40,31 @@ public sealed class FieldReadingTests : IDisposable
     }
 
     [Fact]
+    public void ProcessClassifiesEachDocumentAndFillsItsFieldsAsBatchDocumentShows()
+    {
+        LayPacks(_data);
+        Result(Run(new { id = "1", command = "save-job", job = Job }), "1");
+        string[] files = [DrawPage("1-invoice.png", Invoice), DrawPage("2-receipt.png", Receipt), DrawPage("3-bare.png", BareInvoice)];
+
+        var batch = Result(Run(new { id = "2", command = "process", jobId = "job-1", files, documentTypes = JobTypes }), "2");
+
+        var documents = batch.GetProperty("documents").EnumerateArray().OrderBy(document => document.GetProperty("sourceName").GetString()).ToArray();
+        Assert.Equal(["Invoice", "Receipt", "Invoice"], documents.Select(document => document.GetProperty("documentType").GetString()));
+        Assert.Equal("R-5531", Fields(documents[1])["Receipt Number"]);
+        Assert.Equal("5.30", Fields(documents[1])["Total"]);
+        Assert.All(new[] { "Invoice Number", "Invoice Date", "Total" }, name => Assert.Equal("", Fields(documents[2])[name]));
+        var shown = Result(Run(new
+        {
+            id = "3", command = "batch-document", jobId = "job-1", batchId = batch.GetProperty("batchId").GetString(),
+            documentId = documents[0].GetProperty("id").GetString()
+        }), "3");
+        Assert.Equal("Invoice", shown.GetProperty("documentType").GetString());
+        Assert.Equal("INV-20417", Fields(shown)["Invoice Number"]);
+        Assert.Equal("03/14/2025", Fields(shown)["Invoice Date"]);
+        Assert.Equal("$145.20", Fields(shown)["Total"]);
+    }
+
+    [Fact]
     public void ClassifyPreparedDocumentGivesEachPageItsType()
     {
         LayPacks(_data);
@@ -56,8 +82,7 @@ public sealed class FieldReadingTests : IDisposable
         var output = Run(Request("1", "extract-prepared-document", [Page(1, Invoice)], Types[..1]),
             Request("2", "extract-prepared-document", [Page(1, Letter)], Types[..1]));
 
-        var fields = Result(output, "1").GetProperty("extraction").GetProperty("fields").EnumerateArray()
-            .ToDictionary(field => field.GetProperty("name").GetString()!, field => field.GetProperty("value").GetString());
+        var fields = Fields(Result(output, "1").GetProperty("extraction"));
         Assert.Equal("INV-20417", fields["Invoice Number"]);
         Assert.Equal("03/14/2025", fields["Invoice Date"]);
         Assert.Equal("$145.20", fields["Total"]);
@@ -127,14 +152,16 @@ public sealed class FieldReadingTests : IDisposable
         Assert.True(lay.ExitCode == 0, error);
     }
 
-    /// <summary>The stand-ins' environment: the fast field reader's worker, its interpreter and model folder, and
-    /// the lab switch.</summary>
+    /// <summary>The stand-ins' environment: the fast field reader's worker, its interpreter and model folder, the
+    /// lab switch, and the OCR worker.</summary>
     internal static Dictionary<string, string> StandIns() => new()
     {
         ["ZALDAREN_FAST_EXTRACTION_PYTHON"] = File.ResolveLinkTarget("/usr/bin/python3", true)?.FullName ?? "/usr/bin/python3",
         ["ZALDAREN_FAST_EXTRACTION_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "fast_scalar.py"),
         ["ZALDAREN_FAST_EXTRACTION_MODEL_DIRECTORY"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "model"),
         ["ZALDAREN_LAB_HEADER_GROUP_CLASSIFICATION"] = "1",
+        ["ZALDAREN_PADDLE_PYTHON"] = "/usr/bin/python3",
+        ["ZALDAREN_PADDLE_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "PaddleOcr", "worker.py"),
     };
 
     internal static readonly object[] Types =
@@ -163,6 +190,44 @@ public sealed class FieldReadingTests : IDisposable
             required = false, readText = true, readBarcode = false, description = "", multiple = false, position = index
         })
     };
+
+    /// <summary>The job's types as the desktop hands them to <c>process</c>.</summary>
+    private static readonly object[] JobTypes =
+    [
+        new { id = "t-invoice", name = "Invoice", schemaVersion = 1, fields = new object[] { new { id = "fi1", name = "Invoice Number", kind = "text" }, new { id = "fi2", name = "Invoice Date", kind = "date" }, new { id = "fi3", name = "Total", kind = "currency" } } },
+        new { id = "t-receipt", name = "Receipt", schemaVersion = 1, fields = new object[] { new { id = "fr1", name = "Receipt Number", kind = "text" }, new { id = "fr2", name = "Date", kind = "date" }, new { id = "fr3", name = "Total", kind = "currency" } } },
+    ];
+
+    private const string BareInvoice = "ACME Supplies Ltd.\nINVOICE\nThank you for your business.\nPlease keep this page for your records.";
+
+    /// <summary>A scanned page of the text, drawn at 200 dpi: cells of a line two spaces apart stand in columns.</summary>
+    private string DrawPage(string name, string text)
+    {
+        using var bitmap = new SKBitmap(1700, 2200);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.White);
+            using var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 40);
+            using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+            var y = 150f;
+            foreach (var line in text.Split('\n'))
+            {
+                var x = 120f;
+                foreach (var cell in line.Split("  "))
+                {
+                    canvas.DrawText(cell, x, y, font, ink);
+                    x += Math.Max(font.MeasureText(cell) + 80, 300);
+                }
+                y += 70;
+            }
+        }
+        var path = Path.Combine(_data, name);
+        using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(path, png.ToArray());
+        return path;
+    }
+
+    private static Dictionary<string, string?> Fields(JsonElement document) => document.GetProperty("fields").EnumerateArray()
+        .ToDictionary(field => field.GetProperty("name").GetString()!, field => field.GetProperty("value").GetString());
 
     private static object Page(int number, string text) => new
     {
