@@ -86,7 +86,14 @@ class Text:
 
 
 def split_cells(line):
-    return [cell.strip() for cell in re.split(r"\s{2,}|\s*\|\s*|\t", line) if cell.strip()]
+    """A line's cells: split on wide gaps or bars, or else its trailing figures split from the words before them."""
+    cells = [cell.strip() for cell in re.split(r"\s{2,}|\s*\|\s*|\t", line) if cell.strip()]
+    if len(cells) == 1:
+        words, figures = line.split(), []
+        while len(words) > 1 and AMOUNT.fullmatch(words[-1]):
+            figures.insert(0, words.pop())
+        cells = [" ".join(words)] + figures if figures else cells
+    return cells
 
 
 def is_heading(cells, following):
@@ -167,7 +174,8 @@ class Context:
         for label, value, _ in text.labelled():
             label_words = set(words(label))
             shared = wanted & label_words
-            if not shared:
+            # A label naming another kind of document ("Receipt No" for an invoice's number) is not this field's.
+            if not shared or label_words & KIND_WORDS - wanted and wanted & KIND_WORDS:
                 continue
             if kind == "date":
                 found = DATE.search(value)
