@@ -248,7 +248,8 @@ class Filler:
             return options[0]
         chosen = self.context.choose(options, text)
         if chosen is None:
-            chosen = next((option for option in options if isinstance(option, str) and option.lower().startswith("none")),
+            chosen = next((option for option in options
+                           if isinstance(option, str) and (option.lower().startswith("none") or option.lower() == "unknown")),
                           None if nullable else next(option for option in options if option is not None))
         return chosen
 
