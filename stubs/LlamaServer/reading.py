@@ -89,10 +89,10 @@ def split_cells(line):
     """A line's cells: split on wide gaps or bars, or else its trailing figures split from the words before them."""
     cells = [cell.strip() for cell in re.split(r"\s{2,}|\s*\|\s*|\t", line) if cell.strip()]
     if len(cells) == 1:
-        words, figures = line.split(), []
-        while len(words) > 1 and AMOUNT.fullmatch(words[-1]):
-            figures.insert(0, words.pop())
-        cells = [" ".join(words)] + figures if figures else cells
+        parts, figures = line.split(), []
+        while len(parts) > 1 and AMOUNT.fullmatch(parts[-1]):
+            figures.insert(0, parts.pop())
+        cells = [" ".join(parts)] + figures if figures else cells
     return cells
 
 
@@ -106,7 +106,7 @@ def is_row(cells):
 
 
 class Context:
-    """What a prompt carries: its documents (or pages), its numbered candidates, its listed kinds and fields."""
+    """What a prompt carries: its documents (or pages), its numbered candidates, its configured fields' kinds."""
 
     def __init__(self, prompt):
         self.prompt = prompt
@@ -125,7 +125,6 @@ class Context:
         texts = self.documents or self.pages
         self.whole = Text("", "\n".join(text.body for text in texts)) if texts else Text("", prompt)
         self.numbered = re.findall(r"^\s*(\d+)\.\s+(.+)$", prompt, re.M)
-        self.bullets = [item.strip() for item in re.findall(r"^- (.+)$", prompt, re.M)]
         self.field_kinds = {}
         for configured in re.findall(r"\{\"name\":\"([^\"]+)\",\"kind\":\"([^\"]+)\"", prompt):
             self.field_kinds.setdefault(configured[0], configured[1])
@@ -359,7 +358,7 @@ class Filler:
         return next(option for option in options if option)
 
     def line_items(self, text):
-        headings, rows = text.table()
+        _, rows = text.table()
         items = []
         for row in rows:
             numbers = [float(re.sub(r"[^\d.-]", "", cell)) for cell in row[1:] if re.sub(r"[^\d.-]", "", cell)]
@@ -409,7 +408,7 @@ class Filler:
         else:
             kinds = [self.context.kind(text) for text in self.context.documents]
             candidates = [(kind, self.subtype(text)) for kind, text in zip(kinds, self.context.documents)]
-        if (items.get("type") == "object"):
+        if items.get("type") == "object":
             seen, values = set(), []
             for general, specific in candidates:
                 if general.strip().lower() not in seen:
