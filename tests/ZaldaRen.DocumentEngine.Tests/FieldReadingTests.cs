@@ -1,21 +1,20 @@
 using System.Diagnostics;
 using System.Text.Json;
-using SkiaSharp;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
 /// <summary>
 /// Documents classified and their fields read, through the engine as its host starts it: the semantic reader on the
 /// llama-server stand-in laid as its provisioned pack (stubs/LlamaServer/lay-pack.py), the fast field reader on the
-/// stand-in worker in stubs/FastScalar.
+/// stand-in worker in stubs/FastScalar, pages read by the OCR stand-in (StandIns).
 /// </summary>
 public sealed class FieldReadingTests : IDisposable
 {
-    internal const string Invoice = "ACME Supplies Ltd.\n12 Harbour Road, Bristol\nINVOICE\nInvoice Number: INV-20417\n"
+    private const string Invoice = "ACME Supplies Ltd.\n12 Harbour Road, Bristol\nINVOICE\nInvoice Number: INV-20417\n"
         + "Invoice Date: 03/14/2025\nBill To: Northwind Traders\nDescription  Qty  Unit Price  Amount\n"
         + "Copy paper A4  10  4.50  45.00\nToner cartridge  2  38.00  76.00\nSubtotal: 121.00\nVAT 20%: 24.20\nTotal Due: $145.20";
 
-    internal const string Receipt = "CORNER CAFE\nRECEIPT\nReceipt No: R-5531\nDate: 04/02/2025\nLatte  3.20\nCroissant  2.10\n"
+    private const string Receipt = "CORNER CAFE\nRECEIPT\nReceipt No: R-5531\nDate: 04/02/2025\nLatte  3.20\nCroissant  2.10\n"
         + "Total: 5.30\nPaid by card";
 
     private const string Letter = "Dear Customer,\nThank you for your visit last week.\nWe hope to see you again soon.\nKind regards";
@@ -44,7 +43,7 @@ public sealed class FieldReadingTests : IDisposable
     {
         LayPacks(_data);
         Result(Run(new { id = "1", command = "save-job", job = Job }), "1");
-        string[] files = [DrawPage("1-invoice.png", Invoice), DrawPage("2-receipt.png", Receipt), DrawPage("3-bare.png", BareInvoice)];
+        string[] files = [Scan("1-invoice.png", Invoice), Scan("2-receipt.png", Receipt), Scan("3-bare.png", BareInvoice)];
 
         var batch = Result(Run(new { id = "2", command = "process", jobId = "job-1", files, documentTypes = JobTypes }), "2");
 
@@ -152,25 +151,13 @@ public sealed class FieldReadingTests : IDisposable
         Assert.True(lay.ExitCode == 0, error);
     }
 
-    /// <summary>The stand-ins' environment: the fast field reader's worker, its interpreter and model folder, the
-    /// lab switch, and the OCR worker.</summary>
-    internal static Dictionary<string, string> StandIns() => new()
-    {
-        ["ZALDAREN_FAST_EXTRACTION_PYTHON"] = File.ResolveLinkTarget("/usr/bin/python3", true)?.FullName ?? "/usr/bin/python3",
-        ["ZALDAREN_FAST_EXTRACTION_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "fast_scalar.py"),
-        ["ZALDAREN_FAST_EXTRACTION_MODEL_DIRECTORY"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "model"),
-        ["ZALDAREN_LAB_HEADER_GROUP_CLASSIFICATION"] = "1",
-        ["ZALDAREN_PADDLE_PYTHON"] = "/usr/bin/python3",
-        ["ZALDAREN_PADDLE_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "PaddleOcr", "worker.py"),
-    };
-
-    internal static readonly object[] Types =
+    private static readonly object[] Types =
     [
         new { name = "Invoice", fields = new object[] { new { name = "Invoice Number", kind = "text" }, new { name = "Invoice Date", kind = "date" }, new { name = "Total", kind = "currency" } } },
         new { name = "Receipt", fields = new object[] { new { name = "Receipt Number", kind = "text" }, new { name = "Date", kind = "date" }, new { name = "Total", kind = "currency" } } },
     ];
 
-    internal static readonly object Job = new
+    private static readonly object Job = new
     {
         id = "job-1", name = "Bookkeeping", description = "Invoices and receipts", accent = "blue", bootstrapMode = "manual",
         status = "active", schemaVersion = 1, createdAt = "2025-01-01T00:00:00Z", updatedAt = "2025-01-01T00:00:00Z",
@@ -200,31 +187,7 @@ public sealed class FieldReadingTests : IDisposable
 
     private const string BareInvoice = "ACME Supplies Ltd.\nINVOICE\nThank you for your business.\nPlease keep this page for your records.";
 
-    /// <summary>A scanned page of the text, drawn at 200 dpi: cells of a line two spaces apart stand in columns.</summary>
-    private string DrawPage(string name, string text)
-    {
-        using var bitmap = new SKBitmap(1700, 2200);
-        using (var canvas = new SKCanvas(bitmap))
-        {
-            canvas.Clear(SKColors.White);
-            using var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 40);
-            using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-            var y = 150f;
-            foreach (var line in text.Split('\n'))
-            {
-                var x = 120f;
-                foreach (var cell in line.Split("  "))
-                {
-                    canvas.DrawText(cell, x, y, font, ink);
-                    x += Math.Max(font.MeasureText(cell) + 80, 300);
-                }
-                y += 70;
-            }
-        }
-        var path = Path.Combine(_data, name);
-        using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(path, png.ToArray());
-        return path;
-    }
+    private string Scan(string name, string text) => ScannedPages.Png(Path.Combine(_data, name), text.Split('\n'));
 
     private static Dictionary<string, string?> Fields(JsonElement document) => document.GetProperty("fields").EnumerateArray()
         .ToDictionary(field => field.GetProperty("name").GetString()!, field => field.GetProperty("value").GetString());
@@ -258,11 +221,11 @@ public sealed class FieldReadingTests : IDisposable
         return JsonDocument.Parse(output.Trim().Split('\n')[^1]).RootElement;
     }
 
-    private string Run(params object[] requests) => Run(StandIns(), requests);
+    private string Run(params object[] requests) => Run(new Dictionary<string, string>(), requests);
 
     private string Run(Dictionary<string, string> environment, params object[] requests)
     {
-        var all = StandIns();
+        var all = StandIns.Ocr.Concat(StandIns.Readers).ToDictionary();
         foreach (var (name, value) in environment) all[name] = value;
         var (exit, output) = EngineProcess.Run(_data, [],
             string.Concat(requests.Select(request => JsonSerializer.Serialize(request) + "\n")), all);
@@ -270,7 +233,7 @@ public sealed class FieldReadingTests : IDisposable
         return output;
     }
 
-    internal static JsonElement Result(string output, string id)
+    private static JsonElement Result(string output, string id)
     {
         var answer = EngineProcess.Answer(output, id);
         Assert.True(answer.GetProperty("ok").GetBoolean(), answer.ToString());

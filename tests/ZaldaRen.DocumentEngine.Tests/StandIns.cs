@@ -12,6 +12,17 @@ internal static class StandIns
         ["ZALDAREN_PADDLE_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "PaddleOcr", "worker.py"),
     };
 
+    /// <summary>The field readers' stand-ins: the fast field reader's worker (stubs/FastScalar) with its interpreter
+    /// (a real file, not a link) and model folder, and the lab switch. The semantic reader's stand-in is laid as a
+    /// provisioned pack by stubs/LlamaServer/lay-pack.py.</summary>
+    public static IReadOnlyDictionary<string, string> Readers { get; } = new Dictionary<string, string>
+    {
+        ["ZALDAREN_FAST_EXTRACTION_PYTHON"] = File.ResolveLinkTarget(OnPath("python3"), true)?.FullName ?? OnPath("python3"),
+        ["ZALDAREN_FAST_EXTRACTION_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "fast_scalar.py"),
+        ["ZALDAREN_FAST_EXTRACTION_MODEL_DIRECTORY"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "FastScalar", "model"),
+        ["ZALDAREN_LAB_HEADER_GROUP_CLASSIFICATION"] = "1",
+    };
+
     private static string OnPath(string program) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
             .Select(folder => Path.Combine(folder, program)).FirstOrDefault(File.Exists)
