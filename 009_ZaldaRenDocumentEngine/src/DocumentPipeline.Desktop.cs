@@ -18,8 +18,9 @@ internal sealed partial class DocumentPipeline
             null)
     {
         // The pool of helper machines (empty until set-helpers names some), proven against this
-        // build and the readers made above.
+        // build and the readers made above, and the transport that sends them work.
         _helpers = new HelperPool(ProductVersion, _semantic.ReaderIdentity, () => _ocr.RecognizerIdentity);
+        _helperTransport = new HelperHttpTransport(_semantic.ReaderIdentity, expectedRecognizer: () => _ocr.RecognizerIdentity);
     }
 
     /// <summary>
