@@ -128,8 +128,31 @@ public sealed partial class CloudStorageServer
         else
         {
             item["size"] = node.Bytes.Length;
-            item["file"] = new JsonObject { ["mimeType"] = "application/pdf", ["hashes"] = new JsonObject() };
+            item["file"] = new JsonObject { ["mimeType"] = "application/pdf", ["hashes"] = new JsonObject { ["quickXorHash"] = QuickXorHash(node.Bytes) } };
         }
         return item;
+    }
+
+    /// <summary>Graph's quickXorHash of a file: byte n is XORed in at bit 11n of a 160-bit circle, the
+    /// length as 64 bits little-endian into its last 8 bytes; shown in Base64.</summary>
+    private static string QuickXorHash(byte[] bytes)
+    {
+        var circle = new byte[20];
+        for (var n = 0; n < bytes.Length; n++)
+        {
+            for (var bit = 0; bit < 8; bit++)
+            {
+                if ((bytes[n] >> bit & 1) == 1)
+                {
+                    var at = (int)((11L * n + bit) % 160);
+                    circle[at / 8] ^= (byte)(1 << (at % 8));
+                }
+            }
+        }
+        for (var i = 0; i < 8; i++)
+        {
+            circle[12 + i] ^= (byte)((long)bytes.Length >> (8 * i));
+        }
+        return Convert.ToBase64String(circle);
     }
 }
