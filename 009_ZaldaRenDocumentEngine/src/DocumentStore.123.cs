@@ -167,8 +167,8 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// Builds the teaching view of one stored document JSON. The three *TeachingRequested
-    /// properties must exist and be booleans, otherwise GetProperty or GetBoolean throws.
+    /// Builds the teaching view of one stored document JSON. A *TeachingRequested property that
+    /// is absent reads as false; one that is present must be a boolean, otherwise GetBoolean throws.
     /// </summary>
     private TeachingProjection Project(
         bool active,
@@ -255,16 +255,16 @@ internal sealed partial class DocumentStore : IDisposable
             layout,
             tableAllowed,
             lineItems,
-            root.GetProperty("fieldTeachingRequested")
-                .GetBoolean(),
-            root.GetProperty("tableTeachingRequested")
-                .GetBoolean(),
-            root.GetProperty("boundaryTeachingRequested")
-                .GetBoolean(),
+            Requested("fieldTeachingRequested"),
+            Requested("tableTeachingRequested"),
+            Requested("boundaryTeachingRequested"),
             ReviewState.HeldOnlyAsUncertain(waitReasons, documentTypeSource));
 
         // page is only read after firstPage matched, so it is always assigned when this runs.
         bool LineItemEvidenceOnPage(JsonElement item) => EmptyLineItemEvidencePage(item, page);
+
+        // The document's JSON leaves a request out while it is false.
+        bool Requested(string name) => root.TryGetProperty(name, out var requested) && requested.GetBoolean();
     }
 
     private IReadOnlyList<LayoutSnapshotEntry>? TeachingLayouts(

@@ -319,10 +319,10 @@ internal sealed partial class DocumentStore
                         or "boundary-undo"
                         || ReadMetadataBoolean(correction.MetadataJson, "confirmedWithDocument"));
                     var snapshot = durableCurrent with { Documents = documents };
-                    // The read ids are passed only when the batch was read partially. A full read
-                    // passes null.
-                    IReadOnlyCollection<string>? readDocumentIds = durablePartial
-                        ? durableCurrent.Documents.Where(IsReadDocument).Select(document => document.Id).ToList()
+                    // The skeleton ids, the documents not requested, are passed only when the batch
+                    // was read partially. A full read passes null.
+                    IReadOnlyCollection<string>? skeletonDocumentIds = durablePartial
+                        ? durableCurrent.Documents.Where(IsSkeleton).Select(document => document.Id).ToList()
                         : null;
                     // Only whole-document confirmations protect existing content. Table
                     // confirmations do not.
@@ -336,7 +336,7 @@ internal sealed partial class DocumentStore
                         snapshot,
                         preparedEntries.Select(entry => entry.Document.Id).ToList(),
                         null,
-                        readDocumentIds,
+                        skeletonDocumentIds,
                         false,
                         protectExistingContentIds,
                         replaceBoundaries);
@@ -415,7 +415,7 @@ internal sealed partial class DocumentStore
 
         bool WasProved(DocumentResult document) => requestedIds.Contains(document.Id);
 
-        bool IsReadDocument(DocumentResult document) => requestedIds.Contains(document.Id);
+        bool IsSkeleton(DocumentResult document) => !requestedIds.Contains(document.Id);
 
         // The token is the SHA-256 of the document serialized with the store's _json options, so
         // any change to the serialized shape or to those options changes every token.
