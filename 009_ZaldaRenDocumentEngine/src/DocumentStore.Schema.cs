@@ -362,7 +362,8 @@ internal sealed partial class DocumentStore
             detail,
             export_id,
             outcome,
-            started_at
+            started_at,
+            UNIQUE (export_id, attempt_number)
         );
         CREATE TABLE IF NOT EXISTS export_cleanup_queue (
             attempt_count,
