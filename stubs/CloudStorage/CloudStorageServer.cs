@@ -92,6 +92,9 @@ public sealed partial class CloudStorageServer : IDisposable
         var path = raw.Split('?')[0];
         var query = System.Web.HttpUtility.ParseQueryString(raw.Contains('?') ? raw[(raw.IndexOf('?') + 1)..] : string.Empty);
         var call = new Call(request.HttpMethod, path, query, body.ToArray(), request.Headers, context.Response);
+        // The listener drops a kept-alive connection after 15 idle seconds, sooner than a client's
+        // pool lets it go: each answer closes its own connection, so no call is sent on a dead one.
+        context.Response.KeepAlive = false;
         try
         {
             lock (_gate)
