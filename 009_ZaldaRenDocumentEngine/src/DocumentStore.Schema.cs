@@ -1,7 +1,8 @@
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>The store's base tables, in their plainest working form: each table holds the columns
-/// the store's own statements read and write, and the keys their ON CONFLICT clauses name. The
+/// the store's own statements read and write, the keys their ON CONFLICT and OR IGNORE clauses name,
+/// and a document's page rows going with its row (nothing else deletes them). The
 /// tables, views, columns and per-document indexes that later versions added are made by their own
 /// Ensure steps at startup.</summary>
 internal sealed partial class DocumentStore
@@ -87,7 +88,8 @@ internal sealed partial class DocumentStore
             source_page_number,
             source_path,
             starts_new_document,
-            teaching_source_hash
+            teaching_source_hash,
+            FOREIGN KEY (batch_id, document_id) REFERENCES batch_documents (batch_id, document_id) ON DELETE CASCADE
         );
         CREATE TABLE IF NOT EXISTS batches (
             batch_id,
