@@ -245,15 +245,15 @@ internal sealed partial class DocumentStore
         var band = Enumerable.Range(0, applied.Count)
             .Where(index => applied[index].Corrections.Any(IsWholeConfirmation))
             .ToList();
-        // Only entries that carry a whole confirmation are proved. A failed proof is recorded
-        // against its own entry and does not stop the others.
+        // Only entries that carry a whole confirmation are proved, each as the save will settle it.
+        // A failed proof is recorded against its own entry and does not stop the others.
         Parallel.ForEach(band, ProofParallelism, index =>
         {
             var batch = applied[index];
             var id = batch.Document.Id;
             try
             {
-                proofs[index] = PrepareConfirmationProof(job, working[id], batch.Corrections);
+                proofs[index] = PrepareConfirmationProof(job, SettlePreparedConfirmationDocument(job, working[id], positions[id] == 0), batch.Corrections);
             }
             catch (InvalidDataException ex)
             {
@@ -367,8 +367,9 @@ internal sealed partial class DocumentStore
             // Documents this set did not touch come from the batch as stored now, not from the
             // earlier read, so no concurrent change to them is lost.
             var currentDocuments = order.Select(id => working.GetValueOrDefault(id) ?? skeletons[id]).ToList();
-            IReadOnlyCollection<string>? rowTargets = targeted
-                ? [.. order.Where(working.ContainsKey)]
+            // Read as skeletons, the documents this set does not reach stay skeletons in the save.
+            IReadOnlyCollection<string>? skeletonIds = targeted
+                ? [.. order.Where(id => !working.ContainsKey(id))]
                 : null;
             var result = SaveBatch(
                 serializationTransaction,
@@ -376,7 +377,7 @@ internal sealed partial class DocumentStore
                 currentBatch with { Documents = currentDocuments },
                 [.. working.Keys],
                 null,
-                rowTargets,
+                skeletonIds,
                 false,
                 confirmedHere,
                 true);
