@@ -38,6 +38,53 @@ internal static class EngineProcess
             .Single(answer => answer.TryGetProperty("id", out var key) && key.GetString() == id
                 && answer.TryGetProperty("ok", out _));
 
+    /// <summary>A running engine on <paramref name="dataRoot"/> that is asked one request at a time.</summary>
+    public static Session Start(string dataRoot, IReadOnlyDictionary<string, string>? environment = null)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.dll"));
+        start.Environment["ZALDAREN_DATA_ROOT"] = dataRoot;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
+        var engine = Process.Start(start)!;
+        engine.ErrorDataReceived += (_, _) => { };
+        engine.BeginErrorReadLine();
+        return new Session(engine);
+    }
+
+    /// <summary>An engine that answers each request before the next is sent; it ends when disposed.</summary>
+    public sealed class Session(Process engine) : IDisposable
+    {
+        private int _next;
+
+        /// <summary>Sends one request (its id is set here) and waits for its answer line.</summary>
+        public JsonElement Ask(System.Text.Json.Nodes.JsonObject request)
+        {
+            var id = "s" + ++_next;
+            request["id"] = id;
+            engine.StandardInput.WriteLine(request.ToJsonString());
+            engine.StandardInput.Flush();
+            while (engine.StandardOutput.ReadLine() is { } line)
+            {
+                if (!line.TrimStart().StartsWith('{')) continue;
+                var answer = JsonDocument.Parse(line).RootElement;
+                if (answer.TryGetProperty("id", out var key) && key.GetString() == id && answer.TryGetProperty("ok", out _))
+                    return answer;
+            }
+            throw new InvalidOperationException("The engine ended before answering " + request["command"]);
+        }
+
+        public void Dispose()
+        {
+            engine.StandardInput.Close();
+            if (!engine.WaitForExit(120_000)) engine.Kill(true);
+            engine.Dispose();
+        }
+    }
+
     private static string FindRoot()
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);
