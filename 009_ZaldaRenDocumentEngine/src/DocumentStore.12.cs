@@ -500,8 +500,9 @@ WHERE job_id=$jobId AND NOT EXISTS (
 LIMIT 1;
 """;
         command.Parameters.AddWithValue("$jobId", jobId);
+        // The filing use is read under the transaction the connection has open, as the job was.
         return command.ExecuteScalar() is string json
-            ? WithFilingUse(_connection, null,
+            ? WithFilingUse(_connection, command.Transaction!,
                 JsonSerializer.Deserialize<JobDefinition>(json, _json)!)
             : null;
     }

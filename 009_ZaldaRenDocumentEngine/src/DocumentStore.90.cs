@@ -74,7 +74,7 @@ internal sealed partial class DocumentStore : IDisposable
 
     /// <summary>
     /// The clock the re-scoring notes are stamped with: when re-scoring cannot be measured, that is
-    /// said once, in the log and in the register. Null until the engine runs.
+    /// said once, in the log and in the register. Set when the engine recovers the store.
     /// </summary>
     internal Func<DateTimeOffset>? RescoreClock { get; set; }
 

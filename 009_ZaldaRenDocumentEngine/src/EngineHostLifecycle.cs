@@ -109,6 +109,7 @@ internal sealed class EngineHostLifecycle
         ProcessErrorMode.ReturnCriticalErrorsToCaller();
         store.RecoverInterruptedLearningSessions();
         store.JobOperations = jobOperations;
+        store.RescoreClock = () => DateTimeOffset.UtcNow;
         CoreWorkBoot.MarkLive();
         // Learning after answers needs a host that serves requests; setting the option on a host
         // that serves none has no effect.

@@ -43,12 +43,12 @@ public sealed class FieldReadingTests : IDisposable
     {
         LayPacks(_data);
         Result(Run(new { id = "1", command = "save-job", job = Job }), "1");
-        string[] files = [Scan("1-invoice.png", Invoice), Scan("2-receipt.png", Receipt), Scan("3-bare.png", BareInvoice)];
+        string[] files = [Scan("1-invoice.png", Invoice), Scan("2-receipt.png", Receipt), Scan("3-bare.png", BareInvoice), Scan("4-letter.png", Letter)];
 
         var batch = Result(Run(new { id = "2", command = "process", jobId = "job-1", files, documentTypes = JobTypes }), "2");
 
         var documents = batch.GetProperty("documents").EnumerateArray().OrderBy(document => document.GetProperty("sourceName").GetString()).ToArray();
-        Assert.Equal(["Invoice", "Receipt", "Invoice"], documents.Select(document => document.GetProperty("documentType").GetString()));
+        Assert.Equal(["Invoice", "Receipt", "Invoice", "Unclassified document"], documents.Select(document => document.GetProperty("documentType").GetString()));
         Assert.Equal("R-5531", Fields(documents[1])["Receipt Number"]);
         Assert.Equal("5.30", Fields(documents[1])["Total"]);
         Assert.All(new[] { "Invoice Number", "Invoice Date", "Total" }, name => Assert.Equal("", Fields(documents[2])[name]));
