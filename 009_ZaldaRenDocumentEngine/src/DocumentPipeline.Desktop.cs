@@ -17,6 +17,10 @@ internal sealed partial class DocumentPipeline
             new FocusedRecoveryAdmissionGate(),
             null)
     {
+        // The pool of helper machines (empty until set-helpers names some), proven against this
+        // build and the readers made above, and the transport that sends them work.
+        _helpers = new HelperPool(ProductVersion, _semantic.ReaderIdentity, () => _ocr.RecognizerIdentity);
+        _helperTransport = new HelperHttpTransport(_semantic.ReaderIdentity, expectedRecognizer: () => _ocr.RecognizerIdentity);
     }
 
     /// <summary>
@@ -27,7 +31,10 @@ internal sealed partial class DocumentPipeline
     private static (SemanticExtractionClient Semantic, IPageReader Ocr) DesktopReaders()
     {
         var budget = ResourceBudget.Detect();
-        return (new SemanticExtractionClient(null, null, null, budget.SemanticConcurrency(false)),
+        return (new SemanticExtractionClient(
+                ProvisionedPacks.SemanticModel(SemanticExtractionClient.ModelFileName),
+                ProvisionedPacks.DeliveredSemanticProjector(SemanticExtractionClient.MmprojFileName),
+                null, budget.SemanticConcurrency(false)),
             EngineHostDefaults.LocalPageReader(budget, OcrContract.RequestedProvider));
     }
 }

@@ -167,8 +167,8 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// Builds the teaching view of one stored document JSON. A *TeachingRequested property that
-    /// is absent reads as false; one that is present must be a boolean, otherwise GetBoolean throws.
+    /// Builds the teaching view of one stored document JSON. A *TeachingRequested property is
+    /// left out of the JSON when false (DocumentResult writes it only when set).
     /// </summary>
     private TeachingProjection Project(
         bool active,
@@ -260,11 +260,10 @@ internal sealed partial class DocumentStore : IDisposable
             Requested("boundaryTeachingRequested"),
             ReviewState.HeldOnlyAsUncertain(waitReasons, documentTypeSource));
 
+        bool Requested(string name) => root.TryGetProperty(name, out var flag) && flag.GetBoolean();
+
         // page is only read after firstPage matched, so it is always assigned when this runs.
         bool LineItemEvidenceOnPage(JsonElement item) => EmptyLineItemEvidencePage(item, page);
-
-        // The document's JSON leaves a request out while it is false.
-        bool Requested(string name) => root.TryGetProperty(name, out var requested) && requested.GetBoolean();
     }
 
     private IReadOnlyList<LayoutSnapshotEntry>? TeachingLayouts(
