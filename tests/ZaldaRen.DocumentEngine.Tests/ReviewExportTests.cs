@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SkiaSharp;
 using ZaldaRen.Stubs.CloudStorage;
 
 namespace ZaldaRen.DocumentEngine.Tests;
@@ -10,11 +9,7 @@ public sealed class ReviewExportTests : IDisposable
 {
     private const string Job = "job-inv";
     private readonly string _folder = Directory.CreateTempSubdirectory("zaldaren-review-").FullName;
-    private readonly Dictionary<string, string> _environment = new()
-    {
-        ["ZALDAREN_PADDLE_PYTHON"] = "/usr/bin/python3",
-        ["ZALDAREN_PADDLE_WORKER"] = Path.Combine(EngineProcess.RepoRoot, "stubs", "PaddleOcr", "worker.py"),
-    };
+    private readonly Dictionary<string, string> _environment = new(StandIns.Ocr);
 
     public void Dispose() => Directory.Delete(_folder, true);
 
@@ -273,40 +268,9 @@ public sealed class ReviewExportTests : IDisposable
         return answer.GetProperty("result");
     }
 
-    private string Page(string name, params string[] lines)
-    {
-        var path = Path.Combine(_folder, name);
-        using var bitmap = Draw(lines);
-        using var file = File.Create(path);
-        bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-        return path;
-    }
+    private string Page(string name, params string[] lines) => ScannedPages.Png(Path.Combine(_folder, name), lines);
 
     /// <summary>One source of two pages: a PDF whose pages are drawn images.</summary>
-    private string TwoPagePdf()
-    {
-        var path = Path.Combine(_folder, "two.pdf");
-        using var file = File.Create(path);
-        using var pdf = SKDocument.CreatePdf(file, 150);
-        foreach (var lines in new[] { new[] { "INVOICE", "Crane Tools GmbH", "Invoice No: INV-1", "Page 1 of 2" }, ["Crane Tools GmbH", "Page 2 of 2", "Total: 410.00"] })
-        {
-            using var bitmap = Draw(lines);
-            pdf.BeginPage(612, 792).DrawBitmap(bitmap, new SKRect(0, 0, 612, 792));
-            pdf.EndPage();
-        }
-        pdf.Close();
-        return path;
-    }
-
-    private static SKBitmap Draw(string[] lines)
-    {
-        var bitmap = new SKBitmap(1275, 1650);
-        using var canvas = new SKCanvas(bitmap);
-        canvas.Clear(SKColors.White);
-        using var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 34);
-        using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-        for (var i = 0; i < lines.Length; i++)
-            canvas.DrawText(lines[i], 120, 150 + 60 * i, SKTextAlign.Left, font, ink);
-        return bitmap;
-    }
+    private string TwoPagePdf() => ScannedPages.Pdf(Path.Combine(_folder, "two.pdf"),
+        ["INVOICE", "Crane Tools GmbH", "Invoice No: INV-1", "Page 1 of 2"], ["Crane Tools GmbH", "Page 2 of 2", "Total: 410.00"]);
 }
