@@ -185,8 +185,8 @@ public sealed class ReviewExportTests : IDisposable
                     new JsonObject
                     {
                         ["kind"] = "field-value-correction", ["targetId"] = id + ":Invoice No",
-                        ["beforeJson"] = new JsonObject { ["documentId"] = id, ["field"] = "Invoice No" }.ToJsonString(),
-                        ["afterJson"] = new JsonObject { ["documentId"] = id, ["field"] = "Invoice No", ["document"] = field.DeepClone() }.ToJsonString(),
+                        ["beforeJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = null }.ToJsonString(),
+                        ["afterJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = field.DeepClone() }.ToJsonString(),
                     }),
             }),
         })));
