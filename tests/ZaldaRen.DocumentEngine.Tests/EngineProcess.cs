@@ -12,16 +12,7 @@ internal static class EngineProcess
     public static (int Exit, string Output) Run(string dataRoot, string[] args, string input,
         IReadOnlyDictionary<string, string>? environment = null)
     {
-        var start = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.dll"));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["ZALDAREN_DATA_ROOT"] = dataRoot;
-        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
-        using var engine = Process.Start(start)!;
+        using var engine = Process.Start(StartInfo(dataRoot, args, environment))!;
         var error = engine.StandardError.ReadToEndAsync();
         engine.StandardInput.Write(input);
         engine.StandardInput.Close();
@@ -41,15 +32,7 @@ internal static class EngineProcess
     /// <summary>A running engine on <paramref name="dataRoot"/> that is asked one request at a time.</summary>
     public static Session Start(string dataRoot, IReadOnlyDictionary<string, string>? environment = null)
     {
-        var start = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.dll"));
-        start.Environment["ZALDAREN_DATA_ROOT"] = dataRoot;
-        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
-        var engine = Process.Start(start)!;
+        var engine = Process.Start(StartInfo(dataRoot, [], environment))!;
         engine.ErrorDataReceived += (_, _) => { };
         engine.BeginErrorReadLine();
         return new Session(engine);
@@ -83,6 +66,20 @@ internal static class EngineProcess
             if (!engine.WaitForExit(120_000)) engine.Kill(true);
             engine.Dispose();
         }
+    }
+
+    private static ProcessStartInfo StartInfo(string dataRoot, string[] args, IReadOnlyDictionary<string, string>? environment)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ZaldaRen.DocumentEngine.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment["ZALDAREN_DATA_ROOT"] = dataRoot;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
+        return start;
     }
 
     private static string FindRoot()
