@@ -155,7 +155,7 @@ internal sealed class ContentCentralClient : IDisposable
     internal static string? SafeRequestId(string? requestId)
         => requestId is not null && RequestIdShape.IsMatch(requestId) ? requestId : null;
 
-    private static readonly Regex CodeShape = new("^[a-z0-9][a-z0-9.-]{0,99}$", RegexOptions.CultureInvariant);
+    private static readonly Regex CodeShape = new("^[a-z0-9][a-z0-9._-]{0,99}$", RegexOptions.CultureInvariant);
 
     private static readonly Regex RequestIdShape = new("^[A-Za-z0-9._:-]{1,128}$", RegexOptions.CultureInvariant);
 
