@@ -82,9 +82,15 @@ internal sealed partial class DocumentStore : IDisposable
         }
         var matchedPages = new HashSet<string>(StringComparer.Ordinal);
         var sealedRevisions = new Dictionary<string, DocumentResult>(StringComparer.Ordinal);
+        var restorer = new ConfirmedRevisionRestorer
+        {
+            previousByPages = previousByPages, matchedPages = matchedPages, confirmationFingerprints = confirmationFingerprints!,
+            sealedRevisions = sealedRevisions, protection = protection!, confirmationJob = confirmationJob!, store = this,
+        };
         // Every reprocessed document is matched to the prior read by its page key. A match keeps
-        // the prior Id and Owner and carries over the preserved rulings. Without a match the
-        // document gets a fresh Id and no owner, so it can never inherit reviewed work.
+        // the prior Id and Owner, what the operator reviewed on it, and the preserved rulings.
+        // Without a match the document gets a fresh Id and no owner, so it can never inherit
+        // reviewed work.
         var readDocuments = reprocessed.Documents.Select(current =>
         {
             var matched = previousByPages.TryGetValue(DocumentPageKey(current), out var candidate);
@@ -92,7 +98,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 matchedPages.Add(DocumentPageKey(candidate));
             }
-            var preserved = matched ? PreserveReadRulings(candidate!, current) : current;
+            var preserved = matched ? PreserveReadRulings(candidate!, restorer.RestoreReviewedDocument(current)) : current;
             var revision = preserved with
             {
                 Id = matched ? candidate!.Id : Guid.NewGuid().ToString("N"),
@@ -166,6 +172,9 @@ internal sealed partial class DocumentStore : IDisposable
             throw;
         }
         using var confirmationProofs = new DocumentConfirmationProofSet(confirmationProofList);
+        restorer.confirmationProofs = confirmationProofs;
+        // Each document is then confirmed as a whole again only where its confirmation proof still
+        // matches it and seals the recorded confirmation.
         readDocuments = readDocuments.Select(document =>
         {
             var matched = previousByPages.TryGetValue(DocumentPageKey(document), out var prior);
@@ -180,9 +189,9 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 ReviewedRowsSealed = document.ReviewedRowsSealed && !contentChanged,
                 ReviewedRowsSealedForJobHash = document.ReviewedRowsSealed && !contentChanged ? document.ReviewedRowsSealedForJobHash : null,
-                ReviewedRows = document.ReviewedRowsSealed && !contentChanged ? document.ReviewedRows : Array.Empty<DocumentReviewedRow>()
+                ReviewedRows = document.ReviewedRowsSealed && !contentChanged ? document.ReviewedRows : null
             };
-        }).ToList();
+        }).Select(restorer.ApplyConfirmationSeal).ToList();
         var confirmed = reprocessed with { BatchId = previous.BatchId, Documents = readDocuments };
         string[]? readFailed = null;
         // The failure list is computed only when Ids and page keys line up one-to-one and in the
