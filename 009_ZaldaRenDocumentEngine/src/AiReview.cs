@@ -1316,8 +1316,8 @@ internal static partial class AiReview
                             new CorrectionInput(
                                 "field-value-correction",
                                 $"{current.Id}:{configured.Name}",
-                                Serialize(new { documentId = current.Id, field = configured.Name, document = existing }),
-                                Serialize(new { documentId = current.Id, field = configured.Name, document = corrected }),
+                                Serialize(new { documentId = current.Id, fieldName = configured.Name, field = existing }),
+                                Serialize(new { documentId = current.Id, fieldName = configured.Name, field = corrected }),
                                 Meta(new System.Text.Json.Nodes.JsonObject
                                 {
                                     ["fieldKind"] = configured.Kind,
@@ -1436,8 +1436,8 @@ internal static partial class AiReview
                 new CorrectionInput(
                     "field-value-verified",
                     $"{current.Id}:{field.Name}",
-                    Serialize(new { documentId = current.Id, field = field.Name, document = field }),
-                    Serialize(new { documentId = current.Id, field = field.Name, document = verified }),
+                    Serialize(new { documentId = current.Id, fieldName = field.Name, field }),
+                    Serialize(new { documentId = current.Id, fieldName = field.Name, field = verified }),
                     Meta(new System.Text.Json.Nodes.JsonObject
                     {
                         ["fieldKind"] = field.FieldKind,
@@ -2023,8 +2023,8 @@ internal static partial class AiReview
             Add(new CorrectionInput(
                 "field-value-correction",
                 $"{Current.Id}:{configured.Name}",
-                Serialize(new { documentId = Current.Id, field = configured.Name, document = existing }),
-                Serialize(new { documentId = Current.Id, field = configured.Name, document = next }),
+                Serialize(new { documentId = Current.Id, fieldName = configured.Name, field = existing }),
+                Serialize(new { documentId = Current.Id, fieldName = configured.Name, field = next }),
                 Meta(basis, new System.Text.Json.Nodes.JsonObject
                 {
                     ["fieldKind"] = configured.Kind,
