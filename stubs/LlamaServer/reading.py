@@ -279,6 +279,9 @@ class Filler:
             if not self.context.documents:
                 return bool(re.search(r"^[A-Z ]*COLUMN[A-Z ]*\n\s*1\.", self.context.prompt, re.M))
             return any(text.table()[1] for text in self.context.documents)
+        if "complete" in lowered:
+            # The pages are one complete document when none after the first opens another.
+            return not any(self.starts(page) for page in self.context.pages[1:])
         return False
 
     def array(self, schema, path, text):
