@@ -42,11 +42,13 @@ internal sealed partial class DocumentPipeline
             };
         }
         var read = ocr.GetAwaiter().GetResult();
+        var (pixelWidth, pixelHeight) = PageGeometry.PixelSizeOrNone(imagePath);
         return new PageResult(pageNumber, imagePath, read.Text, read.Confidence, read.Engine, read.OrientationDegrees,
             read.ElapsedMilliseconds, read.Lines, read.Words, barcodes.Barcodes,
             BarcodeElapsedMilliseconds: barcodes.ElapsedMilliseconds, OrientationConfidence: read.OrientationConfidence,
             Blank: read.Blank, OcrProfile: read.OcrProfile, OcrAlternatives: read.OcrAlternatives,
-            OcrRecovery: read.OcrRecovery, OrientationUnchecked: read.OrientationUnchecked);
+            OcrRecovery: read.OcrRecovery, OrientationUnchecked: read.OrientationUnchecked,
+            PixelWidth: pixelWidth, PixelHeight: pixelHeight);
     }
 
     /// <summary>The page's text read again, its barcodes kept as they were: the confirming read of a turn.</summary>

@@ -47,6 +47,13 @@ internal static class PageGeometry
         else File.Delete(SidecarPath(toImage));
     }
 
+    /// <summary>The image's pixel size, which its page's word boxes are measured in; none when it is no image.</summary>
+    internal static (int Width, int Height) PixelSizeOrNone(string imagePath)
+    {
+        using var codec = File.Exists(imagePath) ? SKCodec.Create(imagePath) : null;
+        return codec is null ? (0, 0) : (codec.Info.Width, codec.Info.Height);
+    }
+
     private static (int Width, int Height) PixelSize(string imagePath)
     {
         using var codec = SKCodec.Create(imagePath)
