@@ -14,7 +14,8 @@ internal static class StandIns
 
     /// <summary>The field readers' stand-ins: the fast field reader's worker (stubs/FastScalar) with its interpreter
     /// (a real file, not a link) and model folder, and the lab switch. The semantic reader's stand-in is laid as a
-    /// provisioned pack by stubs/LlamaServer/lay-pack.py.</summary>
+    /// provisioned pack by stubs/LlamaServer/lay-pack.py; the supplemental table worker's (stubs/TableEvidence) is laid beside
+    /// the engine by its build and runs on the fast field reader's interpreter.</summary>
     public static IReadOnlyDictionary<string, string> Readers { get; } = new Dictionary<string, string>
     {
         ["ZALDAREN_FAST_EXTRACTION_PYTHON"] = File.ResolveLinkTarget(OnPath("python3"), true)?.FullName ?? OnPath("python3"),
