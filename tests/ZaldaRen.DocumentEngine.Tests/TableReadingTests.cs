@@ -1,0 +1,78 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ZaldaRen.DocumentEngine.Tests;
+
+/// <summary>
+/// A document type's line items read by the fast readers through the built engine: the table rows proposed by the
+/// supplemental table worker's stand-in (stubs/TableEvidence, laid beside the engine by its build), the fields by the
+/// fast field reader's stand-in, pages read by the OCR stand-in (StandIns).
+/// </summary>
+public sealed class TableReadingTests : IDisposable
+{
+    private const string Job = "job-lines";
+    private readonly string _folder = Directory.CreateTempSubdirectory("zaldaren-tables-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void ProcessReadsTheLineItemRowsThatBatchDocumentShows()
+    {
+        using var engine = EngineProcess.Start(Path.Combine(_folder, "data"), StandIns.Ocr.Concat(StandIns.Readers).ToDictionary());
+        Result(engine.Ask(SaveJob()));
+        var page = ScannedPages.Png(Path.Combine(_folder, "invoice.png"), "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-7",
+            "Description Qty Unit Price Amount", "Copy paper A4 10 4.50 45.00", "Toner cartridge 2 38.00 76.00",
+            "Stapler 1 12.00 12.00", "Total: 133.00");
+        var read = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "process", ["jobId"] = Job, ["files"] = new JsonArray(page),
+            ["documentTypes"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "dt-invoice", ["name"] = "Invoice", ["schemaVersion"] = 1,
+                ["fields"] = new JsonArray(new JsonObject { ["id"] = "f-number", ["name"] = "Invoice No", ["kind"] = "text" },
+                    new JsonObject { ["id"] = "f-lines", ["name"] = "Line Items", ["kind"] = "line-items" }),
+            }),
+        }));
+
+        var shown = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "batch-document", ["jobId"] = Job, ["batchId"] = read.GetProperty("batchId").GetString(),
+            ["documentId"] = read.GetProperty("documents")[0].GetProperty("id").GetString(),
+        }));
+        var rows = shown.GetProperty("lineItems").EnumerateArray().ToArray();
+        Assert.Equal(["Copy paper A4", "Toner cartridge", "Stapler"], rows.Select(row => row.GetProperty("description").GetString()));
+        Assert.Equal([10m, 2m, 1m], rows.Select(row => row.GetProperty("quantity").GetDecimal()));
+        Assert.Equal([4.50m, 38.00m, 12.00m], rows.Select(row => row.GetProperty("unitPrice").GetDecimal()));
+        Assert.Equal([45.00m, 76.00m, 12.00m], rows.Select(row => row.GetProperty("amount").GetDecimal()));
+    }
+
+    private static JsonObject SaveJob()
+    {
+        JsonObject Field(string id, string name, string kind, int position) => new()
+        {
+            ["id"] = id, ["name"] = name, ["semanticId"] = id, ["kind"] = kind, ["required"] = false, ["readText"] = true,
+            ["readBarcode"] = false, ["description"] = name, ["multiple"] = false, ["position"] = position,
+        };
+        return new JsonObject
+        {
+            ["command"] = "save-job",
+            ["job"] = new JsonObject
+            {
+                ["id"] = Job, ["name"] = "Invoices", ["description"] = "Supplier invoices", ["accent"] = "blue", ["bootstrapMode"] = "manual",
+                ["status"] = "active", ["schemaVersion"] = 1, ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
+                ["documentTypes"] = new JsonArray(new JsonObject
+                {
+                    ["id"] = "dt-invoice", ["name"] = "Invoice", ["semanticId"] = "invoice", ["description"] = "A supplier invoice",
+                    ["status"] = "active", ["schemaVersion"] = 1, ["position"] = 0,
+                    ["fields"] = new JsonArray(Field("f-number", "Invoice No", "text", 0), Field("f-lines", "Line Items", "line-items", 1)),
+                }),
+            },
+        };
+    }
+
+    private static JsonElement Result(JsonElement answer)
+    {
+        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.GetRawText());
+        return answer.GetProperty("result");
+    }
+}
