@@ -1,8 +1,9 @@
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>The store's base tables, in their plainest working form: each table holds the columns
-/// the store's own statements read and write, the keys their ON CONFLICT and OR IGNORE clauses name,
-/// and a document's page rows going with its row (nothing else deletes them). The
+/// the store's own statements read and write, the keys their ON CONFLICT, OR IGNORE and OR REPLACE
+/// clauses name or rely on (a row's identity as the statement's lookups, deletes and readers take
+/// it), and a document's page rows going with its row (nothing else deletes them). The
 /// tables, views, columns and per-document indexes that later versions added are made by their own
 /// Ensure steps at startup.</summary>
 internal sealed partial class DocumentStore
@@ -128,7 +129,8 @@ internal sealed partial class DocumentStore
             right_page_number,
             verification_source,
             verified_at,
-            verified_start
+            verified_start,
+            UNIQUE (job_id, batch_id, right_page_number)
         );
         CREATE TABLE IF NOT EXISTS confirmation_review_rebases (
             batch_id,
@@ -240,7 +242,8 @@ internal sealed partial class DocumentStore
             column_name,
             data_table_id,
             key_generation,
-            value_kind
+            value_kind,
+            UNIQUE (data_table_id, column_name)
         );
         CREATE TABLE IF NOT EXISTS data_table_column_keys (
             code_confusion_key,
@@ -252,7 +255,8 @@ internal sealed partial class DocumentStore
             name_exact_key,
             name_strict_key,
             raw_value,
-            row_number
+            row_number,
+            UNIQUE (data_table_id, column_name, row_number)
         );
         CREATE TABLE IF NOT EXISTS data_table_rows (
             data_table_id,
@@ -355,7 +359,8 @@ internal sealed partial class DocumentStore
             batch_id,
             document_id,
             job_id,
-            type_id
+            type_id,
+            UNIQUE (job_id, batch_id, document_id)
         );
         CREATE TABLE IF NOT EXISTS engine_migrations (
             completed_at,
@@ -482,7 +487,8 @@ internal sealed partial class DocumentStore
             document_type,
             field_name,
             job_id,
-            shape
+            shape,
+            UNIQUE (job_id, document_type, field_name, shape)
         );
         CREATE TABLE IF NOT EXISTS inherited_fast_reader_readings (
             answers,
@@ -502,7 +508,8 @@ internal sealed partial class DocumentStore
             job_id,
             layout_id,
             strategy,
-            value_line_count
+            value_line_count,
+            UNIQUE (job_id, layout_id, field_name)
         );
         CREATE TABLE IF NOT EXISTS inherited_layout_numeric_table_maps (
             amount_from_right,
@@ -516,7 +523,8 @@ internal sealed partial class DocumentStore
             refused_rows,
             renderer_version,
             supporting_rows,
-            unit_price_from_right
+            unit_price_from_right,
+            UNIQUE (job_id, layout_id)
         );
         CREATE TABLE IF NOT EXISTS inherited_layout_table_maps (
             built_from,
@@ -527,7 +535,8 @@ internal sealed partial class DocumentStore
             imported_at,
             job_id,
             layout_id,
-            renderer_version
+            renderer_version,
+            UNIQUE (job_id, layout_id)
         );
         CREATE TABLE IF NOT EXISTS inherited_layouts (
             distinguishing_json,
@@ -541,7 +550,8 @@ internal sealed partial class DocumentStore
             marks_json,
             member_types_json,
             origin_job,
-            separating_json
+            separating_json,
+            UNIQUE (job_id, layout_id)
         );
         CREATE TABLE IF NOT EXISTS inherited_reader_comparisons (
             document_type,
@@ -567,7 +577,8 @@ internal sealed partial class DocumentStore
             recurring_continuation_similarity,
             recurring_start_margin,
             recurring_start_similarity,
-            summary
+            summary,
+            UNIQUE (job_id, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_destination_bindings (
             batch_id,
@@ -686,7 +697,8 @@ internal sealed partial class DocumentStore
             origin_json,
             origins_json,
             source_key,
-            state
+            state,
+            UNIQUE (job_id, identity)
         );
         CREATE TABLE IF NOT EXISTS job_imports (
             import_token,
@@ -757,7 +769,8 @@ internal sealed partial class DocumentStore
             marks,
             score_floor,
             summary,
-            type_floor
+            type_floor,
+            UNIQUE (job_id, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_learning_capability (
             evidence_key,
@@ -769,7 +782,8 @@ internal sealed partial class DocumentStore
             assigned_at,
             job_id,
             slice,
-            source_key
+            source_key,
+            UNIQUE (job_id, source_key)
         );
         CREATE TABLE IF NOT EXISTS job_list_agreement_tuning (
             adopted_at,
@@ -783,7 +797,8 @@ internal sealed partial class DocumentStore
             put_right,
             state,
             summary,
-            turned_wrong
+            turned_wrong,
+            UNIQUE (job_id, document_type, field_name, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_list_on_page_tuning (
             adopted_at,
@@ -800,7 +815,8 @@ internal sealed partial class DocumentStore
             reach,
             state,
             summary,
-            swapped
+            swapped,
+            UNIQUE (job_id, document_type, field_name, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_own_name_tuning (
             adopted_at,
@@ -815,7 +831,8 @@ internal sealed partial class DocumentStore
             put_right,
             state,
             summary,
-            swapped
+            swapped,
+            UNIQUE (job_id, document_type, field_name, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_schema_versions (
             created_at,
@@ -835,14 +852,16 @@ internal sealed partial class DocumentStore
             search_after,
             search_before,
             source_kind,
-            summary
+            summary,
+            UNIQUE (job_id, source_kind, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_template_origins (
             applied_at,
             file_name,
             job_id,
             origin_json,
-            training_set_json
+            training_set_json,
+            UNIQUE (job_id, applied_at)
         );
         CREATE TABLE IF NOT EXISTS job_type_evidence_tuning (
             adopted_at,
@@ -855,7 +874,8 @@ internal sealed partial class DocumentStore
             signal,
             state,
             summary,
-            turned_wrong
+            turned_wrong,
+            UNIQUE (job_id, signal, document_type, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_type_tuning (
             adopted_at,
@@ -869,7 +889,8 @@ internal sealed partial class DocumentStore
             matching_cues_needed,
             stability_share,
             summary,
-            winning_margin
+            winning_margin,
+            UNIQUE (job_id, adopted_at)
         );
         CREATE TABLE IF NOT EXISTS job_work_cleanup_queue (
             attempt_count,
@@ -910,7 +931,8 @@ internal sealed partial class DocumentStore
             job_id,
             layout_id,
             strategy,
-            value_line_count
+            value_line_count,
+            UNIQUE (job_id, layout_id, field_name)
         );
         CREATE TABLE IF NOT EXISTS layout_index_cache (
             algorithm,
@@ -1088,7 +1110,8 @@ internal sealed partial class DocumentStore
             regressions,
             result_json,
             schema_key,
-            session_id
+            session_id,
+            UNIQUE (job_id, document_type, field_name, evidence_key, schema_key)
         );
         CREATE TABLE IF NOT EXISTS learning_field_validation_documents (
             document_id,
@@ -1235,7 +1258,8 @@ internal sealed partial class DocumentStore
             job_id,
             page_json,
             result_json,
-            training_type_id
+            training_type_id,
+            UNIQUE (job_id, example_id)
         );
         CREATE TABLE IF NOT EXISTS lookup_rule_returns (
             column_name,
@@ -1267,13 +1291,15 @@ internal sealed partial class DocumentStore
         CREATE VIRTUAL TABLE IF NOT EXISTS page_search USING fts5(batch_id, document_id, job_id, page_number, page_text, source_name);
         CREATE TABLE IF NOT EXISTS page_search_mapped_batches (
             batch_id,
-            job_id
+            job_id,
+            UNIQUE (batch_id)
         );
         CREATE TABLE IF NOT EXISTS page_search_rowids (
             batch_id,
             document_id,
             job_id,
-            search_rowid
+            search_rowid,
+            UNIQUE (batch_id, document_id, search_rowid)
         );
         CREATE TABLE IF NOT EXISTS pending_pages (
             batch_id,
@@ -1379,7 +1405,8 @@ internal sealed partial class DocumentStore
             page_evidence_hash,
             predicted_rows_json,
             schema_version,
-            type_id
+            type_id,
+            UNIQUE (job_id, batch_id, document_id)
         );
         CREATE TABLE IF NOT EXISTS wave_journal (
             acquisition_id,
