@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ZaldaRen.Stubs.CloudStorage;
+using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -152,94 +153,21 @@ public sealed class ReviewExportTests : IDisposable
 
     private EngineProcess.Session Start() => EngineProcess.Start(Path.Combine(_folder, "data"), _environment);
 
-    /// <summary>A page read, given the job's type and an invoice number by correction, then confirmed as a whole.</summary>
+    /// <summary>The job saved, and its invoice page read, given its number by correction and confirmed as a whole.</summary>
     private (string Batch, string Document) ConfirmedInvoice(EngineProcess.Session engine, string number)
     {
         Result(engine.Ask(SaveJob()));
-        var read = Result(engine.Ask(new JsonObject
-        {
-            ["command"] = "process", ["jobId"] = Job,
-            ["files"] = new JsonArray(Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: " + number, "Total: 1,234.50")),
-        }));
-        var batch = read.GetProperty("batchId").GetString()!;
-        var document = JsonNode.Parse(read.GetProperty("documents")[0].GetRawText())!.AsObject();
-        var id = document["id"]!.GetValue<string>();
-        var before = document.ToJsonString();
-        document["documentType"] = "Invoice";
-        document["documentTypeId"] = "dt-invoice";
-        document["documentTypeSchemaVersion"] = 1;
-        document["documentTypeVerified"] = true;
-        var field = new JsonObject
-        {
-            ["name"] = "Invoice No", ["value"] = number, ["confidence"] = 1, ["source"] = "operator", ["needsReview"] = false,
-            ["evidencePageNumber"] = 1, ["verified"] = true, ["fieldId"] = "f-number", ["fieldKind"] = "text",
-        };
-        document["fields"] = new JsonArray(field);
-        Result(engine.Ask(Request("save-document-corrections", batch, null, new JsonObject
-        {
-            ["correctionEntries"] = new JsonArray(new JsonObject
-            {
-                ["document"] = document,
-                ["corrections"] = new JsonArray(
-                    new JsonObject { ["kind"] = "document-type-correction", ["targetId"] = id, ["beforeJson"] = before, ["afterJson"] = "{\"type\":\"Invoice\",\"verifiedDocument\":true}" },
-                    new JsonObject
-                    {
-                        ["kind"] = "field-value-correction", ["targetId"] = id + ":Invoice No",
-                        ["beforeJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = null }.ToJsonString(),
-                        ["afterJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = field.DeepClone() }.ToJsonString(),
-                    }),
-            }),
-        })));
-        var stored = Result(engine.Ask(Request("batch-document", batch, id)));
-        Result(engine.Ask(Request("save-document-correction", batch, null, new JsonObject
-        {
-            ["document"] = JsonNode.Parse(stored.GetRawText()), ["correction"] = Confirmation(id),
-        })));
-        return (batch, id);
+        return ReadCorrectedAndConfirmed(engine, Job,
+            Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: " + number, "Total: 1,234.50"), number);
     }
 
-    private static JsonObject Confirmation(string id) => new()
-    {
-        ["kind"] = "document-confirmed", ["targetId"] = id, ["beforeJson"] = $"{{\"id\":\"{id}\"}}", ["afterJson"] = $"{{\"id\":\"{id}\"}}",
-        ["metadataJson"] = "{\"confirmedWithDocument\":true}",
-    };
-
-    private static JsonObject Request(string command, string batch, string? document, JsonObject? more = null)
-    {
-        var request = more ?? new JsonObject();
-        request["command"] = command;
-        request["jobId"] = Job;
-        request["batchId"] = batch;
-        if (document is not null) request["documentId"] = document;
-        return request;
-    }
+    private static JsonObject Request(string command, string batch, string? document, JsonObject? more = null) =>
+        InvoiceJob.Request(Job, command, batch, document, more);
 
     private static JsonObject Cloud(string command, JsonObject? cloudExport) =>
         new() { ["command"] = command, ["jobId"] = Job, ["cloudExport"] = cloudExport };
 
-    private static JsonObject SaveJob()
-    {
-        JsonObject Field(string id, string name, string kind, int position) => new()
-        {
-            ["id"] = id, ["name"] = name, ["semanticId"] = id, ["kind"] = kind, ["required"] = false, ["readText"] = true,
-            ["readBarcode"] = false, ["description"] = name, ["multiple"] = false, ["position"] = position,
-        };
-        return new JsonObject
-        {
-            ["command"] = "save-job",
-            ["job"] = new JsonObject
-            {
-                ["id"] = Job, ["name"] = "Invoices", ["description"] = "Supplier invoices", ["accent"] = "blue", ["bootstrapMode"] = "manual",
-                ["status"] = "active", ["schemaVersion"] = 1, ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
-                ["documentTypes"] = new JsonArray(new JsonObject
-                {
-                    ["id"] = "dt-invoice", ["name"] = "Invoice", ["semanticId"] = "invoice", ["description"] = "A supplier invoice",
-                    ["status"] = "active", ["schemaVersion"] = 1, ["position"] = 0,
-                    ["fields"] = new JsonArray(Field("f-number", "Invoice No", "text", 0), Field("f-total", "Total", "amount", 1)),
-                }),
-            },
-        };
-    }
+    private static JsonObject SaveJob() => Save(Job, [Field("f-number", "Invoice No", "text", 0), Field("f-total", "Total", "amount", 1)]);
 
     /// <summary>A folder destination filing each invoice as Invoice/&lt;its number&gt;.</summary>
     private static JsonObject ExportConfiguration(string folder) => new()
@@ -261,12 +189,6 @@ public sealed class ReviewExportTests : IDisposable
             ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
         },
     };
-
-    private static JsonElement Result(JsonElement answer)
-    {
-        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.GetRawText());
-        return answer.GetProperty("result");
-    }
 
     private string Page(string name, params string[] lines) => ScannedPages.Png(Path.Combine(_folder, name), lines);
 

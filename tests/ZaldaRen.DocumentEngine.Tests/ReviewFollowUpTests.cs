@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -19,49 +20,8 @@ public sealed class ReviewFollowUpTests : IDisposable
     {
         using var engine = Start(StandIns.Ocr);
         Result(engine.Ask(SaveJob(false, null)));
-        var read = Result(engine.Ask(new JsonObject
-        {
-            ["command"] = "process", ["jobId"] = Job,
-            ["files"] = new JsonArray(Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-1000", "Total: 1,234.50")),
-        }));
-        var batch = read.GetProperty("batchId").GetString()!;
-        var document = JsonNode.Parse(read.GetProperty("documents")[0].GetRawText())!.AsObject();
-        var id = document["id"]!.GetValue<string>();
-        var before = document.ToJsonString();
-        document["documentType"] = "Invoice";
-        document["documentTypeId"] = "dt-invoice";
-        document["documentTypeSchemaVersion"] = 1;
-        document["documentTypeVerified"] = true;
-        var field = new JsonObject
-        {
-            ["name"] = "Invoice No", ["value"] = "INV-1001", ["confidence"] = 1, ["source"] = "operator", ["needsReview"] = false,
-            ["evidencePageNumber"] = 1, ["verified"] = true, ["fieldId"] = "f-number", ["fieldKind"] = "text",
-        };
-        document["fields"] = new JsonArray(field);
-        Result(engine.Ask(Request("save-document-corrections", batch, null, new JsonObject
-        {
-            ["correctionEntries"] = new JsonArray(new JsonObject
-            {
-                ["document"] = document,
-                ["corrections"] = new JsonArray(
-                    new JsonObject { ["kind"] = "document-type-correction", ["targetId"] = id, ["beforeJson"] = before, ["afterJson"] = "{\"type\":\"Invoice\",\"verifiedDocument\":true}" },
-                    new JsonObject
-                    {
-                        ["kind"] = "field-value-correction", ["targetId"] = id + ":Invoice No",
-                        ["beforeJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = null }.ToJsonString(),
-                        ["afterJson"] = new JsonObject { ["documentId"] = id, ["fieldName"] = "Invoice No", ["field"] = field.DeepClone() }.ToJsonString(),
-                    }),
-            }),
-        })));
-        Result(engine.Ask(Request("save-document-correction", batch, null, new JsonObject
-        {
-            ["document"] = JsonNode.Parse(Result(engine.Ask(Request("batch-document", batch, id))).GetRawText()),
-            ["correction"] = new JsonObject
-            {
-                ["kind"] = "document-confirmed", ["targetId"] = id, ["beforeJson"] = $"{{\"id\":\"{id}\"}}", ["afterJson"] = $"{{\"id\":\"{id}\"}}",
-                ["metadataJson"] = "{\"confirmedWithDocument\":true}",
-            },
-        })));
+        var (batch, id) = ReadCorrectedAndConfirmed(engine, Job,
+            Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-1000", "Total: 1,234.50"), "INV-1001");
 
         Result(engine.Ask(Request("reprocess-reviewed", batch, null)));
 
@@ -141,39 +101,13 @@ public sealed class ReviewFollowUpTests : IDisposable
     private EngineProcess.Session Start(IReadOnlyDictionary<string, string> environment) =>
         EngineProcess.Start(Path.Combine(_folder, "data"), environment);
 
-    private static JsonObject Request(string command, string batch, string? document, JsonObject? more = null)
-    {
-        var request = more ?? new JsonObject();
-        request["command"] = command;
-        request["jobId"] = Job;
-        request["batchId"] = batch;
-        if (document is not null) request["documentId"] = document;
-        return request;
-    }
+    private static JsonObject Request(string command, string batch, string? document, JsonObject? more = null) =>
+        InvoiceJob.Request(Job, command, batch, document, more);
 
     /// <summary>The job's Invoice type, with or without a table of line items; reviewed by the AI reviewer when a mode is given.</summary>
-    private static JsonObject SaveJob(bool table, string? processingMode)
-    {
-        JsonObject Field(string id, string name, string kind, int position) => new()
-        {
-            ["id"] = id, ["name"] = name, ["semanticId"] = id, ["kind"] = kind, ["required"] = false, ["readText"] = true,
-            ["readBarcode"] = false, ["description"] = name, ["multiple"] = false, ["position"] = position,
-        };
-        var job = new JsonObject
-        {
-            ["id"] = Job, ["name"] = "Invoices", ["description"] = "Supplier invoices", ["accent"] = "blue", ["bootstrapMode"] = "manual",
-            ["status"] = "active", ["schemaVersion"] = 1, ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
-            ["documentTypes"] = new JsonArray(new JsonObject
-            {
-                ["id"] = "dt-invoice", ["name"] = "Invoice", ["semanticId"] = "invoice", ["description"] = "A supplier invoice",
-                ["status"] = "active", ["schemaVersion"] = 1, ["position"] = 0,
-                ["fields"] = new JsonArray([Field("f-number", "Invoice No", "text", 0), Field("f-total", "Total", "amount", 1),
-                    .. table ? [Field("f-lines", "Line Items", "line-items", 2)] : Array.Empty<JsonObject>()]),
-            }),
-        };
-        if (processingMode is not null) job["reviewPolicy"] = new JsonObject { ["processingMode"] = processingMode };
-        return new JsonObject { ["command"] = "save-job", ["job"] = job };
-    }
+    private static JsonObject SaveJob(bool table, string? processingMode) => Save(Job,
+        [Field("f-number", "Invoice No", "text", 0), Field("f-total", "Total", "amount", 1),
+            .. table ? [Field("f-lines", "Line Items", "line-items", 2)] : Array.Empty<JsonObject>()], processingMode);
 
     /// <summary>The job's type as the desktop hands it to <c>process</c>.</summary>
     private static JsonArray Types(bool table) => [new JsonObject
@@ -189,12 +123,6 @@ public sealed class ReviewFollowUpTests : IDisposable
 
     private static bool[] Verified(JsonElement document) => [.. document.GetProperty("lineItems").EnumerateArray()
         .Select(row => row.TryGetProperty("verified", out var verified) && verified.GetBoolean())];
-
-    private static JsonElement Result(JsonElement answer)
-    {
-        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.GetRawText());
-        return answer.GetProperty("result");
-    }
 
     private string Page(string name, params string[] lines) => ScannedPages.Png(Path.Combine(_folder, name), lines);
 }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
+using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -115,38 +116,8 @@ public sealed class StoreKeysTests : IDisposable
         return rows;
     }
 
-    private static JsonObject SaveJob() => new()
-    {
-        ["command"] = "save-job",
-        ["job"] = new JsonObject
-        {
-            ["id"] = Job, ["name"] = "Invoices", ["description"] = "Supplier invoices", ["accent"] = "blue", ["bootstrapMode"] = "manual",
-            ["status"] = "active", ["schemaVersion"] = 1, ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
-            ["documentTypes"] = new JsonArray(new JsonObject
-            {
-                ["id"] = "dt-invoice", ["name"] = "Invoice", ["semanticId"] = "invoice", ["description"] = "A supplier invoice",
-                ["status"] = "active", ["schemaVersion"] = 1, ["position"] = 0,
-                ["fields"] = new JsonArray(new JsonObject
-                {
-                    ["id"] = "f-number", ["name"] = "Invoice No", ["semanticId"] = "invoice_number", ["kind"] = "text", ["required"] = false,
-                    ["readText"] = true, ["readBarcode"] = false, ["description"] = "Invoice No", ["multiple"] = false, ["position"] = 0,
-                }),
-            }),
-        },
-    };
+    private static JsonObject SaveJob() => Save(Job, [Field("f-number", "Invoice No", "text", 0)]);
 
-    private static JsonObject Request(string command, string batch, string document, JsonObject more)
-    {
-        more["command"] = command;
-        more["jobId"] = Job;
-        more["batchId"] = batch;
-        more["documentId"] = document;
-        return more;
-    }
-
-    private static JsonElement Result(JsonElement answer)
-    {
-        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.GetRawText());
-        return answer.GetProperty("result");
-    }
+    private static JsonObject Request(string command, string batch, string document, JsonObject more) =>
+        InvoiceJob.Request(Job, command, batch, document, more);
 }

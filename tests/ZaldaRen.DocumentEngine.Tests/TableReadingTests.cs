@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -46,33 +47,6 @@ public sealed class TableReadingTests : IDisposable
         Assert.Equal([45.00m, 76.00m, 12.00m], rows.Select(row => row.GetProperty("amount").GetDecimal()));
     }
 
-    private static JsonObject SaveJob()
-    {
-        JsonObject Field(string id, string name, string kind, int position) => new()
-        {
-            ["id"] = id, ["name"] = name, ["semanticId"] = id, ["kind"] = kind, ["required"] = false, ["readText"] = true,
-            ["readBarcode"] = false, ["description"] = name, ["multiple"] = false, ["position"] = position,
-        };
-        return new JsonObject
-        {
-            ["command"] = "save-job",
-            ["job"] = new JsonObject
-            {
-                ["id"] = Job, ["name"] = "Invoices", ["description"] = "Supplier invoices", ["accent"] = "blue", ["bootstrapMode"] = "manual",
-                ["status"] = "active", ["schemaVersion"] = 1, ["createdAt"] = "2024-01-01T00:00:00Z", ["updatedAt"] = "2024-01-01T00:00:00Z",
-                ["documentTypes"] = new JsonArray(new JsonObject
-                {
-                    ["id"] = "dt-invoice", ["name"] = "Invoice", ["semanticId"] = "invoice", ["description"] = "A supplier invoice",
-                    ["status"] = "active", ["schemaVersion"] = 1, ["position"] = 0,
-                    ["fields"] = new JsonArray(Field("f-number", "Invoice No", "text", 0), Field("f-lines", "Line Items", "line-items", 1)),
-                }),
-            },
-        };
-    }
-
-    private static JsonElement Result(JsonElement answer)
-    {
-        Assert.True(answer.GetProperty("ok").GetBoolean(), answer.GetRawText());
-        return answer.GetProperty("result");
-    }
+    private static JsonObject SaveJob() =>
+        Save(Job, [Field("f-number", "Invoice No", "text", 0), Field("f-lines", "Line Items", "line-items", 1)]);
 }
