@@ -288,6 +288,9 @@ class Filler:
         name = path[-1] if path else ""
         items = schema.get("items") or {}
         low, high = schema.get("minItems", 0), schema.get("maxItems", 10 ** 6)
+        if "prefixItems" in schema:
+            # A fixed sequence (a lone field's file name: the field, then the type): each place filled by its own schema.
+            return [self.fill(slot, path + ["[]"], text) for slot in schema["prefixItems"]][:high]
         if name == "pages":
             values = [self.fill(items, path + ["[]"], page) for page in self.context.pages]
             for number, value in zip(range(len(values)), values):

@@ -137,6 +137,20 @@ public sealed class FieldReadingTests : IDisposable
         Assert.Equal(["fi1", "fi2"], invoiceName);
     }
 
+    [Fact]
+    public void SuggestFilingPlanFilesATypeOfASingleFieldToo()
+    {
+        LayPacks(_data);
+        Result(Run(new { id = "1", command = "save-job", job = JobOf(
+            JobType("t-invoice", "Invoice", 0, ("i1", "Invoice Number", "text"), ("i2", "Invoice Date", "date"), ("i3", "Total", "currency"), ("i4", "Supplier", "text")),
+            JobType("t-letter", "Letter", 1, ("l1", "Signed By", "text"))) }), "1");
+
+        var rules = Result(Run(new { id = "2", command = "suggest-filing-plan", jobId = "job-1" }), "2")
+            .GetProperty("plan").GetProperty("rules").EnumerateArray().ToArray();
+
+        Assert.Equal(["t-invoice", "t-letter"], rules.Select(rule => rule.GetProperty("documentTypeId").GetString()));
+    }
+
     /// <summary>Lays the llama-server stand-in and its model as provisioned packs under the data root, with their
     /// receipts, and lists them in the runtime manifest beside the engine.</summary>
     internal static void LayPacks(string dataRoot)
@@ -157,15 +171,15 @@ public sealed class FieldReadingTests : IDisposable
         new { name = "Receipt", fields = new object[] { new { name = "Receipt Number", kind = "text" }, new { name = "Date", kind = "date" }, new { name = "Total", kind = "currency" } } },
     ];
 
-    private static readonly object Job = new
+    private static readonly object Job = JobOf(
+        JobType("t-invoice", "Invoice", 0, ("i1", "Invoice Number", "text"), ("i2", "Invoice Date", "date"), ("i3", "Total", "currency")),
+        JobType("t-receipt", "Receipt", 1, ("r1", "Receipt Number", "text"), ("r2", "Date", "date"), ("r3", "Total", "currency")));
+
+    private static object JobOf(params object[] documentTypes) => new
     {
         id = "job-1", name = "Bookkeeping", description = "Invoices and receipts", accent = "blue", bootstrapMode = "manual",
         status = "active", schemaVersion = 1, createdAt = "2025-01-01T00:00:00Z", updatedAt = "2025-01-01T00:00:00Z",
-        documentTypes = new[]
-        {
-            JobType("t-invoice", "Invoice", 0, ("i1", "Invoice Number", "text"), ("i2", "Invoice Date", "date"), ("i3", "Total", "currency")),
-            JobType("t-receipt", "Receipt", 1, ("r1", "Receipt Number", "text"), ("r2", "Date", "date"), ("r3", "Total", "currency")),
-        }
+        documentTypes
     };
 
     private static object JobType(string id, string name, int position, params (string Id, string Name, string Kind)[] fields) => new
