@@ -1,9 +1,10 @@
 # Stands in for the document-understanding model behind the llama-server stand-in (llama-server.py). It reads
 # what a prompt carries (the documents or pages between "--- DOCUMENT ---", "--- OCR ---" or "--- PAGE n ---"
-# markers, the configured types and fields, numbered candidates, a job's filing profile) and fills the JSON
-# schema the request asks for from it: a document's kind from its printed title, a field's value from the text
-# printed after a label like the field's name, table rows from the lines under a column heading, a page's start
-# from its title. Nothing is fixed: every value comes from the request.
+# markers or under "Page n of m:" lines, the configured types and fields, numbered candidates, a job's filing
+# profile) and fills the JSON schema the request asks for from it: a document's kind from its printed title, a
+# field's value from the text printed after a label like the field's name (in the documents or pages when the
+# prompt marks them, never in the question's examples), table rows from the lines under a column heading, a
+# page's start from its title. Nothing is fixed: every value comes from the request.
 import json
 import re
 import zlib
@@ -16,7 +17,7 @@ SYNONYMS = {"no": "number", "num": "number", "nr": "number", "#": "number", "ref
             "dt": "date", "inv": "invoice", "qty": "quantity"}
 NOT_ROWS = {"total", "subtotal", "tax", "vat", "gst", "paid", "change", "balance", "due", "tender", "discount", "cash",
             "card"}
-MARKER = re.compile(r"^--- (.+?) ---$")
+MARKER = re.compile(r"^--- (.+?) ---$|^Page (\d+) of \d+:$")
 LABEL = re.compile(r"^\s*([^:\n]{1,60}?)\s*(?::|\s#\s*|\t|\s{2,})\s*(.*)$")
 AMOUNT = re.compile(r"[-(]?[$€£¥]?\s?\d{1,3}(?:[,\s]\d{3})*(?:\.\d+)?\)?|[-(]?[$€£¥]?\s?\d+(?:\.\d+)?\)?")
 DATE = re.compile(r"\b(?:\d{1,4}[/.-]\d{1,2}[/.-]\d{1,4}|\d{1,2}\s+[A-Za-z]{3,9}\.?\s+\d{4}|[A-Za-z]{3,9}\.?\s+\d{1,2},?\s+\d{4})\b")
@@ -118,7 +119,7 @@ class Context:
                 if opened is not None and "".join(body).strip():
                     target = self.pages if opened.startswith("PAGE") else self.documents
                     target.append(Text(opened, "\n".join(body)))
-                label = marker.group(1)
+                label = marker.group(1) or "PAGE " + marker.group(2)
                 opened, body = (None if label.startswith("END") else label), []
             elif opened is not None:
                 body.append(line)
