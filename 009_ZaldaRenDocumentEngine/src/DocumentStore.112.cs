@@ -398,7 +398,9 @@ internal sealed partial class DocumentStore : IDisposable
             if (kind == "confirmation-withdrawn")
                 return (root.TryGetProperty("verified", out var verified) || root.TryGetProperty("documentTypeVerified", out verified))
                        && verified.ValueKind == JsonValueKind.True ? "Confirmed" : "Not confirmed";
-            if ((kind is "document-type-correction" or "document-type-verified") && root.TryGetProperty("documentType", out var documentType))
+            // A type correction's new type is written under "type"; its before value is the whole document, under "documentType".
+            if ((kind is "document-type-correction" or "document-type-verified")
+                && (root.TryGetProperty("type", out var documentType) || root.TryGetProperty("documentType", out documentType)))
                 return documentType.GetString();
             if (kind == "line-item-correction" && root.TryGetProperty("row", out var row))
                 return row.ValueKind == JsonValueKind.Object ? LineItemCorrectionText(row) : null;
