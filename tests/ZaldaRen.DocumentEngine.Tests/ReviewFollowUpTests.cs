@@ -5,8 +5,8 @@ using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 namespace ZaldaRen.DocumentEngine.Tests;
 
 /// <summary>
-/// Reviewed work on documents the engine read, through the built engine: a reviewed batch read again, a line-item row
-/// confirmed and withdrawn, and the AI reviewer's confirmations (on the llama-server stand-in laid as its pack).
+/// Reviewed work on documents the engine read, through the built engine: a reviewed batch read again, a type correction
+/// in the corrections list, a line-item row confirmed and withdrawn, and the AI reviewer's confirmations (on the llama-server stand-in laid as its pack).
 /// </summary>
 public sealed class ReviewFollowUpTests : IDisposable
 {
@@ -29,6 +29,18 @@ public sealed class ReviewFollowUpTests : IDisposable
         Assert.True(reread.GetProperty("confirmedAsWhole").GetBoolean());
         Assert.Equal("Invoice", reread.GetProperty("documentType").GetString());
         Assert.Equal("INV-1001", Fields(reread)["Invoice No"]);
+    }
+
+    [Fact]
+    public void ATypeCorrectionIsListedWithItsNewType()
+    {
+        using var engine = Start(StandIns.Ocr);
+        Result(engine.Ask(SaveJob(false, null)));
+        ReadCorrectedAndConfirmed(engine, Job, Page("letter.png", "Dear Mr Smith", "Thank you for your visit last week."), "INV-1");
+
+        var correction = Result(engine.Ask(new JsonObject { ["command"] = "list-operator-corrections", ["jobId"] = Job })).EnumerateArray()
+            .Single(item => item.GetProperty("kind").GetString() == "document-type-correction");
+        Assert.Equal("Invoice", correction.GetProperty("after").GetString());
     }
 
     [Fact]
