@@ -30,7 +30,7 @@ internal sealed partial class DocumentPipeline
                 cancellationToken = cancellationToken,
                 journal = journal,
                 sourceByFile = sources,
-                separationPolicies = run.boundaryTuning.SourceSeparationPolicies ?? new Dictionary<string, string>(),
+                separationPolicies = run.boundaryTuning?.SourceSeparationPolicies ?? new Dictionary<string, string>(),
                 inputByPreview = preparation.Pages.GroupBy(item => item.Page.PreviewPath).ToDictionary(item => item.Key, item => item.First()),
                 understandingProgress = new UnderstandingProgressCounter(),
                 namedBootstrapTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase),
