@@ -187,13 +187,16 @@ internal sealed partial class DocumentStore : IDisposable
                         await System.Threading.Tasks.Task
                             .Delay(TimeSpan.FromMilliseconds(LayoutThinkMilliseconds))
                             .ConfigureAwait(false);
-                        long through;
+                        LayoutLearningState capture;
                         using (Enter(nameof(TryQueueLayoutIndexRebuild) + "#background"))
-                            through = ReadLayoutLearningStateUnlocked(jobId, null).Generation;
+                            capture = ReadLayoutLearningStateUnlocked(jobId, null);
+                        var through = capture.Generation;
                         // A pass that need not be full first tries to absorb the new confirmations,
                         // as RebuildLayoutIndexNow does; the whole job is learned when it cannot.
+                        // Like it, the pass then publishes the generations it caught up.
                         if (admittedForceFull || TryAbsorbConfirmations(jobId) is null)
                             BuildLayoutIndexNow(jobId, confirmationsKey, documentCount);
+                        PublishLayoutLearningState(jobId, capture, capture.MembershipDue, capture.MembershipDue || capture.MapsDue);
                         // Another pass runs only while newer work is owed; declining releases the slot.
                         if (!_layoutRebuilds.ContinueIfOwed(jobId, through, out admittedForceFull))
                         {
