@@ -747,8 +747,9 @@ public sealed partial class CloudExportService : IDisposable
         // window, the discovery point is left where it was, so the next look starts again from the
         // same place. Enqueue skips what is already queued, so reading those pages again adds
         // nothing twice.
-        if (EnqueueExported(destination, from, passStarted).Pages > 1
-            && EnqueueExported(destination, from, passStarted).EarliestSeen is { } earliest
+        var look = EnqueueExported(destination, from, passStarted);
+        if (look.Pages > 1
+            && look.EarliestSeen is { } earliest
             && earliest < passStarted - DiscoveryOverlap)
         {
             _log("discover-moving");
