@@ -528,8 +528,9 @@ INSERT OR IGNORE INTO deliveries(delivery_id, destination_id, job_id, export_id,
     attempts, next_attempt_utc, created_utc, updated_utc)
 SELECT $id, $destination, $job, $export, $label, $exported, $state, 0, $now, $now, $now
 WHERE EXISTS (SELECT 1 FROM all_destinations WHERE destination_id = $destination AND job_id = $job)
-    AND NOT EXISTS (SELECT 1 FROM deliveries p WHERE p.job_id = $job AND p.export_id = $export
-        AND (p.state = $sent OR COALESCE(p.outcome, '') = $unconfirmed));
+    AND ($destination IN (SELECT destination_id FROM route_destinations)
+        OR NOT EXISTS (SELECT 1 FROM deliveries p WHERE p.job_id = $job AND p.export_id = $export
+        AND (p.state = $sent OR COALESCE(p.outcome, '') = $unconfirmed)));
 """,
                 ("$id", CloudIds.New("cdlv_")), ("$destination", destination.DestinationId), ("$job", destination.JobId),
                 ("$export", exportId), ("$label", label), ("$exported", Text(exportedUtc)), ("$state", "waiting"),
