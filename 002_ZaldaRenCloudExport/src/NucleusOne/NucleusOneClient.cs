@@ -280,7 +280,7 @@ public sealed class NucleusOneClient(
     {
         ArgumentNullException.ThrowIfNull(pdf);
         Uri session;
-        using (var start = new HttpRequestMessage(HttpMethod.Put, signedUrl))
+        using (var start = new HttpRequestMessage(HttpMethod.Post, signedUrl))
         {
             // The opening request carries no bytes; it only asks the storage for a session
             // address, which comes back in Location.
