@@ -190,7 +190,7 @@ public sealed class NucleusOneFolders
             .Where(f => !string.IsNullOrEmpty(f.Id) &&
                         string.Equals(
                             f.Name?.Trim(),
-                            name,
+                            name.Trim(),
                             StringComparison.OrdinalIgnoreCase))
             .OrderBy(f => f.CreatedOn ?? DateTimeOffset.MaxValue)
             .ThenBy(f => f.Id, StringComparer.Ordinal)
