@@ -81,14 +81,14 @@ public static class CloudVisionSemanticProtocol
             throw new CloudProtocolException("reader_identity_mismatch");
         // With this model each operation is allowed only with its matching reader variant; for
         // operations outside these four the model is not restricted here.
-        if (!(reader.SemanticReader.ModelId == "granite-vision-4.1-4b"
-                && (request.Semantic.Operation, request.Semantic.Input.Focus?.ReaderVariant) is
+        if (reader.SemanticReader.ModelId == "granite-vision-4.1-4b"
+                && !((request.Semantic.Operation, request.Semantic.Input.Focus?.ReaderVariant) is
                     (CloudSemanticOperation.ClassifyOpen, CloudSemanticReaderVariant.Classification or CloudSemanticReaderVariant.ClassificationKnownOrNew)
                     or (CloudSemanticOperation.ClassifyAmong, CloudSemanticReaderVariant.Classification or CloudSemanticReaderVariant.GraniteConfiguredClassification)
                     or (CloudSemanticOperation.DiscoverFields, CloudSemanticReaderVariant.Discovery)
                     or (CloudSemanticOperation.UnderstandConfiguredDocument, CloudSemanticReaderVariant.ConfiguredDocument))
             && request.Semantic.Operation is
-                not (CloudSemanticOperation.ClassifyOpen or CloudSemanticOperation.ClassifyAmong
+                (CloudSemanticOperation.ClassifyOpen or CloudSemanticOperation.ClassifyAmong
                     or CloudSemanticOperation.DiscoverFields or CloudSemanticOperation.UnderstandConfiguredDocument))
             throw new CloudProtocolException("invalid_operation_input");
         var semantic = ProtocolValidation.Validate(request.Semantic, semanticBounds, CloudReaderIdentityDigest.Compute(reader.SemanticReader));
