@@ -325,8 +325,16 @@ internal sealed partial class PaddleOcrClient : ILocalPageReader, IPageReader, I
 
     private async Task WakeRestedLanesAsync()
     {
+        // Each idle worker is taken out of the pool with its permit before it is woken, and is
+        // handed back by WakeHeldLaneAsync.
+        var held = new List<PaddleOcrWorker>(_workers.Length);
+        while (held.Count < _workers.Length && _availableWorkers.Wait(0))
+        {
+            if (!_idleWorkers.TryDequeue(out var idle)) { _availableWorkers.Release(); break; }
+            held.Add(idle);
+        }
         // Lanes are woken one at a time, so resting children never cold-start together.
-        foreach (var worker in _workers)
+        foreach (var worker in held)
             await WakeHeldLaneAsync(worker).ConfigureAwait(false);
     }
 
