@@ -158,9 +158,14 @@ internal sealed class WindowsGraphicsAdapters : IGraphicsProbe
                     if (classGuid is not null
                         && classGuid.Equals(DisplayClassGuid, StringComparison.OrdinalIgnoreCase))
                     {
-                        // A display-class device counts as basic-only when it runs
-                        // on the generic display driver and is currently present.
-                        basicOnly = OnBasicDisplayDriver(service) && Present(hardwareId);
+                        // A display-class device is listed only while it is present, and
+                        // counts as basic-only when it runs on the generic display driver.
+                        if (!Present(hardwareId))
+                        {
+                            continue;
+                        }
+
+                        basicOnly = OnBasicDisplayDriver(service);
                     }
                     else if (NoDriverGraphics(
                         instance.GetValue("CompatibleIDs") as string[], service)
