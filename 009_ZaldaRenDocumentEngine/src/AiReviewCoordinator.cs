@@ -671,6 +671,7 @@ internal sealed partial class AiReviewCoordinator : IDisposable
                 break;
             // The reader starts lazily on the first question and is then shared by the rest of the
             // job's candidates and later jobs of the pass.
+            _backgroundStart.Value = background;
             var notStarted = reader.Reader is null &&
                              !await StartAsync(job, candidates, reader, saved, token);
             if (notStarted)
@@ -707,9 +708,8 @@ internal sealed partial class AiReviewCoordinator : IDisposable
     {
         try
         {
-            // Flags this start as background so the pipeline's start can give way to operator
-            // work; the AsyncLocal keeps the flag to this async flow.
-            _backgroundStart.Value = true;
+            // The caller's background flag on this async flow lets the pipeline's start give way to
+            // operator work only for background starts; the AsyncLocal keeps the flag to this flow.
             var lease = await _startLocalReview(token);
             reader.Reader = lease.Reader;
             reader.Lease = lease.Lease;
