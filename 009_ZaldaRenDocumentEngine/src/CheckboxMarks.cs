@@ -49,7 +49,7 @@ internal static class CheckboxMarks
         var second = ranked.Length > 1 ? ranked[1].Ink : floor;
         // A lone box is measured against the empty threshold, as it has no sibling floor to
         // compare with.
-        var baseline = Math.Max(floor, inks.Count > 1 ? 0 : EmptyInk);
+        var baseline = inks.Count > 1 ? floor : EmptyInk;
         var lift = top.Ink - baseline;
         // With one box of ink 0.05, the lift is 0.01, under half of 0.07, so it reads as no mark.
         if (top.Ink < EmptyInk || lift < MarkInk / 2)
