@@ -40,10 +40,10 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 "document-type",
                 localType.Id,
                 localType.Name,
-                mappedType is not null && selectedTypeId is not null ? "operator-selected" : mappedType is not null ? "exact" : candidates.Count > 1 ? "conflict" : "unmapped",
+                selectedTypeId is not null ? "operator-selected" : mappedType is not null ? "exact" : candidates.Count > 1 ? "conflict" : "unmapped",
                 selectedType?.Id,
                 selectedType?.Name,
-                mappedType is null ? candidates.Count > 1 ? "More than one Content Central document type has this name." : "Choose a matching Content Central document type." : null,
+                mappedType is null && selectedTypeId is null ? candidates.Count > 1 ? "More than one Content Central document type has this name." : "Choose a matching Content Central document type." : null,
                 [.. catalog.DocumentTypes.Select(value => new ContentCentralMappingCandidate(value.Id, value.Name, candidates.Any(candidate => candidate.Id == value.Id) ? "same-name" : "available"))],
                 null));
             // Fields are only listed once a remote type is known, because field candidates come
