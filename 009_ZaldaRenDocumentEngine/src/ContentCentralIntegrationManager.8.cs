@@ -141,9 +141,10 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     [], null, null, false));
             // SingleOrDefault throws if a type has more than one line-items field.
             var lineItemField = sourceType.Fields.SingleOrDefault(value => value.Kind == "line-items");
+            string? proposalGroupId = null;
             if (lineItemField is not null)
             {
-                var proposalGroupId = StableGuid($"{job.Id}:line-group:{sourceType.Id}:{lineItemField.Id}");
+                proposalGroupId = StableGuid($"{job.Id}:line-group:{sourceType.Id}:{lineItemField.Id}");
                 // Order matters: the children get line-item order 0 to 3 in this sequence, all in
                 // one proposal group.
                 var childFields = new[]
@@ -176,15 +177,15 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 if (!remoteByExternal.TryAdd(Guid.Parse(remoteId), proposedField.ExternalId))
                     throw new InvalidDataException("The legacy accepted setup reused one remote field identity.");
             }
-            // Filing is taken from the remote type itself, with group ids looked up as remote
-            // field ids and replaced by proposal external ids. The create-new check maps them
-            // forward again through its groupMap.
+            // Filing is taken from the remote type itself, with group ids replaced by the type's
+            // proposal line-item group id. The create-new check maps them forward again through
+            // its groupMap.
             var filing = remoteType.Filing with
             {
                 FolderItems = [.. remoteType.Filing.FolderItems.Select(item => item.Kind == "group"
-                    ? item with { GroupId = remoteByExternal[Guid.Parse(item.GroupId!)] } : item)],
+                    ? item with { GroupId = proposalGroupId ?? item.GroupId } : item)],
                 FileItems = [.. remoteType.Filing.FileItems.Select(item => item.Kind == "group"
-                    ? item with { GroupId = remoteByExternal[Guid.Parse(item.GroupId!)] } : item)]
+                    ? item with { GroupId = proposalGroupId ?? item.GroupId } : item)]
             };
             proposedTypes.Add(new IntegrationProposedDocumentType(proposedTypeId, null, sourceType.Name,
                 proposedFields, filing, SyntheticProvisioningExamples(proposedFields)));
