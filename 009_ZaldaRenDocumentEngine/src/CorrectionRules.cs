@@ -280,7 +280,8 @@ public static class CorrectionRules
                 Source = "Local document evidence",
                 CanonicalValue = invalidInterpretation.CanonicalValue,
                 ValidationStatus = invalidInterpretation.Status,
-                ValidationMessage = invalidInterpretation.Message
+                ValidationMessage = invalidInterpretation.Message,
+                NeedsReview = invalidInterpretation.Status != "valid"
             };
         }).ToList();
         return changed ? document with { Fields = fields } : document;
