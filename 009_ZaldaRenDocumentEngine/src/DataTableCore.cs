@@ -45,13 +45,13 @@ public sealed record MatchLadderSettings(
     }
 
     /// <summary>
-    /// Only the switch count goes into the hash, never the switch values, because equal ladders may
-    /// hold different dictionaries: one with {case: true} and one with none compare equal yet
-    /// differ in count, so any use as a dictionary key must allow for that.
+    /// Only the count of switches turned off goes into the hash, because equal ladders may
+    /// hold different dictionaries: one with {case: true} and one with none compare equal, and
+    /// both have no switch turned off.
     /// </summary>
     public override int GetHashCode() =>
         HashCode.Combine(Exact, CharacterConfusion, Fuzzy, MinimumScore, RunnerUpMargin,
-            Normalisation?.Count ?? 0);
+            Normalisation?.Count(kv => !kv.Value) ?? 0);
 
     private static bool SameSwitches(
         IReadOnlyDictionary<string, bool> left,
