@@ -373,7 +373,7 @@ internal sealed partial class DocumentStore : IDisposable
             Documents = [.. submitted.Documents.Select((document) =>
             {
                 DocumentResult reconciled = storedById.TryGetValue(document.Id, out DocumentResult? stored)
-                    ? ReconcileSubmittedDocumentTypeAuthority(stored, document, [correction], structural && structuralTargetIds!.Contains(document.Id), typeIdentities)
+                    ? ReconcileSubmittedDocumentTypeAuthority(stored, document, [correction], structural && structuralTargetIds is not null && structuralTargetIds.Contains(document.Id), typeIdentities)
                     : ReconcileUnownedDocumentTypeAuthority(document, [correction]);
                 return reconciled;
             })]
