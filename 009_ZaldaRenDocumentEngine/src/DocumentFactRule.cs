@@ -192,7 +192,7 @@ internal static partial class DocumentFactRule
         // file.
         if (DayOf(answer) is not { } day) yield break;
         var indexes = Indexes(tokens.Count).Where(index =>
-            TokenAt(tokens, index) is { } token && token.All(char.IsDigit)).ToList();
+            TokenAt(tokens, index) is { } token && token.All(char.IsAsciiDigit)).ToList();
 
         // `02-01-2021` is either; the order decides which, and every order that
         // yields the day is learnt.
@@ -249,7 +249,7 @@ internal static partial class DocumentFactRule
 
         // Learning only picked all-digit tokens, so a letter in the new name's token means the
         // rule does not apply there.
-        if (parts.Any(part => !part!.All(char.IsDigit))) return null;
+        if (parts.Any(part => !part!.All(char.IsAsciiDigit))) return null;
         return DateFrom([.. parts!], spec.Order) is { } day ? day.ToString(spec.Format ?? "yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
     }
 
