@@ -101,9 +101,15 @@ internal sealed partial class DocumentPipeline : IDisposable
         }
 
         var amountCell = amountCells[0];
-        // The null-forgiving read assumes the single amount cell always parses as an amount; if
-        // AsAmount returns null here, accessing Value throws.
-        var amountValue = LayoutTableMapper.AsAmount(amountCell.Text)!.Value;
+        // The single amount cell must parse as an amount; if AsAmount returns null here, the
+        // prelude is not proved.
+        var parsedAmount = LayoutTableMapper.AsAmount(amountCell.Text);
+        if (parsedAmount is null)
+        {
+            return false;
+        }
+
+        var amountValue = parsedAmount.Value;
         var qualifyingBands = row.Where(line => line.Left + line.Width >= header.UnitPrice)
             .ToList();
         var labelBands = qualifyingBands
@@ -195,7 +201,13 @@ internal sealed partial class DocumentPipeline : IDisposable
             return false;
         }
 
-        amount = LayoutTableMapper.AsAmount(amountCells[0].Text)!.Value;
+        var parsedAmount = LayoutTableMapper.AsAmount(amountCells[0].Text);
+        if (parsedAmount is null)
+        {
+            return false;
+        }
+
+        amount = parsedAmount.Value;
         var numericFloor = header.Quantity - (header.UnitPrice - header.Quantity) / 2d;
         var labels = row.Where(fragment => fragment.Left < numericFloor)
             .Select(fragment => (Fragment: fragment, Key: CollapseForAgreement(fragment.Text)))
