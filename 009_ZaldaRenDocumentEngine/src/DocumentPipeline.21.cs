@@ -91,6 +91,7 @@ internal sealed partial class DocumentPipeline : IDisposable
             var sharedNullCount = pairs.Count(pair =>
                 pair.First.Quantity is not null &&
                 pair.Second.Quantity is not null &&
+                pair.Second.UnitPrice is not null && pair.Second.Amount is not null &&
                 pair.First.Quantity == pair.Second.Quantity &&
                 pair.First.UnitPrice == pair.Second.UnitPrice &&
                 pair.First.Amount == pair.Second.Amount &&
