@@ -544,8 +544,10 @@ internal sealed partial class DocumentPipeline : IDisposable
                     // A pair is skipped when both numbers come from the same line, when either is
                     // zero or negative, or when it disagrees with a quantity or unit price the row
                     // already carries, so a half-filled row only ever gets its missing side
-                    // filled.
+                    // filled. A row carrying neither side takes the quantity from the earlier
+                    // printed line, so one printed pair is not counted in both orders.
                     if (left.Line == right.Line || left.Value <= 0 || right.Value <= 0 ||
+                        row.Quantity is null && row.UnitPrice is null && left.Line > right.Line ||
                         row.Quantity is { } existingQuantity && existingQuantity != left.Value ||
                         row.UnitPrice is { } existingUnitPrice && existingUnitPrice != right.Value)
                     {
