@@ -9,7 +9,7 @@ internal sealed partial class DocumentPipeline : IDisposable
     private static string InferFastBootstrapFieldKind(string name)
     {
         var normalized = NormalizeFastBootstrapText(name).Trim();
-        if (normalized.Contains("date", StringComparison.Ordinal)) return "date";
+        if (normalized.Split(' ').Any(word => word is "date" or "dates")) return "date";
         // The leading space in " number", " no" and " id" matches these only as separate words
         // ending the name, so a name ending in "casino" is not an identifier.
         if (normalized.EndsWith(" number", StringComparison.Ordinal)
