@@ -203,8 +203,8 @@ internal sealed partial class DocumentPipeline : IDisposable
         internal bool IsUngrouped(PageResult page)
         {
             // The set is checked for membership exactly as it stands, so this is true for pages
-            // whose numbers are in grouped.
-            return grouped.Contains(page.Number);
+            // whose numbers are not in grouped.
+            return !grouped.Contains(page.Number);
         }
     }
 
