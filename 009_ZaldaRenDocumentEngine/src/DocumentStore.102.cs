@@ -274,7 +274,7 @@ internal sealed partial class DocumentStore : IDisposable
 
     /// <summary>
     /// Returns null for empty text, malformed JSON or a missing "row". Each number is null when
-    /// absent or not a JSON number, e.g. {"row":{"quantity":"2"}} gives a null quantity.
+    /// absent, not a JSON number or outside the decimal range, e.g. {"row":{"quantity":"2"}} gives a null quantity.
     /// </summary>
     private static (decimal? Quantity, decimal? UnitPrice, decimal? Amount)? ReadCorrectedRow(string? json)
     {
@@ -284,7 +284,9 @@ internal sealed partial class DocumentStore : IDisposable
         try
         {
             using var document = JsonDocument.Parse(json);
-            if (!document.RootElement.TryGetProperty("row", out var row))
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("row", out var row)
+                || row.ValueKind != JsonValueKind.Object)
                 return null;
             return (Number(row, "quantity"), Number(row, "unitPrice"), Number(row, "amount"));
         }
@@ -295,7 +297,8 @@ internal sealed partial class DocumentStore : IDisposable
 
         static decimal? Number(JsonElement owner, string name) =>
             owner.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
-                ? value.GetDecimal()
+                && value.TryGetDecimal(out var number)
+                ? number
                 : null;
     }
 
