@@ -424,9 +424,13 @@ WHERE json_valid(result_json)
                                   && supportValue.TryGetValue<double>(out var supportDouble)
                         ? supportDouble
                         : 0;
-                    // A verified call, or one with no positive example support (a missing or
-                    // non-numeric value counts as 0), is left alone.
-                    if (verified || support <= 0) continue;
+                    var authorized = document["documentTypeTrust"] is JsonValue trustValue
+                                     && trustValue.TryGetValue<int>(out var trustInt)
+                                     && trustInt == documentTypeTrustAuthorized;
+                    // A verified call, one with no positive example support (a missing or
+                    // non-numeric value counts as 0), or one whose trust is already authorized,
+                    // is left alone.
+                    if (verified || support <= 0 || authorized) continue;
 
                     if (document["id"] is JsonValue idValue
                         && idValue.TryGetValue<string>(out var documentId)
@@ -465,9 +469,12 @@ SET document_json = json_set(
 WHERE batch_id = $batchId
   AND document_id = $documentId
   AND document_type_verified = 0
-  AND json_valid(document_json);
+  AND json_valid(document_json)
+  AND COALESCE(json_extract(document_json, '$.documentTypeTrust'), $unspecified) <> $authorized;
 """;
                 update.Parameters.AddWithValue("$provisional", provisional);
+                update.Parameters.AddWithValue("$unspecified", documentTypeUnspecified);
+                update.Parameters.AddWithValue("$authorized", documentTypeTrustAuthorized);
                 update.Parameters.AddWithValue("$batchId", batchId);
                 update.Parameters.AddWithValue("$documentId", documentId);
                 update.ExecuteNonQuery();
