@@ -49,9 +49,9 @@ WHERE json_valid(definition_json)
                 // of a normal job save. Users' rows and other bars are untouched.
                 var afterJob = beforeJob with
                 {
-                    DocumentTypes = beforeJob.DocumentTypes.Select(type => type with
+                    DocumentTypes = beforeJob.DocumentTypes.Select(type => type?.Fields is null ? type : type with
                     {
-                        Fields = type.Fields.Select(field => IsMachineSetReviewBar(field)
+                        Fields = type.Fields.Select(field => field is not null && IsMachineSetReviewBar(field)
                             ? field with { ReviewBelow = null, ReviewBelowSource = null }
                             : field).ToList()
                     }).ToList()
