@@ -204,11 +204,11 @@ internal sealed partial class DocumentStore : IDisposable
                                     if (prior.State == Done)
                                     {
                                         // A finished row placed as asked counts as already placed;
-                                        // otherwise its document is moved into training.
+                                        // otherwise its document is moved the way the flag points.
                                         if (PlacedAsAsked(document, training))
                                             alreadyPlaced++;
                                         else
-                                            moves.Add((index, key, document, true));
+                                            moves.Add((index, key, document, training));
                                     }
                                     else if (TruthRowRecorded(jobId, identity))
                                         absorbed.Add((index, key, document, identity));
