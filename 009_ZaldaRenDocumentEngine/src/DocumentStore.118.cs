@@ -184,7 +184,12 @@ internal sealed partial class DocumentStore : IDisposable
                 // WithCues handing back the same instance means it added nothing, so an empty cue
                 // list is spliced in by hand; without it the row would still lack the cues key and
                 // be fetched again on every pass, looping forever.
-                if (ReferenceEquals(stamped, features)) stamped = features.TrimEnd().TrimEnd('}') + ",\"cues\":[]}";
+                if (ReferenceEquals(stamped, features))
+                {
+                    var body = features.TrimEnd();
+                    if (body.EndsWith('}')) body = body[..^1].TrimEnd();
+                    stamped = body + (body.EndsWith('{') ? "" : ",") + "\"cues\":[]}";
+                }
                 using var update = _connection.CreateCommand();
                 update.Transaction = transaction;
                 update.CommandText = "UPDATE document_type_observations SET features_json=$features WHERE rowid=$row;";
