@@ -42,7 +42,7 @@ foreach(var layout in layouts??Array.Empty<DocumentStore.LayoutSnapshotEntry>())
 foreach(var(layoutIdentity,documents)in spent){foreach(var document in documents)NoteCohortCount(state,layoutIdentity,"spent",document,1);}}
 // With invalidated documents, only layouts holding one of them are reweighed; on a rebuild every
 // layout is.
-IEnumerable<DocumentStore.LayoutSnapshotEntry> reweigh=invalidated!=null?invalidated.SelectMany(state.LayoutsOf.GetValueOrDefault).Distinct():(layouts??Array.Empty<DocumentStore.LayoutSnapshotEntry>());
+IEnumerable<DocumentStore.LayoutSnapshotEntry> reweigh=invalidated!=null?invalidated.SelectMany(document=>state.LayoutsOf.GetValueOrDefault(document)??Enumerable.Empty<DocumentStore.LayoutSnapshotEntry>()).Distinct():(layouts??Array.Empty<DocumentStore.LayoutSnapshotEntry>());
 foreach(var layout in reweigh){var layoutIdentity=layout.Id;var dedicated=DedicatedTableCohorts([layout],types,replay,sourcesByDocument,duplicated,pageOwners).SingleOrDefault();
 // Moving a layout's wins between cohorts without touching
 // the source documents.
