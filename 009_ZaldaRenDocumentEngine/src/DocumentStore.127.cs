@@ -143,12 +143,12 @@ internal sealed partial class DocumentStore : IDisposable
         }
         BarcodeReplayMeasurement? final = null;
         var adopted = result.Winner is not null
-            && (final = result.Validation) is not null
-            && PriorityImprovement(final);
-        // A result is accepted only when a winner exists, the final measurement improves, there
+            && (final = result.Validation) is not null;
+        // A result is accepted only when a winner and a final measurement exist, there
         // are 1 to 6 distinct candidates that each improved during search, and the outcome agrees
-        // with the final measurement. "collateral-held" is only valid for a table target that
-        // reports at least one scalar regression or new finding; "validated" must report none.
+        // with the final measurement. "collateral-held" is only valid for a table target whose
+        // final measurement improves and that reports at least one scalar regression or new
+        // finding; "validated" must report none.
         if (!adopted
             || result.Outcome is not ("validated" or "validation-held" or "collateral-held")
             || result.Search.Count == 0 || result.Search.Count > 6
@@ -157,6 +157,7 @@ internal sealed partial class DocumentStore : IDisposable
                     candidate.Instruction, candidate.TableReadingPlan)).Distinct().Count()
                 != result.Search.Count
             || result.Outcome == "collateral-held" && (!tableTarget
+                || !PriorityImprovement(final!)
                 || result.ScalarCollateral is null
                 || !result.ScalarCollateral.Any(score =>
                     score.RegressedFields > 0 || score.NewFindings > 0))
