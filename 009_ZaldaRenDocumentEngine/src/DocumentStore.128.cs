@@ -256,7 +256,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // null or out-of-range column counting as empty, exactly as OwnLessonKeys builds
                 // it in SQL; the two must stay in step or no carried row ever matches a local one.
                 // For key columns "a","b" with values "x" and null this gives "x\x1f".
-                var natural = string.Join("\x1f", keyAt.Select(at => at < values.Count ? values[at] ?? "" : ""));
+                var natural = string.Join("\x1f", keyAt.Select(at => at >= 0 && at < values.Count ? values[at] ?? "" : ""));
                 if (own?.Contains(natural) == true)
                 {
                     continue;
