@@ -365,9 +365,9 @@ GROUP BY b.job_id;
         while (reader.Read())
         {
             // A missing or unparsable completion time becomes DateTimeOffset.MinValue, so such a
-            // job sorts as oldest. GetString throws if every batch of the job has a null
-            // completed_at.
-            var cachedAt = DateTimeOffset.TryParse(reader.GetString(1), CultureInfo.InvariantCulture,
+            // job sorts as oldest. A job whose batches all have a null completed_at counts as
+            // missing.
+            var cachedAt = DateTimeOffset.TryParse(reader.IsDBNull(1) ? null : reader.GetString(1), CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var value)
                     ? value
                     : DateTimeOffset.MinValue;
