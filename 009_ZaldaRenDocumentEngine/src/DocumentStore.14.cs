@@ -354,13 +354,13 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     // The boundary reconsideration reads a stored batch's per-document custody, the OCR words the
-    // header and footer evidence reads, and the firing documents' pages: never the body words, the
-    // line items or the field candidates, the bulk of the payload it would otherwise carry.
+    // header and footer evidence reads, and the firing documents' pages: never the line items or
+    // the field candidates, a large part of the payload it would otherwise carry.
     internal static DocumentResult ForBoundaryReplay(DocumentResult document) => document with
     {
         Fields = Array.Empty<FieldResult>(),
         LineItems = Array.Empty<LineItemRow>(),
-        Pages = document.Pages.Select(page => page.Words.Count > 2 ? page with { Words = page.Words.Take(2).ToList() } : page).ToList()
+        Pages = document.Pages.ToList()
     };
 
     private ProcessResult HydrateHistoricalBatch(ProcessResult header, SqliteConnection connection, SqliteTransaction? transaction, Func<DocumentResult, DocumentResult>? keep = null)
