@@ -141,9 +141,9 @@ internal sealed partial class DocumentStore : IDisposable
                 {
                     var key = (entry.Id, name.ToUpperInvariant());
                     var totals = checkedFields.GetValueOrDefault(key);
-                    // correct! assumes the SQL comparison was not NULL. A NULL outcome throws here
-                    // instead of being counted either way.
-                    checkedFields[key] = (totals.Correct + (correct!.Value ? 1 : 0), totals.Total + 1);
+                    // A NULL outcome (no predicted value) is counted as a check that was not
+                    // correct.
+                    checkedFields[key] = (totals.Correct + (correct == true ? 1 : 0), totals.Total + 1);
                 }
             }
 
