@@ -254,7 +254,7 @@ internal sealed partial class DocumentStore : IDisposable
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
-                answers[reader.GetString(0)] = reader.GetString(1);
+                answers.TryAdd(reader.GetString(0), reader.GetString(1));
                 // Reading predicted_type as a string assumes it is never null for a verified row.
                 firstReads[reader.GetString(0)] = reader.GetString(2);
             }
