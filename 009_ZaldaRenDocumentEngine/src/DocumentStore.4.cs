@@ -137,8 +137,8 @@ ORDER BY f.verified_at,f.document_id;";
             if (!observations.TryGetValue(key, out var examples))
                 observations[key] = examples = new List<FieldValueExample>();
             examples.Add(new FieldValueExample(
-                DocumentId: reader.GetString(1),
-                BatchId: reader.GetString(2),
+                DocumentId: reader.GetString(2),
+                BatchId: reader.GetString(1),
                 FieldName: reader.GetString(3),
                 PredictedValue: reader.GetString(4),
                 PredictedConfidence: reader.GetDouble(5),
