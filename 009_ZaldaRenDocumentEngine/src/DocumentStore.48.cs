@@ -329,10 +329,10 @@ internal sealed partial class DocumentStore : IDisposable
     while (rows.Read())
     {
       // Without a confirmation proof, a document that still has an unverified line item (a nonzero
-      // EXISTS in column 2) marks everyonesLineIsVerified, so it is read with plain options. Only
-      // rows that have no proof and where every line is verified go through
-      // ReadinessPageConverter. The SQL flag is the unverified-line test, not its opposite.
-      var everyLineIsVerified = proofs.ContainsKey(rows.GetString(0)) || rows.GetInt64(2) != 0;
+      // EXISTS in column 2) leaves everyLineIsVerified false, so it is read through
+      // ReadinessPageConverter. Rows that have a proof, or where every line is verified, are read
+      // with plain options. The SQL flag is the unverified-line test, not its opposite.
+      var everyLineIsVerified = proofs.ContainsKey(rows.GetString(0)) || rows.GetInt64(2) == 0;
       if (JsonSerializer.Deserialize<DocumentResult>(
           rows.GetString(1),
           everyLineIsVerified ? _json : reviewBase) is { } read)
