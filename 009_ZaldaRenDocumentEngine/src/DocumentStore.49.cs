@@ -342,6 +342,7 @@ internal sealed partial class DocumentStore : IDisposable
                             RunHousekeeping();
                             continue;
                         }
+                        transaction.Commit();
                         CacheEmptyExportMaintenanceBacklog(utcEligibleThrough);
                         return null;
                     }
@@ -375,9 +376,11 @@ internal sealed partial class DocumentStore : IDisposable
                 WriteNextExportMaintenanceKind(transaction,
                     kind=="staging-cleanup"
                         ?"retention-purge" :"staging-cleanup");
+                transaction.Commit();
                 CacheRetainedExportMaintenanceBacklog();
                 return new ExportMaintenanceBatch(claims);
             }
+            transaction.Commit();
             CacheEmptyExportMaintenanceBacklog(utcEligibleThrough);
             return null;
         }
