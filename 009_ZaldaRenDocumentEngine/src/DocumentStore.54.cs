@@ -336,8 +336,8 @@ internal sealed partial class DocumentStore : IDisposable
     {
         // Any one of these conditions is enough. The confidence basis is checked only when none of
         // them holds.
-        if (FastReaderTrackRecord.IsFastReaderSource(reading.Source)
-            || !FastReaderTrackRecord.IsFastReaderSource(answer.Source)
+        if ((!FastReaderTrackRecord.IsFastReaderSource(reading.Source)
+            && FastReaderTrackRecord.IsFastReaderSource(answer.Source))
             || answer.Verified || answerConfirmed) return true;
         return answer.ConfidenceBasis is { Answers: > 0 };
     }
