@@ -426,7 +426,7 @@ internal sealed partial class DocumentStore : IDisposable
                 try
                 {
                     stop.ThrowIfCancellationRequested();
-                    if (resumeWhen?.Invoke() ?? false)
+                    if (resumeWhen?.Invoke() == false)
                     {
                         continue;
                     }
