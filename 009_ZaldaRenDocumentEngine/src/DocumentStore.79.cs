@@ -103,7 +103,7 @@ internal sealed partial class DocumentStore : IDisposable
         foreach (var item in changes.Where(item => onlyPages?.Contains(item.Key) ?? true))
         {
             // An AI reviewer's verification only clears a page it verified itself, and only when
-            // the stored verification is not older than this answer, so a later human verification
+            // the stored verification is not newer than this answer, so a later human verification
             // is not wiped.
             var own = item.Value is null && verificationPages.Contains(item.Key);
             using var command = _connection.CreateCommand();
@@ -112,7 +112,7 @@ internal sealed partial class DocumentStore : IDisposable
 UPDATE boundary_observations
 SET verified_start = $verified, verification_source = $source, verified_at = $verifiedAt
 WHERE job_id = $jobId AND batch_id = $batchId AND right_page_number = $rightPage
-""" + (own ? " AND verified_at >= $ownAt" : "") + fence + ";";
+""" + (own ? " AND verified_at <= $ownAt" : "") + fence + ";";
             if (replay) command.Parameters.AddWithValue("$verifiedAtOfAnswer", verificationTime);
             // SQLite has no boolean, so a start is stored as 1 or 0 and a cleared page as NULL
             // along with its source and time.
