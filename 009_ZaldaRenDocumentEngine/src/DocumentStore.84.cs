@@ -57,7 +57,7 @@ internal sealed partial class DocumentStore : IDisposable
             DocumentTypeSource = null,
             DocumentTypeOriginalPrediction = document.PredictedType,
             DocumentTypeOriginalConfidence = document.TypeConfidence,
-            LineItems = [.. document.PredictedRows.Select(row => row with { Verified = false })],
+            LineItems = [.. (document.PredictedRows ?? []).Select(row => row with { Verified = false })],
             ConfirmedAsWhole = false,
             Fields = [.. document.Fields.Select(field => new FieldResult(field.Name, field.Predicted, 0.5, field.Source, false, FieldKind: field.Kind))],
         };
