@@ -429,7 +429,8 @@ internal sealed partial class DocumentStore : IDisposable
 
     internal PageTurnLessons ReadPageTurnLessons(string jobId)
     {
-        var lessons = new Dictionary<string, PageTurnLesson>(StringComparer.Ordinal);
+        var lessons = new Dictionary<string, (long Order, PageTurnLesson Lesson)>(StringComparer.Ordinal);
+        var order = 0L;
         using var guard = EnterRead();
         using var command = _readConnection.CreateCommand();
             command.CommandText =
@@ -459,11 +460,11 @@ internal sealed partial class DocumentStore : IDisposable
                 // Move the newer duplicate to the end. Substituting a newer lesson in
                 // the older slot would change the boundary sequence.
                 lessons.Remove(source);
-                lessons[source] = lesson;
+                lessons[source] = (order++, lesson);
             }
         // Order follows event time and then rowid, except that a replaced key moves to the
         // position of its newest event.
-        return new PageTurnLessons([.. lessons.Values]);
+        return new PageTurnLessons([.. lessons.Values.OrderBy(item => item.Order).Select(item => item.Lesson)]);
     }
 
     // Persisted as ordinary correction evidence; every boundary operation that
