@@ -27,7 +27,7 @@ internal sealed partial class DocumentStore : IDisposable
         // One transaction covers all three queries, so searches, held checks and repair
         // comparisons are read from the same snapshot. Without it, a write landing between queries
         // could mix states in one list.
-        using var transaction = _readConnection.BeginTransaction();
+        using var transaction = _readConnection.BeginTransaction(deferred: true);
         var measurements = new List<LearningTableMeasurement>();
         using (var command = _readConnection.CreateCommand())
         {
