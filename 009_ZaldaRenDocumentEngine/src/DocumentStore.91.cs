@@ -284,7 +284,13 @@ internal sealed partial class DocumentStore : IDisposable
                 // A row withdrawal keeps the type confirmation as it is; a type withdrawal clears
                 // it. The same rule builds updated below, so the audit after-state matches what is
                 // saved.
-                insert.Parameters.AddWithValue("$after", answerAdds(document with { DocumentTypeVerified = rowNumber is not null && document.DocumentTypeVerified }));
+                insert.Parameters.AddWithValue("$after", answerAdds(document with
+                {
+                    DocumentTypeVerified = rowNumber is not null && document.DocumentTypeVerified,
+                    LineItems = rowNumber is null
+                        ? document.LineItems
+                        : [.. document.LineItems.Select(row => row.RowNumber == rowNumber ? row with { Verified = false } : row)]
+                }));
                 insert.Parameters.AddWithValue("$metadata", JsonSerializer.Serialize(new { scope, rowNumber, resetId = reset }, _json));
                 insert.ExecuteNonQuery();
             }
