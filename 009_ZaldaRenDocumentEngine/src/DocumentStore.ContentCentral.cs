@@ -228,6 +228,7 @@ internal sealed partial class DocumentStore
                 last_failure_detail=excluded.last_failure_detail,
                 remote_connection_id=COALESCE(destination_connections.remote_connection_id,excluded.remote_connection_id)
             WHERE destination_connections.remote_connection_id IS NULL
+               OR excluded.remote_connection_id IS NULL
                OR lower(destination_connections.remote_connection_id)=lower(excluded.remote_connection_id);
             """;
         command.Parameters.AddWithValue("$id", id);
