@@ -501,7 +501,7 @@ internal sealed partial class DocumentStore : IDisposable
             """;
         command.Parameters.AddWithValue("$exportId", exportId);
         command.Parameters.AddWithValue("$operationId", (object?)operationId ?? DBNull.Value);
-        command.Parameters.AddWithValue("$fingerprint", requestFingerprint);
+        command.Parameters.AddWithValue("$fingerprint", (object?)requestFingerprint ?? DBNull.Value);
         command.Parameters.AddWithValue("$failure", failureCode);
         command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
         command.ExecuteNonQuery();
