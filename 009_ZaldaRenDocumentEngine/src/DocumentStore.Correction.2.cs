@@ -204,7 +204,7 @@ internal sealed partial class DocumentStore
         // slot, so the stored text must match the later winner exactly.
         return ReserveScalarReadingValidation(
             sessionId, jobId, fieldId, evidenceKey,
-            JsonSerializer.Serialize(new { kind = "table-repair", champion, candidate }, _json),
+            JsonSerializer.Serialize(new { kind = "table-repair", champion, winner = candidate }, _json),
             final.Select(source => new BarcodeFinalSource(
                 source.DocumentId, source.SourceFingerprint)).ToArray(), token,
             true, pageFingerprints);
