@@ -155,7 +155,7 @@ internal sealed partial class DocumentStore
                 throw new InvalidDataException("The documents around this boundary changed. Reload them before trying again.");
             }
 
-            var replaced = change.RemovedDocumentIds.Select(id => stored[id]).ToList();
+            var replaced = change.RemovedDocumentIds.Select(id => working[id]).ToList();
             var replacements = NormalizedBoundaryReplacements(replaced, change.Documents, change.Correction);
             var waited = replaced.Any(WaitsForPerson);
             var shaped = replacements.Select(document =>
