@@ -204,7 +204,7 @@ ORDER BY d.document_id, p.page_position;";
                 // Rows are ordered by page_position, so the first row seen for a document is its
                 // first page.
                 if (!pagesByDocument.ContainsKey(documentId))
-                    pagesByDocument[documentId] = (reader.GetString(1), reader.GetInt32(2), reader.GetInt32(3));
+                    pagesByDocument[documentId] = (reader.IsDBNull(1) ? "" : reader.GetString(1), reader.GetInt32(2), reader.GetInt32(3));
             }
         }
 
