@@ -46,7 +46,7 @@ WITH observed AS (
       AND (document_type_source = 'confirmed-examples'
            OR (document_type_source IS NULL AND json_valid(document_json)
                AND json_extract(document_json, '$.documentTypeSource') = 'confirmed-examples'))
-    GROUP BY document_type
+    GROUP BY LOWER(TRIM(document_type))
 )
 SELECT observed.document_type, observed.confirmed, observed.waiting,
        COALESCE(used.recognised, 0)
