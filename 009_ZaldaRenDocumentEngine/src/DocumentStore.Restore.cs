@@ -47,7 +47,7 @@ WHERE EXISTS (SELECT 1 FROM batch_documents d WHERE d.document_id = wanted.value
         return true;
     }
 
-    /// The imported truth for one document, with the document type named in the bank's terms: the truth's own answer sample beats the engine's guess, and a field that sample leaves out is confirmed empty.
+    /// The imported truth for one document, with the document type named in the bank's terms: the truth's own answer sample beats the engine's guess, and a field that sample leaves out is confirmed empty unless the whole document was confirmed.
     private static DocumentResult RestoredReading(JobTrainingSetDocument entry, JobDocumentTypeDefinition type, List<PageResult> pages, IReadOnlyDictionary<int, int> numbers, IReadOnlyDictionary<string, string> layoutIds, string id)
     {
         // Pages missing from the map keep their old number. A null map leaves every page as it
@@ -75,6 +75,7 @@ WHERE EXISTS (SELECT 1 FROM batch_documents d WHERE d.document_id = wanted.value
             // dictionary ignores case. A null validation status in the answer keeps the reading's
             // own status.
             if (verified.TryGetValue(field.Name, out var answer)) restored = restored with { Value = answer.Answer, CanonicalValue = answer.Canonical, ValidationStatus = answer.ValidationStatus ?? restored.ValidationStatus };
+            else if (!entry.ConfirmedAsWhole) restored = restored with { Value = "", CanonicalValue = null };
             fields.Add(restored);
         }
         foreach (var answer in verified.Values)
