@@ -132,7 +132,7 @@ internal sealed record DocumentFacts(
         var capture = rules?.CaptureFor(pages);
         // The order below is the dominance: the text outranks the scanner.
         if (capture is { } imported && ParseDate(imported.On, zone) is { } on)
-            return new(on, imported.Source, NameOf(pages), Live: false);
+            return new(on, imported.Source, NameOf(pages), Live: !imported.Imported && ArrivedLive(pages));
         // Only the first page's Arrival flag counts; pages that were imported or came from
         // elsewhere get no date rather than the arrival day.
         if (ArrivedLive(pages))
