@@ -75,6 +75,6 @@ internal sealed class FieldReadingRoutes
     /// <summary>The identities the layout learner answered for this job's document type.</summary>
     public IReadOnlySet<string> LayoutAnswersFor(SemanticWorkContext? context, string schemaName) =>
         context?.JobId is { Length: > 0 } jobId && context.ExtractionPreferenceAutomatic && LayoutFieldsFor is { } fields
-            ? fields(jobId, schemaName)!
+            ? fields(jobId, schemaName) ?? new HashSet<string>()
             : new HashSet<string>();
 }
