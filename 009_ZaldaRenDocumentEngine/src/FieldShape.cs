@@ -133,7 +133,7 @@ internal sealed record FieldShape(IReadOnlyList<string> Skeletons, string? Prefi
                 var read = Skeleton(characters[i].ToString());
                 // A character whose own skeleton already matches the slot, including separators,
                 // is kept.
-                if (read.Length == 1 && read[0] == slot) continue;
+                if ((read.Length == 1 && read[0] == slot) || (slot == ' ' && char.IsWhiteSpace(characters[i]))) continue;
                 // Any slot that disagrees and has no listed confusion rules this skeleton out;
                 // "2O24" with skeleton 9999 becomes "2024".
                 if (slot == '9' && ToDigit.TryGetValue(characters[i], out var digit)) characters[i] = digit;
