@@ -161,7 +161,8 @@ internal sealed partial class FilingAdvisorClient : IDisposable
                 // At most three plausible families are returned.
                 return [.. SetupFamilyCandidates.Plausible(SetupSchemaLibrary.ParseShortlist(ReferenceRetrieval), texts).Take(3)];
             }
-            catch (Exception error) when (error is JsonException or InvalidDataException or KeyNotFoundException)
+            catch (Exception error) when (error is JsonException or InvalidDataException or KeyNotFoundException
+                or HttpRequestException or InvalidOperationException or FormatException)
             {
                 token.ThrowIfCancellationRequested();
                 return Array.Empty<SetupSchemaLibrary.Family>();
