@@ -42,6 +42,7 @@ internal sealed class FrozenExperiment
         Reservation = null;
         State = null;
         _reads.Clear();
+        _window++;
     }
 
     // Identical reads inside ONE experiment window run once.
@@ -57,13 +58,17 @@ internal sealed class FrozenExperiment
         // different T under the same name throws.
         if (_reads.TryGetValue(read, out var cached))
             return (T)cached!;
+        var window = _window;
         var result = await run(token);
         // A result that finishes after cancellation is not cached, so a later caller never
         // receives work done for a cancelled token.
         token.ThrowIfCancellationRequested();
-        _reads[read] = result;
+        // A result whose window was cleared or replaced while it ran belongs to no current window.
+        if (window == _window)
+            _reads[read] = result;
         return result;
     }
 
     private readonly Dictionary<string, object?> _reads = new(StringComparer.Ordinal);
+    private int _window;
 }
