@@ -330,7 +330,7 @@ internal sealed class HelperHttpTransport : IHelperTransport, IDisposable
             response = await client.SendAsync(
                 request, HttpCompletionOption.ResponseContentRead, cancellationToken);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw new HelperUnitException(endpoint.Name + " could not be reached over its pinned connection: " + ex.Message, ex);
         }
