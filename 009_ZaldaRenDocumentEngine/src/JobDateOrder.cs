@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace ZaldaRen.DocumentEngine;
@@ -123,11 +124,7 @@ internal static class JobDateOrder
         // "dd/MM/yyyy" while "yyyy-MM-dd" is left alone.
         return monthFirst.Select(format => YearFirst(format)
             ? format
-            : format
-                .Replace("MM/dd", "dd/MM", StringComparison.Ordinal)
-                .Replace("M/d", "d/M", StringComparison.Ordinal)
-                .Replace("MM-dd", "dd-MM", StringComparison.Ordinal)
-                .Replace("M-d", "d-M", StringComparison.Ordinal))
+            : Regex.Replace(format, "(M+)([/-])(d+)", "$3$2$1"))
             .ToArray();
     }
 
