@@ -80,7 +80,8 @@ public static class LearningSession
 
         // Positions here index the window, not the caller's list; windowAt maps them back when the
         // original position matters.
-        var validationIndexes = TypeValidationIndexes(window.Select(label => label.Type).ToArray());
+        var validationIndexes = TypeValidationIndexes(window.Select(label => label.Type).Reverse().ToArray())
+            .Select(index => window.Count - 1 - index).ToHashSet();
         var measure = window.Where((_, index) => !validationIndexes.Contains(index)).ToList();
         var validation = window.Where((_, index) => validationIndexes.Contains(index)).ToList();
 
