@@ -178,8 +178,8 @@ internal static class PageOcrDetail
     }
 
     /// <summary>
-    /// Unlike WithholdProved, an existing side file is trusted as is and not compared, so stale
-    /// detail on disk can stand in for this page.
+    /// Like WithholdProved, an existing side file is rewritten when its detail differs, so stale
+    /// detail on disk never stands in for this page.
     /// </summary>
     private static PageResult Withhold(PageResult page, JsonSerializerOptions options)
     {
@@ -191,9 +191,9 @@ internal static class PageOcrDetail
         var path = PathFor(page.PreviewPath);
         try
         {
-            if (!File.Exists(path))
+            var detail = JsonSerializer.SerializeToUtf8Bytes(new Detail(page.Lines, page.Words, page.OcrAlternatives), options);
+            if (!File.Exists(path) || !File.ReadAllBytes(path).AsSpan().SequenceEqual(detail))
             {
-                var detail = JsonSerializer.SerializeToUtf8Bytes(new Detail(page.Lines, page.Words, page.OcrAlternatives), options);
                 var pending = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 File.WriteAllBytes(pending, detail);
                 File.Move(pending, path, overwrite: true);
