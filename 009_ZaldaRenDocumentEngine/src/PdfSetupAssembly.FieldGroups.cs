@@ -30,7 +30,7 @@ internal static class SetupFieldGroup
             || SetupRoleKinds.KindOf(role) == "identifier"))
             return Identifier;
         if (role is not null && SetupRoleKinds.IsParty(role))
-            return Decision;
+            return Decision * 10;
         var words = SetupSchemaAlignment.Words(name);
         // A name part counts as a stroke only alongside "name", so "First Name" ranks 30 while a
         // bare "First" is tested further.
@@ -54,10 +54,10 @@ internal static class SetupFieldGroup
         // This test comes after the number test, so "Name Number" ranks as a number and not a
         // name.
         if (words.Contains("name"))
-            return Decision;
+            return Decision * 10;
         // A party's contact follows the party it belongs to ("Vendor Address", "Web Site Address").
         if (words.Any(ContactWords.Contains))
-            return Reference;
+            return Reference * 10;
         if (kind == "identifier")
         {
             if (!Owned(words, typeName) && !words.Any(PartyWords.Contains))
@@ -76,7 +76,7 @@ internal static class SetupFieldGroup
         // word alone keeps it in Decision.
         if (!words.Any(PartyWords.Contains))
             return 30;                // an unclaimed record leads nothing its own words do not support
-        return Decision;
+        return Decision * 10;
     }
 
     // A field is owned when it echoes a word of the type's name other than "form", "of", "the", or a
