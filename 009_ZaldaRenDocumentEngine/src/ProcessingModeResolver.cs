@@ -97,6 +97,9 @@ internal sealed class ProcessingModeResolver
             };
         }
 
+        // The backend outcome is recorded first, so the OCR capability check reads it.
+        string extractionProfile = ResolveExtractionProfile(context);
+
         // Enhanced OCR needs no unavailability reason. Without a host answer, the pipeline
         // decides, and it is given the survey lazily so the survey only runs if that check needs a
         // card. With a host answer, enhanced OCR needs the literal "higher-accuracy" preference,
@@ -119,7 +122,7 @@ internal sealed class ProcessingModeResolver
         return KeepAutomaticReadingFastOnProcessor(context with
         {
             OcrProfile = ProcessingModePreference.OcrProfile(context.ExtractionPreference, enhancedOcr),
-            ExtractionPreference = ResolveExtractionProfile(context),
+            ExtractionPreference = extractionProfile,
             ExtractionPreferenceAutomatic = extractionModeAutomatic,
             ProcessingModeResolved = true,
         }, surveyHardware: false);
