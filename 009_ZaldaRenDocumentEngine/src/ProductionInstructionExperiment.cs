@@ -70,12 +70,12 @@ internal static class ProductionInstructionExperiment
 		foreach (LearningRuleProposal value in rules) value.TableReadingPlan?.Validate();
 		// Each of the proposal, search and final sets needs at least four documents, and no id may
 		// repeat across them. Every id needs a 64-hex-digit fingerprint, and no two fingerprints
-		// may match even ignoring case. No id may already have confirmed answers. At most six
+		// may match even ignoring case. Every id needs confirmed answers. At most six
 		// distinct candidates are allowed.
 		if (proposal.Count < 4 || searchIds.Length < 4 || finalIds.Length < 4 ||
 			all.Any(string.IsNullOrWhiteSpace) || all.Distinct(StringComparer.Ordinal).Count() != all.Length ||
 			sources.Count != all.Length || all.Any(id => !sources.TryGetValue(id, out string? value) || value.Length != 64 ||
-			!value.All(Uri.IsHexDigit) || answers.ContainsKey(id)) ||
+			!value.All(Uri.IsHexDigit) || !answers.ContainsKey(id)) ||
 			sources.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() != all.Length ||
 			rules.Length > 6)
 			throw new InvalidDataException("Reading guidance requires independent original proposal, search and final documents.");
