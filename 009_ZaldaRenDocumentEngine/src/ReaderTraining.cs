@@ -136,7 +136,7 @@ else if (score > _anchor + noise)
 {
 // The patience is twice the longest gap between gains observed, which keeps a slow
 // climb from ending the run while it is still improving.
-_patience = Math.Max(MinimumPatience, 2 * (step - _lastGain));
+_patience = Math.Max(_patience, 2 * (step - _lastGain));
 // Later gains are measured against this score, not against the best score, so a small rise
 // followed by a dip does not move the anchor.
 _lastGain = step;
