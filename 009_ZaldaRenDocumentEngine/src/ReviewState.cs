@@ -1016,7 +1016,7 @@ public static class ReviewState
             }
         }
 
-        var suspects = rows.Where(row => row.UnitPrice is not null || row.Quantity is not null).ToList();
+        var suspects = rows.Where(row => row.Amount is not null && (row.UnitPrice is not null || row.Quantity is not null)).ToList();
         var accounts = new List<int>[suspects.Count];
         var groupOf = new int[suspects.Count];
         var amountGroups = new Dictionary<(decimal Amount, decimal? Quantity, decimal? UnitPrice), int>();
