@@ -80,8 +80,7 @@ static partial class RuleSearch
             // then by fewest declined.
             var parents = Enumerable.Concat(chain, pool.OrderByDescending(item => item.Score)
                         .ThenBy(item => item.Declined))
-                    .Distinct().Where(item => !mutatedFrom.Contains(item.Candidate.Key)
-                                              && seen.Add(item.Candidate.Key))
+                    .Distinct().Where(item => !mutatedFrom.Contains(item.Candidate.Key))
                     .Take(profile.ParentsPerRound).ToList();
             foreach (var parent in parents) mutatedFrom.Add(parent.Candidate.Key);
             var mutated = Mutate(parents, examples, kind);
@@ -97,7 +96,7 @@ static partial class RuleSearch
             // Offspring with nothing right never enter the pool, so they are never parents or
             // chain contenders.
             pool.AddRange(offspring.Where(scored => scored.Right > 0));
-            var candidates = Enumerable.SelectMany(seeds, id => Mutate(parents[0].Candidate, examples, kind, id))
+            var candidates = Enumerable.SelectMany(seeds, id => parents.Count > 0 ? Mutate(parents[0].Candidate, examples, kind, id) : AddSeed(id, examples, kind))
                 .Where(candidate => seen.Add(candidate.Key))
                 .Take(Math.Max(0, candidateBudget - judged)).ToList();
             judged += candidates.Count;
