@@ -50,7 +50,7 @@ internal static class ScalarRecipeRuntime
         var scopeKey = layouts.RuleScopeKey(ruleLayout);
         var ocr = DocumentStore.ScalarRecipeOcrIdentity(page);
         var uses = new List<ScalarRecipeRuntimeUse>();
-        foreach (var group in lessons.GroupBy(l => l.Scope.FieldId, StringComparer.Ordinal))
+        foreach (var group in lessons.Where(l => l.Scope is not null).GroupBy(l => l.Scope!.FieldId, StringComparer.Ordinal))
         {
             var field = schema.Fields.SingleOrDefault(f => f.Id == group.Key);
             var after = document.Fields.SingleOrDefault(f => f.FieldId == group.Key);
