@@ -24,9 +24,8 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         }
 
         var results = await Task.WhenAll(texts.Select(text => CountOneAsync(text, cancellationToken)));
-        // The result is authoritative when any single count was authoritative, not only when all
-        // of them were.
-        return (results.Select(item => item.Item1).ToArray(), results.Any(item => item.Item2));
+        // The result is authoritative only when every count was authoritative.
+        return (results.Select(item => item.Item1).ToArray(), results.All(item => item.Item2));
     }
 
     // Post-overhead, post-reply token budget for the inline scalar ask.
@@ -93,7 +92,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
 
     // Whether the complete selected schema fits one inline scalar ask.
     internal bool SchemaFitsOneAsk(IReadOnlyList<DocumentTypeSchema> documentTypes) =>
-        Fits(WithDefaultInstructions(documentTypes.Select(type => type with { Fields = [] }).ToList()));
+        Fits(WithDefaultInstructions(documentTypes.ToList()));
 
     private bool Fits(IReadOnlyList<DocumentTypeSchema> askTypes)
     {
@@ -237,7 +236,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private static string BuildLineItemPrompt(DocumentTypeSchema documentType, string ocrText, bool evidenceIsComplete) =>
         ZaldaRenSemanticReaderBuilder.BuildLineItemPromptText(
             documentType.Name, documentType.Description, ocrText, evidenceIsComplete,
-            documentType.Fields.Single(field => field.Kind == "line-items").ReadingInstruction);
+            documentType.Fields.Single(field => field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)).ReadingInstruction);
 
     private static string BuildFocusedLineItemPrompt(DocumentTypeSchema documentType, string printedRows) =>
         $"Re-read the billable line items in this mechanically isolated {documentType.Name} table. Return only JSON with exactly this shape:\n" +
