@@ -102,6 +102,12 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             var decimals = text.Length - lastComma - 1;
             text = decimals is 1 or 2 ? text.Replace(',', '.') : text.Replace(",", string.Empty);
         }
+        else if (lastDot >= 0 && text.IndexOf('.') != lastDot)
+        {
+            // Several dots are read as thousands separators, so "1.234.567" gives 1234567. A lone
+            // dot stays the decimal point, so a unit price printed "$3.459" gives 3.459.
+            text = text.Replace(".", string.Empty);
+        }
         return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? negative ? -parsed : parsed : null;
     }
 
@@ -148,7 +154,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
     private static string BuildBoundaryPrompt(IReadOnlyList<PageResult> pages, IReadOnlyList<DocumentTypeSchema> documentTypes)
     {
         var types = documentTypes.Count == 0 ? "No document types are configured." : string.Join(", ", documentTypes.Select(type => type.Name));
-        var pageText = string.Join("\n\n", pages.Select(page => $"--- PAGE {page.Number} ---\n{Limit(page.Text, BoundaryPageTextChars)}"));
+        var pageText = string.Join("\n\n", pages.Select(page => $"--- PAGE {page.Number} ---\n{Limit(page.Text ?? string.Empty, BoundaryPageTextChars)}"));
         // The instructions describe when a page starts or continues a packet. They also ask for
         // one entry per PAGE label in order, which BoundaryResponseFormat enforces through
         // minItems and maxItems.
