@@ -207,7 +207,7 @@ public static class SourceSeparationPolicy
                 // A kind's pages are one document each where at least every second page starts one. Weaker model evidence - a page of an
                 // inserted, lookalike document here and there - cannot establish that, so below it the whole file stays one document and
                 // those starts are marked as rule-pass findings instead.
-                var whollyBoundaries = (inside.Length + 1) * 2 > next - start;
+                var whollyBoundaries = (inside.Length + 1) * 2 >= next - start;
                 // A typed 'whole' policy is never undone here; only a file kept whole by its own
                 // separation value can be released into separate documents.
                 if (keep[start] && !whole && inside.Length > 0)
