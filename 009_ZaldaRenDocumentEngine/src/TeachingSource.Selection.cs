@@ -435,11 +435,11 @@ internal sealed class TeachingSourceHashes
 
     /// <summary>
     /// One hash task per full path, case-insensitive; Lazy ensures concurrent callers share a
-    /// single read. The token of the first caller is the one captured, and a cancelled or finished
-    /// task stays cached.
+    /// single read. The shared read takes no caller token, so each caller stops waiting on its own
+    /// token; a finished task stays cached.
     /// </summary>
     internal Task<string?> ReadAsync(string path, CancellationToken token) =>
-        _files.GetOrAdd(Path.GetFullPath(path), key => new Lazy<Task<string?>>(() => HashAsync(key, token))).Value;
+        _files.GetOrAdd(Path.GetFullPath(path), key => new Lazy<Task<string?>>(() => HashAsync(key, CancellationToken.None))).Value.WaitAsync(token);
 
     internal async Task<PageResult> RestoreMissingAsync(PageResult page, string sourcePath, CancellationToken token)
     {
