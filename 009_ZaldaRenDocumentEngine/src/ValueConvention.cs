@@ -328,8 +328,8 @@ internal static partial class ValueConvention
         return reading;
 
         // Leave-one-out: the held-out example's own vote is taken back before the entry is judged.
-        // Support 2 with the example matching drops to 1, which still passes with no cases
-        // against.
+        // Support 2 with the example matching drops to 1, which fails just as learning without
+        // the example would.
         bool Counts(ConventionEntry candidate, string written, bool shaped)
         {
             var support = candidate.Support;
@@ -348,7 +348,7 @@ internal static partial class ValueConvention
             }
 
             // Max keeps a negative count against from turning into credit.
-            return support >= 1 && support >= Price * Math.Max(0, against);
+            return support >= 2 && support - 1 >= Price * Math.Max(0, against);
         }
     }
 
