@@ -113,8 +113,11 @@ public static partial class PdfValueEmbedder
 		// The old /ID pair is written again unchanged, as two hex strings even when the old file
 		// used literal strings.
 		var structuredId = id is null ? string.Empty : " /ID " + id.Written;
+		// A hybrid file's cross-reference stream is named again, so objects it holds in object
+		// streams stay reachable.
+		var hybrid = IntOf(trailer, "XRefStm") is { } stream ? " /XRefStm " + stream.ToString(CultureInfo.InvariantCulture) : string.Empty;
 		// section is the byte offset of "xref", so startxref points at this new table.
-		table.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {info + 1} /Root {root.Number} {root.Generation} R /Info {info} 0 R{structuredId} >>\nstartxref\n{section}\n%%EOF\n");
+		table.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {info + 1} /Root {root.Number} {root.Generation} R /Info {info} 0 R{structuredId}{hybrid} >>\nstartxref\n{section}\n%%EOF\n");
 		Write(output, table.ToString());
 		return output.ToArray();
 	}
