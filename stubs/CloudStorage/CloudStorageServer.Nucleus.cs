@@ -1,5 +1,5 @@
 // Stands in for Nucleus One's API (api/v1) with one organization and one project, and for the upload
-// storage its reservations point at (a resumable PUT under /stand-in/upload/).
+// storage its reservations point at (a resumable upload under /stand-in/upload/).
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -96,11 +96,11 @@ public sealed partial class CloudStorageServer
         }
     }
 
-    /// <summary>The upload storage: a PUT marked "start" opens a session; pieces with Content-Range fill it (308 until whole).</summary>
+    /// <summary>The upload storage: a POST marked "start" opens a session; pieces with Content-Range fill it (308 until whole).</summary>
     private void NucleusPiece(Call call)
     {
         var name = call.Path["/stand-in/upload/".Length..];
-        if (call.Method != "PUT" || !_staged.TryGetValue(name, out var held))
+        if (call.Method != (call.Headers["x-goog-resumable"] == "start" ? "POST" : "PUT") || !_staged.TryGetValue(name, out var held))
         {
             call.Error(404, "notFound", "No such upload.");
             return;
