@@ -59,4 +59,13 @@ public sealed class CloudExportStoreTests : IDisposable
         Assert.Equal(new CloudDeliveryCounts(0, 1, 0, 0), _store.Counts(moved.DestinationId));
         Assert.Equal((0, null), _store.Unsent("job1"));
     }
+
+    [Fact]
+    public void A_follow_up_route_still_gets_an_export_the_job_destination_already_sent()
+    {
+        _store.MarkSent(Claim("e1").DeliveryId, "A", "e1.pdf", null, "filed", null, _now);
+        var route = _store.SaveRouteDestination(new CloudDestinationSettings("job1", "cacc_1", "1001|/R", "R"), "dropbox", _now);
+
+        Assert.True(_store.Enqueue(route, "e1", "e1", _now, _now));
+    }
 }
