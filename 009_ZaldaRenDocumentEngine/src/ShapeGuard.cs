@@ -317,7 +317,7 @@ internal sealed record ShapeGuard(
                 char slot = skeleton[at];
                 // A character that already has the slot's kind is left as it is. Marks must match
                 // the skeleton exactly, since they have no mapping.
-                if (Skeleton(characters[at].ToString()).Length == 1 && Skeleton(characters[at].ToString())[0] == slot) continue;
+                if (Skeleton(characters[at].ToString()).Length == 1 && Skeleton(characters[at].ToString())[0] == slot || slot == ' ' && char.IsWhiteSpace(characters[at])) continue;
                 if (slot == '9' && ToDigit.TryGetValue(characters[at], out char digit)) characters[at] = digit;
                 else if (slot == 'A' && ToLetter.TryGetValue(characters[at], out char letter)) characters[at] = letter;
                 else possible = false;
