@@ -47,6 +47,34 @@ public sealed class TableReadingTests : IDisposable
         Assert.Equal([45.00m, 76.00m, 12.00m], rows.Select(row => row.GetProperty("amount").GetDecimal()));
     }
 
+    [Fact]
+    public void ProcessFillsTheQuantityAndUnitPricePrintedBesideARowOfAmountOnly()
+    {
+        using var engine = EngineProcess.Start(Path.Combine(_folder, "data"), StandIns.Ocr.Concat(StandIns.Readers).ToDictionary());
+        Result(engine.Ask(SaveJob()));
+        var page = ScannedPages.Png(Path.Combine(_folder, "invoice.png"), "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-8",
+            "Description Amount", "Consulting hours 30.00", "2", "15.00", "Total: 30.00");
+        var read = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "process", ["jobId"] = Job, ["files"] = new JsonArray(page),
+            ["documentTypes"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "dt-invoice", ["name"] = "Invoice", ["schemaVersion"] = 1,
+                ["fields"] = new JsonArray(new JsonObject { ["id"] = "f-number", ["name"] = "Invoice No", ["kind"] = "text" },
+                    new JsonObject { ["id"] = "f-lines", ["name"] = "Line Items", ["kind"] = "line-items" }),
+            }),
+        }));
+
+        var shown = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "batch-document", ["jobId"] = Job, ["batchId"] = read.GetProperty("batchId").GetString(),
+            ["documentId"] = read.GetProperty("documents")[0].GetProperty("id").GetString(),
+        }));
+        var row = Assert.Single(shown.GetProperty("lineItems").EnumerateArray());
+        Assert.Equal(2m, row.GetProperty("quantity").GetDecimal());
+        Assert.Equal(15.00m, row.GetProperty("unitPrice").GetDecimal());
+    }
+
     private static JsonObject SaveJob() =>
         Save(Job, [Field("f-number", "Invoice No", "text", 0), Field("f-lines", "Line Items", "line-items", 1)]);
 }
