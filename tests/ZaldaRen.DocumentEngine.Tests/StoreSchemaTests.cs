@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace ZaldaRen.DocumentEngine.Tests;
 
@@ -89,6 +90,24 @@ public sealed class StoreSchemaTests : IDisposable
         Assert.NotEqual("job-ap", imported.GetProperty("id").GetString());
         Assert.Equal(["Invoice", "Receipt"], imported.GetProperty("documentTypes").EnumerateArray().Select(type => type.GetProperty("name").GetString()));
         Assert.Equal("Accounts payable", Ok(output, "ap").GetProperty("originJobName").GetString());
+    }
+
+    [Fact]
+    public void ATemplateWhoseLessonLacksAKeyColumnIsAppliedBack()
+    {
+        var file = Path.Combine(_data, "accounts-payable.zaldarenjob");
+        Ok(Send($$"""{"id":"x","command":"export-job-template","jobId":"job-ap","query":{{JsonSerializer.Serialize(file)}} }"""), "x");
+        var template = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+        // A source separation lesson written without its source_kind key column.
+        template["learned"] = JsonNode.Parse("""
+            {"learnedRows":[{"table":"job_source_separation_tuning","columns":["adopted_at","policy","summary"],
+              "rows":[["2025-03-01T10:00:00.0000000+00:00","file-per-document","Files kept whole"]]}]}
+            """);
+        File.WriteAllText(file, template.ToJsonString());
+
+        var files = JsonSerializer.Serialize(new[] { file });
+        Assert.Equal("Accounts payable", Ok(Send($$"""{"id":"ap","command":"apply-job-template","jobId":"job-ap","files":{{files}} }"""), "ap")
+            .GetProperty("originJobName").GetString());
     }
 
     [Fact]
