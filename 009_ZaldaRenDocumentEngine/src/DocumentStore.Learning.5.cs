@@ -118,7 +118,7 @@ internal sealed partial class DocumentStore {
                     if (!byId.TryGetValue(sightings.GetString(0), out var layoutEntry)) continue;
                     var item = (layoutEntry.Id, sightings.GetString(1).ToUpperInvariant());
                     var checkedItem = checkedFields.GetValueOrDefault(item);
-                    checkedFields[item] = (checkedItem.Right + (sightings.GetBoolean(2) ? 1 : 0),
+                    checkedFields[item] = (checkedItem.Right + (!sightings.IsDBNull(2) && sightings.GetBoolean(2) ? 1 : 0),
                         checkedItem.Judged + 1);
                 }
                 using var typeAnswers = _readConnection.CreateCommand();
