@@ -111,6 +111,42 @@ public sealed class ReviewExportTests : IDisposable
     }
 
     [Fact]
+    public void AStraightThroughExportCarriesThePageTextOfADocumentNoPersonConfirmed()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
+        using var engine = Start();
+        Result(engine.Ask(Save(Job, [Field("f-number", "Invoice No", "text", 0), Field("f-total", "Total", "amount", 1)], "straight-through")));
+        var read = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "process", ["jobId"] = Job,
+            ["files"] = new JsonArray(Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-1001", "Total: 1,234.50")),
+        }));
+        var batch = read.GetProperty("batchId").GetString()!;
+        var document = JsonNode.Parse(read.GetProperty("documents")[0].GetRawText())!.AsObject();
+        var before = document.ToJsonString();
+        document["documentType"] = "Invoice";
+        document["documentTypeId"] = "dt-invoice";
+        document["documentTypeSchemaVersion"] = 1;
+        Result(engine.Ask(Request("save-document-corrections", batch, null, new JsonObject
+        {
+            ["correctionEntries"] = new JsonArray(new JsonObject
+            {
+                ["document"] = document,
+                ["corrections"] = new JsonArray(new JsonObject
+                {
+                    ["kind"] = "document-type-correction", ["targetId"] = document["id"]!.GetValue<string>(), ["beforeJson"] = before,
+                    ["afterJson"] = "{\"type\":\"Invoice\"}",
+                }),
+            }),
+        })));
+        Result(engine.Ask(ExportConfiguration(folder)));
+
+        Assert.Equal(1, Result(engine.Ask(new JsonObject { ["command"] = "run-export", ["jobId"] = Job })).GetProperty("exported").GetInt32());
+        // The document has no line items to verify, so its page text is exported as read.
+        Assert.Contains("Acme Supplies Ltd", File.ReadAllText(Path.Combine(folder, "Invoice", "Unnumbered.txt")));
+    }
+
+    [Fact]
     public async Task ASavedCloudDestinationReceivesTheExportedDocument()
     {
         using var cloud = CloudStorageServer.Start();
