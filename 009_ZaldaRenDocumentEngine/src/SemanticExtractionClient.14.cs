@@ -29,7 +29,7 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             images,
             GraniteSemanticReaderBuilder.BuildLineItemPrompt(
                 documentType.Name,
-                documentType.Fields.Single(field => field.Kind == "line-items").ReadingInstruction),
+                documentType.Fields.Single(field => field.Kind.Equals("line-items", StringComparison.OrdinalIgnoreCase)).ReadingInstruction),
             LineItemResponseFormat(LineItemAnswerBound),
             token,
             (workContext ?? SemanticWorkContext.UnspecifiedLocalOnly) with { TablePage = pageIndex + 1, DeadlineScale = deadlineScale },
