@@ -89,6 +89,40 @@ public sealed class ReviewFollowUpTests : IDisposable
     }
 
     [Fact]
+    public void ARowWhoseAmountIsClearedIsSaved()
+    {
+        FieldReadingTests.LayPacks(Path.Combine(_folder, "data"));
+        using var engine = Start(StandIns.Ocr.Concat(StandIns.Readers).ToDictionary());
+        Result(engine.Ask(SaveJob(true, null)));
+        var read = Result(engine.Ask(new JsonObject
+        {
+            ["command"] = "process", ["jobId"] = Job, ["extractionPreference"] = "higher-accuracy", ["documentTypes"] = Types(true),
+            ["files"] = new JsonArray(Page("invoice.png", "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-7",
+                "Copy paper A4 10 4.50 45.00", "Toner cartridge 2 38.00 76.00", "Total: 121.00")),
+        }));
+        var batch = read.GetProperty("batchId").GetString()!;
+        var id = read.GetProperty("documents")[0].GetProperty("id").GetString()!;
+        var document = JsonNode.Parse(Result(engine.Ask(Request("batch-document", batch, id))).GetRawText())!.AsObject();
+        var row = document["lineItems"]![1]!.DeepClone().AsObject();
+        var cleared = row.DeepClone().AsObject();
+        cleared["amount"] = null;
+        document["lineItems"]![1] = cleared.DeepClone();
+        Result(engine.Ask(Request("save-document-correction", batch, null, new JsonObject
+        {
+            ["document"] = document,
+            ["correction"] = new JsonObject
+            {
+                ["kind"] = "line-item-correction", ["targetId"] = id + ":2",
+                ["beforeJson"] = new JsonObject { ["id"] = id, ["row"] = row }.ToJsonString(),
+                ["afterJson"] = new JsonObject { ["id"] = id, ["row"] = cleared }.ToJsonString(),
+            },
+        })));
+
+        var stored = Result(engine.Ask(Request("batch-document", batch, id)));
+        Assert.Equal(JsonValueKind.Null, stored.GetProperty("lineItems")[1].GetProperty("amount").ValueKind);
+    }
+
+    [Fact]
     public void TheAiReviewersConfirmationsRecordTheFieldValuesItConfirmed()
     {
         FieldReadingTests.LayPacks(Path.Combine(_folder, "data"));
