@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
 using static ZaldaRen.DocumentEngine.Tests.InvoiceJob;
 
 namespace ZaldaRen.DocumentEngine.Tests;
@@ -73,6 +74,49 @@ public sealed class TableReadingTests : IDisposable
         var row = Assert.Single(shown.GetProperty("lineItems").EnumerateArray());
         Assert.Equal(2m, row.GetProperty("quantity").GetDecimal());
         Assert.Equal(15.00m, row.GetProperty("unitPrice").GetDecimal());
+    }
+
+    [Fact]
+    public void WithdrawingARowConfirmationRecordsThatRowUnconfirmed()
+    {
+        var data = Path.Combine(_folder, "data");
+        using (var engine = EngineProcess.Start(data, StandIns.Ocr.Concat(StandIns.Readers).ToDictionary()))
+        {
+            Result(engine.Ask(SaveJob()));
+            var page = ScannedPages.Png(Path.Combine(_folder, "invoice.png"), "INVOICE", "Acme Supplies Ltd", "Invoice No: INV-7",
+                "Description Qty Unit Price Amount", "Copy paper A4 10 4.50 45.00", "Toner cartridge 2 38.00 76.00", "Total: 121.00");
+            var read = Result(engine.Ask(new JsonObject
+            {
+                ["command"] = "process", ["jobId"] = Job, ["files"] = new JsonArray(page),
+                ["documentTypes"] = new JsonArray(JsonNode.Parse(SaveJob()["job"]!["documentTypes"]![0]!.ToJsonString())),
+            }));
+            var batch = read.GetProperty("batchId").GetString()!;
+            var id = read.GetProperty("documents")[0].GetProperty("id").GetString()!;
+            var shown = Result(engine.Ask(Request(Job, "batch-document", batch, id)));
+            Result(engine.Ask(Request(Job, "save-document-correction", batch, null, new JsonObject
+            {
+                ["document"] = JsonNode.Parse(shown.GetRawText()), ["correction"] = Confirmation(id),
+            })));
+            var confirmed = Result(engine.Ask(Request(Job, "batch-document", batch, id)));
+            Result(engine.Ask(Request(Job, "withdraw-row-confirmation", batch, null, new JsonObject
+            {
+                ["rowConfirmationWithdrawal"] = new JsonObject
+                {
+                    ["expectedDocument"] = JsonNode.Parse(confirmed.GetRawText()), ["rowNumber"] = 1, ["expectedSchemaVersion"] = 1,
+                },
+            })));
+        }
+
+        using var store = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = Path.Combine(data, "zaldaren.db"), Mode = SqliteOpenMode.ReadOnly, Pooling = false,
+        }.ToString());
+        store.Open();
+        using var command = store.CreateCommand();
+        command.CommandText = "SELECT after_json FROM correction_events WHERE kind = 'confirmation-withdrawn';";
+        var after = JsonNode.Parse((string)command.ExecuteScalar()!)!;
+        // An unconfirmed row is written without its Verified flag.
+        Assert.Equal([false, true], after["LineItems"]!.AsArray().Select(row => row!["Verified"] is not null));
     }
 
     private static JsonObject SaveJob() =>
