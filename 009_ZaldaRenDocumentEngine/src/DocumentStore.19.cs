@@ -163,7 +163,7 @@ internal sealed partial class DocumentStore : IDisposable
         // pass ran before, or the spacing has already passed, the quiet time alone applies.
         var delay = spacing > BoundaryLearningQuiet ? spacing : BoundaryLearningQuiet;
         // The pass runs on its own after the quiet wait, as BoundaryLearningDelay.StartBoundaryLearning
-        // (DocumentStore.184.cs) runs it: a later request cancels this wait, and only the newest
+        // (DocumentStore.CapabilityRouteEvaluator.cs) runs it: a later request cancels this wait, and only the newest
         // request's timer is removed.
         _ = new BoundaryLearningDelay { delay = delay, wait = wait, store = this, jobId = jobId }.StartBoundaryLearning();
     }
@@ -173,7 +173,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");
         BoundaryLearningTurnForTests?.Invoke("before gate", jobId);
-        // LearnReadingAfterBoundaryAsync (DocumentStore.191.cs) takes the run gate, records the
+        // LearnReadingAfterBoundaryAsync (DocumentStore.ConfirmedBarcodeSources.cs) takes the run gate, records the
         // start, runs the pass as a learning session and reports it to the finish hook.
         var outcome = await LearnReadingAfterBoundaryAsync(jobId);
         EngineLog.Write($"job={EngineLogTerm.Word(jobId)}");

@@ -96,7 +96,7 @@ internal sealed partial class DocumentStore : IDisposable
         return rows;
     }
 
-    // The stored documents given, read as peer corpus entries by PeerDocumentQuery (DocumentStore.177.cs).
+    // The stored documents given, read as peer corpus entries by PeerDocumentQuery (DocumentStore.PeerWeighing.cs).
     private Dictionary<string, List<(long, long, PeerCorpusEntry)>> PeerCorpusRows(string jobId, IReadOnlyCollection<string> documentIds) =>
         new PeerDocumentQuery { store = this, jobId = jobId }.Load(documentIds)
             .ToDictionary(pair => pair.Key, pair => pair.Value.Select(row => (row.batchRow, row.position, row.entry)).ToList(), StringComparer.Ordinal);
@@ -162,7 +162,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// </summary>
     public int RefreshFieldPeerEvidence(string jobId, IReadOnlySet<string>? scope = null)
     {
-        // The pass runs through PeerWeighing (DocumentStore.177.cs), which holds what the weighing
+        // The pass runs through PeerWeighing (DocumentStore.PeerWeighing.cs), which holds what the weighing
         // reads: the corpus by type, the records, the shape groups, the schemas and the results.
         // Phase timing runs only when ZALDAREN_TRACE_CALLS is exactly "1".
         var weighing = new PeerWeighing
