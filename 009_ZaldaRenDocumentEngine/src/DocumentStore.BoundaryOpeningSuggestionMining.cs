@@ -116,7 +116,7 @@ internal sealed partial class DocumentStore : IDisposable
                 null,
                 JsonSerializer.Serialize(new BoundaryOpeningSuggestionPayload(
                     openingField, terms, support, false, null, null), _json),
-                JsonSerializer.Serialize(group.Take(ProfileTermsNeeded).Select(item =>
+                JsonSerializer.Serialize(group.Take(12).Select(item =>
                     new { batch = item.Observation.BatchId, rightPage = item.Observation.RightPageNumber }), _json)));
         }
         return drafts;
@@ -150,7 +150,7 @@ internal sealed partial class DocumentStore : IDisposable
             // The leading text lines are kept only on the first page of a document whose type is
             // not verified.
             var calibrationText = index == 0 && !document.DocumentTypeVerified
-                ? string.Join('\n', page.Text.Split('\n').Take(ProfileTermsNeeded))
+                ? string.Join('\n', page.Text.Split('\n').Take(12))
                 : "";
             // Line texts are kept on the first page when the type is verified or came from a
             // layout or confirmed examples; positions and words are dropped.

@@ -74,7 +74,7 @@ internal sealed partial class DocumentStore : IDisposable
                 TargetFieldId: null,
                 PayloadJson: JsonSerializer.Serialize(new BoundaryBarcodeSuggestionPayload(symbology, prefixKey), _json),
                 EvidenceJson: JsonSerializer.Serialize(
-                    group.Take(ProfileTermsNeeded).Select(item => new { BatchId = item.Page.BatchId, PageNumber = item.Page.RightPageNumber, Value = item.Barcode.Value }), _json)));
+                    group.Take(12).Select(item => new { BatchId = item.Page.BatchId, PageNumber = item.Page.RightPageNumber, Value = item.Barcode.Value }), _json)));
         }
         return suggestions;
     }
@@ -134,7 +134,7 @@ internal sealed partial class DocumentStore : IDisposable
                 TargetTypeId: null!, TargetFieldId: null,
                 PayloadJson: JsonSerializer.Serialize(new SeparatorSheetSuggestionPayload(support), _json),
                 EvidenceJson: JsonSerializer.Serialize(
-                    hits.Take(ProfileTermsNeeded)
+                    hits.Take(12)
                         .Select(hit => new { BatchId = hit.BatchId, PageNumber = hit.PageNumber }), _json)),
         };
     }
@@ -184,7 +184,7 @@ internal sealed partial class DocumentStore : IDisposable
                     profile.Pair,
                     profile.SharedIdentifier), _json),
                 EvidenceJson: JsonSerializer.Serialize(
-                    lesson.Cluster.Take(ProfileTermsNeeded).Select(item => new { BatchId = item.BatchId, PageNumber = item.Page }), _json)));
+                    lesson.Cluster.Take(12).Select(item => new { BatchId = item.BatchId, PageNumber = item.Page }), _json)));
         }
         return suggestions;
     }

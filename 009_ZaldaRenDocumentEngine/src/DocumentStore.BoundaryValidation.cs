@@ -142,7 +142,7 @@ WHERE job_id=$job AND batch_id=$batch AND verified_start IS NOT NULL;
             return new HashSet<int>();
         }
 
-        var chosen = TeachingSelection.Select(candidates, opportunities, ProfileTermsNeeded)
+        var chosen = TeachingSelection.Select(candidates, opportunities, TeachingSelection.MaximumRecommendations)
             .Select(r => r.DocumentId)
             .ToHashSet(StringComparer.Ordinal);
         // The result holds positions within the batch, not document ids, and only for candidates

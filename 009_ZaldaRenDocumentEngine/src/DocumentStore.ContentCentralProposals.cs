@@ -351,9 +351,9 @@ FROM content_central_pending_proposals WHERE job_id=$jobId;
                 ContentCentralIntegrationManager.ValidateStoredProvisioningRequest(
                     sourceProvisioningRequest);
             }
-            var sourceBindingJson = reader.IsDBNull(ProfileTermsNeeded)
+            var sourceBindingJson = reader.IsDBNull(12)
                 ? null
-                : reader.GetString(ProfileTermsNeeded);
+                : reader.GetString(12);
             var sourceDestinationBinding = sourceBindingJson is null
                 ? null
                 : JsonSerializer.Deserialize<JobDestinationBinding>(

@@ -191,7 +191,7 @@ internal sealed partial class DocumentStore : IDisposable
             reader.IsDBNull(9) ? null : reader.GetString(9),
             reader.IsDBNull(10) ? null : reader.GetString(10),
             reader.IsDBNull(11) ? null : reader.GetString(11),
-            reader.IsDBNull(ProfileTermsNeeded) ? null : reader.GetString(ProfileTermsNeeded));
+            reader.IsDBNull(12) ? null : reader.GetString(12));
     }
 
     /// <summary>

@@ -543,7 +543,7 @@ internal sealed partial class DocumentStore : IDisposable
             reader.IsDBNull(9) ? null : reader.GetString(9),
             reader.IsDBNull(10) ? "filesystem" : reader.GetString(10),
             reader.IsDBNull(11) ? null : reader.GetString(11),
-            reader.GetInt64(ProfileTermsNeeded),
+            reader.GetInt64(12),
             null,
             null,
             reader.IsDBNull(13) ? null : reader.GetString(13),

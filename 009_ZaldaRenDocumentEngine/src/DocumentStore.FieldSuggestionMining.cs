@@ -388,7 +388,7 @@ internal sealed partial class DocumentStore : IDisposable
                     first.TypeId,
                     first.FieldId,
                     JsonSerializer.Serialize(new BarcodeFieldSuggestionPayload(first.TypeId, first.FieldId, symbologyGroup.Key, null), _json),
-                    JsonSerializer.Serialize(symbologyGroup.Take(ProfileTermsNeeded).Select(static item => new { item.Observation.BatchId, item.Observation.DocumentId, item.Observation.VerifiedValue }), _json)));
+                    JsonSerializer.Serialize(symbologyGroup.Take(12).Select(static item => new { item.Observation.BatchId, item.Observation.DocumentId, item.Observation.VerifiedValue }), _json)));
             }
         }
 

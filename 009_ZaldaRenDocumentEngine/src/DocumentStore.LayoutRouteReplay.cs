@@ -516,7 +516,7 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 mismatched++;
                 current.Wrong++;
-                if (misses.Count < ProfileTermsNeeded)
+                if (misses.Count < 12)
                 {
                     // Miss ids are cut to 8 characters, or LogTrimRestAfterTrim for legacy paths,
                     // and never past the path's length.

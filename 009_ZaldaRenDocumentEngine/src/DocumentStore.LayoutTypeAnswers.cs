@@ -112,9 +112,9 @@ internal sealed partial class DocumentStore : IDisposable
         return string.Join("+", shared.OrderBy(mark => mark, StringComparer.Ordinal).Take(8));
     }
 
-    /// Positional sampling needs only the document head: its first <see cref="ProfileTermsNeeded"/> lines.
+    /// Positional sampling needs only the document head: its first 12 lines.
     private static string HeadTextOf(string text) =>
-        string.Join("\n", text.Split('\n').Take(ProfileTermsNeeded));
+        string.Join("\n", text.Split('\n').Take(12));
 
     /// Test seam: fires after the naming recount's lock-free snapshot, before the decisive gated read —
     /// the exact window the TOCTOU fix must close (a verdict change mid-build). Unset in production.

@@ -180,10 +180,10 @@ SELECT layout_id, MAX(built_from_documents) FROM (
                 LayoutTypeOf(entry));
         }).ToList();
         summaries = new List<LearnedLayoutSummary>();
-        // Detailed summaries are built only for the ProfileTermsNeeded layouts with the most
+        // Detailed summaries are built only for the 12 layouts with the most
         // documents. The totals further down still cover every layout.
         profileEvidence = layoutEvidence
-            .OrderByDescending(item => item.Item2).Take(ProfileTermsNeeded).ToList();
+            .OrderByDescending(item => item.Item2).Take(12).ToList();
         storedMarks = fullRequested ? new Dictionary<string, List<List<string>>>()
             : ReadStoredLayoutMarksUnlocked(jobId,
                 [.. profileEvidence.Select(item => item.Item1.Id)]);

@@ -70,7 +70,7 @@ internal sealed partial class DocumentStore : IDisposable
                 // state. The definition is null when the job is not active or has any import.
                 if (result.Passed && !reader.IsDBNull(7) && !reader.IsDBNull(9) && !reader.IsDBNull(10))
                 {
-                    var state = new LayoutLearningState(reader.GetInt64(10),reader.GetInt64(11),reader.GetInt64(ProfileTermsNeeded)
+                    var state = new LayoutLearningState(reader.GetInt64(10),reader.GetInt64(11),reader.GetInt64(12)
                         ,reader.GetInt64(13),reader.GetInt64(14),reader.IsDBNull(15)?null:reader.GetString(15));
                     var schemaType = JsonSerializer.Deserialize<JobDefinition>(reader.GetString(9), _json)?.DocumentTypes
                         .Where(type=>type.Status=="active"&&type.Name.Equals(reader.GetString(1),StringComparison.OrdinalIgnoreCase)).ToArray()

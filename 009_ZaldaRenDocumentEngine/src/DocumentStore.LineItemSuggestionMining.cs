@@ -101,7 +101,7 @@ internal sealed partial class DocumentStore : IDisposable
                 TargetFieldId: field.Id,
                 PayloadJson: JsonSerializer.Serialize(new LineItemShiftSuggestionPayload(type.Id, field.Id), _json),
                 EvidenceJson: JsonSerializer.Serialize(
-                    profile.Where(IsShiftedOneColumn).Take(ProfileTermsNeeded).Select(row => new
+                    profile.Where(IsShiftedOneColumn).Take(12).Select(row => new
                     {
                         row.First.DocumentId,
                         Read = new { row.First.ReadQuantity, row.First.ReadUnitPrice, row.First.ReadAmount },
@@ -187,7 +187,7 @@ internal sealed partial class DocumentStore : IDisposable
                 TargetFieldId: field.Id,
                 PayloadJson: JsonSerializer.Serialize(new LineItemQuantityBalancePayload(type.Id, field.Id), _json),
                 EvidenceJson: JsonSerializer.Serialize(
-                    profile.Where(IsQuantityInAmount).Take(ProfileTermsNeeded).Select(row => new
+                    profile.Where(IsQuantityInAmount).Take(12).Select(row => new
                     {
                         row.First.DocumentId,
                         Read = new { row.First.ReadQuantity, row.First.ReadUnitPrice, row.First.ReadAmount },

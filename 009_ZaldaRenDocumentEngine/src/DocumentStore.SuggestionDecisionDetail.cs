@@ -213,9 +213,9 @@ WHERE observation.job_id = $jobId AND document.document_type_id = $typeId
         using var evidence = TryReadSuggestionDetailJson(evidenceJson);
         if (evidence?.RootElement.ValueKind != JsonValueKind.Array) return null;
         var documentIds = new HashSet<string>(StringComparer.Ordinal);
-        // Only the first ProfileTermsNeeded evidence items are looked up. Items without a string
+        // Only the first 12 evidence items are looked up. Items without a string
         // batchId or an Int32 rightPageNumber are skipped rather than failing the whole list.
-        foreach (var item in evidence.RootElement.EnumerateArray().Take(ProfileTermsNeeded))
+        foreach (var item in evidence.RootElement.EnumerateArray().Take(12))
         {
             if (item.ValueKind != JsonValueKind.Object
                 || !item.TryGetProperty("batchId", out var batch) || batch.ValueKind != JsonValueKind.String

@@ -27,9 +27,9 @@ internal sealed partial class DocumentStore : IDisposable
             foreach (var type in job.DocumentTypes.Where(x => x.Status == "active"))
             {
                 var candidate = ReadTableRepairEvidence(jobId, type.Id);
-                // Types with missing evidence or fewer than ProfileTermsNeeded documents are
+                // Types with missing evidence or fewer than 12 documents are
                 // skipped rather than reported.
-                if (candidate is null || candidate.Documents.Count < ProfileTermsNeeded) continue;
+                if (candidate is null || candidate.Documents.Count < 12) continue;
                 // The key mixes the context stamp and reader identity with the evidence, so the
                 // same evidence is tried again once either changes; a null reader identity adds
                 // nothing to the string.
@@ -103,7 +103,7 @@ internal sealed partial class DocumentStore : IDisposable
             foreach (var type in active)
             {
                 var candidate = ReadTableRepairEvidence(jobId, type.Id);
-                if (candidate is null || candidate.Documents.Count < ProfileTermsNeeded) continue;
+                if (candidate is null || candidate.Documents.Count < 12) continue;
                 // Unlike the repair key this one is not hashed, and the fixed marker keeps it
                 // distinct from repair keys built from the same evidence.
                 var candidateKey = ProductionLearningContextKey(jobId) + readerIdentity?.Invoke()

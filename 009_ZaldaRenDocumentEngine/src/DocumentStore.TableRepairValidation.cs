@@ -306,7 +306,7 @@ internal sealed partial class DocumentStore
             combined.AddRange(readiness);
             return new HashSet<int>();
         }
-        var selected = TeachingSelection.Select(candidates, readiness, ProfileTermsNeeded)
+        var selected = TeachingSelection.Select(candidates, readiness, TeachingSelection.MaximumRecommendations)
             .Select(recommendation => recommendation.DocumentId).ToHashSet(StringComparer.Ordinal);
         // Skeleton confirmations are returned alongside the selected winners.
         return candidates.Where(c => c.Skeleton || selected.Contains(c.DocumentId))

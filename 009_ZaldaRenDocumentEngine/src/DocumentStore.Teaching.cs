@@ -152,7 +152,7 @@ internal sealed partial class DocumentStore
             combined.AddRange(opportunities);
             return new HashSet<int>();
         }
-        var chosen = TeachingSelection.Select(candidates, opportunities, ProfileTermsNeeded)
+        var chosen = TeachingSelection.Select(candidates, opportunities, TeachingSelection.MaximumRecommendations)
             .Select(recommendation => recommendation.DocumentId).ToHashSet(StringComparer.Ordinal);
         // The result is batch indices, not ids, and only for documents with pages.
         return batch.Documents.Select((document, index) => (document, index))
