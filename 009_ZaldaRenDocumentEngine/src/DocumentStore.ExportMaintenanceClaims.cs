@@ -249,7 +249,7 @@ internal sealed partial class DocumentStore : IDisposable
         int maximumRows)
     {
         // Both bounds are checked before any database work. A zero or negative lease is rejected.
-        if (leaseDuration <= TimeSpan.Zero || leaseDuration > TimeSpan.FromHours(MaxRuleReturns))
+        if (leaseDuration <= TimeSpan.Zero || leaseDuration > TimeSpan.FromHours(24))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(leaseDuration),
@@ -587,7 +587,7 @@ internal sealed partial class DocumentStore : IDisposable
         DateTimeOffset expiry=newExpiry.ToUniversalTime();
         // The new expiry must be after now and no more than the maximum lease span ahead. A zero
         // or backward extension is rejected.
-        if (expiry<=now || expiry-now>TimeSpan.FromHours(MaxRuleReturns)) {
+        if (expiry<=now || expiry-now>TimeSpan.FromHours(24)) {
             throw new ArgumentOutOfRangeException(nameof(newExpiry),
                 "An export maintenance lease extension must be forward and no longer than 24 hours.");
         }

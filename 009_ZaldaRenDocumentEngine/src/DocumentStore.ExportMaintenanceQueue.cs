@@ -196,9 +196,9 @@ internal sealed partial class DocumentStore : IDisposable
         ValidateMaintenanceLeaseToken(leaseToken);
         var now = currentNow.ToUniversalTime();
         var expiry = newExpiry.ToUniversalTime();
-        // An extension must move the expiry forward and be at most MaxRuleReturns hours ahead of
-        // now; the message assumes that value is 24.
-        if (expiry <= now || expiry - now > TimeSpan.FromHours(MaxRuleReturns))
+        // An extension must move the expiry forward and be at most 24 hours ahead of
+        // now, as the message says.
+        if (expiry <= now || expiry - now > TimeSpan.FromHours(24))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(newExpiry),

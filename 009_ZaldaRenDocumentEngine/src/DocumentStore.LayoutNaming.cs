@@ -46,9 +46,9 @@ internal sealed partial class DocumentStore
         // repeats gives the same anchor. The newline separator keeps adjacent ids from running
         // together.
         var canonical = string.Join('\n', members.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal));
-        // The hex digest is cut to MaxRuleReturns characters and lowercased. RenameLayout compares
+        // The hex digest is cut to 24 characters and lowercased. RenameLayout compares
         // anchors with ordinal equality, so the client must send back exactly this form.
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical)))[..MaxRuleReturns].ToLowerInvariant();
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical)))[..24].ToLowerInvariant();
     }
 
     /// <summary>

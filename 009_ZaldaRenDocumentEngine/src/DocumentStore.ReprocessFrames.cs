@@ -209,7 +209,7 @@ internal sealed partial class DocumentStore : IDisposable
         // so the base is deterministic across runs for the same directory.
         var hash=Convert.ToHexString(SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(frameDirectory.ToUpperInvariant())));
-        return "legacy-"+hash[..MaxRuleReturns];
+        return "legacy-"+hash[..24];
     }
 
     private static ReprocessFrame RequiredReprocessFrame(PageResult page)=>

@@ -42,7 +42,7 @@ internal sealed partial class DocumentStore : IDisposable
 
     private static string TableEvidenceHash(IEnumerable<string> pieces, IEnumerable<string> held) =>
         Convert.ToHexString(SHA256.HashData(
-            Encoding.UTF8.GetBytes(string.Join("|", pieces) + "#" + string.Join(","  , held))))[..MaxRuleReturns];
+            Encoding.UTF8.GetBytes(string.Join("|", pieces) + "#" + string.Join(","  , held))))[..24];
 
     /// <summary>
     /// Only one type is asked for, so SingleOrDefault sees at most one pair. The result is null
