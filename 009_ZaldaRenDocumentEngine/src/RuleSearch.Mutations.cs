@@ -157,7 +157,7 @@ internal static partial class RuleSearch
                 var read = rule.Values[index] ?? "";
                 var example = examples[index];
                 var answer = example.Answer.Trim();
-                var (error, answerLine, readLine) = ClassifyError(read, example, kind, parent.Page);
+                var (error, readLine, answerLine) = ClassifyError(read, example, kind, parent.Page);
 
                 // Any existing reformat step is replaced, so the magnitude format does not stack
                 // with an earlier one.
@@ -200,7 +200,7 @@ internal static partial class RuleSearch
                     }
                     case "wrong line":
                     {
-                        if (source.Selection is "block" or "rows" && answerLine is { } from && readLine is { } to)
+                        if (source.Selection is "block" or "rows" && readLine is { } from && answerLine is { } to)
                         {
                             var page = example.PageFor(parent.Page);
                             if (from < page.Lines.Count && to < page.Lines.Count &&
