@@ -63,7 +63,7 @@ internal static class SourceSeparationLearning
         var gaps = files.SelectMany(file => file).Where(gap => gap.Truth.HasValue).ToArray();
         var confirmedFiles = confirmed.Count(file => file.All(gap => gap.FileStart == gap.Truth!.Value));
         var failures = confirmed.Count(file => file.Any(gap => !gap.FileStart && gap.Truth!.Value));
-        var confirmedStarts = gaps.Count(gap => gap.FileStart && gap.Truth == false);
+        var documentsSpanningFiles = gaps.Count(gap => gap.FileStart && gap.Truth == false);
 
         // Oldest confirmations are the search slice; the newest files are held
         // back so the champion pick cannot spend its evidence on them.
@@ -149,13 +149,13 @@ internal static class SourceSeparationLearning
         {
             return new SourceSeparationKindReport(
                 kind, inForce, confirmed.Length, unconfirmed, gaps.Length, confirmedFiles, failures,
-                confirmedStarts, searchScore, heldScore, candidates,
+                documentsSpanningFiles, searchScore, heldScore, candidates,
                 retirement, "hint", true);
         }
 
         return new SourceSeparationKindReport(
             kind, inForce, confirmed.Length, unconfirmed, gaps.Length, confirmedFiles, failures,
-            confirmedStarts, searchScore, heldScore, candidates,
+            documentsSpanningFiles, searchScore, heldScore, candidates,
             adopted is not null ? "adopted"
                 : "held: " + (candidates.OrderByDescending(candidate => candidate.Search.Score).FirstOrDefault()?.Held ?? "no candidate"),
             adopted?.Policy, false);
