@@ -200,7 +200,7 @@ SELECT COUNT(DISTINCT method),
         IDictionary<string, (long, DateTime, byte[])> hashCache = null)
     {
         token.ThrowIfCancellationRequested();
-        var (stream, originalPages) = ReadSnapshot(
+        var (stream, missingContextPages) = ReadSnapshot(
             (connection, transaction) => ReadBoundaryReplayStream(
                 connection, transaction, jobId, batchId, token));
         var fingerprints = new List<string>();
@@ -255,7 +255,7 @@ SELECT COUNT(DISTINCT method),
         }
         token.ThrowIfCancellationRequested();
         return new BoundaryExperimentSource(
-            stream, fingerprints.AsReadOnly(), originalPages,
+            stream, fingerprints.AsReadOnly(), missingContextPages,
             SpentBoundaryFinalSources(jobId));
     }
 
@@ -317,7 +317,7 @@ SELECT COUNT(DISTINCT method),
             ConfirmedStarts = keptConfirmedStarts }, prints);
     }
 
-    private (BoundaryReplayStream Stream, int OriginalPageCount) ReadBoundaryReplayStream(
+    private (BoundaryReplayStream Stream, int MissingContextPages) ReadBoundaryReplayStream(
         SqliteConnection connection, SqliteTransaction transaction, string jobId, string batchId,
         CancellationToken token)
     {
@@ -438,10 +438,10 @@ FROM boundary_observations WHERE job_id=$job AND batch_id=$batch;";
             }
             directed.Add(right, startsNewDocument);
         }
-        var originalPageCount = pages[^1].Number - pages.Length;
+        var missingPageNumbers = pages[^1].Number - pages.Length;
         var blankPagesRemoved = Math.Max(
             Math.Max(0, result.BlankPagesRemoved.GetValueOrDefault() - retainedBoundaryPages.Count),
-            originalPageCount);
+            missingPageNumbers);
         return (new BoundaryReplayStream(batchId, pages.AsReadOnly(), confirmed, directed),
             blankPagesRemoved);
     }
