@@ -95,7 +95,7 @@ internal sealed partial class DocumentStore
         if (!row.IsDBNull(2)) return false;
         var reservation = row.GetString(0);
 
-        var bound = new HashSet<(string Fingerprint, string Page)>();
+        var bound = new HashSet<(string DocumentId, string SourceFingerprint)>();
         using var finals = _connection.CreateCommand();
         finals.Transaction = transaction;
         finals.CommandText = """
