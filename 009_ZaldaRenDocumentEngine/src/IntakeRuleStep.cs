@@ -215,31 +215,31 @@ internal static class IntakeRuleStep
                 return field;
             }
 
-            string source0 = field.Source ?? "";
+            string source = field.Source ?? "";
             // Operator-entered and form-written values, and values claimed by own-name rules, keep
             // their text.
-            if (source0.StartsWith("operator", StringComparison.OrdinalIgnoreCase)
-                || source0.EndsWith(FormWrittenMarker, StringComparison.Ordinal)
-                || OwnNames.Stands(source0))
+            if (source.StartsWith("operator", StringComparison.OrdinalIgnoreCase)
+                || source.EndsWith(FormWrittenMarker, StringComparison.Ordinal)
+                || OwnNames.Stands(source))
             {
                 return field;
             }
 
             // A restated READER answer comes first, so the later steps see the
             // restated value; a restatement that is not valid decides nothing.
-            AdoptedFieldRules? reader0 = rules.For(typeName, field.Name);
+            AdoptedFieldRules? restateRules = rules.For(typeName, field.Name);
             // Rule answers, layout-map, lookup and barcode answers are not restated. An answer
             // that already carries RewrittenMarker is skipped too, so running the step a second
             // time leaves it unchanged.
-            if (reader0?.Reader is { } restated && !IsRuleAnswer(field) && !source0.StartsWith("layout map", StringComparison.OrdinalIgnoreCase)
-                && !source0.StartsWith("lookup", StringComparison.OrdinalIgnoreCase)
-                && !source0.Contains("barcode", StringComparison.OrdinalIgnoreCase)
-                && !source0.EndsWith(RewrittenMarker, StringComparison.Ordinal))
+            if (restateRules?.Reader is { } restated && !IsRuleAnswer(field) && !source.StartsWith("layout map", StringComparison.OrdinalIgnoreCase)
+                && !source.StartsWith("lookup", StringComparison.OrdinalIgnoreCase)
+                && !source.Contains("barcode", StringComparison.OrdinalIgnoreCase)
+                && !source.EndsWith(RewrittenMarker, StringComparison.Ordinal))
             {
-                string redone = restated.Apply(field.Value, pages ?? Array.Empty<PageResult>(), field.FieldKind ?? reader0.Kind);
+                string redone = restated.Apply(field.Value, pages ?? Array.Empty<PageResult>(), field.FieldKind ?? restateRules.Kind);
                 if (redone != field.Value)
                 {
-                    FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? reader0.Kind, redone);
+                    FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? restateRules.Kind, redone);
                     if (judged.Status == "valid")
                     {
                         changed = true;
@@ -252,39 +252,39 @@ internal static class IntakeRuleStep
                             Value = redone, CanonicalValue = judged.CanonicalValue, ValidationStatus = judged.Status,
                             ValidationMessage = lapsed ? null : field.ValidationMessage,
                             NeedsReview = !lapsed && field.NeedsReview,
-                            Source = source0 + RewrittenMarker,
+                            Source = source + RewrittenMarker,
                             ReaderEvidence = field.ReaderEvidence ?? new FieldReaderEvidence("", field.Value)
                         };
-                        source0 = field.Source ?? "";
+                        source = field.Source ?? "";
                     }
                 }
             }
 
-            AdoptedFieldRules? shaped0 = rules.For(typeName, field.Name);
+            AdoptedFieldRules? shapeRules = rules.For(typeName, field.Name);
             // Date pouring is used only when the field has a shape but no closed list of form
             // values. Fields with a form value list are snapped to a member further down instead.
-            if (shaped0?.Shape is { } shape && shaped0.Form?.Values == null
-                && !IsRuleAnswer(field) && !source0.StartsWith("layout map", StringComparison.OrdinalIgnoreCase)
-                && !source0.StartsWith("lookup", StringComparison.OrdinalIgnoreCase)
-                && !source0.Contains("barcode", StringComparison.OrdinalIgnoreCase)
-                && !source0.EndsWith(PouredMarker, StringComparison.Ordinal))
+            if (shapeRules?.Shape is { } shape && shapeRules.Form?.Values == null
+                && !IsRuleAnswer(field) && !source.StartsWith("layout map", StringComparison.OrdinalIgnoreCase)
+                && !source.StartsWith("lookup", StringComparison.OrdinalIgnoreCase)
+                && !source.Contains("barcode", StringComparison.OrdinalIgnoreCase)
+                && !source.EndsWith(PouredMarker, StringComparison.Ordinal))
             {
                 string poured = shape.PourDate(field.Value, pages);
                 // The comparison is against the trimmed value, so a pour that only trims
                 // whitespace counts as no change.
                 if (poured != field.Value.Trim())
                 {
-                    FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? shaped0.Kind, poured);
+                    FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? shapeRules.Kind, poured);
                     if (judged is not null && judged.Status == "valid")
                     {
                         changed = true;
                         field = field with
                         {
                             Value = poured, CanonicalValue = judged.CanonicalValue,
-                            Source = source0 + PouredMarker,
+                            Source = source + PouredMarker,
                             ReaderEvidence = field.ReaderEvidence ?? new FieldReaderEvidence("", field.Value)
                         };
-                        source0 = field.Source ?? "";
+                        source = field.Source ?? "";
                     }
                 }
             }
@@ -305,7 +305,7 @@ internal static class IntakeRuleStep
             // A rule answer, a layout-map answer or an already poured answer keeps its
             // value; only its spelling is taken from the confirmed answers, and doubts
             // are flagged for review.
-            if (IsRuleAnswer(field) || source0.StartsWith("layout map", StringComparison.OrdinalIgnoreCase) || source0.EndsWith(PouredMarker, StringComparison.Ordinal))
+            if (IsRuleAnswer(field) || source.StartsWith("layout map", StringComparison.OrdinalIgnoreCase) || source.EndsWith(PouredMarker, StringComparison.Ordinal))
             {
                 string spelled = Spell(field.Value, set, pages);
                 FieldResult spelledField = spelled == field.Value
@@ -336,17 +336,17 @@ internal static class IntakeRuleStep
 
             // A field with form values is snapped to the nearest member. Otherwise it is poured
             // into the shape when there is one, or only trimmed.
-            string poured0 = set.Form?.Values == null
-                ? (set.Shape is { } shape0 ? shape0.Pour(field.Value) : field.Value.Trim())
+            string pouredValue = set.Form?.Values == null
+                ? (set.Shape is { } fieldShape ? fieldShape.Pour(field.Value) : field.Value.Trim())
                 : set.Form.Snap(field.Value.Trim());
 
-            poured0 = Spell(poured0, set, pages);
+            pouredValue = Spell(pouredValue, set, pages);
 
             FieldResult pouredField = field;
-            if (poured0 != field.Value.Trim())
+            if (pouredValue != field.Value.Trim())
             {
                 changed = true;
-                pouredField = field with { Value = poured0, CanonicalValue = poured0, Source = source0 + PouredMarker, ReaderEvidence = field.ReaderEvidence ?? new FieldReaderEvidence("", field.Value) };
+                pouredField = field with { Value = pouredValue, CanonicalValue = pouredValue, Source = source + PouredMarker, ReaderEvidence = field.ReaderEvidence ?? new FieldReaderEvidence("", field.Value) };
             }
 
             // A review flag already set stands. The label doubt only adds a flag where none
@@ -463,8 +463,8 @@ internal static class IntakeRuleStep
                 return field;
             }
 
-            AdoptedFieldRules? set0 = rules.For(typeName, field.Name);
-            if (set0?.Rewrite is not { } rewrite)
+            AdoptedFieldRules? fieldRules = rules.For(typeName, field.Name);
+            if (fieldRules?.Rewrite is not { } rewrite)
             {
                 return field;
             }
@@ -483,7 +483,7 @@ internal static class IntakeRuleStep
                 return field;
             }
 
-            FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? set0.Kind, written);
+            FieldInterpretation judged = FieldValueInterpreter.Interpret(field.FieldKind ?? fieldRules.Kind, written);
             if (judged.Status != "valid")
             {
                 return field;
@@ -521,8 +521,8 @@ internal static class IntakeRuleStep
                 return field;
             }
 
-            AdoptedFieldRules? set0 = rules.For(typeName, field.Name);
-            if (set0 == null || (set0.Guard == null && set0.Affix == null))
+            AdoptedFieldRules? fieldRules = rules.For(typeName, field.Name);
+            if (fieldRules == null || (fieldRules.Guard == null && fieldRules.Affix == null))
             {
                 return field;
             }
@@ -535,8 +535,8 @@ internal static class IntakeRuleStep
                 return field;
             }
 
-            string guarded = set0.Guard?.Apply(field.Value, pages ?? Array.Empty<PageResult>()) ?? field.Value;
-            if (set0.Affix is { } affix)
+            string guarded = fieldRules.Guard?.Apply(field.Value, pages ?? Array.Empty<PageResult>()) ?? field.Value;
+            if (fieldRules.Affix is { } affix)
             {
                 guarded = affix.Apply(guarded);
             }
