@@ -367,10 +367,10 @@ internal sealed record AcceleratorSurvey(
                 var devices = new List<AcceleratorDevice>();
                 // Slot 12 counts IUnknown's 3, IDXGIObject's 4 and IDXGIFactory's 5 methods before
                 // EnumAdapters1.
-                var enum1 = Slot<EnumAdapters1Fn>(factory, 12); // IDXGIFactory1::EnumAdapters1
+                var enumAdapters = Slot<EnumAdapters1Fn>(factory, 12); // IDXGIFactory1::EnumAdapters1
                 for (uint index = 0; ; index++)
                 {
-                    var hr = enum1(factory, index, out var adapter);
+                    var hr = enumAdapters(factory, index, out var adapter);
                     // DXGI_ERROR_NOT_FOUND past the last index is the normal end of enumeration,
                     // not a failure. Any other failing HRESULT throws, and Detect turns that into
                     // not enumerated.
@@ -425,10 +425,10 @@ internal sealed record AcceleratorSurvey(
             Marshal.ThrowExceptionForHR(CreateDXGIFactory1(IidFactory1, out var factory));
             try
             {
-                var enum1 = Slot<EnumAdapters1Fn>(factory, 12);
+                var enumAdapters = Slot<EnumAdapters1Fn>(factory, 12);
                 for (uint index = 0; ; index++)
                 {
-                    var hr = enum1(factory, index, out var adapter);
+                    var hr = enumAdapters(factory, index, out var adapter);
                     if (hr == DxgiErrorNotFound)
                     {
                         return null;

@@ -150,10 +150,10 @@ public sealed class CaseValueLearner
         for (var count = reader.ReadInt32(); count > 0; count--) names.Add((reader.ReadString(), CaseFile.Strings(reader).ToArray(), reader.ReadString()));
         // Arguments are evaluated left to right, so name weight is read before the sure bar,
         // matching the write order.
-        var reader2 = new CaseValueLearner(picture, postings, rarity, nameRarity, names, reader.ReadDouble(), reader.ReadDouble());
-        for (var count = reader.ReadInt32(); count > 0; count--) reader2._mapped[reader.ReadString()] = reader.ReadString();
-        if (reader.ReadBoolean()) reader2.Sender = CaseSenderReader.Load(reader);
-        return reader2;
+        var learner = new CaseValueLearner(picture, postings, rarity, nameRarity, names, reader.ReadDouble(), reader.ReadDouble());
+        for (var count = reader.ReadInt32(); count > 0; count--) learner._mapped[reader.ReadString()] = reader.ReadString();
+        if (reader.ReadBoolean()) learner.Sender = CaseSenderReader.Load(reader);
+        return learner;
     }
 
     // the value a letter-mapped reading of the recognizer was trained to deliver in this role, or null when the reading is unknown

@@ -73,17 +73,17 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 command.CommandText = "SELECT sequence, job_id FROM ledger_journal WHERE sequence > $start;";
                 command.Parameters.AddWithValue("$start", plan.JournalAtStart);
-                using var reader2 = command.ExecuteReader();
-                while (reader2.Read())
+                using var journal = command.ExecuteReader();
+                while (journal.Read())
                 {
-                    var sequence = reader2.GetInt64(0);
+                    var sequence = journal.GetInt64(0);
                     // Its own strike (in the repair), its own settlement, or its decided
                     // pass's settlement isn't an outside change.
                     if (!own.Any(range => sequence > range.Start && sequence <= range.End))
                     {
                         // A journal row with no job cannot be tied to one job, so "*" poisons the
                         // whole pass, which then marks nothing.
-                        dirty.Add(reader2.IsDBNull(1) ? "*" : reader2.GetString(1));
+                        dirty.Add(journal.IsDBNull(1) ? "*" : journal.GetString(1));
                     }
                 }
             }

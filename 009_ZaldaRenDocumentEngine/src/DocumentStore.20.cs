@@ -146,27 +146,27 @@ DELETE FROM ai_review_attempts WHERE job_id = $job AND batch_id = $batch AND doc
         var updated = DateTimeOffset.UtcNow.ToString("O");
         foreach (var region in regions)
         {
-            using var command2 = _connection.CreateCommand();
-            command2.Transaction = transaction;
-            command2.CommandText = """
+            using var insert = _connection.CreateCommand();
+            insert.Transaction = transaction;
+            insert.CommandText = """
 INSERT INTO boundary_lesson_regroupings(
     regrouping_id, job_id, batch_id, candidate_id, decision_id, kind,
     replaced_json, grouping_json, applied_at, outcome, outcome_at)
 VALUES ($id, $job, $batch, $candidate, $decision, $kind, $replaced, $grouping, $at, 'applied', $at);
 """;
-            command2.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("N"));
-            command2.Parameters.AddWithValue("$job", jobId);
-            command2.Parameters.AddWithValue("$batch", batchId);
-            command2.Parameters.AddWithValue("$candidate", candidateId);
-            command2.Parameters.AddWithValue("$decision", decisionId);
+            insert.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("N"));
+            insert.Parameters.AddWithValue("$job", jobId);
+            insert.Parameters.AddWithValue("$batch", batchId);
+            insert.Parameters.AddWithValue("$candidate", candidateId);
+            insert.Parameters.AddWithValue("$decision", decisionId);
             // Fewer documents after than before means a join; equal or more is recorded as a
             // split.
-            command2.Parameters.AddWithValue("$kind", region.After.Count < region.Before.Count ? "join" : "split");
-            command2.Parameters.AddWithValue("$replaced", JsonSerializer.Serialize(region.Before, _json));
-            command2.Parameters.AddWithValue("$grouping", JsonSerializer.Serialize(region.After.Select(document =>
+            insert.Parameters.AddWithValue("$kind", region.After.Count < region.Before.Count ? "join" : "split");
+            insert.Parameters.AddWithValue("$replaced", JsonSerializer.Serialize(region.Before, _json));
+            insert.Parameters.AddWithValue("$grouping", JsonSerializer.Serialize(region.After.Select(document =>
                 new LessonGrouping(document.Id!, document.Pages.Select(page => page.Number).ToArray())), _json));
-            command2.Parameters.AddWithValue("$at", updated);
-            command2.ExecuteNonQuery();
+            insert.Parameters.AddWithValue("$at", updated);
+            insert.ExecuteNonQuery();
         }
         transaction.Commit();
         // Joins and splits are counted per region from the change in document count. A region

@@ -124,9 +124,9 @@ WHERE cleanup.credential_reference=$reference
         var claim = new CredentialCleanupClaim(reference,
             WorkOwnerProcessId, WorkOwnerProcessStartedUtcTicks,
             Guid.NewGuid().ToString("N"));
-        using var claim2 = connection.CreateCommand();
-        claim2.Transaction = transaction;
-        claim2.CommandText =
+        using var claimCommand = connection.CreateCommand();
+        claimCommand.Transaction = transaction;
+        claimCommand.CommandText =
             @"UPDATE credential_cleanup_queue
 SET owner_process_id=$pid,owner_process_started_utc_ticks=$started,
     owner_claim_token=$token,claimed_at=$now
@@ -139,17 +139,17 @@ WHERE credential_reference=$reference
        OR (owner_process_id=$priorPid
            AND owner_process_started_utc_ticks=$priorStarted
            AND owner_claim_token=$priorToken));";
-        claim2.Parameters.AddWithValue("$pid", claim.OwnerProcessId);
-        claim2.Parameters.AddWithValue("$started", claim.OwnerProcessStartedUtcTicks);
-        claim2.Parameters.AddWithValue("$token", claim.ClaimToken);
-        claim2.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-        claim2.Parameters.AddWithValue("$reference", reference);
-        claim2.Parameters.AddWithValue("$priorPid", (object?)pid ?? DBNull.Value);
-        claim2.Parameters.AddWithValue("$priorStarted", (object?)started ?? DBNull.Value);
-        claim2.Parameters.AddWithValue("$priorToken", (object?)token ?? DBNull.Value);
+        claimCommand.Parameters.AddWithValue("$pid", claim.OwnerProcessId);
+        claimCommand.Parameters.AddWithValue("$started", claim.OwnerProcessStartedUtcTicks);
+        claimCommand.Parameters.AddWithValue("$token", claim.ClaimToken);
+        claimCommand.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+        claimCommand.Parameters.AddWithValue("$reference", reference);
+        claimCommand.Parameters.AddWithValue("$priorPid", (object?)pid ?? DBNull.Value);
+        claimCommand.Parameters.AddWithValue("$priorStarted", (object?)started ?? DBNull.Value);
+        claimCommand.Parameters.AddWithValue("$priorToken", (object?)token ?? DBNull.Value);
         // Exactly one row means this call now owns the cleanup. Zero means the row changed,
         // vanished, or a connection started referencing the credential again.
-        var won = claim2.ExecuteNonQuery() == 1;
+        var won = claimCommand.ExecuteNonQuery() == 1;
         transaction.Commit();
         return won ? claim : null;
     }

@@ -181,11 +181,11 @@ var tail = _curve.Skip(Math.Max(0, _curve.Count - NoiseWindow)).Select(e => e.Sc
 if (tail.Count < 5) return floor;
 // Index j runs from 2 to the end of the tail, and each value is the curvature at point j-1. A full
 // window of 12 gives 10 values.
-var d2 = Enumerable.Range(2, tail.Count - 2)
+var secondDifferences = Enumerable.Range(2, tail.Count - 2)
 .Select(j => Math.Abs(tail[j] - 2 * tail[j - 1] + tail[j - 2])).Order().ToList();
 // For an even count this takes the mean of the two middle values, for example 10 values gives the
 // mean of indices 4 and 5.
-var median = d2.Count % 2 == 1 ? d2[d2.Count / 2] : (d2[d2.Count / 2 - 1] + d2[d2.Count / 2]) / 2;
+var median = secondDifferences.Count % 2 == 1 ? secondDifferences[secondDifferences.Count / 2] : (secondDifferences[secondDifferences.Count / 2 - 1] + secondDifferences[secondDifferences.Count / 2]) / 2;
 // Sqrt(6) is there because the second difference of independent noise has six times the variance
 // of a single point.
 return Math.Max(floor, 1.4826 * median / Math.Sqrt(6));

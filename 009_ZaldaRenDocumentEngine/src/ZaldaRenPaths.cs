@@ -171,15 +171,15 @@ internal static class ProvisionedPacks
             if (new System.IO.FileInfo(receiptPath).Length > 8192)
                 return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(receiptPath));
-            var root2 = doc.RootElement;
+            var receipt = doc.RootElement;
             // Probe names are compared with forward slashes, so a binding of
             // "cpu\llama-server.exe" must read "cpu/llama-server.exe" in the receipt.
-            if (!root2.TryGetProperty("schemaVersion", out var schema) || !schema.TryGetInt32(out var schemaValue) || schemaValue != 1
-                || !root2.TryGetProperty("packId", out var packProp) || packProp.GetString() != packId
-                || !root2.TryGetProperty("probe", out var probeProp) || probeProp.GetString() != binding.Replace('\\', '/')
-                || !root2.TryGetProperty("version", out var versionProp) || string.IsNullOrWhiteSpace(versionProp.GetString())
-                || !root2.TryGetProperty("sizeBytes", out var sizeProp) || !sizeProp.TryGetInt64(out var sizeValue) || sizeValue <= 0
-                || !root2.TryGetProperty("sha256", out var hashProp) || !IsSha256(hashProp.GetString()))
+            if (!receipt.TryGetProperty("schemaVersion", out var schema) || !schema.TryGetInt32(out var schemaValue) || schemaValue != 1
+                || !receipt.TryGetProperty("packId", out var packProp) || packProp.GetString() != packId
+                || !receipt.TryGetProperty("probe", out var probeProp) || probeProp.GetString() != binding.Replace('\\', '/')
+                || !receipt.TryGetProperty("version", out var versionProp) || string.IsNullOrWhiteSpace(versionProp.GetString())
+                || !receipt.TryGetProperty("sizeBytes", out var sizeProp) || !sizeProp.TryGetInt64(out var sizeValue) || sizeValue <= 0
+                || !receipt.TryGetProperty("sha256", out var hashProp) || !IsSha256(hashProp.GetString()))
                 return null;
             // The installation manifest must list the same probe, version,
             // size, and hash for this pack as the receipt does.
