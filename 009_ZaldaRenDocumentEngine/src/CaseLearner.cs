@@ -254,13 +254,13 @@ public sealed class CaseLearner
     static List<CaseRetype> Retypes(double[][] said, double[] price, double[] trust, string[] types, int[] labels,
         IReadOnlyList<string> reads, int[] heldIn)
     {
-        var out0 = new List<CaseRetype>();
+        var retypes = new List<CaseRetype>();
         for (var i = 0; i < said.Length; i++)
         {
             // Reads are matched to types without regard to case, unlike the ordinal matching used
             // elsewhere. A read that names no known type is skipped rather than counted.
-            var said2 = Array.FindIndex(types, type => string.Equals(type, reads[i], StringComparison.OrdinalIgnoreCase));
-            if (said2 < 0) continue;
+            var readIndex = Array.FindIndex(types, type => string.Equals(type, reads[i], StringComparison.OrdinalIgnoreCase));
+            if (readIndex < 0) continue;
             var answered = 0;
             double consider = 0;
             for (var t = 0; t < types.Length; t++)
@@ -274,10 +274,10 @@ public sealed class CaseLearner
             // A retype is recorded only when the priced answer differs from the read and both its
             // certainty and its trust reach 0.6. Taking the smaller of the two means a confident
             // answer from a type the pile never proved still stays silent.
-            if (answered == said2 || Math.Min(certain, trust[answered]) < 0.6) continue;
-            out0.Add(new CaseRetype(certain, answered == labels[i], said2 == labels[i], heldIn[i]));
+            if (answered == readIndex || Math.Min(certain, trust[answered]) < 0.6) continue;
+            retypes.Add(new CaseRetype(certain, answered == labels[i], readIndex == labels[i], heldIn[i]));
         }
-        return out0;
+        return retypes;
     }
 
     internal void Save(BinaryWriter writer)

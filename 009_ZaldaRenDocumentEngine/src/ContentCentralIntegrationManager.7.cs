@@ -294,17 +294,17 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
             }
             var representedScalarIds = new HashSet<string>(StringComparer.Ordinal);
             var representedTableColumns = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var binding2 in typeBinding.Fields.Where(value =>
+            foreach (var fieldBinding in typeBinding.Fields.Where(value =>
                          !value.LocalFieldId.StartsWith("remote:", StringComparison.Ordinal)))
             {
                 string expectedValueType;
                 string? localTableColumn = null;
-                if (!binding2.IsLineItem)
+                if (!fieldBinding.IsLineItem)
                 {
                     // A local multi-value field cannot map to a single-value remote field. Each
                     // local scalar field may be mapped at most once.
-                    if (!scalarFields.TryGetValue(binding2.LocalFieldId, out var localField) ||
-                        (localField.Multiple && !binding2.Multiple) ||
+                    if (!scalarFields.TryGetValue(fieldBinding.LocalFieldId, out var localField) ||
+                        (localField.Multiple && !fieldBinding.Multiple) ||
                         !representedScalarIds.Add(localField.Id))
                     {
                         throw new InvalidDataException(
@@ -314,7 +314,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                 }
                 else
                 {
-                    if (tableField is null || !binding2.LocalFieldId.StartsWith(
+                    if (tableField is null || !fieldBinding.LocalFieldId.StartsWith(
                             tableField.Id + ":",
                             StringComparison.Ordinal))
                     {
@@ -323,7 +323,7 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     }
                     // This is the part after "tableId:". For example, "lines:quantity" gives
                     // "quantity", which must be one of the four supported columns.
-                    localTableColumn = binding2.LocalFieldId[(tableField.Id.Length + 1)..];
+                    localTableColumn = fieldBinding.LocalFieldId[(tableField.Id.Length + 1)..];
                     expectedValueType = localTableColumn switch
                     {
                         "description" => "text",
@@ -338,12 +338,12 @@ internal sealed partial class ContentCentralIntegrationManager : IDisposable
                     }
                 }
                 var requestFieldId = StableGuid(
-                    $"{job.Id}:field:{localType.Id}:{binding2.LocalFieldId}");
+                    $"{job.Id}:field:{localType.Id}:{fieldBinding.LocalFieldId}");
                 var requestField = requestType.Fields.SingleOrDefault(value =>
                     value.ExternalId.Equals(requestFieldId, StringComparison.OrdinalIgnoreCase));
                 if (requestField is null ||
                     requestField.ValueType != expectedValueType ||
-                    binding2.RemoteValueType != expectedValueType ||
+                    fieldBinding.RemoteValueType != expectedValueType ||
                     (localTableColumn is not null &&
                      (LineItemColumn(requestField.Name) != localTableColumn ||
                       (requestField.Required && !tableField!.Required))))

@@ -42,17 +42,17 @@ internal sealed partial class DocumentPipeline : IDisposable
         // Pages are put in page-number order so the first page is the one ending in the
         // continuation footer; the numbers were already checked to be distinct.
         var orderedPages = pages.OrderBy(page => page.Number).ToList();
-        var first1 = FindAmountAnchoredTwoPageGapWindow(orderedPages[0], isFirstPage: true);
+        var firstWindow = FindAmountAnchoredTwoPageGapWindow(orderedPages[0], isFirstPage: true);
         var second = FindAmountAnchoredTwoPageGapWindow(orderedPages[1], isFirstPage: false);
-        if (first1 is null
+        if (firstWindow is null
             || second is null
-            || first1.Window.BodyRows.Count < 3
+            || firstWindow.Window.BodyRows.Count < 3
             || second.Window.BodyRows.Count < 3)
         {
             return null;
         }
-        var windows = new[] { first1.Window, second.Window };
-        var physicalAmounts = first1.Amounts
+        var windows = new[] { firstWindow.Window, second.Window };
+        var physicalAmounts = firstWindow.Amounts
             .Concat(second.Amounts)
             .Select(cell => cell.Number)
             .ToList();
@@ -69,7 +69,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         // parenthesized Sub Total. The marker proves amount cells end, but only
         // the exact physical-minus-model difference may change meaning.
         if (!TryReadUniquePostTableSubtotal(second.Window, out var postTableSubtotal)
-            || !TrySumDirectPrintedAmounts(first1.Amounts.Concat(second.Amounts).ToList(), out var physicalTotal)
+            || !TrySumDirectPrintedAmounts(firstWindow.Amounts.Concat(second.Amounts).ToList(), out var physicalTotal)
             || physicalTotal != postTableSubtotal)
         {
             return null;
@@ -79,7 +79,7 @@ internal sealed partial class DocumentPipeline : IDisposable
         // Each candidate gap is an interior row of the first page's body, from 1 to BodyRows.Count
         // - 2. For a gap, parsed amount i must equal physical amount i before the gap and i + 1
         // after it. With 5 first-page rows, the gaps tried are 1, 2 and 3.
-        var gaps = Enumerable.Range(1, first1.Window.BodyRows.Count - 2)
+        var gaps = Enumerable.Range(1, firstWindow.Window.BodyRows.Count - 2)
             .Where(gap => Enumerable.Range(0, semanticAmounts.Count)
                 .All(index =>
                 {

@@ -788,10 +788,10 @@ public static partial class LayoutFingerprint
                 if (present) shared += weight;
             }
             // A member with no qualifying marks scores 0, which makes it the loosest member.
-            var fraction2 = total == 0 ? 0 : shared / total;
-            byShape?.Add(marks, fraction2);
-            if (byPage is not null) byPage[equivalentPageIds![members[index]]] = fraction2;
-            if (fraction2 < tight) { tight = fraction2; worst = index; }
+            var sharedFraction = total == 0 ? 0 : shared / total;
+            byShape?.Add(marks, sharedFraction);
+            if (byPage is not null) byPage[equivalentPageIds![members[index]]] = sharedFraction;
+            if (sharedFraction < tight) { tight = sharedFraction; worst = index; }
         }
         // Worst is a position within members, not a page index.
         return (double.IsPositiveInfinity(tight) ? 0 : tight, worst);

@@ -138,18 +138,17 @@ public static class LearningSession
     private static CandidateScore Combine(CandidateScore left, CandidateScore right)
     {
         var answered = left.Answered + right.Answered;
-        // Named right1 because right is the second parameter.
-        var right1 = left.Right + right.Right;
+        var rightTotal = left.Right + right.Right;
         var wrong = left.Wrong + right.Wrong;
         var declined = left.Declined + right.Declined;
         var handled = answered + declined;
         // The sums are recomputed from the raw counts rather than averaging the two ratios, so the
         // slices weigh by their size. This uses the same formulas as Score, with handled in place
         // of the label count.
-        return new CandidateScore(answered, right1, wrong, declined,
-            answered == 0 ? 0 : (double)right1 / answered,
+        return new CandidateScore(answered, rightTotal, wrong, declined,
+            answered == 0 ? 0 : (double)rightTotal / answered,
             handled == 0 ? 0 : (double)answered / handled,
-            handled == 0 ? 0 : (right1 - wrong * WrongAnswerCost) / handled);
+            handled == 0 ? 0 : (rightTotal - wrong * WrongAnswerCost) / handled);
     }
 
     private static CandidateScore Score(

@@ -59,8 +59,8 @@ internal sealed class ListNames
             // A duplicate row adds no second copy of its entry, so an exact match never yields the
             // same entry twice.
             if (!contents.Contains(entry, StringComparer.Ordinal)) contents.Add(entry);
-            if (!_keysByEntry.TryGetValue(entry, out var keys2)) _keysByEntry[entry] = keys2 = [];
-            if (!keys2.Contains(key, StringComparer.Ordinal)) keys2.Add(key);
+            if (!_keysByEntry.TryGetValue(entry, out var entryKeys)) _keysByEntry[entry] = entryKeys = [];
+            if (!entryKeys.Contains(key, StringComparer.Ordinal)) entryKeys.Add(key);
         }
     }
 

@@ -126,8 +126,8 @@ internal sealed class SharedPageReading
 
             // Both streams share read, write and delete, so another holder of the file does not
             // make the open fail.
-            using var left8 = new FileStream(a, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536);
-            using var right8 = new FileStream(b, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536);
+            using var leftStream = new FileStream(a, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536);
+            using var rightStream = new FileStream(b, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536);
             var bufferA = new byte[65536];
             var bufferB = new byte[65536];
             while (true)
@@ -135,8 +135,8 @@ internal sealed class SharedPageReading
                 // ReadAtLeast fills the whole buffer except at the end of the stream, so both
                 // sides advance in equal steps and equal files give equal counts every round. A
                 // count of 0 on both sides means every byte matched.
-                int na = left8.ReadAtLeast(bufferA.AsSpan(), bufferA.Length, throwOnEndOfStream: false);
-                int nb = right8.ReadAtLeast(bufferB.AsSpan(), bufferB.Length, throwOnEndOfStream: false);
+                int na = leftStream.ReadAtLeast(bufferA.AsSpan(), bufferA.Length, throwOnEndOfStream: false);
+                int nb = rightStream.ReadAtLeast(bufferB.AsSpan(), bufferB.Length, throwOnEndOfStream: false);
                 if (na != nb)
                 {
                     return false;

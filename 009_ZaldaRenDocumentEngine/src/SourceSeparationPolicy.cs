@@ -217,9 +217,9 @@ public static class SourceSeparationPolicy
                     // without it, any unplaced start inside is enough.
                     if (!mostPagesMustStart || whollyBoundaries && next - start >= ModelOnlyStackPages)
                     {
-                        for (var index2 = start; index2 < next; index2++)
+                        for (var pageIndex = start; pageIndex < next; pageIndex++)
                         {
-                            keep[index2] = false;
+                            keep[pageIndex] = false;
                         }
                         continue;
                     }

@@ -96,9 +96,9 @@ internal static class TableRepairSourcePlanner
                     || !TryMergeTruth(evidence.Type, prior.Truth, document.Truth, out var merged))
                 { Link(identity.Document, document.DocumentId, identity.Pages); Conflict(identity.Document); continue; }
                 scalarAnswers[identity.Document].Add(document.Truth.Fields);
-                var merged2 = prior with { Truth = merged };
-                originals[identity.Document] = merged2;
-                unique[unique.FindIndex(item => item.DocumentId == prior.DocumentId)] = merged2;
+                var mergedPrior = prior with { Truth = merged };
+                originals[identity.Document] = mergedPrior;
+                unique[unique.FindIndex(item => item.DocumentId == prior.DocumentId)] = mergedPrior;
                 // A merged copy passes no pages, because the first copy of this original already
                 // claimed them.
                 Link(identity.Document, document.DocumentId, []);
@@ -142,9 +142,9 @@ internal static class TableRepairSourcePlanner
                 || !TryMergeTruth(evidence.Type, prior.Truth,
                     document.Truth with { Rows = prior.Truth.Rows }, out var merged)) { Conflict(identity.Document); continue; }
             scalarAnswers[identity.Document].Add(document.Truth.Fields);
-            var merged2 = prior with { Truth = merged };
-            originals[identity.Document] = merged2;
-            unique[unique.FindIndex(item => item.DocumentId == prior.DocumentId)] = merged2;
+            var mergedPrior = prior with { Truth = merged };
+            originals[identity.Document] = mergedPrior;
+            unique[unique.FindIndex(item => item.DocumentId == prior.DocumentId)] = mergedPrior;
         }
         token.ThrowIfCancellationRequested();
         if (excludedPages is not null)

@@ -24,10 +24,10 @@ internal static class TrainingReadiness
             // negative.
             var needed = Math.Max(0, 2 - confirmedOfType);
 
-            var items00 = new List<string>();
+            var steps = new List<string>();
             if (needed > 0)
             {
-                items00.Add($"Confirm {needed} more {type.Name} documents.");
+                steps.Add($"Confirm {needed} more {type.Name} documents.");
             }
 
             // The job's overall document requirement, when it asks for more
@@ -38,7 +38,7 @@ internal static class TrainingReadiness
             // something beyond the first line.
             if (common > needed)
             {
-                items00.Add($"Confirm {common} more documents across this job in total.");
+                steps.Add($"Confirm {common} more documents across this job in total.");
             }
 
             // Another type needs at least two confirmed documents as well.
@@ -47,14 +47,14 @@ internal static class TrainingReadiness
                          && pair.Value >= 2
                    select pair).Any()))
             {
-                items00.Add("Also confirm at least two documents of another type.");
+                steps.Add("Also confirm at least two documents of another type.");
             }
 
             // Without a "types" area the type can never be ready, since Ready is checked through
             // it.
             if (overall is null)
             {
-                items00.Add("Training requirements are unavailable.");
+                steps.Add("Training requirements are unavailable.");
             }
 
             items.Add(new TrainingReadinessItem(
@@ -62,7 +62,7 @@ internal static class TrainingReadiness
                 "types",
                 type.Name,
                 overall?.Ready == true && needed == 0,
-                items00));
+                steps));
 
             foreach (var field in type.Fields.Where(field => field.Kind != "document-type"))
             {

@@ -105,26 +105,26 @@ internal sealed class NativeDsm : IDsm, IDisposable
 	{
 		reading = null;
 
-		var cap0 = new TwCapability { Cap = cap, ConType = Twon.DontCare16 };
-		var rc = calls.Call(calls.Source, Dg.Control, Dat.Capability, Msg.Get, ref cap0);
-		if (!rc.IsSuccess || cap0.Container == IntPtr.Zero)
+		var capability = new TwCapability { Cap = cap, ConType = Twon.DontCare16 };
+		var rc = calls.Call(calls.Source, Dg.Control, Dat.Capability, Msg.Get, ref capability);
+		if (!rc.IsSuccess || capability.Container == IntPtr.Zero)
 		{
 			// A success with no container, and later a container that cannot be read, both report
 			// failure with condition code 6.
 			return rc.IsSuccess ? new TwainReply(Rc.Failure, 6) : rc;
 		}
 
-		var locked = calls.Memory.Lock(cap0.Container);
+		var locked = calls.Memory.Lock(capability.Container);
 		try
 		{
-			reading = CapContainer.Read(locked, cap0.ConType);
+			reading = CapContainer.Read(locked, capability.ConType);
 		}
 		finally
 		{
-			calls.Memory.Unlock(cap0.Container);
+			calls.Memory.Unlock(capability.Container);
 			// The container belongs to the caller after a Get, so it is freed here with the same
 			// allocator the manager used.
-			calls.Memory.Free(cap0.Container);
+			calls.Memory.Free(capability.Container);
 		}
 
 		return reading != null ? rc : new TwainReply(Rc.Failure, 6);
