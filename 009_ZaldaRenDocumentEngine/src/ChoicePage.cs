@@ -100,17 +100,17 @@ internal sealed class ChoicePage
             .Select(line => line.index)
             .ToArray();
         // The page is searched whole whenever no line names the options.
-        string key2 = wanted.Length == 0 ? "*" : string.Join(',', wanted);
+        string wantedKey = wanted.Length == 0 ? "*" : string.Join(',', wanted);
         // Two option sets naming the same lines share one search, and every set that names no line
         // shares the whole-page search.
-        if (_found.TryGetValue(key2, out IReadOnlyList<BoxedCaption>? found))
+        if (_found.TryGetValue(wantedKey, out IReadOnlyList<BoxedCaption>? found))
         {
             return found;
         }
 
         IReadOnlyList<OcrWord> words = wanted.Length == 0 ? Page.Words : Band(wanted);
         found = CheckboxDetector.Detect(Image, words, Height, Work);
-        _found[key2] = found;
+        _found[wantedKey] = found;
         return found;
     }
 

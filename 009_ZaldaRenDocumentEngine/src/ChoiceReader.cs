@@ -78,12 +78,12 @@ internal static class ChoiceReader
         }
 
         // Each box's caption lines are read with the other placed boxes known.
-        MarkBox[] placed2 = placed.Select(box => box!).ToArray();
+        MarkBox[] placedBoxes = placed.Select(box => box!).ToArray();
         // Each caption is read with all placed boxes known, so a line beside a neighbouring box is
         // not claimed twice.
-        var lines = placed2.Select(box => CaptionReader.Read(box, page.Page.Words, placed2, page.Height)
+        var lines = placedBoxes.Select(box => CaptionReader.Read(box, page.Page.Words, placedBoxes, page.Height)
             ?.LineIndexes ?? System.Array.Empty<int>()).ToArray();
-        return Measure(page, layout.Boxes.Select(box => box.Option).ToArray(), placed2, lines, byPosition: true);
+        return Measure(page, layout.Boxes.Select(box => box.Option).ToArray(), placedBoxes, lines, byPosition: true);
     }
 
     private static ChoiceReading Measure(ChoicePage page, IReadOnlyList<string> options, IReadOnlyList<MarkBox> boxes,

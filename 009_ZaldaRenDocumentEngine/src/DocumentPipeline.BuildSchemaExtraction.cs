@@ -122,14 +122,14 @@ internal sealed partial class DocumentPipeline
                     : FindEvidenceWithFallback(pages, extracted?.EvidenceText, [extracted?.Value]);
 
             // A value found under its own label takes that label's lines as evidence.
-            var located0 = FieldPlacement.Locate(
+            var located = FieldPlacement.Locate(
                 pages.FirstOrDefault(page => page.Number == pageEvidence.Item1),
                 expected.Name,
                 canonicalValue,
                 schemaFieldNames);
-            if (located0.Verdict == FieldPlacement.Placement.OwnLabel)
+            if (located.Verdict == FieldPlacement.Placement.OwnLabel)
             {
-                pageEvidence = (pageEvidence.Item1, located0.LineIndexes);
+                pageEvidence = (pageEvidence.Item1, located.LineIndexes);
             }
             // Once a unique label value exists, no barcode is consulted. An order value only
             // matches a barcode carrying the same text. Barcode fields pick among the schema's
@@ -144,7 +144,7 @@ internal sealed partial class DocumentPipeline
 
             // Value grounding: the value printed on the page where the schema
             // sends its label is authoritative over a model's remembered payee.
-            var misplaced = located0.Verdict == FieldPlacement.Placement.Misplaced
+            var misplaced = located.Verdict == FieldPlacement.Placement.Misplaced
                             && barcodeMatch is null;
             // A misplaced single value can still be kept if the carrier's own box on that page
             // holds a value for this field.

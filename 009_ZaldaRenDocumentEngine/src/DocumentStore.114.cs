@@ -472,17 +472,17 @@ internal sealed partial class DocumentStore : IDisposable
             {
                 batch.Value = entry.BatchId;
                 document.Value = id;
-                var names2 = new List<string>();
+                var fieldNames = new List<string>();
                 using var reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     var name = reader.GetString(0);
                     // The first string seen for each distinct name is reused, so equal names share
                     // one instance.
-                    names2.Add(grouped.TryAdd(name, name) ? name : grouped[name]);
+                    fieldNames.Add(grouped.TryAdd(name, name) ? name : grouped[name]);
                 }
 
-                entry.FieldNames = [.. names2];
+                entry.FieldNames = [.. fieldNames];
             }
         }
 

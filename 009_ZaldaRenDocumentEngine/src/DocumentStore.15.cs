@@ -468,9 +468,9 @@ internal sealed partial class DocumentStore : IDisposable
                         // Unlike the sign repair, this pass needs no confirmed negative for the
                         // field: any unverified currency or number field printed only in brackets
                         // is re-signed.
-                        string? raw2 = FieldValueInterpreter.Interpret(fieldKind, raw) is { Status: "valid" } widened
+                        string? canonical = FieldValueInterpreter.Interpret(fieldKind, raw) is { Status: "valid" } widened
                             ? widened.CanonicalValue : null;
-                        if (raw2 is null || !decimal.TryParse(raw2, System.Globalization.NumberStyles.Number,
+                        if (canonical is null || !decimal.TryParse(canonical, System.Globalization.NumberStyles.Number,
                             System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
                         {
                             return field;

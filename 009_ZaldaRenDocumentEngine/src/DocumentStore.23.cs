@@ -377,11 +377,11 @@ internal sealed partial class DocumentStore : IDisposable {
         // The least recently used routes go until the held routes fit the host's memory budget; the
         // newest always stays.
         var budget = EngineHostDefaults.CaseRoutes.MemoryBytes;
-        var held8 = _caseRoutes.Values.Sum(route => route.Bytes);
+        var heldBytes = _caseRoutes.Values.Sum(route => route.Bytes);
         // The newest route stays even when it alone exceeds the budget.
-        while (_caseRoutes.Count > 1 && held8 > budget) {
+        while (_caseRoutes.Count > 1 && heldBytes > budget) {
             var oldest = _caseRoutes.Where(route => route.Key != jobId).MinBy(route => route.Value.Used);
-            held8 -= oldest.Value.Bytes;
+            heldBytes -= oldest.Value.Bytes;
             _caseRoutes.Remove(oldest.Key);
         }
     }

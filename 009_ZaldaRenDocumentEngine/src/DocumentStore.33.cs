@@ -112,8 +112,8 @@ internal sealed partial class DocumentStore : IDisposable
             // Each document goes in before the first active document that scanned later. For
             // example, with active scan orders 1, 3, 7 and a restored 5, FindIndex gives 2 and the
             // result is 1, 3, 5, 7. If nothing scanned later, the document is appended at the end.
-            int at2 = activeOrder.FindIndex(d => SourceScanOrder(d) > first);
-            activeOrder.Insert(at2 < 0 ? activeOrder.Count : at2, document);
+            int insertAt = activeOrder.FindIndex(d => SourceScanOrder(d) > first);
+            activeOrder.Insert(insertAt < 0 ? activeOrder.Count : insertAt, document);
         }
         // The batch is saved with its document list replaced by the rebuilt active order.
         SaveBatch(transaction, jobId, beforeFull with { Documents = activeOrder });

@@ -315,8 +315,8 @@ internal sealed partial class DocumentStore : IDisposable
         var proofTimer = Stopwatch.StartNew();
         // Read the post-absorb graph against the documents as they now stand
         // and require that it joins no layout it was not built into
-        var run2 = JoinAgreesWithRebuild(rebuilt, membershipPages);
-        if (run2 != null) return AbsorbRefused(jobId, "absorbing would have made the index say " + run2);
+        var disagreement = JoinAgreesWithRebuild(rebuilt, membershipPages);
+        if (disagreement != null) return AbsorbRefused(jobId, "absorbing would have made the index say " + disagreement);
         proofTimer.Stop();
         var prepared = PrepareStoredLayoutIndex(absorbedSnapshot);
         // Only layouts that gained a member or a confirmed type get their field, table and line

@@ -150,11 +150,11 @@ internal sealed partial class DocumentStore : IDisposable
             }
             // Rows the ledger cannot vouch for, or that changed since they
             // were read, are read again on this last snapshot.
-            var last2 = LayoutCorpusRows(lastReader, lastTransaction, jobId, validOnly: false);
+            var lastRows = LayoutCorpusRows(lastReader, lastTransaction, jobId, validOnly: false);
             // A row is stale if the ledger did not answer, if it was added after the first
             // listing, or if its document changed since its piece was read. Rows removed since the
-            // first listing do not appear in last2, so they drop out here.
-            var stale = last2.Where(row => !answered || !parts.ContainsKey(row.RowId) || changed.Contains(row.DocumentId)).ToList();
+            // first listing do not appear in lastRows, so they drop out here.
+            var stale = lastRows.Where(row => !answered || !parts.ContainsKey(row.RowId) || changed.Contains(row.DocumentId)).ToList();
             cursor = newCursor;
             // More than 400 stale rows start another pass over just those rows, on fresh pieces,
             // so the last snapshot does not reread a large set. From the fourth attempt on,
@@ -180,17 +180,17 @@ internal sealed partial class DocumentStore : IDisposable
                 wantKey: wantKey);
             var retiredTypes = ReadUntaughtTypeDocuments(jobId, lastTransaction, lastReader);
             var typeNames = LearnedTypeNamesOf(jobId, lastReader, lastTransaction);
-            // The hash is created only when a key is wanted. It covers rows in last2 order, which
+            // The hash is created only when a key is wanted. It covers rows in lastRows order, which
             // is rowid order, and then the legacy candidates in the order they are returned, so
             // the same corpus always gives the same digest.
             using var key = wantKey ? IncrementalHash.CreateHash(HashAlgorithmName.SHA256) : null;
             var documents = new List<(string DocumentId, string DocumentType, PageResult FirstPage, bool LabelVerified, string Source)>();
             var compactDocuments = new List<(string DocumentId, string DocumentType, bool LabelVerified, string Source)>();
-            var compactCorpusRows = new List<((long RowId, string DocumentId) Row, StoredCorpusPage? Page)>(last2.Count);
-            foreach (var row in last2)
+            var compactCorpusRows = new List<((long RowId, string DocumentId) Row, StoredCorpusPage? Page)>(lastRows.Count);
+            foreach (var row in lastRows)
             {
                 var part = parts.GetValueOrDefault(row.RowId);
-                // Compact rows keep every row in last2, including rows with no usable page.
+                // Compact rows keep every row in lastRows, including rows with no usable page.
                 compactCorpusRows.Add((row, part));
                 if (part is not { } stored)
                 {

@@ -286,8 +286,8 @@ SELECT layout_id, MAX(built_from_documents) FROM (
             .Where(entry => entry.Value is not null)
             .ToDictionary(entry => entry.Key, entry => entry.Value!,
                 StringComparer.OrdinalIgnoreCase);
-        var members2 = new List<LayoutMembership>();
-        members2.AddRange(index.Layouts
+        var memberships = new List<LayoutMembership>();
+        memberships.AddRange(index.Layouts
             .Where(layout => layout.Members is { Count: > 0 })
             .Select(layout =>
             {
@@ -306,7 +306,7 @@ SELECT layout_id, MAX(built_from_documents) FROM (
             }));
         return new LearnedLayouts(layoutEvidence.Count, members, confirmed,
             canAnswer, layoutSummaries, learningNeedsReview, learningNextStep, null, publishedNames, publishedNamesById,
-            new ReadOnlyCollection<LayoutMembership>(members2), false);
+            new ReadOnlyCollection<LayoutMembership>(memberships), false);
     }
 
     public LearningStatus? LearningStatusOf(string jobId)

@@ -75,10 +75,10 @@ internal sealed partial class DocumentStore : IDisposable
                     // This counts every field that has an adopted set this week, including sets
                     // carried forward from an earlier week, not only fields that are new.
                     newlyAdopted++;
-                    var week1 = RuleSearch.Evaluate(set.Rules, held, label, set.Shape, set.Repair, set.Form).Item1;
-                    on += week1.Right;
-                    wrong += week1.Wrong;
-                    unknowns += week1.Declined;
+                    var evaluation = RuleSearch.Evaluate(set.Rules, held, label, set.Shape, set.Repair, set.Form).Item1;
+                    on += evaluation.Right;
+                    wrong += evaluation.Wrong;
+                    unknowns += evaluation.Declined;
                 }
                 // Without a baseline, the before/after comparison is skipped entirely, and
                 // FrozenBaseline stays null in the week's output.

@@ -63,8 +63,8 @@ ORDER BY o.verified_at, o.document_id;";
                         delivery = formValue.GetString();
                     searched = source?.StartsWith("lookup", StringComparison.OrdinalIgnoreCase) == true
                         || (source?.Contains("barcode", StringComparison.OrdinalIgnoreCase) ?? false);
-                    if (features.RootElement.TryGetProperty("documentType", out var delivered1) && delivered1.ValueKind == JsonValueKind.String)
-                        delivered = delivered1.GetString();
+                    if (features.RootElement.TryGetProperty("documentType", out var typeValue) && typeValue.ValueKind == JsonValueKind.String)
+                        delivered = typeValue.GetString();
                 }
                 catch (JsonException)
                 {

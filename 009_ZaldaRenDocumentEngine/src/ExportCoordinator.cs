@@ -2000,17 +2000,17 @@ internal sealed class ExportCoordinator
                 _store.ExportDocumentSourceName(jobId, id) ?? "A document", error, _store.DataRootPath);
             // A disk-full failure resets the count to 1, so waiting for room never grows the
             // backoff. A changed settings revision also restarts the count.
-            var failures2 = freedSpace && _setAside.TryGetValue(new (jobId, id), out var before)
+            var failureCount = freedSpace && _setAside.TryGetValue(new (jobId, id), out var before)
                 && before.SettingsRevision == settings.Revision ? before.Failures + 1 : 1;
             // The wait is 20 s doubled per consecutive failure, capped at 30 min: for example 20,
             // 40, 80 s, reaching the cap at the 8th failure (20·2^7 = 2560 s). The exponent is
             // capped at 30 so Math.Pow cannot overflow the tick count.
             var wait = TimeSpan.FromTicks((long)Math.Min(
-                SetAsideFirstWait.Ticks * Math.Pow(2, Math.Min(failures2 - 1, 30)),
+                SetAsideFirstWait.Ticks * Math.Pow(2, Math.Min(failureCount - 1, 30)),
                 SetAsideLongestWait.Ticks));
             if (trigger != "manual") {
                 // A manual run never seeds the automatic back-off.
-                _setAside[new (jobId, id)] = new (settings.Revision, failures2, now + wait, name);
+                _setAside[new (jobId, id)] = new (settings.Revision, failureCount, now + wait, name);
             }
             held.Add(name);
             EngineFailureLog.ExportFreezeDocumentHeld(

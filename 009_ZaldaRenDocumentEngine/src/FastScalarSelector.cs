@@ -215,10 +215,10 @@ internal static class FastScalarSelector
             return null;
         // The amount on its own value line, one line down.
         int following = end + 1;
-        int end2 = text.IndexOf('\n', following);
-        if (end2 < 0)
-            end2 = text.Length;
-        string next = text[following..end2];
+        int lineEnd = text.IndexOf('\n', following);
+        if (lineEnd < 0)
+            lineEnd = text.Length;
+        string next = text[following..lineEnd];
         // The next line must hold only an amount, with an optional sign, currency symbol,
         // parentheses or trailing minus; any other text on it refuses the match.
         if (!LoneAmount.IsMatch(next))

@@ -37,10 +37,10 @@ internal static class SetupRoleParts
                 IReadOnlyList<string> words = SetupSchemaAlignment.Words(names[fieldIndex]);
                 // The first role in bound order whose words qualify wins; later matches are
                 // ignored.
-                SetupSchemaLibrary.Role role2 = roles.FirstOrDefault((SetupSchemaLibrary.Role role) => IsPart(words, SetupSchemaAlignment.Words(role.Name)));
-                if ((role2 != null))
+                SetupSchemaLibrary.Role part = roles.FirstOrDefault((SetupSchemaLibrary.Role role) => IsPart(words, SetupSchemaAlignment.Words(role.Name)));
+                if ((part != null))
                 {
-                    newBound[fieldIndex] = role2;
+                    newBound[fieldIndex] = part;
                 }
             }
         }
