@@ -98,9 +98,9 @@ internal static class SecretProtect
 
             return 0;
         }
-        catch (System.Security.Cryptography.CryptographicException error2)
+        catch (System.Security.Cryptography.CryptographicException refusal)
         {
-            error.WriteLine($"Windows data protection refused to {(protect ? "protect" : "unprotect")} the value (0x{error2.HResult:X8}).");
+            error.WriteLine($"Windows data protection refused to {(protect ? "protect" : "unprotect")} the value (0x{refusal.HResult:X8}).");
             return 1;
         }
         finally
@@ -156,14 +156,14 @@ internal static class StoreRelocation
             output.Flush();
             return 0;
         }
-        catch (Exception error2) when (error2 is IOException
+        catch (Exception failure) when (failure is IOException
             or UnauthorizedAccessException or ArgumentException or InvalidOperationException
             or Microsoft.Data.Sqlite.SqliteException)
         {
             output.WriteLine(JsonSerializer.Serialize(new
             {
                 moved = false,
-                detail = $"The store's paths were not moved ({error2.GetType().Name}: {error2.Message}).",
+                detail = $"The store's paths were not moved ({failure.GetType().Name}: {failure.Message}).",
             }));
             output.Flush();
             return 1;

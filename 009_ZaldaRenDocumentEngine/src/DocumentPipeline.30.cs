@@ -393,8 +393,8 @@ internal sealed partial class DocumentPipeline : IDisposable
         var facts = reasoner?.FieldFacts;
         facts?.ConfirmAbsent(SetupEssentialFields.Resolve(documentType, discovered.DocumentFields, family), sampleDocuments, documentType);
         var adjudicated = SetupEssentialFields.Preselect(documentType, discovered, sampleTexts, family, facts);
-        var family2 = SetupEssentialFields.Resolve(documentType, adjudicated.DocumentFields, family);
-        var descriptions = SetupFieldDescriptions.Describe(documentType, adjudicated.DocumentFields, sampleTexts, sampleDocuments, family2, facts);
+        var resolvedFamily = SetupEssentialFields.Resolve(documentType, adjudicated.DocumentFields, family);
+        var descriptions = SetupFieldDescriptions.Describe(documentType, adjudicated.DocumentFields, sampleTexts, sampleDocuments, resolvedFamily, facts);
         // The receipt is taken only when a reasoner and a recorder are both present.
         if (reasoner is not null && record is not null)
             record(reasoner.CaptureFacts(documentType, sampleTexts, adjudicated, descriptions));

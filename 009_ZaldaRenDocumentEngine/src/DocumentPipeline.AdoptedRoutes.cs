@@ -32,9 +32,9 @@ internal static class AdoptedRouteStep
         // Map answers need both a layout whose document type matched and at least one page;
         // otherwise only the rules below can answer.
         if (ruleLayoutId is not null && pages.Count > 0
-            && layoutFieldMaps is not null && layoutFieldMaps.TryGetValue(ruleLayoutId, out var rules0))
+            && layoutFieldMaps is not null && layoutFieldMaps.TryGetValue(ruleLayoutId, out var maps))
         {
-            foreach (var map in rules0)
+            foreach (var map in maps)
             {
                 var schemaField = type.Fields.FirstOrDefault(field =>
                     field.Name.Equals(map.FieldName, StringComparison.OrdinalIgnoreCase)

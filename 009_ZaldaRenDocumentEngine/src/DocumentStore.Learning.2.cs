@@ -53,7 +53,7 @@ internal sealed partial class DocumentStore : IDisposable
         // setup are kept, so types removed from the setup do not teach either pass. Rows with no
         // type verdict have an empty type and drop out, unless a type name matches the empty
         // string.
-        var rows2 = rows.Where(row => currentTypeNames.Contains(row.DocumentType))
+        var currentRows = rows.Where(row => currentTypeNames.Contains(row.DocumentType))
             .Select(row => (row.Document, row.Field, row.Predicted, row.Verified)).ToList();
         var proposals = new List<FieldInstructionProposal>();
         // Each current document type gets its own pass over its own rows. The final pass with a
@@ -63,7 +63,7 @@ internal sealed partial class DocumentStore : IDisposable
             ProposeFieldInstructionsFor(job, instructed, proposals, group.Key,
                 [.. group.Select(row => (row.Document, row.Field, row.Predicted, row.Verified))]);
         }
-        ProposeFieldInstructionsFor(job, instructed, proposals, null, rows2);
+        ProposeFieldInstructionsFor(job, instructed, proposals, null, currentRows);
         return proposals;
     }
 

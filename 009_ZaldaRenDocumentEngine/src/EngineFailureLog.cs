@@ -174,10 +174,10 @@ internal static class EngineFailureLog
         try
         {
             var kind = EngineLogTerm.Kind(exception);
-            var site2 = ThrowSite(exception);
+            var throwSite = ThrowSite(exception);
             // The key starts with the site, so the same exception thrown at two different sites is
             // throttled separately.
-            if (!Limiter.Admit($"{site}|{kind.Text}|{site2.Item1.Text}.{site2.Item2.Text}", out var collapsed))
+            if (!Limiter.Admit($"{site}|{kind.Text}|{throwSite.Item1.Text}.{throwSite.Item2.Text}", out var collapsed))
             {
                 return;
             }
@@ -186,158 +186,158 @@ internal static class EngineFailureLog
             {
                 case EngineFailureSite.DocumentUnderstanding:
                     EngineLog.Write(
-                        $"Document understanding failed and the document is Not read: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Document understanding failed and the document is Not read: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.BoundaryAnalysis:
                     EngineLog.Write(
-                        $"Boundary analysis failed; documents were split by page numbering and barcodes: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Boundary analysis failed; documents were split by page numbering and barcodes: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.OpenClassification:
                     EngineLog.Write(
-                        $"Open classification follow-up failed; the first answer was kept: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Open classification follow-up failed; the first answer was kept: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.ResidualDiscovery:
                     EngineLog.Write(
-                        $"Residual field discovery declined for one document; its first reading was kept: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Residual field discovery declined for one document; its first reading was kept: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.SuggestionNameUpgrade:
                     EngineLog.Write(
-                        $"Suggestion name upgrade failed; the names were left as they were: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Suggestion name upgrade failed; the names were left as they were: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.OverlappedSetupRead:
                     EngineLog.Write(
-                        $"A setup read started beside a type design failed: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A setup read started beside a type design failed: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LayoutRebuild:
                     EngineLog.Write(
-                        $"Layout index background rebuild failed; learned layouts were not updated: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Layout index background rebuild failed; learned layouts were not updated: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LayoutRebuildFailureRecord:
                     EngineLog.Write(
-                        $"A failed layout index rebuild could not be recorded or queued again: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A failed layout index rebuild could not be recorded or queued again: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.JournalPrune:
                     EngineLog.Write(
-                        $"The change journal could not be pruned; the save it followed is unaffected: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"The change journal could not be pruned; the save it followed is unaffected: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningRound:
                     EngineLog.Write(
-                        $"Learning round failed and the session carried on: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning round failed and the session carried on: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningCheckpoint:
                     EngineLog.Write(
-                        $"Learning round report could not be saved and the session carried on: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning round report could not be saved and the session carried on: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningExperiment:
                     EngineLog.Write(
-                        $"Learning experiment could not finish and the session carried on: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning experiment could not finish and the session carried on: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningAdoption:
                     EngineLog.Write(
-                        $"Learning adoption failed and nothing was adopted: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning adoption failed and nothing was adopted: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningSessionEnded:
                     EngineLog.Write(
-                        $"Learning session ended on a failure: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning session ended on a failure: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningSessionStart:
                     EngineLog.Write(
-                        $"Learning session could not start: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning session could not start: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LearningFinalCheckpoint:
                     EngineLog.Write(
-                        $"Learning session final report could not be saved after {FinalReportTries} tries: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Learning session final report could not be saved after {FinalReportTries} tries: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.OcrPhaseStartCleanup:
                     EngineLog.Write(
-                        $"OCR phase pool that failed to start could not be confirmed stopped; reading stays held until the engine restarts: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"OCR phase pool that failed to start could not be confirmed stopped; reading stays held until the engine restarts: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.ScalarRecipeRecheck:
                     EngineLog.Write(
-                        $"The learned-recipe re-check after a save failed; the save it followed is unaffected: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"The learned-recipe re-check after a save failed; the save it followed is unaffected: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.JobWorkCleanup:
                     EngineLog.Write(
-                        $"A page-work directory that is no longer needed could not be removed and stays queued for the next start: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A page-work directory that is no longer needed could not be removed and stays queued for the next start: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.LayoutReaderModelCleanup:
                     EngineLog.Write(
-                        $"A deleted job's layout reader weights could not be removed and are tried again at the next start: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A deleted job's layout reader weights could not be removed and are tried again at the next start: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.CaseRouteFile:
                     EngineLog.Write(
-                        $"A case route's file could not be written or removed; a route still owed removal is tried again at the next start: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A case route's file could not be written or removed; a route still owed removal is tried again at the next start: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.CaseRouteTraining:
                     EngineLog.Write(
-                        $"A case route could not be trained; the job's last route serves and the next read tries again: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A case route could not be trained; the job's last route serves and the next read tries again: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.TypeRemovalUnfiling:
                     EngineLog.Write(
-                        $"Document type removal could not unfile one chunk of documents; they stay pending: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Document type removal could not unfile one chunk of documents; they stay pending: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.SuggestedTypeFieldDesign:
                     EngineLog.Write(
-                        $"The field design for a suggested document type failed; its card offers no fields yet: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"The field design for a suggested document type failed; its card offers no fields yet: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.TypeProjectionReread:
                     EngineLog.Write(
-                        $"Confirmed-type projection could not read one document again; it was kept as first read and its batch was still saved: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Confirmed-type projection could not read one document again; it was kept as first read and its batch was still saved: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.DocumentReread:
                     EngineLog.Write(
-                        $"One document could not be read again and was left as it was; the others in its re-read are still saved: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"One document could not be read again and was left as it was; the others in its re-read are still saved: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.HeldWorkRejudge:
                     EngineLog.Write(
-                        $"Held work re-judging could not finish a pass and tries again later: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Held work re-judging could not finish a pass and tries again later: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.HeldWorkReleaseRecord:
                     EngineLog.Write(
-                        $"Documents a failed held-work re-judge pass had already released could not be recorded as released: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Documents a failed held-work re-judge pass had already released could not be recorded as released: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.HeldWorkPulledBackMark:
                     EngineLog.Write(
-                        $"Documents a failed held-work re-judge pass had pulled back into review could not be marked; a later pass may release them again: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Documents a failed held-work re-judge pass had pulled back into review could not be marked; a later pass may release them again: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.FieldRuleSearch:
                     EngineLog.Write(
-                        $"Field rule search failed for one field; its rules in force stay and the other fields were still searched: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Field rule search failed for one field; its rules in force stay and the other fields were still searched: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.SchemaRefreshReread:
                     EngineLog.Write(
-                        $"Field refresh could not read one document again and left it as it was; the others in its batch are still saved: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Field refresh could not read one document again and left it as it was; the others in its batch are still saved: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.PageMarkerReread:
                     EngineLog.Write(
-                        $"Page marker second look could not be taken for one page; its first reading was kept: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Page marker second look could not be taken for one page; its first reading was kept: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.WaveRescore:
                     EngineLog.Write(
-                        $"Wave saved; the type and peer re-scoring that follows it was skipped: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Wave saved; the type and peer re-scoring that follows it was skipped: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.BootstrapTableRead:
                     EngineLog.Write(
-                        $"Setup table read failed; the document keeps its fields with no table rows: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Setup table read failed; the document keeps its fields with no table rows: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.WaveCheckpoint:
                     EngineLog.Write(
-                        $"A finished document's recovery checkpoint could not be written; its reading was kept and only an interrupted run would read it again: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A finished document's recovery checkpoint could not be written; its reading was kept and only an interrupted run would read it again: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 case EngineFailureSite.HostFilingUse:
                     // This line has no repeat count, unlike the others.
                     EngineLog.Write(
-                        $"The host's filing use threw; the job was read as filing by nothing, and this is logged once: {kind} at {site2.Item1}.{site2.Item2}.");
+                        $"The host's filing use threw; the job was read as filing by nothing, and this is logged once: {kind} at {throwSite.Item1}.{throwSite.Item2}.");
                     break;
                 case EngineFailureSite.BoundaryLessonOpenWork:
                     EngineLog.Write(
-                        $"A boundary lesson could not be applied to the open work; the lesson stands and the open work kept its grouping: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"A boundary lesson could not be applied to the open work; the lesson stands and the open work kept its grouping: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
                 default:
                     // A site with no sentence of its own is still logged by its enum name, so a
                     // new member is never dropped silently.
                     EngineLog.Write(
-                        $"Engine handled failure at {EngineLogTerm.Word(site.ToString())}: {kind} at {site2.Item1}.{site2.Item2}; {collapsed} similar not logged.");
+                        $"Engine handled failure at {EngineLogTerm.Word(site.ToString())}: {kind} at {throwSite.Item1}.{throwSite.Item2}; {collapsed} similar not logged.");
                     break;
             }
         }

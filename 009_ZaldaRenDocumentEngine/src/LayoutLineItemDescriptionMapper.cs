@@ -87,7 +87,7 @@ public static class LayoutLineItemDescriptionMapper
             ? match.CanonicalCore
             : $"{match.CanonicalCore} {separator} {current.Suffix}";
         if (description == row.Description) return null;
-        var row2 = row with { Description = description };
+        var described = row with { Description = description };
         var receipt = new ApplyReceipt(
             Provenance: $"layout-description-printed:{map.LayoutId}",
             LayoutId: map.LayoutId!, ObservedCore: current.Core,
@@ -96,7 +96,7 @@ public static class LayoutLineItemDescriptionMapper
                 CollapseForMatching(match.CanonicalCore))!.Value,
             SeparatorCanonicalized: separator != current.Separator,
             SeparatorSupportingDocuments: map.SeparatorSupportingDocuments);
-        return new Application(row2, receipt);
+        return new Application(described, receipt);
     }
 
     public static DescriptionMap? Learn(

@@ -317,11 +317,11 @@ internal static class SearchablePdfValidator
         // Reads only as far as the first "stream" marker or "endobj", and at most 2 MiB. The
         // returned text is the object's dictionary part only.
         var bytes = ReadObjectPrefix(stream, offset, MaximumStructuralObjectBytes);
-        var stream1 = IndexOfStreamMarker(bytes, out _);
+        var streamAt = IndexOfStreamMarker(bytes, out _);
         var end = IndexOf(bytes, "endobj"u8);
         // The header ends at whichever of the two markers comes first. When only one is found, the
         // other is -1, and Max picks the found one.
-        var limit = stream1 >= 0 && end >= 0 ? Math.Min(stream1, end) : Math.Max(stream1, end);
+        var limit = streamAt >= 0 && end >= 0 ? Math.Min(streamAt, end) : Math.Max(streamAt, end);
         if (limit < 0)
             throw new InvalidDataException("The searchable PDF contains an oversized or unterminated object.");
         return Encoding.ASCII.GetString(bytes, 0, limit);

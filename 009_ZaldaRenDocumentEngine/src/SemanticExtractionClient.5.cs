@@ -208,9 +208,9 @@ internal sealed partial class SemanticExtractionClient : IDisposable
             // Each cell is read by position, and a cell that is missing, of the wrong JSON kind,
             // or not representable as decimal becomes null instead of failing the whole answer.
             var description = row.Length > 0 && row[0].ValueKind == JsonValueKind.String ? row[0].GetString() : null;
-            decimal? quantity = row.Length > 1 && row[1].ValueKind == JsonValueKind.Number && row[1].TryGetDecimal(out var v1) ? v1 : null;
-            decimal? price = row.Length > 2 && row[2].ValueKind == JsonValueKind.Number && row[2].TryGetDecimal(out var v2) ? v2 : null;
-            decimal? amount = row.Length > 3 && row[3].ValueKind == JsonValueKind.Number && row[3].TryGetDecimal(out var v3) ? v3 : null;
+            decimal? quantity = row.Length > 1 && row[1].ValueKind == JsonValueKind.Number && row[1].TryGetDecimal(out var parsedQuantity) ? parsedQuantity : null;
+            decimal? price = row.Length > 2 && row[2].ValueKind == JsonValueKind.Number && row[2].TryGetDecimal(out var parsedPrice) ? parsedPrice : null;
+            decimal? amount = row.Length > 3 && row[3].ValueKind == JsonValueKind.Number && row[3].TryGetDecimal(out var parsedAmount) ? parsedAmount : null;
             return new RawLineItem(description, quantity, price, amount, null);
         }).ToArray();
         return ToLineItemAnswer(rows, LineItemAnswerBound, false);

@@ -393,7 +393,7 @@ internal static class CoordinatorGreeting
         if (version is null || !reply.RootElement.TryGetProperty("welcome", out var welcome)) return null;
         // The phase is optional. A welcome that is not an object, or that has no phase string,
         // still counts as an answer with a null phase.
-        var phase = welcome.ValueKind == JsonValueKind.Object && welcome.TryGetProperty("phase", out var value2) && value2.ValueKind == JsonValueKind.String ? value2.GetString() : null;
+        var phase = welcome.ValueKind == JsonValueKind.Object && welcome.TryGetProperty("phase", out var phaseValue) && phaseValue.ValueKind == JsonValueKind.String ? phaseValue.GetString() : null;
         return new CoordinatorAnswer(version, phase);
     }
 
