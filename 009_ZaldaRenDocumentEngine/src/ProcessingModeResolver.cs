@@ -12,14 +12,14 @@ namespace ZaldaRen.DocumentEngine;
 /// process on the card when the solution shipped one, otherwise an idle GPU inside this host.
 /// The old "CPU fallback" wording derived the same properties differently at every layer and
 /// could resolve the prioritize-accuracy path to a CPU run nobody chose; the equivalence moved
-/// here so the presentation layers stop carrying it (issue 979, finding 1a) and the rule is
+/// here so the presentation layers stop carrying it and the rule is
 /// one named predicate the backend also reads.
 /// </remarks>
 internal sealed class ProcessingModeResolver
 {
     /// <summary>Host signals the resolver reads instead of the services behind them.</summary>
     /// <param name="Survey">
-    /// How the pipeline surveyed the machine for this request (issue 1177): the same
+    /// How the pipeline surveyed the machine for this request: the same
     /// <see cref="GraphicsAdapterSurvey"/> the run asked once, so the resolver's answers
     /// agree with it. Null falls back to one survey here - and though that is a
     /// processor walk, the resolver runs a handful of times per document against one
@@ -29,9 +29,9 @@ internal sealed class ProcessingModeResolver
     /// The host's execution-plan answer (engine-execution-plan.json): true when the
     /// document understanding model is running on the processor because no card has the
     /// memory to hold it, so the resolver holds fast readers by default - otherwise the
-    /// memoized "no model" answer makes it request the most expensive reading there is
-    /// (entry191, issue 1177). Native installs do not write the plan, and the resolver
-    /// keeps the policy default there: the engine is processor-default (issue 979).
+    /// memoized "no model" answer makes it request the most expensive reading there is.
+    /// Native installs do not write the plan, and the resolver
+    /// keeps the policy default there: the engine is processor-default.
     /// </param>
     /// <param name="HostReadsEnhanced">
     /// True when the running host will hold the enhanced reader this profile names: a
@@ -59,7 +59,7 @@ internal sealed class ProcessingModeResolver
     /// </summary>
     private readonly Inputs inputs;
 
-    /// <summary>Log the automatic-fast-on-processor decision once per process (issue 1177).</summary>
+    /// <summary>Log the automatic-fast-on-processor decision once per process.</summary>
     private int automaticFastOnProcessorLogged;
 
     public ProcessingModeResolver(Inputs inputs)
@@ -130,7 +130,7 @@ internal sealed class ProcessingModeResolver
 
     /// <summary>
     /// Holds automatic document understanding on fast readers when it would run on the
-    /// processor (issue 1177, entry191): the verdict alone picks the model from CPU capacity
+    /// processor: the verdict alone picks the model from CPU capacity
     /// alone, and on a processor-only host the model is the single most expensive reading
     /// there is. The processor is survey-fast - the evidence is the hardware survey, this
     /// host's "no model" answer, or the engine execution plan - and most importantly
@@ -165,7 +165,7 @@ internal sealed class ProcessingModeResolver
 
         // CLI lab runs: the document understanding model admits the managed helper
         // exactly as it admits any other direct caller, so automatic resolves the way an
-        // API client's request would (issue 1030).
+        // API client's request would.
         bool helperAdmitted = context.Origin != SemanticExecutionOrigin.Benchmark
             && inputs.ExtractHelperAdmitted();
         // The policy may still keep the model, for instance when the helper admitted a card. An

@@ -3,7 +3,7 @@ using System.Text;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// Builds the design evidence for a processor whose own reader wrote nothing (issue 1129). A short
+/// Builds the design evidence for a processor whose own reader wrote nothing. A short
 /// reply still has to become one Base schema and three starter rules, and it has to become them
 /// quickly: the layout design call that writes them declares a 30-second slot
 /// (<c>decisions.service.pool-joinable-ai-calls</c>).
@@ -16,14 +16,14 @@ namespace ZaldaRen.DocumentEngine;
 internal static class ProcessorOneShotSetup
 {
     /// <summary>
-    /// The assessment's measurement switch (issue 1177). When on, a processor that cannot run the
+    /// The assessment's measurement switch. When on, a processor that cannot run the
     /// least complicated model forces the one-shot evidence mode everywhere the engine gates it -
     /// design, layout, discovery, tune labels - so the four observable failure modes at n=8 can be
     /// toggled against their control on the same corpus (<c>scripts/qa/processor-n8-matrix.sh</c>).
     /// </summary>
     internal const string Switch = "ZALDAREN_LAB_CPU_ONESHOT_SETUP";
 
-    /// <summary>How many documents the narrow design ask samples (issue 1177).</summary>
+    /// <summary>How many documents the narrow design ask samples.</summary>
     internal const int MaxSamples = 3;
 
     /// <summary>One background batch is 64 lines; non-empty lines in reading order.</summary>
@@ -33,31 +33,31 @@ internal static class ProcessorOneShotSetup
     private const int SurveyLines = 6;
 
     /// <summary>
-    /// The leading part of the text a compact survey line keeps (issue 1177): the value starts
+    /// The leading part of the text a compact survey line keeps: the value starts
     /// within the first words of a line for the way these invoices print, and the schema's own
     /// pattern - resident either way - carries the rest.
     /// </summary>
     private const int SurveyLineChars = 48;
 
-    /// <summary>Character ceiling for a compact survey header (issue 1225).</summary>
+    /// <summary>Character ceiling for a compact survey header.</summary>
     private const int SurveyChars = 180;
 
-    /// <summary>Words a label line keeps before it is prose, not a title (issue 1225).</summary>
+    /// <summary>Words a label line keeps before it is prose, not a title.</summary>
     private const int MaxLineWords = 10;
 
-    /// <summary>Characters a label line keeps before it is prose, not a title (issue 1225).</summary>
+    /// <summary>Characters a label line keeps before it is prose, not a title.</summary>
     private const int MaxLineChars = 60;
 
     /// <summary>Character ceiling for one document's compact evidence.</summary>
     private const int MaxDocumentChars = 1600;
 
-    /// <summary>Issue 1225: floor for the one-shot evidence to be trusted.</summary>
+    /// <summary>Floor for the one-shot evidence to be trusted.</summary>
     internal const int MinCatalogLabels = 3;
 
-    /// <summary>Issue 1225: worst-case sampled window while evidence is thin.</summary>
+    /// <summary>Worst-case sampled window while evidence is thin.</summary>
     internal const int MaxWideSamples = 5;
 
-    /// <summary>Whether the processor-only measurement switch is on (issue 1177).</summary>
+    /// <summary>Whether the processor-only measurement switch is on.</summary>
     internal static bool Enabled()
         => IsOn(Environment.GetEnvironmentVariable(Switch));
 
@@ -72,13 +72,13 @@ internal static class ProcessorOneShotSetup
     }
 
     /// <summary>
-    /// A header compacted for bounded survey transport (issue 1177): its first non-empty lines,
+    /// A header compacted for bounded survey transport: its first non-empty lines,
     /// each clipped, within the survey ceiling.
     /// </summary>
     internal static string SurveyHeader(string header)
     {
         // Transport clips the compact block at six lines, 180 characters, and 48 characters
-        // per source line (issue 1225).
+        // per source line.
         var parts = new StringBuilder();
         // Blank lines are skipped before counting. For example, "\n  Invoice\n\nNo 12\n" keeps
         // "Invoice" and "No 12", at most six lines.
@@ -101,7 +101,7 @@ internal static class ProcessorOneShotSetup
     }
 
     /// <summary>
-    /// The compact class-phase evidence for a one-shot taxonomy prompt (issue 1037): one entry per
+    /// The compact class-phase evidence for a one-shot taxonomy prompt: one entry per
     /// document, its short printed lines in reading order without repeats, a table body replaced
     /// by one line naming its columns, and nothing past the per-document ceiling.
     /// </summary>
@@ -174,7 +174,7 @@ internal static class ProcessorOneShotSetup
     }
 
     /// <summary>
-    /// The taxonomy plan for a processor whose one reply was measured unusable (issue 1225). The
+    /// The taxonomy plan for a processor whose one reply was measured unusable. The
     /// labels the engine already recognised prose-free are the evidence; this only names columns
     /// for them, so the catalog does not repeat per document and there is no field-record
     /// transport to clip.
@@ -227,7 +227,7 @@ internal static class ProcessorOneShotSetup
     }
 
     /// <summary>
-    /// The documents one design ASK is shown on this cpu run (issue 1225): the first three while
+    /// The documents one design ASK is shown on this cpu run: the first three while
     /// they carry more than three recognised labels, the first five otherwise.
     /// The second value reports whether the ask that produced the reply ran wide.
     /// </summary>
@@ -241,7 +241,7 @@ internal static class ProcessorOneShotSetup
         return Evidence(widened ? [.. documents.Take(MaxWideSamples)] : narrow);
     }
 
-    /// <summary>Compacts one candidate line, or drops it when it cannot carry a label (issue 1225).</summary>
+    /// <summary>Compacts one candidate line, or drops it when it cannot carry a label.</summary>
     private static string? Short(string line)
     {
         var kept = line.Trim();

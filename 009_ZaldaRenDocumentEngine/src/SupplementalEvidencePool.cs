@@ -18,10 +18,10 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     internal const int SharedThreads = 4;
     /// <summary>Evidence lanes that may run while the processor is waiting on the operator.</summary>
     internal const int SharedLanes = 2;
-    /// <summary>Keeps lane memory bounded while staying within the ADR-0110 idle shape.</summary>
+    /// <summary>Keeps lane memory bounded while staying within the idle shape.</summary>
     internal const int MaximumLanes = 4;
     /// <summary>The clamp on threads one walker may hold when the document is worked by you on the
-    /// machine ADR-0122 allows: the threads TableFormer can use given cores one process can hold,
+    /// machine allows: the threads TableFormer can use given cores one process can hold,
     /// so total demand stays near the machine's own cores instead of many times over.</summary>
     internal const int MaximumThreads = 16;
     internal static readonly TimeSpan HeavyRetry = TimeSpan.FromMilliseconds(200);
@@ -61,16 +61,16 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         ResourceBudget budget = ResourceBudget.Detect();
         // The cascade leaves few readers too. Its ceiling is high because a shard is replaceable: when a
         // machine would admit only one or two, each reader leases half the processor and a card across
-        // the floor's eleven tables needs a quarter of its wall time (issue #1980); the readers all
+        // the floor's eleven tables needs a quarter of its wall time; the readers all
         // scrape the bands, which runs in streaming-set cores, and the cascade's own estimate takes what
         // is left. The settings the operator once gave do not bind on this path, so a number written for
         // the old one still cannot clamp what it is looking for.
         bool fast = FastTableCascade.IsEnabled;
-        // No explicit lane count wins over measurement on this path (issue #1983). The number the
+        // No explicit lane count wins over measurement on this path. The number the
         // machine admitted is a ceiling, not the count; how many readers this document pays for
         // is what the table stage measures while it runs and carries into the next one, through
         // the controller that sizes every stage's workers. The lane threads are supervised from
-        // the same place, each lane's share of the measured thread budget (issue #1982): nothing
+        // the same place, each lane's share of the measured thread budget: nothing
         // further here decides either, and until the controller registers the stage that share
         // stays at what is measured to be cheap, so the binding stage of this document can only
         // release the headroom. An explicit count wins, clamped to that ceiling, as everywhere.
@@ -100,15 +100,15 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         // shape stays split four threads deep and the operator announces the idle promotion later.
         // What the stage measured about the document's tables outranks the thread count that shape
         // admits: FormRaster proposes the cores that stop beating the thread count this machine was
-        // measured with (issue #1982), and every worker that wins, in line or in parallel, runs on
-        // exactly that (issue #1792). Each worker keeps a quarter of the share, with a floor of
+        // measured with, and every worker that wins, in line or in parallel, runs on
+        // exactly that. Each worker keeps a quarter of the share, with a floor of
         // four, the smallest team the measured machines answer with, and no more than the share
         // whatever the cost table admitted. What this stage measured about itself sizes it in
-        // turn (issue #1983): it started with the lane count the admission above reads, and the
+        // turn: it started with the lane count the admission above reads, and the
         // pool it measures while the lanes run outranks it, the way the cascade's own reader
         // estimate already lets every reader up until its dispatch. What the fast path cannot
         // afford is not departed from through the source ceiling, which the operator's count no
-        // longer binds on this path (issue #1983): the cascade estimates its readers up from what
+        // longer binds on this path: the cascade estimates its readers up from what
         // it is offered, and the pool only retires above that, once it has measured one.
         (admitted, _heavyIdleThreads) = PlanHeavy(admitted, budget.LogicalProcessors,
             tablesShareCores is not null
@@ -138,12 +138,12 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         _heavyLeases = new SemaphoreSlim(_heavyMaxLanes, _heavyMaxLanes);
         if (tables is not null)
         {
-            // The concurrency-impact probe (issue #1792) measures this count, down to working alone,
+            // The concurrency-impact probe measures this count, down to working alone,
             // against the table documents reference runs model on this machine. It reads the same
             // cost table the lane count and the threads behind it come from, so the best thread
-            // count it charges is the one the next document starts on (issue #1984). It can raise
+            // count it charges is the one the next document starts on. It can raise
             // the lane count that admission admitted from the measured scale, never past the
-            // ceiling, and the operator's count stays above every measured ceiling (issue #1983).
+            // ceiling, and the operator's count stays above every measured ceiling.
             _admission = ParallelismController.Instance.Register(
                 "tables",
                 tables.MinWorkers,
@@ -165,10 +165,10 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     internal (int Share, int Ceiling, int IdleThreads) HeavyPlan =>
         (_heavyShareLanes, _heavyMaxLanes, _heavyIdleThreads);
 
-    /// <summary>Whether one more held TableFormer lane is allowed (ADR-0122): always the processors
+    /// <summary>Whether one more held TableFormer lane is allowed: always the processors
     /// this process holds; past that, processors once the machine has spare, while a prediction's
     /// OCR is not on them. The policy records that share a lane holds as a whole concurrency that
-    /// the one above it would push past: the single-flight the product rests on (issue #1981).</summary>
+    /// the one above it would push past: the single-flight the product rests on.</summary>
     internal static bool HeavyAdmits(
         int held, int shareLanes, int maxLanes, int threads, int idleCores, bool shared) =>
         held < shareLanes || (held < maxLanes && !shared && idleCores >= threads);
@@ -210,13 +210,13 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         // 0 and is always admitted. The second sees 1 and passes only through HeavyAdmits.
         int held = Interlocked.Increment(ref _heavyHeld) - 1;
         // The share lanes always run; past them what the machine pays for is bounded by the
-        // processors this process holds, whether the operator keeps the foreground or walks away
-        // (issue #1983): six lanes on twelve processors measured the binding stage's eight held
+        // processors this process holds, whether the operator keeps the foreground or walks away:
+        // six lanes on twelve processors measured the binding stage's eight held
         // workers to twice their own throughput, more lanes than the processors behind them. An
         // anticipated document's quiet window says nothing about how much the CAD is held, and a
         // ragged extra still waits its turn at the shared reading below. Past one processor's
         // worth of idle work, and only while the machine has spare idle cores, the documents'
-        // TableFormer lanes run together again (issue #1608); a real prediction claims its OCR's
+        // TableFormer lanes run together again; a real prediction claims its OCR's
         // processors, and the shape parks that work again rather than burn the processor under it.
         if (held < _heavyShareLanes
             || HeavyAdmits(held, _heavyShareLanes, _heavyMaxLanes,
@@ -235,7 +235,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     {
         // Polling instead of immediate serialization: this waiter only runs in the shortfall of this
         // same round, a handful of milliseconds between rounds, which is the exact pattern the count
-        // above exists to protect (issue #1193; issue #1608's lanes can finish inside one round, so
+        // above exists to protect (lanes can finish inside one round, so
         // they are not asked to wait for the milestone that cannot arrive while they hold the
         // processors). Frequent documents must not grow this dormant queue until it is the next
         // predicted document's first bill.
@@ -248,7 +248,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     }
 
     /// <summary>Walkers are the spare work: they claim leftover processors while the operator has the
-    /// machine and keep them afterwards without asking first (issue #1792). The light lane is what
+    /// machine and keep them afterwards without asking first. The light lane is what
     /// waits its turn behind a reading of the foreground, and what returns at the operator's move.</summary>
     private void ReleaseHeavy()
     {
@@ -286,10 +286,10 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         return heavy ? Math.Min(SharedThreads, _heavyIdleThreads) : SharedThreads;
     }
 
-    /// <summary>The fixed worker shape (ADR-0110): logical processors divided by the worker count,
+    /// <summary>The fixed worker shape: logical processors divided by the worker count,
     /// never below four nor above 16. What admission admitted for the fast path outrank the source
     /// ceiling: a ceiling written for the Python worker never applied there, and the reader estimate
-    /// has to be allowed up that high (issue #1980).</summary>
+    /// has to be allowed up that high.</summary>
     internal static int PlanIdleThreads(int logicalProcessors, int lanes) =>
         Math.Clamp(logicalProcessors / Math.Max(1, lanes), 4, MaximumThreads);
 
@@ -312,8 +312,8 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         // The threads the cost table's measured count consumes, never more than the idle share of
         // the fixed processor shape: TableFormer parallelizes well enough that one lane at its
         // measured threads beats several lanes at a few each, and measured reader/tables runs a
-        // pair of lanes at a fixed four threads each without ever running both at one (issue
-        // #1809). The measured count is clamped into that same worker floor explicitly, because
+        // pair of lanes at a fixed four threads each without ever running both at one.
+        // The measured count is clamped into that same worker floor explicitly, because
         // when the share falls below it - the quick-floor quarter of a four-processor machine -
         // the floor outranks the fixed processor shape.
         best = Math.Max(1, best);
@@ -349,7 +349,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         Task.WhenAll(_clients.Select(client => client.PrepareTableAsync(cancellationToken)));
 
     /// <summary>Runs the whole-document schedule once, on the first lane, while its siblings keep
-    /// predicting regions (ADR-0114). Usually the pool is idle by then and the model holds the whole
+    /// predicting regions. Usually the pool is idle by then and the model holds the whole
     /// processor; while regions are still running the schedule queues behind them one lane, which
     /// saves a session load at worst, and a worker already on the whole document keeps its lane
     /// busy-preferred ahead of a new region.</summary>
@@ -357,10 +357,10 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
         IReadOnlyList<PageResult> pages,
         CancellationToken cancellationToken) =>
         DocumentStageClock.TimeAsync("table-proposal", () =>
-            // Shared: it yields to a busy pool, so the predictions keep every processor (ADR-0114).
+            // Shared: it yields to a busy pool, so the predictions keep every processor.
             WithClientAsync(client => client.AnalyzeTableAsync(pages, cancellationToken), heavy: true, cancellationToken));
 
-    /// <summary>Proposes a table the architectural schedule read no cells from (issue #1929).</summary>
+    /// <summary>Proposes a table the architectural schedule read no cells from.</summary>
     internal async Task<FastTableProposal> ProposeFullTableAsync(
         IReadOnlyList<PageResult> pages,
         CancellationToken cancellationToken,
@@ -384,7 +384,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             designed)).Proposal;
     }
 
-    /// <summary>The operator asked for the slower table pass (issue #2113): every TableFormer lane
+    /// <summary>The operator asked for the slower table pass: every TableFormer lane
     /// gets the session budget and the cell match that are asked for. One answer, off the card when a
     /// reading worker holds one.</summary>
     internal Task<FastTableProposal> ProposeThoroughTableAsync(
@@ -464,7 +464,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
 
         // The predicted document's own files, one operation per placed card, before the processor
         // lane: a request that a card cannot take falls through to exactly what this stage did
-        // before, and the window returns the lane at the document's first move (ADR-0112).
+        // before, and the window returns the lane at the document's first move.
         TableCardLaneState[] lanes = CardLanes();
         // Card first: a card read takes no processor lease, heavy lease or admission. Only when no
         // card lane is free does the speculative read compete for the processor lanes below.
@@ -480,10 +480,10 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 try
                 {
                     // No hard cancellation check here: a page that cannot be answered is a request
-                    // the stage does not make (ADR-0118). A check the discarded read's first move
+                    // the stage does not make. A check the discarded read's first move
                     // could take before it ever touched the card flips the read to cancelled while
                     // its caller still waits on the cascade below; that caller's own token cancels
-                    // it the same way once the document really stops (issue #2009).
+                    // it the same way once the document really stops.
                     (bool answered, SupplementalTableResult? result) = await RunOnCardAsync(
                         lane, claim,
                         client => client.AnalyzeTableAsync(pages, cardStop.Token),
@@ -792,7 +792,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                 if (plan.Count > 0)
                 {
                     // The operator asked for the card route (ZALDAREN_EVIDENCE_CUDA_SITE unset
-                    // and no usable pack in the build's tree, issue #1938): the planned lanes still
+                    // and no usable pack in the build's tree): the planned lanes still
                     // carry a card's file names, and a '.so' opened off an unmounted -TORCH_CUDA
                     // pack never reads as someone else's file - it fails the whole platform module
                     // load once the processor lanes are the ones asked. Repeated on the same
@@ -814,9 +814,9 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
                         GraphicsPlacement.Known ?? GraphicsPlacement.Decide(false),
                         Environment.GetEnvironmentVariable("CUDA_VISIBLE_DEVICES"),
                         Environment.GetEnvironmentVariable("CUDA_DEVICE_ORDER"), 1)
-                    // Two lanes on one card need the card's own measured room (ADR-0112): the
+                    // Two lanes on one card need the card's own measured room: the
                     // planner's worst-case estimate cost every session the half of the idle card the
-                    // v0.25 table session does not need (issue #1654 = phase-18-04). The per-lane
+                    // v0.25 table session does not need. The per-lane
                     // claims below still page off, then yield, per file.
                     .Select(lane => new TableCardLaneState(lane, new SupplementalEvidenceClient(
                         _ => 2,
@@ -929,7 +929,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     private static IEnumerable<TableCardLaneState> ByRoom(TableCardLaneState[] lanes)
     {
         // With room to compare, the card the driver says is emptiest goes first: the speculative
-        // window (ADR-0118) lands on a card that can answer, and a card an instance manager keeps
+        // window lands on a card that can answer, and a card an instance manager keeps
         // warm for the operator's next document is probed last.
         if (lanes.Length < 2)
         {
@@ -949,7 +949,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
     /// is stopped, its lane pays the usual fault delay before being asked again, and the read falls
     /// to the processor lane; a worker whose stdout died comes back on a fresh process once the delay
     /// has paid. Killed and torn liveness are caller/system terminations - no delay, no processor
-    /// widening (issue #1938).
+    /// widening.
     /// </summary>
     [SuppressMessage("Usage", "VSTHRD003:Avoid awaiting foreign Tasks", Justification = "a table read always runs off-thread")]
     private async Task<(bool Answered, T Value)> RunOnCardAsync<T>(
@@ -973,15 +973,15 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             catch (InvalidOperationException) when (!TableCardLanes.Judge(lane.Client.LastOutcome).ready)
             {
                 // The worker died or timed out with nothing learned. Faulted below when the outcome
-                // carries an honest failure; a bare dead pipe keeps the stage fallback (ADR-0118).
+                // carries an honest failure; a bare dead pipe keeps the stage fallback.
                 value = default!;
             }
 
-            // What the read learned bounds only this lane's waiting (ADR-0118): a reader that
+            // What the read learned bounds only this lane's waiting: a reader that
             // waited on a busy model is a reader that returned with an answer (no delay at all), a
             // malformed request re-admits at the card's settled-lane waiting, a worker that failed
             // in process waits a whole fault delay, and a worker that could not be reached at all
-            // keeps the shorter hand-off delay stage selection has always paid (issue #1894) - and
+            // keeps the shorter hand-off delay stage selection has always paid - and
             // a broken worker is stopped rather than carried to another request.
             string outcome = lane.Client.LastOutcome;
             (bool answered, bool faulted) = TableCardLanes.Judge(outcome);
@@ -1014,8 +1014,8 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             // the three again.
             claim.Dispose();
             // A second window never reuses a worker that has paid a big-table read: its cold
-            // tableformer model (364 MiB on the measured pack) bought one answer, not another
-            // (ADR-0118). Every caller has finished with the worker by the time its claim goes.
+            // tableformer model (364 MiB on the measured pack) bought one answer, not another.
+            // Every caller has finished with the worker by the time its claim goes.
             if (lane.Lane.StopAfterRead && !_disposed)
             {
                 lane.Client.StopWorker();
@@ -1033,7 +1033,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
             {
                 // Only a lane that still holds a worker pays a stop. One already released by a
                 // planted switch gets none, and a netns=0 call would load the card's other
-                // workers again while they quit (ADR-0112).
+                // workers again while they quit.
                 bool paid = lane.Client.HasLiveWorker;
                 lane.Client.StopWorker();
                 return paid;
@@ -1043,7 +1043,7 @@ internal sealed class SupplementalEvidencePool : ITableReader, IDisposable
 
     /// <summary>
     /// Network form drops whole worker files on chosen lanes without engine release while a
-    /// speculative window still owns them (ADR-0112, closed): a removed lane can no longer reach
+    /// speculative window still owns them: a removed lane can no longer reach
     /// its card file and fails on its deadline instead, which this pool degrades to the processor.
     /// Teardown remains one bounded event loop: active lanes wait without pyramiding stops into
     /// their own leases, and a caller's limit still returns whatever could not quit by then.
