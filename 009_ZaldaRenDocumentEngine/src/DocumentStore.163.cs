@@ -7,21 +7,21 @@ using Microsoft.Data.Sqlite;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// The persistent cross-run archive (PROCESS.md §R9d/§R15). Two tiers, each earning
+/// The persistent cross-run archive. Two tiers, each earning
 /// its keep:
 ///
 /// <list type="bullet">
 ///   <item><b>OCR results</b> (<c>ocr_results</c>) survive even when the source file
-///   has been <em>moved</em>: PROCESS.md §R11 makes the document-type folder the
+///   has been <em>moved</em>: the engine makes the document-type folder the
 ///   source of truth, so dropping a file in a folder produces a name only — the OCR
 ///   work would otherwise be redone on every run. Keyed by SHA-256 with the full
 ///   result blob; consumed by <see cref="ProcessingPipeline"/>. Cleared by the
 ///   <c>RESET_OCR_HASHES</c> startup action.</item>
-///   <item><b>Semantic signatures</b> (<c>semantic_signatures</c> + <c>sig_pages</c>;
-///   PROCESS.md §R9d/§R18a) are the remembered evidence of every document ZaldaRen
+///   <item><b>Semantic signatures</b> (<c>semantic_signatures</c> + <c>sig_pages</c>)
+///   are the remembered evidence of every document ZaldaRen
 ///   recognized at rest — paths, names, fingerprint families, and the per-page visual
 ///   signatures. They stay warm across runs precisely because they describe files
-///   that may <em>no longer exist</em> (confirmation deleted a template; §R9d). Cleared
+///   that may <em>no longer exist</em> (confirmation deleted a template). Cleared
 ///   by the <c>RESET_SIGNATURES</c> startup action.</item>
 /// </list>
 ///
@@ -48,9 +48,9 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// The at-rest layout index (PROCESS.md §R17), serialized as one JSON blob under
+    /// The at-rest layout index, serialized as one JSON blob under
     /// a rolling key and revalidated with the rest of the cache. Two fields beyond
-    /// the layouts, both bounding the second resolver step (§R16) that runs on every
+    /// the layouts, both bounding the second resolver step that runs on every
     /// untrusted document: the relative noticeability of the page-1 LINK layouts and
     /// of the page-1 TEST layouts. A first sighting of a document shares its page-1
     /// layout with the page-2 most of the time, and only the page-2 TEST actually
@@ -60,8 +60,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// a LINK that a TEST also appears on is automatically dropped from the sample
     /// (invariant 33 in ZaldaRenLayoutMemory), so the LINKs that survive are
     /// those no TEST has, and <c>CountsByFile</c> *is* how many TESTs carry them.
-    /// The weight IS that count (idf is dead by §R64 — it suppressed every layout's own
-    /// detector, BUGS0070); carrying it in the index costs nothing and lets the resolver
+    /// The weight IS that count (idf is not used — it suppressed every layout's own
+    /// detector); carrying it in the index costs nothing and lets the resolver
     /// require the test it names to contain at least as much of that evidence as there
     /// is.
     /// <para>
@@ -73,36 +73,36 @@ internal sealed partial class DocumentStore : IDisposable
     /// <param name="Layouts">The persisted layouts, one entry per known layout.</param>
     /// <param name="Ink">Per-font AVERAGED ink templates (whole pages), persisted so
     /// a restart keeps recognizing files that are named but not stored. The name is
-    /// kept for the wire format; the payload is an average now (BUGS0048).</param>
+    /// kept for the wire format; the payload is an average now.</param>
     /// <param name="LinkWeights">Per layout, a count of the TEST layouts that carry it
     /// (missing entry → see <paramref name="UnknownLinkWeight"/>).</param>
     /// <param name="TestWeights">Per TEST layout, a count of the LINK layouts that
     /// carry it (missing entry → see <paramref name="UnknownTestWeight"/>).</param>
     /// <param name="UnknownLinkWeight">A LINK layout entered before the corpus counts
     /// existed, or one that appears on no TEST. Read as TWO TESTS: the share an even
-    /// split between them would leave that one test (BUGS0070). The name is the
+    /// split between them would leave that one test. The name is the
     /// PRE-LAUNCH no-migration compromise — a defaulted field needs the increment to
     /// mean something, so it says what the read does rather than what the field is.</param>
     /// <param name="UnknownTestWeight">The same, for a TEST layout.</param>
     /// <param name="Tuning">The calibrated per-layout-type noticeability constants —
-    /// PROCESS.md §R57/§R62 (Gaussian σ as pixel spread per lineage). Null alongside
+    /// Gaussian σ as pixel spread per lineage. Null alongside
     /// the layouts when the constants were not calibrated on this corpus and the OCR
     /// generation, which is what changes the visual signature the calibration reads.
     /// </param>
     /// <param name="TakenOver">Member document id → the family root that claimed it as
     /// a copy. INSTANCE state, deliberately NOT part of <see cref="Family"/> and not
     /// populated when the snapshot is read back: a later feed of a claimed copy must
-    /// be refused after a restart exactly as before one (§R72).</param>
+    /// be refused after a restart exactly as before one.</param>
     internal sealed record LayoutIndexSnapshot(List<LayoutSnapshotEntry> Layouts, Dictionary<string, List<float[]>>? Ink,
         Dictionary<string, double>? LinkWeights = null, Dictionary<string, double>? TestWeights = null,
         double UnknownLinkWeight = 0, double UnknownTestWeight = 0, LayoutTuning? Tuning = null,
         [property: JsonIgnore] Dictionary<string, string>? TakenOver = null,
         /// <summary>
-        /// Id → the document's PRINTED TITLE (page 1, bold ≥ 16 px — §R33b/§R39a).
+        /// Id → the document's PRINTED TITLE (page 1, bold ≥ 16 px).
         /// A ground observation carried beside the layouts exactly like
         /// <see cref="Ink"/>: it changes nothing that was persisted before it, so a
         /// snapshot written before the title was learned restores with no titles and
-        /// the §R69 covering sets keep their filename availability — what the title
+        /// the covering sets keep their filename availability — what the title
         /// backstops is the restart window, never something missing to read.
         /// </summary>
         Dictionary<string, LayoutPrintedTitle>? PrintedTitles = null);
@@ -110,30 +110,30 @@ internal sealed partial class DocumentStore : IDisposable
     /// <summary>
     /// A persisted layout, shaped like the JSON file's layout entries: ink rectangles
     /// are <c>[left, top, right, bottom]</c> and cut rectangles append the largest
-    /// ink cut's coordinates to those four (§R30); <see cref="Confirmed"/> is the
+    /// ink cut's coordinates to those four; <see cref="Confirmed"/> is the
     /// layout's distinct ids by count then first appearance, <see cref="Marks"/> its
-    /// parallel (size-descending) anchor sets — the same shape the harness reads
-    /// (§R39a). <see cref="Family"/> / <see cref="Separating"/> /
-    /// <see cref="Distinguishing"/> carry family membership (§R40) across runs.
+    /// parallel (size-descending) anchor sets — the same shape the harness reads.
+    /// <see cref="Family"/> / <see cref="Separating"/> /
+    /// <see cref="Distinguishing"/> carry family membership across runs.
     /// </summary>
     internal sealed record LayoutSnapshotEntry(string Id, string DocumentType, List<string> Confirmed, List<List<string>> Marks,
         List<string>? Members = null, string? Family = null, List<string>? Separating = null, List<string>? Distinguishing = null,
         /// <summary>
-        /// PROCESS.md §R72c — true when the family HAS self-relative evidence: its
+        /// True when the family HAS self-relative evidence: its
         /// layouts carry the hue-free luminance and darkness facts every instance
-        /// measures. A family persisted before §R72c is false and therefore inert, so
-        /// deploying the code is not itself a corpus reset (§R18, §R55) and reseeding
-        /// never reverses a §R72-1 refusal on evidence that did not exist when it was
+        /// measures. A family persisted before this field is false and therefore inert, so
+        /// deploying the code is not itself a corpus reset and reseeding
+        /// never reverses a refusal on evidence that did not exist when it was
         /// written — the evidence arrives only from a feed at the family's identity
         /// size, afterwards.
         /// </summary>
         bool? HasContrast = null,
         /// <summary>
-        /// PROCESS.md §R72c — family id → the document_type its §R40 credit seeded, so
+        /// Family id → the document_type its credit seeded, so
         /// a correctly-ontyped refusal of a photograph of that printed document can
         /// deliver it as <c>POSSIBLE_GENERATED_DOCUMENT</c> rather than the generic
-        /// off-type outcome. Empty for every family persisted before §R72c and for
-        /// every family no §R72c refusal has named: the datum only EXISTS where
+        /// off-type outcome. Empty for every family persisted before this field and for
+        /// every family no refusal has named: the datum only EXISTS where
         /// a refusal needs it, so adding the field to a pre-existing record is not
         /// itself a migration. Additive web contract while it has no user-visible wire
         /// consumer (same token on both layers); PreLaunch there is no released wire
@@ -141,9 +141,9 @@ internal sealed partial class DocumentStore : IDisposable
         /// </summary>
         string? Credits = null,
         /// <summary>
-        /// PROCESS.md §R72e — the family's members that ARE copies, decided by the
+        /// The family's members that ARE copies, decided by the
         /// instance's own raw graph rather than by where it is listed. This is what
-        /// the §R72d/§R72e saves had to learn it from, and could not always: a copy is
+        /// the earlier saves had to learn it from, and could not always: a copy is
         /// <i>listed</i> in <see cref="Members"/> the moment its feed first reads it as
         /// an additional family, and the graph's witness gate refuses to union on the
         /// same evidence later (a ≤5 px band changes the count). Before this field, a
@@ -189,10 +189,10 @@ internal sealed partial class DocumentStore : IDisposable
     }
 
     /// <summary>
-    /// A versioned SEARCH INDEX over what was actually learned (BUGS0085) — a cache
+    /// A versioned SEARCH INDEX over what was actually learned — a cache
     /// you can drop. Restoring snapshots is O(documents): hydrating merges every
     /// layout, re-extracts its anchor sections and rebuilds its anchor index, and
-    /// recomputes its ink cuts (PROCESS.md §R35) — then every instance resolution
+    /// recomputes its ink cuts — then every instance resolution
     /// afterwards searches the rebuilt index.
     /// </summary>
     internal sealed partial record LayoutCacheHeader(string ConfirmationsKey, int DocumentCount, string Mode, string BaseKey,

@@ -7,10 +7,10 @@ using System.Text.Json.Serialization;
 namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
-/// The measured-tuning profile (§14.8.2): a small file holding the worker counts and per-worker thread
+/// The measured-tuning profile: a small file holding the worker counts and per-worker thread
 /// counts measured for this machine and this runtime's build. Every decision that used to be a constant in
 /// this namespace — tiling ceiling, table fan-out, scan worker threads, preview parallelism, image band
-/// concurrency — reads from it (§14.8.4) instead.
+/// concurrency — reads from it instead.
 ///
 /// <para>Identity mirrors the evidence-routing profile: the file is a cache that is always re-derivable, so
 /// a new runtime build or a changed machine shape simply means one re-tune next run. No migration path, no
@@ -32,7 +32,7 @@ internal static class ParallelismProfileStore
     /// <summary>The current profile path; a test overrides the root before first access to isolate writes.</summary>
     internal static string FilePath => Path.Combine(Directory, FileName);
 
-    /// <summary>The humane-guard override (§14.8.4): <c>off</c> pins every stage to the defaults below.</summary>
+    /// <summary>The humane-guard override: <c>off</c> pins every stage to the defaults below.</summary>
     internal static bool Disabled =>
         string.Equals(Environment.GetEnvironmentVariable(ModeVariable)?.Trim(), "off", StringComparison.OrdinalIgnoreCase);
 
@@ -127,7 +127,7 @@ internal static class ParallelismProfileStore
     }
 
     /// <summary>
-    /// Every card score the autotuner has earned on this machine (§14.8.7E) — keyed by the probe output's
+    /// Every card score the autotuner has earned on this machine — keyed by the probe output's
     /// UUID, which stays stable across an undervolt applied outside the engine. Empty when nothing has
     /// been measured yet.
     /// </summary>
@@ -166,7 +166,7 @@ internal static class ParallelismProfileStore
 
     /// <summary>
     /// Whether the OCR space should include the processor engine — mirrors the provider the decoder will
-    /// use (§14.8.4): on a "native" request or when no usable card is found it is processor OCR, and on an
+    /// use: on a "native" request or when no usable card is found it is processor OCR, and on an
     /// "auto" request it is whenever no GPU pack would be loaded.
     /// </summary>
     internal static bool OcrOnProcessor()
@@ -176,7 +176,7 @@ internal static class ParallelismProfileStore
     }
 
     /// <summary>
-    /// The cache identity (§14.8.7c): the pipeline version plus, when the packaged files are present, a
+    /// The cache identity: the pipeline version plus, when the packaged files are present, a
     /// fingerprint of each worker pack's version manifest — a pack whose build markers change makes the
     /// old profile obsolete, and a test run (manifests absent) shares one stable identity.
     /// </summary>
@@ -233,12 +233,12 @@ internal static class ParallelismProfileStore
 }
 
 /// <summary>
-/// One stage's search space (§14.8.3): the worker count and per-worker thread counts a measured run may
+/// One stage's search space: the worker count and per-worker thread counts a measured run may
 /// use, plus the limits the autotuner falls back to when its bounded measured search finds nothing better.
 /// </summary>
 /// <param name="MeasuredWorkerMemory">
 /// A live read of one worker's resident memory, when the stage's workers actually run and can be
-/// sampled — the renderer worker process itself (§14.8.7·L). Null for every other stage,
+/// sampled — the renderer worker process itself. Null for every other stage,
 /// whose admission test uses <see cref="WorkerMemoryBytes"/> as before.
 /// </param>
 internal sealed record ParallelismSearchSpace(
@@ -252,7 +252,7 @@ internal sealed record ParallelismSearchSpace(
 {
     /// <summary>
     /// The per-worker memory this search space budgets with — the measured live figure when one is
-    /// supplied and greater than zero, otherwise the static <see cref="WorkerMemoryBytes"/> (§14.8.7·L).
+    /// supplied and greater than zero, otherwise the static <see cref="WorkerMemoryBytes"/>.
     /// </summary>
     internal long PerWorkerBytes
     {
@@ -266,7 +266,7 @@ internal sealed record ParallelismSearchSpace(
     }
 
     /// <summary>
-    /// Whether a candidate fits this search space's cap and core and memory budget (§14.8.3's admission test).
+    /// Whether a candidate fits this search space's cap and core and memory budget (the admission test).
     /// </summary>
     internal bool Admits(StageKnobs knobs) =>
         knobs.Workers >= 1 &&
@@ -292,11 +292,11 @@ internal sealed record ParallelismSearchSpace(
 }
 
 /// <summary>
-/// The outcome of a bounded search (§14.8.3): what the stage settled on, how that compared with the
+/// The outcome of a bounded search: what the stage settled on, how that compared with the
 /// fastest measured, and every trial — so the chosen value and its measured evidence travel together
 /// for the console log and the browser UI (AGENTS design rule 2).
 /// </summary>
-/// <param name="Chosen">The knobs the measured order chose (§14.8.3's tolerance rule).</param>
+/// <param name="Chosen">The knobs the measured order chose (the tolerance rule).</param>
 /// <param name="ChosenTrial">The chosen knobs' own measurement.</param>
 /// <param name="Fastest">The quickest measurement taken; equal to <paramref name="ChosenTrial"/> unless the
 /// tolerance rule declined a faster reading (memory room, heavier fan-out, or a wide stage-four gain).</param>
