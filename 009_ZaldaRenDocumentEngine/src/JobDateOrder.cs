@@ -15,7 +15,7 @@ namespace ZaldaRen.DocumentEngine;
 /// carried it across and where it is proven. Because the order is
 /// adopted verbatim, never recomputed from a machine's own culture, a
 /// machine whose culture reads a date the other way has no sway over
-/// what a job extracts (spec §1.5, §5.14). The order flows by
+/// what a job extracts. The order flows by
 /// <see cref="AsyncLocal{T}" />: across awaits that continue, into
 /// tasks the awaiting code starts and is still waiting on; and it
 /// does not cross a task that was queued ahead of the install and
@@ -47,7 +47,7 @@ internal static class JobDateOrder
 
     /// <summary>
     /// The time zone the job ran a date with — the one it read its
-    /// reception stamp on (spec §5.6) and that travels with the
+    /// reception stamp on and that travels with the
     /// order the same way it does.
     /// </summary>
     internal static string? ActiveTimeZoneId
@@ -165,8 +165,7 @@ internal static class JobDateOrder
 
     /// <summary>
     /// As <see cref="Use(DateOrder?)" />, and travelling with the
-    /// order the time zone a job reads its reception stamp on
-    /// (spec §5.6).
+    /// order the time zone a job reads its reception stamp on.
     /// </summary>
     internal static IDisposable Use(DateOrder? order, string? timeZoneId)
     {

@@ -16,7 +16,7 @@ public sealed class JobBackupCopiesBeingRemovedException(
 }
 
 /// <summary>
-/// Bounded, repeatable deletion of a disposable job (spec §5.13, §5.14).
+/// Bounded, repeatable deletion of a disposable job.
 /// </summary>
 public static class JobDeletionWait
 {

@@ -9,8 +9,7 @@ namespace ZaldaRen.DocumentEngine;
 /// <remarks>
 /// Built once per job, so what receives classified documents cannot
 /// diverge from what filed them: a destination renders against the
-/// document's typed facts instead of re-running patterns against text
-/// (spec §3, §16).
+/// document's typed facts instead of re-running patterns against text.
 /// </remarks>
 public sealed class JobFilingUse
 {
@@ -53,7 +52,7 @@ public sealed class JobFilingUse
 
     /// <summary>
     /// The one derivation of a job's filing facts from its export
-    /// settings (spec §3, §15.3): what filed this job and the settings
+    /// settings: what filed this job and the settings
     /// revision it read.
     /// </summary>
     /// <remarks>
@@ -83,12 +82,12 @@ public sealed class JobFilingUse
 
     /// <summary>
     /// Derives a job's filing facts from its configured plan and date
-    /// order (spec §15.3).
+    /// order.
     /// </summary>
     /// <remarks>
     /// <paramref name="documentTypeIds" /> is the exact set the
     /// rendering stands for, where a rendering stands for fewer types
-    /// than the plan names (spec §29.12.3): the plan is restricted to
+    /// than the plan names: the plan is restricted to
     /// exactly those types. Where the set names no type, the job files
     /// nothing.
     /// </remarks>
@@ -122,7 +121,7 @@ public sealed class JobFilingUse
 
     /// <summary>
     /// Which of this job's fields the plan names that could not be
-    /// settled (spec §3). Empty where nothing is filed by fields or the
+    /// settled. Empty where nothing is filed by fields or the
     /// document is confirmed as a whole.
     /// </summary>
     /// <remarks>
@@ -134,7 +133,7 @@ public sealed class JobFilingUse
 
     /// <summary>
     /// The fields a job's plan names that the document has yet to
-    /// settle before the rendering may stand (spec §3.10.7).
+    /// settle before the rendering may stand.
     /// </summary>
     /// <remarks>
     /// Empty where nothing is filed by fields, the document has no type

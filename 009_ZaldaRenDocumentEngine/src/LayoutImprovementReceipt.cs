@@ -2,7 +2,7 @@ namespace ZaldaRen.DocumentEngine;
 
 /// <summary>
 /// A durable, append-only record that a learn-once run adopted a better-supported layout
-/// assignment for its job's analyses (learning generation 1, §3, §4, #1855).
+/// assignment for its job's analyses (learning generation 1).
 /// </summary>
 /// <param name="JobId">The job whose analyses got the reassigned layout.</param>
 /// <param name="AdoptedAt">When the adoption was recorded.</param>
