@@ -109,8 +109,7 @@ internal static class ReviewQuestions
             : Pages(request.PageCount);
 
     /// The rule the all-typed grid states for "every document opens on a form": the first page is the
-    /// opening form, and the rule is withdrawn only by a second opening form
-    /// (scanning/VALIDATION-CORPUS.md).
+    /// opening form, and the rule is withdrawn only by a second opening form.
     internal static string OpensOnFormSentence(string documentType) =>
         "In this job every document opens on its " + documentType + " form, and every page after " +
         "that form, whatever it is (an invoice, a statement, a letter, a list, a copy, a photo or " +
@@ -264,9 +263,9 @@ internal static class ReviewQuestions
         var required = new JsonArray("documentType", "oneCompleteDocument", "fields");
         if (request.OpensOnForm)
         {
-            // Asked only where the all-typed grid says every document opens on its form
-            // (scanning/VALIDATION-CORPUS.md): the second-judgment sample proved an unasked
-            // "does another document start here" yields nothing there. `sample-evidence/README.md`.
+            // Asked only where the all-typed grid says every document opens on its form:
+            // the second-judgment sample proved an unasked
+            // "does another document start here" yields nothing there.
             root[AnotherOpeningPageKey] = AnotherOpeningPage();
             // The key is required, but its value may be null when no later page is another opening
             // form.

@@ -424,7 +424,7 @@ internal sealed partial class DocumentPipeline : IDisposable
                 ? "restored counted rows"
                 : "completed";
             // A line-item-only schema with no scalar fields would otherwise be invisible
-            // in the results window (#107): the table status alone carries its row count.
+            // in the results window: the table status alone carries its row count.
             if (fields.Length == 0 && sawLineItem)
                 fields = [new SemanticDiscoveryField("line_item_table", "text", $"{rows!.Count} rows", "")];
             string tableStatus = fields.Length == 0 ? "" : tableDeferred[index] is not null

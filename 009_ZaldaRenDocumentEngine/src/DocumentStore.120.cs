@@ -105,8 +105,8 @@ internal sealed partial class DocumentStore : IDisposable
     /// from there on is read on the gate's own connection, and the handover
     /// checks each draw against what the engine did while nothing was read
     /// there, so an ordinary draw's lock-seeking backs off when an operator
-    /// who started waiting after it would be let in ahead of it (NOTHING.md:
-    /// one engine, one coherent instant). Caching is only ever something the
+    /// who started waiting after it would be let in ahead of it
+    /// (one engine, one coherent instant). Caching is only ever something the
     /// gate may have, never something it must.
     /// </summary>
     private void WarmSaveReadings(string jobId, IReadOnlyCollection<string> batchIds, bool forOperator = false, bool everyBatch = false)
@@ -133,7 +133,7 @@ internal sealed partial class DocumentStore : IDisposable
             SitOutOperatorWarms();
         }
 
-        /// THREADING.md Pattern 16: a warm's own lock, because two of these
+        /// A warm's own lock, because two of these
         /// must never run a whole read of the same journal rows at once. A
         /// batch-scoped one publishes the names it read at handover: the
         /// whole-job one does not, since it has not read the rows that newly
@@ -311,8 +311,8 @@ internal sealed partial class DocumentStore : IDisposable
                 /// rows land in that transaction, so the gate would find them
                 /// committed but not repeated, and the committed document
                 /// counting would treat what the warm kept as stale and
-                /// reread it while the rows countersigned the settled picture
-                /// (JOB-EVENTS.md). What the gate then reads is that document
+                /// reread it while the rows countersigned the settled picture.
+                /// What the gate then reads is that document
                 /// again, from the rows of its own connection. An ordinary
                 /// read fails under the gate's lock, which defers it and
                 /// reruns it at its place.
@@ -339,8 +339,7 @@ internal sealed partial class DocumentStore : IDisposable
                     /// read may have made. Both handovers publish together or
                     /// neither does: one publishing would mark a derivation
                     /// present and leave a gate job read that keeps forgotten
-                    /// docket lines until another forget repeated it
-                    /// (THREADING.md, Pattern 16).
+                    /// docket lines until another forget repeated it.
                     lock (_keptForgets)
                     {
                         /// The count stands still while this lock is held, so
@@ -582,7 +581,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// read. The gate decides for itself afterwards, against the same draw;
     /// nothing is wrong if either decides scoped while the other reads whole.
     ///
-    /// One draw, one connection, everything read in the warm (NOTHING.md):
+    /// One draw, one connection, everything read in the warm:
     /// warmed on the gate's own connection, the draw holds a write position
     /// while the read partially runs, and every mutator on that connection
     /// draws rather than interleaving. Run before the gate, the read holds

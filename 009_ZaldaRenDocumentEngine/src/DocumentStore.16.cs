@@ -454,7 +454,7 @@ internal sealed partial class DocumentStore : IDisposable
             // A document is checked once per type. The ladder counts confirmations, and a page repeated
             // in the same scan is one sheet that brought its own comparison: without this, copies of an
             // unconfirmed page promoted themselves up their own rung and engaged Ask-mode-only answers
-            // without a single confirmation from anyone (#239).
+            // without a single confirmation from anyone.
             if (!strong && !checkpointed.Contains(documentType) && copies?.Contains(position) != true)
             {
                 var have = confirmed.GetValueOrDefault(documentType);
@@ -481,7 +481,7 @@ internal sealed partial class DocumentStore : IDisposable
     /// keeps climbing its ladder batch by batch — a batch's first document otherwise always stays
     /// on the page. Only confirmations that stand: a document re-filed since the count excludes
     /// itself, likewise one whose reading was corrected toward another type, and a correction
-    /// since a confirmation rescinds it (#198, #216).
+    /// since a confirmation rescinds it.
     /// </summary>
     internal Dictionary<string, int> TypeConfirmationsElsewhere(
         SqliteTransaction transaction, string jobId, string batchId)

@@ -23,8 +23,8 @@ internal sealed partial class DocumentStore : IDisposable
         /// </summary>
         internal CancellationTokenSource? Stop;
         /// <summary>
-        /// The answer, told once: SYSTEM JOURNAL §6.0.1 notices latch on their Once and
-        /// block until they are true, so polling here is the form §6.0.1 forbids.
+        /// The answer, told once: notices latch on their Once and
+        /// block until they are true, so polling here is not allowed.
         /// </summary>
         internal readonly ManualResetEventSlim Done = new(false);
         /// <summary>
@@ -129,8 +129,8 @@ internal sealed partial class DocumentStore : IDisposable
         internal bool Removed;
     }
     /// <summary>
-    /// The replayed answers that can SHIFT REVIEW'S FACT FOR A DOCUMENT ALREADY DECIDED
-    /// (#270): the Documents that Document's BACKDATED effective-time clock applies to,
+    /// The replayed answers that can SHIFT REVIEW'S FACT FOR A DOCUMENT ALREADY DECIDED:
+    /// the Documents that Document's BACKDATED effective-time clock applies to,
     /// to the decided page -> choice rows a Job's journal has ASSIGNED beyond the
     /// decisions replay read (time must pass before the clock moves), and the folder of
     /// every newly LISTED source PDF. Owed rows already decided this event are not owed
@@ -144,7 +144,7 @@ internal sealed partial class DocumentStore : IDisposable
         List<string> Listed,
         string AppliedThrough);
     /// <summary>
-    /// What a forced full replay touched across its whole walk, union-ed (#15): the two
+    /// What a forced full replay touched across its whole walk, union-ed: the two
     /// caches that validate against it are discarded whole ONCE its head block has
     /// replayed, so they never lose to an unfio synchronous head read -- but an EXPLICIT
     /// request breaks the arm, whenever the head block lands.

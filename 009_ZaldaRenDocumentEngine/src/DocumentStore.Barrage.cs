@@ -6,7 +6,7 @@ namespace ZaldaRen.DocumentEngine;
 internal sealed partial class DocumentStore
 {
     /// <summary>
-    /// One read of the shared store, named rather than positional (#275): a return with
+    /// One read of the shared store, named rather than positional: a return with
     /// eight anonymous slots cannot be reordered without Add Parameter, which tooling
     /// does not carry through the extracted methods that take one.
     /// </summary>
@@ -35,7 +35,7 @@ internal sealed partial class DocumentStore
         /// The Formation findings whose Person setting prefers one of this Job's fields,
         /// grouped (Document, setting name). Loaded here with the rest of the evidence so
         /// the worker's commit decides from what the read below rendered, not from a
-        /// later second read (#277). Empty until a finding of that shape exists.
+        /// later second read. Empty until a finding of that shape exists.
         /// </summary>
         public IReadOnlyDictionary<string, DocumentFacts> Facts { get; init; }
             = new Dictionary<string, DocumentFacts>(StringComparer.Ordinal);

@@ -169,7 +169,7 @@ public sealed record EngineRequest(
     // receiving documents immediately, however many earlier confirmations
     // have not yet been applied.
     bool? AcknowledgeBeforeWork = null,
-    // The assisted learning mode (three-mode-field-and-type-setup.md). "Watching" is
+    // The assisted learning mode. "Watching" is
     // the default of every importing path: the worker watches confirmations and
     // promotes type and layout knowledge as normal. "Teaching" holds back automatic
     // promotion while the operator is still building a type, so partial confirmations
@@ -190,9 +190,9 @@ public sealed record EngineRequest(
     // ingest pass with the prepare service's expected type, destination mapping and
     // discriminator-field set, already established by the last frame call into
     // replay mode; "state" reads the committed-import record without touching anything.
-    // See docs/legacy-archive-learning-import.md ("The import is a real learning pass").
+    // The import is a real learning pass.
     LegacyImportRequest? LegacyImport = null,
-    // The bounded, journaled learning reset (docs/learning-reset.md): one engine action
+    // The bounded, journaled learning reset: one engine action
     // whose requested scopes are bounded and whose every case is journaled and reported.
     // Null runs no reset; a request with an unrecognised action, a mode other than
     // preview or perform, or no scopes is answered with a reported failure.
@@ -256,8 +256,8 @@ public sealed record EngineRequest(
     // carries exactly one of "clear","proposed","asked","on","off". Null leaves both
     // mode and standing offer untouched.
     bool? TableAwareLayoutMarks = null,
-    // The operator's screening answer over one proposed table region
-    // (template-table-discovery.md A3/0955), keyed by template_uuid. Three reading
+    // The operator's screening answer over one proposed table region,
+    // keyed by template_uuid. Three reading
     // shapes: {"region":{...}} records the screen's clear verdict (status "set",
     // then "row_dividers": the candidates a ready vote returned whose kind is
     // row_dividers, kept for record only); {"region":{...},"candidates":[n...]}
@@ -276,7 +276,7 @@ public sealed record EngineRequest(
     IReadOnlyList<string>? ReaderPacks = null,
     JobImportIdentity? ImportAs = null,
     bool? WithTrainingSet = null,
-    // Phase B of the legacy authored setup frame (docs/legacy-archive-learning-import*.md):
+    // Phase B of the legacy authored setup frame:
     // a finalised legacy setup model, no file paths. `ImportAs` names the job first so
     // pattern discovery sees the same identity names the archive's evidence named;
     // `WithTrainingSet` says whether the caller staged the correction tree so discovery
@@ -290,8 +290,8 @@ public sealed record EngineRequest(
     string? LegacySetupDump = null,
     string? LegacySetupJob = null,
     string? Origin = null,
-    // Rows the engine has located over one prior-value list (row-evidence plan
-    // step 5): each an exact unwrapped line-index run the caller's own text check
+    // Rows the engine has located over one prior-value list:
+    // each an exact unwrapped line-index run the caller's own text check
     // confirmed as a clean page omits. The worker verifies every run before
     // anything retracts (row_markings.confirm_omissions); unverified runs retract
     // nothing and surface together as the repair band (confirmed runs apply).
@@ -304,10 +304,10 @@ public sealed record EngineRequest(
     // of ordinary confirmation feedback and never changes ingestion rules.
     GroundTruthSet? GroundTruthSet = null,
     IReadOnlyList<FieldValueAsked>? FieldValues = null,
-    // The clockwise quarter turns the caller applied to the original upload, 0 to 3
-    // (rubber-sheeting §9.4). existing_file copies the original bytes unchanged, so a
+    // The clockwise quarter turns the caller applied to the original upload, 0 to 3.
+    // existing_file copies the original bytes unchanged, so a
     // machine turn is recorded as 4 minus the applied count mod 4 and what the operator
-    // deleted in the sorted file as the turns between the two shown views (§3.5).
+    // deleted in the sorted file as the turns between the two shown views.
     // Valid only with existing_file; null for every other import.
     int? QuarterTurns = null,
     // One operator-authored id per Files entry, index for index, for the

@@ -22,13 +22,13 @@ public sealed record FallbackTaken(
 /// once per process. Each row carries the CAUSE - the typed vocabulary
 /// ComponentFailureCause.Of speaks for engine faults, at minimum "timeout" - because
 /// "the busy card SHRANK" and "the busy card TIMED OUT" are different orders of
-/// trouble (t573 §5).</summary>
+/// trouble.</summary>
 public static class FallbackRegister
 {
 	private static readonly object Gate = new();
 	private static readonly Dictionary<string, FallbackTaken> Taken_ = new(StringComparer.Ordinal);
 
-	// ---- THE REGISTER (analysis/design/engine-fallbacks.md). Each id is the
+	// ---- THE REGISTER. Each id is the
 	// register's own backtick-quoted short name. ----
 
 	public const string ByDesignProcessor = "by-design-processor";

@@ -1,7 +1,7 @@
 using System.Text.Json.Serialization;
 
 namespace ZaldaRen.DocumentEngine;
-/// <summary>One learned positioned-format map (CMP-130 §E.0): the fields it read plainly, each with a location strategy and the example count that backs it.</summary>
+/// <summary>One learned positioned-format map: the fields it read plainly, each with a location strategy and the example count that backs it.</summary>
 public sealed record LayoutFieldMap(
     string LayoutId,
     string FieldName,
@@ -10,16 +10,16 @@ public sealed record LayoutFieldMap(
     int ValueLineCount,
     int BuiltFromExamples);
 
-/// <summary>A type's reading strategy scored against the Record-agreeing labelled documents (CMP-143 §8): <c>Agree</c> of <c>Peers</c> read Right on untrimmed clever-pdf, and <c>RecordRight</c> of the corpus's <c>RecordAnswers</c> agree with the source-of-record.</summary>
+/// <summary>A type's reading strategy scored against the Record-agreeing labelled documents: <c>Agree</c> of <c>Peers</c> read Right on untrimmed clever-pdf, and <c>RecordRight</c> of the corpus's <c>RecordAnswers</c> agree with the source-of-record.</summary>
 public sealed record TypeShapeAgreement(int Agree, int Peers, int RecordRight = 0, int RecordAnswers = 0);
 
 // The C# engine's JSONL request/response wire contract.
 
-/// <summary>A request/response envelope (contract §2). <paramref name="Result"/> is only
+/// <summary>A request/response envelope. <paramref name="Result"/> is only
 /// present on success and <paramref name="Error"/> only on failure.</summary>
 public sealed record EngineResponse(string Id, bool Ok, object? Result = null, EngineError? Error = null);
 
-/// <summary>The error body (contract §2), by <c>code</c>.</summary>
+/// <summary>The error body, by <c>code</c>.</summary>
 public sealed record EngineError(
     string Code,
     string Message,

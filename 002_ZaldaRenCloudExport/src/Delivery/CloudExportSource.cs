@@ -6,7 +6,7 @@ namespace ZaldaRen.CloudExport.Delivery;
 
 /// <summary>
 /// One document already exported. The cloud never asks for what an export stored on disk and removed
-/// later (ADR-002), and is retention-safe as a result: it reads an exported document from its own
+/// later, and is retention-safe as a result: it reads an exported document from its own
 /// record, and nothing else is ever offered to it.
 ///
 /// The export's date, not the job's — a document exported after the job was closed is offered later.
@@ -40,7 +40,7 @@ public interface ICloudExportSource
     /// <summary>The whole exported document, or null when it is gone (the record is purged, or the document was never there to open) — which the person is told about, not failed on (Retention).</summary>
     CloudExportDocument Open(string exportId);
 
-    /// <summary>Only what is certain to go somewhere at close, and is not already waiting for this destination's own provider (ADR-013) — the same certainty that decides what <see cref="CloudExportCandidate"/> offers a new service, so the two lists a person sends to agree. Offers every export whatever it delivers to (ADR-015) — the empty list until the store holds an obligation.</summary>
+    /// <summary>Only what is certain to go somewhere at close, and is not already waiting for this destination's own provider — the same certainty that decides what <see cref="CloudExportCandidate"/> offers a new service, so the two lists a person sends to agree. Offers every export whatever it delivers to — the empty list until the store holds an obligation.</summary>
     IReadOnlyList<CloudExportCandidate> RoutedExports(
         string jobId, string cloudDestinationId, DateTimeOffset? fromUtc, int offset, int limit) => [];
 }
