@@ -51,13 +51,13 @@ internal static class SetupEssentialFields
         // Without a family the budget is 5. A family with a tier-1 "total" role gets 8. Otherwise
         // it gets its role count clamped to 3..5, so a family of 2 roles still gets 3 and one of 9
         // gets 5.
-        int num = ((family == null) ? 5 : (family.Roles.Any((SetupSchemaLibrary.Role role) => role.Id == "total" && role.Tier == 1) ? 8 : Math.Clamp(family.Roles.Length, 3, 5)));
+        int familyBudget = ((family == null) ? DefaultBudget : (family.Roles.Any((SetupSchemaLibrary.Role role) => role.Id == "total" && role.Tier == 1) ? MaxBudget : Math.Clamp(family.Roles.Length, MinBudget, DefaultBudget)));
         // A design count without a family can raise the budget to between 5 and 8; a count of 0
         // adds nothing.
-        int a = Math.Max(num, designedWithoutFamily > 0 ? Math.Clamp(designedWithoutFamily, 5, 8) : 0);
+        int budget = Math.Max(familyBudget, designedWithoutFamily > 0 ? Math.Clamp(designedWithoutFamily, DefaultBudget, MaxBudget) : 0);
         // Bound roles can push the budget above the family figure, but never past HardCap. For
         // example 14 bound roles still give 12.
-        return Math.Min(HardCap, Math.Max(boundRoles, a));
+        return Math.Min(HardCap, Math.Max(boundRoles, budget));
     }
 
     internal static SetupSchemaLibrary.Family? Resolve(string typeName, IReadOnlyList<string> names, SetupSchemaLibrary.Family? matched = null)
@@ -71,41 +71,41 @@ internal static class SetupEssentialFields
         }
         // The fallback family is found by exact tier-1 role matches only. A family needs at least
         // 2 such matches to be counted.
-        List<(SetupSchemaLibrary.Family, int)> list = SetupSchemaLibrary.Families
+        List<(SetupSchemaLibrary.Family, int)> votes = SetupSchemaLibrary.Families
             .Select((SetupSchemaLibrary.Family candidate) => (candidate, BindRoles(typeName, names, candidate, exactOnly: true).Values.Count((SetupSchemaLibrary.Role role) => role.Tier == 1)))
             .Where(((SetupSchemaLibrary.Family, int) item) => item.Item2 >= 2)
             .OrderByDescending(((SetupSchemaLibrary.Family, int) item) => item.Item2)
             .ToList();
-        if (list.Count <= 0)
+        if (votes.Count <= 0)
         {
             return null;
         }
         // A tie for first place gives no family, so a close call never picks one family over
         // another at random.
-        if (list.Count != 1 && list[1].Item2 >= list[0].Item2)
+        if (votes.Count != 1 && votes[1].Item2 >= votes[0].Item2)
         {
             return null;
         }
-        return list[0].Item1;
+        return votes[0].Item1;
     }
 
     internal static SetupSchemaLibrary.Family? FamilyFor(string typeName, IEnumerable<SetupSchemaDecisionReceipt>? receipts = null, IReadOnlyList<string>? names = null, IReadOnlyCollection<string>? setupNames = null)
     {
-        List<SetupSchemaDecisionReceipt> list = (receipts == null) ? new List<SetupSchemaDecisionReceipt>() : receipts.ToList();
-        IReadOnlyList<string>? list2 = ReceiptNamesFor(typeName, list, setupNames);
+        List<SetupSchemaDecisionReceipt> receiptList = (receipts == null) ? new List<SetupSchemaDecisionReceipt>() : receipts.ToList();
+        IReadOnlyList<string>? receiptNames = ReceiptNamesFor(typeName, receiptList, setupNames);
         string[] receiptIds;
-        if (list2 != null && list2.Count == 1)
+        if (receiptNames != null && receiptNames.Count == 1)
         {
-            string name = list2[0];
-            receiptIds = list.Where(delegate (SetupSchemaDecisionReceipt receipt)
+            string name = receiptNames[0];
+            receiptIds = receiptList.Where(delegate (SetupSchemaDecisionReceipt receipt)
             {
                 // Only a receipt for this name whose reference review is a JSON object with
                 // outcome "matched" supplies a family id.
-                if (receipt.DocumentType.Equals(name, StringComparison.OrdinalIgnoreCase) && receipt.ReferenceReview is JsonElement { ValueKind: JsonValueKind.Object } jsonElement)
+                if (receipt.DocumentType.Equals(name, StringComparison.OrdinalIgnoreCase) && receipt.ReferenceReview is JsonElement { ValueKind: JsonValueKind.Object } review)
                 {
-                    if (jsonElement.TryGetProperty("outcome", out var value2))
+                    if (review.TryGetProperty("outcome", out var outcome))
                     {
-                        return value2.GetString() == "matched";
+                        return outcome.GetString() == "matched";
                     }
 
                     return false;
@@ -135,48 +135,43 @@ internal static class SetupEssentialFields
         // that type. Otherwise exactly one setup name must have receipts.
         if (setupNames == null || setupNames.Count == 0 || receipts.Any((SetupSchemaDecisionReceipt receipt) => receipt.DocumentType.Equals(typeName, StringComparison.OrdinalIgnoreCase)))
         {
-            return new string[1] { typeName };
+            return new[] { typeName };
         }
-        List<string> list = setupNames.Where((string name) => receipts.Any((SetupSchemaDecisionReceipt receipt) => receipt.DocumentType.Equals(name, StringComparison.OrdinalIgnoreCase)))
+        List<string> named = setupNames.Where((string name) => receipts.Any((SetupSchemaDecisionReceipt receipt) => receipt.DocumentType.Equals(name, StringComparison.OrdinalIgnoreCase)))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(2)
             .ToList();
-        if (list.Count != 1)
+        if (named.Count != 1)
         {
             return new List<string>();
         }
-        return list;
+        return named;
     }
 
     private static SetupFieldFacts? FactsFor(string typeName, IReadOnlyList<SetupSchemaDecisionReceipt> receipts, IReadOnlyCollection<string>? setupNames)
     {
-        IReadOnlyList<string>? obj = ReceiptNamesFor(typeName, receipts, setupNames);
-        string typeName2;
-        if (obj != null && obj.Count == 1)
+        IReadOnlyList<string>? receiptNames = ReceiptNamesFor(typeName, receipts, setupNames);
+        if (receiptNames != null && receiptNames.Count == 1)
         {
-            typeName2 = obj[0];
+            return SetupFieldDescriptions.FactsFor(receiptNames[0], receipts);
         }
-        else
-        {
-            return null;
-        }
-        return SetupFieldDescriptions.FactsFor(typeName2, receipts);
+        return null;
     }
 
     internal static LabUsefulFieldDiscoveryResult Preselect(string typeName, LabUsefulFieldDiscoveryResult discovered, IReadOnlyList<string> exampleTexts, SetupSchemaLibrary.Family? matched = null, SetupFieldFacts? facts = null)
     {
         SetupSchemaLibrary.Family? family = Resolve(typeName, discovered.DocumentFields, matched);
-        List<string> list = discovered.DocumentFields.ToList();
-        IReadOnlyList<string> printedOmissions = PrintedOmissions(typeName, list, exampleTexts, family, facts);
-        list.AddRange(printedOmissions);
-        Dictionary<int, SetupSchemaLibrary.Role> dictionary = BindRoles(typeName, list, family, preBound: facts?.Roles);
-        int val = facts == null ? 0 : SetupRoleParts.Find(list, dictionary, facts.Roles).Count;
+        List<string> fields = discovered.DocumentFields.ToList();
+        IReadOnlyList<string> printedOmissions = PrintedOmissions(typeName, fields, exampleTexts, family, facts);
+        fields.AddRange(printedOmissions);
+        Dictionary<int, SetupSchemaLibrary.Role> roles = BindRoles(typeName, fields, family, preBound: facts?.Roles);
+        int partCount = facts == null ? 0 : SetupRoleParts.Find(fields, roles, facts.Roles).Count;
         // Before reading, the budget leaves room for role parts plus 2 more fields, and is still
         // capped at HardCap. For example a budget of 5 with 1 part gives min(12, 8) = 8.
-        int num = Math.Min(HardCap, Budget(family, dictionary.Count, facts?.DesignedWithoutFamily ?? 0) + val + 2);
+        int readBudget = Math.Min(HardCap, Budget(family, roles.Count, facts?.DesignedWithoutFamily ?? 0) + partCount + ReadSlack);
         // When the list already fits the budget, nothing is ranked and the printed omissions stay
         // appended at the end.
-        IReadOnlyList<string> readFields = ((list.Count <= num) ? list : PreselectNames(typeName, list, exampleTexts, num, family, facts));
+        IReadOnlyList<string> readFields = ((fields.Count <= readBudget) ? fields : PreselectNames(typeName, fields, exampleTexts, readBudget, family, facts));
         // The same input object is returned when nothing was added or dropped, so the caller can
         // see that no change was made.
         if (printedOmissions.Count == 0 && readFields.Count == discovered.DocumentFields.Count)
@@ -211,8 +206,8 @@ internal static class SetupEssentialFields
 
     internal static IReadOnlyList<string> PreselectNames(string typeName, IReadOnlyList<string> fields, IReadOnlyList<string> exampleTexts, int limit, SetupSchemaLibrary.Family? family = null, SetupFieldFacts? facts = null)
     {
-        SetupSchemaLibrary.Family? family2 = family ?? Resolve(typeName, fields);
-        Dictionary<int, SetupSchemaLibrary.Role> roles = BindRoles(typeName, fields, family2, preBound: facts?.Roles);
+        SetupSchemaLibrary.Family? resolvedFamily = family ?? Resolve(typeName, fields);
+        Dictionary<int, SetupSchemaLibrary.Role> roles = BindRoles(typeName, fields, resolvedFamily, preBound: facts?.Roles);
         if (facts != null)
         {
             foreach (KeyValuePair<int, SetupSchemaLibrary.Role> item in SetupRoleParts.Find(fields, roles, facts.Roles))
@@ -226,21 +221,21 @@ internal static class SetupEssentialFields
             // Both the name and each sample text are reduced to space-joined words with a space at
             // each end, so this counts whole-phrase matches only; "total" does not match inside
             // "subtotal".
-            IReadOnlyList<string> source = SetupSchemaAlignment.Words(name);
-            if (source.Count == 0 || texts.Length == 0)
+            IReadOnlyList<string> nameWords = SetupSchemaAlignment.Words(name);
+            if (nameWords.Count == 0 || texts.Length == 0)
             {
                 return 0.0;
             }
-            string phrase = " " + string.Join(' ', source) + " ";
-            return (double)texts.Count((string text) => text.Contains(phrase, StringComparison.Ordinal)) / (double)texts.Length;
+            string phrase = " " + string.Join(' ', nameWords) + " ";
+            return (double)texts.Count((string text) => text.Contains(phrase, StringComparison.Ordinal)) / texts.Length;
         }
         // The position is the key throughout, so duplicate field names stay separate entries.
-        var source2 = fields.Select((string name, int position) => (Position: position, Role: roles.GetValueOrDefault(position), Share: RoleShare(name)));
+        var ranked = fields.Select((string name, int position) => (Position: position, Role: roles.GetValueOrDefault(position), Share: RoleShare(name)));
         HashSet<int> chosen = ((facts == null)
-                ? source2.OrderBy(item => item.Role?.Tier ?? 3)
+                ? ranked.OrderBy(item => item.Role?.Tier ?? 3)
                     .ThenBy(item => (item.Role != null || item.Share >= 0.5) ? 0 : 1)
                     .ThenBy(item => item.Position)
-                : source2.OrderBy(item => !OutsideBudget(item.Role) ? 1 : 0)
+                : ranked.OrderBy(item => !OutsideBudget(item.Role) ? 1 : 0)
                     .ThenBy(item => SetupFieldGroup.Of(fields[item.Position], null, item.Role, typeName))
                     .ThenBy(item => (item.Role == null) ? 1 : 0)
                     .ThenBy(item => SetupFieldGroup.Rank(fields[item.Position], null, item.Role, typeName))
@@ -258,81 +253,81 @@ internal static class SetupEssentialFields
 
     internal static (JobBootstrapProposal Proposal, List<DocumentResult> Documents) Apply(JobBootstrapProposal proposal, IReadOnlyList<DocumentResult> documents, IReadOnlyDictionary<string, string>? setupNameByDocument = null)
     {
-        List<DocumentResult> list = documents.ToList();
+        List<DocumentResult> readings = documents.ToList();
         IReadOnlyList<SetupSchemaDecisionReceipt> schemaDecisions = proposal.SchemaDecisions ?? Array.Empty<SetupSchemaDecisionReceipt>();
-        List<JobDocumentTypeDefinition> list2 = new List<JobDocumentTypeDefinition>();
-        int num = 0;
-        int num2 = 0;
+        List<JobDocumentTypeDefinition> types = new List<JobDocumentTypeDefinition>();
+        int keptFields = 0;
+        int leftOut = 0;
         Dictionary<string, int> reasons = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (JobDocumentTypeDefinition type in proposal.DocumentTypes)
         {
             // ExamplesOf falls back to a name match when no document carries this type's id.
-            IReadOnlyList<DocumentResult> examples = ExamplesOf(type, list);
-            List<string>? examples2 = ((setupNameByDocument == null) ? null : examples.Select((DocumentResult document) => setupNameByDocument.GetValueOrDefault(document.Id)).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase)
+            IReadOnlyList<DocumentResult> examples = ExamplesOf(type, readings);
+            List<string>? setupNames = ((setupNameByDocument == null) ? null : examples.Select((DocumentResult document) => setupNameByDocument.GetValueOrDefault(document.Id)).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList());
             Selection selection = Select(type, examples, FamilyFor(type.Name, schemaDecisions, (from field in type.Fields
-                                                                                                select field.Name).ToList(), examples2), FactsFor(type.Name, schemaDecisions, examples2));
-            list2.Add(type with
+                                                                                                select field.Name).ToList(), setupNames), FactsFor(type.Name, schemaDecisions, setupNames));
+            types.Add(type with
             {
                 Fields = selection.Fields
             });
             // The kept count leaves out table fields, so the log reports document fields only.
-            num += selection.Fields.Count((JobFieldDefinition field) => !IsTable(field));
+            keptFields += selection.Fields.Count((JobFieldDefinition field) => !IsTable(field));
             // Fields are dropped by id, so a selection with renamed entries would still drop by
             // the original id.
-            List<JobFieldDefinition> list3 = (from field in type.Fields
+            List<JobFieldDefinition> dropped = (from field in type.Fields
                                               where selection.Fields.All((JobFieldDefinition chosen) => chosen.Id != field.Id)
                                               select field).ToList();
-            num2 += list3.Count;
+            leftOut += dropped.Count;
             foreach (Decision item in selection.Decisions.Where((Decision item) => !item.Kept))
             {
                 reasons[item.Reason] = reasons.GetValueOrDefault(item.Reason) + 1;
             }
-            if (list3.Count == 0)
+            if (dropped.Count == 0)
             {
                 continue;
             }
-            HashSet<string> removedIds = list3.Select((JobFieldDefinition field) => field.Id).ToHashSet(StringComparer.Ordinal);
-            HashSet<string> removedNames = list3.Select((JobFieldDefinition field) => field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            bool dropsTable = list3.Any(IsTable);
+            HashSet<string> removedIds = dropped.Select((JobFieldDefinition field) => field.Id).ToHashSet(StringComparer.Ordinal);
+            HashSet<string> removedNames = dropped.Select((JobFieldDefinition field) => field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            bool dropsTable = dropped.Any(IsTable);
             HashSet<string> exampleIds = examples.Select((DocumentResult document) => document.Id).ToHashSet(StringComparer.Ordinal);
             // Readings of this type's examples lose the dropped fields. Readings store a field id
             // where one exists and fall back to the name when the id is null.
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < readings.Count; i++)
             {
-                DocumentResult documentResult = list[i];
-                if (exampleIds.Contains(documentResult.Id))
+                DocumentResult reading = readings[i];
+                if (exampleIds.Contains(reading.Id))
                 {
-                    list[i] = documentResult with
+                    readings[i] = reading with
                     {
-                        Fields = documentResult.Fields.Where(delegate (FieldResult value)
+                        Fields = reading.Fields.Where(delegate (FieldResult value)
                         {
                             string? fieldId = value.FieldId;
                             return fieldId == null ? !removedNames.Contains(value.Name) : !removedIds.Contains(fieldId);
                         }).ToList(),
-                        LineItems = (dropsTable ? Array.Empty<LineItemRow>() : documentResult.LineItems)
+                        LineItems = (dropsTable ? Array.Empty<LineItemRow>() : reading.LineItems)
                     };
                 }
             }
         }
-        if (num2 > 0)
+        if (leftOut > 0)
         {
-            EngineLog.Write($"Setup field budget on the readings: {num} document field(s) kept across {list2.Count} type(s); {num2} left out ({reasons.GetValueOrDefault("constant")} constant, {reasons.GetValueOrDefault("title")} title, {reasons.GetValueOrDefault("paragraph")} paragraph, {reasons.GetValueOrDefault("rare")} rare, {reasons.GetValueOrDefault("repeat")} repeat, {reasons.GetValueOrDefault("letterhead")} letterhead, {reasons.GetValueOrDefault("block")} block, {reasons.GetValueOrDefault("weak-evidence")} weak evidence, {reasons.GetValueOrDefault("over-budget")} over budget, {reasons.GetValueOrDefault("no-table")} table without rows).");
+            EngineLog.Write($"Setup field budget on the readings: {keptFields} document field(s) kept across {types.Count} type(s); {leftOut} left out ({reasons.GetValueOrDefault(Reasons.Constant)} constant, {reasons.GetValueOrDefault(Reasons.Title)} title, {reasons.GetValueOrDefault(Reasons.Paragraph)} paragraph, {reasons.GetValueOrDefault(Reasons.Rare)} rare, {reasons.GetValueOrDefault(Reasons.Repeat)} repeat, {reasons.GetValueOrDefault(Reasons.Letterhead)} letterhead, {reasons.GetValueOrDefault(Reasons.Block)} block, {reasons.GetValueOrDefault(Reasons.Weak)} weak evidence, {reasons.GetValueOrDefault(Reasons.OverBudget)} over budget, {reasons.GetValueOrDefault(Reasons.NoTable)} table without rows).");
         }
         return (proposal: proposal with
         {
-            DocumentTypes = list2
-        }, documents: list);
+            DocumentTypes = types
+        }, documents: readings);
     }
 
     internal static IReadOnlyList<DocumentResult> ExamplesOf(JobDocumentTypeDefinition type, IReadOnlyList<DocumentResult> documents)
     {
-        List<DocumentResult> list = documents.Where((DocumentResult document) => document.DocumentTypeId == type.Id).ToList();
-        if (list.Count <= 0)
+        List<DocumentResult> byId = documents.Where((DocumentResult document) => document.DocumentTypeId == type.Id).ToList();
+        if (byId.Count <= 0)
         {
             return documents.Where((DocumentResult document) => document.DocumentType.Equals(type.Name, StringComparison.OrdinalIgnoreCase)).ToList();
         }
-        return list;
+        return byId;
     }
 
     private static bool IsTable(JobFieldDefinition field)
@@ -352,31 +347,31 @@ internal static class SetupEssentialFields
     {
         // Table fields are measured apart from the rest. They are kept or dropped by row counts at
         // the end of Select.
-        List<JobFieldDefinition> list = type.Fields.Where((JobFieldDefinition field) => !IsTable(field)).ToList();
-        SetupSchemaLibrary.Family? family = Resolve(type.Name, list.Select((JobFieldDefinition field) => field.Name).ToList(), matched);
+        List<JobFieldDefinition> scalarFields = type.Fields.Where((JobFieldDefinition field) => !IsTable(field)).ToList();
+        SetupSchemaLibrary.Family? family = Resolve(type.Name, scalarFields.Select((JobFieldDefinition field) => field.Name).ToList(), matched);
         // "form" is left out of the type words, and it is also accepted wherever type words are
         // checked, so a value made only of type words and "form" counts as a title.
         HashSet<string> typeWords = SetupSchemaAlignment.Words(type.Name).Where((string word) => word != "form").ToHashSet(StringComparer.Ordinal);
-        List<Evidence> evidence = list.Select((JobFieldDefinition field) => Measure(field, examples, typeWords)).ToList();
-        List<JobFieldDefinition> source = type.Fields.Where(IsTable).ToList();
-        Dictionary<int, SetupSchemaLibrary.Role> dictionary = BindRoles(type.Name, list.Select((JobFieldDefinition field) => field.Name).ToList(), family, preBound: facts?.Roles);
-        foreach (KeyValuePair<int, SetupSchemaLibrary.Role> item in dictionary)
+        List<Evidence> evidence = scalarFields.Select((JobFieldDefinition field) => Measure(field, examples, typeWords)).ToList();
+        List<JobFieldDefinition> tables = type.Fields.Where(IsTable).ToList();
+        Dictionary<int, SetupSchemaLibrary.Role> roles = BindRoles(type.Name, scalarFields.Select((JobFieldDefinition field) => field.Name).ToList(), family, preBound: facts?.Roles);
+        foreach (KeyValuePair<int, SetupSchemaLibrary.Role> item in roles)
         {
-            // Evidence is aligned index for index with list, the non-table fields, and BindRoles
+            // Evidence is aligned index for index with scalarFields, the non-table fields, and BindRoles
             // keys by the same index.
             evidence[item.Key].Role = item.Value;
         }
         bool designed = facts != null;
         if (designed)
         {
-            foreach (KeyValuePair<int, SetupSchemaLibrary.Role> item2 in SetupRoleParts.Find(list.Select((JobFieldDefinition field) => field.Name).ToList(), dictionary, facts!.Roles))
+            foreach (KeyValuePair<int, SetupSchemaLibrary.Role> part in SetupRoleParts.Find(scalarFields.Select((JobFieldDefinition field) => field.Name).ToList(), roles, facts!.Roles))
             {
-                evidence[item2.Key].PartOf = item2.Value;
+                evidence[part.Key].PartOf = part.Value;
             }
         }
         // The budget limits ranked fields only. Fields outside the budget and role parts are
         // checked against HardCap instead.
-        int limit = Budget(family, dictionary.Count, facts?.DesignedWithoutFamily ?? 0);
+        int limit = Budget(family, roles.Count, facts?.DesignedWithoutFamily ?? 0);
         List<Decision> decisions = new List<Decision>();
         List<Evidence> kept = new List<Evidence>();
         bool measured = examples.Count > 0;
@@ -391,7 +386,7 @@ internal static class SetupEssentialFields
         // Unbound fields are ordered by value kind (numbers, then ids, then dates, then the rest).
         // Then come labelled before unlabelled, single-line before multi-line, fewer digits before
         // more, higher presence first, and position.
-        List<Evidence> source2 = ordered
+        List<Evidence> ranked = ordered
             .ThenBy((Evidence item) => (item.Role != null) ? 0 : item.ValueRank)
             .ThenBy((Evidence item) => (item.Role != null || item.Labelled) ? 0 : 1)
             .ThenBy((Evidence item) => (item.Role != null || !item.MultiLine) ? 0 : 1)
@@ -405,8 +400,8 @@ internal static class SetupEssentialFields
         // which it does without a Decision.
         void Consider(Evidence item, bool mayDefer)
         {
-            string? text = null;
-            string? text2 = null;
+            string? reason = null;
+            string? relatedTo = null;
             // Only unbound fields are filtered by title, constant, paragraph, rarity, repeat and
             // letterhead. A bound role is never dropped for these reasons, only for the budget.
             if (item.Role == null)
@@ -415,43 +410,43 @@ internal static class SetupEssentialFields
                 // fail only the budget.
                 if (measured && item.Title)
                 {
-                    text = "title";
+                    reason = Reasons.Title;
                 }
-                else if (measured && item.Present >= 3 && item.DominantShare >= 0.8)
+                else if (measured && item.Present >= ConstantMinimumExamples && item.DominantShare >= ConstantShare)
                 {
-                    text = "constant";
+                    reason = Reasons.Constant;
                 }
                 else if (measured && item.Paragraph)
                 {
-                    text = "paragraph";
+                    reason = Reasons.Paragraph;
                 }
-                else if (measured && item.Presence < 0.5)
+                else if (measured && item.Presence < MinimumPresence)
                 {
-                    text = "rare";
+                    reason = Reasons.Rare;
                 }
-                else if (measured && item.Presence < 0.8)
+                else if (measured && item.Presence < StrongPresence)
                 {
-                    text = "weak-evidence";
+                    reason = Reasons.Weak;
                 }
                 else
                 {
                     // A repeat is a field whose folded values equal those of a kept field in at
                     // least 90% of the documents where both have values.
-                    Evidence? evidence5 = measured ? kept.FirstOrDefault((Evidence chosen) => SameShare(item, chosen) >= RepeatShare) : null;
-                    Evidence? evidence6 = (measured && evidence5 == null) ? kept.FirstOrDefault((Evidence chosen) => Letterhead(item, chosen)) : null;
-                    if (evidence5 != null)
+                    Evidence? repeated = measured ? kept.FirstOrDefault((Evidence chosen) => SameShare(item, chosen) >= RepeatShare) : null;
+                    Evidence? letterhead = (measured && repeated == null) ? kept.FirstOrDefault((Evidence chosen) => Letterhead(item, chosen)) : null;
+                    if (repeated != null)
                     {
-                        text2 = evidence5.Field.Name;
-                        text = "repeat";
+                        relatedTo = repeated.Field.Name;
+                        reason = Reasons.Repeat;
                     }
-                    else if (evidence6 != null)
+                    else if (letterhead != null)
                     {
-                        text2 = evidence6.Field.Name;
-                        text = "letterhead";
+                        relatedTo = letterhead.Field.Name;
+                        reason = Reasons.Letterhead;
                     }
                     else if (measured && item.MultiLine)
                     {
-                        text = "block";
+                        reason = Reasons.Block;
                     }
                     else if (mayDefer && measured && kept.Any((Evidence chosen) => SameShare(item, chosen) >= PartialRepeatShare))
                     {
@@ -460,28 +455,28 @@ internal static class SetupEssentialFields
                     }
                 }
             }
-            bool flag = designed && item.Role == null && item.PartOf != null;
+            bool isPart = designed && item.Role == null && item.PartOf != null;
             // A role part is counted outside the budget when its parent role is outside it or
             // already kept.
-            bool flag2 = flag && (OutsideBudget(item.PartOf) || kept.Any((Evidence chosen) => chosen.Role?.Id == item.PartOf!.Id));
-            bool flag3 = designed ? (OutsideBudget(item.Role) | flag2) : (item.Role != null);
+            bool partOutsideBudget = isPart && (OutsideBudget(item.PartOf) || kept.Any((Evidence chosen) => chosen.Role?.Id == item.PartOf!.Id));
+            bool outsideBudget = designed ? (OutsideBudget(item.Role) | partOutsideBudget) : (item.Role != null);
             // A part whose parent is neither outside the budget nor kept is dropped, and the
             // parent's field name, or the role name, is recorded.
-            if (text == null && flag && !flag2)
+            if (reason == null && isPart && !partOutsideBudget)
             {
-                text2 = evidence.FirstOrDefault((Evidence other) => other.Role?.Id == item.PartOf!.Id)?.Field.Name ?? item.PartOf!.Name;
-                text = "over-budget";
+                relatedTo = evidence.FirstOrDefault((Evidence other) => other.Role?.Id == item.PartOf!.Id)?.Field.Name ?? item.PartOf!.Name;
+                reason = Reasons.OverBudget;
             }
             // Fields outside the budget stop only at HardCap. Ranked fields stop at limit, and
             // kept parts are not counted against that limit.
-            if (text == null && (flag3 ? (kept.Count >= HardCap) : (kept.Count - keptParts >= limit)))
+            if (reason == null && (outsideBudget ? (kept.Count >= HardCap) : (kept.Count - keptParts >= limit)))
             {
-                text = "over-budget";
+                reason = Reasons.OverBudget;
             }
-            if (text == null)
+            if (reason == null)
             {
                 kept.Add(item);
-                if (item.Role == null && flag3)
+                if (item.Role == null && outsideBudget)
                 {
                     keptParts++;
                 }
@@ -489,40 +484,40 @@ internal static class SetupEssentialFields
             }
             else
             {
-                decisions.Add(new Decision(item.Field.Name, false, text, item.Role?.Name, text2, item.Role?.Tier));
+                decisions.Add(new Decision(item.Field.Name, false, reason, item.Role?.Name, relatedTo, item.Role?.Tier));
             }
         }
-        List<Evidence> parts = source2.Where((Evidence item) => designed && item.Role == null && item.PartOf != null).ToList();
+        List<Evidence> parts = ranked.Where((Evidence item) => designed && item.Role == null && item.PartOf != null).ToList();
         // Plain fields and bound roles are decided first, then role parts, so a part can see
         // whether its parent role was kept.
-        foreach (List<Evidence> group in new[] { source2.Except(parts).ToList(), parts })
+        foreach (List<Evidence> group in new[] { ranked.Except(parts).ToList(), parts })
         {
             deferred.Clear();
-            foreach (Evidence item2 in group)
+            foreach (Evidence candidate in group)
             {
-                Consider(item2, mayDefer: true);
+                Consider(candidate, mayDefer: true);
             }
-            foreach (Evidence item3 in deferred.ToList())
+            foreach (Evidence deferredItem in deferred.ToList())
             {
-                Consider(item3, mayDefer: false);
+                Consider(deferredItem, mayDefer: false);
             }
         }
-        List<JobFieldDefinition> list2 = kept.OrderBy((Evidence item) => item.Field.Position).Select((Evidence item) => item.Field).ToList();
-        foreach (JobFieldDefinition item4 in source)
+        List<JobFieldDefinition> keptFields = kept.OrderBy((Evidence item) => item.Field.Position).Select((Evidence item) => item.Field).ToList();
+        foreach (JobFieldDefinition table in tables)
         {
             int count = examples.Count((DocumentResult document) => document.LineItems.Count > 0);
             // A table is kept when at least 20% of the samples (minimum 1) have line items, or
             // when there are no samples. For example 11 samples need ceil(2.2) = 3.
-            bool flag4 = !measured || count >= Math.Max(1, (int)Math.Ceiling((double)examples.Count * 0.2));
-            if (flag4)
+            bool keepTable = !measured || count >= Math.Max(1, (int)Math.Ceiling((double)examples.Count * 0.2));
+            if (keepTable)
             {
-                list2.Add(item4);
+                keptFields.Add(table);
             }
-            decisions.Add(new Decision(item4.Name, flag4, flag4 ? "table-rows" : "no-table"));
+            decisions.Add(new Decision(table.Name, keepTable, keepTable ? "table-rows" : Reasons.NoTable));
         }
         // Positions are renumbered 0..n-1: kept fields in their original order first, then the
         // kept tables.
-        return new Selection(list2.Select((JobFieldDefinition field, int position) => field with
+        return new Selection(keptFields.Select((JobFieldDefinition field, int position) => field with
         {
             Position = position
         }).ToList(), decisions);
@@ -530,7 +525,7 @@ internal static class SetupEssentialFields
 
     private static Evidence Measure(JobFieldDefinition field, IReadOnlyList<DocumentResult> examples, HashSet<string> typeWords)
     {
-        FieldResult?[] array = examples.Select((DocumentResult document) =>
+        FieldResult?[] values = examples.Select((DocumentResult document) =>
             document.Fields.FirstOrDefault((FieldResult value) => value.FieldId == field.Id)
             ?? document.Fields.FirstOrDefault((FieldResult value) => value.FieldId == null && value.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase)))
         .Select(delegate (FieldResult? value)
@@ -542,18 +537,18 @@ internal static class SetupEssentialFields
             }
             return value;
         }).ToArray();
-        List<string> list = array.Where((FieldResult? value) => value != null).Select((FieldResult? value) => value!.Value.Trim()).ToList();
-        // The label count includes blank values, because it uses the array before blanks are
+        List<string> present = values.Where((FieldResult? value) => value != null).Select((FieldResult? value) => value!.Value.Trim()).ToList();
+        // The label count includes blank values, because it uses the values before blanks are
         // removed.
-        int num = array.Count((FieldResult? value) => value?.Source == PrintedLabelSource);
-        Func<string, bool> func2 = delegate (string value)
+        int labelled = values.Count((FieldResult? value) => value?.Source == PrintedLabelSource);
+        Func<string, bool> onlyTypeWords = delegate (string value)
         {
             if (typeWords.Count > 0)
             {
-                IReadOnlyList<string> readOnlyList = SetupSchemaAlignment.Words(value);
-                if (readOnlyList != null && readOnlyList.Count > 0)
+                IReadOnlyList<string> words = SetupSchemaAlignment.Words(value);
+                if (words != null && words.Count > 0)
                 {
-                    return readOnlyList.All((string word) => typeWords.Contains(word) || word == "form");
+                    return words.All((string word) => typeWords.Contains(word) || word == "form");
                 }
             }
 
@@ -561,32 +556,32 @@ internal static class SetupEssentialFields
         };
         // Values made only of type words are left out of the values used for sameness. This keeps
         // a repeated title from making two fields look like repeats.
-        string?[] array2 = array.Select((FieldResult? value) => (value != null && !func2(value.Value)) ? Fold(value.Value) : null).Select((string? value) => (!string.IsNullOrEmpty(value)) ? value : null).ToArray();
+        string?[] folded = values.Select((FieldResult? value) => (value != null && !onlyTypeWords(value.Value)) ? Fold(value.Value) : null).Select((string? value) => (!string.IsNullOrEmpty(value)) ? value : null).ToArray();
         // DefaultIfEmpty makes the top count 0 when there are no values, so Max does not throw.
-        int num2 = array2.Where((string? value) => value != null).GroupBy((string? value) => value, StringComparer.Ordinal).Select((IGrouping<string?, string?> group) => group.Count())
+        int topCount = folded.Where((string? value) => value != null).GroupBy((string? value) => value, StringComparer.Ordinal).Select((IGrouping<string?, string?> group) => group.Count())
             .DefaultIfEmpty()
             .Max();
-        List<int> list2 = list.Select((string value) => value.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length).ToList();
-        int num3 = list.Sum((string value) => value.Count(char.IsLetter));
-        int num4 = list.Sum((string value) => value.Count((char ch) => !char.IsWhiteSpace(ch)));
-        int num5 = list.Sum((string value) => value.Count(char.IsDigit));
+        List<int> wordCounts = present.Select((string value) => value.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length).ToList();
+        int letters = present.Sum((string value) => value.Count(char.IsLetter));
+        int visible = present.Sum((string value) => value.Count((char ch) => !char.IsWhiteSpace(ch)));
+        int digits = present.Sum((string value) => value.Count(char.IsDigit));
         return new Evidence
         {
             Field = field,
-            Values = array2,
-            Present = list.Count,
-            Presence = ((examples.Count == 0) ? 1.0 : ((double)list.Count / (double)examples.Count)),
-            DominantShare = ((list.Count == 0) ? 0.0 : ((double)num2 / (double)list.Count)),
-            MultiLine = (list.Count > 0 && list.Count((string value) => value.Contains('\n')) * 2 > list.Count),
-            DigitHeavy = (num4 > 0 && (double)(num5 * 4) >= (double)num4),
-            Labelled = (list.Count > 0 && num * 2 > list.Count),
-            Paragraph = (list.Count > 0 && list2.Average() >= 9.0 && num4 > 0 && num3 >= (double)num4 * PartialRepeatShare),
-            Title = (list.Count > 0 && typeWords.Count > 0 && list.All(delegate (string value)
+            Values = folded,
+            Present = present.Count,
+            Presence = ((examples.Count == 0) ? 1.0 : ((double)present.Count / examples.Count)),
+            DominantShare = ((present.Count == 0) ? 0.0 : ((double)topCount / present.Count)),
+            MultiLine = (present.Count > 0 && present.Count((string value) => value.Contains('\n')) * 2 > present.Count),
+            DigitHeavy = (visible > 0 && (double)(digits * 4) >= (double)visible),
+            Labelled = (present.Count > 0 && labelled * 2 > present.Count),
+            Paragraph = (present.Count > 0 && wordCounts.Average() >= 9.0 && visible > 0 && letters >= (double)visible * PartialRepeatShare),
+            Title = (present.Count > 0 && typeWords.Count > 0 && present.All(delegate (string value)
             {
-                IReadOnlyList<string> readOnlyList = SetupSchemaAlignment.Words(value);
-                if (readOnlyList != null && readOnlyList.Count > 0)
+                IReadOnlyList<string> words = SetupSchemaAlignment.Words(value);
+                if (words != null && words.Count > 0)
                 {
-                    return readOnlyList.All((string word) => typeWords.Contains(word) || word == "form");
+                    return words.All((string word) => typeWords.Contains(word) || word == "form");
                 }
                 return false;
             }))
@@ -628,10 +623,10 @@ internal static class SetupEssentialFields
                 // role.
                 if (!bound.ContainsKey(position) && DateField(names[position]) == DateField(target.Name))
                 {
-                    string? text = preBound?.GetValueOrDefault(names[position]);
+                    string? preBoundId = preBound?.GetValueOrDefault(names[position]);
                     // A pre-bound empty id blocks a field from being bound to any role. A missing
                     // entry does not.
-                    if (text != "")
+                    if (preBoundId != "")
                     {
                         return SetupSchemaAlignment.TypeWordsAgree(typeWords[position], roleTypeWords);
                     }
@@ -640,39 +635,38 @@ internal static class SetupEssentialFields
             }).ToList();
         }
         List<SetupSchemaLibrary.Role> roles = family.Roles.OrderBy((SetupSchemaLibrary.Role candidate) => candidate.Tier).ToList();
-        foreach (SetupSchemaLibrary.Role role2 in roles)
+        foreach (SetupSchemaLibrary.Role role in roles)
         {
-            HashSet<string> roleKey = KeyOf(role2.Name);
-            if (roleKey.Count == 0 || bound.ContainsValue(role2))
+            HashSet<string> roleKey = KeyOf(role.Name);
+            if (roleKey.Count == 0 || bound.ContainsValue(role))
             {
                 continue;
             }
-            IReadOnlyList<string> roleWords = SetupSchemaAlignment.Words(role2.Name);
+            IReadOnlyList<string> roleWords = SetupSchemaAlignment.Words(role.Name);
             // The first pass needs equal key sets and prefers a field whose words match the role
             // name in order. Roles run in tier order, so tier 1 claims fields first.
-            List<int> matched = Candidates(role2).Where((int position) => keys[position].SetEquals(roleKey)).ToList();
-            int? num = matched.Where((int position) => SetupSchemaAlignment.Words(names[position]).SequenceEqual(roleWords))
+            List<int> matched = Candidates(role).Where((int position) => keys[position].SetEquals(roleKey)).ToList();
+            int? match = matched.Where((int position) => SetupSchemaAlignment.Words(names[position]).SequenceEqual(roleWords))
                 .Concat(matched)
                 .Select((int position) => (int?)position)
                 .FirstOrDefault();
-            if (num.HasValue)
+            if (match.HasValue)
             {
-                int valueOrDefault = num.GetValueOrDefault();
-                bound[valueOrDefault] = role2;
+                bound[match.Value] = role;
             }
         }
         if (exactOnly)
         {
             return bound;
         }
-        foreach (SetupSchemaLibrary.Role role3 in roles)
+        foreach (SetupSchemaLibrary.Role role in roles)
         {
-            HashSet<string> roleKey = KeyOf(role3.Name);
-            if (roleKey.Count == 0 || bound.ContainsValue(role3))
+            HashSet<string> roleKey = KeyOf(role.Name);
+            if (roleKey.Count == 0 || bound.ContainsValue(role))
             {
                 continue;
             }
-            int? num2 = Candidates(role3).Where(delegate (int position)
+            int? match = Candidates(role).Where(delegate (int position)
             {
                 HashSet<string> key = keys[position];
                 if (key.Count == 0)
@@ -682,35 +676,35 @@ internal static class SetupEssentialFields
                 // In the second pass a tier-1 role also matches a field whose key contains the
                 // role's key. Other roles need one key set inside the other with at least one
                 // non-generic word.
-                if (role3.Tier == 1 && roleKey.IsSubsetOf(key))
+                if (role.Tier == 1 && roleKey.IsSubsetOf(key))
                 {
                     return true;
                 }
                 (HashSet<string> smaller, HashSet<string> larger) = (key.Count > roleKey.Count) ? (roleKey, key) : (key, roleKey);
                 return smaller.IsSubsetOf(larger) && smaller.Any((string word) => !GenericWords.Contains(word));
             }).Select((int position) => (int?)position).FirstOrDefault();
-            if (num2.HasValue)
+            if (match.HasValue)
             {
-                bound[num2.Value] = role3;
+                bound[match.Value] = role;
             }
         }
-        foreach (SetupSchemaLibrary.Role role4 in roles)
+        foreach (SetupSchemaLibrary.Role role in roles)
         {
             // The last pass matches on non-generic words only. For example "invoice number" and
             // "invoice ref" both reduce to "invoice".
-            HashSet<string> distinctive = KeyOf(role4.Name).Where((string word) => !GenericWords.Contains(word))
+            HashSet<string> distinctive = KeyOf(role.Name).Where((string word) => !GenericWords.Contains(word))
                 .ToHashSet(StringComparer.Ordinal);
-            if (distinctive.Count == 0 || bound.ContainsValue(role4))
+            if (distinctive.Count == 0 || bound.ContainsValue(role))
             {
                 continue;
             }
-            int? num3 = Candidates(role4)
+            int? match = Candidates(role)
                 .Where((int position) => keys[position].Where((string word) => !GenericWords.Contains(word)).ToHashSet(StringComparer.Ordinal).SetEquals(distinctive))
                 .Select((int position) => (int?)position)
                 .FirstOrDefault();
-            if (num3.HasValue)
+            if (match.HasValue)
             {
-                bound[num3.Value] = role4;
+                bound[match.Value] = role;
             }
         }
         return bound;
@@ -733,31 +727,31 @@ internal static class SetupEssentialFields
 
     private static double SameShare(Evidence candidate, Evidence chosen)
     {
-        int num = 0;
-        int num2 = 0;
+        int both = 0;
+        int same = 0;
         for (int i = 0; i < candidate.Values.Length; i++)
         {
-            string? text = candidate.Values[i];
-            if (text != null)
+            string? value = candidate.Values[i];
+            if (value != null)
             {
-                string? text2 = chosen.Values[i];
-                if (text2 != null)
+                string? chosenValue = chosen.Values[i];
+                if (chosenValue != null)
                 {
-                    num++;
-                    if (text == text2)
+                    both++;
+                    if (value == chosenValue)
                     {
-                        num2++;
+                        same++;
                     }
                 }
             }
         }
         // Fewer than 2 documents where both fields have values give a share of 0, so one shared
         // value never counts as a repeat.
-        if (num < 2)
+        if (both < 2)
         {
             return 0.0;
         }
-        return (double)num2 / (double)num;
+        return (double)same / both;
     }
 
     private static bool Letterhead(Evidence candidate, Evidence chosen)
@@ -772,30 +766,30 @@ internal static class SetupEssentialFields
         {
             return false;
         }
-        List<(string, string)> list = new List<(string, string)>();
+        List<(string, string)> pairs = new List<(string, string)>();
         for (int i = 0; i < candidate.Values.Length; i++)
         {
-            string? text = candidate.Values[i];
-            if (text != null)
+            string? value = candidate.Values[i];
+            if (value != null)
             {
-                string? text2 = chosen.Values[i];
-                if (text2 != null)
+                string? chosenValue = chosen.Values[i];
+                if (chosenValue != null)
                 {
-                    list.Add((text, text2));
+                    pairs.Add((value, chosenValue));
                 }
             }
         }
         // A letterhead needs at least 4 documents where both fields have values.
-        if (list.Count < 4)
+        if (pairs.Count < 4)
         {
             return false;
         }
-        var (num, num2) = Share(list);
-        var (num3, num4) = Share((from pair in list
+        var (forwardShare, forwardKeys) = Share(pairs);
+        var (backwardShare, backwardKeys) = Share((from pair in pairs
                                   select (pair.Item2, pair.Item1)).ToList());
         // A letterhead needs each field to predict the other in at least 90% of pairs. It also
         // needs at least 2 repeated keys on each side, so one repeated value is not enough.
-        if (num >= RepeatShare && num3 >= RepeatShare && Math.Min(num2, num4) >= 2)
+        if (forwardShare >= RepeatShare && backwardShare >= RepeatShare && Math.Min(forwardKeys, backwardKeys) >= 2)
         {
             return true;
         }
