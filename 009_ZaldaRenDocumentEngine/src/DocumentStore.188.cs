@@ -315,7 +315,7 @@ internal sealed partial class DocumentStore : IDisposable
                 : document;
     }
 
-    private sealed partial class bhu
+    private sealed partial class JobTransactionScope
     {
         public DocumentStore store;
         public SqliteTransaction transaction;
