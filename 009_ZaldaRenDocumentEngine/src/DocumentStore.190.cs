@@ -680,14 +680,14 @@ internal sealed partial class DocumentStore : IDisposable
         }
     }
 
-    private sealed partial class bju
+    private sealed partial class DeferredBackfills
     {
         public List<ValueTuple<string, string>>? startupOnly;
         public StartupRepairPlan? startupPlan;
         public Dictionary<string, HashSet<string>>? startupAnswers;
         public StartupClock? clock;
 
-        public bju()
+        public DeferredBackfills()
         {
         }
     }

@@ -6,7 +6,7 @@ namespace ZaldaRen.DocumentEngine;
 
 internal sealed partial class DocumentStore
 {
-    private sealed partial class bju
+    private sealed partial class DeferredBackfills
     {
         /// <summary>
         /// Order matters. Type observations feed the threshold migration and settled arithmetic,
