@@ -15,5 +15,5 @@ internal sealed partial class DocumentStore
     /// A route matches only active document types whose name equals the route type, ignoring case.
     /// </summary>
     private sealed class TableTruthRoute { public (string Layout, string Type, string Field, string Value) route; public TableTruthReplay? replay; internal bool IsRouteLayout(LayoutFingerprint.LearnedLayout x) => x.Id == route.Layout; internal bool IsActiveRouteType(JobDocumentTypeDefinition x) => x.Status == "active" && x.Name.Equals(route.Type, StringComparison.OrdinalIgnoreCase); }
-    private sealed partial class blb { public DedicatedTableExperiment.Rule rule = null!; public TableTruthRoute? afno; }
+    private sealed partial class TableTruthRule { public DedicatedTableExperiment.Rule rule = null!; public TableTruthRoute? truthRoute; }
 }
