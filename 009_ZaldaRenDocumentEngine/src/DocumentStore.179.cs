@@ -18,8 +18,7 @@ private sealed class ReviewImpactScope {
   
 			// The field selector is created once and cached, and each type copy gets a fresh
 			// Fields array so the source type's list is never shared.
-			JobDocumentTypeDefinition changedType = type with { Fields = [.. type.Fields.Select(keepFieldSelector ?? (keepFieldSelector = KeepField))] };
-			return changedType;
+			return type with { Fields = [.. type.Fields.Select(keepFieldSelector ?? (keepFieldSelector = KeepField))] };
   
  }
  internal JobFieldDefinition KeepField(JobFieldDefinition field) {
@@ -362,11 +361,11 @@ private sealed class OfflineFieldScope {
  }
 }
 private sealed class OfflineReleaseScope {
- public int v;
+ public int variant;
  public OfflineTallyScope tallyScope;
  public OfflineReleaseScope() { }
  internal OfflineRelease ToRelease(double bar, int b) {
-	return new(bar, tallyScope.releases[v][b][0], tallyScope.releases[v][b][1], tallyScope.releases[v][b][2]) { WrongCauses = tallyScope.causes[v][b] };
+	return new(bar, tallyScope.releases[variant][b][0], tallyScope.releases[variant][b][1], tallyScope.releases[variant][b][2]) { WrongCauses = tallyScope.causes[variant][b] };
  }
 }
 private sealed class OfflineSchemaScope {
