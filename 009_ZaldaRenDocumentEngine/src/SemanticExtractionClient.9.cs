@@ -104,10 +104,10 @@ internal sealed partial class SemanticExtractionClient : IDisposable
 
     private sealed partial record RuntimeCandidate
     {
-        private readonly string beal;
-        private readonly bool beam;
-        private readonly bool bean;
-        private readonly string beao;
-        private readonly string beap;
+        private readonly string nameField;
+        private readonly bool usesVisionField;
+        private readonly bool usesGpuField;
+        private readonly string executableField;
+        private readonly string backendLibraryField;
     }
 }
