@@ -813,12 +813,12 @@ internal static class SetupEssentialFields
 
     internal static (double, int) Share(IReadOnlyList<(string, string)> pairs)
     {
-        List<IGrouping<string, (string, string)>> list = pairs.GroupBy(((string, string) pair) => pair.Item1, StringComparer.Ordinal)
+        List<IGrouping<string, (string, string)>> byFirst = pairs.GroupBy(((string, string) pair) => pair.Item1, StringComparer.Ordinal)
             .ToList();
         // The first number is the share of pairs whose second value is the most common one for
         // their first value. The second is how many first values occur at least twice. Pairs
         // (A,x),(A,x),(B,y) give 3/3 and 1.
-        return ((double)list.Sum((IGrouping<string, (string, string)> group) => group.GroupBy(((string, string) pair) => pair.Item2, StringComparer.Ordinal).Max((IGrouping<string, (string, string)> inner) => inner.Count())) / (double)pairs.Count, list.Count((IGrouping<string, (string, string)> group) => group.Count() >= 2));
+        return ((double)byFirst.Sum((IGrouping<string, (string, string)> group) => group.GroupBy(((string, string) pair) => pair.Item2, StringComparer.Ordinal).Max((IGrouping<string, (string, string)> inner) => inner.Count())) / pairs.Count, byFirst.Count((IGrouping<string, (string, string)> group) => group.Count() >= 2));
     }
 
     private sealed class Evidence
