@@ -204,7 +204,7 @@ internal sealed partial class DocumentStore : IDisposable
             // Only this one SQLite error code is turned into a duplicate-name message. Any other
             // constraint or I/O failure propagates unchanged.
             try { command.ExecuteNonQuery(); }
-            catch (SqliteException exception) when (exception.SqliteErrorCode == LogTrimRestAfterTrim)
+            catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 throw new InvalidDataException($"A job named \"{normalized.Name}\" already exists.", exception);
             }

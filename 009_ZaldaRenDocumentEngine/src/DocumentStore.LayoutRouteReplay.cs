@@ -518,10 +518,10 @@ internal sealed partial class DocumentStore : IDisposable
                 current.Wrong++;
                 if (misses.Count < 12)
                 {
-                    // Miss ids are cut to 8 characters, or LogTrimRestAfterTrim for legacy paths,
+                    // Miss ids are cut to 8 characters, or 19 for legacy paths,
                     // and never past the path's length.
                     string id = target.PreviewPath[..Math.Min(
-                        target.PreviewPath.StartsWith("legacy:", StringComparison.Ordinal) ? LogTrimRestAfterTrim : 8,
+                        target.PreviewPath.StartsWith("legacy:", StringComparison.Ordinal) ? 19 : 8,
                         target.PreviewPath.Length)];
                     misses.Add($"{id}: confirmed {target.Type}, the shape said {answer}");
                 }

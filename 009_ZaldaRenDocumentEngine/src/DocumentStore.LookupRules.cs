@@ -106,7 +106,7 @@ internal sealed partial class DocumentStore : IDisposable
             table.Parameters.AddWithValue("$uploadedAt", uploadedAt.ToString("O"));
             table.Parameters.AddWithValue("$checksum", checksum);
             try { table.ExecuteNonQuery(); }
-            catch (SqliteException exception) when (exception.SqliteErrorCode == LogTrimRestAfterTrim)
+            catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 throw new InvalidDataException($"A data table named \"{tableName}\" already exists in this job.", exception);
             }
@@ -438,7 +438,7 @@ internal sealed partial class DocumentStore : IDisposable
             save.Parameters.AddWithValue("$createdAt", rule.CreatedAt.ToString("O"));
             save.Parameters.AddWithValue("$updatedAt", rule.UpdatedAt.ToString("O"));
             try { save.ExecuteNonQuery(); }
-            catch (SqliteException exception) when (exception.SqliteErrorCode == LogTrimRestAfterTrim)
+            catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 throw new InvalidDataException($"A lookup named \"{rule.Name}\" already exists in this job.", exception);
             }
