@@ -240,9 +240,9 @@ internal sealed partial class DocumentStore : IDisposable
                 if (candidates.Any(item => !string.Equals(item.Pattern, patternGroup.Key, StringComparison.Ordinal))) continue;
                 var first = patternGroup.First();
                 // The key uses a hex SHA-256 prefix of the pattern, cut to
-                // FieldInstructionTrialLimit characters, so it stays short and stable for the same
+                // 16 characters, so it stays short and stable for the same
                 // pattern.
-                string patternHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(patternGroup.Key))).Substring(0, FieldInstructionTrialLimit).ToLowerInvariant();
+                string patternHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(patternGroup.Key))).Substring(0, 16).ToLowerInvariant();
                 suggestions.Add(new SuggestionCandidateDraft(
                     $"field-format:{first.TypeId}:{first.FieldId}:{patternHash}", "field-format",
                     "Check " + first.FieldName + " format",

@@ -284,9 +284,9 @@ internal sealed partial class DocumentStore
         var lessonPlanTruthRevision = false;
         // Each attempt restarts from scratch. Retries happen when the learned-lesson context or
         // evidence revision moved between the unlocked read and the transaction, or when name
-        // reservation conflicts. After FieldInstructionTrialLimit attempts, the last cause chooses
+        // reservation conflicts. After 16 attempts, the last cause chooses
         // the error.
-        for (var attempt = 0; attempt < FieldInstructionTrialLimit; attempt++)
+        for (var attempt = 0; attempt < 16; attempt++)
         {
             string? lessonContextKey;
             long evidenceRevision;

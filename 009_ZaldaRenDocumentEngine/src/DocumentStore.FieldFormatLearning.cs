@@ -301,10 +301,10 @@ internal sealed partial class DocumentStore : IDisposable
             throw new InvalidOperationException("Confirmed alternatives veto this format.");
         if (FormatChangeRefused(transaction, jobId, fieldId))
             throw new InvalidOperationException("An earlier operator decision prevents this format change.");
-        // The key joins the type, the field, the first FieldInstructionTrialLimit hex characters
+        // The key joins the type, the field, the first 16 hex characters
         // of the pattern's SHA-256 in lower case, and the evidence key. The same pattern and
         // evidence therefore always maps to the same candidate.
-        var suggestionKey = $"field-format:{typeId}:{fieldId}:{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(winner.Pattern))).Substring(0, FieldInstructionTrialLimit).ToLowerInvariant()}:{evidenceKey}";
+        var suggestionKey = $"field-format:{typeId}:{fieldId}:{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(winner.Pattern))).Substring(0, 16).ToLowerInvariant()}:{evidenceKey}";
         var replayMeasurement = result.Validation;
         UpsertSuggestionCandidate(transaction, jobId, new SuggestionCandidateDraft(
             suggestionKey, "field-format", "Improved field reading",

@@ -57,8 +57,8 @@ internal sealed partial class DocumentStore : IDisposable
             result.WinnerPlan), _json);
         // The candidate hash covers both the instruction and its table plan, so two candidates
         // with equal text but different plans get distinct keys; it is cut to
-        // FieldInstructionTrialLimit hex characters.
-        var candidateHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ProductionInstructionExperiment.CandidateIdentity(winner, result.WinnerPlan)))).Substring(0, FieldInstructionTrialLimit).ToLowerInvariant();
+        // 16 hex characters.
+        var candidateHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ProductionInstructionExperiment.CandidateIdentity(winner, result.WinnerPlan)))).Substring(0, 16).ToLowerInvariant();
         // Including the evidence key means the same candidate validated on different evidence
         // produces a separate suggestion row.
         var key = $"field-instruction:{typeId}:{fieldId}:{candidateHash}:{evidenceKey}";

@@ -90,8 +90,8 @@ internal sealed partial class DocumentStore : IDisposable
                     reader.GetString(5), result.ReaderInvocations,result.Validation.Count,
                     result.Validation.Count(x=>x.ChampionRight),result.Validation.Count(x=>x.CandidateRight),
                     result.Validation.Count(x=>x.ChampionRight&&!x.CandidateRight),shipped,null,0,
-                    LearningAttemptProjection.Tables(result,result.Passed&&!reader.IsDBNull(FieldInstructionTrialLimit)
-                        &&JsonSerializer.Serialize(result.Candidate,_json)==reader.GetString(FieldInstructionTrialLimit))));
+                    LearningAttemptProjection.Tables(result,result.Passed&&!reader.IsDBNull(16)
+                        &&JsonSerializer.Serialize(result.Candidate,_json)==reader.GetString(16))));
             }
             // The reader is closed before the next command runs on the same connection and
             // transaction.
