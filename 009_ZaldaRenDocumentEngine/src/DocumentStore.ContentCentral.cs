@@ -192,7 +192,7 @@ internal sealed partial class DocumentStore
             throw new InvalidDataException("Content Central did not return a valid API connection identity.");
         }
         if (!requested.CredentialReference.StartsWith("cred_", StringComparison.Ordinal)
-            || requested.CredentialReference.Length > DocumentStore.LayoutNameMaxLength)
+            || requested.CredentialReference.Length > 80)
         {
             throw new InvalidDataException("The protected credential reference is invalid.");
         }

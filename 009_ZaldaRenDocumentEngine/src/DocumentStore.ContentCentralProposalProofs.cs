@@ -460,7 +460,7 @@ internal sealed partial class DocumentStore : IDisposable
             TrimmedOrDbNull(category!, DerivationHistory));
         command.Parameters.AddWithValue(
             "$failureMessage",
-            TrimmedOrDbNull(message!, MaximumAutomaticHoldMessageLength));
+            TrimmedOrDbNull(message!, 600));
         command.Parameters.AddWithValue(
             "$failureDetail",
             TrimmedOrDbNull(detail!, 400));

@@ -261,8 +261,8 @@ WHERE credential_reference=$reference AND owner_process_id=$pid
         BindCredentialCleanupClaim(c, claim);
         // The error code is truncated to the same limit used for names, so an oversized code
         // cannot fail the update.
-        c.Parameters.AddWithValue("$error", errorCode.Length <= LayoutNameMaxLength
-            ? errorCode : errorCode[..LayoutNameMaxLength]);
+        c.Parameters.AddWithValue("$error", errorCode.Length <= 80
+            ? errorCode : errorCode[..80]);
         return c.ExecuteNonQuery() == 1;
     }
 
@@ -331,7 +331,7 @@ WHERE credential_reference=$reference AND owner_process_id IS NULL
     {
         if (string.IsNullOrWhiteSpace(reference) ||
             !reference.StartsWith("cred_", StringComparison.Ordinal) ||
-            reference.Length > LayoutNameMaxLength)
+            reference.Length > 80)
             throw new InvalidDataException("The protected credential reference is invalid.");
     }
 

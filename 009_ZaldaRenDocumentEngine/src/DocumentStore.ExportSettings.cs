@@ -460,9 +460,9 @@ SELECT EXISTS(
         // Collected apart from the collision count, which always covers every document.
         var examplesFocused = new List<FilingPlanPreviewItem>();
         var exampleByType = new Dictionary<string, FilingPlanPreviewItem>(StringComparer.Ordinal);
-        // The example count is forced between 1 and RecentRateMinimumPages, so a limit of 0 or
+        // The example count is forced between 1 and 50, so a limit of 0 or
         // less still yields one example.
-        var budget = Math.Clamp(limit, 1, RecentRateMinimumPages); var allocated = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var budget = Math.Clamp(limit, 1, 50); var allocated = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var valid = 0;
         foreach (var document in batch.Documents)
         {

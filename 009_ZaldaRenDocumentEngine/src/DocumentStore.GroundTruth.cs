@@ -50,7 +50,7 @@ internal sealed partial class DocumentStore
     public IReadOnlyList<TypeLearnerAccuracy> EvaluateTypeLearner(string jobId)
     {
         var independent = DocumentTypeSuggestionEngine.IndependentExamples(
-            GetDocumentTypeExamples(jobId, ConfirmationWaitMilliseconds), _json);
+            GetDocumentTypeExamples(jobId, 5000), _json);
         var tuning = TypeTuningFor(jobId);
         var counts = new Dictionary<string, (int Claimed, int Correct, int Missed, int Answered)>(
             StringComparer.OrdinalIgnoreCase);
@@ -266,7 +266,7 @@ internal sealed partial class DocumentStore
             return targets;
         }
 
-        var (examples, tuning) = ReadTypeHintSnapshot(jobId, ConfirmationWaitMilliseconds);
+        var (examples, tuning) = ReadTypeHintSnapshot(jobId, 5000);
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _connectionsDisposed) != 0, this);
         // A separate private, unpooled, read-only connection gives the decision pass its own
         // snapshot. This keeps a long scan from blocking or sharing state with the main

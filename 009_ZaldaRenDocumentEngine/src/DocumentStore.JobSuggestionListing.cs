@@ -25,7 +25,7 @@ internal sealed partial class DocumentStore : IDisposable
             LIMIT $limit;
             """;
         command.Parameters.AddWithValue("$jobId", jobId);
-        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, ConfirmationWaitMilliseconds));
+        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 5000));
         using var reader = command.ExecuteReader();
         var examples = new List<DocumentTypeExample>();
         while (reader.Read())
@@ -119,12 +119,12 @@ internal sealed partial class DocumentStore : IDisposable
         {
             // Ingest/confirm already join one public API scope; reentering must not self-deadlock.
             using var guard = Enter(nameof(SuggestDocumentTypeForTarget));
-            examples = GetDocumentTypeExamplesCore(jobId, ConfirmationWaitMilliseconds);
+            examples = GetDocumentTypeExamplesCore(jobId, 5000);
             tuning = TypeTuningFor(jobId);
         }
         else
         {
-            var snapshot = ReadTypeHintSnapshot(jobId, ConfirmationWaitMilliseconds);
+            var snapshot = ReadTypeHintSnapshot(jobId, 5000);
             examples = snapshot.Item1;
             tuning = snapshot.Item2;
         }

@@ -338,9 +338,9 @@ internal sealed partial class DocumentStore : IDisposable
         using SqliteCommand command = _readConnection.CreateCommand();
         command.CommandText = "SELECT s.session_id,s.job_id,s.mode,s.state,s.started_at,s.updated_at,s.ended_at,\n    s.tried,s.refused,s.failures,c.status_json\nFROM learning_sessions s LEFT JOIN learning_session_checkpoints c\n  ON c.session_id=s.session_id AND c.checkpoint_number=s.checkpoint_number\nWHERE s.job_id=$job ORDER BY s.started_at DESC,s.session_id LIMIT $limit;";
         command.Parameters.AddWithValue("$job", jobId);
-        // The limit is clamped to at least 1 and at most RecentRateMinimumPages. Rows are ordered
+        // The limit is clamped to at least 1 and at most 50. Rows are ordered
         // newest first, with ties ordered by session id.
-        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, RecentRateMinimumPages));
+        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 50));
         using SqliteDataReader reader = command.ExecuteReader();
         List<LearningSessionSummary> sessions = [];
         while (reader.Read())

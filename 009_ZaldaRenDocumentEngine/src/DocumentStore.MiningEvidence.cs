@@ -391,9 +391,8 @@ internal sealed partial class DocumentStore : IDisposable
         command.Parameters.AddWithValue("$fieldName", fieldName);
         if (verifiedType is not null)
             command.Parameters.AddWithValue("$verifiedType", verifiedType.Trim());
-        // The upper bound here is ConfirmationWaitMilliseconds rather than the fixed 5000 used by
-        // the overload above.
-        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, ConfirmationWaitMilliseconds));
+        // The upper bound here is 5000, the same as in the overload above.
+        command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 5000));
 
         using var reader = command.ExecuteReader();
         var examples = new List<FieldValueExample>();

@@ -248,7 +248,7 @@ internal sealed partial class DocumentStore : IDisposable
         namedStrangers.AddRange(parts.Parts.Values
             .SelectMany(part => part.Strangers)
             .OrderByDescending(stranger => stranger.Rowid)
-            .Take(ConfirmationWaitMilliseconds)
+            .Take(5000)
             .Select(stranger => stranger.Row));
     }
 

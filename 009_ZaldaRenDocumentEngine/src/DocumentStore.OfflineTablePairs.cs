@@ -109,7 +109,7 @@ internal sealed partial class DocumentStore : IDisposable
             if (stopwatch.Elapsed.TotalSeconds > seconds) break;
             // Only the most recent examples are kept, up to the cap, and a rule needs at least two
             // examples to compare.
-            List<SearchExample> examples = group.TakeLast(LayoutNameMaxLength).Select(item => item.Example).ToList();
+            List<SearchExample> examples = group.TakeLast(80).Select(item => item.Example).ToList();
             if (examples.Count < 2) continue;
             // Each search gets a tenth of the budget, but never under two seconds: 30 seconds
             // gives 3 each, and 10 seconds gives 2.

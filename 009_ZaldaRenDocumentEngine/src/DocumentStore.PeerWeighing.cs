@@ -260,10 +260,10 @@ internal sealed partial class DocumentStore : IDisposable
         internal List<PeerCorpusEntry> PeersOf(PeerCorpusEntry self)
         {
             var sameType = byType[self.Type];
-            // Takes a window of up to 101 same-type documents starting RecentRateMinimumPages
+            // Takes a window of up to 101 same-type documents starting 50
             // before this one, clamped so the window stays inside the list. Dropping this document
             // leaves at most 100 peers.
-            int skip = Math.Clamp(positionOf[self.DocumentId] - RecentRateMinimumPages, 0, Math.Max(0, sameType.Count - 100 - 1));
+            int skip = Math.Clamp(positionOf[self.DocumentId] - 50, 0, Math.Max(0, sameType.Count - 100 - 1));
             return sameType.Skip(skip).Take(101).Where(other => other.DocumentId != self.DocumentId).Take(100).ToList();
         }
 

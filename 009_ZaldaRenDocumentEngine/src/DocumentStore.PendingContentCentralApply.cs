@@ -423,7 +423,7 @@ internal sealed partial class DocumentStore : IDisposable
             dispatchToken.Length != 32 ||
             !dispatchToken.All(character => char.IsAsciiHexDigit(character)) ||
             string.IsNullOrWhiteSpace(errorCode) ||
-            errorCode.Length > LayoutNameMaxLength ||
+            errorCode.Length > 80 ||
             errorCode.Any(character =>
                 !char.IsAsciiLetterOrDigit(character) &&
                 character is not '-' and not '_') ||

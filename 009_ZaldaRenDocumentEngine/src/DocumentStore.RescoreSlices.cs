@@ -38,7 +38,7 @@ internal sealed partial class DocumentStore : IDisposable
             // The loop stops once the connections are disposed, so shutdown does not leave this
             // thread waiting on held work.
             while ((_store.JobOperations?.ForegroundHeld ?? false) && Volatile.Read(ref _store._connectionsDisposed) == 0)
-                Thread.Sleep(RecentRateMinimumPages);
+                Thread.Sleep(50);
         }
 
         /// <summary>Adds time spent on the current slice's own work; when any is recorded it is measured instead of the whole slice.</summary>

@@ -12,7 +12,7 @@ internal sealed partial class DocumentStore
     /// </summary>
     public TeachingReplayReport ReplayTeachingCurve(string jobId)
     {
-        var (examples, tuning) = ReadTypeHintSnapshot(jobId, ConfirmationWaitMilliseconds);
+        var (examples, tuning) = ReadTypeHintSnapshot(jobId, 5000);
         var background = examples.Where(example => string.IsNullOrWhiteSpace(example.VerifiedType)).ToList();
         var confirmed = examples.Where(example => !string.IsNullOrWhiteSpace(example.VerifiedType)).ToList();
         var undated = confirmed.Count(example => example.VerifiedAt is null);

@@ -247,7 +247,7 @@ internal sealed partial class DocumentStore : IDisposable
         IReadOnlyList<DocumentTypeExample> Examples) LearningEvidence(string jobId)
     {
         var examples = DocumentTypeSuggestionEngine.IndependentExamples(
-            GetDocumentTypeExamples(jobId, ConfirmationWaitMilliseconds), _json);
+            GetDocumentTypeExamples(jobId, 5000), _json);
         return ([.. examples.Where(example => !string.IsNullOrWhiteSpace(example.VerifiedType))
                 .Select(example => (example.DocumentId, example.VerifiedType,
                     DocumentTypeSuggestionEngine.TermsOf(example.FeaturesJson, _json)))

@@ -130,7 +130,7 @@ internal sealed partial class DocumentStore : IDisposable
             var definition = ReadJob(transaction, jobId);
             return definition == null ? null : (
                 (IReadOnlyList<string>)definition.DocumentTypes.Where(type => type.Status != "removed").Select(type => type.Name).ToList(),
-                ReadDocumentTypeExamples(connection, transaction, jobId, ConfirmationWaitMilliseconds),
+                ReadDocumentTypeExamples(connection, transaction, jobId, 5000),
                 ReadConfirmedValuesByDocument(connection, transaction, jobId));
         });
         // A missing job definition yields null and nothing is cached, so every call retries.
