@@ -35,7 +35,7 @@ internal sealed partial class DocumentStore : IDisposable
             if (latest.ExecuteScalar() is not string latestJson) return null;
             var latestResult = HydrateBatch(JsonSerializer.Deserialize<ProcessResult>(latestJson, _json), _connection, tx);
             if (latestResult is null) return null;
-            var cap = job.ReviewPolicy ?? new ReviewPolicy(0.7d, 0.5d, PrecisionFloor);
+            var cap = job.ReviewPolicy ?? new ReviewPolicy(0.7d, 0.5d, ReviewPolicy.DefaultBoundary);
             var taught = CorrectionRulesFor(tx, stored);
             var tracking = FastReaderTrackRecordFor(tx, stored);
             var effectiveMode = AiReviewWorkstation.EffectiveMode(cap.ProcessingMode, aiReviewAvailable);
@@ -66,7 +66,7 @@ internal sealed partial class DocumentStore : IDisposable
             var averageHistogram = new int[101];
             var fieldDecisionHistogram = new int[101];
             var lowFieldHistogram = new int[101];
-            var preview = (job.ReviewPolicy ?? new ReviewPolicy(0.7d, 0.5d, PrecisionFloor)) with
+            var preview = (job.ReviewPolicy ?? new ReviewPolicy(0.7d, 0.5d, ReviewPolicy.DefaultBoundary)) with
             {
                 DocumentTypeEnabled = true,
                 FieldsEnabled = true,

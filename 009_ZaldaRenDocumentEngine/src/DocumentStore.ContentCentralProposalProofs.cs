@@ -457,7 +457,7 @@ internal sealed partial class DocumentStore : IDisposable
     {
         command.Parameters.AddWithValue(
             "$failureCategory",
-            TrimmedOrDbNull(category!, DerivationHistory));
+            TrimmedOrDbNull(category!, 32));
         command.Parameters.AddWithValue(
             "$failureMessage",
             TrimmedOrDbNull(message!, 600));

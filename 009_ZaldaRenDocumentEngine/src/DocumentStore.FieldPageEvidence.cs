@@ -311,9 +311,9 @@ internal sealed partial class DocumentStore : IDisposable
         var winner = branded.GroupBy(answer => WrittenShape(answer), StringComparer.Ordinal)
             .OrderByDescending(group => group.Count()).ThenBy(group => group.Key, StringComparer.Ordinal)
             .First();
-        // The winner must reach PrecisionFloor of the candidates and must differ from the value's
+        // The winner must reach 0.9 of the candidates and must differ from the value's
         // own shape.
-        return winner.Count() >= PrecisionFloor * branded.Count && winner.Key != kindShape ? winner.First() : null;
+        return winner.Count() >= 0.9 * branded.Count && winner.Key != kindShape ? winner.First() : null;
 
         string? SettledShape(Func<char, bool> marks)
         {
@@ -323,7 +323,7 @@ internal sealed partial class DocumentStore : IDisposable
             var top = marked.GroupBy(answer => WrittenShape(answer), StringComparer.Ordinal)
                 .OrderByDescending(group => group.Count()).ThenBy(group => group.Key, StringComparer.Ordinal)
                 .First();
-            return top.Count() >= PrecisionFloor * marked.Count && top.Key != WrittenShape(mine) ? top.Key : null;
+            return top.Count() >= 0.9 * marked.Count && top.Key != WrittenShape(mine) ? top.Key : null;
         }
     }
 

@@ -236,13 +236,13 @@ internal sealed partial class DocumentStore : IDisposable
             }
             return documentType with { Fields = fields.ToList() };
         }).ToList();
-        // With no stored policy, these defaults apply, with the boundary bar at PrecisionFloor, so
+        // With no stored policy, these defaults apply, with the boundary bar at ReviewPolicy.DefaultBoundary, so
         // that a job with no policy is still eligible for the boundary tuning below.
-        var review = definition.ReviewPolicy ?? new ReviewPolicy(0.70, 0.5, PrecisionFloor, true, true, true, true, true);
+        var review = definition.ReviewPolicy ?? new ReviewPolicy(0.70, 0.5, ReviewPolicy.DefaultBoundary, true, true, true, true, true);
         var boundaryTotal = profile.Boundary.Sum();
         // The boundary bar is only lowered when it still sits at the floor and at least 200
         // boundary outcomes are known. A bar already moved is left alone.
-        if (boundaryTotal >= 200 && Math.Abs(review.Boundary - PrecisionFloor) < 0.001)
+        if (boundaryTotal >= 200 && Math.Abs(review.Boundary - ReviewPolicy.DefaultBoundary) < 0.001)
         {
             var (settled, corrected) = ReadBoundaryOutcomes(transaction, jobId);
             var lower = candidates.FirstOrDefault(candidate => SnapPolicy.Qualified(boundaryTotal, settled, corrected, candidate));

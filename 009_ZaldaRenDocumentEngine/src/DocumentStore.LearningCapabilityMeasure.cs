@@ -352,5 +352,5 @@ internal sealed partial class DocumentStore {
     /// </summary>
     internal static double CapabilitySkillProgress(int supportingDocuments, bool ready,
         bool validated) => validated ? 1.0
-        : ready && supportingDocuments >= 2 ? LogTrimCopyShare : 0.25 * Math.Clamp(supportingDocuments / 3.0, 0, 1);
+        : ready && supportingDocuments >= 2 ? 0.75 : 0.25 * Math.Clamp(supportingDocuments / 3.0, 0, 1);
 }

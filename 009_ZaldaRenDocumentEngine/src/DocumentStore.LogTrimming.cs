@@ -208,7 +208,7 @@ internal sealed partial class DocumentStore : IDisposable
             }
             // A pause that used nearly the whole copy share counts as having hit the ceiling,
             // which triggers a rest period of short pauses.
-            var usedCeiling = paused.TotalMilliseconds >= limit * LogTrimCopyShare * PrecisionFloor;
+            var usedCeiling = paused.TotalMilliseconds >= limit * LogTrimCopyShare * 0.9;
             if (!shortPauses && usedCeiling)
                 _logTrimLongPausesFrom = After(TimeSpan.FromMilliseconds(LogTrimRestAfterCeilingMilliseconds));
             next = TimeSpan.FromMilliseconds(

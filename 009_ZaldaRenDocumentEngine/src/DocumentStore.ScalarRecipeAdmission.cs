@@ -284,13 +284,13 @@ WHERE reservation_id=$id AND completed_at IS NULL;
             ScalarRecipeOcrIdentity(document.Pages[0]), observations,
             (batch, document) => retained.GetValueOrDefault(
                 (batch, document)), ink, route);
-        // With no review policy on the job, the thresholds are 0.7, 0.5 and PrecisionFloor, the
+        // With no review policy on the job, the thresholds are 0.7, 0.5 and ReviewPolicy.DefaultBoundary, the
         // same as in lesson admission.
         var runtime = ScalarRecipeRuntime.Read(
             jobId, document, type, job.ReviewPolicy ?? new(
                 0.7,
                 0.5,
-                PrecisionFloor), layouts, admitted, ink, route);
+                ReviewPolicy.DefaultBoundary), layouts, admitted, ink, route);
         // If the context or truth changed while reading, the result could mix two states, so the
         // fallback is returned instead.
         if (context != ProductionLearningContextKey(jobId) ||
@@ -400,7 +400,7 @@ SELECT lesson_id,recipe_json,proof_json FROM scalar_recipe_lessons WHERE job_id=
                     job.ReviewPolicy ?? new(
                         0.7,
                         0.5,
-                        PrecisionFloor), lookups);
+                        ReviewPolicy.DefaultBoundary), lookups);
                 var projected = projection.Document.Fields.Single(f => f.FieldId == field.Id).Value;
                 // A single adverse dependent change, a missing verified value, or a mismatch with
                 // truth marks the lesson contradicted and stops checking it.

@@ -157,9 +157,9 @@ internal sealed partial class DocumentStore : IDisposable
                 $"Table instruction learning for {EngineLogTerm.Word(evidence.Type.Id)}: {source.Held.Count} confirmed table(s) left out, their imports disagree or share pages.");
         var plan = source.Plan;
         if (plan == null) return new(source.Outcome, null, [], null, 0);
-        // Only the most recent training documents, up to DerivationHistory, are kept. The search
+        // Only the most recent training documents, up to 32, are kept. The search
         // and final sets are used in full.
-        var training = plan.Training.TakeLast(DerivationHistory).ToArray();
+        var training = plan.Training.TakeLast(32).ToArray();
         var documents = training.Concat(plan.Search).Concat(plan.Final)
             .ToDictionary(static document => document.DocumentId);
         // Fingerprints are limited to the documents actually in use, so trimmed training documents
