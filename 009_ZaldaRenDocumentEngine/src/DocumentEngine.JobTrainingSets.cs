@@ -302,7 +302,7 @@ internal sealed partial class DocumentStore
         var info = new FileInfo(path);
         // A missing file and a file larger than the size limit both read as null, just like
         // malformed JSON. The caller counts all of these as damaged.
-        if (!info.Exists || info.Length > LogSizeLimitBytes) return null;
+        if (!info.Exists || info.Length > 64L * 1024 * 1024) return null;
         try { return JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), _json); }
         catch (JsonException) { return null; }
     }
