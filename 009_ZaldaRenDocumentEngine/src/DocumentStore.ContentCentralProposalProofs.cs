@@ -457,10 +457,10 @@ internal sealed partial class DocumentStore : IDisposable
     {
         command.Parameters.AddWithValue(
             "$failureCategory",
-            TrimmedOrDbNull(category!, DerivationHistory));
+            TrimmedOrDbNull(category!, 32));
         command.Parameters.AddWithValue(
             "$failureMessage",
-            TrimmedOrDbNull(message!, MaximumAutomaticHoldMessageLength));
+            TrimmedOrDbNull(message!, 600));
         command.Parameters.AddWithValue(
             "$failureDetail",
             TrimmedOrDbNull(detail!, 400));
