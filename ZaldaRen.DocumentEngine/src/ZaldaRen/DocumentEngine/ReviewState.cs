@@ -735,9 +735,9 @@ public static class ReviewState
 
     internal static ReviewPolicy Bounded(ReviewPolicy? policy)
     {
-        // With no policy the defaults are 0.7 for type, 0.5 for fields and ConfidentStart for the
+        // With no policy the defaults are 0.7 for type, 0.5 for fields and 0.9 for the
         // boundary, with every check on.
-        policy ??= new ReviewPolicy(0.7, 0.5, ConfidentStart, true, true, true, true, true, null);
+        policy ??= new ReviewPolicy(ReviewPolicy.DefaultDocumentType, ReviewPolicy.DefaultFields, ReviewPolicy.DefaultBoundary, true, true, true, true, true, null);
         return policy with
         {
             DocumentType = Math.Clamp(policy.DocumentType, 0, 1),

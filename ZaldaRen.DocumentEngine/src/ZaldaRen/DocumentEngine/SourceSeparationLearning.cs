@@ -61,8 +61,8 @@ internal static class SourceSeparationLearning
         // These gaps come from every file, partly answered ones included, so 'slice' and
         // 'wrongAnswers' can count gaps that the slice scores never see.
         var gaps = files.SelectMany(file => file).Where(gap => gap.Truth.HasValue).ToArray();
-        var confirmedFiles = confirmed.Count(file => file.All(gap => gap.FileStart == gap.Truth!.Value));
-        var failures = confirmed.Count(file => file.Any(gap => !gap.FileStart && gap.Truth!.Value));
+        var filesOneDocument = confirmed.Count(file => file.All(gap => gap.FileStart == gap.Truth!.Value));
+        var filesHoldingSeveral = confirmed.Count(file => file.Any(gap => !gap.FileStart && gap.Truth!.Value));
         var documentsSpanningFiles = gaps.Count(gap => gap.FileStart && gap.Truth == false);
 
         // Oldest confirmations are the search slice; the newest files are held
@@ -148,13 +148,13 @@ internal static class SourceSeparationLearning
         if (adopted is null && (retirement = Retirement(inForce, confirmed.Length, heldScore, candidates)) is not null)
         {
             return new SourceSeparationKindReport(
-                kind, inForce, confirmed.Length, unconfirmed, gaps.Length, confirmedFiles, failures,
+                kind, inForce, confirmed.Length, unconfirmed, gaps.Length, filesOneDocument, filesHoldingSeveral,
                 documentsSpanningFiles, searchScore, heldScore, candidates,
                 retirement, "hint", true);
         }
 
         return new SourceSeparationKindReport(
-            kind, inForce, confirmed.Length, unconfirmed, gaps.Length, confirmedFiles, failures,
+            kind, inForce, confirmed.Length, unconfirmed, gaps.Length, filesOneDocument, filesHoldingSeveral,
             documentsSpanningFiles, searchScore, heldScore, candidates,
             adopted is not null ? "adopted"
                 : "held: " + (candidates.OrderByDescending(candidate => candidate.Search.Score).FirstOrDefault()?.Held ?? "no candidate"),
