@@ -30,8 +30,8 @@ internal static class PayloadCopy
         var copied = CopyTree(payload, destination);
         foreach (var include in manifest.Include)
         {
-            // From and To are combined as given, so a rooted path in the manifest replaces the
-            // base folder rather than landing under it.
+            // Load has already refused a From or To that is rooted or climbs out, so both land
+            // under their base folder.
             var source = Path.Combine(appRoot, include.From);
             var target = Path.Combine(destination, include.To);
             if (Directory.Exists(source))
