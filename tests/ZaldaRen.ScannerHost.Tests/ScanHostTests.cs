@@ -1,6 +1,7 @@
 using System.Text;
 using ZaldaRen.ScannerHost;
 using ZaldaRen.ScannerHost.Twain.Native;
+using ZaldaRen.ScannerHost.Twain.Session;
 
 namespace ZaldaRen.ScannerHost.Tests;
 
@@ -41,6 +42,12 @@ public class ScanHostTests : IDisposable
         Assert.Equal(pages, result.Files.Count);
         Assert.All(result.Files, file => Assert.Equal("\u0089PNG", Encoding.Latin1.GetString(File.ReadAllBytes(file), 0, 4)));
         Assert.Contains(events, line => line.StartsWith("{\"type\":\"applied\""));
+    }
+
+    [Fact]
+    public void A_scan_that_ends_completed_is_a_success() // as when the feeder runs out after the first page
+    {
+        Assert.True(new ScanEnd(Conditions.Classify(new TwainReply(1, Cc.NoMedia), 3), 3, TwainReply.Success).IsSuccess);
     }
 
     [Fact]
