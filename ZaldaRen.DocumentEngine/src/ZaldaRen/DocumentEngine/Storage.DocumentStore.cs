@@ -209,6 +209,7 @@ internal sealed partial class DocumentStore : IDisposable
                        CASE WHEN json_valid(before_json) THEN before_json ELSE '{}' END AS before
                 FROM correction_events
                 WHERE job_id=$job AND kind IN ('boundary-split','boundary-merge')
+                  AND (CASE WHEN json_valid(metadata_json) THEN json_extract(metadata_json, '$.confirmedBy') END) IS NOT 'ai-reviewer'
             ), changed AS (
                 -- Targets are the document, or the document then ':' and a field, row, page or boundary.
                 SELECT CASE WHEN instr(target_id, ':') > 0
@@ -292,6 +293,7 @@ internal sealed partial class DocumentStore : IDisposable
                        CASE WHEN json_valid(before_json) THEN before_json ELSE '{}' END AS before
                 FROM correction_events
                 WHERE job_id=$job AND kind IN ('boundary-split','boundary-merge')
+                  AND (CASE WHEN json_valid(metadata_json) THEN json_extract(metadata_json, '$.confirmedBy') END) IS NOT 'ai-reviewer'
             ), changed AS (
                 -- Targets are the document, or the document then ':' and a field, row, page or boundary.
                 SELECT CASE WHEN instr(target_id, ':') > 0
