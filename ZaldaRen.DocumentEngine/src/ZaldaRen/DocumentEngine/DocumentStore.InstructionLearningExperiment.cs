@@ -91,9 +91,9 @@ internal sealed partial class DocumentStore : IDisposable
         int trainingBaselineReads = 0;
         List<LearningRuleReading> trainingBaseline = new();
         // Assistant rule development runs only when a reasoner is supplied and at least one
-        // training example's prediction already has the same content as its confirmed value.
+        // training example's prediction differs in content from its confirmed value.
         bool trainingRules = reason is not null && requested.Training.Any(value =>
-            FieldRules.SameInstructionContent(value.PredictedValue, value.VerifiedValue,
+            !FieldRules.SameInstructionContent(value.PredictedValue, value.VerifiedValue,
                 requested.Kind));
         // Nothing to measure: there are no proposed candidates and no way to develop any from
         // training rules.
