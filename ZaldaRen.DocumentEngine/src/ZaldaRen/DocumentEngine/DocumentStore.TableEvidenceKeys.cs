@@ -209,10 +209,10 @@ internal sealed partial class DocumentStore : IDisposable
                 continue;
             }
 
-            // An entry is keyed only when every original path is recorded in `exists` as absent. A
-            // path that is missing from the map, or recorded as present, skips the entry without
-            // folding it. An entry with no paths passes this check.
-            if (entry.Paths.Any(path => !exists.TryGetValue(path, out var present) || present))
+            // An entry is keyed only when every original path is still on disk; `exists` asks the
+            // file system once per path. An entry with a missing original is skipped without
+            // folding it, and an entry with no paths passes this check.
+            if (entry.Paths.Any(path => !(exists.TryGetValue(path, out var present) ? present : exists[path] = File.Exists(path))))
             {
                 continue;
             }
@@ -253,7 +253,7 @@ internal sealed partial class DocumentStore : IDisposable
             // The serialized replay is cached per document in truth.Json, so every type folded
             // from the same truth reuses one string.
             var truthJson = truth.Json.GetOrAdd(documentId, id =>
-                JsonSerializer.Serialize(truth.Replay.RowsByDocument[id], _json));
+                TableTruthJson(truth.Replay.RowsByDocument[id].Select(row => row with { Description = row.Description ?? "" })));
             pieces.Add(TableEvidencePiece(
                 documentId, entry.Layout ?? "unrecognised", truthJson,
                 parts[documentId].ModelRows.GetValueOrDefault(type.Id, -1)));
