@@ -277,13 +277,13 @@ WHERE reservation_id=$id AND completed_at IS NULL;
         var scope = layouts.RuleScopeKey(observedLayout);
         observedScope = scope;
         var observations = ReadDedicatedFieldObservations(jobId);
-        var retained = new Dictionary<(string Batch, string Document), DocumentResult>();
+        var retained = new Dictionary<(string Batch, string Document), DocumentResult?>();
         using var route = OpenLookupPlan(jobId);
         var (admitted, contradicted) = AdmitScalarRecipeLessons(
             jobId, job, type, lessons, layouts, scope,
             ScalarRecipeOcrIdentity(document.Pages[0]), observations,
-            (batch, document) => retained.GetValueOrDefault(
-                (batch, document)), ink, route);
+            (batch, document) => retained.TryGetValue((batch, document), out var kept)
+                ? kept : retained[(batch, document)] = ReadDedicatedFieldDocument(jobId, batch, document), ink, route);
         // With no review policy on the job, the thresholds are 0.7, 0.5 and ReviewPolicy.DefaultBoundary, the
         // same as in lesson admission.
         var runtime = ScalarRecipeRuntime.Read(
