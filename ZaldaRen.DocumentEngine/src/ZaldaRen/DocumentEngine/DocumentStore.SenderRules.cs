@@ -183,9 +183,9 @@ internal sealed partial class DocumentStore : IDisposable
             || Monitor.IsEntered(_gate)
             || Monitor.IsEntered(_readGate))
             return ReadLayoutRuntimeRoutesUnshared(jobId);
-        // Concurrent readers of the same job share one unshared read, taken under the read gate,
-        // rather than each reading on its own.
-        return _routesReadings.Read(jobId, () => EnterRead(),
+        // Concurrent readers of the same job share one unshared read, taken under the writer gate
+        // that its reads take (never after the read gate), rather than each reading on its own.
+        return _routesReadings.Read(jobId, () => Enter(),
             () => ReadLayoutRuntimeRoutesUnshared(jobId), LayoutRoutesReaderForTests);
     }
 
