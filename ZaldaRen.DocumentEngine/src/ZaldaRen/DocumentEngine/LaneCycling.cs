@@ -13,22 +13,22 @@ internal static class LaneCycling
     /// Counts the light moves, the other moves, and the light moves that come after at
     /// least one other move.
     /// </summary>
-    internal static (int HeavyTurns, int LightTurns, int Unpaired) Count(IReadOnlyList<(DateTimeOffset At, bool Light)> moves)
+    internal static (int LightTurns, int HeavyTurns, int Unpaired) Count(IReadOnlyList<(DateTimeOffset At, bool Light)> moves)
     {
-        // The first count is raised by light moves and the second by the others, and the tuple
+        // The first count is raised by light moves and the second by the heavy ones, and the tuple
         // returns them in that order.
-        int toggles = 0, lightTurns = 0, unpaired = 0;
+        int toggles = 0, heavyTurns = 0, unpaired = 0;
         foreach ((DateTimeOffset at, bool light) in moves)
         {
             if (!light)
             {
-                lightTurns++;
+                heavyTurns++;
                 continue;
             }
 
             toggles++;
 
-            if (lightTurns > 0)
+            if (heavyTurns > 0)
             {
                 // Each light move after any earlier non-light move is counted, not just the first
                 // one after each switch.
@@ -36,6 +36,6 @@ internal static class LaneCycling
             }
         }
 
-        return (toggles, lightTurns, unpaired);
+        return (toggles, heavyTurns, unpaired);
     }
 }
