@@ -17,4 +17,27 @@ public sealed class EngineRuntimeTests : IDisposable
 
         Assert.Equal((2, 1, 1), (counts.LightTurns, counts.HeavyTurns, counts.Unpaired));
     }
+
+    [Fact]
+    public async Task AReplayedEvaluationIsAnsweredSoTheResumedTrainerGoesOn()
+    {
+        EngineLog.UseSink(_ => { });
+        var worker = Path.Combine(_folder, "trainer.py");
+        File.WriteAllText(worker, """
+            import hashlib, json, os, sys
+            out = sys.argv[sys.argv.index("--out") + 1]
+            print("@@ZALDAREN@@" + json.dumps({"kind": "eval", "step": 10, "replay": True, "types": {"invoice": {"right": 3, "answers": 4}}}), flush=True)
+            command = json.loads(sys.stdin.readline())["cmd"]
+            os.makedirs(out)
+            open(os.path.join(out, "model.int8.onnx"), "wb").write(b"weights")
+            print("@@ZALDAREN@@" + json.dumps({"kind": "done", "receipt": {"cmd": command, "modelSha256": hashlib.sha256(b"weights").hexdigest()}}), flush=True)
+            """);
+        using var stall = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        var trained = await new LayoutReaderTuner(null!, null!, () => false).TrainAsync("job-resumed",
+            (StandIns.Ocr["ZALDAREN_PADDLE_PYTHON"], worker, "base", "tokenizer"), "train.jsonl", "validate.jsonl",
+            Path.Combine(_folder, "out"), 1, TimeSpan.FromHours(1), stall.Token, checkpoints: Path.Combine(_folder, "resume"));
+
+        Assert.Equal("continue", trained!.Value.Receipt.GetProperty("cmd").GetString());
+    }
 }

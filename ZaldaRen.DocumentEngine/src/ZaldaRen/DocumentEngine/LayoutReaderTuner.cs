@@ -663,8 +663,8 @@ internal sealed class LayoutReaderTuner(
                     });
                     // Replayed evaluations come from a resumed run's checkpoints; they rebuild the
                     // curve and still get a command, but are not logged again.
-                    if (evaluation.Replay) continue;
-                    EngineLog.Write($"Layout reader learning for {EngineLogTerm.Word(jobId)}: validation at step {evaluation.Step} ({evaluation.Epochs} epochs, {TimeSpan.FromSeconds(evaluation.Seconds)}): {Math.Round(evaluation.Score * 100, 1)}% (right {evaluation.Types.Values.Sum(t => t.Hits)} of {evaluation.Types.Values.Sum(t => t.Scored)}); noise {Math.Round(decision.Noise * 100, 2)} pt, {decision.SinceGain} of {decision.Patience} evaluations without a gain, rate {decision.LearningRate * 1e6} e-6; kept {decision.Keep}; stop {decision.Stop}.");
+                    if (!evaluation.Replay)
+                        EngineLog.Write($"Layout reader learning for {EngineLogTerm.Word(jobId)}: validation at step {evaluation.Step} ({evaluation.Epochs} epochs, {TimeSpan.FromSeconds(evaluation.Seconds)}): {Math.Round(evaluation.Score * 100, 1)}% (right {evaluation.Types.Values.Sum(t => t.Hits)} of {evaluation.Types.Values.Sum(t => t.Scored)}); noise {Math.Round(decision.Noise * 100, 2)} pt, {decision.SinceGain} of {decision.Patience} evaluations without a gain, rate {decision.LearningRate * 1e6} e-6; kept {decision.Keep}; stop {decision.Stop}.");
                     try
                     {
                         await process.StandardInput.WriteLineAsync(Command(decision));
