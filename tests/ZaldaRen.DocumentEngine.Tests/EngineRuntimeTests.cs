@@ -40,4 +40,20 @@ public sealed class EngineRuntimeTests : IDisposable
 
         Assert.Equal("continue", trained!.Value.Receipt.GetProperty("cmd").GetString());
     }
+
+    [Fact]
+    public void AProfileTunedUnderAnotherRuntimeBuildIsNotReused()
+    {
+        var data = Path.Combine(_folder, "data");
+        Directory.CreateDirectory(data);
+        var tuned = ParallelismProfile.Defaults(MachineFingerprint.Detect(), SystemMemory.Read().Total, "an-earlier-build",
+            DateTimeOffset.UtcNow) with { Source = ParallelismProfile.MeasuredSource, MeasuredAt = DateTimeOffset.UtcNow };
+        File.WriteAllText(Path.Combine(data, ParallelismProfileStore.FileName), JsonSerializer.Serialize(tuned, ParallelismProfileStore.Json));
+
+        var (_, output) = EngineProcess.Run(data, [], "{\"id\":\"p1\",\"command\":\"parallelism-profile\"}\n");
+
+        var profile = EngineProcess.Answer(output, "p1").GetProperty("result");
+        Assert.NotEqual("an-earlier-build", profile.GetProperty("runtime").GetString());
+        Assert.Equal(ParallelismProfile.DefaultsSource, profile.GetProperty("source").GetString());
+    }
 }

@@ -57,13 +57,14 @@ internal static class ParallelismProfileStore
                 var machine = MachineFingerprint.Detect();
                 var memory = SystemMemory.Read().Total;
                 var loaded = Load();
-                // The persisted profile is kept only when its schema is 1 and its fingerprint key
-                // equals this machine's key; anything else, including a file from another machine,
-                // yields freshly built defaults. The defaults are held in the cache but not
-                // written to disk.
+                // The persisted profile is kept only when its schema is 1, its fingerprint key
+                // equals this machine's key and its runtime identity this build's; anything else,
+                // including a file from another machine or runtime build, yields freshly built
+                // defaults. The defaults are held in the cache but not written to disk.
                 _current = loaded is not null
                     && loaded.SchemaVersion == 1
                     && loaded.FingerprintKey == machine.Key
+                    && loaded.RuntimeIdentity == RuntimeIdentity()
                         ? loaded
                         : ParallelismProfile.Defaults(machine, memory, RuntimeIdentity(),
                             DateTimeOffset.UtcNow, OcrOnProcessor());
