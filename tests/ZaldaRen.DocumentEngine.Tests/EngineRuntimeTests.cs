@@ -56,4 +56,11 @@ public sealed class EngineRuntimeTests : IDisposable
         Assert.NotEqual("an-earlier-build", profile.GetProperty("runtime").GetString());
         Assert.Equal(ParallelismProfile.DefaultsSource, profile.GetProperty("source").GetString());
     }
+
+    [Fact]
+    public void AnAskGoesToAReaderWithAnOpenSlotRatherThanAFullOne()
+    {
+        Assert.Equal(1, SemanticExtractionClient.ChooseReader([(0, 4, true), (2, 4, true)]));
+        Assert.Equal(1, SemanticExtractionClient.ChooseReader([(0, 4, true), (4, 4, true)]));
+    }
 }

@@ -199,9 +199,9 @@ internal sealed partial class SemanticExtractionClient : IDisposable
         {
             var (free, slots, on, _) = readers[index];
             var width = Math.Max(1, slots);
-            // Free counts open slots; a reader is skipped when off or wholly idle (free equal to
-            // or above width), since the loop prefers the busiest reader that still has room.
-            if (!on || free >= width) continue;
+            // Free counts open slots; a reader is skipped when off or full (no open slot), since
+            // the loop prefers the busiest reader that still has room.
+            if (!on || free <= 0) continue;
             // Room is the busy share of the slots: width 4 with 1 free gives 0.75, so the ask
             // packs onto an already warm reader rather than spreading.
             var room = (double)(width - free) / width;
